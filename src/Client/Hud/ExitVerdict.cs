@@ -1,0 +1,11 @@
+namespace Zalteno.Core.Client.Hud;
+
+/// <summary>
+/// Ordered from least to most risk.
+/// </summary>
+public enum ExitVerdict
+{
+    Safe,
+    Caution,
+    Danger
+}

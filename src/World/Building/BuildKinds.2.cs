@@ -1,0 +1,102 @@
+namespace Zalteno.Core.World.Building;
+
+/// <summary>
+/// Kinds run from 0 to 29 with no gaps, and Block is the default.
+/// </summary>
+public enum BuildKind
+{
+    Block        = 0,
+    Foundation   = 1,
+    Wall         = 2,
+    Doorway      = 3,
+    Door         = 4,
+    Floor        = 5,
+    Roof         = 6,
+    Stairs       = 7,
+    Pillar       = 8,
+    Palisade     = 9,
+    Window       = 10,
+    Gable        = 11,
+    Steps        = 12,
+    WideWindow   = 13,
+    Balcony      = 14,
+    RoofSlope    = 15,
+    RoofRidge    = 16,
+    RoofOCorner  = 17,
+    RoofICorner  = 18,
+    RoofFlat     = 19,
+    RoofOverhang = 20,
+    RoofCrest    = 21,
+    WallAngle    = 22,
+    BeamAngle    = 23,
+    Beam         = 24,
+    CrossBrace   = 25,
+    Railing      = 26,
+    GateFrame    = 27,
+    DoubleGate   = 28,
+    Arch         = 29,
+}
+
+public enum BuildMode
+{
+    Simple   = 0,
+    Advanced = 1,
+}
+
+/// <summary>
+/// None is 0, the value an unset paint class holds.
+/// </summary>
+public enum PaintClass
+{
+    None    = 0,
+    Floors  = 1,
+    Walls   = 2,
+    Roofs   = 3,
+    Framing = 4,
+    Doors   = 5,
+}
+
+public enum PaintMaterial
+{
+    None  = 0,
+    Wood  = 1,
+    Stone = 2,
+}
+
+/// <summary>
+/// Front here and Outer in PaintSlot are both 0, so default values pick the front side and the
+/// outer slot.
+/// </summary>
+public enum PaintSide
+{
+    Front = 0,
+    Back  = 1,
+}
+
+public enum PaintSlot
+{
+    Outer = 0,
+    Inner = 1,
+}
+
+public enum SocketKind
+{
+    Edge     = 0,
+    Deck     = 1,
+    Stack    = 2,
+    Beside   = 3,
+    Span     = 4,
+    Doorstep = 5,
+    Hang     = 6,
+}
+
+/// <summary>
+/// Unlike PaintMaterial, this enum has no None member, so Wood at 0 is the default.
+/// </summary>
+public enum StructureMaterial
+{
+    Wood     = 0,
+    CoreWood = 1,
+    Stone    = 2,
+    Iron     = 3,
+}

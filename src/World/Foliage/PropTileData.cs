@@ -1,0 +1,37 @@
+namespace Zalteno.Core.World.Foliage;
+
+/// <summary>
+/// One mesh's instances within a tile, as a flat stride-16 transform buffer.
+/// </summary>
+public sealed class PropGroup
+{
+    /// <summary>Index into the prop catalog's mesh list.</summary>
+    public required int MeshIndex { get; init; }
+
+    /// <summary>Stride-16 transforms, contiguous from index 0; only the first <see cref="Count"/> rows are
+    /// meaningful.</summary>
+    public required float[] Buffer { get; init; }
+
+    /// <summary>
+    /// Number of instance rows in use. Buffer must hold at least Count × 16 floats, and rows past
+    /// Count are ignored.
+    /// </summary>
+    public required int Count { get; init; }
+
+    /// <summary>Tightest world-space Y bounds over this group's instances.</summary>
+    public required float MinY { get; init; }
+
+    public required float MaxY { get; init; }
+}
+
+/// <summary>Everything worldgen produces for one tile's props, as a list of mesh groups.</summary>
+public sealed class PropTileData
+{
+    /// <summary>
+    /// Each entry covers one mesh. An empty list means the tile has no props, as with Empty.
+    /// </summary>
+    public required IReadOnlyList<PropGroup> Groups { get; init; }
+
+    /// <summary>Shared empty instance with no groups.</summary>
+    public static readonly PropTileData Empty = new() { Groups = Array.Empty<PropGroup>() };
+}

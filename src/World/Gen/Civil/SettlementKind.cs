@@ -1,0 +1,6 @@
+namespace Zalteno.Core.World.Gen.Civil;
+
+/// <summary>
+/// City is 0 and is the default.
+/// </summary>
+public enum SettlementKind { City, Village, Capital, Homestead }

@@ -1,0 +1,11 @@
+namespace Zalteno.Core.World.Gen.Features;
+
+/// <summary>
+/// Settlement is 0 and is therefore the default landmark kind.
+/// </summary>
+public enum LandmarkKind
+{
+    Settlement = 0,
+    Outpost    = 1,
+    Clearing   = 2,
+}
