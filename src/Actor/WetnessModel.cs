@@ -82,4 +82,15 @@ public static class WetnessModel
     /// wetness falls back through the (lower) SoakedOff.
     public static bool Soaked(float wetness, bool wasSoaked)
         => wasSoaked ? wetness > SoakedOff : wetness > SoakedOn;
+
+    /// Seconds until wetness dries down to <paramref name="dryAt"/> at this exposure; null while
+    /// it isn't drying there (swimming, wading holding it up, or rain and snow wetting as fast).
+    public static float? SecondsUntilDry(float wetness, in Exposure e, float dryAt)
+    {
+        if (wetness <= dryAt) return 0f;
+        if (e.Swimming || e.Wading && dryAt < Mathf.Min(wetness, WadeCap)) return null;
+        float wetting = RainRate * Mathf.Clamp(e.Rain, 0f, 1f) + SnowRate * Mathf.Clamp(e.Snow, 0f, 1f);
+        float net = Drying(e) - wetting;
+        return net > 0f ? (wetness - dryAt) / net : null;
+    }
 }

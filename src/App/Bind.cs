@@ -217,3 +217,23 @@ public readonly record struct Bind(BindKind Kind, int Code, KeyMods Mods = KeyMo
         _ => $"Axis {(int)axis}{(sign < 0 ? "−" : "+")}",
     };
 }
+
+/// <summary>What kind of input a <see cref="Bind"/> names.</summary>
+public enum BindKind
+{
+    Key,
+    Mouse,
+    PadButton,
+    PadAxis,
+}
+
+/// <summary>The modifier keys held with a key or mouse binding.</summary>
+[System.Flags]
+public enum KeyMods
+{
+    None = 0,
+    Shift = 1,
+    Ctrl = 2,
+    Alt = 4,
+    Meta = 8,
+}

@@ -265,3 +265,14 @@ public static class CharacterStore
         Player.Save();
     }
 }
+
+/// <summary>Whether a character may join an official server, as <see cref="CharacterStore.OfficialJoinFor"/> decides.</summary>
+public enum OfficialJoin
+{
+    /// <summary>It may: an official survivor of the account signed in.</summary>
+    Go,
+    /// <summary>Nobody is signed in: sign in first.</summary>
+    SignIn,
+    /// <summary>Signed in, but this survivor is not one of the account's official ones: pick one.</summary>
+    Pick,
+}

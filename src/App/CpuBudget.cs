@@ -17,7 +17,7 @@ public static class CpuBudget
     /// <summary>
     /// Example: 8 cores give 6 Workers and 3 BackgroundWorkers. With 1 or 2 cores, both are 1.
     /// </summary>
-    public static int Cores { get; private set; } = Math.Max(1, Environment.ProcessorCount);
+    public static int Cores { get; private set; } = Math.Max(1, System.Environment.ProcessorCount);
 
     /// Threads standing by for background jobs. Two are always left free
     /// above this, and always at least one.
@@ -47,6 +47,6 @@ public static class CpuBudget
     }
 
     public static string Describe()
-        => $"{Cores} core(s){(Overridden ? $" (--cores; machine has {Environment.ProcessorCount})" : "")}: " +
+        => $"{Cores} core(s){(Overridden ? $" (--cores; machine has {System.Environment.ProcessorCount})" : "")}: " +
            $"{Workers} streaming worker(s), {BackgroundWorkers} background";
 }

@@ -88,6 +88,13 @@ public static class GameSettings
         set => Set("network", "host_publicly", value);
     }
 
+    /// Whether the player asked for the port to be opened on their router when a world starts.
+    public static bool OpenRouterPort
+    {
+        get => Get("network", "open_router_port", false).AsBool();
+        set => Set("network", "open_router_port", value);
+    }
+
     public static string HostPassword
     {
         get => Get("network", "host_password", string.Empty).AsString();
@@ -560,6 +567,7 @@ public static class GameSettings
         string qTarget = QuickJoinTarget;
         string qPassword = QuickJoinPassword;
         bool publicHost = HostPublicly;
+        bool openRouterPort = OpenRouterPort;
         string hostPassword = HostPassword;
         string worldPreset = LastWorldPreset;
         int worldSeed = LastWorldSeed;
@@ -633,7 +641,7 @@ public static class GameSettings
             LogFilter = logFilter;
             // Grass quality is stored through the graphics values' Vegetation field, not through
             // the GrassQuality setter.
-            adv.Vegetation = grass;
+            adv = adv with { Vegetation = grass };
             GraphicsSettings.Store(preset, adv);
             MinimapMetres = minimapMetres;
             WorldMapScale = worldMapScale;
@@ -651,6 +659,7 @@ public static class GameSettings
         QuickJoinTarget = qTarget;
         QuickJoinPassword = qPassword;
         HostPublicly = publicHost;
+        OpenRouterPort = openRouterPort;
         HostPassword = hostPassword;
         WindowLayout = windowLayout;
         CheckForUpdates = updateCheck;

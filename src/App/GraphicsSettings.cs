@@ -1,7 +1,5 @@
 using System;
 using Godot;
-using Zalteno.Core.Player;
-using Zalteno.Core.Util;
 
 namespace Zalteno.Core.App;
 
@@ -219,7 +217,7 @@ public static class GraphicsSettings
         if (root.UseTaa != taa)
         {
             root.UseTaa = taa;
-            root.ScreenSpaceAA = taa ? Viewport.ScreenSpaceAAEnum.Disabled : Viewport.ScreenSpaceAAEnum.Smaa;
+            root.ScreenSpaceAA = taa ? Viewport.ScreenSpaceAAEnum.Disabled : Viewport.ScreenSpaceAAEnum.Fxaa;
         }
 
         // Outside flip mode this gives the same answer as the TAA decision above, since both
@@ -296,7 +294,7 @@ public static class GraphicsSettings
         // below.
         _hardShadows = _flip ? !_taaWanted : HardShadowsWanted(_taaChosen);
         root.UseTaa = _taaWanted;
-        root.ScreenSpaceAA = _taaWanted ? Viewport.ScreenSpaceAAEnum.Disabled : Viewport.ScreenSpaceAAEnum.Smaa;
+        root.ScreenSpaceAA = _taaWanted ? Viewport.ScreenSpaceAAEnum.Disabled : Viewport.ScreenSpaceAAEnum.Fxaa;
         // Anti-aliasing comes only from TAA or SMAA.
         root.Msaa3D = Viewport.Msaa.Disabled;
 

@@ -145,7 +145,7 @@ public static partial class MenuPad
                 // The 6-pixel threshold ignores jitter. While the left button is held the focus is
                 // kept, so a press or drag isn't cut off.
                 if (motion.Relative.Length() >= MouseSwitchPixels
-                    && focus != null && DropOnMouse(focus) && focus.HasFocus(true) && !Input.IsMouseButtonPressed(MouseButton.Left))
+                    && focus != null && DropOnMouse(focus) && focus.HasFocus() && !Input.IsMouseButtonPressed(MouseButton.Left))
                     focus.ReleaseFocus();
                 return;
             }
@@ -329,4 +329,20 @@ public static partial class MenuPad
 
     /// <summary>Buttons, and opt-in via <see cref="IPadFocusDrop"/> the rest.</summary>
     static bool DropOnMouse(Control control) => control is BaseButton or IPadFocusDrop;
+}
+
+/// <summary>A screen that names the control the pad's focus goes to when it opens; null leaves the pad with none.</summary>
+public interface IPadScreen
+{
+    Control PadFocus();
+}
+
+/// <summary>A control that takes the pad's directions itself, so MenuPad does not move focus away from it.</summary>
+public interface IPadRaw
+{
+}
+
+/// <summary>A control that is not a button but still drops the pad's focus once the mouse really moves.</summary>
+public interface IPadFocusDrop
+{
 }

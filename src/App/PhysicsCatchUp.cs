@@ -26,13 +26,14 @@ public static class PhysicsCatchUp
                 ? n : ForegroundDefault;
     }
 
-    public static void Apply(bool background)
+    /// <param name="catchUp">True in the background, where the engine's full catch-up budget applies.</param>
+    public static void Apply(bool catchUp)
     {
         // Headless runs keep the engine's own setting.
         if (LaunchOptions.Headless)
         {
             return;
         }
-        Engine.MaxPhysicsStepsPerFrame = background ? EngineDefault : Foreground;
+        Engine.MaxPhysicsStepsPerFrame = catchUp ? EngineDefault : Foreground;
     }
 }

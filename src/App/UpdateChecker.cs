@@ -18,17 +18,17 @@ namespace Zalteno.Core.App;
 /// </summary>
 public static class UpdateChecker
 {
-	/// <summary>Page the user is sent to so they can fetch the newest build.</summary>
-	public const string ReleasePageUrl = "https://downloads.example/downloads";
+	/// <summary>Page the user is sent to so they can fetch the newest build (see <see cref="Endpoints"/>).</summary>
+	public static string ReleasePageUrl => Endpoints.ReleasePage;
 
-	/// <summary>Release API of the download website.</summary>
-	public const string ReleaseApiUrl = "https://downloads.example/api/release";
+	/// <summary>Release API of the download website (see <see cref="Endpoints"/>).</summary>
+	public static string ReleaseApiUrl => Endpoints.ReleaseApi;
 
 	/// <summary>
 	/// One client is shared by every check, so requests reuse connections; a request that runs past
 	/// ten seconds throws and ends up as a failed result.
 	/// </summary>
-	private static readonly HttpClient Http = new()
+	private static readonly System.Net.Http.HttpClient Http = new()
 	{
 		Timeout = TimeSpan.FromSeconds(10)
 	};
@@ -212,7 +212,7 @@ public static class UpdateChecker
 
 			return new UpdateCheckResult(
 				Success: true,
-				RequiresConsent: false,
+				ConsentRequired: false,
 				IsUpdateAvailable: IsNewerThanRunning(latest),
 				CurrentVersion: AppVersion.Version,
 				LatestVersion: latest,
@@ -220,13 +220,13 @@ public static class UpdateChecker
 				MatchedAssetUrl: assetUrl,
 				MatchedAssetName: assetName,
 				MatchedAssetSize: assetSize,
-				Notes: dto.Body,
+				ReleaseNotes: dto.Body,
 				PublishedAt: dto.PublishedAt,
 				ErrorMessage: null);
 		}
 		catch (Exception ex)
 		{
-			return UpdateCheckResult.Fail("Could not connect to downloads.example: " + ex.Message);
+			return UpdateCheckResult.Fail("Could not connect to " + ReleaseApiUrl + ": " + ex.Message);
 		}
 	}
 
@@ -376,7 +376,7 @@ public static class UpdateChecker
 					GD.PrintErr(failure);
 					Server.ServerConsole.Instance?.Write(failure);
 					Client.SessionHud.Instance?.AppendChatMarkup(
-						"[color=red]" + Client.Hud.MessageLogView.Escape(failure) + "[/color]",
+						"[color=red]" + Client.MessageLogView.Escape(failure) + "[/color]",
 						failure);
 				}
 			}

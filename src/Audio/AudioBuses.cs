@@ -107,7 +107,7 @@ public static class AudioBuses
             if (AudioServer.GetBusEffect(bus, i) is AudioEffectLowPassFilter) return;
         }
 
-        AudioServer.AddBusEffect(bus, new AudioEffectLowPassFilter { CutoffHz = hz, Resonance = 0.5f, Db = AudioEffectFilter.FilterDB.Db24 });
+        AudioServer.AddBusEffect(bus, new AudioEffectLowPassFilter { CutoffHz = hz, Resonance = 0.5f, Db = AudioEffectFilter.FilterDB.Filter24Db });
     }
 
     private static void EnsureUnderwaterFilter()
@@ -133,7 +133,7 @@ public static class AudioBuses
         {
             CutoffHz = OpenAirCutoffHz,
             Resonance = 0.5f,
-            Db = AudioEffectFilter.FilterDB.Db18,
+            Db = AudioEffectFilter.FilterDB.Filter18Db,
         };
         _filterEffectIndex = AudioServer.GetBusEffectCount(masterBus);
         AudioServer.AddBusEffect(masterBus, _underwaterFilter);

@@ -140,3 +140,12 @@ public sealed class MusicConductor
         Wait = cut ? MusicPlan.EntryGap((float)_rng.NextDouble(), Mood) : MusicPlan.Gap((float)_rng.NextDouble(), Mood);
     }
 }
+
+/// What a step of the conductor asks of the player: nothing, begin the next piece,
+/// or fade the one playing out.
+public enum MusicCall
+{
+    None,
+    Begin,
+    Fade,
+}

@@ -254,8 +254,7 @@ public sealed partial class MusicDirector : Node
         {
             // The menu has no game state to sense, but the session is still read so the score
             // knows the mode and difficulty.
-            _situation = MusicSituation.Calm(CruiseSpeed);
-            _situation.Session = ReadSession();
+            _situation = MusicSituation.Calm(CruiseSpeed) with { Session = ReadSession() };
         }
         var mood = inWorld
             ? MusicPlan.Choose(_situation)
@@ -451,7 +450,7 @@ public sealed partial class MusicDirector : Node
         float hour = time?.GetTimeOfDayFloat() ?? CruiseSpeed;
         var season = time?.CurrentSeason ?? Season.Summer;
 
-        var sky = weather is null ? MusicSky.Clear
+        var sky = weather is null ? MusicSky.Fair
             : MusicPlan.SkyOf(weather.AtPlayer.Classify());
         var session = ReadSession();
         var game = GameSession.Current;

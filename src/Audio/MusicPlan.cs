@@ -173,3 +173,43 @@ public static class MusicPlan
         return seed == (previous & int.MaxValue) ? seed + 1 : seed;
     }
 }
+
+/// The music's moods: the hour's own (dawn, day, night), the places and ways of
+/// travel, the menu, and the dangers and events that cut in over the rest.
+public enum MusicMood
+{
+    Dawn,
+    Day,
+    Night,
+    Hearth,
+    Sea,
+    Flight,
+    Dungeon,
+    Dread,
+    Threat,
+    Menu,
+    City,
+    Contract,
+    Siege,
+    Surge,
+}
+
+/// The sky as the music hears it (see <see cref="MusicPlan.SkyOf"/>).
+public enum MusicSky
+{
+    Fair,
+    Grey,
+    Fog,
+    Rain,
+    Storm,
+    Snow,
+    Blizzard,
+}
+
+/// How the player is travelling, for the flight and sea moods.
+public enum MusicTravel
+{
+    OnFoot,
+    Sailing,
+    Flying,
+}

@@ -38,3 +38,14 @@ public readonly record struct ScoreNote(PartKind Part, float Start, float Length
 public sealed record Score(MusicMood Mood, Season Season, MusicSky Sky,
 	int Seed, float Length, int RootMidi, int[] Mode, int[] Progression,
 	ScoreNote[] Notes, MusicSession Session = default);
+
+/// <summary>The instrument a score note is played on.</summary>
+public enum PartKind
+{
+	Pad,
+	Drone,
+	Flute,
+	Pluck,
+	Drum,
+	Pulse,
+}

@@ -96,7 +96,7 @@ public static class BotAirPilot
         // threshold.
         var approach = (far ? -site.RunwayForward : site.RunwayForward).Normalized();
         // Final approach point 850 m out along the runway axis, 88 m up.
-        var final = threshold - approach * 850.0 + Vector3.Up * 88.0;
+        var final = threshold - approach * 850f + Vector3.Up * 88f;
         // The third element is the unit approach direction.
         return (final, threshold, approach);
     }

@@ -43,7 +43,7 @@ public static class BotAvoidance
             return ObstacleSteering.Steer(
                 space, body.GlobalPosition, SteerBody.Person, MaskFor(body), body.GetRid(),
                 state, wanted, reach, needClear, dt,
-                Hazards.NoGo(WorldRuntime.Current, DeepWaterDepth, body.GlobalPosition, reach, AnimalField.Current, body, maxSlope));
+                noGo: Hazards.NoGo(WorldRuntime.Current, DeepWaterDepth, body.GlobalPosition, reach, AnimalField.Current, body, maxSlope));
         }
 
         return ObstacleSteering.Steer(

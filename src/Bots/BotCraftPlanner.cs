@@ -414,12 +414,12 @@ public static class BotCraftPlanner
 			// still be fetched or crafted.
 			if (!shunned && BotCraftPlanner.Gatherable(item, _pickTier) is { } source)
 			{
-				return new Outcome(false, new BotCraftStep(BotCraftStepKind.Gather, item, missing));
+				return new Outcome(false, new BotCraftStep(BotCraftStepKind.Gather, item, missing, string.Empty));
 			}
 
 			if (item == "hide" && _s.CanHunt && !shunned)
 			{
-				return new Outcome(false, new BotCraftStep(BotCraftStepKind.Hunt, item, missing));
+				return new Outcome(false, new BotCraftStep(BotCraftStepKind.Hunt, item, missing, string.Empty));
 			}
 
 			var recipe = BotCraftPlanner.RecipeFor(item);
@@ -430,7 +430,7 @@ public static class BotCraftPlanner
 
 			// This rounds up to whole batches: 7 missing with an output of 3 needs 3 batches.
 			var batches = (missing + recipe.Output.Count - 1) / recipe.Output.Count;
-			var crafted = new BotCraftStep(BotCraftStepKind.Craft, recipe.Id, batches);
+			var crafted = new BotCraftStep(BotCraftStepKind.Craft, recipe.Id, batches, string.Empty);
 			var outcome = Ingredients(recipe, batches, depth, crafted);
 			// Once every ingredient is reachable, a missing station takes precedence, even while
 			// ingredients are still missing.
@@ -465,7 +465,7 @@ public static class BotCraftPlanner
 
 			try
 			{
-				var ladder = new BotCraftStep(BotCraftStepKind.PlaceStation, rung.Item, 1);
+				var ladder = new BotCraftStep(BotCraftStepKind.PlaceStation, rung.Item, 1, string.Empty);
 				var outcome = Ingredients(recipe, 1, depth, ladder);
 				if (outcome.Blocked || !recipe.NeedsStation || _s.Stations.Contains(recipe.StationId))
 				{

@@ -81,7 +81,7 @@ public sealed partial class BotDebugDraw : Node3D
 			// --- Label ---
 			var label = GetOrCreateLabel(bot.PeerId);
 			label.GlobalPosition = position + Vector3.Up * 2.25f;
-			var tierTag = bot.Tier == BotTier.Active ? "ACT" : "CRS";
+			var tierTag = bot.Tier == BotSimTier.Active ? "ACT" : "CRS";
 			var detourTag = bot.Navigator.IsDetouring ? " [DETOUR]" : string.Empty;
 			var combatLabel = string.IsNullOrEmpty(bot.CombatTargetLabel) ? string.Empty : $"\nFIGHT: {bot.CombatTargetLabel}";
 			label.Text = $"{bot.Session.DisplayName} [T{team} | {tierTag} | {bot.Stance}]\n" +

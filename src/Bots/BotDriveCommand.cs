@@ -9,7 +9,7 @@ public readonly record struct BotDriveCommand(
     float Throttle,
     float Brake,
     float Steer,
-    bool Handbrake,
-    bool Arrived,
-    bool Reversing,
-    float TargetSpeed);
+    bool Handbrake = false,
+    bool Arrived = false,
+    bool Reversing = false,
+    float TargetSpeed = 0f);

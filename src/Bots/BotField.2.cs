@@ -48,8 +48,7 @@ namespace Zalteno.Core.Bots
                 heardBubble == BotBubbleKind.Danger
                 || heardBubble == BotBubbleKind.Attack
                 || heardBubble == BotBubbleKind.Defense
-                || heardBubble == BotBubbleKind.Follow
-                || heardBubble == BotBubbleKind.Tired;
+                || heardBubble == BotBubbleKind.Follow;
             int answered = 0;
             foreach (var peer in _bots.Values)
             {
@@ -84,7 +83,7 @@ namespace Zalteno.Core.Bots
                 var reaction = BotIntelligence.EvaluatePeerBubbleReaction(
                     heardBubble, speaker.Intelligence, peer.Intelligence, peer.HasOperatorOrder,
                     hpFrac, hurt, hasFood, canBuildFire, hasRation, isPolicePeer);
-                if (reaction.Kind == BotIntelligence.PeerBubbleReactionKind.None) continue;
+                if (reaction.Kind == BotIntelligence.PeerBubbleReactionKind.Ignore) continue;
 
                 // When applying fails, there is no cooldown, no reply and no count. The loop moves
                 // on, so another peer can still answer a rally-type call.

@@ -52,7 +52,7 @@ public sealed partial class BotField : Node
 			// Refocus entries get -1 so the sort puts them ahead of every real squared distance.
 			_spotted.Add((refocus ? -1f : distance, threat));
 		}
-		_spotted.Sort((a, b) => a.Distance.CompareTo(b.Distance));
+		_spotted.Sort((a, b) => a.Distance2.CompareTo(b.Distance2));
 		bot.Eyes.Follow(body);
 		// At most 4 sight checks per call. Hearing does not use up this budget.
 		const int maxLooks = 4;
@@ -244,8 +244,8 @@ public sealed partial class BotField : Node
 		if (dist > choice.IdealMaxRange + 6f || !sightline)
 		{
 			bot.Navigator.UpdateRoute(field, myXz, enemyXz, dt, GpsTravelMode.Foot);
-			steered = bot.Navigator.StepSteer(myXz, enemyXz, MathF.Max(1.8f, choice.IdealMaxRange * 0.8f), cannotWalk: false, cannotWade: wade, dt, Vector2.Zero, campWardAvoidance, default, BotLocomotion.AvoiderFor(bot, body, dt));
-			steered.LookTarget = enemyXz;
+			steered = bot.Navigator.StepSteer(myXz, enemyXz, MathF.Max(1.8f, choice.IdealMaxRange * 0.8f), isFollow: false, inDeepWater: wade, dt, Vector2.Zero, campWardAvoidance, default, BotLocomotion.AvoiderFor(bot, body, dt));
+			steered = steered with { LookTarget = enemyXz };
 		}
 		else
 		{
@@ -277,7 +277,7 @@ public sealed partial class BotField : Node
 			// Each shot adds 0.65 bloom, capped at 4.
 			bot.RecoilBloom = MathF.Min(4f, bot.RecoilBloom + 0.65f);
 			bot.AttackCooldown = choice.FireInterval + (float)(_rng.NextDouble() * 0.12);
-			body.BotEmitShot(gunPoint, shot.ImpactPoint, -shot.AimDirection, shot.Hit ? Impact.AnimalHit : Impact.Geometry);
+			body.BotEmitShot(gunPoint, shot.ImpactPoint, -shot.AimDirection, shot.Hit ? Impact.Flesh : Impact.Ground);
 			if (shot.Hit)
 			{
 				ApplyBotAttackHit(bot, enemy, shot.Damage, shot.Zone, shot.AimDirection * 3.5f, PlayerHitKind.Round, now);
@@ -354,7 +354,7 @@ public sealed partial class BotField : Node
 		Vector2 lootXz = new(nearest.GlobalPosition.X, nearest.GlobalPosition.Z);
 		int myTeam3 = Session.Teams.TeamOf(bot.PeerId);
 		Vector2 campWardAvoidance = BotNavigator.CampWardAvoidance(myXz, (lootXz - myXz).Normalized(), myTeam3, activeTeams, camps, 3.5f);
-		BotSteerResult steered = bot.Navigator.StepSteer(myXz, lootXz, 2.4f, cannotWalk: false, cannotWade: false, dt, Vector2.Zero, campWardAvoidance, default, BotLocomotion.AvoiderFor(bot, body, dt));
+		BotSteerResult steered = bot.Navigator.StepSteer(myXz, lootXz, 2.4f, isFollow: false, inDeepWater: false, dt, Vector2.Zero, campWardAvoidance, default, BotLocomotion.AvoiderFor(bot, body, dt));
 		BotLocomotion.Step(bot, steered, world, myTeam3, activeTeams, dt);
 		return true;
 	}
@@ -382,13 +382,13 @@ public sealed partial class BotField : Node
 		bot.Navigator.UpdateRoute(field, place, goal, dt, GpsTravelMode.Foot);
 		int myTeam = Session.Teams.TeamOf(bot.PeerId);
 		Vector2 campAvoidance = BotNavigator.CampWardAvoidance(place, (goal - place).Normalized(), myTeam, activeTeams, camps, 3.5f);
-		BotSteerResult steered = bot.Navigator.StepSteer(place, goal, 4f, cannotWalk: false, cannotWade: false, dt, Vector2.Zero, campAvoidance, default, BotLocomotion.AvoiderFor(bot, body, dt));
+		BotSteerResult steered = bot.Navigator.StepSteer(place, goal, 4f, isFollow: false, inDeepWater: false, dt, Vector2.Zero, campAvoidance, default, BotLocomotion.AvoiderFor(bot, body, dt));
 		BotLocomotion.Step(bot, steered, world, myTeam, activeTeams, dt);
 	}
 
 	private Vector3? FollowTrail(BotEntry bot, Vector3 pos)
 	{
-		bool wantsKill = bot.Goal.Kind == BotGoalKind.Hunt && bot.Goal.HuntKind is BotHuntKind.Zombies or BotHuntKind.Specific;
+		bool wantsKill = bot.Goal.Kind == BotGoalKind.Hunt && bot.Goal.HuntKind is BotHuntKind.Zombies or BotHuntKind.Animals;
 		AnimalField? herd = Session.Animals;
 		if (!wantsKill || herd == null) return null;
 		// While on a trail, the bot keeps heading to the last track point until within 3 m of it.
@@ -396,7 +396,7 @@ public sealed partial class BotField : Node
 		bool zombies = bot.Goal.HuntKind == BotHuntKind.Zombies;
 		string? filter = bot.Goal.HuntSpecies;
 		// Only tracks of wanted, living, not-uncatchable animals are followed.
-		switch (bot.Trail.Advance(herd.Spoor, pos, range: 30f, max: AnimalField.SpoorClock, track: bot.Wits.TrackSkill, take: p => Wanted(p.Species, zombies, filter) && !bot.Uncatchable.ContainsKey((long)p.Animal) && herd.IsAlive(p.Animal), out SpoorPoint taken))
+		switch (bot.Trail.Advance(herd.Spoor, pos, radius: 30f, now: AnimalField.SpoorClock, skill: bot.Wits.TrackSkill, wanted: p => Wanted(p.Species, zombies, filter) && !bot.Uncatchable.ContainsKey((long)p.Animal) && herd.IsAlive(p.Animal), out SpoorPoint taken))
 		{
 		case TrailStep.PickedUp:
 			GD.Print($"[bots] {bot.Session.DisplayName} picked up the tracks of a {taken.Species.DisplayName.ToLowerInvariant()}");

@@ -621,7 +621,7 @@ namespace Zalteno.Core.Bots
 				if (BotIntelligence.IsCompletelyDull(clamped))
 					StopOrder(bot, true);
 			}
-			else if (!bot.HasOperatorOrder && bot.Goal.Kind == BotGoalKind.Free)
+			else if (!bot.HasOperatorOrder && bot.Goal.Kind == BotGoalKind.Idle)
 			{
 				bot.FreeWillEnabled = true;   // Gaining free will makes a wandering bot eligible immediately.
 				bot.FreeWillThinkTimer = 0f;

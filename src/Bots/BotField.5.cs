@@ -672,12 +672,12 @@ public sealed partial class BotField : Node
 
 		// This stays 0 when no admissible camp is found.
 		float distToCamp = 0f;
-		if (TryFindAdmissibleCamp(pos, team, activeTeams, camps, out CampSite? nearestCamp))
+		if (TryFindAdmissibleCamp(pos, team, activeTeams, camps, out CampSite nearestCamp))
 		{
 			distToCamp = (float)pos.DistanceTo(nearestCamp.Centre);
 		}
 
-		int peopleNearWork = MatesOnWorkNear(bot, pos);
+		var peopleNearWork = MatesOnWorkNear(bot, pos);
 		// A given-up action is reported only until its window expires.
 		BotFreeWillAction gaveUpOn = Time.GetTicksMsec() < bot.GaveUpUntilMs ? bot.GaveUpOn : BotFreeWillAction.None;
 
@@ -738,7 +738,7 @@ public sealed partial class BotField : Node
 		// Check BEFORE we touch FreeWillAction, because the task has to be judged as it was.
 		BotFreeWillAction task = bot.FreeWillEnabled ? bot.FreeWillAction : WorkOf(bot);
 		GD.Print($"[bots] {bot.Session.DisplayName} got nowhere with {bot.Goal.Kind} for {StuckSeconds:0} s; thinking again");
-		if (task == BotFreeWillAction.CraftGear && bot.CraftPlan is { Kind: BotCraftStepKind.Gather or BotCraftStepKind.Recipe } per)
+		if (task == BotFreeWillAction.CraftGear && bot.CraftPlan is { Kind: BotCraftStepKind.Gather or BotCraftStepKind.Craft } per)
 		{
 			// The crafted item is shunned for a while, so the plan does not pick it again at once.
 			bot.CraftShunned[per.Item] = Time.GetTicksMsec() + CraftShunMs;

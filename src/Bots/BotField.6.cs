@@ -58,7 +58,7 @@ public sealed partial class BotField : Node
     {
         // A bot with no goal counts as idle even when free will is on. Gather kinds not listed
         // below, such as Sticks or Any, count as no work.
-        if (bot.Goal.Kind == BotGoalKind.None)
+        if (bot.Goal.Kind == BotGoalKind.Idle)
             return BotFreeWillAction.None;
         if (bot.FreeWillEnabled)
             return bot.FreeWillAction;
@@ -158,7 +158,7 @@ public sealed partial class BotField : Node
                     bot.Goal.RestFire = fire;
                     bot.Stance = BotStance.Defensive;
                 }
-                ShowBubble(bot, BotBubbleKind.Hurt, 3.5f, loop: true);
+                ShowBubble(bot, BotBubbleKind.Hurt, 3.5f, force: true);
                 TryTeamCallout(bot, healer != null ? $"Patching myself up ({healer.DisplayName})." : "Hurt, resting up. Anyone got a bandage?");
                 break;
             }

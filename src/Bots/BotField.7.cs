@@ -306,9 +306,9 @@ public sealed partial class BotField : Node
 					long id = BushCuts.IdAt((float)at.X, (float)at.Z);
 					if (BushCuts.IsCut(id))
 						continue;
-					// One prop id may be claimed as either Forage or Harvest, so both kinds are
+					// One prop id may be claimed as either Forage or Bush, so both kinds are
 					// checked.
-					if (ClaimedByMate(BotGatherNodeKind.Forage, id, default) || ClaimedByMate(BotGatherNodeKind.Harvest, id, default))
+					if (ClaimedByMate(BotGatherNodeKind.Forage, id, default) || ClaimedByMate(BotGatherNodeKind.Bush, id, default))
 						continue;
 					float dx = (float)(at.X - pos.X);
 					float dz = (float)(at.Z - pos.Z);
@@ -324,7 +324,7 @@ public sealed partial class BotField : Node
 			}
 			if (found)
 			{
-				bot.GatherNodeKind = harvest ? BotGatherNodeKind.Harvest : BotGatherNodeKind.Forage;
+				bot.GatherNodeKind = harvest ? BotGatherNodeKind.Bush : BotGatherNodeKind.Forage;
 				bot.GatherNodeId = bestId;
 				bot.GatherNodePos = bestPos;
 				return true;

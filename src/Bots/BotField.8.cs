@@ -2,18 +2,13 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using Zalteno.Core.Actor;
-using Zalteno.Core.Actor.Builder;
 using Zalteno.Core.Actor.Player;
 using Zalteno.Core.Actor.Steering;
 using Zalteno.Core.Client.Map;
 using Zalteno.Core.Items;
 using Zalteno.Core.Net;
 using Zalteno.Core.World;
-using Zalteno.Core.World.Architecture;
-using Zalteno.Core.World.Battle;
-using Zalteno.Core.World.Crafting;
 using Zalteno.Core.World.Gen;
-using Zalteno.Core.World.Items;
 using Zalteno.Core.World.Landmarks;
 using Zalteno.Core.World.Life;
 
@@ -455,7 +450,7 @@ public sealed partial class BotField : Node
         // zombies or wolves bypass this — they want the fight.
         Vector2 mob = new Vector2();
         bool aggressiveHunter = bot.Goal.Kind == BotGoalKind.Hunt
-            && (bot.Goal.HuntKind == BotHuntKind.Zombie || bot.Goal.HuntKind == BotHuntKind.Wolf);
+            && (bot.Goal.HuntKind == BotHuntKind.Zombies || bot.Goal.HuntSpecies == "wolf");
         if (!aggressiveHunter && BotIntelligence.MobAvoidanceWeight(bot.Intelligence) > 0.01f)
         {
             _mobScratch.Clear();

@@ -42,7 +42,7 @@ public sealed partial class BotField : Node
     public bool Disembark(BotEntry bot)
     {
         // Controls are braked before the server releases the seat.
-        bot.VehicleControl.Stop(brake: true);
+        bot.VehicleControl.Stop(handbrake: true);
         bot.VehiclePilot.Reset();
         bool result = Session.Vehicles.ServerDisembarkBot(bot.PeerId);
         // Drive and pickup goals stay set, and their steps walk the bot back to a vehicle.
@@ -272,7 +272,7 @@ public sealed partial class BotField : Node
 
         // Helicopters always hover over the passenger and ignore ArriveRadius here.
         bool arrived = vehicle is Helicopter
-            ? StepAirVehicleToward(bot, vehicle, targetPos, hover: true, world, field, dt)
+            ? StepAirVehicleToward(bot, vehicle, targetPos, wantLand: true, world, field, dt)
             : DriveVehicleToward(bot, vehicle, targetPos, goal.ArriveRadius, world, field, dt);
         if (arrived)
         {
@@ -357,7 +357,7 @@ public sealed partial class BotField : Node
         }
 
         bool isBoat = vehicle is Boat;
-        GpsTravelMode mode = isBoat ? GpsTravelMode.Boat : GpsTravelMode.Drive;
+        GpsTravelMode mode = isBoat ? GpsTravelMode.Boat : GpsTravelMode.Car;
         Vector3 pos = vehicle.GlobalPosition;
         var start = new Vector2(pos.X, pos.Z);
         var goal = new Vector2(dest.X, dest.Z);
@@ -412,8 +412,7 @@ public sealed partial class BotField : Node
                     // (capped at 1) and added to the pilot's steer.
                     float sideCue = !leftBlocked && rightBlocked ? 0.85f : (leftBlocked && !rightBlocked ? -0.85f : 0.75f);
                     float steer = Mathf.Clamp(cmd.Steer + sideCue * Math.Min(1f, witsScale), -1f, 1f);
-                    cmd.Steer = steer;
-                    cmd.Throttle *= 0.65f;
+                    cmd = cmd with { Steer = steer, Throttle = cmd.Throttle * 0.65f };
                 }
             }
         }

@@ -256,7 +256,7 @@ public sealed partial class BotField : Node
             after.Y = groundBelow + 0.12f;
             if (velocity.Y < 0.0)
             {
-                velocity.Y = 0.0;
+                velocity.Y = 0.0f;
             }
 
             if (cmd.Landed)
@@ -287,7 +287,7 @@ public sealed partial class BotField : Node
         // The transform is rebuilt every step with zero roll, and angular velocity is cleared so
         // physics does not add spin.
         heli.GlobalTransform = new Transform3D(
-            Basis.FromEuler(new Vector3(pitch, yaw, 0.0)),
+            Basis.FromEuler(new Vector3(pitch, yaw, 0f)),
             after);
         heli.LinearVelocity = velocity;
         heli.AngularVelocity = Vector3.Zero;
@@ -431,7 +431,7 @@ public sealed partial class BotField : Node
             yaw += Mathf.Clamp(desired, -0.85f * dt, 0.85f * dt);
         }
 
-        Vector3 heading = new(-Mathf.Sin(yaw), 0.0, -Mathf.Cos(yaw));
+        Vector3 heading = new(-Mathf.Sin(yaw), 0f, -Mathf.Cos(yaw));
         // Vertical speed is 0.45 times the altitude error, clamped to -18..24 m/s. Being 20 m
         // below the target gives a 9 m/s climb. The target altitude never goes below 0.9 m above
         // ground, and landing aims exactly there.
@@ -452,7 +452,7 @@ public sealed partial class BotField : Node
             next.Y = groundBelow + 0.9f;
             if (velocity.Y < 0.0)
             {
-                velocity.Y = 0.0;
+                velocity.Y = 0.0f;
             }
         }
 
@@ -462,7 +462,7 @@ public sealed partial class BotField : Node
             ? Math.Clamp(MathF.Atan2(pitch, val), -0.25f, 0.28f)
             : 0f;
         jet.GlobalTransform = new Transform3D(
-            Basis.FromEuler(new Vector3(bank, yaw, 0.0)),
+            Basis.FromEuler(new Vector3(bank, yaw, 0f)),
             next);
         jet.LinearVelocity = velocity;
         jet.AngularVelocity = Vector3.Zero;
@@ -630,7 +630,7 @@ public sealed partial class BotField : Node
             // Up to 40 ms of jitter keeps bot shots from being perfectly periodic.
             bot.AttackCooldown = gun.Spec.FireInterval + (float)(_rng.NextDouble() * 0.04);
 
-            body.BotEmitShot(muzzle, shot.ImpactPoint, -shot.AimDirection, shot.Hit ? GunFx.Impact.Hit : GunFx.Impact.Impact);
+            body.BotEmitShot(muzzle, shot.ImpactPoint, -shot.AimDirection, shot.Hit ? GunFx.Impact.Flesh : GunFx.Impact.Ground);
             if (shot.Hit)
             {
                 ApplyBotAttackHit(bot, target, shot.Damage, shot.Zone,
@@ -877,7 +877,7 @@ public sealed partial class BotField : Node
     {
         // The order is: fear, then bleeding, then health under 45%, then cold, thirst under 30,
         // and hunger under 30. The first match wins.
-        if (psych.State is BotPsychState.Fleeing or BotPsychState.Spiral)
+        if (psych.State is BotPsychState.Panicked or BotPsychState.FrozenShiver)
         {
             return BotBubbleKind.Fear;
         }

@@ -232,9 +232,9 @@ public static class BotGather
     public static bool IsEssentialGear(ItemStack stack)
     {
         var d = stack.Definition;
-        // Firearms, equipment and weapon or equipment categories are always kept, whatever their
+        // Firearms, equipment and weapon or tool categories are always kept, whatever their
         // tags or id.
-        if (d.Firearm != null || d.IsEquipment || d.Category is ItemCategory.Weapon or ItemCategory.Equipment)
+        if (d.Firearm != null || d.IsEquipment || d.Category is ItemCategory.Weapon or ItemCategory.Tool)
             return true;
         if (HasTag(d, "weapon") || HasTag(d, "tool") || HasTag(d, "ammo") || HasTag(d, "magazine")
             || HasTag(d, "medical") || HasTag(d, "light") || HasTag(d, "axe") || HasTag(d, "pickaxe"))

@@ -196,14 +196,6 @@ public enum BotResourceKind
     Sticks    = 8,
 }
 
-public enum BotRidePhase
-{
-    Fetch     = 0,
-    ToVehicle = 1,
-    Fix       = 2,
-    Drive     = 3,
-}
-
 public enum BotSimTier
 {
     Active = 0,

@@ -237,7 +237,7 @@ public static class BotLoadout
     {
         // Checks run in order, so a multi-pellet automatic still gets the 5 to 15 band.
         if (gun.Pellets > 1) return (5f, 15f);
-        if (gun.Hold == FirearmHold.Small) return (7f, 20f);
+        if (gun.Hold == FirearmHold.Pistol) return (7f, 20f);
         if (gun.Automatic) return (12f, 34f);
         return (18f, 48f);
     }

@@ -91,7 +91,7 @@ public static class BotLocomotion
         // Worked example: a jog while wading gives 4.6 × 0.72 = 3.31 m/s, before the reaction and
         // gait scales are applied.
         float speed = (float)(SpeedFor(pace, shallow, deepWater) * reaction.SpeedMultiplier * gaitScale);
-        Godot.Vector2 wish = steer.Direction * (double)speed;
+        Godot.Vector2 wish = steer.Direction * speed;
 
         float yaw = body.ModelYaw;
         float targetYaw = yaw;
@@ -103,7 +103,7 @@ public static class BotLocomotion
         }
         else
         {
-            Godot.Vector2 toLook = steer.LookTarget - new Godot.Vector2((double)(float)position.X, (double)(float)position.Z);
+            Godot.Vector2 toLook = steer.LookTarget - new Godot.Vector2((float)position.X, (float)position.Z);
             // A look target closer than 0.5 m gives no stable bearing, so the bot keeps its
             // current yaw.
             if (toLook.LengthSquared() > 0.25f)
@@ -135,7 +135,7 @@ public static class BotLocomotion
             // it has sunk below the sampled ground.
             if (!steer.WantJump && steer.Pace == BotPace.Idle && wish.LengthSquared() < 0.000099999997f && onFloor)
             {
-                pos = position.Y < groundY ? new Godot.Vector3(position.X, (double)groundY, position.Z) : position;
+                pos = position.Y < groundY ? new Godot.Vector3(position.X, groundY, position.Z) : position;
                 vel = Godot.Vector3.Zero;
                 grounded = true;
                 medium = PlayerController.MovementMedium.Ground;
@@ -166,7 +166,7 @@ public static class BotLocomotion
                     medium = PlayerController.MovementMedium.Air;
                     grounded = false;
                 }
-                body.Velocity = new Godot.Vector3(wish.X, (double)spread, wish.Y);
+                body.Velocity = new Godot.Vector3(wish.X, spread, wish.Y);
                 body.MoveAndSlide();
                 pos = body.GlobalPosition;
                 float headingAt = SampleGround(world, (float)pos.X, (float)pos.Z, (float)pos.Y);
@@ -183,7 +183,7 @@ public static class BotLocomotion
                 // while standing.
                 if (grounded && vel.Y < 0.0)
                 {
-                    vel.Y = 0.0;
+                    vel.Y = 0.0f;
                 }
             }
         }
@@ -191,7 +191,7 @@ public static class BotLocomotion
         {
             // The straight-line step judges water at the destination, not at the start, so the
             // medium matches where the bot ends up.
-            pos = new Godot.Vector3(position.X + wish.X * (double)dt, position.Y, position.Z + wish.Y * (double)dt);
+            pos = new Godot.Vector3(position.X + wish.X * dt, position.Y, position.Z + wish.Y * dt);
             float headingGroundY = SampleGround(world, (float)pos.X, (float)pos.Z, (float)position.Y);
             float headingDepth = SampleWaterDepth(world, (float)pos.X, (float)pos.Z, headingGroundY, out waterLevel);
             deepWater = headingDepth >= SwimDepth;
@@ -209,7 +209,7 @@ public static class BotLocomotion
                 medium = PlayerController.MovementMedium.Ground;
                 grounded = true;
             }
-            vel = new Godot.Vector3(wish.X, 0.0, wish.Y);
+            vel = new Godot.Vector3(wish.X, 0f, wish.Y);
         }
 
         if (world is not null

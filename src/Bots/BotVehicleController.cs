@@ -51,7 +51,7 @@ public sealed class BotVehicleController
             // The bot exits only once speed is 0.6 or less. Until then it brakes at 0.9 rather
             // than 0.4.
             bool moving = Math.Abs(forwardSpeed) > 0.6f;
-            return new BotDriveCommand(0f, moving ? 0.9f : 0.4f, 0f, ExitVehicle: !moving, Stop: true);
+            return new BotDriveCommand(0f, moving ? 0.9f : 0.4f, 0f, Handbrake: true, Arrived: !moving);
         }
 
         if (_reverseTimer > 0f)
@@ -59,7 +59,7 @@ public sealed class BotVehicleController
             // A running burst overrides steering. It backs up at -3.5 with the steer chosen when
             // it began and ignores the lookahead.
             _reverseTimer = Math.Max(0f, _reverseTimer - dt);
-            return new BotDriveCommand(0f, 0.75f, _reverseSteer, ReverseRecovery: true, TargetSpeed: -3.5f);
+            return new BotDriveCommand(0f, 0.75f, _reverseSteer, Reversing: true, TargetSpeed: -3.5f);
         }
 
         // Steer toward the lookahead waypoint; fall back to the goal when the
@@ -88,7 +88,7 @@ public sealed class BotVehicleController
             // Taken past 2 radians, about 115 degrees. It keeps no state, so it repeats each tick
             // until the car has turned.
             float reverseSteer = headingError > 0f ? 0.85f : -0.85f;
-            return new BotDriveCommand(0f, 0.65f, reverseSteer, ReverseRecovery: true, TargetSpeed: -3f);
+            return new BotDriveCommand(0f, 0.65f, reverseSteer, Reversing: true, TargetSpeed: -3f);
         }
 
         float cruise = isBoat ? BoatCruiseSpeed : CarCruiseSpeed;

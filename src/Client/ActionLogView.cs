@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Godot;
+using Zalteno.Core.Client.Widgets;
 
 namespace Zalteno.Core.Client;
 

@@ -43,7 +43,7 @@ public static class BotBubbleIcons
     {
         var style = StyleFor(kind);
 
-        var canvas = Image.CreateEmpty(CanvasSize, CanvasSize, mipmaps: false, Image.Format.Rgba8);
+        var canvas = Image.CreateEmpty(CanvasSize, CanvasSize, false, Image.Format.Rgba8);
         canvas.Fill(new Color(0, 0, 0, 0));
 
         const int Target = 112;
@@ -87,10 +87,10 @@ public static class BotBubbleIcons
     /// <summary>The bubble for <paramref name="kind"/>, composited once and cached.</summary>
     public static ImageTexture? TextureFor(BotBubbleKind kind)
     {
-        if (kind is BotBubbleKind.Unknown)
+        if (kind is BotBubbleKind.None)
             return null;
 
-        // Every kind except Unknown is cached on its first request, even if its art was missing
+        // Every kind except None is cached on its first request, even if its art was missing
         // then. Art imported later does not reach an already cached bubble.
         if (!Cache.TryGetValue(kind, out var texture))
         {
@@ -175,7 +175,7 @@ public static class BotBubbleIcons
     /// </summary>
     private static BubbleStyle StyleFor(BotBubbleKind kind)
     {
-        // Unknown also falls to the default here; only TextureFor turns it away.
+        // None also falls to the default here; only TextureFor turns it away.
         return kind switch
         {
             BotBubbleKind.Danger => new BubbleStyle("frame_shout.svg", "danger.svg", "#D9480F", IconLift),

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Godot;
 using Zalteno.Core.App;
 using Zalteno.Core.Client.Menus;
@@ -98,7 +99,7 @@ public sealed partial class ClientApp : Node
             Godot.DisplayServer.WindowSetTitle($"client-{LaunchOptions.AppName}");
             LoadCursors();
             AddChild(new BackgroundThrottle { Name = "BackgroundThrottle" });
-            PhysicsCatchUp.Apply(network: false);  // the menus run no net; a send step can't back up here
+            PhysicsCatchUp.Apply(catchUp: false);  // the menus run no net; a send step can't back up here
             // Never leave a held shift synthetically eaten (phantom F10/F11).
             AddChild(new ModifierKeyGuard { Name = "ModifierKeyGuard" });
             // Sits beneath the UI menus

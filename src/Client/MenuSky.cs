@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using Godot;
+using Zalteno.Core.Client.Menus;
 using Zalteno.Core.World;
 
 namespace Zalteno.Core.Client;

@@ -249,8 +249,8 @@ public sealed record FirearmSpec
         {
             // A ranged item shows no muzzle flash unless its table asks for one.
             Flash = data.ContainsKey("flash") && data["flash"].AsBool(),
-            ShotSound    = ShotSound    ?? (draw > 0f ? SfxCue.BowLoose : SfxCue.PistolShot),
-            MagOutSound  = MagOutSound  ?? (draw > 0f ? SfxCue.BowQuiver : SfxCue.MagOut),
+            ShotSound    = ShotSound    ?? (draw > 0f ? SfxCue.BowRelease : SfxCue.Gunshot),
+            MagOutSound  = MagOutSound  ?? (draw > 0f ? SfxCue.BowDraw : SfxCue.MagOut),
             MagInSound   = MagInSound   ?? SfxCue.BowNock,
             RackSound    = RackSound    ?? SfxCue.AimCloth,
             DrySound     = DrySound     ?? SfxCue.BowNock

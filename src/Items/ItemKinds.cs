@@ -83,6 +83,11 @@ public enum ItemCategory
     Container  = 6,
     Building   = 7,
     Misc       = 8,
+    Food       = 9,
+    Melee      = 10,
+    Watch      = 11,
+    Firestarter = 12,
+    Equipment  = 13,
 }
 
 /// <summary>
@@ -123,6 +128,8 @@ public enum MaterialKind
     Earth     = 8,
     Wreck     = 9,
     Furniture = 10,
+    Crystal   = 11,
+    Bone      = 12,
 }
 
 public enum MeleeStyle
@@ -144,6 +151,10 @@ public enum SightKind
     Scope  = 3,
 }
 
+/// <summary>
+/// Where an item is being looked for or put down: the main bag, the worn equipment slots,
+/// the cursor, or an open store.
+/// </summary>
 public enum SlotArea
 {
     Main          = 0,
@@ -166,16 +177,4 @@ public enum VitalStat
     Thirst   = 5,
     Bleeding = 6,
     Pain     = 7,
-}
-
-/// <summary>
-/// None is 0, the default when no module is set.
-/// </summary>
-public enum WatchModuleKind
-{
-    None      = 0,
-    Heartbeat = 1,
-    Ore       = 2,
-    Gps       = 3,
-    Barometer = 4,
 }

@@ -231,7 +231,7 @@ public sealed partial class PlayerInventory : Node
 
         Inventory? chest = OpenChest;
         if (chest == null
-            || from.Area is not (SlotArea.BagMain or SlotArea.Cursor))
+            || from.Area is not (SlotArea.Main or SlotArea.Cursor))
             return null;
         return Deposit(source, from.Index, stack, chest, 0, chest.Size);
     }
@@ -404,7 +404,7 @@ public sealed partial class PlayerInventory : Node
     /// The bag's size right now: the base, plus whatever the worn gear adds.
     /// Applied by <see cref="RefreshCapacity"/>.
     /// </summary>
-    public int Capacity => BaseSlots + Equipment.WornTotals().Extra;
+    public int Capacity => BaseSlots + Equipment.WornTotals().ExtraSlots;
 
     public float ArmourTotal => Equipment.WornTotals().Armour;
 
@@ -1481,7 +1481,7 @@ public sealed partial class PlayerInventory : Node
             return Deposit(source, from.Index, stack, Equipment, slot, slot + 1);
 
         // From the hotbar, a quick-move sends items into the rest of the bag only.
-        if (from.Area == SlotArea.BagMain && from.Index < HotbarSlots)
+        if (from.Area == SlotArea.Main && from.Index < HotbarSlots)
             return Deposit(source, from.Index, stack, Main, HotbarSlots, Main.Size);
 
         // From the rest of the bag, the hotbar is tried first; from the cursor, any slot. Both
@@ -1851,7 +1851,7 @@ public sealed partial class PlayerInventory : Node
                 // Fan the drop out so piled refunds do not z-fight at one point.
                 float angle = radialIndex++ * 2.39996f;
                 var vel = new Vector3(Mathf.Cos(angle) * 0.7f, 1.0f, Mathf.Sin(angle) * 0.7f);
-                drops.ServerSpawn(refund, dropAt, vel);
+                drops.ServerSpawn(refund, dropAt, vel, Vector3.Zero);
             }
         }
     }
@@ -1952,7 +1952,7 @@ public sealed partial class PlayerInventory : Node
         if (!_spent.Take(ammo, _body.GlobalPosition.DistanceTo(at), Time.GetTicksMsec()))
             return;
 
-        field.ServerSpawn(new ItemStack(ammo, 1), at);
+        field.ServerSpawn(new ItemStack(ammo, 1), at, Vector3.Zero, Vector3.Zero);
     }
 
     // ------------------------------------------------------------------
@@ -2738,8 +2738,7 @@ public sealed partial class PlayerInventory : Node
         {
             Sfx.PlayFlat(cue);
             // Ending on these cues adds to the host's own player's crafted tally.
-            if (cue == SfxCue.CraftDone
-                || cue is SfxCue.Salvaged or SfxCue.Teach or SfxCue.Report)
+            if (cue is SfxCue.CraftDone or SfxCue.CraftWorkbench or SfxCue.CraftForge or SfxCue.CraftCampfire)
                 Stats.CharacterStatsTracker.Current?.RecordCrafted();   // the host's own player's tally
             return;
         }
@@ -2757,8 +2756,7 @@ public sealed partial class PlayerInventory : Node
         {
             var c = (SfxCue)cue;
             Sfx.PlayFlat(c);
-            if (c == SfxCue.CraftDone
-                || c is SfxCue.Salvaged or SfxCue.Teach or SfxCue.Report)
+            if (c is SfxCue.CraftDone or SfxCue.CraftWorkbench or SfxCue.CraftForge or SfxCue.CraftCampfire)
                 Stats.CharacterStatsTracker.Current?.RecordCrafted();
         }
     }
@@ -2853,8 +2851,8 @@ public sealed partial class PlayerInventory : Node
         }
 
         // one face for a frame or a roof, whichever side it claims
-        var side = sideValue == (int)PaintSide.Flank
-            ? PaintSide.Flank : PaintSide.Front;
+        var side = sideValue == (int)PaintSide.Back
+            ? PaintSide.Back : PaintSide.Front;
         if (!PaintSurface.IsTwoFaced(PaintSurface.ClassOf(piece)))
             side = PaintSide.Front;
 

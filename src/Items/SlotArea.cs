@@ -3,23 +3,10 @@ namespace Zalteno.Core.Items;
 public static class SlotAreaExtensions
 {
     /// <summary>
-    /// Only the two storage areas count as an open store.
+    /// Only the two storage areas, a chest and the personal store, count as an open store.
     /// </summary>
     public static bool IsStore(this SlotArea area) =>
-        area is SlotArea.Storage1 or SlotArea.Storage2;
-}
-
-/// <summary>
-/// Where an item is being looked for or put down: the main bag, the worn equipment slots,
-/// the cursor, or an open store.
-/// </summary>
-public enum SlotArea
-{
-    Main,
-    Equipment,
-    Cursor,
-    Storage1,
-    Storage2,
+        area is SlotArea.Chest or SlotArea.PersonalStore;
 }
 
 public readonly record struct SlotRef(SlotArea Area, int Index)

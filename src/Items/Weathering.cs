@@ -1,3 +1,4 @@
+using System.Linq;
 using Godot;
 
 namespace Zalteno.Core.Items;

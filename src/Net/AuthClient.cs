@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Godot;
 using Zalteno.Core.App;
+using HttpClient = System.Net.Http.HttpClient;
 
 namespace Zalteno.Core.Net;
 

@@ -4,7 +4,6 @@ using Zalteno.Core.App;
 using Zalteno.Core.Items;
 using Zalteno.Core.Stats;
 using Zalteno.Core.Client.Map;
-using Zalteno.Core.Providers;
 using Zalteno.Core.Stats.Skills;
 using Zalteno.Core.World.Progression;
 

@@ -166,7 +166,7 @@ public sealed partial class GameHost : Node
 		if (_store == null || !TryGetPlayer(peerId, out var p) || !_store.TryGetRespawn(p.PlayerId, p.CharacterId, out var point))
 			return false;
 		var field = BuildField.Current;
-		var fire = field?.RespawnPieceNear(point);
+		var fire = field?.RespawnPieceNear(point, 1f);
 		if (fire != null) { spawn = field!.SpotBeside(fire, Session.Runtime); return true; }
 		_store.SetRespawn(p.PlayerId, p.CharacterId, null);
 		lost = true;

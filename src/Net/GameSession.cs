@@ -194,7 +194,7 @@ public sealed partial class GameSession : Node
 
     /// <summary>The locally-known world. Every pure client and every listen host lands on the same one the host
     /// advertised.</summary>
-    public WorldDefinition World { get; private set; } = null!;
+    public WorldDefinition World { get; private set; }
 
     /// <summary>The seed the host drew for this instance of the world.</summary>
     public int WorldSeed { get; private set; }
@@ -761,6 +761,9 @@ public sealed partial class GameSession : Node
         _maintenanceEndsMsec is { } ends
             ? Math.Max(0, (long)(ends - Time.GetTicksMsec()) / 1000.0)
             : null;
+
+    /// <summary>Whether a maintenance stop is announced: the door is shut to new joiners until it is called off.</summary>
+    public bool InMaintenance => _maintenanceEndsMsec is not null;
 
     /// <summary>Announces a maintenance stop to every connected client.</summary>
     /// <remarks>Seconds, not an absolute time: every member measures its own remaining time off its own clock.</remarks>

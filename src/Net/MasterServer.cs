@@ -47,9 +47,10 @@ public static partial class MasterServer
     // otherwise says why the menu has nothing to show.
     public static async Task<(List<ListedServer> Servers, string Error)> FetchAsync()
     {
+        if (Api.Length == 0) return (new List<ListedServer>(), NoMaster);
         try
         {
-            using HttpResponseMessage response = await Http.GetAsync("https://servers.example/v1/servers");
+            using HttpResponseMessage response = await Http.GetAsync(Api + "/servers");
             // The body is read before the status check because Describe needs it for the refusal
             // message.
             string body = await response.Content.ReadAsStringAsync();
@@ -68,7 +69,7 @@ public static partial class MasterServer
 
     // Listed server id -> ServerAddress, or why there is none.
     public static Task<(ServerAddress? Address, string Error)> ResolveAsync(string id) =>
-        ResolveUrlAsync("https://servers.example/v1/servers/" + Uri.EscapeDataString(id) + "/address");
+        ResolveUrlAsync(Api + "/servers/" + Uri.EscapeDataString(id) + "/address");
 
     // six-character invite code -> ServerAddress.
     public static Task<(ServerAddress? Address, string Error)> ResolveInviteAsync(string code)
@@ -77,11 +78,12 @@ public static partial class MasterServer
         if (normal.Length == 0)
             return Task.FromResult<(ServerAddress?, string)>((null, "Invite codes are six characters, like K7M-2QP."));
 
-        return ResolveUrlAsync("https://servers.example/v1/invite/" + normal);
+        return ResolveUrlAsync(Api + "/invite/" + normal);
     }
 
     private static async Task<(ServerAddress? Address, string Error)> ResolveUrlAsync(string url)
     {
+        if (Api.Length == 0) return (null, NoMaster);
         try
         {
             using HttpResponseMessage response = await Http.GetAsync(url);
@@ -111,8 +113,9 @@ public static partial class MasterServer
     // Tell the list about this server. Failure is not an error the host needs to
     // stop over — the game is reachable by address whether or not the list knows
     // about it, so callers log the reason and carry on.
-    public static async Task<string> HeartbeatAsync(
-        string name, int port, string inviteCode, int currentPlayers, int maxPlayers, bool passworded)
+    public static async Task<(string Error, string ServerXp, string ListingId)> HeartbeatAsync(
+        string name, int port, string inviteCode, int currentPlayers, int maxPlayers, bool passworded,
+        bool maintenance, string features, string accessToken, int downFor)
     {
         string json = JsonSerializer.Serialize(new
         {
@@ -121,24 +124,32 @@ public static partial class MasterServer
             inviteCode,
             currentPlayers,
             maxPlayers,
-            protocolVersion = 1,
+            protocolVersion = NetProtocol.Version,
             passworded,
+            maintenance,
+            features,
+            downFor,
         });
+        if (Api.Length == 0) return (NoMaster, string.Empty, string.Empty);
         try
         {
-            using StringContent content = new(json, Encoding.UTF8, "application/json");
-            using HttpResponseMessage response = await Http.PostAsync("https://servers.example/v1/servers", content);
-            // The body is only read on failure, since a successful heartbeat has nothing to
-            // report.
-            if (response.IsSuccessStatusCode)
-                return string.Empty;
-
+            using HttpRequestMessage request = new(HttpMethod.Post, Api + "/servers");
+            request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            // An official server's beat carries its access token; anyone else's goes tokenless.
+            if (accessToken.Length > 0)
+                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
+            using HttpResponseMessage response = await Http.SendAsync(request);
             string body = await response.Content.ReadAsStringAsync();
-            return Describe(response, body);
+            if (!response.IsSuccessStatusCode)
+                return (Describe(response, body), string.Empty, string.Empty);
+
+            // The list answers with the id it keeps this server under and the features it
+            // shows for it (the XP rate among them).
+            return (string.Empty, Field(body, "features"), Field(body, "id"));
         }
         catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
         {
-            return Unreachable(exception);
+            return (Unreachable(exception), string.Empty, string.Empty);
         }
     }
 
@@ -149,7 +160,7 @@ public static partial class MasterServer
     {
         try
         {
-            using HttpRequestMessage request = new(HttpMethod.Delete, "https://servers.example/v1/servers/" + port);
+            using HttpRequestMessage request = new(HttpMethod.Delete, Api + "/servers/" + port);
             Task<HttpResponseMessage> sent = Http.SendAsync(request);
             // Waits at most two seconds. If the request finishes late it is left running and its
             // response is never disposed here.

@@ -1,6 +1,7 @@
 namespace Zalteno.Core.Net;
 
 using System;
+using Environment = System.Environment;
 using System.Threading.Tasks;
 using Godot;
 using Zalteno.Core.App;

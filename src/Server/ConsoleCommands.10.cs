@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using Godot;
 using Zalteno.Core.Actor.Player;
+using Zalteno.Core.Bots;
 using Zalteno.Core.Client.ScreenFx;
 using Zalteno.Core.Net;
 using Zalteno.Core.World.Life;
@@ -284,6 +285,67 @@ public sealed partial class ConsoleCommands
             // maximum.
             vitals.CurrentSanity = Mathf.Clamp(amount, 0f, vitals.MaxSanity);
             return $"Sanity set to {vitals.CurrentSanity:F1}/{vitals.MaxSanity:F1}.";
+        }
+
+        /// <summary>
+        /// teleport [player] &lt;place|vehicle [type]|x z|nato|player&gt;: moves the caller, or the named
+        /// player, to a place word, the nearest vehicle (of a type), coordinates (~ for here), a grid
+        /// reference or another player. "spawn" is the player's team camp.
+        /// </summary>
+        private static string TpCmd(string[] args)
+        {
+            const string usage = "Usage: teleport [player] <place|vehicle [type]|x z|nato|player>";
+            if (args.Length == 0) return usage;
+            var session = GameSession.Current;
+            GameHost host = session?.IsAuthority == true ? session.Host : null;
+            if (host == null) return "Only the host can teleport.";
+
+            // A first word that names a player, with more words after it, picks who moves.
+            PlayerSession who = null;
+            if (args.Length > 1 && !IsTpPlace(args[0]) && Coordinate(args[0], 0f) == null)
+                who = host.Resolve(args[0]);
+            string[] dest = who != null ? args[1..] : args;
+            who ??= DefaultPlayer(host);
+            if (who?.Body3D is not Node3D body || !GodotObject.IsInstanceValid(body))
+                return "No player to teleport.";
+
+            Vector3 from = body.GlobalPosition;
+            string first = dest[0].ToLowerInvariant();
+            Vector3 to;
+            string label;
+            if (first == "vehicle" || (IsVehicleType(first) && !TpPlaces.Contains(first)))
+            {
+                string type = first == "vehicle" ? (dest.Length > 1 ? dest[1] : null) : dest[0];
+                Vector3? beside = ClosestVehicle(session, from, type, out label);
+                if (beside == null) return $"No {label} found.";
+                to = beside.Value;
+                if (session.Runtime is { } runtime)
+                    to.Y = TeleportSurface(runtime.Field, (float)to.X, (float)to.Z) + 0.05f;
+            }
+            else if (dest.Length >= 2 && Coordinate(dest[0], (float)from.X) is float x
+                     && Coordinate(dest[1], (float)from.Z) is float z)
+            {
+                float y = session.Runtime is { } runtime ? TeleportSurface(runtime.Field, x, z) + 0.05f : (float)from.Y;
+                to = new Vector3(x, y, z);
+                label = $"({x:0}, {z:0})";
+            }
+            else
+            {
+                string[] words = first switch
+                {
+                    "spawn" => new[] { "camp" },
+                    "settlements" => new[] { "settlement" },
+                    _ => dest,
+                };
+                if (!BotPlaceResolver.TryResolve(session, words, from, session.Teams.TeamOf(who.PeerId), who.PeerId,
+                        out BotWaypoint waypoint, out string error))
+                    return string.IsNullOrEmpty(error) ? usage : error;
+                to = waypoint.Position;
+                label = waypoint.Label;
+            }
+
+            session.ServerTeleport(who.PeerId, to);
+            return $"Teleported {who.DisplayName} to {label}.";
         }
 
         private static bool IsTpPlace(string word)

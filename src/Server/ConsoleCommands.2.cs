@@ -5,12 +5,8 @@ using System.Globalization;
 using Godot;
 using Zalteno.Core.Actor.Player;
 using Zalteno.Core.Bots;
-using Zalteno.Core.Client.Presentation;
-using Zalteno.Core.Interactions;
 using Zalteno.Core.Items;
 using Zalteno.Core.Net;
-using Zalteno.Core.Tools;
-using Zalteno.Core.Scripting;
 using Zalteno.Core.Vehicles;
 using Zalteno.Core.World;
 using Zalteno.Core.World.Life;
@@ -181,7 +177,7 @@ public sealed partial class ConsoleCommands
                 switch (routeAction)
                 {
                     case "clear":
-                        foreach (var e in targets) bots.StopOrder(e, mirrorRole: false);
+                        foreach (var e in targets) bots.StopOrder(e);
                         return $"Cleared route for {FormatBotNames(targets)}.";
                     case "list":
                     {
@@ -743,13 +739,13 @@ public sealed partial class ConsoleCommands
                     // SetRaid is skipped for them.
                     if (BotIntelligence.ShouldDeclineSuicidalOrder(e.Intelligence, health, isBleeding, true))
                     {
-                        bots.ShowBubble(e, BotBubbleKind.No, 3.5f, manual: true, mirrorRole: false);
+                        bots.ShowBubble(e, BotBubbleKind.No, 3.5f, force: true);
                         declinedRaid++;
                         continue;
                     }
                     
                     bots.SetRaid(e, destination, targetTeam);
-                    bots.ShowBubble(e, BotBubbleKind.Attack, 3.5f, manual: true, mirrorRole: false);
+                    bots.ShowBubble(e, BotBubbleKind.Attack, 3.5f, force: true);
                     acceptedRaid++;
                 }
                 

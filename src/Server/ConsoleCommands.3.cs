@@ -1,18 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Zalteno.Core.Items;
 using Zalteno.Core.Net;
-using Zalteno.Core.Net.Auth;
-using Zalteno.Core.Save;
 using Zalteno.Core.World.Life;
-using Zalteno.Core.World.Phys;
 using Zalteno.Core.Bots;
-using Zalteno.Core.World.Biomes;
 using Zalteno.Core.World.Building;
 using Zalteno.Core.World.Gen;
 using Zalteno.Core.World.Gen.Civil;
-using Zalteno.Core.World.Gen.Manmade;
-using Zalteno.Core.World.Gen.Nature;
-using Zalteno.Core.World.Resources;
-using Zalteno.Core.World.Voxel;
 
 namespace Zalteno.Core.Server;
 

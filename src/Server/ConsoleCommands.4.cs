@@ -233,7 +233,7 @@ namespace Zalteno.Core.Server
             // parameter.
             Register(new ConsoleCommand(
                 "clear", "", "Clear the console or message log.",
-                run: _ => ClearCmd(), category: "Console", aliases: new[] { "cls" }));
+                Run: _ => ClearCmd(), Category: "Console", Aliases: new[] { "cls" }));
 
             Add("status", "", "World, uptime, port and player count.", _ => Status(), category: "Server");
             Add("players", "", "Everyone connected, with peer id and ping.", _ => PlayersList(), category: "Server");
@@ -266,7 +266,7 @@ namespace Zalteno.Core.Server
             Add("lift", "<tilt|lower> [id]", "Operate a truck tail lift.", LiftCmd, CompleteLift, "World");
             Register(new ConsoleCommand(
                 "vehicles", "", "List all active and culled vehicles in this session.",
-                run: _ => VehicleListCmd(), category: "World", aliases: new[] { "vlist" }));
+                Run: _ => VehicleListCmd(), Category: "World", Aliases: new[] { "vlist" }));
             Add("wrecks", "[radius]", "List crash sites within a radius (default 4000 m).", WrecksCmd, category: "World");
             Add("fit", "[item] [id]", "Fit an item (default rws) onto a vehicle mount.", FitCmd, CompleteFit, "World");
             Add("unfit", "[id]", "Remove a fitted item from a vehicle mount.", UnfitCmd, CompleteVehicleId, "World");
@@ -288,9 +288,9 @@ namespace Zalteno.Core.Server
             // stop, quit, newcycle, op and deop are registered consoleOnly. ops and whoami are
             // not, so anyone can read the operator list and their own id.
             Register(new ConsoleCommand("stop", "", "Stop the server, or leave the current session in-game.",
-                run: _ => Stop(), category: "Server", consoleOnly: true));
+                Run: _ => Stop(), Category: "Server", ConsoleOnly: true));
             Register(new ConsoleCommand("quit", "", "Quit the game, or shut the server down.",
-                run: _ => Quit(), category: "Server", aliases: new[] { "exit" }, consoleOnly: true));
+                Run: _ => Quit(), Category: "Server", Aliases: new[] { "exit" }, ConsoleOnly: true));
             Add("newcycle", "", "After the Convergence: make the next cycle (a new seed) the world this server opens next, and shut down so it can be restarted.",
                 _ => NewCycleCmd(), category: "Server", consoleOnly: true);
             // op completes with the same candidates as kick. deop has its own completer.
@@ -375,7 +375,7 @@ namespace Zalteno.Core.Server
             bool consoleOnly = false)
         {
             // Commands added this way never have aliases.
-            Register(new ConsoleCommand(name, usage, summary, run, completeArg, category, consoleOnly: consoleOnly));
+            Register(new ConsoleCommand(name, usage, summary, run, completeArg, category, ConsoleOnly: consoleOnly));
         }
 
         private static IEnumerable<string> CompleteSkills(string[] args, int index, string prefix)

@@ -242,7 +242,7 @@ public sealed partial class ConsoleCommands
 			var pos = new Vector3(ground.X, surf + 0.35f, ground.Z);
 			// Each pile is tossed outward at 0.45 and upward at 0.9.
 			var velocity = new Vector3(Mathf.Cos(angle) * 0.45f, 0.9f, Mathf.Sin(angle) * 0.45f);
-			if (drops.ServerSpawn(new ItemStack(prefab, count, 1f, -1, FireMode.Single), pos, velocity) is not null)
+			if (drops.ServerSpawn(new ItemStack(prefab, count, 1f, -1, FireMode.Single), pos, velocity, Vector3.Zero) is not null)
 				dropped++;
 		}
 		return $"Dropped {dropped} building material pile(s) around {player.DisplayName}.";

@@ -1,18 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Godot;
 using Zalteno.Core.Actor.Player;
 using Zalteno.Core.App;
-using Zalteno.Core.Bodies;
 using Zalteno.Core.Items;
 using Zalteno.Core.Net;
-using Zalteno.Core.Net.Protocol;
 using Zalteno.Core.Vehicles;
-using Zalteno.Core.Vehicles.Behavior;
 using Zalteno.Core.World;
-using Zalteno.Core.World.Chunk;
 using Zalteno.Core.World.Drops;
-using Zalteno.Core.World.Harvest;
-using Zalteno.Core.World.Modification;
-using Zalteno.Core.World.Spawn;
 using Zalteno.Core.World.Weather;
 
 namespace Zalteno.Core.Server;
@@ -166,9 +162,9 @@ public sealed partial class ConsoleCommands
                 .FirstOrDefault();
             if (Truck is null) return "No truck with a tail lift.";
 
-            // Any verb other than "tilt" maps to LowerAll; the check above admits only "lower".
+            // Any verb other than "tilt" maps to Lower; the check above admits only "lower".
             field.RequestLift(Truck, string.Equals(Verb[0], "tilt",
-                StringComparison.OrdinalIgnoreCase) ? Car.LiftButton.Tilt : Car.LiftButton.LowerAll);
+                StringComparison.OrdinalIgnoreCase) ? Car.LiftButton.Tilt : Car.LiftButton.Lower);
             return "Pressed.";
         }
 

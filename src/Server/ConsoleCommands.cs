@@ -5,26 +5,9 @@ using System.Linq;
 using Godot;
 using Zalteno.Core.Actor.Player;
 using Zalteno.Core.App;
-using Zalteno.Core.App.Modding;
-using Zalteno.Core.App.Networking;
-using Zalteno.Core.App.Save;
 using Zalteno.Core.Bots;
-using Zalteno.Core.Dev;
 using Zalteno.Core.Net;
-using Zalteno.Core.Private;
-using Zalteno.Core.Server.Networking;
-using Zalteno.Core.Ship;
-using Zalteno.Core.ThirdParty;
-using Zalteno.Core.World.Planets;
 using Zalteno.Core.World.Weather;
-using Zalteno.Core.World.Places;
-using Zalteno.Core.World.World;
-using Zalteno.Core.World.WorldGen;
-using EchelonClient = Zalteno.Core.App.Talk.EchelonClient;
-using Time = Zalteno.Core.World.World.Time;
-using EchelonPromptClient = Zalteno.Core.App.Talk.EchelonPromptClient;
-using ZaltenoConfig = Zalteno.Core.App.ZaltenoConfig;
-using Zalteno.Core.VFX;
 
 #nullable enable
 namespace Zalteno.Core.Server

@@ -67,7 +67,7 @@ public sealed partial class ServerApp : Node
             _console.Write("[Update] Automatic update check is enabled. Checking for the latest version...");
             // Subscribed before the check starts so a fast completion is not missed.
             UpdateChecker.CheckCompleted += ReportStartupCheck;
-            UpdateChecker.CheckForUpdatesAsync(force: false);
+            UpdateChecker.CheckForUpdatesAsync(false);
         }
         else
         {

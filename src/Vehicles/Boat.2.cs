@@ -326,7 +326,7 @@ public sealed partial class Boat : Vehicle
             return;
         }
         Vector3 bow = xf * _stemHead;
-        Vector3 drift = new(bow.X - _anchorAt.X, 0.0, bow.Z - _anchorAt.Z);
+        Vector3 drift = new(bow.X - _anchorAt.X, 0.0f, bow.Z - _anchorAt.Z);
         float spread = (float)drift.Length();
         float free = SwingRadius((float)(bow.Y - _anchorAt.Y));
         if (spread <= free)
@@ -411,7 +411,7 @@ public sealed partial class Boat : Vehicle
             // loaded.
             float depth = (float)(WorldRuntime.Current is WorldRuntime world
                 ? Mathf.Clamp(bow.Y - world.HeightAt((float)bow.X, (float)bow.Z), 1.0, 8.0) : 4.0);
-            bottom = bow + ahead * depth * 1.2 + Vector3.Down * depth;
+            bottom = bow + ahead * depth * 1.2f + Vector3.Down * depth;
         }
         Vector3 run = bottom - bow;
         float length = (float)run.Length();

@@ -439,7 +439,7 @@ public sealed partial class Boat : Vehicle
         LinearDamp = 0;
         // Replace mode with LinearDamp 0 means no linear damping at all. Only the 0.05 angular
         // damping acts.
-        AngularDamp = 0.05;
+        AngularDamp = 0.05f;
 
         ContactMonitor = true;
         // Contact monitoring is on, with up to six contacts reported per tick.

@@ -337,7 +337,7 @@ public sealed partial class Car : Vehicle
 			ApplyCentralForce(HoldForce(LinearVelocity, GetGravity(),
 				up, tyres, (float)Mass, dt, groundFz));
 			// Angular damping proportional to mass keeps the held body from rocking.
-			ApplyTorque(-AngularVelocity * Mass * 0.5);
+			ApplyTorque(-AngularVelocity * Mass * 0.5f);
 		}
 
 		// Braked at near-zero speed on enough wheels: the body stops in the
@@ -381,7 +381,7 @@ public sealed partial class Car : Vehicle
 	{
 		var vPlane = velocity - up * velocity.Dot(up);
 		var gPlane = gravity - up * gravity.Dot(up);
-		var hold = -mass * (vPlane * 0.5 / dt + gPlane) -
+		var hold = -mass * (vPlane * 0.5f / dt + gPlane) -
 			(tyres - up * tyres.Dot(up));
 		// The hold never asks more of the ground than the summed grip.
 		return hold.LimitLength(grip);
@@ -625,7 +625,7 @@ public sealed partial class Car : Vehicle
 		axle.Position = new Vector3(axle.Position.X, (l + r) * 0.5f, axle.Position.Z);
 		// The axle rolls by the angle between the two wheel heights across the track. The floor of
 		// 0.1 keeps the angle defined when the track is zero.
-		axle.Rotation = new Vector3(0.0, 0.0, Mathf.Atan2(r - l, Mathf.Max(_track, 0.1f)));
+		axle.Rotation = new Vector3(0.0f, 0.0f, Mathf.Atan2(r - l, Mathf.Max(_track, 0.1f)));
 	}
 
 	/// <summary>Per-frame wheel spin from each wheel's angular speed.</summary>
@@ -796,8 +796,8 @@ public sealed partial class Car : Vehicle
 		var twistLeftAxis = normalLeft.Cross(twistAxis).Normalized();
 		var twistRightAxis = twistAxis.Cross(normalRight).Normalized();
 		// Hands face the hub, tipped a quarter along the wheel axis.
-		var facingLeft = (-normalLeft + twistAxis * 0.25).Normalized();
-		var facingRight = (-normalRight + twistAxis * 0.25).Normalized();
+		var facingLeft = (-normalLeft + twistAxis * 0.25f).Normalized();
+		var facingRight = (-normalRight + twistAxis * 0.25f).Normalized();
 		left = Vehicle.ControlGrip.ForLeftCylinder(
 			leftPoint, twistLeftAxis, facingLeft,
 			0.08f, 0.03f);

@@ -172,7 +172,5 @@ public sealed partial class Car : Vehicle
     Basis _liftArmRightRest = Basis.Identity;
     Basis _liftParentBasis = Basis.Identity;
 
-    public readonly partial record struct LiftControl(LiftButton Button, Vector3 Position, Vector3 Facing);
-
     readonly List<LiftControl> _liftControls = new();
 }

@@ -388,9 +388,9 @@ namespace Zalteno.Core.Vehicles
 			// Replace mode overrides the area and project default damping, so only these values
 			// apply.
 			LinearDampMode = DampMode.Replace;
-			LinearDamp = 0.0;
+			LinearDamp = 0.0f;
 			AngularDampMode = DampMode.Replace;
-			AngularDamp = 0.25;
+			AngularDamp = 0.25f;
 		}
 
 		Node3D Part(string name) => Model.FindChild(name, true, false) as Node3D;

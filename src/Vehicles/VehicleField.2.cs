@@ -266,8 +266,8 @@ public sealed partial class VehicleField : Node
         Vector3 fwd = -flat.Z;
         Vector3 side = flat.X;
         Vector3 f = flat.Z;
-        Vector3 pFwd = new(at.X + fwd.X * 1.5, restY, at.Z + fwd.Z * 1.5);
-        Vector3 pBack = new(at.X + f.X * 1.5, restY, at.Z + f.Z * 1.5);
+        Vector3 pFwd = new(at.X + fwd.X * 1.5f, restY, at.Z + fwd.Z * 1.5f);
+        Vector3 pBack = new(at.X + f.X * 1.5f, restY, at.Z + f.Z * 1.5f);
         Vector3 pLeft = new(at.X - side.X * 0.85f, restY, at.Z - side.Z * 0.85f);
         Vector3 pRight = new(at.X + side.X * 0.85f, restY, at.Z + side.Z * 0.85f);
         bool drvAlong = ProbeSurface(space, world, pFwd, restY, out Vector3 avFwd, out ignore);

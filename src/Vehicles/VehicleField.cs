@@ -153,7 +153,7 @@ public sealed partial class VehicleField : Node
             if (!Godot.GodotObject.IsInstanceValid(body)) continue;
             var pos = body.IsInsideTree() ? body.GlobalPosition : body.Position;
             var up = body.IsInsideTree() ? body.GlobalBasis.Y : body.Basis.Y;
-            float sq = (float)from.DistanceSquaredTo(pos + up * 1.0);
+            float sq = (float)from.DistanceSquaredTo(pos + up * 1.0f);
             if (sq > bestSq) continue;
             bestSq = sq;
             best = body;
@@ -163,7 +163,7 @@ public sealed partial class VehicleField : Node
         foreach (var record in _records.Values)
         {
             if (_bodies.ContainsKey(record.Id)) continue;
-            float sq = (float)from.DistanceSquaredTo(record.Position + Vector3.Up * 1.0);
+            float sq = (float)from.DistanceSquaredTo(record.Position + Vector3.Up * 1.0f);
             if (sq > bestSq) continue;
             bestSq = sq;
             // Each record closer than the best so far is spawned, so several may be spawned on the
@@ -244,7 +244,7 @@ public sealed partial class VehicleField : Node
         foreach (var child in Session.PlayersRoot.GetChildren())
         {
             if (child is not PlayerController player || player.IsDead) continue;
-            var chest = player.GlobalPosition + Vector3.Up * 1.0;
+            var chest = player.GlobalPosition + Vector3.Up * 1.0f;
             float falloff = BlastFalloff((float)chest.DistanceTo(centre), radius);
             if (falloff <= 0.01f) continue;
             falloff *= Cover(space, centre, chest, 0.8f, new Godot.Collections.Array<Rid> { sourceRid, player.GetRid() }, 0f, BlastCoverMask);
@@ -268,7 +268,7 @@ public sealed partial class VehicleField : Node
             _blastAnimals.Clear();
             foreach (var animal in animals.Animals)
             {
-                var middle = animal.Position + Vector3.Up * animal.Species.BodyHeight * 0.5;
+                var middle = animal.Position + Vector3.Up * animal.Species.BodyHeight * 0.5f;
                 if (!animal.IsDead && middle.DistanceSquaredTo(centre) < radius * radius)
                     _blastAnimals.Add((animal.Id, middle));
             }
@@ -296,12 +296,12 @@ public sealed partial class VehicleField : Node
             foreach (var (pieceId, piece) in _blastPieces)
             {
                 var extent = ItemDatabase.Has(piece.ItemId) ? ItemDatabase.Get(piece.ItemId).WorldSize : Vector3.One;
-                var middle = piece.Position + Vector3.Up * extent.Y * 0.5;
+                var middle = piece.Position + Vector3.Up * extent.Y * 0.5f;
                 float falloff = BlastFalloff((float)middle.DistanceTo(centre), radius);
                 if (falloff <= 0.01f) continue;
                 falloff *= Cover(space, centre, middle, (float)(extent.Y * 0.5), new Godot.Collections.Array<Rid> { sourceRid },
                     (float)(Mathf.Max(extent.X, extent.Z) * 0.5 + 0.3f), BlastCoverMask);
-                var material = ItemDatabase.Has(piece.ItemId) ? Breakage.OfPiece(ItemDatabase.Get(piece.ItemId)) : MaterialKind.Wood;
+                var material = ItemDatabase.Has(piece.ItemId) ? Breakage.OfPiece(ItemDatabase.Get(piece.ItemId)) : MaterialKind.Timber;
                 build.ServerDamagePiece(pieceId, Breakage.Blast(BlastPieceDamage * strength, material) * falloff, 0L);
                 struck++;
             }
@@ -318,7 +318,7 @@ public sealed partial class VehicleField : Node
                     * Cover(space, centre, at, 0.8f, new Godot.Collections.Array<Rid> { sourceRid }, extent + 0.3f, BlastCoverMask);
                 var material = TownDamageField.TryPiece(pieceId, out _, out _, out var definition)
                     ? Breakage.OfPiece(definition)
-                    : MaterialKind.Wood;
+                    : MaterialKind.Timber;
                 town.ServerDamage(pieceId, Breakage.Blast(BlastPieceDamage * strength, material) * falloff, 0L);
                 struck++;
             }
@@ -461,7 +461,7 @@ public sealed partial class VehicleField : Node
             {
                 0 => target,
                 1 => target + Vector3.Up * spread * 0.6f,
-                _ => target + side * spread * 0.5,
+                _ => target + side * spread * 0.5f,
             };
             var query = PhysicsRayQueryParameters3D.Create(centre, aim, mask, exclude);
             var hit = space.IntersectRay(query);
@@ -491,7 +491,7 @@ public sealed partial class VehicleField : Node
     private static Vector3 Throw(Vector3 centre, Vector3 at, float speed)
     {
         var dir = at - centre;
-        dir.Y = Mathf.Max(dir.Y, 0.0);
+        dir.Y = Mathf.Max(dir.Y, 0.0f);
         dir = dir.LengthSquared() > 0.01f ? dir.Normalized() : Vector3.Up;
         return (dir + Vector3.Up * 0.45f).Normalized() * speed;
     }
@@ -543,7 +543,7 @@ public sealed partial class VehicleField : Node
 
         // Reported values are capped at 400 damage and a shove of 18 before they are sent out.
         damage = Mathf.Min(damage, MaxStrikeDamage);
-        shove = shove.LimitLength(18.0);
+        shove = shove.LimitLength(18.0f);
         var from = vehicle.HullMiddle;
         Rpc(MethodName.StruckPlayer, peer, from, damage, shove, "Vehicle");
         StruckPlayer(peer, from, damage, shove, "Vehicle");

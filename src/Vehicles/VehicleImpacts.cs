@@ -139,7 +139,7 @@ public sealed class VehicleImpacts
         float blow = closing < HarmSpeed ? 0.5f : 0.55f * closing * closing * 2f
                    * (vehicleMass / (vehicleMass + body));
         float throwRate = closing * 2f * (vehicleMass / (vehicleMass + body)) * 0.75f;
-        var hurled = (ThrowAlong(velocity, dir) * throwRate + Vector3.Up * throwRate * 0.35f).LimitLength(30.0);
+        var hurled = (ThrowAlong(velocity, dir) * throwRate + Vector3.Up * throwRate * 0.35f).LimitLength(30.0f);
 
         field.RequestDamage(record.Id, blow, hurled, HitZone.Body);
         if (blow > 0f) _vehicle.Pilot?.Vitals?.RecordMobHit(false);
@@ -277,7 +277,7 @@ private void SweepPlayers(Vector3 middle, Vector3 velocity, double now)
             var id = player.GetInstanceId();
             if (_recentPeople.TryGetValue(id, out var at) && now - at < Cooldown) continue;
 
-            var point = player.GlobalPosition + Vector3.Up * 1.0;
+            var point = player.GlobalPosition + Vector3.Up * 1.0f;
             // Measured against the player's own motion, so someone moving away is struck softer;
             // the aim point is 1 m above the player's origin.
             var closing = Closing(middle, point, velocity - player.Velocity, out var dir);
@@ -292,7 +292,7 @@ private void SweepPlayers(Vector3 middle, Vector3 velocity, double now)
             // closing.
             var launch = ThrowAlong(velocity, dir);
             float rate = closing * 2f * share * 0.6f;
-            var thrown = (launch * rate + Vector3.Up * rate * 0.35f).LimitLength(18.0);
+            var thrown = (launch * rate + Vector3.Up * rate * 0.35f).LimitLength(18.0f);
 
             // Example: a 1750 kg vehicle has share ≈ 0.956; at 10 m/s the blow is ≈ 33.5 and the
             // throw rate ≈ 11.5 m/s, capped at 18.
@@ -383,7 +383,7 @@ private void SweepPlayers(Vector3 middle, Vector3 velocity, double now)
         var place = trunk.Placement.Position; var flat = new Vector3(dir.X, 0f, dir.Z); flat = flat.LengthSquared() > 0.0001f ? flat.Normalized() : Vector3.Zero;
         // The point lies 1.5 m from the trunk base on the vehicle's side; a hit with no horizontal
         // direction leaves it at the base.
-        fell.RequestRam(trunk.Id, ram, place - flat * 1.5);
+        fell.RequestRam(trunk.Id, ram, place - flat * 1.5f);
         // Strength is ram against health, so 1 or more means the tree goes down.
         Effects(DebrisFX.Material.Wood, SfxCue.HitWood, at + Vector3.Up, dir, ram / Mathf.Max(health, 1f));
         Settle(trunk, "tree", dir, closing, ram, health, breaks, 0.0014285714f, "Hit a tree!");
@@ -404,7 +404,7 @@ private void SweepPlayers(Vector3 middle, Vector3 velocity, double now)
         bool varies = blow >= health;
 
         stones.RequestStrike(cell, index, blow, at - dir);
-        Effects(DebrisFX.Material.Stone, SfxCue.HitDull, body0 + Vector3.Up * 0.4, dir, blow / Mathf.Max(health, 1f));
+        Effects(DebrisFX.Material.Stone, SfxCue.HitDull, body0 + Vector3.Up * 0.4f, dir, blow / Mathf.Max(health, 1f));
         Settle(body, "stone", dir, closing, blow, health, varies, 0.0028571428f, "Hit a rock!");
     }
 
@@ -424,7 +424,7 @@ private void SweepPlayers(Vector3 middle, Vector3 velocity, double now)
         if (down) build.PredictDown(pieceId);
 
         Effects(hard ? DebrisFX.Material.Stone : DebrisFX.Material.Wood,
-            SfxCue.HitDull, record.Position + Vector3.Up * 0.8, dir, blow / Mathf.Max(health, 1f));
+            SfxCue.HitDull, record.Position + Vector3.Up * 0.8f, dir, blow / Mathf.Max(health, 1f));
         // Passing null means Settle adds no collision exception here; the vehicle only gets
         // through by the predicted fall above.
         Settle(null, "piece", dir, closing, blow, health, down,
@@ -448,7 +448,7 @@ private void SweepPlayers(Vector3 middle, Vector3 velocity, double now)
         build.RequestDamagePiece(piece.PieceId, blow);
 
         Effects(hard ? DebrisFX.Material.Stone : DebrisFX.Material.Wood,
-            SfxCue.HitDull, at + Vector3.Up * 0.8, dir, blow / Mathf.Max(health, 1f));
+            SfxCue.HitDull, at + Vector3.Up * 0.8f, dir, blow / Mathf.Max(health, 1f));
         Settle(piece, "piece", dir, closing, blow, health, down,
             hard ? 0.0022222223f : 0.0011111111f, "Hit a wall!");
     }
@@ -463,7 +463,7 @@ private void SweepPlayers(Vector3 middle, Vector3 velocity, double now)
         bool down = blow >= health;
         towns.RequestDamage(key, blow);
         if (down) WorldRuntime.Current?.Structures?.PredictDown(key);
-        Effects(hard ? DebrisFX.Material.Stone : DebrisFX.Material.Wood, SfxCue.HitDull, at + Vector3.Up * 0.8, dir, blow / Mathf.Max(health, 1f));
+        Effects(hard ? DebrisFX.Material.Stone : DebrisFX.Material.Wood, SfxCue.HitDull, at + Vector3.Up * 0.8f, dir, blow / Mathf.Max(health, 1f));
         // As with chunk pieces, no body goes to Settle; the vehicle gets through only by the
         // predicted fall.
         Settle(null, "town " + def.Id, dir, closing, blow, health, down, hard ? 0.0022222223f : 0.0011111111f, "Hit a wall!");
@@ -475,7 +475,7 @@ private void SweepPlayers(Vector3 middle, Vector3 velocity, double now)
         float health = field.HealthOf(key);
         bool breaks = ram >= health;
         field.RequestDamage(key, ram);
-        Effects(DebrisFX.Material.Wood, SfxCue.HitWood, body.GlobalPosition + Vector3.Up * 0.5, dir, ram / Mathf.Max(health, 1f));
+        Effects(DebrisFX.Material.Wood, SfxCue.HitWood, body.GlobalPosition + Vector3.Up * 0.5f, dir, ram / Mathf.Max(health, 1f));
         Settle(body, "furniture", dir, closing, ram, health, breaks, 0f, "Hit furniture!");
     }
 
@@ -529,7 +529,7 @@ private void SweepPlayers(Vector3 middle, Vector3 velocity, double now)
         // thrown back toward the vehicle and a shake.
         if (strength >= 1f)
         {
-            DebrisFX.Spawn(DebrisFX.Material.Metal, at - dir * 0.8, -dir, 1f, 0.7f);
+            DebrisFX.Spawn(DebrisFX.Material.Metal, at - dir * 0.8f, -dir, 1f, 0.7f);
             ImpactFX.Shake(at, 0.4f, 20f);
         }
     }

@@ -217,8 +217,8 @@ public readonly record struct GroundSurface(
         // Distance to the centre line counts the same on either side.
         float i = Mathf.Abs(here.Lateral);
         // Inside the paved half-width the sign of Along picks the kind: zero or more is Tarmac,
-        // below zero Asphalt.
-        if (i <= here.HalfWidth) return here.Along >= 0f ? SurfaceKind.Tarmac : SurfaceKind.Asphalt;
+        // below zero Gravel.
+        if (i <= here.HalfWidth) return here.Along >= 0f ? SurfaceKind.Tarmac : SurfaceKind.Gravel;
         // With a half-width of 4, a point 4.5 from the centre is on Gravel shoulder and one at 5
         // is off the road.
         return i <= here.HalfWidth + ShoulderBreadth ? SurfaceKind.Gravel : null;

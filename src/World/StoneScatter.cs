@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using Godot;
 using Zalteno.Core.World.Gen;
 using Zalteno.Core.World.Landmarks;

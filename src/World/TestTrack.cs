@@ -62,8 +62,8 @@ public partial class TestTrack : Node3D
         // this runs, and placing more would overlap them.
         if (vehicles.Count == 0)
         {
-            vehicles.ServerPlace("mule4", new Vector3(-2.2f, 0.05f, -4f), 0f, inCountdown: false);
-            vehicles.ServerPlace("wren6", new Vector3(22f, 0.05f, 6f), 0f, inCountdown: false);
+            vehicles.ServerPlace("mule4", new Vector3(-2.2f, 0.05f, -4f), 0f, wreck: false);
+            vehicles.ServerPlace("wren6", new Vector3(22f, 0.05f, 6f), 0f, wreck: false);
         }
     }
 

@@ -1,49 +1,15 @@
 using System;
 using Godot;
-using Zalteno.Core.World.Foliage;
 using Zalteno.Core.World.Terrain;
 
-namespace Zalteno.Core.World;
+namespace Zalteno.Core.World.Foliage;
 
 /// A standing tree's collision column — invisible, one per tree, rising from
 /// the ground with a height that follows the tree's.
-[GlobalClass]
 public sealed partial class TreeTrunk : StaticBody3D
 {
 	/// The tallest trunk, in metres.
 	public const float TallestTrunk = 25f;
-
-	// The share of a tree's height its collision column covers.
-	const float TrunkHeightFraction = 0.55f;
-
-	public TreeId Id { get; private init; }
-	public TreePlacement Placement { get; private init; }
-
-	public static TreeTrunk Create(TreePlacement tree)
-	{
-		// The column covers part of the tree's height, never less than a metre.
-		float height = Mathf.Max(1f, tree.Height * TrunkHeightFraction);
-		float radius = TreeMaterial.TrunkRadiusOf(tree.MeshIndex) * tree.Scale;
-		// Dormant trees go on a different collision layer from the rest. With mask 0 the trunk
-		// detects nothing itself.
-		var trunk = new TreeTrunk
-		{
-			Name = $"Trunk_{tree.Id.Cx}_{tree.Id.Cz}",
-			Id = tree.Id,
-			Placement = tree,
-			Position = tree.Position + Vector3.Up * (height * 0.5f),
-			CollisionLayer = tree.Stage == GrowthStage.Dormant
-				? 8388608u
-				: 128u,
-			CollisionMask = 0,
-		};
-		trunk.AddChild(new CollisionShape3D
-		{
-			Name = "Collision",
-			Shape = new CylinderShape3D { Radius = radius, Height = height },
-		});
-		return trunk;
-	}
 
 	/// Whether the segment runs through a standing tree's trunk, and where it
 	/// first meets one (the earliest along its way). Cells along the segment,

@@ -223,7 +223,7 @@ public sealed partial class WorldRuntime : Node3D
         // Otherwise one of a handful of camps, chosen by team and slot.
         if (CampSites.TrySpawn(Field, team, index, out var camp))
         {
-            position = camp + Vector3.Up * 1.0;
+            position = camp + Vector3.Up * 1.0f;
             return true;
         }
 

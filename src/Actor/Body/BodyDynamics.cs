@@ -105,7 +105,7 @@ public partial class BodyDynamics : SkeletonModifier3D
             return;
         }
 
-        var onFoot = body.Medium == MovementMedium.Ground && !body.IsSeated && !body.IsSleeping && !body.IsSittingDown && !body.IsDead;
+        var onFoot = body.Medium == PlayerController.MovementMedium.Ground && !body.IsSeated && !body.IsSleeping && !body.IsSittingDown && !body.IsDead;
         // Fades at 6 per second, so a full fade takes about a sixth of a second.
         Influence = Mathf.MoveToward(Influence, body.IsDead || body.IsFirstPersonVisuals || (body.IsAiming && body.HoldingFirearm) ? 0f : 1f, dt * 6f);
 
@@ -270,7 +270,9 @@ public partial class BodyDynamics : SkeletonModifier3D
         value += velocity * dt;
     }
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         var skeleton = GetSkeleton();
         if (skeleton == null)

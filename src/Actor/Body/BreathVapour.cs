@@ -154,7 +154,7 @@ public sealed partial class BreathVapour : Node3D
         // Max(…, 1) avoids dividing by zero stamina capacity.
         if (vitals != null) exhaustion = ScreenFxModel.Exhaustion(vitals.CurrentStamina / Mathf.Max(vitals.MaxStamina, 1f));
         // BreathRate is per minute; dividing by 60 gives cycles per second.
-        _phase = Mathf.PosMod(_phase + dt * ScreenFxModel.BreathRate(exhaustion) / 60f, 1f);
+        _phase = Mathf.PosMod(_phase + dt * ScreenFxModel.BreathRate(exhaustion, 0f, 0f) / 60f, 1f);
         return ScreenFxModel.ExhaleProgress(_phase);
     }
 

@@ -33,7 +33,7 @@ public static class Eyes
             if (value.IsEqualApprox(colour)) return name;
 
         // Alpha is dropped, giving a form such as "#5B8FC7".
-        return "#" + colour.ToHtml(withAlpha: false).ToUpperInvariant();
+        return "#" + colour.ToHtml(includeAlpha: false).ToUpperInvariant();
     }
 
     /// <summary>

@@ -85,7 +85,7 @@ public static partial class GunFx
             Vector3 n = normal.LengthSquared() > 1e-3f ? normal.Normalized() : Vector3.Up;
 
 			// foliage gets a rustle of the bush instead of the puff and debris
-			if (kind == Impact.Foliage) { BushRustle.Burst(at, -n); return; }
+			if (kind == Impact.Foliage) { BushRustle.Burst(at, -n, 1f); return; }
 
             // The puff takes the raw normal and normalizes it itself.
             ImpactPuff(parent, at, normal, kind); // the chip puff under the surface-specific effects
@@ -95,13 +95,13 @@ public static partial class GunFx
             switch (kind)
             {
                 case Impact.Ground:
-                    DebrisFX.Spawn(DebrisFX.Material.Dirt, at2, n, speedScale: 0.5f, sizeScale: 0.45f);
+                    DebrisFX.Spawn(DebrisFX.Material.Dirt, at2, n, strength: 0.5f, size: 0.45f);
                     // Adding Up * 0.6 tilts the dust upward, away from the normal.
                     ImpactFX.Dust(at2, n + Vector3.Up * 0.6f, new Color(0.50f, 0.42f, 0.32f), 0.9f, 5, 1.6f, 3.0f, -0.8f, 0.55f);
                     break;
 
                 case Impact.Stone:
-                    DebrisFX.Spawn(DebrisFX.Material.Stone, at2, n, speedScale: 0.5f, sizeScale: 0.4f);
+                    DebrisFX.Spawn(DebrisFX.Material.Stone, at2, n, strength: 0.5f, size: 0.4f);
                     ImpactFX.Sparks(at2, n, 14, 6f, 55f, 0.28f);
                     ImpactFX.Flash(at2, new Color(1.0f, 0.8f, 0.5f), 2.0f, 3.0f, 0.07f);
                     ImpactFX.Dust(at2, n, new Color(0.66f, 0.65f, 0.62f), 0.7f, 4, 1.2f, 2.4f, -0.3f, 0.5f);
@@ -109,7 +109,7 @@ public static partial class GunFx
 
                 case Impact.Wood:
                     // splinters fan off the struck face - no sparks
-                    DebrisFX.Spawn(DebrisFX.Material.Wood, at2, n, speedScale: 0.5f, sizeScale: 0.45f);
+                    DebrisFX.Spawn(DebrisFX.Material.Wood, at2, n, strength: 0.5f, size: 0.45f);
                     break;
 
                 case Impact.Metal:

@@ -133,7 +133,7 @@ public sealed partial class GunFxWarmup : Node
         var origin = camera.GlobalPosition - camera.GlobalBasis.Z * 2.5f;
         var dir = camera.GlobalBasis.Z;
 
-        ImpactFX.Sparks(origin, dir);
+        ImpactFX.Sparks(origin, dir, 14, 6f);
         ImpactFX.Dust(origin, dir, new Color(0.6f, 0.55f, 0.45f), 0.3f, 6, 1.2f, 1.5f, -0.6f, 0.55f);
         ImpactFX.Fireball(origin, 0.4f, 0.9f, 18, 1.4f);
         ImpactFX.HotCore(origin, 0.4f, 0.24f);
@@ -161,7 +161,7 @@ public sealed partial class GunFxWarmup : Node
         var holder = new Node3D { Name = "WarmupShaders" };
         world.AddChild(holder);
         // Two units ahead of the camera, the same -Z forward as the other stages.
-        holder.GlobalPosition = camera.GlobalPosition - camera.GlobalBasis.Z * 2.0;
+        holder.GlobalPosition = camera.GlobalPosition - camera.GlobalBasis.Z * 2.0f;
 
         // A single quad resource is shared by every instance; only the material differs.
         var quad = new QuadMesh { Size = new Vector2(0.05f, 0.05f) };

@@ -114,7 +114,7 @@ public static class ParachutePhysics
         Vector3 fwd = ForwardOf(initialYaw);
         // The vertical part is zeroed so falling speed never feeds the starting airspeed.
         double ignoredVert = 0.0;
-        Vector3 horiz = new Vector3(initialVelocity.X, ignoredVert, initialVelocity.Z);
+        Vector3 horiz = new Vector3(initialVelocity.X, (float)ignoredVert, initialVelocity.Z);
         // Only the horizontal velocity along the heading counts; drifting backwards floors it at
         // zero before the clamp.
         float v0 = (float)Mathf.Max(ignoredVert, horiz.Dot(fwd));
@@ -265,7 +265,7 @@ public static class ParachutePhysics
         float horizRate = 1f - System.MathF.Exp(-dt * Mathf.Lerp(1.6f, 4.4f, inflation));
         float verticalRate = 1f - System.MathF.Exp(-dt * Mathf.Lerp(2.4f, 5.6f, inflation));
         // The incoming Y is dropped here because the vertical axis is eased separately below.
-        Vector3 currentHoriz = new Vector3(currentVelocity.X, 0.0, currentVelocity.Z);
+        Vector3 currentHoriz = new Vector3(currentVelocity.X, 0f, currentVelocity.Z);
         Vector3 horiz = currentHoriz.Lerp(glideXZ, horizRate);
         float vertical = Mathf.Lerp((float)currentVelocity.Y, vertSign, verticalRate);
 

@@ -185,6 +185,16 @@ public sealed partial class ParachuteVisual : Node3D
         Mathf.DegToRad(48f * Mathf.Clamp(pull, 0f, 1f));
 
     /// <summary>
+    /// Harness-local toggle handles: each slides from rest to full pull with its own pull, and the
+    /// front-riser input draws both hands toward the riser grips.
+    /// </summary>
+    private void ComputeToggleLocalPositions(out Vector3 left, out Vector3 right)
+    {
+        left = LeftToggleRest.Lerp(LeftToggleFullPull, _leftPull).Lerp(LeftFrontRiserGrip, _frontRiser);
+        right = RightToggleRest.Lerp(RightToggleFullPull, _rightPull).Lerp(RightFrontRiserGrip, _frontRiser);
+    }
+
+    /// <summary>
     /// Same yaw and rotation order as the canopy basis, with body bank and pitch.
     /// </summary>
     private Basis ComputeBodyBasis() => new Basis(Vector3.Up, _canopyYaw)

@@ -59,9 +59,9 @@ public static class Senses
             Quarry.Player(peerId), position, velocity,
             Height: crouching ? 1.0f : 1.6f,
             Noise: PlayerNoise(speed, sprinting, crouching, swimming, flying, attacking) * quiet,
-            Ease: step,
+            Visibility: step,
             Lit: holdingLight,
-            Animal: null,
+            Species: null,
             Sheltered: sheltered);
     }
 
@@ -86,9 +86,9 @@ public static class Senses
             Quarry.Creature(animal.Id), animal.Position, velocity,
             Height: species.BodyHeight * 0.85f,
             Noise: noise,
-            Ease: Mathf.Clamp(species.BodyHeight / 1.0f, 0.6f, 1.4f),
+            Visibility: Mathf.Clamp(species.BodyHeight / 1.0f, 0.6f, 1.4f),
             Lit: false,
-            Animal: species,
+            Species: species,
             Sheltered: sheltered);
     }
 

@@ -189,14 +189,14 @@ public partial class PlayerAnimator
         _oneDimensional.Add(stateNode);
         var blend = new AnimationNodeBlendSpace1D
         {
-            SyncMode = AnimationNodeBlendSpace1D.SyncModeEnum.SyncedInPlace,
+            Sync = true,
         };
         // The range starts at 0 so it always covers 0; for points 0.5 and 1 the space runs from
         // -0.25 to 1.25.
         float low = 0f, high = 0f;
         foreach (var clip in clips)
         {
-            blend.AddBlendPoint(Animation(clip), clip.Point.Y, -1, clip.Name);
+            blend.AddBlendPoint(Animation(clip), clip.Point.Y);
             low = Mathf.Min(low, clip.Point.Y);
             high = Mathf.Max(high, clip.Point.Y);
         }
@@ -215,7 +215,7 @@ public partial class PlayerAnimator
     {
         var blend = new AnimationNodeBlendSpace2D
         {
-            SyncMode = AnimationNodeBlendSpace2D.SyncModeEnum.SyncedInPlace,
+            Sync = true,
             BlendMode = AnimationNodeBlendSpace2D.BlendModeEnum.Interpolated,
         };
 
@@ -225,7 +225,7 @@ public partial class PlayerAnimator
         var high = new Vector2(1f, 1f);
         foreach (var clip in clips)
         {
-            blend.AddBlendPoint(Animation(clip), clip.Point, -1, clip.Name);
+            blend.AddBlendPoint(Animation(clip), clip.Point);
             low = new Vector2(Mathf.Min(low.X, clip.Point.X), Mathf.Min(low.Y, clip.Point.Y));
             high = new Vector2(Mathf.Max(high.X, clip.Point.X), Mathf.Max(high.Y, clip.Point.Y));
         }

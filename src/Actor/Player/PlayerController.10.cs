@@ -57,7 +57,7 @@ public partial class PlayerController : CharacterBody3D
 		_aliveCollisionLayer = CollisionLayer;
 		CollisionLayer = 0;
 
-		_ragdoll = Ragdoll.Spawn(_skeleton, mass: 75f, Velocity, contactPoint, tumbleVelocity);
+		_ragdoll = Ragdoll.Spawn(_skeleton, totalMass: 75f, Velocity, contactPoint, tumbleVelocity);
 		// Spawn failed, so undo the layer, animation and view changes and fall back to a stumble.
 		// Fumble's gates still apply. The cancelled attack and aim are not restored.
 		if (_ragdoll == null)
@@ -303,7 +303,7 @@ public partial class PlayerController : CharacterBody3D
 
 	private void CheckObstacleCollisionsForTrip(Vector3 velocityBeforeMove)
 	{
-		if (!Simulated || IsDead || IsTripped || _tripCooldown > 0f || Medium != MovementMedium.Dry || SubmersionDepth >= 0.4f)
+		if (!Simulated || IsDead || IsTripped || _tripCooldown > 0f || Medium != MovementMedium.Ground || SubmersionDepth >= 0.4f)
 			return;
 
 		// Only horizontal speeds of 3.8 m/s or more can trip.

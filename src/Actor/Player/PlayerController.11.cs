@@ -112,8 +112,6 @@ public partial class PlayerController : CharacterBody3D
     public float TorsoLeadMax = 1.25f;
     public float TorsoLead; // ± toward look-left/right
     public float FirstPersonEyeForward = 0.045f;
-    public Node3D MiningGlowTarget;
-    public MiningMode MiningMode = MiningMode.Shape;
     public int EmoteId = -1;
     public float EmoteTime = -1.5f;
     public int EmoteIndex = -1;

@@ -3,6 +3,7 @@ using Godot;
 using Zalteno.Core.Actor.Equipment;
 using Zalteno.Core.World;
 using Zalteno.Core.World.Building;
+using Zalteno.Core.World.Terrain;
 
 namespace Zalteno.Core.Actor.Player {
     /// <summary>
@@ -11,7 +12,6 @@ namespace Zalteno.Core.Actor.Player {
     ///     consumed by the model container for visual rotation, which decouples
     ///     render interpolation from physics.
     /// </summary>
-    [GlobalClass]
     public partial class PlayerController : CharacterBody3D {
         /// <summary>
         ///     Whether the fly, God mode ability exists at all. Debug builds default to allowed, so
@@ -465,5 +465,8 @@ namespace Zalteno.Core.Actor.Player {
         /// Centre of the throw tilt — the chest, ~1.2 m above the feet.
         /// </summary>
         private Vector3 _tiltPivot = new(0f, 1.2f, 0f);
+
+    public Node3D MiningGlowTarget;
+    public MiningMode MiningMode = MiningMode.Dig;
     }
 }

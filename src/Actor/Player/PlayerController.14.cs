@@ -3,17 +3,10 @@ using Zalteno.Core.Items;
 using Zalteno.Core.World.Building;
 namespace Zalteno.Core.Actor.Player;
 
-[GlobalClass]
 #pragma warning disable CA1001 // Godot node; lifetime managed by scene tree.
 public partial class PlayerController : CharacterBody3D
 #pragma warning restore CA1001
 {
-    /// <summary>
-    /// Godot generates a signal named without the EventHandler suffix, which is why the class must
-    /// be partial.
-    /// </summary>
-    [Signal] public delegate void PlayerDiedEventHandler();
-    [Signal] public delegate void PlayerRevivedEventHandler();
 
     /// <summary>Orientation behaviour. <c>Strafe</c> keeps the body facing where
     /// the player looked. <c>FaceMovement</c> turns the body's facing toward its

@@ -9,12 +9,14 @@ using Zalteno.Core.Net;
 using Zalteno.Core.Stats.Skills;
 using Zalteno.Core.Vehicles;
 using Zalteno.Core.World;
+using Zalteno.Core.World.Building;
+using Zalteno.Core.World.Fx;
+using Zalteno.Core.Combat;
 using Zalteno.Core.World.Life;
 using Zalteno.Core.World.Water;
 
 namespace Zalteno.Core.Actor.Player;
 
-[GlobalClass]
 public partial class PlayerController : CharacterBody3D
 {
     #region Crossbow
@@ -646,4 +648,327 @@ public partial class PlayerController : CharacterBody3D
 
     #endregion
 
+
+    private Body.Appearance? _appearance;
+
+    private PlayerVitals? _vitals;
+
+    private PlayerInventory? _inventory;
+
+    public const float HeadHeight = 1.65f;
+
+    private Godot.Node3D? _model;
+    private float _gravity;
+
+    // ---- movement tuning -----------------------------------------------
+
+    private float _modelYaw;
+
+    // Timers.
+    private float _coyoteTimer;
+    private float _jumpBufferTimer;
+    private const float DoubleTapThreshold = 0.3f;
+    private float _jumpDoubleTapTimer;
+    private float _takeoffTimer;
+    private bool _wasGrounded;
+    private float _groundGrace;
+    private WaterVolume? _water;
+    private bool _wasInWater;
+    private float _swimWakeCooldown;
+    private float _swimRippleCooldown;
+    private float _wadeDistance;
+    private float _foliageCooldown;
+    private float _strideDistance;
+
+    private float _proxyFallSpeed;
+
+    // ---- melee ---------------------------------------------------------
+
+    public const float ChopClipLength = 0.958f;
+    public const float HeavyChargeFrom = 0.4f;
+    public const float HeavyWindup = 0.94f;
+    private const float HeavyHitStart = 1.008f;
+    private const float HeavyHitEnd = 1.258f;
+    private const float HeavyEnd = 1.458f;
+    public const int HeavyStep = 2;
+
+    public const int ShoveStep = 3;
+    private const float ShoveDuration = 0.55f;
+    private const float ShoveHitStart = 0.12f;
+    private const float ShoveHitEnd = 0.3f;
+    private const float ShoveStaminaCost = 10f;
+    private const float ShoveDamage = 2f;
+    private const float ShoveKnockback = 4f;
+    public const float VehicleShoveImpulse = 1500f;
+
+    private bool _remoteCharging;
+    private float _remoteCharge;
+
+    private float _attackTimer;
+    private float _attackDuration;
+    private float _attackElapsed;
+    private int _attackComboStep;
+    private int _attackIndex;
+    private bool _attackComboQueued;
+    private bool _wornThisAttack;
+    public const float ComboResetWindow = 0.5f;
+
+    private float _comboTimer;
+
+    private HoldPhase _hold = HoldPhase.None;
+    private bool _attackHeldLastStep;
+    private bool _shoveHeldLastStep;
+    private float _holdTime;
+
+    private float _charge;
+    private Vector3 _pendingKnockback;
+    private float _staggerTimer;
+
+    private Godot.Node3D? _buildGhost;
+    private Godot.StandardMaterial3D? _ghostMaterial;
+    private const float BodyMass = 75f;
+    private Godot.Decal? _miningSplat;
+
+    private Godot.Skeleton3D? _skeleton;
+    private Godot.BoneAttachment3D? _weaponAttachment;
+    private Godot.Node3D? _socketOffset;
+    private Godot.Node3D? _heldWeaponInstance;
+
+    private Ragdoll? _ragdoll;
+    private bool _limpPending;
+    private uint _aliveCollisionLayer;
+
+    // ---- stepping up ---------------------------------------------------
+
+    /// <summary>Highest single step the body climbs. Above this, it is a wall or a fence.</summary>
+    public const float MaxStepUp = 0.42f;
+
+    /// <summary>
+    /// Time after leaving the floor during which the body still counts as grounded.
+    /// </summary>
+    private const float GroundGrace = 0.12f;
+
+    /// <summary>
+    /// Ground grace granted after a step up or down.
+    /// </summary>
+    private const float StepGrace = 0.25f;
+
+    /// <summary>
+    /// Forward clearance checked on top of a step before climbing it.
+    /// </summary>
+    private const float StepProbe = 0.12f;
+    private const float StepTouch = 0.05f;
+    private const float StepReach = 0.06f;
+
+    /// <summary>Smallest rise counted as a step, so slope noise does not smooth.</summary>
+    private const float MinStep = 0.05f;
+
+    // ---- the eye over a stair -------------------------------------------
+    // Steps are taken whole, so the drawn height eases out the rise over a
+    // few frames instead of snapping a whole riser.
+
+    private const float StepSmoothTime = 0.06f;
+
+    private float _stepOffset;
+    private float _stepOffsetPrev;
+    private float _stairTimer;
+    private float _stairBlend;
+
+    /// <summary>One more step this soon after the last keeps everyone on stairs.</summary>
+    private const float StairStepGap = 0.7f;
+
+    /// <summary>How long after the last step everyone counts as being on stairs.</summary>
+    private const float StairHold = 0.45f;
+
+    /// <summary>Seconds for the stair blend to ease in or out.</summary>
+    private const float StairEase = 0.3f;
+
+    private ulong _footingMsec;
+
+    private bool _isFirstPersonVisuals;
+
+    // ---- head clearance ------------------------------------------------
+
+    public const float HeadClearance = 0.17f;
+    public const float HeadClearanceAimed = 0.11f;
+    public const float HeadClearanceMargin = 0.06f;
+
+    private const float MeleeAimReach = 8f;
+    /// <summary>
+    /// The largest ulong is used as a stroke id that no counted stroke will reach.
+    /// </summary>
+    private const ulong MiningStrokeId = ulong.MaxValue;
+    private ulong _lastToolNoticeAt;
+
+    // ===============================================================
+    //  Firearm
+    // ===============================================================
+
+    private const float DoorGunDamage = 55f;
+    private const float DoorGunKnockback = 2f;
+    public const uint BulletMask = 36289u;
+    private const float HipReadySeconds = 0.9f;
+    private const float FalloffStart = 35f;
+    private const float BulletGravity = 9.81f;
+
+    private FirearmSpec? _firearm;
+
+    private float _fireCooldown;
+
+    private float _hipReadyTimer;
+
+    // ---- reload --------------------------------------------------------
+
+    private float _reloadTimer;
+    private float _reloadDuration;
+    private bool _reloadRacks;
+    private int _reloadCue;
+
+    private Godot.Node3D? _gunMagazine;
+    private Godot.Node3D? _handMagazine;
+    private Godot.BoneAttachment3D? _leftHandAttachment;
+
+    // -------------------------------------------------------------------
+    //  Firing
+    // -------------------------------------------------------------------
+
+    private int _burstLeft;
+    private ItemStack? _heldStack;
+
+    private Flashlight? _flashlight;
+
+    private const float SinkSlack = 0.5f;
+    private double _lastRescueLog;
+
+    private const float LeanTime = 0.2f;
+    private const float LeanReach = 0.3f;
+    private const float LeanMargin = 0.2f;
+
+    public const float BuildTurnStep = 0.2617994f;
+    private float _buildTurn;
+    private const float BenchSwivelRate = 6f;
+    private float _benchTurn;
+
+    private float _unstickTimer;
+    private Godot.Transform3D _liePose;
+    private float _getUpGrace;
+    private bool _getUpAsked;
+    private const float GetUpGraceSeconds = 0.8f;
+
+    private const float StoneShare = 0.5f;
+    private const float MetalShare = 0.5f;
+
+    private const float TripMinDuration = 1f;
+    private const float TripMaxDuration = 2.2f;
+    private const float GetUpDuration = 0.45f;
+    private float _tripTimer;
+    private float _getUpTimer;
+    private float _tripCooldown;
+    private bool _wasFirstPersonBeforeTrip;
+
+    // ---- state the pieces share that no piece declared -----------------------
+
+    private const int HeavySwingIndex = HeavyStep;
+    private const int SHOVE_STEP = ShoveStep;
+    private const float AfkSitSeconds = 60f;
+    private const float EmbedDepth = 0.1f;
+    private const float EmbedInterval = 0.25f;
+    private const float GlideReach = 4f;
+    private const float SlopeMinNormalY = 0.3f;
+    private const float SwimSprintFactor = 1.6f;
+    private const float SwimTiltMaxDegrees = 25f;
+    private const float TriggerTravel = 0.02f;
+    private const float TripSlidingMaxDuration = 3f;
+    private const string FuelCanItemId = FireField.FuelCanItemId;
+    private const string MatchesItemId = FireField.MatchItemId;
+    private const string ParachuteItemId = "parachute";
+    private const float MatchCooldownSec = 1.5f;
+    private const float PourIntervalSec = 0.3f;
+    private const float PourReachM = 2.5f;
+    private const uint PourSurfaceMask = 1u;
+
+    private DrawnModel _drawnModel;
+    private CollisionShape3D _bodyShape;
+    private float _pickupSlowdownTimer;
+    private float _swimTilt;
+    private bool _diving;
+    private ulong _surfaceTick;
+    private double _lastSurfaceY;
+    private bool _proxyAirborne;
+    private float _embedSince;
+    private float _embedTimer;
+    private Vector3? _enterFrom;
+    private Vector3 _glideFrom;
+    private float _sitGrace;
+    private int _lastGroundSitPose;
+    private float _pantPhase;
+
+    // Looking and turning.
+    private float _lookChaseTimer;
+    private bool _lookTurnActive;
+    private float _lookTurnSpeed;
+    private float _lookViewRate;
+    private bool _lookViewTracked;
+    private float _lookViewYaw;
+    private float _torsoLeadTarget;
+    private bool _turnTracked;
+    private float _turnTrackedYaw;
+
+    // Head, tilt and hit boxes.
+    private Skeleton3D _drawnHeadHooked;
+    private Transform3D _drawnHead;
+    private bool _drawnHeadValid;
+    private bool _headHiddenForWall;
+    private Node3D _tiltNode;
+    private Transform3D _tiltRest;
+    private bool _tiltApplied;
+    private HitRig _hitRig;
+    private bool _hitRigTried;
+
+    // Attacks, aiming and firearms.
+    private float _swingRest;
+    private bool _wasAiming;
+    private bool _steadyNeedsRelease;
+    private bool _drawNeedsRelease;
+    private bool _concentratingCrossbow;
+    private float _fireCycle;
+    private int _roundTicks;
+    private Node3D _trigger;
+    private Node3D _triggerOf;
+    private Vector3 _triggerRest;
+
+    // Building.
+    private BuildGridOverlay _buildGrid;
+    private bool _buildGridKeyWasDown;
+    private MeshInstance3D _snapAnchorDot;
+
+    // Parachute.
+    private ParachutePhysics.State _chuteState;
+    private bool _parachuting;
+    private bool _hasEjectChute;
+    private ParachuteVisual _parachuteVisual;
+    private float _chuteAgl;
+    private bool _chuteCutHeldLast;
+    private bool _chuteJumpHeldLast;
+    private float _chuteRedeployCooldown;
+    private float _sinceEject;
+    private bool _remoteParachuting;
+    private float _remoteChuteInflation;
+    private float _remoteChuteBank;
+    private float _remoteChuteBrake;
+
+    // Tripping.
+    private float _tripElapsed;
+    private float _fumbleTimer;
+    private float _slopeSlideTimer;
+    private float _slopeTripCooldown;
+    private Vector3 _standUpCarryVelocity;
+
+    // Fuel, matches and treating others.
+    private float _pourTilt;
+    private float _pourCooldown;
+    private CpuParticles3D _pourStream;
+    private float _matchCooldown;
+    private float _treatHeldFor;
+    private long _treatPeer;
 }

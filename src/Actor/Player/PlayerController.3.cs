@@ -8,6 +8,7 @@ using Zalteno.Core.Vehicles;
 using Zalteno.Core.World;
 using Zalteno.Core.World.Building;
 using Zalteno.Core.World.Fx;
+using Zalteno.Core.World.Foliage;
 using Zalteno.Core.World.Gen.Civil;
 using Zalteno.Core.World.Life;
 using Zalteno.Core.World.Weather;
@@ -81,7 +82,7 @@ public partial class PlayerController : CharacterBody3D
 
         // Diving from a drop counts in full — entering the water is the end of the fall, not a soft landing.
         if (was == MovementMedium.Air && Medium == MovementMedium.Water)
-            ApplyLandingDamage((float)-velocity.Y, splashing: true);
+            ApplyLandingDamage((float)-velocity.Y, intoDeepWater: true);
 
         UpdateTimers(dt, grounded);
         CheckParachuteTriggers(dt, grounded);
@@ -193,7 +194,7 @@ public partial class PlayerController : CharacterBody3D
 
         if (grounded && _parachuting)
             CloseParachute(true, false);
-        if (LandedThisFrame) { ApplyLandingDamage(impact, splashing: false); CheckLandingForTrip(impact); }
+        if (LandedThisFrame) { ApplyLandingDamage(impact, intoDeepWater: false); CheckLandingForTrip(impact); }
         UpdateFootsteps(dt, grounded, impact);
         ReleaseIfEmbedded(dt);
         UpdateLandingPrediction();
@@ -542,7 +543,7 @@ public partial class PlayerController : CharacterBody3D
             float impact = (float)Mathf.Abs(Velocity.Y);
             if (impact > 1f)
             {
-                WaterSplashFX.SpawnPlunge(surfacePoint, impact, 70f, GetTree().Root, diving: true);
+                WaterSplashFX.SpawnPlunge(surfacePoint, impact, 70f, GetTree().Root, emitRipple: true);
                 // Plunge volume follows the fall speed: 1.5 m/s gives -3.6 dB, 6 m/s gives 0 dB,
                 // and the result is clamped to the range -8 to 3 dB.
                 Sfx.Play(SfxCue.Splash, surfacePoint, Mathf.Clamp((impact - 6f) * 0.8f, -8f, 3f));
@@ -764,5 +765,27 @@ public partial class PlayerController : CharacterBody3D
         if (!recentBefore) return 0f;
         // Clamped to 4 m/s either way so a skipped frame or a sudden wave cannot launch the head.
         return Mathf.Clamp((float)((surface - before) / dt), -4f, 4f);
+    }
+
+    /// <summary>
+    /// The local body's own brush sound in foliage. BushRustle sounds every other body; this one
+    /// follows the body's speed, at most once every 0.35 s.
+    /// </summary>
+    private void UpdateFoliageFX(float dt)
+    {
+        _foliageCooldown = Mathf.Max(0f, _foliageCooldown - dt);
+        if (!Simulated || _foliageCooldown > 0f || PlanarSpeed < 1f || !IsInsideTree()) return;
+        if (GetWorld3D()?.DirectSpaceState is not { } space) return;
+        Vector3 at = GlobalPosition + Vector3.Up * 0.4f;
+        var query = new PhysicsPointQueryParameters3D
+        {
+            Position = at,
+            CollisionMask = FoliageHitbox.Layer,
+            CollideWithAreas = true,
+            CollideWithBodies = false,
+        };
+        if (space.IntersectPoint(query, 1).Count == 0) return;
+        _foliageCooldown = 0.35f;
+        Sfx.Play(SfxCue.FoliageBrush, at, -6f + Mathf.Min(PlanarSpeed, 5f));
     }
 }

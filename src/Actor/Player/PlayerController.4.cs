@@ -130,7 +130,7 @@ public partial class PlayerController : CharacterBody3D
 		if (move.LengthSquared() < 0.0001f) return Vector3.Zero;
 
 		if (EightWaySnap)
-			move = Vector2.FromAngle(Mathf.Round(move.Angle() / (Mathf.Pi * 0.25f)) * (Mathf.Pi * 0.25f)) * Mathf.Min(move.Length(), 1.0);
+			move = Vector2.FromAngle(Mathf.Round(move.Angle() / (Mathf.Pi * 0.25f)) * (Mathf.Pi * 0.25f)) * Mathf.Min(move.Length(), 1f);
 		else if (move.LengthSquared() > 1.0f)
 			move = move.Normalized();
 
@@ -142,7 +142,7 @@ public partial class PlayerController : CharacterBody3D
 
 		// Forward input arrives as negative Y from the input vector, hence the sign flip.
 		Vector3 wish = (right * move.X) + (forward * -move.Y);
-		return wish.LimitLength(1.0);
+		return wish.LimitLength(1f);
 	}
 
 	private static Vector3 Flatten(Vector3 v)
@@ -376,7 +376,7 @@ private void ApplyHorizontal(ref Vector3 velocity, Vector3 wish, float targetSpe
 				if (velocity.Y < -3.5)
 					velocity.Y = Mathf.MoveToward(
 						velocity.Y,
-						-3.5,
+						-3.5f,
 						ShoveStaminaCost * drag * dt);
 			}
 			else
@@ -475,7 +475,7 @@ private void ApplyHorizontal(ref Vector3 velocity, Vector3 wish, float targetSpe
 		}
 
 		float target;
-		if (Facing is Facing.Camera)
+		if (Facing is FacingMode.Strafe)
 		{
 			target = (float)Mathf.Atan2(cameraBasis.Z.X, cameraBasis.Z.Z);
 		}

@@ -3,24 +3,25 @@ using System.Collections.Generic;
 using System.Linq;
 using Zalteno.Core.Actor;
 using Zalteno.Core.Audio;
+using Zalteno.Core.Client.Vitals;
 using Zalteno.Core.Combat;
-using Zalteno.Core.Dev;
 using Zalteno.Core.Items;
 using Zalteno.Core.Net;
-using Zalteno.Core.Net.Sessions;
-using Zalteno.Core.Net.World;
 using Zalteno.Core.Stats;
-using Zalteno.Core.Wellbeing;
 using Zalteno.Core.World;
 using Zalteno.Core.World.Building;
 using Zalteno.Core.World.Claims;
 using Zalteno.Core.World.Foliage;
 using Zalteno.Core.World.Gen;
 using Zalteno.Core.World.Gen.Civil;
+using Zalteno.Core.World.Deposits;
+using Zalteno.Core.World.Furniture;
+using Zalteno.Core.World.Fx;
+using Zalteno.Core.World.Salvage;
+using Zalteno.Core.World.Terrain;
 using Zalteno.Core.World.Life;
 using Zalteno.Core.World.Towns;
 using Godot;
-using static Zalteno.Core.World.Gen.Structure.CrossroadsNetworkGenerator;
 
 namespace Zalteno.Core.Actor.Player
 {
@@ -317,7 +318,7 @@ namespace Zalteno.Core.Actor.Player
 			var rayOrigin = camera.GlobalPosition;
 			var rayDirection = -camera.GlobalTransform.Basis.Z.Normalized();
 			// The first ray runs 100 units, but a hit counts only within 7.5 of the eye.
-			var rayEnd = rayOrigin + rayDirection * 100.0;
+			var rayEnd = rayOrigin + rayDirection * 100f;
 			var eye = GlobalPosition + Vector3.Up * 1.4f;   // reach is measured from here
 			float placeReach = 7.5f;
 			var reachSq = placeReach * placeReach;
@@ -488,7 +489,7 @@ namespace Zalteno.Core.Actor.Player
 				{
 					// Without a loadable model, the preview is built from the piece's kind and
 					// world size.
-					BuildShapes.Build(_buildGhost, BuildKinds.Of(plan), plan.WorldSize, _ghostMaterial);
+					BuildShapes.Build(_buildGhost, BuildKinds.Of(plan), plan.WorldSize, _ghostMaterial, null);
 					foreach (var child in _buildGhost.GetChildren(false))
 					{
 						if (child is GeometryInstance3D geometryInstance)
@@ -644,12 +645,12 @@ namespace Zalteno.Core.Actor.Player
 					return new BuildSnapResult(aim, BuildSnap.SnapYaw(hold, BuildMode), false, aim, "FREE", default, 0f, false);
 				Func<float, float, float> terrainAt = WorldRuntime.Current is { } terrainForSnap ? terrainForSnap.HeightAt : null;
 				var (gp, gy) = BuildSnap.OnGrid(aim, hold, BuildMode, (float)item.WorldSize.Y, terrainAt,
-					BuildKinds.Of(item) != BuildKind.Flat);
+					BuildKinds.Of(item) != BuildKind.Block);
 				return new BuildSnapResult(gp, gy, false, gp, "GRID", default, 0f, false);
 			}
 			// Automatic snapping applies only in grid mode, with no snap point picked and no
 			// manual turn (under 1e-3 rad).
-			bool auto = BuildMode == BuildSnapMode.Grid && BuildSnapPointIndex < 0 && Mathf.Abs(_buildTurn) < 1e-3f;
+			bool auto = BuildMode == BuildMode.Simple && BuildSnapPointIndex < 0 && Mathf.Abs(_buildTurn) < 1e-3f;
 			return field.ResolveSnap(item, aim, hold, BuildMode, BuildSnapPointIndex, free, auto);
 		}
 
@@ -790,5 +791,716 @@ namespace Zalteno.Core.Actor.Player
 				inventory.SendNotice($"{what} barely gives to this. It wants {Breakage.HintFor(material)}.");
 			}
 		}
-	}
+
+    /// <summary>True when the held item may break saplings: a bare hand, a broken
+    /// tool, or anything that is not consumable.</summary>
+    private bool CanBreakSaplings()
+    {
+        ItemDefinition? item;
+        ItemStack? stack = null;
+        if (Simulated)
+        {
+            stack = GetNodeOrNull<PlayerInventory>(Interned.Path("Inventory"))?.SelectedStack;
+            item = stack is { IsEmpty: false } held ? held.Definition : null;
+        }
+        else
+        {
+            item = ItemDatabase.Has(_currentHeldItemId) ? ItemDatabase.Get(_currentHeldItemId) : null;
+        }
+
+        // Breakage is only known on the simulated path. There stack stays null, so a broken tool
+        // cannot be detected.
+        if (item is null || stack is { IsBroken: true })
+            return true;
+
+        return !item.IsConsumable;
+    }
+
+    /// Strikes the salvage piles in the attack volume.
+    private void StripWhatIsInFront(Shape3D shape, Transform3D shapeXform, float damage)
+    {
+        PhysicsShapeQueryParameters3D query = new()
+        {
+            Shape = shape,
+            Transform = shapeXform,
+            CollisionMask = 256,
+            CollideWithBodies = true,
+            CollideWithAreas = false,
+            Exclude = [GetRid()],
+        };
+        foreach (Godot.Collections.Dictionary result in GetWorld3D().DirectSpaceState.IntersectShape(query, 4))
+        {
+            if (result.TryGetValue(Interned.Key("collider"), out Variant c)
+                && c.AsGodotObject() is SalvagePile pile
+                && _struckTargetsThisAttack.Add(pile.GetInstanceId()))            // only one strike per swing
+            {
+                Sfx.Play(SfxCue.HitDull, pile.GlobalPosition + Vector3.Up * 0.5f);
+                ThrowChips(DebrisFX.Material.Stone, pile.GlobalPosition + Vector3.Up * 0.7f, damage);
+                // Sounds and chips play for every copy. Only the simulated player shows the hit
+                // and asks the field to apply it.
+                if (Simulated)
+                {
+                    ShowHit(pile.GlobalPosition + Vector3.Up * 0.9f, damage, lethal: false);
+                    if (damage > 0f)
+                        SalvageField.Current?.RequestStrike(pile.Id, damage, GlobalPosition);
+                }
+            }
+        }
+    }
+
+    /// Strikes player-built pieces and town buildings in the attack volume.
+    /// A tool below the piece's tier lands a tenth of the blow per tier short.
+    private void BatterWhatIsInFront(Vector3 center, Shape3D shape, Transform3D shapeXform, float damage)
+    {
+        PhysicsShapeQueryParameters3D query = new()
+        {
+            Shape = shape,
+            Transform = shapeXform,
+            CollisionMask = 41024,
+            CollideWithBodies = true,
+            CollideWithAreas = false,
+            Exclude = [GetRid()],
+        };
+        foreach (Godot.Collections.Dictionary result in GetWorld3D().DirectSpaceState.IntersectShape(query, 4))
+        {
+            if (!result.TryGetValue(Interned.Key("collider"), out Variant c))
+                continue;
+
+            // The shape index tells which piece of a town collider was struck. It is -1 when the
+            // result carries none.
+            int shapeIndex = result.TryGetValue(Interned.Key("shape"), out Variant s) ? s.AsInt32() : -1;
+            // Town pieces get their own tier rules and a separate guard against being struck
+            // twice.
+            if (TownDamageField.TryKeyOf(c.AsGodotObject(), shapeIndex, out long townKey))
+            {
+                BatterTownPiece(townKey, damage);
+                continue;
+            }
+
+            if (c.AsGodotObject() is not BuildPiece piece
+                || !_struckTargetsThisAttack.Add(piece.GetInstanceId()))
+                continue;
+
+            int toolTier = GetHeldToolTier();
+            int pieceTier = piece.Tier;
+            // One tier short lands a tenth and two short a hundredth. For example, a tier 1 tool
+            // on a tier 3 piece lands damage x 0.01.
+            float applied = toolTier >= pieceTier ? 1f : Mathf.Pow(0.1f, pieceTier - toolTier);
+            float landed = damage * applied;
+            Vector3 at = piece.GlobalPosition + Vector3.Up * 0.5f;
+
+            Sfx.Play(SfxCue.HitWood, at);
+            ThrowChips(DebrisFX.Material.Wood, at, landed);
+
+            if (Simulated)
+            {
+                ShowHit(at, landed, lethal: false);
+                if (landed > 0f)
+                    BuildField.Current?.RequestDamagePiece(piece.PieceId, landed);
+            }
+        }
+    }
+
+    /// Strikes the settlement furniture in the attack volume.
+    private void SplinterWhatIsInFront(Shape3D shape, Transform3D shapeXform, float damage)
+    {
+        PhysicsShapeQueryParameters3D query = new()
+        {
+            Shape = shape,
+            Transform = shapeXform,
+            CollisionMask = 16384,
+            CollideWithBodies = true,
+            CollideWithAreas = false,
+            Exclude = [GetRid()],
+        };
+        foreach (Godot.Collections.Dictionary result in GetWorld3D().DirectSpaceState.IntersectShape(query, 8))
+        {
+            if (!result.TryGetValue(Interned.Key("collider"), out Variant c)
+                || c.AsGodotObject() is not Node3D node
+                || !FurnitureField.TryKeyOf(node, out long key)
+                || !_struckTargetsThisAttack.Add((ulong)(key | -0x4000000000000000L)))
+                continue;
+
+            Vector3 at = node.GlobalPosition + Vector3.Up * 0.4f;
+            Sfx.Play(SfxCue.HitWood, at);
+            ThrowChips(DebrisFX.Material.Wood, at, damage);
+
+            if (Simulated)
+            {
+                ShowHit(at, damage, lethal: false);
+                if (damage > 0f)
+                    FurnitureField.Current?.RequestDamage(key, damage);
+            }
+        }
+    }
+
+    private void BatterTownPiece(long key, float damage)
+    {
+        // The town key sets the top bit before it goes into the same struck set. One town piece is
+        // struck once per attack.
+        if (!_struckTargetsThisAttack.Add((ulong)(key | long.MinValue))
+            || !TownDamageField.TryPiece(key, out SettlementBuilding building,
+                out PiecePlacement placement, out ItemDefinition item))
+            return;
+
+        // This uses the same tier rule as built pieces.
+        float landed = damage * TierPenalty(GetHeldToolTier(), item.Tier);
+        Vector3 at = new Vector3(placement.X, placement.Y, placement.Z) + Vector3.Up * 1f;
+        // Tier 2 and above sounds and chips like stone, and lower tiers like wood.
+        Sfx.Play(item.Tier >= 2 ? SfxCue.HitDull : SfxCue.HitWood, at);
+        ThrowChips(item.Tier >= 2 ? DebrisFX.Material.Stone : DebrisFX.Material.Wood,
+            at, landed);
+        if (!Simulated)
+            return;
+
+        ShowHit(at, landed, lethal: false);
+        if (landed > 0f)
+            TownDamageField.Current?.RequestDamage(key, landed);
+    }
+
+    /// Strikes the boulders and ore deposits in the swing. Only a mining tool
+    /// does damage; any other blow chips the face and frees nothing.
+    private void SmashWhatIsInFront(Vector3 center, Shape3D shape, Transform3D shapeXform,
+        float damage, Vector3 forward)
+    {
+        StoneScatter? stones = StoneScatter.Current;
+        DepositScatter? deposits = DepositScatter.Current;
+        if (stones is null && deposits is null)
+            return;
+
+        int toolTier = GetHeldToolTier();
+        // Only a pick puts a blow into the rock.
+        bool mining = HoldingAMiningTool();
+        // The raw swing is kept for deposits, which apply their own ore tier in place of tier 1.
+        float swing = damage;
+        // Without a pick, damage becomes 0, so boulders only chip and nothing is freed.
+        damage = mining ? swing * TierPenalty(toolTier, 1) : 0f;
+
+        PhysicsShapeQueryParameters3D query = new()
+        {
+            Shape = shape,
+            Transform = shapeXform,
+            CollisionMask = 512,
+            CollideWithBodies = true,
+            CollideWithAreas = false,
+            Exclude = [GetRid()],
+        };
+
+        foreach (Godot.Collections.Dictionary result in GetWorld3D().DirectSpaceState.IntersectShape(query, 8))
+        {
+            if (!result.TryGetValue(Interned.Key("collider"), out Variant c))
+                continue;
+            Godot.GodotObject? struck = c.AsGodotObject();
+            // The instance id guard stops a body overlapping both scatters from being struck
+            // twice.
+            if (struck is null || !_struckTargetsThisAttack.Add(struck.GetInstanceId()))
+                // only one strike per swing, whichever kind of stone this overlaps
+                continue;
+
+            // Deposits are checked first, so a piece both scatters claim is treated as ore.
+            if (deposits is not null
+                && deposits.PieceOf(struck!, out long ofCell, out int ofPiece))
+            {
+                StrikeDeposit(deposits, struck!, ofCell, ofPiece, swing, toolTier, mining,
+                    center, forward);
+                continue;
+            }
+
+            if (stones is null || !stones.PieceOf(struck!, out long cell, out int piece))
+                continue;
+
+            Vector3 at = struck is Node3D node
+                ? node.GlobalPosition + Vector3.Up * 0.4f
+                : center;
+            // The third argument differs by whether the blow landed any damage.
+            Sfx.Play(SfxCue.HitDull, at, damage > 0f ? 2.0f : 0f);
+            // Chips fly back toward the striker, opposite the swing.
+            ThrowChips(DebrisFX.Material.Stone, at, damage, away: -forward);
+            if (Simulated)
+            {
+                ShowHit(at, damage, lethal: false);
+                if (damage > 0f)
+                {
+                    StoneField? field = StoneField.Current;
+                    if (field is not null)
+                    {
+                        GD.Print($"[mining] strike boulder {cell:X} piece {piece} for {damage:0.#} damage");
+                        field.RequestStrike(cell, piece, damage, GlobalPosition);
+                    }
+                }
+            }
+        }
+    }
+
+    /// <summary>Scales a blow by how far the striker's tool falls short of the
+    /// work it met: one tier short is a tenth, two a hundredth. A tool at or
+    /// above the work's tier hits it square on.</summary>
+    private static float TierPenalty(int toolTier, int targetTier) =>
+        toolTier >= targetTier ? 1f : Mathf.Pow(0.1f, targetTier - toolTier);
+
+    /// <summary>
+    /// Strikes a piece of an ore deposit. Without a pick, or with one below the
+    /// ore's tier, the player is told why, at most once every six seconds.
+    /// </summary>
+    private void StrikeDeposit(DepositScatter deposits, Godot.GodotObject struck,
+        long cell, int piece, float swing, int toolTier, bool mining,
+        Vector3 center, Vector3 forward)
+    {
+        if (!deposits.KindOf(cell, out DepositKind kind, out var ring))
+            return;
+
+        // A pick below the ore's tier still lands a reduced share. For example, tier 2 on tier 3
+        // ore lands a tenth.
+        float landed = mining ? swing * TierPenalty(toolTier, kind.ToolTier) : 0f;
+        Vector3 at = struck is Node3D node
+            ? node.GlobalPosition + Vector3.Up * 0.4f
+            : center;
+        Sfx.Play(SfxCue.HitDull, at, landed > 0f ? 2.0f : 0f);
+        ThrowChips(DebrisFX.Material.Stone, at, landed, away: -forward);
+        if (!Simulated)
+            return;
+
+        ShowHit(at, landed, lethal: false);
+        // This notice runs even when a reduced blow still lands.
+        if (!mining || toolTier < kind.ToolTier)
+        {
+            ulong now = Time.GetTicksMsec();
+            // The stamp only advances when a notice is actually sent, so a missing inventory does
+            // not start the six second wait.
+            if (now - _lastToolNoticeAt > 6000)
+            {
+                if (GetNodeOrNull<PlayerInventory>(Interned.Path("Inventory")) is { } notices)
+                {
+                    _lastToolNoticeAt = now;
+                    notices.SendNotice(mining
+                        ? $"{kind.Name} is too hard for this pick. It needs {DepositKind.PickFor(kind.ToolTier)} or better."
+                        : $"{kind.Name} needs a pickaxe.");
+                }
+            }
+        }
+
+        if (landed > 0f)
+            DepositField.Current?.RequestStrike(cell, piece, landed, GlobalPosition);
+    }
+
+    /// Throws chips off a struck surface, away from the body unless a direction is given.
+    private void ThrowChips(DebrisFX.Material material, Vector3 at, float damage, Vector3 away = default)
+    {
+        // A zero or near-zero direction counts as none. Chips then fly flat toward the body.
+        if (away.LengthSquared() < 0.0001f)
+            away = Flatten(GlobalPosition - at);
+        // A charged hit throws at 1.8, any other damaging hit at 1, and a blow that lands nothing
+        // at 0.4.
+        float power = damage > 0f ? _attackComboStep == 2 ? 1.8f : 1f : 0.4f;
+        DebrisFX.Spawn(material, at, away, power);
+    }
+
+    /// Digs the ground where the swing lands, when a mining tool is held.
+    private bool MineWhatIsInFront()
+    {
+        if (!Simulated || !HoldingAMiningTool() || MineField.Current is not { } field)
+            return false;
+        // One dig per stroke.
+        if (!_struckTargetsThisAttack.Add(MiningStrokeId))
+            return false;
+        if (!TryGetDigPoint(out Vector3 point))
+            return false;
+
+        // A charged blow digs by how full the charge was held.
+        float depth = _attackComboStep == 2 ? Mathf.Clamp(_charge, 0f, 1f) : 0f;
+        if (MiningMode == MiningMode.Restore)
+        {
+            Sfx.Play(SfxCue.Place, point, 1f);
+            ThrowChips(DebrisFX.Material.Dirt, point, Mathf.Lerp(0.8f, 1.5f, depth));
+        }
+        else if (MiningMode == MiningMode.Raise)
+        {
+            Sfx.Play(SfxCue.HitDull, point, depth > 0f ? 1f : -1f);
+            ThrowChips(DebrisFX.Material.Dirt, point, Mathf.Lerp(1f, 2f, depth));
+        }
+        else
+        {
+            Sfx.Play(SfxCue.HitDull, point, depth > 0f ? 2.0f : 0f);
+            // Plains is used when there is no world runtime.
+            BiomeTable.Biome on = WorldRuntime.Current?.BiomeAt(point.X, point.Z) ?? BiomeTable.Biome.Plains;
+            ThrowChips(DebrisFX.ForGround(on), point, Mathf.Lerp(1f, 2f, depth));
+        }
+
+        // Protected ground is refused, with a note in the log.
+        if (!MineField.CanMine(point.X, point.Z))
+        {
+            GD.Print("[mining] this ground is protected");
+            return false;
+        }
+
+        field.RequestDig(point, GlobalPosition, depth, MiningMode);
+        // Only the authority records the stat, so the count is not raised once for each peer.
+        if (IsMultiplayerAuthority())
+        {
+            CharacterStatsTracker.Current?.RecordOreMined();
+        }
+        return true;
+    }
+
+    /// Where the camera's view meets the world within reach, and whether what
+    /// it met is a stone or ore piece, with that piece's rough radius.
+    private bool TryGetMiningHit(out Vector3 point, out Vector3 normal,
+        out bool isStoneObject, out float objectRadius, out GodotObject? hitObject)
+    {
+        point = default;
+        normal = Vector3.Up;
+        isStoneObject = false;
+        objectRadius = 0.6f;
+        hitObject = null;
+
+        Camera3D? aiming = GetViewport()?.GetCamera3D();
+        if (aiming is null || GetWorld3D()?.DirectSpaceState is not { } space)
+            return false;
+
+        Vector3 from = aiming.GlobalPosition;
+        // The ray reaches 100 units, but the reach is checked afterward.
+        Vector3 to = from + -aiming.GlobalTransform.Basis.Z * 100f;
+        // The mask covers the ground and the stone layer, so stones and ore are hit as well as
+        // ground.
+        RayHit hit = Rays.Cast(space, from, to, 513u, GetRid());
+        if (!hit.Collided)
+            return false;
+
+        Vector3 at = hit.Position;
+        float dx = at.X - GlobalPosition.X, dz = at.Z - GlobalPosition.Z;
+        // 20.25 is 4.5 squared, so anything more than 4.5 units away across the ground is out of
+        // reach. Height is ignored.
+        if (dx * dx + dz * dz > 20.25f)
+            return false;
+
+        point = at;
+        // A degenerate normal falls back to straight up.
+        normal = hit.Normal.LengthSquared() > 0.001f ? hit.Normal.Normalized() : Vector3.Up;
+
+        hitObject = hit.Collider;
+        GodotObject? st = hit.Collider;
+        if (st is not null
+            && StoneScatter.Current?.PieceOf(st, out _, out _) == true)
+        {
+            isStoneObject = true;
+            objectRadius = ApproximateTargetRadius(st);
+        }
+        else if (st is not null
+            && DepositScatter.Current?.PieceOf(st, out _, out _) == true)
+        {
+            isStoneObject = true;
+            objectRadius = ApproximateTargetRadius(st);
+        }
+        else if (hit.Collider is CollisionObject3D col
+            && (col.CollisionLayer & 512u) != 0)
+        {
+            isStoneObject = true;
+            objectRadius = ApproximateTargetRadius(col);
+        }
+
+        return true;
+    }
+
+    /// <summary>The struck body's rough radius, read from its collider and scale.</summary>
+    private static float ApproximateTargetRadius(GodotObject struck)
+    {
+        if (struck is not Node node)
+            return 0.6f;
+        // The shape is searched for first on the node itself, then on a child named
+        // CollisionShape3D, then on any child shape.
+        CollisionShape3D? shape = node as CollisionShape3D
+            ?? node.GetNodeOrNull<CollisionShape3D>("CollisionShape3D");
+        if (shape is null)
+        {
+            foreach (Node child in node.GetChildren())
+            {
+                if (child is CollisionShape3D available)
+                {
+                    shape = available;
+                    break;
+                }
+            }
+        }
+
+        if (shape?.Shape is SphereShape3D sphere)
+        {
+            // Only the X scale is read, so the scale is assumed to be uniform.
+            float scale = (node as Node3D)?.Scale.X ?? 1f;
+            // Radii are kept at 0.3 or above. An unknown shape answers 0.6.
+            return Mathf.Max(0.3f, sphere.Radius * scale);
+        }
+
+        // A box answers with half its wider side.
+        if (shape?.Shape is BoxShape3D box)
+        {
+            float scale = (node as Node3D)?.Scale.X ?? 1f;
+            return Mathf.Max(0.3f, Mathf.Max(box.Size.X, box.Size.Z) * 0.5f * scale);
+        }
+        return 0.6f;
+    }
+
+    /// A mark turned to lie on the struck surface, its flat side flush with the
+    /// face and lined up with the camera's view where the surface allows.
+    private static Basis OrientDecal(Vector3 normal, Basis cameraBasis)
+    {
+        Vector3 n = normal.LengthSquared() > 0.001f ? normal.Normalized() : Vector3.Up;
+        // The camera's view direction projected onto the surface.
+        Vector3 toward = -cameraBasis.Z;
+        // This takes out the part of the view along the normal and leaves its projection on the
+        // surface.
+        Vector3 u = toward - n * toward.Dot(n);
+        if (u.LengthSquared() < 0.001f)
+        {
+            // Struck head-on: the camera's own up serves, and failing that
+            // a fixed axis.
+            Vector3 up = cameraBasis.Y;
+            u = up - n * up.Dot(n);
+            if (u.LengthSquared() < 0.001f)
+            {
+                // On a near-level face, forward replaces up, which would lie almost along the
+                // normal.
+                Vector3 axis = Mathf.Abs(n.Y) > 0.9f ? Vector3.Forward : Vector3.Up;
+                u = axis - n * axis.Dot(n);
+            }
+        }
+
+        Vector3 xAxis = u.Normalized();
+        // Crossing twice rebuilds a right-handed axis set at right angles to the normal.
+        Vector3 zAxis = n.Cross(xAxis).Normalized();
+        xAxis = zAxis.Cross(n).Normalized();
+        // The columns put the normal on Y, so the mark's flat side lies flush with the face.
+        return new Basis(zAxis, n, xAxis);
+    }
+
+    /// Where a dig lands: the ground the view meets within reach, never a
+    /// stone or ore piece.
+    private bool TryGetDigPoint(out Vector3 point)
+    {
+        // A stone or ore hit is refused, so digging never goes through a boulder to the ground
+        // behind it.
+        if (TryGetMiningHit(out point, out _, out bool isStoneObject, out float _, out _) && !isStoneObject)
+            return true;
+
+        point = default;
+        return false;
+    }
+
+		private void ShowHit(Vector3 at, float damage, bool lethal = false)
+		{
+			DamageNumbersView.Spawn(at, damage, lethal || _attackComboStep == 2);
+		}
+
+		/// <summary>
+		/// Sweeps a capsule along the facing and applies the swing to animals, trees, boulders and salvage in it; with
+		/// nothing struck, falls back to the nearest animal in reach, then to digging the ground.
+		/// </summary>
+		private void PerformMeleeHitTest()
+		{
+			if (!IsInsideTree()) return;
+			var space = GetWorld3D()?.DirectSpaceState;
+			if (space == null) return;
+
+			Vector3 forward = new Vector3(-Mathf.Sin(_modelYaw), 0f, -Mathf.Cos(_modelYaw));
+			Vector3 center = GlobalPosition + Vector3.Up * 0.85f + forward * 1.35f;
+			float radius = MeleeRadius * (_attackComboStep == 2 ? 1.3f : 1f);
+			float reach = 1.35f + radius;
+			// The height is never less than the diameter, since a capsule can't be shorter than
+			// its two end caps.
+			var shape = new CapsuleShape3D { Radius = radius, Height = Mathf.Max(reach - 0.15f, 2f * radius) };
+			Vector3 mid = GlobalPosition + Vector3.Up * 0.85f + forward * ((0.15f + reach) * 0.5f);
+			// Lay the capsule along the facing.
+			var xform = new Transform3D(new Basis(Vector3.Up.Cross(forward).Normalized(), -Mathf.Pi / 2f), mid);
+			var query = new PhysicsShapeQueryParameters3D
+			{
+				Shape = shape,
+				Transform = xform,
+				CollisionMask = 8,
+				CollideWithBodies = true,
+				CollideWithAreas = false,
+				Exclude = new Godot.Collections.Array<Rid> { GetRid() },
+			};
+			float damage = GetMeleeDamage() * SwingDamageFactor();
+			var (aimFrom, aimDir) = AimLine();
+
+			foreach (var hit in space.IntersectShape(query, 16))
+			{
+				if (!hit.TryGetValue("collider", out var collider) || collider.AsGodotObject() is not { } obj) continue;
+				if (!_struckTargetsThisAttack.Add(obj.GetInstanceId())) continue;
+
+				// A collider may be a child shape of the animal, so its owner is checked too;
+				// anything that isn't an animal is still kept in the struck set, which blocks the
+				// proximity fallback below.
+				var animal = obj as Animal ?? (obj as Node)?.GetOwnerOrNull<Animal>();
+				if (animal == null || animal.Record.IsDead) continue;
+
+				var record = animal.Record;
+				if (!Simulated)
+				{
+					Sfx.Play(SfxCue.HitFlesh, record.Position + Vector3.Up * record.Species.BodyHeight * 0.6f, 0f);
+					continue;
+				}
+
+				Vector3 impact = HitZones.ImpactPoint(record, aimFrom, aimDir);
+				HitZone zone = HitZones.Classify(record, impact);
+				float dealt = HitZones.Apply(damage, zone);
+				Vector3 shove = ShoveFor(record, forward);
+				GD.Print($"[combat] Melee hit {record.Species.DisplayName} in the {HitZones.Label(zone)} "
+					+ $"for {dealt:0.#} damage, "
+					+ $"knockback {shove.Length():0.0} m/s (HP: {record.Health:0.#}/{record.Species.MaxHealth:0.#})");
+				ShowHit(impact, dealt, zone == HitZone.Head);
+				Sfx.Play(SfxCue.HitFlesh, impact, _attackComboStep == 2 || zone == HitZone.Head ? 3f : 0f);
+				// The unscaled damage is sent with the zone; the zone-scaled value is only shown
+				// locally, so the zone multiplier is applied wherever the request is handled.
+				AnimalField.Current?.RequestDamage(record.Id, damage, shove, zone);
+			}
+
+			ChopWhatIsInFront(center, shape, xform, damage);
+			SmashWhatIsInFront(center, shape, xform, damage, forward);
+			StripWhatIsInFront(shape, xform, damage);
+
+			// The fallback runs only when the sweep struck nothing at all, trees, boulders and
+			// salvage included, so a swing that clips a trunk never also lands on a nearby animal.
+			if (_struckTargetsThisAttack.Count == 0 && AnimalField.Current is { } animals)
+			{
+				var near = animals.Nearest(center, MeleeRadius, true);
+				// The fallback keys the struck set on the record's packed id rather than an
+				// instance id, so a second call in the same attack won't strike it again.
+				if (near != null && !near.IsDead && _struckTargetsThisAttack.Add((ulong)near.Id.Packed))
+				{
+					if (!Simulated)
+					{
+						Sfx.Play(SfxCue.HitFlesh, near.Position + Vector3.Up * near.Species.BodyHeight * 0.6f, 0f);
+						return;
+					}
+
+					Vector3 impact = HitZones.ImpactPoint(near, aimFrom, aimDir);
+					HitZone zone = HitZones.Classify(near, impact);
+					float dealt = HitZones.Apply(damage, zone);
+					Vector3 shove = ShoveFor(near, forward);
+					GD.Print($"[combat] Proximity hit {near.Species.DisplayName} in the {HitZones.Label(zone)} "
+						+ $"for {dealt:0.#} damage, "
+						+ $"knockback {shove.Length():0.0} m/s (HP: {near.Health:0.#}/{near.Species.MaxHealth:0.#})");
+					ShowHit(impact, dealt, zone == HitZone.Head);
+					Sfx.Play(SfxCue.HitFlesh, impact, 0f);
+					AnimalField.Current.RequestDamage(near.Id, damage, shove, zone);
+				}
+			}
+
+			// Digging is the last resort: only when no animal, tree, boulder or salvage was struck
+			// by this swing.
+			if (_struckTargetsThisAttack.Count == 0) MineWhatIsInFront();
+		}
+	
+
+		/// <summary>The swing's charge, shown on the glow of what a mining tool is aimed at.</summary>
+		public float MiningGlowCharge => _hold == HoldPhase.Charging ? Mathf.Clamp(_charge, 0f, 1f) : 0f;
+
+		/// <summary>True while the aimed stone is above the held tool's tier, so a blow barely lands.</summary>
+		public bool MiningGlowBlocked { get; private set; }
+
+		/// <summary>Steps the mining mode on to the next one, back to the first after the last.</summary>
+		private void CycleMiningMode()
+		{
+			var modes = Enum.GetValues<MiningMode>();
+			MiningMode = modes[(Array.IndexOf(modes, MiningMode) + 1) % modes.Length];
+		}
+
+		/// <summary>
+		/// What a held mining tool is aimed at: a stone or ore piece glows (<see cref="MiningGlowTarget"/>),
+		/// and bare ground shows a mark where the dig would land.
+		/// </summary>
+		private void UpdateMiningSplat()
+		{
+			MiningGlowTarget = null;
+			MiningGlowBlocked = false;
+			Vector3 point = default, normal = Vector3.Up;
+			bool ground = false;
+			if (Simulated && !IsDead && HoldingAMiningTool()
+				&& TryGetMiningHit(out point, out normal, out bool isStoneObject, out _, out GodotObject? hitObject))
+			{
+				if (isStoneObject)
+				{
+					MiningGlowTarget = hitObject as Node3D;
+					// Stones are tier 1 work (see MineWhatIsInFront).
+					MiningGlowBlocked = TierPenalty(GetHeldToolTier(), 1) < 1f;
+				}
+				else
+				{
+					ground = true;
+				}
+			}
+			if (!ground)
+			{
+				if (_miningSplat != null && GodotObject.IsInstanceValid(_miningSplat)) _miningSplat.Visible = false;
+				return;
+			}
+			if (_miningSplat == null || !GodotObject.IsInstanceValid(_miningSplat))
+			{
+				_miningSplat = new Decal { Name = "MiningSplat", Size = new Vector3(0.8f, 0.5f, 0.8f) };
+				AddChild(_miningSplat);
+			}
+			_miningSplat.Visible = true;
+			Basis view = GetViewport()?.GetCamera3D()?.GlobalBasis ?? Basis.Identity;
+			_miningSplat.GlobalTransform = new Transform3D(OrientDecal(normal, view), point);
+		}
+
+		/// <summary>Strikes standing trunks and felled trees caught by the swing — only a chopping tool does damage.</summary>
+		private void ChopWhatIsInFront(Vector3 center, Shape3D shape, Transform3D shapeXform, float damage)
+		{
+			// Without a chopping tool trunks still react with a glancing sound but take no damage.
+			if (!HoldingAChoppingTool()) damage = 0f;
+
+			var query = new PhysicsShapeQueryParameters3D
+			{
+				Shape = shape,
+				Transform = shapeXform,
+				CollisionMask = 128,
+				CollideWithBodies = true,
+				CollideWithAreas = false,
+				Exclude = new Godot.Collections.Array<Rid> { GetRid() },
+			};
+			foreach (var hit in GetWorld3D().DirectSpaceState.IntersectShape(query, 8))
+			{
+				if (!hit.TryGetValue("collider", out var collider)) continue;
+				var obj = collider.AsGodotObject();
+				if (obj is not TreeTrunk and not FallingTree) continue;
+				if (!_struckTargetsThisAttack.Add(obj.GetInstanceId())) continue;
+
+				Sfx.Play(damage > 0f ? SfxCue.ChopBite : SfxCue.ChopGlance, center, 0f);
+				ThrowChips(DebrisFX.Material.Wood, center, damage);
+				if (!Simulated) continue;
+
+				ShowHit(center, damage);
+				// !(damage > 0f) also stops a NaN damage from being sent.
+				if (!(damage > 0f) || FellField.Current is not { } fell) continue;
+
+				if (obj is TreeTrunk trunk)
+				{
+					GD.Print($"[trees] chop {trunk.Id} for {damage:0.#} damage");
+					fell.RequestChop(trunk.Id, damage, GlobalPosition);
+				}
+				else if (obj is FallingTree falling)
+				{
+					GD.Print($"[trees] cut trunk {falling.Id} for {damage:0.#} damage");
+					fell.RequestCutTrunk(falling.Id, damage, GlobalPosition);
+				}
+			}
+		}
+
+		/// <summary>The aim ray: the camera's forward (or the body's facing without a camera), started level with the chest.</summary>
+		private (Vector3 Origin, Vector3 Direction) AimLine()
+		{
+			var camera = GetViewport()?.GetCamera3D();
+			Vector3 dir = camera != null
+				? -camera.GlobalTransform.Basis.Z
+				: new Vector3(-Mathf.Sin(_modelYaw), 0f, -Mathf.Cos(_modelYaw));
+			Vector3 chest = GlobalPosition + Vector3.Up * 1.4f;
+			Vector3 origin = camera?.GlobalPosition ?? chest;
+			// Slide the origin forward along the aim ray until it is level with the chest, so a
+			// third-person camera behind the player can't start the ray on something behind the
+			// body. Max with 0 keeps an origin already past the chest where it is.
+			origin += dir * Mathf.Max(0f, (chest - origin).Dot(dir));
+			return (origin, dir);
+		}
+}
 }

@@ -176,7 +176,7 @@ public partial class PlayerController
         var query = new PhysicsShapeQueryParameters3D
         {
             Shape = shape, Transform = transform, CollisionMask = CollisionMask,
-            Exclude = new Godot.Collections.Array<Rid> { GetRid() }, Margin = 0.0
+            Exclude = new Godot.Collections.Array<Rid> { GetRid() }, Margin = 0f
         };
         var pairs = space.CollideShape(query, 16);
         float deepest = 0f;
@@ -689,5 +689,16 @@ public partial class PlayerController
         _drawNeedsRelease = true;
         Sfx.Play(SfxCue.BreathOut, HandPosition());
         if (reason.Length > 0) ChargeCancelled?.Invoke(reason);
+    }
+
+    public static Vector3? DebugGunTarget { get; set; }
+
+    public MountedGun MountedGun
+    {
+        get
+        {
+            var seat = CurrentSeat;
+            return seat?.Vehicle?.GunAt(seat);
+        }
     }
 }

@@ -8,7 +8,6 @@ using Zalteno.Core.Audio;
 using Zalteno.Core.Client;
 using Zalteno.Core.Client.Vitals;
 using Zalteno.Core.Combat;
-using Zalteno.Core.GameData;
 using Zalteno.Core.Items;
 using Zalteno.Core.Net;
 using Zalteno.Core.Vehicles;
@@ -18,12 +17,12 @@ using Zalteno.Core.World.Deposits;
 using Zalteno.Core.World.Foliage;
 using Zalteno.Core.World.Fx;
 using Zalteno.Core.World.Gen;
+using static Zalteno.Core.World.Gen.BiomeTable;
 using Zalteno.Core.World.Life;
 using Zalteno.Core.World.Life.Crowd;
 using Zalteno.Core.World.Salvage;
 using Zalteno.Core.World.Towns;
 using Zalteno.Core.World.Weather;
-using static Zalteno.Core.World.Gen.BiomeTable;
 
 namespace Zalteno.Core.Actor.Player;
 
@@ -43,7 +42,7 @@ public partial class PlayerController : CharacterBody3D
         int at = Array.IndexOf(gun.Modes, CurrentFireMode);
         // When the current mode is not in the list, IndexOf gives -1 and this selects the first
         // mode. The modulo wraps the last mode back to the first.
-        bag.Perform(InventoryOp.Modify, SelectedSlot, default, (int)gun.Modes[(at + 1) % gun.Modes.Length]);
+        bag.Perform(InventoryOp.SetFireMode, SelectedSlot, default, (int)gun.Modes[(at + 1) % gun.Modes.Length]);
         // Without this, taps left from a burst would keep firing under the new mode.
         _burstLeft = 0;
         Sfx.Play(SfxCue.DryFire, HandPosition(), -6f);
@@ -213,7 +212,7 @@ public partial class PlayerController : CharacterBody3D
         // Projects the chest-minus-camera offset onto the aim and moves the start that far along
         // the ray. Example: a camera 3 m behind the chest along the aim starts the shot 3 m ahead.
         // Max(0) stops it moving backward when the camera is already past the chest.
-        origin += aim * Mathf.Max(0.0, (geometry - origin).Dot(aim));
+        origin += aim * Mathf.Max(0f, (geometry - origin).Dot(aim));
         var space = GetWorld3D()?.DirectSpaceState;
 
         if (space is not null)

@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using Zalteno.Core.Actor.Character;
 using Zalteno.Core.Actor.Equipment;
-using Zalteno.Core.Actor.Model;
-using Zalteno.Core.Actor.Npc;
-using Zalteno.Core.Actor.Player.Action;
 using Zalteno.Core.App;
 using Zalteno.Core.Audio;
 using Zalteno.Core.Items;
@@ -44,7 +40,7 @@ public partial class PlayerController
         // The reach adds the camera's distance to the chest, so a third-person camera sitting
         // behind the body still reaches PourReachM past the player rather than falling short of
         // them.
-        RayHit axis = Rays.Cast(space, origin, origin + dir * (double)axisReach,
+        RayHit axis = Rays.Cast(space, origin, origin + dir * axisReach,
             PourSurfaceMask, exclude);
         // The hit is measured from the feet, not the camera. An aimed hit more than 4.7 m from the
         // player is rejected and the forward fallback below is tried instead.
@@ -217,7 +213,7 @@ public partial class PlayerController
 
     public bool CanSitOnGround() =>
         !IsDead && !IsSeated && !IsSleeping && !IsOnChair && !IsTripped && !IsSittingOnGround
-        && !IsAttacking && !IsCharging && !IsReloading && !IsStandingOnVehicle && Medium == MovementMedium.Walk
+        && !IsAttacking && !IsCharging && !IsReloading && !IsStandingOnVehicle && Medium == MovementMedium.Ground
         && IsOnFloor() && new Vector2(Velocity.X, Velocity.Z).Length() < 1.5f;
 
     /// <summary>Drop to the next ground pose. False when the body cannot sit right now.</summary>
@@ -347,7 +343,7 @@ public partial class PlayerController
     {
         if (BuildMode == mode) return;
         BuildMode = mode;
-        if (mode == BuildMode.SlotSnap)
+        if (mode == BuildMode.Simple)
         {
             // Free rotation walks across yaw steps; land on one before the grid reads it.
             float yawStep = 0.7853982f;
@@ -361,7 +357,7 @@ public partial class PlayerController
 
     /// <summary>Toggle between slot snapping and free placement.</summary>
     public void ToggleBuildMode() =>
-        SetBuildMode(BuildMode == BuildMode.SlotSnap ? BuildMode.FreePlacement : BuildMode.SlotSnap);
+        SetBuildMode(BuildMode == BuildMode.Simple ? BuildMode.Advanced : BuildMode.Simple);
 
     /// <summary>Step the attachment point of the planned piece through the snap points it
     /// declares; -1 is the grid slot.</summary>
@@ -438,7 +434,7 @@ public partial class PlayerController
     }
 
     private bool CanLean() =>
-        Medium == MovementMedium.Walk && !IsSprinting && !IsSeated && !IsSleeping && !IsSittingDown && !IsDead;
+        Medium == MovementMedium.Ground && !IsSprinting && !IsSeated && !IsSleeping && !IsSittingDown && !IsDead;
 
     /// <summary>How much of a full lean fits beside the head on that side, 0 to 1.</summary>
     private float LeanRoom(float side, Basis cameraBasis)
@@ -501,7 +497,7 @@ public partial class PlayerController
         float toBody = (float)origin.DistanceTo(GlobalPosition);
         // The ray is lengthened by the camera's distance to the body, so paint reach counts from
         // the player and not from a camera placed behind them.
-        var hit = Rays.Cast(space, origin, origin + dir * (double)(toBody + 6f + 1f),
+        var hit = Rays.Cast(space, origin, origin + dir * (toBody + 6f + 1f),
                             64u, GetRid());
         if (!hit.Collided || !field.TryResolveCollider(hit.Collider, hit.Shape, out var pieceId, out var rec)) return false;
         // 36 is 6 squared. The piece's own position must be within 6 m of the player, even when

@@ -4,7 +4,6 @@ using Zalteno.Core.App;
 using Zalteno.Core.Client.Vitals;
 using Zalteno.Core.Combat;
 using Zalteno.Core.Items;
-using Zalteno.Core.Mods;
 using Zalteno.Core.Actor.Equipment;
 using Zalteno.Core.Net;
 using Zalteno.Core.Vehicles;
@@ -128,7 +127,7 @@ public partial class PlayerController : CharacterBody3D
 			_sinceEject += dt;
 			if (ParachutePhysics.ShouldAutoDeployAfterEject(_hasEjectChute, _parachuting, _sinceEject, _chuteAgl, (float)Velocity.Y))
 			{
-				DeployParachute(playOpenSound: true);
+				DeployParachute(autoAad: true);
 				return;
 			}
 		}
@@ -140,7 +139,7 @@ public partial class PlayerController : CharacterBody3D
 		_chuteJumpHeldLast = jumpDown;
 		if (!_parachuting && jumpPressed && CanDeployParachuteNow)
 		{
-			DeployParachute(playOpenSound: false);
+			DeployParachute(autoAad: false);
 		}
 	}
 

@@ -82,8 +82,6 @@ public partial class PlayerController
             bag.Perform(InventoryOp.Wear, SelectedSlot, default(SlotRef), 0);
     }
 
-    public static Vector3? DebugGunTarget { get; set; }
-
     /// The pistol's hold, socket-local, so where it sits does not depend on how
     /// the hand happens to be posed.
     public static Vector3 PistolSocketDegrees
@@ -97,15 +95,6 @@ public partial class PlayerController
         set => GunHold.Pistol.SocketPosition = value;
     }
     public static bool TraceShots { get; set; }
-
-    public Helicopter.DoorGun MountedGun
-    {
-        get
-        {
-            var seat = CurrentSeat;
-            return seat?.Vehicle is Helicopter heli ? heli.DoorGunAt(seat) : null;
-        }
-    }
 
     /// Ray-based: the gun swings toward where the camera points, and fires on
     /// attack unless it is cooling down or overheated.

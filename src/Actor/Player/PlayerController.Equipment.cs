@@ -99,7 +99,7 @@ namespace Zalteno.Core.Actor.Player
             Audio.Sfx.Play(arrow ? Audio.SfxCue.ArrowHit : Audio.Sfx.ImpactCue(impact.Impact), impact.At);
             // The ricochet uses GD.Randf, so peers roll on their own and may not agree. Arrow hits
             // never ricochet.
-            if (!arrow && impact.Impact is H.Hard or H.Metal && GD.Randf() < 0.35f)
+            if (!arrow && impact.Impact is H.Stone or H.Metal && GD.Randf() < 0.35f)
                 Audio.Sfx.Play(Audio.SfxCue.Ricochet, impact.At);
         }
 
@@ -245,11 +245,11 @@ namespace Zalteno.Core.Actor.Player
                 System.Enum.IsDefined(typeof(H), impact) ? (H)impact : H.None);
             // The start point is moved to this client's own muzzle, so effects leave the model as
             // seen here and not the sender's position.
-            if (MountedGun != null) shot.From = MountedGun.Muzzle.GlobalPosition;
+            if (MountedGun != null) shot = shot with { From = MountedGun.Muzzle.GlobalPosition };
             else if (_heldWeaponInstance != null)
             {
                 var muzzle = Actor.Equipment.WeaponModules.Muzzle(_heldWeaponInstance);
-                if (muzzle != null) shot.From = muzzle.GlobalPosition;
+                if (muzzle != null) shot = shot with { From = muzzle.GlobalPosition };
             }
             _hipReadyTimer = HipReadySeconds;
             LastShot = shot;
@@ -304,7 +304,7 @@ namespace Zalteno.Core.Actor.Player
             var cheek = _firearm?.Sight.EyeLift ?? 0f;
             // The skeleton is forced to update first, so the sight marker is read from this
             // frame's pose and not the last one.
-            _skeleton?.Notification(Skeleton3D.NotificationUpdateSkeleton);
+            _skeleton?.Notification((int)Skeleton3D.NotificationUpdateSkeleton);
             var sight = Actor.Equipment.WeaponModules.SightMarker(_heldWeaponInstance);
             var point = sight != null ? sight.GlobalPosition
                 : _heldWeaponInstance.GlobalTransform * Hold.SightOffset;
@@ -525,7 +525,7 @@ namespace Zalteno.Core.Actor.Player
             }
             // While climbing, swimming, seated, parachuting, dead or without input, the can tilts
             // back and nothing pours.
-            if (Medium is MovementMedium.Climb or MovementMedium.Water || !InputEnabled || IsDead
+            if (Medium is MovementMedium.Air or MovementMedium.Water || !InputEnabled || IsDead
                 || IsSeated || IsParachuting)
             {
                 IsPouringFuel = false;

@@ -647,7 +647,7 @@ public partial class PlayerController
 
     public void StepAttackInput(bool pressedThisFrame, bool held, float dt)
     {
-        bool swimming = Medium == MovementMedium.Deep || Medium == MovementMedium.Water;
+        bool swimming = Medium == MovementMedium.Water;
         if (swimming || !InputEnabled || IsDead)
         {
             // The reason is only given in Water. Deep water, disabled input and death cancel
@@ -908,7 +908,7 @@ public partial class PlayerController
     public void TryShove()
     {
         // Any active hold, Pending or Charging, blocks a shove.
-        if (!InputEnabled || IsDead || IsSeated || IsSleeping || IsSittingDown || IsAttacking || _staggerTimer > 0f || _hold != HoldPhase.None || IsReloading || Medium == MovementMedium.Deep || Medium == MovementMedium.Water)
+        if (!InputEnabled || IsDead || IsSeated || IsSleeping || IsSittingDown || IsAttacking || _staggerTimer > 0f || _hold != HoldPhase.None || IsReloading || Medium == MovementMedium.Water)
             return;
 
         if (!HasStaminaFor(ShoveStaminaCost))

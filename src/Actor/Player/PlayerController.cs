@@ -4,21 +4,16 @@ using System.Text.Json.Serialization;
 using Godot;
 using Zalteno.Core.Actor.Body;
 using Zalteno.Core.Actor.Equipment;
-using Zalteno.Core.Actor.Motion;
 using Zalteno.Core.Actor.Poses;
 using Zalteno.Core.Actor.Rigging;
 using Zalteno.Core.Combat;
 using Zalteno.Core.Items;
 using Zalteno.Core.Net;
-using Zalteno.Core.Terrain;
 using Zalteno.Core.World.Building;
-using Zalteno.Core.World.FX;
 using Zalteno.Core.World.Furniture;
 using Zalteno.Core.World.Landmarks;
-using Zalteno.Core.World.Mining;
 using Zalteno.Core.World.Water;
 using Zalteno.Core.World;
-using Zalteno.Core.Enemy.Attack;
 
 namespace Zalteno.Core.Actor.Player;
 

@@ -27,7 +27,7 @@ public partial class PlayerVitals : Node
     private void SimulateNeeds(float dt)
     {
         var sprinting = _body?.IsSprinting ?? false;
-        var runScale = DifficultyRules.Active == DifficultyRules.Mode.Keenan? JogRecoveryRatio: 1.0f;
+        var runScale = DifficultyRules.Active == Difficulty.Easy? JogRecoveryRatio: 1.0f;
         var hungerTick = HungerDrain * (sprinting ? HungerSprintFactor : 1.0f) * runScale * dt;
         var thirstTick = ThirstDrain * (sprinting ? ThirstSprintFactor : 1.0f) * runScale * dt;
         TargetHunger = Mathf.Max(0f, TargetHunger - hungerTick);
@@ -193,8 +193,6 @@ public partial class PlayerVitals : Node
             {
                 TakeDamage(
                     CurrentBleeding * BleedDamagePerPoint * dt,
-                    applyArmour:false,
-                    allowConsumableSave:false,
                     cause:DeathCause.FromBloodLoss(LastAttacker));
                 CurrentBleeding = Mathf.Max(0f, CurrentBleeding - BleedDecay * dt);
             }
@@ -206,20 +204,16 @@ public partial class PlayerVitals : Node
         if (_currentHunger <= 0f)
         {
             // Starvation damage runs every frame hunger sits at zero.
-            var starvingScale = DifficultyRules.Active == DifficultyRules.Mode.Keenan? StarvingDamage * RunEnergyThresholdRatio: StarvingDamage;
+            var starvingScale = DifficultyRules.Active == Difficulty.Easy? StarvingDamage * RunEnergyThresholdRatio: StarvingDamage;
             TakeDamage(
                 starvingScale * dt,
-                applyArmour:false,
-                allowConsumableSave:false,
                 cause:DeathCause.Starvation);
         }
         if (_currentThirst <= 0f)
         {
-            var parchedScale = DifficultyRules.Active == DifficultyRules.Mode.Keenan? ParchedDamage * RunEnergyThresholdRatio: ParchedDamage;
+            var parchedScale = DifficultyRules.Active == Difficulty.Easy? ParchedDamage * RunEnergyThresholdRatio: ParchedDamage;
             TakeDamage(
                 parchedScale * dt,
-                applyArmour:false,
-                allowConsumableSave:false,
                 cause:DeathCause.Dehydration);
         }
     }
@@ -359,16 +353,16 @@ public partial class PlayerVitals : Node
         // heat.
         FireDryingHeat = Mathf.Clamp(Mathf.Max(_fires.Warmth, Mathf.Max(heldFireWarmth, Mathf.Max(cabinHolding, burningWarmth))), 0f, 1f);
         var exposure = new WetnessModel.Exposure(
-            Submerged: _body.Medium == PlayerController.MovementMedium.Water,
+            Swimming: _body.Medium == PlayerController.MovementMedium.Water,
             Wading: _body.IsWading,
-            RainIntensity: (sampler?.PlayerRainIntensity ?? 0f) * direct,
-            SnowIntensity: (sampler?.PlayerSnowIntensity ?? 0f) * direct,
-            WindChillC: air,
+            Rain: (sampler?.PlayerRainIntensity ?? 0f) * direct,
+            Snow: (sampler?.PlayerSnowIntensity ?? 0f) * direct,
+            TemperatureC: air,
             WindSpeed: (heated | inDungeon)
                 ? 0f
                 : Mathf.Lerp(sampler?.PlayerWindEffectiveSpeed ?? weather.WindSpeed, 0f, IndoorShare),
-            AirHumidity: weather.Humidity,
-            FireDrying: FireDryingHeat);
+            Humidity: weather.Humidity,
+            FireWarmth: FireDryingHeat);
         _lastWetnessExposure = exposure;
         _hasWetnessExposure = true;
         CurrentWetness = WetnessModel.Step(CurrentWetness, in exposure, dt);
@@ -426,7 +420,7 @@ public partial class PlayerVitals : Node
                 {
                     global::Zalteno.Core.Audio.Sfx.Play(
                         SfxCue.Splash,
-                        _body.GlobalPosition + Vector3.Up * 0.5,
+                        _body.GlobalPosition + Vector3.Up * 0.5f,
                         1.2f);
                     FireSpotVisual.SpawnSteamPuff(
                         _body.GetTree()?.CurrentScene,
@@ -457,7 +451,7 @@ public partial class PlayerVitals : Node
                     {
                         global::Zalteno.Core.Audio.Sfx.Play(
                             SfxCue.Splash,
-                            _body.GlobalPosition + Vector3.Up * 0.5,
+                            _body.GlobalPosition + Vector3.Up * 0.5f,
                             0.5f);
                         FireSpotVisual.SpawnSteamPuff(
                             _body.GetTree()?.CurrentScene,
@@ -485,7 +479,7 @@ public partial class PlayerVitals : Node
                 }
                 if (BankFireWear(ref _fireWearSeconds, dt))
                 {
-                    _bag?.Perform(InventoryOp.WearWorn);
+                    _bag?.Perform(InventoryOp.WearWorn, default);
                 }
             }
             Ignite();
@@ -502,8 +496,6 @@ public partial class PlayerVitals : Node
             }
             TakeDamage(
                 burnDamage,
-                applyArmour:false,
-                allowConsumableSave:false,
                 cause:DeathCause.Burn);
             if (BleedingAndPainModelled)
             {
@@ -524,8 +516,8 @@ public partial class PlayerVitals : Node
                     _burnSpreadTimer = 0.85f;
                     FireField.Current?.RequestHeatPulse(
                         _body.GlobalPosition + Vector3.Up * 0.45f,
-                        spreadRadius:1.55f,
-                        warmth:1.45f);
+                        heat:1.45f,
+                        radius:1.55f);
                 }
             }
         }
@@ -535,8 +527,8 @@ public partial class PlayerVitals : Node
             // Damage grows linearly with each degree over the threshold, and heat also drains
             // thirst at twice the base rate.
             var heatDamage = (EffectiveTemperatureC - HeatDamageThresholdC) * HeatDamagePerDegree * FireResistanceFactor * dt;
-            TakeDamage(heatDamage, applyArmour:false, allowConsumableSave:false, cause:DeathCause.ExtremeHeat);
-            var runScale = DifficultyRules.Active == DifficultyRules.Mode.Keenan ? JogRecoveryRatio : 1.0f;
+            TakeDamage(heatDamage, cause:DeathCause.ExtremeHeat);
+            var runScale = DifficultyRules.Active == Difficulty.Easy ? JogRecoveryRatio : 1.0f;
             CurrentThirst = Mathf.Max(0f, CurrentThirst - ThirstDrain * 2.0f * runScale * dt);
         }
         if (EffectiveTemperatureC < FreezingDamageThresholdC && !IsInWater)
@@ -544,8 +536,8 @@ public partial class PlayerVitals : Node
             // Cold damage is not reduced by fire resistance; staying cold burns hunger at 1.5
             // times the base rate.
             var freezeDamage = (FreezingDamageThresholdC - EffectiveTemperatureC) * FreezingDamagePerDegree * dt;
-            TakeDamage(freezeDamage, applyArmour:false, allowConsumableSave:false, cause:DeathCause.Hypothermia);
-            var runScale = DifficultyRules.Active == DifficultyRules.Mode.Keenan ? JogRecoveryRatio : 1.0f;
+            TakeDamage(freezeDamage, cause:DeathCause.Hypothermia);
+            var runScale = DifficultyRules.Active == Difficulty.Easy ? JogRecoveryRatio : 1.0f;
             var burnedCalories = HungerDrain * 1.5f * runScale * dt;
             TargetHunger = Mathf.Max(0f, TargetHunger - burnedCalories);
             _currentHunger = Mathf.Max(0f, _currentHunger - burnedCalories);
@@ -643,7 +635,7 @@ public partial class PlayerVitals : Node
         }
         var eye = _body.GlobalPosition + Vector3.Up * 1.7f;
         // Any hit within 25 units above eye height counts as sheltered.
-        IsSheltered = Rays.Cast(space, eye, eye + Vector3.Up * 25.0, 8257u, default, false).Collided;
+        IsSheltered = Rays.Cast(space, eye, eye + Vector3.Up * 25f, 8257u, default, false).Collided;
         if (!IsSheltered)
         {
             IsIndoors = false;
@@ -656,7 +648,7 @@ public partial class PlayerVitals : Node
         {
             var angle = i * Mathf.Tau / rays;
             var direction = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
-            if (Rays.Cast(space, eye, eye + direction * 14.0, 8257u, default, false).Collided)
+            if (Rays.Cast(space, eye, eye + direction * 14f, 8257u, default, false).Collided)
             {
                 hits++;
             }
@@ -737,7 +729,7 @@ public partial class PlayerVitals : Node
         // Armour wears only when it actually reduced the hit.
         if (buffered < amount)
         {
-            _bag?.Perform(InventoryOp.WearWorn);
+            _bag?.Perform(InventoryOp.WearWorn, default);
         }
         // Pain and bleeding grow from the damage left after armour.
         if (BleedingAndPainModelled)
@@ -746,7 +738,7 @@ public partial class PlayerVitals : Node
             CurrentPain = Mathf.Min(100f, CurrentPain + buffered * PainFromDamage * scale);
             CurrentBleeding = Mathf.Min(100f, CurrentBleeding + buffered * BleedFromDamage * scale);
         }
-        TakeDamage(buffered, applyArmour:true, allowConsumableSave:true, cause:deathCause);
+        TakeDamage(buffered, cause:deathCause);
     }
     /// <summary>Fall damage: records the impact, wears armour on hard landings,
     /// adds pain and bleeding, and counts falls the player survives.</summary>
@@ -761,7 +753,7 @@ public partial class PlayerVitals : Node
         // Only landings of 10 or more wear armour.
         if (amount >= 10f)
         {
-            _bag?.Perform(InventoryOp.WearWorn);
+            _bag?.Perform(InventoryOp.WearWorn, default);
         }
         if (BleedingAndPainModelled)
         {
@@ -774,7 +766,7 @@ public partial class PlayerVitals : Node
                 CurrentBleeding = Mathf.Min(100f, CurrentBleeding + (amount - 20f) * BleedFromDamage * 0.5f * scale);
             }
         }
-        TakeDamage(amount, applyArmour:true, allowConsumableSave:true, cause:DeathCause.Fall);
+        TakeDamage(amount, cause:DeathCause.Fall);
         // Only authoritative non-bot players who survive the landing are counted.
         if (CurrentHealth > 0f && _body is {IsAuthority:true, IsBot:false})
         {

@@ -6,7 +6,6 @@ using Zalteno.Core.Actor.Body;
 using Zalteno.Core.Combat;
 using Zalteno.Core.Audio;
 using Zalteno.Core.Items;
-using Zalteno.Core.Network;
 using Zalteno.Core.Stats;
 using Zalteno.Core.World;
 

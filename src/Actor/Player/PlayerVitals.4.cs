@@ -138,7 +138,7 @@ public partial class PlayerVitals : Node
     /// instance, same route as ServerRestore. Clamped again on the authority.</summary>
     public void ServerIgnite(float duration = 6f)
     {
-        float d = Mathf.Clamp(duration, 0.5f, PlayerVitals.MaxBurnDuration);
+        float d = Mathf.Clamp(duration, 0.5f, MaxBurnDuration);
         if (HasAuthority) { Ignite(d); return; }
         var net = NetworkService.Instance;
         if (net != null && net.IsAuthority && net.IsOnline)
@@ -152,7 +152,7 @@ public partial class PlayerVitals : Node
         // here, even though the host already clamped it.
         if (IsMultiplayerAuthority() && Multiplayer.GetRemoteSenderId() == 1
             && float.IsFinite(duration))
-            Ignite(Mathf.Clamp(duration, 0.5f, PlayerVitals.MaxBurnDuration));
+            Ignite(Mathf.Clamp(duration, 0.5f, MaxBurnDuration));
     }
 
     /// <summary>Owner→host→everyone else: the last hit point and velocity.</summary>
@@ -193,7 +193,7 @@ public partial class PlayerVitals : Node
     private void PlayConsumeCue(SfxCue cue)
     {
         if (_body == null || !GodotObject.IsInstanceValid(_body)) return;
-        Vector3 src = _body.GlobalPosition + Vector3.Up * 1.5;
+        Vector3 src = _body.GlobalPosition + Vector3.Up * 1.5f;
         Sfx.Play(cue, src);
         var net = NetworkService.Instance;
         if (net == null || !net.IsOnline) return;
@@ -213,7 +213,7 @@ public partial class PlayerVitals : Node
         var c = (SfxCue)cue;
         // The host plays the cue for itself, then relays it.
         if (_body != null && GodotObject.IsInstanceValid(_body))
-            Sfx.Play(c, _body.GlobalPosition + Vector3.Up * 1.5);
+            Sfx.Play(c, _body.GlobalPosition + Vector3.Up * 1.5f);
         GameSession.RpcJoined(this, MethodName.ReceiveConsumeCue, cue);
     }
 
@@ -224,7 +224,7 @@ public partial class PlayerVitals : Node
         if (IsMultiplayerAuthority() || Multiplayer.GetRemoteSenderId() != 1
             || !System.Enum.IsDefined(typeof(SfxCue), cue)) return;
         if (_body != null && GodotObject.IsInstanceValid(_body))
-            Sfx.Play((SfxCue)cue, _body.GlobalPosition + Vector3.Up * 1.5);
+            Sfx.Play((SfxCue)cue, _body.GlobalPosition + Vector3.Up * 1.5f);
     }
 
     // ---- vitals replication (host-authoritative, vetted) ----------------
@@ -288,15 +288,15 @@ public partial class PlayerVitals : Node
         }
         if (bleeding >= 0f && float.IsFinite(bleeding)) CurrentBleeding = Mathf.Clamp(bleeding, 0f, 100f);
         if (pain >= 0f && float.IsFinite(pain)) CurrentPain = Mathf.Clamp(pain, 0f, 100f);
-        if (burn >= 0f && float.IsFinite(burn)) CurrentBurn = Mathf.Clamp(burn, 0f, PlayerVitals.MaxBurnDuration);
+        if (burn >= 0f && float.IsFinite(burn)) CurrentBurn = Mathf.Clamp(burn, 0f, MaxBurnDuration);
         if (comfort >= 0f && float.IsFinite(comfort))
-            CurrentComfort = Mathf.Clamp(comfort, 0f, PlayerVitals.MaxComfort);
+            CurrentComfort = Mathf.Clamp(comfort, 0f, MaxComfort);
         NotifyChange();
         // This plays only for drops of more than 0.5. The third argument is centred on a 10-point
         // drop: losing exactly 10 gives 0, whatever SendInterval is. The result is limited to ±4.
         if (CurrentHealth < oldHealth - 0.5f && _body != null)
             Sfx.Play(Sfx.Voiced(SfxCue.Hurt, _body.Body),
-                _body.GlobalPosition + Vector3.Up * 1.5,
+                _body.GlobalPosition + Vector3.Up * 1.5f,
                 Mathf.Clamp((oldHealth - CurrentHealth - 10f) * SendInterval, -4f, 4f));
         // This fires only on the alive-to-dead transition, so repeated zero-health packets never
         // emit HealthDepleted twice.

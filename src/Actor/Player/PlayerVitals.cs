@@ -509,7 +509,7 @@ public partial class PlayerVitals : Node
             var overage = _bag != null && _bag.CarryLimit > 0f && _bag.TotalWeight > _bag.CarryLimit
                 ? (_bag.TotalWeight - _bag.CarryLimit) / _bag.CarryLimit : 0f;
             // The pace stamina gate applies only on land.
-            float gate = _body.Medium == PlayerController.MovementMedium.Land ? _body.Pace.Stamina : 1f;
+            float gate = _body.Medium == PlayerController.MovementMedium.Ground ? _body.Pace.Stamina : 1f;
             if (_body.IsSprinting && moving)
             {
                 ConsumeStamina(

@@ -199,7 +199,7 @@ public partial class ThirdPersonCamera : Node3D
         _pivotProbe.Transform = new Transform3D(Basis.Identity, head);
         _pivotProbe.Motion = back;
 
-        float[] hits = RealArray.ToFloat(space.CastMotion(_pivotProbe));
+        float[] hits = space.CastMotion(_pivotProbe);
 
         // hits[0] is the safe fraction of the motion. An empty result keeps the pivot.
         return hits.Length == 0 ? pivot : head + back * hits[0];
@@ -270,7 +270,7 @@ public partial class ThirdPersonCamera : Node3D
         _firstPersonProbe.Transform = new Transform3D(Basis.Identity, neck);
         _firstPersonProbe.Motion = exposed;
 
-        float[] hits = RealArray.ToFloat(space.CastMotion(_firstPersonProbe));
+        float[] hits = space.CastMotion(_firstPersonProbe);
 
         return hits.Length == 0 ? eye : neck + exposed * hits[0];
     }
@@ -534,7 +534,7 @@ public partial class ThirdPersonCamera : Node3D
 
         float reach = ArmReach;
         float lift = 0f;
-        WaterSystem water = null;
+        WaterVolume water = null;
         Vector3 end = pivot + back * reach;
 
         bool under = false;
@@ -560,7 +560,7 @@ public partial class ThirdPersonCamera : Node3D
         if (water is not null)
         {
             float sign = under ? -1f : 1f;
-            float waterline(Vector3 at) => water.LevelAt(at) + sign * SeaClearance;
+            float waterline(Vector3 at) => water.SurfaceAt(at) + sign * SeaClearance;
 
             reach = SeaReach(pivot, back, reach, waterline, under);
             end = pivot + back * reach;
@@ -714,7 +714,7 @@ public partial class ThirdPersonCamera : Node3D
         _armProbe.Transform = new Transform3D(Basis.Identity, origin);
         _armProbe.Motion = sweep;
 
-        float[] hits = RealArray.ToFloat(space.CastMotion(_armProbe));
+        float[] hits = space.CastMotion(_armProbe);
         float sweepFree = length * (hits.Length != 0 ? hits[0] : 1f);
 
         // A plain ray runs as well as the shape sweep. Its hit is backed off by ArmMargin, and the

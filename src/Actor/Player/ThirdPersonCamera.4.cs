@@ -1,11 +1,8 @@
 using Godot;
-using Zalteno.Core.Controllers;
-using Zalteno.Core.Firearms;
 using Zalteno.Core.Vehicles;
 
 namespace Zalteno.Core.Actor.Player;
 
-[GlobalClass]
 public partial class ThirdPersonCamera : Node3D {
     private sealed partial class LookTick : Node {
         /// <summary>

@@ -378,7 +378,7 @@ public partial class ThirdPersonCamera : Node3D
             // Lags are scaled off a 0.07 reference. With AimLag 0.14 the scale is 2, giving bench
             // 0.11, scope 0.19 and other firearms 0.144.
             float scale = AimLag / 0.07f;
-            if (ap.Hold.Kind == ItemKind.BenchWeapon) lag = 0.055f * scale;
+            if (ap.BenchGunDrawn) lag = 0.055f * scale;
             else if (ap.Sight is { Kind: SightKind.Scope }) lag = 0.095f * scale;
             else lag = 0.072f * scale;
         }

@@ -164,7 +164,7 @@ public sealed partial class WristLink : Node3D
         Part(_watch, new BoxMesh { Size = new Vector3(0.036f * scale, 0.040f * scale, 0.0015f * scale) }, bezel,
             new Vector3(0, 0, thickness * 0.5f + 0.0006f * scale));
         // The glowing dial, just above the dark plate.
-        Part(_watch, new PlaneMesh { Size = new Vector2(0.031f * scale, 0.035f * scale), Orientation = PlaneMesh.OrientationEnum.FaceZ },
+        Part(_watch, new PlaneMesh { Size = new Vector2(0.031f * scale, 0.035f * scale), Orientation = PlaneMesh.OrientationEnum.Z },
             _emitter, new Vector3(0, 0, thickness * 0.5f + 0.0016f * scale));
         // Turned a quarter turn about Z, the crown's axis points along X, poking out past the case
         // side at 0.02·scale.

@@ -5,7 +5,6 @@ using Zalteno.Core.Items;
 
 namespace Zalteno.Core.Actor.Player
 {
-    [GlobalClass]
     public partial class PlayerVitals : Node
     {
         /// <summary>

@@ -76,7 +76,9 @@ public partial class ControlHandsPose : SkeletonModifier3D
         public bool Valid;
     }
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         Skeleton3D skeleton = GetSkeleton();
         if (skeleton is null)
@@ -371,8 +373,8 @@ public partial class ControlHandsPose : SkeletonModifier3D
         // Parents are written before children, and each child is given its parent's new basis.
         // Reversing the order would set children against stale parents.
         BoneMath.SetGlobalRotation(skeleton, upperBone, upperBasis);
-        BoneMath.SetGlobalRotation(skeleton, lowerBone, lowerBasisFinal, within: upperBasis);
-        BoneMath.SetGlobalRotation(skeleton, handBone, handBasis, within: lowerBasisFinal);
+        BoneMath.SetGlobalRotation(skeleton, lowerBone, lowerBasisFinal, parentGlobal: upperBasis);
+        BoneMath.SetGlobalRotation(skeleton, handBone, handBasis, parentGlobal: lowerBasisFinal);
     }
 
     /// <summary>
@@ -509,8 +511,8 @@ public partial class ControlHandsPose : SkeletonModifier3D
         Basis lowerBasisFinal = new Basis(lowerAim) * lowerBasis;
 
         BoneMath.SetGlobalRotation(skeleton, upperBone, upperBasis);
-        BoneMath.SetGlobalRotation(skeleton, lowerBone, lowerBasisFinal, within: upperBasis);
+        BoneMath.SetGlobalRotation(skeleton, lowerBone, lowerBasisFinal, parentGlobal: upperBasis);
         // The foot keeps the attitude the animation gave it. Only its parent changes under it.
-        BoneMath.SetGlobalRotation(skeleton, endBone, endWorld.Basis, within: lowerBasisFinal);
+        BoneMath.SetGlobalRotation(skeleton, endBone, endWorld.Basis, parentGlobal: lowerBasisFinal);
     }
 }

@@ -30,7 +30,9 @@ public partial class EmotePose : SkeletonModifier3D
         return t * t * (3f - 2f * t);
     }
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         if (Emote == 0 || Weight <= 0.001f || GetSkeleton() is not { } skeleton || Character is null)
             return;

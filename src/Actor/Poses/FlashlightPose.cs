@@ -128,7 +128,9 @@ public partial class FlashlightPose : SkeletonModifier3D
         beamTarget = head + aim * 20f * scale;
     }
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         if (GetSkeleton() is not Skeleton3D skeleton || Character?.OffHandFlashlight is not Flashlight light) return;
         HookSkeleton(skeleton);

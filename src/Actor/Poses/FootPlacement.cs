@@ -53,7 +53,9 @@ public partial class FootPlacement : SkeletonModifier3D
         Mathf.SmoothStep(0f, LoadTime, elapsed) *
         (1f - Mathf.SmoothStep(StepTotal - UnloadTime, StepTotal, elapsed));
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         var skeleton = GetSkeleton();
         if (skeleton == null || Character is not PlayerController body || !GodotObject.IsInstanceValid(body))
@@ -212,7 +214,7 @@ public partial class FootPlacement : SkeletonModifier3D
     private void PlanTurn(PlayerController body, Skeleton3D skeleton, Transform3D toWorld, float dt)
     {
         var held = !body.IsFirstPersonVisuals && !body.IsSeated && !body.IsSleeping && !body.IsSittingDown &&
-                   !body.IsDead && !body.IsTripped && body.Medium == LocomotionMedium.Land &&
+                   !body.IsDead && !body.IsTripped && body.Medium == PlayerController.MovementMedium.Ground &&
                    body.PlanarSpeed <= 0.3f && !ClipTurn;
         var turning = held && Mathf.Abs(body.TurnRate) > TurnOnRate;
         var yaw = body.ModelYaw;

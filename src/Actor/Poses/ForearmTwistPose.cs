@@ -22,7 +22,9 @@ public partial class ForearmTwistPose : SkeletonModifier3D
     private Arm _left;
     private Arm _right;
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         var skeleton = GetSkeleton();
         if (skeleton == null)

@@ -24,7 +24,9 @@ public partial class GlancePose : SkeletonModifier3D
     private int _upper = -2;
     private int _lower, _hand, _rightUpper;
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         if (Raise <= 0.001f)
             return;

@@ -37,7 +37,9 @@ public partial class GunAimPose : SkeletonModifier3D
 	// player stops aiming, instead of snapping with the next frame's pose solve.
 	float _levelWeight;
 
-	public override void _ProcessModificationWithDelta(double delta)
+	public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+	public void _ProcessModificationWithDelta(double delta)
 	{
 		var skeleton = GetSkeleton();
 		if (skeleton is null)

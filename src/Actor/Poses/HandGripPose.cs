@@ -115,7 +115,9 @@ public static void SetThumbLay(Grip grip, float towardPalm, float towardFingers)
         ThumbTable[(int)grip] = new[] { towardPalm, towardFingers };
     }
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         var skeleton = GetSkeleton();
         if (skeleton == null)

@@ -62,7 +62,9 @@ namespace Zalteno.Core.Actor.Poses
 		public Node Character { get; set; }
 
 		/// <inheritdoc />
-		public override void _ProcessModificationWithDelta(double delta)
+		public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+		public void _ProcessModificationWithDelta(double delta)
 		{
 			Skeleton3D skel = GetSkeleton();
 			if (skel is null)

@@ -58,7 +58,9 @@ public partial class HeldItemClearance : SkeletonModifier3D
     private float _gripDepth;
     private Vector3 _gripNormal = Vector3.Back;
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         var skeleton = GetSkeleton();
         var player = Character;

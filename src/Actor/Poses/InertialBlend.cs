@@ -58,7 +58,9 @@ public partial class InertialBlend : SkeletonModifier3D
         _pendingHalfLife = Mathf.Max(halfLife, 1e-2f);
     }
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         var skeleton = GetSkeleton();
         if (skeleton is null)

@@ -38,7 +38,9 @@ public partial class LapHandsPose : SkeletonModifier3D
         Clearance = SkinClearance + standoff;
     }
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         Skeleton3D skeleton = GetSkeleton();
         if (skeleton == null)

@@ -31,7 +31,9 @@ public partial class LeanPose : SkeletonModifier3D
     private bool _resolved;
     private int _neckBone = -1;
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         if (Character == null || GetSkeleton() is not Skeleton3D skeleton)
         {

@@ -60,7 +60,9 @@ public partial class LimbClearance : SkeletonModifier3D
 
     public float LastHeadPush => _head.Depth;
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         var skeleton = GetSkeleton();
 

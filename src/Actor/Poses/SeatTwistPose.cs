@@ -25,7 +25,9 @@ public partial class SeatTwistPose : SkeletonModifier3D
     // Total twist in radians, split over the spine bones.
     public float Twist { get; set; }
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         var skeleton = GetSkeleton();
 

@@ -29,7 +29,9 @@ public partial class SupportHandPose : SkeletonModifier3D
 
     public static bool Trace { get; set; }
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         var skel = GetSkeleton();
         if (skel is null || WristInHand is not { } wrist || Influence <= 0.001f) return;

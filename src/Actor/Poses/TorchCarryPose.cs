@@ -24,7 +24,9 @@ public partial class TorchCarryPose : SkeletonModifier3D
     private int _upperArm = -1, _lowerArm = -1, _hand = -1;
     private bool _resolved;
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         var skel = GetSkeleton();
         if (skel == null) return;

@@ -205,7 +205,7 @@ public sealed partial class Ragdoll : PhysicalBoneSimulator3D
 
         // The simulator's own write-back is off, and the poser drives the skeleton from the bodies
         // instead.
-        ragdoll.Influence = 0.0;
+        ragdoll.Influence = 0.0f;
 
         var poser = new RagdollPoser
         {
@@ -1132,7 +1132,7 @@ public sealed partial class Ragdoll : PhysicalBoneSimulator3D
         {
             // The lever arm is capped at 0.5 m, so a hit point far from every body cannot spin the
             // struck one arbitrarily hard.
-            Vector3 offset = (_pendingHitPoint - struck.GlobalPosition).LimitLength(0.5);
+            Vector3 offset = (_pendingHitPoint - struck.GlobalPosition).LimitLength(0.5f);
             struck.ApplyImpulse(strike * Mathf.Min(along, MaxKickSpeed) * struck.Mass, offset);
         }
         // A conscious trip throws its limbs along its motion and lifts its torso and head.

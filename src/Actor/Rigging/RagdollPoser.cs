@@ -133,7 +133,9 @@ public sealed partial class RagdollPoser : SkeletonModifier3D
         }
     }
 
-    public override void _ProcessModificationWithDelta(double delta)
+    public override void _ProcessModification() => _ProcessModificationWithDelta(GetProcessDeltaTime());
+
+    public void _ProcessModificationWithDelta(double delta)
     {
         var skeleton = GetSkeleton();
         // A zero or negative weight skips the whole pass: followers, Measure and any pending bake

@@ -266,7 +266,7 @@ public static class ObstacleSteering
         SharedQuery.Motion = new Vector3(heading.X, 0, heading.Y) * reach;
         SharedQuery.CollisionMask = mask;
         SharedQuery.Exclude = SharedExclude;
-        float[] fractions = RealArray.ToFloat(space.CastMotion(SharedQuery));
+        float[] fractions = space.CastMotion(SharedQuery);
         // Empty means the whole motion was clear.
         return fractions.Length == 0 ? reach : fractions[0] * reach;
     }

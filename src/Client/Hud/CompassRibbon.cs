@@ -33,10 +33,10 @@ public sealed partial class CompassRibbon : Control
         MouseFilter = MouseFilterEnum.Ignore;
         // Centres the ribbon under any viewport width. The y offsets stay plain
         // constants since the top anchor is 0.
-        AnchorLeft = 0.5;
-        AnchorRight = 0.5;
-        OffsetLeft = -Width * 0.5;
-        OffsetRight = Width * 0.5;
+        AnchorLeft = 0.5f;
+        AnchorRight = 0.5f;
+        OffsetLeft = -Width * 0.5f;
+        OffsetRight = Width * 0.5f;
         OffsetTop = Top;
         OffsetBottom = Top + Height;
         // The band is transparent at both ends and opaque between 20% and 80%, so its sides fade
@@ -108,9 +108,9 @@ public sealed partial class CompassRibbon : Control
         // At the default 440 px width this is about 3.67 px per degree.
         float pxPerDeg = width / Span;
         float centerX = width * 0.5f;
-        DrawTextureRect(_shade, new Rect2(0.0, 0.0, width, BandHeight), false);
-        Vector2 baselineA = new(width * 0.15f, 0.5);
-        Vector2 baselineB = new(width * 0.85f, 0.5);
+        DrawTextureRect(_shade, new Rect2(0.0f, 0.0f, width, BandHeight), false);
+        Vector2 baselineA = new(width * 0.15f, 0.5f);
+        Vector2 baselineB = new(width * 0.85f, 0.5f);
         DrawLine(baselineA, baselineB, HoloStyle.Cyan with { A = 0.35f });
 
         int fontPx = UiKit.Px(12);
@@ -186,7 +186,7 @@ public sealed partial class CompassRibbon : Control
         if (routeX is float steerX)
         {
             Vector2 steer = new(steerX, BandHeight - 1f);
-            CanvasShapes.FillFan(this, [steer, steer + new Vector2(-7.5, 9), steer + new Vector2(7.5, 9)],
+            CanvasShapes.FillFan(this, [steer, steer + new Vector2(-7.5f, 9), steer + new Vector2(7.5f, 9)],
                 new Color(0.2f, 0.9f, 1.0f, 1.0f));
         }
         // Drawn after the steering caret so the heading caret stays on top.

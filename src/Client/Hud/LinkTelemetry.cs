@@ -116,7 +116,7 @@ public sealed partial class LinkTelemetry : HBoxContainer
         }
     }
 
-    static Color TemperatureInk(float celsius)
+    internal static Color TemperatureInk(float celsius)
     {
         if (celsius <= 1f) return HoloStyle.Cyan;
         if (celsius >= 32f) return HoloStyle.Amber;

@@ -94,16 +94,16 @@ public sealed partial class ParachuteHud : Control
 			}
 			// In the fallback, panels are anchored to the bottom centre and grow both ways to stay
 			// centred.
-			_promptPanel.AnchorLeft = (_promptPanel.AnchorRight = 0.5);
-			_promptPanel.AnchorTop = (_promptPanel.AnchorBottom = 1.0);
+			_promptPanel.AnchorLeft = (_promptPanel.AnchorRight = 0.5f);
+			_promptPanel.AnchorTop = (_promptPanel.AnchorBottom = 1.0f);
 			_promptPanel.GrowHorizontal = GrowDirection.Both;
-			_promptPanel.OffsetTop = -150.0;
-			_promptPanel.OffsetBottom = -120.0;
-			_flightPanel.AnchorLeft = (_flightPanel.AnchorRight = 0.5);
-			_flightPanel.AnchorTop = (_flightPanel.AnchorBottom = 1.0);
+			_promptPanel.OffsetTop = -150.0f;
+			_promptPanel.OffsetBottom = -120.0f;
+			_flightPanel.AnchorLeft = (_flightPanel.AnchorRight = 0.5f);
+			_flightPanel.AnchorTop = (_flightPanel.AnchorBottom = 1.0f);
 			_flightPanel.GrowHorizontal = GrowDirection.Both;
-			_flightPanel.OffsetTop = -154.0;
-			_flightPanel.OffsetBottom = -104.0;
+			_flightPanel.OffsetTop = -154.0f;
+			_flightPanel.OffsetBottom = -104.0f;
 		}
 
 		public override void _Process(double delta)

@@ -2,11 +2,7 @@ using System;
 using Godot;
 using Zalteno.Core.Actor.Player;
 using Zalteno.Core.App;
-using Zalteno.Core.Config;
-using Zalteno.Core.Data;
-using Zalteno.Core.Persistence;
 using Zalteno.Core.Vehicles;
-using Zalteno.Core.Weapons;
 using Zalteno.Core.Net;
 using Zalteno.Core.Client.Widgets;
 

@@ -116,8 +116,8 @@ public sealed partial class VehicleMetersView : Control
                 // The label drops the sign, so above and below are told apart only by colour and
                 // style.
                 string txt = $"{Mathf.Abs(ladderVal):0}";
-                DrawTextCentered(font, p0 - right * (8d * scale), txt, lblSz, rungCol);
-                DrawTextCentered(font, p1 + right * (8d * scale), txt, lblSz, rungCol);
+                DrawTextCentered(font, p0 - right * (8f * scale), txt, lblSz, rungCol);
+                DrawTextCentered(font, p1 + right * (8f * scale), txt, lblSz, rungCol);
             }
         }
 

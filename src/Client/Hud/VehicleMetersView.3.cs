@@ -518,7 +518,7 @@ public sealed partial class VehicleMetersView : Control
         var size = font.GetStringSize(text, HorizontalAlignment.Left, -1f, fontSize);
         // DrawString takes a baseline, so shifting down by 0.35 of the line height roughly centres
         // the glyphs on `center`.
-        var pos = new Vector2(center.X - size.X * 0.5, center.Y + size.Y * 0.35f);
+        var pos = new Vector2(center.X - size.X * 0.5f, center.Y + size.Y * 0.35f);
         // The outline alpha follows the text alpha, so fading text fades its outline too.
         DrawStringOutline(font, pos, text, HorizontalAlignment.Left, -1f, fontSize, 2, new Color(0f, 0.03f, 0.05f, 0.75f * color.A));
         DrawString(font, pos, text, HorizontalAlignment.Left, -1f, fontSize, color);

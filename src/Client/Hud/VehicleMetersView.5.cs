@@ -1,6 +1,5 @@
 using Godot;
 using Zalteno.Core.Actor.Player;
-using Zalteno.Core.Actor.Vehicle.Aircraft;
 using Zalteno.Core.World.Landmarks;
 
 namespace Zalteno.Core.Client.Hud;

@@ -398,9 +398,9 @@ namespace Zalteno.Core.Client.Hud
             int big = Mathf.RoundToInt(30f * scale);
             int num = Mathf.RoundToInt(11f * scale);
             Font numbers = fontNum ?? font;
-            DrawTextCentered(font, new Vector2(barRect.Position.X + barRect.Size.X * 0.5, barRect.Position.Y - 8f * scale),
+            DrawTextCentered(font, new Vector2(barRect.Position.X + barRect.Size.X * 0.5f, barRect.Position.Y - 8f * scale),
                 "AHEAD", cap, caption);
-            DrawTextCentered(font, new Vector2(barRect.Position.X + barRect.Size.X * 0.5, barRect.End.Y + 9f * scale),
+            DrawTextCentered(font, new Vector2(barRect.Position.X + barRect.Size.X * 0.5f, barRect.End.Y + 9f * scale),
                 "ASTERN", cap, caption);
             DrawTextCentered(numbers, new Vector2(barRect.Position.X + 34f * scale, barCentre),
                 lever > 0.03f ? $"{lever * 100f:0}%" : lever < -0.03f ? $"-{-lever * 100f:0}%" : "N", num, barColor);
@@ -488,8 +488,8 @@ namespace Zalteno.Core.Client.Hud
             int big = Mathf.RoundToInt(30f * scale);
             int num = Mathf.RoundToInt(11f * scale);
             Font numbers = fontNum ?? font;
-            DrawTextCentered(font, new Vector2(bar.Position.X + bar.Size.X * 0.5, bar.Position.Y - 8f * scale), "CEILING", cap, caption);
-            DrawTextCentered(font, new Vector2(bar.Position.X + bar.Size.X * 0.5, bar.End.Y + 9f * scale), "GROUND", cap, caption);
+            DrawTextCentered(font, new Vector2(bar.Position.X + bar.Size.X * 0.5f, bar.Position.Y - 8f * scale), "CEILING", cap, caption);
+            DrawTextCentered(font, new Vector2(bar.Position.X + bar.Size.X * 0.5f, bar.End.Y + 9f * scale), "GROUND", cap, caption);
 
             // Converts m/s to km/h.
             DrawTextCentered(numbers, new Vector2(centre.X, centre.Y - 4f * scale), $"{speed * 3.6f:0}", big, ink);
@@ -537,10 +537,11 @@ namespace Zalteno.Core.Client.Hud
             Font numbers = fontNum ?? font;
             float y = (float)at.Y;
 
-            DrawStatusGauge((float)(panel.Position.X + 8f * scale), y, "HULL", hull,
-                hull < 0.25f ? hot : hull < 0.5f ? amber : cyan, scale, font, numbers, cap, num, caption, ink);
-            DrawStatusGauge((float)(panel.Position.X + 142f * scale), y, "FUEL", fuel,
-                fuel < 0.1f ? hot : fuel < 0.25f ? amber : cyan, scale, font, numbers, cap, num, caption, ink);
+            var style = new BarTextStyle { view = this, font = font, y = y, scale = scale, cap = cap, caption = caption, numbers = numbers, num = num, ink = ink };
+            DrawPercentBar((float)(panel.Position.X + 8f * scale), "HULL", hull,
+                hull < 0.25f ? hot : hull < 0.5f ? amber : cyan, ref style);
+            DrawPercentBar((float)(panel.Position.X + 142f * scale), "FUEL", fuel,
+                fuel < 0.1f ? hot : fuel < 0.25f ? amber : cyan, ref style);
 
             string engine = vehicle.EngineOn ? "ENG ON" : "ENG OFF";
             // Width -1 leaves the text unbounded, right-aligned to 8 px inside the panel edge.

@@ -346,6 +346,26 @@ public sealed partial class BuildMenu : MenuScreen, IPadScreen
         return field.CountAccessibleResourcesNear(site, 8f, space, exclusion);
     }
 
+    /// <summary>Rereads the build site and the ground near it, rewrites every ingredient and
+    /// station line from them, and frames each tile: gold for the chosen piece, dimmed when the
+    /// bag and ground can't cover it.</summary>
+    void Refresh()
+    {
+        var site = SiteOf();
+        var ground = CollectGroundResources(site);
+        foreach (var update in _lineUpdates) update(site, ground);
+        foreach (var (id, _, tile) in _tiles)
+        {
+            bool chosen = id == Chosen;
+            tile.AddThemeStyleboxOverride("panel", InventoryTheme.Box(
+                chosen ? InventoryTheme.SlotHover : InventoryTheme.Slot,
+                chosen ? InventoryTheme.Selected : InventoryTheme.SlotEdge, chosen ? 2 : 1));
+            // The repair tile has no plan, so it is never dimmed.
+            bool affordable = id.Length == 0 || Affordable(id, site, ground);
+            tile.Modulate = affordable ? Colors.White : new Color(1f, 1f, 1f, 0.55f);
+        }
+    }
+
     /// <summary>True when the bag and nearby ground together cover the plan
     /// and any station it needs is in reach of the site.</summary>
     bool Affordable(string blueprintId, Vector3 site, Dictionary<string, int> ground)

@@ -326,7 +326,7 @@ public sealed partial class CraftingScreen : MenuScreen, IPadScreen
         close.FocusMode = FocusModeEnum.None;
         rail.AddChild(close);
 
-        var body = InventoryTheme.Frame(16, filled: true);
+        var body = InventoryTheme.Frame(16);
         body.SizeFlagsVertical = SizeFlags.ExpandFill;
         body.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         BuildFullContent().AddChild(body);

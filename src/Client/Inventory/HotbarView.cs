@@ -22,8 +22,8 @@ public sealed partial class HotbarView : Control
 
         int width = 482;
 
-        AnchorLeft = 0.5;
-        AnchorRight = 0.5;
+        AnchorLeft = 0.5f;
+        AnchorRight = 0.5f;
         AnchorTop = 1f;
         AnchorBottom = 1f;
         // The 482 width is nine 50-px slots plus eight 4-px gaps (450 + 32).

@@ -466,7 +466,7 @@ public sealed partial class InventoryScreen : MenuScreen, IPadScreen
     private void Rebuild()
     {
         // A snapshot, since views are removed from `_slots` while iterating.
-        foreach (var view in [.. _slots.Where(v => v.Slot.Area == SlotArea.Main)]) { _slots.Remove(view); view.QueueFree(); }
+        foreach (var view in _slots.Where(v => v.Slot.Area == SlotArea.Main).ToArray()) { _slots.Remove(view); view.QueueFree(); }
         // Any of the freed views may be the one hovered, pressed or lifted. None of these may
         // point at a freed slot.
         _hovered = null;
@@ -966,7 +966,7 @@ public sealed partial class InventoryScreen : MenuScreen, IPadScreen
                 // Shift with empty hands quick-moves. Ctrl splits off half, rounded down: 7
                 // becomes 3.
                 if (button.ShiftPressed && held == null) { Inventory.Perform(InventoryOp.QuickMove, view.Slot); return; }
-                if (button.CtrlPressed && held == null && stack is { Count: > 1 }) { Inventory.Perform(InventoryOp.Split, view.Slot, count: stack.Count / 2); return; }
+                if (button.CtrlPressed && held == null && stack is { Count: > 1 }) { Inventory.Perform(InventoryOp.Split, view.Slot, amount: stack.Count / 2); return; }
                 // Double-click with empty hands uses the stack, outside the stores.
                 if (button.DoubleClick && held == null && stack != null)
                 {
@@ -997,7 +997,7 @@ public sealed partial class InventoryScreen : MenuScreen, IPadScreen
 
             case MouseButton.Right:
                 // Carrying: set one down here. Empty-handed: the slot's options.
-                if (held != null) { Inventory.Perform(InventoryOp.Move, SlotRef.Cursor, view.Slot, count: 1); return; }
+                if (held != null) { Inventory.Perform(InventoryOp.Move, SlotRef.Cursor, view.Slot, amount: 1); return; }
                 if (stack != null) OpenMenu(view, stack);
                 return;
 
@@ -1149,8 +1149,8 @@ public sealed partial class InventoryScreen : MenuScreen, IPadScreen
                 // Half rounded down: 7 gives 3, 2 gives 1.
                 var take = stack.Count / 2;
                 menu.Add($"Split… ({stack.Count})", () => OpenSplit(view, stack));
-                menu.Add($"Split half ({take})", () => Inventory.Perform(InventoryOp.Split, view.Slot, count: take));
-                menu.Add("Take one", () => Inventory.Perform(InventoryOp.Split, view.Slot, count: 1));
+                menu.Add($"Split half ({take})", () => Inventory.Perform(InventoryOp.Split, view.Slot, amount: take));
+                menu.Add("Take one", () => Inventory.Perform(InventoryOp.Split, view.Slot, amount: 1));
             }
 
             menu.Add(TentOpen ? "Send to pack" : "Take to pack", () => Inventory.Perform(InventoryOp.QuickMove, view.Slot));
@@ -1189,8 +1189,8 @@ public sealed partial class InventoryScreen : MenuScreen, IPadScreen
         {
             var take = stack.Count / 2;
             menu.Add($"Split… ({stack.Count})", () => OpenSplit(view, stack));
-            menu.Add($"Split half ({take})", () => Inventory.Perform(InventoryOp.Split, view.Slot, count: take));
-            menu.Add("Take one", () => Inventory.Perform(InventoryOp.Split, view.Slot, count: 1));
+            menu.Add($"Split half ({take})", () => Inventory.Perform(InventoryOp.Split, view.Slot, amount: take));
+            menu.Add("Take one", () => Inventory.Perform(InventoryOp.Split, view.Slot, amount: 1));
         }
 
         if (view.Slot.Area == SlotArea.Main)
@@ -1219,7 +1219,7 @@ public sealed partial class InventoryScreen : MenuScreen, IPadScreen
         }
 
         // Drop one only for stacks of two or more. A single item gets one "Drop".
-        if (stack.Count > 1) menu.Add("Drop one", () => Inventory.Perform(InventoryOp.Drop, view.Slot, count: 1));
+        if (stack.Count > 1) menu.Add("Drop one", () => Inventory.Perform(InventoryOp.Drop, view.Slot, amount: 1));
         menu.Add(stack.Count > 1 ? $"Drop all {stack.Count}" : "Drop", () => Inventory.Perform(InventoryOp.Drop, view.Slot));
 
         // Operator rows, with Alt held: on a client the operator flag decides, on the host also
@@ -1255,7 +1255,7 @@ public sealed partial class InventoryScreen : MenuScreen, IPadScreen
         // Only one split dialog at a time. A second open replaces the first.
         CloseSplit();
         // The dialog closes only after the split is performed.
-        _split = new SplitDialog { Stack = stack, OnConfirm = amount => { Inventory.Perform(InventoryOp.Split, view.Slot, count: amount); CloseSplit(); }, OnCancel = CloseSplit };
+        _split = new SplitDialog { Stack = stack, OnConfirm = amount => { Inventory.Perform(InventoryOp.Split, view.Slot, amount: amount); CloseSplit(); }, OnCancel = CloseSplit };
         AddChild(_split);
         _tooltip.Dismiss();
     }

@@ -1,4 +1,5 @@
 using Godot;
+using Zalteno.Core.Client.Widgets;
 using Zalteno.Core.App;
 
 namespace Zalteno.Core.Client.Inventory;

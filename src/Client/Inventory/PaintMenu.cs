@@ -126,7 +126,7 @@ public sealed partial class PaintMenu : MenuScreen, IPadScreen
         close.FocusMode = Control.FocusModeEnum.None;
         rail.AddChild(close);
 
-        var panel = InventoryTheme.Frame(FramePad, nineSlice: true);
+        var panel = InventoryTheme.Frame(FramePad, true);
         panel.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
         panel.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         panel.ClipContents = true;
@@ -165,7 +165,7 @@ public sealed partial class PaintMenu : MenuScreen, IPadScreen
     void ShowPage(PaintClass page)
     {
         _page = page;
-        foreach (var (p, button) in _railButtons) button.SetActive(p == page, announce: false);
+        foreach (var (p, button) in _railButtons) button.SetActive(p == page);
         // QueueFree only frees at a later point, so _tiles is cleared too and Refresh and PadFocus
         // see only the new page's tiles.
         foreach (var child in _sections.GetChildren()) child.QueueFree();
@@ -182,6 +182,21 @@ public sealed partial class PaintMenu : MenuScreen, IPadScreen
         Refresh();
         // A new page always starts scrolled to the top.
         _scroll.ScrollVertical = 0;
+    }
+
+    /// <summary>Frames each tile of the page shown: gold for the paint chosen for its class,
+    /// material and face, and marks that tile's status line.</summary>
+    void Refresh()
+    {
+        foreach (var (page, material, slot, index, tile, _, status) in _tiles)
+        {
+            bool chosen = Choices.TryGetValue((page, material, slot), out int current) ? current == index : index == 0;
+            tile.AddThemeStyleboxOverride("panel", InventoryTheme.Box(
+                chosen ? InventoryTheme.SlotHover : InventoryTheme.Slot,
+                chosen ? InventoryTheme.Selected : InventoryTheme.SlotEdge, chosen ? 2 : 1));
+            status.Text = chosen ? "chosen" : index == 0 ? "free" : string.Empty;
+            status.AddThemeColorOverride("font_color", chosen ? InventoryTheme.Selected : InventoryTheme.Dim);
+        }
     }
 
     VBoxContainer Section(PaintClass page, PaintMaterial material, PaintSlot slot)

@@ -1,9 +1,12 @@
 using System.Linq;
 using Godot;
+using Zalteno.Core.Client.Widgets;
 using Zalteno.Core.Actor;
+using Zalteno.Core.Actor.Player;
 using Zalteno.Core.Items;
 using Zalteno.Core.World;
 using Zalteno.Core.World.Building;
+using Zalteno.Core.World.Drops;
 
 namespace Zalteno.Core.Client.Inventory;
 

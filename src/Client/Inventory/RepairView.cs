@@ -462,6 +462,22 @@ public sealed partial class RepairView : HBoxContainer
         _repairAllButton.Text = affordableCount > 0 ? $"Mend All ({affordableCount})" : "Mend All";
     }
 
+    /// <summary>Steps the selection through the listed rows (pad and arrow keys), stopping at either end.</summary>
+    public void MoveSelection(int step)
+    {
+        if (_rows.Count == 0) return;
+        int at = _rows.FindIndex(row => _selected is var sel && sel is not null && sel.Value.Stack == row.Slot);
+        int next = Mathf.Clamp(at < 0 ? 0 : at + step, 0, _rows.Count - 1);
+        _selected = (_rows[next].Slot, _rows[next].Stack);
+        Refresh();
+    }
+
+    /// <summary>Mends the selected item, as its button does.</summary>
+    public void RepairSelected() => OnRepairSelected();
+
+    /// <summary>Mends every affordable item, as the Mend All button does.</summary>
+    public void RepairAll() => OnRepairAll();
+
     private void OnRepairSelected()
     {
         if (_selected is (var slot, _))
@@ -491,7 +507,7 @@ public sealed partial class RepairView : HBoxContainer
         }
         // The first nine backpack slots are shown as the hotbar, numbered from one, so index 0
         // reads "Hotbar #1" and index 9 reads "Carried #10".
-        if (slot.Area == SlotArea.Inventory && slot.Index < 9)
+        if (slot.Area == SlotArea.Main && slot.Index < 9)
         {
             return $"Hotbar #{slot.Index + 1}";
         }

@@ -16,7 +16,7 @@ public sealed partial class SlotView : Control, IPadFocusDrop
     /// <summary>
     /// One box per view, recoloured on every draw, so views never share colours.
     /// </summary>
-    private readonly StyleBoxFlat _box = InventoryTheme.Box(InventoryTheme.SlotEmpty, InventoryTheme.SlotEdge, thickness: 1, corners: 4);
+    private readonly StyleBoxFlat _box = InventoryTheme.Box(InventoryTheme.SlotEmpty, InventoryTheme.SlotEdge, 1, 4);
 
     private TextureRect _icon = default!;
     private Label _count = default!;

@@ -308,7 +308,7 @@ public sealed partial class JournalScreen : MenuScreen
         for (int i = 0; i < _tabPanels.Length; i++)
         {
             _tabPanels[i].Visible = i == (int)tab;
-            _tabButtons[i].SetActive(i == (int)tab, playSound: true);
+            _tabButtons[i].SetActive(i == (int)tab);
         }
 
         if (tab == TabCategory.Directives)

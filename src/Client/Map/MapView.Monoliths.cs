@@ -216,7 +216,7 @@ public abstract partial class MapView
                 float hbRingR = 4f + hbFrac * 8f;
                 DrawArc(hbS, hbRingR, 0f, Mathf.Tau, 16, hbCol with { A = (1f - hbFrac) * 0.7f }, 1.5f, true);
                 // The dark disc is a half-pixel wider than the dot and serves as its outline.
-                DrawCircle(hbS, 4.5, Colors.Black with { A = 0.7f });
+                DrawCircle(hbS, 4.5f, Colors.Black with { A = 0.7f });
                 DrawCircle(hbS, 3.5f, hbCol);
             }
         }

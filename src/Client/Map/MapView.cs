@@ -1053,6 +1053,9 @@ public abstract partial class MapView : Control
         }
     }
 
+    /// <summary>Whether the body stands inside a dungeon level, where the surface layers are hidden.</summary>
+    protected bool InDungeon => Dungeon is not null;
+
 
     /// <summary>The realm's name: underground the Taproot and the level within it, else the realm the player stands in.</summary>
     protected string RealmName

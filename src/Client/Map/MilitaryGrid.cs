@@ -190,7 +190,7 @@ public static class MilitaryGrid
         // px, which then show no grid.
         if (lastColumn - firstColumn > 80 || lastRow - firstRow > 80) return;
 
-        var fine = new Color(0.82f, 0.91f, 0.95f, 0.13f), major_ = new Color(0.84f, 0.93f, 0.97f, 0.27f);
+        Color fine = new Color(0.82f, 0.91f, 0.95f, 0.13f), major_ = new Color(0.84f, 0.93f, 0.97f, 0.27f);
         var labelColor = new Color(0.88f, 0.94f, 0.98f, 0.22f);
         var outline = new Color(0f, 0f, 0f, 0.20f);
 

@@ -2,10 +2,6 @@ using System;
 using Godot;
 using Zalteno.Core.App;
 using Zalteno.Core.Client.Widgets;
-using Zalteno.Core.Gameplay;
-using Zalteno.Core.Gameplay.Hordes;
-using Zalteno.Core.Gameplay.Settlements;
-using Zalteno.Core.Player;
 using Zalteno.Core.World.Roots;
 using Zalteno.Core.World.Weather;
 
@@ -263,8 +259,8 @@ public sealed partial class MinimapView : MapView
         if (_coords is not null)
         {
             // Inside a dungeon the coordinates are relative to its origin.
-            float lx = (float)(Dungeon is { } d ? p.X - d.origin.X : p.X);
-            float lz = (float)(Dungeon is { } d2 ? p.Z - d2.origin.Z : p.Z);
+            float lx = (float)(Dungeon is { } d ? p.X - d.chamber.X : p.X);
+            float lz = (float)(Dungeon is { } d2 ? p.Z - d2.chamber.Z : p.Z);
             int roundedX = (int)MathF.Round(lx, System.MidpointRounding.AwayFromZero);
             int roundedZ = (int)MathF.Round(lz, System.MidpointRounding.AwayFromZero);
             // The text is only rebuilt when the whole-metre value changes, not every frame.
@@ -342,7 +338,7 @@ public sealed partial class MinimapView : MapView
         {
             // This centres the plate horizontally. For example, a 90 px plate on a 190 px panel
             // starts at x = 50.
-            DrawPlate(new Vector2((Size.X - PlateWidth(_plate, 13)) * 0.5, Size.Y - 6), _plate, 13);
+            DrawPlate(new Vector2((Size.X - PlateWidth(_plate, 13)) * 0.5f, Size.Y - 6), _plate, 13);
         }
     }
 

@@ -87,7 +87,7 @@ public sealed partial class MonolithLog : Node
             if (!_sighted.Add(m.Id.Packed)) continue; // already yours
             _dirty = true;
             _saveTimer = SaveInterval;
-            Stats.CharacterStatsTracker.Current?.RecordMonolithAttuned();
+            Zalteno.Core.Stats.CharacterStatsTracker.Current?.RecordMonolithAttuned();
             GD.Print($"[monoliths] sighted {m.Id} at {m.Position.X:0}, {m.Position.Z:0} " +
                      $"({at.DistanceTo(m.Position) / 1000f:0.0} km off)");
         }

@@ -37,7 +37,7 @@ public sealed partial class CreditsScreen : MenuScreen
 
     protected override void BuildScreen()
     {
-        var rail = BuildRail("CREDITS", "WHO MADE IT // WHAT IT IS BUILT FROM", top: 38);
+        var rail = BuildRail("CREDITS", "WHO MADE IT // WHAT IT IS BUILT FROM", 38);
         for (int i = 0; i < PageCount; i++)
         {
             // A for loop shares one i across iterations, so the lambda needs its own copy;
@@ -46,7 +46,7 @@ public sealed partial class CreditsScreen : MenuScreen
             int index = i;
             // The index one past the last section is the licences page.
             string label = i < _sections.Count ? _sections[i].Title : LicencesTitle;
-            var button = new MenuActionButton(label.ToUpperInvariant(), subtitle: null, onActivate: () => Open(index));
+            var button = new MenuActionButton(label.ToUpperInvariant(), subtitle: null, onClick: () => Open(index));
             _indexButtons.Add(button);
             rail.AddChild(button);
         }
@@ -151,7 +151,7 @@ public sealed partial class CreditsScreen : MenuScreen
             texts.AddChild(Mono(licences[key].AsString().Trim()));
         }
         // The real handler is attached next because it must change this button's own text.
-        var show = UiKit.Action($"Show the {licences.Count} Licence Texts", onPress: () => { });
+        var show = UiKit.Action($"Show the {licences.Count} Licence Texts", () => { });
         show.Pressed += () =>
         {
             texts.Visible = !texts.Visible;

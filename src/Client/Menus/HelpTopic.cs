@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Zalteno.Core.Client.Menus;
 
 /// <summary>

@@ -563,7 +563,7 @@ public sealed partial class JoinScreen : MenuScreen
 		var character = CharacterStore.Selected
 			?? throw new System.InvalidOperationException("JoinScreen needs a selected character.");
 
-		var layout = BuildRail("JOIN REALM", "NEURAL GATEWAY // CONNECTING AS " + character.Name.ToUpperInvariant(), margin: 38);
+		var layout = BuildRail("JOIN REALM", "NEURAL GATEWAY // CONNECTING AS " + character.Name.ToUpperInvariant(), 38);
 		_tabButtons[(int)Tab.Browser] = new MenuActionButton("SERVER BROWSER", "Public and LAN servers", () => ShowTab(Tab.Browser));
 		_tabButtons[(int)Tab.Invite] = new MenuActionButton("INVITE CODE", "Join a friend by their code", () => ShowTab(Tab.Invite));
 		_tabButtons[(int)Tab.Direct] = new MenuActionButton("DIRECT CONNECT", "Type an address and port", () => ShowTab(Tab.Direct));
@@ -1007,7 +1007,7 @@ public sealed partial class JoinScreen : MenuScreen
 		string[] filterWords = filter.Length > 0
 			? filter.Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries) : [];
 
-		Row selecting = null;
+		TreeItem selecting = null;
 		int shown = 0;
 		// Favourites first, then listed, compatible, not in maintenance and official
 		// servers; the chosen column, ascending or descending, decides the rest.

@@ -1,4 +1,5 @@
 using Godot;
+using Zalteno.Core.Client.Widgets;
 using System;
 using Zalteno.Core.World.Gen;
 

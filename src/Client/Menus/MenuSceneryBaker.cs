@@ -85,7 +85,7 @@ public static class MenuSceneryBaker
         GD.Print($"[bake-menu] Generating sample #{spec.Id} '{spec.Title}' (seed={spec.Seed}, preset={spec.PresetId})...");
 
         var preset = WorldPreset.Resolve(spec.PresetId);
-        var field = new TerrainField(new WorldSeed(spec.Seed), preset, explicitWater: false, rollerCoasterSplines: true);
+        var field = new TerrainField(new WorldSeed(spec.Seed), preset);
         var overlay = new TerrainOverlay();
         var surface = new TerrainSurface(field, overlay);
         var monolithCoords = spec.MonolithCoords;
@@ -182,7 +182,7 @@ public static class MenuSceneryBaker
             var off = campPos + right * treePlacements[i].Offset.X + toMono * treePlacements[i].Offset.Y;
             off.Y = surface.Height((float)off.X, (float)off.Z) - 0.22f;
             treePositions[i] = off;
-            treeScales[i] = treePlacements[i].ScaleMul;
+            treeScales[i] = treePlacements[i].Scale;
             treeVariants[i] = treePlacements[i].Variant;
         }
 
@@ -787,7 +787,7 @@ public static class MenuSceneryBaker
         TerrainSurface surface, Vector3 campPos, Vector3 mainPos, Vector3 toMono, Clearing[] clearings)
     {
         var ring = new GrassScatter.Ring(0.55f, 1.5f, 0.34f);
-        var center = campPos + toMono * 18.0;
+        var center = campPos + toMono * 18f;
         int minTx = Mathf.FloorToInt((float)(center.X - 64) / 16f);
         int maxTx = Mathf.FloorToInt((float)(center.X + 64) / 16f);
         int minTz = Mathf.FloorToInt((float)(center.Z - 64) / 16f);
@@ -853,7 +853,7 @@ public static class MenuSceneryBaker
     private static (PackedScene Scene, int Count) BuildPropsScene(
         TerrainSurface surface, Vector3 campPos, Vector3 mainPos, Vector3 toMono, Clearing[] clearings)
     {
-        var center = campPos + toMono * 32.0;
+        var center = campPos + toMono * 32f;
         int tileP = 24;
         int minTx = Mathf.FloorToInt((float)(center.X - 84) / tileP);
         int maxTx = Mathf.FloorToInt((float)(center.X + 84) / tileP);
@@ -868,7 +868,7 @@ public static class MenuSceneryBaker
         for (int tx = minTx; tx <= maxTx; tx++)
         {
             var tile = new Rect2(tx * tileP, tz * tileP, tileP, tileP);
-            var tc = new Vector3(tile.Position.X + tileP / 2.0, mainPos.Y, tile.Position.Y + tileP / 2.0) - mainPos;
+            var tc = new Vector3(tile.Position.X + tileP / 2f, mainPos.Y, tile.Position.Y + tileP / 2f) - mainPos;
             // The same cull as for grass, with a 133-unit radius and a 20-unit allowance behind
             // the camera.
             if ((float)new Vector2(tc.X, tc.Z).Length() > 133f) continue;

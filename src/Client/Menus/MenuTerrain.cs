@@ -358,7 +358,7 @@ public partial class MenuTerrain : Node3D
         // frame-chunked. IsBuilt flips after the last step either way, so the
         // QuickMenu's bake-and-grab staging never sees a half-built scenery.
         if (IsInsideTree()) BuildOverFrames();
-        else { foreach (_ in BuildSteps()) { } IsBuilt = true; }
+        else { foreach (var _ in BuildSteps()) { } IsBuilt = true; }
     }
 
     /// <summary>

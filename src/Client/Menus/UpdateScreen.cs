@@ -40,7 +40,7 @@ public sealed partial class UpdateScreen : MenuScreen
 
     protected override void BuildScreen()
     {
-        var card = BuildCard(minWidth: 520);
+        var card = BuildCard(520);
 
         card.AddChild(UiKit.ScreenTitle("SOFTWARE UPDATES", 28, align: HorizontalAlignment.Left));
         card.AddChild(UiKit.Tagline("RELEASE CHECK // GIT.UPDATES.EXAMPLE", align: HorizontalAlignment.Left));

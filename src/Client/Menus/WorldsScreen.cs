@@ -43,7 +43,7 @@ public sealed partial class WorldsScreen : MenuScreen
     protected override void BuildScreen()
     {
         // ---------- Left nav rail ----------
-        var rail = BuildRail("WORLDS", "SAVED REALMS // EXPEDITION ARCHIVE", railWidth: 38);
+        var rail = BuildRail("WORLDS", "SAVED REALMS // EXPEDITION ARCHIVE", 38);
 
         // This entry marks the current screen, so pressing it does nothing.
         _savedBtn = new MenuActionButton("SAVED REALMS", "Browse and launch existing worlds", () => { });
@@ -477,7 +477,7 @@ public sealed partial class WorldsScreen : MenuScreen
                 CustomMinimumSize = new Vector2(460, 0),
             };
             box.AddThemeStyleboxOverride("panel", UiKit.FrostedPanel(0.55f, 8));
-            centering.AddChild(UiKit.Glass(box, blur: 3.5f));
+            centering.AddChild(UiKit.Glass(box, 3.5f));
 
             var margin = new MarginContainer();
             margin.AddThemeConstantOverride("margin_left", 24);

@@ -23,7 +23,7 @@ public partial class StationSymbology : Control
 
     public override void _Ready()
     {
-        Fill(this);
+        this.Fill();
         MouseFilter = MouseFilterEnum.Ignore;
     }
 

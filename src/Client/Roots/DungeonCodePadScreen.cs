@@ -118,7 +118,7 @@ public sealed partial class DungeonCodePadScreen : MenuScreen
         stack.AddThemeConstantOverride("separation", 12);
         card.AddChild(stack);
 
-        var title = UiKit.ScreenTitle("VAULT CIPHER", 28, _accent, alignment: HorizontalAlignment.Left);
+        var title = UiKit.ScreenTitle("VAULT CIPHER", 28, _accent, align: HorizontalAlignment.Left);
         title.HorizontalAlignment = HorizontalAlignment.Center;
         stack.AddChild(title);
 

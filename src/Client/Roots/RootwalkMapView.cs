@@ -475,7 +475,7 @@ public sealed partial class RootwalkMapView : MapView
             // Relies on BuildGraph adding the origin as _pins[0].
             var originScreen = WorldToScreen(_pins[0].WorldPos);
             var targetScreen = WorldToScreen(_pins[_hoveredIndex].WorldPos);
-            DrawLine(originScreen, targetScreen, HoverThread, 3.0, antialiased: true);
+            DrawLine(originScreen, targetScreen, HoverThread, 3.0f, antialiased: true);
         }
 
         for (int i = 0; i < _pins.Count; i++)
@@ -492,7 +492,7 @@ public sealed partial class RootwalkMapView : MapView
         }
 
         DrawOverlay(tooHeavy, font);
-        DrawRect(new Rect2(Vector2.Zero, Size), FrameBorder, filled: false, width: 1.0);
+        DrawRect(new Rect2(Vector2.Zero, Size), FrameBorder, filled: false, width: 1.0f);
     }
 
     private void DrawContinentNames(Font font)
@@ -536,7 +536,7 @@ public sealed partial class RootwalkMapView : MapView
             else
             {
                 var c = edge.Style == PinKind.Dormant ? DormantThread : SealedThread;
-                DrawDashedLine(from, to, c, width: 1.8, dash: 7.0, aligned: true,
+                DrawDashedLine(from, to, c, width: 1.8f, dash: 7.0f, aligned: true,
                     antialiased: true);
             }
         }
@@ -554,7 +554,7 @@ public sealed partial class RootwalkMapView : MapView
         switch (pin.Kind)
         {
             case PinKind.Origin:
-                DrawArc(screen, radius + 5, 0, Mathf.Tau, 28, OriginRing, 1.8, antialiased: true);
+                DrawArc(screen, radius + 5, 0, Mathf.Tau, 28, OriginRing, 1.8f, antialiased: true);
                 DrawDiamond(screen, radius, OriginFill, filled: true);
                 break;
             case PinKind.Walkable:
@@ -568,7 +568,7 @@ public sealed partial class RootwalkMapView : MapView
                 var c = pin.Kind == PinKind.Dormant ? DormantFill : SealedFill;
                 if (hovered)
                     DrawArc(screen, radius + 4, 0, Mathf.Tau, 20,
-                        c, 1.5, antialiased: true);
+                        c, 1.5f, antialiased: true);
                 DrawDiamond(screen, radius, c, filled: false);
                 break;
         }
@@ -626,7 +626,7 @@ public sealed partial class RootwalkMapView : MapView
             // Unfilled markers get a dark backdrop so lines under the pin do not show through.
             DrawColoredPolygon(inner, OverlayBg);
             DrawPolyline(new[] { inner[0], inner[1], inner[2], inner[3], inner[0] },
-                colour, 2.0, antialiased: true);
+                colour, 2.0f, antialiased: true);
         }
     }
 
@@ -659,7 +659,7 @@ public sealed partial class RootwalkMapView : MapView
             top = (float)screen.Y + 28f;
         var rect = new Rect2(left, top, tipW, tipH);
         DrawRect(rect, OverlayBg, filled: true);
-        DrawRect(rect, OverlayBorder, filled: false, width: 1.0);
+        DrawRect(rect, OverlayBorder, filled: false, width: 1.0f);
         var accent = pin.Kind switch
         {
             PinKind.Walkable => tooHeavy ? UiKit.Bad : WalkableFill,

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System;
 using System.Globalization;
 using Godot;
 using Zalteno.Core.App;
@@ -203,7 +205,7 @@ public sealed partial class ScreenEffects : CanvasLayer
         var drift = air.Wind * (1f - vitals.IndoorShare);
         if (camera != null)
         {
-            var driftVelocity = new Vector3(drift.X, 0d, drift.Y);
+            var driftVelocity = new Vector3(drift.X, 0f, drift.Y);
             // The rain target may reach 1.15, above the 0..1 that an override is held to.
             rain = Mathf.Min(
                 rain * ScreenFxModel.RainCatch(driftVelocity, _cameraVelocity, camera.GlobalTransform.Basis.Z),

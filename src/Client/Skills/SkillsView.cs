@@ -162,7 +162,7 @@ namespace Zalteno.Core.Client.Skills
             float fraction = progress.Fraction(max);
 
             var pill = new PanelContainer();
-            pill.AddThemeStyleboxOverride("panel", UiKit.GlassPill(0.35f, radius: 4));
+            pill.AddThemeStyleboxOverride("panel", UiKit.GlassPill(0.35f, cornerRadius: 4));
             // Pass lets hover and wheel events reach the parent as well. The row's children also
             // use Pass, so events can carry on to the pill and the scroll container.
             pill.MouseFilter = Control.MouseFilterEnum.Pass;

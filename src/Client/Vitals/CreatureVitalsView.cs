@@ -312,7 +312,7 @@ public sealed partial class CreatureVitalsView : Control
             var tinted = colour;
             tinted.A = fade;
             var textWidth = font.GetStringSize(sign, HorizontalAlignment.Left, -1f, size);
-            var at = camera.UnprojectPosition(position) - new Vector2(textWidth.X * 0.5, 38);
+            var at = camera.UnprojectPosition(position) - new Vector2(textWidth.X * 0.5f, 38);
             DrawStringOutline(font, at, sign, HorizontalAlignment.Left, -1f, size,
                 5, new Color(0.05f, 0.05f, 0.06f, 0.9f * fade));
             DrawString(font, at, sign, HorizontalAlignment.Left, -1f, size, tinted);

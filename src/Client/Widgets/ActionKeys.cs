@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Collections.Frozen;
 using Godot;
 using Zalteno.Core.App;

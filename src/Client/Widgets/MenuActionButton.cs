@@ -108,6 +108,11 @@ public partial class MenuActionButton : Button
 		};
 	}
 
+	public void SetTitle(string title)
+	{
+		_titleLabel.Text = title;
+	}
+
 	public void SetSubtitle(string subtitle)
 	{
 		if (_subtitleLabel != null)

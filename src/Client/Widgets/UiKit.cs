@@ -77,7 +77,7 @@ public static class UiKit
     public static Font FontBold => FontUiBold ?? FontHud;
 
     /// <summary> Anchor a node to fill its parent's rect. Returns it for chaining. </summary>
-    public static T Fill<T>(T control) where T : Control
+    public static T Fill<T>(this T control) where T : Control
     {
         control.AnchorLeft = 0;
         control.AnchorTop = 0;
@@ -91,7 +91,7 @@ public static class UiKit
     }
 
     /// <summary> Anchor a node to the bottom-left of its parent at the given pixel offset/size — the CHARNOK meter block sits here next to the chat panel. </summary>
-    public static T AnchorBottomLeft<T>(T control, Vector2 offset, Vector2 size) where T : Control
+    public static T AnchorBottomLeft<T>(this T control, Vector2 offset, Vector2 size) where T : Control
     {
         control.AnchorLeft = 0;
         control.AnchorRight = 0;
@@ -105,7 +105,7 @@ public static class UiKit
     }
 
     /// <summary> Same idea, anchored top-left — the staking panel hangs off this, below the rank plate. </summary>
-    public static T AnchorTopLeft<T>(T control, Vector2 offset, Vector2 size) where T : Control
+    public static T AnchorTopLeft<T>(this T control, Vector2 offset, Vector2 size) where T : Control
     {
         control.AnchorLeft = 0;
         control.AnchorRight = 0;
@@ -135,7 +135,7 @@ public static class UiKit
     }
 
     /// <summary> Same idea, anchored top-right — the rank plate sits here. </summary>
-    public static T AnchorTopRight<T>(T control, Vector2 offset, Vector2 size) where T : Control
+    public static T AnchorTopRight<T>(this T control, Vector2 offset, Vector2 size) where T : Control
     {
         control.AnchorLeft = 1;
         control.AnchorRight = 1;
@@ -152,7 +152,7 @@ public static class UiKit
     }
 
     /// <summary> Right edge, vertically centred — the cosmetics filter tabs run as a column down this edge so they never sit on top of the character preview above the item grid. </summary>
-    public static T AnchorCenterRight<T>(T control, Vector2 offset, Vector2 size) where T : Control
+    public static T AnchorCenterRight<T>(this T control, Vector2 offset, Vector2 size) where T : Control
     {
         control.AnchorLeft = 1;
         control.AnchorRight = 1;
@@ -168,7 +168,7 @@ public static class UiKit
     }
 
     /// <summary> Left edge, vertically centred (the mirror of <see cref="AnchorCenterRight{T}"/>) — the session's builder tools (construct/delete) hang off this edge, over the empty dark band flanking the client's left-leaning 3D viewport, clear of every button and the character panel. </summary>
-    public static T AnchorCenterLeft<T>(T control, Vector2 offset, Vector2 size) where T : Control
+    public static T AnchorCenterLeft<T>(this T control, Vector2 offset, Vector2 size) where T : Control
     {
         control.AnchorLeft = 0;
         control.AnchorRight = 0;
@@ -182,7 +182,7 @@ public static class UiKit
     }
 
     /// <summary> Bottom-right corner — the dawnsmoke charge pips hang off this (the toggle button itself lives in the MMO corner: <see cref="Zalteno.Core.Client.Screens.MmoUiOverlay.ToggleButton"/>). </summary>
-    public static T AnchorBottomRight<T>(T control, Vector2 offset, Vector2 size) where T : Control
+    public static T AnchorBottomRight<T>(this T control, Vector2 offset, Vector2 size) where T : Control
     {
         control.AnchorLeft = 1;
         control.AnchorRight = 1;
@@ -277,7 +277,7 @@ public static class UiKit
     }
 
     /// <summary> A gold keyboard-focus ring for a flat-styled control, set as its <c>focus</c> style; buttons also get a gold font tint while focused. </summary>
-    public static void FocusEdge(Control control, int radius = 4)
+    public static void FocusEdge(this Control control, int radius = 4)
     {
         // DrawCenter false draws only the outline, so the control's own normal or hover box shows
         // through. The expand margins push the ring 1 px outside the control's rect.
@@ -448,7 +448,7 @@ public static class UiKit
     }
 
     /// <summary> A dropdown styled like Field(). </summary>
-    public static OptionButton Options(string[] items, int selected)
+    public static OptionButton Options(string[] items, int selected = 0)
     {
         var options = new OptionButton();
         options.CustomMinimumSize = new Vector2(0, 38);
@@ -516,7 +516,7 @@ public static class UiKit
     /// blur. Child order matters under a container: the glass goes in first, then the designed content.
     /// </summary>
     /// <param name="blurLod">Mip level the screen copy is sampled at — higher = more blur.</param>
-    public static T Glass<T>(T panel, float blurLod = 3.5f) where T : Control
+    public static T Glass<T>(this T panel, float blurLod = 3.5f) where T : Control
     {
         // The blur child is added right away, so content added to the panel afterwards is drawn
         // over it. Content added before this call would sit underneath the blur.

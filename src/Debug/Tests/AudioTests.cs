@@ -9,7 +9,7 @@ using Zalteno.Core.World.Life;
 using Zalteno.Core.World.Gen;
 using Zalteno.Core.World.Sky;
 using Zalteno.Core.World.Weather;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using FootstepDetector = Zalteno.Core.Actor.Player.FootstepDetector;
 using GunFx = Zalteno.Core.Actor.Equipment.GunFx;
 using GunHold = Zalteno.Core.Actor.Equipment.GunHold;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.World.Gen;
 using Zalteno.Core.World.Gen.Features;
 using static Zalteno.Core.World.Gen.Frontier;

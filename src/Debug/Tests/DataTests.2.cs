@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.Items;
 using Zalteno.Core.World.Life;
 

@@ -1,6 +1,6 @@
 using System.Linq;
 using Godot;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.Actor;
 using Zalteno.Core.App;
 

@@ -1,6 +1,6 @@
 using System.Linq;
 using Godot;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.Actor.Equipment;
 using Zalteno.Core.Actor.Player;
 using Zalteno.Core.Combat;

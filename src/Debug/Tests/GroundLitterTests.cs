@@ -1,6 +1,6 @@
 using System;
 using Godot;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.World.Foliage;
 using Zalteno.Core.World.Gen;
 using Zalteno.Core.World.Terrain;

@@ -1,4 +1,4 @@
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.World.Foliage;
 
 namespace Zalteno.Core.Debug.Tests;

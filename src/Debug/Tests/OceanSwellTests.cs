@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Godot;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.World.Water;
 
 namespace Zalteno.Core.Debug.Tests;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Godot;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.App;
 using Zalteno.Core.Items;
 using Zalteno.Core.World;

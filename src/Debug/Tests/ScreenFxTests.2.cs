@@ -1,5 +1,5 @@
 using Godot;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.Actor;
 using Zalteno.Core.Client.ScreenFx;
 using Zalteno.Core.World.Life;

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Godot;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.Stats.Skills;
 using Zalteno.Core.Vehicles;
 

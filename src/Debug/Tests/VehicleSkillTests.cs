@@ -1,5 +1,5 @@
 using Godot;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.Stats.Skills;
 using Zalteno.Core.Vehicles;
 

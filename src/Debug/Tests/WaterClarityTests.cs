@@ -1,6 +1,6 @@
 using System.Globalization;
 using Godot;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.Vehicles;
 using Zalteno.Core.World.Water;
 

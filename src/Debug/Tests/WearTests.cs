@@ -1,6 +1,6 @@
 using System.Linq;
 using Godot;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.Items;
 using Zalteno.Core.Actor.Player;
 

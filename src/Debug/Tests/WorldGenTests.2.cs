@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.World.Foliage;
 using Zalteno.Core.World.Gen;
 using Zalteno.Core.World.Terrain;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.World.Foliage;
 using Zalteno.Core.World.Gen;
 using Zalteno.Core.World.Gen.Features;

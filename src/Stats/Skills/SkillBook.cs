@@ -2,9 +2,6 @@ using System;
 using Godot;
 using Godot.Collections;
 using Zalteno.Core.App;
-using Zalteno.Core.Events;
-using Zalteno.Core.Identity;
-using Zalteno.Core.Matters;
 
 namespace Zalteno.Core.Stats.Skills;
 

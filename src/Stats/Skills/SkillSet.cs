@@ -193,11 +193,11 @@ public sealed class SkillSet
     /// file form [level, xp]. Unknown ids, non-finite values, malformed arrays
     /// and other Variant types are SKIPPED, never crash.
     /// </summary>
-    public void Read(Dictionary d, bool replace)
+    public void Read(Dictionary d, bool full)
     {
-        if (replace)
+        if (full)
         {
-            // Without replace, incoming entries overwrite matching ids and all other entries are
+            // Without full, incoming entries overwrite matching ids and all other entries are
             // kept.
             _skills.Clear();
         }

@@ -82,9 +82,9 @@ public static class BuildBatchCodec
                 {
                     writer.Write(sequence);
                     writer.Write(type);
-                    writer.Write(record.Position.X);
-                    writer.Write(record.Position.Y);
-                    writer.Write(record.Position.Z);
+                    writer.Write((double)record.Position.X);
+                    writer.Write((double)record.Position.Y);
+                    writer.Write((double)record.Position.Z);
                     writer.Write(record.Yaw);
                     writer.Write(record.Health);
                     writer.Write(record.Open ? (byte)1 : (byte)0);
@@ -142,7 +142,7 @@ public static class BuildBatchCodec
                 // All fields are read first, so dropping a bad type index keeps later records
                 // aligned.
                 if (type >= typeCount) continue;
-                records.Add((sequence, new BuildRecord(types[type], new Vector3(x, y, z), yaw, health, (open & 1) != 0, paint)));
+                records.Add((sequence, new BuildRecord(types[type], new Vector3((float)x, (float)y, (float)z), yaw, health, (open & 1) != 0, paint)));
             }
         }
         catch (EndOfStreamException)

@@ -46,7 +46,7 @@ public sealed partial class BuildField : Node
     // A peer of 0 skips the claim check.
     if (peer > 0
         && ClaimField.Current is { } claims
-        && !claims.CanAct(record.Position, peer, out _, chest: true))
+        && !claims.CanAct(record.Position, peer, out _, true))
       return false;
     var newHealth = Mathf.Max(0f, record.Health - damage);
     // `with` builds a new record, and it must be stored back for the new health to stick.
@@ -167,7 +167,7 @@ public sealed partial class BuildField : Node
   {
     if (!IsAuthority || !_records.TryGetValue(pieceId, out var record)) return null;
     if (peer > 0 && ClaimField.Current is { } claims
-        && !claims.CanDismantlePiece(pieceId, record.Position, peer, out _, chest: true))
+        && !claims.CanDismantlePiece(pieceId, record.Position, peer, out _, true))
       return null;
     // Unlike ServerDestroyPiece, no salvage is dropped here; the caller gets only the item id.
     Rpc(MethodName.PieceDestroyed, pieceId);
@@ -495,7 +495,7 @@ public sealed partial class BuildField : Node
       return true;
     }
     (position, yaw) = BuildSnap.OnGrid(
-      aim, fallbackYaw, mode, (float)item.WorldSize.Y, GroundAt, BuildKinds.Of(item) != BuildKind.None);
+      aim, fallbackYaw, mode, (float)item.WorldSize.Y, GroundAt, BuildKinds.Of(item) != BuildKind.Block);
     return false;
   }
 

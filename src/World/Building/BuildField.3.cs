@@ -109,7 +109,7 @@ public sealed partial class BuildField
         // broadcasts.
         Rpc(MethodName.PieceHealed, pieceId, item.Durability);
         Zalteno.Core.Audio.Sfx.Play(Zalteno.Core.Audio.SfxCue.Place,
-            r.Position + Vector3.Up, ownerPeer: 0);
+            r.Position + Vector3.Up);
         if (peer > 0)
         {
             Session.Skills.Grant(peer, "construction", "repair", 1f);
@@ -127,7 +127,7 @@ public sealed partial class BuildField
         _records[pieceId] = r with { Health = newHealth };
         ApplyLocalHealth(pieceId, r.ItemId, newHealth);
         Zalteno.Core.Audio.Sfx.Play(Zalteno.Core.Audio.SfxCue.Place,
-            r.Position + Vector3.Up, ownerPeer: 0);
+            r.Position + Vector3.Up);
     }
 
     private void ApplyLocalHealth(int pieceId, string itemId, float newHealth)
@@ -277,7 +277,7 @@ public sealed partial class BuildField
         _records[pieceId] = r with { Open = newOpen };
         if (_pieces.TryGetValue(pieceId, out BuildPiece inst)) inst.SetOpen(newOpen);
         Zalteno.Core.Audio.Sfx.Play(Zalteno.Core.Audio.SfxCue.Place,
-            r.Position + Vector3.Up, ownerPeer: 0);
+            r.Position + Vector3.Up);
         Rpc(MethodName.DoorSwung, pieceId, newOpen);
         // The result is the new open state, so a close that applied also returns false.
         return newOpen;
@@ -375,7 +375,7 @@ public sealed partial class BuildField
         {
             inst.SetOpen(open);
             Zalteno.Core.Audio.Sfx.Play(Zalteno.Core.Audio.SfxCue.Place,
-                inst.Position + Vector3.Up, ownerPeer: 0);
+                inst.Position + Vector3.Up);
         }
     }
 
@@ -403,7 +403,7 @@ public sealed partial class BuildField
         _records[pieceId] = r with { Health = newHealth };
         ApplyLocalHealth(pieceId, r.ItemId, newHealth);
         Zalteno.Core.Audio.Sfx.Play(Zalteno.Core.Audio.SfxCue.PieceHit,
-            r.Position + Vector3.Up, ownerPeer: 0);
+            r.Position + Vector3.Up);
     }
 
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, CallLocal = false, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
@@ -461,13 +461,13 @@ public sealed partial class BuildField
         {
             RegrowGround(pieceId);
             Zalteno.Core.Audio.Sfx.Play(Zalteno.Core.Audio.SfxCue.PieceBreak,
-                destroyedRecord.Position + Vector3.Up, ownerPeer: 0);
+                destroyedRecord.Position + Vector3.Up);
             if (ItemDatabase.Has(destroyedRecord.ItemId))
                 Zalteno.Core.World.Fx.DebrisFX.BreakItem(
                     ItemDatabase.Get(destroyedRecord.ItemId), destroyedRecord.Position, destroyedRecord.Yaw);
         }
         if (recordRemoved)
-            RefreshShelterAround(pieceId, destroyedRecord);
+            RefreshShelterAround(pieceId, destroyedRecord, removed: true);
     }
 
     private List<Vector3> GetFoci()

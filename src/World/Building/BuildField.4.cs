@@ -38,7 +38,7 @@ public sealed partial class BuildField : Node
         BuildPiece piece = BuildPiece.Create(pieceId, ItemDatabase.Get(record.ItemId),
             record.Position, record.Yaw, record.Health);
         // A door saved open comes back open, silently.
-        if (record.Open) piece.SetOpen(open: true, instant: true);
+        if (record.Open) piece.SetOpen(open: true, immediate: true);
         // The piece must be in _pieces before FitDoorFrame and RefreshShelterAround run. Both look
         // it up there: the leaf to fit, and the node to take its exposure.
         _pieces[pieceId] = piece;
@@ -134,7 +134,7 @@ public sealed partial class BuildField : Node
             return;
         for (int i = 0; i < entries.Count; i++)
         {
-            int pieceId = entries[i].PieceId;
+            int pieceId = entries[i].Sequence;
             BuildRecord record = entries[i].Record;
             if (!ItemDatabase.Has(record.ItemId))
                 continue;
@@ -161,7 +161,7 @@ public sealed partial class BuildField : Node
             {
                 BuildPiece piece = BuildPiece.Create(pieceId, item, record.Position, record.Yaw, record.Health);
                 // A door saved open streams in open.
-                if (record.Open) piece.SetOpen(open: true, instant: true);
+                if (record.Open) piece.SetOpen(open: true, immediate: true);
                 _pieces[pieceId] = piece;
                 AddChild(piece);
                 // A repainted piece comes back in its colour.
@@ -307,6 +307,58 @@ public sealed partial class BuildField : Node
     private bool FromHost() => Multiplayer.GetRemoteSenderId() == 1;
     public static bool IsBattery(ItemStack stack) => stack.Definition.Tags.Contains(BatteryTag);
 
+    /// <summary>Charges the batteries in a panel's store, in slot order; whether any took charge.</summary>
+    public static bool ChargePanel(Inventory items, double sunHours, double hoursToFull)
+    {
+        Span<int> slots = stackalloc int[items.Size];
+        Span<float> cells = stackalloc float[items.Size];
+        int n = BatteryCells(items, slots, cells);
+        bool changed = SolarCharging.Charge(cells[..n], sunHours, hoursToFull);
+        if (changed) StoreCells(items, slots[..n], cells[..n]);
+        return changed;
+    }
+
+    /// <summary>Splits a panel's sun between its own batteries and the cabled totem's slots (null = empty
+    /// slot); which of the two took charge.</summary>
+    public static (bool Panel, bool Totem) ChargePanelAndTotem(Inventory items, float?[] totem,
+        double sunHours, double hoursToFull)
+    {
+        Span<int> slots = stackalloc int[items.Size];
+        Span<float> cells = stackalloc float[items.Size];
+        int n = BatteryCells(items, slots, cells);
+        Span<int> totemSlots = stackalloc int[totem.Length];
+        Span<float> totemCells = stackalloc float[totem.Length];
+        int m = 0;
+        for (int i = 0; i < totem.Length; i++)
+            if (totem[i] is float charge) { totemSlots[m] = i; totemCells[m++] = charge; }
+
+        var (panel, toTotem) = SolarCharging.SplitCharge(cells[..n], totemCells[..m], sunHours, hoursToFull);
+        if (panel) StoreCells(items, slots[..n], cells[..n]);
+        if (toTotem)
+            for (int i = 0; i < m; i++) totem[totemSlots[i]] = totemCells[i];
+        return (panel, toTotem);
+    }
+
+    /// <summary>The store's battery slots and their charges; how many there are.</summary>
+    private static int BatteryCells(Inventory items, Span<int> slots, Span<float> cells)
+    {
+        int n = 0;
+        for (int i = 0; i < items.Size; i++)
+            if (items[i] is { } stack && IsBattery(stack)) { slots[n] = i; cells[n++] = stack.Condition; }
+        return n;
+    }
+
+    /// <summary>Writes charged cells back to their batteries, so the store reports the change.</summary>
+    private static void StoreCells(Inventory items, ReadOnlySpan<int> slots, ReadOnlySpan<float> cells)
+    {
+        for (int i = 0; i < slots.Length; i++)
+        {
+            ItemStack stack = items[slots[i]]!;
+            stack.Condition = cells[i];
+            items[slots[i]] = stack;
+        }
+    }
+
     /// <summary>What a chest's store panel accepts — a solar panel takes batteries only (architecture.md §11.2).</summary>
     public static Func<int, ItemStack, bool>? StoreFilterFor(ItemDefinition? item)
         => item is { IsSolarPanel: true } ? (_, stack) => IsBattery(stack) : null;
@@ -416,7 +468,7 @@ public sealed partial class BuildField : Node
             if (credited <= 0)
             {
                 if (claim != null)
-                    ClaimField.Current?.ServerApplySolar(claim, charging: false);
+                    ClaimField.Current?.ServerApplySolar(claim, false, false);
                 ServerSetCharging(pieceId, record, charging: false);
                 continue;
             }

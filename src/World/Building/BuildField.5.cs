@@ -97,9 +97,9 @@ public sealed partial class BuildField : Node
         // Each axis narrows [t0, t1]. The ray is inside the box only while all three slabs
         // overlap, which means t1 >= t0 at the end.
         float t0 = minT, t1 = maxT;
-        return IntersectAxis(ox, rx, -hw, hw, ref t0, ref t1)
-            && IntersectAxis(oy, ry, 0f, midY, ref t0, ref t1)
-            && IntersectAxis(oz, rz, -side, side, ref t0, ref t1)
+        return ClipSlab(ox, rx, -hw, hw, ref t0, ref t1)
+            && ClipSlab(oy, ry, 0f, midY, ref t0, ref t1)
+            && ClipSlab(oz, rz, -side, side, ref t0, ref t1)
             && t1 >= t0;
     }
 
@@ -432,8 +432,8 @@ public sealed partial class BuildField : Node
             {
                 continue;
             }
-            Vector3 pop = new(rng.RandfRange(-1.0, 1.0), 1.5f, rng.RandfRange(-1.0, 1.0));
-            DropField.Current?.ServerSpawn(stack, at + Vector3.Up * 0.6f, pop);
+            Vector3 pop = new(rng.RandfRange(-1.0f, 1.0f), 1.5f, rng.RandfRange(-1.0f, 1.0f));
+            DropField.Current?.ServerSpawn(stack, at + Vector3.Up * 0.6f, pop, Vector3.Zero);
             chest.Items[slot] = null;
         }
     }

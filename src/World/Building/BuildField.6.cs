@@ -1,16 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using Zalteno.Core.Entity;
-using Zalteno.Core.Entity.Combat;
-using Zalteno.Core.Entity.Enemy;
-using Zalteno.Core.Entity.Player;
-using Zalteno.Core.Entity.Settlement;
-using Zalteno.Core.Entity.Wildlife;
 using Zalteno.Core.Items;
 using Zalteno.Core.Net;
 using Zalteno.Core.World.Persistence;
-using Zalteno.Debug;
 
 namespace Zalteno.Core.World.Building;
 

@@ -35,7 +35,7 @@ public sealed partial class BuildField : Node
     public const float RepairReach = 6f;
 
     /// <summary>Client-side ghost preview: hide the targeted piece.</summary>
-    private (int Id, ushort Bits, ushort TextureId)? _paintPreview;
+    private (int id, ushort shown, ushort committed)? _paintPreview;
 
     public const float DoorReach = 4f;
     public const string NodeName = "Buildings";
@@ -769,7 +769,7 @@ public sealed partial class BuildField : Node
         // The claim gate: the authority is always the judge.
         // Host owner-authority (peer 0) is never vetoed by its own claim.
         if (peer > 0 && ClaimField.Current is { } claims
-            && !claims.CanPlace(position, itemId, peer, out _, spendsStockpile: true))
+            && !claims.CanPlace(position, itemId, peer, out _, true))
         {
             check = PlacementCheck.Claimed;
             return 0;
@@ -783,7 +783,7 @@ public sealed partial class BuildField : Node
         }
 
         int id = _nextId++;
-        BuildRecord record = new BuildRecord(itemId, position, yaw, item.Durability);
+        BuildRecord record = new BuildRecord(itemId, position, yaw, item.Durability, false);
         // The record must be indexed before propagation, because the solver reads the new piece's
         // box and spatial entry.
         IndexRecord(id, record);

@@ -159,7 +159,7 @@ public sealed partial class BuildGridOverlay : MeshInstance3D
     public void Apply(in BuildGridFrame frame, Color accentColor)
     {
         Position = frame.Center;
-        Rotation = new Vector3(0.0, frame.GridYaw, 0.0);
+        Rotation = new Vector3(0.0f, frame.GridYaw, 0.0f);
         Visible = true;
         // Accent alpha is forced to 1, so fading comes from opacity_scale instead.
         Color accent = new(accentColor.R, accentColor.G, accentColor.B, 1f);
@@ -171,7 +171,7 @@ public sealed partial class BuildGridOverlay : MeshInstance3D
             {
                 // The head plane is a child, so this Y is measured from the lifted floor plane and
                 // shares its yaw.
-                _topPlane.Position = new Vector3(0.0, frame.TopLocalY, 0.0);
+                _topPlane.Position = new Vector3(0.0f, frame.TopLocalY, 0.0f);
                 ApplyMaterial(_topMaterial, in frame, accent);
             }
         }

@@ -43,42 +43,6 @@ public enum BuildMode
     Advanced = 1,
 }
 
-/// <summary>
-/// None is 0, the value an unset paint class holds.
-/// </summary>
-public enum PaintClass
-{
-    None    = 0,
-    Floors  = 1,
-    Walls   = 2,
-    Roofs   = 3,
-    Framing = 4,
-    Doors   = 5,
-}
-
-public enum PaintMaterial
-{
-    None  = 0,
-    Wood  = 1,
-    Stone = 2,
-}
-
-/// <summary>
-/// Front here and Outer in PaintSlot are both 0, so default values pick the front side and the
-/// outer slot.
-/// </summary>
-public enum PaintSide
-{
-    Front = 0,
-    Back  = 1,
-}
-
-public enum PaintSlot
-{
-    Outer = 0,
-    Inner = 1,
-}
-
 public enum SocketKind
 {
     Edge     = 0,

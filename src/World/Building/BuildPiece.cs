@@ -218,12 +218,12 @@ public sealed partial class BuildPiece : StaticBody3D
                 DisableShadows(piece._visual);
             }
             if (!LaunchOptions.Headless)
-                WorldWetLook.RegisterTree(piece._model, WetLook.SurfaceKind.Hard, ownServerParam: true);
+                WorldWetLook.RegisterTree(piece._model, WetLook.SurfaceKind.Hard, true);
         }
         else if (piece._visual != null && !LaunchOptions.Headless)
         {
             // No model — the static shapes are the visible part.
-            WorldWetLook.RegisterTree(piece._visual, WetLook.SurfaceKind.Hard, ownServerParam: true);
+            WorldWetLook.RegisterTree(piece._visual, WetLook.SurfaceKind.Hard, true);
         }
 
         if (BuildKinds.IsWindow(piece.Kind))

@@ -73,7 +73,7 @@ public static class BuildShapes
                 RoofICorner(body, size);
                 break;
             case BuildKind.RoofFlat:
-                body.Box(size, new Vector3(0.0, size.Y * 0.5, 0.0));
+                body.Box(size, new Vector3(0.0f, size.Y * 0.5f, 0.0f));
                 break;
             case BuildKind.RoofCrest:
                 RoofCrest(body, size);
@@ -125,7 +125,7 @@ public static class BuildShapes
                 break;
             default:
                 // Any other kind becomes one solid block standing on y = 0.
-                body.Box(size, new Vector3(0.0, size.Y * 0.5, 0.0));
+                body.Box(size, new Vector3(0.0f, size.Y * 0.5f, 0.0f));
                 break;
         }
     }
@@ -144,8 +144,8 @@ public static class BuildShapes
 
         // The -Z slab gets -pitch and the +Z slab gets +pitch, so each one's inner end rises to
         // meet the other at the ridge above z = 0.
-        body.Box(new Vector3(size.X, RoofSkin, length), new Vector3(0.0, rise * 0.5f, -half * 0.5f), -pitch);
-        body.Box(new Vector3(size.X, RoofSkin, length), new Vector3(0.0, rise * 0.5f, half * 0.5f), pitch);
+        body.Box(new Vector3(size.X, RoofSkin, length), new Vector3(0.0f, rise * 0.5f, -half * 0.5f), -pitch);
+        body.Box(new Vector3(size.X, RoofSkin, length), new Vector3(0.0f, rise * 0.5f, half * 0.5f), pitch);
     }
 
     /// <summary>
@@ -159,7 +159,7 @@ public static class BuildShapes
         float pitch = Mathf.Atan2(rise, run);
 
         // With -pitch the slab is low at -Z and high at +Z.
-        body.Box(new Vector3(size.X, RoofSkin, length), new Vector3(0.0, rise * 0.5f, 0.0), -pitch);
+        body.Box(new Vector3(size.X, RoofSkin, length), new Vector3(0.0f, rise * 0.5f, 0.0f), -pitch);
     }
 
     /// <summary>
@@ -200,7 +200,7 @@ public static class BuildShapes
 
         // This slab spans from -0.5 to +0.05 of the width, so it overlaps the middle slightly.
         body.Box(new Vector3(width * 0.55f, RoofSkin, halfSlopeX),
-            new Vector3(-width * 0.225f, rise * 0.5f, 0.0), -pitchX);
+            new Vector3(-width * 0.225f, rise * 0.5f, 0.0f), -pitchX);
 
         float halfSlopeZ = (float)Math.Sqrt(width * width + rise * rise);
         float pitchZ = Mathf.Atan2(rise, width);
@@ -208,7 +208,7 @@ public static class BuildShapes
         // Rotating about +Z lifts the +X end, so this slope climbs along X where the first one
         // climbs along Z.
         body.BoxOriented(new Vector3(halfSlopeZ, RoofSkin, depth * 0.55f),
-            new Vector3(0.0, rise * 0.5f, -depth * 0.225f), new Basis(Vector3.Back, pitchZ));
+            new Vector3(0.0f, rise * 0.5f, -depth * 0.225f), new Basis(Vector3.Back, pitchZ));
 
         // The cap fills the +X,+Z quarter, 0.06 below the rise.
         body.Box(new Vector3(width * 0.5f, RoofSkin, depth * 0.5f),
@@ -224,7 +224,7 @@ public static class BuildShapes
         float height = (float)size.Y;
         float depth = (float)size.Z;
 
-        body.Box(new Vector3(width * 0.55f, height * 0.5f, depth), new Vector3(0.0, height * 0.65f, 0.0));
+        body.Box(new Vector3(width * 0.55f, height * 0.5f, depth), new Vector3(0.0f, height * 0.65f, 0.0f));
     }
 
     /// <summary>A wall cut at an angle, built as four boxes that narrow towards the top.</summary>
@@ -240,7 +240,7 @@ public static class BuildShapes
             float width = (float)(size.X * (1f - (i + 0.5f) / Steps));
             float offsetX = (float)((size.X - width) * 0.5);
 
-            body.Box(new Vector3(width, stepHeight, size.Z), new Vector3(offsetX, stepHeight * (i + 0.5f), 0.0));
+            body.Box(new Vector3(width, stepHeight, size.Z), new Vector3(offsetX, stepHeight * (i + 0.5f), 0.0f));
         }
     }
 
@@ -256,7 +256,7 @@ public static class BuildShapes
         float length = Mathf.Sqrt(depth * depth + rise * rise);
         float pitch = Mathf.Atan2(rise, depth);
 
-        body.Box(new Vector3(girder, girder, length), new Vector3(0.0, rise * 0.5f, 0.0), -pitch);
+        body.Box(new Vector3(girder, girder, length), new Vector3(0.0f, rise * 0.5f, 0.0f), -pitch);
     }
 
     /// <summary>
@@ -273,12 +273,12 @@ public static class BuildShapes
 
         // The diagonals are 0.85 of the thickness, so they sit inside the rails' depth.
         body.BoxOriented(new Vector3(span, rail, thickness * 0.85f),
-            new Vector3(0.0, height * 0.5f, 0.0), new Basis(Vector3.Back, pitch));
+            new Vector3(0.0f, height * 0.5f, 0.0f), new Basis(Vector3.Back, pitch));
         body.BoxOriented(new Vector3(span, rail, thickness * 0.85f),
-            new Vector3(0.0, height * 0.5f, 0.0), new Basis(Vector3.Back, -pitch));
+            new Vector3(0.0f, height * 0.5f, 0.0f), new Basis(Vector3.Back, -pitch));
 
-        body.Box(new Vector3(width, rail, thickness), new Vector3(0.0, rail * 0.5f, 0.0));
-        body.Box(new Vector3(width, rail, thickness), new Vector3(0.0, height - rail * 0.5f, 0.0));
+        body.Box(new Vector3(width, rail, thickness), new Vector3(0.0f, rail * 0.5f, 0.0f));
+        body.Box(new Vector3(width, rail, thickness), new Vector3(0.0f, height - rail * 0.5f, 0.0f));
     }
 
     /// <summary>
@@ -292,12 +292,12 @@ public static class BuildShapes
         float thickness = (float)size.Z;
         float rail = 0.1f;
 
-        body.Box(new Vector3(width, rail, thickness), new Vector3(0.0, height - rail * 0.5f, 0.0));
+        body.Box(new Vector3(width, rail, thickness), new Vector3(0.0f, height - rail * 0.5f, 0.0f));
         // The bottom rail is 0.8 of the thickness, set back within the posts.
-        body.Box(new Vector3(width, rail, thickness * 0.8f), new Vector3(0.0, rail * 0.5f, 0.0));
+        body.Box(new Vector3(width, rail, thickness * 0.8f), new Vector3(0.0f, rail * 0.5f, 0.0f));
         // The posts sit flush with the ±X edges, with the rails running between them.
-        body.Box(new Vector3(rail, height, thickness), new Vector3(-(width - rail) * 0.5f, height * 0.5f, 0.0));
-        body.Box(new Vector3(rail, height, thickness), new Vector3((width - rail) * 0.5f, height * 0.5f, 0.0));
+        body.Box(new Vector3(rail, height, thickness), new Vector3(-(width - rail) * 0.5f, height * 0.5f, 0.0f));
+        body.Box(new Vector3(rail, height, thickness), new Vector3((width - rail) * 0.5f, height * 0.5f, 0.0f));
     }
 
     /// <summary>
@@ -321,7 +321,7 @@ public static class BuildShapes
         Vector3 leaf = new Vector3(opening.X * 0.5f - 0.03f, opening.Y - 0.04f, Mathf.Min(0.12f, size.Z * 0.55f));
         float side = (float)(left ? -opening.X * 0.5f : opening.X * 0.5f);
 
-        return (leaf, new Vector3(side, 0.0, 0.0));
+        return (leaf, new Vector3(side, 0.0f, 0.0f));
     }
 
     /// <summary>A gate leaf's transform swung by <paramref name="angle"/> radians - around the gate's own Y axis, about its outer edge.</summary>
@@ -334,7 +334,7 @@ public static class BuildShapes
         float turn = left ? angle : -angle;
         Basis swing = new Basis(Vector3.Up, turn);
         float outward = left ? 1.0f : -1.0f;
-        Vector3 pivot = new Vector3(outward * leaf.X * 0.5f, leaf.Y * 0.5f, 0.0);
+        Vector3 pivot = new Vector3(outward * leaf.X * 0.5f, leaf.Y * 0.5f, 0.0f);
 
         // The pivot runs from the hinge to the leaf's centre, and it is rotated with the leaf.
         // That keeps the outer edge fixed on the hinge while the centre swings around it. At angle
@@ -354,10 +354,10 @@ public static class BuildShapes
         // the opening's top to the full height.
         float jamb = (float)((size.X - width) * 0.5);
 
-        body.Box(new Vector3(jamb, size.Y, size.Z), new Vector3(-(size.X - jamb) * 0.5, size.Y * 0.5, 0.0));
-        body.Box(new Vector3(jamb, size.Y, size.Z), new Vector3((size.X - jamb) * 0.5, size.Y * 0.5, 0.0));
+        body.Box(new Vector3(jamb, size.Y, size.Z), new Vector3(-(size.X - jamb) * 0.5f, size.Y * 0.5f, 0.0f));
+        body.Box(new Vector3(jamb, size.Y, size.Z), new Vector3((size.X - jamb) * 0.5f, size.Y * 0.5f, 0.0f));
         body.Box(new Vector3(width, size.Y - height, size.Z),
-            new Vector3(0.0, (size.Y + height) * 0.5, 0.0));
+            new Vector3(0.0f, (size.Y + height) * 0.5f, 0.0f));
     }
 
     /// <summary>
@@ -374,18 +374,18 @@ public static class BuildShapes
         float lintel = Mathf.Min(0.15f, height * RoofSkin);
 
         body.Box(new Vector3(jamb, height, depth),
-            new Vector3(-(width - jamb) * 0.5f, height * 0.5f, 0.0));
+            new Vector3(-(width - jamb) * 0.5f, height * 0.5f, 0.0f));
         body.Box(new Vector3(jamb, height, depth),
-            new Vector3((width - jamb) * 0.5f, height * 0.5f, 0.0));
+            new Vector3((width - jamb) * 0.5f, height * 0.5f, 0.0f));
         body.Box(new Vector3(width - 2.0f * jamb, lintel, depth),
-            new Vector3(0.0, height - lintel * 0.5f, 0.0));
+            new Vector3(0.0f, height - lintel * 0.5f, 0.0f));
 
         float cap = Mathf.Min(0.22f, (width - 2.0f * jamb) * HouseRise);
 
         foreach (float side in new[] { -1.0f, 1.0f })
         {
             body.Box(new Vector3(cap, cap, depth),
-                new Vector3(side * ((width - 2.0f * jamb) * 0.5f - cap * 0.5f), height - lintel - cap * 0.5f, 0.0));
+                new Vector3(side * ((width - 2.0f * jamb) * 0.5f - cap * 0.5f), height - lintel - cap * 0.5f, 0.0f));
         }
     }
 
@@ -406,7 +406,7 @@ public static class BuildShapes
             float top = rise * (i + 1);
 
             body.Box(new Vector3(size.X, top, run),
-                new Vector3(0.0, top * 0.5f, -size.Z * 0.5 + run * (i + 0.5f)));
+                new Vector3(0.0f, top * 0.5f, -size.Z * 0.5f + run * (i + 0.5f)));
         }
     }
 
@@ -435,7 +435,7 @@ public static class BuildShapes
         Vector2 opening = Opening(size);
         Vector3 leaf = new Vector3(opening.X - 0.04f, opening.Y - 0.04f, Mathf.Min(0.10f, size.Z * 0.6f));
 
-        return (leaf, new Vector3(-leaf.X * 0.5f, 0.0, 0.0));
+        return (leaf, new Vector3(-leaf.X * 0.5f, 0.0f, 0.0f));
     }
 
     /// <summary>A door leaf's transform at <paramref name="angle"/> radians - around the doorway's own Y axis, about its hinged edge.</summary>
@@ -443,7 +443,7 @@ public static class BuildShapes
     {
         var (leaf, hinge) = Leaf(size);
         Basis swing = new Basis(Vector3.Up, angle);
-        Vector3 pivot = new Vector3(leaf.X * 0.5f, leaf.Y * 0.5f, 0.0);
+        Vector3 pivot = new Vector3(leaf.X * 0.5f, leaf.Y * 0.5f, 0.0f);
 
         // The hinge is at -leaf.X/2 and the pivot adds +leaf.X/2, so at angle 0 the leaf is
         // centred in the doorway. A positive angle swings its free edge towards -Z about the left
@@ -486,10 +486,10 @@ public static class BuildShapes
 
         // The sill and header span the full width, so the jambs only need to cover the opening's
         // height.
-        body.Box(new Vector3(size.X, sill, size.Z), new Vector3(0.0, sill * 0.5f, 0.0));
-        body.Box(new Vector3(size.X, size.Y - top, size.Z), new Vector3(0.0, (size.Y + top) * 0.5, 0.0));
-        body.Box(new Vector3(jamb, height, size.Z), new Vector3(-(size.X - jamb) * 0.5, sill + height * 0.5f, 0.0));
-        body.Box(new Vector3(jamb, height, size.Z), new Vector3((size.X - jamb) * 0.5, sill + height * 0.5f, 0.0));
+        body.Box(new Vector3(size.X, sill, size.Z), new Vector3(0.0f, sill * 0.5f, 0.0f));
+        body.Box(new Vector3(size.X, size.Y - top, size.Z), new Vector3(0.0f, (size.Y + top) * 0.5f, 0.0f));
+        body.Box(new Vector3(jamb, height, size.Z), new Vector3(-(size.X - jamb) * 0.5f, sill + height * 0.5f, 0.0f));
+        body.Box(new Vector3(jamb, height, size.Z), new Vector3((size.X - jamb) * 0.5f, sill + height * 0.5f, 0.0f));
     }
 
     /// <summary>
@@ -500,15 +500,15 @@ public static class BuildShapes
         const float FloorThickness = 0.15f;
         const float RailThickness = 0.1f;
 
-        body.Box(new Vector3(size.X, FloorThickness, size.Z), new Vector3(0.0, FloorThickness * 0.5, 0.0));
+        body.Box(new Vector3(size.X, FloorThickness, size.Z), new Vector3(0.0f, FloorThickness * 0.5f, 0.0f));
         // The back wall sits at +Z. The side rails are one rail thickness shorter and shifted
         // towards -Z, so they end at its inner face without overlapping.
-        body.Box(new Vector3(size.X, size.Y, RailThickness), new Vector3(0.0, size.Y * 0.5, (size.Z - RailThickness) * 0.5));
+        body.Box(new Vector3(size.X, size.Y, RailThickness), new Vector3(0.0f, size.Y * 0.5f, (size.Z - RailThickness) * 0.5f));
 
         foreach (float side in new[] { -1.0f, 1.0f })
         {
             body.Box(new Vector3(RailThickness, size.Y, size.Z - RailThickness),
-                new Vector3(side * (size.X - RailThickness) * 0.5, size.Y * 0.5, -RailThickness * 0.5));
+                new Vector3(side * (size.X - RailThickness) * 0.5f, size.Y * 0.5f, -RailThickness * 0.5f));
         }
     }
 
@@ -523,7 +523,7 @@ public static class BuildShapes
             // The widths match WallAngle's, but each box is centred, so both sides step in evenly.
             float width = (float)(size.X * (1f - (i + 0.5f) / Steps));
 
-            body.Box(new Vector3(width, stepHeight, size.Z), new Vector3(0.0, stepHeight * (i + 0.5f), 0.0));
+            body.Box(new Vector3(width, stepHeight, size.Z), new Vector3(0.0f, stepHeight * (i + 0.5f), 0.0f));
         }
     }
 
@@ -540,7 +540,7 @@ public static class BuildShapes
             // last is one rise tall.
             float top = (float)(size.Y - rise * i);
 
-            body.Box(new Vector3(size.X, top, run), new Vector3(0.0, top * 0.5f, -size.Z * 0.5 + run * (i + 0.5f)));
+            body.Box(new Vector3(size.X, top, run), new Vector3(0.0f, top * 0.5f, -size.Z * 0.5f + run * (i + 0.5f)));
         }
     }
 
@@ -551,9 +551,9 @@ public static class BuildShapes
         float height = (float)opening.Y;
         float jamb = (float)((size.X - width) * 0.5);
 
-        body.Box(new Vector3(jamb, size.Y, size.Z), new Vector3(-(size.X - jamb) * 0.5, size.Y * 0.5, 0.0));
-        body.Box(new Vector3(jamb, size.Y, size.Z), new Vector3((size.X - jamb) * 0.5, size.Y * 0.5, 0.0));
-        body.Box(new Vector3(width, size.Y - height, size.Z), new Vector3(0.0, (size.Y + height) * 0.5, 0.0));
+        body.Box(new Vector3(jamb, size.Y, size.Z), new Vector3(-(size.X - jamb) * 0.5f, size.Y * 0.5f, 0.0f));
+        body.Box(new Vector3(jamb, size.Y, size.Z), new Vector3((size.X - jamb) * 0.5f, size.Y * 0.5f, 0.0f));
+        body.Box(new Vector3(width, size.Y - height, size.Z), new Vector3(0.0f, (size.Y + height) * 0.5f, 0.0f));
     }
 
     private static void Palisade(in Body body, Vector3 size)
@@ -571,16 +571,16 @@ public static class BuildShapes
             float x = (float)(-size.X * 0.5 + spacing * (i + 0.5f));
 
             body.Mesh(new CylinderMesh { TopRadius = radius, BottomRadius = radius, Height = stakeHeight, RadialSegments = 6 },
-                new Vector3(x, stakeHeight * 0.5f, 0.0));
+                new Vector3(x, stakeHeight * 0.5f, 0.0f));
             body.Mesh(new CylinderMesh { TopRadius = 0.0f, BottomRadius = radius, Height = point, RadialSegments = 6 },
-                new Vector3(x, stakeHeight + point * 0.5f, 0.0));
+                new Vector3(x, stakeHeight + point * 0.5f, 0.0f));
         }
 
         body.Mesh(new BoxMesh { Size = new Vector3(size.X, 0.09f, size.Z * 0.6f) },
-            new Vector3(0.0, stakeHeight * 0.62f, 0.0));
+            new Vector3(0.0f, stakeHeight * 0.62f, 0.0f));
         // A single hull covers the whole row up to the stake height. The points and the cross bar
         // have no collision of their own.
-        body.Collider(new Vector3(size.X, stakeHeight, size.Z), new Vector3(0.0, stakeHeight * 0.5f, 0.0), 0.0f);
+        body.Collider(new Vector3(size.X, stakeHeight, size.Z), new Vector3(0.0f, stakeHeight * 0.5f, 0.0f), 0.0f);
     }
 
     /// <summary>Where a body is being collected - a scene tree, a collider parent, or the raw boxes it was built from.</summary>

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using Godot;
 using Zalteno.Core.App;
-using Zalteno.Data;
 
 namespace Zalteno.Core.World.Building;
 
@@ -157,7 +156,7 @@ public sealed class BuildStore
                     front < paints.Count ? paints[front] : 0,
                     back < paints.Count ? paints[back] : 0);
             }
-            store._records.Add(new BuildRecord(ids[idIndex], new Vector3(x, y, z), yaw, health, open, paint));
+            store._records.Add(new BuildRecord(ids[idIndex], new Vector3((float)x, (float)y, (float)z), yaw, health, open, paint));
             store._storage.Add(storageByIndex.TryGetValue(at, out StoredChest chest) ? chest : null);
         }
         return store;

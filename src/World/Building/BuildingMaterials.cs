@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using Zalteno.Core.Buildings;
 using Zalteno.Core.Items;
 
 namespace Zalteno.Core.World.Building;

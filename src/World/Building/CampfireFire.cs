@@ -142,6 +142,39 @@ public partial class CampfireFire : Node3D
         FireWarmth.Leave(this);
     }
 
+    public override void _Process(double delta)
+    {
+        if (_light == null) return;
+
+        // Uses engine uptime rather than accumulated delta, so the pattern keeps running while
+        // processing is paused. The per-instance offset stops neighbouring fires from flickering
+        // in step.
+        var t = Time.GetTicksMsec() * 0.001f + _timeOffset;
+        var f1 = Mathf.Sin(t * 2.4f) * 0.35f + Mathf.Cos(t * 4.1f) * 0.22f;
+        var f2 = Mathf.Sin(t * 16.3f + Mathf.Sin(t * 7.0f) * 2.0f) * 0.18f
+               + Mathf.Sin(t * 27.5f) * 0.10f;
+        // Flicker factor sits near 0.85. f1 spans at most ±0.57 and f2 at most ±0.28, so the sum
+        // is within ±0.85, and times 0.24 the target stays within about 0.65 to 1.05.
+        var target = 0.85f + (f1 + f2) * 0.24f;
+
+        // Eases toward the target instead of jumping to it, which smooths the sharp high-frequency
+        // terms in f2. At 60 fps delta*14 is about 0.23 per frame. A frame longer than about 71 ms
+        // pushes the weight past 1, so the value overshoots the target.
+        _flickerEnergy = Mathf.Lerp(_flickerEnergy, target, (float)delta * 14.0f);
+        _light.LightEnergy = BaseEnergy * _flickerEnergy;
+        // Range tracks energy only loosely. A factor of 0.85 gives 0.92+0.085 = 1.005 times
+        // BaseRange, so 16 becomes about 16.1. Across the 0.65 to 1.05 band the range moves only
+        // between about 0.985 and 1.025 times BaseRange.
+        _light.OmniRange = BaseRange * (0.92f + _flickerEnergy * 0.10f);
+        // The light wanders a few centimetres around _lightBasePos so shadows shimmer. The offset
+        // is about ±0.047 on X and Z and ±0.02 on Y.
+        _light.Position = _lightBasePos + new Vector3(
+            Mathf.Sin(t * 7.3f) * 0.035f + Mathf.Sin(t * 18.2f) * 0.012f,
+            Mathf.Sin(t * 9.5f) * 0.020f,
+            Mathf.Cos(t * 5.7f) * 0.035f + Mathf.Cos(t * 15.6f) * 0.012f
+        );
+    }
+
     public void ApplySuppression(float waterAmount, float snowAmount = 0f)
     {
         // The first BurnState value is always 1, and only the burn strength, dampness and snow
@@ -249,7 +282,7 @@ public partial class CampfireFire : Node3D
             ScaleCurve = FireWind.SharedScaleCurve(0.65f, 1.2f, 0.45f), // small wisp-like flecks, not a fat blob
             ColorRamp = _sharedEmberBedRamp
         };
-        var bedMat = FireWind.CreateSparkMaterial(2.2f, 8.5f, stretchRotate: false); // no stretch/rotation
+        var bedMat = FireWind.CreateSparkMaterial(2.2f, 8.5f); // no stretch/rotation
         // Lifetime equals Preprocess, so the bed shows a full set of flecks on the first frame.
         // LocalCoords keeps them moving with the fire.
         _emberBedParticles = new GpuParticles3D
@@ -307,7 +340,7 @@ public partial class CampfireFire : Node3D
     {
         // Materials are collected in _flameMaterials so both flame layers can be reached after
         // setup.
-        var coreMat = FireWind.CreateFlameMaterial(0.52f, 1.88f, 1.08f, WindExposure, 0.74f, 0.12f, 0.24f, false, false, timeOffset: _timeOffset * 0.01f, 0, 0.5f, 0f, true);
+        var coreMat = FireWind.CreateFlameMaterial(0.52f, 1.88f, 1.08f, WindExposure, 0.74f, 0.12f, 0.24f, false, false, seedOffset: _timeOffset * 0.01f, 0, 0.5f, 0f, true);
         _flameMaterials.Add(coreMat);
         AddChild(new MeshInstance3D
         {

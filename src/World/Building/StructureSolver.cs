@@ -87,7 +87,7 @@ public static class StructureSolver
         {
             int id = nearbyIds[i];
             if (!supports.TryGetValue(id, out float support) || support <= MinSupport) continue;
-            if (!boxes.TryGetValue(id, out StructureBox? other)) continue;
+            if (!boxes.TryGetValue(id, out StructureBox other)) continue;
             if (Touches(candidate, other))
                 best = Mathf.Max(best, Offer(candidate, other, support));
         }
@@ -107,12 +107,12 @@ public static class StructureSolver
             float delivered = -priority;
             // Skips queue entries superseded by a higher value. The epsilon tolerates float noise.
             if (!supports.TryGetValue(id, out float current) || delivered < current - 1e-6f) continue;
-            if (!boxes.TryGetValue(id, out StructureBox? source)) continue;
+            if (!boxes.TryGetValue(id, out StructureBox source)) continue;
             spatial.QueryNeighborCells(source.Base, 2, buffer);
             for (int i = 0; i < buffer.Count; ++i)
             {
                 int next = buffer[i];
-                if (next == id || !boxes.TryGetValue(next, out StructureBox? target) || !Touches(source, target)) continue;
+                if (next == id || !boxes.TryGetValue(next, out StructureBox target) || !Touches(source, target)) continue;
                 float offered = Offer(target, source, delivered);
                 // Support here only ever rises. Improvements smaller than 1e-5 are ignored so
                 // near-equal values do not requeue endlessly.
@@ -147,7 +147,7 @@ public static class StructureSolver
             {
                 int next = buffer[i];
                 if (seen.Contains(next)) continue;
-                if (!boxes.TryGetValue(next, out StructureBox? target) || !Touches(source, target)) continue;
+                if (!boxes.TryGetValue(next, out StructureBox target) || !Touches(source, target)) continue;
                 seen.Add(next);
                 frontier.Enqueue(next);
             }

@@ -1017,7 +1017,7 @@ public sealed partial class ClaimField : Node
 				// Slot 0 is thrown toward +X and slot 1 toward −X, so the two drops do not stack.
 				float angle = (float)(i * Math.PI);
 				var vel = new Godot.Vector3(Godot.Mathf.Cos(angle) * 0.6f, 1.2f, Godot.Mathf.Sin(angle) * 0.6f);
-				drops.ServerSpawn(stack, claim.Position + Godot.Vector3.Up * 0.8f, vel);
+				drops.ServerSpawn(stack, claim.Position + Godot.Vector3.Up * 0.8f, vel, Godot.Vector3.Zero);
 			}
 		}
 
@@ -1345,7 +1345,7 @@ public sealed partial class ClaimField : Node
 		var (islandKey, islandName) = IslandKeyAt(terrain, at);
 		foreach (var claim in _clientClaims.Values)
 		{
-			if (claim.IsOwner && string.Equals(IslandKeyAt(terrain, claim.Position).Key, islandKey, StringComparison.Ordinal))
+			if (claim.IsOwner && string.Equals(IslandKeyAt(terrain, claim.Position).IslandKey, islandKey, StringComparison.Ordinal))
 			{
 				// This check runs before the spacing test for every claim, so the per-island
 				// message takes priority.

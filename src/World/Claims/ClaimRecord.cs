@@ -4,6 +4,10 @@ using Godot;
 
 namespace Zalteno.Core.World.Claims;
 
+/// <summary>One player the owner has let build in a claim: the slot it sits in (never reused),
+/// the player's account id (the identity) and the name shown for them.</summary>
+public readonly record struct PermittedEntry(int SlotId, string PlayerId, string DisplayName);
+
 /// <summary>Server's record of one land claim. The two battery slots live here; the stamp is shared.</summary>
 public sealed class ClaimRecord
 {

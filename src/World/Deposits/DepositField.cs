@@ -4,7 +4,7 @@ using Zalteno.Core.App;
 using Zalteno.Core.Audio;
 using Zalteno.Core.Items;
 using Zalteno.Core.Net;
-using Zalteno.Core.World.Gen.Frontier;
+using static Zalteno.Core.World.Gen.Frontier;
 using Zalteno.Core.World.Persistence;
 using Zalteno.Core.World.Terrain;
 
@@ -116,7 +116,7 @@ public sealed partial class DepositField : Node
             Session.Drops.ServerSpawn(new ItemStack(kind.Item, 1, 1f), landing, thrown, Vector3.Zero);
         }
         GD.Print($"[deposits] broke lump {piece + 1}/{pieces} of a {kind.Id} deposit in " +
-                 $"{Rings.NameOf(ring)} at ({at.X:0.0}, {at.Z:0.0}) — {drop} {kind.Item}");
+                 $"{Gen.Frontier.NameOf(ring)} at ({at.X:0.0}, {at.Z:0.0}) — {drop} {kind.Item}");
         return true;
     }
 

@@ -4,8 +4,8 @@ using System.Linq;
 using Godot;
 using Godot.Collections;
 using Zalteno.Core.Items;
-using Zalteno.Core.World.Gen.BiomeTable;
-using Zalteno.Core.World.Gen.Frontier;
+using static Zalteno.Core.World.Gen.BiomeTable;
+using static Zalteno.Core.World.Gen.Frontier;
 
 namespace Zalteno.Core.World.Deposits;
 

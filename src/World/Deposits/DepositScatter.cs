@@ -579,24 +579,24 @@ public sealed partial class DepositScatter : Node3D
         AddChild(root);
         var material = MaterialFor(kind);
         float moss = StoneScatter.MossFor(_surface?.Field.SurfaceBiome((float)at.X, (float)at.Z)
-            ?? BiomeTable.Biome.Woodland);
+            ?? BiomeTable.Biome.Forest);
         var bodies = new Node3D?[pieces];
         for (int p = 0; p < pieces; p++)
         {
             // Angular lumps, one nucleus and the rest around it.
             float orbit = (float)((p * Mathf.Tau / Mathf.Max(1, pieces - 1))
-                + rng.RandfRange(-0.4, 0.4));
-            float spread = (float)(rng.RandfRange(0.75, 1.25) * kind.Size);
+                + rng.RandfRange(-0.4f, 0.4f));
+            float spread = (float)(rng.RandfRange(0.75f, 1.25f) * kind.Size);
             // The nucleus is 1.15 × Size, and each outer lump 0.45–0.7 of that.
             float size = (float)(p == 0
                 ? 1.15f * kind.Size
-                : 1.15f * kind.Size * rng.RandfRange(0.45, 0.7));
+                : 1.15f * kind.Size * rng.RandfRange(0.45f, 0.7f));
             // So one stack is not one shape repeated.
             var spin = new Vector3(
                 (float)rng.RandfRange(0, Mathf.Tau),
                 (float)rng.RandfRange(0, Mathf.Tau),
                 (float)rng.RandfRange(0, Mathf.Tau));
-            float squash = (float)rng.RandfRange(0.7, 0.95);
+            float squash = (float)rng.RandfRange(0.7f, 0.95f);
 
             // The skip comes after every draw for this piece, so a missing lump does not shift the
             // random values the later lumps read.
@@ -836,15 +836,15 @@ public sealed partial class DepositScatter : Node3D
         {
             // Draw the same values Spawn does, in the same order.
             float orbit = (float)((p * Mathf.Tau / Mathf.Max(1, count - 1)) + rng.RandfRange(-0.4f, 0.4f));
-            float spread = (float)(rng.RandfRange(0.75, 1.25) * kind.Size);
+            float spread = (float)(rng.RandfRange(0.75f, 1.25f) * kind.Size);
             float size = (float)(p == 0
                 ? 1.15f * kind.Size
-                : 1.15f * kind.Size * rng.RandfRange(0.45, 0.7));
+                : 1.15f * kind.Size * rng.RandfRange(0.45f, 0.7f));
             // Consumes the three spin draws and the squash draw without using them, so the next
             // piece's orbit, spread and size are read at the same point of each piece's draw
             // pattern.
             rng.RandfRange(0, Mathf.Tau); rng.RandfRange(0, Mathf.Tau); rng.RandfRange(0, Mathf.Tau);
-            rng.RandfRange(0.7, 0.95);
+            rng.RandfRange(0.7f, 0.95f);
 
             if (p >= pieces.Length || pieces[p] is not { } body || !GodotObject.IsInstanceValid(body)) continue;
             Vector3 o = p == 0 ? Vector3.Zero

@@ -583,16 +583,16 @@ public sealed partial class DropField : Node
     {
         if (!IsAuthority || stack.IsEmpty) return null;
         // A small random fan around the aimed direction.
-        var jitter = (float)_rng.RandfRange(-0.42, 0.42);
+        var jitter = (float)_rng.RandfRange(-0.42f, 0.42f);
         var yawNow = yaw + jitter;
         var horizontal = new Vector3(-Mathf.Sin(yawNow), 0, -Mathf.Cos(yawNow));
-        var pitch = (float)_rng.RandfRange(0.16, 0.36);
+        var pitch = (float)_rng.RandfRange(0.16f, 0.36f);
         // The direction is normalised before scaling, so the launch speed is exactly 2.6 to 3.9
         // m/s whatever the pitch.
         var velocity = (horizontal + Vector3.Up * Mathf.Tan(pitch)).Normalized();
         // Far enough forward that the body's own collider cannot overlap the thrower's.
         var position = origin + Vector3.Up * 1.25f + horizontal * 0.45f;
-        var speed = (float)_rng.RandfRange(2.6, 3.9);
+        var speed = (float)_rng.RandfRange(2.6f, 3.9f);
         var spin = new Vector3((float)_rng.RandfRange(-6, 6), (float)_rng.RandfRange(-6, 6), (float)_rng.RandfRange(-6, 6));
         return ServerSpawn(stack, position, velocity * speed, spin);
     }

@@ -155,7 +155,7 @@ public sealed partial class DroppedItem : RigidBody3D
             WorldWetLook.RegisterTree(visual,
                 item.Category == ItemCategory.Clothing
                     ? WetLook.SurfaceKind.Cloth
-                    : WetLook.SurfaceKind.Generic);
+                    : WetLook.SurfaceKind.Hard);
 
         if (item.IsBuoyant)
         {

@@ -4,7 +4,6 @@ using Godot;
 using Zalteno.Core.App;
 using Zalteno.Core.Items;
 using Zalteno.Core.Net;
-using Zalteno.Core.Players;
 using Zalteno.Core.Stats;
 using Zalteno.Core.World.Sky;
 using Zalteno.Core.World.Terrain;

@@ -82,7 +82,7 @@ public static class DeadwoodSites
         // The scrub wood is used only here, to rule out ground that carries neither kind of wood.
         if (newWood <= 0f && scrubWood <= 0f) return false;
         var props = ForestStand.UnderstoryAt(in standSeeds, x, z);
-        var kept = 1f - surface.Field.Civil.Clearance(x, z, 1f, demolish: true);
+        var kept = 1f - surface.Field.Civil.Clearance(x, z, 1f, precise: true);
         // For bush density 1, wood 0.8 and nothing cleared, the chance is 6.25 × 0.14 × 0.64 ≈
         // 0.56; a chance of 1 or more always passes.
         if (WorldSeed.ToUnit(WorldSeed.Hash(seed, cx, cz, 32)) >= ChanceOf(newWood, props.Wood, kept, qualityDensity)) return false;

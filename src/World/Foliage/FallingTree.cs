@@ -500,7 +500,7 @@ public sealed partial class FallingTree : RigidBody3D
             {
                 MapWidth = width,
                 MapDepth = width,
-                MapData = Zalteno.Core.App.RealArray.From(heights),
+                MapData = heights,
             },
         });
 

@@ -352,10 +352,10 @@ namespace Zalteno.Core.World.Foliage
         }
 
         /// <summary>
-        /// Shallows and Sand count at 0.15, other barren covers at 0.5.
+        /// Beach counts at 0.15, other barren covers at 0.5.
         /// </summary>
         private static float BarrenGroundShare(BiomeTable.Biome biome) =>
-            biome is BiomeTable.Biome.Shallows or BiomeTable.Biome.Sand
+            biome is BiomeTable.Biome.Beach
                 ? 0.15f                // grass over wet sand reads pale
                 : 0.5f;
 

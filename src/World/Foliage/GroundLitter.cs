@@ -287,8 +287,7 @@ public static class GroundLitter
             {
                 var cx = firstCx + column;
                 var id = new TreeId(cx, cz);
-                if (!TreeIndex.At(surface, id, 1f, weights, out var tree, ledger)
-                    || tree.Stage == TreeStage.None)
+                if (!TreeIndex.At(surface, id, 1f, weights, out var tree, ledger))
                 {
                     continue;
                 }

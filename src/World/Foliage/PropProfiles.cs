@@ -1,3 +1,5 @@
+using System;
+
 namespace Zalteno.Core.World.Foliage;
 
 using Zalteno.Core.World.Gen;

@@ -513,11 +513,12 @@ public static class PropScatter
         // A tile where nothing was placed returns the shared empty result.
         if (lists.Count == 0) return PropTileData.Empty;
 
-        var data = new PropTileData { Groups = new List<PropGroup>(lists.Count) };
+        var groups = new List<PropGroup>(lists.Count);
+        var data = new PropTileData { Groups = groups };
         foreach ((int mesh, List<float> list) in lists)
         {
             var (min, max) = bounds[mesh];
-            data.Groups.Add(new PropGroup
+            groups.Add(new PropGroup
             {
                 MeshIndex = mesh,
                 Buffer = list.ToArray(),

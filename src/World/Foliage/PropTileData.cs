@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace Zalteno.Core.World.Foliage;
 
 /// <summary>

@@ -390,7 +390,7 @@ public static class SaplingBend
             foreach (TreeTrunk tree in trunks)
             {
                 // Only sapling-stage trunks bend.
-                if (tree.Placement.Stage != Placement.GrowthStage.Sapling
+                if (tree.Placement.Stage != TreeStage.Sapling
                     || !GodotObject.IsInstanceValid(tree))
                 {
                     continue;

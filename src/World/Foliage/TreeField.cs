@@ -91,7 +91,7 @@ public sealed partial class TreeField : Node3D
     {
         // Two cores are left free for the main and render threads, but at least one job always
         // runs.
-        _maxJobs = Math.Max(1, Environment.ProcessorCount - 2);
+        _maxJobs = Math.Max(1, System.Environment.ProcessorCount - 2);
         _quality = QualityDensity(GameSettings.GrassQuality);
 
         if (!LaunchOptions.Headless)

@@ -10,7 +10,7 @@ public readonly record struct TreePlacement(
 	int MeshIndex,
 	float Yaw,
 	float Scale,
-	(float, float, float) Tint,
+	(float R, float G, float B) Tint,
 	float Ao,
 	float WindPhase)
 {

@@ -13,4 +13,6 @@ public enum TreeStage : byte
     Mature  = 2,
     Elder   = 3,
     Dead    = 4,
+    /// <summary>Scrub felled like a tree: plain wood, health by height.</summary>
+    Brush   = 5,
 }

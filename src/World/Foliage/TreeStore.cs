@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using Godot;
 using Godot.Collections;
+using Dictionary = Godot.Collections.Dictionary;
 
 using Zalteno.Core.App;
 

@@ -438,7 +438,3 @@ public static class Deadwood
         }
     }
 }
-
-/// <summary>One placed deadwood prop. Mesh is the index passed to Deadwood.MeshOf;
-/// Scale is uniform, Yaw the rotation about the vertical.</summary>
-public readonly record struct DeadSite(int Mesh, float X, float Z, float Scale, float Yaw);

@@ -109,9 +109,9 @@ public static class FurnitureArt
         Color paint = Paints[(int)(seed % Paints.Length)];
         // Shifting by 3 lets fabric read different bits from paint, so the two don't move in step.
         Color fabric = Fabrics[(int)((seed >> 3) % Fabrics.Length)];
-        // Only bookshelves, chests and counters can be painted, and only when seed bits 5 and 6
+        // Only bookshelves and counters can be painted, and only when seed bits 5 and 6
         // are both zero, one in four. Every other piece takes the building's wood.
-        Color painted = piece.Kind is FurnitureKind.Bookshelf or FurnitureKind.Chest or FurnitureKind.Counter && (seed >> 5 & 3) == 0 ? paint : wood;
+        Color painted = piece.Kind is FurnitureKind.Bookshelf or FurnitureKind.Counter && (seed >> 5 & 3) == 0 ? paint : wood;
         (float wide, float height, float deep) = SettlementFurnishing.SizeOf(piece.Kind);
         long key = FurnitureField.PieceKey(buildingId, piece.Index);
 

@@ -36,7 +36,7 @@ public sealed partial class FurnitureBed : FurnitureBody
     /// <summary>Where to stand on getting up: clear of the bed's foot end.</summary>
     public static Vector3 StandAt(FurniturePlacement piece)
     {
-        float length = SettlementFurnishing.SizeOf(FurnitureKind.Bed).Length;
+        float length = SettlementFurnishing.SizeOf(FurnitureKind.Bed).D;
         Vector3 forward = new(piece.ForwardX, 0, piece.ForwardZ);
         // The foot end is +forward. The stand point is half the bed's length plus 0.45 m from the
         // centre along it.

@@ -78,7 +78,7 @@ public sealed partial class FurnitureCompartment : StaticBody3D
 		// Smoothstep easing of the linear progress _t: 3t²−2t³ keeps 0 at 0 and 1 at 1, so a
 		// resting part sits exactly closed or fully open; _t = 0.5 gives 0.5.
 		float e = _t * _t * (3 - 2 * _t);
-		Transform3D t = Motion == CompartmentMotion.SlideDrawer
+		Transform3D t = Motion == CompartmentMotion.Drawer
 			? new Transform3D(Basis.Identity, new Vector3(0, 0, _slide * e))
 			: Hinged(Motion == CompartmentMotion.DoorLeft ? -1f : 1f, e);
 		_moving.Transform = t;

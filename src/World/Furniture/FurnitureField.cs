@@ -672,7 +672,7 @@ public void ServerLeaveChair(long peerId)
         }
         if (gone != null) foreach (var key in gone) _standing.Remove(key);
         var near = civil.BuildingIdsNear((float)around.X, (float)around.Z);
-        for (var i = 0; i < near.Length; i++)
+        for (var i = 0; i < near.Count; i++)
         {
             var building = civil.Buildings[near[i]];
             var dx = (float)(building.X - around.X);
@@ -1056,7 +1056,7 @@ public void ServerLeaveChair(long peerId)
         Rpc(MethodName.Rested, peerId, bedId, false);
     }
 
-    private double NextWake(double now) => NextWakeAfter(now, _sleepRng.RandfRange(WakeEarliestHour, WakeLatestHour));
+    private double NextWake(double now) => NextWakeAfter(now, _sleepRng.RandfRange((float)WakeEarliestHour, (float)WakeLatestHour));
 
     /// <summary>The first moment after <paramref name="now"/> at which the clock reads <paramref name="wakeHour"/>.</summary>
     public static double NextWakeAfter(double now, double wakeHour)

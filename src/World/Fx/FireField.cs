@@ -959,10 +959,10 @@ public sealed partial class FireField : Node
     {
         float chance = FireSpreadModel.EmberChance(source.State.Intensity, wind.Speed, dt);
         if (chance <= 0f || _spots.Count >= MaxFires || GD.Randf() >= chance) return;
-        Vector3 downWind = new(wind.Direction.X, 0d, wind.Direction.Z);
+        Vector3 downWind = new(wind.Direction.X, 0f, wind.Direction.Z);
         if (downWind.LengthSquared() < 0.01f) return;
         downWind = downWind.Normalized();
-        Vector3 side = new(-downWind.Z, 0d, downWind.X);
+        Vector3 side = new(-downWind.Z, 0f, downWind.X);
         float wr = Mathf.Min(FireSpreadModel.WindDrive(wind.Speed), 1f);
         // Mild breeze throws short-range embers; strong wind adds the long leap.
         float dist = Mathf.Lerp(4f, 12f, GD.Randf()) * wr;
@@ -994,7 +994,7 @@ public sealed partial class FireField : Node
     {
         Vector3 along = wind.Direction.LengthSquared() > 0.01f
             ? wind.Direction.Normalized() : Vector3.Forward;
-        Vector3 across = new(-along.Z, 0d, along.X);
+        Vector3 across = new(-along.Z, 0f, along.X);
         float gap = 2f;
         float reach = Mathf.Clamp(spec.SpreadReach * 0.56f, 2.5f, 3.6f);
         // A forward fan keeps spread source-relative.
@@ -1333,7 +1333,7 @@ public sealed partial class FireField : Node
                 || PropMaterial.IsReed(g.MeshIndex) || PropMaterial.IsFlower(g.MeshIndex);
             bool deadwood = PropMaterial.IsDeadwood(g.MeshIndex) || PropMaterial.IsLog(g.MeshIndex);
             if (!ground && !deadwood) continue;
-            var brush = deadwood ? MaterialKind.Wood : MaterialKind.Brush;
+            var brush = deadwood ? MaterialKind.Timber : MaterialKind.Brush;
 
             for (int i = 0; i < g.Count; i++)
             {

@@ -647,7 +647,7 @@ public sealed partial class FireSpotVisual : Node3D, FireWarmth.ISource
             EmissionSphereRadius = 0.32f * s,
             Direction = Vector3.Up,
             Spread = 42f,
-            InitialVelocityMin = 0.75,
+            InitialVelocityMin = 0.75f,
             InitialVelocityMax = 1.95f * s,
             Gravity = env.SmokeGravity(0.55f),
             DampingMin = 0.55f,

@@ -313,6 +313,129 @@ public static class FireWind
         float Gain = 1f);       // per-sheet brightness
 
     /// <summary>
+    /// Compiles flame sheets into one mesh surface (one draw call): each sheet a vertical strip
+    /// of <c>SubdivideY</c> rows, narrowing toward the tip, turned by its yaw about its offset.
+    /// COLOR carries the sheet's seed, core boost, wind bend and gain for the flame shader; UV.y
+    /// runs 0 at the base to 1 at the tip.
+    /// </summary>
+    public static ArrayMesh BuildAnchoredFlameMesh(IReadOnlyList<FlameSheetSpec> sheets)
+    {
+        var vertices = new List<Vector3>();
+        var normals = new List<Vector3>();
+        var uvs = new List<Vector2>();
+        var colors = new List<Color>();
+        var indices = new List<int>();
+        foreach (FlameSheetSpec sheet in sheets)
+        {
+            int rows = Math.Max(sheet.SubdivideY, 1);
+            var turn = new Basis(Vector3.Up, sheet.Yaw);
+            Vector3 across = turn * Vector3.Right;
+            Vector3 facing = turn * Vector3.Back;
+            var tag = new Color(sheet.Seed, sheet.CoreBoost, sheet.WindBend, sheet.Gain);
+            int first = vertices.Count;
+            for (int row = 0; row <= rows; row++)
+            {
+                float t = row / (float)rows;
+                // The sheet narrows to 45% of its width at the tip.
+                float half = sheet.Width * 0.5f * (1f - 0.55f * t);
+                Vector3 centre = sheet.Offset + new Vector3(0f, sheet.BaseY + sheet.Height * t, 0f);
+                vertices.Add(centre - across * half);
+                vertices.Add(centre + across * half);
+                normals.Add(facing);
+                normals.Add(facing);
+                uvs.Add(new Vector2(0f, t));
+                uvs.Add(new Vector2(1f, t));
+                colors.Add(tag);
+                colors.Add(tag);
+                if (row == 0) continue;
+                int a = first + (row - 1) * 2;
+                indices.AddRange(new[] { a, a + 2, a + 1, a + 1, a + 2, a + 3 });
+            }
+        }
+
+        var arrays = new Godot.Collections.Array();
+        arrays.Resize((int)Mesh.ArrayType.Max);
+        arrays[(int)Mesh.ArrayType.Vertex] = vertices.ToArray();
+        arrays[(int)Mesh.ArrayType.Normal] = normals.ToArray();
+        arrays[(int)Mesh.ArrayType.TexUV] = uvs.ToArray();
+        arrays[(int)Mesh.ArrayType.Color] = colors.ToArray();
+        arrays[(int)Mesh.ArrayType.Index] = indices.ToArray();
+        var mesh = new ArrayMesh();
+        mesh.AddSurfaceFromArrays(Mesh.PrimitiveType.Triangles, arrays);
+        return mesh;
+    }
+
+    /// <summary>
+    /// One frame of a flame material: its clock, how damp and wide the fire is, how hard it
+    /// burns, the spawn envelope, its opacity and the gust strength.
+    /// </summary>
+    public static void Configure(ShaderMaterial material, float time, float dampness, float fireDiameter,
+        float intensity, float envelope, float alpha, float gustAmplitude)
+    {
+        if (material == null) return;
+        material.SetShaderParameter("time_offset", time);
+        material.SetShaderParameter("dampness", dampness);
+        material.SetShaderParameter("fire_diameter", fireDiameter);
+        material.SetShaderParameter("intensity", intensity);
+        material.SetShaderParameter("envelope", envelope);
+        material.SetShaderParameter("alpha", alpha);
+        material.SetShaderParameter("gust_amplitude", gustAmplitude);
+        material.SetShaderParameter(ParamBurnStrength, intensity * envelope);
+    }
+
+    /// <summary>
+    /// Leans a particle process with the wind (its gravity) and warms its colour toward the halo
+    /// as the fire burns up (<paramref name="haloMix"/> 0..1).
+    /// </summary>
+    public static void TuneProcess(ParticleProcessMaterial process, Vector3 gravity, float haloMix)
+    {
+        if (process == null) return;
+        process.Gravity = gravity;
+        process.Color = new Color(1f, 0.85f, 0.7f).Lerp(Colors.White, Mathf.Clamp(haloMix, 0f, 1f));
+    }
+
+    /// <summary>
+    /// True for a process still in calm air: heading straight up and not pushed faster than a
+    /// plume rises on its own (2 m/s).
+    /// </summary>
+    public static bool LooksLikeNeutralWind(Vector3 direction, float gustSpeed) =>
+        direction.Normalized().Dot(Vector3.Up) > 0.999f && gustSpeed <= 2f;
+
+    /// <summary>
+    /// How widely a plume spreads in a wind: the harder it blows, the more the smoke is torn
+    /// across (up to 40°); steam spreads wider than dry smoke.
+    /// </summary>
+    public static float SmokeSpreadDegrees(Reading wind, float steaminess) =>
+        18f + Mathf.Clamp(wind.Speed * 2.2f, 0f, 22f) + Mathf.Lerp(0f, 14f, Mathf.Clamp(steaminess, 0f, 1f));
+
+    /// <summary>
+    /// Re-tunes a fire-smoke material made by <see cref="CreateFireSmokeMaterial"/>: steam is
+    /// paler and glows less from the embers beneath.
+    /// </summary>
+    public static void ConfigureFireSmokeMaterial(ShaderMaterial material, float speed, float throughNoise,
+        float translucency, float waviness, float height, float steaminess, Color tint, float emberGlow)
+    {
+        if (material == null) return;
+        material.SetShaderParameter(ParamDensity, speed);
+        material.SetShaderParameter("erosion", throughNoise);
+        material.SetShaderParameter("translucency", translucency);
+        material.SetShaderParameter("billow_scale", waviness);
+        material.SetShaderParameter(ParamUnderGlowStrength, height * (1f - Mathf.Clamp(steaminess, 0f, 1f)));
+        material.SetShaderParameter("under_glow_color", new Vector3(tint.R, tint.G, tint.B));
+        material.SetShaderParameter("under_glow_fade", emberGlow);
+    }
+
+    /// <summary>One frame of a coal bed: its clock, size, heat and how damp it lies.</summary>
+    public static void ConfigureCoalBed(ShaderMaterial material, float time, float scale, float intensity, float dampness)
+    {
+        if (material == null) return;
+        material.SetShaderParameter("time_offset", time);
+        // A damp bed glows at most half as bright.
+        material.SetShaderParameter("intensity", 1.3f * Mathf.Clamp(intensity, 0f, 1f) * (1f - 0.5f * Mathf.Clamp(dampness, 0f, 1f)));
+        material.SetShaderParameter(ParamBurnStrength, Mathf.Clamp(scale, 0f, 2.4f));
+    }
+
+    /// <summary>
     /// Flame shader material. The <paramref name="billboard"/> flag selects the path inside
     /// the shader: `true` for face-on sheets, `false` for upright geometry.
     /// </summary>

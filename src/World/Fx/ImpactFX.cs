@@ -1572,15 +1572,15 @@ public static partial class ImpactFX
                 0.15f + spray * 0.4f,
                 axis.Z).Normalized();
         var offset = new Vector3(
-            extents.X * (rng.Randf() * 2.0 - 1.0),
-            extents.Y * (rng.Randf() * 2.0 - 1.0),
-            extents.Z * (rng.Randf() * 2.0 - 1.0));
+            extents.X * (rng.Randf() * 2.0f - 1.0f),
+            extents.Y * (rng.Randf() * 2.0f - 1.0f),
+            extents.Z * (rng.Randf() * 2.0f - 1.0f));
         var velocity = axis * (float)rng.RandfRange(speed * 0.4f, speed);
         var axis_spin = new Vector3(
             rng.Randf() - 0.5f,
             rng.Randf() - 0.5f,
             rng.Randf() - 0.5f).Normalized();
-        var spin = (float)rng.RandfRange(4.0, 14.0);
+        var spin = (float)rng.RandfRange(4.0f, 14.0f);
         var life = lifetime * (float)rng.RandfRange(0.8f, 1.2f);
         uint mesh = rng.Randi();
         float pilot = (float)rng.RandfRange(0.7f, 1.3f);
@@ -1589,8 +1589,8 @@ public static partial class ImpactFX
         bool flames = (float)rng.Randf() < 0.35f && burning;
         // The fire and smoke times are drawn for every piece, even ones that will not burn, to
         // keep the draw count fixed.
-        var fire = (float)rng.RandfRange(2.5, 7.0);
-        var smoke = (float)rng.RandfRange(6.0, 14.0);
+        var fire = (float)rng.RandfRange(2.5f, 7.0f);
+        var smoke = (float)rng.RandfRange(6.0f, 14.0f);
         // The 0.2 push along the axis starts each piece just off the blast point. A non-burning
         // piece gets FireFor 0, and BurnAt and the heat checks treat 0 as never burning.
         return new ChunkThrow(

@@ -373,9 +373,9 @@ public sealed partial class SnowTracks : Node3D
 			AlbedoMix = 1,
 			// render layer 12 only
 			CullMask = 2048u,
-			NormalFade = 0.5,
-			UpperFade = 0.2,
-			LowerFade = 0.2,
+			NormalFade = 0.5f,
+			UpperFade = 0.2f,
+			LowerFade = 0.2f,
 			DistanceFadeEnabled = true,
 			DistanceFadeBegin = 35,
 			DistanceFadeLength = 20,

@@ -51,6 +51,10 @@ public sealed class ContinentLayout
         Mire,
         Cirque,
         Canyon,
+        Mangrove,
+        DeadMarsh,
+        Anomaly,
+        BituminousSeep,
     }
 
     /// <summary>

@@ -86,7 +86,7 @@ public sealed class RegionField
         for (var i = 0; i < islandList.Count; i++)
         {
             // Deal never touches this ring, so its islands are set here.
-            if (rings[i] == Frontier.Ring.Heartland) kinds[i] = RegionKind.Heartland;
+            if (rings[i] == Frontier.Ring.StartIsland) kinds[i] = RegionKind.Heartland;
         }
 
         // Every seed meets the downs (or savanna) in the near isles, using the

@@ -1,5 +1,3 @@
-using Zalteno.Core.Resource.Deposits;
-
 namespace Zalteno.Core.World.Gen;
 
 public readonly record struct RegionClimate(

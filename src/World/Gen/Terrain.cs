@@ -156,7 +156,7 @@ public sealed class LandShaper
         Preset.SpineStrength == 0f
             ? 0f
             : Preset.SpineStrength *
-              TerrainField.SpineBand(_spineSeed, Preset, x, z, sign: 1f);
+              TerrainField.SpineBand(_spineSeed, Preset, x, z);
 }
 
 /// <summary>

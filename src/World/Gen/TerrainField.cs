@@ -219,7 +219,7 @@ public sealed class TerrainField
     public PassageSites? Passages => _passages?.Value;
 
     /// <summary>Whether a position lies beneath the waterline.</summary>
-    public bool IsUnderwater(float x, float z) => Height(x, z) < LandShaper.SeaLevel;
+    public bool IsUnderwater(float x, float z) => Height(x, z) < WorldPreset.SeaLevel;
 
     /// <summary>The water depth that the staged features paint at a
     /// position.</summary>
@@ -236,7 +236,7 @@ public sealed class TerrainField
             return 0f;
         // The fade uses base ground, so staged features do not move it. Base at or below sea level
         // gives 0; 0.8 m above gives toward 0.5 and half the bed.
-        var toward = Math.Clamp((BaseHeight(x, z) - LandShaper.SeaLevel) / 1.6f,
+        var toward = Math.Clamp((BaseHeight(x, z) - WorldPreset.SeaLevel) / 1.6f,
             0f, 1f);
         // Hermite smoothstep (3t^2 - 2t^3): the blend enters and leaves flat.
         return bed * toward * toward * (3f - 2f * toward);
@@ -249,7 +249,7 @@ public sealed class TerrainField
     {
         var sample = Sample(x, z);
         return BiomeTable.Classify(sample.Height, sample.Temperature,
-            sample.Moisture, sloped: 0f, jitter: BiomeTable.Jitter.None);
+            sample.Moisture, slopeDegrees: 0f, jitter: BiomeTable.Jitter.None);
     }
 
     /// <summary>The combined snow and snowy-plains weight at a position on
@@ -260,10 +260,10 @@ public sealed class TerrainField
         // The buffer must have a slot for every Biome index read below.
         Span<float> weights = stackalloc float[15];
         BiomeTable.Weights(sample.Height, sample.Temperature, sample.Moisture,
-            sloped: 0f, BiomeTable.Jitter.None, weights);
+            slopeDegrees: 0f, BiomeTable.Jitter.None, weights);
         // The two weights are summed and capped at 1.
         return Math.Clamp(weights[(int)BiomeTable.Biome.Snow]
-            + weights[(int)BiomeTable.Biome.SnowyPlains], 0f, 1f);
+            + weights[(int)BiomeTable.Biome.Tundra], 0f, 1f);
     }
 
     /// <summary>The surface biome at a position: the climate classified on
@@ -508,7 +508,7 @@ public sealed class TerrainField
     // the same wobbled center and band.
     internal static float SpineAxis(int spineSeed, WorldPreset preset, float z) =>
         preset.SpineX + TerrainNoise.Fbm(spineSeed, 0f, z, octaves: 3,
-            baseScale: 0.00012f, lacunarity: 2f, gain: 0.5f) * preset.SpineWobble;
+            frequency: 0.00012f, lacunarity: 2f, gain: 0.5f) * preset.SpineWobble;
 
     internal static float SpineBand(int spineSeed, WorldPreset preset,
         float x, float z, float widen = 1f)

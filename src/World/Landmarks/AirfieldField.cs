@@ -314,7 +314,7 @@ namespace Zalteno.Core.World.Landmarks
 			{
 				Name = "Airfield_" + site.Index,
 				Position = site.Centre,
-				Rotation = new Vector3(0.0, site.Yaw, 0.0)
+				Rotation = new Vector3(0.0f, site.Yaw, 0.0f)
 			};
 			AddChild(node3D);
 			BuiltAirfield builtAirfield = new BuiltAirfield
@@ -358,8 +358,8 @@ namespace Zalteno.Core.World.Landmarks
 			{
 				Node3D node3D2 = _hangarScene.Instantiate<Node3D>();
 				node3D2.Name = "Hangar";
-				node3D2.Position = new Vector3(num, 0.0, num2);
-				node3D2.Rotation = new Vector3(0.0, num3, 0.0);
+				node3D2.Position = new Vector3(num, 0.0f, num2);
+				node3D2.Rotation = new Vector3(0.0f, num3, 0.0f);
 				Texture(node3D2);
 				node3D.AddChild(node3D2);
 			}
@@ -367,8 +367,8 @@ namespace Zalteno.Core.World.Landmarks
 			{
 				Node3D node3D3 = _towerScene.Instantiate<Node3D>();
 				node3D3.Name = "Tower";
-				node3D3.Position = new Vector3(num4, 0.0, num5);
-				node3D3.Rotation = new Vector3(0.0, num6, 0.0);
+				node3D3.Position = new Vector3(num4, 0.0f, num5);
+				node3D3.Rotation = new Vector3(0.0f, num6, 0.0f);
 				Texture(node3D3);
 				node3D.AddChild(node3D3);
 				builtAirfield.RadarDish = node3D3.FindChild("RadarDish", recursive: true, owned: false) as Node3D;
@@ -377,8 +377,8 @@ namespace Zalteno.Core.World.Landmarks
 			{
 				Node3D node3D4 = _fuelScene.Instantiate<Node3D>();
 				node3D4.Name = "FuelDepot";
-				node3D4.Position = new Vector3(num7, 0.0, num8);
-				node3D4.Rotation = new Vector3(0.0, num3, 0.0);
+				node3D4.Position = new Vector3(num7, 0.0f, num8);
+				node3D4.Rotation = new Vector3(0.0f, num3, 0.0f);
 				Texture(node3D4);
 				node3D.AddChild(node3D4);
 			}
@@ -386,7 +386,7 @@ namespace Zalteno.Core.World.Landmarks
 			{
 				Node3D node3D5 = _windsockScene.Instantiate<Node3D>();
 				node3D5.Name = "Windsock";
-				node3D5.Position = new Vector3(num9, 0.0, num10);
+				node3D5.Position = new Vector3(num9, 0.0f, num10);
 				Texture(node3D5);
 				node3D.AddChild(node3D5);
 				builtAirfield.SockPivot = node3D5.FindChild("SockPivot", recursive: true, owned: false) as Node3D;
@@ -410,7 +410,7 @@ namespace Zalteno.Core.World.Landmarks
 			// ApronSide 1 (yaw -π/2): local (8.5, 3, 0) lands at (70, 3, -31.5). The +Z face has
 			// no box, so it stays open.
 			Basis hBasis = new Basis(Vector3.Up, hangarYaw);
-			Vector3 hOrigin = new Vector3(hangarX, 0.0, hangarZ);
+			Vector3 hOrigin = new Vector3(hangarX, 0.0f, hangarZ);
 			void AddHangarBox(Vector3 localPos, Vector3 size)
 			{
 				CollisionShape3D node = new CollisionShape3D
@@ -423,16 +423,16 @@ namespace Zalteno.Core.World.Landmarks
 				};
 				staticBody3D.AddChild(node);
 			}
-			AddHangarBox(new Vector3(-8.5, 3.0, 0.0), new Vector3(0.7f, 6.0, 21.0));
-			AddHangarBox(new Vector3(8.5, 3.0, 0.0), new Vector3(0.7f, 6.0, 21.0));
-			AddHangarBox(new Vector3(0.0, 3.4f, -10.2f), new Vector3(17.6f, 6.8f, 0.7f));
-			AddHangarBox(new Vector3(0.0, 6.7f, 0.0), new Vector3(16.0f, 0.6f, 21.0));
+			AddHangarBox(new Vector3(-8.5f, 3.0f, 0.0f), new Vector3(0.7f, 6.0f, 21.0f));
+			AddHangarBox(new Vector3(8.5f, 3.0f, 0.0f), new Vector3(0.7f, 6.0f, 21.0f));
+			AddHangarBox(new Vector3(0.0f, 3.4f, -10.2f), new Vector3(17.6f, 6.8f, 0.7f));
+			AddHangarBox(new Vector3(0.0f, 6.7f, 0.0f), new Vector3(16.0f, 0.6f, 21.0f));
 			// The tower boxes are square in plan, so they need no yaw.
 			staticBody3D.AddChild(new CollisionShape3D
 			{
 				Shape = new BoxShape3D
 				{
-					Size = new Vector3(6.5, 3.2f, 6.5)
+					Size = new Vector3(6.5f, 3.2f, 6.5f)
 				},
 				Position = new Vector3(towerX, 1.6f, towerZ)
 			});
@@ -440,7 +440,7 @@ namespace Zalteno.Core.World.Landmarks
 			{
 				Shape = new BoxShape3D
 				{
-					Size = new Vector3(4.8f, 10.0, 4.8f)
+					Size = new Vector3(4.8f, 10.0f, 4.8f)
 				},
 				Position = new Vector3(towerX, 8.2f, towerZ)
 			});
@@ -448,9 +448,9 @@ namespace Zalteno.Core.World.Landmarks
 			{
 				Shape = new BoxShape3D
 				{
-					Size = new Vector3(6.2f, 3.0, 9.2f)
+					Size = new Vector3(6.2f, 3.0f, 9.2f)
 				},
-				Position = new Vector3(fuelX, 1.5, fuelZ)
+				Position = new Vector3(fuelX, 1.5f, fuelZ)
 			});
 		}
 
@@ -471,9 +471,9 @@ namespace Zalteno.Core.World.Landmarks
 			float num5 = (num3 - halfWidth) * 0.5f;
 			return new System.ValueTuple<Vector3, Vector3>[3]
 			{
-				new System.ValueTuple<Vector3, Vector3>(new Vector3(0.0, num, 0.0), new Vector3(site.HalfWidth * 2f, 0.6f, site.HalfLength * 2f)),
-				new System.ValueTuple<Vector3, Vector3>(new Vector3(num2, num, -40.0), new Vector3(54.0, 0.6f, 76.0)),
-				new System.ValueTuple<Vector3, Vector3>(new Vector3(num4, num, -40.0), new Vector3(num5 * 2f, 0.6f, 18.0))
+				new System.ValueTuple<Vector3, Vector3>(new Vector3(0.0f, num, 0.0f), new Vector3(site.HalfWidth * 2f, 0.6f, site.HalfLength * 2f)),
+				new System.ValueTuple<Vector3, Vector3>(new Vector3(num2, num, -40.0f), new Vector3(54.0f, 0.6f, 76.0f)),
+				new System.ValueTuple<Vector3, Vector3>(new Vector3(num4, num, -40.0f), new Vector3(num5 * 2f, 0.6f, 18.0f))
 			};
 		}
 		private static void AddDeckCollider(Node3D root, AirfieldSite site)
@@ -545,8 +545,8 @@ namespace Zalteno.Core.World.Landmarks
 			AddFlatQuad(surfaceTool, x, num, num14, num2, 0.05f, color);
 			// The connector gets skirts only on its ±Z edges; its ends butt against the runway and
 			// apron.
-			AddSkirt(surfaceTool, new Vector3(x - num14, 0.05000000074505806, num - num2), new Vector3(x + num14, 0.05000000074505806, num - num2), new Vector3(0.0, 0.0, -1.0), flareA: false, flareB: false, color, color2);
-			AddSkirt(surfaceTool, new Vector3(x - num14, 0.05000000074505806, num + num2), new Vector3(x + num14, 0.05000000074505806, num + num2), new Vector3(0.0, 0.0, 1.0), flareA: false, flareB: false, color, color2);
+			AddSkirt(surfaceTool, new Vector3(x - num14, 0.05000000074505806f, num - num2), new Vector3(x + num14, 0.05000000074505806f, num - num2), new Vector3(0.0f, 0.0f, -1.0f), flareA: false, flareB: false, color, color2);
+			AddSkirt(surfaceTool, new Vector3(x - num14, 0.05000000074505806f, num + num2), new Vector3(x + num14, 0.05000000074505806f, num + num2), new Vector3(0.0f, 0.0f, 1.0f), flareA: false, flareB: false, color, color2);
 			surfaceTool.GenerateNormals();
 			ArrayMesh arrayMesh = surfaceTool.Commit();
 			arrayMesh.SurfaceSetMaterial(0, PavementMaterial(painted: false));
@@ -703,7 +703,7 @@ namespace Zalteno.Core.World.Landmarks
 		{
 			void bnd(float x, float outward, System.ValueTuple<float, float>? gap)
 			{
-				Vector3 outward2 = new Vector3(outward, 0.0, 0.0);
+				Vector3 outward2 = new Vector3(outward, 0.0f, 0.0f);
 				if (!gap.HasValue)
 				{
 					AddSkirt(st, new Vector3(x, y, cz - hz), new Vector3(x, y, cz + hz), outward2, flareA: true, flareB: true, topColor, skirtColor);
@@ -714,8 +714,8 @@ namespace Zalteno.Core.World.Landmarks
 				AddSkirt(st, new Vector3(x, y, num2), new Vector3(x, y, cz + hz), outward2, flareA: false, flareB: true, topColor, skirtColor);
 			}
 			AddFlatQuad(st, cx, cz, hx, hz, y, topColor);
-			AddSkirt(st, new Vector3(cx - hx, y, cz - hz), new Vector3(cx + hx, y, cz - hz), new Vector3(0.0, 0.0, -1.0), flareA: true, flareB: true, topColor, skirtColor);
-			AddSkirt(st, new Vector3(cx - hx, y, cz + hz), new Vector3(cx + hx, y, cz + hz), new Vector3(0.0, 0.0, 1.0), flareA: true, flareB: true, topColor, skirtColor);
+			AddSkirt(st, new Vector3(cx - hx, y, cz - hz), new Vector3(cx + hx, y, cz - hz), new Vector3(0.0f, 0.0f, -1.0f), flareA: true, flareB: true, topColor, skirtColor);
+			AddSkirt(st, new Vector3(cx - hx, y, cz + hz), new Vector3(cx + hx, y, cz + hz), new Vector3(0.0f, 0.0f, 1.0f), flareA: true, flareB: true, topColor, skirtColor);
 			bnd(cx + hx, 1f, gapPlusX);
 			bnd(cx - hx, -1f, gapMinusX);
 		}
@@ -838,7 +838,7 @@ namespace Zalteno.Core.World.Landmarks
 				for (int l = 0; l < array.Length; l++)
 				{
 					float num14 = array[l] * (halfWidth + 1.4f);
-					list.Add(new Transform3D(Basis.Identity, new Vector3(num14, 0.0, num11)));
+					list.Add(new Transform3D(Basis.Identity, new Vector3(num14, 0.0f, num11)));
 					list2.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, new Vector3(num14, 0.435f, num11)), color, color2));
 					beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, new Vector3(num14, 0.45f, num11)), color, new Color(num13, 1f, 1.15f, 1.05f)));
 				}
@@ -867,7 +867,7 @@ namespace Zalteno.Core.World.Landmarks
 				for (int n = -3; n <= 3; n++)
 				{
 					float num17 = (float)n * 4f;
-					list4.Add(new Transform3D(Basis.Identity, new Vector3(num17, 0.0, num16)));
+					list4.Add(new Transform3D(Basis.Identity, new Vector3(num17, 0.0f, num16)));
 					// Each threshold fixture carries two lenses 0.088 m either side of the bar,
 					// turned half a turn apart by the bases. Green faces away from the runway and
 					// red faces along it.
@@ -883,7 +883,7 @@ namespace Zalteno.Core.World.Landmarks
 			Color taxiBlue = new Color(0.14f, 0.5f, 1f, 1f);
 			void AddTaxi(float x, float z)
 			{
-				list6.Add(new Transform3D(Basis.Identity, new Vector3(x, 0.0, z)));
+				list6.Add(new Transform3D(Basis.Identity, new Vector3(x, 0.0f, z)));
 				list7.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, new Vector3(x, 0.395f, z)), taxiBlue, steadyCustom));
 				beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, new Vector3(x, 0.42f, z)), taxiBlue, new Color(0f, 0f, 0.85f, 0.78f)));
 			}
@@ -911,21 +911,21 @@ namespace Zalteno.Core.World.Landmarks
 			built.BeaconPapiStart = beacons.Count;
 			for (int num26 = 0; num26 < 4; num26++)
 			{
-				Vector3 vector = new Vector3(halfWidth + 6f + (float)num26 * 2.8f, 0.0, 0f - (halfLength - 72f));
+				Vector3 vector = new Vector3(halfWidth + 6f + (float)num26 * 2.8f, 0.0f, 0f - (halfLength - 72f));
 				// Initial PAPI state is two red (inner, j = 0,1) and two white (outer), the
 				// on-slope picture. UpdateAnimations overwrites it every frame.
 				Color color10 = ((3 - num26 < 2) ? color9 : red);
 				list8.Add(new Transform3D(basis2, vector));
-				list9.Add(new AirfieldField.LightInstance(new Transform3D(basis2, vector + new Vector3(0.0, 0.56f, -0.245f)), color10, color8));
-				beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, vector + new Vector3(0.0, 0.6f, -0.25f)), color10, new Color(0f, 0f, 1.45f, 1.15f)));
+				list9.Add(new AirfieldField.LightInstance(new Transform3D(basis2, vector + new Vector3(0.0f, 0.56f, -0.245f)), color10, color8));
+				beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, vector + new Vector3(0.0f, 0.6f, -0.25f)), color10, new Color(0f, 0f, 1.45f, 1.15f)));
 			}
 			for (int num27 = 0; num27 < 4; num27++)
 			{
-				Vector3 vector2 = new Vector3(0f - (halfWidth + 6f + (float)num27 * 2.8f), 0.0, halfLength - 72f);
+				Vector3 vector2 = new Vector3(0f - (halfWidth + 6f + (float)num27 * 2.8f), 0.0f, halfLength - 72f);
 				Color color11 = ((3 - num27 < 2) ? color9 : red);
 				list8.Add(new Transform3D(basis, vector2));
-				list9.Add(new AirfieldField.LightInstance(new Transform3D(basis, vector2 + new Vector3(0.0, 0.56f, 0.245f)), color11, color8));
-				beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, vector2 + new Vector3(0.0, 0.6f, 0.25f)), color11, new Color(0f, 0f, 1.45f, 1.15f)));
+				list9.Add(new AirfieldField.LightInstance(new Transform3D(basis, vector2 + new Vector3(0.0f, 0.56f, 0.245f)), color11, color8));
+				beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, vector2 + new Vector3(0.0f, 0.6f, 0.25f)), color11, new Color(0f, 0f, 1.45f, 1.15f)));
 			}
 			CreateFixtureBatch(root, "PapiFixtures", _papiFixtureMesh, list8);
 			(built.PapiLights, built.PapiMat) = CreateLensBatch(root, "PapiLights", _papiLensMesh, 0.12f, list9, 0f, 0.1f, 8f, 1f, 1f, 0.0025f, 2.5f, 0.2f);
@@ -955,8 +955,8 @@ namespace Zalteno.Core.World.Landmarks
 						if (!(System.MathF.Abs(num35) > 14f))
 						{
 							float num36 = (float)num29 / 7f;
-							Vector3 position = new Vector3(0.0, num35 + 1.3f, num33 + (float)num28 * 0.13f);
-							list10.Add(new Transform3D(basis3, new Vector3(0.0, num35, num33)));
+							Vector3 position = new Vector3(0.0f, num35 + 1.3f, num33 + (float)num28 * 0.13f);
+							list10.Add(new Transform3D(basis3, new Vector3(0.0f, num35, num33)));
 							list11.Add(new AirfieldField.LightInstance(new Transform3D(basis3, position), color12, new Color(num36, 1f, 1f, 1f)));
 							beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, position), color12, new Color(num36, 2f, 1.45f, 1.35f)));
 							// Only the bar at 46 m (i = 3) gets side lights at ±4 m. Their custom
@@ -995,7 +995,7 @@ namespace Zalteno.Core.World.Landmarks
 				{
 					float num47 = array3[num46] * (halfWidth + 4.8f);
 					Vector3 position3 = new Vector3(num47, 1.014f, num45 + (float)num28 * 0.11f);
-					list10.Add(new Transform3D(basis4, new Vector3(num47, 0.0, num45)));
+					list10.Add(new Transform3D(basis4, new Vector3(num47, 0.0f, num45)));
 					list11.Add(new AirfieldField.LightInstance(new Transform3D(basis3, position3), color12, new Color(num43, 1f, 1.15f, 1f)));
 					beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, position3), color12, new Color(num43, 2f, 1.55f, 1.4f)));
 				}
@@ -1344,7 +1344,7 @@ namespace Zalteno.Core.World.Landmarks
 						// airfields don't move in step. The amplitude grows with how far the sock
 						// is lifted and with gust.
 						float num17 = System.MathF.Sin(_clock * (3.5f + num14 * 0.6f) + (float)value2.Site.Index) * (0.02f + 0.06f * num16 * (num - 0.9f));
-						value2.SockPivot.Rotation = new Godot.Vector3((double)(num15 + num17), (double)(value2.SockYaw + num17 * 0.8f), 0.0);
+						value2.SockPivot.Rotation = new Godot.Vector3((num15 + num17), (value2.SockYaw + num17 * 0.8f), 0.0f);
 					}
 				}
 			}

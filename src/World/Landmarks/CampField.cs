@@ -225,7 +225,7 @@ public sealed partial class CampField : Node3D
                 var chest = chestModel.Instantiate<Node3D>();
                 chest.Name = "StoreChest";
                 chest.Position = TentChestAt;
-                BuildingMaterials.Apply(chest, worldFabric: true);
+                BuildingMaterials.Apply(chest, true);
                 ItemSkin.Apply(chest);
                 EnableModelShadows(chest);
                 root.AddChild(chest);
@@ -238,7 +238,7 @@ public sealed partial class CampField : Node3D
                     var ring = campfireModel.Instantiate<Node3D>();
                     ring.Name = "CampfireModel";
                     ring.Position = new Vector3(1.60f, 0f, 0.85f);
-                    BuildingMaterials.Apply(ring, worldFabric: true);
+                    BuildingMaterials.Apply(ring, true);
                     ItemSkin.Apply(ring);
                     EnableModelShadows(ring);
                     root.AddChild(ring);
@@ -609,7 +609,7 @@ public sealed partial class CampField : Node3D
                     {
                         if (material is BaseMaterial3D frame)
                             if (SurfaceTextures.Triplanar(frame, FrameWood, FrameWoodTile, FrameWoodStrength,
-                                    doubleSided: frame.CullMode == BaseMaterial3D.CullModeEnum.Disabled) is { } weathered)
+                                    twoSided: frame.CullMode == BaseMaterial3D.CullModeEnum.Disabled) is { } weathered)
                                 material = weathered;
                     }
                     trimmed.AddSurfaceFromArrays(kind, data);

@@ -305,7 +305,7 @@ public static class CampSites
 		camp = default;
 		for (int i = 0; i < camps.Count; i++)
 		{
-			Vector3 target = camps[i].ToWorld(localX, localZ) + Vector3.Up * height;
+			Vector3 target = camps[i].ToWorld(localX, localZ) + Vector3.Up * (float)height;
 			if (target.DistanceSquaredTo(player) > reach * reach)
 				continue;
 			double along = (target - eye).Dot(look);
@@ -314,7 +314,7 @@ public static class CampSites
 				continue;
 			// eye + look * along is the point on the ray closest to the target, so this tests how
 			// far the ray misses it.
-			if ((eye + look * along).DistanceTo(target) <= radius && along < nearest)
+			if ((eye + look * (float)along).DistanceTo(target) <= radius && along < nearest)
 			{
 				nearest = along;
 				camp = camps[i];

@@ -133,7 +133,7 @@ public sealed partial class Animal : CharacterBody3D
         // collision proof. Nothing to clear over = no hop (they only jump real things).
         if (_record.State
                 is AnimalState.Investigate
-                    or AnimalState.Pursue
+                    or AnimalState.Stalk
                 && _record.Target != Quarry.None
                 && _record.LastKnown != Vector3.Zero
             )

@@ -1,10 +1,8 @@
 using Godot;
 using Zalteno.Core.Actor;
-using Zalteno.Core.Actor.Hearing;
 using Zalteno.Core.Actor.Rigging;
 using Zalteno.Core.App;
 using Zalteno.Core.Audio;
-using Zalteno.Core.Canon;
 using Zalteno.Core.World.Fx;
 
 namespace Zalteno.Core.World.Life;
@@ -71,9 +69,9 @@ public sealed partial class Animal : CharacterBody3D
         // one row.
         if (!ProfileSums.TryGetValue(_record.Species.Id, out StageSums sums)) ProfileSums[_record.Species.Id] = sums = new StageSums();
         sums.Ticks[(int)stage] += now - _stageStart;
-        // Only the Brain and Tripped stages count a call, which gives the report its
+        // Only the Drive and Tripped stages count a call, which gives the report its
         // calls-per-frame figure.
-        if (stage == Stage.Brain || stage == Stage.Tripped) sums.Calls++;
+        if (stage == Stage.Drive || stage == Stage.Tripped) sums.Calls++;
         _stageStart = now;
     }
 

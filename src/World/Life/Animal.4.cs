@@ -83,5 +83,101 @@ public sealed partial class Animal : CharacterBody3D
         float Awareness,
         Quarry Target,
         int BossPhase,
-        Zalteno.Core.Combat.BossAction BossMove);
+        BossAction BossMove);
+
+    /// <summary>
+    /// Idle calls: groans on a zombie's clock and a snarl when it starts an attack.
+    /// </summary>
+    private void UpdateVoice(float delta)
+    {
+        if (_record.Species.Voice != "groan")
+            return;
+        var state = _record.State;
+        bool attacking = state == AnimalState.Attack || state == AnimalState.Stalk;
+        // Snarl only on the frame the state enters Attack. Tracking _voicedState every frame
+        // prevents a repeat while the attack continues.
+        if (state == AnimalState.Attack && _voicedState != AnimalState.Attack)
+        {
+            Audio.Sfx.Play(
+                Audio.SfxCue.ZombieSnarl,
+                GlobalPosition + Vector3.Up * _record.Species.BodyHeight * 0.9f);
+            // After a snarl, delay the next groan by at least two seconds so the two cues do not
+            // overlap.
+            _voiceTimer = Mathf.Max(_voiceTimer, 2f);
+        }
+        _voicedState = state;
+        // Dead animals still update _voicedState, but their groan timer stops.
+        if (state == AnimalState.Dead)
+            return;
+        _voiceTimer -= delta;
+        if (_voiceTimer > 0f)
+            return;
+        // While stalking or attacking, groans come every 2.5 to 5 s and play 2 louder. Otherwise
+        // they come every 6 to 14 s and play 2 quieter.
+        _voiceTimer = attacking ? (float) GD.RandRange(2.5, 5.0) : (float) GD.RandRange(6.0, 14.0);
+        Audio.Sfx.Play(
+            Audio.SfxCue.ZombieGroan,
+            GlobalPosition + Vector3.Up * _record.Species.BodyHeight * 0.9f,
+            attacking ? 2f : -2f);
+    }
+
+    private void Drive(float delta)
+    {
+        var velocity = Velocity;
+        // Take a shove's lift once as the launch, so the normal decaying lift below cannot
+        // read it back early.
+        bool shoveLaunch = _record.ShoveLift > 0f;
+        // A shove's lift is consumed on the one frame it appears. The gravity branch below is
+        // skipped that frame, so the launch velocity is not reduced before the first move.
+        if (shoveLaunch)
+        {
+            velocity.Y = _record.ShoveLift;
+            _record.ShoveLift = 0f;
+        }
+        // The 0.01 threshold is squared, so knockback below 0.1 m/s horizontal counts as finished
+        // and the brain steers again.
+        bool knockedBack = _record.IsStaggered || _record.ShoveVelocity.LengthSquared() > 0.01f;
+        if (_record.IsDead)
+        {
+            // Crumple in whatever direction the shove left, then lie still.
+            velocity.X = _record.ShoveVelocity.X;
+            velocity.Z = _record.ShoveVelocity.Z;
+            // On the floor, vertical speed is held at -1 instead of 0 so MoveAndSlide keeps
+            // contact and IsOnFloor stays true next frame.
+            if (!shoveLaunch)
+                velocity.Y = IsOnFloor() ? -1f : velocity.Y - _gravity * delta;
+            // The shove velocity decays only after it has been copied into this frame's velocity,
+            // so a dead body still slides the full first frame.
+            _record.ShoveVelocity = Knockback.Decay(_record.ShoveVelocity, delta);
+            Velocity = velocity;
+            MoveAndSlide();
+            KeepAboveGround();
+            _record.Position = GlobalPosition;
+            _record.Speed = 0f;
+            return;
+        }
+        if (knockedBack)
+        {
+            // Staggered or slammed by a melee hit: the knockback velocity is the whole story until
+            // it decays away, whatever direction the brain was taking them.
+            velocity.X = _record.ShoveVelocity.X;
+            velocity.Z = _record.ShoveVelocity.Z;
+        }
+        else
+        {
+            var desired = _record.Desired;
+            // Acceleration is capped at four times run speed per second. Example: run speed 5
+            // reaches full speed from rest in 0.25 s. The X and Z axes converge independently.
+            velocity.X = Mathf.MoveToward(velocity.X, desired.X, _record.Species.RunSpeed * 4f * delta);
+            velocity.Z = Mathf.MoveToward(velocity.Z, desired.Z, _record.Species.RunSpeed * 4f * delta);
+        }
+        if (!shoveLaunch)
+            velocity.Y = IsOnFloor() ? -1f : velocity.Y - _gravity * delta;
+        Velocity = velocity;
+        MoveAndSlide();
+        KeepAboveGround();
+        _record.Position = GlobalPosition;
+        _record.Speed = new Vector2(Velocity.X, Velocity.Z).Length();
+        ApplyFacing(_record.Yaw);
+    }
 }

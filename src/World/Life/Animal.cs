@@ -427,7 +427,7 @@ public sealed partial class Animal : CharacterBody3D
             BossVisuals.AttachBossAura(animal, model, species.BodyHeight * size, record.BossArchetype, true);
             animal.AddChild(new BossVisuals.BossTelegraphNode(record));
         }
-        else if (record.BossArchetype != BossArchetype.None)
+        else if (record.BossArchetype != WardenArchetype.None)
         {
             BossVisuals.AttachBossAura(animal, model, species.BodyHeight * size, record.BossArchetype, false);
         }

@@ -155,7 +155,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
         animal.State = AnimalState.Dead;
         animal.DiedAtMs = Time.GetTicksMsec();
         animal.DeathImpactPoint = impactPoint;
-        animal.DeathImpactVelocity = impactVelocity.LimitLength(15.0);
+        animal.DeathImpactVelocity = impactVelocity.LimitLength(15f);
         MobKilled?.Invoke(animal.Species.DisplayName, animal.Position, killerPeer);
     }
 
@@ -169,7 +169,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
     }
     private static void RecordDeathImpact(AnimalRecord animal, Vector3 origin, Vector3 knockback)
     {
-        var away = new Vector3(animal.Position.X - origin.X, 0.0, animal.Position.Z - origin.Z);
+        var away = new Vector3(animal.Position.X - origin.X, 0f, animal.Position.Z - origin.Z);
         var dir = knockback.LengthSquared() > 0.01f ? knockback.Normalized()
             : away.LengthSquared() > 0.01f ? away.Normalized() : Vector3.Zero;
         var speed = (float)knockback.Length();
@@ -198,7 +198,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
                 body.GlobalPosition + Vector3.Up * 1.3f - dir * 0.3f, knockback);
         }
         Session.LocalClient?.Vitals?.TakeHit(damage, species.DisplayName);
-        Session.LocalClient?.Body?.ApplyKnockback(knockback.LimitLength(15.0));
+        Session.LocalClient?.Body?.ApplyKnockback(knockback.LimitLength(15f));
         GD.Print($"[animals] {species.DisplayName} hits you for {damage:0}"
             + (knockback.LengthSquared() > 0.01f ? $", knocked back {knockback.Length():0.0} m/s" : string.Empty));
     }
@@ -209,7 +209,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
         if (!IsAuthority) { return; }
         if (!float.IsFinite(amount) || amount < 0f || !knockback.IsFinite()) { return; }
         var peerId = Multiplayer.GetRemoteSenderId();
-        ServerDamage(new AnimalId(packedAnimalId), amount, Quarry.Player(peerId), knockback.LimitLength(15.0), Zone(zone));
+        ServerDamage(new AnimalId(packedAnimalId), amount, Quarry.Player(peerId), knockback.LimitLength(15f), Zone(zone));
     }
 
     /// <summary>The animal's damage entry point: applied directly on the host, otherwise sent to the host

@@ -4,19 +4,9 @@ using System.Collections.Generic;
 using System.Threading;
 using Godot;
 using Zalteno.Core.Actor.Mind;
-using Zalteno.Core.Actor.Stats;
 using Zalteno.Core.Debug;
-using Zalteno.Core.Gear;
-using Zalteno.Core.Gear.Munition;
 using Zalteno.Core.Net;
-using Zalteno.Core.Save;
-using Zalteno.Core.Weapons;
-using Zalteno.Core.Weapons.Specifications;
-using Zalteno.Core.World.Environment;
-using Zalteno.Core.World.Network;
 using Zalteno.Core.World.Persistence;
-using Zalteno.Core.World.Worlds.Levels;
-using Zalteno.Core.Worlds.Imagination;
 
 namespace Zalteno.Core.World.Life;
 

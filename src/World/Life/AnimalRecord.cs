@@ -238,7 +238,7 @@ public sealed class AnimalRecord : IPerceiver
 	}
 
 	public bool IsScripted => Id.Index >= ScriptedIndexBase;
-	public bool IsAwake => !IsDead && State is AnimalState.Patrol or AnimalState.Hunt or AnimalState.Consume or AnimalState.Flee or AnimalState.Attack;
+	public bool IsAwake => !IsDead && State is AnimalState.Alert or AnimalState.Stalk or AnimalState.Investigate or AnimalState.Flee or AnimalState.Attack;
 	public bool IsBurning => !IsDead && BurnRemaining > 0f;
 	/// <summary>
 	/// A freed Godot node can still be referenced here, so a non-null Body alone does not mean it

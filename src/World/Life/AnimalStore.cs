@@ -435,11 +435,12 @@ public sealed class AnimalStore
 			state = default;
 			return false;
 		}
-		// Only states from Alert through Returning are accepted; Idle, unknown names and a missing
+		// Only states from Alert through Investigate are accepted; Idle, unknown names and a missing
 		// key all read as Idle. The range depends on the enum's order.
+		AnimalState parsed = AnimalState.Idle;
 		bool knew = row.TryGetValue("awake", out Variant awake)
-			&& Enum.TryParse(awake.AsString(), out AnimalState parsed)
-			&& parsed is >= AnimalState.Alert and <= AnimalState.Returning;
+			&& Enum.TryParse(awake.AsString(), out parsed)
+			&& parsed is >= AnimalState.Alert and <= AnimalState.Investigate;
 		AnimalState condition = knew ? parsed : AnimalState.Idle;
 		// Fatigue from the file is clamped to 0..1.
 		state = new AnimalOverride(species,

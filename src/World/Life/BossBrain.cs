@@ -98,8 +98,8 @@ public static class BossBrain
 
         // --- pick next move --------------------------------------------------------------------
         bool canPick = record.BossCooldown <= 0f && !record.IsStaggered &&
-                       (record.State == AnimalState.Stalk || record.State == AnimalState.Strike);
-        // Picking needs zero cooldown, no stagger and a Stalk or Strike state. Otherwise the
+                       (record.State == AnimalState.Stalk || record.State == AnimalState.Attack);
+        // Picking needs zero cooldown, no stagger and a Stalk or Attack state. Otherwise the
         // regular brain keeps the actor.
         if (canPick && !record.Target.IsNone && habitat.Locate(record.Target, out Presence prey))
         {

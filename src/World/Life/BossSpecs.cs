@@ -30,7 +30,7 @@ public static class BossSpecs
         // enum.
         action = Enum.IsDefined(typeof(BossAction), (BossAction)raw)
             ? (BossAction)raw
-            : BossAction.Idle;
+            : BossAction.None;
     }
 
     /// <summary>

@@ -637,7 +637,7 @@ void fragment() {
                 return;
             }
 
-            if (move is BossAction.AcidWindup or BossAction.SpitAcid)
+            if (move is BossAction.AcidWindup or BossAction.AcidSpit)
             {
                 _ringMesh.Visible = true;
                 Vector3 fwd = new Vector3(-Mathf.Sin(_record.Yaw), 0, -Mathf.Cos(_record.Yaw));

@@ -38,8 +38,8 @@ public static class Dread {
 	/// and the hunter's heading decide.
 	/// </summary>
 	public static bool IsHunting(AnimalRecord hunter, Vector3 playerPosition, long peerId, bool authority) {
-		// Only Flee and Fight count. A hunter in any other state never adds unseen pressure.
-		if (hunter.State != AnimalState.Flee && hunter.State != AnimalState.Fight) {
+		// Only Stalk and Attack count. A hunter in any other state never adds unseen pressure.
+		if (hunter.State != AnimalState.Stalk && hunter.State != AnimalState.Attack) {
 			return false;
 		}
 
@@ -51,7 +51,7 @@ public static class Dread {
 		Vector3 to = playerPosition - hunter.Position;
 		float dy = Mathf.Abs(to.Y);
 		// Flattened so the heading test works in the horizontal plane only.
-		to.Y = 0.0;
+		to.Y = 0.0f;
 		float distance = (float)to.Length();
 		const float ServicePoint = 1.8f;
 		if (distance < ServicePoint && dy <= hunter.Species.BodyHeight + ServicePoint) {

@@ -160,7 +160,7 @@ public sealed partial class HordeDirector : Node
 			return false;
 
 		Vector3? at = data.ContainsKey("x")
-			? new Vector3(data["x"].AsDouble(), data["y"].AsDouble(), data["z"].AsDouble())
+			? new Vector3(data["x"].AsSingle(), data["y"].AsSingle(), data["z"].AsSingle())
 			: null;
 		float timer = data.TryGetValue("timer", out var t) ? (float)t.AsDouble() : WarningSeconds;
 		// Tier is held to 1..4 and the timer to 0..60, so a hand-edited file cannot stall a wave
@@ -442,7 +442,7 @@ public sealed partial class HordeDirector : Node
 			var sourcePeer = ((Node)player).GetMultiplayerAuthority();
 			// One bearing per player and spreads of ±0.4 rad keep the wave coming from a single
 			// side, 35 to 55 units out.
-			float edge = (float)_rng.RandfRange(0.0, Mathf.Tau);
+			float edge = (float)_rng.RandfRange(0f, Mathf.Tau);
 			for (int index = 0; index < count; index++)
 			{
 				float heading = edge + (float)_rng.RandfRange(-0.4f, 0.4f);

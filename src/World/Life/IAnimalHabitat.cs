@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Godot;
 using Zalteno.Core.Actor;
-using Zalteno.Core.Actor.Habit;
 using Zalteno.Core.Actor.Mind;
 
 namespace Zalteno.Core.World.Life;

@@ -4,7 +4,7 @@ using Godot;
 using Zalteno.Core.Actor.Player;
 using Zalteno.Core.Items;
 using Zalteno.Core.World.Building;
-using Zalteno.Core.World.Gen.Frontier;
+using static Zalteno.Core.World.Gen.Frontier;
 
 namespace Zalteno.Core.World.Life;
 

@@ -91,9 +91,7 @@ public static partial class MapPainter
                     if (delta != 0f)
                     {
                         int index = r * side + c;
-                        TerrainSample worked = grid[index];
-                        worked.Height = grid[index].Height + delta;
-                        grid[index] = worked;
+                        grid[index] = grid[index] with { Height = grid[index].Height + delta };
                     }
                 }
             }
@@ -163,6 +161,48 @@ public static partial class MapPainter
         // Airfields last, so their works paint over everything beneath them.
         if (stride <= 4f * ForestCellPixels) PaintAirfields(field, pixels, originX, originZ, size, stride, resolution);
         return pixels;
+    }
+
+    /// <summary>
+    /// Draws a tree symbol for each forest patch of <see cref="ForestCellPixels"/> texels: the first
+    /// tree the patch's cells grow (felled ones, per <paramref name="ledger"/>, grow nothing), of the
+    /// kind its biome and stand pick. Patches sit on the world grid and the frame is padded by one,
+    /// so neighbouring tiles meet without a seam.
+    /// </summary>
+    static void PaintForest(TerrainField field, TerrainSample[] grid, int side, byte[] pixels, float originX, float originZ,
+        float size, float stride, int resolution, TerrainOverlay? overlay, TreeLedger? ledger)
+    {
+        var surface = new TerrainSurface(field, overlay ?? new TerrainOverlay());
+        var seeds = ForestStand.SeedsFor(field.Seed);
+        Span<float> weights = stackalloc float[BiomeTable.Count];
+        float patch = ForestCellPixels * stride;
+        int first = (int)MathF.Floor((originX - patch) / patch), last = (int)MathF.Floor((originX + size + patch) / patch);
+        int top = (int)MathF.Floor((originZ - patch) / patch), bottom = (int)MathF.Floor((originZ + size + patch) / patch);
+        for (int pz = top; pz <= bottom; pz++)
+        {
+            for (int px = first; px <= last; px++)
+            {
+                // The cells whose origin lies inside the patch, in row order; the first that grows wins.
+                int x0 = (int)MathF.Ceiling(px * patch / TreeIndex.CellSize), x1 = (int)MathF.Ceiling((px + 1) * patch / TreeIndex.CellSize);
+                int z0 = (int)MathF.Ceiling(pz * patch / TreeIndex.CellSize), z1 = (int)MathF.Ceiling((pz + 1) * patch / TreeIndex.CellSize);
+                bool drawn = false;
+                for (int cz = z0; cz < z1 && !drawn; cz++)
+                {
+                    for (int cx = x0; cx < x1 && !drawn; cx++)
+                    {
+                        var id = new TreeId(cx, cz);
+                        if (!TreeIndex.At(surface, id, 1f, weights, out TreePlacement tree, ledger)) continue;
+                        float x = (float)tree.Position.X, z = (float)tree.Position.Z;
+                        Stand stand = ForestStand.At(in seeds, x, z);
+                        float roll = WorldSeed.ToUnit(WorldSeed.Hash(field.Seed.Value, cx, cz, 60));
+                        MapTreeKind kind = PickTreeKind(weights, in stand, roll);
+                        StampTree(pixels, resolution, (int)MathF.Floor((x - originX) / stride),
+                            (int)MathF.Floor((z - originZ) / stride), kind, stand.Hue);
+                        drawn = true;
+                    }
+                }
+            }
+        }
     }
 
     /// <summary>
@@ -291,7 +331,7 @@ public static partial class MapPainter
                 if ((int)road.Class != 1 - band) continue;
                 // Roads are at least 0.6 of a stride wide, so they survive coarse steps.
                 float reach = MathF.Max(road.HalfWidth + Road.ShoulderOf(road.Class), stride * 0.6f);
-                var metal = road.Class == RoadClass.Artery ? asphalt : gravelRoad;
+                var metal = road.Class == RoadClass.Tarmac ? asphalt : gravelRoad;
 
                 for (int stroke = 0; stroke + 1 < road.Nodes.Length; stroke++)
                 {

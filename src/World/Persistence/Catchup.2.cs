@@ -11,13 +11,6 @@ public readonly record struct AwayEvent(double At, Godot.Vector3 Position, strin
     int Count = 1, string Subject = null);
 
 /// <summary>
-/// What the weather was like while the player was away: hours of rain
-/// and snow, and the coldest and warmest temperature.
-/// </summary>
-public readonly record struct WeatherRecap(int RainHours, int SnowHours,
-    float ColdestC, float WarmestC);
-
-/// <summary>
 /// How far a save's frozen clock catches up when it is loaded, and the
 /// steady rolls used while it does.
 /// </summary>

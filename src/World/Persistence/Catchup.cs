@@ -6,6 +6,13 @@ using Zalteno.Core.World.Sky;
 namespace Zalteno.Core.World.Persistence;
 
 /// <summary>
+/// What the weather was like while the player was away: hours of rain
+/// and snow, and the coldest and warmest temperature.
+/// </summary>
+public readonly record struct WeatherRecap(int RainHours, int SnowHours,
+    float ColdestC, float WarmestC);
+
+/// <summary>
 /// The arithmetic the catch-ups run on, kept out of the nodes so it can be
 /// tested without a scene.
 ///

@@ -29,27 +29,27 @@ public sealed class PlayerStore
 	/// <summary>
 	/// Keyed by Key(account, character); a row with an empty account sits under "/character".
 	/// </summary>
-	private readonly Dictionary<string, PlayerState> _states = new();
+	private readonly System.Collections.Generic.Dictionary<string, PlayerState> _states = new();
 
 	/// <summary>Where each character's bed is.</summary>
-	private readonly Dictionary<string, Vector3> _respawns = new();
+	private readonly System.Collections.Generic.Dictionary<string, Vector3> _respawns = new();
 
 	/// <summary>Each character's PvP team, from 1 to 3; no row means none.</summary>
-	private readonly Dictionary<string, int> _teams = new();
+	private readonly System.Collections.Generic.Dictionary<string, int> _teams = new();
 
 	/// <summary>
 	/// Inventories an earlier build kept beside the record instead of inside it.
 	/// They are written back unchanged until taken by
 	/// <see cref="TakeLegacyInventory"/>.
 	/// </summary>
-	private readonly Dictionary<string, Dictionary> _legacyBags = new();
+	private readonly System.Collections.Generic.Dictionary<string, Dictionary> _legacyBags = new();
 
 	/// <summary>Survival meters each character last had.</summary>
-	private readonly Dictionary<string, Dictionary> _vitals = new();
+	private readonly System.Collections.Generic.Dictionary<string, Dictionary> _vitals = new();
 
 	/// <summary>Canonical text of each cached row, so an unchanged record does
 	/// not dirty the store.</summary>
-	private readonly Dictionary<string, string> _vitalText = new();
+	private readonly System.Collections.Generic.Dictionary<string, string> _vitalText = new();
 
 	/// <summary>
 	/// Left empty on a store not made by LoadFrom, so Save never writes it.
@@ -353,7 +353,7 @@ public sealed class PlayerStore
 
 	/// <summary>Looks for the record of this avatar: under its own key first,
 	/// then under the character alone without an account.</summary>
-	private static bool Find<T>(Dictionary<string, T> table, string playerId, string characterId, out T value)
+	private static bool Find<T>(System.Collections.Generic.Dictionary<string, T> table, string playerId, string characterId, out T value)
 	{
 		value = default!;
 		// An empty character never matches. The accountless row is only a fallback.
@@ -363,7 +363,7 @@ public sealed class PlayerStore
 	}
 
 	/// <summary>Drops whatever is held for this character without an account.</summary>
-	private static void Forget<T>(Dictionary<string, T> table, string characterId) =>
+	private static void Forget<T>(System.Collections.Generic.Dictionary<string, T> table, string characterId) =>
 		table.Remove(Key(string.Empty, characterId));
 
 	private static string RowKey(Dictionary row)

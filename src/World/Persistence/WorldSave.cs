@@ -147,7 +147,7 @@ public static class WorldSave
 	{
 		header = default;
 		String path = UserPaths.WorldFile(presetId, seed);
-		if (!FileAccess.FileExists(path)) return false;
+		if (!Godot.FileAccess.FileExists(path)) return false;
 		var data = SafeFile.ReadObject(path, "WorldSave");
 		if (data is null) return false;
 		// A missing seed or preset falls back to the requested values. A missing clock or save
@@ -183,7 +183,7 @@ public static class WorldSave
 	{
 		if (overlay.IsEmpty)
 		{
-			if (FileAccess.FileExists(path))
+			if (Godot.FileAccess.FileExists(path))
 				DirAccess.RemoveAbsolute(ProjectSettings.GlobalizePath(path));
 			return;
 		}

@@ -37,9 +37,9 @@ public static class DeepContracts
 
     public static int ExpiresAfterSeconds => Data.ExpiresAfterSeconds;
 
-    /// <summary>Whether a contract is offered: always on a chain, otherwise only after these endings.</summary>
+    /// <summary>Whether a contract is offered: always on a chain, otherwise only after an ending.</summary>
     public static bool Available(RootEnding ending, bool chain = false) =>
-        chain || ending is RootEnding.ClearedPassage or RootEnding.Bent or RootEnding.Forged;
+        chain || ending is RootEnding.Wake or RootEnding.Hold or RootEnding.Sever;
 
     public static DeepContract Offer(long worldSeed, RootNetwork network, MonolithId node, int round)
         => Offer(worldSeed, network, node, round, Data);
@@ -187,11 +187,10 @@ public static class DeepContracts
             MaxMobs = maxMobs,
             SurgeSecondsBase = sbase,
             SurgeSecondsPerRound = sperr,
+            // A kind with no reward rows keeps the built-in defaults.
+            ClearRewards = clearRew.Count > 0 ? clearRew : DeepContractData.Default.ClearRewards,
+            SurgeRewards = surgeRew.Count > 0 ? surgeRew : DeepContractData.Default.SurgeRewards,
         };
-
-        // A kind with no reward rows keeps the built-in defaults.
-        data.ClearRewards = clearRew.Count > 0 ? clearRew : DeepContractData.Default.ClearRewards;
-        data.SurgeRewards = surgeRew.Count > 0 ? surgeRew : DeepContractData.Default.SurgeRewards;
         return data;
     }
 

@@ -21,6 +21,23 @@ public static partial class DungeonCodeLock
     public static string RomanOf(int digitIndex) =>
         digitIndex >= 0 && digitIndex < CodeLength ? Numerals[digitIndex] : "?";
 
+    /// <summary>
+    /// The room's code: four different digits, drawn from the world seed and the dungeon slot,
+    /// so every machine and every run agrees on it.
+    /// </summary>
+    public static string CodeFor(int worldSeed, int slot)
+    {
+        Span<char> digits = stackalloc char[10];
+        for (int i = 0; i < 10; i++) digits[i] = (char)('0' + i);
+        // A partial Fisher-Yates shuffle: the first four places are the code.
+        for (int i = 0; i < CodeLength; i++)
+        {
+            int pick = i + Gen.WorldSeed.ToRange(Gen.WorldSeed.Hash(worldSeed ^ CodeSalt, slot, i), 10 - i);
+            (digits[i], digits[pick]) = (digits[pick], digits[i]);
+        }
+        return new string(digits[..CodeLength]);
+    }
+
     public static char DigitOf(int worldSeed, int slot, int digitIndex)
     {
         if (digitIndex is < 0 or >= CodeLength) throw new ArgumentOutOfRangeException(nameof(digitIndex));

@@ -60,7 +60,7 @@ public sealed partial class RootField : Node
         // Any other node needs all of these: the surge survived, no ending chosen, the node
         // attuned but neither rooted nor unlocked, the player standing at it, and a link to at
         // least one open, attuned node. The cell is taken last, so a failed check costs nothing.
-        if (_surge == SurgeState.Survived && Ending == TaprootEnding.Unset
+        if (_surge == SurgeState.Survived && Ending == RootEnding.None
             && !IsRooted(at) && !IsUnlocked(at) && IsAttuned(at)
             && Network is { } linkHost
             && TryFindNear(StandingOf(peer, from), out var standingNode) && standingNode.Id == at
@@ -530,7 +530,7 @@ public sealed partial class RootField : Node
         Persist();
         UnlockChanged?.Invoke();
         return $"Dungeon(s) {string.Join(", ", done)} reset: unlocked, no longer rooted, the Warden asleep at the far end."
-            + (Ending != TaprootEnding.Unset ? " (The ending already chosen stands.)" : string.Empty);
+            + (Ending != RootEnding.None ? " (The ending already chosen stands.)" : string.Empty);
     }
 
     /// <summary>Carries every survivor in a dungeon back up to its node - host only, the usual way

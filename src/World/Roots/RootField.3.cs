@@ -144,9 +144,9 @@ public sealed partial class RootField : Node
 			{
 				// The field is copied into a local so the worker thread builds from this field
 				// even if world.Field is swapped before the task starts.
-				var field = world.Field;
-				_networkFor = field;
-				_build = Task.Run(() => RootNetwork.Build(field));
+				var terrain = world.Field;
+				_networkFor = terrain;
+				_build = Task.Run(() => RootNetwork.Build(terrain));
 			}
 			// Null while the build is still running and also if it faulted. A faulted build is not
 			// started again until world.Field is a different object, because _networkFor was

@@ -94,7 +94,7 @@ public sealed partial class RootField : Node
     void CheckWhole()
     {
         // Only a dormant surge moves to pending, so the announcement is sent once per network.
-        if (_surge != SurgeState.Dormant || !IsWhole()) return;
+        if (_surge != SurgeState.Idle || !IsWhole()) return;
         SetSurge(SurgeState.Pending);
         Session?.SendChat("Every node is awake. The whole network hums as one. Tonight it will be heard.");
     }
@@ -471,7 +471,7 @@ public sealed partial class RootField : Node
         if (_store.Cache.Count == CacheSlots) Cache.ApplyArray(_store.Cache);
 
         // An active surge does not outlive the process: it reloads as pending. Survived never regresses.
-        _surge = _store.Surge switch { (int)SurgeState.Survived => SurgeState.Survived, >= (int)SurgeState.Pending => SurgeState.Pending, _ => SurgeState.Dormant };
+        _surge = _store.Surge switch { (int)SurgeState.Survived => SurgeState.Survived, >= (int)SurgeState.Pending => SurgeState.Pending, _ => SurgeState.Idle };
 
         ReconcilePassages();
 
@@ -502,7 +502,7 @@ public sealed partial class RootField : Node
             }
         }
 
-        if (_surge == SurgeState.Dormant && network.Nodes.Count >= 3 && IsWhole(network))
+        if (_surge == SurgeState.Idle && network.Nodes.Count >= 3 && IsWhole(network))
         {
             _surge = SurgeState.Pending;
             changed = true;

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Godot;
 using Zalteno.Core.Items;
 using Zalteno.Core.World.Life;
@@ -22,7 +24,7 @@ public sealed partial class RootField : Node
 
 	private readonly Dictionary<long, int> _contractRounds = new();
 	private readonly Dictionary<long, ContractFight> _contractFights = new();
-	private readonly Dictionary<long, (ContractKind kind, int step, int steps)> _contractView = new();
+	private readonly Dictionary<long, (ContractKind Kind, int Progress, int Target)> _contractView = new();
 	private readonly HashSet<long> _rooted = new();
 	private readonly HashSet<long> _unlocked = new();
 	private readonly HashSet<long> _bossDoorsUnlocked = new();
@@ -34,7 +36,7 @@ public sealed partial class RootField : Node
 	/// One 48-slot cache for the whole field rather than one per key, saved under the name
 	/// root_cache.
 	/// </summary>
-	public Inventory Cache { get; } = new(size: 48, save: "root_cache");
+	public Inventory Cache { get; } = new(size: 48, name: "root_cache");
 	private readonly Dictionary<long, double> _attuned = new();
 	private readonly HashSet<long> _open = new();
 	private readonly Dictionary<long, Nest> _nests = new();

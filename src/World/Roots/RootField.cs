@@ -179,7 +179,7 @@ public sealed partial class RootField : Node
         // mobs already in the list from earlier waves don't count toward this call.
         for (int tries = 0; tries < count * 4 && into.Count - before < count; tries++)
         {
-            float bearing = (float)random.RandfRange(0.0, Math.PI * 2.0);
+            float bearing = (float)random.RandfRange(0.0f, MathF.PI * 2.0f);
             float distance = (float)random.RandfRange(15.8f, 25.8f);
             float x = (float)(node.Position.X + Mathf.Cos(bearing) * distance);
             float z = (float)(node.Position.Z + Mathf.Sin(bearing) * distance);
@@ -609,7 +609,7 @@ public sealed partial class RootField : Node
             var centre = TaprootChamber.Centre(world.ChamberDistrictX, fight.Slot, bossFloor);
             var places = plan.Places(plan.BossIndex, reinforcements, 0.78f);
             float guardTough = TaprootChamber.GuardToughness(plan.BossIndex,
-                warden.BossTier + bossFloor);
+                warden.BossTier + bossFloor, false);
             for (int i = 0; i < places.Length; i++)
             {
                 // Reinforcements are shared out over the boss-level survivors in turn (3 places
@@ -619,8 +619,8 @@ public sealed partial class RootField : Node
                 var role = warden.BossArchetype == WardenArchetype.Bilemaw && i == 0
                     ? WardenArchetype.Bilemaw
                     : WardenArchetype.None;
-                SpawnMob(animals, fight, centre, places[i], survivor.Peer, survivor.Standing,
-                    english: false, guardTough, role, bossTier: warden.BossTier);
+                SpawnMob(animals, fight, centre, places[i], survivor.Peer, survivor.Position,
+                    warden: false, guardTough, role, bossTier: warden.BossTier);
             }
 
             GD.Print($"[roots] Warden phase {newPhase} summoned {places.Length} reinforcement(s) in dungeon {fight.Slot} level {bossFloor + 1}");
@@ -793,16 +793,16 @@ public sealed partial class RootField : Node
         var bossRoom = plan.Rooms[plan.BossIndex];
         var bossAt = plan.Nearest(bossRoom.Centre, 1.2f);
         float bossTough = BossSpecs.ToughnessFor(tier);
-        SpawnMob(animals, fight, chamberCenter, bossAt, peer, arena, english: true, bossTough, archetype,
+        SpawnMob(animals, fight, chamberCenter, bossAt, peer, arena, warden: true, bossTough, archetype,
             bossTier: tier);
         var places = plan.Places(plan.BossIndex, TaprootChamber.PackSize(_rooted.Count), 0.7f);
-        float guardToughness = TaprootChamber.GuardToughness(bossRoom.Ordinal + bossFloor, level);
+        float guardToughness = TaprootChamber.GuardToughness(bossRoom.Ordinal + bossFloor, level, false);
         for (int i = 0; i < places.Length; i++)
         {
             var role = archetype == WardenArchetype.Bilemaw && i == 0
                 ? WardenArchetype.Bilemaw
                 : WardenArchetype.None;
-            SpawnMob(animals, fight, chamberCenter, places[i], peer, arena, english: false, guardToughness, role,
+            SpawnMob(animals, fight, chamberCenter, places[i], peer, arena, warden: false, guardToughness, role,
                 bossTier: tier);
         }
 

@@ -14,12 +14,6 @@ public enum Blockage
     None      = 6,
 }
 
-public enum ContractKind
-{
-    ClearPassage = 0,
-    DefendSurge  = 1,
-}
-
 /// <summary>
 /// Running is 0, so a default outcome reads as Running.
 /// </summary>

@@ -68,11 +68,11 @@ public static class TaprootChamber
         List<int> open = [];
         foreach (DungeonRoom room in layout.Rooms)
         {
-            // Only Mid and Deep rooms ever receive ambient creatures.
-            if (room.Kind is not (DungeonRoomKind.Mid or DungeonRoomKind.Deep))
+            // Only chambers ever receive ambient creatures.
+            if (room.Kind is not DungeonRoomKind.Chamber)
                 continue;
             // A room qualifies only if every survivor stands at least Radius + AmbientApart from
-            // its centre. With no survivors, every Mid or Deep room qualifies.
+            // its centre. With no survivors, every chamber qualifies.
             bool taken = true;
             foreach (Vector2 point in survivors)
                 taken &= point.DistanceTo(room.Centre) >= room.Radius + AmbientApart;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Godot;
 using Zalteno.Core.Items;
 using Zalteno.Core.World.Gen.Features;

@@ -135,7 +135,7 @@ public sealed partial class ShowroomField : global::Godot.Node3D
         // With no bulky items there is no grid box, and only the shelf area is protected.
         if (bulky.Length == 0) return null;
         var footprints = bulky.Select(i => new global::Godot.Vector2(i.WorldSize.X, i.WorldSize.Z)).ToArray();
-        var slots = ShowroomLayout.Grid(footprints, maxRowWidth: MaxShelfWidth, maxLength: 100f);
+        var slots = ShowroomLayout.Grid(footprints, gap: MaxShelfWidth, maxRowWidth: 100f);
         float left = (float)slots.Min(g => g.Centre.X);
         float right = (float)slots.Max(g => g.Centre.X);
         float z0 = (float)(this._site.Z + BulkyStart);
@@ -191,7 +191,7 @@ public sealed partial class ShowroomField : global::Godot.Node3D
         var field = this.Session.Vehicles;
         var specs = VehicleSpec.All.Values.OrderBy(s => s.Kind, global::System.StringComparer.Ordinal).ThenBy(s => s.Id, global::System.StringComparer.Ordinal).ToArray();
         var footprints = specs.Select(Footprint).ToArray();
-        var slots = ShowroomLayout.Grid(footprints, maxRowWidth: 3f, maxLength: 100f);
+        var slots = ShowroomLayout.Grid(footprints, gap: 3f, maxRowWidth: 100f);
         float left = (float)slots.Min(g => g.Centre.X);
         float right = (float)slots.Max(g => g.Centre.X);
         // Set before placing, so vehicles are placed once. A vehicle driven away or lost later is
@@ -208,14 +208,14 @@ public sealed partial class ShowroomField : global::Godot.Node3D
             // A vehicle of the same spec already within 8 m counts as placed. For the jet the
             // radius is 12 m.
             bool there = field.AllRecords.Any(r => r.SpecId == spec.Id && r.Position.DistanceTo(at) < 8);
-            if (!there) field.ServerPlace(spec.Id, at, yaw: 0f);
+            if (!there) field.ServerPlace(spec.Id, at, yaw: 0f, wreck: false);
         }
 
         // The jet goes on a stand of the nearest air strip.
         if (VehicleSpec.Has("falk39") && AirfieldSites.TryNearest(this.Session.Runtime.Field, (float)this._site.X, (float)this._site.Z, out var strip, out _))
         {
             var (spot, yaw) = strip.JetSpot(1);
-            if (!field.AllRecords.Any(r => r.SpecId == "falk39" && r.Position.DistanceTo(spot) < 12)) field.ServerPlace("falk39", spot, yaw);
+            if (!field.AllRecords.Any(r => r.SpecId == "falk39" && r.Position.DistanceTo(spot) < 12)) field.ServerPlace("falk39", spot, yaw, wreck: false);
         }
     }
 

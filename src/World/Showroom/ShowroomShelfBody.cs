@@ -1,5 +1,5 @@
 using Godot;
-using Zalteno.Core.Actor.Body.WetLook;
+using Zalteno.Core.Actor.Body;
 using Zalteno.Core.App;
 using Zalteno.Core.World.Weather;
 
@@ -116,7 +116,7 @@ public sealed partial class ShowroomShelfBody : StaticBody3D
 		body.AddChild(back);
 
 		if (!LaunchOptions.Headless)
-			WorldWetLook.RegisterTree(body, SurfaceKind.Hard, true);
+			WorldWetLook.RegisterTree(body, WetLook.SurfaceKind.Hard, true);
 		return body;
 	}
 }

@@ -536,6 +536,7 @@ public partial class CelestialController : Node3D
     bool _shaftsWereOn;
 
     // Sky shader parameter names, allocated once rather than per frame.
+    private static readonly StringName ParamAgxContrast = "tonemap_agx_contrast";
     private static readonly StringName ParamAtmosphereTint = "atmosphere_tint";
     private static readonly StringName ParamAuroraCurtainIntensity = "aurora_curtain_intensity";
     private static readonly StringName ParamAuroraKp = "aurora_kp";
@@ -705,6 +706,103 @@ public partial class CelestialController : Node3D
     }
 
     /// <summary>
+    /// Places the sun and moon for one moment at one observer and lights the scene from them: the
+    /// sun by day, with stepped shadows, the eclipse and the weather's darkening; the moon by
+    /// night, as bright as its phase.
+    /// </summary>
+    internal void UpdateSunAndMoon(float timeOfDay, int dayOfYear, int daysPerYear, Vector3 observerPos)
+    {
+        if (SunLight == null) return;
+        CelestialState state = ComputeState(timeOfDay, dayOfYear, daysPerYear, observerPos);
+        Vector3 sunDir = state.SunDirection;
+        Vector3 moonDir = state.MoonDirection;
+        float phase = state.MoonPhase;
+
+        // The eclipse override (inspector or --eclipse) makes the moon new and lays it on the
+        // sun, offset by the asked angle: 0 is total, about 1.5° partial, past 2.9° a miss.
+        if (ForceEclipse || _cliEclipse)
+        {
+            phase = 0f;
+            float offsetDeg = _cliEclipse ? _cliEclipseOffset : ForceEclipseOffsetDegrees;
+            moonDir = Mathf.Abs(offsetDeg) < 0.001f
+                ? sunDir
+                : (sunDir + sunDir.Cross(Vector3.Up).Normalized() * Mathf.DegToRad(offsetDeg)).Normalized();
+        }
+
+        _sunDirection = sunDir;
+        _moonDir = moonDir;
+        CurrentMoonPhase = phase;
+        EffectiveLatitude = state.EffectiveLatitude;
+        EffectiveLongitude = state.EffectiveLongitude;
+        _siderealRotation = state.SiderealRotation;
+        _celestialPole = state.CelestialPole;
+        // The lit share of the moon's disc: 0 new, 1 full.
+        _moonIllum = 0.5f * (1f - Mathf.Cos(phase * Mathf.Tau));
+
+        // The eclipse is the overlap of the two discs: 0 once they part (0.051 rad), 1 once the
+        // moon covers the sun with a little to spare (0.004 rad).
+        const float SunAngularRadius = 0.025f;
+        const float MoonAngularRadius = 0.026f;
+        const float WindOver = 0.003f;
+        float separation = Mathf.Acos(Mathf.Clamp(sunDir.Dot(moonDir), -1f, 1f));
+        float sumRadii = SunAngularRadius + MoonAngularRadius;
+        float fullCover = Mathf.Abs(MoonAngularRadius - SunAngularRadius) + WindOver;
+        _liveEclipseFactor = Mathf.Clamp((sumRadii - separation) / Mathf.Max(sumRadii - fullCover, 0.0001f), 0f, 1f);
+
+        // The sun lamp turns only when the shadow has moved far enough; a small step crossfades
+        // the two lamps, a large one snaps.
+        if (StepShadowDirection(sunDir, out bool snap))
+        {
+            if (!snap && _sunLightB != null)
+            {
+                _sunIsA = !_sunIsA;
+                _shadowSnapped = false;
+                _shadowFadeAt = Time.GetTicksMsec();
+            }
+            OrientSunLight(ActiveSun, _shadowDirection);
+        }
+
+        float dayStrength = Mathf.SmoothStep(-0.1f, 0.1f, sunDir.Y);
+        // The sun fades in just above the horizon: 0 at it, full from Y 0.1.
+        float sunUp = Mathf.SmoothStep(0f, 0.1f, sunDir.Y);
+        if (sunUp > 0f)
+        {
+            float darkness = _weatherManager?.SkyDarken ?? 0f;
+            // A real eclipse takes the sun down to 3% at totality.
+            float eclipse = Mathf.Lerp(1f, 0.03f, Mathf.SmoothStep(0.25f, 0.98f, _liveEclipseFactor));
+            float energy = sunUp * 1.55f * Mathf.Lerp(1f, 0.34f, darkness) * eclipse;
+            float shadowOpacity = Mathf.Lerp(1f, 0.12f, Mathf.SmoothStep(0.25f, 0.95f, darkness));
+            // Red-orange at the horizon, orange-yellow by Y 0.08, golden white by 0.33.
+            var horizon = new Color(1f, 0.4f, 0.1f);
+            var low = new Color(1f, 0.76f, 0.38f);
+            var high = new Color(1f, 0.98f, 0.92f);
+            Color color = sunDir.Y < 0.08f
+                ? horizon.Lerp(low, Mathf.Clamp(sunDir.Y / 0.08f, 0f, 1f))
+                : low.Lerp(high, Mathf.Clamp((sunDir.Y - 0.08f) / 0.25f, 0f, 1f));
+            ApplySunLights(energy, color, shadowOpacity);
+        }
+        else
+        {
+            // The sun is down: its lamps go dark and the moon carries the light.
+            SunActive = false;
+            SunEnergy = 0f;
+            SunLight.Visible = false;
+            if (_sunLightB != null) _sunLightB.Visible = false;
+        }
+
+        if (MoonLight != null)
+        {
+            OrientSunLight(MoonLight, moonDir);
+            // Night, a risen moon and a lit disc all multiply, so any one of them at zero hides it.
+            float moonEnergy = (1f - dayStrength) * Mathf.SmoothStep(0f, 0.1f, moonDir.Y)
+                * Mathf.Sin(phase * Mathf.Pi) * MaxMoonEnergy;
+            MoonLight.Visible = moonEnergy > 0f;
+            MoonLight.LightEnergy = Mathf.Max(moonEnergy, 0f);
+            MoonLight.LightColor = MoonLightColor;
+        }
+    }
+
+    /// <summary>
     /// Returns true when the shadow direction moved to sunDir. snap is false whenever the change
     /// stays under ShadowSnapAngle, so the caller crossfades instead of jumping. A small change
     /// moves only once the shadow tip has travelled more than ShadowStepMetres or the sun has
@@ -831,7 +929,9 @@ public partial class CelestialController : Node3D
         env.TonemapExposure = DayExposure;
         env.TonemapWhite = 6f;
         // Read after choosing AgX, as the day end of the contrast blend in UpdateEnvironment.
-        _dayAgxContrast = env.TonemapAgxContrast;
+        // The AgX contrast is set by name: engines before 4.5 lack the property and keep the default.
+        Variant agx = env.Get(ParamAgxContrast);
+        if (agx.VariantType != Variant.Type.Nil) _dayAgxContrast = agx.AsSingle();
 
         env.AdjustmentEnabled = true;
         env.AdjustmentSaturation = 1.0f;
@@ -940,7 +1040,7 @@ public partial class CelestialController : Node3D
         env.TonemapExposure = Mathf.Lerp(DayExposure, DayExposure * NightExposureGain, h)
                               * Mathf.Lerp(1f, 1.3f, currentSkyDarken * (1f - nightAmount))
                               * Grade.Exposure;
-        env.TonemapAgxContrast = Mathf.Lerp(_dayAgxContrast, NightAgxContrast, h);
+        env.Set(ParamAgxContrast, Mathf.Lerp(_dayAgxContrast, NightAgxContrast, h));
         Color nightSky = new Color(0.032f, 0.045f, 0.075f, 1.0f);
         Color daySky = new Color(0.62f, 0.78f, 0.92f, 1.0f);
         Color twilightSky = new Color(0.85f, 0.48f, 0.26f, 1.0f);
@@ -1074,7 +1174,7 @@ public partial class CelestialController : Node3D
                    + $"hfog={env.FogHeight:0.0}/{env.FogHeightDensity:0.000} "
                    + $"aerial={env.FogAerialPerspective:0.00} skyaff={env.FogSkyAffect:0.00} "
                    + $"mode={env.FogMode} fogOn={env.FogEnabled} ambient={env.AmbientLightColor} x{env.AmbientLightEnergy:0.00} sky={env.AmbientLightSkyContribution:0.00} "
-                   + $"exposure={env.TonemapExposure:0.00} agx={env.TonemapAgxContrast:0.00} "
+                   + $"exposure={env.TonemapExposure:0.00} agx={env.Get(ParamAgxContrast)} "
                    + $"fog={env.FogLightColor} d={env.FogDensity:0.00000} "
                    + $"sat={env.AdjustmentSaturation:0.00} con={env.AdjustmentContrast:0.00} "
                    + $"sdfgi={env.SdfgiEnabled} grade sun={Grade.Sun} amb={Grade.Ambient}");

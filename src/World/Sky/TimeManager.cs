@@ -31,6 +31,37 @@ namespace Zalteno.Core.World.Sky
         public float SpringStartDay => DaysPerYear * (59f / 365f);
 
 
+        /// <summary>The season held all year round, or null while the calendar runs free.</summary>
+        public Season? LockedSeason { get; private set; }
+
+        /// <summary>
+        /// The one-based day the sky, the stars and the growing things read: the middle of a
+        /// locked season, else the calendar's day.
+        /// </summary>
+        public int EffectiveDayOfYear => LockedSeason is Season season
+            ? 1 + (int)Mathf.PosMod(SpringStartDay + MidSeasonPosition(season) * DaysPerSeason, DaysPerYear)
+            : DayOfYear;
+
+        /// <summary>Holds the season (null lets it run again) and tells the listeners at once.</summary>
+        public void SetLockedSeason(Season? season)
+        {
+            LockedSeason = season;
+            CalculateTimeComponents(TotalInGameSeconds, forceTriggerEvents: true);
+        }
+
+        /// <summary>Lets the season follow the calendar again.</summary>
+        public void ClearLockedSeason() => SetLockedSeason(null);
+
+        /// <summary>The middle of a season in seasons from the spring equinox: spring is 0.5.</summary>
+        public static float MidSeasonPosition(Season season) => (int)season + 0.5f;
+
+        /// <summary>
+        /// The middle of a season as a share of the year from its first day, the equinox falling
+        /// 59 days in as it does for every year length.
+        /// </summary>
+        public static float MidSeasonYearProgress(Season season) =>
+            Mathf.PosMod(59f / 365f + MidSeasonPosition(season) / 4f, 1f);
+
         public Season SeasonOfDay(int dayIndex)
         {
             // PosMod keeps t in [0, DaysPerYear) even for days before SpringStartDay. With 365
@@ -287,7 +318,7 @@ namespace Zalteno.Core.World.Sky
             int newMinute = (int)((secondsIntoDay % 3600.0) / 60.0);
 
             // SeasonOfDay takes a 0-based day, hence the minus 1.
-            Season newSeason = SeasonOfDay(newDayOfYear - 1);
+            Season newSeason = LockedSeason ?? SeasonOfDay(newDayOfYear - 1);
             TimePhase newPhase = DetermineTimePhase(newHour);
 
             // Events fire in a fixed order: year, day, season, hour, then phase. Listeners for a

@@ -53,6 +53,12 @@ public sealed partial class ChunkStreamer : Node3D
     public int PendingCount => _queue.Count + _runningJobs;
     public bool HasGroundCoverage { get; private set; }
 
+    /// <summary>
+    /// Set while the player is held at the loading gate: nothing is being played, so every
+    /// finished build is uploaded at once rather than within <see cref="UploadBudgetUsec"/>.
+    /// </summary>
+    public bool Loading { get; set; }
+
     private TerrainSurface _surface;
     private Material _material;
     private int _runningJobs;
@@ -86,7 +92,7 @@ public sealed partial class ChunkStreamer : Node3D
     public override void _Ready()
     {
         // Leave cores for the main and render threads.
-        _maxConcurrentJobs = Math.Max(1, Environment.ProcessorCount - 2);
+        _maxConcurrentJobs = Math.Max(1, System.Environment.ProcessorCount - 2);
     }
 
     public override void _ExitTree()
@@ -136,6 +142,18 @@ public sealed partial class ChunkStreamer : Node3D
     }
 
     /// <summary>True if a complete collision-LOD chunk exists at a world XZ position.</summary>
+    /// <summary>
+    /// True when no retired chunk still stands in for a pending one within
+    /// <paramref name="radius"/> of a world XZ position.
+    /// </summary>
+    public bool IsClearOfStandIns(Vector3 position, float radius)
+    {
+        var query = new Rect2(position.X - radius, position.Z - radius, radius * 2, radius * 2);
+        foreach (var rect in _staleRects)
+            if (rect.Intersects(query)) return false;
+        return true;
+    }
+
     public bool HasCollisionAt(Vector3 position)
     {
         foreach (var chunk in _chunks.Values)
@@ -299,12 +317,8 @@ public sealed partial class ChunkStreamer : Node3D
 
     private void QueueStaleBuilds(Vector2 focus)
     {
-        foreach (var key in _desired)
-            if (_chunks.TryGetValue(key, out var chunk)
-                && chunk.IsReady
-                && chunk.Neighbours != chunk.BuiltNeighbours)
-                Enqueue(key, restitch: true);
-
+        // Neighbour LODs reach a built chunk as shader parameters, so a change of
+        // neighbours needs no rebuild; only the queue's order is refreshed.
         SortQueue(focus);
     }
 
@@ -353,13 +367,10 @@ public sealed partial class ChunkStreamer : Node3D
             if (!_chunks.TryGetValue(request.Key, out var chunk)) continue;
 
             // These values are copied into locals so the worker never reads the chunk node.
-            // Neighbours is captured here so Upload can tell whether it went stale during the
-            // build.
             var key = request.Key;
             float size = chunk.Size;
             int resolution = chunk.Resolution;
             float ox = chunk.OriginXZ.X, oz = chunk.OriginXZ.Y;
-            var neighbours = chunk.Neighbours;
             bool withCollision = key.Lod <= CollisionLod;
 
             // The handoff lock is never held while meshing.
@@ -371,8 +382,7 @@ public sealed partial class ChunkStreamer : Node3D
                 try
                 {
                     if (!token.IsCancellationRequested)
-                        data = ChunkMesher.Build(surface, ox, oz, size, resolution,
-                            neighbours, withCollision);
+                        data = ChunkMesher.Build(surface, ox, oz, size, resolution, withCollision);
                 }
                 catch (Exception exception)
                 {
@@ -398,26 +408,17 @@ public sealed partial class ChunkStreamer : Node3D
             lock (_inFlight) _inFlight.Remove(result.Key);
             if (result.Data is not null && _chunks.TryGetValue(result.Key, out var chunk))
             {
-                // Neighbour LODs changed while this build ran; discard it and build again.
-                if (chunk.Neighbours != result.Data.Neighbours)
-                {
-                    // A chunk that has not been shown yet is queued again as new work, so it keeps
-                    // its place ahead of the restitches.
-                    Enqueue(result.Key, restitch: chunk.IsReady);
-                }
-                else
-                {
-                    chunk.Apply(result.Data, _material);
-                    // This forces a layout pass next frame even if the focus has not moved. That
-                    // pass lets visibility and freeing of retired chunks catch up with the new
-                    // mesh.
-                    _layoutDirty = true; // Refresh visibility on the next layout pass.
-                }
+                chunk.Apply(result.Data, _material);
+                // This forces a layout pass next frame even if the focus has not moved. That
+                // pass lets visibility and freeing of retired chunks catch up with the new
+                // mesh.
+                _layoutDirty = true; // Refresh visibility on the next layout pass.
             }
 
             // The budget is checked only after a result is handled, so every frame processes at
-            // least one completed build. Whatever is left waits for the next frame.
-            if (Time.GetTicksUsec() - start >= (ulong)UploadBudgetUsec) break;
+            // least one completed build. Whatever is left waits for the next frame; while loading
+            // there is no budget.
+            if (!Loading && Time.GetTicksUsec() - start >= (ulong)UploadBudgetUsec) break;
         }
     }
 

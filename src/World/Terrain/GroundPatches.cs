@@ -182,7 +182,7 @@ public sealed partial class GroundPatches : Node3D
         // request again.
         if (!sampling.IsCompletedSuccessfully || !GodotObject.IsInstanceValid(patch.Body))
             return;
-        ((HeightMapShape3D)patch.Collider.Shape).MapData = RealArray.From(sampling.Result);
+        ((HeightMapShape3D)patch.Collider.Shape).MapData = sampling.Result;
         // The body sits at height 0, so the sampled heights are world heights.
         patch.Body.GlobalPosition = new Vector3(patch.SamplingCentre.X, 0f, patch.SamplingCentre.Y);
         patch.Centre = patch.SamplingCentre;

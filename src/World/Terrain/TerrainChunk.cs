@@ -318,7 +318,7 @@ public sealed partial class TerrainChunk : MeshInstance3D
             _collider!.Shape = _shape;
         }
 
-        _shape.MapData = RealArray.From(heights);
+        _shape.MapData = heights;
         _collider!.Disabled = false;
 
         // The height-map spans MapWidth = gridSize points, i.e. (gridSize - 1) = Resolution

@@ -279,7 +279,7 @@ public sealed partial class TerrainShadowField : Node
                     _shadowScratch);
 
                 byte[] pixels = _pixelScratch;
-                Span<Half> packed = MemoryMarshal.Cast<byte, Half>(pixels);
+                Span<Half> packed = MemoryMarshal.Cast<byte, Half>(pixels.AsSpan());
                 if (byX)
                 {
                     // Transposes back, so the pixels are always laid out with Z as rows and X as

@@ -57,7 +57,7 @@ public sealed class TerrainSurface
     {
         TerrainSample sample = Sample(x, z);
         float slope = SlopeDegrees(x, z);
-        double jitter = BiomeTable.Sample(Field.JitterSeed, x, z);
+        BiomeTable.Jitter jitter = BiomeTable.Sample(Field.JitterSeed, x, z);
         return BiomeTable.Classify(sample.Height, sample.Temperature, sample.Moisture, slope, jitter);
     }
 

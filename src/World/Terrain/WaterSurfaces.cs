@@ -1177,7 +1177,7 @@ public sealed partial class WaterSurfaces : Node3D
                     (-previous.Y + next.Y) * t +
                     (2 * previous.Y - 5 * current.Y + 4 * next.Y - after.Y) * t2 +
                     (-previous.Y + 3 * current.Y - 3 * next.Y + after.Y) * t3));
-                position.Y = Mathf.Max(Mathf.Min((double)y, position.Y),
+                position.Y = Mathf.Max(Mathf.Min(y, position.Y),
                     Mathf.Min(current.Y, next.Y));
                 newCentre.Add(position);
                 newRadius.Add(Mathf.Lerp(radius[span], radius[span + 1], t));

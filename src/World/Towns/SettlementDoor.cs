@@ -50,7 +50,8 @@ public sealed partial class SettlementDoor : StaticBody3D
     public static long Pack(int buildingId, int pieceIndex) =>
         ((long)buildingId << 16) | (uint)(pieceIndex & 0xFFFF);
 
-    public static SettlementDoor Create(long id, Transform3D at, Vector3 size, Node3D art, Vector3 artSize, uint layer, bool open)
+    public static SettlementDoor Create(long id, Transform3D at, Vector3 size, Node3D art, Vector3 artSize, uint layer, bool open,
+        Node3D frame = null)
     {
         // The leaf is smaller than its footprint where the piece's opening is wider
         // than the leaf, and the two answers disagree about what should block.
@@ -81,6 +82,13 @@ public sealed partial class SettlementDoor : StaticBody3D
             door._leaf = art;
             art.Name = "Leaf";
             door.AddChild(art);
+        }
+
+        // The frame stands still around the opening; only the leaf swings.
+        if (frame is not null)
+        {
+            frame.Name = "Frame";
+            door.AddChild(frame);
         }
 
         // Placed at its final angle at once, so a door created open never swings on its first

@@ -1584,7 +1584,7 @@ public sealed partial class SettlementStructures : Node3D
         // The box is raised by half its height so its base sits on the stove's placement.
         body.AddChild(new CollisionShape3D
         {
-            Position = new Vector3(0f, item.WorldSize.Y * 0.5, 0f),
+            Position = new Vector3(0f, item.WorldSize.Y * 0.5f, 0f),
             Shape = new BoxShape3D { Size = item.WorldSize },
         });
         body.AddChild(new StoveFire { Name = "StoveFire", BuildingId = buildingId });

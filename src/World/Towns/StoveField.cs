@@ -5,11 +5,10 @@ using Godot;
 using Zalteno.Core.App;
 using Zalteno.Core.Items;
 using Zalteno.Core.Net;
-using Zalteno.Core.Net.Replication;
 using Zalteno.Core.World.Claims;
 using Zalteno.Core.World.Gen.Civil;
 using Zalteno.Core.World.Sky;
-using Interned = Zalteno.Core.Gameplay.Interned;
+using Interned = Zalteno.Core.Interned;
 
 namespace Zalteno.Core.World.Towns;
 

@@ -892,7 +892,7 @@ public sealed partial class TownDamageField : Node
 	}
 
 	private static bool Blocks(BuildKind kind)
-	        => kind is BuildKind.Wall or BuildKind.HalfWall or BuildKind.Doorway
+	        => kind is BuildKind.Wall or BuildKind.Doorway
 	            or BuildKind.Door or BuildKind.Window or BuildKind.WideWindow;
 
 	internal static int MobHandle(long key) => -(BuildingOf(key) * MobHandleStride + PieceOf(key) + 1);

@@ -42,6 +42,9 @@ public sealed class OceanSampler
     private Task _job;
     private float[] _h0, _h0Pending;
 
+    /// <summary>Whether the sampler still reads <paramref name="h0"/>, as its spectrum or the next.</summary>
+    public bool Holds(float[] h0) => h0 != null && (h0 == _h0 || h0 == _h0Pending);
+
     /// <summary>Taken up at the start of the next build.</summary>
     public void SetSpectrum(float[] h0)
     {

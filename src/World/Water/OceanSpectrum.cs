@@ -40,12 +40,39 @@ public static class OceanSpectrum
         }
     }
 
-    public static float[] Build(float windSpeed, float windAngle)
+    /// <summary>Wavenumber of the standing swell's peak, in cascade 0 steps (a 100 m wave).</summary>
+    private const float SwellPeakSteps = 4.0f;
+    /// <summary>Spread of the swell about its peak wavenumber, in cascade 0 steps.</summary>
+    private const float SwellWidthSteps = 1.0f;
+    /// <summary>Power of the swell's cos² spread about its heading: a long, narrow swell.</summary>
+    private const float SwellSpread = 16.0f;
+    /// <summary>Salt that gives the swell its own noise, apart from the wind sea's.</summary>
+    private const int SwellSalt = 7;
+
+    /// <summary>The world's standing swell height in metres, from its seed: 0.35 to 1.1.</summary>
+    public static float SwellHeightFor(int seed) =>
+        0.35f + 0.75f * Unit(Mix((ulong)(uint)seed ^ 0x5357454C4CUL));
+
+    /// <summary>The world's standing swell heading in radians, from its seed: [0, 2π).</summary>
+    public static float SwellAngleFor(int seed) =>
+        MathF.Min(Unit(Mix(Mix((ulong)(uint)seed) ^ 0x414E474C45UL)) * MathF.PI * 2.0f,
+            MathF.BitDecrement(MathF.PI * 2.0f));
+
+    /// <summary>
+    /// The spectrum for a wind, into <paramref name="into"/> when it is the right size (else a
+    /// new array), with a standing swell of <paramref name="swellHeight"/> metres from
+    /// <paramref name="swellAngle"/> added to cascade 0. No swell leaves the wind sea untouched.
+    /// </summary>
+    public static float[] Build(float windSpeed, float windAngle, float[] into = null,
+        float swellHeight = 0f, float swellAngle = 0f)
     {
         EnsureTables();
         const int n = Size;
         int half = n / 2;
-        var h0 = new float[CascadeCount * n * n * 4];
+        var h0 = into != null && into.Length == CascadeCount * n * n * 4
+            ? into
+            : new float[CascadeCount * n * n * 4];
+        if (ReferenceEquals(h0, into)) Array.Clear(h0);
         float v = Math.Clamp(windSpeed, MinWind, MaxWind);
 
         // Above WindAtMaxHeight the peak frequency stops moving, because the wave height is
@@ -108,8 +135,82 @@ public static class OceanSpectrum
         float factor = target / moved;
         for (int i = 0; i < h0.Length; i++) h0[i] *= factor;
 
+        if (swellHeight > 0f)
+        {
+            AddSwell(h0, swellHeight, swellAngle);
+            // The swell rides on the wind sea, but the whole sea still keeps under the cap.
+            double total = 0.0;
+            for (int i = 0; i < h0.Length; i += 4)
+                total += (double)h0[i] * h0[i] + (double)h0[i + 1] * h0[i + 1];
+            float hs = 4.0f * (float)Math.Sqrt(2.0 * total);
+            if (hs > MaxSignificantWaveHeight)
+            {
+                float cap = MaxSignificantWaveHeight / hs;
+                for (int i = 0; i < h0.Length; i++) h0[i] *= cap;
+            }
+        }
+
         return h0;
     }
+
+    /// <summary>
+    /// Adds a narrow band of long waves from <paramref name="angle"/> to cascade 0, scaled so
+    /// that it alone has the significant height <paramref name="height"/>.
+    /// </summary>
+    private static void AddSwell(float[] h0, float height, float angle)
+    {
+        const int n = Size;
+        int half = n / 2;
+        float dk = DeltaK(0);
+        var a1 = new float[n * n];
+        var a2 = new float[n * n];
+        double variance = 0.0;
+        for (int z = 0; z < n; z++)
+        for (int x = 0; x < n; x++)
+        {
+            float kx = (x - half) * dk;
+            float kz = (z - half) * dk;
+            int o = z * n + x;
+            a1[o] = SwellAmplitude(kx, kz, dk, angle);
+            a2[o] = SwellAmplitude(-kx, -kz, dk, angle);
+            SwellNoise(x, z, out float g0, out float g1);
+            variance += (double)a1[o] * a1[o] * (g0 * g0 + g1 * g1);
+        }
+        if (variance <= 0.0) return;
+        float factor = height / (4.0f * (float)Math.Sqrt(2.0 * variance));
+        for (int z = 0; z < n; z++)
+        for (int x = 0; x < n; x++)
+        {
+            int o = z * n + x;
+            if (a1[o] == 0.0f && a2[o] == 0.0f) continue;
+            int mx = (n - x) & (n - 1);
+            int mz = (n - z) & (n - 1);
+            SwellNoise(x, z, out float g0, out float g1);
+            SwellNoise(mx, mz, out float m0, out float m1);
+            h0[o * 4 + 0] += factor * a1[o] * g0;
+            h0[o * 4 + 1] += factor * a1[o] * g1;
+            h0[o * 4 + 2] += factor * a2[o] * m0;
+            h0[o * 4 + 3] += factor * a2[o] * -m1;
+        }
+    }
+
+    /// <summary>Unscaled swell amplitude at a wavevector: a ring about the peak, cos² about the heading.</summary>
+    private static float SwellAmplitude(float kx, float kz, float dk, float angle)
+    {
+        float len = MathF.Sqrt(kx * kx + kz * kz);
+        if (len < 1.0e-6f) return 0.0f;
+        // Measured from the direction opposite the heading, as the wind sea's spread is.
+        float theta = WrapAngle(MathF.Atan2(kz, kx) - (angle + MathF.PI));
+        if (MathF.Abs(theta) >= MathF.PI * 0.5f) return 0.0f;
+        float ring = MathF.Exp(-0.5f * Sq((len / dk - SwellPeakSteps) / SwellWidthSteps));
+        return MathF.Sqrt(ring * MathF.Pow(MathF.Cos(theta), 2.0f * SwellSpread));
+    }
+
+    private static void SwellNoise(int x, int z, out float g0, out float g1) =>
+        Gaussian(CascadeCount + SwellSalt, x, z, out g0, out g1);
+
+    /// <summary>A hash's top 24 bits as a share in [0, 1).</summary>
+    private static float Unit(ulong hash) => (hash >> 40) * (1.0f / (1 << 24));
 
     private static float Amplitude(float kx, float kz, float dk, float low,
         float high, float wp, float windAngle)

@@ -90,31 +90,31 @@ public static class WaterClarity
             // Wind-driven, and what blows in stains the sea where it can catch the light.
             WaterKind.Sea => new WaterClarityValues(
                 Absorption: new Vector3(0.42f, 0.075f, 0.04f),
-                BaseHaze: new Color(0.04f, 0.21f, 0.34f, 1f),
-                Turbidity: 0.8f + Mathf.Clamp(windMs / 20f, 0f, 1f) * MaxBedShare
+                Murk: new Color(0.04f, 0.21f, 0.34f, 1f),
+                Murkiness: 0.8f + Mathf.Clamp(windMs / 20f, 0f, 1f) * MaxBedShare
                                     + rain * 0.2f,
-                Shore: (1f - rain * 0.5f) * 0.3f,
-                WarmthSensitivity: 0.5f,
-                BulkThickness: 50f),
+                GodRays: (1f - rain * 0.5f) * 0.3f,
+                CausticsStrength: 0.5f,
+                CausticsDistance: 50f),
 
             // Shallow, mineral, and darker than the sea.
             WaterKind.River => new WaterClarityValues(
                 Absorption: new Vector3(0.4f, 0.17f, 0.24f),
-                BaseHaze: new Color(0.13f, 0.16f, 0.09f, 1f),
-                Turbidity: (2.2f + rain * 2f) * (1f + Mathf.Clamp(depthMetres / BedReach, 0f, 1f) * BedGain),
-                Shore: 0.06f,
-                WarmthSensitivity: 0.2f,
-                BulkThickness: 12f),
+                Murk: new Color(0.13f, 0.16f, 0.09f, 1f),
+                Murkiness: (2.2f + rain * 2f) * (1f + Mathf.Clamp(depthMetres / BedReach, 0f, 1f) * BedGain),
+                GodRays: 0.06f,
+                CausticsStrength: 0.2f,
+                CausticsDistance: 12f),
 
             // Jungle lagoon — warm, brighter thanks to the sun on still warm water, touch more
             // mist over the first ruler of depth.
             _ => new WaterClarityValues(
                 Absorption: new Vector3(0.4f, 0.11f, 0.12f),
-                BaseHaze: new Color(0.05f, 0.17f, 0.12f, 1f),
-                Turbidity: (1.4f + rain * 0.8f) * (1f + Mathf.Clamp(depthMetres / BedReach, 0f, 1f) * 0.4f),
-                Shore: 0.14f,
-                WarmthSensitivity: 0.35f,
-                BulkThickness: 25f),
+                Murk: new Color(0.05f, 0.17f, 0.12f, 1f),
+                Murkiness: (1.4f + rain * 0.8f) * (1f + Mathf.Clamp(depthMetres / BedReach, 0f, 1f) * 0.4f),
+                GodRays: 0.14f,
+                CausticsStrength: 0.35f,
+                CausticsDistance: 25f),
         };
     }
 }

@@ -96,6 +96,52 @@ public sealed class WaterInteraction : IDisposable {
 
     public void Initialize() => RenderingServer.CallOnRenderThread(_initCallable);
 
+    /// <summary>
+    /// One frame of the sim: re-centres both grids on <paramref name="focus"/> (the shift in
+    /// texels goes to the shader, so the state scrolls rather than jumps), packs the movers and
+    /// the push constants into this frame's ring slot and queues the dispatch.
+    /// </summary>
+    public void Step(Vector3 focus, float dt, ReadOnlySpan<WaterMover> movers, Vector2 drift) {
+        if (!Ready) return;
+        Vector2I fine = Snap(focus, Cells[0]);
+        Vector2I coarse = Snap(focus, Cells[1]);
+        // The first frame has nothing to scroll; a huge jump clears rather than scrolls.
+        Vector2I fineShift = _placed ? fine - _lastFine : Vector2I.Zero;
+        Vector2I coarseShift = _placed ? coarse - _lastCoarse : Vector2I.Zero;
+        _lastFine = fine;
+        _lastCoarse = coarse;
+        _placed = true;
+        _frame++;
+
+        // Texel 0 is half the grid back from the snapped centre.
+        float half = Size * 0.5f;
+        Origin = new Vector4(
+            (fine.X - half + 0.5f) * Cells[0], (fine.Y - half + 0.5f) * Cells[0],
+            (coarse.X - half + 0.5f) * Cells[1], (coarse.Y - half + 0.5f) * Cells[1]);
+
+        int count = Math.Min(movers.Length, MaxMovers);
+        for (int i = 0; i < count; i++)
+            movers[i].Pack(_floats.AsSpan(i * MoverFloats, MoverFloats));
+        Buffer.BlockCopy(_floats, 0, _moverBytes[_slot], 0, count * MoverFloats * sizeof(float));
+        _moverCount[_slot] = count;
+
+        // 64 bytes: origin (4 floats), shifts (4 ints), dt, drift, mover count, frame, 2 pad.
+        Span<byte> push = _push[_slot];
+        Span<float> f = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, float>(push);
+        Span<int> n = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, int>(push);
+        f[0] = Origin.X; f[1] = Origin.Y; f[2] = Origin.Z; f[3] = Origin.W;
+        n[4] = Clamp(fineShift.X); n[5] = Clamp(fineShift.Y);
+        n[6] = Clamp(coarseShift.X); n[7] = Clamp(coarseShift.Y);
+        f[8] = dt;
+        f[9] = (float)drift.X; f[10] = (float)drift.Y;
+        n[11] = count;
+        n[12] = (int)_frame;
+        n[13] = 0; n[14] = 0; n[15] = 0;
+
+        _slot = (_slot + 1) % Ring;
+        RenderingServer.CallOnRenderThread(_dispatchCallable);
+    }
+
     static int Clamp(int shift) => Math.Clamp(shift, -1024, 1024);
     static Vector2I Snap(Vector3 at, float cell) => new(Mathf.RoundToInt(at.X / cell), Mathf.RoundToInt(at.Z / cell));
 

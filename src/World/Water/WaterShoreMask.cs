@@ -264,7 +264,7 @@ public partial class WaterShoreMask : Node
     {
         // This reinterprets the byte buffer as floats in machine byte order, four per texel to
         // match Image.Format.Rgbaf. raw must hold at least depths.Length * 16 bytes.
-        Span<float> rgba = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, float>(raw);
+        Span<float> rgba = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, float>(raw.AsSpan());
         for (int i = 0; i < depths.Length; i++)
         {
             int o = i * 4;

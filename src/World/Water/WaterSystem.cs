@@ -929,7 +929,7 @@ public partial class WaterSystem : WaterVolume
                 _interactTex,
                 _interact.Origin,
                 new Vector2(WaterInteraction.Extent(0), WaterInteraction.Extent(1)),
-                live: true
+                ready: true
             );
         }
     }
@@ -947,7 +947,7 @@ public partial class WaterSystem : WaterVolume
 
         var shoreSample = _shore.SampleAt(xz);
         float baked = shoreSample.Depth;
-        float coverage = shoreSample.Coverage;
+        float coverage = shoreSample.Open;
 
         // In deep water only coverage gates the waves. The swash and surf terms below are only
         // evaluated where the baked depth is under 9 m or under the fade depth.
@@ -989,7 +989,7 @@ public partial class WaterSystem : WaterVolume
             out float fftHeight,
             out normal,
             out velocity,
-            withNormal: true
+            wantNormal: true
         );
 
         if (_shore != null && _shore.HasBake)
@@ -1060,7 +1060,7 @@ public partial class WaterSystem : WaterVolume
             out float fftHeight,
             out _,
             out _,
-            withNormal: false
+            wantNormal: false
         );
 
         if (_shore != null && _shore.HasBake)

@@ -90,10 +90,10 @@ public sealed partial class Precipitation : Node3D {
         ApplyDriftHeightmap();
 
         // Wind in the horizontal plane; the falling emitters get it capped at 16 m/s.
-        Vector3 driftVelocity = new Vector3(weather.Wind.X, 0.0, weather.Wind.Y);
+        Vector3 driftVelocity = new Vector3(weather.Wind.X, 0.0f, weather.Wind.Y);
         // Only rain, snow and drift get the 16 m/s cap. Wind lines, debris, canopy, motes and
         // birds get the raw wind and apply their own caps.
-        Vector3 driftClamped = driftVelocity.LimitLength(16.0);
+        Vector3 driftClamped = driftVelocity.LimitLength(16.0f);
 
         DriveRain(weather, viewPoint, driftClamped, flash);
         DriveSnow(weather, viewPoint, driftClamped, flash);
@@ -119,7 +119,7 @@ public sealed partial class Precipitation : Node3D {
         }
 
         // Drops fall at 9 m/s and carry the wind, with a ±6% spread in speed.
-        Vector3 velocity = drift + new Vector3(0.0, -9.0, 0.0);
+        Vector3 velocity = drift + new Vector3(0.0f, -9.0f, 0.0f);
         // The fall adds −9 vertically to a horizontal drift, so the speed is at least 9 and the
         // division below cannot hit zero. With 12 m/s wind it is √(144+81) = 15, spread
         // 14.1..15.9.
@@ -214,7 +214,7 @@ public sealed partial class Precipitation : Node3D {
 
         Vector3 localVelocity = drift * 0.5f;
         // The emitter shifts along the wind by 40% of a lifetime's travel, capped at 6 m.
-        Vector3 motion = (localVelocity * (float)_drift.Lifetime * 0.4f).LimitLength(6.0);
+        Vector3 motion = (localVelocity * (float)_drift.Lifetime * 0.4f).LimitLength(6.0f);
         float driftX = (float)(groundPoint.X + motion.X);
         float driftZ = (float)(groundPoint.Z + motion.Z);
         _drift.GlobalPosition = new Vector3(driftX, terrainHeight + DriftBoxLift, driftZ);
@@ -259,19 +259,19 @@ public sealed partial class Precipitation : Node3D {
         }
 
         EnsureTerrainHeightmap(groundPoint);
-        Vector3 driftVector = wind.LimitLength(18.0) * (DriftSlabThicknessValue + gust * 0.3f);
+        Vector3 driftVector = wind.LimitLength(18.0f) * (DriftSlabThicknessValue + gust * 0.3f);
         // Even a light breeze keeps the lines moving at 3 m/s.
         if (driftVector.LengthSquared() < 9.0) {
-            driftVector = driftVector.Normalized() * 3.0;
+            driftVector = driftVector.Normalized() * 3.0f;
         }
 
         float lifetime = (float)_windLines.Lifetime;
         // The spawn offset is capped at 18 m, so strong wind cannot push the emitter out of view.
-        Vector3 streak = (driftVector * lifetime * 0.45f).LimitLength(18.0);
+        Vector3 streak = (driftVector * lifetime * 0.45f).LimitLength(18.0f);
 
         // Spawn upwind of the view, a little above the eyes.
         _windLines.GlobalPosition = viewPoint
-            + new Vector3(0.0, 1.4f, 0.0)
+            + new Vector3(0.0f, 1.4f, 0.0f)
             - streak;
         _windLines.AmountRatio = Mathf.Clamp(0.15f * Mathf.SmoothStep(0.02f, 0.2f, load) + load * DriftSlabThicknessValue, 0.0f, 1.0f);
 
@@ -316,9 +316,9 @@ public sealed partial class Precipitation : Node3D {
         EnsureTerrainHeightmap(groundPoint);
 
         float gust = wm?.LiveGust ?? 0.0f;
-        Vector3 velocity = wind.LimitLength(14.0) * (0.62f + gust * GooseSeasonThreshold);
+        Vector3 velocity = wind.LimitLength(14.0f) * (0.62f + gust * GooseSeasonThreshold);
         float lifetime = (float)_debris.Lifetime;
-        Vector3 reach = (velocity * lifetime * 0.4f).LimitLength(16.0);
+        Vector3 reach = (velocity * lifetime * 0.4f).LimitLength(16.0f);
 
         // Spawn upwind of the view, at least 2.2 m above the ground.
         _debris.GlobalPosition = new Vector3(viewPoint.X - reach.X,
@@ -502,9 +502,9 @@ public sealed partial class Precipitation : Node3D {
     private static Vector3 Anchor(Vector3 drift, float lifetime, float fallSpeed) {
         // With 3 m/s drift and a 5 s lifetime the offset is 7.5 m upwind. The vertical part is not
         // capped.
-        Vector3 offset = drift * lifetime * 0.5;
-        return new Vector3(0.0, fallSpeed * lifetime * 0.5f, 0.0)
-            - offset.LimitLength(12.0);
+        Vector3 offset = drift * lifetime * 0.5f;
+        return new Vector3(0.0f, fallSpeed * lifetime * 0.5f, 0.0f)
+            - offset.LimitLength(12.0f);
     }
 
     /// <summary>
@@ -520,8 +520,8 @@ public sealed partial class Precipitation : Node3D {
             PhysicsDirectSpaceState3D? space = GetWorld3D()?.DirectSpaceState;
             if (space is not null) {
                 // The ray runs from 0.4 m to 26 m above the eyes. Any hit counts as full shelter.
-                _shelterTarget = Rays.Cast(space, viewPoint + new Vector3(0.0, 0.4f, 0.0),
-                    viewPoint + new Vector3(0.0, 26.0, 0.0), 1u, default, false).Collided
+                _shelterTarget = Rays.Cast(space, viewPoint + new Vector3(0.0f, 0.4f, 0.0f),
+                    viewPoint + new Vector3(0.0f, 26.0f, 0.0f), 1u, default, false).Collided
                     ? 0.0f : 1.0f;
             }
         }
@@ -529,9 +529,6 @@ public sealed partial class Precipitation : Node3D {
         // At 2.5 per second a full switch between open and sheltered takes 0.4 s.
         _shelter = Mathf.MoveToward(_shelter, _shelterTarget, (float)GetProcessDeltaTime() * 2.5f);
     }
-
-    /// <summary>Billboard mode mirrored by the precipitation shaders' uniform.</summary>
-    private enum Facing { Own, Camera, Particle }
 
     /// <summary>
     /// A shader material over one of the weather-art textures. Billboarding happens in
@@ -563,7 +560,7 @@ public sealed partial class Precipitation : Node3D {
         // The color ramp owns the fade.
         _rainProcess = new ParticleProcessMaterial {
             EmissionShape = ParticleProcessMaterial.EmissionShapeEnum.Box,
-            EmissionBoxExtents = new Vector3(16.0, 9.0, 16.0),
+            EmissionBoxExtents = new Vector3(16.0f, 9.0f, 16.0f),
             Direction = Vector3.Down,
             Spread = 0.0f,
             Gravity = Vector3.Zero,
@@ -600,7 +597,7 @@ public sealed partial class Precipitation : Node3D {
         };
         // GPU particles do not size their own bounds. A 120 m cube around the emitter keeps them
         // from being culled once they have travelled away.
-        particles.VisibilityAabb = new Aabb(new Vector3(-60.0, -60.0, -60.0), new Vector3(120.0, 120.0, 120.0));
+        particles.VisibilityAabb = new Aabb(new Vector3(-60.0f, -60.0f, -60.0f), new Vector3(120.0f, 120.0f, 120.0f));
         return particles;
     }
 
@@ -649,7 +646,7 @@ public sealed partial class Precipitation : Node3D {
             DrawPass1 = new QuadMesh { Size = new Vector2(0.085f, 0.085f), Material = surface },
         };
         // Same 120 m bounds as rain, so flakes far from the emitter are still drawn.
-        particles.VisibilityAabb = new Aabb(new Vector3(-60.0, -60.0, -60.0), new Vector3(120.0, 120.0, 120.0));
+        particles.VisibilityAabb = new Aabb(new Vector3(-60.0f, -60.0f, -60.0f), new Vector3(120.0f, 120.0f, 120.0f));
         return particles;
     }
 }

@@ -15,7 +15,7 @@ public sealed partial class Precipitation
 		_driftSurface = Surface(
 			PrecipSoftShaderPath, noiseTex,
 			new Color(1f, 1f, 1f, 0.15f),       // 15 % snowy — airborne drift reads thin
-			Facing.Particle, 1.0f, 3.5f, 1, cacheReadBuffer: 1);
+			Facing.Particle, 1.0f, 3.5f, 1, vFrames: 1);
 		_driftSurface.SetShaderParameter(PrecipProximity, 0.55f);
 
 		_driftProcess = new ShaderMaterial
@@ -62,7 +62,7 @@ public sealed partial class Precipitation
 		ShaderMaterial material = Surface(
 			PrecipAddShaderPath, BuildFlakeTexture(),
 			new Color(0.7f, 0.78f, 0.86f, 0.10f),  // 10 % snowy — a 0.35 s splat, barely there
-			Facing.Billboard, 0f, 0.05f, 1, cacheReadBuffer: 1);
+			Facing.Billboard, 0f, 0.05f, 1, vFrames: 1);
 		_splashProcess = new ParticleProcessMaterial
 		{
 			EmissionShape = ParticleProcessMaterial.EmissionShapeEnum.Box,
@@ -151,7 +151,7 @@ public sealed partial class Precipitation
 		_debrisSurface = Surface(
 			PrecipShaderPath, BuildDebrisAtlas(),
 			new Color(1f, 1f, 1f, 0.92f),
-			Facing.OwnAtlas, 0.8f, 2.4f, 4, cacheReadBuffer: 2);
+			Facing.OwnAtlas, 0.8f, 2.4f, 4, vFrames: 2);
 		_debrisProcess = new ShaderMaterial
 		{
 			Shader = ResourceLoader.Load<Shader>(WindDebrisShaderPath,
@@ -732,7 +732,7 @@ public sealed partial class Precipitation
 			{
 				Vector2 offset = probe == 0
 					? Vector2.Zero
-					: Vector2.Right.Rotated((probe - 1) * Math.PI * 0.5) * ringRadius;
+					: Vector2.Right.Rotated((probe - 1) * MathF.PI * 0.5f) * ringRadius;
 				float x = (float)(root.X + offset.X);
 				float z = (float)(root.Z + offset.Y);
 				// The physics search runs only when the water system is absent or reports no

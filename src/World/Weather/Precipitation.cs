@@ -41,22 +41,22 @@ public sealed partial class Precipitation : Node3D
 
 		for (int i = 0; i < StartledPool; i++)
 		{
-			_startled[i] = BirdNode("Startled" + i, 14, 16,
-				new Aabb(new Vector3(-90, -20, -90), new Vector3(180, 160, 180)),
-				group, process, draw, out _startledProcess[i], 0);
+			_startled[i] = BirdsEffect("Startled" + i, 14, 16,
+				new Aabb(new Vector3(-90, -20, -90), new Vector3(180, 160, 180)), 0,
+				out _startledProcess[i], process, draw, group);
 			_startledProcess[i].SetShaderParameter(BirdSize, 0.55f);
 		}
 		for (int i = 0; i < SettlingPool; i++)
 		{
-			_settling[i] = BirdNode("Settling" + i, 12, 11,
-				new Aabb(new Vector3(-80, -20, -80), new Vector3(160, 100, 160)),
-				group, process, draw, out _settlingProcess[i], 2);
+			_settling[i] = BirdsEffect("Settling" + i, 12, 11,
+				new Aabb(new Vector3(-80, -20, -80), new Vector3(160, 100, 160)), 2,
+				out _settlingProcess[i], process, draw, group);
 			_settlingProcess[i].SetShaderParameter(BirdSize, 0.55f);
 		}
 		// a flock crossing the sky. much bigger birds covering a long way.
-		_passing = BirdNode("Passing", 60, 48,
-			new Aabb(new Vector3(-600, -100, -600), new Vector3(1200, 500, 1200)),
-			group, process, draw, out _passingProcess, 1);
+		_passing = BirdsEffect("Passing", 60, 48,
+			new Aabb(new Vector3(-600, -100, -600), new Vector3(1200, 500, 1200)), 1,
+			out _passingProcess, process, draw, group);
 		_passingProcess.SetShaderParameter(BirdSize, 3.0f);
 		return group;
 	}

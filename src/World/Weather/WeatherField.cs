@@ -365,7 +365,7 @@ namespace Zalteno.Core.World.Weather
             const int Samples = 2880;
             for (int step = 0; step < Samples; step++)
             {
-                Vector2 wind = field.Sample(0f, 0f, step * 10_800d).Gradient * 100_000d;
+                Vector2 wind = field.Sample(0f, 0f, step * 10_800d).Gradient * 100_000f;
                 squared += wind.LengthSquared();
             }
 

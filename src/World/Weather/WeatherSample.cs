@@ -11,7 +11,7 @@ namespace Zalteno.Core.World.Weather;
 /// "Barometric", `FogDensity` rather than "Mist". Whatever draws the weather decides the look;
 /// here a pressure is just a hectopascal reading.
 /// </summary>
-public readonly record struct WeatherSample(
+public record struct WeatherSample(
 	float PressureHpa,
 	/// <summary>Hectopascals gained over three simulated hours. >0 = rising = weather
 	/// going, <0 = falling = weather coming: the player's commitment signal.</summary>

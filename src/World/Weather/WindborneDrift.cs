@@ -42,6 +42,21 @@ public static partial class WindborneDrift
 	};
 
 	/// <summary>
+	/// The colour of what the wind carries: dust in cold damp air, sand in dry heat, pulled toward
+	/// the flakes by the snow share <paramref name="blizzard"/> (0..1) and toward the spray by how
+	/// much of it comes off wet ground or the sea, <paramref name="wetness"/> (0..1).
+	/// </summary>
+	public static Color Tint(WeatherSample air, float blizzard, float wetness)
+	{
+		// Dry heat: warm (10 °C to 25 °C) and dry (humidity 0.7 down to 0.3).
+		var heat = Godot.Mathf.SmoothStep(10f, 25f, air.TemperatureC)
+			* (1f - Godot.Mathf.SmoothStep(0.3f, 0.7f, air.Humidity));
+		var ground = Dust.Lerp(Sand, heat);
+		var wet = ground.Lerp(Spray, Godot.Mathf.Clamp(wetness, 0f, 1f));
+		return wet.Lerp(Flakes, Godot.Mathf.Clamp(blizzard, 0f, 1f));
+	}
+
+	/// <summary>
 	/// Load runs 0..1. Tint is the colour of what was lifted.
 	/// </summary>
 	public readonly record struct Reading(float Load, Color Tint);

@@ -54,12 +54,12 @@ public sealed class Road
 	public float CoreHalfWidth => HalfWidth + ShoulderOf(Class);
 
 	/// <summary>Half the surfaced strip a class covers.</summary>
-	public static float HalfWidthOf(RoadClass kind) => kind != RoadClass.Road ? 1.8f : 3.25f;
+	public static float HalfWidthOf(RoadClass kind) => kind != RoadClass.Tarmac ? 1.8f : 3.25f;
 
 	/// <summary>
 	/// With HalfWidthOf, CoreHalfWidth is 4.25 for a road and 2.4 otherwise.
 	/// </summary>
-	public static float ShoulderOf(RoadClass kind) => kind == RoadClass.Road ? 1f : 0.6f;
+	public static float ShoulderOf(RoadClass kind) => kind == RoadClass.Tarmac ? 1f : 0.6f;
 
 	/// <summary>The embankment for a height difference: clamp(|dy| * 2 + min, min, max).</summary>
 	public static float EmbankmentFor(float heightDifference) => Math.Clamp(MathF.Abs(heightDifference) * 2 + MinEmbankment, MinEmbankment, MaxEmbankment);

@@ -4,8 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using Zalteno.Core.World.Gen.Landmarks;
-using Zalteno.Core.World.Gen.Sim;
 
 namespace Zalteno.Core.World.Gen.Civil;
 

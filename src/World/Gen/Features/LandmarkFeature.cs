@@ -46,7 +46,7 @@ namespace Zalteno.Core.World.Gen.Features
         private readonly float _radius;
         private readonly float _padHeight;
 
-        public override (float MinX, float MinZ, float MaxX, float MaxZ) Bounds =>
+        public override (float X0, float Z0, float X1, float Z1) Bounds =>
             (_x - _radius, _z - _radius, _x + _radius, _z + _radius);
 
         /// <summary>

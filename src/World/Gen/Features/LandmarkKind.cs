@@ -8,4 +8,8 @@ public enum LandmarkKind
     Settlement = 0,
     Outpost    = 1,
     Clearing   = 2,
+    Altar      = 3,
+    MountainPad = 4,
+    Ruin       = 5,
+    Trainyard  = 6,
 }

@@ -37,7 +37,7 @@ public sealed class PondFeature : TerrainFeature
     /// <summary>Longest reach of the outline from the centre.</summary>
     private float Reach => _radius * _shape.MaxReach;
 
-    public override (float minX, float minZ, float maxX, float maxZ) Bounds
+    public override (float X0, float Z0, float X1, float Z1) Bounds
     {
         get
         {
@@ -113,8 +113,8 @@ public sealed class PondFeature : TerrainFeature
         // The patch is a zero-length segment at the centre, with a radius just inside the carve, and
         // carries the irregular outline.
         into.Add(new WaterPatch(_x, _z, _x, _z, Radius: Reach * 0.94f,
-            StartY: _surfaceY, EndY: _surfaceY, MinDepth: _depth + LipDrop,
-            Seed: key, Index: 0, Shape: _shape));
+            SurfaceA: _surfaceY, SurfaceB: _surfaceY, Depth: _depth + LipDrop,
+            Run: key, Index: 0, Shape: _shape));
     }
 
     /// <summary>The surface is level across the whole pond; this is the height it holds.</summary>

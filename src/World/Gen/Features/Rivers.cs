@@ -86,7 +86,7 @@ public sealed class RiverFeature : TerrainFeature
         _bounds = (minX, minZ, maxX, maxZ);
     }
 
-    public override (float minX, float minZ, float maxX, float maxZ) Bounds => _bounds;
+    public override (float X0, float Z0, float X1, float Z1) Bounds => _bounds;
     public override bool IsCarving => true;
 
     public override bool Evaluate(float x, float z, float baseHeight, out float surface, out float influence)
@@ -166,8 +166,8 @@ public sealed class RiverFeature : TerrainFeature
 
             // Seed (run) distinguishes this river's own bed noise from every other river in the world.
             into.Add(new WaterPatch(a.X, a.Z, b.X, b.Z, rise, a.WaterY, b.WaterY,
-                MinDepth: waterY - bedY + 0.5f,
-                Seed: _run, _indexBase + i, null));
+                Depth: waterY - bedY + 0.5f,
+                Run: _run, _indexBase + i, null));
         }
     }
 

@@ -105,9 +105,9 @@ public sealed partial class CrowdRenderer : Node3D
         // origin the camera is. The whole picture comes in by the same amount,
         // so what can be seen does not move.
         Vector3 origin = new(
-            System.Math.Round(eye.X / OriginSnap) * OriginSnap,
-            System.Math.Round(eye.Y / OriginSnap) * OriginSnap,
-            System.Math.Round(eye.Z / OriginSnap) * OriginSnap);
+            (float)(System.Math.Round(eye.X / OriginSnap) * OriginSnap),
+            (float)(System.Math.Round(eye.Y / OriginSnap) * OriginSnap),
+            (float)(System.Math.Round(eye.Z / OriginSnap) * OriginSnap));
         GlobalTransform = new Transform3D(Basis.Identity, origin);
 
         // Batches and their buffers persist; only the counts restart each frame.
@@ -323,7 +323,7 @@ public sealed partial class CrowdRenderer : Node3D
         {
             float fell = Mathf.Clamp(state.DeadFor / FallSeconds, 0, 1);
             // The tip goes with the square of the fall, starting slowly and speeding up.
-            basis *= new Basis(Vector3.Right, -1.507964440017468 * fell * fell);
+            basis *= new Basis(Vector3.Right, -1.507964440017468f * fell * fell);
 
             float sunk = Mathf.Clamp((state.DeadFor - FallSeconds - LieSeconds) / SinkSeconds, 0, 1);
             // At most it sinks 0.6 units below where it lay.
@@ -371,7 +371,7 @@ public sealed partial class CrowdRenderer : Node3D
         double length = span.Length();
         if (length < 1e-6) return false;
 
-        var onto = span / length;
+        var onto = span / (float)length;
         ulong frame = Engine.GetProcessFrames();  // only what was drawn in the last few frames
         foreach (var state in _drawn.Values)
         {
