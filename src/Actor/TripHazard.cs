@@ -197,13 +197,13 @@ public static class TripHazard
         return hazard switch
         {
             HazardKind.Stone => outcome == TripOutcome.Trip
-                ? SfxCue.Lock : SfxCue.HitMedium,
+                ? SfxCue.HitDull : SfxCue.StoneCrumble,
             HazardKind.Tree or HazardKind.Stump => outcome == TripOutcome.Trip
-                ? SfxCue.Hit : SfxCue.Lock,
+                ? SfxCue.HitWood : SfxCue.HitDull,
             HazardKind.Bush => SfxCue.FoliageBrush,
             HazardKind.HighFall => SfxCue.Land,
             HazardKind.SteepSlope => outcome == TripOutcome.Trip
-                ? SfxCue.Lock : SfxCue.HitMedium,
+                ? SfxCue.HitDull : SfxCue.StoneCrumble,
             _ => SfxCue.HitDull,
         };
     }

@@ -21,7 +21,7 @@ public enum StyleSource { Chosen, Maker, XInput, Guess, Name }
 /// A pad's button layout is the one the player chose for it; failing that, the one its maker's vendor id points at; failing that, the one its
 /// name points at; and failing all of these, an Xbox controller's.
 /// </remarks>
-public static class InputDevices
+public static partial class InputDevices
 {
     /// <summary>How far the mouse must move in one event, in pixels, before it counts as the player switching to it.</summary>
     private const float MouseSwitchPixels = 6f;

@@ -33,7 +33,7 @@ public static class LaunchOptions
     /// <summary>`-continue`: host the most recently played world again.</summary>
     public static bool ContinueOnly { get; private set; }
 
-    /// <summary>`-host` / `-solo` (or naming a world): skip the menus and host right away.</summary>
+    /// <summary>`-host` / `-solo`: skip the menus and host right away.</summary>
     public static bool AutoStart { get; private set; }
 
     /// <summary>`-screen=NAME`: the menu screen to open on.</summary>
@@ -203,7 +203,6 @@ public static class LaunchOptions
                 case "world":
                     World = Value();
                     WorldSpecified = true;
-                    AutoStart = true;
                     break;
                 case "preset":
                     _preset = Value();

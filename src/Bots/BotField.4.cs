@@ -538,7 +538,7 @@ namespace Zalteno.Core.Bots
 			Appearance look;
 			if (!string.IsNullOrWhiteSpace(requestedName))
 			{
-				name = GameSession.Sanitise(requestedName);
+				name = GameSession.Sanitise(requestedName, NetProtocol.MaxNameLength);
 				// A name that sanitises to nothing falls back to a roster entry.
 				if (name.Length == 0) { var r = BotCatalog.PickRosterEntry(existingNames, _nameCursor++); name = r.Name; body = fixedBody ?? r.Body; }
 				else { name = UniqueName(name, existingNames); body = fixedBody ?? (_nameCursor++ % 2 == 0 ? BodyType.Male : BodyType.Female); }

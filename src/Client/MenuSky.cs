@@ -4,6 +4,7 @@ using System.Linq;
 using Godot;
 using Zalteno.Core.Client.Menus;
 using Zalteno.Core.World;
+using Zalteno.Core.World.Sky;
 
 namespace Zalteno.Core.Client;
 

@@ -1,6 +1,7 @@
 using System;
 using Godot;
 using Zalteno.Core.World;
+using Zalteno.Core.World.Sky;
 
 namespace Zalteno.Core.Client;
 

@@ -34,8 +34,8 @@ namespace Zalteno.Core.Client
                     // A helm on anything other than a Helicopter or Craft uses the plain vehicle
                     // style.
                     ctx = seat.Vehicle is Helicopter or Craft
-                        ? CrosshairStyle.FlightSight
-                        : CrosshairStyle.Vehicle;
+                        ? CrosshairStyle.Helicopter
+                        : CrosshairStyle.Car;
                 }
                 else if (body.HoldingFirearm || body.MountedGun != null)
                 {
@@ -127,7 +127,7 @@ namespace Zalteno.Core.Client
             _debugInfo.AutowrapMode = TextServer.AutowrapMode.Off;
             _debugInfo.AddThemeConstantOverride("line_spacing", -3);
 
-            var backing = HoloStyle.Panel(radius: 8);
+            var backing = HoloStyle.Panel();
             backing.ContentMarginLeft = backing.ContentMarginRight = 10f;
             _debugInfo.AddThemeStyleboxOverride("normal", backing);
             UiKit.AnchorTopLeft(_debugInfo, new Vector2(16, 284), new Vector2(320, 120));
@@ -158,8 +158,8 @@ namespace Zalteno.Core.Client
             _chatInput.AddThemeFontSizeOverride("font_size", UiKit.Px(16));
             UiKit.AnchorCenterRight(_chatInput, new Vector2(-16, 124), new Vector2(440, 36));
             _commands = new Zalteno.Core.Server.ConsoleCommands(
-                onLeave: () => OnLeave?.Invoke(),
-                onQuit: () => Zalteno.Core.App.Quitting.Quit(GetTree()));
+                () => OnLeave?.Invoke(),
+                () => Zalteno.Core.App.Quitting.Quit(GetTree()));
             _completer = new Zalteno.Core.Server.TabCompleter(_commands) { RequireSlash = true };
             _commands.OnClear = () => _log.Clear();
             _chatInput.TextSubmitted += SubmitChat;
@@ -442,9 +442,9 @@ namespace Zalteno.Core.Client
             if (Input.IsActionJustPressed(Interned.Name(ActionDropItem)) && carried.HandStack != null)
             {
                 // Holding Shift passes 0 to dropAll, and a plain press passes 1.
-                carried.Perform(global::Zalteno.Core.Items.InventoryOp.DropFromHand,
+                carried.Perform(global::Zalteno.Core.Items.InventoryOp.Drop,
                     global::Zalteno.Core.Items.SlotRef.Main(carried.Selected),
-                    dropAll: Input.IsKeyPressed(Key.Shift) ? 0 : 1);
+                    amount: Input.IsKeyPressed(Key.Shift) ? 0 : 1);
             }
         }
 
@@ -531,7 +531,7 @@ namespace Zalteno.Core.Client
                 VehicleField.Current?.RequestMount(
                     car,
                     _mountIndex,
-                    mount: prompt.OfferedMountAction == PickupPrompt.MountAction.Fit);
+                    fit: prompt.OfferedMountAction == PickupPrompt.MountAction.Fit);
                 _mountSpent = true;
                 _mountIndex = -1;
                 prompt.MountProgress = 0f;
@@ -586,15 +586,15 @@ namespace Zalteno.Core.Client
             _hotbar?.QueueFree();
             _hotbar = new HotbarView { Name = "Hotbar", Inventory = inventory };
             Projected.AddChild(_hotbar);
-            _layout?.Add(HudLayout.Zone.BottomCentre, _hotbar, order: 0, sizing: HudLayout.Sizing.Declared, lineGap: 22);
+            _layout?.Add(HudLayout.Zone.BottomCentre, _hotbar, order: 0, sizing: HudLayout.Sizing.Declared, after: 22);
 
             // The hotbar fades unless it was used recently.
             _context?.Track(_hotbar, mode => mode switch
             {
                 LinkMode.Field or LinkMode.Shelter =>
-                    UsedWithin(_hotbarUsedMsec, 4f) ? Presence.Full : Presence.FadedOut,
+                    UsedWithin(_hotbarUsedMsec, 4f) ? Presence.Full : Presence.Ambient,
                 LinkMode.Combat =>
-                    UsedWithin(_hotbarUsedMsec, 1.5f) ? Presence.Full : Presence.FadedIn,
+                    UsedWithin(_hotbarUsedMsec, 1.5f) ? Presence.Full : Presence.Ambient,
                 _ => Presence.Hidden,
             });
 

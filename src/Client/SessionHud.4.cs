@@ -17,7 +17,7 @@ using Zalteno.Core.World;
 using Zalteno.Core.World.Landmarks;
 using Zalteno.Core.World.Progression;
 using Zalteno.Core.World.Roots;
-using Zalteno.Core.World.Roots.DungeonDoors;
+using static Zalteno.Core.World.Roots.DungeonDoors;
 using Zalteno.Core.World.Sky;
 
 namespace Zalteno.Core.Client
@@ -400,7 +400,7 @@ namespace Zalteno.Core.Client
 			// A spawned piece counts as ours only within 10 s and 3 units of the last build
 			// request. For example, a request at 1000 ms and a spawn at 9000 ms, 2 units away,
 			// counts.
-			if (request is { } r && Time.GetTicksMsec() - r.Msec < 10000 && r.At.DistanceTo(at) < 3.0)
+			if (request is { } r && Time.GetTicksMsec() - r.AtMs < 10000 && r.Place.DistanceTo(at) < 3.0)
 			{
 				Zalteno.Core.World.Progression.JournalStore.Current.ReportStructurePlaced(itemId);
 			}

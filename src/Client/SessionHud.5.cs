@@ -159,9 +159,9 @@ namespace Zalteno.Core.Client
 
 			_region = kind;
 
-			// The first reading of RegionKind.None is recorded silently, but a first reading of a
-			// named region is still announced.
-			if (first is null && kind == RegionKind.None)
+			// The first reading of the default region, Heartland, is recorded silently, but a first
+			// reading of any other region is still announced.
+			if (first is null && kind == RegionKind.Heartland)
 			{
 				return;
 			}

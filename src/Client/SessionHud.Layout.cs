@@ -33,7 +33,7 @@ public sealed partial class SessionHud
         _transit = new TransitCard { Body = body };
         Projected.AddChild(_transit);
         _layout?.Add(HudLayout.Zone.TopRight, _transit, 10, HudLayout.Sizing.Content);
-        _context?.Track(_transit, mode => mode is LinkMode.Route or LinkMode.Transfer or LinkMode.ThreadStance
+        _context?.Track(_transit, mode => mode is LinkMode.Transit
             ? Presence.Full : Presence.Hidden, 0.4f, Presence.Hidden);
 
         _exitCue?.QueueFree();
@@ -45,10 +45,10 @@ public sealed partial class SessionHud
         _context?.Track(_exitCue, mode => mode switch
         {
             // Cue only mid-dismount.
-            LinkMode.Drive or LinkMode.Ride or LinkMode.Carry
+            LinkMode.Drive or LinkMode.Helm or LinkMode.Flight or LinkMode.Rider or LinkMode.Gunner
                 => body.CurrentSeat?.Vehicle is { LeaveProgress: > 0f }
                     ? Presence.Full : Presence.Hidden,
-            LinkMode.Route or LinkMode.Transfer or LinkMode.ThreadStance => Presence.Full,
+            LinkMode.Transit => Presence.Full,
             _ => Presence.Hidden,
         }, 0.4f, Presence.Hidden);
     }
@@ -75,7 +75,7 @@ public sealed partial class SessionHud
             _context?.Track(_navVitals.NavPanel, mode => mode switch
             {
                 LinkMode.Field or LinkMode.Shelter => Presence.Ambient,
-                LinkMode.Drive or LinkMode.Ride or LinkMode.Carry => Presence.Full,
+                LinkMode.Drive or LinkMode.Helm or LinkMode.Flight or LinkMode.Rider or LinkMode.Gunner => Presence.Full,
                 _ => Presence.Hidden,
             }, 0.6f, Presence.Full);
 
@@ -109,7 +109,7 @@ public sealed partial class SessionHud
             _context?.Track(_envBar, mode => mode switch
             {
                 LinkMode.Field or LinkMode.Shelter => Presence.Full,
-                LinkMode.Drive or LinkMode.Ride or LinkMode.Carry => Presence.Full,
+                LinkMode.Drive or LinkMode.Helm or LinkMode.Flight or LinkMode.Rider or LinkMode.Gunner => Presence.Full,
                 _ => Presence.Ambient,
             }, 0.6f, Presence.Full);
         }

@@ -40,14 +40,24 @@ public sealed partial class SessionHud : Control
     public required Action OnSettings { get; init; }
     public Action OnCredits { get; init; }
 
-    private static readonly StringName ActionAim = InputMap.Register("aim", "Aim", Key.Space);
-    private static readonly StringName ActionDropItem = InputMap.RegisterKey("drop_item", "Drop Item", Key.X);
-    private static readonly StringName ActionInteract = InputMap.RegisterKey("interact", "Interact", Key.F);
-    private static readonly StringName ActionFitMount = InputMap.Register("fit_mount", "Mount / Disassemble Rack", Key.O);
-    private static readonly StringName ParamBoxPx = MaterialUniforms.Find("box_px");
-    private static readonly StringName ParamDotColor = MaterialUniforms.Find("dot_color");
-    private static readonly StringName ParamStyle = MaterialUniforms.Find("style");
-    private static readonly StringName ParamGap = MaterialUniforms.Find("gap");
+    private static readonly StringName ActionAim = RegisterAction("aim", Key.Space);
+    private static readonly StringName ActionDropItem = RegisterAction("drop_item", Key.X);
+    private static readonly StringName ActionInteract = RegisterAction("interact", Key.F);
+    private static readonly StringName ActionFitMount = RegisterAction("fit_mount", Key.O);
+    /// <summary>The action, added to the input map with its default key when nothing has bound it yet.</summary>
+    private static StringName RegisterAction(string action, Key key)
+    {
+        if (!InputMap.HasAction(action))
+        {
+            InputMap.AddAction(action);
+            InputMap.ActionAddEvent(action, new InputEventKey { PhysicalKeycode = key });
+        }
+        return action;
+    }
+    private static readonly StringName ParamBoxPx = "box_px";
+    private static readonly StringName ParamDotColor = "dot_color";
+    private static readonly StringName ParamStyle = "style";
+    private static readonly StringName ParamGap = "gap";
     private const string ToggleAction = "inventory";
     private const string CraftAction = "crafting";
     private const string JournalAction = "journal";
@@ -139,7 +149,7 @@ public sealed partial class SessionHud : Control
     /// Index order is hotbar slots first, then helmet 1 and helmet 2.
     /// </summary>
     private static readonly StringName[] HotbarActionNames =
-        [.. System.Linq.Enumerable.Range(1, PlayerInventory.HotbarSlots).Select(i => InputMap.RegisterKey($"hotbar_{i}", $"Hotbar {i}", Key.Key0 + i)), InputMap.RegisterKey("hotbar_helmet1", "Helmet 1", Key.V), InputMap.RegisterKey("hotbar_helmet2", "Helmet 2", Key.B)];
+        [.. System.Linq.Enumerable.Range(1, PlayerInventory.HotbarSlots).Select(i => RegisterAction($"hotbar_{i}", Key.Key0 + i)), RegisterAction("hotbar_helmet1", Key.V), RegisterAction("hotbar_helmet2", Key.B)];
     private RegionKind? _region;
     private ulong _lastNoticeTime;
     private const ulong NoticeRepeatWindowMs = 3000;
@@ -186,10 +196,11 @@ public sealed partial class SessionHud : Control
 
         _compass = new CompassRibbon();
         Projected.AddChild(_compass);
-        // The compass stays fully present in Field, Combat, Travel, Pilot and Seat modes and drops
-        // to ambient in the rest.
+        // The compass stays fully present on foot, in combat and in every seat, and drops to
+        // ambient in shelter.
         _context.Track(_compass,
-            mode => mode is LinkMode.Field or LinkMode.Combat or LinkMode.Travel or LinkMode.Pilot or LinkMode.Seat
+            mode => mode is LinkMode.Field or LinkMode.Combat or LinkMode.Transit or LinkMode.Drive or LinkMode.Helm
+                or LinkMode.Flight or LinkMode.Rider or LinkMode.Gunner
                 ? Presence.Full
                 : Presence.Ambient,
             0.45f, Presence.Full);

@@ -55,11 +55,6 @@ public sealed partial class NetScenario : Node
 
     private readonly System.Collections.Generic.Dictionary<string, int> _meshHeard = new();
 
-    private readonly System.Collections.Generic.Dictionary<int, (string item, Godot.Vector3 at)> _showroomSeen
-        = new();
-
-    private string _showroomPickedItem = string.Empty;
-
     private string _storageNotice = string.Empty;
 
     private string _storageRefusal = string.Empty;

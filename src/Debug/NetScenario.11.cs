@@ -18,11 +18,11 @@ namespace Zalteno.Core.Debug
 		}
 
 		/// <summary>
-		/// Declaration order sets the values: Sprint is 0, Drive is 3.
+		/// Declaration order sets the values: Run is 0, Drive is 3.
 		/// </summary>
 		enum SkillPhase
 		{
-			Sprint,
+			Run,
 			Jump,
 			Crouch,
 			Drive,

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -38,7 +37,7 @@ public static partial class MasterServer
     // The account (its id) and how many survivors it keeps.
     public static async Task<(string AccountId, int Characters, string Error)> GetAccountAsync(string bearer)
     {
-        var (status, body, error) = await SendAsync(HttpMethod.Get, "/account", bearer, null);
+        var (_, body, error) = await SendAsync(HttpMethod.Get, "/account", bearer, null);
         if (error.Length > 0) return (string.Empty, 0, error);
         try
         {
@@ -59,7 +58,7 @@ public static partial class MasterServer
     // The account's survivors, or null and why not.
     public static async Task<(List<AccountCharacter>? Characters, string Error)> ListAccountCharactersAsync(string bearer)
     {
-        var (status, body, error) = await SendAsync(HttpMethod.Get, "/account/characters", bearer, null);
+        var (_, body, error) = await SendAsync(HttpMethod.Get, "/account/characters", bearer, null);
         if (error.Length > 0) return (null, error);
         try
         {
@@ -132,9 +131,10 @@ public static partial class MasterServer
     public static async Task<(int Version, string Error, bool Conflict)> SaveOfficialStateAsync(
         string token, string characterId, int version, string state)
     {
-        var (status, body, error) = await SendAsync(HttpMethod.Put,
+        // The state is already JSON text; it goes into the body as it is.
+        var (status, body, error) = await SendRawAsync(HttpMethod.Put,
             "/servers/characters/" + Uri.EscapeDataString(characterId) + "/state", token,
-            new { version, state = JsonDocument.Parse(state).RootElement });
+            $"{{\"version\":{version},\"state\":{state}}}");
         if (status == (int)HttpStatusCode.Conflict) return (version, error, true);
         if (error.Length > 0) return (version, error, false);
         try

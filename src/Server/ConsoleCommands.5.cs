@@ -103,8 +103,8 @@ public sealed partial class ConsoleCommands
     /// may carry "=value". Any other bracketed text is left alone, including the "[lb]" and "[rb]"
     /// escapes.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex(@"\[/?(?:color(?:=[^\]]+)?|b|i|u|url(?:=[^\]]+)?)\]", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex BbcodeTagRegex();
+    private static readonly System.Text.RegularExpressions.Regex BbcodeTagPattern = new(@"\[/?(?:color(?:=[^\]]+)?|b|i|u|url(?:=[^\]]+)?)\]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+    private static System.Text.RegularExpressions.Regex BbcodeTagRegex() => BbcodeTagPattern;
 
     /// <summary>
     /// Removes the console's own formatting tags so help can be displayed on a client that has
@@ -809,7 +809,7 @@ public sealed partial class ConsoleCommands
             return string.Join('\n', field.Hordes.Select(h => CycleText(roaming: h)));
 
             static string CycleText(RoamingHorde roaming) =>
-                $"horde ({roaming.Combatants} fighters)";
+                $"horde ({roaming.Size} fighters)";
         }
 
         // Bodies that are not player controllers count as tier 1.

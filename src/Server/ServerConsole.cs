@@ -477,23 +477,23 @@ public sealed partial class ServerConsole : Node
     /// This matches stamps like "[9:41:07 PM]" or "[21:41:07]". Only lines that start this way are
     /// treated as already stamped.
     /// </summary>
-    [GeneratedRegex(@"^\[\d{1,2}:\d{2}:\d{2}(?:\s+[AP]M)?\]")]
-    private static partial Regex TimestampPrefixRegex();
+    private static readonly Regex TimestampPrefixPattern = new(@"^\[\d{1,2}:\d{2}:\d{2}(?:\s+[AP]M)?\]");
+    private static Regex TimestampPrefixRegex() => TimestampPrefixPattern;
 
     /// <summary>
     /// A tag must begin with a letter, so a leading timestamp is never mistaken for a tag.
     /// </summary>
-    [GeneratedRegex(@"^\[[A-Za-z][A-Za-z0-9 ._/-]*\]")]
-    private static partial Regex TagPrefixRegex();
+    private static readonly Regex TagPrefixPattern = new(@"^\[[A-Za-z][A-Za-z0-9 ._/-]*\]");
+    private static Regex TagPrefixRegex() => TagPrefixPattern;
 
-    [GeneratedRegex(@"\b(?:FATAL|errors?|failed|failure|cannot|could not|exception|crash(?:ed)?)\b", RegexOptions.IgnoreCase)]
-    private static partial Regex ErrorRegex();
+    private static readonly Regex ErrorPattern = new(@"\b(?:FATAL|errors?|failed|failure|cannot|could not|exception|crash(?:ed)?)\b", RegexOptions.IgnoreCase);
+    private static Regex ErrorRegex() => ErrorPattern;
 
-    [GeneratedRegex(@"\b(?:warning|No password set|disabled|busy|kicked|banned|Stopping|Session ended|NEW VERSION AVAILABLE)\b", RegexOptions.IgnoreCase)]
-    private static partial Regex WarnRegex();
+    private static readonly Regex WarnPattern = new(@"\b(?:warning|No password set|disabled|busy|kicked|banned|Stopping|Session ended|NEW VERSION AVAILABLE)\b", RegexOptions.IgnoreCase);
+    private static Regex WarnRegex() => WarnPattern;
 
-    [GeneratedRegex(@"\b(?:is up|up to date|enabled|joined|Listed on|saved)\b", RegexOptions.IgnoreCase)]
-    private static partial Regex GoodRegex();
+    private static readonly Regex GoodPattern = new(@"\b(?:is up|up to date|enabled|joined|Listed on|saved)\b", RegexOptions.IgnoreCase);
+    private static Regex GoodRegex() => GoodPattern;
 
     // Colors for the colored console (#RRGGBB).
     private const string StampColor = "#6b7280";

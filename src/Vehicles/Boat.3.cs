@@ -1,6 +1,4 @@
 using Godot;
-using Zalteno.Core.Interaction;
-using Zalteno.Core.Vehicles.Actions;
 using Zalteno.Core.World;
 using Zalteno.Core.World.Fx;
 using Zalteno.Core.World.Water;

@@ -1,6 +1,5 @@
 using Godot;
 using Zalteno.Core.Combat;
-using Zalteno.Core.Combat.Player;
 
 namespace Zalteno.Core.Vehicles;
 

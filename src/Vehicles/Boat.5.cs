@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Godot;
 using Zalteno.Core.Bots;
-using Zalteno.Core.Effects;
 using Zalteno.Core.World;
 
 namespace Zalteno.Core.Vehicles;

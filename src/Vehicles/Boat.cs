@@ -237,7 +237,7 @@ public sealed partial class Boat : Vehicle
         {
             // The water's displacement is scaled from the slam speed, the hull's mass and the rest
             // waterline's half-width.
-            float disp = WaterDisplacement.ForImpact(load.SlamSpeed, (float)Mass, (float)_waterlineHalf.X);
+            var disp = WaterDisplacement.ForImpact(load.SlamSpeed, (float)Mass, (float)_waterlineHalf.X);
             sampler.RegisterSplash(load.SlamPoint, disp);
         }
     }
@@ -386,7 +386,7 @@ public sealed partial class Boat : Vehicle
     public override float RollDemand => -_steerInput;
     public override bool BoostActive => (StateFlags & FlagBoost) != 0;
 
-    protected override (Vector3 center, Vector3 size)? ImpactBox => (Profile.ImpactCentre, Profile.ImpactSize);
+    protected override (Vector3 Centre, Vector3 Size)? ImpactBox => (Profile.ImpactCentre, Profile.ImpactSize);
 
     // --------------------------------------------------------------- the hull
     // A boat in the water floats because it is in the water (K-8, BoatHull): the

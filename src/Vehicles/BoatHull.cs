@@ -296,6 +296,31 @@ public sealed class BoatHull
             : fullCentroid;
     }
 
+    private bool[]? _bowSquare;
+
+    /// <summary>
+    /// True for a vertex of the flat square at the bow: one that a forward-facing panel (outward
+    /// normal within 45° of ahead, -Z) holds, in the forward fifth of the hull's length.
+    /// </summary>
+    public bool BowSquareAt(int vertex)
+    {
+        if (_bowSquare == null)
+        {
+            var square = new bool[Vertices.Length];
+            float front = float.MaxValue;
+            foreach (var v in Vertices) front = Mathf.Min(front, (float)v.Z);
+            float reach = front + Footprint.X * 0.2f;
+            foreach (var panel in Panels)
+            {
+                if (panel.Normal.Z > -0.7071f) continue;
+                foreach (int i in new[] { panel.A, panel.B, panel.C })
+                    if (Vertices[i].Z <= reach) square[i] = true;
+            }
+            _bowSquare = square;
+        }
+        return vertex >= 0 && vertex < _bowSquare.Length && _bowSquare[vertex];
+    }
+
     public float WettedAt(float draft)
     {
         var level = Keel + draft;

@@ -506,7 +506,7 @@ public sealed partial class Car : Vehicle
 				wheel.TyreShape, new Transform3D(pose, originAt), downward);
 
 			// Cast, then rest with a whisker of allowance so there is a contact to read.
-			double[] fractions = space.CastMotion(cast);
+			float[] fractions = space.CastMotion(cast);
 			// CastMotion gives [safe, unsafe]; a safe fraction of 1 means nothing was struck, and
 			// 0 means the tyre already overlaps at its start.
 			if (fractions.Length == 2)

@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using Zalteno.Core.Physics;
 using Zalteno.Core.World;
 using Zalteno.Core.World.Fx;
 

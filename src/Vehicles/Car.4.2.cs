@@ -166,6 +166,30 @@ public sealed partial class Car : Vehicle
         /// origin.
         /// </summary>
         public bool MarkPrimed;
+
+        /// <summary>True while the engine drives this wheel (all of them but the front in two-wheel drive).</summary>
+        public bool Driven = true;
+        /// <summary>True on a solid (beam) axle, whose two wheels move together.</summary>
+        public bool Beam;
+        /// <summary>The tyre's own cylinder, for the suspension's shape cast.</summary>
+        public CylinderShape3D TyreShape;
+        /// <summary>The weight this corner carries at rest, in newtons.</summary>
+        public float StaticLoad;
+        /// <summary>This corner's spring and damper rates, sized to its share of the weight.</summary>
+        public float SpringRate;
+        public float DamperCompression;
+        public float DamperRebound;
+        /// <summary>True while the tyre stands on an obstacle (a kerb, a log) rather than the ground.</summary>
+        public bool OnObstacle;
+        /// <summary>The surface of the obstacle under the tyre, if it has one.</summary>
+        public SurfaceKind? ObstacleSurface;
+        /// <summary>How far the tyre rides over a bump this step, in metres.</summary>
+        public float OverBump;
+        /// <summary>A bump pressing the tyre's side this step: where, which way and how deep.</summary>
+        public bool BumpActive;
+        public Vector3 BumpPoint;
+        public Vector3 BumpNormal = Vector3.Up;
+        public float BumpDepth;
     }
 
     Basis _liftArmLeftRest = Basis.Identity;
@@ -173,4 +197,45 @@ public sealed partial class Car : Vehicle
     Basis _liftParentBasis = Basis.Identity;
 
     readonly List<LiftControl> _liftControls = new();
+
+    private static void RefreshSurface(Wheel wheel, Vector3 contact)
+    {
+        // The contact point barely moves between ticks while the car is
+        // settled. Re-resolve when we have moved a metre, or once three
+        // tenths of a second have passed, whichever first.
+        ulong now = Time.GetTicksMsec();
+        // Both the time and the distance limit must still hold to skip the lookup. The unsigned
+        // subtraction depends on Time.GetTicksMsec never running backwards.
+        if (now - wheel.SurfaceMsec < 300 && wheel.SurfaceProbe.DistanceSquaredTo(contact) < 1f)
+            return;
+        wheel.SurfaceMsec = now;
+        wheel.SurfaceProbe = contact;
+        wheel.Surface = GroundSurface.At(contact, true);
+    }
+
+    /// <summary>The gear reduction of the low range, on top of the gearbox.</summary>
+    [Export] public float LowRange { get; set; } = 2.6f;
+
+    /// <summary>How fast the pedals follow their demand, per second: the stamp rates.</summary>
+    float ThrottleRate => ThrottleStampRate;
+    float BrakeRate => BrakeStampRate;
+
+    /// <summary>The tyres fitted, from the spec: their grip per surface and their stiffness.</summary>
+    public TyreSpec Tyre { get; private set; } = TyreSpec.Neutral;
+
+    /// <summary>The helm's skill on loose ground, refreshed while driving; 1 untrained.</summary>
+    float _looseGrip = 1f;
+
+    /// <summary>Seconds between trace lines with --vehicle-trace.</summary>
+    const float TraceEvery = 0.5f;
+
+    /// <summary>
+    /// The door nodes and the way each swings (-1 to the left, +1 to the right): front left,
+    /// front right, then the rear doors of a model that has them.
+    /// </summary>
+    static readonly (string Name, float)[] DoorNodes =
+        { ("Door_L", -1f), ("Door_R", 1f), ("Door_RL", -1f), ("Door_RR", 1f) };
+    readonly Node3D[] _doors = new Node3D[4];
+    readonly float[] _doorOpen = new float[4];
+    readonly float[] _doorTimer = new float[4];
 }

@@ -22,7 +22,7 @@ public sealed partial class Car : Vehicle
     protected override void OnSeatChanged(Seat seat)
     {
         if (seat.IsHelm)
-            _lights = seat.Occupant is null ? LightMode.Off : LightMode.On;
+            _lights = seat.Occupant is null ? LightMode.Off : LightMode.Daylight;
         // Every seat change starts the timer on that seat's door, including when a seat is
         // vacated.
         _doorTimer[DoorFor(seat.Local.Origin)] = 1.6f;

@@ -201,21 +201,6 @@ public sealed partial class Car : Vehicle
                 Shape = new ConvexPolygonShape3D { Points = Profile.Hulls[i] } });
     }
 
-    private static void RefreshSurface(Wheel wheel, Vector3 contact)
-    {
-        // The contact point barely moves between ticks while the car is
-        // settled. Re-resolve when we have moved a metre, or once three
-        // tenths of a second have passed, whichever first.
-        ulong now = Time.GetTicksMsec();
-        // Both the time and the distance limit must still hold to skip the lookup. The unsigned
-        // subtraction depends on Time.GetTicksMsec never running backwards.
-        if (now - wheel.SurfaceMsec < 300 && wheel.SurfaceProbe.DistanceSquaredTo(contact) < 1f)
-            return;
-        wheel.SurfaceMsec = now;
-        wheel.SurfaceProbe = contact;
-        wheel.Surface = GroundSurface.At(contact, true);
-    }
-
     private void BuildWheels()
     {
         // Static sag is the spring compression that carries an equal share of the weight at rest.

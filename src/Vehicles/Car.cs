@@ -321,7 +321,7 @@ namespace Zalteno.Core.Vehicles
 			}
 		}
 
-		protected override (Vector3 Center, Vector3 Size)? ImpactBox => Profile.ImpactBox;
+		protected override (Vector3 Centre, Vector3 Size)? ImpactBox => Profile.ImpactBox;
 
 		public override void _Ready()
 		{

@@ -263,7 +263,7 @@ public sealed partial class Craft : Vehicle
     }
 
     // Wider, deeper and higher than the hull's own shapes, so tips and rotors count as well as the body.
-    protected override (Vector3 centre, Vector3 size)? ImpactBox =>
+    protected override (Vector3 Centre, Vector3 Size)? ImpactBox =>
         (new Vector3(0, 1.3f, -4f), new Vector3(14.8f, 2.6f, 17.2f));
 
     public override void ApplyRecord()

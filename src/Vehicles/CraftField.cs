@@ -324,6 +324,33 @@ public sealed partial class CraftField : Node3D
         return inside ? -best : best;
     }
 
+    /// <summary>Turns a field of 0..1 levels into a decal's emission image: the cold accent, as
+    /// bright and as opaque as the level, with mipmaps for the distance.</summary>
+    private static Image Bake(float[] field)
+    {
+        var data = new byte[Px * Px * 4];
+        for (int k = 0; k < field.Length; k++)
+        {
+            float v = Mathf.Clamp(field[k], 0f, 1f);
+            data[k * 4 + 0] = (byte)Mathf.RoundToInt(Cold.X * v * 255f);
+            data[k * 4 + 1] = (byte)Mathf.RoundToInt(Cold.Y * v * 255f);
+            data[k * 4 + 2] = (byte)Mathf.RoundToInt(Cold.Z * v * 255f);
+            data[k * 4 + 3] = (byte)Mathf.RoundToInt(v * 255f);
+        }
+        var image = Image.CreateFromData(Px, Px, false, Image.Format.Rgba8, data);
+        image.GenerateMipmaps();
+        return image;
+    }
+
+    /// <summary>Drops every cached map, baked or uploaded, so a quit leaves none behind.</summary>
+    public static void Clear()
+    {
+        _pools.Clear();
+        _arcs = null;
+        lock (_bakedLock)
+            _baked.Clear();
+    }
+
     private static Image ArcsImage()
     {
         var field = new float[Px * Px];

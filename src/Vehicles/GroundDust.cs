@@ -65,9 +65,9 @@ public sealed partial class GroundDust : CpuParticles3D
 		};
 
 		var material = new ShaderMaterial { Shader = _shader };
-		material.SetShaderParameter(Interned.Key("noise_tex"), _noise);
+		material.SetShaderParameter(Interned.Name("noise_tex"), _noise);
 		// Starts at zero density, so nothing shows until Feed eases it up.
-		material.SetShaderParameter(Interned.Key("density"), 0f);
+		material.SetShaderParameter(Interned.Name("density"), 0f);
 		material.RenderPriority = 2;
 
 		var ramp = new Gradient();
@@ -132,7 +132,7 @@ public sealed partial class GroundDust : CpuParticles3D
 		// target exponentially.
 		_tint = _tint.Lerp(tint, Mathf.Min(1f, dt * 2f));
 
-		_material.SetShaderParameter(Interned.Key("density"), _density);
+		_material.SetShaderParameter(Interned.Name("density"), _density);
 
 		// Ground height under the emitter, so the shader can clear the dust as
 		// it goes up. Read every frame because the craft is moving.
@@ -141,7 +141,7 @@ public sealed partial class GroundDust : CpuParticles3D
 		float gy = WorldRuntime.Current != null
 			? WorldRuntime.Current.HeightAt((float)p.X, (float)p.Z)
 			: (float)(p.Y - 0.12f);
-		_material.SetShaderParameter(Interned.Key("ground_y"), gy);
+		_material.SetShaderParameter(Interned.Name("ground_y"), gy);
 
 		// The tint is eased in sRGB and converted only when applied.
 		Color = _tint.SrgbToLinear();

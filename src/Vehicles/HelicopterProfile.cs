@@ -112,6 +112,21 @@ public sealed record HelicopterProfile
     /// <summary>Rotor audio unit size in metres.</summary>
     public required float AudioUnitSize { get; init; }
 
+    /// <summary>Share of rotor thrust lost per m/s of climb (the climb's own induced flow).</summary>
+    public float ClimbPowerLoss { get; init; } = 0.04f;
+
+    /// <summary>Nose-up pitch per m/s of forward speed as the disc flaps back; small and positive.</summary>
+    public float FlapBack { get; init; } = 0.004f;
+
+    /// <summary>The bump in pitch through translational lift, around 8 to 10 m/s.</summary>
+    public float TransitionKick { get; init; } = 0.05f;
+
+    /// <summary>How hard the main rotor's torque swings the nose away from hover collective.</summary>
+    public float TorqueYaw { get; init; } = 0.9f;
+
+    /// <summary>Convex collision hulls, body-local; null to take the model's own.</summary>
+    public Vector3[][] Hulls { get; init; }
+
     /// <summary>Profile keyed by the spec id; the Wren-6 is the fallback.</summary>
     public static HelicopterProfile For(string specId) => specId == "hok16" ? Hok16 : Wren6;
 
@@ -191,5 +206,6 @@ public sealed record HelicopterProfile
         ImpactCentre = new Vector3(x: 0.0f, y: 1.4f, z: -0.9f),
         ImpactSize = new Vector3(x: 2.6f, y: 2.4f, z: 8.0f),
         AudioUnitSize = 28.0f,
+        TorqueYaw = 0.5f,
     };
 }

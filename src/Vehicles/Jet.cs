@@ -849,11 +849,11 @@ public sealed partial class Jet : Vehicle
                 FlapsDown = autopilot.FlapsDown;
                 // This is a first-order lag with a 55 ms time constant that holds for any frame
                 // rate. At dt = 1/60 about 26% of the remaining gap closes per step.
-                float follow = 1f - Mathf.Exp(-dt / 0.055f);
+                float lag = 1f - Mathf.Exp(-dt / 0.055f);
                 _pitchRateCmd = Mathf.Lerp(_pitchRateCmd,
-                    Mathf.Clamp(autopilot.PitchRate, -1f, 1f) * maxPitch, follow);
+                    Mathf.Clamp(autopilot.PitchRate, -1f, 1f) * maxPitch, lag);
                 _rollRateCmd = Mathf.Lerp(_rollRateCmd,
-                    Mathf.Clamp(autopilot.RollRate, -1f, 1f) * maxRoll, follow);
+                    Mathf.Clamp(autopilot.RollRate, -1f, 1f) * maxRoll, lag);
                 // Stick deflection for the HUD and the animations: the rate command as a −1..1
                 // fraction of the profile's maximum pitch rate, with the opposite sign.
                 _pitchIn = Mathf.Clamp(-_pitchRateCmd / maxPitch, -1f, 1f);

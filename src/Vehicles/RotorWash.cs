@@ -1,5 +1,4 @@
 using Godot;
-using Zalteno.Core.Helpers;
 
 namespace Zalteno.Core.Vehicles;
 
@@ -32,7 +31,7 @@ public sealed partial class RotorWash : Node3D
         // Top level, so the node ignores the airframe's tilt and stays level on the ground where
         // Drive places it.
         TopLevel = true;
-        _dust = GroundDust.Create("Dust", amount: 150, lifetime: 2.2f, speed: 3.2f);
+        _dust = GroundDust.Create("Dust", amount: 150, lifetime: 2.2f, size: 3.2f);
         _dust.EmissionShape = CpuParticles3D.EmissionShapeEnum.Ring;
         _dust.EmissionRingAxis = Vector3.Up;
         _dust.EmissionRingRadius = 2.5f;

@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using Zalteno.Core.Helpers;
 using Zalteno.Core.Items;
 
 namespace Zalteno.Core.Vehicles;

@@ -79,7 +79,7 @@ public abstract partial class Vehicle : RigidBody3D
             ImpactFX.Shake(at, 0.3f * hardness, 20f);
             if (hardness >= 1.4f)
             {
-                ImpactFX.Shrapnel(at, n + with * 1.2f, Mathf.RoundToInt(2 * hardness), 3f + speed * 0.35f, 0.8f, HullColour);
+                ImpactFX.Shrapnel(at, n + with * 1.2f, Mathf.RoundToInt(2 * hardness), 3f + speed * 0.35f, 0.8f, HullColour, burning: false);
                 ImpactFX.Dust(at, n + Vector3.Up, new Color(0.15f, 0.14f, 0.13f, 1f),
                                   1.2f * hardness, 4, 2.5f, 1.5f, 0.8f, 0.5f);
             }
@@ -388,6 +388,8 @@ public abstract partial class Vehicle : RigidBody3D
     {
         public required Vehicle Vehicle { get; init; }
         public required int Index       { get; init; }
+        /// <summary>The model node the seat is anchored to.</summary>
+        public string Node              { get; init; } = "";
         public required string Label    { get; init; }
         public required bool IsHelm     { get; init; }
         public bool ArmsFree    { get; init; }
@@ -502,6 +504,8 @@ public abstract partial class Vehicle : RigidBody3D
     }
 
     /// <summary>Adds one collision shape to the body.</summary>
+    protected void AddShape(Shape3D shape) => AddShape(shape, Transform3D.Identity);
+
     protected void AddShape(Shape3D shape, Transform3D at)
     {
         AddChild(new CollisionShape3D { Shape = shape, Transform = at });
@@ -521,6 +525,7 @@ public abstract partial class Vehicle : RigidBody3D
             {
                 Vehicle = this,
                 Index = index++,
+                Node = spec.Node,
                 Label = spec.Label,
                 IsHelm = spec.Helm,
                 ArmsFree = spec.ArmsFree,
@@ -532,7 +537,7 @@ public abstract partial class Vehicle : RigidBody3D
     }
 
     /// <summary>Composes the transforms from <paramref name="node"/> up to <paramref name="ancestor"/>.</summary>
-    protected Transform3D RelativeTransform(Node3D node, Node3D ancestor)
+    protected internal Transform3D RelativeTransform(Node3D node, Node3D ancestor)
     {
         var t = Transform3D.Identity;
         for (Node3D? n = node; n is not null && !ReferenceEquals(n, ancestor); n = n.GetParent() as Node3D)
@@ -548,7 +553,7 @@ public abstract partial class Vehicle : RigidBody3D
     /// Puts <paramref name="player"/> (of <paramref name="peer"/>) into seat <paramref name="index"/>,
     /// clearing any other seat that peer held and unseating whoever sat there before.
     /// </summary>
-    internal void AssignSeat(int index, long peer, PlayerController? player)
+    internal void AssignSeat(int index, long peer, PlayerController? player, bool eject = false)
     {
         // An out-of-range index is ignored, leaving all seats as they were.
         if (index < 0 || index >= _seats.Count) return;
@@ -579,7 +584,7 @@ public abstract partial class Vehicle : RigidBody3D
         {
             RemoveCollisionExceptionWith(previous);
             previous.RemoveCollisionExceptionWith(this);
-            if (ReferenceEquals(previous.CurrentSeat, seat)) previous.LeaveSeat(StandingPoint(seat));
+            if (ReferenceEquals(previous.CurrentSeat, seat)) ApplySeatExit(seat, previous, eject);
         }
 
         seat.OccupantPeer = peer;
@@ -882,7 +887,7 @@ public abstract partial class Vehicle : RigidBody3D
     /// <summary>
     /// The body's transform as drawn: the model's global transform with the drawn model's local offset taken off.
     /// </summary>
-    protected Transform3D DrawnBody => Model.GlobalTransform * Drawn.Local.AffineInverse();
+    protected internal Transform3D DrawnBody => Model.GlobalTransform * Drawn.Local.AffineInverse();
 
     /// <summary>Turns the drawn model about a pivot.</summary>
     internal void TurnDrawn(Vector3 pivot, Basis turn) => Drawn.TurnAbout(pivot, turn);

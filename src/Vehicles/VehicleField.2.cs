@@ -483,7 +483,7 @@ public sealed partial class VehicleField : Node
                     // in a row 2.4 m to the side: -1.2, -0.3, 0.6 and so on.
                     if (!ItemDatabase.Has(drop.ItemId) || drop.Count <= 0) continue;
                     Vector3 offset = basis * new Vector3(2.4f, 0.6f, -1.2f + i++ * 0.9f);
-                    Session.Drops.ServerSpawn(new ItemStack(drop.ItemId, drop.Count), record.Position + offset, Vector3.Zero);
+                    Session.Drops.ServerSpawn(new ItemStack(drop.ItemId, drop.Count), record.Position + offset, Vector3.Zero, Vector3.Zero);
                 }
             }
         }
@@ -524,7 +524,7 @@ public sealed partial class VehicleField : Node
         WorldRuntime? world0 = Session.Runtime;
         if (world0 is not null)
         {
-            Vector3 outside = CampSites.OutsideWards(CampSites.Of(world0.Field), position);
+            Vector3 outside = CampSites.OutsideWards(CampSites.Of(world0.Field), position, CampWardClearance);
             if (outside != position)
             {
                 GD.Print($"[vehicles] {specId} would have stood inside a camp ward: placed outside it instead");

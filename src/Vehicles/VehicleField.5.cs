@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using Godot;
 using Zalteno.Core.Items;
-using Zalteno.Core.Life.Bot;
 using Zalteno.Core.Net;
 using Zalteno.Core.World;
 using Zalteno.Core.World.Building;

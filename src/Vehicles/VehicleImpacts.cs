@@ -372,7 +372,6 @@ private void SweepPlayers(Vector3 middle, Vector3 velocity, double now)
 
     private void HitTree(TreeTrunk trunk, Vector3 dir, float closing, float ram)
     {
-        if (trunk.Placement.Stage == SizeStage.Fell) return;
         if (FellField.Current is not { } fell || fell.IsFelled(trunk.Id)) return;
         var at = trunk.GlobalPosition;
 

@@ -37,6 +37,10 @@ public readonly record struct GroundSurface(
     /// as standing on something built on the ground.</summary>
     private const float StructureClearance = 0.3f;
 
+    /// <summary>Multiplier on the stamina walking here spends, from the footing table's row
+    /// for this kind of ground.</summary>
+    public float FootStamina => FootingTable.Surface(Kind).Stamina;
+
     /// <summary>What the body is on: its <see cref="SurfaceKind"/>, and how well
     /// a wheel or a boot takes to it.</summary>
     public static GroundSurface At(Vector3 at, bool structures = true)

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Xunit;
 using Zalteno.Core.World.Foliage;
+using Zalteno.Core.World.Gen;
 
 namespace Zalteno.Tests;
 
@@ -32,5 +33,22 @@ public class FoliageTests
 
         var later = new TreeLedger(felledAt, 1000.0 + TreeLifecycle.RegrowthSeconds, 1);
         Assert.Equal(TreeGrowth.Grown, later.GrowthOf(felled));
+    }
+
+    [Fact]
+    public void WhereTheForestGrowsIsRepeatableFromTheSeed()
+    {
+        var seed = new WorldSeed(1234);
+        bool differs = false;
+        for (int i = 0; i < 16; i++)
+        {
+            float x = i * 173f - 900f, z = i * 97f + 40f;
+            Stand first = ForestStand.At(seed, x, z);
+
+            Assert.Equal(first, ForestStand.At(new WorldSeed(1234), x, z));
+            Assert.InRange(first.Cover, 0f, ForestStand.MaxCover);
+            differs |= ForestStand.At(new WorldSeed(99), x, z) != first;
+        }
+        Assert.True(differs);
     }
 }

@@ -308,18 +308,18 @@ public partial class TorchFlame : Node3D
         // Shell: ~2× thicker petals, gravity/wind-aligned, shoots upward.
         var specs = new[]
         {
-            new FireWind.FlameSheetSpec(Vector3.Zero, 0f, 0.13f, 0.25f, -0.02f, WineLen: 6,
-                                      CylImgU: 0.14f, StoryLift: 0.34f),
-            new FireWind.FlameSheetSpec(Vector3.Zero, Mathf.Pi / 3f, 0.13f, 0.25f, -0.02f, WineLen: 6,
-                                      CylImgU: 0.49f, StoryLift: 0.34f),
-            new FireWind.FlameSheetSpec(Vector3.Zero, 2f * Mathf.Pi / 3f, 0.13f, 0.25f, -0.02f, WineLen: 6,
-                                      CylImgU: 0.83f, StoryLift: 0.34f),
+            new FireWind.FlameSheetSpec(Vector3.Zero, 0f, 0.13f, 0.25f, -0.02f, SubdivideY: 6,
+                                      Seed: 0.14f, CoreBoost: 0.34f),
+            new FireWind.FlameSheetSpec(Vector3.Zero, Mathf.Pi / 3f, 0.13f, 0.25f, -0.02f, SubdivideY: 6,
+                                      Seed: 0.49f, CoreBoost: 0.34f),
+            new FireWind.FlameSheetSpec(Vector3.Zero, 2f * Mathf.Pi / 3f, 0.13f, 0.25f, -0.02f, SubdivideY: 6,
+                                      Seed: 0.83f, CoreBoost: 0.34f),
 
             // Swirl wrappers — same sheet family as core (no straight-column cylinders).
-            new FireWind.FlameSheetSpec(Vector3.Zero, Mathf.Pi / 6f, TorchHeadDiameter, 0.13f, -0.01f, WineLen: 4,
-                                      CylImgU: 0.29f, StoryLift: 0.84f, UpDx: EmberBuoyancyY, UpDz: 1.08f),
-            new FireWind.FlameSheetSpec(Vector3.Zero, 2f * Mathf.Pi / 3f, TorchHeadDiameter, 0.13f, -0.01f, WineLen: 4,
-                                      CylImgU: 0.71f, StoryLift: 0.84f, UpDx: EmberBuoyancyY, UpDz: 1.08f),
+            new FireWind.FlameSheetSpec(Vector3.Zero, Mathf.Pi / 6f, TorchHeadDiameter, 0.13f, -0.01f, SubdivideY: 4,
+                                      Seed: 0.29f, CoreBoost: 0.84f, WindBend: EmberBuoyancyY, Gain: 1.08f),
+            new FireWind.FlameSheetSpec(Vector3.Zero, 2f * Mathf.Pi / 3f, TorchHeadDiameter, 0.13f, -0.01f, SubdivideY: 4,
+                                      Seed: 0.71f, CoreBoost: 0.84f, WindBend: EmberBuoyancyY, Gain: 1.08f),
         };
         _sharedTorchMesh = FireWind.BuildAnchoredFlameMesh(specs);
         return _sharedTorchMesh;

@@ -167,7 +167,7 @@ public sealed class FootstepDetector
 		{
 			// The ray spans from 0.35 above the bone to 0.55 below it, so it catches ground just
 			// above or below the sole.
-			RayHit ray = Rays.Cast(ds, worldPosition + Vector3.Up * 0.35f, worldPosition + Vector3.Down * 0.55f, 65u, default, false);
+			RayHit ray = Rays.Cast(ds, worldPosition + Vector3.Up * 0.35f, worldPosition + Vector3.Down * 0.55f, 65u, default(Rid), false);
 			if (ray.Collided)
 			{
 				hitPoint = ray.Position; terrainY = (float)hitPoint.Y;

@@ -423,7 +423,7 @@ public partial class PlayerAnimator : Node
         // supply one, with an identity basis at the cupped wrist position.
         _supportPose.WristInHand = active ? controller.SupportWristInHand : null;
         if (_supportPose.WristInHand == null && PistolCupped(controller)
-            && controller.Hold.CuppedWrist is Vector3 wrist)
+            && controller.Hold.Cupped?.Wrist is Vector3 wrist)
             _supportPose.WristInHand = new Transform3D(Basis.Identity, wrist);
         if (_supportPose.WristInHand != null)  // the offer
         {

@@ -571,7 +571,7 @@ public partial class PlayerController : CharacterBody3D
 
         var vitals = GetNodeOrNull<PlayerVitals>(Interned.Path("Vitals"));
         if (vitals != null)
-            vitals.Revive(1f, 1f, MatchCooldownSec);
+            vitals.Revive(1f, 1f, 0.65f);
 
         EmitSignal(SignalName.PlayerRevived);
         GD.Print($"[player] {Name} revived at {spawnPosition}.");
@@ -875,8 +875,9 @@ public partial class PlayerController : CharacterBody3D
     private const float EmbedInterval = 0.25f;
     private const float GlideReach = 4f;
     private const float SlopeMinNormalY = 0.3f;
-    private const float SwimSprintFactor = 1.6f;
-    private const float SwimTiltMaxDegrees = 25f;
+    public const float SwimSprintMultiplier = 1.15f;
+    public const float SwimSprintStaminaDrain = 5f;
+    public const float SwimMaxTilt = 60f;
     private const float TriggerTravel = 0.02f;
     private const float TripSlidingMaxDuration = 3f;
     private const string FuelCanItemId = FireField.FuelCanItemId;

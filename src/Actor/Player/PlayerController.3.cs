@@ -487,7 +487,7 @@ public partial class PlayerController : CharacterBody3D
         if (!Simulated)
         {
             var d = GetWorld3D()?.DirectSpaceState;
-            if (d != null && Rays.Cast(d, atPosition + Vector3.Up * 0.3f, atPosition + Vector3.Down * 0.3f, 64u, default).Collided)
+            if (d != null && Rays.Cast(d, atPosition + Vector3.Up * 0.3f, atPosition + Vector3.Down * 0.3f, 64u, default(Rid)).Collided)
                 return Surface.Wood;
         }
         var runtime = WorldRuntime.Current;
@@ -635,7 +635,7 @@ public partial class PlayerController : CharacterBody3D
         if (world != null)
             WaterFlow += WorldEdge.Current(world.Preset, GlobalPosition);
 
-        float crown                     = IsCrouching ? SwimSprintFactor : HeadHeight;
+        float crown                     = IsCrouching ? SwimSprintMultiplier : HeadHeight;
         Vector3 head                    = GlobalPosition + Vector3.Up * crown;
         HeadDepth                       = water.DepthAt(head);
         IsSubmerged                     = HeadDepth > 0f;
@@ -725,14 +725,14 @@ public partial class PlayerController : CharacterBody3D
     }
 
     /// <summary>How strongly a swimmer dives or climbs: the forward input, steered by the look pitch beyond a dead zone.</summary>
-    public static float SwimDive(float forwardInput, float lookY, bool submerged)
+    public static float SwimDive(float forwardInput, float lookY, bool underwater)
     {
         // Backward input or near-zero forward input never dives or climbs.
         if (forwardInput <= 0.1f) return 0f;
         // On the surface the dead zone is wide and only looking down dives; under water a small pitch steers.
-        float deadZone = submerged ? 0.17f : 0.5f;
+        float deadZone = underwater ? 0.17f : 0.5f;
         float overshoot = Mathf.Abs(lookY) - deadZone;
-        if (overshoot <= 0f || (!submerged && lookY > 0f)) return 0f;
+        if (overshoot <= 0f || (!underwater && lookY > 0f)) return 0f;
         // A negative result dives. Submerged with full forward input and a look Y of -0.5, the
         // overshoot is 0.33, which gives about -0.40.
         return Mathf.Sign(lookY) * Mathf.Clamp(overshoot / (1f - deadZone), 0f, 1f) * Mathf.Min(forwardInput, 1f);

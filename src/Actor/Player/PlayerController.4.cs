@@ -21,7 +21,7 @@ public partial class PlayerController : CharacterBody3D
 
 		// A missing vitals node does not forbid the swim sprint.
 		IsSwimSprinting = Pressed("sprint") && wish.LengthSquared() > 0.01f && _vitals?.CanSprint != false;
-		float speed = SwimSpeed * OwnSkillFactor("swim", "swimSpeed") * (IsSwimSprinting ? SwimSprintFactor : 1f);
+		float speed = SwimSpeed * OwnSkillFactor("swim", "swimSpeed") * (IsSwimSprinting ? SwimSprintMultiplier : 1f);
 
 		float dive = SwimDive((float)-MoveAxis().Y, (float)-cameraBasis.Z.Normalized().Y, IsSubmerged);
 		// The horizontal share of the stroke shrinks as the dive steepens: a dive of 0.6 leaves
@@ -58,7 +58,7 @@ public partial class PlayerController : CharacterBody3D
 			_diving = true;
 
 		float target = IsSwimStrokingVertically
-			               ? rideSlope + (stroke * SwimVerticalSpeed * (IsSwimSprinting ? SwimSprintFactor : 1f))
+			               ? rideSlope + (stroke * SwimVerticalSpeed * (IsSwimSprinting ? SwimSprintMultiplier : 1f))
 			               : SwimRiseTarget(lift, rideSlope, _diving, BuoyancyStiffness, SwimVerticalSpeed);
 		velocity.Y = Mathf.MoveToward(velocity.Y, target, SwimAcceleration * dt);
 
@@ -66,7 +66,7 @@ public partial class PlayerController : CharacterBody3D
 		{
 			// A sprint that also strokes vertically in place totals exactly 5, since the drain
 			// added below cancels the one taken here.
-			float cost = IsSwimSprinting ? 5f - _vitals.SwimStaminaDrain : 0f;
+			float cost = IsSwimSprinting ? SwimSprintStaminaDrain - _vitals.SwimStaminaDrain : 0f;
 			var horizontalSpeed = horizontal - WaterFlow;
 			if (IsSwimStrokingVertically && horizontalSpeed.LengthSquared() <= 9.0E-2f) cost += _vitals.SwimStaminaDrain;
 			_vitals.ConsumeStamina(cost * OwnSkillFactor("swim", "swimStamina") * dt);
@@ -713,7 +713,7 @@ private void ApplyHorizontal(ref Vector3 velocity, Vector3 wish, float targetSpe
 	/// </summary>
 	public void ApplyNetworkState(
 		Vector3 position, float modelYaw, float viewYaw, Vector3 velocity, MovementMedium medium, bool grounded,
-		bool sprinting, bool crouching, bool wading)
+		bool sprinting = false, bool crouching = false, bool wading = false)
 	{
 		// Seat, bed and chair states return before the network position is written, so the seat,
 		// bed or chair decides the body's position.

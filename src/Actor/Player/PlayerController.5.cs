@@ -123,7 +123,7 @@ namespace Zalteno.Core.Actor.Player
 			// GlobalPosition is read only inside the tree; outside it, the local position stands
 			// in.
 			var pos = (IsInsideTree() ? GlobalPosition : Position) + Vector3.Up * 1.2f;
-			Sfx.Play((step == HeavySwingIndex || (!IsBareHanded && step != SHOVE_STEP && HeldMelee.HeavySound) ? SfxCue.AttackHeavy : SfxCue.AttackLight), pos);
+			Sfx.Play((step == HeavySwingIndex || (!IsBareHanded && step != SHOVE_STEP && HeldMelee.HeavySound) ? SfxCue.SwingHeavy : SfxCue.SwingLight), pos);
 		}
 
 		/// <summary>Turn the model to face where the player is LOOKING, not where they are walking:
@@ -1466,7 +1466,7 @@ namespace Zalteno.Core.Actor.Player
 				if (obj is not TreeTrunk and not FallingTree) continue;
 				if (!_struckTargetsThisAttack.Add(obj.GetInstanceId())) continue;
 
-				Sfx.Play(damage > 0f ? SfxCue.ChopBite : SfxCue.ChopGlance, center, 0f);
+				Sfx.Play(damage > 0f ? SfxCue.HitWood : SfxCue.HitDull, center, 0f);
 				ThrowChips(DebrisFX.Material.Wood, center, damage);
 				if (!Simulated) continue;
 

@@ -27,7 +27,7 @@ namespace Zalteno.Core.Actor.Player
                 Actor.Equipment.GunFx.MuzzleSmoke(MountedGun.Muzzle.GlobalPosition, shot.To - shot.From);
                 return;
             }
-            Audio.Sfx.Play(_firearm?.ShotSound ?? (HoldingLongGun ? Audio.SfxCue.RifleShot : Audio.SfxCue.Pistol),
+            Audio.Sfx.Play(_firearm?.ShotSound ?? (HoldingLongGun ? Audio.SfxCue.RifleShot : Audio.SfxCue.Gunshot),
                 shot.From, _firearm?.Suppressed == true ? -14f : 0f);
             if (_firearm?.UsesMagazine == true && _heldWeaponInstance != null && IsInsideTree())
             {
@@ -126,8 +126,8 @@ namespace Zalteno.Core.Actor.Player
             // Only the authority of the animal field makes sounds, so one shot alerts animals
             // once.
             if (field == null || !field.IsAuthority) return;
-            field.MakeSound(GlobalPosition, radius, Actor.Mind.SoundKind.Combat,
-                Actor.Mind.Quarry.Player(shooterPeer));
+            field.MakeSound(GlobalPosition, radius, World.Life.SoundKind.Combat,
+                Actor.Mind.Quarry.Player(shooterPeer), null);
             // Pressure scales with radius: 110 gives 0.04 and 55 gives 0.02.
             World.Life.PressureField.Disturb(GlobalPosition, 0.04f * (radius / 110f));
         }

@@ -267,7 +267,7 @@ public partial class PlayerController
         if (flat < 0.0001f)
             return 0f;
         float pitch = (float)Mathf.Atan2(stroke.Y, flat);
-        float max = Mathf.DegToRad(SwimTiltMaxDegrees);
+        float max = Mathf.DegToRad(SwimMaxTilt);
         // The pitch is clamped to the maximum tilt either way. It is then weighted by horizontal
         // speed, so slow or mostly vertical strokes tilt less.
         return Mathf.Clamp(pitch, -max, max) * Mathf.SmoothStep(SlopeMinNormalY, 0.6f, flat);

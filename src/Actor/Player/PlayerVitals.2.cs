@@ -635,7 +635,7 @@ public partial class PlayerVitals : Node
         }
         var eye = _body.GlobalPosition + Vector3.Up * 1.7f;
         // Any hit within 25 units above eye height counts as sheltered.
-        IsSheltered = Rays.Cast(space, eye, eye + Vector3.Up * 25f, 8257u, default, false).Collided;
+        IsSheltered = Rays.Cast(space, eye, eye + Vector3.Up * 25f, 8257u, default(Rid), false).Collided;
         if (!IsSheltered)
         {
             IsIndoors = false;
@@ -648,7 +648,7 @@ public partial class PlayerVitals : Node
         {
             var angle = i * Mathf.Tau / rays;
             var direction = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
-            if (Rays.Cast(space, eye, eye + direction * 14f, 8257u, default, false).Collided)
+            if (Rays.Cast(space, eye, eye + direction * 14f, 8257u, default(Rid), false).Collided)
             {
                 hits++;
             }

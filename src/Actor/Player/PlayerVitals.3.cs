@@ -150,7 +150,7 @@ public partial class PlayerVitals : Node
             // The entry is kept only when something is actually pending. The cue still plays
             // either way.
             if (entry.Effects.Count > 0) _activeConsumables.Add(entry);
-            PlayConsumeCue(IsDrink(item) ? SfxCue.ItemDrink : SfxCue.ItemEat);
+            PlayConsumeCue(IsDrink(item) ? SfxCue.Drink : SfxCue.Eat);
             NotifyChange();
             return true;
         }

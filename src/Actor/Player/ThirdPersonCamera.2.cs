@@ -357,7 +357,7 @@ public partial class ThirdPersonCamera : Node3D
             yaw = Mathf.DegToRad(0.38f) * damp;
             pitch = Mathf.DegToRad(0.5f) * damp;
         }
-        else if (sight is { Kind: Items.SightKind.OpenSight or Items.SightKind.RearSight })
+        else if (sight is { Kind: Items.SightKind.RedDot or Items.SightKind.Holo })
         {
             // An open or peep sight sways less than bare iron.
             yaw = Mathf.DegToRad(0.18f);

@@ -73,7 +73,7 @@ public sealed partial class EquippedView : Control
         panel.Fill();
         _panel = panel;
         // Telemetry readout: a chamfered holo slab.
-        HoloBox panelChrome = HoloStyle.OcularPanel();
+        HoloBox panelChrome = HoloStyle.OcularPanel(HoloBox.Chamfer.TopLeft);
         panelChrome.ContentMarginLeft = 10f;
         panelChrome.ContentMarginRight = 10f;
         panel.AddThemeStyleboxOverride("panel", panelChrome);
@@ -395,7 +395,7 @@ public sealed partial class EquippedView : Control
     {
         if (!body.TryGetPaintAim(out PaintAim aim))
             return body.HoldingWallpaperRoller ? "WALLPAPER [RMB]" : "COLOURS [RMB]";
-        if (aim.Material == PaintMaterial.Unpaintable)
+        if (aim.Material == PaintMaterial.None)
             return "TAKES NO PAINT";
 
         string surface = PaintSurface.IsTwoFaced(aim.Class)

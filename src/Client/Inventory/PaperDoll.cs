@@ -117,6 +117,18 @@ public sealed partial class PaperDoll : Control
     DrawSetTransform(default, 0, Vector2.One);
   }
 
+  /// Per-vertex fill for the outline: FillTop at its highest point shading down to
+  /// FillBottom at its lowest, so the figure darkens towards the floor.
+  static Color[] ShadeOutline(Vector2[] outline)
+  {
+    float top = float.MaxValue, bottom = float.MinValue;
+    foreach (var p in outline) { top = Mathf.Min(top, p.Y); bottom = Mathf.Max(bottom, p.Y); }
+    var colours = new Color[outline.Length];
+    for (var i = 0; i < outline.Length; i++)
+      colours[i] = FillTop.Lerp(FillBottom, bottom > top ? (outline[i].Y - top) / (bottom - top) : 0f);
+    return colours;
+  }
+
   static Vector2[] Round(Vector2[] traced) => Smooth(traced);
 
   /// Chaikin corner cutting on a closed outline.

@@ -63,6 +63,8 @@ public sealed partial class PickupPrompt : Control
     public override void _Process(double delta)
     {
         Camera3D camera = GetViewport()?.GetCamera3D();
+        // Every other offer is read first, so the HUD sees it whichever line is shown.
+        var offer = ReadOffers(camera);
 
         // Drops are searched within 3 m of the body, excluding the body's own collider.
         DroppedItem nearest = DropField.Current?.Targeted(
@@ -112,8 +114,45 @@ public sealed partial class PickupPrompt : Control
 
         Offered          = 0;
         OfferedStationId = null;
+        if (offer is { } shown)
+        {
+            _frame.Visible = true;
+            _label.Text = shown.Text;
+            _label.AddThemeColorOverride("font_color", InventoryTheme.Ink);
+            _frame.ResetSize();
+            PositionPrompt(camera, shown.At, 0.3f);
+            return;
+        }
         _frame.Visible = false;
     }
+
+    /// <summary>The kinds of nearby thing that compete for the interact key when none is aimed at.</summary>
+    public enum NearThing { None, Note, Spire, Vehicle }
+
+    /// <summary>The nearest of a note, a spire and a vehicle in reach (null distances are out of
+    /// reach). A tie keeps the order note, spire, vehicle.</summary>
+    public static NearThing Nearest(float? note, float? spire, float? vehicle)
+    {
+        var best = NearThing.None;
+        float bestDistance = float.MaxValue;
+        if (note is { } n && n < bestDistance) { best = NearThing.Note; bestDistance = n; }
+        if (spire is { } s && s < bestDistance) { best = NearThing.Spire; bestDistance = s; }
+        if (vehicle is { } v && v < bestDistance) { best = NearThing.Vehicle; }
+        return best;
+    }
+
+    /// <summary>Pickup prompts hide while sprinting on foot or in the air, while flying and while
+    /// parachuting; walking, an ordinary jump and swimming leave them shown.</summary>
+    public static bool SuppressPickups(bool sprinting, PlayerController.MovementMedium medium, bool parachuting) =>
+        parachuting || medium == PlayerController.MovementMedium.Fly
+        || (sprinting && medium is PlayerController.MovementMedium.Ground or PlayerController.MovementMedium.Air);
+
+    /// <summary>Whether a drop takes the interact key over an aimed build piece: only bare-handed, and
+    /// only when the crosshair is on the drop itself.</summary>
+    public static bool DropBeatsAimedBuild(bool holdingHammer, bool directHit) => !holdingHammer && directHit;
+
+    /// <summary>The floating inspect card shows in repair/inspect mode, when no blueprint is being placed.</summary>
+    public static bool ShowBuildInspectCard(string blueprint) => string.IsNullOrEmpty(blueprint);
 
     /// <summary>Centres the prompt over the offered object, so it reads as
     /// belonging to that object rather than floating where it happens to fit.

@@ -6,6 +6,8 @@ public enum GpsLegKind
     Terrain = 1,
     Water   = 2,
     Direct  = 3,
+    /// <summary>A ride on a line the player does not steer, drawn as a solid line.</summary>
+    Transit = 4,
 }
 
 public enum GpsTravelMode

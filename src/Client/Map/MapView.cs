@@ -766,10 +766,10 @@ public abstract partial class MapView : Control
             var at = WorldToScreen(world2);
             if (!area.HasPoint(at))
                 continue;
-            // Capitals are drawn largest, hamlets next, and every other kind smallest.
+            // Capitals are drawn largest, cities next, and every other kind smallest.
             float icon = settlement.Kind switch
             {
-                SettlementKind.Hamlet => size * 2.2f,
+                SettlementKind.City => size * 2.2f,
                 SettlementKind.Capital => size * 2.6f,
                 _ => size * 1.7f,
             };
@@ -1052,6 +1052,9 @@ public abstract partial class MapView : Control
             return DungeonAt(Body.GlobalPosition);
         }
     }
+
+    /// <summary>The scale, in metres per pixel, the world map opens at below ground.</summary>
+    public static float WorldMapZoom => WorldMapScreen.DungeonDefaultScale;
 
     /// <summary>Whether the body stands inside a dungeon level, where the surface layers are hidden.</summary>
     protected bool InDungeon => Dungeon is not null;

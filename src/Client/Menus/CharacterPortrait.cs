@@ -76,9 +76,9 @@ public sealed partial class CharacterPortrait : SubViewportContainer
         if (_character is null)
             return;
         _stage.AddChild(_character);
-        // Ear and back items are left out of the preview.
+        // Back items are left out of the preview.
         var worn = StartingKit.Worn(null).Where(id => ItemDatabase.Get(id).Slot
-            is not (EquipSlot.EarLeft or EquipSlot.EarRight or EquipSlot.Back));
+            is not EquipSlot.Back);
         CharacterModel.Present(_character, _look, worn);
         PlayIdle(_character);
         Frame();

@@ -332,7 +332,7 @@ public sealed partial class CreateWorldScreen : MenuScreen
             4 => Season.Winter,
             _ => null,
         };
-        var mode = _mode.Selected == 1 ? PlayMode.Pvp : PlayMode.Pve;
+        var mode = _mode.Selected == 1 ? PlayMode.PvP : PlayMode.PvE;
         // Index 0..2 becomes 1..3 teams.
         var teams = _teams.Selected + 1;
         var rules = SessionRules.Make(mode, teams);

@@ -30,12 +30,12 @@ public sealed partial class MainMenuScreen : MenuScreen
     {
         // The static event holds a reference to this screen; without this removal it would keep
         // calling into a freed node.
-        Net.PlayerLogin.Changed -= OnLoginChanged;  // unsubscribe from the static event
+        Core.Net.PlayerLogin.Changed -= OnLoginChanged;  // unsubscribe from the static event
         base._ExitTree();
     }
 
-    private static string AccountSubtitle() => Net.PlayerLogin.SignedIn
-        ? $"Signed in as {Net.PlayerLogin.Username}"
+    private static string AccountSubtitle() => Core.Net.PlayerLogin.SignedIn
+        ? $"Signed in as {Core.Net.PlayerLogin.Username}"
         : "Not signed in — sign in to play online";
 
     private void OnLoginChanged()
@@ -87,15 +87,15 @@ public sealed partial class MainMenuScreen : MenuScreen
         }
 
         // Refresh ACCOUNT subtitle when the session changes (static event — unsubscribed in _ExitTree).
-        Net.PlayerLogin.Changed -= OnLoginChanged;
+        Core.Net.PlayerLogin.Changed -= OnLoginChanged;
         // Removing the handler just before adding it keeps exactly one subscription even if
         // BuildScreen runs more than once on the same screen.
-        Net.PlayerLogin.Changed += OnLoginChanged;
+        Core.Net.PlayerLogin.Changed += OnLoginChanged;
 
-        if (Net.PlayerLogin.SignedIn)
+        if (Core.Net.PlayerLogin.SignedIn)
         {
             // Fire-and-forget check that the session is still valid.
-            _ = Net.PlayerLogin.VerifySessionAsync();
+            _ = Core.Net.PlayerLogin.VerifySessionAsync();
         }
 
         var settings = new Widgets.MenuActionButton("SETTINGS", "Display, audio & controls", OnSettings);

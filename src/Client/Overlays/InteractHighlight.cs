@@ -1,6 +1,7 @@
 using Godot;
 using Zalteno.Core.World.Building;
 using Zalteno.Core.World.Furniture;
+using Zalteno.Core.World.Gen.Civil;
 using Zalteno.Core.World.Towns;
 
 namespace Zalteno.Core.Client.Overlays;
@@ -138,7 +139,7 @@ public sealed partial class InteractHighlight : Node3D
                 if (_compartment is null || !GodotObject.IsInstanceValid(_compartment)) { Visible = false; return; }
                 GlobalTransform = _compartment.PanelGlobalTransform;
                 _primaryBox.Size = _compartment.PanelSize3D;
-                if (_compartment.Motion == DoorMotion.Sliding)
+                if (_compartment.Motion == CompartmentMotion.Drawer)
                 {
                     // The drawer's tray: a faint box reaching back behind the panel.
                     float trayDepth = _compartment.Depth * 0.8f;

@@ -74,7 +74,7 @@ public sealed class ThermalScene(Node Host)
         Dictionary<GeometryInstance3D, Material?> Wanted = [];
 
         // Every player body, remote ones included.
-        if (Net.GameSession.Current is { } Session)
+        if (Core.Net.GameSession.Current is { } Session)
         {
             foreach (Node3D Controller in Session.Bodies.Values)
             {

@@ -36,13 +36,13 @@ public sealed partial class DungeonCodePadScreen : MenuScreen
 
     private VBoxContainer _historyBox = null!;
 
-    private readonly List<char> _entry = new(DungeonCodeLock.DigitCount);
+    private readonly List<char> _entry = new(DungeonCodeLock.CodeLength);
 
     private readonly List<DungeonCodeLock.GuessResult> _history = new();
 
-    private readonly Label[] _digitLabels = new Label[DungeonCodeLock.DigitCount];
+    private readonly Label[] _digitLabels = new Label[DungeonCodeLock.CodeLength];
 
-    private readonly StyleBoxFlat[] _digitStyles = new StyleBoxFlat[DungeonCodeLock.DigitCount];
+    private readonly StyleBoxFlat[] _digitStyles = new StyleBoxFlat[DungeonCodeLock.CodeLength];
 
     private Button _submitButton = null!;
 
@@ -136,7 +136,7 @@ public sealed partial class DungeonCodePadScreen : MenuScreen
         digitRow.AddThemeConstantOverride("separation", 12);
         stack.AddChild(digitRow);
 
-        for (int i = 0; i < DungeonCodeLock.DigitCount; i++)
+        for (int i = 0; i < DungeonCodeLock.CodeLength; i++)
         {
             var slotPanel = new PanelContainer { CustomMinimumSize = new Vector2(78, 76) };
             var slotStyle = new StyleBoxFlat
@@ -229,9 +229,9 @@ public sealed partial class DungeonCodePadScreen : MenuScreen
     private Control BuildClueStrip()
     {
         var clues = DungeonCodeLock.DiscoveredClues(WorldSeed, Slot);
-        var parts = new List<string>(DungeonCodeLock.DigitCount);
+        var parts = new List<string>(DungeonCodeLock.CodeLength);
         int found = 0;
-        for (int i = 0; i < DungeonCodeLock.DigitCount; i++)
+        for (int i = 0; i < DungeonCodeLock.CodeLength; i++)
         {
             // A null clue means that slot's digit has not been found yet, and it shows as "?".
             if (clues[i] is char known)
@@ -256,9 +256,9 @@ public sealed partial class DungeonCodePadScreen : MenuScreen
         panel.AddChild(vbox);
 
         var hint = UiKit.Text(found > 0
-            ? $"RECORDED TABLET CLUES ({found}/{DungeonCodeLock.DigitCount})"
+            ? $"RECORDED TABLET CLUES ({found}/{DungeonCodeLock.CodeLength})"
             : "EXPLORE CHAMBERS & ALCOVES FOR CIPHER TABLETS, OR DEDUCE BELOW",
-            found == DungeonCodeLock.DigitCount ? ExactCol : UiKit.Dim, 12);
+            found == DungeonCodeLock.CodeLength ? ExactCol : UiKit.Dim, 12);
         hint.HorizontalAlignment = HorizontalAlignment.Center;
         vbox.AddChild(hint);
 
@@ -304,7 +304,7 @@ public sealed partial class DungeonCodePadScreen : MenuScreen
     private void AppendDigit(char digit)
     {
         // Entry is capped at DigitCount, and extra digits are dropped silently.
-        if (_solved || _entry.Count >= DungeonCodeLock.DigitCount)
+        if (_solved || _entry.Count >= DungeonCodeLock.CodeLength)
             return;
         _entry.Add(digit);
         Sfx.PlayFlat(SfxCue.UiClick, -4f);
@@ -333,7 +333,7 @@ public sealed partial class DungeonCodePadScreen : MenuScreen
 
     private void RefreshEntry()
     {
-        for (int i = 0; i < DungeonCodeLock.DigitCount; i++)
+        for (int i = 0; i < DungeonCodeLock.CodeLength; i++)
         {
             bool filled = i < _entry.Count;
             _digitLabels[i].Text = filled ? _entry[i].ToString() : "—";
@@ -345,14 +345,14 @@ public sealed partial class DungeonCodePadScreen : MenuScreen
         }
 
         // Submit is enabled only with a full, unsolved entry.
-        _submitButton.Disabled = _solved || _entry.Count != DungeonCodeLock.DigitCount;
+        _submitButton.Disabled = _solved || _entry.Count != DungeonCodeLock.CodeLength;
     }
 
     private void SubmitEntry()
     {
         // Enter and the submit button both route here. The guard repeats the button's disabled
         // rule so keyboard submits obey it too.
-        if (_solved || _entry.Count != DungeonCodeLock.DigitCount)
+        if (_solved || _entry.Count != DungeonCodeLock.CodeLength)
             return;
         string guess = new string(_entry.ToArray());
         // The secret is derived again from WorldSeed and Slot on each submit rather than stored on
@@ -400,7 +400,7 @@ public sealed partial class DungeonCodePadScreen : MenuScreen
         {
             var row = new HBoxContainer { Alignment = BoxContainer.AlignmentMode.Center };
             row.AddThemeConstantOverride("separation", 10);
-            for (int i = 0; i < DungeonCodeLock.DigitCount; i++)
+            for (int i = 0; i < DungeonCodeLock.CodeLength; i++)
             {
                 // Hints and Guess share slot indexing, so cell i pairs the guessed digit with its
                 // own verdict.

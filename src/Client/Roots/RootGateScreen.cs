@@ -28,7 +28,7 @@ public sealed partial class RootGateScreen : MenuScreen
     public required Func<string, int> Carrying { get; init; }
     /// <summary>True when the player carries too much to walk the Root.</summary>
     public required Func<bool> TooHeavy { get; init; }
-    public required Inventory Bag { get; init; }
+    public required Items.Inventory Bag { get; init; }
     public required Action<int, int> OnDeposit { get; init; }
     public required Action<int, int> OnWithdraw { get; init; }
     public required Action OnRoot { get; init; }
@@ -332,16 +332,16 @@ public sealed partial class RootGateScreen : MenuScreen
         string reward = string.Join(", ", offer.Reward.Select(
             r => $"{r.Count} × {(ItemDatabase.Has(r.ItemId) ? ItemDatabase.Get(r.ItemId).DisplayName : r.ItemId)}"));
         int round = roots.ContractRoundOf(Node.Id);
-        string ask = offer.Kind == ContractKind.Siege
+        string ask = offer.Kind == ContractKind.DefendSurge
             ? $"A surge is coming. Hold the ground round this spire for {offer.Target} seconds."
             : $"The passage has filled again. Kill all {offer.Target} of the Unremembered in it.";
         _list.AddChild(UiKit.Text(ask, UiKit.Dim, 15));
         _list.AddChild(UiKit.Text($"Pays everyone who holds the ground: {reward}.   Done here so far: {round}", UiKit.Dim, 14));
-        // The meaning of first and second depends on kind. For Siege, first is the seconds left to
+        // The meaning of first and second depends on kind. For DefendSurge, first is the seconds left to
         // hold. Otherwise, first is the count still alive out of second.
         if (roots.ContractActiveAt(Node.Id, out var kind, out var first, out var second))
         {
-            string line = kind == ContractKind.Siege
+            string line = kind == ContractKind.DefendSurge
                 ? $"UNDER WAY  ·  {first} s to hold"
                 : $"UNDER WAY  ·  {first} of {second} still alive";
             _list.AddChild(UiKit.Text(line, UiKit.Gold, 15));

@@ -175,7 +175,7 @@ public sealed partial class ScreenEffects : CanvasLayer
         // frame's step passed over. Capturing them after would play nothing.
         var breathBefore = _breathPhase;
         AdvanceClocks(dt);
-        BodySounds(heartBefore, breathBefore, body != null && GodotObject.IsInstanceValid(body) ? body.Body : BodyType.Player);
+        BodySounds(heartBefore, breathBefore, body != null && GodotObject.IsInstanceValid(body) ? body.Body : BodyType.Male);
 
         Push(camera);
         RunGallery(dt);
@@ -866,7 +866,7 @@ public sealed partial class ScreenEffects : CanvasLayer
             return;
         // Hours are turned into seconds of the day: 23 h is 82800 s.
         TimeManager.Instance?.RequestSetTime(next.Hour * 3600d);
-        WeatherManager.Instance?.SetWeatherType(next.Weather, forceImmediate: true);
+        WeatherManager.Instance?.SetWeatherType(next.Weather, snap: true);
     }
 
     /// <summary>

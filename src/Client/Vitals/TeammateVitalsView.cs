@@ -183,7 +183,7 @@ public sealed partial class TeammateVitalsView : Control
         // With no physics space there is no test, so the marker counts as visible.
         if (camera.GetWorld3D()?.DirectSpaceState is { } space)
         {
-            var hit = Rays.Cast(space, from, to);
+            var hit = Rays.Cast(space, from, to, 1u);
             if (hit.Collided)
             {
                 // Terrain within a third of a metre of the camera is pressed against the view

@@ -36,11 +36,11 @@ public static class MusicRender
 
         string[] args = spec.Split(',', StringSplitOptions.TrimEntries);
         string dir = args[0];
-        // A missing or unparseable field falls back silently: seed 7, Summer, Clear. Enum names
+        // A missing or unparseable field falls back silently: seed 7, Summer, Fair. Enum names
         // match case-insensitively.
         int seed = args.Length > 1 && int.TryParse(args[1], out int s) ? s : 7;
         Season season = args.Length > 2 && Enum.TryParse(args[2], true, out Season v) ? v : Season.Summer;
-        MusicSky sky = args.Length > 3 && Enum.TryParse(args[3], true, out MusicSky q) ? q : MusicSky.Clear;
+        MusicSky sky = args.Length > 3 && Enum.TryParse(args[3], true, out MusicSky q) ? q : MusicSky.Fair;
 
         try
         {

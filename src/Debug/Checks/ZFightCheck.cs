@@ -375,5 +375,37 @@ public static partial class ZFightCheck
         return buried;
     }
 
+    /// <summary>The area that b covers of a, both laid flat in a's plane, with a's edges moved in
+    /// by inset: b's outline is clipped against each of a's edges in turn.</summary>
+    static float OverlapArea(Tri a, Tri b, float inset)
+    {
+        Vector3 u = (a.B - a.A).Normalized();
+        Vector3 v = a.N.Cross(u);
+        Vector2 Flat(Vector3 p) => new((p - a.A).Dot(u), (p - a.A).Dot(v));
+        Vector2[] corners = [Flat(a.A), Flat(a.B), Flat(a.C)];
+        float winding = MathF.Sign(Cross2(corners[1] - corners[0], corners[2] - corners[0]));
+        if (winding == 0f) return 0f;
+        List<Vector2> outline = [Flat(b.A), Flat(b.B), Flat(b.C)];
+        for (int e = 0; e < 3 && outline.Count > 0; e++)
+        {
+            Vector2 from = corners[e], along = corners[(e + 1) % 3] - from;
+            float length = along.Length();
+            // How far a point lies inside this edge, less the inset.
+            float Inside(Vector2 p) => winding * Cross2(along, p - from) / length - inset;
+            List<Vector2> kept = [];
+            for (int i = 0; i < outline.Count; i++)
+            {
+                Vector2 p = outline[i], q = outline[(i + 1) % outline.Count];
+                float dp = Inside(p), dq = Inside(q);
+                if (dp >= 0f) kept.Add(p);
+                if ((dp >= 0f) != (dq >= 0f)) kept.Add(p + (q - p) * (dp / (dp - dq)));
+            }
+            outline = kept;
+        }
+        float twice = 0f;
+        for (int i = 0; i < outline.Count; i++) twice += Cross2(outline[i], outline[(i + 1) % outline.Count]);
+        return MathF.Abs(twice) * 0.5f;
+    }
+
     internal static float Cross2(Vector2 a, Vector2 b) => (float)(a.X * b.Y - a.Y * b.X);
 }

@@ -692,6 +692,22 @@ public partial class PistolPoseLab : Node3D
 
     // ----------------------------------------------------------- fist fit
 
+    // Sets the socket to the rifle's measured place in the fist, turned from the builder's axes
+    // into the model's, and prints the socket it gives.
+    private void FitToFist()
+    {
+        if (_player!.FindChild("SocketOffset", true, false) is not Node3D socket)
+        {
+            GD.PrintErr("LAB no hand socket");
+            return;
+        }
+        socket.Transform = new Transform3D(RifleInFist.Basis * BuilderToModel, RifleInFist.Origin);
+        _player.Hold.SocketPosition = socket.Position;
+        _player.Hold.SocketDegrees = socket.RotationDegrees;
+        GD.Print($"LAB fitted socket pos = new({socket.Position.X:0.000}f, {socket.Position.Y:0.000}f, {socket.Position.Z:0.000}f) " +
+                 $"rot = new({socket.RotationDegrees.X:0.0}f, {socket.RotationDegrees.Y:0.0}f, {socket.RotationDegrees.Z:0.0}f)");
+    }
+
     private static readonly Transform3D RifleInFist = new(
         new Basis(new Vector3(0.94210f, 0.33528f, 0.00582f), new Vector3(0.02118f, -0.04218f, -0.99889f),
             new Vector3(-0.33466f, 0.94118f, -0.04684f)),

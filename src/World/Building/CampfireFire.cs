@@ -317,20 +317,20 @@ public partial class CampfireFire : Node3D
         // The four main sheets sit at yaw steps of π/4 over half a turn. The second, shorter layer
         // sits at π/6, π/2 and 5π/6. The three crown panels sit 0.095 off centre at 0.42 + k·2π/3
         // and are yawed a further 0.7.
-        ReadOnlySpan<FireWind.FlameSheetSpec> sheetSpecs =
+        FireWind.FlameSheetSpec[] sheetSpecs =
         [
-            new(new Vector3(0f, 0.01f, 0f), 0f, 0.54f, 0.78f, heightOffset: -0.05f, verticalSegments: 8, animationOffset: 0.11f, middleWidthScale: 0.2f, buoyancy: 1f, yawTwist: 0.96f),
-            new(new Vector3(0f, 0.01f, 0f), MathF.PI / 4f, 0.54f, 0.78f, heightOffset: -0.05f, verticalSegments: 8, animationOffset: 0.37f, middleWidthScale: 0.2f, buoyancy: 1f, yawTwist: 0.96f),
-            new(new Vector3(0f, 0.01f, 0f), MathF.PI / 2f, 0.54f, 0.78f, heightOffset: -0.05f, verticalSegments: 8, animationOffset: 0.63f, middleWidthScale: 0.2f, buoyancy: 1f, yawTwist: 0.96f),
-            new(new Vector3(0f, 0.01f, 0f), MathF.PI * 0.75f, 0.54f, 0.78f, heightOffset: -0.05f, verticalSegments: 8, animationOffset: 0.89f, middleWidthScale: 0.2f, buoyancy: 1f, yawTwist: 0.96f),
+            new(new Vector3(0f, 0.01f, 0f), 0f, 0.54f, 0.78f, BaseY: -0.05f, SubdivideY: 8, Seed: 0.11f, CoreBoost: 0.2f, WindBend: 1f, Gain: 0.96f),
+            new(new Vector3(0f, 0.01f, 0f), MathF.PI / 4f, 0.54f, 0.78f, BaseY: -0.05f, SubdivideY: 8, Seed: 0.37f, CoreBoost: 0.2f, WindBend: 1f, Gain: 0.96f),
+            new(new Vector3(0f, 0.01f, 0f), MathF.PI / 2f, 0.54f, 0.78f, BaseY: -0.05f, SubdivideY: 8, Seed: 0.63f, CoreBoost: 0.2f, WindBend: 1f, Gain: 0.96f),
+            new(new Vector3(0f, 0.01f, 0f), MathF.PI * 0.75f, 0.54f, 0.78f, BaseY: -0.05f, SubdivideY: 8, Seed: 0.89f, CoreBoost: 0.2f, WindBend: 1f, Gain: 0.96f),
             // A second, shorter and offset layer gives the halo and mid plume more depth/structure without adding nodes.
-            new(new Vector3(0f, 0.01f, 0f), MathF.PI / 6f, 0.32f, 0.46f, heightOffset: -0.03f, verticalSegments: 6, animationOffset: 0.23f, middleWidthScale: 0.86f, buoyancy: SparkBuoyancyY, yawTwist: 1.12f),
-            new(new Vector3(0f, 0.01f, 0f), MathF.PI / 2f, 0.32f, 0.46f, heightOffset: -0.03f, verticalSegments: 6, animationOffset: 0.57f, middleWidthScale: 0.86f, buoyancy: SparkBuoyancyY, yawTwist: 1.12f),
-            new(new Vector3(0f, 0.01f, 0f), MathF.PI * 5f / 6f, 0.32f, 0.46f, heightOffset: -0.03f, verticalSegments: 6, animationOffset: 0.83f, middleWidthScale: 0.86f, buoyancy: SparkBuoyancyY, yawTwist: 1.12f),
+            new(new Vector3(0f, 0.01f, 0f), MathF.PI / 6f, 0.32f, 0.46f, BaseY: -0.03f, SubdivideY: 6, Seed: 0.23f, CoreBoost: 0.86f, WindBend: SparkBuoyancyY, Gain: 1.12f),
+            new(new Vector3(0f, 0.01f, 0f), MathF.PI / 2f, 0.32f, 0.46f, BaseY: -0.03f, SubdivideY: 6, Seed: 0.57f, CoreBoost: 0.86f, WindBend: SparkBuoyancyY, Gain: 1.12f),
+            new(new Vector3(0f, 0.01f, 0f), MathF.PI * 5f / 6f, 0.32f, 0.46f, BaseY: -0.03f, SubdivideY: 6, Seed: 0.83f, CoreBoost: 0.86f, WindBend: SparkBuoyancyY, Gain: 1.12f),
             // Three diagonal crown panels, offset off the cardinals, add volume.
-            new(new Vector3(MathF.Cos(0.42f) * 0.095f, 0.01f, MathF.Sin(0.42f) * 0.095f), 0.42f + 0.7f, BaseFlameTurbulence, 0.50f, heightOffset: -0.03f, verticalSegments: 5, animationOffset: 0.19f, middleWidthScale: 0.26f, buoyancy: 0.92f, yawTwist: 0.92f),
-            new(new Vector3(MathF.Cos(0.42f + MathF.PI * 2f / 3f) * 0.095f, 0.01f, MathF.Sin(0.42f + MathF.PI * 2f / 3f) * 0.095f), 0.42f + 0.7f + MathF.PI * 2f / 3f, BaseFlameTurbulence, 0.50f, heightOffset: -0.03f, verticalSegments: 5, animationOffset: 0.50f, middleWidthScale: 0.26f, buoyancy: 0.92f, yawTwist: 0.92f),
-            new(new Vector3(MathF.Cos(0.42f + MathF.PI * 4f / 3f) * 0.095f, 0.01f, MathF.Sin(0.42f + MathF.PI * 4f / 3f) * 0.095f), 0.42f + 0.7f + MathF.PI * 4f / 3f, BaseFlameTurbulence, 0.50f, heightOffset: -0.03f, verticalSegments: 5, animationOffset: 0.81f, middleWidthScale: 0.26f, buoyancy: 0.92f, yawTwist: 0.92f)
+            new(new Vector3(MathF.Cos(0.42f) * 0.095f, 0.01f, MathF.Sin(0.42f) * 0.095f), 0.42f + 0.7f, BaseFlameTurbulence, 0.50f, BaseY: -0.03f, SubdivideY: 5, Seed: 0.19f, CoreBoost: 0.26f, WindBend: 0.92f, Gain: 0.92f),
+            new(new Vector3(MathF.Cos(0.42f + MathF.PI * 2f / 3f) * 0.095f, 0.01f, MathF.Sin(0.42f + MathF.PI * 2f / 3f) * 0.095f), 0.42f + 0.7f + MathF.PI * 2f / 3f, BaseFlameTurbulence, 0.50f, BaseY: -0.03f, SubdivideY: 5, Seed: 0.50f, CoreBoost: 0.26f, WindBend: 0.92f, Gain: 0.92f),
+            new(new Vector3(MathF.Cos(0.42f + MathF.PI * 4f / 3f) * 0.095f, 0.01f, MathF.Sin(0.42f + MathF.PI * 4f / 3f) * 0.095f), 0.42f + 0.7f + MathF.PI * 4f / 3f, BaseFlameTurbulence, 0.50f, BaseY: -0.03f, SubdivideY: 5, Seed: 0.81f, CoreBoost: 0.26f, WindBend: 0.92f, Gain: 0.92f)
         ];
         _sharedPlumeMesh = FireWind.BuildAnchoredFlameMesh(sheetSpecs);
         return _sharedPlumeMesh;

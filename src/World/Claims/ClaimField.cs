@@ -36,6 +36,8 @@ public sealed partial class ClaimField : Node
 	public const int MaxBatterySlots = 2;
 	/// <summary>One battery = this many seconds of power (7 days).</summary>
 	public const double BatteryLifeSeconds = 604800.0;
+	/// <summary>Seconds in a day of the real-time battery clock.</summary>
+	public const double SecondsPerDay = 86400.0;
 
 	public const float DefaultRadius = 30f;
 	public const float VerticalHalfHeight = 40f;

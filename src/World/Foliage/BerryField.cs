@@ -199,6 +199,24 @@ public sealed partial class BerryField : Node
     // Streaming
     // ────────────────────────────────────────────────────────────
 
+    /// <summary>The ground changed under <paramref name="area"/>: the bushes standing there are
+    /// built again on it.</summary>
+    public void Invalidate(Rect2 area)
+    {
+        List<long>? stale = null;
+        foreach ((long packed, Node3D node) in _standing)
+            if (area.HasPoint(new Vector2(node.Position.X, node.Position.Z)))
+                (stale ??= new()).Add(packed);
+        if (stale == null)
+            return;
+        foreach (long packed in stale)
+        {
+            _standing[packed].QueueFree();
+            _standing.Remove(packed);
+        }
+        Restream(_lastStreamAt);
+    }
+
     private void Restream(Vector3 around)
     {
         if (WorldRuntime.Current is not { } runtime)

@@ -298,7 +298,7 @@ public sealed partial class FireField : Node
         if (_peerMatchMs.TryGetValue(peerId, out ulong last) && now - last < 450UL) return false;
         if (!PeerWithinRange(peerId, at, 5.2f) || !TryGetInventory(peerId, out PlayerInventory inv))
             return false;
-        if (!inv.ServerTake((MatchItemId, 1)))
+        if (!inv.ServerTake(new[] { (MatchItemId, 1) }))
         {
             inv.Notify("Out of matches.");
             return false;
@@ -1080,7 +1080,8 @@ public sealed partial class FireField : Node
         g *= CampSites.GrassFactor(surface.Field, x, z);
         g *= AirfieldSites.GrassFactor(surface.Field, x, z);
         if (g < 4f) return (0f, 0f);
-        BiomeTable.Biome biome = GrassProfiles.PickBiome(weights, seed, x, z);
+        BiomeTable.Biome biome = GrassProfiles.PickBiome(weights, seed, x, z,
+            WorldSeed.ToUnit(WorldSeed.Hash(seed, (int)MathF.Floor(x), (int)MathF.Floor(z))));
         float cured = GrassProfiles.Dryness(seed, x, z) * MathF.Max(GrassProfiles.DryAmount(biome), 0.15f);
         return (g, Mathf.Clamp(cured * 2.5f, 0f, 1f));
     }
@@ -1416,7 +1417,7 @@ public sealed partial class FireField : Node
     {
         if (space is null || from.DistanceSquaredTo(to) < 0.36f) return 1f;
         // A hit close to the target does not count as a firebreak.
-        RayHit hit = Rays.Cast(space, from, to, FirebreakMask, default, false);
+        RayHit hit = Rays.Cast(space, from, to, FirebreakMask, default(Rid), false);
         if (!hit.Collided) return 1f;
         Vector3 at = hit.Position;
         if (at.DistanceTo(to) <= 0.65f) return 1f;

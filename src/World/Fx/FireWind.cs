@@ -309,8 +309,18 @@ public static class FireWind
         int SubdivideY,
         float Seed,
         float CoreBoost,
-        float WindBend,
+        float WindBend = 1f,
         float Gain = 1f);       // per-sheet brightness
+
+    /// <summary>
+    /// The firelight's colour for a flicker level (0.62 in a dip to 1.25 at a peak): a deep
+    /// orange in the dips, warmer gold at the peaks.
+    /// </summary>
+    public static Color FlickerLightColor(float flicker)
+    {
+        float t = Mathf.Clamp(Mathf.InverseLerp(0.62f, 1.25f, flicker), 0f, 1f);
+        return new Color(1f, 0.42f, 0.12f).Lerp(new Color(1f, 0.62f, 0.28f), t);
+    }
 
     /// <summary>
     /// Compiles flame sheets into one mesh surface (one draw call): each sheet a vertical strip

@@ -6,31 +6,6 @@ using Zalteno.Core.World.Gen.Features;
 
 namespace Zalteno.Core.World.Landmarks;
 
-// Each identity is one id per FEATURE, packed from the site's centre, so the same site gets
-// the same id wherever it is found.
-public readonly record struct MonolithId(long Packed)
-{
-    public static MonolithId From(float centreX, float centreZ)
-    {
-        // Each axis keeps its low 22 bits as two's complement, so centres round-trip only within
-        // about ±2,097,152 m. For example, -3 packs as 0x3FFFFD and reads back as -3.
-        long hi = Mathf.RoundToInt(centreX) & 0x3FFFFF, lo = Mathf.RoundToInt(centreZ) & 0x3FFFFF;
-        return new MonolithId(hi << 22 | lo);
-    }
-
-    // reads back to the ~metre
-    public (float, float) Centre => (X(Packed >> 22 & 0x3FFFFF), X(Packed & 0x3FFFFF));
-    /// <summary>
-    /// Sign-extends a 22-bit field, so bit values at or above 2^21 come back negative.
-    /// </summary>
-    static float X(long bits) => bits < 1 << 21 ? bits : bits - (1 << 22);
-
-    public override string ToString() => $"M{Packed:X}";
-}
-
-// Where a site should be PLACED: body-centre height, a heading, and its identity.
-public readonly record struct MonolithPlacement(MonolithId Id, Vector3 Position, float Yaw);
-
 // Every permanent structure in the world, by ONE rule: it stands on a feature the field
 // already exists to find. A monolith is not a static mesh placed once and kept – it is a
 // projection of a site, re-derived wherever it is needed, so none of these is stored.

@@ -255,7 +255,7 @@ public sealed partial class Animal : CharacterBody3D
         var end = start + heading * rayLength;
         var forwardHit = Rays.Cast(world, start, end, CollisionMask, self, false);
         if (forwardHit.Collider is CollisionObject3D blocker
-            && TripHazard.IdentifyObstacle(blocker) != TripHazard.ObstacleKind.None)
+            && TripHazard.IdentifyObstacle(blocker) != TripHazard.HazardKind.None)
         {
             return false;
         }
@@ -269,7 +269,7 @@ public sealed partial class Animal : CharacterBody3D
         var chestEnd = chestStart + heading * rayLength;
         var chestForwardHit = Rays.Cast(world, chestStart, chestEnd, CollisionMask, self, false);
         if (chestForwardHit.Collider is CollisionObject3D chestBlocker
-            && TripHazard.IdentifyObstacle(chestBlocker) != TripHazard.ObstacleKind.None)
+            && TripHazard.IdentifyObstacle(chestBlocker) != TripHazard.HazardKind.None)
         {
             return false;
         }
@@ -290,7 +290,7 @@ public sealed partial class Animal : CharacterBody3D
         {
             var col = GetSlideCollision(i);
             if (col.GetCollider() is CollisionObject3D sliding
-                && TripHazard.IdentifyObstacle(sliding) != TripHazard.ObstacleKind.None)
+                && TripHazard.IdentifyObstacle(sliding) != TripHazard.HazardKind.None)
             {
                 return false;
             }
@@ -317,7 +317,7 @@ public sealed partial class Animal : CharacterBody3D
             // Hitting something that would be a creature/corpse/etc. — never a
             // jump target (this is what let a boar hop *into* an agitated player).
             if (downResult.Collider is CollisionObject3D sweepBody
-                && TripHazard.IdentifyObstacle(sweepBody) != TripHazard.ObstacleKind.None)
+                && TripHazard.IdentifyObstacle(sweepBody) != TripHazard.HazardKind.None)
             {
                 return false;
             }

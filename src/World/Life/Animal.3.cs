@@ -293,7 +293,7 @@ public sealed partial class Animal : CharacterBody3D
     {
         if (collider is not CollisionObject3D body) return false;
         return (body.CollisionLayer & 2056u) != 0 || body is Animal
-            || TripHazard.IdentifyObstacle(body) is not TripHazard.Kind.None;
+            || TripHazard.IdentifyObstacle(body) is not TripHazard.HazardKind.None;
     }
 
     /// Eases the gap between the body and its drawn model back to zero with a ~60ms time constant.
@@ -377,7 +377,7 @@ public sealed partial class Animal : CharacterBody3D
         float footSpread = species.Upright ? 0.11f * size : Mathf.Clamp(species.BodyRadius * size * 0.4f, 0.05f, 0.4f);
         Vector3 foot = at + right * (_trackLeft ? -footSpread : footSpread);
         // Mass grows with size cubed, so a half-size body presses with one eighth of the mass.
-        tracks.Press(foot, direction, _trackLeft, TrackDensity(species.Mass * size * size * size, speed), species.Track, species.TrackLength * size / 0.3f, ready: true);
+        tracks.Press(foot, direction, _trackLeft, TrackDensity(species.Mass * size * size * size, speed), species.Track, species.TrackLength * size / 0.3f, animal: true);
     }
 
     /// The yaw change since the last tick, the shortest way round, and an eased turn rate from it.

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using Zalteno.Core.Actor.Mind;
 using Zalteno.Core.Actor.Rigging;
 using Zalteno.Core.Combat;
+using Zalteno.Core.Actor;
+using Zalteno.Core.Audio;
 using Godot;
 using System;
 
@@ -165,7 +167,7 @@ public sealed partial class Animal : CharacterBody3D
         }
         else
         {
-            var desired = _record.Desired;
+            var desired = TravelTarget(_record.Yaw, _record.Desired, out _alignment);
             // Acceleration is capped at four times run speed per second. Example: run speed 5
             // reaches full speed from rest in 0.25 s. The X and Z axes converge independently.
             velocity.X = Mathf.MoveToward(velocity.X, desired.X, _record.Species.RunSpeed * 4f * delta);
@@ -179,5 +181,121 @@ public sealed partial class Animal : CharacterBody3D
         _record.Position = GlobalPosition;
         _record.Speed = new Vector2(Velocity.X, Velocity.Z).Length();
         ApplyFacing(_record.Yaw);
+    }
+
+    /// <summary>
+    /// How many physics frames apart an animal is driven: every frame near a player, while shoved,
+    /// or before it has been ranked; less often the farther it stands, the owed time caught up in
+    /// one step.
+    /// </summary>
+    internal static int DriveStride(AnimalRecord record)
+    {
+        if (record.NearestPlayer >= float.MaxValue || record.ShoveVelocity.LengthSquared() > 0.01f || record.IsStaggered)
+            return 1;
+        return record.NearestPlayer < 40f ? 1 : record.NearestPlayer < 90f ? 2 : 4;
+    }
+
+    /// <summary>On the floor, wanting to go nowhere, moved by nothing and no longer coasting.</summary>
+    internal static bool IsStill(AnimalRecord record, Vector3 velocity, bool onFloor)
+        => onFloor && !record.IsDead && record.Desired.LengthSquared() < 1e-4f
+           && record.ShoveVelocity.LengthSquared() < 1e-4f && record.ShoveLift <= 0f && record.JumpLift <= 0f
+           && velocity.X * velocity.X + velocity.Z * velocity.Z < 0.01f;
+
+    private bool StandingStill() => !_record.IsRising && IsStill(_record, Velocity, IsOnFloor());
+
+    /// <summary>
+    /// What a body facing <paramref name="yaw"/> travels of a wish: the share along its facing.
+    /// A wish behind or beside it is turned to first, not walked backwards or crabbed.
+    /// </summary>
+    internal static Vector3 TravelTarget(float yaw, Vector3 wish, out float alignment)
+    {
+        var flat = new Vector3(wish.X, 0f, wish.Z);
+        float speed = (float)flat.Length();
+        if (speed < 1e-4f)
+        {
+            alignment = 1f;
+            return Vector3.Zero;
+        }
+        var facing = new Vector3(-Mathf.Sin(yaw), 0f, -Mathf.Cos(yaw));
+        alignment = Mathf.Max(0f, (float)facing.Dot(flat / speed));
+        return facing * speed * alignment;
+    }
+
+    /// <summary>
+    /// The cue a voice id calls with, angry or calm, and its pitch shift (a hurt call is pitched
+    /// up). A kind with no voice gives <see cref="SfxCue.None"/>.
+    /// </summary>
+    internal static (SfxCue Cue, float Pitch) ResolveVoice(string voice, bool angry, bool hurt)
+    {
+        SfxCue cue = voice switch
+        {
+            "groan" => angry ? SfxCue.ZombieSnarl : SfxCue.ZombieGroan,
+            "wolf" => angry ? SfxCue.WolfSnarl : SfxCue.WolfHowl,
+            "bovine" => angry ? SfxCue.BovineBellow : SfxCue.BovineMoo,
+            "horse" => angry ? SfxCue.HorseSnort : SfxCue.HorseWhinny,
+            "donkey" => SfxCue.DonkeyBray,
+            "deer" => angry ? SfxCue.DeerSnort : SfxCue.DeerBleat,
+            "stag" => SfxCue.StagBugle,
+            "canine" => angry ? SfxCue.CanineBark : SfxCue.CanineYip,
+            "fox" => SfxCue.FoxBark,
+            "alpaca" => SfxCue.AlpacaHum,
+            "goose" => SfxCue.GooseCall,
+            "bird" => angry ? SfxCue.BirdAlarm : SfxCue.BirdFlush,
+            "boss" => SfxCue.BossRoar,
+            _ => SfxCue.None,
+        };
+        return (cue, hurt ? 2f : 0f);
+    }
+
+    /// <summary>Whether the body is pressed against a creek bank, rock, tree or bush right now.</summary>
+    private bool IsTouchingTripHazard()
+    {
+        for (int i = 0; i < GetSlideCollisionCount(); i++)
+        {
+            if (GetSlideCollision(i).GetCollider() is CollisionObject3D body
+                && TripHazard.IdentifyObstacle(body) != TripHazard.HazardKind.None)
+                return true;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// A turn on the spot is shown as the kind's turn clip, scrubbed by the yaw actually turned,
+    /// rather than as a gait. Answers whether a turn is being shown this frame.
+    /// </summary>
+    private bool UpdateTurn(string wanted, float delta)
+    {
+        TrackTurnYaw(delta, out float step);
+        TurnClip[] clips = ResolveTurnClips();
+        if (clips == null || !TurnAllowed(wanted))
+        {
+            EndTurn();
+            return false;
+        }
+        if (!_turning)
+        {
+            // About 30 degrees a second starts a turn.
+            if (Mathf.Abs(_turnRate) < 0.5f) return false;
+            _turning = true;
+            _turnSide = _turnRate > 0f ? 1 : -1;
+            _turnAngle = 0f;
+            _turnIdle = 0f;
+            _turnSettled = false;
+        }
+        TurnClip clip = clips[_turnSide > 0 ? 0 : 1];
+        _turnTarget = clip.Total;
+        // Turning back the other way counts down the clip; past its end it starts again.
+        _turnAngle += step * _turnSide;
+        if (_turnTarget > 0f) _turnAngle = Mathf.PosMod(_turnAngle, _turnTarget);
+        // The turn settles once the body has held still for a fifth of a second.
+        _turnSettled = Mathf.Abs(_turnRate) < 0.5f;
+        _turnIdle = _turnSettled ? _turnIdle + delta : 0f;
+        if (_turnIdle > 0.2f)
+        {
+            EndTurn();
+            return false;
+        }
+        PlayTurn(_record.Species.Clip(_turnSide > 0 ? "turn_left" : "turn_right"), clip.TimeAt(_turnAngle));
+        return true;
     }
 }

@@ -380,7 +380,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
         {
             SyncInterest();
         }
-        long simulationBegan = Time.GetTicksUsec();
+        ulong simulationBegan = Time.GetTicksUsec();
         TickDrowsy(delta);
         TickBossHazards((float)delta);
         // Only TickDrowsy and the boss hazards count towards the simulation cost.
@@ -540,7 +540,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
     private static void Wake(AnimalRecord animal, in AnimalOverride saved)
     {
         animal.Fatigue = saved.Fatigue;                 // sleep debt
-        if (saved.Awake == BrainMode.Bedded) return;
+        if (saved.Awake == AnimalState.Idle) return;
         animal.PendingWake = new(saved.Awake, saved.LastKnown);   // honoured at a later physics tick
         animal.PendingWakeWaited = 0f;
         animal.State = AnimalState.Alert;
@@ -689,7 +689,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
             animal.Position.Z);
         BeginRise(animal);
         ulong began = Time.GetTicksUsec();
-        var body = Animal.Create(animal);
+        var body = Animal.Create(animal, IsAuthority);
         animal.Body = body;
         ulong built = Time.GetTicksUsec();
         AddChild(body);

@@ -51,7 +51,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
                     controller.IsSprinting, controller.IsCrouching,
                     swimming: controller.Medium == PlayerController.MovementMedium.Water,
                     flying: controller.Medium == PlayerController.MovementMedium.Fly,
-                    attacking: controller.IsAttacking, lit: controller.HoldingLight, concealed,
+                    attacking: controller.IsAttacking, holdingLight: controller.HoldingLight, concealed,
                     // The player's own hiding: the heard range scales by the body's Sneaking - host read, never wire.
                     (controller.IsCrouching ? SkillField.Current : null)?.HostFactor(peer, "sneaking", "stealth") ?? 1f));
             }

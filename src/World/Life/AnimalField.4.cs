@@ -82,9 +82,9 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
     /// This is the only hand-off between the worker thread that reads a cell and the main thread
     /// that realises it, which is why it is concurrent.
     /// </summary>
-    private readonly ConcurrentQueue<(long Key, List<AnimalRecord> Records)> _realisedCells = new();
+    private readonly ConcurrentQueue<(long Key, List<AnimalRecord> Animals)> _realisedCells = new();
     private readonly CancellationTokenSource _cellCancellation = new();
-    private readonly List<(float Priority, AnimalRecord Record)> _ranked = new();
+    private readonly List<(float Distance, AnimalRecord Animal)> _ranked = new();
     private readonly List<AnimalRecord> _activeRecords = new();
     private readonly List<AnimalRecord> _drowsy = new();
 

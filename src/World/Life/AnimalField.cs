@@ -782,7 +782,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
                 knockback);
         }
 
-        Session.LocalClient?.Vitals?.TakeHit(damage, sourceName: sourceName);
+        Session.LocalClient?.Vitals?.TakeHit(damage, source: sourceName);
         if (knockback.LengthSquared() > 0.01f)
         {
             // The shove is capped at 18 so stacked hits can't fling the body arbitrarily far.
@@ -918,8 +918,8 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
             return;
         }
 
-        // An unknown archetype still plays the effect, using the Unknown look.
-        var arch = Enum.IsDefined((WardenArchetype)(byte)archetype) ? (WardenArchetype)(byte)archetype : WardenArchetype.Unknown;
+        // An unknown archetype still plays the effect, with no archetype's look.
+        var arch = Enum.IsDefined((WardenArchetype)(byte)archetype) ? (WardenArchetype)(byte)archetype : WardenArchetype.None;
         BossVisuals.PlayEventFx(this, (BossFxKind)(byte)kind, at, dir, radius, arch);
     }
 

@@ -24,6 +24,8 @@ public sealed partial class HordeWalkers : Node
     public const float EmbodyRadius = 220f;
     public const float ReleaseRadius = 300f;
     public const float Spread = 9f;
+    /// <summary>Keeps the members' places apart from every other roll made from a horde's id.</summary>
+    private const uint HordeSalt = 0x484Fu;
     private const double LookAheadSeconds = 20.0;
     private const double TickInterval = 1.0;
     private const int SpawnsPerTick = 4;
@@ -250,8 +252,8 @@ public sealed partial class HordeWalkers : Node
     /// </summary>
     private static Vector2 Offset(int hordeId, int member)
     {
-        var angle = (float)(Catchup.Unit(hordeId, (uint)member, 1) * Mathf.Tau);
-        var distance = Mathf.Sqrt(Catchup.Unit(hordeId, (uint)member, 2)) * Spread;
+        var angle = (float)(Catchup.Unit(hordeId, (uint)member, 1, HordeSalt) * Mathf.Tau);
+        var distance = Mathf.Sqrt(Catchup.Unit(hordeId, (uint)member, 2, HordeSalt)) * Spread;
         return new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * distance;
     }
 

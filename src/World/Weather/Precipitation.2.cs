@@ -521,7 +521,7 @@ public sealed partial class Precipitation : Node3D {
             if (space is not null) {
                 // The ray runs from 0.4 m to 26 m above the eyes. Any hit counts as full shelter.
                 _shelterTarget = Rays.Cast(space, viewPoint + new Vector3(0.0f, 0.4f, 0.0f),
-                    viewPoint + new Vector3(0.0f, 26.0f, 0.0f), 1u, default, false).Collided
+                    viewPoint + new Vector3(0.0f, 26.0f, 0.0f), 1u, default(Rid), false).Collided
                     ? 0.0f : 1.0f;
             }
         }

@@ -269,6 +269,101 @@ public sealed partial class CrowdBake
         public float[] SlotWeights = Array.Empty<float>();
     }
 
+    /// <summary>
+    /// One triangle surface as a part: the vertices its triangles use, renumbered; every triangle,
+    /// and a KeepTriangles share of them spread evenly for the far cut; and each kept vertex's
+    /// influences as matrix slots. A skinned surface rides its skin's binds; one hung on a bone
+    /// attachment rides that bone; anything else stands fixed under the holder.
+    /// </summary>
+    static Part MakePart(Node3D holder, Skeleton3D skeleton, MeshInstance3D instance, ArrayMesh mesh,
+        int surface, List<Slot> slots)
+    {
+        var arrays = mesh.SurfaceGetArrays(surface);
+        var points = arrays[(int)Mesh.ArrayType.Vertex].AsVector3Array();
+        if (points.Length == 0)
+            return null;
+        var source = arrays[(int)Mesh.ArrayType.Index].VariantType == Variant.Type.Nil
+            ? Enumerable.Range(0, points.Length).ToArray()
+            : arrays[(int)Mesh.ArrayType.Index].AsInt32Array();
+        var numbering = new Renumbering { renumber = new Dictionary<int, int>(), kept = new List<int>() };
+        int[] indices = Renumber(source, ref numbering);
+        var cut = new List<int>();
+        int triangles = indices.Length / 3;
+        for (int t = 0; t < triangles; t++)
+        {
+            // Whenever the running share passes a whole triangle, this one is kept.
+            if (Mathf.FloorToInt((t + 1) * KeepTriangles) > Mathf.FloorToInt(t * KeepTriangles))
+                cut.AddRange(indices.AsSpan(t * 3, 3).ToArray());
+        }
+
+        int kept = numbering.kept.Count;
+        var slotIndices = new float[kept * Influences];
+        var slotWeights = new float[kept * Influences];
+        var bones = arrays[(int)Mesh.ArrayType.Bones];
+        var weights = arrays[(int)Mesh.ArrayType.Weights];
+        if (skeleton != null && instance.Skin is { } skin
+            && bones.VariantType != Variant.Type.Nil && weights.VariantType != Variant.Type.Nil)
+        {
+            int[] bind = bones.AsInt32Array();
+            float[] weight = weights.AsFloat32Array();
+            int per = Math.Max(1, bind.Length / points.Length);
+            var skeletonToHolder = Below(holder, skeleton);
+            var slotOfBind = new Dictionary<int, int>();
+            for (int v = 0; v < kept; v++)
+            {
+                int at = numbering.kept[v] * per;
+                float total = 0f;
+                for (int j = 0; j < Math.Min(per, Influences); j++)
+                    total += weight[at + j];
+                if (total <= 0f)
+                    continue;
+                for (int j = 0; j < Math.Min(per, Influences); j++)
+                {
+                    float w = weight[at + j];
+                    if (w <= 0f)
+                        continue;
+                    int b = bind[at + j];
+                    if (!slotOfBind.TryGetValue(b, out int slot))
+                    {
+                        int bone = skin.GetBindBone(b);
+                        if (bone < 0)
+                            bone = skeleton.FindBone(skin.GetBindName(b));
+                        slot = SlotFor(slots, new Slot(skeletonToHolder, bone, skin.GetBindPose(b)));
+                        slotOfBind[b] = slot;
+                    }
+                    slotIndices[v * Influences + j] = slot;
+                    slotWeights[v * Influences + j] = w / total;
+                }
+            }
+        }
+        else
+        {
+            var attachment = AttachmentOf(holder, instance);
+            int bone = attachment != null && skeleton != null ? skeleton.FindBone(attachment.BoneName) : -1;
+            var fixedSlot = bone >= 0
+                ? new Slot(Below(holder, skeleton), bone, Below(attachment, instance))
+                : new Slot(Below(holder, instance), -1, Transform3D.Identity);
+            int slot = SlotFor(slots, fixedSlot);
+            for (int v = 0; v < kept; v++)
+            {
+                slotIndices[v * Influences] = slot;
+                slotWeights[v * Influences] = 1f;
+            }
+        }
+
+        return new Part
+        {
+            Instance = instance,
+            Material = instance.GetActiveMaterial(surface) ?? new StandardMaterial3D(),
+            Arrays = arrays,
+            Kept = numbering.kept.ToArray(),
+            Indices = indices,
+            CutIndices = cut.ToArray(),
+            SlotIndices = slotIndices,
+            SlotWeights = slotWeights,
+        };
+    }
+
     static List<Part> Parts(Node3D holder, Skeleton3D skeleton, List<Slot> slots)
     {
         var parts = new List<Part>();

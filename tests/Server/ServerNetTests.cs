@@ -1,33 +1,13 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 using Zalteno.Core.Net;
-using Zalteno.Core.Server;
 
 namespace Zalteno.Tests;
 
-public class ServerTests
+public class ServerNetTests
 {
-    // The console's routing of typed commands: what a client answers itself and what goes to the host.
-    [Fact]
-    public void TypedCommandsRouteBetweenClientAndHost()
-    {
-        Assert.True(ConsoleCommands.RunsOnClient("/help"));
-        Assert.True(ConsoleCommands.RunsOnClient("fall"));
-        Assert.False(ConsoleCommands.RunsOnClient("/fall mobs 50"));
-        Assert.False(ConsoleCommands.RunsOnClient("kick bob"));
-        Assert.True(ConsoleCommands.RunsOnClient("vehicle board"));
-        Assert.False(ConsoleCommands.RunsOnClient("vehicle spawn"));
-    }
-
-    // Tab completion extends a partial command only as far as every candidate agrees.
-    [Fact]
-    public void TabCompletionExtendsAsFarAsTheCandidatesAgree()
-    {
-        Assert.Equal("team", ConsoleCommands.LongestCommonPrefix(new[] { "team", "teams" }));
-        Assert.Equal("te", ConsoleCommands.LongestCommonPrefix(new[] { "teleport", "TEAM" }));
-        Assert.Equal(string.Empty, ConsoleCommands.LongestCommonPrefix(new[] { "say", "kick" }));
-    }
-
     // A LAN beacon is read back as it was written; a beacon of another protocol is dropped.
     [Fact]
     public void LanBeaconIsReadBackAsWritten()
@@ -77,5 +57,17 @@ public class ServerTests
         Assert.Equal(code, MasterServer.NormaliseInviteCode(code.ToLowerInvariant().Replace("-", " ")));
         Assert.Equal(code, MasterServer.InviteCodeFor("world", 42, "default", 27015));
         Assert.Equal(string.Empty, MasterServer.NormaliseInviteCode("K7M-2Q"));
+    }
+
+    // A host port something else holds is passed over for the next free one above it.
+    [Fact]
+    public void ABusyHostPortMovesToTheNextFreeOne()
+    {
+        using var taken = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
+        int port = ((IPEndPoint)taken.Client.LocalEndPoint).Port;
+
+        Assert.False(PortCheck.IsFreeLocally(port));
+        Assert.InRange(PortCheck.PickHostPort(port, PortCheck.IsFreeLocally), port + 1, port + PortCheck.FallbackTries);
+        Assert.Equal(-1, PortCheck.PickHostPort(27015, _ => false));
     }
 }
