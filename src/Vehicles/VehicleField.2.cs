@@ -518,7 +518,7 @@ public sealed partial class VehicleField : Node
     }
 
     // --- server operations ---
-    public Vehicle? ServerPlace(string specId, Vector3 position, float yaw, bool wreck)
+    public Vehicle? ServerPlace(string specId, Vector3 position, float yaw, bool wreck = false)
     {
         if (!IsAuthority || !VehicleSpec.Has(specId)) return null;
         WorldRuntime? world0 = Session.Runtime;

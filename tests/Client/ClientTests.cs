@@ -1,11 +1,12 @@
 using System;
 using Xunit;
 using Zalteno.Core.Client;
+using Zalteno.Core.Client.ScreenFx;
 
 namespace Zalteno.Tests;
 
 /// <summary>The client's own rules that run without the engine: how a distance is written on the
-/// map, pings and pause screen, and the main menu's seasonal calendar.</summary>
+/// map, pings and pause screen, the main menu's seasonal calendar, and the screen effects' cold sting.</summary>
 public class ClientTests
 {
     [Theory]
@@ -19,6 +20,19 @@ public class ClientTests
     [InlineData(-250d, "250 m")]
     public void DistancesPickTheirUnitAfterRounding(double metres, string shown) =>
         Assert.Equal(shown, DistanceText.Format(metres));
+
+    [Fact]
+    public void TheColdStingSwitchesWithHysteresisAndRampsSmoothly()
+    {
+        Assert.True(ScreenFxModel.Freezing(-5f, wasFreezing: false));
+        // Between the on point (-4 °C) and the off point (-1 °C) the previous state holds.
+        Assert.False(ScreenFxModel.Freezing(-2f, wasFreezing: false));
+        Assert.True(ScreenFxModel.Freezing(-2f, wasFreezing: true));
+        Assert.False(ScreenFxModel.Freezing(0f, wasFreezing: true));
+        // -7 °C lies midway between the onset (4 °C) and full bite (-18 °C).
+        Assert.Equal(0.5f, ScreenFxModel.Cold(-7f), 3);
+        Assert.Equal(0f, ScreenFxModel.Cold(10f));
+    }
 
     [Fact]
     public void TheSeasonalCalendarNamesTheSeasonAndTheEventOfADate()

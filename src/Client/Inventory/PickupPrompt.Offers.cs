@@ -1,3 +1,4 @@
+using System.Linq;
 using Godot;
 using Zalteno.Core.Items;
 using Zalteno.Core.Vehicles;
@@ -302,7 +303,7 @@ public sealed partial class PickupPrompt
             string accepts = mounts[OfferedMount].Accepts;
             OfferedMountAction = record.MountedAt(OfferedMount).Length > 0 ? MountAction.Mount
                 : Body.GetNodeOrNull<PlayerInventory>("Inventory") is { } bag
-                    && System.Linq.Enumerable.Any(bag.Main.Stacks, s => !s.IsEmpty && s.Definition.Tags.Contains(accepts))
+                    && bag.Main.Stacks.Any(s => !s.IsEmpty && s.Definition.Tags.Contains(accepts))
                     ? MountAction.Fit : MountAction.None;
         }
     }

@@ -66,6 +66,14 @@ public sealed partial class PickupPrompt : Control
         // Every other offer is read first, so the HUD sees it whichever line is shown.
         var offer = ReadOffers(camera);
 
+        if (SuppressPickups(Body.IsSprinting, Body.Medium, Body.IsParachuting))
+        {
+            Offered = 0;
+            OfferedStationId = null;
+            _frame.Visible = false;
+            return;
+        }
+
         // Drops are searched within 3 m of the body, excluding the body's own collider.
         DroppedItem nearest = DropField.Current?.Targeted(
             camera, Body.GlobalPosition, 3f, Body.GetRid());

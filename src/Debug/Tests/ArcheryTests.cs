@@ -8,8 +8,8 @@ using Zalteno.Core.Audio;
 using Zalteno.Core.Combat;
 using Zalteno.Core.Items;
 using Zalteno.Core.Stats.Skills;
-using Assert = SelfTest.Assert;
-using Suite = SelfTest.Suite;
+using Assert = Zalteno.Core.Debug.SelfTest.Assert;
+using Suite = Zalteno.Core.Debug.SelfTest.Suite;
 
 namespace Zalteno.Core.Debug.Tests;
 

@@ -1,6 +1,6 @@
 using Zalteno.Core.Client.Overlays;
 using Godot;
-using static SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.Client.Inventory;
 using Zalteno.Core.Items;
 using Zalteno.Core.Stats.Skills;

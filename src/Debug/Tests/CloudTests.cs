@@ -2,7 +2,7 @@ using System;
 using Zalteno.Core.Actor.Body;
 using Zalteno.Core.Actor.Player;
 using Godot;
-using static SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.World.Gen;
 using Zalteno.Core.World.Sky;
 using Zalteno.Core.World.Weather;

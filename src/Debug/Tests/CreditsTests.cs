@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using Zalteno.Core.Client.Menus;
 using Zalteno.Core.Client.Widgets;
-using Assert = SelfTest.Assert;
+using Assert = Zalteno.Core.Debug.SelfTest.Assert;
 
 namespace Zalteno.Core.Debug.Tests;
 

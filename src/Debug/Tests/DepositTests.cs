@@ -4,7 +4,7 @@ using Godot;
 using System.Linq;
 using ItemDatabase = Zalteno.Core.Items.ItemDatabase;
 using RecipeDatabase = Zalteno.Core.Items.RecipeDatabase;
-using static SelfTest.Assert;
+using static Zalteno.Core.Debug.SelfTest.Assert;
 using Ring = Zalteno.Core.World.Gen.Frontier.Ring;
 using Frontier = Zalteno.Core.World.Gen.Frontier;
 using Biome = Zalteno.Core.World.Gen.BiomeTable.Biome;

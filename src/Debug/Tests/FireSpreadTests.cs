@@ -2,7 +2,7 @@ using System.Linq;
 using Godot;
 using Zalteno.Core.Items;
 using Zalteno.Core.World.Fx;
-using static SelfTest.Assert;
+using static Zalteno.Core.Debug.SelfTest.Assert;
 
 namespace Zalteno.Core.Debug.Tests;
 

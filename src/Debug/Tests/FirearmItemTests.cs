@@ -5,7 +5,7 @@ using Zalteno.Core.Actor.Equipment;
 using Zalteno.Core.Actor.Player;
 using Zalteno.Core.Combat;
 using Zalteno.Core.Items;
-using static SelfTest.Assert;
+using static Zalteno.Core.Debug.SelfTest.Assert;
 
 namespace Zalteno.Core.Debug.Tests;
 

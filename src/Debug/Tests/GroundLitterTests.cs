@@ -4,7 +4,7 @@ using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.World.Foliage;
 using Zalteno.Core.World.Gen;
 using Zalteno.Core.World.Terrain;
-using Assert = SelfTest.Assert;
+using Assert = Zalteno.Core.Debug.SelfTest.Assert;
 
 namespace Zalteno.Core.Debug.Tests;
 

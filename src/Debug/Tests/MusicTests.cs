@@ -7,8 +7,8 @@ using Zalteno.Core.Net;
 using Zalteno.Core.Server;
 using Zalteno.Core.World.Sky;
 using Zalteno.Core.World.Weather;
-using SelfTestFwd = SelfTest.Suite;
-using AssertFwd = SelfTest.Assert;
+using SelfTestFwd = Zalteno.Core.Debug.SelfTest.Suite;
+using AssertFwd = Zalteno.Core.Debug.SelfTest.Assert;
 
 namespace Zalteno.Core.Debug.Tests;
 

@@ -1,5 +1,5 @@
 using Zalteno.Core.Actor.Player;
-using SA = SelfTest.Assert;
+using SA = Zalteno.Core.Debug.SelfTest.Assert;
 
 namespace Zalteno.Core.Debug.Tests
 {

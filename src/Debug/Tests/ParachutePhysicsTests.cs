@@ -4,7 +4,7 @@ using Godot;
 using Zalteno.Core.Actor.Equipment;
 using Zalteno.Core.Actor.Player;
 using GA = Zalteno.Core.Actor.Equipment.ParachutePhysics;
-using SA = SelfTest.Assert;
+using SA = Zalteno.Core.Debug.SelfTest.Assert;
 
 namespace Zalteno.Core.Debug.Tests
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Godot;
-using static SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.World.Showroom;
 
 namespace Zalteno.Core.Debug.Tests;

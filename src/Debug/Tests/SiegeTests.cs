@@ -8,7 +8,7 @@ using Zalteno.Core.Items;
 using Zalteno.Core.World.Building;
 using Zalteno.Core.World.Life;
 using Zalteno.Core.World.Towns;
-using static SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Ring = Zalteno.Core.World.Gen.Frontier.Ring;
 
 namespace Zalteno.Core.Debug.Tests;

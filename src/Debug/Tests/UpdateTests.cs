@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Zalteno.Core.App;
 using Zalteno.Core.Server;
-using Zalteno.Core.Debug.SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Godot;
 
 namespace Zalteno.Core.Debug.Tests;

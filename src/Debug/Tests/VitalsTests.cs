@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using static SelfTest;
+using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.Actor.Player;
 using Zalteno.Core.App;
 using Zalteno.Core.Combat;

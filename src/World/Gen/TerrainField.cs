@@ -252,7 +252,7 @@ public sealed class TerrainField
             sample.Moisture, slopeDegrees: 0f, jitter: BiomeTable.Jitter.None);
     }
 
-    /// <summary>The combined snow and snowy-plains weight at a position on
+    /// <summary>The combined snow and tundra weight at a position on
     /// flat ground, without jitter.</summary>
     public float SnowBiomeWeight(float x, float z)
     {
