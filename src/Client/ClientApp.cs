@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Godot;
 using Zalteno.Core.App;
 using Zalteno.Core.Client.Menus;
+using Zalteno.Core.Client.Net;
 using Zalteno.Core.Debug;
 using Zalteno.Core.Net;
 using Zalteno.Core.World;
@@ -1297,6 +1298,14 @@ public sealed partial class ClientApp : Node
             ShowMainMenu();  // hosting, or left a world: back to the menus
     }
 
+    /// <summary>Asks the router over UPnP to forward the hosted port, as the Open Router Port
+    /// setting says, and logs what it answered.</summary>
+    static async void OpenRouterPort(int port)
+    {
+        var result = await PortForwarding.TryOpenAsync(port);
+        GD.Print($"[client] UPnP: {result.Message}");
+    }
+
     async void StartSession(SessionRequest request)
     {
         if (_starting)
@@ -1371,6 +1380,8 @@ public sealed partial class ClientApp : Node
             return;
         }
         GD.Print("[client] GameSession launched successfully.");
+        if (request.Role == SessionRole.Host && !request.LocalOnly && GameSettings.OpenRouterPort)
+            OpenRouterPort(request.Port);
         // Handlers are attached only after a successful launch. OnSessionReady and
         // OnConnectRetrying return early while _session is null.
         _session = session;

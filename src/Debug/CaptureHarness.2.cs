@@ -160,7 +160,7 @@ public partial class CaptureHarness : Node
                 var p = arg[11..].Split(',');
                 _townViewAt = p[0].ToFloat();
                 // Case-insensitive. A missing or unparseable kind falls back to Town.
-                _townViewKind = p.Length > 1 && Enum.TryParse(p[1], true, out SettlementKind k) ? k : SettlementKind.Town;
+                _townViewKind = p.Length > 1 && Enum.TryParse(p[1], true, out SettlementKind k) ? k : SettlementKind.Village;
                 _townViewHouse = p.Length > 2 ? p[2] : null;
             }
             else if (arg.StartsWith("--furncheck="))

@@ -98,7 +98,7 @@ public partial class CaptureHarness : Node
                     continue;
                 }
                 BuildKind kind = BuildKinds.Of(ItemDatabase.Get(piece.Piece));
-                if (kind is BuildKind.Wall or BuildKind.HalfWall
+                if (kind is BuildKind.Wall
                     or BuildKind.Window or BuildKind.WideWindow)
                 {
                     // The same building id and piece index are read back through IsDown in
@@ -197,7 +197,7 @@ public partial class CaptureHarness : Node
                     {
                         continue;
                     }
-                    Vector3 aim = tree.Position + Vector3.Up * 1.5;
+                    Vector3 aim = tree.Position + Vector3.Up * 1.5f;
                     float dist = (float)new Vector2(
                         aim.X - muzzle.X, aim.Z - muzzle.Z).Length();
                     // Horizontal range only: trees nearer than 45 m or beyond 150 m are skipped.
@@ -711,7 +711,7 @@ public partial class CaptureHarness : Node
         _digsLeft--;
         _digAt = _elapsed + 1f;
         // Godot's forward is -Z, so this is 1.5 m in front of the player.
-        Vector3 at = player.GlobalPosition - player.GlobalTransform.Basis.Z * 1.5;
+        Vector3 at = player.GlobalPosition - player.GlobalTransform.Basis.Z * 1.5f;
         GD.Print($"CHECK dig request at ({at.X:0.0}, {at.Z:0.0}), {_digsLeft} left; " +
             $"editable={MineField.CanMine((float)at.X, (float)at.Z)}");
         mines.RequestDig(at, player.GlobalPosition, 0f, MiningMode.Dig);

@@ -178,7 +178,7 @@ public partial class CaptureHarness : Node
                         ? at - player.GlobalPosition
                         : player.GlobalPosition - at;
                     // Flattened so the spawn yaw ignores height difference.
-                    toward.Y = 0.0;
+                    toward.Y = 0f;
                     bool ok = field.ServerSpawn(
                         group.Species,
                         at,

@@ -49,7 +49,7 @@ public partial class CaptureHarness
                 else
                 {
                     Vector3 flat = prey.Position - player.GlobalPosition;
-                    flat.Y = 0.0;
+                    flat.Y = 0f;
                     // The shove is horizontal only. Within 0.1 m (squared length 0.01) the
                     // direction is undefined, so Forward is used instead. For example, flat
                     // (3,0,4) at speed 10 gives (6,0,8).
@@ -365,7 +365,7 @@ public partial class CaptureHarness
                 _placeAt               = -1f;
                 // Godot looks down -Z. Yaw 0 gives (0,0,-1), and yaw π/2 gives (-1,0,0).
                 Vector3 forward        = new(-Mathf.Sin(player.ModelYaw), 0, -Mathf.Cos(player.ModelYaw));
-                Vector3 at             = player.GlobalPosition + forward * 3.0;
+                Vector3 at             = player.GlobalPosition + forward * 3f;
                 // Without a world, the player's own height is kept.
                 at.Y                   = WorldRuntime.Current?.HeightAt((float)at.X, (float)at.Z) ?? at.Y;    // onto the ground
                 BuildField.Current?.ServerPlace(_placeItem, at, player.ModelYaw);
@@ -430,7 +430,7 @@ public partial class CaptureHarness
                 if (CampSites.TryHome(world.Field, team, out CampSite site))
                 {
                     Vector3 spot                  = site.ToWorld(0, 1);
-                    player.GlobalPosition         = spot + Vector3.Up * 0.1;  // a hair up, off the ground
+                    player.GlobalPosition         = spot + Vector3.Up * 0.1f;  // a hair up, off the ground
                     BuildField.Current?.RequestOpenCampStore(site.Team);
                     PlayerInventory inv           = player.GetNodeOrNull<PlayerInventory>("Inventory");
                     GD.Print($"CAPTURE tentstore-at: camp {site.Team} -> team {inv?.OpenChestId ?? 0}, " +
@@ -499,7 +499,7 @@ public partial class CaptureHarness
         if (_blurAt >= 0f && _elapsed >= _blurAt)
         {
             _blurAt = -1f;
-            GetTree().Root.PropagateNotification(MainLoop.NotificationApplicationFocusOut);
+            GetTree().Root.PropagateNotification((int)MainLoop.NotificationApplicationFocusOut);
             // Bus 0 is Godot's Master bus.
             GD.Print($"CAPTURE focus out: master muted={AudioServer.IsBusMute(0)} max_fps={Engine.MaxFps} " +
                      $"priority={System.Diagnostics.Process.GetCurrentProcess().PriorityClass}");
@@ -509,7 +509,7 @@ public partial class CaptureHarness
         if (_focusAt >= 0f && _blurAt < 0f && _elapsed >= _focusAt)
         {
             _focusAt = -1f;
-            GetTree().Root.PropagateNotification(MainLoop.NotificationApplicationFocusIn);
+            GetTree().Root.PropagateNotification((int)MainLoop.NotificationApplicationFocusIn);
             GD.Print($"CAPTURE focus in: master muted={AudioServer.IsBusMute(0)} max_fps={Engine.MaxFps} " +
                      $"priority={System.Diagnostics.Process.GetCurrentProcess().PriorityClass}");
         }
@@ -521,7 +521,7 @@ public partial class CaptureHarness
             if (player != null)
             {
                 _sinkAt = -1f;
-                player.GlobalPosition = player.GlobalPosition - new Vector3(0.0, _sinkBy, 0.0);
+                player.GlobalPosition = player.GlobalPosition - new Vector3(0f, _sinkBy, 0f);
                 // Resets interpolation so the jump is drawn as a jump, not as a slide between the
                 // two positions.
                 player.ResetPhysicsInterpolation();
@@ -987,9 +987,9 @@ public partial class CaptureHarness
             // The hit lands 1.5 m up and 0.25 m out on the struck side. The push points back
             // through the player: struck from behind, strike is -facing and the push is +facing at
             // 7 m/s.
-            deathVitals.RecordHit(dead.GlobalPosition + Vector3.Up * 1.5 + strike * 0.25, -strike * 7.0);
+            deathVitals.RecordHit(dead.GlobalPosition + Vector3.Up * 1.5f + strike * 0.25f, -strike * 7f);
             // Twice full health, so the single hit is always lethal.
-            deathVitals.TakeDamage(deathVitals.MaxHealth * 2f, lethal: true);
+            deathVitals.TakeDamage(deathVitals.MaxHealth * 2f);
             GD.Print($"CAPTURE selfkill-at: struck from {(_selfKillFromBehind ? "behind" : "in front")} at head height, 7 m/s, " +
                      $"facing {facing.Snapped(Vector3.One * 0.01f)}");
         }

@@ -175,7 +175,7 @@ public partial class CaptureHarness : Node
 
         // Twice the species' full health is enough to kill whatever health remains. The printed
         // result is whatever the damage call returns.
-        bool down = field.ServerDamage(record.Id, record.Species.MaxHealth * 2f, attacker: 1);
+        bool down = field.ServerDamage(record.Id, record.Species.MaxHealth * 2f, Actor.Mind.Quarry.Player(1));
         GD.Print($"CAPTURE killed {record.Species.Id} {record.Id} at {record.Position.DistanceTo(eye):0} m -> {down}, " +
                  $"ground now holds {DropField.Current?.Items.Count ?? 0} pile(s)");
     }

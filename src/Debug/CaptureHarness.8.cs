@@ -119,7 +119,7 @@ public partial class CaptureHarness : Node
     readonly List<(float At, Vector3 Target)> _aimAt = [];
     readonly List<(float At, Vector2 Angles)> _camAnglesAt = [];
     int _lf = -1, _rf = -1;
-    readonly List<(Vector3 Pos, Vector3 Normal, Vector3 Zenith)> _samples = [];
+    readonly List<(Vector3 left, Vector3 right, Vector3 blend)> _samples = [];
 
     /// <summary>
     /// As a readonly record struct, SpawnGroup is an immutable value. Two groups with the same

@@ -250,11 +250,11 @@ public sealed partial class FirstUseProbe : Node
 
         // ---- FX the weapon does not own: the first of each is its own cost
 
-        AddTwice("fx sparks", () => ImpactFX.Sparks(Ahead(), Vector3.Up));
-        AddTwice("fx dust", () => ImpactFX.Dust(Ahead(), Vector3.Up, new Color(0.6f, 0.55f, 0.45f)));
-        AddTwice("fx fireball", () => ImpactFX.Fireball(Ahead()));
-        AddTwice("fx hot core", () => ImpactFX.HotCore(Ahead()));
-        AddTwice("fx flash", () => ImpactFX.Flash(Ahead(), Colors.Orange, 4f, 8f));
+        AddTwice("fx sparks", () => ImpactFX.Sparks(Ahead(), Vector3.Up, 12, 6f));
+        AddTwice("fx dust", () => ImpactFX.Dust(Ahead(), Vector3.Up, new Color(0.6f, 0.55f, 0.45f), 1f));
+        AddTwice("fx fireball", () => ImpactFX.Fireball(Ahead(), 1f));
+        AddTwice("fx hot core", () => ImpactFX.HotCore(Ahead(), 0.6f));
+        AddTwice("fx flash", () => ImpactFX.Flash(Ahead(), Colors.Orange, 4f, 8f, 0.2f));
         AddTwice("fx shockwave", () => ImpactFX.Shockwave(Ahead(), 6f, 0.6f, 1f));
         AddTwice("fx explosion", () => ImpactFX.Explosion(Ahead(), 1f));
 
@@ -349,14 +349,14 @@ public sealed partial class FirstUseProbe : Node
         var cam = GetViewport().GetCamera3D();
         // Godot cameras look along -Z, so this is four units in front of the camera. With no
         // camera it is the world origin.
-        return cam != null ? cam.GlobalPosition - cam.GlobalBasis.Z * 4.0 : Vector3.Zero;
+        return cam != null ? cam.GlobalPosition - cam.GlobalBasis.Z * 4f : Vector3.Zero;
     }
 
     // ---- the actions ----------------------------------------------------------
 
     private void Drop(ItemDefinition item)
     {
-        DropItemBody(DroppedItem.Create((long)990001, new ItemStack(item.Id, 1, 1.0f, -1, FireMode.Single)));
+        DropItemBody(DroppedItem.Create(990001, new ItemStack(item.Id, 1, 1.0f, -1, FireMode.Single)));
     }
 
     private void DropItemBody(Node3D body)
@@ -368,7 +368,7 @@ public sealed partial class FirstUseProbe : Node
 
     private void Build(ItemDefinition item)
     {
-        var piece = BuildPiece.Create((long)990002, item, Vector3.Zero, 0f, item.Durability);
+        var piece = BuildPiece.Create(990002, item, Vector3.Zero, 0f, item.Durability);
         WorldRuntime.Current!.AddChild(piece);
         piece.GlobalPosition = Ahead();
         _spawned = piece;

@@ -4,7 +4,6 @@ using System.Linq;
 using Godot;
 using Zalteno.Core.Items;
 using Zalteno.Core.Net;
-using Zalteno.Core.Tools;
 using Zalteno.Core.Actor.Player;
 using Zalteno.Core.Bots;
 using Zalteno.Core.Vehicles;
@@ -156,7 +155,7 @@ namespace Zalteno.Core.Debug
                         _botRetaliationOrdered = true;
                         session.Bots.SetStance(_scenarioBot, BotStance.Defensive);
                         session.Bots.SetHuntPlayer(_scenarioBot, alice.PeerId, MeshBuilder);
-                        session.Bots.ShowBubble(_scenarioBot, BotBubbleKind.Danger, 6, remote: true);
+                        session.Bots.ShowBubble(_scenarioBot, BotBubbleKind.Danger, 6, notifyPeers: true);
                         GD.Print($"[scenario] host ordered {_scenarioBot.Session.DisplayName} to retaliate against alice + emitted Danger bubble");
                     }
 
@@ -188,7 +187,7 @@ namespace Zalteno.Core.Debug
                 {
                     // Both conditions are needed: an action chosen, and a goal actually being
                     // pursued.
-                    bool active = _freeBot.FreeWillAction != FreeWillAction.None && _freeBot.Goal.Kind != BotGoalKind.Idle;
+                    bool active = _freeBot.FreeWillAction != BotFreeWillAction.None && _freeBot.Goal.Kind != BotGoalKind.Idle;
                     if (active)
                     {
                         _freeWillDone = true;
@@ -295,9 +294,9 @@ namespace Zalteno.Core.Debug
                 }
             }
 
-            if (!session.Bots.Spawn("Torsten", teamId: 2, profileId: "hunter",
-                    farmOnMiss: false, spawn: start,
-                    facingRadians: 0, out BotEntry enemy, out string error))
+            if (!session.Bots.Spawn("Torsten", requestedTeam: 2, requestedKit: "hunter",
+                    persist: false, at: start,
+                    yaw: 0, out BotEntry enemy, out string error))
             {
                 Finish(false, "host failed to spawn bot: " + error);
                 return;
@@ -311,7 +310,7 @@ namespace Zalteno.Core.Debug
             // A waypoint 14 m out with a 2 m arrival radius makes the bot walk at least about 12
             // m. That comfortably covers the 4 m walk threshold.
             Vector3 eastPatrol = _botStartPos + new Vector3(14, 0, 0);
-            session.Bots.SetGoto(enemy, new BotWaypoint(eastPatrol, "patrol point"), arrivalRadius: 2);
+            session.Bots.SetGoto(enemy, new BotWaypoint(eastPatrol, "patrol point"), arriveRadius: 2);
 
             // Alice gets a loaded rifle to start the fight with.
             shooterBag.ServerGive(new ItemStack(Rifle, 1, 1f, RifleRounds));
@@ -326,9 +325,9 @@ namespace Zalteno.Core.Debug
                     if (site.Team == 2) { crafterSpawn = CampSites.Tent(site) + new Vector3(1.5f, 0, 0); break; }
                 }
             }
-            if (session.Bots.Spawn("Freja", teamId: 2, profileId: "empty",
-                    farmOnMiss: false, spawn: crafterSpawn,
-                    facingRadians: 0, out BotEntry crafterEntry, out string crafterError))
+            if (session.Bots.Spawn("Freja", requestedTeam: 2, requestedKit: "empty",
+                    persist: false, at: crafterSpawn,
+                    yaw: 0, out BotEntry crafterEntry, out string crafterError))
             {
                 PlayerInventory cInv = crafterEntry?.Body?.GetNodeOrNull<PlayerInventory>(Interned.Path("Inventory"));
                 RecipeDefinition torchRecipe = RecipeDatabase.Get("torch");
@@ -359,13 +358,13 @@ namespace Zalteno.Core.Debug
             Vector3 mulePos = _botStartPos + new Vector3(0, 0, 18);
             // The car is placed with no driver, so the bot has to board it itself.
             Vehicle driverCar = session.Vehicles.ServerPlace(
-                "mule4", mulePos, 0f, leaveDriver: false);
+                "mule4", mulePos, 0f);
 
             if (driverCar != null)
             {
-                if (session.Bots.Spawn("Astrid", teamId: 2, profileId: "driver",
-                        farmOnMiss: false, spawn: mulePos + new Vector3(2.2f, 0, 0),
-                        facingRadians: 0, out BotEntry driverEntry, out string driverError)
+                if (session.Bots.Spawn("Astrid", requestedTeam: 2, requestedKit: "driver",
+                        persist: false, at: mulePos + new Vector3(2.2f, 0, 0),
+                        yaw: 0, out BotEntry driverEntry, out string driverError)
                     && driverEntry != null)
                 {
                     _driverCar = driverCar;
@@ -374,7 +373,7 @@ namespace Zalteno.Core.Debug
                     session.Bots.SetStance(driverEntry, BotStance.Passive);
                     // The waypoint is 28 m on along Z with a 5 m arrival radius, so the car has to
                     // travel roughly 23 m. The pass mark is only 8 m.
-                    session.Bots.SetDriveWaypoint(driverEntry, new BotWaypoint(mulePos + new Vector3(0, 0, 28), "road point"), arrivalRadius: 5);
+                    session.Bots.SetDriveWaypoint(driverEntry, new BotWaypoint(mulePos + new Vector3(0, 0, 28), "road point"), arriveRadius: 5);
                     GD.Print($"[scenario] host spawned {_driverBot.Session.DisplayName} + mule4 #{driverCar.VehicleId} for Phase 5 driving test");
                 }
                 else
@@ -394,9 +393,9 @@ namespace Zalteno.Core.Debug
             Vector3 builderSpawn = _botStartPos + new Vector3(-12, 0, -18);
             if (BotBuildCatalog.TryGet("campfire", out BotBuildTemplate builderTemplate))
             {
-                if (session.Bots.Spawn("Bjorn", teamId: 2, profileId: "builder",
-                        farmOnMiss: false, spawn: builderSpawn,
-                        facingRadians: 0, out BotEntry builderEntry, out string builderError)
+                if (session.Bots.Spawn("Bjorn", requestedTeam: 2, requestedKit: "builder",
+                        persist: false, at: builderSpawn,
+                        yaw: 0, out BotEntry builderEntry, out string builderError)
                     && builderEntry != null)
                 {
                     _builderBot = builderEntry;
@@ -419,9 +418,9 @@ namespace Zalteno.Core.Debug
 
             // --- Phase 7: a bot left to its own free will (scout) -----------------------------
             Vector3 freeWillSpawn = _botStartPos + new Vector3(18, 0, -18);
-            if (session.Bots.Spawn("Sigrid", teamId: 2, profileId: "starter",
-                    farmOnMiss: false, spawn: freeWillSpawn,
-                    facingRadians: 0, out BotEntry freeWillEntry, out string freeError)
+            if (session.Bots.Spawn("Sigrid", requestedTeam: 2, requestedKit: "starter",
+                    persist: false, at: freeWillSpawn,
+                    yaw: 0, out BotEntry freeWillEntry, out string freeError)
                 && freeWillEntry != null)
             {
                 _freeBot = freeWillEntry;
@@ -642,7 +641,7 @@ namespace Zalteno.Core.Debug
                 // Nodes are walked in network order, so the first one with a Clear Passage offer
                 // is chosen.
                 DeepContract? candidate = roots.OfferAt(node.Id);
-                if (candidate is not { } o || o.Kind != DeepContractKind.ClearPassage)
+                if (candidate is not { } o || o.Kind != ContractKind.ClearPassage)
                     continue;
                 chosen = node;
                 offer = o;

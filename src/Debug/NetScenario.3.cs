@@ -4,18 +4,9 @@ using System.Linq;
 using Godot;
 using Zalteno.Core;
 using Zalteno.Core.App;
-using Zalteno.Core.Building;
 using Zalteno.Core.Items;
 using Zalteno.Core.Actor;
 using Zalteno.Core.Actor.Player;
-using Zalteno.Core.Buildings;
-using Zalteno.Core.Items.Providers;
-using Zalteno.Core.Items.Resources;
-using Zalteno.Core.Items.Tools;
-using Zalteno.Core.Shared;
-using Zalteno.Core.Shared.Actions;
-using Zalteno.Core.Shared.Interaction;
-using Zalteno.Core.Shared.UI;
 using Zalteno.Core.World.Building;
 
 namespace Zalteno.Core.Debug;
@@ -364,7 +355,7 @@ public sealed partial class NetScenario : Node
         if (LaunchOptions.Mode == AppMode.Server)
         {
             var peers = session.Host?.Players.Count ?? 0;
-            var path = Environment.GetEnvironmentVariable("ZALTENO_MAINTENANCE_FILE");
+            var path = System.Environment.GetEnvironmentVariable("ZALTENO_MAINTENANCE_FILE");
 
             // Only plain "maintenance" writes the deadline, and only once, after a player has
             // connected and the variable is set. For other maintenance names _sawPlayers never
@@ -463,7 +454,7 @@ public sealed partial class NetScenario : Node
 
         var spot = player.GlobalPosition + Vector3.Right * 3f;
         GD.Print($"[scenario] client asks for a {Blueprint} at {spot}");
-        inventory.RequestBuild(Blueprint, spot);
+        inventory.RequestBuild(Blueprint, spot, 0f);
     }
 
     // Never passes on an empty field: a late joiner that was sent nothing

@@ -339,7 +339,7 @@ public sealed partial class NetScenario : Node
 			if (cam is not null) _forageCam = cam;
 			else
 			{
-				_forageCam = new Camera3D { Name = "AliceForageCamera", Current = true, Far = 1000f, Fov = MeshLeaveSeconds };
+				_forageCam = new Camera3D { Name = "AliceForageCamera", Current = true, Far = 1000f, Fov = 60f };
 				session.AddChild(_forageCam);
 			}
 			_forageCam.Current = true;
@@ -469,7 +469,7 @@ public sealed partial class NetScenario : Node
 		switch (_jetStage)
 		{
 			case 0:
-				Vector3 offerPos = threshold + airfield.RunwayRight * 3.0 + new Vector3(0f, 0.1f, 0f);
+				Vector3 offerPos = threshold + airfield.RunwayRight * 3f + new Vector3(0f, 0.1f, 0f);
 				player.Simulated = false;
 				player.Velocity = Vector3.Zero;
 				player.GlobalPosition = offerPos;
@@ -506,7 +506,7 @@ public sealed partial class NetScenario : Node
 
 				// An engine found off is toggled again, so an engine start that failed or was lost
 				// is retried.
-				if (jet.Engine == EngineState.Off) jet.ToggleEngine();
+				if (jet.Engine == Jet.EngineState.Off) jet.ToggleEngine();
 
 				float speed2 = jet.ForwardSpeed;
 				float distRolled = (float)jet.GlobalPosition.DistanceTo(_jetStartPos);

@@ -3,8 +3,6 @@ using System.Linq;
 using Godot;
 using Zalteno.Core.Actor.Player;
 using Zalteno.Core.Net;
-using Zalteno.Core.Net.Chat;
-using Zalteno.Core.Dev;
 using Zalteno.Core.Stats;
 using Zalteno.Core.Stats.Skills;
 using Zalteno.Core.Items;

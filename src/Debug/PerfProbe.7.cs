@@ -6,6 +6,8 @@ using Godot;
 using Zalteno.Core.App;
 using Zalteno.Core.Client.ScreenFx;
 using Zalteno.Core.World;
+using Zalteno.Core.World.Sky;
+using Zalteno.Core.World.Water;
 
 namespace Zalteno.Core.Debug;
 
@@ -323,12 +325,12 @@ public sealed partial class PerfProbe : Node
             var high = GraphicsSettings.PresetValues("high");
             // Every phase starts from the high values and changes a single field; Restore returns
             // to plain high.
-            _phases.Add(("high -> taa native", () => { var v = high; v.Upscaler = "taa"; ApplyValues(v); }, () => ApplyValues(high)));
-            _phases.Add(("high -> no upscaler", () => { var v = high; v.Upscaler = "off"; ApplyValues(v); }, () => ApplyValues(high)));
-            _phases.Add(("high -> fsr1 75%", () => { var v = high; v.Upscaler = "fsr1"; ApplyValues(v); }, () => ApplyValues(high)));
-            _phases.Add(("high -> shadows ultra", () => { var v = high; v.Shadows = "ultra"; ApplyValues(v); }, () => ApplyValues(high)));
-            _phases.Add(("high -> shadows medium", () => { var v = high; v.Shadows = "medium"; ApplyValues(v); }, () => ApplyValues(high)));
-            _phases.Add(("high -> shadows low", () => { var v = high; v.Shadows = "low"; ApplyValues(v); }, () => ApplyValues(high)));
+            _phases.Add(("high -> taa native", () => ApplyValues(high with { Upscaler = "taa" }), () => ApplyValues(high)));
+            _phases.Add(("high -> no upscaler", () => ApplyValues(high with { Upscaler = "off" }), () => ApplyValues(high)));
+            _phases.Add(("high -> fsr1 75%", () => ApplyValues(high with { Upscaler = "fsr1" }), () => ApplyValues(high)));
+            _phases.Add(("high -> shadows ultra", () => ApplyValues(high with { Shadows = "ultra" }), () => ApplyValues(high)));
+            _phases.Add(("high -> shadows medium", () => ApplyValues(high with { Shadows = "medium" }), () => ApplyValues(high)));
+            _phases.Add(("high -> shadows low", () => ApplyValues(high with { Shadows = "low" }), () => ApplyValues(high)));
             ApplyValues(high);
             // Presets get a 6 s warm-up after each switch instead of 1.5 s.
             _warm = 6.0;

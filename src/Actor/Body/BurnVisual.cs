@@ -132,7 +132,7 @@ public sealed partial class BurnVisual : Node3D, FireWarmth.ISource
             ExtraCullMargin = 0.8f
         });
         var tipMat = FireWind.CreateFlameMaterial(0.54f, 3.40f, 1.18f, 1.00f, 0.70f, 0.14f, 0.30f,
-            additive: true, puff: true, puffFreqMul: 2.0f, diameter: BodyFireDiameter);
+            fireDiameter: BodyFireDiameter);
         _attachedMaterials.Add(tipMat);
         // Local coordinates keep these flames riding on the body. The trail emitter uses world
         // coordinates, so its particles stay behind when moving.
@@ -178,7 +178,7 @@ public sealed partial class BurnVisual : Node3D, FireWarmth.ISource
     private void SetupTrailFlames()
     {
         var trailMat = FireWind.CreateFlameMaterial(0.44f, 3.20f, 1.24f, 1.00f, SmokeBuoyancyY, 0.16f, 0.08f,
-            additive: true, puff: true, puffFreqMul: 2.0f, diameter: BodyFireDiameter);
+            fireDiameter: BodyFireDiameter);
         _attachedMaterials.Add(trailMat);
         _trailFlames = new CpuParticles3D
         {

@@ -181,10 +181,10 @@ public partial class TorchFlame : Node3D
         var reading = FireWind.CurrentAt(worldPos);
 
         var emitResult = FirePhysics.EvaluateState(
-            emitThreshold: immersed ? 0f : 1f,
-            dampness: _dampness,
-            kickThreshold: 0f,
-            stormStrength: reading.Speed);
+            immersed ? 0f : 1f,
+            _dampness,
+            0f,
+            reading.Speed);
         // Progress persists across frames, so the fade continues where it left off when immersion
         // toggles.
         float envelope = FireWind.StepEnvelope(ref _envelopeProgress,
@@ -329,14 +329,14 @@ public partial class TorchFlame : Node3D
     {
         // Active shader elongates caps toward drift (GPU only — particles independent).
         _anchoredMat = FireWind.CreateFlameMaterial(
-            turbulence: 0.58f, fade: 3.3f,
-            burn: 0.96f, alpha: 0.95f,
-            bottomGlow: FlameBuoyancyY,
-            baseDiameter: 0.06f, tipDiameter: 0.36f,
-            highSpeed: false, tipNarrowing: false,
-            seed: _seed * 0.01f,
-            mode: 0, baseRadius: TorchHeadDiameter, liftMulAttr: 0f,
-            upDrift: true);
+            0.58f, 3.3f,
+            0.96f, 0.95f,
+            FlameBuoyancyY,
+            0.06f, 0.36f,
+            false, false,
+            _seed * 0.01f,
+            0, TorchHeadDiameter, 0f,
+            true);
 
         var anchoredFlame = new MeshInstance3D
         {
@@ -358,13 +358,13 @@ public partial class TorchFlame : Node3D
     private GpuParticles3D BuildFlame(FireWind.Reading wind)
     {
         _flameMat = FireWind.CreateFlameMaterial(
-            turbulence: 0.56f, fade: 3.1f,
-            burn: 1.15f, alpha: 1f,
-            bottomGlow: 0.55f,
-            baseDiameter: TorchHeadDiameter, tipDiameter: TorchHeadDiameter,
-            highSpeed: true, tipNarrowing: true,
-            seed: 0f,
-            mode: 0, baseRadius: TorchHeadDiameter, liftMulAttr: 1f);
+            0.56f, 3.1f,
+            1.15f, 1f,
+            0.55f,
+            TorchHeadDiameter, TorchHeadDiameter,
+            true, true,
+            0f,
+            0, TorchHeadDiameter, 1f);
 
         var mat = _flameMat;
 
@@ -387,7 +387,7 @@ public partial class TorchFlame : Node3D
             AnimOffsetMin = 0, AnimOffsetMax = 1,
             ScaleMin = 0.55f, ScaleMax = 1.05f,
             ScaleCurve = FireWind.SharedScaleCurve(
-                baseDiameterM: 0.45f, tipScale: 1f, tipPowerExp: 0.22f),
+                0.45f, 1f, 0.22f),
         };
 
         // World-space particles stay behind when the torch moves, so quick swings leave a trail.
@@ -425,8 +425,8 @@ public partial class TorchFlame : Node3D
     private GpuParticles3D BuildEmbers(FireWind.Reading wind)
     {
         var mat = FireWind.CreateSparkMaterial(
-            drag: 3.4f, wind: 20f, theme: SparkTheme.Torch, heightScale: 0,
-            highSpeed: false);
+            3.4f, 20f, 0, 0,
+            false);
 
         _emberProcess = new ParticleProcessMaterial
         {
@@ -447,7 +447,7 @@ public partial class TorchFlame : Node3D
             AnimOffsetMin = 0f, AnimOffsetMax = 1f,
             ScaleMin = 0.35f, ScaleMax = 0.85f,
             ScaleCurve = FireWind.SharedScaleCurve(
-                baseDiameterM: 0.95f, tipScale: 1.0f, tipPowerExp: 0.15f),
+                0.95f, 1.0f, 0.15f),
         };
 
         return new GpuParticles3D
@@ -474,10 +474,10 @@ public partial class TorchFlame : Node3D
     {
         // Voronoi diameters are world metres; peak ~0.24 m.
         var mat = FireWind.CreateFireSmokeMaterial(
-            dark: 0.85f, detail: 0.8f, coreSoftness: 0.14f, iterScale: 0.52f,
-            emission: BaseEnergy, alphaBase: 0.22f,
-            tipTint: new Color(1f, SmokeBuoyancyY, 0.06f), bottomGlow: SmokeBuoyancyY,
-            tipNarrowing: -1, heightScale: 0.88f);
+            0.85f, 0.8f, 0.14f, 0.52f,
+            BaseEnergy, 0.22f,
+            new Color(1f, SmokeBuoyancyY, 0.06f), SmokeBuoyancyY,
+            -1, 0.88f);
 
         var procMat = new ParticleProcessMaterial
         {
@@ -498,7 +498,7 @@ public partial class TorchFlame : Node3D
             AnimOffsetMin = 0, AnimOffsetMax = 1,
             ScaleMin = 0.55f, ScaleMax = 1.15f,
             ScaleCurve = FireWind.SharedScaleCurve(
-                baseDiameterM: 0.24f, tipScale: 0.95f, tipPowerExp: 2.05f),
+                0.24f, 0.95f, 2.05f),
             ColorRamp = new GradientTexture1D
             {
                 Width = 32,

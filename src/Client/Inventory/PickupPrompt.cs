@@ -75,12 +75,18 @@ public sealed partial class PickupPrompt : Control
         }
 
         // Drops are searched within 3 m of the body, excluding the body's own collider.
-        DroppedItem nearest = DropField.Current?.Targeted(
-            camera, Body.GlobalPosition, 3f, Body.GetRid());
+        bool directHit = false;
+        DroppedItem nearest = DropField.Current is { } drops
+            ? drops.Targeted(camera, Body.GlobalPosition, out directHit, 3f, Body.GetRid())
+            : null;
+        BuildPiece station = FindTargetedStation(
+            camera, Body.GlobalPosition, Body.GetRid(), 4f);
+        bool aimedBuild = station != null || OfferedDoor > 0 || OfferedChest > 0 || OfferedTotem > 0
+            || OfferedBuildPiece > 0;
 
-        // A targeted drop wins outright. The station lookup below runs only when no drop is
-        // offered.
-        if (nearest != null)
+        // A targeted drop wins unless a build piece is aimed at, which it beats only per
+        // DropBeatsAimedBuild. The station lookup below runs only when no drop is offered.
+        if (nearest != null && (!aimedBuild || DropBeatsAimedBuild(Body.HoldingHammer, directHit)))
         {
             int id = nearest.DropId;
             Offered = id;
@@ -97,8 +103,6 @@ public sealed partial class PickupPrompt : Control
         }
 
         // Only the thing under the crosshair, and only within reach.
-        BuildPiece station = FindTargetedStation(
-            camera, Body.GlobalPosition, Body.GetRid(), 4f);
         ItemDefinition def = station != null && ItemDatabase.Has(station.ItemId)
             ? ItemDatabase.Get(station.ItemId) : null;
 

@@ -403,7 +403,7 @@ namespace Zalteno.Core.Debug.Checks
 			}
 
 			public IReadOnlyList<Core.Actor.Mind.SoundEvent> Sounds { get; } = Array.Empty<Core.Actor.Mind.SoundEvent>();
-			public void MakeSound(Vector3 position, float radius, Core.Actor.Mind.SoundKind kind,
+			public void MakeSound(Vector3 position, float radius, SoundKind kind,
 				Core.Actor.Mind.Quarry about, AnimalRecord madeBy) { }
 
 			/// <summary>

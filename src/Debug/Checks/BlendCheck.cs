@@ -65,7 +65,7 @@ public sealed partial class BlendCheck : Node3D
 
     enum Kind { Press, Release, View, Seat, Leave, Shot }
     readonly record struct Step(float At, Kind Kind, string Action = "", float Over = 0, float Yaw = 0);
-    sealed record Scenario(string Name, float Length, Step[] Steps);
+    sealed record Scenario(string Name, float Length, params Step[] Steps);
 
     /// <summary>Press a key, act, release, wait for the model to come to rest.</summary>
     static readonly Scenario[] All =

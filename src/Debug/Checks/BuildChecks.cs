@@ -248,7 +248,7 @@ namespace Zalteno.Core.Debug.Checks
                 var overYonder = player.GlobalPosition + new Vector3(2f, 0.35f, 0f);
                 overYonder.Y = world.HeightAt((float)overYonder.X, (float)overYonder.Z) + 0.35f;
 
-                var yonder = drops.ServerSpawn(new ItemStack("wood_log", 5), overYonder);
+                var yonder = drops.ServerSpawn(new ItemStack("wood_log", 5), overYonder, Vector3.Zero, Vector3.Zero);
                 bag.ServerGive(new ItemStack("wood_log"));    // one from hands — the bag first
                 bag.ServerGive(new ItemStack("rope"));        // the rest of it must not count
 
@@ -273,12 +273,12 @@ namespace Zalteno.Core.Debug.Checks
                 if (yonder != null && GodotObject.IsInstanceValid(yonder)) drops.ServerRemove(yonder.DropId);
 
                 // Out of the way of the foundation mended below.
-                var theBuilt = field.NearestPieceId(minesAt);
+                var theBuilt = field.NearestPieceId(minesAt, 1f);
                 if (theBuilt > 0 && field.Contains(theBuilt)) field.ServerDestroyPiece(theBuilt);
             }
 
             // The foundation, mended with a bench beside it and without one.
-            int piece = field.NearestPieceId(at);
+            int piece = field.NearestPieceId(at, 1f);
             // The foundation beside it was taken down above, so the nearest piece to at is the one
             // built with the bench.
             if (piece <= 0 || !field.TryGetRecord(piece, out var record))

@@ -35,8 +35,8 @@ public sealed partial class ChamberCheck : Node
     private double _nextTell;
     private int _failures;
     private int _passes;
-    private RootNode? _first;
-    private RootNode? _second;
+    private RootNode _first;
+    private RootNode _second;
     /// <summary>
     /// This is the closest distance measured at the end of Chamber or Boss. The following pursuit
     /// phase compares against it.
@@ -240,7 +240,7 @@ public sealed partial class ChamberCheck : Node
                 Check(warden != null, "the Warden is tracked");
                 // The checks read the result four seconds later, in Aftermath, rather than on this
                 // frame.
-                if (warden != null) animals.ServerDamage(warden.Id, 1e7f, Peer);
+                if (warden != null) animals.ServerDamage(warden.Id, 1e7f, Actor.Mind.Quarry.Player(Peer));
                 Next(Phase.Aftermath);
                 break;
             }
@@ -507,7 +507,7 @@ public sealed partial class ChamberCheck : Node
                     Check(MobsIn(animals, world, 0).Count == 0, "and empties it");
                     // Enter again: the Warden must be back, and 'chamber down'
                     // must say there is no deeper level.
-                    network.EnterChamber(0, verbose: true);
+                    GD.Print(network.EnterChamber(0));
                     Next(Phase.ResetBoss);
                 }
                 break;

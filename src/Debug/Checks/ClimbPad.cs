@@ -90,7 +90,7 @@ public static class ClimbPad
     {
         var f = body.GlobalBasis;
         var flat = -f.Z;
-        flat.Y = 0.0;
+        flat.Y = 0f;
         // Facing straight up or down leaves almost no horizontal forward, so the heading falls
         // back to world forward.
         flat = flat.LengthSquared() > 1e-3f ? flat.Normalized() : Vector3.Forward;

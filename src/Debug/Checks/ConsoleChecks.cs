@@ -691,16 +691,16 @@ public static class ConsoleChecks
         var (tap, _, tapActor) = Fresh();
         // A press held for a single frame and then released must start nothing until the release,
         // and then produce the plain slash.
-        tap.StepAttackInput(pressed: true, held: true, frame);
+        tap.StepAttackInput(pressedThisFrame: true, held: true, frame);
         Check("Hold: a press alone does not swing yet", !tap.IsAttacking && !tap.IsCharging);
-        tap.StepAttackInput(pressed: false, held: false, frame);
+        tap.StepAttackInput(pressedThisFrame: false, held: false, frame);
         Check("Hold: a quick tap swings the normal slash", tap.IsAttacking && tap.AttackComboStep == 0);
 
         // 2) Mashing while a swing is in flight does not queue another one, so
         // you can't buffer a combo, and the chop only lands once the whole
         // slash has finished.
-        tap.StepAttackInput(pressed: true, held: true, frame);
-        tap.StepAttackInput(pressed: false, held: false, frame);
+        tap.StepAttackInput(pressedThisFrame: true, held: true, frame);
+        tap.StepAttackInput(pressedThisFrame: false, held: false, frame);
         Check("Hold: attack press during swing does not queue: AttackIndex is 1", tap.AttackIndex == 1);
 
         // Half a second is enough to finish the slash, in line with the swing length bounded in
@@ -708,8 +708,8 @@ public static class ConsoleChecks
         tap.UpdateAttack(0.5f);
         Check("Hold: first attack finishes completely", !tap.IsAttacking);
 
-        tap.StepAttackInput(pressed: true, held: true, frame);
-        tap.StepAttackInput(pressed: false, held: false, frame);
+        tap.StepAttackInput(pressedThisFrame: true, held: true, frame);
+        tap.StepAttackInput(pressedThisFrame: false, held: false, frame);
         Check("Hold: attack after completion fires combo chop", tap.IsAttacking && tap.AttackComboStep == 1 && tap.AttackIndex == 2);
 
         tap.ApplyKnockback(new Vector3(3, 0, 0));
@@ -720,18 +720,18 @@ public static class ConsoleChecks
         // heavy blow at the charge it was holding.
         var (player, vitals, actor) = Fresh();
 
-        player.StepAttackInput(pressed: true, held: true, frame);
+        player.StepAttackInput(pressedThisFrame: true, held: true, frame);
         // The press plus 18 held frames is 19/60 ≈ 0.32 s, which must be past the charge
         // threshold.
         for (int i = 0; i < 18; i++)
-            player.StepAttackInput(pressed: false, held: true, frame);
+            player.StepAttackInput(pressedThisFrame: false, held: true, frame);
         Check("Hold: holding past the threshold starts a charge", player.IsCharging && !player.IsAttacking);
 
         float stamina0 = vitals.CurrentStamina;
         // Thirty frames is 0.5 s, so the stamina drop should equal half the per-second drain,
         // within 0.5.
         for (int i = 0; i < 30; i++)
-            player.StepAttackInput(pressed: false, held: true, frame);
+            player.StepAttackInput(pressedThisFrame: false, held: true, frame);
         float spent = stamina0 - vitals.CurrentStamina;
         Check($"Hold: charging drains stamina ({spent:0.0} over 0.5 s, expected ~{player.ChargeStaminaDrain * 0.5f:0.0})",
             Mathf.Abs(spent - player.ChargeStaminaDrain * 0.5f) < 0.5f);
@@ -740,7 +740,7 @@ public static class ConsoleChecks
 
         float chargeAtRelease = player.ChargeLevel;
         float staminaAtRelease = vitals.CurrentStamina;
-        player.StepAttackInput(pressed: false, held: false, frame);
+        player.StepAttackInput(pressedThisFrame: false, held: false, frame);
         // The heavy blow is combo step 2. Its cost is taken once, on release, so the stamina drop
         // must equal the heavy cost exactly.
         Check("Hold: release throws the heavy blow", player.IsAttacking && player.AttackComboStep == 2);
@@ -762,15 +762,15 @@ public static class ConsoleChecks
         // Stamina is set to 20 and then drained. The loop stops as soon as the cancel fires, and
         // gives up after 180 frames (3 s). The reason must be exactly "out of stamina".
         tiredVitals.SetValues(tiredVitals.CurrentHealth, 20f, tiredVitals.CurrentSanity);
-        tired.StepAttackInput(pressed: true, held: true, frame);
+        tired.StepAttackInput(pressedThisFrame: true, held: true, frame);
         for (int i = 0; i < 180 && cancelReason == null; i++)
-            tired.StepAttackInput(pressed: false, held: true, frame);
+            tired.StepAttackInput(pressedThisFrame: false, held: true, frame);
 
         Check("Hold: stamina running out cancels the charge (" + (cancelReason ?? "never") + ")",
             cancelReason == "out of stamina" && !tired.IsCharging && !tired.IsAttacking);
 
         // And letting go afterwards must not turn into a surprise swing.
-        tired.StepAttackInput(pressed: false, held: false, frame);
+        tired.StepAttackInput(pressedThisFrame: false, held: false, frame);
         Check("Hold: letting go after a cancel does not swing", !tired.IsAttacking);
         tiredActor.Free();
 
@@ -783,12 +783,12 @@ public static class ConsoleChecks
         // cannot cover the heavy cost.
         brokeVitals.SetValues(brokeVitals.CurrentHealth, 12f, brokeVitals.CurrentSanity);
 
-        broke.StepAttackInput(pressed: true, held: true, frame);
+        broke.StepAttackInput(pressedThisFrame: true, held: true, frame);
         for (int i = 0; i < 24; i++)
-            broke.StepAttackInput(pressed: false, held: true, frame);
+            broke.StepAttackInput(pressedThisFrame: false, held: true, frame);
         Check("Hold: a charge starts on a nearly-empty bar", broke.IsCharging);
 
-        broke.StepAttackInput(pressed: false, held: false, frame);
+        broke.StepAttackInput(pressedThisFrame: false, held: false, frame);
         Check($"Hold: releasing with less stamina than the blow costs cancels it ({brokeVitals.CurrentStamina:0.0} left)",
             !broke.IsAttacking && brokeReason == "out of stamina");
         brokeActor.Free();
@@ -798,17 +798,17 @@ public static class ConsoleChecks
         // At zero stamina even a plain tap must not swing.
         emptyVitals.SetValues(emptyVitals.CurrentHealth, 0f, emptyVitals.CurrentSanity);
 
-        empty.StepAttackInput(pressed: true, held: true, frame);
-        empty.StepAttackInput(pressed: false, held: false, frame);
+        empty.StepAttackInput(pressedThisFrame: true, held: true, frame);
+        empty.StepAttackInput(pressedThisFrame: false, held: false, frame);
         Check("Hold: no stamina, no swing", !empty.IsAttacking);
         emptyActor.Free();
 
         // 7) A landing hit of real force breaks a charge; a zombie-strength bite
         // does not.
         var (landed, _, landedActor) = Fresh();
-        landed.StepAttackInput(pressed: true, held: true, frame);
+        landed.StepAttackInput(pressedThisFrame: true, held: true, frame);
         for (int i = 0; i < 18; i++)
-            landed.StepAttackInput(pressed: false, held: true, frame);
+            landed.StepAttackInput(pressedThisFrame: false, held: true, frame);
         landed.ApplyKnockback(new Vector3(3, 0, 0));
         // This vector has the same 3 m/s that cancelled a plain swing in the attack checks. A
         // swing in flight breaks at that force, but a charge has to survive it, so the two

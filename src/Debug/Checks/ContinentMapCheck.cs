@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using Godot;
@@ -87,7 +88,7 @@ public static class ContinentMapCheck {
         var problems = layout.Validate();
         foreach (var problem in problems) GD.PrintErr("[continentmap] layout problem: " + problem);
 
-        var field = new TerrainField(new WorldSeed(seed), preset, measure: true, scatterCaches: true);
+        var field = new TerrainField(new WorldSeed(seed), preset);
         GD.Print($"[continentmap] field built in {clock.ElapsedMilliseconds} ms");
 
         // The roads are the product of a planning pass now, not a by-product of the walk, so the

@@ -151,7 +151,7 @@ public static class GaitChecks
 				// Duplicated so that retargeting changes a copy and not the animation of the
 				// loaded source scene.
 				var animation = (Animation)player.GetAnimation(player.GetAnimationList()[0]).Duplicate();
-				HumanoidClip.Retarget(animation, skeleton);
+				HumanoidClip.Retarget(animation, skeleton, model.GetPathTo(skeleton).ToString());
 				return animation;
 			}
 			finally

@@ -139,7 +139,7 @@ public sealed partial class MobFollowCheck : Node
 
         float dt = (float)delta;
         _elapsed += dt;
-        bool saw = _mob is { State: AnimalState.Chase or AnimalState.Attack, SeesTarget: true };
+        bool saw = _mob is { State: AnimalState.Stalk or AnimalState.Attack, SeesTarget: true };
 
         // Hold the player at the door until the zombie has seen him and is on its way, so the
         // number means "away from home", not "back before it even woke".

@@ -190,7 +190,7 @@ public sealed partial class MobStairCheck : Node
 
         //  Whether it is going for the player or standing at what it whiffed at. The hot chase carries on moving as soon as
         //  it is struck, so the speed says very little; the state is what is being looked at.
-        _chased |= _mob.State is AnimalState.Chasing or AnimalState.Attacking;
+        _chased |= _mob.State is AnimalState.Stalk or AnimalState.Attack;
 
         //  A step counted as it begins, and a drop as the body is off the floor and going down, which on a staircase is
         //  always wanted and never a settle at the end of it.

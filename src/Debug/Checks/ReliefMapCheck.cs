@@ -96,7 +96,7 @@ public static class ReliefMapCheck
                 string[] p = arg[14..].Split(',');
                 float x0 = float.Parse(p[0], CultureInfo.InvariantCulture);
                 float z0 = float.Parse(p[1], CultureInfo.InvariantCulture);
-                var probeField = new TerrainField(new WorldSeed(seed), WorldPreset.Resolve(LaunchOptions.Preset), false, sharper: true);
+                var probeField = new TerrainField(new WorldSeed(seed), WorldPreset.Resolve(LaunchOptions.Preset), false);
                 var sb = new System.Text.StringBuilder();
                 // A step of 0.5 is exact in binary, so dx lands exactly on 15 and gives 61
                 // samples.
@@ -184,7 +184,7 @@ public static class ReliefMapCheck
         // --nocivil they are left out, so the bare terrain can be judged on
         // its own.
         bool markCivil = System.Array.IndexOf(OS.GetCmdlineUserArgs(), "--nocivil") < 0;
-        var field = new TerrainField(new WorldSeed(seed), preset, markCivil, sharper: true);
+        var field = new TerrainField(new WorldSeed(seed), preset, markCivil);
         // heightAt is called from several threads at once by the Parallel.For below.
         return Render(seed, preset.Id, outPath, span, atX, atZ, size, field.Height);
     }

@@ -38,7 +38,7 @@ public static class RoadChecks
     private static int Check(int seed)
     {
         var preset = WorldPreset.Resolve(LaunchOptions.Preset);
-        var field = new TerrainField(new WorldSeed(seed), preset, true, sharper: true);
+        var field = new TerrainField(new WorldSeed(seed), preset, true);
         int problems = 0;
 
         // The timer runs until the final PASS line, so it covers the repeat build and the timing

@@ -492,7 +492,7 @@ public static class SenseChecks
             {
                 lureIn = 1.0f;
                 if (zombie.Target.IsNone)
-                    AnimalBrain.OnHerded(zombie, new Vector3(0, 0, 40), duration: 30f);
+                    AnimalBrain.OnHerded(zombie, new Vector3(0, 0, 40), patience: 30f);
             }
             return zombie.State is AnimalState.Stalk or AnimalState.Attack;
         });
@@ -519,7 +519,7 @@ public static class SenseChecks
             if (lureIn <= 0)
             {
                 lureIn = 1.0f;
-                AnimalBrain.OnHerded(zombie, new Vector3(0, 0, -40), duration: 30f);
+                AnimalBrain.OnHerded(zombie, new Vector3(0, 0, -40), patience: 30f);
             }
             noticed |= zombie.State is AnimalState.Alert or AnimalState.Stalk or AnimalState.Investigate
                                      || !zombie.Target.IsNone;
@@ -953,7 +953,7 @@ public static class SenseChecks
             // before it, and puppets are checked too.
             bool chasing = animal.State is AnimalState.Stalk or AnimalState.Attack;
             bool wasChasing = before is AnimalState.Stalk or AnimalState.Attack;
-            if (chasing && !wasChasing && animal.LastSense is not (Sense.Sight or Sense.Touch or Sense.Herd))
+            if (chasing && !wasChasing && animal.LastSense is not (Sense.Sight or Sense.Touch or Sense.Alarm))
                 Violations.Add($"{animal.Species.Id} {animal.Id} began {animal.State} on {animal.LastSense}");
         }
 

@@ -72,7 +72,7 @@ public static class TreeChecks
             {
                 // Only trees a full tile inside the draw radius are judged, and only those within
                 // 5 m inside the ring for solidity.
-                if (away < TreeField.Radius - plantation.TileSize)
+                if (away < plantation.Radius - plantation.TileSize)
                 {
                     stumps++;
                     Check($"stump {id} ({away:0} m away) is not drawn", !plantation.IsDrawn(seed.Position));
@@ -85,7 +85,7 @@ public static class TreeChecks
                 regrowing++;
                 GD.Print($"CHECK {id} is regrowing: {ledger.GrowthOf(id)} at scale {grown.Scale:0.00} " +
                          $"(the seed's is {seed.Scale:0.00})");
-                if (away < TreeField.Radius - plantation.TileSize)
+                if (away < plantation.Radius - plantation.TileSize)
                     Check($"regrowing {id} is drawn", plantation.IsDrawn(grown.Position));
                 if (away < ring.Radius - 5f)
                 {
@@ -140,7 +140,7 @@ public static class TreeChecks
             return;
         }
 
-        var from = tree.Position - Vector3.Right * 2.0;
+        var from = tree.Position - Vector3.Right * 2f;
         // The blow comes from 2 m on the -X side, and the player goes on the +X side at two thirds
         // of the height. Example: a 24 m tree puts them 16 m from the stump.
         _crushTarget = tree.Position + Vector3.Right * tree.Height * 0.66f;
@@ -221,7 +221,7 @@ public static class TreeChecks
             int inSight = 0, missing = 0;
             // This stays a tile and a half inside the draw radius, with a 40 m floor. Example: a
             // radius of 120 and 32 m tiles give 72 m.
-            float reach = Mathf.Max(40f, TreeField.Radius - plantation.TileSize * 1.5f);
+            float reach = Mathf.Max(40f, plantation.Radius - plantation.TileSize * 1.5f);
             int sight = Mathf.CeilToInt(reach / 5f);
             for (int dz = -sight; dz <= sight; dz++)
             for (int dx = -sight; dx <= sight; dx++)
@@ -292,8 +292,7 @@ public static class TreeChecks
             CollideWithBodies = true,
             Exclude = new Godot.Collections.Array<Rid> { player.GetRid() },
         };
-        // CastMotion is packed under the `real_t` build, so marshal it to floats.
-        var safe = RealArray.ToFloat(space.CastMotion(sq));
+        var safe = space.CastMotion(sq);
         // CastMotion returns two fractions of the motion, safe then unsafe, and both are 1 when
         // nothing is in the way. So a safe fraction under 1 means the capsule was blocked, and the
         // length test guards against an empty result.
@@ -485,7 +484,7 @@ public static class TreeChecks
         // This is set before the chop so Landing compares against the yield of the height as
         // felled.
         _expectedLogs = logsFrom;
-        Check("a chop from fifty metres away is refused", !fell.ServerChop(tree.Id, health * 10f, tree.Position + Vector3.Right * 50.0, 0L));
+        Check("a chop from fifty metres away is refused", !fell.ServerChop(tree.Id, health * 10f, tree.Position + Vector3.Right * 50f, 0L));
         Check("and the tree is still standing", !fell.IsFelled(tree.Id));
         // This is the same count as the trunk cut-up: ceil(health / 24), with the 32-blow cap
         // below.

@@ -212,7 +212,7 @@ public sealed partial class TurnCheck : Node3D
     /// looking `heading`, capped at Clear.
     private float Free(float heading)
     {
-        var origin = Player.GlobalPosition + Vector3.Up * 1.0;   // waist
+        var origin = Player.GlobalPosition + Vector3.Up * 1f;   // waist
         var target = origin + new Vector3(-Mathf.Sin(heading), 0f, -Mathf.Cos(heading)) * Clear;
 
         // Mask is every layer: a wall's collider might not be on layer 1.

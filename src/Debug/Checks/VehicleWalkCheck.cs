@@ -221,7 +221,7 @@ public sealed partial class VehicleWalkCheck : Node3D
                 // in hull space.
                 var from = _vehicle.GlobalTransform * new Vector3(+4f, height, z);
                 var to = _vehicle.GlobalTransform * new Vector3(-4f, height, z);
-                var hit = Rays.Cast(space, from, to);
+                var hit = Rays.Cast(space, from, to, uint.MaxValue);
                 row += hit.Collided ? $"{(_vehicle.GlobalTransform.AffineInverse() * hit.Position).X,5:0.00} " : "    - ";
             }
             GD.Print($"VEHICLEWALK   z {z,5:0.0}: {row}");

@@ -40,13 +40,13 @@ public partial class EyeLab : Control
     AddChild(row);
     (BodyType Type, Appearance Look)[] looks =
     [
-      (BodyType.Male, new Appearance { Eyes = Eyes.Presets[1].Look, Hair = "quiff",
+      (BodyType.Male, new Appearance { Eyes = Eyes.Presets[1].Colour, Hair = "quiff",
         HairColour = HairStyles.Colours[1].Colour, Brows = "brows_natural" }),
-      (BodyType.Female, new Appearance { Eyes = Eyes.Presets[5].Look, Hair = "blunt_bob_bangs",
+      (BodyType.Female, new Appearance { Eyes = Eyes.Presets[5].Colour, Hair = "blunt_bob_bangs",
         HairColour = HairStyles.Colours[4].Colour, Brows = "brows_thin" }),
-      (BodyType.Male, new Appearance { Eyes = Eyes.Presets[10].Look, Hair = "crew_cut",
+      (BodyType.Male, new Appearance { Eyes = Eyes.Presets[10].Colour, Hair = "crew_cut",
         Beard = "full_beard", HairColour = HairStyles.Colours[7].Colour, Brows = "brows_bushy" }),
-      (BodyType.Female, new Appearance { Eyes = Eyes.Presets[7].Look, Hair = "ponytail",
+      (BodyType.Female, new Appearance { Eyes = Eyes.Presets[7].Colour, Hair = "ponytail",
         HairColour = HairStyles.Colours[0].Colour, Brows = "brows_arched" }),
     ];
     foreach ((BodyType type, Appearance look) in looks)

@@ -9,7 +9,7 @@ public partial class FindScenicSpots : Node
   public override void _Ready()
   {
     WorldPreset preset = WorldPreset.Resolve("small_archipelago");
-    TerrainField field = new TerrainField(new WorldSeed(1337), preset, useFishNoise: false, useShaders: true);
+    TerrainField field = new TerrainField(new WorldSeed(1337), preset);
 
     GD.Print("=== SCANNING SCENIC SPOTS IN REAL WORLD (small_archipelago, seed 1337) ===");
 

@@ -66,7 +66,7 @@ public partial class PistolPoseLab : Node3D
     private readonly List<(float at, float start)> _draws = new();
     private int _sitPose;
     private bool _traceTrigger;
-    private FurniturePlacement _chair = null!;
+    private FurniturePlacement _chair;
     private float _chairAt = -1f, _sitAt = -1f;
     private float _wallAt;
     private float _aimAt;
@@ -117,7 +117,7 @@ public partial class PistolPoseLab : Node3D
             _fpCamera.CaptureMouseOnReady = false; _fpCamera.AimLag = 0f;
             AddChild(_fpCamera);
             _fpCamera.TargetPath = _player!.GetPath();
-            _fpCamera.SetFirstPerson(first: true);
+            _fpCamera.SetFirstPerson(firstPerson: true);
             _fpCamera.Camera?.MakeCurrent();
         }
         foreach (var action in _walk) Input.ActionPress(action);
@@ -423,7 +423,7 @@ public partial class PistolPoseLab : Node3D
         if (_sitPose > 0 && was < _sitAt && _elapsed >= _sitAt)
             GD.Print($"[poselab] sit pose {_sitPose}: {(_player.SitOnGroundInPose(_sitPose) ? "sat" : "could not sit")}");
         if (was < _reloadAt && _elapsed >= _reloadAt)
-            _player.PlayRemoteReload(full: true);
+            _player.PlayRemoteReload(racks: true);
         if (_solveAt > 0 && was < _solveAt && _elapsed >= _solveAt) SolveSocket();
         if (_fitAt > 0 && was < _fitAt && _elapsed >= _fitAt) FitToFist();
         if (_nudge != Vector3.Zero)

@@ -59,7 +59,7 @@ public partial class WardrobeLab : Node3D
         AddChild(new DirectionalLight3D { RotationDegrees = new Vector3(-50, 30, 0), ShadowEnabled = true });
         AddChild(new WorldEnvironment { Environment = new Godot.Environment
         {
-            BackgroundMode = Godot.Environment.BGMode.CustomColor,
+            BackgroundMode = Godot.Environment.BGMode.Color,
             BackgroundColor = new Color(0.22f, .24f, .27f),
             AmbientLightSource = Godot.Environment.AmbientSource.Color,
             AmbientLightColor = new Color(0.55f, .57f, .60f),

@@ -43,7 +43,7 @@ public static class AirfieldTests
     /// Turns on both monoliths and airfields, so siting runs against monolith placement.
     /// </summary>
     private static TerrainField Field(string preset, int seed)
-        => new(new WorldSeed(seed), WorldPreset.Resolve(preset), withMonoliths: true, withAirfields: true);
+        => new(new WorldSeed(seed), WorldPreset.Resolve(preset));
 
     static void SitedEverywhere()
     {
@@ -77,7 +77,7 @@ public static class AirfieldTests
 
     static void Deterministic()
     {
-        // Here the positional flags mean withMonoliths: true, withAirfields: false. Both fields
+        // Here the positional flags mean civil: true, shareCivil: false. Both fields
         // are built independently, so any state shared between builds would show as a different
         // count or site.
         var a = AirfieldSites.Of(new TerrainField(new WorldSeed(4242), WorldPreset.Resolve("archipelago"), true, false));

@@ -6,7 +6,6 @@ using Zalteno.Core.Actor.Equipment;
 using Zalteno.Core.Actor.Player;
 using Zalteno.Core.Actor.Poses;
 using Zalteno.Core.Items;
-using Zalteno.Core.Tuning;
 using System.Linq;
 
 /// <summary>

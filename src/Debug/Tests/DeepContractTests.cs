@@ -5,7 +5,6 @@ using System.Linq;
 using Zalteno.Core.Items;
 using Zalteno.Core.World.Gen;
 using Zalteno.Core.World.Landmarks;
-using Zalteno.Core.World.Monolith;
 using Zalteno.Core.World.Roots;
 
 namespace Zalteno.Core.Debug.Tests;

@@ -8,9 +8,7 @@ using Godot;
 using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.Actor;
 using Zalteno.Core.App;
-using Zalteno.Core.Dev;
 using Zalteno.Core.World.Gen;
-using Zalteno.Core.World.Render;
 using Zalteno.Core.World.Terrain;
 using Path = System.IO.Path;
 

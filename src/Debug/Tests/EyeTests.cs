@@ -9,9 +9,7 @@ using static Zalteno.Core.Debug.SelfTest;
 using Zalteno.Core.Actor;
 using Zalteno.Core.Actor.Body;
 using Zalteno.Core.App;
-using Zalteno.Core.Dev;
 using Zalteno.Core.World.Gen;
-using Zalteno.Core.World.Render;
 using Zalteno.Core.World.Terrain;
 using Path = System.IO.Path;
 

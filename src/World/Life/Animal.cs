@@ -382,7 +382,7 @@ public sealed partial class Animal : CharacterBody3D
     private static double Ms(ulong sinceUsec) =>
         (Time.GetTicksUsec() - sinceUsec) / 1000.0;
 
-    public static Animal Create(AnimalRecord record, bool authority)
+    public static Animal Create(AnimalRecord record, bool authority = true)
     {
         AnimalSpecies species = record.Species;
         var animal = new Animal
