@@ -220,12 +220,12 @@ public static class FallDamage
     /// </summary>
     public static SfxCue ImpactCueForItem(DebrisFX.Material material, bool destroyed) => material switch
     {
-        DebrisFX.Material.Metal => destroyed ? SfxCue.MetalBreak : SfxCue.MetalDing,
-        DebrisFX.Material.Stone => destroyed ? SfxCue.StoneBreak : SfxCue.MagazineFallStone,
-        DebrisFX.Material.Wood => destroyed ? SfxCue.WoodBreak : SfxCue.MagazineFallWood,
+        DebrisFX.Material.Metal => destroyed ? SfxCue.MetalCrash : SfxCue.BulletMetal,
+        DebrisFX.Material.Stone => destroyed ? SfxCue.StoneCrumble : SfxCue.BulletStone,
+        DebrisFX.Material.Wood => destroyed ? SfxCue.PieceBreak : SfxCue.BulletWood,
         DebrisFX.Material.Glass => SfxCue.PieceBreak,
         DebrisFX.Material.Leaves => SfxCue.FoliageBrush,
-        _ => destroyed ? SfxCue.WoodBreak : SfxCue.MetalDing,
+        _ => destroyed ? SfxCue.PieceBreak : SfxCue.BulletMetal,
     };
 
     /// <summary>

@@ -19,6 +19,9 @@ public static class MapIcons
     public const string Horde = "horde";
     public const string Ping = "ping";
 
+    /// <summary>Drops the cached icons, so the textures are freed on quitting.</summary>
+    public static void Clear() => Cache.Clear();
+
     public static Texture2D? Get(string name)
     {
         // A cached null is returned here too, so a missing icon is looked up and reported once,

@@ -344,7 +344,7 @@ public sealed partial class CharacterScreen : MenuScreen
 
 	/// The look the new-survivor form describes — what gets awakened, and what the
 	/// portrait shows.
-	private Appearance ChosenLook() => new()
+	private Appearance ChosenLook() => new Appearance
 	{
 		Eyes = _newEyes.Colour,
 		Hair = HairStyles.Styles[Math.Max(0, _newHair.Selected)].Item1,

@@ -61,6 +61,9 @@ namespace Zalteno.Core.Client.Widgets
 			DrawRect(new Rect2(-Position, _panel.Size), Colors.White);
 		}
 
-		private static readonly Shader GlassShader = GD.Load<Shader>("res://Assets/Shaders/Ui/UiGlass.gdshader");
+		private static Shader GlassShader = GD.Load<Shader>("res://Assets/Shaders/Ui/UiGlass.gdshader");
+
+		/// <summary>Drops the shared shader, so it is freed on quitting.</summary>
+		public static void Clear() => GlassShader = null;
 	}
 }

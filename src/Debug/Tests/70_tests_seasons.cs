@@ -96,7 +96,7 @@ public static class CrowdTests
         CrowdBake.Clip a = new(12, 24, 1.1f);
         CrowdBake.Clip b = new(36, 16, 0.7f);
         (float sa, float fa, float sb, float fb) =
-            CrowdShader.Pack(a, frame: 17.25f, b, frame2: 11.5f, fade: 0.4f);
+            CrowdShader.Pack(a, frameA: 17.25f, b, frameB: 11.5f, fade: 0.4f);
         // The clip's start and length share one float as length * 4096 + start, so clip a reads
         // back from 24 * 4096 + 12 = 98316. The 0.5 is added before flooring so a value just under
         // a whole step still rounds to it. The Max keeps the length at least 1.
@@ -113,7 +113,7 @@ public static class CrowdTests
         Assert.True(Mathf.Abs(Mathf.PosMod(fb, 128f) - 11.5f) < 0.01f, "the second clip's frame");
 
         // A two-sided scissored garment keeps both.
-        string stuff = CrowdShader.StandardCode(twoSided: true, scissored: true);
+        string stuff = CrowdShader.StandardCode(twoSided: true, scissor: true);
         Assert.True(stuff.Contains("cull_disabled", StringComparison.Ordinal)
             && stuff.Contains("ALPHA_SCISSOR_THRESHOLD", StringComparison.Ordinal),
             "a two-sided scissored garment keeps both");
@@ -412,7 +412,7 @@ public static class CrowdTests
             Vector3 stopped = AnimalField.Unblocked(space, far, new Vector3(5, 0, 0), 0.4f);
             // The wall's centre is 3 m out and it is 0.3 m thick, so its face is at 2.85. Stopping
             // 0.4 short of that gives 2.45, inside the 2.3 to 2.6 window.
-            Assert.True(stopped.X is > 2.3 and < 2.6,
+            Assert.True(stopped.X is > 2.3f and < 2.6f,
                 $"stopped its width short of a built wall ({stopped.X:0.00} m of 5)");
 
             // Diagonal into the wall: headed along it, not at it.
@@ -424,7 +424,7 @@ public static class CrowdTests
             // A house wall stops it the same way.
             Vector3 againstHouse = AnimalField.Unblocked(space, far, new Vector3(-5, 0, 0), 0.4f);
             // This mirrors the built wall: the face is at -2.85, so the stop is at -2.45.
-            Assert.True(againstHouse.X is < -2.3 and > -2.6, $"a house wall stops it too ({againstHouse.X:0.00} m)");
+            Assert.True(againstHouse.X is < -2.3f and > -2.6f, $"a house wall stops it too ({againstHouse.X:0.00} m)");
 
             // Nothing in the way, and another mob in the way: walked in full.
             Assert.True(AnimalField.Unblocked(space, far, new Vector3(0, 0, -5), 0.4f).Z < -4.99, "a clear way is walked in full");

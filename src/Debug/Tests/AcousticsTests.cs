@@ -80,21 +80,21 @@ public static class AcousticsTests
 
         // One step of 1/60 s is dt / tau = 0.0185 of the time constant, so only a small part of
         // the way should be covered.
-        current = Acoustics.Ease(current, room, 1f / 60f, tau: 0.9f);
+        current = Acoustics.Ease(current, room, 1f / 60f, seconds: 0.9f);
         SelfTest.Assert.True(current.Wet > 0f && current.Wet < room.Wet * 0.1f,
             $"one frame moves it only a little ({current.Wet:0.0000} of {room.Wet:0.000})");
 
         // Eight seconds at tau 0.9 is close to nine time constants.
         for (int i = 0; i < 8 * 60; i++)
         {
-            current = Acoustics.Ease(current, room, 1f / 60f, tau: 0.9f);
+            current = Acoustics.Ease(current, room, 1f / 60f, seconds: 0.9f);
         }
         SelfTest.Assert.Near(room.Wet, current.Wet, 0.002f, "eight seconds in, it has arrived");
 
         // Twelve seconds, longer than the approach, gives time to settle all the way to zero.
         for (int i = 0; i < 12 * 60; i++)
         {
-            current = Acoustics.Ease(current, ReverbSettings.Dry, 1f / 60f, tau: 0.9f);
+            current = Acoustics.Ease(current, ReverbSettings.Dry, 1f / 60f, seconds: 0.9f);
         }
         // The bus effect is switched off at zero rather than giving a faint tail forever.
         SelfTest.Assert.Equal(0f, current.Wet, "leaving the room, the reverb ends in exactly zero so the effect can switch off");

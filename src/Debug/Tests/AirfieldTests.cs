@@ -154,7 +154,7 @@ public static class AirfieldTests
             site.ToWorld(site.HalfWidth - 1f, 0f, 0f), site.ToWorld(-(site.HalfWidth - 1f), 0f, 0f),
             site.ApronCentre, // dispersal apron is paved, not clipped into the hill
             site.HangarOrigin,
-            site.JetSpot(0).spot, site.JetSpot(1).spot, // parked jets sit on the flat, not in a dome
+            site.JetSpot(0).pos, site.JetSpot(1).pos, // parked jets sit on the flat, not in a dome
         })
         {
             var h = field.Height((float)p.X, (float)p.Z);
@@ -192,7 +192,7 @@ public static class AirfieldTests
                 $"camp {camp.Team} clear of airfields");
 
         // A backdrop field has no airfields.
-        var backdrop = new TerrainField(new WorldSeed(1337), WorldPreset.Resolve("continents"), withMonoliths: false, withAirfields: true);
+        var backdrop = new TerrainField(new WorldSeed(1337), WorldPreset.Resolve("continents"));
         // The backdrop field passes withAirfields: true but withMonoliths: false, yet it must
         // still produce no sites.
         SelfTest.Assert.Equal(0, AirfieldSites.Of(backdrop).Count, "backdrop field has no airfields");

@@ -80,7 +80,7 @@ public static class AnimalMobTests
         var diagonal = new Vector3(3, 0, -3);
         // The diagonal is rescaled to length 3, so only its direction differs from the first case.
         // Alignment must fall between 0.5 and 0.98, a band that holds cos 45° ≈ 0.71.
-        var bent = Animal.TravelTarget(amount, diagonal.Normalized() * 3d, out alignment);
+        var bent = Animal.TravelTarget(amount, diagonal.Normalized() * 3f, out alignment);
         Assert.InRange(alignment, 0.5f, 0.98f, "45 degrees off is slowed a little, not stopped");
         Assert.True(Mathf.Abs(bent.X) < Mathf.Abs(bent.Z) + 0.5, "even bent, the travel stays near the facing");
 
@@ -472,7 +472,7 @@ public static class AnimalMobTests
         };
 
         // Create a live Animal node using the factory
-        var animal = Zalteno.Core.World.Life.Animal.Create(record, present: true);
+        var animal = Zalteno.Core.World.Life.Animal.Create(record);
 
         // The mask is compared as a whole number, so adding or dropping any layer fails this
         // check. It has to change whenever the layer set does.
@@ -554,8 +554,8 @@ public static class AnimalMobTests
         Assert.Equal(12f, AnimalRecord.ClampToughness(12f), "an ordinary Warden's toughness is kept");
 
         // And the body says so: a boss's capsule is bigger and its model and a light are too.
-        var mobBody = Animal.Create(mob, present: true);
-        var bossBody = Animal.Create(boss, present: true);
+        var mobBody = Animal.Create(mob);
+        var bossBody = Animal.Create(boss);
         try
         {
             var mobCapsule = (CapsuleShape3D)mobBody.GetNode<CollisionShape3D>("Collision").Shape;

@@ -104,7 +104,7 @@ public static class AnimalRigTests
                     // Retarget is handed a copy, so the clip resource the loader returned is never
                     // altered by it.
                     var anim = (Animation)player.GetAnimation(player.GetAnimationList()[0]).Duplicate(false);
-                    HumanoidClip.Retarget(anim, skeleton);
+                    HumanoidClip.Retarget(anim, skeleton, node.GetPathTo(skeleton).ToString());
 
                     if (model == zombie.Clip("rise"))
                     {
@@ -180,7 +180,7 @@ public static class AnimalRigTests
                 {
                     var player = FindPlayer(clipNode)!;
                     var anim = (Animation)player.GetAnimation(player.GetAnimationList()[0]).Duplicate(false);
-                    HumanoidClip.Retarget(anim, skeleton);
+                    HumanoidClip.Retarget(anim, skeleton, node.GetPathTo(skeleton).ToString());
 
                     // The turn is read from the hips' curve after retargeting.
                     var turn = TurnClip.Of(anim, "Hips");
@@ -269,7 +269,7 @@ public static class AnimalRigTests
                             // Only the first animation in each clip file is used.
                             var animation = (Animation)player.GetAnimation(names[0]).Duplicate(false);
 
-                            var bound = HumanoidClip.Retarget(animation, skeleton!);
+                            var bound = HumanoidClip.Retarget(animation, skeleton!, node.GetPathTo(skeleton).ToString());
                             // Fewer than 20 bound tracks means the clip hardly drives the model.
                             SelfTest.Assert.True(bound >= 20, $"{species.Id} '{clip.Key}' on {path}: only {bound} tracks bind");
                         }

@@ -388,10 +388,10 @@ public static class ArcheryTests
 
         // A shot is kept only when the roll is under the recovery chance; 0.9 against 0.6 breaks
         // the arrow.
-        ledger.Shot("arrow", 150f, 0.6f, rand: 0.9f, 1_000);
+        ledger.Shot("arrow", 150f, 0.6f, roll: 0.9f, 1_000);
         Assert.Equal(0, ledger.Count, "a roll over the chance broke the arrow");
 
-        ledger.Shot("arrow", 150f, 0.6f, rand: 0.2f, 1_000);
+        ledger.Shot("arrow", 150f, 0.6f, roll: 0.2f, 1_000);
         Assert.Equal(1, ledger.Count, "a roll under it kept it");
         // A take must name the same round that was shot.
         Assert.False(ledger.Take("crossbow_bolt", 10f, 1_500), "not as a different round");
@@ -401,16 +401,16 @@ public static class ArcheryTests
         // A kept round is given back once; a second take finds nothing.
         Assert.False(ledger.Take("arrow", 30f, 1_600), "and only once");
 
-        ledger.Shot("arrow", 150f, 1f, rand: 0f, 1_000); // always keeps
+        ledger.Shot("arrow", 150f, 1f, roll: 0f, 1_000); // always keeps
         // A take 12 001 after the shot is stale, while one 500 after was accepted.
         Assert.False(ledger.Take("arrow", 30f, 13_001), "not after it went stale");
 
-        for (int i = 0; i < 10; i++) ledger.Shot("arrow", 150f, 1f, rand: 0f, 5_000);
+        for (int i = 0; i < 10; i++) ledger.Shot("arrow", 150f, 1f, roll: 0f, 5_000);
         // Ten fresh shots leave six kept, so the ledger does not grow past six.
         Assert.Equal(6, ledger.Count, "a flood of shots keeps only the newest few");
 
         // A roll of 0 is not under a chance of 0, so a round with no recovery is never kept.
-        ledger.Shot("arrow", 150f, 0f, rand: 0f, 5_000); // no recovery: nothing kept
+        ledger.Shot("arrow", 150f, 0f, roll: 0f, 5_000); // no recovery: nothing kept
         Assert.Equal(6, ledger.Count, "a gun with no recovery keeps nothing");
     }
 
@@ -558,7 +558,7 @@ public static class ArcheryTests
             float untightened = player.SpreadDegrees;
             const float dt = 1f / 60f;
             for (int i = 0; i < 60; i++) // one second of holding the draw
-                player.StepFirearm(dt, attackHeld: i == 0, aimHeld: true);
+                player.StepFirearm(dt, attackPressed: i == 0, attackHeld: i == 0);
             Assert.True(player.DrawShare >= 0.95f, $"bow reached full draw ({player.DrawShare:0.00})");
             Assert.True(player.AimFocus > 0.5f, $"aim concentration built while holding ({player.AimFocus:0.00})");
             Assert.True(player.SpreadDegrees < untightened,
@@ -569,7 +569,7 @@ public static class ArcheryTests
             // Up to 200 frames, about 3.3 s, with attack released, for stamina to run out and the
             // string to ease down to 0.
             for (int i = 0; i < 200 && player.DrawShare > 0f; i++)
-                player.StepFirearm(dt, attackHeld: false, aimHeld: true);
+                player.StepFirearm(dt, attackPressed: false, attackHeld: false);
             Assert.Near(0f, player.DrawShare, 1e-3f, "bow eased down when stamina ran out");
             Assert.Near(0f, player.AimFocus, 1e-3f, "aim focus reset on exhaustion");
             Assert.Equal("out of stamina", cancelled, "exhaustion reports out of stamina");
@@ -579,7 +579,7 @@ public static class ArcheryTests
             // With stamina back, a draw waits for the attack to be pressed again.
             vitals.RestoreStamina(50f);
             // Attack is not held on this step, so no new draw starts even with stamina back.
-            player.StepFirearm(dt, attackHeld: false, aimHeld: true);
+            player.StepFirearm(dt, attackPressed: false, attackHeld: false);
             Assert.Near(0f, player.DrawShare, 1e-3f, "must release attack before drawing again");
         }
         finally { player.QueueFree(); }
@@ -631,7 +631,7 @@ public static class ArcheryTests
             const float dt = 1f / 60f;
             // At most 150 frames, 2.5 s; the loop stops as soon as the reload ends.
             for (int i = 0; i < 150 && player.IsReloading; i++)
-                player.StepFirearm(dt, attackHeld: false, aimHeld: false);
+                player.StepFirearm(dt, attackPressed: false, attackHeld: false);
             Assert.False(player.IsReloading, "spanning cancelled when stamina hit zero mid-reload");
             Assert.Equal("out of stamina", cancelled, "mid-span exhaustion reports out of stamina");
 
@@ -646,11 +646,11 @@ public static class ArcheryTests
             Input.ActionPress("aim");
             // One frame to come into aim; the spread read here is the aimed spread before any
             // focus.
-            player.StepFirearm(dt, attackHeld: false, aimHeld: false); // aim-in
+            player.StepFirearm(dt, attackPressed: false, attackHeld: false); // aim-in
             float snapSpread = player.SpreadDegrees;
 
             for (int i = 0; i < 90; i++) // 1.5 s of aim-hold (focus_time)
-                player.StepFirearm(dt, attackHeld: false, aimHeld: false);
+                player.StepFirearm(dt, attackPressed: false, attackHeld: false);
             Assert.True(player.AimFocus > 0.85f, $"holding aim concentrated crossbow ({player.AimFocus:0.00})");
             Assert.True(player.SpreadDegrees < snapSpread,
                 $"concentrated crossbow spread is tighter than snap aim ({snapSpread:0.00} -> {player.SpreadDegrees:0.00})");
@@ -661,7 +661,7 @@ public static class ArcheryTests
 
             // Empty stamina: focus stops, spread relaxes.
             for (int i = 0; i < 200; i++)
-                player.StepFirearm(dt, attackHeld: false, aimHeld: false);
+                player.StepFirearm(dt, attackPressed: false, attackHeld: false);
             Assert.False(player.IsConcentratingAim, "concentration ends once stamina empties");
             Assert.True(player.AimFocus < 0.2f, $"focus decayed after stamina ran dry ({player.AimFocus:0.00})");
         }
@@ -771,14 +771,14 @@ public static class ArcheryTests
             const float dt = 1f / 60f;
             // One second into spanning, still in the string phases.
             for (int i = 0; i < 60; i++)
-                player.StepFirearm(dt, attackHeld: false, aimHeld: false);
+                player.StepFirearm(dt, attackPressed: false, attackHeld: false);
             player.StepCrossbowVisuals(0.016f);
             Assert.False(bolt.Visible, "bolt stays hidden while spanning the string");
             Assert.True(player.CrossbowReloadWristInHand.HasValue, "left-hand IK target drives spanning motion");
 
             // 95 more frames, about 2.58 s in all, land in the seating phase.
             for (int i = 0; i < 95; i++)
-                player.StepFirearm(dt, attackHeld: false, aimHeld: false);
+                player.StepFirearm(dt, attackPressed: false, attackHeld: false);
             player.StepCrossbowVisuals(0.016f);
             Assert.True(bolt.Visible, "bolt appears on the rail while being seated");
 
@@ -793,7 +793,7 @@ public static class ArcheryTests
 
             // Allows up to one more second for the reload to finish.
             for (int i = 0; i < 60 && player.IsReloading; i++)
-                player.StepFirearm(dt, attackHeld: false, aimHeld: false);
+                player.StepFirearm(dt, attackPressed: false, attackHeld: false);
             Assert.False(player.IsReloading, "crossbow reload completed");
 
             // Putting a loaded stack in the slot and reselecting it shows the bolt without a

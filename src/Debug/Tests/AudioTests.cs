@@ -282,7 +282,7 @@ public static class AudioTests
         skeleton.SetBoneGlobalPoseOverride(
             leftIdx,
             new Transform3D(Basis.Identity, new Vector3(0.14f, 0.25f, 0f)),
-            1.0,
+            1f,
             true);
 
         detector.Update(skeleton, null, Vector3.Zero, true, 1f, 0.05f, _ => Surface.Grass);
@@ -295,7 +295,7 @@ public static class AudioTests
         skeleton.SetBoneGlobalPoseOverride(
             leftIdx,
             new Transform3D(Basis.Identity, new Vector3(0.14f, 0.076f, 0f)),
-            1.0,
+            1f,
             true);
         detector.Update(skeleton, null, Vector3.Zero, true, 1f, 0.016f, _ => Surface.Grass);
         // Returning to the rest height must produce exactly one report. Lifting the foot and

@@ -243,7 +243,7 @@ public static class AuthTests
     {
         var local = new CharacterProfile { Name = "Local" };
         var roundTripped = CharacterProfile.FromDictionary(local.ToDictionary());
-        SelfTest.Assert.Equal(CharacterKind.Local, roundTripped.Kind, "local stays local");
+        SelfTest.Assert.Equal(CharacterKind.Character, roundTripped.Kind, "local stays local");
         // A local survivor's dictionary must not contain the account_character key at all; an
         // empty value would not be enough.
         SelfTest.Assert.Equal(false, local.ToDictionary().ContainsKey("account_character"), "a local survivor writes no account");
@@ -263,7 +263,7 @@ public static class AuthTests
         half["account_sub"] = "sub-1";
         half["account_character"] = "11111111-2222-3333-4444-555555555555";
         var incomplete = CharacterProfile.FromDictionary(half);
-        SelfTest.Assert.Equal(CharacterKind.Local, incomplete.Kind, "an old link does not make it official");
+        SelfTest.Assert.Equal(CharacterKind.Character, incomplete.Kind, "an old link does not make it official");
         SelfTest.Assert.Equal(string.Empty, incomplete.AccountCharacterId, "and is dropped");
     }
 

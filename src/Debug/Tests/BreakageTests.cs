@@ -1,3 +1,5 @@
+using System;
+
 namespace Zalteno.Core.Debug.Tests;
 
 using Items;

@@ -91,24 +91,24 @@ public static class CameraTests {
 
         // The head is 2 m up and the boom points 30° below level. It crosses the 0.35 m surface
         // where 2 - 0.5 r = 0.35, so r = 3.3 m. That is why the reach must land between 3 and 10.
-        float reach = ThirdPersonCamera.SeaReach(origin, outward, 10f, Level, over: false);
+        float reach = ThirdPersonCamera.SeaReach(origin, outward, 10f, Level, under: false);
         SelfTest.Assert.Near(0.35f, (float)(origin + outward * reach).Y, 0.01f,
             "the camera sits on the clearance");
         SelfTest.Assert.True(reach < 10f && reach > 3f,
             $"the boom is shortened along its line, not to nothing ({reach:0.00} m)");
 
         // A boom level with the sea, and one that only rises, are not cut.
-        SelfTest.Assert.Near(10f, ThirdPersonCamera.SeaReach(origin, Vector3.Back, 10f, Level, over: false), 1e-4f,
+        SelfTest.Assert.Near(10f, ThirdPersonCamera.SeaReach(origin, Vector3.Back, 10f, Level, under: false), 1e-4f,
             "a level boom is not cut");
-        SelfTest.Assert.Near(10f, ThirdPersonCamera.SeaReach(origin, new Vector3(0, 0.5f, 1).Normalized(), 10f, Level, over: false), 1e-4f,
+        SelfTest.Assert.Near(10f, ThirdPersonCamera.SeaReach(origin, new Vector3(0, 0.5f, 1).Normalized(), 10f, Level, under: false), 1e-4f,
             "a rising boom is not cut");
 
         // And one that never reaches the sea is left alone.
-        SelfTest.Assert.Near(2f, ThirdPersonCamera.SeaReach(origin, outward, 2f, Level, over: false), 1e-4f,
+        SelfTest.Assert.Near(2f, ThirdPersonCamera.SeaReach(origin, outward, 2f, Level, under: false), 1e-4f,
             "a boom clear of the sea is not cut");
 
         // On a swell the camera also stays above it, not just above the calm.
-        float swollen = ThirdPersonCamera.SeaReach(origin, outward, 10f, Swell, over: false);
+        float swollen = ThirdPersonCamera.SeaReach(origin, outward, 10f, Swell, under: false);
         Vector3 camera = origin + outward * swollen;
         // This only requires the camera to be no more than 5 cm under the surface at its own spot.
         // The reach is not required to equal the exact crossing.
@@ -122,12 +122,12 @@ public static class CameraTests {
         static float Ceiling(Vector3 _) => -0.35f;
         // over: true is passed when the head is below the surface. From -3 m rising at 30°, the
         // -0.35 m ceiling is met at 2.65 / 0.5 = 5.3 m.
-        float underwater = ThirdPersonCamera.SeaReach(deep, maxUp, 10f, Ceiling, over: true);
+        float underwater = ThirdPersonCamera.SeaReach(deep, maxUp, 10f, Ceiling, under: true);
         SelfTest.Assert.Near(-0.35f, (float)(deep + maxUp * underwater).Y, 0.01f,
             "under water the camera stops under the surface");
         // The outward direction falls from a head that is already under water, so it moves away
         // from the ceiling and must keep its full 10 m.
-        SelfTest.Assert.Near(10f, ThirdPersonCamera.SeaReach(deep, outward, 10f, Ceiling, over: true), 1e-4f,
+        SelfTest.Assert.Near(10f, ThirdPersonCamera.SeaReach(deep, outward, 10f, Ceiling, under: true), 1e-4f,
             "a boom going deeper is not cut");
     }
 

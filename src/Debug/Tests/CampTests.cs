@@ -434,7 +434,7 @@ public static class CampTests
 
             // And what the scatter actually produces over a patch laid over the camp.
             var patch = new Rect2((float)camp.Centre.X - 8f, (float)camp.Centre.Z - 8f, 16, 16);
-            var tile = GrassScatter.Build(surface, patch, ring, 1f);
+            var tile = GrassScatter.Build(surface, patch, ring, 1f, null);
             // The tile is released on every path, including when an assertion throws out of the
             // loop part-way through.
             try

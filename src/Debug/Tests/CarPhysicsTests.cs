@@ -818,10 +818,10 @@ public static class CarPhysicsTests
         Assert.InRange(peakRpm, 6000f, 6600f, "high in the rev range, as a petrol V6's");
 
         Assert.True(profile.Axles[0].Disconnects && !profile.Axles[1].Disconnects, "the front anti-roll bar lets go crawling; the rear stays on");
-        Assert.Equal(5, profile.Seats.Count, "five seats: two front, a three-place rear bench");
+        Assert.Equal(5, profile.Seats.Length, "five seats: two front, a three-place rear bench");
         // Seat order is by index, so the middle seat must stay last or the four earlier seats get
         // new numbers.
-        Assert.Equal("Seat_RearMiddle", profile.Seats[4].Item1, "the middle seat comes last, so the four earlier seats keep their numbers");
+        Assert.Equal("Seat_RearMiddle", profile.Seats[4].Name, "the middle seat comes last, so the four earlier seats keep their numbers");
 
         var model = AutoFree(GD.Load<PackedScene>(VehicleSpec.Get("mule4").Model).Instantiate<Node3D>());
         foreach (var door in new[] { "Door_L", "Door_R", "Door_RL", "Door_RR" })

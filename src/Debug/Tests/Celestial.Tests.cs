@@ -225,9 +225,9 @@ public static class CelestialTests
 
         SelfTest.Assert.True(shader != null, "SkyDayNight.gdshader loads");
         var names = new System.Collections.Generic.HashSet<string>();
-        // includeGroups false keeps group and subgroup entries out of the list, so only real
+        // getGroups false keeps group and subgroup entries out of the list, so only real
         // uniform names are collected.
-        foreach (Godot.Collections.Dictionary uniform in shader!.GetShaderUniformList(includeGroups: false))
+        foreach (Godot.Collections.Dictionary uniform in shader!.GetShaderUniformList(getGroups: false))
         {
             names.Add(uniform["name"].AsString());
         }

@@ -233,7 +233,7 @@ public partial class ClearanceProbe : SkeletonModifier3D
 	/// <summary>The hand's world position once everything that moves it has run.</summary>
 	public Vector3 Seen { get; private set; }
 
-	public override void _ProcessModificationWithDelta(double delta)
+	public override void _ProcessModification()
 	{
 		if (GetSkeleton() is { } skeleton)
 		{

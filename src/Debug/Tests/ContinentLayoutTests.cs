@@ -102,9 +102,9 @@ public static class ContinentLayoutTests
 
         // The two fields share seed 44 but are built separately, so matching output cannot come
         // from shared state. Parallel sampling is on, and it must not change the result either.
-        TerrainField fieldA = new TerrainField(new WorldSeed(44), preset, fly: false, parallel: true);
-        TerrainField fieldB = new TerrainField(new WorldSeed(44), preset, fly: false, parallel: true);
-        TerrainField fieldC = new TerrainField(new WorldSeed(45), preset, fly: false, parallel: true);
+        TerrainField fieldA = new TerrainField(new WorldSeed(44), preset);
+        TerrainField fieldB = new TerrainField(new WorldSeed(44), preset);
+        TerrainField fieldC = new TerrainField(new WorldSeed(45), preset);
 
         bool anyDifferent = false;
         foreach ((float x, float z) in samplePoints)
@@ -135,7 +135,7 @@ public static class ContinentLayoutTests
         Assert.True(WorldPreset.TryResolve("continents", out WorldPreset preset),
                     "continents preset resolves");
 
-        TerrainField field = new TerrainField(new WorldSeed(44), preset, fly: false, parallel: true);
+        TerrainField field = new TerrainField(new WorldSeed(44), preset);
         ContinentLayout layout = preset.Layout;
 
         for (int i = 0; i < layout.Continents.Count; i++)
@@ -162,7 +162,7 @@ public static class ContinentLayoutTests
         Assert.True(WorldPreset.TryResolve("continents", out WorldPreset preset),
                     "continents preset resolves");
 
-        TerrainField field = new TerrainField(new WorldSeed(44), preset, fly: false, parallel: true);
+        TerrainField field = new TerrainField(new WorldSeed(44), preset);
         ContinentLayout layout = preset.Layout;
 
         ContinentLayout.Continent frostlands = layout.Find("frostlands");

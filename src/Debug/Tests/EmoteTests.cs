@@ -112,22 +112,22 @@ public static class EmoteTests
         // Offsets are in screen space, where y grows downward, so (0, -90) is straight up. (10,
         // -10) is about 14 px from the centre, inside the 32 px radius.
         SelfTest.Assert.Equal(Emotes.None, EmoteWheel.PickWedge(
-            Vector2.Zero, Emotes.Count, cancelRadiusPx: 32f), "centre is cancel");
+            Vector2.Zero, Emotes.Count, deadzoneRadius: 32f), "centre is cancel");
         SelfTest.Assert.Equal(Emotes.None, EmoteWheel.PickWedge(
-            new Vector2(10f, -10f), Emotes.Count, cancelRadiusPx: 32f), "inside deadzone is cancel");
+            new Vector2(10f, -10f), Emotes.Count, deadzoneRadius: 32f), "inside deadzone is cancel");
 
         // The five wedges go clockwise from the top. Each sample points well inside its wedge; for
         // example, (90, -20) is about 78° clockwise of up.
         SelfTest.Assert.Equal(Emotes.Wave, EmoteWheel.PickWedge(
-            new Vector2(0f, -90f), Emotes.Count, cancelRadiusPx: 32f), "top wedge is wave");
+            new Vector2(0f, -90f), Emotes.Count, deadzoneRadius: 32f), "top wedge is wave");
         SelfTest.Assert.Equal(Emotes.Point, EmoteWheel.PickWedge(
-            new Vector2(90f, -20f), Emotes.Count, cancelRadiusPx: 32f), "upper-right wedge is point");
+            new Vector2(90f, -20f), Emotes.Count, deadzoneRadius: 32f), "upper-right wedge is point");
         SelfTest.Assert.Equal(Emotes.Cheer, EmoteWheel.PickWedge(
-            new Vector2(55f, 80f), Emotes.Count, cancelRadiusPx: 32f), "lower-right wedge is cheer");
+            new Vector2(55f, 80f), Emotes.Count, deadzoneRadius: 32f), "lower-right wedge is cheer");
         SelfTest.Assert.Equal(Emotes.Shrug, EmoteWheel.PickWedge(
-            new Vector2(-55f, 80f), Emotes.Count, cancelRadiusPx: 32f), "lower-left wedge is shrug");
+            new Vector2(-55f, 80f), Emotes.Count, deadzoneRadius: 32f), "lower-left wedge is shrug");
         SelfTest.Assert.Equal(Emotes.Salute, EmoteWheel.PickWedge(
-            new Vector2(-90f, -20f), Emotes.Count, cancelRadiusPx: 32f), "upper-left wedge is salute");
+            new Vector2(-90f, -20f), Emotes.Count, deadzoneRadius: 32f), "upper-left wedge is salute");
 
         SelfTest.Assert.Equal("Wave", EmoteWheel.DisplayLabel(Emotes.Wave), "capitalised display label");
         SelfTest.Assert.Equal(string.Empty, EmoteWheel.DisplayLabel(Emotes.None), "empty label for none");

@@ -180,8 +180,8 @@ public static class ErosionTests
         }
 
         // And it must be deterministic: same world, same ground to the bit.
-        var a = new TerrainField(new WorldSeed(44), preset, debug: false, erode: true);
-        var b = new TerrainField(new WorldSeed(44), preset, debug: false, erode: true);
+        var a = new TerrainField(new WorldSeed(44), preset);
+        var b = new TerrainField(new WorldSeed(44), preset);
         for (int i = 0; i < 400; i++)
         {
             // The path runs x from -9000 to about 9075 and z from 2000 to about -10648.

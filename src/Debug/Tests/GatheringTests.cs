@@ -135,7 +135,7 @@ public static class GatheringTests
         // Twenty strokes of 0.33 could move a point 6.6 m, far more than the 1 m needed. The check
         // at level therefore also proves flatten stops there instead of overshooting.
         for (int i = 0; i < 20; i++)
-            flat.FlattenBrush(300f, 300f, 3f, 10f, step: 0.33f, strength: 8f, ground: Slope);
+            flat.FlattenBrush(300f, 300f, 3f, 10f, speed: 0.33f, limit: 8f, baseHeight: Slope);
         SelfTest.Assert.Near(10f, Slope(302f, 300f) + flat.DeltaAt(302f, 300f), 0.01f,
             "flatten cuts the high side down to the level");
         SelfTest.Assert.Near(10f, Slope(298f, 300f) + flat.DeltaAt(298f, 300f), 0.01f,
@@ -145,7 +145,7 @@ public static class GatheringTests
 
         // A step is a cap: one stroke moves no point further than it.
         var once = new TerrainOverlay();
-        once.FlattenBrush(300f, 300f, 3f, 10f, step: 0.33f, strength: 8f, ground: Slope);
+        once.FlattenBrush(300f, 300f, 3f, 10f, speed: 0.33f, limit: 8f, baseHeight: Slope);
         // The high side needs -1.0 to reach the level, so a single stroke must stop at -0.33, the
         // step cap.
         SelfTest.Assert.Near(-0.33f, once.DeltaAt(302f, 300f), 0.01f,
@@ -155,22 +155,22 @@ public static class GatheringTests
         var overlay = new TerrainOverlay();
         SelfTest.Assert.True(overlay.IsEmpty, "fresh overlay is empty");
 
-        overlay.ApplyBrush(200f, 200f, 4f, -1.5f, maxPerCell: 10f);
+        overlay.ApplyBrush(200f, 200f, 4f, -1.5f, limit: 10f);
         SelfTest.Assert.False(overlay.IsEmpty, "overlay contains edits after stroke");
         SelfTest.Assert.True(overlay.DeltaAt(200f, 200f) < -1.0f, "digging creates a depression in the ground");
         SelfTest.Assert.True(overlay.DamageAt(200f, 200f) > 0.5f, "digging marks excavation damage on the ground");
 
         // Raise creates elevation
         var raiseOverlay = new TerrainOverlay();
-        raiseOverlay.ApplyBrush(200f, 200f, 4f, 2.0f, maxPerCell: 10f);
+        raiseOverlay.ApplyBrush(200f, 200f, 4f, 2.0f, limit: 10f);
         SelfTest.Assert.True(raiseOverlay.DeltaAt(200f, 200f) > 1.5f, "raise mode creates an elevation above baseline");
 
         // Restore heals/fills back towards baseline
-        overlay.RestoreBrush(200f, 200f, 5f, strength: 0.5f);
+        overlay.RestoreBrush(200f, 200f, 5f, speed: 0.5f);
         SelfTest.Assert.True(overlay.DeltaAt(200f, 200f) > -1.5f && overlay.DeltaAt(200f, 200f) < 0f, "partial restoration pulls depression towards baseline");
         SelfTest.Assert.True(overlay.DamageAt(200f, 200f) < 1.0f, "partial restoration reduces surface damage");
 
-        overlay.RestoreBrush(200f, 200f, 5f, strength: 1.0f);
+        overlay.RestoreBrush(200f, 200f, 5f, speed: 1.0f);
         SelfTest.Assert.Near(0f, overlay.DeltaAt(200f, 200f), 0.001f, "full restoration returns height delta to 0");
         SelfTest.Assert.Near(0f, overlay.DamageAt(200f, 200f), 0.001f, "full restoration clears damage to 0");
     }
@@ -203,7 +203,7 @@ public static class GatheringTests
             "modified ground paints with excavation coloring on the map");
 
         // 5. Fully restore, repaint, compare identity
-        overlay.RestoreBrush(32f, 32f, 10f, strength: 10f);
+        overlay.RestoreBrush(32f, 32f, 10f, speed: 10f);
         byte[] restoredPixels = MapPainter.Paint(field, 0f, 0f, 64f, 64, overlay);
 
         // A byte-for-byte match means restore has to clear both the height delta and the damage
@@ -599,7 +599,7 @@ public static class GatheringTests
         {
             // A probability of 1 asks every cell for a tree; only placements that succeed and
             // stand over 6 m are kept. The scan stops once count trees are found.
-            if (TreeIndex.At(surface, new TreeId(x, z), treeProbability: 1f, out var tree) && tree.Height > 6f)
+            if (TreeIndex.At(surface, new TreeId(x, z), quality: 1f, out var tree) && tree.Height > 6f)
                 found.Add(tree);
         }
         return found;
@@ -626,7 +626,7 @@ public static class GatheringTests
             // The segment starts at least 0.5 m outside the bark, so it never begins inside the
             // trunk. For thin trunks it still spans 0.9 m either side.
             float standOff = Mathf.Max(0.9f, radius + 0.5f);
-            var trunkCentre = tree.Position + Vector3.Up * 1.0;
+            var trunkCentre = tree.Position + Vector3.Up * 1f;
             // (0.6, 0, 0.8) is unit length (0.36 + 0.64 = 1), so each end lies exactly standOff
             // from the centre on a level line.
             var pitch = new Vector3(0.6f, 0f, 0.8f);
@@ -934,7 +934,7 @@ public static class GatheringTests
 
         // Breakable: the same boulder is not copied again, and it glows the
         // gold the dig ring shows for it.
-        var ready = GlowStyle.Mining();
+        var ready = GlowStyle.Mining(0f);
         glow.ShowNodeForTest(body, ready);
         // Showing a new style on the same node changes only the tint; the copy count stays 1.
         SelfTest.Assert.Equal(1, glow.CopyCount, "the same boulder is not copied twice");

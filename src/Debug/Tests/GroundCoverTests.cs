@@ -147,7 +147,7 @@ public static class GroundCoverTests
 
         // Snow and a cliff keep nothing.
         Span<float> snowfield = stackalloc float[BiomeCount];
-        snowfield[(int)BiomeTable.Biome.Ice] = 1f;
+        snowfield[(int)BiomeTable.Biome.Glacier] = 1f;
         Span<float> scores = stackalloc float[KindCount];
         GroundCover.Suitability(snowfield, 0f, 0.5f, 5f, scores);
         foreach (float score in scores)
@@ -156,7 +156,7 @@ public static class GroundCoverTests
             Assert.True(score <= 0, "nothing grows under the snowfields");
         }
         Span<float> cliff = stackalloc float[BiomeCount];
-        cliff[(int)BiomeTable.Biome.Mountain] = 1f;
+        cliff[(int)BiomeTable.Biome.Rock] = 1f;
         // A slope of 38 against 1 to 8 in the cases above must zero every score, even with
         // moderate wood and moisture.
         GroundCover.Suitability(cliff, 0.5f, 0.5f, 38f, scores);

@@ -80,7 +80,7 @@ public static class GroundLitterTests
     /// the same ground whatever ran before.
     /// </summary>
     private static TerrainSurface Surface(int seed)
-        => new(new TerrainField(new WorldSeed(seed), WorldPreset.Resolve("archipelago"), redistribute: true, compose: true), new TerrainOverlay());
+        => new(new TerrainField(new WorldSeed(seed), WorldPreset.Resolve("archipelago")), new TerrainOverlay());
 
     /// Litter is pure: the same tile again is the same litter, every placement on the ground and
     /// checked against roads and towns' clearings, and the Low preset lays none.

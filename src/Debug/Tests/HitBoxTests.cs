@@ -249,7 +249,7 @@ public static class HitBoxTests
             rig.Track(feet);
 
             // Straight through the chest, front to back.
-            var hit = Rays.Cast(null, feet + new Vector3(0, 1.20f, -5), feet + new Vector3(0, 1.20f, 5), 1024u, default, true);
+            var hit = Rays.Cast(null, feet + new Vector3(0, 1.20f, -5), feet + new Vector3(0, 1.20f, 5), 1024u, default(Rid), true);
             SelfTest.Assert.True(hit.Collided, "a ray at chest height meets the boxes the query put up");
             SelfTest.Assert.True(hit.Collided && ReferenceEquals(hit.Collider, rig),
                 $"and it is this rig ({hit.Collider})");

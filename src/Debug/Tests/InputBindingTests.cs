@@ -38,27 +38,27 @@ public static partial class InputBindingTests
 
         // A debug build: the second jump takes off on the ground and in the air alike,
         // and a second jump while flying lands.
-        SelfTest.Assert.Equal(Fly, PlayerController.AfterDoubleJump(Ground, onFloor: true, debug: true), "debug: ground does not take off");
-        SelfTest.Assert.Equal(Fly, PlayerController.AfterDoubleJump(Air, onFloor: false, debug: true), "debug: mid-air does not take off");
-        SelfTest.Assert.Equal(Ground, PlayerController.AfterDoubleJump(Fly, onFloor: true, debug: true), "debug: flying on the ground does not land");
-        SelfTest.Assert.Equal(Air, PlayerController.AfterDoubleJump(Fly, onFloor: false, debug: true), "debug: flying aloft does not drop");
+        SelfTest.Assert.Equal(Fly, PlayerController.AfterDoubleJump(Ground, grounded: true, flyAllowed: true), "debug: ground does not take off");
+        SelfTest.Assert.Equal(Fly, PlayerController.AfterDoubleJump(Air, grounded: false, flyAllowed: true), "debug: mid-air does not take off");
+        SelfTest.Assert.Equal(Ground, PlayerController.AfterDoubleJump(Fly, grounded: true, flyAllowed: true), "debug: flying on the ground does not land");
+        SelfTest.Assert.Equal(Air, PlayerController.AfterDoubleJump(Fly, grounded: false, flyAllowed: true), "debug: flying aloft does not drop");
 
         // A release build has no fly mode: the second jump leaves the medium as it is,
         // and a flying body drops.
-        SelfTest.Assert.Equal(Ground, PlayerController.AfterDoubleJump(Ground, onFloor: true, debug: false), "release: ground takes off");
-        SelfTest.Assert.Equal(Air, PlayerController.AfterDoubleJump(Air, onFloor: false, debug: false), "release: mid-air takes off");
-        SelfTest.Assert.Equal(Swim, PlayerController.AfterDoubleJump(Swim, onFloor: false, debug: false), "release: swimming takes off");
-        SelfTest.Assert.Equal(Air, PlayerController.AfterDoubleJump(Fly, onFloor: false, debug: false), "release: a flying body is not let down");
+        SelfTest.Assert.Equal(Ground, PlayerController.AfterDoubleJump(Ground, grounded: true, flyAllowed: false), "release: ground takes off");
+        SelfTest.Assert.Equal(Air, PlayerController.AfterDoubleJump(Air, grounded: false, flyAllowed: false), "release: mid-air takes off");
+        SelfTest.Assert.Equal(Swim, PlayerController.AfterDoubleJump(Swim, grounded: false, flyAllowed: false), "release: swimming takes off");
+        SelfTest.Assert.Equal(Air, PlayerController.AfterDoubleJump(Fly, grounded: false, flyAllowed: false), "release: a flying body is not let down");
     }
 
     /// <summary>On another host fly is an operator's power, whatever the build.</summary>
     private static void FlyOnJoinedServerNeedsOperator()
     {
-        SelfTest.Assert.Equal(true, PlayerController.FlyPermitted(debug: true, networked: false, @operator: true), "debug build cannot fly in its own world");
-        SelfTest.Assert.Equal(false, PlayerController.FlyPermitted(debug: false, networked: false, @operator: true), "release build flies in its own world");
-        SelfTest.Assert.Equal(false, PlayerController.FlyPermitted(debug: true, networked: true, @operator: false), "debug build flies on another host without being an operator");
-        SelfTest.Assert.Equal(true, PlayerController.FlyPermitted(debug: true, networked: true, @operator: true), "operator in a debug build cannot fly on another host");
-        SelfTest.Assert.Equal(true, PlayerController.FlyPermitted(debug: false, networked: true, @operator: true), "operator in a release build cannot fly on another host");
+        SelfTest.Assert.Equal(true, PlayerController.FlyPermitted(flyAllowed: true, joined: false, @operator: true), "debug build cannot fly in its own world");
+        SelfTest.Assert.Equal(false, PlayerController.FlyPermitted(flyAllowed: false, joined: false, @operator: true), "release build flies in its own world");
+        SelfTest.Assert.Equal(false, PlayerController.FlyPermitted(flyAllowed: true, joined: true, @operator: false), "debug build flies on another host without being an operator");
+        SelfTest.Assert.Equal(true, PlayerController.FlyPermitted(flyAllowed: true, joined: true, @operator: true), "operator in a debug build cannot fly on another host");
+        SelfTest.Assert.Equal(true, PlayerController.FlyPermitted(flyAllowed: false, joined: true, @operator: true), "operator in a release build cannot fly on another host");
     }
 
 

@@ -51,7 +51,7 @@ public static class ItemSkinTests
                     ItemSkin.SurfaceFor("primer") is null && ItemSkin.SurfaceFor("raw_meat") is null,
             "lenses, primers and food have no scan");
         // Scale is the tile size in metres, so it must be positive and below one.
-        Assert.True(ItemSkin.SurfaceFor("knife_steel") is { Scale: > 0f and < 1f }, "item tiles are hand-sized, under a metre");
+        Assert.True(ItemSkin.SurfaceFor("knife_steel") is { Tile: > 0f and < 1f }, "item tiles are hand-sized, under a metre");
     }
 
     private static void SetsAreOnDisk()

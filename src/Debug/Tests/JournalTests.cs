@@ -197,7 +197,7 @@ public static class JournalTests
         foreach (int seed in Seeds)
         {
             TerrainField field = new(new WorldSeed(seed),
-                WorldPreset.Resolve("archipelago"), worldBuildings: true, worldWork: true);
+                WorldPreset.Resolve("archipelago"));
 
             List<LandmarkFeature> pads = new();
             // Every landmark within the 8000 extent around the origin is collected for each seed.
@@ -371,7 +371,7 @@ public static class JournalTests
         static float HeightAt(float x, float z) => 30f;
 
         TerrainField field = new(new WorldSeed(4242),
-            WorldPreset.Resolve("archipelago"), worldBuildings: true, worldWork: true);
+            WorldPreset.Resolve("archipelago"));
 
         List<LandmarkFeature> pads = new();
         foreach (TerrainFeature feature in field.Features.Enumerate(0f, 0f, 4000f))

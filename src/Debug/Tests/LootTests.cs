@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Zalteno.Core.Items;
 using Zalteno.Core.World.Gen.Features;

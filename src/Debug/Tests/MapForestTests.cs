@@ -20,7 +20,7 @@ public static class MapForestTests {
 
     private static void TilesAreSeamless() {
         WorldPreset preset = WorldPreset.Resolve("archipelago");
-        var field = new TerrainField(new WorldSeed(42), preset, eroded: true, extendedRelief: true);
+        var field = new TerrainField(new WorldSeed(42), preset);
         (float origin_x, float origin_z) = FindWoodedOrigin(field);
 
         // Two 256 m tiles at 128 px and one 512 m tile at 256 px share the same 2 m per pixel.
@@ -50,7 +50,7 @@ public static class MapForestTests {
 
     private static void WoodedTilesCarrySymbols() {
         WorldPreset preset = WorldPreset.Resolve("archipelago");
-        var field = new TerrainField(new WorldSeed(42), preset, eroded: true, extendedRelief: true);
+        var field = new TerrainField(new WorldSeed(42), preset);
         (float origin_x, float origin_z) = FindWoodedOrigin(field);
 
         byte[] wooded_rgb = MapPainter.Paint(field, origin_x, origin_z, 256f, 128);
@@ -66,7 +66,7 @@ public static class MapForestTests {
 
     private static void FellingClearsAndRegrowthRestores() {
         WorldPreset preset = WorldPreset.Resolve("archipelago");
-        var field = new TerrainField(new WorldSeed(42), preset, eroded: true, extendedRelief: true);
+        var field = new TerrainField(new WorldSeed(42), preset);
         (float origin_x, float origin_z) = FindWoodedOrigin(field);
 
         byte[] pristine = MapPainter.Paint(field, origin_x, origin_z, 256f, 128);

@@ -162,9 +162,9 @@ public static class MenuBackdropTests
 			Heading = "Error",
 			Message = "Server full",
 			IsError = true,
-		};
-		error.OnDismiss = () =>
-		{
+			OnDismiss = () =>
+			{
+			},
 		};
 		// An error screen gets neither the vignette nor a concept background. Only the loading
 		// screen frames its card against the shader.

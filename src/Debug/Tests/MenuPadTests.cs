@@ -101,7 +101,7 @@ public static class MenuPadTests
 	private static void HeldDirectionRepeats()
 	{
 		MenuPad.Repeater repeater = default;
-		SelfTest.Assert.Equal(Vector2I.Down, repeater.Step(Vector2I.Down, push: false, 0f), "the stick steps on the push");
+		SelfTest.Assert.Equal(Vector2I.Down, repeater.Step(Vector2I.Down, pressStepsItself: false, 0f), "the stick steps on the push");
 
 		// A second held: the repeater steps again at 0.4 s and then every 0.09 s.
 		float elapsed = 0f;
@@ -110,7 +110,7 @@ public static class MenuPadTests
 		while (elapsed < 1f)
 		{
 			elapsed += 0.01f;
-			if (repeater.Step(Vector2I.Down, push: false, 0.01f) != Vector2I.Zero)
+			if (repeater.Step(Vector2I.Down, pressStepsItself: false, 0.01f) != Vector2I.Zero)
 			{
 				steps.Add(elapsed);
 			}
@@ -125,17 +125,17 @@ public static class MenuPadTests
 			// 0.09 ± 0.011. Between 0.4 s and 1 s that covers about six repeats.
 			SelfTest.Assert.Near(0.09f, steps[i] - steps[i - 1], 0.011f, $"repeat {i} follows at the interval");
 		}
-		SelfTest.Assert.Equal(Vector2I.Zero, repeater.Step(Vector2I.Zero, push: false, 0.01f), "letting go steps nowhere");
+		SelfTest.Assert.Equal(Vector2I.Zero, repeater.Step(Vector2I.Zero, pressStepsItself: false, 0.01f), "letting go steps nowhere");
 
 		// A D-pad press steps once and the repeater holds off until it lets go, or
 		// a tap would step twice.
 		MenuPad.Repeater fresh = default;
-		// push: true means the D-pad event already stepped through NavStep. Returning Zero here
+		// pressStepsItself: true means the D-pad event already stepped through NavStep. Returning Zero here
 		// keeps a single tap from counting as two steps.
-		SelfTest.Assert.Equal(Vector2I.Zero, fresh.Step(Vector2I.Up, push: true, 0f), "a D-pad press stepped on its own: no second step from the repeater");
+		SelfTest.Assert.Equal(Vector2I.Zero, fresh.Step(Vector2I.Up, pressStepsItself: true, 0f), "a D-pad press stepped on its own: no second step from the repeater");
 		// This is the repeater that was let go with Zero just above, so a new direction steps at
 		// once with no delay.
-		SelfTest.Assert.Equal(Vector2I.Right, repeater.Step(Vector2I.Right, push: false, 0f), "a new direction steps at once");
+		SelfTest.Assert.Equal(Vector2I.Right, repeater.Step(Vector2I.Right, pressStepsItself: false, 0f), "a new direction steps at once");
 
 		// The stick's pushing threshold lies outside its releasing one: a push past
 		// half, held on until it drops below the release.

@@ -912,7 +912,7 @@ public static class PersistenceTests
     static void LegacyPileStartsNow()
     {
         ItemDatabase.Reload();
-        var legacy = new DropRecord("raw_meat", 2, 1f, Vector3.Zero, since: double.NaN);
+        var legacy = new DropRecord("raw_meat", 2, 1f, Vector3.Zero, Since: double.NaN);
         SelfTest.Assert.True(double.IsNaN(legacy.Since), "a pile from an old file has no time");
         var fresh = DropField.Weather(legacy, 500 * Day, out bool gone, sheltered: false);
         SelfTest.Assert.False(gone, "it is not backdated to the start of the world");
@@ -929,8 +929,8 @@ public static class PersistenceTests
         UserPaths.RemoveTree(home);
         try
         {
-            var meat = new DropRecord("cooked_meat", 3, 1f, new Vector3(1, 2, 3), since: 12_345.5, aged: 2.25f, share: 1.125f);
-            var stone = new DropRecord("stone", 1, 1f, new Vector3(4, 5, 6), since: double.NaN);
+            var meat = new DropRecord("cooked_meat", 3, 1f, new Vector3(1, 2, 3), Since: 12_345.5, Aged: 2.25f, share: 1.125f);
+            var stone = new DropRecord("stone", 1, 1f, new Vector3(4, 5, 6), Since: double.NaN);
 
             var store = DropStore.LoadFrom(home);
             store.Capture(new[] { meat, stone });

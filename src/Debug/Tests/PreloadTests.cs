@@ -219,7 +219,7 @@ public static class PreloadTests
 		var surface = new TerrainSurface(
 			new TerrainField(new WorldSeed(1337), WorldPreset.Resolve("archipelago")),
 			new TerrainOverlay());
-		var center = new Vector2(-200.0, 50.0);
+		var center = new Vector2(-200f, 50f);
 		var scanned = StoneScatter.ScanGrid(surface, center, 60f);
 		var scannedAgain = StoneScatter.ScanGrid(surface, center, 60f);
 		Assert.True(scanned.Count > 0, $"ScanGrid finds stones on land ({scanned.Count})");
@@ -256,7 +256,7 @@ public static class PreloadTests
 		var surface = new TerrainSurface(
 			new TerrainField(new WorldSeed(1337), WorldPreset.Resolve("archipelago")),
 			new TerrainOverlay());
-		var center = new Vector2(-200.0, 50.0);
+		var center = new Vector2(-200f, 50f);
 		var scanned = DepositScatter.ScanGrid(surface, center, 140f); // spans all three rings
 		var scannedAgain = DepositScatter.ScanGrid(surface, center, 140f);
 		Assert.Equal(scanned.Count, scannedAgain.Count, "DepositScatter.ScanGrid is deterministic");
@@ -437,9 +437,9 @@ public static class PreloadTests
 		// Ordinal comparison keeps this prefix match independent of the current culture.
 		int firstTexture = wanted.FindIndex(w => w.path.StartsWith("res://Assets/Building/Textures/", StringComparison.Ordinal));
 		int lastTexture = wanted.FindLastIndex(w => w.path.StartsWith("res://Assets/Building/Textures/", StringComparison.Ordinal));
-		int firstOtherIcon = wanted.FindIndex(w => w.kind == "Texture2D"
+		int firstOtherIcon = wanted.FindIndex(w => w.typeHint == "Texture2D"
 			&& !w.path.StartsWith("res://Assets/Building/Textures/", StringComparison.Ordinal));
-		int firstModel = wanted.FindIndex(w => w.path.Contains("wood_wall", StringComparison.Ordinal) && w.kind == "PackedScene");
+		int firstModel = wanted.FindIndex(w => w.path.Contains("wood_wall", StringComparison.Ordinal) && w.typeHint == "PackedScene");
 		// FindIndex returns -1 when nothing matches. A queue with no building texture therefore
 		// fails here too, as does one where a texture is not in first place.
 		Assert.True(firstTexture == 0, "building surface textures are queued first");

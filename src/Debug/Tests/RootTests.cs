@@ -76,7 +76,7 @@ namespace Zalteno.Core.Debug.Tests
         private static void AttunedCalmIsWider()
         {
             var preset = WorldPreset.Resolve("archipelago");
-            var field = new TerrainField(new WorldSeed(Seed), preset, vegetationActive: true, animalsActive: true);
+            var field = new TerrainField(new WorldSeed(Seed), preset);
             var placement = FirstSpire(field, preset);
             Vector3 offPlinth = placement.Position + new Vector3(48f, 0f, 0f);
             // 48 units east of the spire is past a dormant spire's rim, so the calm there must be
@@ -167,8 +167,7 @@ namespace Zalteno.Core.Debug.Tests
         /// </summary>
         private static RootNetwork NetworkOf(int seed)
         {
-            var field = new TerrainField(new WorldSeed(seed), WorldPreset.Resolve("archipelago"),
-                vegetationActive: true, animalsActive: true);
+            var field = new TerrainField(new WorldSeed(seed), WorldPreset.Resolve("archipelago"));
             return RootNetwork.Build(field);
         }
 
@@ -179,8 +178,7 @@ namespace Zalteno.Core.Debug.Tests
             {
                 // Terrain is built outside the timed span, so the printed milliseconds cover Build
                 // alone. The timing is printed and never asserted.
-                var field = new TerrainField(new WorldSeed(seed), WorldPreset.Resolve("archipelago"),
-                    vegetationActive: true, animalsActive: true);
+                var field = new TerrainField(new WorldSeed(seed), WorldPreset.Resolve("archipelago"));
                 ulong before = Time.GetTicksMsec();
                 var network = RootNetwork.Build(field);
                 GD.Print($"[roots] seed {seed}: {network.Nodes.Count} nodes, {network.Edges.Count} passages, " +
@@ -276,7 +274,7 @@ namespace Zalteno.Core.Debug.Tests
             Assert.Near(1f, RootField.HeldFactorOf(network, id => id == edge.Id, _ => true, false, offIt),
                 0.001f, "held ground reaches too far");
             // Surviving the surge must push the factor below the plain linked value.
-            Assert.True(RootField.HeldFactorOf(network, _ => true, _ => true, surviving: true, onIt) < held,
+            Assert.True(RootField.HeldFactorOf(network, _ => true, _ => true, survived: true, onIt) < held,
                 "surviving the surge did not strengthen the held ground");
         }
 
@@ -292,22 +290,22 @@ namespace Zalteno.Core.Debug.Tests
             // unsurvived node cannot match it.
             Vector3 offIt = node.Position + new Vector3(195f, 0f, 0f);
 
-            float unrooted = RootField.HeldFactorOf(network, _ => true, _ => true, surviving: true, onIt);
-            float rooted = RootField.HeldFactorOf(network, _ => true, _ => true, surviving: true, onIt,
+            float unrooted = RootField.HeldFactorOf(network, _ => true, _ => true, survived: true, onIt);
+            float rooted = RootField.HeldFactorOf(network, _ => true, _ => true, survived: true, onIt,
                 isRooted: _ => true);
             Assert.True(rooted < unrooted, $"a rooted node holds no more than an unrooted one ({rooted:0.00} vs {unrooted:0.00})");
 
             // This check uses surviving: false, so the widening comes from rooting alone.
-            float narrow = RootField.HeldFactorOf(network, _ => true, _ => true, surviving: false, offIt);
+            float narrow = RootField.HeldFactorOf(network, _ => true, _ => true, survived: false, offIt);
             Assert.True(RootField.HeldFactorOf(network, _ => true, _ => true, false, offIt,
                 isRooted: _ => true) < narrow, "rooting a node did not widen its ground");
 
             // Hold is only required not to raise the factor. A strict drop is not asserted.
-            Assert.True(RootField.HeldFactorOf(network, _ => true, _ => true, surviving: true, onIt,
+            Assert.True(RootField.HeldFactorOf(network, _ => true, _ => true, survived: true, onIt,
                 isRooted: _ => true, RootEnding.Hold) <= rooted, "Hold weakened the held ground");
             // Sever must return the factor to 1 even with every node rooted and the surge
             // survived.
-            Assert.Near(1f, RootField.HeldFactorOf(network, _ => true, _ => true, surviving: true, onIt,
+            Assert.Near(1f, RootField.HeldFactorOf(network, _ => true, _ => true, survived: true, onIt,
                 isRooted: _ => true, RootEnding.Sever), 0.001f, "Sever left held ground");
         }
 
@@ -377,10 +375,10 @@ namespace Zalteno.Core.Debug.Tests
             journal.Reset();
 
             // Nothing rooted out of three nodes completes nothing.
-            journal.ReportConvergence(rooted: 0, totalNodes: 3, ending: 0);
+            journal.ReportConvergence(rooted: 0, total: 3, ending: 0);
             Assert.False(journal.IsObjectiveCompleted(ObjectivesCatalog.TaprootChamber.Id), "taproot completed with nothing rooted");
 
-            journal.ReportConvergence(rooted: 1, totalNodes: 3, ending: 0);
+            journal.ReportConvergence(rooted: 1, total: 3, ending: 0);
             Assert.True(journal.IsObjectiveCompleted(ObjectivesCatalog.TaprootChamber.Id),
                 "a rooted node did not complete taproot chambers");
             Assert.True(journal.IsNoteDiscovered(JournalCatalog.RootEcho4.Id), "no fourth echo");
@@ -388,13 +386,13 @@ namespace Zalteno.Core.Debug.Tests
 
             // Every node rooted, three of three, completes the remembering. Ending 0 means no
             // ending has been chosen yet.
-            journal.ReportConvergence(rooted: 3, totalNodes: 3, ending: 0);
+            journal.ReportConvergence(rooted: 3, total: 3, ending: 0);
             Assert.True(journal.IsObjectiveCompleted(ObjectivesCatalog.RootRemembers.Id), "every node rooted did not complete remembers");
             Assert.True(journal.IsNoteDiscovered(JournalCatalog.RootEcho5.Id), "no fifth echo");
             Assert.False(journal.IsObjectiveCompleted(ObjectivesCatalog.FirstSpireChoice.Id), "the choice completed before it was made");
 
             // The ending is passed as its int value.
-            journal.ReportConvergence(rooted: 3, totalNodes: 3, ending: (int)RootEnding.Hold);
+            journal.ReportConvergence(rooted: 3, total: 3, ending: (int)RootEnding.Hold);
             Assert.True(journal.IsObjectiveCompleted(ObjectivesCatalog.FirstSpireChoice.Id), "choosing did not complete the first spire");
             Assert.True(journal.IsNoteDiscovered(JournalCatalog.RootEcho6.Id), "no sixth echo");
         }
@@ -494,7 +492,7 @@ namespace Zalteno.Core.Debug.Tests
 
             // With ending 0 there is no last fragment, and the call returns null.
             Assert.Equal(null, NameFragments.FinalNoteFor("alice", Seed, 0), "a last fragment came with no ending");
-            string last = NameFragments.FinalNoteFor("alice", Seed, (int)RootEnding.Claim);
+            string last = NameFragments.FinalNoteFor("alice", Seed, (int)RootEnding.Hold);
             Assert.True(JournalCatalog.TryGet(last, out _), "the last fragment cannot be looked up");
             // The last fragment's id ends with the variant number drawn for index 2.
             Assert.True(last.EndsWith(NameFragments.VariantFor("alice", Seed, 2).ToString()),
@@ -508,7 +506,7 @@ namespace Zalteno.Core.Debug.Tests
                 "a fragment came with no node awake");
 
             // Two awake nodes give fragments 0 and 1 and withhold 2.
-            journal.ReportFragments(awake: 2, "alice", Seed);
+            journal.ReportFragments(attuned: 2, "alice", Seed);
             Assert.True(journal.IsNoteDiscovered(NameFragments.NoteFor("alice", Seed, 0)), "the first node returned no fragment");
             Assert.True(journal.IsNoteDiscovered(NameFragments.NoteFor("alice", Seed, 1)), "the second node returned no fragment");
             Assert.False(journal.IsNoteDiscovered(NameFragments.NoteFor("alice", Seed, 2)), "the third fragment came early");
@@ -526,13 +524,13 @@ namespace Zalteno.Core.Debug.Tests
             const string path = "user://selftest_roots_surge";
             var attuned = new Dictionary<long, double>();
             var store = RootStore.LoadFrom(path);
-            store.Capture(attuned, Array.Empty<long>(), surge: (int)RootSurge.Survived);
+            store.Capture(attuned, Array.Empty<long>(), surge: (int)SurgeState.Survived);
             Assert.True(store.Save(), "a surge alone was not written");
             // Survived is stored as its int value, 3.
             Assert.Equal(3, RootStore.LoadFrom(path).Surge, "the surge did not survive a reload");
 
             // No assertion follows. This only resets the ledger to None for the next run.
-            store.Capture(attuned, Array.Empty<long>(), surge: (int)RootSurge.None);
+            store.Capture(attuned, Array.Empty<long>(), surge: (int)SurgeState.Idle);
             store.Save();
         }
 
@@ -573,12 +571,12 @@ namespace Zalteno.Core.Debug.Tests
             journal.Reset();
 
             // Breached completes the answer but not holding the night. Only Survived does that.
-            journal.ReportSurge((int)RootSurge.Breached);
+            journal.ReportSurge((int)SurgeState.Active);
             Assert.True(journal.IsObjectiveCompleted(ObjectivesCatalog.NetworkAnswers.Id),
                 "a whole network did not complete the answer");
             Assert.False(journal.IsObjectiveCompleted(ObjectivesCatalog.HoldTheNight.Id), "hold the night completed early");
 
-            journal.ReportSurge((int)RootSurge.Survived);
+            journal.ReportSurge((int)SurgeState.Survived);
             Assert.True(journal.IsObjectiveCompleted(ObjectivesCatalog.HoldTheNight.Id), "surviving did not complete hold the night");
             Assert.True(journal.IsNoteDiscovered(JournalCatalog.RootEcho3.Id), "surviving did not return the third echo");
         }
@@ -615,9 +613,9 @@ namespace Zalteno.Core.Debug.Tests
         {
             // Times are in milliseconds from a start of 1000. 541000 is nine minutes in and 661000
             // is eleven, so the cutoff lies between them. No game speed enters the call.
-            Assert.False(RootField.NestDragged(startMs: 1_000, nowMs: 541_000), "nine real minutes in, the nest is still on");
-            Assert.True(RootField.NestDragged(startMs: 1_000, nowMs: 661_000), "eleven real minutes in, it has dragged on");
-            Assert.False(RootField.NestDragged(startMs: 1_000, nowMs: 61_000), "one real minute in, at any game speed, it is still on");
+            Assert.False(RootField.NestDragged(startedMs: 1_000, nowMs: 541_000), "nine real minutes in, the nest is still on");
+            Assert.True(RootField.NestDragged(startedMs: 1_000, nowMs: 661_000), "eleven real minutes in, it has dragged on");
+            Assert.False(RootField.NestDragged(startedMs: 1_000, nowMs: 61_000), "one real minute in, at any game speed, it is still on");
         }
 
         private static void NetworkDirectives()
@@ -627,13 +625,13 @@ namespace Zalteno.Core.Debug.Tests
             journal.Reset();
 
             // Following the hum needs two attuned nodes, so one is not enough.
-            journal.ReportNetwork(attuned: 1, opened: 0);
+            journal.ReportNetwork(attuned: 1, open: 0);
             Assert.False(journal.IsObjectiveCompleted(ObjectivesCatalog.FollowHum.Id), "one node completed following the hum");
-            journal.ReportNetwork(attuned: 2, opened: 0);
+            journal.ReportNetwork(attuned: 2, open: 0);
             Assert.True(journal.IsObjectiveCompleted(ObjectivesCatalog.FollowHum.Id), "two nodes did not complete following the hum");
 
             Assert.False(journal.IsObjectiveCompleted(ObjectivesCatalog.OpenRoot.Id), "no open passage completed open the root");
-            journal.ReportNetwork(attuned: 2, opened: 1);
+            journal.ReportNetwork(attuned: 2, open: 1);
             Assert.True(journal.IsObjectiveCompleted(ObjectivesCatalog.OpenRoot.Id), "an open passage did not complete open the root");
 
             Assert.False(journal.IsObjectiveCompleted(ObjectivesCatalog.FirstRootwalk.Id), "rootwalk started complete");

@@ -568,6 +568,38 @@ public static partial class RustleTests
     }
 
     /// <summary>
+    /// Clothing dropped on the ground bends nothing. Of more bodies than the strip holds, the
+    /// nearest <see cref="BushBend.Slots"/> within <see cref="BushBend.MaxRange"/> are kept.
+    /// </summary>
+    private static void BushBendFiltersBigItemsAndCapsSlots()
+    {
+        foreach (var cloth in Zalteno.Core.Items.ItemDatabase.InCategory(Zalteno.Core.Items.ItemCategory.Clothing))
+            SelfTest.Assert.False(BushBend.IsBigDroppedItem(cloth, out _, out _, out _), $"{cloth.Id} is clothing and bends nothing");
+
+        bool was = BushBend.AllowHeadless;
+        BushBend.AllowHeadless = true;
+        try
+        {
+            // Twenty bodies 5 m apart out to 100 m, and one past the range.
+            for (int i = 20; i >= 1; i--)
+                BushBend.Push(BushBend.FromBox(new Transform3D(Basis.Identity, new Vector3(i * 5f, 0f, 0f)),
+                    Vector3.Zero, Vector3.One, 0.5f));
+            BushBend.Push(BushBend.FromBox(new Transform3D(Basis.Identity, new Vector3(BushBend.MaxRange + 10f, 0f, 0f)),
+                Vector3.Zero, Vector3.One, 0.5f));
+            BushBend.Step(1f / 60f, Vector3.Zero);
+
+            SelfTest.Assert.Equal(BushBend.Slots, BushBend.Live, "the strip is filled and no more");
+            foreach (var d in BushBend.Active)
+                SelfTest.Assert.True(d.Center.X <= BushBend.Slots * 5f + 0.01f, $"a far body ({d.Center.X:0} m) took a near one's slot");
+        }
+        finally
+        {
+            BushBend.Clear();
+            BushBend.AllowHeadless = was;
+        }
+    }
+
+    /// <summary>
     /// Thin cards are double-sided so they still read from behind. Bushes are closed shapes
     /// and cull rear faces; <c>Prop.gdshader</c>'s <c>cull_back</c> uniform opts them in.
     /// </summary>

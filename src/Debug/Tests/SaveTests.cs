@@ -127,7 +127,7 @@ namespace Zalteno.Core.Debug.Tests
                     Zalteno.Core.World.Gen.WorldPreset.Resolve(LaunchOptions.Preset));
 
                 var first = new Zalteno.Core.World.Terrain.TerrainOverlay();
-                first.ApplyBrush(60f, 40f, 6f, -2.5f, falloffStart: 12f);
+                first.ApplyBrush(60f, 40f, 6f, -2.5f, limit: 12f);
                 Zalteno.Core.World.Persistence.WorldSave.SaveTo(dir, field, first);
 
                 var back = new Zalteno.Core.World.Terrain.TerrainOverlay();
@@ -135,8 +135,8 @@ namespace Zalteno.Core.Debug.Tests
 
                 // The second save rolls the first into overlay.bin.bak before writing.
                 var second = new Zalteno.Core.World.Terrain.TerrainOverlay();
-                second.ApplyBrush(60f, 40f, 6f, -2.5f, falloffStart: 12f);
-                second.ApplyBrush(-140f, 90f, 9f, 1.75f, falloffStart: 12f);
+                second.ApplyBrush(60f, 40f, 6f, -2.5f, limit: 12f);
+                second.ApplyBrush(-140f, 90f, 9f, 1.75f, limit: 12f);
                 Zalteno.Core.World.Persistence.WorldSave.SaveTo(dir, field, second);
 
                 var whole = new Zalteno.Core.World.Terrain.TerrainOverlay();
@@ -672,7 +672,7 @@ namespace Zalteno.Core.Debug.Tests
                 var rot = new Quaternion(0.1f, 0.2f, 0.3f, 0.9f).Normalized();
                 var trunks = new List<TrunkRecord>
                 {
-                    new TrunkRecord(new TreeId(10, 20), new Vector3(52f, 10.2f, 103f), rot, health: 35.5f, scale: 0.68f),
+                    new TrunkRecord(new TreeId(10, 20), new Vector3(52f, 10.2f, 103f), rot, Health: 35.5f, Scale: 0.68f),
                     new TrunkRecord(new TreeId(3, 4), Vector3.Zero, Quaternion.Identity, 0f, 0f),
                 };
 
@@ -984,8 +984,8 @@ namespace Zalteno.Core.Debug.Tests
             var store = BuildStore.LoadFrom(dir);
             var records = new List<BuildRecord>
             {
-                new BuildRecord("wood_wall", new Vector3(400f, 5f, 400f), yaw: 1.57f, health: 100f, open: false),
-                new BuildRecord("wood_door", new Vector3(600f, 5f, 600f), yaw: 0f, health: 80f, open: true),
+                new BuildRecord("wood_wall", new Vector3(400f, 5f, 400f), Yaw: 1.57f, Health: 100f, open: false),
+                new BuildRecord("wood_door", new Vector3(600f, 5f, 600f), Yaw: 0f, Health: 80f, open: true),
             };
             store.Capture(records);
             SelfTest.Assert.True(store.Save(), "store.Save failed for record capture");

@@ -1,6 +1,7 @@
 using Godot;
 using System;
 using Zalteno.Core.Actor.Body;
+using WetnessModel = Zalteno.Core.Actor.WetnessModel;
 using Zalteno.Core.Actor.Mind;
 using Zalteno.Core.Client.ScreenFx;
 using Zalteno.Core.World.Life;
@@ -212,7 +213,7 @@ public static class ScreenFxTests
 
         // On foot the warp reads horizontal speed, so a jump or a step does not
         // tunnel the view; the reading only follows height while a ride takes you.
-        Assert.Near(5f, ScreenFxModel.TravelSpeed(new Vector3(3f, 9f, 4f)), 1e-4f,
+        Assert.Near(5f, ScreenFxModel.TravelSpeed(new Vector3(3f, 9f, 4f), null), 1e-4f,
             "on foot ignores vertical speed");
         // Seated, the expected 15 is the ride vector's own length, sqrt(9² + 12²), dive included.
         // Adding the foot vector (3, 0, 4) would give about 18.6, so the foot velocity must not be
@@ -221,17 +222,17 @@ public static class ScreenFxTests
             1e-4f, "seated follows the ride, dive included");
         // And the fall effect owns a plunge: the speed warp stops at its floor.
         Assert.Identical(0f, ScreenFxModel.Speed(
-            ScreenFxModel.TravelSpeed(new Vector3(0f, -12f, 0f))), "a straight drop is the fall effect's, not the speed warp's");
+            ScreenFxModel.TravelSpeed(new Vector3(0f, -12f, 0f), null)), "a straight drop is the fall effect's, not the speed warp's");
     }
 
     private static void ClothesDoNotCook()
     {
         // Fully dressed on a comfortable day: the clothes keep the cold out and
         // add no heat of their own.
-        float clothed = ScreenFxModel.EffectiveTemperature(layerInsulation: 15f,
-            insulationCoeff: 0f, fireWarmth: 0f, holding: false, burn: 0f,
-            profileCoeff: 19f, profileHalfC: 0f);
-        // An ambient 15 with profileCoeff 19 is the fully dressed case, and Heat must be exactly
+        float clothed = ScreenFxModel.EffectiveTemperature(feelsLikeC: 15f,
+            wetness: 0f, fireWarmth: 0f, holdingFire: false, burn: 0f,
+            clothingWarmth: 19f, storedFireWarmth: 0f);
+        // An ambient 15 with clothingWarmth 19 is the fully dressed case, and Heat must be exactly
         // 0.
         Assert.Equal(0f, ScreenFxModel.Heat(clothed),
             $"no heat shimmer on a 15 °C day fully dressed (feels {clothed:0.0} °C)");
@@ -248,13 +249,13 @@ public static class ScreenFxTests
 
         // A genuinely hot (40 °C) day, lightly dressed, still shimmers.
         float desert = ScreenFxModel.EffectiveTemperature(40f, 0f, 0f, false, 0f, 3f, 0f);
-        // Ambient 40 with profileCoeff 3, lightly dressed, must still shimmer above 0.6.
+        // Ambient 40 with clothingWarmth 3, lightly dressed, must still shimmer above 0.6.
         Assert.True(ScreenFxModel.Heat(desert) > 0.6f,
             $"desert heat shimmers even lightly dressed (feels {desert:0.0} °C)");
 
         // Cold still answers the insulation, degree for degree.
-        float coldChill = ScreenFxModel.EffectiveTemperature(layerInsulation: -10f, insulationCoeff: 0f, fireWarmth: 0f, holding: false, burn: 0f, profileCoeff: 19f, profileHalfC: 0f);
-        // -10 plus profileCoeff 19 gives 9, so in the cold the coefficient adds in full.
+        float coldChill = ScreenFxModel.EffectiveTemperature(feelsLikeC: -10f, wetness: 0f, fireWarmth: 0f, holdingFire: false, burn: 0f, clothingWarmth: 19f, storedFireWarmth: 0f);
+        // -10 plus clothingWarmth 19 gives 9, so in the cold the coefficient adds in full.
         Assert.Near(9f, coldChill, 0.01f,
             "in the cold insulation still counts degree for degree");
     }
@@ -264,9 +265,9 @@ public static class ScreenFxTests
     private static void ComfortShowsNothing()
     {
         // A working player at eighteen degrees.
-        float t = ScreenFxModel.EffectiveTemperature(layerInsulation: 18f,
-            insulationCoeff: 0f, fireWarmth: 0f, holding: false, burn: 0f,
-            profileCoeff: 0f, profileHalfC: 0f);
+        float t = ScreenFxModel.EffectiveTemperature(feelsLikeC: 18f,
+            wetness: 0f, fireWarmth: 0f, holdingFire: false, burn: 0f,
+            clothingWarmth: 0f, storedFireWarmth: 0f);
         // Identical, not Near. Exact zero lets a channel be skipped, and any residue would leave a
         // faint tint on a comfortable day.
         Assert.Identical(0f, ScreenFxModel.Cold(t), "cold at 18 °C");
@@ -337,17 +338,17 @@ public static class ScreenFxTests
         // Minus eight degrees: well below the neutral band, so a hearth this close answers.
         float wind = -8f;
         // The variable holds a -8 °C ambient. fireWarmth 1 must bring Cold under 0.05, and
-        // insulationCoeff 1 is the soaked case, which must read colder than the raw -8.
+        // wetness 1 is the soaked case, which must read colder than the raw -8.
         float beside = ScreenFxModel.EffectiveTemperature(wind, fireWarmth: 1f,
-            insulationCoeff: 0f, holding: false, burn: 0f, profileCoeff: 0f, profileHalfC: 0f);
+            wetness: 0f, holdingFire: false, burn: 0f, clothingWarmth: 0f, storedFireWarmth: 0f);
         float wet = ScreenFxModel.EffectiveTemperature(wind, fireWarmth: 0f,
-            insulationCoeff: 1f, holding: false, burn: 0f, profileCoeff: 0f, profileHalfC: 0f);
+            wetness: 1f, holdingFire: false, burn: 0f, clothingWarmth: 0f, storedFireWarmth: 0f);
         Assert.True(ScreenFxModel.Cold(beside) < 0.05f,
             $"standing at a fire at {wind} °C still frosts ({ScreenFxModel.Cold(beside):0.00})");
         Assert.True(ScreenFxModel.Cold(wet) > ScreenFxModel.Cold(wind), "a soaking did not chill");
         // A torch in the hand buys back a few degrees, never a summer.
         Assert.True(ScreenFxModel.Cold(ScreenFxModel.EffectiveTemperature(
-                -20f, 0f, 0f, holding: true, 0f, 0f, 0f)) > 0.8f,
+                -20f, 0f, 0f, holdingFire: true, 0f, 0f, 0f)) > 0.8f,
             "a torch in the hand cancelled a -20 °C wind chill");
     }
 
@@ -355,14 +356,14 @@ public static class ScreenFxTests
 
     private static void DarknessAndLight()
     {
-        float moonless = ScreenFxModel.Darkness(night: -0.6f, moon: -0.5f, weather: 0f, fire: 0f);
-        float fullMoon = ScreenFxModel.Darkness(night: -0.6f, moon: 0.6f, weather: 0f, fire: 0f);
-        float atTheFire = ScreenFxModel.Darkness(night: -0.6f, moon: -0.5f, weather: 0f, fire: 1f);
+        float moonless = ScreenFxModel.Darkness(sunHeight: -0.6f, moonHeight: -0.5f, skyDarken: 0f, localLight: 0f);
+        float fullMoon = ScreenFxModel.Darkness(sunHeight: -0.6f, moonHeight: 0.6f, skyDarken: 0f, localLight: 0f);
+        float atTheFire = ScreenFxModel.Darkness(sunHeight: -0.6f, moonHeight: -0.5f, skyDarken: 0f, localLight: 1f);
         Assert.True(moonless > 0.8f, $"a moonless night is only {moonless:0.00} dark");
         Assert.True(fullMoon < moonless, "the moon did not help");
         Assert.True(atTheFire < 0.2f, $"standing at a fire is still {atTheFire:0.00} dark");
         // A storm with weather 0.62 at noon must stay under 0.3 dark.
-        Assert.True(ScreenFxModel.Darkness(night: 0.9f, moon: 0f, weather: 0.62f, fire: 0f) < 0.3f,
+        Assert.True(ScreenFxModel.Darkness(sunHeight: 0.9f, moonHeight: 0f, skyDarken: 0.62f, localLight: 0f) < 0.3f,
             "a storm at noon reads as night");
     }
 
@@ -423,8 +424,8 @@ public static class ScreenFxTests
 
     private static WetnessModel.Exposure Mild(bool swimming = false, bool wading = false,
         float rain = 0f)
-        => new(swimming, wading, rain, fireWarmth: 0f, temperatureC: 15f,
-            wind: 3f, humidity: 0.6f, wetInsulation: 0f);
+        => new(swimming, wading, rain, Snow: 0f, TemperatureC: 15f,
+            WindSpeed: 3f, Humidity: 0.6f, FireWarmth: 0f);
 
     /// <summary>
     /// Advances the meter in fixed 0.1 s steps through the same Step, so a result depends on the
@@ -486,31 +487,31 @@ public static class ScreenFxTests
         // Every case restarts from still, so exactly one condition differs from the Mild baseline:
         // 15 °C, wind 3, humidity 0.6.
         WetnessModel.Exposure exposure = still;
-        exposure.TemperatureC = 30f;
+        exposure = exposure with { TemperatureC = 30f };
         Assert.True(WetnessModel.Drying(exposure) > atRest, "heat does not speed drying");
 
         exposure = still;
-        exposure.TemperatureC = -10f;
+        exposure = exposure with { TemperatureC = -10f };
         // Frost must more than halve the mild rate, not just trim it.
         Assert.True(WetnessModel.Drying(exposure) < atRest * 0.5f,
             "frost dries as fast as a mild day");
 
         exposure = still;
-        exposure.WindSpeed = 12f;
+        exposure = exposure with { WindSpeed = 12f };
         Assert.True(WetnessModel.Drying(exposure) > atRest, "wind does not speed drying");
 
         exposure = still;
-        exposure.Humidity = 1f;
+        exposure = exposure with { Humidity = 1f };
         Assert.True(WetnessModel.Drying(exposure) < atRest, "saturated air dries as fast");
 
         exposure = still;
-        exposure.FireWarmth = 1f;
+        exposure = exposure with { FireWarmth = 1f };
         // A fire must more than quadruple the mild rate.
         Assert.True(WetnessModel.Drying(exposure) > atRest * 4f, "a fire barely helps");
 
         float soakedWhileSwimming = 0f;
         exposure = still;
-        exposure.Swimming = true;
+        exposure = exposure with { Swimming = true };
         // Exactly zero while swimming, because any positive rate there would work against the
         // soaking.
         Assert.Identical(soakedWhileSwimming, WetnessModel.Drying(exposure), "nothing dries underwater");
@@ -518,8 +519,8 @@ public static class ScreenFxTests
         // A cold, damp, still night keeps you wet.
         float soaked = 100f;
         exposure = still;
-        exposure.TemperatureC = -8f;
-        exposure.Humidity = 0.8f;
+        exposure = exposure with { TemperatureC = -8f };
+        exposure = exposure with { Humidity = 0.8f };
         // Starting from 100 at -8 °C and humidity 0.8, 300 s of steps must still leave more than
         // 40.
         float damp = Run(soaked, exposure, 300f);
@@ -543,12 +544,12 @@ public static class ScreenFxTests
         // Cold, humid, nearly still air. The two copies differ only in FireWarmth, so the
         // comparison measures the fire alone.
         var cold = mild;
-        cold.TemperatureC = -10f;
-        cold.Humidity = 0.85f;
-        cold.WindSpeed = 1f;
+        cold = cold with { TemperatureC = -10f };
+        cold = cold with { Humidity = 0.85f };
+        cold = cold with { WindSpeed = 1f };
         var frostyNoFire = cold;
         var frostyByFire = cold;
-        frostyByFire.FireWarmth = 1f;
+        frostyByFire = frostyByFire with { FireWarmth = 1f };
 
         float? inColdAirNoFire = WetnessModel.SecondsUntilDry(
             100f, frostyNoFire, 30f);
@@ -596,15 +597,15 @@ public static class ScreenFxTests
     private static void DreadFollowsKnowledge()
     {
         // Neither seen nor heard: nothing yet, because there is nothing to know.
-        Assert.Identical(0f, Dread.Weight(0.9f, seen: false, heard: false), "an unseen, idle hunter counts");
+        Assert.Identical(0f, Dread.Weight(0.9f, seen: false, huntingPlayer: false), "an unseen, idle hunter counts");
         // Heard but unseen still counts above zero. Seen weighs more than heard at the same input.
-        Assert.True(Dread.Weight(0.9f, seen: false, heard: true) > 0f, "a hunter heard coming does not count");
-        Assert.True(Dread.Weight(0.9f, seen: true, heard: false) > Dread.Weight(0.9f, seen: false, heard: true),
+        Assert.True(Dread.Weight(0.9f, seen: false, huntingPlayer: true) > 0f, "a hunter heard coming does not count");
+        Assert.True(Dread.Weight(0.9f, seen: true, huntingPlayer: false) > Dread.Weight(0.9f, seen: false, huntingPlayer: true),
             "heard is worse than seen");
-        Assert.True(Dread.Weight(0.9f, seen: true, heard: false) > Dread.Weight(0.3f, seen: true, heard: false),
+        Assert.True(Dread.Weight(0.9f, seen: true, huntingPlayer: false) > Dread.Weight(0.3f, seen: true, huntingPlayer: false),
             "closer is not worse");
         // Seen at input 1 gives exactly 1, the top of the scale.
-        Assert.Identical(1f, Dread.Weight(1f, seen: true, heard: false), "a hunter in view on top of the player");
+        Assert.Identical(1f, Dread.Weight(1f, seen: true, huntingPlayer: false), "a hunter in view on top of the player");
     }
 
     private static AnimalRecord Hunter(Vector3 at, float yaw, AnimalState state)
@@ -626,12 +627,12 @@ public static class ScreenFxTests
         Vector3 player = new(0f, 0f, -10f);
 
         // A wolf charging straight at you is hunting you; one charging away is not.
-        Assert.True(Dread.IsHunting(Hunter(Vector3.Zero, 0f, AnimalState.Attack), player, 1, ownIsAuthority: false),
+        Assert.True(Dread.IsHunting(Hunter(Vector3.Zero, 0f, AnimalState.Attack), player, 1, authority: false),
             "charging straight at the player is not hunting");
-        Assert.True(!Dread.IsHunting(Hunter(Vector3.Zero, Mathf.Pi, AnimalState.Attack), player, 1, ownIsAuthority: false),
+        Assert.True(!Dread.IsHunting(Hunter(Vector3.Zero, Mathf.Pi, AnimalState.Attack), player, 1, authority: false),
             "charging away counts as hunting the player");
         // And one merely wandering toward the player is not hunting.
-        Assert.True(!Dread.IsHunting(Hunter(Vector3.Zero, 0f, AnimalState.Wander), player, 1, ownIsAuthority: false),
+        Assert.True(!Dread.IsHunting(Hunter(Vector3.Zero, 0f, AnimalState.Wander), player, 1, authority: false),
             "wandering toward the player counts as hunting");
 
         // The host knows whose locomotion it runs: so what does a hunt aimed at a
@@ -640,10 +641,10 @@ public static class ScreenFxTests
         // With ownIsAuthority, the animal's Target decides, compared with the id 1 passed in. A
         // stalk aimed straight at this player still counts for nothing when it targets player 2.
         aimedElsewhere.Target = Quarry.Player(2);
-        Assert.True(!Dread.IsHunting(aimedElsewhere, player, 1, ownIsAuthority: true),
+        Assert.True(!Dread.IsHunting(aimedElsewhere, player, 1, authority: true),
             "the host counts a hunt aimed at another player");
         aimedElsewhere.Target = Quarry.Player(1);
-        Assert.True(Dread.IsHunting(aimedElsewhere, player, 1, ownIsAuthority: true),
+        Assert.True(Dread.IsHunting(aimedElsewhere, player, 1, authority: true),
             "the host misses a hunt aimed at this player");
     }
 

@@ -105,8 +105,35 @@ public static partial class SeabedFloraTests
     /// floor.
     /// </summary>
     static TerrainSurface Surface(int seed)
-        => new(new TerrainField(new WorldSeed(seed), WorldPreset.Resolve("archipelago"), hydrology: true,
-            biomes: true), new TerrainOverlay());
+        => new(new TerrainField(new WorldSeed(seed), WorldPreset.Resolve("archipelago")), new TerrainOverlay());
+
+    /// <summary>The kind with the greatest weight at one depth, rockiness and warmth.</summary>
+    static SeabedFlora.Kind Strongest(float depth, float rock, float warmth)
+    {
+        Span<float> weights = stackalloc float[KindCount];
+        SeabedFlora.Suitability(depth, rock, warmth, weights);
+        int best = 0;
+        for (int k = 1; k < KindCount; k++)
+            if (weights[k] > weights[best]) best = k;
+        return (SeabedFlora.Kind)best;
+    }
+
+    /// <summary>The weights alone, with no world: eelgrass on shallow sand, wrack on shallow rock, kelp on
+    /// deeper cold rock and never in warm water, coral in the warm shallows, stones on the deep floor.</summary>
+    static void KindsFollowDepth()
+    {
+        SelfTest.Assert.Equal(SeabedFlora.Kind.Eelgrass, Strongest(1.6f, 0f, 0.2f), "shallow sand grows eelgrass");
+        SelfTest.Assert.Equal(SeabedFlora.Kind.Wrack, Strongest(2f, 1f, 0.2f), "shallow rock grows wrack");
+        SelfTest.Assert.Equal(SeabedFlora.Kind.Kelp, Strongest(8f, 1f, 0.2f), "deeper cold rock grows kelp");
+        SelfTest.Assert.Equal(SeabedFlora.Kind.Stones, Strongest(30f, 0f, 0.2f), "the deep floor is stones");
+
+        Span<float> warm = stackalloc float[KindCount];
+        SeabedFlora.Suitability(8f, 1f, 1f, warm);
+        SelfTest.Assert.Equal(0f, warm[(int)SeabedFlora.Kind.Kelp], "no kelp in warm water");
+        SeabedFlora.Kind reef = Strongest(8f, 1f, 1f);
+        SelfTest.Assert.True(reef is SeabedFlora.Kind.BrainCoral or SeabedFlora.Kind.BranchCoral or SeabedFlora.Kind.SeaFan,
+            $"warm rock grows coral ({reef})");
+    }
 
     /// <summary>Determinism and placement: two scatters of one floor agree, only seabed goes in, every clump
     /// is under at least 0.6 m of sea and rooted in the floor, and Low or a dry tile grows nothing.</summary>
@@ -216,7 +243,7 @@ public static partial class SeabedFloraTests
         // The field is warmed up front, so the timings below are only the sweep and the builds.
         long timer = System.Diagnostics.Stopwatch.GetTimestamp();
         var surface = new TerrainSurface(new TerrainField(new WorldSeed(1337),
-            WorldPreset.Resolve("continents"), hydrology: true, biomes: true), new TerrainOverlay());
+            WorldPreset.Resolve("continents")), new TerrainOverlay());
         // (12500, 14500) is also the centre of the ring swept below.
         surface.Height(12500, 14500);
         GD.Print($"[seabed] continents field ready in {System.Diagnostics.Stopwatch.GetElapsedTime(timer).TotalSeconds:0.0} s");
@@ -260,10 +287,10 @@ public static partial class SeabedFloraTests
             + $"builds {building * 1000.0 / System.Diagnostics.Stopwatch.Frequency:0} ms);{breakdown}");
 
         SelfTest.Assert.True(capped > 4, $"the sweep finds the Sunlands' shallows ({capped})");
-        SelfTest.Assert.True(seen[(int)SeabedFlora.Kind.Seafan]
-                    + seen[(int)SeabedFlora.Kind.StaghornCoral] > 0,
+        SelfTest.Assert.True(seen[(int)SeabedFlora.Kind.SeaFan]
+                    + seen[(int)SeabedFlora.Kind.BranchCoral] > 0,
             "coral grows in the warm south");
-        int reef = seen[(int)SeabedFlora.Kind.Seafan] + seen[(int)SeabedFlora.Kind.StaghornCoral];
+        int reef = seen[(int)SeabedFlora.Kind.SeaFan] + seen[(int)SeabedFlora.Kind.BranchCoral];
         // Kelp must be under a tenth of the coral, so 200 coral allows at most 19 kelp. This also
         // fails when there is no coral.
         SelfTest.Assert.True(seen[(int)SeabedFlora.Kind.Kelp] * 10 < reef,

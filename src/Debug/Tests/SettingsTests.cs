@@ -147,17 +147,17 @@ public static class SettingsTests
         // Smooth keeps its Soft level.
         foreach (string name in GraphicsSettings.Presets)
         {
-            Assert.Equal(RenderingServer.ShadowQuality.Hard, GraphicsSettings.ShadowFilter(name, hardShadows: true),
+            Assert.Equal(RenderingServer.ShadowQuality.Hard, GraphicsSettings.ShadowFilter(name, hard: true),
                 name + " on Sharp uses the Hard filter: every Soft level dithers its kernel, a hatch on screen with no TAA to average it");
-            Assert.Equal(GraphicsSettings.SoftFilter(name), GraphicsSettings.ShadowFilter(name, hardShadows: false),
+            Assert.Equal(GraphicsSettings.SoftFilter(name), GraphicsSettings.ShadowFilter(name, hard: false),
                 name + " on Smooth keeps its Soft level");
         }
 
         // And the rule itself: Smooth keeps Soft shadows, on foot and in a
         // ride; Sharp is Hard everywhere, because it runs no TAA to average
         // the dither.
-        Assert.False(GraphicsSettings.HardShadowsWanted(taaWhenSharp: true), "Smooth (TAA) keeps Soft shadows, on foot and in a ride");
-        Assert.True(GraphicsSettings.HardShadowsWanted(taaWhenSharp: false), "Sharp (SMAA) has nothing to average Soft noise, so it is Hard");
+        Assert.False(GraphicsSettings.HardShadowsWanted(taaChosen: true), "Smooth (TAA) keeps Soft shadows, on foot and in a ride");
+        Assert.True(GraphicsSettings.HardShadowsWanted(taaChosen: false), "Sharp (SMAA) has nothing to average Soft noise, so it is Hard");
 
         // UpdateTemporalAa runs every frame and must leave the chosen
         // anti-aliasing as it is.

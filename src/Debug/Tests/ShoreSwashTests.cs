@@ -123,10 +123,10 @@ public static class ShoreSwashTests
         SelfTest.Assert.Near(5f, ShoreSwash.FadeDepth(0f), 1e-4f,
             "calm keeps the old fade depth");
         SelfTest.Assert.Near(2.2f, ShoreSwash.FadeDepth(20f), 1e-4f, "a storm uses the shallow one");
-        SelfTest.Assert.True(ShoreSwash.SurgingFade < ShoreSwash.ShallowFade, "storm waves must reach shallower water");
+        SelfTest.Assert.True(ShoreSwash.StormFadeDepth < ShoreSwash.CalmFadeDepth, "storm waves must reach shallower water");
 
         // Waves must be able to fade out before the sand, or they show a hard edge where they meet it.
-        SelfTest.Assert.True(ShoreSwash.SurgingAmplitude < ShoreSwash.SurgingFade,
+        SelfTest.Assert.True(ShoreSwash.StormAmount < ShoreSwash.StormFadeDepth,
             "waves must stay lower than the depth they fade at, or the swell pushes through the sand");
     }
 

@@ -300,7 +300,7 @@ public static class SiegeTests
         Vector3 facing = new Vector3(Mathf.Sin(turn), 0f, Mathf.Cos(turn));
         // This is where the edge socket is expected: up the foundation's height, then half its
         // depth along that turned +Z.
-        Vector3 edgeAnchor = Vector3.Up * foundation.WorldSize.Y + facing * foundation.WorldSize.Z * 0.5;
+        Vector3 edgeAnchor = Vector3.Up * foundation.WorldSize.Y + facing * foundation.WorldSize.Z * 0.5f;
 
         Assert.True(BuildSnap.TrySnap(wall, edgeAnchor + new Vector3(0.2f, -0.1f, 0.2f),
             new[] { corner }, out BuildSocket edge), "a wall snaps to a turned foundation");
@@ -678,9 +678,9 @@ public static class SiegeTests
             Assert.True(RecipeDatabase.Has(item.Id), $"{item.Id} can be crafted");
             Assert.True(item.Durability > 0f, $"{item.Id} has hit points");
 
-            // Buildables of kind None still need a recipe and hit points. They place no shape, so
+            // Buildables of kind Block still need a recipe and hit points. They place no shape, so
             // they are neither counted nor asked for salvage.
-            if (BuildKinds.Of(item) == BuildKind.None) continue;
+            if (BuildKinds.Of(item) == BuildKind.Block) continue;
 
             shaped++;
             Assert.True(BuildKinds.Debris(item).Length > 0, $"{item.Id} salvages into something");
@@ -953,10 +953,10 @@ public static class SiegeTests
         Assert.Equal("AttackPunchJab", PlayerAnimator.ResolveAttackState(controller), "step 0 bare-handed is punch jab");
 
         // PlayRemoteSwing sets the combo step the animator reads, and 2 is the heavy step.
-        controller.PlayRemoteSwing(1);
+        controller.PlayRemoteSwing(1, 0f);
         Assert.Equal("AttackPunchCross", PlayerAnimator.ResolveAttackState(controller), "step 1 bare-handed is punch cross");
 
-        controller.PlayRemoteSwing(2);
+        controller.PlayRemoteSwing(2, 0f);
         Assert.Equal("AttackPunchHook", PlayerAnimator.ResolveAttackState(controller), "heavy step bare-handed is punch hook");
 
         controller.UpdateHeldWeapon(new ItemStack("pickaxe"));
@@ -966,10 +966,10 @@ public static class SiegeTests
         Assert.Equal("AttackChop", PlayerAnimator.ResolveAttackState(controller), "pickaxe defaults to chop");
 
         controller.UpdateHeldWeapon(new ItemStack("knife"));
-        controller.PlayRemoteSwing(0);
+        controller.PlayRemoteSwing(0, 0f);
         Assert.Equal("AttackSlash", PlayerAnimator.ResolveAttackState(controller), "knife step 0 is slash");
 
-        controller.PlayRemoteSwing(1);
+        controller.PlayRemoteSwing(1, 0f);
         Assert.Equal("AttackChop", PlayerAnimator.ResolveAttackState(controller), "knife step 1 is chop");
 
         controller.Free();

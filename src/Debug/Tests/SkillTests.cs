@@ -376,13 +376,13 @@ namespace Zalteno.Core.Debug.Tests
             // At a weapon station the rifle in hand must not train Rifles, and empty
             // hands must not train Unarmed.
             SkillDatabase.UseForTests(null);
-            Assert.Equal("rifles", SkillField.HandSkill("tika3x", mounted: false)?.Id,
+            Assert.Equal("rifles", SkillField.HandSkill("tika3x", atMountedGun: false)?.Id,
                 "on foot a rifle trains Rifles");
             // The item is the same as on foot; only the mounted flag differs.
-            Assert.True(SkillField.HandSkill("tika3x", mounted: true) == null,
+            Assert.True(SkillField.HandSkill("tika3x", atMountedGun: true) == null,
                 "at a weapon station the rifle in hand trains nothing");
             // On foot, empty hands map to Unarmed, as DataLoads shows through ForItem.
-            Assert.True(SkillField.HandSkill("", mounted: true) == null,
+            Assert.True(SkillField.HandSkill("", atMountedGun: true) == null,
                 "nor do empty hands train Unarmed there");
         }
 

@@ -152,11 +152,11 @@ public static class SnowTrackTests
     static void SnowfieldsAreAlwaysDeepEnough()
     {
         // With no fall, a snowfield still has to report a depth that shows a full print.
-        float scare = SnowTracks.Lying(snowfield: true, 0f);
+        float scare = SnowTracks.Lying(groundIsSnow: true, 0f);
         Assert.True(SnowTracks.Shows(scare) > 0.99f, "a snowfield in clear weather takes no print");
-        Assert.Near(0f, SnowTracks.Shows(SnowTracks.Lying(snowfield: false, 0f)), 0.0001f, "bare ground took a print");
+        Assert.Near(0f, SnowTracks.Shows(SnowTracks.Lying(groundIsSnow: false, 0f)), 0.0001f, "bare ground took a print");
 
         // Under a fall, the snowfield reports the fall's depth, and never less than it.
-        Assert.Near(0.25f, SnowTracks.Lying(snowfield: true, 0.25f), 0.0001f, "a snowfield under a fall was made shallower");
+        Assert.Near(0.25f, SnowTracks.Lying(groundIsSnow: true, 0.25f), 0.0001f, "a snowfield under a fall was made shallower");
     }
 }

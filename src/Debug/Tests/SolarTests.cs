@@ -136,26 +136,26 @@ public static class SolarTests
         // A foundation under the panel, walls beside it, all open to the sky.
         var world = new System.Collections.Generic.Dictionary<int, BuildRecord>
         {
-            [1] = new BuildRecord("wood_foundation", new Vector3(10, 0, 10), 0),
-            [2] = new BuildRecord("solar_panel", new Vector3(10, 0.3f, 10), 0),
-            [3] = new BuildRecord("wood_wall", new Vector3(10, 0.3f, 11), 0),
+            [1] = new BuildRecord("wood_foundation", new Vector3(10, 0, 10), 0, 100f, false),
+            [2] = new BuildRecord("solar_panel", new Vector3(10, 0.3f, 10), 0, 100f, false),
+            [3] = new BuildRecord("wood_wall", new Vector3(10, 0.3f, 11), 0, 100f, false),
         };
         var panel = world[2];
         SelfTest.Assert.Equal(1d, BuildField.SkyOverPanel(2, panel, world.Keys, world),
             "in the open, with a wall beside it and the floor under it");
 
         // A roof over it.
-        world[4] = new BuildRecord("wood_roof", new Vector3(10, 2.3f, 10), 0, 80);
+        world[4] = new BuildRecord("wood_roof", new Vector3(10, 2.3f, 10), 0, 80, false);
         // Wholly under the roof, the panel keeps a tenth of its sky, not zero.
         double shut = BuildField.SkyOverPanel(2, panel, world.Keys, world);
         SelfTest.Assert.True(System.Math.Abs(shut - 0.1f) < 1e-6,
             $"wholly under a roof it sees a tenth ({shut:0.00})");
 
         // The roof's overhang reaches out beside the footprint: half in, half out is half.
-        float eave = BuildingShelter.BaseFootprint("wood_roof").Half;
+        float eave = BuildingShelter.BaseFootprint("wood_roof").Width * 0.5f;
         // Shifts the roof by half its footprint's half-size, so the panel sits partly under the
         // eave. The check only asks for a value between 0.3 and 0.7.
-        world[4] = new BuildRecord("wood_roof", new Vector3(10 + eave * 0.5f, 2.3f, 10), 0, 80);
+        world[4] = new BuildRecord("wood_roof", new Vector3(10 + eave * 0.5f, 2.3f, 10), 0, 80, false);
         double half = BuildField.SkyOverPanel(2, panel, world.Keys, world);
         SelfTest.Assert.True(half > 0.3 && half < 0.7,
             $"half under the eave it sees about half ({half:0.00})");
@@ -181,8 +181,8 @@ public static class SolarTests
         Vector3 noonSun = SolarCharging.SunDirectionAt(12, 80, 365, 60);
         var world = new System.Collections.Generic.Dictionary<int, BuildRecord>
         {
-            [1] = new BuildRecord("solar_panel", new Vector3(10, 0, 10), 0),
-            [2] = new BuildRecord("wood_wall", new Vector3(10, 0, 8.5f), 0),
+            [1] = new BuildRecord("solar_panel", new Vector3(10, 0, 10), 0, 100f, false),
+            [2] = new BuildRecord("wood_wall", new Vector3(10, 0, 8.5f), 0, 100f, false),
         };
         // The wall stands 1.5 m to the south (-Z), between the panel and the noon sun.
         double shaded = BuildField.WallShadeOnPanel(1, world[1], world.Keys, world, noonSun);
@@ -193,8 +193,8 @@ public static class SolarTests
 
         var freeSide = new System.Collections.Generic.Dictionary<int, BuildRecord>
         {
-            [1] = new BuildRecord("solar_panel", new Vector3(10, 0, 10), 0),
-            [2] = new BuildRecord("wood_wall", new Vector3(10, 0, 11.5f), 0),
+            [1] = new BuildRecord("solar_panel", new Vector3(10, 0, 10), 0, 100f, false),
+            [2] = new BuildRecord("wood_wall", new Vector3(10, 0, 11.5f), 0, 100f, false),
         };
         // The same wall 1.5 m to the north is behind the panel, so the result is exactly 1.
         SelfTest.Assert.Equal(1d, BuildField.WallShadeOnPanel(1, freeSide[1], freeSide.Keys, freeSide, noonSun),
@@ -311,7 +311,7 @@ public static class SolarTests
         var door = new BuildRecord("door", Godot.Vector3.Zero, 0, 100, true);
         SelfTest.Assert.True(BuildField.LetsMobsBy(door, BuildKind.Door), "an open door lets a mob by");
         // The door's Open flag is what decides; the same record blocks once it is shut.
-        door.Open = false;
+        door = door with { Open = false };
         SelfTest.Assert.True(!BuildField.LetsMobsBy(door, BuildKind.Door), "a shut door does not");
     }
 }

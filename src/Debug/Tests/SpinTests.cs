@@ -83,9 +83,9 @@ public static class SpinTests
 
         // Starts 0.1 short of a full turn, so 0.2 forward must come out at 0.1 and not at a value
         // past the period.
-        SelfTest.Assert.Near(0.1f, Spin.Advance(6.18318530f, omega: 1f, dt: 0.2f, period: (float)Mathf.Tau), 1e-4f, "forward over the top");
+        SelfTest.Assert.Near(0.1f, Spin.Advance(6.18318530f, rate: 1f, dt: 0.2f, period: (float)Mathf.Tau), 1e-4f, "forward over the top");
         // Going 0.2 backward from 0.1 reaches -0.1, which must come back as a full turn less 0.1.
-        SelfTest.Assert.Near(0.1f - 0.2f + Mathf.Tau, Spin.Advance(0.1f, omega: -1f, dt: 0.2f, period: (float)Mathf.Tau), 1e-4f, "backward under zero");
+        SelfTest.Assert.Near(0.1f - 0.2f + Mathf.Tau, Spin.Advance(0.1f, rate: -1f, dt: 0.2f, period: (float)Mathf.Tau), 1e-4f, "backward under zero");
     }
 
     /// <summary>
@@ -284,7 +284,7 @@ public static class SpinTests
             for (var i = 0; i < 30; i++)
             {
                 // 0.25 per frame at 1/60 s is 15 units a second, held for half a second.
-                boat.Position += Vector3.Forward * 0.25;
+                boat.Position += Vector3.Forward * 0.25f;
                 boat.StepFendersForTest(1f / 60f);
             }
 

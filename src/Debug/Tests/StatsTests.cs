@@ -72,16 +72,16 @@ public static class StatsTests
     private static void VehicleBreakdownTracking()
     {
         var stats = new CharacterStats();
-        stats.AddVehicleDistance("mule4", 1500.0, isPiloting: true);
-        stats.AddVehicleTime("mule4", 120.0, isPiloting: true);
+        stats.AddVehicleDistance("mule4", 1500.0, isPilot: true);
+        stats.AddVehicleTime("mule4", 120.0, isPilot: true);
         stats.RecordVehicleTrip("mule4");
 
-        stats.AddVehicleDistance("hok16", 4500.0, isPiloting: true);
-        stats.AddVehicleTime("hok16", 240.0, isPiloting: true);
+        stats.AddVehicleDistance("hok16", 4500.0, isPilot: true);
+        stats.AddVehicleTime("hok16", 240.0, isPilot: true);
         stats.RecordVehicleTrip("hok16");
 
-        stats.AddVehicleDistance("lom8", 800.0, isPiloting: false);
-        stats.AddVehicleTime("lom8", 60.0, isPiloting: false);
+        stats.AddVehicleDistance("lom8", 800.0, isPilot: false);
+        stats.AddVehicleTime("lom8", 60.0, isPilot: false);
         stats.RecordVehicleTrip("lom8");
 
         SelfTest.Assert.Near(1.5f, (float)stats.GetVehicleDistanceKm("mule4"), 0.001f, "mule4 distance km");
@@ -137,8 +137,8 @@ public static class StatsTests
             TotalHealed = 950.0,
         };
 
-        stats.AddVehicleDistance("mule4", 7000.0, isPiloting: true);
-        stats.AddVehicleTime("mule4", 450.0, isPiloting: true);
+        stats.AddVehicleDistance("mule4", 7000.0, isPilot: true);
+        stats.AddVehicleTime("mule4", 450.0, isPilot: true);
         stats.RecordVehicleTrip("mule4");
 
         var dict = stats.ToDictionary();
@@ -174,7 +174,7 @@ public static class StatsTests
             TreesChopped = 12,
             OreMined = 8,
         };
-        stats.AddVehicleDistance("hok16", 4200.0, isPiloting: true);
+        stats.AddVehicleDistance("hok16", 4200.0, isPilot: true);
 
         var ok = CharacterStatsStore.Save(pId, cId, stats);
         SelfTest.Assert.True(ok, "CharacterStatsStore.Save succeeded");
@@ -226,8 +226,8 @@ public static class StatsTests
             AirTimeSeconds = 45.2,
             JumpsCount = 88,
         };
-        stats.AddVehicleDistance("mule4", 10000.0, isPiloting: true);
-        stats.AddVehicleTime("mule4", 600.0, isPiloting: true);
+        stats.AddVehicleDistance("mule4", 10000.0, isPilot: true);
+        stats.AddVehicleTime("mule4", 600.0, isPilot: true);
         stats.RecordVehicleTrip("mule4");
 
         var report = new PlayerStatsReport("player_alpha_99", "Astrid", "char_viking_01", "Astrid the Bold", stats, false);

@@ -36,20 +36,20 @@ public static class StorageTests
         var handout = new Zalteno.Core.Net.SessionRules(Zalteno.Core.Net.PlayMode.PvE, 1);
         var split = new Zalteno.Core.Net.SessionRules(Zalteno.Core.Net.PlayMode.PvP, 2);
 
-        Assert.True(World.Building.BuildField.ChestOpensFor(handout, builderTeam: 1, viewerTeam: 2),
+        Assert.True(World.Building.BuildField.ChestOpensFor(handout, chestTeam: 1, openerTeam: 2),
             "PvE: anyone's chest");
         // With a single team, PvP is expected to open chests like PvE.
         Assert.True(World.Building.BuildField.ChestOpensFor(
-            new Zalteno.Core.Net.SessionRules(Zalteno.Core.Net.PlayMode.PvP, 1), builderTeam: 1, viewerTeam: 2),
+            new Zalteno.Core.Net.SessionRules(Zalteno.Core.Net.PlayMode.PvP, 1), chestTeam: 1, openerTeam: 2),
             "PvP with one team: anyone");
-        Assert.True(World.Building.BuildField.ChestOpensFor(split, builderTeam: 2, viewerTeam: 2), "PvP: your own team's");
-        Assert.False(World.Building.BuildField.ChestOpensFor(split, builderTeam: 1, viewerTeam: 2),
+        Assert.True(World.Building.BuildField.ChestOpensFor(split, chestTeam: 2, openerTeam: 2), "PvP: your own team's");
+        Assert.False(World.Building.BuildField.ChestOpensFor(split, chestTeam: 1, openerTeam: 2),
             "PvP: never the other side's");
         // Team 0 means a viewer or builder on no team.
-        Assert.False(World.Building.BuildField.ChestOpensFor(split, builderTeam: 1, viewerTeam: 0),
+        Assert.False(World.Building.BuildField.ChestOpensFor(split, chestTeam: 1, openerTeam: 0),
             "PvP: not before you are on a team");
         // A chest with no builder team opens even in a split PvP session.
-        Assert.True(World.Building.BuildField.ChestOpensFor(split, builderTeam: 0, viewerTeam: 2),
+        Assert.True(World.Building.BuildField.ChestOpensFor(split, chestTeam: 0, openerTeam: 2),
             "a chest that belongs to no team is anyone's");
     }
 
@@ -479,7 +479,7 @@ public static class StorageTests
                 // The tent's own placement test decides whether each corner is inside.
                 float x = at.X + (sx * foot.X);
                 float z = at.Z + (sz * foot.Z);
-                Assert.True(World.Landmarks.CampSites.NearTent(x, z),
+                Assert.True(World.Landmarks.CampSites.NearTent(x, z, 0f),
                     $"corner ({x:0.00}, {z:0.00}) is inside the tent");
 
                 // The wall height falls linearly with |x| and ignores z: 1.72 at x = 0, 0.86 at

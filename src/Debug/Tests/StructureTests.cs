@@ -189,15 +189,15 @@ public static class StructureTests
 
     static void GroundedIsFull()
     {
-        // With no ground function passed, a base at Y 0 counts as on the ground, and one at Y 3
+        // On flat ground at Y 0, a base at Y 0 counts as on the ground, and one at Y 3
         // below does not.
-        var solved = StructureSolver.Solve([Box(Vector3.Zero, Foundation)]);
+        var solved = StructureSolver.Solve([Box(Vector3.Zero, Foundation)], (_, _) => 0);
         Assert.Equal(1f, solved[0], "foundation on the ground");
     }
 
     static void FloatingHasNone()
     {
-        var solved = StructureSolver.Solve([Box(new Vector3(0, 3, 0), Foundation)]);
+        var solved = StructureSolver.Solve([Box(new Vector3(0, 3, 0), Foundation)], (_, _) => 0);
         Assert.Equal(0f, solved[0], "foundation in the air");
     }
 
@@ -207,13 +207,13 @@ public static class StructureTests
         var pillar = Box(new Vector3(0, 0, 0), new Vector3(0.4f, 1f, 0.4f));
         var wall = Box(new Vector3(0, 1.3f, 0.9f), Wall);
 
-        var solved = StructureSolver.Solve([pillar, foundation, wall]);
+        var solved = StructureSolver.Solve([pillar, foundation, wall], (_, _) => 0);
         Assert.Near(1f, solved[0], 0.0001f, "pillar grounded");
         Assert.Near(0.9f, solved[1], 0.0001f, "foundation rests on the pillar");
         Assert.Near(0.8f, solved[2], 0.0001f, "wall rests on the foundation");
 
         // Without the pillar, no piece reaches down to Y 0.
-        solved = StructureSolver.Solve([foundation, wall]);
+        solved = StructureSolver.Solve([foundation, wall], (_, _) => 0);
         Assert.Equal(0f, solved[0], "foundation falls without its pillar");
         Assert.Equal(0f, solved[1], "and the wall with it");
     }
@@ -226,7 +226,7 @@ public static class StructureTests
         for (var i = 0; i < 13; i++)
             tower.Add(Box(new Vector3(0, i * 2f, 0), Wall));
 
-        var solved = StructureSolver.Solve(tower);
+        var solved = StructureSolver.Solve(tower, (_, _) => 0);
         Assert.True(solved[9] > 0.001f, "the tenth wall (nine above the grounded one) stands");
         Assert.Equal(0f, solved[10], "the eleventh falls");
         Assert.Equal(0f, solved[11], "and the one above it");
@@ -240,7 +240,7 @@ public static class StructureTests
         for (var span = 1; span <= 5; span++)
             floors.Add(Box(new Vector3(span * 2f, 1, 0), Foundation));
 
-        var solved = StructureSolver.Solve(floors);
+        var solved = StructureSolver.Solve(floors, (_, _) => 0);
         // The 0.001 threshold is what lets span 3, at about 0.01, count as standing.
         for (var span = 1; span <= 3; span++)
             Assert.True(solved[span] > 0.001f, $"span {span} stands ({solved[span]:0.00})");
@@ -265,10 +265,10 @@ public static class StructureTests
         // The four walls meet at their corners and touch one another, so each could feed support
         // to its neighbours. That loop must never push a value above 1 and must not hold the ring
         // up once the pillar is gone.
-        var forward = StructureSolver.Solve(ring);
+        var forward = StructureSolver.Solve(ring, (_, _) => 0);
         List<StructureBox> mirrored = [.. ring];
         mirrored.Reverse();
-        var reversed = StructureSolver.Solve(mirrored);
+        var reversed = StructureSolver.Solve(mirrored, (_, _) => 0);
 
         for (var i = 0; i < ring.Count; i++)
         {
@@ -282,7 +282,7 @@ public static class StructureTests
         // Index 5 is the pillar. Without it, the floor at Y 1 has nothing under it and nothing in
         // the ring reaches the ground.
         ring.RemoveAt(5);
-        var floating = StructureSolver.Solve(ring);
+        var floating = StructureSolver.Solve(ring, (_, _) => 0);
         foreach (var support in floating)
             Assert.Equal(0f, support, "a ring of walls with nothing under it falls");
     }
@@ -350,13 +350,13 @@ public static class StructureTests
             Box(new Vector3(2, 1.3f, 0.9f), Wall),
         };
 
-        var solved = StructureSolver.Solve(structures);
+        var solved = StructureSolver.Solve(structures, (_, _) => 0);
         // The penthouse sits on the wall's top at 1.3 + 2. SupportFor is asked before it is added
         // and the full solve after, so both see the same neighbours.
         var penthouse = Box(new Vector3(2, 3.3f, 0.9f), Wall);
-        var predicted = StructureSolver.SupportFor(penthouse, structures, solved);
+        var predicted = StructureSolver.SupportFor(penthouse, structures, solved, (_, _) => 0);
         structures.Add(penthouse);
-        var reasoned = StructureSolver.Solve(structures)[3];
+        var reasoned = StructureSolver.Solve(structures, (_, _) => 0)[3];
 
         Assert.Near(reasoned, predicted, 0.00001f, "incremental agrees with a full solve");
         Assert.True(reasoned > 0, "and the wall stands");
@@ -877,7 +877,7 @@ public static class StructureTests
             // X takes 40 values 2 m apart from 12000.25, Z takes 10 rows from −9500.75, and Y
             // steps up every 400 pieces. All 4,000 positions are therefore distinct and far from
             // the origin.
-            var at = new Vector3(12000.25 + (i % 40) * 2.0, (i / 400) * 2.0, -9500.75 + (i / 40 % 10) * 2.0);
+            var at = new Vector3(12000.25f + (i % 40) * 2f, (i / 400) * 2f, -9500.75f + (i / 40 % 10) * 2f);
             // 0.3926991 is π/8, so yaw steps through sixteen 22.5° bearings.
             var yaw = (i % 16) * 0.3926991f;
             var health = 50f + (i % 100);

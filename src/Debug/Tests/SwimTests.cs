@@ -144,14 +144,14 @@ public static class SwimTests {
 
 	private static void RidesTheSwell() {
 		// A surface swimmer follows the water: the crest lifts them.
-		float crest = PlayerController.SwimRiseTarget(surfaceY: 1f, waveY: 1.2f, diving: false,
-				riseSpeed: 4f, diveSpeed: 1.6f);
+		float crest = PlayerController.SwimRiseTarget(error: 1f, surfaceRise: 1.2f, diving: false,
+				stiffness: 4f, maxSpeed: 1.6f);
 		Assert.True(crest > 2.5f, $"the swimmer rises with the wave ({crest:0.00} m/s)");
 		// With the first argument at zero, the result is exactly the wave's value.
 		Assert.Near(1.2f, PlayerController.SwimRiseTarget(0f, 1.2f, false, 4f, 1.6f), 1e-5f,
 			"on the float line they move with the surface");
 		// A diver still comes up, but slowly.
-		Assert.Near(0.35f, PlayerController.SwimRiseTarget(surfaceY: 3f, waveY: 0f, diving: true,
-			riseSpeed: 4f, diveSpeed: 1.6f), 1e-5f, "a diver 3 m down drifts up slowly");
+		Assert.Near(0.35f, PlayerController.SwimRiseTarget(error: 3f, surfaceRise: 0f, diving: true,
+			stiffness: 4f, maxSpeed: 1.6f), 1e-5f, "a diver 3 m down drifts up slowly");
 	}
 }

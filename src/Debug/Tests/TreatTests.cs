@@ -39,10 +39,10 @@ public static class TreatTests
     private static void PicksPatient()
     {
         var eye = Vector3.Zero;
-        var head = new Vector3(0, 1.6, 0);
+        var head = new Vector3(0, 1.6f, 0);
         // The look direction dips 0.2 down and is passed unnormalised, as a camera could hand it
         // over.
-        var forward = new Vector3(0, -0.2, -1);
+        var forward = new Vector3(0, -0.2f, -1);
         // Zero stands for "nobody picked": every miss below expects this id back.
         long self = 0;
 
@@ -60,10 +60,10 @@ public static class TreatTests
 
         // Right in reach but off to the side, off the line of sight.
         SelfTest.Assert.Equal(self, PlayerController.PickPatient(head, forward, eye,
-            new[] { (7L, new Vector3(1.8, 0, -1.0f)) }), "someone beside, off the line of sight, is not either");
+            new[] { (7L, new Vector3(1.8f, 0, -1.0f)) }), "someone beside, off the line of sight, is not either");
 
         // Two in reach — the one dead ahead wins over the one off to the side.
-        var pair = new[] { (7L, new Vector3(0.6, 0, -1.5f)), (-3L, new Vector3(0.05, 0, -2.0f)) };
+        var pair = new[] { (7L, new Vector3(0.6f, 0, -1.5f)), (-3L, new Vector3(0.05f, 0, -2.0f)) };
         // The bot at -2.0 is farther than the player at -1.5 but only 0.05 off the line versus
         // 0.6, so nearness to the crosshair decides, not distance. Negative ids stand for bots.
         SelfTest.Assert.Equal(-3, PlayerController.PickPatient(head, forward, eye, pair),
@@ -106,7 +106,7 @@ public static class TreatTests
         var n = 0;
         // The cap of 1000 steps (100 s at 0.1 s) ends the loop if StepTreat never leaves Hold,
         // letting the assert below report it.
-        do { step = PlayerController.StepTreat(ref p, dt, hold, held: true, heard: true); n++; }
+        do { step = PlayerController.StepTreat(ref p, dt, hold, buttonHeld: true, sameInView: true); n++; }
         while (step == PlayerController.TreatStep.Hold && n < 1000);
         SelfTest.Assert.Equal(PlayerController.TreatStep.Done, step, "held long enough, it is done");
         // One step of slack plus 0.01 s for float rounding: a 3 s hold should finish in 30 steps,
@@ -116,7 +116,7 @@ public static class TreatTests
         // Letting go just before the end resets the hold entirely.
         p = hold * 0.9f;
         SelfTest.Assert.Equal(PlayerController.TreatStep.Cancel,
-            PlayerController.StepTreat(ref p, dt, hold, held: false, heard: true), "letting go just before the end calls it off");
+            PlayerController.StepTreat(ref p, dt, hold, buttonHeld: false, sameInView: true), "letting go just before the end calls it off");
         // A cancel writes back through the ref, so a later hold starts from zero, not from 90%.
         SelfTest.Assert.Equal(0f, p, "and the hold starts over");
 
@@ -125,6 +125,6 @@ public static class TreatTests
         // "heard" false is the patient leaving view or reach; this cancels even while the item is
         // still held.
         SelfTest.Assert.Equal(PlayerController.TreatStep.Cancel,
-            PlayerController.StepTreat(ref p, dt, hold, held: true, heard: false), "the patient leaving view or reach calls it off");
+            PlayerController.StepTreat(ref p, dt, hold, buttonHeld: true, sameInView: false), "the patient leaving view or reach calls it off");
     }
 }

@@ -51,7 +51,7 @@ public static class TreeRangeTests
         for (int i = 0; i < frames; i++)
         {
             _x += speed * Dt;
-            TravelDetail.Update(new Vector3(_x, height, 0), swayStrength: 0f, Dt);
+            TravelDetail.Update(new Vector3(_x, height, 0), ground: 0f, Dt);
             // Runs after Update each frame so the material picks up this frame's travel state, not
             // the last one.
             TreeMaterial.FollowTravel();
@@ -122,11 +122,11 @@ public static class TreeRangeTests
         try
         {
             SelfTest.Assert.Near(150f, TreeMaterial.FadeEnd, 0.001f, "at rest the range is the asked-for one");
-            SelfTest.Assert.Near(TreeMaterial.FadeEnd, TreeField.Radius, 0.001f,
+            SelfTest.Assert.Near(TreeMaterial.FadeEnd, TreeMaterial.StreamRange, 0.001f,
                 "the streamer reaches to the end of the fade");
 
             // Flat out over the open ground.
-            float streamBefore = TreeField.Radius;
+            float streamBefore = TreeMaterial.StreamRange;
             float innerBefore = y.InnerRadius;
             Fly(60f, 1f, seconds: 6f);
 
@@ -139,17 +139,17 @@ public static class TreeRangeTests
             // The streamer moves in 12 m steps, so it sits at or up to one step beyond the smooth
             // fade end. Never short, or a gap opens.
             SelfTest.Assert.True(
-                TreeField.Radius >= TreeMaterial.FadeEnd - 0.001f &&
-                TreeField.Radius <= TreeMaterial.FadeEnd + 12f + 0.001f,
+                TreeMaterial.StreamRange >= TreeMaterial.FadeEnd - 0.001f &&
+                TreeMaterial.StreamRange <= TreeMaterial.FadeEnd + 12f + 0.001f,
                 $"the stepped streamer covers the smooth fade without flapping " +
-                $"(stream {TreeField.Radius}, fade {TreeMaterial.FadeEnd})");
+                $"(stream {TreeMaterial.StreamRange}, fade {TreeMaterial.FadeEnd})");
             // Billboards start at least 5 m inside the fade start, so they overlap the whole band
             // where 3D trees fade out.
             SelfTest.Assert.True(y.InnerRadius <= TreeMaterial.FadeStart - 5f + 0.001f,
                 "the billboards' inner edge covers the full fade band");
             SelfTest.Assert.True(y.InnerRadius < innerBefore,
                 "so the billboards start nearer");
-            SelfTest.Assert.True(y.InnerRadius < TreeField.Radius,
+            SelfTest.Assert.True(y.InnerRadius < TreeMaterial.StreamRange,
                 "and there is no gap between the two forests");
             // Thinning must not overwrite the asked-for base, or the range could not return to it.
             SelfTest.Assert.Near(TreeMaterial.BaseFadeEnd, 150f, 0.001f,
@@ -192,7 +192,7 @@ public static class TreeRangeTests
             // edge all go to zero.
             SelfTest.Assert.True(TreeMaterial.ImpostorsOnlyFlight, "fast flight aloft enters impostors-only mode");
             SelfTest.Assert.Near(0f, TreeMaterial.FadeEnd, 0.001f, "3D fade glides to 0 in fast flight");
-            SelfTest.Assert.Near(0f, TreeField.Radius, 0.001f, "3D tree streamer drops to 0 in fast flight");
+            SelfTest.Assert.Near(0f, TreeMaterial.StreamRange, 0.001f, "3D tree streamer drops to 0 in fast flight");
             SelfTest.Assert.Near(0f, y.InnerRadius, 0.001f, "impostors cover right underneath the aircraft");
 
             // Slower and lower, but still cruising aloft: held.

@@ -29,7 +29,7 @@ public static class TurnClipTests
     {
         // One second long with keys every tenth, so the clip's duration is checked against exactly
         // 1.
-        Animation anim = new() { Length = 1.0d };
+        Animation anim = new() { Length = 1f };
         int track = anim.AddTrack(Animation.TrackType.Rotation3D);
         // The node path names the skeleton, and its subname names the bone, which is the one
         // TurnClip.Of is given as "Hips".
@@ -132,7 +132,7 @@ public static class TurnClipTests
         SelfTest.Assert.True(TurnClip.Of(Make(8.0f), "Hips") == null,
             "a clip that turns 8 degrees has no turn in it");
         // This animation has no tracks at all.
-        SelfTest.Assert.True(TurnClip.Of(new Animation { Length = 1.0 }, "Hips") == null,
+        SelfTest.Assert.True(TurnClip.Of(new Animation { Length = 1f }, "Hips") == null,
             "a clip with no hips has none either");
     }
 }

@@ -80,7 +80,7 @@ public static class UpdateTests
             GameSettings.CheckForUpdates = false;
 
             // Run the async function
-            Task<UpdateCheckResult> task = Task.Run(() => UpdateChecker.CheckForUpdatesAsync(fromUserRequest: false));
+            Task<UpdateCheckResult> task = Task.Run(() => UpdateChecker.CheckForUpdatesAsync(manualConsent: false));
             // A bounded wait turns a hang into a failure instead of stalling the whole run.
             bool completed = task.Wait(TimeSpan.FromSeconds(2));
             Assert.True(completed, "CheckForUpdatesAsync should complete immediately when consent is not given");
@@ -160,7 +160,7 @@ public static class UpdateTests
     private static void LiveCheckSucceeds()
     {
         // This needs network access and a reachable release address, and allows 10 seconds.
-        Task<UpdateCheckResult> task = Task.Run(() => UpdateChecker.CheckForUpdatesAsync(fromUserRequest: true));
+        Task<UpdateCheckResult> task = Task.Run(() => UpdateChecker.CheckForUpdatesAsync(manualConsent: true));
         bool completed = task.Wait(TimeSpan.FromSeconds(10));
         // The timeout is reported with its own message before Result is read.
         if (!completed) { Assert.True(false, "Live check against the website timed out after 10 seconds"); }
@@ -177,7 +177,7 @@ public static class UpdateTests
         UpdateChecker.CheckCompleted += onCompleted;
         try
         {
-            Task<UpdateCheckResult> task = Task.Run(() => UpdateChecker.CheckForUpdatesAsync(fromUserRequest: true));
+            Task<UpdateCheckResult> task = Task.Run(() => UpdateChecker.CheckForUpdatesAsync(manualConsent: true));
             Assert.True(task.Wait(TimeSpan.FromSeconds(10)), "Check completed within timeout");
             Assert.True(task.Result.Success, "Check returned success");
         }

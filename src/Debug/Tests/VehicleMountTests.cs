@@ -84,12 +84,12 @@ public static class VehicleMountTests
     {
         Assert.Equal("Seat_Passenger", VehicleSpec.Get("galt16").Mounts[0].Operator,
             "the Galt 16's commander works its station");
-        Assert.True(CarProfile.For("galt16").Seats.Any(s => s.Node == "Seat_Passenger" && s.Role == "Commander"),
+        Assert.True(CarProfile.For("galt16").Seats.Any(s => s.Name == "Seat_Passenger" && s.Anchor == "Commander"),
             "the Galt 16 has a Commander seat at Seat_Passenger");
 
         Assert.Equal("Seat_Commander", VehicleSpec.Get("bjorn24").Mounts[0].Operator,
             "the Björn 24's commander works its station");
-        Assert.True(CarProfile.For("bjorn24").Seats.Any(s => s.Node == "Seat_Commander" && s.Role == "Commander"),
+        Assert.True(CarProfile.For("bjorn24").Seats.Any(s => s.Name == "Seat_Commander" && s.Anchor == "Commander"),
             "the Björn 24 has a Commander seat");
 
         Assert.Equal("Seat_Commander", VehicleSpec.Get("gadda16").Mounts[0].Operator,
@@ -514,11 +514,11 @@ public static class VehicleMountTests
                 $"asked for {aim.Normalized()}, the bore points {pointed}");
         }
         var level = RingGun.Solve(new Vector3(0, 0, -1));
-        Assert.Near(0f, level.Traverse, 1e-5f, "straight ahead is no traverse");
-        Assert.Near(0f, level.Elevation, 1e-5f, "and no elevation");
+        Assert.Near(0f, level.Yaw, 1e-5f, "straight ahead is no traverse");
+        Assert.Near(0f, level.Pitch, 1e-5f, "and no elevation");
         // +X is starboard. A positive turn about +Y swings -Z toward -X, so starboard needs a
         // negative traverse.
-        Assert.True(RingGun.Solve(new Vector3(1, 0, 0)).Traverse < 0f, "to starboard is a negative traverse (about +Y)");
+        Assert.True(RingGun.Solve(new Vector3(1, 0, 0)).Yaw < 0f, "to starboard is a negative traverse (about +Y)");
     }
 
     // --- The mount: a declaration on the spec, a model empty, an item that goes on it ---
@@ -592,13 +592,13 @@ public static class VehicleMountTests
         var bag = new Inventory(8, "test_bag");
 
         // A slot of -1 means nothing in the bag can be fitted.
-        Assert.Equal(-1, VehicleField.FittableFrom(galt, bag).Slot, "nothing to fit from an empty bag");
+        Assert.Equal(-1, VehicleField.FittableFrom(galt, bag).Mount, "nothing to fit from an empty bag");
         // Fit and Unfit return an error message. An empty string is success; any text is a
         // refusal.
         Assert.True(VehicleField.Fit(galt, 0, bag).Length > 0, "fitting from an empty bag is refused");
 
         bag.Add(new ItemStack("rws", 1));
-        Assert.Equal(0, VehicleField.FittableFrom(galt, bag).Slot, "a station in the bag offers the roof mount");
+        Assert.Equal(0, VehicleField.FittableFrom(galt, bag).Mount, "a station in the bag offers the roof mount");
 
         Assert.Equal("", VehicleField.Fit(galt, 0, bag), "fitting succeeds");
         Assert.Equal("rws", galt.MountedAt(0), "the roof carries the station");
@@ -624,7 +624,7 @@ public static class VehicleMountTests
         var bag = new Inventory(8, "test_bag");
         bag.Add(new ItemStack("rws", 1));
 
-        Assert.Equal(-1, VehicleField.FittableFrom(galt, bag).Slot, "a wreck offers no fit");
+        Assert.Equal(-1, VehicleField.FittableFrom(galt, bag).Mount, "a wreck offers no fit");
         Assert.True(VehicleField.Fit(galt, 0, bag).Length > 0, "and the host refuses one");
         Assert.Equal(1, bag.CountOf("rws"), "the station stays in the bag");
     }

@@ -64,13 +64,13 @@ public static class VehicleSkillTests
 
         // Covering the ground pays the driver's own verb, whatever the dynamics say.
         var driving = SkillField.HelmXp("driving", 5f, 0.25f);
-        Assert.True(driving.HasValue && driving!.Value.Source == "driveMeter", "a car at 20 m/s pays Driving distance");
-        Assert.Near(5f, driving.Value.Metres, 1e-4f, "the whole 5 m");
+        Assert.True(driving.HasValue && driving!.Value.Event == "driveMeter", "a car at 20 m/s pays Driving distance");
+        Assert.Near(5f, driving.Value.Times, 1e-4f, "the whole 5 m");
 
         // Past a vehicle's own top speed is a fall: it pays top speed and no more.
         var falling = SkillField.HelmXp("piloting", vehicleTopSpeed * 1.5f, 0.25f);
-        Assert.Near(vehicleTopSpeed, falling.Value.Metres, 1e-4f, "past top speed pays top speed");
-        Assert.Equal("flyMeter", falling.Value.Source, "flying pays flyMeter");
+        Assert.Near(vehicleTopSpeed, falling.Value.Times, 1e-4f, "past top speed pays top speed");
+        Assert.Equal("flyMeter", falling.Value.Event, "flying pays flyMeter");
 
         Assert.True(SkillField.HelmXp("seamanship", vehicleTopSpeed * 2.5f, 0.25f) == null,
             "a jump far past any vehicle (a respawn) pays nothing");

@@ -151,10 +151,10 @@ public static class VehicleTests
 			"but it still slows them");
 
 		// Weather changes the going underfoot.
-		var snowRoad = GroundSurface.Weathered(GroundSurface.Of(SurfaceKind.Tarmac), rain: 0f, snow: 1f);
+		var snowRoad = GroundSurface.Weathered(GroundSurface.Of(SurfaceKind.Tarmac), wetness: 0f, snowCover: 1f);
 		Assert.True(snowRoad.FootStamina > 1.3f && snowRoad.FootSpeed < 0.9f,
 			"a road under snow is as hard going as snow");
-		var wetDirt = GroundSurface.Weathered(GroundSurface.Of(SurfaceKind.Dirt), rain: 1f, snow: 0f);
+		var wetDirt = GroundSurface.Weathered(GroundSurface.Of(SurfaceKind.Dirt), wetness: 1f, snowCover: 0f);
 		Assert.True(wetDirt.FootSpeed < P(SurfaceKind.Dirt).Speed,
 			"rain softens a dirt track toward mud");
 	}
@@ -366,20 +366,20 @@ public static class VehicleTests
 		Assert.True(v.IsRepaired, "vehicle became unrepaired from non-fatal damage");
 
 		// Fatal damage on a whole vehicle: it is knocked back to a wreck
-		var outcome = VehicleField.ApplyDamage(v, 0.0f, vehicleStage: -1);
+		var outcome = VehicleField.ApplyDamage(v, 0.0f, knockTo: -1);
 		Assert.Equal(VehicleField.VehicleDamageOutcome.Wrecked, outcome, "fatal hit on whole vehicle did not yield Wrecked");
 		Assert.False(v.IsRepaired, "fatal hit on whole vehicle did not break it down to a wreck");
 		Assert.Equal(0, v.Stage, "fatal hit did not knock vehicle back to stage 0");
 		Assert.Equal(1.0f, v.Health, "wrecked vehicle did not receive fresh wreck hull health");
 
 		// Non-fatal damage on the wreck
-		outcome = VehicleField.ApplyDamage(v, 0.5f, vehicleStage: -1);
+		outcome = VehicleField.ApplyDamage(v, 0.5f, knockTo: -1);
 		Assert.Equal(VehicleField.VehicleDamageOutcome.Damaged, outcome, "non-fatal hit on wreck did not yield Damaged");
 		Assert.Equal(0.5f, v.Health, "wreck health did not update from non-fatal damage");
 		Assert.Equal(0, v.Stage, "wreck stage changed unexpectedly");
 
 		// Fatal damage on an already-wrecked vehicle: permanently removed
-		outcome = VehicleField.ApplyDamage(v, 0.0f, vehicleStage: -1);
+		outcome = VehicleField.ApplyDamage(v, 0.0f, knockTo: -1);
 		Assert.Equal(VehicleField.VehicleDamageOutcome.Destroyed, outcome, "fatal hit on wreck did not yield Destroyed");
 		Assert.Equal(0.0f, v.Health, "destroyed wreck health was not set to 0.0");
 	}
@@ -393,30 +393,30 @@ public static class VehicleTests
 		Assert.True(v.IsRepaired, "vehicle should be repaired");
 
 		// 1. Non-fatal damage down to 0.8 health: still repaired.
-		Assert.Equal(VehicleField.VehicleDamageOutcome.Damaged, VehicleField.ApplyDamage(v, 0.8f, vehicleStage: -1), "taking 0.2 damage should be Damaged");
+		Assert.Equal(VehicleField.VehicleDamageOutcome.Damaged, VehicleField.ApplyDamage(v, 0.8f, knockTo: -1), "taking 0.2 damage should be Damaged");
 		Assert.Equal(0.8f, v.Health, "health should be 0.8");
 		Assert.True(v.IsRepaired, "vehicle should still be repaired");
 
 		// 2. Fatal damage: knocked down to a wreck with fresh hull health.
-		Assert.Equal(VehicleField.VehicleDamageOutcome.Wrecked, VehicleField.ApplyDamage(v, 0.0f, vehicleStage: -1), "fatal damage on whole should yield Wrecked");
+		Assert.Equal(VehicleField.VehicleDamageOutcome.Wrecked, VehicleField.ApplyDamage(v, 0.0f, knockTo: -1), "fatal damage on whole should yield Wrecked");
 		Assert.Equal(0, v.Stage, "stage should be 0");
 		Assert.Equal(1.0f, v.Health, "health should reset to 1.0 for the wreck");
 		Assert.False(v.IsRepaired, "should no longer be repaired");
 
 		// 3. Non-fatal damage to the wreck.
-		Assert.Equal(VehicleField.VehicleDamageOutcome.Damaged, VehicleField.ApplyDamage(v, 0.4f, vehicleStage: -1), "damaging wreck should yield Damaged");
+		Assert.Equal(VehicleField.VehicleDamageOutcome.Damaged, VehicleField.ApplyDamage(v, 0.4f, knockTo: -1), "damaging wreck should yield Damaged");
 		Assert.Equal(0.4f, v.Health, "wreck health should be 0.4");
 		Assert.Equal(0, v.Stage, "wreck stage should still be 0");
 
 		// 4. Fatal damage to the wreck: destroyed permanently.
-		Assert.Equal(VehicleField.VehicleDamageOutcome.Destroyed, VehicleField.ApplyDamage(v, 0.0f, vehicleStage: -1), "damaging wreck down to 0 must yield Destroyed");
+		Assert.Equal(VehicleField.VehicleDamageOutcome.Destroyed, VehicleField.ApplyDamage(v, 0.0f, knockTo: -1), "damaging wreck down to 0 must yield Destroyed");
 		Assert.Equal(0.0f, v.Health, "health should be 0");
 
 		// Also a seeded wreck at full health: a fatal hit destroys it.
 		var seededWreck = new VehicleRecord { Id = WreckSites.IdFor(50f, 50f, 1), SpecId = "mule4", Seeded = true };
 		seededWreck.KnockBackTo(0);
 		seededWreck.Health = 1.0f;
-		Assert.Equal(VehicleField.VehicleDamageOutcome.Destroyed, VehicleField.ApplyDamage(seededWreck, 0.0f, vehicleStage: -1), "fatal damage on seeded wreck must yield Destroyed");
+		Assert.Equal(VehicleField.VehicleDamageOutcome.Destroyed, VehicleField.ApplyDamage(seededWreck, 0.0f, knockTo: -1), "fatal damage on seeded wreck must yield Destroyed");
 		Assert.Equal(0.0f, seededWreck.Health, "seeded wreck health should be 0 after destruction");
 	}
 
@@ -431,16 +431,16 @@ public static class VehicleTests
 				foreach (var ing in stage.Cost)
 					wholeCost[ing.ItemId] = wholeCost.GetValueOrDefault(ing.ItemId) + ing.Count;
 
-			var wreck = VehicleField.LostStageSalvage(spec, spec.Stages.Count, Array.Empty<int>(), 0, broken: true);
+			var wreck = VehicleField.LostStageSalvage(spec, spec.Stages.Count, Array.Empty<int>(), 0, partsLost: true);
 			foreach (var (itemId, count) in wholeCost)
 				Assert.Equal(Mathf.FloorToInt(count * 0.8f),
 					wreck.Where(s => s.ItemId == itemId).Sum(s => s.Count), $"{spec.Id} wrecked: {itemId} of {count}");
 			Assert.Equal(wreck.Count, wreck.Select(s => s.ItemId).Distinct().Count(), $"{spec.Id}: one stack per item");
 
 			// A hit that takes no stage off drops nothing, and neither does a bare wreck.
-			Assert.Equal(0, VehicleField.LostStageSalvage(spec, spec.Stages.Count, Array.Empty<int>(), spec.Stages.Count, broken: false).Count,
+			Assert.Equal(0, VehicleField.LostStageSalvage(spec, spec.Stages.Count, Array.Empty<int>(), spec.Stages.Count, partsLost: false).Count,
 				$"{spec.Id}: a hit that takes nothing off drops nothing");
-			Assert.Equal(0, VehicleField.LostStageSalvage(spec, 0, Array.Empty<int>(), 0, broken: true).Count,
+			Assert.Equal(0, VehicleField.LostStageSalvage(spec, 0, Array.Empty<int>(), 0, partsLost: true).Count,
 				$"{spec.Id}: a bare wreck with nothing handed in drops nothing");
 		}
 
@@ -450,14 +450,14 @@ public static class VehicleTests
 		var hull = bjorn.Stages[0].Cost;
 		var paidIn = new int[hull.Count];
 		paidIn[0] = 10;
-		var out10 = VehicleField.LostStageSalvage(bjorn, 0, paidIn, 0, broken: true);
+		var out10 = VehicleField.LostStageSalvage(bjorn, 0, paidIn, 0, partsLost: true);
 		Assert.Equal(8, out10.Where(s => s.ItemId == hull[0].ItemId).Sum(s => s.Count), "10 handed in, 8 fall out");
-		Assert.Equal(0, VehicleField.LostStageSalvage(bjorn, 0, paidIn, 0, broken: false).Count, "kept while the stage stands");
+		Assert.Equal(0, VehicleField.LostStageSalvage(bjorn, 0, paidIn, 0, partsLost: false).Count, "kept while the stage stands");
 
 		var bolts = bjorn.Stages[2].Cost;
 		var paid = new int[bolts.Count];
 		paid[bolts.ToList().FindIndex(c => c.ItemId == "scrap_metal")] = 5;
-		var lost = VehicleField.LostStageSalvage(bjorn, 2, paid, 1, broken: true);
+		var lost = VehicleField.LostStageSalvage(bjorn, 2, paid, 1, partsLost: true);
 		Assert.Equal(Mathf.FloorToInt(13.6f),
 			lost.Where(s => s.ItemId == "scrap_metal").Sum(s => s.Count), "the wheels' scrap and the engine's handed-in scrap");
 		Assert.Equal(3,
@@ -697,7 +697,7 @@ public static class VehicleTests
 				var xf = new Transform3D(Basis.Identity, new Vector3(0, -draft - hull.Keel, 0));
 				var velocity = new Vector3(35f, 0f, 0f);
 				var spin = new Vector3(0f, 5f, 2f);                       // and turning besides
-				const float dt = 1f / BoatMotion.TickRate;
+				float dt = 1f / Engine.PhysicsTicksPerSecond;
 				var column = new float[hull.Vertices.Length];
 				float thrown = (float)velocity.Length();
 				float fastest = 0f;
@@ -917,10 +917,10 @@ public static class VehicleTests
 		Assert.False(VehicleField.ShouldFree(true, 5000f, 220f), "in-use vehicle must never be freed across world");
 
 		// Spawning happens within StreamInRadius, inclusive
-		Assert.True(VehicleField.ShouldSpawn(dist: 150f, radius: 180f), "vehicle within StreamInRadius must spawn");
-		Assert.True(VehicleField.ShouldSpawn(dist: 180f, radius: 180f), "vehicle exactly at StreamInRadius must spawn");
-		Assert.False(VehicleField.ShouldSpawn(dist: 185f, radius: 180f), "vehicle beyond StreamInRadius must remain dormant/culled");
-		Assert.False(VehicleField.ShouldSpawn(dist: 500f, radius: 180f), "vehicle far from players must remain dormant");
+		Assert.True(VehicleField.ShouldSpawn(distanceToNearestPlayer: 150f, streamInRadius: 180f), "vehicle within StreamInRadius must spawn");
+		Assert.True(VehicleField.ShouldSpawn(distanceToNearestPlayer: 180f, streamInRadius: 180f), "vehicle exactly at StreamInRadius must spawn");
+		Assert.False(VehicleField.ShouldSpawn(distanceToNearestPlayer: 185f, streamInRadius: 180f), "vehicle beyond StreamInRadius must remain dormant/culled");
+		Assert.False(VehicleField.ShouldSpawn(distanceToNearestPlayer: 500f, streamInRadius: 180f), "vehicle far from players must remain dormant");
 	}
 
 	private static void HelicopterProfilesMatchAeroSpecs()
@@ -943,32 +943,32 @@ public static class VehicleTests
 		Assert.Near(hok.MainRotorRadPerSec * 60 / Mathf.Tau, 257.8f, 1.0, "Hok 16 main rotor is ~258 RPM");
 
 		// 2. Verify cruise/sprint pitch attitudes (which drive top speeds)
-		Assert.True(wren.DashPitchDegrees > wren.CruisePitchDegrees, "Wren dash pitch exceeds cruise pitch");
-		Assert.True(hok.DashPitchDegrees > hok.CruisePitchDegrees, "Hok dash pitch exceeds cruise pitch");
+		Assert.True(wren.BoostPitchDegrees > wren.MaxPitchDegrees, "Wren dash pitch exceeds cruise pitch");
+		Assert.True(hok.BoostPitchDegrees > hok.MaxPitchDegrees, "Hok dash pitch exceeds cruise pitch");
 
-		Assert.Near(wren.CruisePitchDegrees, 26.0f, 0.01f, "Wren cruise pitch is 26 deg");
-		Assert.Near(wren.DashPitchDegrees, 33.0f, 0.01f, "Wren dash pitch is 33 deg");
+		Assert.Near(wren.MaxPitchDegrees, 26.0f, 0.01f, "Wren cruise pitch is 26 deg");
+		Assert.Near(wren.BoostPitchDegrees, 33.0f, 0.01f, "Wren dash pitch is 33 deg");
 
-		Assert.Near(hok.CruisePitchDegrees, 21.0f, 0.01f, "Hok cruise pitch is 21 deg");
-		Assert.Near(hok.DashPitchDegrees, 24.5f, 0.01f, "Hok dash pitch is 24.5 deg");
+		Assert.Near(hok.MaxPitchDegrees, 21.0f, 0.01f, "Hok cruise pitch is 21 deg");
+		Assert.Near(hok.BoostPitchDegrees, 24.5f, 0.01f, "Hok dash pitch is 24.5 deg");
 
 		// 3. Verify horizontal forward speed calculations at cruise/sprint pitches using terminal drag: V = sqrt(m * g * tan(pitch) / drag_z)
 		// Wren 6 cruise speed is (26 deg):
-		double wrenCruiseSpeedMs = Mathf.Sqrt(wren.Mass * gravity * Mathf.Tan(Mathf.DegToRad(wren.CruisePitchDegrees)) / wren.Drag.Z);
+		double wrenCruiseSpeedMs = Mathf.Sqrt(wren.Mass * gravity * Mathf.Tan(Mathf.DegToRad(wren.MaxPitchDegrees)) / wren.Drag.Z);
 		float wrenCruiseSpeedKmh = (float)(wrenCruiseSpeedMs * 3.6f);
 
 		// Wren 6 sprint speed is (33 deg):
-		double wrenSprintSpeedMs = Mathf.Sqrt(wren.Mass * gravity * Mathf.Tan(Mathf.DegToRad(wren.DashPitchDegrees)) / wren.Drag.Z);
+		double wrenSprintSpeedMs = Mathf.Sqrt(wren.Mass * gravity * Mathf.Tan(Mathf.DegToRad(wren.BoostPitchDegrees)) / wren.Drag.Z);
 		float wrenSprintSpeedKmh = (float)(wrenSprintSpeedMs * 3.6f);
 		Assert.True(wrenCruiseSpeedKmh >= 250.0f && wrenCruiseSpeedKmh <= 260.0f, $"Wren 6 cruise speed ({wrenCruiseSpeedKmh:0.0} km/h) matches ~255 km/h Little Bird cruise");
 		Assert.True(wrenSprintSpeedKmh >= 285.0f && wrenSprintSpeedKmh <= 300.0f, $"Wren 6 sprint speed ({wrenSprintSpeedKmh:0.0} km/h) matches ~294 km/h Little Bird Vne dash");
 
 		// Hok 16 cruise speed is (21 deg):
-		double hokCruiseSpeedMs = Mathf.Sqrt(hok.Mass * gravity * Mathf.Tan(Mathf.DegToRad(hok.CruisePitchDegrees)) / hok.Drag.Z);
+		double hokCruiseSpeedMs = Mathf.Sqrt(hok.Mass * gravity * Mathf.Tan(Mathf.DegToRad(hok.MaxPitchDegrees)) / hok.Drag.Z);
 		float hokCruiseSpeedKmh = (float)(hokCruiseSpeedMs * 3.6f);
 
 		// Hok 16 sprint speed is (24.5 deg):
-		double hokSprintSpeedMs = Mathf.Sqrt(hok.Mass * gravity * Mathf.Tan(Mathf.DegToRad(hok.DashPitchDegrees)) / hok.Drag.Z);
+		double hokSprintSpeedMs = Mathf.Sqrt(hok.Mass * gravity * Mathf.Tan(Mathf.DegToRad(hok.BoostPitchDegrees)) / hok.Drag.Z);
 		float hokSprintSpeedKmh = (float)(hokSprintSpeedMs * 3.6f);
 		Assert.True(hokCruiseSpeedKmh >= 275.0f && hokCruiseSpeedKmh <= 288.0f, $"Hok 16 cruise speed ({hokCruiseSpeedKmh:0.0} km/h) matches ~282 km/h UH-60M max cruise");
 		Assert.True(hokSprintSpeedKmh >= 300.0f && hokSprintSpeedKmh <= 315.0f, $"Hok 16 sprint speed ({hokSprintSpeedKmh:0.0} km/h) matches ~307 km/h UH-60M dash limit");
@@ -1186,8 +1186,8 @@ public static class VehicleTests
 			"the axle lockers can hold an axle's whole share on one wheel");
 
 		var profile = CarProfile.For("bjorn24");
-		Assert.Equal(10, profile.Seats.Count, "the Björn 24 carries ten");
-		Assert.Equal(1, profile.Seats.Count(s => s.Driver), "one of them drives");
+		Assert.Equal(10, profile.Seats.Length, "the Björn 24 carries ten");
+		Assert.Equal(1, profile.Seats.Count(s => s.IsHelm), "one of them drives");
 
 		// And the model carries each seat under its own name: a seat the scene lacks leaves
 		// a passenger with nothing under them.
@@ -1231,17 +1231,17 @@ public static class VehicleTests
 	private static void VehicleSeatsAndPassengerRoles()
 	{
 		var mule = CarProfile.For("mule4");
-		Assert.Equal(5, mule.Seats.Count, "Mule 4 has 5 seats");
-		Assert.Equal(1, mule.Seats.Count(s => s.Driver), "Mule 4 has exactly 1 driver seat");
-		Assert.Equal(4, mule.Seats.Count(s => !s.Driver), "Mule 4 has 4 passenger seats");
-		Assert.Equal("Driver", mule.Seats[0].Title, "Seat 0 is Driver");
-		Assert.Equal("Passenger", mule.Seats[1].Title, "Seat 1 is Passenger");
+		Assert.Equal(5, mule.Seats.Length, "Mule 4 has 5 seats");
+		Assert.Equal(1, mule.Seats.Count(s => s.IsHelm), "Mule 4 has exactly 1 driver seat");
+		Assert.Equal(4, mule.Seats.Count(s => !s.IsHelm), "Mule 4 has 4 passenger seats");
+		Assert.Equal("Driver", mule.Seats[0].Anchor, "Seat 0 is Driver");
+		Assert.Equal("Passenger", mule.Seats[1].Anchor, "Seat 1 is Passenger");
 
 		var oxe = CarProfile.For("oxe14");
-		Assert.Equal(8, oxe.Seats.Count, "Oxe 14 has 8 seats");
-		Assert.Equal(1, oxe.Seats.Count(s => s.Driver), "Oxe 14 has exactly 1 driver seat");
-		Assert.Equal(7, oxe.Seats.Count(s => !s.Driver), "Oxe 14 has 7 passenger seats");
-		Assert.Equal("Driver", oxe.Seats[0].Title, "Seat 0 is Driver");
+		Assert.Equal(8, oxe.Seats.Length, "Oxe 14 has 8 seats");
+		Assert.Equal(1, oxe.Seats.Count(s => s.IsHelm), "Oxe 14 has exactly 1 driver seat");
+		Assert.Equal(7, oxe.Seats.Count(s => !s.IsHelm), "Oxe 14 has 7 passenger seats");
+		Assert.Equal("Driver", oxe.Seats[0].Anchor, "Seat 0 is Driver");
 
 		// The helicopters' specs carry their names and fuel capacity
 		var wren = VehicleSpec.Get("wren6");
@@ -1398,11 +1398,11 @@ public static class VehicleTests
 	{
 		// Paint, rubber and canvas surfaces get their scans; glass and screens get none.
 		const string paint = "Paint";
-		Assert.Equal(paint, VehicleSkin.SurfaceFor("Bjorn_Paint")?.Scan, "a body's paint is chipped paint");
+		Assert.Equal(paint, VehicleSkin.SurfaceFor("Bjorn_Paint")?.Folder, "a body's paint is chipped paint");
 
 		const string rubber = "Rubber";
-		Assert.Equal(rubber, VehicleSkin.SurfaceFor("Skarv_Tube")?.Scan, "a RIB's tube is rubber");
-		Assert.Equal("Canvas", VehicleSkin.SurfaceFor("Oxe_Canvas.001")?.Scan, "a suffixed name still counts");
+		Assert.Equal(rubber, VehicleSkin.SurfaceFor("Skarv_Tube")?.Folder, "a RIB's tube is rubber");
+		Assert.Equal("Canvas", VehicleSkin.SurfaceFor("Oxe_Canvas.001")?.Folder, "a suffixed name still counts");
 		Assert.True(VehicleSkin.SurfaceFor("Galt_Glass") == null && VehicleSkin.SurfaceFor("LB_Screen") == null, "glass and screens have no scan");
 
 		// Every model has at least this many surfaces skinned.

@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using Godot;
 using Zalteno.Core.Actor.Player;
+using Zalteno.Core.Actor.Rigging;
 using Zalteno.Core.Vehicles;
+using Zalteno.Core.World.Building;
+using Zalteno.Core.World.Foliage;
 using Zalteno.Core.World.Life;
 using static Zalteno.Core.Debug.SelfTest;
 
@@ -74,13 +77,13 @@ public static class VehicleWalkTests
     private static void RagdollHitsVehicles()
     {
         // Each check is a bitwise AND of layer masks. A non-zero result means the two share a bit.
-        Assert.True((WorldLayers.Ragdoll & WorldLayers.Vehicle) != 0, "ragdoll bones collide with the vehicle layer");
-        Assert.True((WorldLayers.Ragdoll & WorldLayers.Terrain) != 0, "ragdoll bones still collide with the terrain");
-        Assert.True((WorldLayers.Ragdoll & WorldLayers.Building) != 0, "ragdoll bones still collide with buildings");
-        Assert.True((WorldLayers.Ragdoll & WorldLayers.Tree) != 0, "ragdoll bones still collide with trees");
+        Assert.True((Ragdoll.RagdollMask & Vehicle.VehicleLayer) != 0, "ragdoll bones collide with the vehicle layer");
+        Assert.True((Ragdoll.RagdollMask & 1u) != 0, "ragdoll bones still collide with the terrain");
+        Assert.True((Ragdoll.RagdollMask & BuildPiece.BuildLayer) != 0, "ragdoll bones still collide with buildings");
+        Assert.True((Ragdoll.RagdollMask & TreeColliders.TreeLayer) != 0, "ragdoll bones still collide with trees");
         // Bones sharing a bit with their own layer would collide with each other, so this one must
         // be zero.
-        Assert.True((WorldLayers.Ragdoll & WorldLayers.Ragdoll) == 0, "ragdoll bones still do not collide with each other");
+        Assert.True((Ragdoll.RagdollMask & Ragdoll.RagdollLayer) == 0, "ragdoll bones still do not collide with each other");
     }
 
     private static void WalkerStoppedByTruck()
@@ -466,7 +469,7 @@ public static class VehicleWalkTests
 
             PlayerController first = Rider(stage);
             boat.AssignSeat(0, 1, first);
-            Assert.True(boat.PassesThrough(first), "the seated rider passes through the hull");
+            Assert.Equal(1, Copies(boat, first), "the seated rider passes through the hull");
 
             // Removed and freed at once while still seated, without leaving the seat first.
             stage.RemoveChild(first);

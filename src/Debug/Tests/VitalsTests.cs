@@ -7,6 +7,7 @@ using Zalteno.Core.Actor.Player;
 using Zalteno.Core.App;
 using Zalteno.Core.Combat;
 using Zalteno.Core.Client.ScreenFx;
+using Zalteno.Core.Client.Vitals;
 using Zalteno.Core.Items;
 using Zalteno.Core.Stats;
 using Zalteno.Core.World.Life;
@@ -114,8 +115,8 @@ public static partial class VitalsTests
             vitals.CurrentThirst = 40f;
 
             // Hunger and thirst still step up and fill the meters.
-            vitals.Apply(new ItemEffect[] { new("Hunger", 50f), new("Thirst", 50f) }, competing: false);
-            // Apply with competing: false moves the meter itself at once (40 + 50 = 90). Consume,
+            vitals.Apply(new ItemEffect[] { new("Hunger", 50f), new("Thirst", 50f) }, overTime: false);
+            // Apply with overTime: false moves the meter itself at once (40 + 50 = 90). Consume,
             // by contrast, only moves the target.
             Assert.Identical(90f, vitals.CurrentHunger, "Easy fills hunger meter");
             Assert.Identical(90f, vitals.CurrentThirst, "Easy fills thirst meter");
@@ -138,7 +139,7 @@ public static partial class VitalsTests
             vitals.CurrentHunger = vitals.MaxHunger; // Nothing holds the body back but the trauma itself.
             vitals.CurrentThirst = vitals.MaxThirst;
 
-            vitals.TakeDamage(40f, bypassArmour: false, announce: true);
+            vitals.TakeDamage(40f, playSfx: true);
             float hurt = vitals.CurrentHealth;
 
             // Hunger and thirst are full, so only the trauma wait holds mending back. The wait is
@@ -172,7 +173,7 @@ public static partial class VitalsTests
             Assert.True(vitals.IsRecovering, "not shown as recovering");
 
             // And a fresh hurt sends it back to waiting.
-            vitals.TakeDamage(1f, bypassArmour: false, announce: true);
+            vitals.TakeDamage(1f, playSfx: true);
             Assert.Identical(0f, vitals.NaturalHealPace(), "a fresh hurt does not start the wait again");
         });
     }
@@ -186,7 +187,7 @@ public static partial class VitalsTests
             vitals.CurrentHunger = 40f;
             vitals.CurrentThirst = 20f;
 
-            vitals.Apply(new ItemEffect[] { new("Hunger", 38f), new("Thirst", 55f) }, competing: false);
+            vitals.Apply(new ItemEffect[] { new("Hunger", 38f), new("Thirst", 55f) }, overTime: false);
 
             // Apply fills the meters at once: 40 + 38 = 78 and 20 + 55 = 75.
             Assert.Identical(78f, vitals.CurrentHunger, "hunger");
@@ -262,7 +263,7 @@ public static partial class VitalsTests
 
             // On Easy, dressings and painkillers lower bleeding and pain directly, 50 − 40 = 10.
             // Nothing spills over into health or sanity.
-            vitals.Apply(new ItemEffect[] { new("Bleeding", -40f), new("Pain", -40f) }, competing: false);
+            vitals.Apply(new ItemEffect[] { new("Bleeding", -40f), new("Pain", -40f) }, overTime: false);
 
             Assert.Equal(10f, vitals.CurrentBleeding, "dressing reduced bleeding on Easy");
             Assert.Equal(10f, vitals.CurrentPain, "painkillers reduced pain on Easy");
@@ -345,7 +346,7 @@ public static partial class VitalsTests
                     vitals.CurrentHealth = 50f;
                     vitals.CurrentStamina = 50f;
                     vitals.CurrentSanity = 50f;
-                    vitals.Apply(item.Effects, competing: false);
+                    vitals.Apply(item.Effects, overTime: false);
 
                     float health = vitals.CurrentHealth - 50f;
                     float stamina = vitals.CurrentStamina - 50f;
@@ -377,18 +378,18 @@ public static partial class VitalsTests
 
             // Meters clamp at both ends: hunger at MaxHunger, bleeding at 100, and bleeding and
             // pain at 0.
-            vitals.Apply(new[] { new ItemEffect("Hunger", 500f) }, competing: false);
+            vitals.Apply(new[] { new ItemEffect("Hunger", 500f) }, overTime: false);
             Assert.Identical(vitals.MaxHunger, vitals.CurrentHunger, "hunger past full");
 
             vitals.CurrentBleeding = 90f;
-            vitals.Apply(new[] { new ItemEffect("Bleeding", 50f) }, competing: false);
+            vitals.Apply(new[] { new ItemEffect("Bleeding", 50f) }, overTime: false);
             Assert.Identical(100f, vitals.CurrentBleeding, "bleeding past the top of the meter");
 
-            vitals.Apply(new[] { new ItemEffect("Bleeding", -500f) }, competing: false);
+            vitals.Apply(new[] { new ItemEffect("Bleeding", -500f) }, overTime: false);
             Assert.Identical(0f, vitals.CurrentBleeding, "a bandage drove bleeding negative");
 
             vitals.CurrentPain = 10f;
-            vitals.Apply(new[] { new ItemEffect("Pain", -60f) }, competing: false);
+            vitals.Apply(new[] { new ItemEffect("Pain", -60f) }, overTime: false);
             Assert.Identical(0f, vitals.CurrentPain, "painkillers drove pain negative");
         });
     }
@@ -882,7 +883,7 @@ public static partial class VitalsTests
             Assert.True(vitals.IsParched, "zero thirst is parched");
 
             float healthBefore = vitals.CurrentHealth;
-            vitals.TakeDamage(vitals.ParchedDamage, bypassArmour: false, announce: false);
+            vitals.TakeDamage(vitals.ParchedDamage, playSfx: false);
             Close(healthBefore - vitals.ParchedDamage, vitals.CurrentHealth, "health decreases by parched damage");
         });
     }
@@ -969,7 +970,7 @@ public static partial class VitalsTests
         Close(52.0f, vitals.CurrentSanity, "normal mob hit boosts sanity by MobHitSanityBoost");
 
         // Critical mob hit (Headshot)
-        vitals.RecordMobHit(HitZone.Headshot);
+        vitals.RecordMobHit(HitZone.Head);
         Close(57.0f, vitals.CurrentSanity, "critical mob hit (headshot) boosts sanity by MobCritSanityBoost");
 
         // Normal limb hit
@@ -1388,6 +1389,20 @@ public static partial class VitalsTests
         Assert.True(vitals.TargetComfort >= 30f, "indoor comfort preserves a minimum comfort floor");
     }
 
+    private static void ComfortMeterReadsFeltTemperature()
+    {
+        // The number is the felt temperature in the chosen unit, with the degree sign alone.
+        Assert.Equal("20°", ComfortReadout.Text(20f, fahrenheit: false), "20 °C reads as 20°");
+        Assert.Equal("68°", ComfortReadout.Text(20f, fahrenheit: true), "20 °C reads as 68° in Fahrenheit");
+
+        // Inside the comfort band the tint is the comfortable one; well past it, blue or orange.
+        Assert.Equal(ComfortReadout.Comfortable, ComfortReadout.Colour(PlayerVitals.ComfortLowC), "comfortable inside the band");
+        Color cold = ComfortReadout.Colour(PlayerVitals.ComfortLowC - 30f);
+        Color hot = ComfortReadout.Colour(PlayerVitals.ComfortHighC + 30f);
+        Assert.True(cold.B > cold.G && cold.G > cold.R, $"blue when cold ({cold})");
+        Assert.True(hot.R > hot.G && hot.G > hot.B, $"orange when hot ({hot})");
+    }
+
     private static void DeathCausesTrackSourcesAndTaglines()
     {
         PlayerVitals vitals = Fresh();
@@ -1416,26 +1431,26 @@ public static partial class VitalsTests
 
         // 4. Drowning (environment)
         vitals.Revive(1f, 1f, 0.65f);
-        vitals.TakeDamage(150f, bypassArmour: true, announce: true, cause: DeathCause.Drowning);
+        vitals.TakeDamage(150f, playSfx: true, cause: DeathCause.Drowning);
         Assert.Equal(DeathCauseKind.Drowning, vitals.CauseOfDeath.Kind, "cause kind is Drowning");
         Assert.Equal("DROWNED IN THE DEPTHS // PROTOCOL SEVERED", vitals.CauseOfDeath.GetTagline(), "drowning tagline");
         Assert.Equal("Drowning", vitals.CauseOfDeath.GetDescription(), "drowning description");
 
         // 5. Starvation (environmental hazard)
         vitals.Revive(1f, 1f, 0.65f);
-        vitals.TakeDamage(150f, bypassArmour: true, announce: true, cause: DeathCause.Starvation);
+        vitals.TakeDamage(150f, playSfx: true, cause: DeathCause.Starvation);
         Assert.Equal(DeathCauseKind.Starvation, vitals.CauseOfDeath.Kind, "cause kind is Starvation");
         Assert.Equal("STARVED IN THE WASTES // PROTOCOL SEVERED", vitals.CauseOfDeath.GetTagline(), "starvation tagline");
 
         // 6. Dehydration (environmental hazard)
         vitals.Revive(1f, 1f, 0.65f);
-        vitals.TakeDamage(150f, bypassArmour: true, announce: true, cause: DeathCause.Dehydration);
+        vitals.TakeDamage(150f, playSfx: true, cause: DeathCause.Dehydration);
         Assert.Equal(DeathCauseKind.Dehydration, vitals.CauseOfDeath.Kind, "cause kind is Dehydration");
         Assert.Equal("PERISHED FROM THIRST // PROTOCOL SEVERED", vitals.CauseOfDeath.GetTagline(), "dehydration tagline");
 
         // 7. Hypothermia (environmental hazard)
         vitals.Revive(1f, 1f, 0.65f);
-        vitals.TakeDamage(150f, bypassArmour: true, announce: true, cause: DeathCause.Hypothermia);
+        vitals.TakeDamage(150f, playSfx: true, cause: DeathCause.Hypothermia);
         Assert.Equal(DeathCauseKind.Hypothermia, vitals.CauseOfDeath.Kind, "cause kind is Hypothermia");
         Assert.Equal("FROZE IN THE BITTER COLD // PROTOCOL SEVERED", vitals.CauseOfDeath.GetTagline(), "hypothermia tagline");
 
@@ -1444,7 +1459,7 @@ public static partial class VitalsTests
         // The non-lethal hit only records LastAttacker. Blood loss then carries that name into its
         // tagline and description.
         vitals.TakeHit(20f, "Zombie");
-        vitals.TakeDamage(100f, bypassArmour: true, announce: true, cause: DeathCause.FromBloodLoss(vitals.LastAttacker));
+        vitals.TakeDamage(100f, playSfx: true, cause: DeathCause.FromBloodLoss(vitals.LastAttacker));
         Assert.Equal(DeathCauseKind.BloodLoss, vitals.CauseOfDeath.Kind, "cause kind is BloodLoss");
         Assert.Equal("BLED OUT FROM ZOMBIE WOUNDS // PROTOCOL SEVERED", vitals.CauseOfDeath.GetTagline(), "bleed with attacker tagline");
         Assert.Equal("Blood Loss (Zombie)", vitals.CauseOfDeath.GetDescription(), "bleed with attacker description");

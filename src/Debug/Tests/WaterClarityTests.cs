@@ -73,12 +73,12 @@ public static class WaterClarityTests
 
     private static void BedColoursTheWater()
     {
-        var sea = WaterClarity.For(WaterKind.Sea, windMetresPerSecond: 4, rainMillimetresPerHour: 0, depthMetres: 1);
+        var sea = WaterClarity.For(WaterKind.Sea, windMs: 4, rainMmH: 0, depthMetres: 1);
         Color sand = WaterClarity.SeabedColour(0f, 0f);
         Color rock = WaterClarity.SeabedColour(1f, 0f);
 
-        (Color nearSand, float shareNear) = WaterClarity.BedGlow(sea, 0f, sand, 3f, shallowSightMetres: 1f);
-        Color nearRock = WaterClarity.BedGlow(sea, 0f, rock, 3f, 1f).Glow;
+        (Color nearSand, float shareNear) = WaterClarity.BedGlow(sea, 0f, sand, 3f, eyeAboveBed: 1f);
+        Color nearRock = WaterClarity.BedGlow(sea, 0f, rock, 3f, 1f).tint;
 
         (Color deep, float shareDeep) = WaterClarity.BedGlow(sea, 0f, sand, 30f, 28f);
 
@@ -90,7 +90,7 @@ public static class WaterClarityTests
         // A bed ten times deeper must return under 30% of the green that the 3 m bed does.
         Assert.True(deep.G < nearSand.G * 0.3f, "light off a bed 30 m down comes back as bright as off one 3 m down");
         // An all-zero distance must give no bed share at all, not a full one.
-        Assert.Near(0f, WaterClarity.BedGlow(sea, 0f, sand, 0f, 0f).Share, 0.0001f, "a bed at the surface has a share");
+        Assert.Near(0f, WaterClarity.BedGlow(sea, 0f, sand, 0f, 0f).bedShare, 0.0001f, "a bed at the surface has a share");
 
         // The first argument moves toward rock at 1, the second toward coral at 1. Both at 0 give
         // the plain sand used above.
@@ -113,9 +113,9 @@ public static class WaterClarityTests
 
     private static void CalmAndClear()
     {
-        var sea = WaterClarity.For(WaterKind.Sea, windMetresPerSecond: 2, rainMillimetresPerHour: 0, depthMetres: 0);
-        var pond = WaterClarity.For(WaterKind.Pond, windMetresPerSecond: 2, rainMillimetresPerHour: 0, depthMetres: 0);
-        var river = WaterClarity.For(WaterKind.River, windMetresPerSecond: 2, rainMillimetresPerHour: 0, depthMetres: 0);
+        var sea = WaterClarity.For(WaterKind.Sea, windMs: 2, rainMmH: 0, depthMetres: 0);
+        var pond = WaterClarity.For(WaterKind.Pond, windMs: 2, rainMmH: 0, depthMetres: 0);
+        var river = WaterClarity.For(WaterKind.River, windMs: 2, rainMmH: 0, depthMetres: 0);
 
         Assert.True(sea.SightMetres > pond.SightMetres, "sea is clearer than pond");
         Assert.True(pond.SightMetres > river.SightMetres, "pond is clearer than river");
@@ -407,25 +407,25 @@ public static class WaterClarityTests
 
     private static void WaterDisplacementScalesWithWeightSizeAndSpeed()
     {
-        var moored = WaterDisplacement.ForBoat(mass: 2400f, sizeScale: 0.4f, draftMetres: 0.4f, speedMetresPerSecond: 0.1f);
+        var moored = WaterDisplacement.ForBoat(massKg: 2400f, draft: 0.4f, submergedDepth: 0.4f, speed: 0.1f);
         // The result must be exactly zero at 0.1 m/s, not merely small, so a near-still boat
         // leaves no sudden wake.
         Assert.Equal(0f, moored.Depth, "nearly stationary boat exerts zero sudden wake depth");
         Assert.Equal(0f, moored.Push, "nearly stationary boat exerts zero sudden wake push");
 
-        var slow = WaterDisplacement.ForBoat(mass: 2400f, sizeScale: 0.4f, draftMetres: 0.4f, speedMetresPerSecond: 3f);
+        var slow = WaterDisplacement.ForBoat(massKg: 2400f, draft: 0.4f, submergedDepth: 0.4f, speed: 3f);
         // The draft shrinks with speed (0.4, 0.3, 0.22 m) as the hull rides higher. Wake depth
         // must still not fall, though racing may tie fast, while push must keep strictly rising.
-        var fast = WaterDisplacement.ForBoat(mass: 2400f, sizeScale: 0.4f, draftMetres: 0.3f, speedMetresPerSecond: 10f);
-        var racing = WaterDisplacement.ForBoat(mass: 2400f, sizeScale: 0.4f, draftMetres: 0.22f, speedMetresPerSecond: 19f);
+        var fast = WaterDisplacement.ForBoat(massKg: 2400f, draft: 0.4f, submergedDepth: 0.3f, speed: 10f);
+        var racing = WaterDisplacement.ForBoat(massKg: 2400f, draft: 0.4f, submergedDepth: 0.22f, speed: 19f);
         Assert.True(fast.Depth > slow.Depth && racing.Depth >= fast.Depth,
             $"boat wake depth grows smoothly with speed ({slow.Depth:F3} < {fast.Depth:F3} <= {racing.Depth:F3})");
         Assert.True(fast.Push > slow.Push && racing.Push > fast.Push,
             $"boat waterline push keeps growing with speed ({slow.Push:F3} < {fast.Push:F3} < {racing.Push:F3})");
         Assert.True(racing.Foam > fast.Foam && fast.Foam > slow.Foam, "boat wake foam increases with speed");
 
-        var skarv = WaterDisplacement.ForBoat(mass: 1750f, sizeScale: 0.40f, draftMetres: 0.24f, speedMetresPerSecond: 18f);
-        var gadda = WaterDisplacement.ForBoat(mass: 20000f, sizeScale: 0.87f, draftMetres: 0.55f, speedMetresPerSecond: 18f);
+        var skarv = WaterDisplacement.ForBoat(massKg: 1750f, draft: 0.40f, submergedDepth: 0.24f, speed: 18f);
+        var gadda = WaterDisplacement.ForBoat(massKg: 20000f, draft: 0.87f, submergedDepth: 0.55f, speed: 18f);
         // Masses here are 20000 > 2400 > 1750 kg at the same 18 m/s. Depth must follow mass
         // despite the different drafts and size scales.
         Assert.True(gadda.Depth > racing.Depth && racing.Depth > skarv.Depth,
@@ -434,7 +434,7 @@ public static class WaterClarityTests
             "heavier boats have stronger waterline wake push and wider prop/jet churn");
 
         // A draft of 0 must zero depth and push exactly, while churn scaling stays above 0.5.
-        var airborne = WaterDisplacement.ForBoat(mass: 2400f, sizeScale: 0.4f, draftMetres: 0f, speedMetresPerSecond: 18f);
+        var airborne = WaterDisplacement.ForBoat(massKg: 2400f, draft: 0.4f, submergedDepth: 0f, speed: 18f);
         Assert.Equal(0f, airborne.Depth, "airborne boat produces zero hull depth");
         Assert.Equal(0f, airborne.Push, "airborne boat produces zero hull push");
         Assert.True(airborne.ChurnRadiusScale > 0.5f, "airborne boat still keeps valid churn scaling for a wet prop");
@@ -525,17 +525,17 @@ public static class WaterClarityTests
         float primed = WaterjetPlume.StepPrime(0f, 1f, 0.2f);
         Assert.Equal(1f, primed, "pump re-primes promptly when the bottom hull re-enters water");
 
-        WaterjetPlume.State off = WaterjetPlume.ComputeState(engineRunning: false, throttle: 1f, thrustFraction: 1f, primeFraction: 1f);
+        WaterjetPlume.State off = WaterjetPlume.ComputeState(engineOn: false, lever: 1f, thrustFraction: 1f, prime: 1f);
         Assert.Equal(0f, off.Flow, "engine off produces zero jet stream");
 
-        WaterjetPlume.State dry = WaterjetPlume.ComputeState(engineRunning: true, throttle: 1f, thrustFraction: 1f, primeFraction: 0f);
+        WaterjetPlume.State dry = WaterjetPlume.ComputeState(engineOn: true, lever: 1f, thrustFraction: 1f, prime: 0f);
         Assert.Equal(0f, dry.Flow, "airborne hull with empty intake shoots no water");
 
         // With the engine running and the intake primed, zero throttle still gives some flow,
         // strictly above zero.
-        WaterjetPlume.State idle = WaterjetPlume.ComputeState(engineRunning: true, throttle: 0f, thrustFraction: 0f, primeFraction: 1f);
-        WaterjetPlume.State half = WaterjetPlume.ComputeState(engineRunning: true, throttle: 0.5f, thrustFraction: 0.5f, primeFraction: 1f);
-        WaterjetPlume.State full = WaterjetPlume.ComputeState(engineRunning: true, throttle: 1f, thrustFraction: 1f, primeFraction: 1f);
+        WaterjetPlume.State idle = WaterjetPlume.ComputeState(engineOn: true, lever: 0f, thrustFraction: 0f, prime: 1f);
+        WaterjetPlume.State half = WaterjetPlume.ComputeState(engineOn: true, lever: 0.5f, thrustFraction: 0.5f, prime: 1f);
+        WaterjetPlume.State full = WaterjetPlume.ComputeState(engineOn: true, lever: 1f, thrustFraction: 1f, prime: 1f);
         Assert.True(idle.Flow > 0f && half.Flow > idle.Flow && full.Flow > half.Flow,
             $"waterjet flow scales with thrust ({idle.Flow:F2} < {half.Flow:F2} < {full.Flow:F2})");
         Assert.True(full.JetSpeed > half.JetSpeed && full.Reach > half.Reach,
@@ -543,7 +543,7 @@ public static class WaterClarityTests
 
         // The thrust fraction stays positive here, so reversing must come from the negative
         // throttle alone.
-        WaterjetPlume.State reversing = WaterjetPlume.ComputeState(engineRunning: true, throttle: -0.8f, thrustFraction: 0.6f, primeFraction: 1f);
+        WaterjetPlume.State reversing = WaterjetPlume.ComputeState(engineOn: true, lever: -0.8f, thrustFraction: 0.6f, prime: 1f);
         Assert.True(reversing.Reversing && reversing.Reach < full.Reach, "reversing bucket shortens and deflects the discharge stream");
 
         // Where a falling stream meets this hull's water.

@@ -379,11 +379,11 @@ public static class WorldGenTests
                 temperate |= site.Ring == Frontier.Ring.NearIsles
                           && (site.Kind == RegionKind.Downs || site.Kind == RegionKind.Savanna);
 
-                stonelands |= site.Ring >= Frontier.Ring.SecondRing
+                stonelands |= site.Ring >= Frontier.Ring.FarIsles
                            && (site.Kind == RegionKind.Pinewood
                                || site.Kind == RegionKind.Frostlands);
 
-                ashlands |= site.Ring >= Frontier.Ring.SecondRing
+                ashlands |= site.Ring >= Frontier.Ring.FarIsles
                          && site.Kind == RegionKind.Ashlands;
 
                 // And no far country may be dealt on the near rings.
@@ -698,12 +698,12 @@ public static class WorldGenTests
                         BiomeTable.Biome biome = BiomeTable.Classify(
                             s.Height, s.Temperature, s.Moisture, 0f, BiomeTable.Jitter.None);
 
-                        // Rock counts for every country. Alpine and Glacier count only above 150
+                        // Rock counts for every country. Snow and Glacier count only above 150
                         // m, although Glacier already counts at any height for Frostlands through
                         // its list.
                         bool belongs = its.Contains(biome)
                             || biome == BiomeTable.Biome.Rock
-                            || (biome is BiomeTable.Biome.Alpine or BiomeTable.Biome.Glacier
+                            || (biome is BiomeTable.Biome.Snow or BiomeTable.Biome.Glacier
                                 && s.Height > 150f);
 
                         if (belongs)

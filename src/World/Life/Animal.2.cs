@@ -175,10 +175,10 @@ public sealed partial class Animal : CharacterBody3D
 
                     // Small "attack n" on launch. Reuses the existing voisers (no new catalogs).
                     var (voice, voicePitch) = ResolveVoice(_record.Species.Voice, true, false);
-                    if (voice != SfxCue.None)
+                    if (voice is SfxCue call)
                     {
                         Sfx.Play(
-                            voice,
+                            call,
                             GlobalPosition + Vector3.Up * (_record.Species.BodyHeight * 0.90f),
                             voicePitch + 1f
                         );

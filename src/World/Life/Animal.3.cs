@@ -142,7 +142,7 @@ public sealed partial class Animal : CharacterBody3D
         DebrisFX.Spawn(material, at + Vector3.Up * 0.05f, Vector3.Up, strength, 1f, new Vector3(0.35f, 0.05f, 0.5f), 1.5f);
         // The volume runs from -4 at strength 0.6 to 0.8 at strength 1.4, and strengths above 1.6
         // are capped at 2.
-        Sfx.Play(material == DebrisFX.Material.Stone ? SfxCue.StoneBreak : SfxCue.Dig, at, Mathf.Lerp(-4f, 2f, Mathf.Clamp(strength - 0.6f, 0f, 1f)));
+        Sfx.Play(material == DebrisFX.Material.Stone ? SfxCue.StoneCrumble : SfxCue.BulletDirt, at, Mathf.Lerp(-4f, 2f, Mathf.Clamp(strength - 0.6f, 0f, 1f)));
     }
 
     bool SteppedLately => _sinceStep < 0.25f;

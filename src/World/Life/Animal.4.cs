@@ -223,11 +223,11 @@ public sealed partial class Animal : CharacterBody3D
 
     /// <summary>
     /// The cue a voice id calls with, angry or calm, and its pitch shift (a hurt call is pitched
-    /// up). A kind with no voice gives <see cref="SfxCue.None"/>.
+    /// up). A kind with no voice gives no cue (null).
     /// </summary>
-    internal static (SfxCue Cue, float Pitch) ResolveVoice(string voice, bool angry, bool hurt)
+    internal static (SfxCue? Cue, float Pitch) ResolveVoice(string voice, bool angry, bool hurt)
     {
-        SfxCue cue = voice switch
+        SfxCue? cue = voice switch
         {
             "groan" => angry ? SfxCue.ZombieSnarl : SfxCue.ZombieGroan,
             "wolf" => angry ? SfxCue.WolfSnarl : SfxCue.WolfHowl,
@@ -242,7 +242,7 @@ public sealed partial class Animal : CharacterBody3D
             "goose" => SfxCue.GooseCall,
             "bird" => angry ? SfxCue.BirdAlarm : SfxCue.BirdFlush,
             "boss" => SfxCue.BossRoar,
-            _ => SfxCue.None,
+            _ => null,
         };
         return (cue, hurt ? 2f : 0f);
     }

@@ -696,9 +696,9 @@ public sealed partial class Animal : CharacterBody3D
             Fumble(hazard, null, force);
             return false;
         }
-        SfxCue cue = TripHazard.GetSoundForHazard(hazard, TripHazard.TripOutcome.Trip);
-        if (cue != SfxCue.None)
-            Sfx.Play(cue, GlobalPosition, 1.0f);
+        SfxCue? cue = TripHazard.GetSoundForHazard(hazard, TripHazard.TripOutcome.Trip);
+        if (cue is SfxCue trip)
+            Sfx.Play(trip, GlobalPosition, 1.0f);
         GD.Print($"[animal] {Name} ({_record.Species.Name}) tripped over {hazard}!");
         return true;
     }
@@ -732,9 +732,9 @@ public sealed partial class Animal : CharacterBody3D
         {
             Velocity = new Vector3(Velocity.X * 0.35f, Velocity.Y + 0.25f, Velocity.Z * 0.35f);
         }
-        SfxCue cue = TripHazard.GetSoundForHazard(hazard, TripHazard.TripOutcome.Fumble);
-        if (cue != SfxCue.None)
-            Sfx.Play(cue, GlobalPosition, 0.8f);
+        SfxCue? cue = TripHazard.GetSoundForHazard(hazard, TripHazard.TripOutcome.Fumble);
+        if (cue is SfxCue fumble)
+            Sfx.Play(fumble, GlobalPosition, 0.8f);
         GD.Print($"[animal] {Name} ({_record.Species.Name}) countered fall on {hazard}!");
         return true;
     }

@@ -3,6 +3,7 @@ using System.Buffers.Binary;
 using System.Collections.Generic;
 using Godot;
 using Zalteno.Core.Actor.Mind;
+using Zalteno.Core.Actor.Player;
 using Zalteno.Core.Combat;
 using Zalteno.Core.Items;
 using Zalteno.Core.Net;
@@ -191,7 +192,16 @@ public sealed partial class AnimalField
         Vector3 facing = new(-Mathf.Sin(record.Yaw), 0f, -Mathf.Cos(record.Yaw));
         Vector3 shove = Knockback.Impulse(record.Position, presence.Position,
             Knockback.Speed(record.AttackKnockback, 1f, mass), facing);
-        if (target.IsPlayer)
+        if (target.Peer < 0)
+        {
+            // A bot's body is simulated here: it takes the blow directly.
+            if (Session.Bodies.TryGetValue(target.Peer, out var node) && node is PlayerController bot && !bot.IsDead)
+            {
+                bot.Vitals?.TakeHit(record.Damage, record.Species.DisplayName);
+                bot.ApplyKnockback(shove.LimitLength(15f));
+            }
+        }
+        else if (target.IsPlayer)
             DeliverBossHit(record, target.Peer, record.Damage, shove, record.Species.DisplayName);
         else
             ServerDamage(new AnimalId(target.Animal), record.Damage, Quarry.Creature(record.Id), shove, HitZone.Body);
