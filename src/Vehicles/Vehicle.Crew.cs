@@ -104,6 +104,10 @@ public abstract partial class Vehicle
     /// <summary>The hull's box in the body's frame (centre and size), or null for a body without one.</summary>
     public (Vector3 Centre, Vector3 Size)? HullBox => ImpactBox;
 
+    /// <summary>How far a point lies outside a box of this size about its centre; zero inside it.</summary>
+    public static float SurfaceDistance(Vector3 point, Vector3 boxCentre, Vector3 boxSize) =>
+        ((point - boxCentre).Abs() - boxSize * 0.5f).Max(Vector3.Zero).Length();
+
     /// <summary>The model nodes the seats are anchored to, in seat order.</summary>
     public IEnumerable<string> SeatNodes => SeatLayout.Select(spec => spec.Node);
 

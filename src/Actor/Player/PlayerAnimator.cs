@@ -382,6 +382,8 @@ public partial class PlayerAnimator : Node
         UpdateSupportHand(c, longGun && armed);
 
         string gunTree = longGun ? RifleTree : PistolTree;
+        // The trigger is drawn back through each shot and let back out after it.
+        c.ApplyTriggerPull(c.LastShotMsec == 0 ? 0f : TriggerPullAt((Time.GetTicksMsec() - c.LastShotMsec) / 1000f));
         // Shots and reloads are counted on the controller; a change in the counter fires the
         // one-shot exactly once, however many frames pass between updates.
         if (c.ShotIndex != _lastShotIndex)
@@ -479,5 +481,34 @@ public partial class PlayerAnimator : Node
         float target = active ? 1f : 0f;
         // The carry pose takes CarryRamp to move fully in or out.
         _carryPose.Influence = Mathf.MoveToward(_carryPose.Influence, target, dt / CarryRamp);
+    }
+
+    /// <summary>Seconds after a shot at which the trigger is all the way back.</summary>
+    private const float TriggerSqueeze = 0.05f;
+
+    /// <summary>Seconds after a shot by which the trigger is back at rest.</summary>
+    private const float TriggerRelease = 0.2f;
+
+    /// <summary>
+    /// How far the trigger is drawn back, 0 to 1, <paramref name="sinceShot"/> seconds after a shot:
+    /// squeezed through in <see cref="TriggerSqueeze"/>, then let back out until <see cref="TriggerRelease"/>.
+    /// </summary>
+    public static float TriggerPullAt(float sinceShot)
+    {
+        if (sinceShot <= 0f || sinceShot >= TriggerRelease) return 0f;
+        if (sinceShot <= TriggerSqueeze) return sinceShot / TriggerSqueeze;
+        return 1f - (sinceShot - TriggerSqueeze) / (TriggerRelease - TriggerSqueeze);
+    }
+
+    /// <summary>
+    /// Every how many frames a body this far from the camera is posed: every frame close by (inside
+    /// 6 m even off screen, inside 30 m on screen), then one frame in every 20 m of distance, and at
+    /// least every fourth frame off screen.
+    /// </summary>
+    public static int PoseStride(float distance, bool onScreen)
+    {
+        if (distance < 6f || (onScreen && distance < 30f)) return 1;
+        int stride = Mathf.Max(1, Mathf.FloorToInt(distance / 20f));
+        return onScreen ? stride : Mathf.Max(4, stride * 2);
     }
 }

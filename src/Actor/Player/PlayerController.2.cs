@@ -878,7 +878,7 @@ public partial class PlayerController : CharacterBody3D
     public const float SwimSprintMultiplier = 1.15f;
     public const float SwimSprintStaminaDrain = 5f;
     public const float SwimMaxTilt = 60f;
-    private const float TriggerTravel = 0.02f;
+    private const float TriggerTravel = 0.006f;
     private const float TripSlidingMaxDuration = 3f;
     private const string FuelCanItemId = FireField.FuelCanItemId;
     private const string MatchesItemId = FireField.MatchItemId;

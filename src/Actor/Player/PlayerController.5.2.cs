@@ -563,4 +563,22 @@ public partial class PlayerController : CharacterBody3D
             _tripCooldown = Mathf.Max(0, _tripCooldown - dt);
         }
     }
+
+    /// Deals a chop to a tree directly through the felling field, showing a damage number at the hit point.
+    private void ChopFromAfar(TreeId id, TreePlacement tree, Vector3 at, Vector3 dir, float blow)
+    {
+        // Felled trees and blows that do nothing are skipped, so nothing is logged or spawned for
+        // them.
+        if (blow <= 0f || FellField.Current is not { } felling || felling.IsFelled(id))
+        {
+            return;
+        }
+        LogStructureHit($"tree {id.Cx},{id.Cz} ({tree.Height:0} m)", blow, felling.HealthOf(tree));
+        DamageNumbersView.Spawn(at + Vector3.Up * 0.2f, blow, false);
+        Vector3 away = new(dir.X, 0f, dir.Z);
+        // The chop is requested from a point 1.5 m before the trunk centre, against the flattened
+        // shot direction. A vertical shot has no horizontal part, so it falls back to
+        // Vector3.Forward.
+        felling.RequestChop(id, blow, tree.Position - (away.LengthSquared() > 1e-6f ? away.Normalized() : Vector3.Forward) * 1.5f);
+    }
 }

@@ -1502,5 +1502,15 @@ namespace Zalteno.Core.Actor.Player
 			origin += dir * Mathf.Max(0f, (chest - origin).Dot(dir));
 			return (origin, dir);
 		}
+
+		/// <summary>
+		/// Where a standing trunk takes a swing: on the tree's axis at the swinger's height, kept
+		/// between 0.3 m and 2.2 m above the tree's foot.
+		/// </summary>
+		public static Vector3 StandingTrunkChopAxis(Vector3 attacker, TreePlacement tree)
+		{
+			float foot = (float)tree.Position.Y;
+			return new Vector3(tree.Position.X, Mathf.Clamp((float)attacker.Y, foot + 0.3f, foot + 2.2f), tree.Position.Z);
+		}
 }
 }

@@ -311,12 +311,12 @@ public static class ArcheryTests
         {
             float speed = FirearmSpec.DrawSpeed(draw);
             // Aim is unit length, so the far end lies 150 × speed from the start.
-            var end = start + aim * 150.0 * speed;
+            var end = start + aim * 150.0f * speed;
             Assert.Near(speed, PlayerController.ShotSpeed(start, end, 150f), 1e-4f,
                 $"{draw:0.00} of draw");
         }
         // 999 m is 6.66 times the 150 m range; the speed read back clamps to 1.
-        Assert.Near(1f, PlayerController.ShotSpeed(start, start + aim * 999.0, 150f), 1e-4f,
+        Assert.Near(1f, PlayerController.ShotSpeed(start, start + aim * 999.0f, 150f), 1e-4f,
             "never faster than the bow");
     }
 
@@ -336,8 +336,8 @@ public static class ArcheryTests
             // Each 1/60 s step moves by velocity·dt less half a step's fall, 0.5·9.81·(1/60)² =
             // 0.0013625 m, and then the velocity loses 9.81/60 = 0.1635 m/s. The constants are the
             // float values written out in full.
-            position += velocity * 0.01666666753590107 + Vector3.Down * 0.001362500130198896;
-            velocity += Vector3.Down * 0.16350001096725464;
+            position += velocity * 0.01666666753590107f + Vector3.Down * 0.001362500130198896f;
+            velocity += Vector3.Down * 0.16350001096725464f;
         }
         // Under constant gravity that step is exact, so the two must agree up to rounding. Two
         // seconds from (40, 12, 0) land at (80, 24 − 19.62, 0) = (80, 4.38, 0).
@@ -558,7 +558,7 @@ public static class ArcheryTests
             float untightened = player.SpreadDegrees;
             const float dt = 1f / 60f;
             for (int i = 0; i < 60; i++) // one second of holding the draw
-                player.StepFirearm(dt, attackPressed: i == 0, attackHeld: i == 0);
+                player.StepFirearm(dt, attackPressed: i == 0, attackHeld: true);
             Assert.True(player.DrawShare >= 0.95f, $"bow reached full draw ({player.DrawShare:0.00})");
             Assert.True(player.AimFocus > 0.5f, $"aim concentration built while holding ({player.AimFocus:0.00})");
             Assert.True(player.SpreadDegrees < untightened,
@@ -569,7 +569,7 @@ public static class ArcheryTests
             // Up to 200 frames, about 3.3 s, with attack released, for stamina to run out and the
             // string to ease down to 0.
             for (int i = 0; i < 200 && player.DrawShare > 0f; i++)
-                player.StepFirearm(dt, attackPressed: false, attackHeld: false);
+                player.StepFirearm(dt, attackPressed: false, attackHeld: true);
             Assert.Near(0f, player.DrawShare, 1e-3f, "bow eased down when stamina ran out");
             Assert.Near(0f, player.AimFocus, 1e-3f, "aim focus reset on exhaustion");
             Assert.Equal("out of stamina", cancelled, "exhaustion reports out of stamina");
@@ -579,7 +579,7 @@ public static class ArcheryTests
             // With stamina back, a draw waits for the attack to be pressed again.
             vitals.RestoreStamina(50f);
             // Attack is not held on this step, so no new draw starts even with stamina back.
-            player.StepFirearm(dt, attackPressed: false, attackHeld: false);
+            player.StepFirearm(dt, attackPressed: false, attackHeld: true);
             Assert.Near(0f, player.DrawShare, 1e-3f, "must release attack before drawing again");
         }
         finally { player.QueueFree(); }

@@ -205,17 +205,17 @@ public static class AudioTests
 
             // Item1 is the cue. The two flags give idle as (false, false), aggro as (true, false)
             // and alarm as (false, true).
-            SfxCue idleCue = Animal.ResolveVoice(species.Voice, false, false).Item1;
+            SfxCue idleCue = Animal.ResolveVoice(species.Voice, false, false).Item1 ?? (SfxCue)(-1);
             // Enum.IsDefined rejects a number that has no named cue. The non-negative check rules
             // out negative values as well.
             Assert.True(Enum.IsDefined(idleCue) && (int)idleCue >= 0,
                 $"species '{species.Id}' idle voice '{species.Voice}' resolves to a defined cue ({idleCue})");
 
-            SfxCue aggroCue = Animal.ResolveVoice(species.Voice, true, false).Item1;
+            SfxCue aggroCue = Animal.ResolveVoice(species.Voice, true, false).Item1 ?? (SfxCue)(-1);
             Assert.True(Enum.IsDefined(aggroCue) && (int)aggroCue >= 0,
                 $"species '{species.Id}' aggro voice '{species.Voice}' resolves to a defined cue ({aggroCue})");
 
-            SfxCue alarmCue = Animal.ResolveVoice(species.Voice, false, true).Item1;
+            SfxCue alarmCue = Animal.ResolveVoice(species.Voice, false, true).Item1 ?? (SfxCue)(-1);
             Assert.True(Enum.IsDefined(alarmCue) && (int)alarmCue >= 0,
                 $"species '{species.Id}' alarm voice '{species.Voice}' resolves to a defined cue ({alarmCue})");
         }

@@ -394,8 +394,8 @@ public static class BossDungeonTests
             lastDamage = damage;
             lastCharge = charge;
 
-            float earlyGuard = TaprootChamber.GuardToughness(ordinal: 1, tier: tier, deep: false);
-            float deepElite = TaprootChamber.GuardToughness(ordinal: 3, tier: tier, deep: true);
+            float earlyGuard = TaprootChamber.GuardToughness(ordinal: 1, tier: tier, elite: false);
+            float deepElite = TaprootChamber.GuardToughness(ordinal: 3, tier: tier, elite: true);
             Assert.True(deepElite > earlyGuard, $"tier {tier} deep elite ({deepElite:0.00}) tougher than early guard ({earlyGuard:0.00})");
             // The ceiling here is the literal 3. The message ties it to BossToughness, so if the
             // boss toughness baseline moves, this value has to follow.

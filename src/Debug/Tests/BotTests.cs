@@ -385,7 +385,7 @@ namespace Zalteno.Core.Debug.Tests
 
         private static void LoadoutSelection()
         {
-            var inv = new Inventory();
+            var inv = new Inventory(PlayerInventory.BaseSlots);
             // The fourth ItemStack argument is the loaded round count here. −1 is passed for items
             // that hold none.
             inv.Add(new ItemStack("ark24", 1, 1f, 15)); // loaded rifle
@@ -406,7 +406,7 @@ namespace Zalteno.Core.Debug.Tests
             SelfTest.Assert.False(meleeFallback.IsFirearm, "Falls back to melee when completely out of ammo");
             SelfTest.Assert.Equal("knife", meleeFallback.Stack.ItemId, "Picked knife fallback");
 
-            var empty = new Inventory();
+            var empty = new Inventory(PlayerInventory.BaseSlots);
             BotWeaponChoice unarmed = BotLoadout.ChooseWeapon(empty, 2f);
             // Slot −1 means bare hands. An empty bag must give that, not throw or pick index 0.
             SelfTest.Assert.Equal(-1, unarmed.SlotIndex, "Empty bag uses unarmed slot -1");
@@ -415,7 +415,7 @@ namespace Zalteno.Core.Debug.Tests
 
         private static void LoadoutReloadAndConsume()
         {
-            var inv = new Inventory();
+            var inv = new Inventory(PlayerInventory.BaseSlots);
             inv.Add(new ItemStack("ark24", 1, 1f, 2));
             inv.Add(new ItemStack("rifle_magazine", 1, 1f, 30));
 
@@ -434,7 +434,7 @@ namespace Zalteno.Core.Debug.Tests
             SelfTest.Assert.Equal(0, inv[1].RoundsLoaded, "Swapped spare magazine now holds the 0 leftover rounds");
 
             // Loose rounds reload
-            var loose = new Inventory();
+            var loose = new Inventory(PlayerInventory.BaseSlots);
             // A loaded count of 0 for the tika3x. The hunting_ammo stack uses −1 for "no loaded
             // count", the same as the knife.
             loose.Add(new ItemStack("tika3x", 1, 1f, 0));
@@ -503,7 +503,7 @@ namespace Zalteno.Core.Debug.Tests
 
         private static void SurvivalReflexes()
         {
-            var inv = new Inventory();
+            var inv = new Inventory(PlayerInventory.BaseSlots);
             inv.Add(new ItemStack("fly_agaric", 2));
             inv.Add(new ItemStack("bandage", 2));
             inv.Add(new ItemStack("cooked_meat", 2));
@@ -520,7 +520,7 @@ namespace Zalteno.Core.Debug.Tests
             int drinkIdx = BotReflexes.FindBestConsumable(inv, null, false, false, true, false);
             SelfTest.Assert.Equal(3, drinkIdx, "Picks water_bottle for thirst");
 
-            var toxicOnly = new Inventory();
+            var toxicOnly = new Inventory(PlayerInventory.BaseSlots);
             toxicOnly.Add(new ItemStack("fly_agaric", 3));
             SelfTest.Assert.Equal(-1, BotReflexes.FindBestConsumable(toxicOnly, null, false, true, false, false), "Refuses to eat toxic items even when hungry");
         }
@@ -546,7 +546,7 @@ namespace Zalteno.Core.Debug.Tests
 
         private static void GatherToolSelection()
         {
-            var inv = new Inventory();
+            var inv = new Inventory(PlayerInventory.BaseSlots);
             inv.Add(new ItemStack("axe"));
             inv.Add(new ItemStack("iron_axe"));
             inv.Add(new ItemStack("iron_pickaxe"));
@@ -563,7 +563,7 @@ namespace Zalteno.Core.Debug.Tests
             BotToolChoice berries = BotGather.ChooseTool(inv, BotResourceKind.Berries);
             SelfTest.Assert.True(berries.IsHandPick && berries.SlotIndex == -1, "Berries are picked empty-handed");
 
-            var unarmed = new Inventory();
+            var unarmed = new Inventory(PlayerInventory.BaseSlots);
             BotToolChoice bareFallback = BotGather.ChooseTool(unarmed, BotResourceKind.Wood);
             SelfTest.Assert.Equal(-1, bareFallback.SlotIndex, "Empty bag falls back to unarmed slot -1");
             SelfTest.Assert.True(bareFallback.SwingDamage >= 8f, "Bare hand still yields positive swing damage");
@@ -571,7 +571,7 @@ namespace Zalteno.Core.Debug.Tests
 
         private static void DropoffTransferAndEssentialGear()
         {
-            var bot = new Inventory();
+            var bot = new Inventory(PlayerInventory.BaseSlots);
             bot.Add(new ItemStack("ark24", 1, 1f, 30));
             bot.Add(new ItemStack("rifle_magazine", 2, 1f, 30));
             bot.Add(new ItemStack("iron_axe"));
@@ -580,7 +580,7 @@ namespace Zalteno.Core.Debug.Tests
             bot.Add(new ItemStack("stone", 8));
             bot.Add(new ItemStack("bilberries", 5));
 
-            var chest = new Inventory();
+            var chest = new Inventory(PlayerInventory.BaseSlots);
             int moved = BotGather.TransferResources(bot, chest, "");
             // 12 wood_log + 8 stone + 5 bilberries = 25. The rifle, magazines, axe and bandages
             // must all stay behind.
@@ -595,11 +595,11 @@ namespace Zalteno.Core.Debug.Tests
             SelfTest.Assert.Equal(3, bot.CountOf("bandage"), "Bot kept bandages");
 
             // Filtered transfer
-            var filteredBot = new Inventory();
+            var filteredBot = new Inventory(PlayerInventory.BaseSlots);
             // Here the filter "stone" moves only the 7 stone and leaves the 5 logs in the bag.
             filteredBot.Add(new ItemStack("wood_log", 5));
             filteredBot.Add(new ItemStack("stone", 7));
-            var filteredChest = new Inventory();
+            var filteredChest = new Inventory(PlayerInventory.BaseSlots);
             SelfTest.Assert.Equal(7, BotGather.TransferResources(filteredBot, filteredChest, "stone"), "Filtered dropoff moves only stone");
             SelfTest.Assert.Equal(5, filteredBot.CountOf("wood_log"), "Filtered dropoff leaves wood_log untouched");
 
@@ -621,7 +621,7 @@ namespace Zalteno.Core.Debug.Tests
             SelfTest.Assert.False(BotGather.TryResolveRecipe("campfire", out _, out _), "Rejects blueprint recipe campfire");
             SelfTest.Assert.False(BotGather.TryResolveRecipe("definitely_not_a_recipe_xyz", out _, out _), "Rejects unknown recipe");
 
-            var inv = new Inventory();
+            var inv = new Inventory(PlayerInventory.BaseSlots);
             inv.Add(new ItemStack("cloth", 1)); // 1 cloth on hand
             var missing = BotGather.MissingIngredients(torchRec, inv, 2);
             // Two torches, with 1 cloth in the bag, leave 1 cloth and 2 scrap_metal short. This
@@ -1013,8 +1013,7 @@ namespace Zalteno.Core.Debug.Tests
             // Each WoundedSituation call returns a new context, so setting GaveUpOn here affects
             // only `mooted`. Passing `stuck` as the current action too checks that momentum cannot
             // keep the bot on a job it gave up.
-            var mooted = WoundedSituation(0.30f, 0, 0.6f);
-            mooted.GaveUpOn = stuck;
+            var mooted = WoundedSituation(0.30f, 0, 0.6f) with { GaveUpOn = stuck };
             BotFreeWillAction other = BotFreeWill.PickBestAction(balanced, mooted, stuck);
             SelfTest.Assert.True(other != stuck, $"after giving up on {stuck} it does something else ({other}), momentum or not");
             SelfTest.Assert.True(true, "a bot is never parked in one spot for good");
@@ -1898,8 +1897,7 @@ namespace Zalteno.Core.Debug.Tests
 
         private static void WorkStance()
         {
-            var bot = new Zalteno.Core.Bots.BotEntry { BotId = "b-work", PeerId = -1 };
-            bot.Session = new Zalteno.Core.Net.PlayerSession { PeerId = -1, DisplayName = "Torsten", Body = Zalteno.Core.App.BodyType.Male };
+            var bot = new Zalteno.Core.Bots.BotEntry { BotId = "b-work", PeerId = -1, Session = new Zalteno.Core.Net.PlayerSession { PeerId = -1, DisplayName = "Torsten", Body = Zalteno.Core.App.BodyType.Male } };
             var tree = new Vector3(10f, 0f, 0f);
             float stance = BotField.GatherStanceFor(Zalteno.Core.Bots.BotGatherNodeKind.Tree);
             // The chopping stance must be under 1.6 m, closer than the 3.7 m reach used below.

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Zalteno.Core.Client.Overlays;
 using Godot;
 using static Zalteno.Core.Debug.SelfTest;
@@ -124,8 +127,8 @@ public static class BuildSkillTests
 			Assert.True(salvage.Count > 0, $"a broken {plan.Output.ItemId} leaves something");
 			foreach (var ingredient in plan.Ingredients)
 			{
-				var expectedLow = Mathf.FloorToInt(ingredient.Count * BuildField.BreakReturn);
-				var expectedHigh = Mathf.CeilToInt(ingredient.Count * BuildField.BreakReturn);
+				var expectedLow = Mathf.FloorToInt(ingredient.Count * BuildField.BreakRefund);
+				var expectedHigh = Mathf.CeilToInt(ingredient.Count * BuildField.BreakRefund);
 				var returned = salvage.Where(s => s.ItemId == ingredient.ItemId).Sum(s => s.Count);
 				// An ingredient of one may legitimately come back as nothing:
 				// 80 % of one is 0.8.
@@ -147,19 +150,19 @@ public static class BuildSkillTests
 		// Guards against an empty plan list, which would let the loop above pass without checking
 		// anything.
 		Assert.True(shapes > 0, "there are blueprints to break");
-		Assert.Equal(0.8f, BuildField.BreakReturn, "breaking gives back four fifths");
+		Assert.Equal(0.8f, BuildField.BreakRefund, "breaking gives back four fifths");
 		var rng = new RandomNumberGenerator { Seed = 11 };
 		var one = 0.0;
 		var three = 0.0;
 		for (var i = 0; i < 20000; i++)
 		{
-			one += BuildField.RefundCount(1, BuildField.BreakReturn, rng);
-			three += BuildField.RefundCount(3, BuildField.BreakReturn, rng);
+			one += BuildField.RefundCount(1, BuildField.BreakRefund, rng);
+			three += BuildField.RefundCount(3, BuildField.BreakRefund, rng);
 		}
 		// 1 × 0.8 = 0.8 and 3 × 0.8 = 2.4 are the expected returns over 20000 seeded draws.
 		Assert.True(Math.Abs(one / 20000 - 0.8) < 0.02, $"one rope comes back four times in five ({one / 20000:F3})");
 		Assert.True(Math.Abs(three / 20000 - 2.4) < 0.03, $"three logs come back as 2.4 on average ({three / 20000:F3})");
-		Assert.Equal(0, BuildField.RefundCount(0, BuildField.BreakReturn, rng), "nothing gives back nothing");
+		Assert.Equal(0, BuildField.RefundCount(0, BuildField.BreakRefund, rng), "nothing gives back nothing");
 		// Even at a full return rate the count is capped at 3 of 4.
 		Assert.Equal(3, BuildField.RefundCount(4, 1f, rng), "never more than a master builder pays (3 for 4)");
 		Assert.Equal(0, BuildField.BreakSalvage("no_such_piece").Count, "an unknown piece leaves nothing");

@@ -1245,7 +1245,7 @@ public static class CameraTests {
                 player.ApplyRemoteAim(true, 0f);
 
                 // Apply substantial wrist/forearm twist to test the normalized reference frame.
-                gunAim.Influence = 1.0;
+                gunAim.Influence = 1f;
                 gunAim.SocketBasis = player.Hold.SocketBasis;
                 Quaternion pose = skeleton.GetBonePoseRotation(handIdx);
                 // A 25° twist about the hand's Up is put onto the bone before the passes run. The
@@ -1280,7 +1280,7 @@ public static class CameraTests {
             // Verify that leaning CAN cant the aimed gun
             player.Simulated = false;
             player.ApplyRemoteLean(1.0f); // Lean full right
-            gunAim.Influence = 1.0;
+            gunAim.Influence = 1f;
             gunAim._ProcessModificationWithDelta(0.016);
             lean._ProcessModificationWithDelta(0.016);
             

@@ -374,7 +374,7 @@ namespace Zalteno.Core.Debug.Tests
                             // Within 0.5 m the walker snaps to the waypoint; otherwise it moves
                             // 0.5 m toward it. The 2000-step cap stops a route that never arrives
                             // after 1000 m of walking.
-                            here = length <= 0.5f ? waypoint : here + line / length * 0.5;
+                            here = length <= 0.5f ? waypoint : here + line / length * 0.5f;
                             SelfTest.Assert.True(plan.IsOpen((float)here.X, (float)here.Y),
                                 $"seed {seed} slot {slot} {label}: the walker stayed on open floor (at {here})");
                             steps++;
@@ -386,7 +386,7 @@ namespace Zalteno.Core.Debug.Tests
 
                     // And one that needs no way through is just the direct line.
                     Vector2 a = start;
-                    Vector2 b = start + new Vector2(1.0, 0.0);
+                    Vector2 b = start + new Vector2(1.0f, 0.0f);
                     if (route.Clear(a, b))
                     {
                         // When the straight line is clear, Step must hand back the target itself
@@ -407,7 +407,7 @@ namespace Zalteno.Core.Debug.Tests
             Vector2[] corridor = plan.Corridors[0];
             // This averages the two points on either side of the middle of the first corridor. It
             // needs at least two points; with fewer, the second index becomes -1.
-            Vector2 middle = (corridor[corridor.Length / 2] + corridor[corridor.Length / 2 - 1]) * 0.5;
+            Vector2 middle = (corridor[corridor.Length / 2] + corridor[corridor.Length / 2 - 1]) * 0.5f;
             int cellX = DungeonLayout.CellOf((float)middle.X);
             int cellY = DungeonLayout.CellOf((float)middle.Y);
             SelfTest.Assert.True(plan.IsOpenCell(cellX, cellY), "a corridor's middle is open");
@@ -601,7 +601,7 @@ namespace Zalteno.Core.Debug.Tests
         /// in the world's own terms (-1 if nothing).</summary>
         private static float HitDistance(Vector3 from, Vector3 to)
         {
-            RayHit hit = Rays.Cast(null, from, to, 1, default, false);
+            RayHit hit = Rays.Cast(null, from, to, 1, default(Rid), false);
             return (float)(hit.Collided ? from.DistanceTo(hit.Position) : -1.0);
         }
 
@@ -645,7 +645,7 @@ namespace Zalteno.Core.Debug.Tests
                 Vector2[] corridor = plan.Corridors[0];
                 // This is the same corridor midpoint as in CorridorsAreLow. The ray from 1.5 m up
                 // meets a ceiling 4 m above, which is 5.5 m over the floor.
-                Vector2 mid = (corridor[corridor.Length / 2] + corridor[corridor.Length / 2 - 1]) * 0.5;
+                Vector2 mid = (corridor[corridor.Length / 2] + corridor[corridor.Length / 2 - 1]) * 0.5f;
                 Vector3 inCorridor = TaprootChamber.ToWorld(origin, mid) + new Vector3(0f, 1.5f, 0f);
                 SelfTest.Assert.Near(4f,
                     HitDistance(inCorridor, inCorridor + new Vector3(0f, +30f, 0f)),
@@ -705,7 +705,7 @@ namespace Zalteno.Core.Debug.Tests
             // walls toward the open cells.
             for (int i = 0; i < vertices.Length; i += 3)
             {
-                Vector3 centre = (vertices[i] + vertices[i + 1] + vertices[i + 2]) / 3.0;
+                Vector3 centre = (vertices[i] + vertices[i + 1] + vertices[i + 2]) / 3.0f;
                 Vector3 n = normals[i];
                 // A face with |n.Y| above 0.9 counts as floor or ceiling. A floor sits at Y ≈ 0
                 // and faces up; a ceiling sits above 5.49 m, which covers both the 5.5 m corridor
@@ -1039,14 +1039,14 @@ namespace Zalteno.Core.Debug.Tests
                     // The standard door is approached from 4.5 m out and the vault door from 4.0
                     // m, both inside the 6.5 m wake distance. They are measured against the
                     // into-room direction, so the point lies on the corridor side.
-                    Vector2 approachStandard = corridorDoor.Position - corridorDoor.IntoRoom * 4.5;
+                    Vector2 approachStandard = corridorDoor.Position - corridorDoor.IntoRoom * 4.5f;
                     bottom.DoorRoomsToWake((float)approachStandard.X, (float)approachStandard.Y, false, woke, 6.5f);
                     SelfTest.Assert.True(woke.Contains(corridorDoor.RoomIndex),
                         $"{label} bottom: approaching standard door wakes chamber {corridorDoor.RoomIndex}");
 
                     // Boss Vault stays asleep unless its door is unlocked and approached.
                     DungeonDoorSite bossDoor = bottom.Doors.First(d => d.IsBossVaultDoor);
-                    Vector2 approachBoss = bossDoor.Position - bossDoor.IntoRoom * 4.0;
+                    Vector2 approachBoss = bossDoor.Position - bossDoor.IntoRoom * 4.0f;
                     // The same spot is probed twice, first locked and then unlocked. Only the
                     // unlock flag differs between the two calls.
                     bottom.DoorRoomsToWake((float)approachBoss.X, (float)approachBoss.Y, false, woke, 6.5f);

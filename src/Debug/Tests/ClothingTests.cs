@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Godot;
 using Zalteno.Core.Actor.Body;
 using Zalteno.Core.App;

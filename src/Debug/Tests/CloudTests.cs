@@ -332,23 +332,23 @@ public static class CloudTests
 
         // Snow cover and depth blend snowfall with the biome's baseline snow.
         var noSnow = WeatherManager.EffectiveSnow(0f, 0f);
-        Assert.Equal(0f, noSnow.snowCover,
+        Assert.Equal(0f, noSnow.Item1,
             "no snowfall in non-snow biome gives zero snow cover");
-        Assert.Equal(0f, noSnow.snowDepth,
+        Assert.Equal(0f, noSnow.Item2,
             "no snowfall in non-snow biome gives zero snow depth");
         // Baseline depth is 0.25 × biomeSnow, and cover follows biomeSnow directly.
         var snowBiome = WeatherManager.EffectiveSnow(0f, biomeSnow: 1f);
-        Assert.Equal(1f, snowBiome.snowCover, "full snow biome applies full snow cover immediately without waiting for snowfall");
-        Assert.Near(0.25f, snowBiome.snowDepth, 0.001f, "full snow biome supplies baseline roof/track snow depth");
+        Assert.Equal(1f, snowBiome.Item1, "full snow biome applies full snow cover immediately without waiting for snowfall");
+        Assert.Near(0.25f, snowBiome.Item2, 0.001f, "full snow biome supplies baseline roof/track snow depth");
         // At half a snow biome, cover is 0.5 and depth is 0.25 × 0.5 = 0.125.
         var snowBorder = WeatherManager.EffectiveSnow(0f, biomeSnow: 0.5f);
-        Assert.Near(0.5f, snowBorder.snowCover, 0.001f, "snow biome border ramps cover smoothly");
-        Assert.Near(0.125f, snowBorder.snowDepth, 0.001f, "snow biome border ramps depth smoothly");
+        Assert.Near(0.5f, snowBorder.Item1, 0.001f, "snow biome border ramps cover smoothly");
+        Assert.Near(0.125f, snowBorder.Item2, 0.001f, "snow biome border ramps depth smoothly");
         // Snowfall adds to the baseline depth: 0.25 + 0.2 = 0.45. Cover is already 1 and stays at
         // 1.
         var snowStorm = WeatherManager.EffectiveSnow(0.2f, biomeSnow: 1f);
-        Assert.Equal(1f, snowStorm.snowCover, "snowfall in snow biome stays at full cover");
-        Assert.Near(0.45f, snowStorm.snowDepth, 0.001f, "snowfall piles deeper onto snow-biome baseline");
+        Assert.Equal(1f, snowStorm.Item1, "snowfall in snow biome stays at full cover");
+        Assert.Near(0.45f, snowStorm.Item2, 0.001f, "snowfall piles deeper onto snow-biome baseline");
     }
 
     private static void WetLookClothingDrying()

@@ -137,7 +137,7 @@ public static class DeadwoodTests
         {
             // Eight 200 m tiles in a row from x -800 to 800, each covering z -100 to 100. For
             // example, i = 0 covers x -800 to -600.
-            var tile = new Rect2(-800f + i * 200f, -100d, 200d, 200d);
+            var tile = new Rect2(-800f + i * 200f, -100f, 200f, 200f);
             foreach (var group in PropScatter.Build(surface, tile, 1f).Groups)
                 if (PropMaterial.IsForage(group.MeshIndex))
                     for (var index = 0; index < group.Count && tried < 12; index += 7)
@@ -184,7 +184,7 @@ public static class DeadwoodTests
             for (var i = 0; i < 6; i++)
             {
                 // Six tiles from x -600 to 600, each built twice from the same input.
-                var tile = new Rect2(-600f + i * 200f, -100d, 200d, 200d);
+                var tile = new Rect2(-600f + i * 200f, -100f, 200f, 200f);
                 var first = PropScatter.Build(surface, tile, 1f);
                 var second = PropScatter.Build(surface, tile, 1f);
 
@@ -229,7 +229,7 @@ public static class DeadwoodTests
         Assert.True(found, "there is a tree to fell in that wood");
 
         // A 64 m tile centred on the tree, so its stump falls inside.
-        var tile = new Rect2(tree.Position.X - 32d, tree.Position.Z - 32d, 64d, 64d);
+        var tile = new Rect2(tree.Position.X - 32f, tree.Position.Z - 32f, 64f, 64f);
         // The baseline includes stumps the scatter places on its own, so later counts are compared
         // against it.
         var standing = CountStumps(PropScatter.Build(surface, tile, 1f));

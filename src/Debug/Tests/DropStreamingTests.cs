@@ -65,7 +65,7 @@ public static class DropStreamingTests
 
         ItemDefinition definition = Buoyant();
         DroppedItem drop = DroppedItem.Create(9101, new ItemStack(
-            definition.Id, 1, condition: 1f, loaded: -1, mode: FireMode.Single, colour: null));
+            definition.Id, 1, condition: 1f, loaded: -1, mode: FireMode.Single, mods: null));
         host.AddChild(drop);
         try
         {
@@ -103,7 +103,7 @@ public static class DropStreamingTests
 
         ItemDefinition definition = Buoyant();
         DroppedItem drop = DroppedItem.Create(9102, new ItemStack(
-            definition.Id, 1, condition: 1f, loaded: -1, mode: FireMode.Single, colour: null));
+            definition.Id, 1, condition: 1f, loaded: -1, mode: FireMode.Single, mods: null));
         // The order is the point of this test. Settling before AddChild is the streamed path;
         // moving AddChild first would only repeat SettledDropIsIdle.
         drop.SettleAt(new Vector3(0f, 5f, 0f), Vector3.Zero);
@@ -155,9 +155,9 @@ public static class DropStreamingTests
         ItemDefinition large = ItemDatabase.All.First(i => DroppedItem.DrawRange(i) >= 70f);
 
         DroppedItem onTheGround = SelfTest.AutoFree(DroppedItem.Create(9103, new ItemStack(
-            small.Id, 1, condition: 1f, loaded: -1, mode: FireMode.Single, colour: null)));
+            small.Id, 1, condition: 1f, loaded: -1, mode: FireMode.Single, mods: null)));
         DroppedItem inAir = SelfTest.AutoFree(DroppedItem.Create(9104, new ItemStack(
-            large.Id, 1, condition: 1f, loaded: -1, mode: FireMode.Single, colour: null)));
+            large.Id, 1, condition: 1f, loaded: -1, mode: FireMode.Single, mods: null)));
 
         List<GeometryInstance3D> drawn = new();
         // With owned: false the search also returns nodes that have no owner set, such as meshes
@@ -195,10 +195,10 @@ public static class DropStreamingTests
     {
         ItemDefinition boxed = ItemDatabase.All.First(i => DroppedItem.IsBoxed(i));
         DroppedItem first = SelfTest.AutoFree(DroppedItem.Create(9105, new ItemStack(
-            boxed.Id, 1, condition: 1f, loaded: -1, mode: FireMode.Single, colour: null)));
+            boxed.Id, 1, condition: 1f, loaded: -1, mode: FireMode.Single, mods: null)));
         // The stack counts differ (1 and 5), and the materials must still be shared.
         DroppedItem second = SelfTest.AutoFree(DroppedItem.Create(9106, new ItemStack(
-            boxed.Id, 5, condition: 1f, loaded: -1, mode: FireMode.Single, colour: null)));
+            boxed.Id, 5, condition: 1f, loaded: -1, mode: FireMode.Single, mods: null)));
 
         SelfTest.Assert.True(Material(first, "Box") is not null, "the box has a material");
         // ReferenceEquals requires the same instance; two equal but separate materials fail.

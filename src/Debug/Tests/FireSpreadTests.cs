@@ -90,7 +90,7 @@ public static class FireSpreadTests
         // The named argument sits in its own position, so the positional arguments after it must
         // keep their order.
         return FireSpreadModel.ComputeHeatTransfer(Vector3.Zero, MaterialKind.Brush, 1f, 0f, 0f,
-            target, dirToFire: Vector3.Right, windSpeed, 1f);
+            target, windDir: Vector3.Right, windSpeed, 1f);
     }
 
     /// <summary>A calm breeze leaves fire spreading about evenly around it, but a driving wind runs it
@@ -147,8 +147,8 @@ public static class FireSpreadTests
             "well back it is dry");
 
         // Soaked grass at the shore will not catch...
-        var env = new FireSpreadModel.Environment(wetGround: 0f, precipitation: 0f, snowLoad: 0f,
-            intensity: 1f, wind: 0f, sheltered: false, shoreWetness: 0f);
+        var env = new FireSpreadModel.Environment(RainIntensity: 0f, SnowIntensity: 0f, SnowCover: 0f,
+            SurfaceWetness: 1f, WindSpeedMs: 0f, Sheltered: false, WaterDepthM: 0f);
         // Brush and timber share this environment, so the threshold block depends on the material.
         True(float.IsPositiveInfinity(FireSpreadModel.EffectiveIgnitionThreshold(MaterialKind.Brush, env)),
             "grass at the water's edge will not catch");
@@ -166,37 +166,37 @@ public static class FireSpreadTests
 
         var clear = new FireSpreadModel.Environment();
         True(Catches(clear), "dry brush catches");
-        // Together with the next case, this pins the brush cut-off for wetGround between 0.2 and
+        // Together with the next case, this pins the brush cut-off for RainIntensity between 0.2 and
         // 0.35.
-        True(Catches(new FireSpreadModel.Environment(wetGround: 0.2f, precipitation: 0f, snowLoad: 0f,
-                intensity: 0f, wind: 0f, sheltered: false, shoreWetness: 0f)),
+        True(Catches(new FireSpreadModel.Environment(RainIntensity: 0.2f, SnowIntensity: 0f, SnowCover: 0f,
+                SurfaceWetness: 0f, WindSpeedMs: 0f, Sheltered: false, WaterDepthM: 0f)),
             "a drizzle only slows it");
 
-        False(Catches(new FireSpreadModel.Environment(wetGround: 0.35f, precipitation: 0f, snowLoad: 0f,
-                intensity: 0f, wind: 0f, sheltered: false, shoreWetness: 0f)),
+        False(Catches(new FireSpreadModel.Environment(RainIntensity: 0.35f, SnowIntensity: 0f, SnowCover: 0f,
+                SurfaceWetness: 0f, WindSpeedMs: 0f, Sheltered: false, WaterDepthM: 0f)),
             "steady rain stops it");
 
-        False(Catches(new FireSpreadModel.Environment(wetGround: 0f, precipitation: 0.45f, snowLoad: 0f,
-                intensity: 0f, wind: 0f, sheltered: false, shoreWetness: 0f)),
+        False(Catches(new FireSpreadModel.Environment(RainIntensity: 0f, SnowIntensity: 0.45f, SnowCover: 0f,
+                SurfaceWetness: 0f, WindSpeedMs: 0f, Sheltered: false, WaterDepthM: 0f)),
             "falling snow stops it");
 
-        False(Catches(new FireSpreadModel.Environment(wetGround: 0f, precipitation: 0f, snowLoad: 0.35f,
-                intensity: 0f, wind: 0f, sheltered: false, shoreWetness: 0f)),
+        False(Catches(new FireSpreadModel.Environment(RainIntensity: 0f, SnowIntensity: 0f, SnowCover: 0.35f,
+                SurfaceWetness: 0f, WindSpeedMs: 0f, Sheltered: false, WaterDepthM: 0f)),
             "a layer of snow on it stops it");
 
-        False(Catches(new FireSpreadModel.Environment(wetGround: 0f, precipitation: 0f, snowLoad: 0f,
-                intensity: 0.7f, wind: 0f, sheltered: false, shoreWetness: 0f)),
+        False(Catches(new FireSpreadModel.Environment(RainIntensity: 0f, SnowIntensity: 0f, SnowCover: 0f,
+                SurfaceWetness: 0.7f, WindSpeedMs: 0f, Sheltered: false, WaterDepthM: 0f)),
             "ground wet through stops it");
 
         // A sheltered fire keeps catching in the same downpour that kills it in the open.
-        True(Catches(new FireSpreadModel.Environment(wetGround: 0.5f, precipitation: 0f, snowLoad: 0f,
-                intensity: 0f, wind: 0f, sheltered: true, shoreWetness: 0f)),
+        True(Catches(new FireSpreadModel.Environment(RainIntensity: 0.5f, SnowIntensity: 0f, SnowCover: 0f,
+                SurfaceWetness: 0f, WindSpeedMs: 0f, Sheltered: true, WaterDepthM: 0f)),
             "under a roof it still catches");
 
         // The threshold is material-scaled: timber does not notice the downpour.
         False(float.IsPositiveInfinity(FireSpreadModel.EffectiveIgnitionThreshold(MaterialKind.Timber,
-                new FireSpreadModel.Environment(wetGround: 0.5f, precipitation: 0f, snowLoad: 0f,
-                    intensity: 0f, wind: 0f, sheltered: false, shoreWetness: 0f))),
+                new FireSpreadModel.Environment(RainIntensity: 0.5f, SnowIntensity: 0f, SnowCover: 0f,
+                    SurfaceWetness: 0f, WindSpeedMs: 0f, Sheltered: false, WaterDepthM: 0f))),
             "timber in steady rain still can");
     }
 
@@ -229,9 +229,9 @@ public static class FireSpreadTests
 
         // Landing on stone (a firebreak) cuts heat transfer to a small fraction of the open-ground case.
         float blocked = FireSpreadModel.ComputeHeatTransfer(
-            origin, MaterialKind.Softwood, 1f, 0f, 0f, new Vector3(3f, 0f, 0f), Vector3.Zero, 0f, surfaceCover: 0f);
+            origin, MaterialKind.Softwood, 1f, 0f, 0f, new Vector3(3f, 0f, 0f), Vector3.Zero, 0f, coverFactor: 0f);
         float open = FireSpreadModel.ComputeHeatTransfer(
-            origin, MaterialKind.Softwood, 1f, 0f, 0f, new Vector3(3f, 0f, 0f), Vector3.Zero, 0f, surfaceCover: 1f);
+            origin, MaterialKind.Softwood, 1f, 0f, 0f, new Vector3(3f, 0f, 0f), Vector3.Zero, 0f, coverFactor: 1f);
         True(blocked < open * 0.15f,
             $"a stone firebreak ({blocked:0.00}) must block >85% of open heat transfer ({open:0.00})");
     }
@@ -240,20 +240,20 @@ public static class FireSpreadTests
     {
         var clear = new FireSpreadModel.Environment();
         var heavyRain = new FireSpreadModel.Environment(
-            wetGround: 0.9f, precipitation: 0f, snowLoad: 0f, intensity: 0.85f, wind: 0f, sheltered: false, shoreWetness: 0f);
+            RainIntensity: 0.9f, SnowIntensity: 0f, SnowCover: 0f, SurfaceWetness: 0.85f, WindSpeedMs: 0f, Sheltered: false, WaterDepthM: 0f);
         var deepSnow = new FireSpreadModel.Environment(
-            wetGround: 0f, precipitation: 0.85f, snowLoad: 0.8f, intensity: 0f, wind: 0f, sheltered: false, shoreWetness: 0f);
+            RainIntensity: 0f, SnowIntensity: 0.85f, SnowCover: 0.8f, SurfaceWetness: 0f, WindSpeedMs: 0f, Sheltered: false, WaterDepthM: 0f);
 
         // Unsheltered brush in rain or heavy snow cannot reach ignition at all.
         True(float.IsPositiveInfinity(FireSpreadModel.EffectiveIgnitionThreshold(MaterialKind.Brush, heavyRain)),
             "heavy rain must prevent unsheltered brush ignition");
         var snowCover = new FireSpreadModel.Environment(
-            wetGround: 0f, precipitation: 0f, snowLoad: 0.9f, intensity: 0f, wind: 0f, sheltered: false, shoreWetness: 0f);
+            RainIntensity: 0f, SnowIntensity: 0f, SnowCover: 0.9f, SurfaceWetness: 0f, WindSpeedMs: 0f, Sheltered: false, WaterDepthM: 0f);
         True(float.IsPositiveInfinity(FireSpreadModel.EffectiveIgnitionThreshold(MaterialKind.Brush, snowCover)),
             "deep snow cover must prevent unsheltered brush ignition");
 
         // An unsheltered brush fire is smothered by the downpour.
-        var wetState = new FireSpreadModel.BurnState(intensity: 1f, dampness: 0.85f, snowLoad: 0f, woodDryness: 0f);
+        var wetState = new FireSpreadModel.BurnState(Fuel: 1f, Intensity: 0.85f, Dampness: 0f, SnowLoad: 0f);
         bool extinguishedInRain = false;
         // 40 steps of 0.5 s give the fire 20 s. The flag is set only if the step that puts the
         // fire out credits water or snow, so a fire that burns out for any other reason still
@@ -274,7 +274,7 @@ public static class FireSpreadTests
 
         // It starts with no snow load, so the snow that smothers it must come from the deepSnow
         // environment.
-        var snowyState = new FireSpreadModel.BurnState(intensity: 1f, dampness: 0.85f, snowLoad: 0f, woodDryness: 0f);
+        var snowyState = new FireSpreadModel.BurnState(Fuel: 1f, Intensity: 0.85f, Dampness: 0f, SnowLoad: 0f);
         bool extinguishedInSnow = false;
         for (int i = 0; i < 40; i++)
         {
@@ -291,7 +291,7 @@ public static class FireSpreadTests
             $"heavy snow should smother an unsheltered brush fire (final intensity={snowyState.Intensity:0.00}, snow={snowyState.SnowLoad:0.00})");
 
         // Clear dry conditions let the same fire grow strongly (sanity contrast)
-        var dryState = new FireSpreadModel.BurnState(intensity: 1f, dampness: 0.65f, snowLoad: 0f, woodDryness: 0f);
+        var dryState = new FireSpreadModel.BurnState(Fuel: 1f, Intensity: 0.65f, Dampness: 0f, SnowLoad: 0f);
         for (int i = 0; i < 8; i++) dryState = FireSpreadModel.StepFire(dryState, MaterialKind.Brush, clear, 0.5f).State;
         True(dryState.Intensity > 0.8f && !dryState.IsExtinguished, "dry fire should build and burn strongly");
     }
@@ -299,14 +299,14 @@ public static class FireSpreadTests
     private static void ShelterProtectsFire()
     {
         var shelteredWet = new FireSpreadModel.Environment(
-            wetGround: 1f, precipitation: 0.9f, snowLoad: 0.9f, intensity: 1f, wind: 0f, sheltered: true, shoreWetness: 0f);
+            RainIntensity: 1f, SnowIntensity: 0.9f, SnowCover: 0.9f, SurfaceWetness: 1f, WindSpeedMs: 0f, Sheltered: true, WaterDepthM: 0f);
 
         float threshSheltered = FireSpreadModel.EffectiveIgnitionThreshold(MaterialKind.Timber, shelteredWet);
         // float.IsFinite rejects both infinity and NaN.
         True(float.IsFinite(threshSheltered), "sheltered timber under a roof can still ignite during an outdoor storm");
 
         // Eight seconds under shelter must bring dampness from 0.75 below 0.15.
-        var dopState = new FireSpreadModel.BurnState(intensity: 1f, dampness: 0.75f, snowLoad: 0.25f, woodDryness: 0.1f);
+        var dopState = new FireSpreadModel.BurnState(Fuel: 1f, Intensity: 0.75f, Dampness: 0.25f, SnowLoad: 0.1f);
         for (int i = 0; i < 16; i++)
         {
             dopState = FireSpreadModel.StepFire(dopState, MaterialKind.Timber, shelteredWet, 0.5f).State;
@@ -319,11 +319,11 @@ public static class FireSpreadTests
 
     private static void WaterAndSplashQuench()
     {
-        var roaring = new FireSpreadModel.BurnState(intensity: 1f, dampness: 0.95f, snowLoad: 0f, woodDryness: 0f);
+        var roaring = new FireSpreadModel.BurnState(Fuel: 1f, Intensity: 0.95f, Dampness: 0f, SnowLoad: 0f);
 
         // Open water in the burn tick puts it out immediately with a steam burst.
         var submerged = new FireSpreadModel.Environment(
-            wetGround: 0f, precipitation: 0f, snowLoad: 0f, intensity: 0f, wind: 0f, sheltered: false, shoreWetness: 0.2f);
+            RainIntensity: 0f, SnowIntensity: 0f, SnowCover: 0f, SurfaceWetness: 0f, WindSpeedMs: 0f, Sheltered: false, WaterDepthM: 0.2f);
         // A single 0.1 s tick must be enough. Quenching by open water cannot depend on accumulated
         // time.
         var quenched = FireSpreadModel.StepFire(roaring, MaterialKind.Hardwood, submerged, 0.1f);
@@ -331,10 +331,10 @@ public static class FireSpreadTests
         True(quenched.SteamBurst > 0.5f, "submerging a raging fire should emit a strong steam burst");
 
         // A single bucket/arc splash on a big blaze damps it and hisses; a second one finishes it.
-        var once = FireSpreadModel.ApplySplash(roaring, strength: 0.65f, seed: 0f);
+        var once = FireSpreadModel.ApplySplash(roaring, waterAmount: 0.65f, snowAmount: 0f);
         True(once.State.Intensity < roaring.Intensity && once.State.Dampness > 0.4f && once.SteamBurst > 0.3f,
             "first water splash should damp flames and flash steam");
-        var buried = FireSpreadModel.ApplySplash(once.State, strength: 0.75f, seed: 0f);
+        var buried = FireSpreadModel.ApplySplash(once.State, waterAmount: 0.75f, snowAmount: 0f);
         // The end state must be out, but either splash may be the one that reports the extinction.
         True(buried.State.IsExtinguished && (once.Extinguished || buried.Extinguished),
             "sustained water splashes should fully quench the fire");
@@ -343,7 +343,7 @@ public static class FireSpreadTests
     private static void CampfireWeatherSuppression()
     {
         // wetGround 0.22 sits just above the 0.2 that only slows brush.
-        var drizzle = new FireSpreadModel.Environment(wetGround: 0.22f, precipitation: 0f, snowLoad: 0f, intensity: 0f, wind: 0f, sheltered: false, shoreWetness: 0f);
+        var drizzle = new FireSpreadModel.Environment(RainIntensity: 0.22f, SnowIntensity: 0f, SnowCover: 0f, SurfaceWetness: 0f, WindSpeedMs: 0f, Sheltered: false, WaterDepthM: 0f);
 
         // Burn, dampness and snow carry over between phases, so the storm below starts from
         // whatever the drizzle left rather than from a fresh fire.
@@ -351,7 +351,7 @@ public static class FireSpreadTests
         for (int i = 0; i < 20; i++)
         {
             var step = FireSpreadModel.StepCampfire(burn, burnDamp, burnSnow, drizzle, 0.5f);
-            burn = step.Burn;
+            burn = step.BurnStrength;
             burnDamp = step.Dampness;
             burnSnow = step.SnowLoad;
         }
@@ -360,14 +360,14 @@ public static class FireSpreadTests
             $"light drizzle should slightly damp a campfire without killing it (burn={burn:0.00}, damp={burnDamp:0.00})");
 
         // The same fire without shelter dies outright in a downpour.
-        var storm = new FireSpreadModel.Environment(wetGround: 1f, precipitation: 0f, snowLoad: 0f, intensity: 0f, wind: 0f, sheltered: false, shoreWetness: 0f);
+        var storm = new FireSpreadModel.Environment(RainIntensity: 1f, SnowIntensity: 0f, SnowCover: 0f, SurfaceWetness: 0f, WindSpeedMs: 0f, Sheltered: false, WaterDepthM: 0f);
         bool extinguishedInStorm = false;
         // Up to 40 s of storm. The extinction flag is OR-ed, so a report on any step counts. The
         // loop stops once burn falls to 0.01 or below.
         for (int i = 0; i < 80; i++)
         {
             var step = FireSpreadModel.StepCampfire(burn, burnDamp, burnSnow, storm, 0.5f);
-            burn = step.Burn;
+            burn = step.BurnStrength;
             burnDamp = step.Dampness;
             burnSnow = step.SnowLoad;
             extinguishedInStorm |= step.Extinguished;
@@ -378,12 +378,12 @@ public static class FireSpreadTests
             $"heavy downpour must eventually extinguish an unsheltered campfire (burn={burn:0.00}, damp={burnDamp:0.00})");
 
         // Sheltered, same storm: campfire rages through.
-        var shelteredStorm = new FireSpreadModel.Environment(wetGround: 1f, precipitation: 1f, snowLoad: 0f, intensity: 0f, wind: 0f, sheltered: true, shoreWetness: 0f);
+        var shelteredStorm = new FireSpreadModel.Environment(RainIntensity: 1f, SnowIntensity: 1f, SnowCover: 0f, SurfaceWetness: 0f, WindSpeedMs: 0f, Sheltered: true, WaterDepthM: 0f);
         burn = 1f; burnDamp = 0.2f; burnSnow = 0.1f;
         for (int i = 0; i < 40; i++)
         {
             var step = FireSpreadModel.StepCampfire(burn, burnDamp, burnSnow, shelteredStorm, 0.5f);
-            burn = step.Burn;
+            burn = step.BurnStrength;
             burnDamp = step.Dampness;
             burnSnow = step.SnowLoad;
         }
@@ -445,9 +445,9 @@ public static class FireSpreadTests
 
         // Unlit fuel evaporates; rain and open water wash it away faster.
         var clear = new FireSpreadModel.Environment();
-        // Environment parameters are optional, so only wetGround differs from the clear case.
-        var storm = new FireSpreadModel.Environment(wetGround: 0.85f);
-        var shore = new FireSpreadModel.Environment(shoreWetness: 0.25f);
+        // Environment parameters are optional, so only RainIntensity differs from the clear case.
+        var storm = new FireSpreadModel.Environment(RainIntensity: 0.85f);
+        var shore = new FireSpreadModel.Environment(WaterDepthM: 0.25f);
 
         float afterClear = FireSpreadModel.StepUnlitFuelSpill(1f, clear, 30f);
         float afterStorm = FireSpreadModel.StepUnlitFuelSpill(1f, storm, 30f);
@@ -461,7 +461,7 @@ public static class FireSpreadTests
         Near(0f, afterShore, 0.0001f, "open water washes away unlit fuel");
 
         // Lit gasoline flashes up at once.
-        var pilot = new FireSpreadModel.BurnState(intensity: 1f, dampness: 0.55f, snowLoad: 0f, woodDryness: 0f);
+        var pilot = new FireSpreadModel.BurnState(Fuel: 1f, Intensity: 0.55f, Dampness: 0f, SnowLoad: 0f);
         var flash = FireSpreadModel.StepFuelFire(pilot, 1f, clear, 0.5f);
         True(flash.State.Intensity > 0.85f,
             $"burning gasoline should flash quickly to roaring intensity, got {flash.State.Intensity:0.00}");
@@ -504,11 +504,11 @@ public static class FireSpreadTests
             $"burning gasoline ({fuelHeat:0.00}) should radiate far stronger heat than brush ({brushHeat:0.00})");
 
         var dry = new FireSpreadModel.Environment();
-        float barren = FireSpreadModel.GrassIgnitionThreshold(grassLevel: 0f, ground: 1f, dry);
-        float lush = FireSpreadModel.GrassIgnitionThreshold(grassLevel: 50f, ground: 0.9f, dry);
+        float barren = FireSpreadModel.GrassIgnitionThreshold(grassDensity: 0f, dryness: 1f, dry);
+        float lush = FireSpreadModel.GrassIgnitionThreshold(grassDensity: 50f, dryness: 0.9f, dry);
         // With grassLevel equal at 50, the ground value alone (0.9 against 0.05) must lower the
         // threshold.
-        float sparse = FireSpreadModel.GrassIgnitionThreshold(grassLevel: 50f, ground: 0.05f, dry);
+        float sparse = FireSpreadModel.GrassIgnitionThreshold(grassDensity: 50f, dryness: 0.05f, dry);
         True(float.IsPositiveInfinity(barren), "barren ground with no grass must not ignite as grass");
         True(lush > 0f && lush < sparse,
             $"dry grass ({lush:0.00}) should ignite more easily than lush grass ({sparse:0.00})");
@@ -516,15 +516,15 @@ public static class FireSpreadTests
         // These match the lush case above, so the wet environment is the only difference.
         float lushWet = 50f;
         float denseGrass = 0.9f;
-        var rain = new FireSpreadModel.Environment(wetGround: 0.85f);
+        var rain = new FireSpreadModel.Environment(RainIntensity: 0.85f);
         float lushInRain = FireSpreadModel.GrassIgnitionThreshold(lushWet, denseGrass, rain);
         True(float.IsPositiveInfinity(lushInRain), "heavy rain must block unsheltered grass ignition");
 
         // No wind and open ground. The 0.5 per second is the margin required over preheat cooling
         // at 2 m.
         float danger = FireSpreadModel.ComputeHeatTransfer(
-            origin, MaterialKind.Brush, ignite: 0.85f, 0f, 0f, new Vector3(2f, 0f, 0f),
-            dirToFire: Vector3.Zero, windSpeed: 0f, surfaceCover: 1f);
+            origin, MaterialKind.Brush, sourceIntensity: 0.85f, 0f, 0f, new Vector3(2f, 0f, 0f),
+            windDir: Vector3.Zero, windSpeedMs: 0f, coverFactor: 1f);
         True(danger > 0.5f,
             $"near-ring grass/brush heat ({danger:0.00}/s) must clearly exceed preheat cooling");
     }

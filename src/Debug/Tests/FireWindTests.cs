@@ -146,10 +146,10 @@ public static class FireWindTests
     {
         ShaderMaterial anchored = FireWind.CreateFlameMaterial(
             0.55f, 2.6f, 1f, 1f, 0.65f, 0.2f, 0f,
-            isSheet: false, isParticle: false, timeOffset: 0f, seed: 0);
+            billboard: false, isParticle: false, seedOffset: 0f);
         ShaderMaterial detached = FireWind.CreateFlameMaterial(
             0.55f, 2.6f, 1f, 1f, 0.65f, 0.2f, 0f,
-            isSheet: true, isParticle: true, timeOffset: 0f, seed: 0);
+            billboard: true, isParticle: true, seedOffset: 0f);
         Assert.True(!(bool)anchored.GetShaderParameter("is_particle"), "anchored fuel flame uses non-particle shader regime");
         Assert.True(!(bool)anchored.GetShaderParameter("billboard"), "anchored fuel flame uses crossed world-space sheets");
         Assert.True((bool)detached.GetShaderParameter("is_particle"), "detached rising flame uses particle wisp shader regime");
@@ -178,8 +178,8 @@ public static class FireWindTests
 
         ShaderMaterial packed = FireWind.CreateFlameMaterial(
             0.55f, 2.6f, 1f, 1f, 0.65f, 0.2f, 0f,
-            isSheet: false, isParticle: false, timeOffset: 0f, seed: 0, fuelStrength: 0.35f,
-            burnStrength: 1f, useVertexSheetData: true);
+            billboard: false, isParticle: false, seedOffset: 0f, fireDiameter: 0.35f,
+            burnStrength: 1f, packedSheets: true);
         Assert.True((bool)packed.GetShaderParameter("use_vertex_sheet_data"), "packed sheet material enables vertex attribute channel");
         Assert.True(packed.GetShaderParameter("noise_tex").AsGodotObject() is ImageTexture, "flame material binds shared FireNoise texture");
         ShaderMaterial coalBed = FireWind.CreateCoalBedMaterial(0f, 1f, 1.25f, 1f);
@@ -188,10 +188,10 @@ public static class FireWindTests
         // Anchored body: two crossed sheets compile into ONE mesh surface.
         ArrayMesh merged = FireWind.BuildAnchoredFlameMesh(
         [
-            new FireWind.FlameSheetSpec(Vector3.Zero, 0f, 0.5f, 0.8f, -0.05f, SheetSubdivisions: 6,
-                SeedValue: 0.1f, CoreBoost: 0.2f, WidthScale: 1f, HeightScale: 1f),
-            new FireWind.FlameSheetSpec(Vector3.Zero, MathF.PI * 0.5f, 0.5f, 0.8f, -0.05f, SheetSubdivisions: 6,
-                SeedValue: 0.6f, CoreBoost: 0.8f, WidthScale: 0.6f, HeightScale: 1.1f),
+            new FireWind.FlameSheetSpec(Vector3.Zero, 0f, 0.5f, 0.8f, -0.05f, SubdivideY: 6,
+                Seed: 0.1f, CoreBoost: 0.2f),
+            new FireWind.FlameSheetSpec(Vector3.Zero, MathF.PI * 0.5f, 0.5f, 0.8f, -0.05f, SubdivideY: 6,
+                Seed: 0.6f, CoreBoost: 0.8f, WindBend: 0.6f, Gain: 1.1f),
         ]);
         Assert.Equal(1, merged.GetSurfaceCount(), "batched anchored flame compiles to 1 surface / 1 draw call");
         var arrays = merged.SurfaceGetArrays(0);
@@ -403,7 +403,7 @@ public static class FireWindTests
     {
         // Both draws use the same seed and arguments, so they must match piece for piece; any
         // unseeded randomness in DrawShrapnel breaks this.
-        ulong client = ImpactFX.ShrapnelSeed(4242L, onWater: false);
+        ulong client = ImpactFX.ShrapnelSeed(4242L, wreckBlast: false);
         var first = ImpactFX.DrawShrapnel(client, 9, 14f, burning: true);
         var again = ImpactFX.DrawShrapnel(client, 9, 14f, burning: true);
         for (int i = 0; i < first.Length; i++)
@@ -414,10 +414,10 @@ public static class FireWindTests
         Assert.True(first.Any(p => p.Burning), "some of a blast's pieces fly burning");
         Assert.True(ImpactFX.DrawShrapnel(client, 9, 14f, burning: false).All(p => !p.Burning),
             "a blast over water throws none burning");
-        // Both the onWater flag and the id must feed the seed. The id check compares only the
+        // Both the wreckBlast flag and the id must feed the seed. The id check compares only the
         // first piece.
-        Assert.True(ImpactFX.ShrapnelSeed(4242L, onWater: false) != ImpactFX.ShrapnelSeed(4242L, onWater: true)
-            && (ImpactFX.DrawShrapnel(ImpactFX.ShrapnelSeed(4243L, onWater: false), 9, 14f, true)[0] != first[0]),
+        Assert.True(ImpactFX.ShrapnelSeed(4242L, wreckBlast: false) != ImpactFX.ShrapnelSeed(4242L, wreckBlast: true)
+            && (ImpactFX.DrawShrapnel(ImpactFX.ShrapnelSeed(4243L, wreckBlast: false), 9, 14f, true)[0] != first[0]),
             "another vehicle, or the wreck's last blast, throws other pieces");
 
         // The heat is a fire's, so it lights a dry-timber cabin and not a soaked one.
@@ -425,8 +425,8 @@ public static class FireWindTests
         float cabin = FireSpreadModel.EffectiveIgnitionThreshold(MaterialKind.Timber,
             new FireSpreadModel.Environment());
         float soaked = FireSpreadModel.EffectiveIgnitionThreshold(MaterialKind.Timber,
-            new FireSpreadModel.Environment(ambientWetness: 0f, snowCover: 0f, rainfall: 0f,
-                facingWind01: 1f, slopeFacing01: 0f));
+            new FireSpreadModel.Environment(RainIntensity: 0f, SnowIntensity: 0f, SnowCover: 0f,
+                SurfaceWetness: 1f, WindSpeedMs: 0f));
         // ShrapnelLandingHeat must lie between the two thresholds: at or above the default
         // environment's and below the second's.
         Assert.True(burn >= cabin, $"a landed burning piece ({burn:F2}) lights dry brush ({cabin:F2})");
@@ -485,7 +485,7 @@ public static class FireWindTests
         Vector3 itemPos = new Vector3(4f, 0.5f, 0f);
         // The item sits on the X axis from the bomb, so the push runs along X and the tumble axis
         // that is horizontal and across it is Z. Any X component would mean the axis is wrong.
-        Vector3 torque = FirePhysics.ComputeDropTorqueImpulse(bombForItems, itemPos, 2f, offCenter: 0.6f, strengthScale: 1f);
+        Vector3 torque = FirePhysics.ComputeDropTorqueImpulse(bombForItems, itemPos, 2f, share: 0.6f, strength: 1f);
         Assert.True(Mathf.Abs(torque.Z) > 1f && Mathf.Abs(torque.X) < 1e-3f, $"eastward blast tumbles items around Z axis, got {torque}");
 
         // Water: surface cavity and splash, none in air.

@@ -15,7 +15,7 @@ namespace Zalteno.Core.Debug.Tests;
 /// The HUD's glyphs are pure immediate-mode drawing, so they are testable headless: they
 /// must draw in whatever box the caller gave, and never throw.
 /// </summary>
-public static class HudIconTests
+public static partial class HudIconTests
 {
     public static void Register(Suite suite)
     {

@@ -31,8 +31,8 @@ public static class InertialBlendTests
 		for (int i = 0; i < steps; i++)
 		{
 			var step = InertialBlend.Decay(x, v, halfLife, dt);
-			x = step.x;
-			v = step.v;
+			x = step.X;
+			v = step.V;
 		}
 		return x;
 	}
@@ -54,8 +54,8 @@ public static class InertialBlendTests
 		for (int i = 0; i < 300; i++)
 		{
 			var step = InertialBlend.Decay(x, v, 0.1f, 1f / 120f);
-			x = step.x;
-			v = step.v;
+			x = step.X;
+			v = step.V;
 			// Each axis must keep its starting sign. Y starts negative, so it is bounded from
 			// above.
 			SelfTest.Assert.True(x.X >= -1e-5f && x.Y <= 1e-5f && x.Z >= -1e-5f, $"the offset crossed zero at frame {i}");
@@ -77,7 +77,7 @@ public static class InertialBlendTests
 	{
 		Vector3 start = new Vector3(0.1f, 0f, 0f);
 		// One 5 ms step from 0.1 moving at 3 should land near 0.115.
-		Vector3 after = InertialBlend.Decay(start, new Vector3(3f, 0f, 0f), 0.1f, 0.005f).x;
+		Vector3 after = InertialBlend.Decay(start, new Vector3(3f, 0f, 0f), 0.1f, 0.005f).X;
 		SelfTest.Assert.Near(start.X + 3f * 0.005f, after.X, 0.003f, "the starting speed was not carried");
 	}
 
@@ -90,8 +90,8 @@ public static class InertialBlendTests
 		for (int i = 0; i < 480; i++)
 		{
 			var step = InertialBlend.Decay(x, v, 0.1f, 1f / 120f);
-			x = step.x;
-			v = step.v;
+			x = step.X;
+			v = step.V;
 			lowest = (float)Mathf.Min(lowest, x.X);
 		}
 		SelfTest.Assert.True(lowest < 0f, "it never went past zero at all");

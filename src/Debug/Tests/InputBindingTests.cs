@@ -33,7 +33,7 @@ public static partial class InputBindingTests
     {
         const PlayerController.MovementMedium Ground = PlayerController.MovementMedium.Ground;
         const PlayerController.MovementMedium Air = PlayerController.MovementMedium.Air;
-        const PlayerController.MovementMedium Swim = PlayerController.MovementMedium.Swim;
+        const PlayerController.MovementMedium Swim = PlayerController.MovementMedium.Water;
         const PlayerController.MovementMedium Fly = PlayerController.MovementMedium.Fly;
 
         // A debug build: the second jump takes off on the ground and in the air alike,
@@ -54,11 +54,11 @@ public static partial class InputBindingTests
     /// <summary>On another host fly is an operator's power, whatever the build.</summary>
     private static void FlyOnJoinedServerNeedsOperator()
     {
-        SelfTest.Assert.Equal(true, PlayerController.FlyPermitted(flyAllowed: true, joined: false, @operator: true), "debug build cannot fly in its own world");
-        SelfTest.Assert.Equal(false, PlayerController.FlyPermitted(flyAllowed: false, joined: false, @operator: true), "release build flies in its own world");
-        SelfTest.Assert.Equal(false, PlayerController.FlyPermitted(flyAllowed: true, joined: true, @operator: false), "debug build flies on another host without being an operator");
-        SelfTest.Assert.Equal(true, PlayerController.FlyPermitted(flyAllowed: true, joined: true, @operator: true), "operator in a debug build cannot fly on another host");
-        SelfTest.Assert.Equal(true, PlayerController.FlyPermitted(flyAllowed: false, joined: true, @operator: true), "operator in a release build cannot fly on another host");
+        SelfTest.Assert.Equal(true, PlayerController.FlyPermitted(flyAllowed: true, joined: false, localOperator: true), "debug build cannot fly in its own world");
+        SelfTest.Assert.Equal(false, PlayerController.FlyPermitted(flyAllowed: false, joined: false, localOperator: true), "release build flies in its own world");
+        SelfTest.Assert.Equal(false, PlayerController.FlyPermitted(flyAllowed: true, joined: true, localOperator: false), "debug build flies on another host without being an operator");
+        SelfTest.Assert.Equal(true, PlayerController.FlyPermitted(flyAllowed: true, joined: true, localOperator: true), "operator in a debug build cannot fly on another host");
+        SelfTest.Assert.Equal(true, PlayerController.FlyPermitted(flyAllowed: false, joined: true, localOperator: true), "operator in a release build cannot fly on another host");
     }
 
 
@@ -250,7 +250,7 @@ public static partial class InputBindingTests
         SelfTest.Assert.Equal((PadStyle.PlayStation, StyleSource.Maker), InputDevices.Guess("Wireless Controller", 0x054c, 0x0ce6), "Sony's id is PlayStation whatever the name");
         SelfTest.Assert.Equal((PadStyle.Nintendo, StyleSource.Maker), InputDevices.Guess("Pro Controller", 0x057e, 0x2009), "Nintendo's id is Nintendo");
         SelfTest.Assert.Equal((PadStyle.Xbox, StyleSource.Maker), InputDevices.Guess("Xbox 360 Controller", 0x045e, 0x028e), "Microsoft's id is Xbox");
-        SelfTest.Assert.Equal((PadStyle.Xbox, StyleSource.Unknown), InputDevices.Guess("USB Gamepad", 0x0079, 0x0006), "an unknown pad gets Xbox names, marked unknown");
+        SelfTest.Assert.Equal((PadStyle.Xbox, StyleSource.Guess), InputDevices.Guess("USB Gamepad", 0x0079, 0x0006), "an unknown pad gets Xbox names, marked unknown");
 
         // The choice: announced to listeners, and saved beside the bindings in the same file —
         // saving either must not lose the other.
@@ -294,6 +294,29 @@ public static partial class InputBindingTests
     /// an engine key shared with an on-foot one does not (one is read in the seat, the other on
     /// foot), and a global one collides with both.
     /// </summary>
+    /// <summary>
+    /// Every default pad bind lands on a control of the drawn pad and is named there, Start reads
+    /// "Pause", and a control shared by several binds (a stick's two axes) names each action once.
+    /// </summary>
+    private static void DiagramCoversLayout()
+    {
+        var defaults = InputBindings.Defaults;
+        var callouts = GamepadDiagram.Callouts(defaults);
+        foreach (var entry in InputBindings.Catalogue)
+        {
+            if (defaults[entry.Action][InputBindings.PadSlot] is not { } bind) continue;
+            if (bind.Kind == BindKind.PadButton && (JoyButton)bind.Code == JoyButton.Start) continue;
+            SelfTest.Assert.True(callouts.Values.Any(c => c.Split(" / ").Contains(entry.Label)),
+                $"the pad diagram names '{entry.Label}' ({entry.Action})");
+        }
+        SelfTest.Assert.Equal("Pause", callouts[GamepadDiagram.Part.Start], "Start reads Pause");
+        foreach (var (part, callout) in callouts)
+        {
+            var labels = callout.Split(" / ");
+            SelfTest.Assert.Equal(labels.Length, labels.Distinct().Count(), $"{part} names each action once ({callout})");
+        }
+    }
+
     private static void Conflicts()
     {
         var set = InputBindings.Defaults.Clone();

@@ -1,3 +1,4 @@
+using System;
 using Godot;
 using Zalteno.Core.Client.Map;
 using Zalteno.Core.World.Foliage;
@@ -112,24 +113,24 @@ public static class MapForestTests {
         // A moderate, mixed stand: plenty of variety within each biome.
         var stand = new Stand(1.0f, 3.0f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f);
         int[] forest = CountKindsFor(BiomeTable.Biome.Forest, in stand);
-        SelfTest.Assert.True(forest[(int)TreeSymbolKind.Birch] > 0, "Forest includes birch");
-        SelfTest.Assert.True(forest[(int)TreeSymbolKind.Conifer] > 0, "Forest includes conifers in mixed stands");
-        SelfTest.Assert.True(forest[(int)TreeSymbolKind.Maple] > 0, "Forest includes maples");
+        SelfTest.Assert.True(forest[(int)MapPainter.MapTreeKind.Birch] > 0, "Forest includes birch");
+        SelfTest.Assert.True(forest[(int)MapPainter.MapTreeKind.Conifer] > 0, "Forest includes conifers in mixed stands");
+        SelfTest.Assert.True(forest[(int)MapPainter.MapTreeKind.Maple] > 0, "Forest includes maples");
 
         int[] taiga = CountKindsFor(BiomeTable.Biome.Taiga, in stand);
-        SelfTest.Assert.True(taiga[(int)TreeSymbolKind.Conifer] > taiga[(int)TreeSymbolKind.Birch] * 4, "Taiga is predominantly conifer");
+        SelfTest.Assert.True(taiga[(int)MapPainter.MapTreeKind.Conifer] > taiga[(int)MapPainter.MapTreeKind.Birch] * 4, "Taiga is predominantly conifer");
 
         int[] rainforest = CountKindsFor(BiomeTable.Biome.Rainforest, in stand);
-        SelfTest.Assert.True(rainforest[(int)TreeSymbolKind.Maple] > rainforest[(int)TreeSymbolKind.Birch] * 2, "Rainforest is predominantly maple");
+        SelfTest.Assert.True(rainforest[(int)MapPainter.MapTreeKind.Maple] > rainforest[(int)MapPainter.MapTreeKind.Birch] * 2, "Rainforest is predominantly maple");
 
         int[] swamp = CountKindsFor(BiomeTable.Biome.Swamp, in stand);
-        SelfTest.Assert.True(swamp[(int)TreeSymbolKind.DeadSnag] > swamp[(int)TreeSymbolKind.Birch], "Swamp favours dead snags");
-        SelfTest.Assert.True(swamp[(int)TreeSymbolKind.Birch] > 0, "Swamp still mixes in birch");
+        SelfTest.Assert.True(swamp[(int)MapPainter.MapTreeKind.Dead] > swamp[(int)MapPainter.MapTreeKind.Birch], "Swamp favours dead snags");
+        SelfTest.Assert.True(swamp[(int)MapPainter.MapTreeKind.Birch] > 0, "Swamp still mixes in birch");
 
         int[] desert = CountKindsFor(BiomeTable.Biome.Desert, in stand);
         // This expects 100 because it equals Samples. Every one of the samples must be a dead
         // snag.
-        SelfTest.Assert.Equal(100, desert[(int)TreeSymbolKind.DeadSnag], "Desert only produces dead snags");
+        SelfTest.Assert.Equal(100, desert[(int)MapPainter.MapTreeKind.Dead], "Desert only produces dead snags");
     }
 
     private static int[] CountKindsFor(BiomeTable.Biome biome, in Stand stand) {

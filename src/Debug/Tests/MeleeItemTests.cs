@@ -1,3 +1,4 @@
+using System.Linq;
 using Godot;
 using Zalteno.Core.Actor.Player;
 using Zalteno.Core.Combat;

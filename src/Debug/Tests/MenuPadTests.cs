@@ -297,9 +297,9 @@ public static class MenuPadTests
 			FillsContent(menu, "the build menu");
 
 			// The rail leads with All, then Stations, then Foundations.
-			SelfTest.Assert.Equal("All", BuildMenu.Categories[0].Group, "All leads the build menu rail");
-			SelfTest.Assert.Equal("Stations", BuildMenu.Categories[1].Group, "Stations sits right below All as the first prerequisite");
-			SelfTest.Assert.Equal("Foundations", BuildMenu.Categories[2].Group, "Foundations follows Stations");
+			SelfTest.Assert.Equal("All", BuildMenu.Categories[0].Category, "All leads the build menu rail");
+			SelfTest.Assert.Equal("Stations", BuildMenu.Categories[1].Category, "Stations sits right below All as the first prerequisite");
+			SelfTest.Assert.Equal("Foundations", BuildMenu.Categories[2].Category, "Foundations follows Stations");
 
 			// On the pad the buttons wrap into rows, not one long line.
 			GridContainer grid = Field<GridContainer>(menu, "_grid", typeof(BuildMenu));
@@ -365,7 +365,7 @@ public static class MenuPadTests
 			SelfTest.Assert.False(first.HasFocus(), "moving the mouse drops the focus edge the keys or the pad left");
 
 			// A hidden focus, the kind a click gives, stays up for the click's sake.
-			second.GrabFocus(true);
+			second.GrabFocus();
 			viewport.PushInput(new InputEventMouseMotion { Relative = new Vector2(30, 0) });
 			SelfTest.Assert.True(second.HasFocus(), "focus a click gave (hidden) stays: taking it mid-click cancels the click");
 		}

@@ -128,13 +128,13 @@ public static class MusicTests
         AssertFwd.Equal(MusicMood.Night, MusicPlan.Choose(calm with { Hour = 23f }), "late is night");
         AssertFwd.Equal(MusicMood.City, MusicPlan.Choose(calm with { InCity = true }), "a settlement is city");
         AssertFwd.Equal(MusicMood.Hearth, MusicPlan.Choose(calm with { InCity = true, Sheltered = true }), "a roof beats the street");
-        AssertFwd.Equal(MusicMood.Sailing, MusicPlan.Choose(calm with { Travel = MusicTravel.Sailing }), "a boat under way");
+        AssertFwd.Equal(MusicMood.Sea, MusicPlan.Choose(calm with { Travel = MusicTravel.Sailing }), "a boat under way");
         // Flight is checked before shelter, so a roof while flying is still Flight.
         AssertFwd.Equal(MusicMood.Flight, MusicPlan.Choose(calm with { Travel = MusicTravel.Flying, Sheltered = true }),
             "a cabin is not a hearth when it is flying");
         AssertFwd.Equal(MusicMood.Dungeon, MusicPlan.Choose(calm with { InDungeon = true, Sheltered = true }),
             "a dungeon by day is a dungeon");
-        AssertFwd.Equal(MusicMood.Sanity, MusicPlan.Choose(calm with { InDungeon = true, Sanity = 0.1f }), "a mind gone beats the place");
+        AssertFwd.Equal(MusicMood.Dread, MusicPlan.Choose(calm with { InDungeon = true, Sanity = 0.1f }), "a mind gone beats the place");
         // Each case from here on adds one higher-priority flag to the one before: a threat
         // outranks sanity and flight, a contract outranks a threat, a siege outranks a contract,
         // and the Surge outranks a siege.
@@ -684,10 +684,10 @@ public static class MusicTests
         AssertFwd.True(stems.Drum.Max(MathF.Abs) > 0.01f, "siege drum stem has audio");
         AssertFwd.True(stems.Pluck.Max(MathF.Abs) > 0.01f, "siege pluck stem has audio");
 
-        var threatCalm = MusicPlan.StemGains(MusicMood.Threat, danger: 0.2f);
-        var threatPeak = MusicPlan.StemGains(MusicMood.Threat, danger: 0.9f);
-        AssertFwd.True(threatPeak.drum > threatCalm.drum && threatPeak.pluck > threatCalm.pluck
-            && threatPeak.pulse > threatCalm.pulse, "threat stems rise with danger");
+        var threatCalm = MusicPlan.StemGains(MusicMood.Threat, threat: 0.2f);
+        var threatPeak = MusicPlan.StemGains(MusicMood.Threat, threat: 0.9f);
+        AssertFwd.True(threatPeak.Mid > threatCalm.Mid && threatPeak.High > threatCalm.High
+            && threatPeak.Low > threatCalm.Low, "threat stems rise with danger");
     }
 
     static void MainTheme()
@@ -720,9 +720,9 @@ public static class MusicTests
         // MayMakeStreams and Close act on process-wide state. This test must leave the gate open,
         // or anything run after it sees a closing director.
         AssertFwd.True(MusicDirector.MayMakeStreams, "a worker may make streams while the game runs");
-        AssertFwd.True(MusicDirector.Close(100, wait: false), "closing with nothing being written returns at once");
+        AssertFwd.True(MusicDirector.Close(100, reopen: false), "closing with nothing being written returns at once");
         AssertFwd.False(MusicDirector.MayMakeStreams, "once closing, no worker makes another engine object");
-        MusicDirector.Close(0, wait: true);                                // reopen for the tests that follow
+        MusicDirector.Close(0, reopen: true);                                // reopen for the tests that follow
         AssertFwd.True(MusicDirector.MayMakeStreams, "reopened (tests only)");
     }
 }

@@ -183,14 +183,12 @@ public static class PersistenceTests
         SelfTest.Assert.Near(17.5f, back.WaveTimer, 0.001f, "with the next wave as near as it was");
         SelfTest.Assert.True(back.At is { } at && at.DistanceTo(state.At!.Value) < 0.01f, "drawn to the same base");
 
-        var from = state;
-        from.At = null;
+        var from = state with { At = null };
         SelfTest.Assert.True(
             HordeDirector.TryReadSiege(HordeDirector.WriteSiege(from), out back) && back.At is null,
             "a siege called from the console was drawn to nowhere");
 
-        var spent = state;
-        spent.WavesLeft = 0;
+        var spent = state with { WavesLeft = 0 };
         // Zero waves left makes TryReadSiege fail, so a load never resumes an empty siege.
         SelfTest.Assert.False(HordeDirector.TryReadSiege(HordeDirector.WriteSiege(spent), out _),
             "a spent siege is not resumed");
@@ -834,7 +832,7 @@ public static class PersistenceTests
         SelfTest.Assert.Near(0.75f, Weathering.LifeShare(0f), 1e-4f, "the shortest share");
         SelfTest.Assert.True(Weathering.LifeShare(0.999f) is < 1.2501f and > 1f, "the longest share");
 
-        var pile = new DropRecord("raw_meat", 5, 1f, Vector3.Zero);
+        var pile = new DropRecord("raw_meat", 5, 1f, Vector3.Zero, Vector3.Zero);
         // The second argument is the clock reading, not a span. The pile was built without
         // `since`, so it counts from zero and ages by exactly the value passed. Aged comes back in
         // days while the clock is in seconds.
@@ -852,7 +850,7 @@ public static class PersistenceTests
         DropField.Weather(pile with { Share = Weathering.LifeShare(0.999f) }, meat.LifeDays * 1.01 * Day, out gone);
         SelfTest.Assert.False(gone, "a pile with a long share outlives its kind's life");
 
-        var stone = new DropRecord("stone", 3, 1f, Vector3.Zero);
+        var stone = new DropRecord("stone", 3, 1f, Vector3.Zero, Vector3.Zero);
         var kept = DropField.Weather(stone, 29 * Day, out gone);
         SelfTest.Assert.False(gone, "stone never rots");
         // This is record equality. An untouched pile keeps even its Since, so there is nothing to
@@ -864,7 +862,7 @@ public static class PersistenceTests
     {
         ItemDatabase.Reload();
         var axe = Weathering.Of(ItemDatabase.Get("axe"));
-        var pile = new DropRecord("axe", 1, 0.9f, Vector3.Zero);
+        var pile = new DropRecord("axe", 1, 0.9f, Vector3.Zero, Vector3.Zero);
         var after = DropField.Weather(pile, 7 * Day, out bool gone);
         SelfTest.Assert.False(gone, "an axe is never gone");
         SelfTest.Assert.Near(0.9f - axe.WearPerDay * 7, after.Condition, 1e-4f, "a week of rust");
@@ -892,7 +890,7 @@ public static class PersistenceTests
         foreach (string id in new[] { "axe", "cooked_meat", "field_jacket_olive" })
         {
             if (!ItemDatabase.Has(id)) continue;
-            var pile = new DropRecord(id, 1, 1f, Vector3.Zero);
+            var pile = new DropRecord(id, 1, 1f, Vector3.Zero, Vector3.Zero);
             var one = DropField.Weather(pile, 20 * Day, out bool oneGone);
             var stepped = pile;
             bool anyGone = false;
@@ -912,7 +910,7 @@ public static class PersistenceTests
     static void LegacyPileStartsNow()
     {
         ItemDatabase.Reload();
-        var legacy = new DropRecord("raw_meat", 2, 1f, Vector3.Zero, Since: double.NaN);
+        var legacy = new DropRecord("raw_meat", 2, 1f, Vector3.Zero, Vector3.Zero, Since: double.NaN);
         SelfTest.Assert.True(double.IsNaN(legacy.Since), "a pile from an old file has no time");
         var fresh = DropField.Weather(legacy, 500 * Day, out bool gone, sheltered: false);
         SelfTest.Assert.False(gone, "it is not backdated to the start of the world");
@@ -929,8 +927,8 @@ public static class PersistenceTests
         UserPaths.RemoveTree(home);
         try
         {
-            var meat = new DropRecord("cooked_meat", 3, 1f, new Vector3(1, 2, 3), Since: 12_345.5, Aged: 2.25f, share: 1.125f);
-            var stone = new DropRecord("stone", 1, 1f, new Vector3(4, 5, 6), Since: double.NaN);
+            var meat = new DropRecord("cooked_meat", 3, 1f, new Vector3(1, 2, 3), Vector3.Zero, Since: 12_345.5, Aged: 2.25f, Share: 1.125f);
+            var stone = new DropRecord("stone", 1, 1f, new Vector3(4, 5, 6), Vector3.Zero, Since: double.NaN);
 
             var store = DropStore.LoadFrom(home);
             store.Capture(new[] { meat, stone });

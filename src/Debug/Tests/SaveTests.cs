@@ -96,8 +96,8 @@ namespace Zalteno.Core.Debug.Tests
             string file = dir + "/thing.bin";
             try
             {
-                SelfTest.Assert.True(SafeFile.WriteBytes(file, new byte[] { 171, 1, 2, 3 }, "test", readable: Good), "first write failed");
-                SelfTest.Assert.True(SafeFile.WriteBytes(file, new byte[] { 171, 4, 5, 6 }, "test", readable: Good), "second write failed");
+                SelfTest.Assert.True(SafeFile.WriteBytes(file, new byte[] { 171, 1, 2, 3 }, "test", isGood: Good), "first write failed");
+                SelfTest.Assert.True(SafeFile.WriteBytes(file, new byte[] { 171, 4, 5, 6 }, "test", isGood: Good), "second write failed");
 
                 Write(file, "x"); // cut short or otherwise unreadable
                 byte[] read = SafeFile.ReadBytes(file, "test", Good);
@@ -330,7 +330,7 @@ namespace Zalteno.Core.Debug.Tests
 
             var shut = BuildPiece.Create(1, def, Vector3.Zero, yaw: 0f, health: def.Durability);
             var open = BuildPiece.Create(2, def, new Vector3(4f, 0f, 0f), yaw: 0f, health: def.Durability);
-            open.SetOpen(true, sound: true);
+            open.SetOpen(true);
 
             try
             {
@@ -962,7 +962,7 @@ namespace Zalteno.Core.Debug.Tests
             // loaded, and the store must save them just as it saves captured nodes.
             var records = new List<DropRecord>
             {
-                new DropRecord("wood", 10, 1f, new Vector3(300f, 10f, 300f)),
+                new DropRecord("wood", 10, 1f, new Vector3(300f, 10f, 300f), Vector3.Zero),
                 new DropRecord("stone", 5, 0.8f, new Vector3(500f, 15f, 500f), new Vector3(0.1f, 0.2f, 0.3f)),
             };
             store.Capture(records);
@@ -984,8 +984,8 @@ namespace Zalteno.Core.Debug.Tests
             var store = BuildStore.LoadFrom(dir);
             var records = new List<BuildRecord>
             {
-                new BuildRecord("wood_wall", new Vector3(400f, 5f, 400f), Yaw: 1.57f, Health: 100f, open: false),
-                new BuildRecord("wood_door", new Vector3(600f, 5f, 600f), Yaw: 0f, Health: 80f, open: true),
+                new BuildRecord("wood_wall", new Vector3(400f, 5f, 400f), Yaw: 1.57f, Health: 100f, Open: false),
+                new BuildRecord("wood_door", new Vector3(600f, 5f, 600f), Yaw: 0f, Health: 80f, Open: true),
             };
             store.Capture(records);
             SelfTest.Assert.True(store.Save(), "store.Save failed for record capture");
@@ -1076,7 +1076,7 @@ namespace Zalteno.Core.Debug.Tests
                 // one, to move it.
                 for (int i = 0; i < 12; i++)
                 {
-                    StreamBudget.SampleFrame(frameMs: 13.0, streamMs: 3.5);
+                    StreamBudget.SampleFrame(frameMs: 13.0, cpuMs: 3.5);
                 }
 
                 long grown = StreamBudget.EffectiveFrameUsec;
@@ -1086,7 +1086,7 @@ namespace Zalteno.Core.Debug.Tests
                 // Spending 8 of 8.3 ms on streaming is CPU-bound, so the budget moves back down.
                 for (int i = 0; i < 20; i++)
                 {
-                    StreamBudget.SampleFrame(frameMs: 8.3, streamMs: 8.0);
+                    StreamBudget.SampleFrame(frameMs: 8.3, cpuMs: 8.0);
                 }
 
                 SelfTest.Assert.True(StreamBudget.EffectiveFrameUsec < grown,
@@ -1096,7 +1096,7 @@ namespace Zalteno.Core.Debug.Tests
                 // like.
                 StreamBudget.AdaptiveEnabled = false;
                 SelfTest.Assert.Equal(3000L,
-                    StreamBudget.SampleFrame(frameMs: 20.0, streamMs: 2.0),
+                    StreamBudget.SampleFrame(frameMs: 20.0, cpuMs: 2.0),
                     "disabled adaptive returns base FrameUsec");
             }
             finally

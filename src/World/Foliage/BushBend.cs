@@ -261,6 +261,54 @@ public static class BushBend
     }
 
     /// <summary>
+    /// The CPU copy of the shaders' <c>bush_bend_apply</c>: how a bush rooted at <paramref name="root"/>, <paramref name="height"/> tall and
+    /// <paramref name="radius"/> wide, bends under <paramref name="slots"/>. <paramref name="roll"/> is the bush's own 0–1 hash and
+    /// <paramref name="response"/> its material's <c>bend_response</c>. The strongest displacer wins: <paramref name="dir"/> is the unit ground
+    /// direction (Y is world Z) the bush leans to and <paramref name="angle"/> its lean, up to <see cref="MaxBendRadians"/>. Returns whether it bends.
+    /// </summary>
+    public static bool Evaluate(Vector3 root, float height, float radius, float roll, float response, Displacer[] slots, out Vector2 dir, out float angle)
+    {
+        dir = Vector2.Zero;
+        angle = 0f;
+        var best = 0f;
+        // The strip's QuickRadius counts on no plant reaching farther than this.
+        radius = Math.Clamp(radius, 0.05f, MaxPlantRadius);
+        foreach (var d in slots)
+        {
+            var offset = new Vector2((float)(root.X - d.Center.X), (float)(root.Z - d.Center.Z));
+            if (offset.LengthSquared() > d.QuickRadius * d.QuickRadius) continue;
+
+            // Vertical gate: the body's span must meet the bush's, from its root to its top; a gap fades the bend out over the pad.
+            var gap = MathF.Max((float)(d.Center.Y - d.HalfY - root.Y) - height, (float)(root.Y - d.Center.Y - d.HalfY));
+            var gate = 1f - SmoothStep(0f, d.Pad, gap);
+
+            // The footprint's own frame: along its axis and across it.
+            var across = new Vector2(-d.AxisA.Y, d.AxisA.X);
+            var along = (float)offset.Dot(d.AxisA);
+            var side = (float)offset.Dot(across);
+
+            // Distance outside the ellipse, to first order: (f - 1) / |grad f| with f = |p / half|. Inside it, the bush is under the body.
+            var q = MathF.Sqrt(along * along / (d.HalfA * d.HalfA) + side * side / (d.HalfB * d.HalfB));
+            var grad = MathF.Sqrt(along * along / MathF.Pow(d.HalfA, 4) + side * side / MathF.Pow(d.HalfB, 4));
+            var outside = (q > 1f ? (q - 1f) * q / grad : 0f) - d.Pad;
+            // Full bend within the pad, fading to nothing over the plant's reach beyond it.
+            var bend = d.Strength * gate * (1f - SmoothStep(0f, radius, outside));
+            if (bend <= best) continue;
+            best = bend;
+
+            // Away from the body's spine: its axis less one width at each end. Along a long log the bush leans straight across it; off a short
+            // body's end or corner, away from the centre.
+            var spine = MathF.Max(d.HalfA - 2f * d.HalfB, 0f);
+            var away = (along - Math.Clamp(along, -spine, spine)) * d.AxisA + side * across;
+            // On the spine there is no away: the roll picks the side, a roll past one half the other side.
+            dir = away.LengthSquared() > 1e-8f ? away.Normalized() : (roll < 0.5f ? across : -across);
+        }
+
+        angle = MathF.Min(MaxBendRadians * best * response, MaxBendRadians);
+        return angle > 0f;
+    }
+
+    /// <summary>
     /// Squared ground distance is kept, so the sort needs no square root and height never counts.
     /// </summary>
     private static void AddIfInRange(Displacer displacer, Vector3 focus)
