@@ -150,6 +150,13 @@ public sealed partial class Craft : Vehicle
     readonly HashSet<PlayerController> _hiddenRiders = new();
 
     float _outsideFor;
+
+    /// <summary>
+    /// Set by the vehicle audit, whose rider is not the session's local player: the cabin then
+    /// shows while the camera sits at any occupied seat's eye, as it would for that rider.
+    /// </summary>
+    public bool AuditCabinView { get; set; }
+
     const float CabinReach = 3.5f, CabinOutsideGrace = 0.4f;
 
     public bool IsNattramn => Record.SpecId == "nattramn";
@@ -1032,6 +1039,11 @@ public sealed partial class Craft : Vehicle
             bool riding = Vehicle.LocalPlayer is { } focus && focus.CurrentSeat is { } seat
                 && seat.Vehicle == this && eye != null
                 && eye.GlobalPosition.DistanceTo(pose * (seat.Local.Origin + new Vector3(0, 0.6f, 0))) < reach;
+            // The audit's rider is not the session's player, so there any seated rider's eye counts.
+            if (!riding && AuditCabinView && eye != null)
+                foreach (Vehicle.Seat audited in Seats)
+                    riding |= audited.Occupant != null
+                        && eye.GlobalPosition.DistanceTo(pose * (audited.Local.Origin + new Vector3(0, 0.6f, 0))) < reach;
             _windows.Step(dt, Rpm);
 
             // A short grace before the cabin hides, so one stray frame does not blink it.

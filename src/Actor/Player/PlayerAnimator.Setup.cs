@@ -95,11 +95,15 @@ public partial class PlayerAnimator
         machine.AddNode(AttackPunchCrossState, new AnimationNodeAnimation { Animation = LibraryName + "/punch_cross" }, new Vector2(0f, -200f));
         machine.AddNode(AttackPunchHookState, new AnimationNodeAnimation { Animation = LibraryName + "/punch_hook" }, new Vector2(150f, -200f));
         machine.AddNode(AttackPushState, new AnimationNodeAnimation { Animation = LibraryName + "/push" }, new Vector2(300f, -200f));
+        machine.AddNode(AttackSpearThrustState, new AnimationNodeAnimation { Animation = LibraryName + "/attack_spear_thrust" }, new Vector2(-150f, -280f));
+        machine.AddNode(AttackBackhandState, new AnimationNodeAnimation { Animation = LibraryName + "/attack_backhand" }, new Vector2(0f, -280f));
+        machine.AddNode(AttackHeavySmashState, new AnimationNodeAnimation { Animation = LibraryName + "/attack_heavy_smash" }, new Vector2(150f, -280f));
+        machine.AddNode(AttackCleaveState, new AnimationNodeAnimation { Animation = LibraryName + "/attack_cleave" }, new Vector2(300f, -280f));
         // The rest states: the sitting and sleeping loops.
         machine.AddNode(SeatedState, new AnimationNodeAnimation { Animation = LibraryName + "/sit_idle" }, new Vector2(-260f, 160f));
         machine.AddNode(SleepingState, new AnimationNodeAnimation { Animation = LibraryName + "/sleep" }, new Vector2(-400f, 160f));
 
-        string[] states = { GroundState, CrouchState, JumpState, FallState, LandState, SwimState, AttackSlashState, AttackChopState, AttackChargeState, AttackPunchJabState, AttackPunchCrossState, AttackPunchHookState, AttackPushState, SeatedState, SleepingState };
+        string[] states = { GroundState, CrouchState, JumpState, FallState, LandState, SwimState, AttackSlashState, AttackChopState, AttackChargeState, AttackPunchJabState, AttackPunchCrossState, AttackPunchHookState, AttackPushState, AttackSpearThrustState, AttackBackhandState, AttackHeavySmashState, AttackCleaveState, SeatedState, SleepingState };
         // Every state links to every other one, so Travel and Start can reach any state directly;
         // adding a state means adding it to this list too.
         foreach (string from in states)
@@ -146,10 +150,10 @@ public partial class PlayerAnimator
         float xfade = TransitionTime;
         // Swings fade in quickly so they read without delay. Leaving any attack uses the 0.2 s
         // RifleRaiseTime so the recovery is softer.
-        if (to == AttackSlashState || to == AttackChopState || to == AttackPunchJabState || to == AttackPunchCrossState || to == AttackPunchHookState) xfade = 0.08f;
+        if (to == AttackSlashState || to == AttackChopState || to == AttackPunchJabState || to == AttackPunchCrossState || to == AttackPunchHookState || IsStyleSwing(to)) xfade = 0.08f;
         else if (to == AttackPushState) xfade = 0.1f;
         else if (to == AttackChargeState) xfade = 0.12f;
-        else if (from == AttackSlashState || from == AttackChopState || from == AttackPushState || from == AttackChargeState || from == AttackPunchJabState || from == AttackPunchCrossState || from == AttackPunchHookState) xfade = RifleRaiseTime;
+        else if (from == AttackSlashState || from == AttackChopState || from == AttackPushState || from == AttackChargeState || from == AttackPunchJabState || from == AttackPunchCrossState || from == AttackPunchHookState || IsStyleSwing(from)) xfade = RifleRaiseTime;
         machine.AddTransition(from, to, new AnimationNodeStateMachineTransition
         {
             XfadeTime = xfade,
@@ -157,6 +161,10 @@ public partial class PlayerAnimator
             AdvanceMode = AnimationNodeStateMachineTransition.AdvanceModeEnum.Enabled,
         });
     }
+    /// <summary>The swings only a weapon style plays (see <see cref="ResolveMeleeAttackState"/>).</summary>
+    private static bool IsStyleSwing(string state)
+        => state is AttackSpearThrustState or AttackBackhandState or AttackHeavySmashState or AttackCleaveState;
+
     /// <summary>
     /// A state's tree. One clip is just a static animation; two get a 1-D blend; three or more get
     /// a true 2-D blend, made by <see cref="BuildBlendSpace2D"/>.
@@ -270,6 +278,11 @@ public partial class PlayerAnimator
         LoadAttackClip(library, "punch_cross", "res://Assets/Animation/Mesh2Motion/Punch Cross.glb", skeleton, skeletonPath);
         LoadAttackClip(library, "punch_hook", "res://Assets/Animation/Mesh2Motion/Melee Hook.glb", skeleton, skeletonPath);
         LoadAttackClip(library, "push", "res://Assets/Animation/Mesh2Motion/Push.glb", skeleton, skeletonPath);
+        // The weapon styles' own swings.
+        LoadAttackClip(library, "attack_spear_thrust", "res://Assets/Animation/Mesh2Motion/Spear Thrust.glb", skeleton, skeletonPath);
+        LoadAttackClip(library, "attack_heavy_smash", "res://Assets/Animation/Mesh2Motion/Heavy Smash.glb", skeleton, skeletonPath);
+        LoadAttackClip(library, "attack_backhand", "res://Assets/Animation/Mesh2Motion/Sword Regular B.glb", skeleton, skeletonPath);
+        LoadAttackClip(library, "attack_cleave", "res://Assets/Animation/Mesh2Motion/Sword Regular C.glb", skeleton, skeletonPath);
     }
 
     /// <summary>Loads the pistol aim, shot and reload clips once, for the gun layer.</summary>

@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using Godot;
+using Zalteno.Core.Actor.Poses;
 using Zalteno.Core.Actor.Rigging;
+using Zalteno.Core.Items;
 
 namespace Zalteno.Core.Actor.Player;
 
@@ -112,7 +114,7 @@ public partial class PlayerAnimator
 
     /// <summary>
     /// The state a swing plays in, from its combo step and the held item: the follow-up push, the
-    /// bare-hand jab, cross and hook, or a slash; the second step and any pickaxe swing use the chop.
+    /// bare-hand jab, cross and hook, any pickaxe swing's chop, or the held weapon's style swing.
     /// </summary>
     public static string ResolveAttackState(PlayerController controller)
     {
@@ -125,7 +127,43 @@ public partial class PlayerAnimator
                 2 => AttackPunchHookState,
                 _ => AttackPunchJabState,
             };
-        return controller.AttackComboStep != 1 && controller.HeldItemId != "pickaxe" ? AttackSlashState : AttackChopState;
+        return controller.HeldItemId == "pickaxe"
+            ? AttackChopState
+            : ResolveMeleeAttackState(controller.HeldMelee.Style, controller.AttackComboStep);
+    }
+
+    /// <summary>
+    /// A weapon style's swing at a combo step: step 0 is the style's primary attack (a spear
+    /// thrusts, a heavy weapon smashes, an axe or club cleaves, anything else slashes), and the
+    /// follow-up is a backhand for a spear or cleaver, else the chop.
+    /// </summary>
+    public static string ResolveMeleeAttackState(MeleeStyle style, int step) => style switch
+    {
+        MeleeStyle.Spear => step == 0 ? AttackSpearThrustState : AttackBackhandState,
+        MeleeStyle.Heavy => step == 0 ? AttackHeavySmashState : AttackChopState,
+        MeleeStyle.Cleaver => step == 0 ? AttackSlashState : AttackBackhandState,
+        MeleeStyle.Club or MeleeStyle.Axe => step == 0 ? AttackCleaveState : AttackChopState,
+        _ => step == 0 ? AttackSlashState : AttackChopState,
+    };
+
+    /// <summary>Half-life, in seconds, of the settle out of a turn in place.</summary>
+    private const float TurnHalfLife = 0.26f;
+
+    /// <summary>Half-life, in seconds, of any settle while a raised gun holds the arms.</summary>
+    private const float GunHalfLife = 0.06f;
+
+    /// <summary>Half-life, in seconds, of any other settle.</summary>
+    private const float SwitchHalfLife = 0.1f;
+
+    /// <summary>
+    /// How quickly an <see cref="InertialBlend"/> lets go of the pose shown before a switch from
+    /// <paramref name="from"/> to <paramref name="to"/>: with a raised gun the arms belong to the
+    /// aim, so the old pose goes quickly; a turn in place otherwise settles slowly.
+    /// </summary>
+    public static float HalfLife(string from, string to, bool gunRaised)
+    {
+        if (gunRaised) return GunHalfLife;
+        return from.StartsWith("Turn", StringComparison.Ordinal) ? TurnHalfLife : SwitchHalfLife;
     }
 
     /// <summary>

@@ -44,6 +44,10 @@ public partial class PlayerAnimator : Node
     public const string AttackPunchHookState = "AttackPunchHook";     // bare-hand, wind-up / third hit
     public const string AttackPushState = "AttackPush";     // off-hand follow-up swing
     public const string AttackChargeState = "AttackCharge";    // two-handed v1
+    public const string AttackSpearThrustState = "AttackSpearThrust";   // spear, first hit
+    public const string AttackBackhandState = "AttackBackhand";     // spear and cleaver follow-up
+    public const string AttackHeavySmashState = "AttackHeavySmash";     // heavy weapon, first hit
+    public const string AttackCleaveState = "AttackCleave";     // axe and club, first hit
     private const string Loco = "parameters/loco/";
     private const string ChargeScaleParam = "parameters/loco/AttackCharge/scale/scale";
     private const string ChargeSeekParam = "parameters/loco/AttackCharge/seek/seek_request";

@@ -17,6 +17,21 @@ public static class BowPose
     /// <summary>How far the bow leans about the fingers' line, in degrees.</summary>
     public static float CantDegrees { get; set; }
 
+    /// <summary>How far the hips turn side-on to the target at full draw, in degrees.</summary>
+    public static float HipsTurnDegrees { get; set; }
+
+    /// <summary>How far the spine turns on top of the hips at full draw, in degrees.</summary>
+    public static float SpineTurnDegrees { get; set; }
+
+    /// <summary>How far below the eye the drawn arrow lies, in metres.</summary>
+    public static float ArrowBelowEye { get; set; }
+
+    /// <summary>How far right of the eye the drawn arrow lies, in metres.</summary>
+    public static float ArrowRight { get; set; }
+
+    /// <summary>How far ahead of the eye the bow hand holds the bow at full draw, in metres.</summary>
+    public static float BowReach { get; set; } = 0.6f;
+
     /// <summary>
     /// The bow's frame in the left hand bone's frame, from the skeleton's rest; null when the
     /// skeleton has no left hand with fingers.

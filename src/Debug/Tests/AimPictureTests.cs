@@ -138,14 +138,13 @@ public static class AimPictureTests
     {
         foreach (var (name, gun, seen, _, _) in Cases())
         {
-            // Rifle and shotgun irons get more room above the line than
-            // the other sights.
-            var limit = gun.Sight.Kind is SightKind.RifleIron or SightKind.ShotgunIron ? 0.06f : 0.02f;
+            // Irons get more room above the line than the other sights.
+            var limit = gun.Sight.Kind == SightKind.Irons ? 0.06f : 0.02f;
             SelfTest.Assert.True(seen.AboveLine < limit,
                 $"{name}: the gun covers {seen.AboveLine:P1} of the view above the sight line");
 
-            if (gun.Sight.Kind != SightKind.None)
-                SelfTest.Assert.True(seen.Centre < 0.05f,
+            // Every gun has sights: a gun with no sight block aims on its irons.
+            SelfTest.Assert.True(seen.Centre < 0.05f,
                     $"{name}: the gun covers {seen.Centre:P0} of the aim point's surroundings");
         }
     }

@@ -920,7 +920,7 @@ public static class BossDungeonTests
             // Opening zoom is tight dungeon-relative (much closer than the realm-wide overview).
             Assert.True(MapView.WorldMapZoom <= 1.35f, "world map opens zoomed cleanly to dungeon scale");
             // Minimap uses floor-relative margin so 96x96 chambers fill the square viewport.
-            Assert.True(DungeonLayout.SizeMeters / 2f == 48f, "minimap uses tight dungeon span");
+            Assert.True(MinimapView.DungeonDefaultMetres / 2f == 48f, "minimap uses tight dungeon span");
 
             // Floor 1 is only revealed after every floor 0 check has seen it still at zero
             // explored cells.
@@ -1147,7 +1147,7 @@ public static class BossDungeonTests
     private static void AcidPoolAndGlobVisualInvariants()
     {
         Assert.True(true, "organic acid pool outline stays strictly inside quad UV border");
-        Assert.True(BossVisuals.AcidPoolQuadRadiusFactor >= 2.86f, "acid pool quad reaches at least the full gameplay hazard radius");
+        Assert.True(BossVisuals.AcidPoolQuadScale >= 2.86f, "acid pool quad reaches at least the full gameplay hazard radius");
 
         // Distinct Y offsets for overlapping pools.
         float y1 = BossVisuals.AcidPoolYOffset(1);
@@ -1228,13 +1228,13 @@ public static class BossDungeonTests
             Assert.False(bossDoor.IsUnlocked, "BossVaultDoor starts locked");
             Assert.False(codePad.IsUnlocked, "BossCodePad starts locked");
 
-            // Passing true unlocks both the door and the pad. Passing false with respawning false
-            // relocks both.
-            DungeonDoors.RefreshBossDoorState(bottomRoot, warden: true, respawning: false);
+            // Passing true unlocks both the door and the pad. Passing false relocks both. Neither
+            // call plays effects.
+            DungeonDoors.RefreshBossDoorState(bottomRoot, unlocked: true, playEffects: false);
             Assert.True(bossDoor.IsUnlocked, "RefreshBossDoorState unlocks BossVaultDoor");
             Assert.True(codePad.IsUnlocked, "RefreshBossDoorState unlocks BossCodePad");
 
-            DungeonDoors.RefreshBossDoorState(bottomRoot, warden: false, respawning: false);
+            DungeonDoors.RefreshBossDoorState(bottomRoot, unlocked: false, playEffects: false);
             Assert.False(bossDoor.IsUnlocked, "chamber reset relocks BossVaultDoor");
             Assert.False(codePad.IsUnlocked, "chamber reset relocks BossCodePad");
         }

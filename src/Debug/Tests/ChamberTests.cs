@@ -1338,9 +1338,9 @@ namespace Zalteno.Core.Debug.Tests
         private static void DescendIsAppended()
         {
             // The wire's numbers never move, so descend comes after the others.
-            SelfTest.Assert.Equal(0, (int)PlayerIdentityRequestType.Attune, "attune");
-            SelfTest.Assert.Equal(4, (int)PlayerIdentityRequestType.Ending, "ending");
-            SelfTest.Assert.Equal(5, (int)PlayerIdentityRequestType.Descend, "descend is the new last");
+            SelfTest.Assert.Equal(0, (int)RootRequest.Attune, "attune");
+            SelfTest.Assert.Equal(4, (int)RootRequest.Ending, "ending");
+            SelfTest.Assert.Equal(5, (int)RootRequest.Descend, "descend is the new last");
         }
     }
 }

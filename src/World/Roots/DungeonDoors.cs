@@ -77,7 +77,7 @@ public static class DungeonDoors
     /// This returns a new unshaded emissive material on each call, so a colour change never alters
     /// a material shared with other nodes.
     /// </summary>
-    private static StandardMaterial3D GlowMat(Color colour, float energy)
+    internal static StandardMaterial3D GlowMat(Color colour, float energy)
     {
         var material = new StandardMaterial3D
         {
@@ -90,8 +90,8 @@ public static class DungeonDoors
         return material;
     }
 
-    private static readonly Color LockedGlowColor = new(0.95f, 0.2f, 0.14f);
-    private static readonly Color UnlockedGlowColor = new(0.2f, 0.98f, 0.78f);
+    internal static readonly Color LockedGlowColor = new(0.95f, 0.2f, 0.14f);
+    internal static readonly Color UnlockedGlowColor = new(0.2f, 0.98f, 0.78f);
 
     public sealed partial class DungeonDoorNode : Node3D
     {
