@@ -6,7 +6,7 @@ using Zalteno.Core.App;
 namespace Zalteno.Core.Vehicles
 {
     /// <summary>One-off VFX for an aircraft ejection.</summary>
-    public static class JetEjectFx
+    public static partial class JetEjectFx
     {
         public static void SpawnJettisonedCanopy(Jet jet)
         {

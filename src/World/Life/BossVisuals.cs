@@ -11,7 +11,7 @@ namespace Zalteno.Core.World.Life;
 /// <summary>
 /// Shader-driven visual treatment for Warden bosses and their telegraph fx.
 /// </summary>
-public static class BossVisuals
+public static partial class BossVisuals
 {
     /// <summary>
     /// AcidGlobNode integrates with its own Gravity constant of the same value. They are separate,

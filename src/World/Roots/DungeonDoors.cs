@@ -9,7 +9,7 @@ using Zalteno.Core.World.Life;
 
 namespace Zalteno.Core.World.Roots;
 
-public static class DungeonDoors
+public static partial class DungeonDoors
 {
     private const uint DoorCollisionLayer = 1;
 
