@@ -7,9 +7,8 @@ using Zalteno.Core.Client.Vitals;
 
 namespace Zalteno.Tests;
 
-/// <summary>Client rules whose files are still pending: the map's grid reference for a world
-/// position, the felt-temperature tint of the vitals, and the credits read from their data file.</summary>
-public class ClientPendingTests
+/// <summary>Client rules: the map's grid reference for a world position, the felt-temperature tint of the vitals, and the credits read from their data file.</summary>
+public class ClientRuleTests
 {
     [Fact]
     public void AWorldPositionGetsItsGridReferenceAndParsesBack()

@@ -7,7 +7,7 @@ using Zalteno.Core.World.Roots;
 namespace Zalteno.Tests;
 
 /// <summary>Key bindings' stored form, the update check's version order and an Alcove's loot roll.</summary>
-public class AppPendingTests
+public class AppRuleTests
 {
     [Fact]
     public void ABindingReadsBackFromItsStoredForm()
