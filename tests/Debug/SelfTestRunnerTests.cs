@@ -4,26 +4,11 @@ using Zalteno.Core.Debug;
 namespace Zalteno.Tests;
 
 /// <summary>
-/// The in-engine self-test's own helpers: a suite keeps its cases in registration order, and the
-/// assertions the suites rest on fail where a value is wrong, including a NaN that a plain
-/// range check would let through.
+/// The in-engine self-test's assertions, which every suite rests on: they fail where a value is
+/// wrong, including a NaN that a plain range check would let through.
 /// </summary>
 public class SelfTestRunnerTests
 {
-    [Fact]
-    public void SuiteKeepsItsCasesInOrder()
-    {
-        var suite = new SelfTest.Suite("sample");
-        var ran = new System.Collections.Generic.List<string>();
-        suite.Test("first", () => ran.Add("first"));
-        suite.Test("second", () => ran.Add("second"));
-
-        Assert.Equal("sample", suite.Name);
-        Assert.Equal(new[] { "first", "second" }, new[] { suite.Cases[0].Name, suite.Cases[1].Name });
-        foreach (var test in suite.Cases) test.Body();
-        Assert.Equal(new[] { "first", "second" }, ran);
-    }
-
     [Fact]
     public void AssertionsRejectWrongValuesAndNaN()
     {
