@@ -109,12 +109,10 @@ public sealed partial class AnimalField
         float reach = radius * radius;
         foreach (var presence in _presences)
             if (FlatSquared(presence.Position, record.Position) <= reach) into.Add(presence);
+        // Players in range are always added; animals only when the brain notices them.
         foreach (var other in _animals.Values)
-        {
-            if (ReferenceEquals(other, record) || other.IsDead) continue;
-            if (FlatSquared(other.Position, record.Position) > reach) continue;
-            into.Add(Senses.AnimalPresence(other, other.Desired));
-        }
+            if (FlatSquared(other.Position, record.Position) <= reach && AnimalBrain.Notices(record, other))
+                into.Add(Senses.AnimalPresence(other, other.Desired));
     }
 
     public bool Locate(Quarry who, out Presence presence)
@@ -155,22 +153,12 @@ public sealed partial class AnimalField
         return count == 0 ? record.Home : sum / count;
     }
 
-    /// <summary>A push away from every animal closer than the two bodies allow, stronger the closer.</summary>
+    /// <summary>The push of <see cref="Crowding"/> away from the animals of its cell, at most unit length.</summary>
     public Vector3 Separation(AnimalRecord record)
     {
         Vector3 push = Vector3.Zero;
-        if (CellOf(record) is not { } cell) return push;
-        foreach (var other in cell)
-        {
-            if (ReferenceEquals(other, record) || other.IsDead) continue;
-            float reach = AnimalSpecies.TouchDistance(record.Species, other.Species) * 1.2f;
-            Vector3 away = record.Position - other.Position;
-            away.Y = 0f;
-            float distance = (float)away.Length();
-            if (distance >= reach || distance < 1e-4f) continue;
-            push += away / distance * (1f - distance / reach);
-        }
-        return push;
+        if (CellOf(record) is { } cell) Crowding.Accumulate(record, cell, ref push);
+        return push.LengthSquared() > 1f ? push.Normalized() : push;
     }
 
     public void ForEachHerdMate(AnimalRecord record, Action<AnimalRecord> visit)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Godot;
+using Zalteno.Core.Items;
 using Zalteno.Core.Net;
 
 namespace Zalteno.Core.World.Persistence;
@@ -48,8 +49,16 @@ public sealed partial class Homecoming : Node
         // The absence runs from the earliest change noted to the clock at the start.
         double away = _notes.Count == 0 ? 0 : Math.Max(0, Catchup.Now - _notes.Min(n => n.Event.At));
         if (_notes.Count > 0 && Session.IsAuthority)
-            foreach (string line in Compose(away, _notes.Select(n => n.Event)))
+        {
+            var lines = Compose(away, _notes.Select(n => n.Event));
+            // The host's log keeps it, which is all a dedicated server has; each player present reads it on screen.
+            foreach (string line in lines)
                 GD.Print("[homecoming] " + line);
+            foreach (var body in Session.Bodies.Values)
+                if (IsInstanceValid(body) && body.GetNodeOrNull<PlayerInventory>("Inventory") is { } inventory)
+                    foreach (string line in lines)
+                        inventory.Notify(line);
+        }
         _notes.Clear();
     }
 
@@ -85,9 +94,14 @@ public sealed partial class Homecoming : Node
 
         var changes = new List<string>();
         var list = events.ToList();
-        // Changes that name a subject share one line per kind, their subjects listed.
+        // Changes that name a subject share one line per kind, their subjects listed once each;
+        // a kind with one subject adds up as the plain changes do.
         foreach (var group in list.Where(e => e.Subject != null && e.What.Contains("{0}")).GroupBy(e => e.What))
-            changes.Add(string.Format(CultureInfo.InvariantCulture, group.Key, JoinAnd(group.Select(e => e.Subject).ToList())));
+        {
+            var subjects = group.GroupBy(e => e.Subject).Select(s => (Name: s.Key, Count: s.Sum(e => e.Count))).ToList();
+            string line = string.Format(CultureInfo.InvariantCulture, group.Key, JoinAnd(subjects.Select(s => s.Name).ToList()));
+            changes.Add(subjects.Count == 1 && subjects[0].Count > 1 ? $"{line} ×{subjects[0].Count}" : line);
+        }
         var plain = list.Where(e => e.Subject == null || !e.What.Contains("{0}"))
             .GroupBy(e => e.What)
             .Select((g, order) => (What: g.Key, Count: g.Sum(e => e.Count), Order: order))
