@@ -30,6 +30,7 @@ public static class GraphicsSettings
     /// <remarks>
     /// <para>Without TAA the soft shadow filter gives way to hard shadows. The two are set together in
     /// <see cref="ApplyViewport"/> and <see cref="UpdateTemporalAa"/>.</para>
+    /// <para>"smaa" stays the saved name of the sharp mode, which renders with FXAA.</para>
     /// </remarks>
     public static readonly string[] AntiAliasModes = ["taa", "smaa", "ghost"];
 
@@ -159,12 +160,12 @@ public static class GraphicsSettings
 
     /// <summary>
     /// Whether the anti-aliasing was forced from the command line, and to what:
-    /// <c>--aa=taa</c> or <c>--aa=smaa</c>.
+    /// <c>--aa=taa</c> or <c>--aa=smaa</c> (FXAA).
     /// </summary>
     static readonly bool? ForcedTaa = ReadForcedTaa();
 
     /// <summary>
-    /// <c>--aa=flip</c>: switch between TAA and SMAA every two seconds, and print the frame times
+    /// <c>--aa=flip</c>: switch between TAA and FXAA every two seconds, and print the frame times
     /// just after each switch and the worst frame between switches.
     /// </summary>
     static bool _flip;
@@ -213,7 +214,7 @@ public static class GraphicsSettings
         // Flip mode outranks a forced mode, which outranks the menu choice.
         bool taa = _flip ? FlipStep(delta) : ForcedTaa ?? _taaChosen;
         _taaWanted = taa;
-        // Exactly one of TAA and SMAA is ever on, and both are written only when TAA changes.
+        // Exactly one of TAA and FXAA is ever on, and both are written only when TAA changes.
         if (root.UseTaa != taa)
         {
             root.UseTaa = taa;
@@ -244,14 +245,14 @@ public static class GraphicsSettings
         else if (sinceSwitch > 4)
             _flipWorstOther = Math.Max(_flipWorstOther, delta);
 
-        // Two-second phases of engine uptime: 0–1999 ms is TAA, 2000–3999 ms is SMAA, 4000 ms is
+        // Two-second phases of engine uptime: 0–1999 ms is TAA, 2000–3999 ms is FXAA, 4000 ms is
         // TAA again. The first phase may therefore be shorter than two seconds.
         bool taa = Time.GetTicksMsec() / 2000 % 2 == 0;
         // _taaWanted still holds last frame's choice here, because the caller stores this frame's
         // value only after the return.
         if (taa != _taaWanted)
         {
-            GD.Print($"AAFLIP -> {(taa ? "TAA" : "SMAA")}  worst frame between switches {_flipWorstOther * 1000:F1} ms");
+            GD.Print($"AAFLIP -> {(taa ? "TAA" : "FXAA")}  worst frame between switches {_flipWorstOther * 1000:F1} ms");
             _flipWorstOther = 0;
             _flipFrame = frame;
         }
@@ -295,7 +296,7 @@ public static class GraphicsSettings
         _hardShadows = _flip ? !_taaWanted : HardShadowsWanted(_taaChosen);
         root.UseTaa = _taaWanted;
         root.ScreenSpaceAA = _taaWanted ? Viewport.ScreenSpaceAAEnum.Disabled : Viewport.ScreenSpaceAAEnum.Fxaa;
-        // Anti-aliasing comes only from TAA or SMAA.
+        // Anti-aliasing comes only from TAA or FXAA.
         root.Msaa3D = Viewport.Msaa.Disabled;
 
         // Full-resolution GI at Ultra, half below.

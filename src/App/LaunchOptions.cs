@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Godot;
+using Zalteno.Core.Net;
 using Zalteno.Core.World.Gen;
 
 namespace Zalteno.Core.App;
@@ -146,14 +147,15 @@ public static class LaunchOptions
             string value = cut >= 0 ? body[(cut + 1)..] : null;
 
             // An option that takes a value and has no '=' takes the next argument, unless that is
-            // itself an option.
+            // itself an option; a negative number is a value.
             string Value()
             {
                 if (value != null)
                 {
                     return value;
                 }
-                if (i + 1 < args.Count && !args[i + 1].StartsWith('-'))
+                if (i + 1 < args.Count && (!args[i + 1].StartsWith('-')
+                    || double.TryParse(args[i + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
                 {
                     return args[++i];
                 }
@@ -175,11 +177,10 @@ public static class LaunchOptions
                 case "connect":
                 case "join":
                     string address = Value();
-                    int colon = address.LastIndexOf(':');
-                    if (colon > 0 && int.TryParse(address[(colon + 1)..], NumberStyles.Integer, CultureInfo.InvariantCulture, out int joinPort))
+                    if (MasterServer.TrySplitAddress(address, out string joinHost, out int joinPort))
                     {
                         Port = joinPort;
-                        address = address[..colon];
+                        address = joinHost;
                     }
                     ConnectAddress = address;
                     break;

@@ -60,21 +60,21 @@ namespace Zalteno.Core.Server
 		readonly Action _requestShutdown;
 		readonly Action _requestQuit;
 
-		/// Non-player props `spawn vehicle` places — craftables built out of parts.
-		static readonly string[] VehicleCommands = { "car", "flying-car", "gyro", "plane", "tank", "submarine", "regen-tank" };
+		/// The subcommands `vehicle` takes.
+		static readonly string[] VehicleCommands = { "spawn", "list", "board", "engine", "cloak", "fix", "fit", "unfit", "wreck", "lift", "remove", "wrecks" };
 		/// Quick-pick item counts: small <see cref="ItemSpawner"/> batches and large
 		/// <see cref="CraftableSpawner"/> batches.
 		static readonly string[] SmallQuantities = { "1", "5", "10" };
 		static readonly string[] LargeQuantities = { "1", "5", "10", "50" };
 		/// Day and year mutation options
-		static readonly string[] DayYearOffsets = { "0", "+1", "-1", "+100" };
-		static readonly string[] SiegeCommands = { "arm", "halt", "attack", "retreat", "advance", "load", "unload", "fire", "status" };
-		static readonly string[] KillTargets = { "world", "rabbits", "deer", "bots", "all" };
+		static readonly string[] DayYearOffsets = { "+1", "-1", "+100" };
+		static readonly string[] SiegeCommands = { "start", "stop" };
+		static readonly string[] KillTargets = { "mobs", "animals", "zombies" };
 		static readonly string[] KillRadii = { "25", "75", "150", "300" };
-		static readonly string[] UpdateCommands = { "check", "force", "clear" };
-		static readonly string[] BirdCommands = { "spawn", "despawn", "count" };
-		static readonly string[] MapCommands = { "save", "list", "load", "delete" };
-		static readonly string[] SkillsSwitch = { "enable", "disable" };
+		static readonly string[] UpdateCommands = { "check", "status", "enable", "disable" };
+		static readonly string[] BirdCommands = { "pass", "lift" };
+		static readonly string[] MapCommands = { "reveal", "reset" };
+		static readonly string[] SkillsSwitch = { "on", "off" };
 
 		/// <summary>Color tags for console help text.</summary>
 		public const string CommandColor   = "#7dd3fc"; // sky blue — the command token
@@ -89,15 +89,18 @@ namespace Zalteno.Core.Server
 		internal const int HelpUsageMax = 24;
 		internal const int HelpSummaryMax = 60;
 
-		// `music` / `sky` take a curated mood or sky, then an optional theme — completed locally.
-		static readonly string[] MusicMoods     = { "auto", "cairn", "drift", "field", "wind", "shore", "heights", "dusk" };
-		static readonly string[] MusicSkies = { "clear", "heavy", "heavyrain", "storm", "ember", "ashfall", "alien", "blighted", "duskfog" };
-		static readonly string[] DuskFogPresets = { "high-desert", "low-creek", "shoreline" };
-		/// <summary>Quick-pick day-clock snaps for <c>day set</c>.</summary>
-		static readonly string[] TimePresets = { "@clear", "@cloudy", "@rain", "@overcast", "dawn", "noon", "dusk", "midnight" };
-		static readonly string[] TimeSetPresets = { "1", "0.75", "0.5", "0.25", "0.1", "0.05", "normal", "faster" };
-		/// <summary>Default kill-detonator sphere radius (m) when the chat omits one; matches the site detonator's default
-		/// 150 — effectively world-wide, so a bare <c>kill world</c> clears the whole level.</summary>
+		// `music` takes a mood, then an optional sky: the names of MusicMood and MusicSky, completed locally.
+		static readonly string[] MusicMoods     = Enum.GetNames<Audio.MusicMood>().Select(n => n.ToLowerInvariant()).ToArray();
+		static readonly string[] MusicSkies = Enum.GetNames<Audio.MusicSky>().Select(n => n.ToLowerInvariant()).ToArray();
+		static readonly string[] DuskFogPresets = { "on", "off", "toggle", "event" };
+		/// <summary>
+		/// "set" is offered only as a first word; after it the second list completes the preset names.
+		/// </summary>
+		static readonly string[] TimePresets = { "afternoon", "dawn", "day", "dusk", "midnight",
+			"morning", "night", "noon", "set", "sunrise", "sunset" };
+		static readonly string[] TimeSetPresets = { "afternoon", "dawn", "day", "dusk", "midnight",
+			"morning", "night", "noon", "sunrise", "sunset" };
+		/// <summary>Default kill radius (m) when the command omits one.</summary>
 		const float DefaultKillRadius = 150.0f;
 		/// <summary>Built-in <c>tp</c> destinations. Game-specific places and prefab spots are appended
 		/// per-world from <c>world.json</c>; none are hardcoded any more.</summary>

@@ -39,6 +39,12 @@ public class AppTests
         Assert.Null(LaunchOptions.SpawnAt);
         Assert.Null(LaunchOptions.Public);
         Assert.True(LaunchOptions.TimeOfDay < 0f);
+
+        // The space form takes a negative number, and a bracketed IPv6 join address loses its brackets.
+        LaunchOptions.Parse(["-seed", "-5", "--connect", "[::1]:7777"], headless: false);
+        Assert.Equal(-5, LaunchOptions.Seed);
+        Assert.Equal("::1", LaunchOptions.ConnectAddress);
+        Assert.Equal(7777, LaunchOptions.Port);
     }
 
     [Fact]

@@ -1,5 +1,9 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using Xunit;
 using Zalteno.Core.Server;
+using Zalteno.Core.World.Sky;
 
 namespace Zalteno.Tests;
 
@@ -24,5 +28,21 @@ public class ConsoleTests
         Assert.Equal("team", ConsoleCommands.LongestCommonPrefix(new[] { "team", "teams" }));
         Assert.Equal("te", ConsoleCommands.LongestCommonPrefix(new[] { "teleport", "TEAM" }));
         Assert.Equal(string.Empty, ConsoleCommands.LongestCommonPrefix(new[] { "say", "kick" }));
+    }
+
+    // `time` completes only times of day its parser reads, on their own or after "set".
+    [Fact]
+    public void TimeCompletesOnlyWhatItsHandlerReads()
+    {
+        MethodInfo complete = typeof(ConsoleCommands).GetMethod("CompleteTime", BindingFlags.NonPublic | BindingFlags.Static);
+        string[] Complete(string[] args, int index, string prefix)
+            => ((IEnumerable<string>)complete.Invoke(null, [args, index, prefix])).ToArray();
+
+        Assert.Equal(["dawn", "day", "dusk"], Complete([], 0, "d"));
+        Assert.Contains("set", Complete([], 0, ""));
+        foreach (string word in Complete([], 0, "").Where(w => w != "set"))
+            Assert.True(TimeManager.TryParseTime(word, out _, out _), word);
+        foreach (string word in Complete(["set"], 1, ""))
+            Assert.True(TimeManager.TryParseTime("set " + word, out _, out _), word);
     }
 }
