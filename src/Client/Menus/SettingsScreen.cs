@@ -1253,7 +1253,7 @@ public sealed partial class SettingsScreen : MenuScreen
         };
         col.AddChild(UiKit.GlassRow("Quality Preset", _preset));
         _antiAliasing = UiKit.Options(
-            new[] { "Smooth (TAA, soft edges)", "Sharp (SMAA, crisp detail, faster)" },
+            new[] { "Smooth (TAA, soft edges)", "Sharp (FXAA, crisp detail, faster)" },
             Math.Max(0, Array.IndexOf(GraphicsSettings.AntiAliasModes,
                 GameSettings.AntiAliasing)));
         col.AddChild(UiKit.GlassRow("Anti-Aliasing", _antiAliasing));
