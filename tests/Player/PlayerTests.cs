@@ -1,10 +1,12 @@
 using Xunit;
 using Zalteno.Core.Actor;
 using Zalteno.Core.Actor.Player;
+using Zalteno.Core.Actor.Poses;
 
 namespace Zalteno.Tests;
 
-/// <summary>The player's engine-free rules: wetness, panting and the emote catalogue.</summary>
+/// <summary>The player's engine-free rules: wetness, panting, the emote catalogue and its pose, and the
+/// settle out of an animation switch.</summary>
 public class PlayerTests
 {
     [Fact]
@@ -52,5 +54,24 @@ public class PlayerTests
         Assert.Equal("salute", Emotes.NameOf(Emotes.Salute));
         Assert.Equal(string.Empty, Emotes.NameOf(0));
         Assert.Equal(0f, Emotes.SecondsOf(Emotes.Count + 1));
+    }
+
+    [Fact]
+    public void EmoteArmsEaseInHoldAndEaseOut()
+    {
+        float seconds = Emotes.SecondsOf(Emotes.Wave);
+        Assert.Equal(0f, EmotePose.Envelope(0f, seconds));
+        float rising = EmotePose.Envelope(0.1f, seconds);
+        Assert.True(rising > 0f && rising < 1f);
+        Assert.Equal(1f, EmotePose.Envelope(seconds * 0.5f, seconds));
+        Assert.Equal(0f, EmotePose.Envelope(seconds, seconds));
+    }
+
+    [Fact]
+    public void ASwitchSettlesQuicklyUnderARaisedGunAndSlowlyOutOfATurn()
+    {
+        Assert.Equal(0.06f, PlayerAnimator.HalfLife("TurnLeft", "Ground", gunRaised: true));
+        Assert.Equal(0.26f, PlayerAnimator.HalfLife("TurnLeft", "Ground", gunRaised: false));
+        Assert.Equal(0.1f, PlayerAnimator.HalfLife("Ground", "Crouch", gunRaised: false));
     }
 }

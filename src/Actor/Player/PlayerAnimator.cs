@@ -126,6 +126,9 @@ public partial class PlayerAnimator : Node
     private HandGripPose _gripPose;
     private LapHandsPose _lapPose;
     private BodyDynamics _bodyDynamics;
+    private InertialBlend _inertia;
+    private SeatTwistPose _seatTwist;
+    private EmotePose _emotePose;
     private float _gunWeight;
     private float _rifleReady;
     private int _lastShotIndex, _lastReloadIndex;
@@ -197,6 +200,10 @@ public partial class PlayerAnimator : Node
 
         // Poses run on the skeleton after the state machine, in the order they're added.
         skeleton.AddChild(new ForearmTwistPose { Name = "ForearmTwistPose", Influence = 1f });
+        // The settle out of a state switch blends back to the clip's pose, so the poses below fit
+        // feet, arms and hands onto the settled body.
+        _inertia = new InertialBlend { Name = "InertialBlend", Influence = 1f };
+        skeleton.AddChild(_inertia);
         // Poses that are faded in at runtime start at 0 so nothing pops on the first frame; the
         // ones that are always on start at 1.
         _feetPose = new FootPlacement { Name = "FootPlacement", Influence = 0f, Character = _controller };
@@ -205,9 +212,14 @@ public partial class PlayerAnimator : Node
         skeleton.AddChild(_bodyDynamics);
         _carryPose = new TorchCarryPose { Name = "TorchCarryPose", Influence = 0f };
         skeleton.AddChild(_carryPose);
+        // The seated turn is in the spine before the aim pitches it and the lean rolls it.
+        _seatTwist = new SeatTwistPose { Name = "SeatTwistPose", Influence = 1f };
+        skeleton.AddChild(_seatTwist);
         _aimPose = new GunAimPose { Name = "GunAimPose", Influence = 0f, Character = _controller };
         skeleton.AddChild(_aimPose);
         skeleton.AddChild(new LeanPose { Name = "LeanPose", Influence = 1f, Character = _controller });
+        // After the pose that holds the item, and before the support hand that follows the gun hand.
+        skeleton.AddChild(new HeldItemClearance { Name = "HeldItemClearance", Influence = 1f, Character = _controller });
         _supportPose = new SupportHandPose { Name = "SupportHandPose", Influence = 0f };
         skeleton.AddChild(_supportPose);
         _headPose = new HeadAimPose { Name = "HeadAimPose", Influence = 1f, Character = _controller };
@@ -220,6 +232,8 @@ public partial class PlayerAnimator : Node
         skeleton.AddChild(_flashPose);
         _glancePose = new GlancePose { Name = "GlancePose", Influence = 1f, Character = _controller };
         skeleton.AddChild(_glancePose);
+        _emotePose = new EmotePose { Name = "EmotePose", Influence = 1f, Character = _controller };
+        skeleton.AddChild(_emotePose);
         _gripPose = new HandGripPose { Name = "HandGripPose", Influence = 1f };
         skeleton.AddChild(_gripPose);
     }
@@ -237,13 +251,26 @@ public partial class PlayerAnimator : Node
         _bodyDynamics?.Step(_controller, dt);
         UpdateBlend(dt);
         UpdateControlHands(dt);
+        string was = _requested;
         UpdateState(dt);
+        if (_requested != was) _inertia?.Trigger(HalfLife(was, _requested, _controller.GunRaised));
         UpdateCarryPose(dt);
         UpdateGunLayer(dt);
         UpdateHeadPose(dt);
         UpdateFeet(dt);
         UpdateFlashlight(dt);
+        UpdateEmote();
         UpdateGrip(dt);
+    }
+
+    /// <summary>The emote's arms, eased in and out over its length.</summary>
+    private void UpdateEmote()
+    {
+        if (_emotePose == null) return;
+        var c = _controller;
+        _emotePose.Emote = c.EmoteId;
+        _emotePose.Time = c.EmoteTime;
+        _emotePose.Weight = c.EmoteId == 0 ? 0f : EmotePose.Envelope(c.EmoteTime, Emotes.SecondsOf(c.EmoteId));
     }
 
     private void UpdateGrip(float dt)
@@ -460,6 +487,8 @@ public partial class PlayerAnimator : Node
     {
         if (_controlHands == null || _controller == null) return;
         bool active = _controller.CurrentSeat is { } seat && seat.Vehicle.HandTargets(seat, out _, out _);
+        // The body's turn in its seat goes into the spine, since the model stays pinned to the seat.
+        if (_seatTwist != null) _seatTwist.Twist = _controller.BenchTurn;
         _controlHands.Influence = Mathf.MoveToward(_controlHands.Influence, active ? 1f : 0f, dt * 2.5f);
         // Seated without a steering station and without a raised gun, the hands rest in the lap,
         // fitted to the outfit's lap standoff.

@@ -26,6 +26,7 @@ public partial class PlayerController : CharacterBody3D
         TickBullets((float)delta);
         UpdateGlide((float)delta);
         TickPlayerHitBoxes();
+        TickEmote((float)delta);
         // A body waits to go limp until collision exists under it. With no world runtime, it goes
         // limp at once.
         if (_limpPending && IsDead && (WorldRuntime.Current?.HasCollisionAt(GlobalPosition) ?? true))
@@ -39,6 +40,7 @@ public partial class PlayerController : CharacterBody3D
         if (!Simulated || IsDead)
         {
             UpdateParachuteVisual((float)delta);
+            TickProxyPant((float)delta);
             if (IsDead && Simulated && !IsOnFloor())
             {
                 // A dead body keeps only gravity. Its horizontal speed is dropped.

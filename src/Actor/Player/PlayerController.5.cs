@@ -1291,8 +1291,9 @@ namespace Zalteno.Core.Actor.Player
 		}
 
 		/// <summary>
-		/// Sweeps a capsule along the facing and applies the swing to animals, trees, boulders and salvage in it; with
-		/// nothing struck, falls back to the nearest animal in reach, then to digging the ground.
+		/// Sweeps a capsule along the facing and applies the swing to animals, trees, boulders, salvage, built pieces,
+		/// furniture and other players in it; with nothing struck, falls back to the nearest animal in reach, then to
+		/// digging the ground.
 		/// </summary>
 		private void PerformMeleeHitTest()
 		{
@@ -1357,6 +1358,9 @@ namespace Zalteno.Core.Actor.Player
 			ChopWhatIsInFront(center, shape, xform, damage);
 			SmashWhatIsInFront(center, shape, xform, damage, forward);
 			StripWhatIsInFront(shape, xform, damage);
+			BatterWhatIsInFront(center, shape, xform, damage);
+			SplinterWhatIsInFront(shape, xform, damage);
+			StrikePlayersInFront(shape, xform, damage, forward, aimFrom, aimDir);
 
 			// The fallback runs only when the sweep struck nothing at all, trees, boulders and
 			// salvage included, so a swing that clips a trunk never also lands on a nearby animal.

@@ -354,6 +354,9 @@ public partial class PlayerController : CharacterBody3D
 
     private void TickBullets(float dt)
     {
+        // The hit rig stays at full rate while rounds are in flight, or while a gun is held on the
+        // simulating side, so its shapes match what is drawn when struck.
+        if (_bullets.Count > 0 || (Simulated && _firearm is not null)) HitRig.KeepFullRate();
         // Runs backward so RemoveAt does not skip the next round.
         for (int i = _bullets.Count - 1; i >= 0; i--)
         {
