@@ -31,6 +31,11 @@ public sealed partial class PickupPrompt
     /// on a carried item the point takes; <see cref="Mount"/> takes the fitted one off and stows it.</summary>
     public enum MountAction { None, Mount, Fit }
 
+    /// <summary>The offers in the order the session HUD's interact key tries them (a drop before all,
+    /// a station after all), so the prompt names the one the key acts on. Dismantle is the middle
+    /// button's line, kept apart.</summary>
+    private enum Act { Door, Chest, CampStore, Totem, Lift, Compartment, Bed, Chair, Stove, Spire, CodePad, Clue, Gate, Note, SettlementDoor, Vehicle, Forage, Berries, Dismantle }
+
     private const float AimReach = 4f;
     private const float VehicleReach = 3.5f;
     private const float LiftReach = 1.6f;
@@ -87,14 +92,20 @@ public sealed partial class PickupPrompt
     /// <summary>The aimed thing to glow when it is neither a build nor a town piece.</summary>
     public Node3D OfferedGlowNode { get; private set; }
 
-    /// <summary>Reads every offer afresh and returns the line to show for the first one, with the
-    /// place to show it, or null when nothing is on offer.</summary>
-    private (string Text, Vector3 At)? ReadOffers(Camera3D camera)
+    /// <summary>Reads every offer afresh and returns the line to show for the one the interact key
+    /// acts on, with the place to show it, or null when nothing is on offer; a null line where the key
+    /// acts with nothing to say. The dismantle line comes apart, as <paramref name="dismantle"/>.</summary>
+    private (string Text, Vector3 At)? ReadOffers(Camera3D camera, out (string Text, Vector3 At)? dismantle)
     {
         ClearOffers();
         Vector3 from = Body.GlobalPosition;
-        (string Text, Vector3 At)? shown = null;
-        void Show(string text, Vector3 at) => shown ??= (text, at);
+        (string Text, Vector3 At)? shown = null, hint = null;
+        Act first = default;
+        void Show(Act act, string text, Vector3 at)
+        {
+            if (act == Act.Dismantle) hint ??= (text, at);
+            else if (shown is null || act < first) (first, shown) = (act, (text, at));
+        }
 
         // What the crosshair rests on, within reach of the body.
         if (camera?.GetWorld3D()?.DirectSpaceState is { } space)
@@ -112,7 +123,7 @@ public sealed partial class PickupPrompt
             {
                 OfferedCodePad = pad;
                 OfferedGlowNode ??= pad;
-                Show("E  Enter the vault cipher", pad.GlobalPosition);
+                Show(Act.CodePad, "E  Enter the vault cipher", pad.GlobalPosition);
                 break;
             }
         foreach (var clue in DungeonClueNode.Active)
@@ -120,21 +131,21 @@ public sealed partial class PickupPrompt
             {
                 OfferedClue = clue;
                 OfferedGlowNode ??= clue;
-                Show($"E  Read the cipher clue  {clue.DisplayCode}", clue.GlobalPosition);
+                Show(Act.Clue, $"E  Read the cipher clue  {clue.DisplayCode}", clue.GlobalPosition);
                 break;
             }
 
         if (RootField.Current is { } roots && roots.TryFindNear(from, out RootNode spire))
         {
             ShownSpire = spire;
-            if (roots.IsAttuned(spire.Id)) { OfferedGate = spire; Show("E  Open the spire's gate", spire.Position); }
-            else { OfferedSpire = spire; Show("E  Attune to the spire", spire.Position); }
+            if (roots.IsAttuned(spire.Id)) { OfferedGate = spire; Show(Act.Gate, "E  Open the spire's gate", spire.Position); }
+            else { OfferedSpire = spire; Show(Act.Spire, "E  Attune to the spire", spire.Position); }
         }
 
         if (NoteField.Nearest(from) is { } note)
         {
             OfferedNote = note;
-            Show("E  Read the note", note.Position);
+            Show(Act.Note, "E  Read the note", note.Position);
         }
 
         if (WorldRuntime.Current is { } world)
@@ -142,7 +153,7 @@ public sealed partial class PickupPrompt
                 if (camp.Team > 0 && from.DistanceTo(CampSites.Tent(camp)) <= BuildField.TentReach)
                 {
                     OfferedCampStore = camp.Team;
-                    Show("E  Open the tent store", CampSites.Tent(camp));
+                    Show(Act.CampStore, "E  Open the tent store", CampSites.Tent(camp));
                     break;
                 }
 
@@ -152,18 +163,19 @@ public sealed partial class PickupPrompt
                 camera is null ? default : -camera.GlobalTransform.Basis.Z) is { } forage)
         {
             OfferedForage = forage.Id;
-            Show(forage.IsMushroom ? "E  Pick the mushrooms" : "E  Forage", forage.At);
+            Show(Act.Forage, forage.IsMushroom ? "E  Pick the mushrooms" : "E  Forage", forage.At);
         }
         if (BerryField.Current?.Reachable(from) is { } bush)
         {
             OfferedBush = bush;
-            Show("E  Pick berries", bush.Position);
+            Show(Act.Berries, "E  Pick berries", bush.Position);
         }
+        dismantle = hint;
         return shown;
     }
 
     /// <summary>Sorts the aimed collider into the offer it makes.</summary>
-    private void ReadAimed(RayHit hit, System.Action<string, Vector3> show)
+    private void ReadAimed(RayHit hit, System.Action<Act, string, Vector3> show)
     {
         Vector3 at = hit.Position;
         switch (hit.Collider)
@@ -176,53 +188,55 @@ public sealed partial class PickupPrompt
                     OfferedBuildPiece = piece.PieceId;
                     OfferedDismantle = piece.PieceId;
                     OfferedBuildSupport = BuildField.Current?.SupportOf(piece.PieceId) ?? 1f;
-                    show($"MIDDLE-CLICK  Dismantle {item?.DisplayName ?? piece.ItemId}", at);
+                    show(Act.Dismantle, $"MIDDLE-CLICK  Dismantle {item?.DisplayName ?? piece.ItemId}", at);
                 }
                 else if (piece.IsDoor)
                 {
                     OfferedDoor = piece.PieceId;
                     OfferedDoorPiece = piece;
-                    show(piece.IsOpen ? "E  Close" : "E  Open", at);
+                    show(Act.Door, piece.IsOpen ? "E  Close" : "E  Open", at);
                 }
                 else if (ClaimField.IsTotem(piece.ItemId))
                 {
                     OfferedTotem = piece.PieceId;
-                    show("E  Tend the totem", at);
+                    show(Act.Totem, "E  Tend the totem", at);
                 }
                 else if (item is not null && item.Tags.Contains("storage"))
                 {
                     OfferedChest = piece.PieceId;
-                    show($"E  Open {item.DisplayName}", at);
+                    show(Act.Chest, $"E  Open {item.DisplayName}", at);
                 }
                 break;
             }
             case FurnitureCompartment compartment:
                 OfferedCompartment = compartment.CompartmentId;
                 OfferedCompartmentNode = compartment;
-                show(compartment.IsOpen ? $"E  Close the {compartment.Noun.ToLowerInvariant()}" : $"E  Open the {compartment.Noun.ToLowerInvariant()}", at);
+                show(Act.Compartment, compartment.IsOpen ? $"E  Close the {compartment.Noun.ToLowerInvariant()}" : $"E  Open the {compartment.Noun.ToLowerInvariant()}", at);
                 break;
             case FurnitureBed bed:
                 OfferedBed = bed.BedId;
                 OfferedGlowNode = bed;
-                show("E  Sleep", at);
+                show(Act.Bed, "E  Sleep", at);
                 break;
             case FurnitureChair chair:
                 OfferedChair = chair.ChairId;
                 OfferedGlowNode = chair;
-                show("E  Sit", at);
+                show(Act.Chair, "E  Sit", at);
                 break;
             case SettlementDoor door:
                 OfferedSettlementDoor = door.DoorId;
                 OfferedSettlementDoorNode = door;
-                show(door.IsOpen ? "E  Close" : "E  Open", at);
+                show(Act.SettlementDoor, door.IsOpen ? "E  Close" : "E  Open", at);
                 break;
             case DungeonCodePadNode pad when !pad.IsUnlocked:
                 OfferedCodePad = pad;
                 OfferedGlowNode = pad;
+                show(Act.CodePad, "E  Enter the vault cipher", at);
                 break;
             case DungeonClueNode clue:
                 OfferedClue = clue;
                 OfferedGlowNode = clue;
+                show(Act.Clue, $"E  Read the cipher clue  {clue.DisplayCode}", at);
                 break;
             case GodotObject other when TownDamageField.TryKeyOf(other, hit.Shape, out long key):
             {
@@ -233,13 +247,13 @@ public sealed partial class PickupPrompt
                     var current = TownDamageField.Current;
                     OfferedBuildSupport = current is null || !TownDamageField.TryPiece(key, out _, out _, out var held)
                         ? 1f : Mathf.Clamp(current.HealthOf(key) / TownDamageField.MaxHealthOf(held), 0f, 1f);
-                    show("MIDDLE-CLICK  Dismantle", at);
+                    show(Act.Dismantle, "MIDDLE-CLICK  Dismantle", at);
                 }
                 else if (TownDamageField.TryPiece(key, out var building, out _, out var item)
                     && item.Id.Contains("stove"))
                 {
                     OfferedStove = building.Id;
-                    show("E  Tend the stove", at);
+                    show(Act.Stove, "E  Tend the stove", at);
                 }
                 break;
             }
@@ -248,7 +262,7 @@ public sealed partial class PickupPrompt
 
     /// <summary>The vehicle beside the body: a free seat, the reload key's refuel or patch, a lift
     /// button and a mount point.</summary>
-    private void ReadVehicle(Camera3D camera, Vector3 from, System.Action<string, Vector3> show)
+    private void ReadVehicle(Camera3D camera, Vector3 from, System.Action<Act, string, Vector3> show)
     {
         if (VehicleField.Current?.Nearest(from, VehicleReach) is not { } vehicle)
             return;
@@ -259,11 +273,16 @@ public sealed partial class PickupPrompt
                 camera is null ? null : -camera.GlobalTransform.Basis.Z) is { } seat)
         {
             OfferedSeat = seat.Index;
-            show($"E  {seat.Label}", vehicle.GlobalPosition);
+            show(Act.Vehicle, $"E  {seat.Label}", vehicle.GlobalPosition);
         }
         else if (!record.IsRepaired)
         {
-            show($"E  Repair the {record.Spec.Name}", vehicle.GlobalPosition);
+            show(Act.Vehicle, $"E  Repair the {record.Spec.Name}", vehicle.GlobalPosition);
+        }
+        else
+        {
+            // The key takes the vehicle and does nothing, so nothing after it is named.
+            show(Act.Vehicle, null, vehicle.GlobalPosition);
         }
 
         // The reload key serves the tank first, then the body, as the authority checks them.
@@ -284,7 +303,7 @@ public sealed partial class PickupPrompt
                 OfferedLiftButton = control.Button;
             }
             if (OfferedLiftCar is not null)
-                show($"E  {car.LiftLabel(OfferedLiftButton)}", car.GlobalPosition);
+                show(Act.Lift, $"E  {car.LiftLabel(OfferedLiftButton)}", car.GlobalPosition);
         }
 
         var mounts = record.Spec.Mounts;

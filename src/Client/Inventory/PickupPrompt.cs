@@ -64,7 +64,7 @@ public sealed partial class PickupPrompt : Control
     {
         Camera3D camera = GetViewport()?.GetCamera3D();
         // Every other offer is read first, so the HUD sees it whichever line is shown.
-        var offer = ReadOffers(camera);
+        var offer = ReadOffers(camera, out var dismantle);
 
         if (SuppressPickups(Body.IsSprinting, Body.Medium, Body.IsParachuting))
         {
@@ -108,7 +108,8 @@ public sealed partial class PickupPrompt : Control
 
         // Only a piece whose item definition has a non-empty StationId counts as a station. Other
         // build pieces clear the prompt.
-        if (def is { StationId.Length: > 0 })
+        // The interact key takes a station after every other offer; the station beats the dismantle line.
+        if (def is { StationId.Length: > 0 } && offer is null)
         {
             Offered            = 0;
             OfferedStationId   = def.StationId;
@@ -126,7 +127,8 @@ public sealed partial class PickupPrompt : Control
 
         Offered          = 0;
         OfferedStationId = null;
-        if (offer is { } shown)
+        // The dismantle line, the middle button's, beats what the interact key does.
+        if ((dismantle ?? offer) is { Text: not null } shown)
         {
             _frame.Visible = true;
             _label.Text = shown.Text;

@@ -242,6 +242,11 @@ public sealed partial class CreateWorldScreen : MenuScreen
         // Row 3: Public server privacy + password
         HostAccessRows.AddTo(column);
 
+        // The port help card reads the port Start would use and sets it as typing a valid one does;
+        // setting the field's text raises no TextChanged, so the setter saves it too.
+        column.AddChild(new PortHelpCard(() => GameSettings.HostPort > 0 ? GameSettings.HostPort : 27015,
+            port => { GameSettings.HostPort = port; _port.Text = port.ToString(); }));
+
         // Premium Info Zone
         var infoBackdrop = new PanelContainer();
         infoBackdrop.AddThemeStyleboxOverride("panel", UiKit.GlassPill(0.28f, 4));

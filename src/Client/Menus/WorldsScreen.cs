@@ -171,6 +171,15 @@ public sealed partial class WorldsScreen : MenuScreen
         // Host access status rows.
         HostAccessRows.AddTo((Container)_dossierCard);
 
+        // The port help card reads the port the field shows and sets it as typing a valid one does;
+        // setting the field's text raises no TextChanged, so the setter saves and labels it too.
+        _dossierCard.AddChild(new PortHelpCard(() => GameSettings.HostPort > 0 ? GameSettings.HostPort : 27015, port =>
+        {
+            GameSettings.HostPort = port;
+            _port.Text = port.ToString();
+            _selHost.Text = $"Listen Server // Port {port} // Cap {GameSettings.MaxPlayers} Survivors";
+        }));
+
         content.AddChild(UiKit.Gap(6));
 
         // Footer action row with nested split layout
