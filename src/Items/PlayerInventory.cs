@@ -768,7 +768,7 @@ public sealed partial class PlayerInventory : Node
             SkillField.Current?.Grant(OwnerPeerId, "crafting", "craftMinute",
                                       c.TotalSeconds / 60f);
         }
-        CueOwner(Sfx.CraftCue(recipe.StationId));
+        CueOwner(Sfx.CraftCue(recipe.StationId), crafted: true);
         PushSync();
         PushCrafting();
     }
@@ -2727,36 +2727,36 @@ public sealed partial class PlayerInventory : Node
     /// <summary>
     /// The owner's ears for things done on their behalf. Same shape as
     /// <see cref="Tell"/>: a bot hears nothing, the host's own player hears it
-    /// here, anyone else through <see cref="PlayCue"/>. Crafting cues also count
-    /// towards the player's crafted tally.
+    /// here, anyone else through <see cref="PlayCue"/>. A finished craft's cue also
+    /// counts towards the player's crafted tally.
     /// </summary>
-    private void CueOwner(SfxCue cue)
+    private void CueOwner(SfxCue cue, bool crafted = false)
     {
         if (!IsServer || IsBot)
             return;
         if (OwnerPeerId == 1)
         {
             Sfx.PlayFlat(cue);
-            // Ending on these cues adds to the host's own player's crafted tally.
-            if (cue is SfxCue.CraftDone or SfxCue.CraftWorkbench or SfxCue.CraftForge or SfxCue.CraftCampfire)
+            // A finished craft adds to the host's own player's crafted tally; a repair's cue does not.
+            if (crafted)
                 Stats.CharacterStatsTracker.Current?.RecordCrafted();   // the host's own player's tally
             return;
         }
         if (_net.IsOnline)
-            RpcId(OwnerPeerId, MethodName.PlayCue, (int)cue);
+            RpcId(OwnerPeerId, MethodName.PlayCue, (int)cue, crafted);
     }
 
     /// <summary>Server → owner: one sound, for the same ears a line is. Reliable and
     /// sender-checked like <see cref="ShowNotice"/>.</summary>
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
-    private void PlayCue(int cue)
+    private void PlayCue(int cue, bool crafted)
     {
         // Only the host is listened to, and a cue number outside the enum is ignored.
         if (Multiplayer.GetRemoteSenderId() == 1 && Enum.IsDefined(typeof(SfxCue), cue))
         {
             var c = (SfxCue)cue;
             Sfx.PlayFlat(c);
-            if (c is SfxCue.CraftDone or SfxCue.CraftWorkbench or SfxCue.CraftForge or SfxCue.CraftCampfire)
+            if (crafted)
                 Stats.CharacterStatsTracker.Current?.RecordCrafted();
         }
     }

@@ -65,7 +65,7 @@ public static class WreckSites
 		var (cx, cz) = landmark.Centre;
 		// Seeded from the rounded centre alone, so a landmark yields the same wrecks whichever
 		// query reaches it.
-		var seed = (int)WorldSeed.Mix((uint)Mathf.Round(cx) ^ 0x5EED1Eu, (uint)Mathf.Round(cz));
+		var seed = (int)WorldSeed.Mix((uint)Mathf.RoundToInt(cx) ^ 0x5EED1Eu, (uint)Mathf.RoundToInt(cz));
 		var marked = new List<Vector2>();   // wrecks lie apart
 		var sites = new List<VehicleSpec>(VehicleSpec.All.Values);
 		// Dictionary order is not fixed; sorting by SiteIndex keeps the rolls and the spacing
