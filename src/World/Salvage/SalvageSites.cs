@@ -43,7 +43,7 @@ public static class SalvageSites
         var (x, z) = landmark.Centre;
         // Rounded the same way as SalvageId.From, so a site's layout and its ids both follow from
         // the same centre.
-        int salt = (int)WorldSeed.Mix((uint)Mathf.Round(x), (uint)Mathf.Round(z));
+        int salt = (int)WorldSeed.Mix((uint)Mathf.RoundToInt(x), (uint)Mathf.RoundToInt(z));
         int count = PilesFor(landmark.Kind);
 
         for (int i = 0; i < count; i++)
