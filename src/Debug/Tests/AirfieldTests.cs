@@ -192,9 +192,8 @@ public static class AirfieldTests
                 $"camp {camp.Team} clear of airfields");
 
         // A backdrop field has no airfields.
-        var backdrop = new TerrainField(new WorldSeed(1337), WorldPreset.Resolve("continents"));
-        // The backdrop field passes withAirfields: true but withMonoliths: false, yet it must
-        // still produce no sites.
+        // The backdrop field is built without the civil network, so it must produce no sites.
+        var backdrop = new TerrainField(new WorldSeed(1337), WorldPreset.Resolve("continents"), civil: false);
         SelfTest.Assert.Equal(0, AirfieldSites.Of(backdrop).Count, "backdrop field has no airfields");
     }
 

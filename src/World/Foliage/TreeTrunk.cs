@@ -28,7 +28,8 @@ public sealed partial class TreeTrunk : StaticBody3D
 
             Position = tree.Position + Vector3.Up * (trunkHeight * 0.5f),
 
-            CollisionLayer = 1u << 7,
+            // Saplings go on a layer of their own, which vehicles pass over.
+            CollisionLayer = tree.Stage == TreeStage.Sapling ? TreeColliders.SaplingLayer : TreeColliders.TreeLayer,
             CollisionMask = 0u,
         };
 

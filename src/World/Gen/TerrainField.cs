@@ -104,9 +104,10 @@ public sealed class TerrainField
         Landmarks.CampSites.Flatten(this, x, z, UncampedHeight(x, z));
 
     /// <summary>The height before camp sites flatten it: airfields applied
-    /// over the pre-airfield height.</summary>
+    /// over the pre-airfield height. The airfields are sited first, so that
+    /// height holds their access roads.</summary>
     public float UncampedHeight(float x, float z) =>
-        Landmarks.AirfieldSites.Flatten(this, x, z, PreAirfieldHeight(x, z));
+        Landmarks.AirfieldSites.Flatten(Landmarks.AirfieldSites.Of(this), x, z, PreAirfieldHeight(x, z));
 
     /// <summary>The feature height with the settlement network's edits
     /// applied, before airfields grade it.</summary>
