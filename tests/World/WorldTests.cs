@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using Godot;
 using Xunit;
 using Zalteno.Core.World.Gen;
 using Zalteno.Core.World.Gen.Civil;
+using Zalteno.Core.World.Landmarks;
 
 namespace Zalteno.Tests;
 
@@ -74,6 +77,48 @@ public class WorldTests
         var again = new TerrainField(new WorldSeed(11), Preset(6000f), civil: true, shareCivil: false).Civil;
         Assert.Equal(civil.Settlements.Select(s => (s.X, s.Z, s.Name)), again.Settlements.Select(s => (s.X, s.Z, s.Name)));
         Assert.Equal(civil.Roads.Select(r => r.Nodes.Length), again.Roads.Select(r => r.Nodes.Length));
+    }
+
+    [Fact]
+    public void RoadsHoldTheGradeAndLevelLimits()
+    {
+        // Measured as RoadChecks measures them: the grade from node to node and the lean across the
+        // carriageway mid-span, away from the ends, on the ground the roads are graded into.
+        var field = new TerrainField(new WorldSeed(11), Preset(6000f), civil: true, shareCivil: false);
+        foreach (var road in field.Civil.Roads)
+            for (int i = 0; i + 1 < road.Nodes.Length; i++)
+            {
+                var (a, b) = (road.Nodes[i], road.Nodes[i + 1]);
+                float dx = b.X - a.X, dz = b.Z - a.Z, run = MathF.Sqrt(dx * dx + dz * dz);
+                if (run <= 0.01f) continue;
+                float grade = MathF.Abs(field.PreAirfieldHeight(b.X, b.Z) - field.PreAirfieldHeight(a.X, a.Z)) / run;
+                Assert.True(grade <= 0.2f, $"{road}: {grade:P0} grade at node {i}");
+                float nx = -dz / run * road.HalfWidth, nz = dx / run * road.HalfWidth, mx = (a.X + b.X) / 2f, mz = (a.Z + b.Z) / 2f;
+                float lean = MathF.Abs(field.PreAirfieldHeight(mx + nx, mz + nz) - field.PreAirfieldHeight(mx - nx, mz - nz)) / (2f * road.HalfWidth);
+                Assert.True(lean <= 0.06f || a.Along <= 40f || a.Along >= road.Length - 40f, $"{road}: {lean:P0} lean at node {i}");
+            }
+    }
+
+    [Fact]
+    public void AnAirfieldsAccessRoadJoinsARoadOnItsOwnLand()
+    {
+        var field = new TerrainField(new WorldSeed(11), Preset(6000f), civil: true, shareCivil: false);
+        var civil = field.Civil;
+        var land = new Landmasses(field.BaseHeight, 6000f);
+        var site = new AirfieldSite(1, "F 1", "F 1 Test", new Vector3(-4100f, field.PreAirfieldHeight(-4100f, -200f), -200f), 0f, 800f, 28f, 1);
+        var gate = site.AccessGate;
+        var nearest = civil.Roads.SelectMany(r => r.Nodes).MinBy(n => new Vector2(n.X - gate.X, n.Z - gate.Z).Length());
+        Assert.False(land.Connected(gate.X, gate.Z, nearest.X, nearest.Z), "the nearest road lies across the water");
+
+        var notes = new List<string>();
+        var roads = civil.AccessRoads([site], notes);
+        var access = Assert.Single(roads, r => r.Airfield == site.Index);
+        var (start, end) = (access.Nodes[0], access.Nodes[^1]);
+        Assert.True(new Vector2(start.X - gate.X, start.Z - gate.Z).Length() < 1f, "it leaves from the apron gate");
+        Assert.Equal(site.Centre.Y, start.Y, 2);
+        Assert.True(access.JoinsRoad >= 0 && access.JoinsRoad < access.Id, "it joins an earlier road");
+        Assert.Contains(roads[access.JoinsRoad].Nodes, n => new Vector2(n.X - end.X, n.Z - end.Z).Length() < 1f);
+        Assert.True(land.Connected(gate.X, gate.Z, end.X, end.Z), "on the airfield's own land");
     }
 
     [Fact]
