@@ -1451,14 +1451,16 @@ namespace Zalteno.Core.Actor.Player
 		/// <summary>Strikes standing trunks and felled trees caught by the swing — only a chopping tool does damage.</summary>
 		private void ChopWhatIsInFront(Vector3 center, Shape3D shape, Transform3D shapeXform, float damage)
 		{
-			// Without a chopping tool trunks still react with a glancing sound but take no damage.
+			// Without a chopping tool trunks still react with a glancing sound but take no damage;
+			// a sapling breaks under whatever CanBreakSaplings allows.
+			float saplingDamage = CanBreakSaplings() ? damage : 0f;
 			if (!HoldingAChoppingTool()) damage = 0f;
 
 			var query = new PhysicsShapeQueryParameters3D
 			{
 				Shape = shape,
 				Transform = shapeXform,
-				CollisionMask = 128,
+				CollisionMask = TreeColliders.AnyTreeLayer,
 				CollideWithBodies = true,
 				CollideWithAreas = false,
 				Exclude = new Godot.Collections.Array<Rid> { GetRid() },
@@ -1469,19 +1471,20 @@ namespace Zalteno.Core.Actor.Player
 				var obj = collider.AsGodotObject();
 				if (obj is not TreeTrunk and not FallingTree) continue;
 				if (!_struckTargetsThisAttack.Add(obj.GetInstanceId())) continue;
+				float dealt = obj is TreeTrunk { Placement.Stage: TreeStage.Sapling } ? saplingDamage : damage;
 
-				Sfx.Play(damage > 0f ? SfxCue.HitWood : SfxCue.HitDull, center, 0f);
-				ThrowChips(DebrisFX.Material.Wood, center, damage);
+				Sfx.Play(dealt > 0f ? SfxCue.HitWood : SfxCue.HitDull, center, 0f);
+				ThrowChips(DebrisFX.Material.Wood, center, dealt);
 				if (!Simulated) continue;
 
-				ShowHit(center, damage);
+				ShowHit(center, dealt);
 				// !(damage > 0f) also stops a NaN damage from being sent.
-				if (!(damage > 0f) || FellField.Current is not { } fell) continue;
+				if (!(dealt > 0f) || FellField.Current is not { } fell) continue;
 
 				if (obj is TreeTrunk trunk)
 				{
-					GD.Print($"[trees] chop {trunk.Id} for {damage:0.#} damage");
-					fell.RequestChop(trunk.Id, damage, GlobalPosition);
+					GD.Print($"[trees] chop {trunk.Id} for {dealt:0.#} damage");
+					fell.RequestChop(trunk.Id, dealt, GlobalPosition);
 				}
 				else if (obj is FallingTree falling)
 				{
