@@ -106,7 +106,7 @@ public class WeatherTests
         Assert.True(WaterClarity.For(WaterKind.River, 2f, 8f, 0f).SightMetres < river.SightMetres);
     }
 
-    private static string DataFile(string name)
+    internal static string DataFile(string name)
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "Data"))) dir = dir.Parent;

@@ -11,13 +11,7 @@ namespace Zalteno.Tests;
 /// <summary>The shipped data, read under the keys its loaders read (their Godot parsers need the engine).</summary>
 public class ShippedDataTests
 {
-    private static string DataFile(string name)
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "Data"))) dir = dir.Parent;
-        Assert.NotNull(dir);
-        return Path.Combine(dir.FullName, "Data", name);
-    }
+    private static string DataFile(string name) => WeatherTests.DataFile(name);
 
     private static JsonElement Read(string path) => JsonDocument.Parse(File.ReadAllText(path)).RootElement;
 

@@ -14,13 +14,7 @@ namespace Zalteno.Tests;
 /// </summary>
 public class WorldDataTests
 {
-    private static string DataFile(string name)
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "Data"))) dir = dir.Parent;
-        Assert.NotNull(dir);
-        return Path.Combine(dir.FullName, "Data", name);
-    }
+    private static string DataFile(string name) => WeatherTests.DataFile(name);
 
     private static JsonElement Json(string name) => JsonDocument.Parse(File.ReadAllText(DataFile(name))).RootElement;
 
