@@ -27,6 +27,9 @@ public class WorldTests
         },
     };
 
+    /// <summary>The plan's roads, read without siting the world's airfields, whose siting prints through the engine.</summary>
+    static Road[] PlanRoads(SettlementNetwork civil) => civil.AccessRoads([], []);
+
     static readonly (float X, float Z)[] Points = [(0f, 0f), (417f, -233f), (-1250f, 880f), (2600f, 1900f), (-3100f, -2700f)];
 
     [Fact]
@@ -54,8 +57,8 @@ public class WorldTests
         var civil = field.Civil;
         var report = civil.Report;
         Assert.Equal(civil.Settlements.Count, report.Cities + report.Villages);
-        Assert.Equal(civil.Roads.Count, report.TarmacRoads + report.GravelRoads);
-        foreach (var road in civil.Roads)
+        Assert.Equal(PlanRoads(civil).Length, report.TarmacRoads + report.GravelRoads);
+        foreach (var road in PlanRoads(civil))
         {
             var from = civil.Settlements[road.From];
             var to = civil.Settlements[road.To];
@@ -76,7 +79,7 @@ public class WorldTests
         // A second plan of the same seed is the same network.
         var again = new TerrainField(new WorldSeed(11), Preset(6000f), civil: true, shareCivil: false).Civil;
         Assert.Equal(civil.Settlements.Select(s => (s.X, s.Z, s.Name)), again.Settlements.Select(s => (s.X, s.Z, s.Name)));
-        Assert.Equal(civil.Roads.Select(r => r.Nodes.Length), again.Roads.Select(r => r.Nodes.Length));
+        Assert.Equal(PlanRoads(civil).Select(r => r.Nodes.Length), PlanRoads(again).Select(r => r.Nodes.Length));
     }
 
     [Fact]
@@ -85,7 +88,7 @@ public class WorldTests
         // Measured as RoadChecks measures them: the grade from node to node and the lean across the
         // carriageway mid-span, away from the ends, on the ground the roads are graded into.
         var field = new TerrainField(new WorldSeed(11), Preset(6000f), civil: true, shareCivil: false);
-        foreach (var road in field.Civil.Roads)
+        foreach (var road in PlanRoads(field.Civil))
             for (int i = 0; i + 1 < road.Nodes.Length; i++)
             {
                 var (a, b) = (road.Nodes[i], road.Nodes[i + 1]);
@@ -105,20 +108,28 @@ public class WorldTests
         var field = new TerrainField(new WorldSeed(11), Preset(6000f), civil: true, shareCivil: false);
         var civil = field.Civil;
         var land = new Landmasses(field.BaseHeight, 6000f);
-        var site = new AirfieldSite(1, "F 1", "F 1 Test", new Vector3(-4100f, field.PreAirfieldHeight(-4100f, -200f), -200f), 0f, 800f, 28f, 1);
-        var gate = site.AccessGate;
-        var nearest = civil.Roads.SelectMany(r => r.Nodes).MinBy(n => new Vector2(n.X - gate.X, n.Z - gate.Z).Length());
-        Assert.False(land.Connected(gate.X, gate.Z, nearest.X, nearest.Z), "the nearest road lies across the water");
+        AirfieldSite Site(int index, float x, float z, float yaw) =>
+            new(index, $"F {index}", $"F {index} Test", new Vector3(x, field.PreAirfieldHeight(x, z), z), yaw, 800f, 28f, 1);
+        // The first airfield's nearest road lies across the water; the second stands on an island
+        // that only the homesteads planned for a road on every land mass settle.
+        AirfieldSite[] sites = [Site(1, -4100f, -200f, 0f), Site(2, 2948f, 1869f, 2.5f)];
+        var first = sites[0].AccessGate;
+        var nearest = PlanRoads(civil).SelectMany(r => r.Nodes).MinBy(n => new Vector2(n.X - first.X, n.Z - first.Z).Length());
+        Assert.False(land.Connected(first.X, first.Z, nearest.X, nearest.Z), "the nearest road lies across the water");
 
         var notes = new List<string>();
-        var roads = civil.AccessRoads([site], notes);
-        var access = Assert.Single(roads, r => r.Airfield == site.Index);
-        var (start, end) = (access.Nodes[0], access.Nodes[^1]);
-        Assert.True(new Vector2(start.X - gate.X, start.Z - gate.Z).Length() < 1f, "it leaves from the apron gate");
-        Assert.Equal(site.Centre.Y, start.Y, 2);
-        Assert.True(access.JoinsRoad >= 0 && access.JoinsRoad < access.Id, "it joins an earlier road");
-        Assert.Contains(roads[access.JoinsRoad].Nodes, n => new Vector2(n.X - end.X, n.Z - end.Z).Length() < 1f);
-        Assert.True(land.Connected(gate.X, gate.Z, end.X, end.Z), "on the airfield's own land");
+        var roads = civil.AccessRoads(sites, notes);
+        foreach (var site in sites)
+        {
+            var gate = site.AccessGate;
+            var access = Assert.Single(roads, r => r.Airfield == site.Index);
+            var (start, end) = (access.Nodes[0], access.Nodes[^1]);
+            Assert.True(new Vector2(start.X - gate.X, start.Z - gate.Z).Length() < 1f, "it leaves from the apron gate");
+            Assert.Equal(site.Centre.Y, start.Y, 2);
+            Assert.True(access.JoinsRoad >= 0 && access.JoinsRoad < access.Id, "it joins an earlier road");
+            Assert.Contains(roads[access.JoinsRoad].Nodes, n => new Vector2(n.X - end.X, n.Z - end.Z).Length() < 1f);
+            Assert.True(land.Connected(gate.X, gate.Z, end.X, end.Z), "on the airfield's own land");
+        }
     }
 
     [Fact]
