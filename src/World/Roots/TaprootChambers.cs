@@ -307,13 +307,7 @@ public sealed partial class TaprootChambers : Node3D
                     Quad(vertices, normals, new(x0, floor, z1), new(x1, floor, z1), new(x1, ceiling, z1), new(x0, ceiling, z1), Vector3.Forward);
             }
         }
-        var arrays = new Godot.Collections.Array();
-        arrays.Resize((int)Mesh.ArrayType.Max);
-        arrays[(int)Mesh.ArrayType.Vertex] = vertices.ToArray();
-        arrays[(int)Mesh.ArrayType.Normal] = normals.ToArray();
-        var mesh = new ArrayMesh();
-        mesh.AddSurfaceFromArrays(Mesh.PrimitiveType.Triangles, arrays);
-        return mesh;
+        return Surface(vertices, normals);
     }
 
     /// <summary>
@@ -347,6 +341,12 @@ public sealed partial class TaprootChambers : Node3D
             Quad(vertices, normals, A(na, -t, t, a), A(na, t, t, a), A(nb, t, t, b), A(nb, -t, t, b), Vector3.Back);
             Quad(vertices, normals, A(na, -t, -t, a), A(nb, -t, -t, b), A(nb, t, -t, b), A(na, t, -t, a), Vector3.Forward);
         }
+        return Surface(vertices, normals);
+    }
+
+    /// <summary>One triangle surface of these faces.</summary>
+    private static ArrayMesh Surface(List<Vector3> vertices, List<Vector3> normals)
+    {
         var arrays = new Godot.Collections.Array();
         arrays.Resize((int)Mesh.ArrayType.Max);
         arrays[(int)Mesh.ArrayType.Vertex] = vertices.ToArray();
