@@ -394,9 +394,9 @@ public sealed partial class Outfit : Node
 		var style = draw(100) < 0.12f ? "" : styles[1 + Math.Min(styles.Length - 2,
 			(int)(draw(101) * (styles.Length - 1)))].Id;
 		var beards = HairStyles.Beards;
-		// A beard is drawn only for bodies whose name ends in "Male" and not "Female", at 35%.
-		var beard = _body.EndsWith("Male", StringComparison.Ordinal)
-			&& !_body.EndsWith("Female", StringComparison.Ordinal) && draw(102) < 0.35f
+		// A beard is drawn only for bodies whose name begins with "Male" and not "Female", at 35%.
+		var beard = _body.StartsWith("Male", StringComparison.Ordinal)
+			&& !_body.StartsWith("Female", StringComparison.Ordinal) && draw(102) < 0.35f
 			? beards[1 + Math.Min(beards.Length - 2,
 				(int)(draw(103) * (beards.Length - 1)))].Id
 			: "";
