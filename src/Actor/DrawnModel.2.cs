@@ -145,7 +145,8 @@ public sealed partial class DrawnModel : Node
 			// Re-reads the pose relative to the body from the last Restore, so writes made during
 			// the physics step become the new pose, and the pose from the previous step becomes
 			// the start of the blend.
-			_localNow = _restoredBody.AffineInverse() * _model.GlobalTransform;
+			if (!_model.GlobalTransform.IsEqualApprox(_drawn))
+				_localNow = _restoredBody.AffineInverse() * _model.GlobalTransform;
 		}
 		else
 		{
