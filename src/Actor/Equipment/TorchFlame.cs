@@ -68,8 +68,6 @@ public partial class TorchFlame : Node3D
     public override void _Ready()
     {
         _seed = GD.Randf() * 100f;
-        // Paired with Leave in _ExitTree.
-        FireWarmth.Join(this);
 
         // The spawn-time wind reading sets the initial particle gravity, and _Process overwrites
         // it every frame.
@@ -100,6 +98,9 @@ public partial class TorchFlame : Node3D
         _smokeParticles = BuildSmoke(reading);
         AddChild(_smokeParticles);
     }
+
+    // Paired with Leave in _ExitTree.
+    public override void _EnterTree() => FireWarmth.Join(this);
 
     public override void _ExitTree() => FireWarmth.Leave(this);
 
