@@ -51,12 +51,11 @@ public partial class PlayerAnimator
         if (_controller.IsAttacking && _controller.AttackIndex != _lastAttackIndex)
         {
             _lastAttackIndex = _controller.AttackIndex;
-            // Combo step 2 with a held item goes to the charge state without Start; ResolveState
-            // travels there on the next frame.
+            // Combo step 2 with a held item travels to the charge state without Start.
             if (_controller.AttackComboStep == 2)
             {
                 if (_controller.IsBareHanded) { _requested = AttackPunchHookState; _playback.Start(AttackPunchHookState, true); }
-                else _requested = AttackChargeState;   // a held charge loops, not a one-shot
+                else { _requested = AttackChargeState; _playback.Travel(AttackChargeState, true); }   // a held charge loops, not a one-shot
                 return;
             }
             string attackState = ResolveAttackState(_controller);
