@@ -369,12 +369,11 @@ public partial class PlayerController
         // aimBlend is clamped to 0..1 and blends between the normal and aimed clearance.
         float headClearance = Mathf.Lerp(HeadClearance, HeadClearanceAimed, Mathf.Clamp(aimBlend, 0f, 1f));
         // This is the eye's distance in front of the head centre along the view direction. If it
-        // is closer than the clearance plus padding, the eye is pushed forward, limited to a
-        // capped step.
+        // is closer than the clearance plus padding, the eye is pushed forward to that distance.
         float along = (eye - headCenter).Dot(forward);
         const float projectionPadding = 0.06f;
         float minAlong = headClearance + projectionPadding;
-        return along >= minAlong ? eye : eye + forward * Mathf.Min(minAlong - along, GetUpGraceSeconds);
+        return along >= minAlong ? eye : eye + forward * (minAlong - along);
     }
 
     private static void DisableShadows(Node root)
