@@ -368,7 +368,7 @@ private void ApplyHorizontal(ref Vector3 velocity, Vector3 wish, float targetSpe
 	{
 		if (!grounded)
 		{
-			if (SubmersionDepth > SlopeMinNormalY)
+			if (SubmersionDepth > 0f)
 			{
 				// Water resistance: gravity weakens with depth and the sink speed is capped.
 				float drag = Mathf.Clamp(SubmersionDepth / Mathf.Max(SwimDepth, 0.1f), 0f, 1f);
@@ -377,7 +377,7 @@ private void ApplyHorizontal(ref Vector3 velocity, Vector3 wish, float targetSpe
 					velocity.Y = Mathf.MoveToward(
 						velocity.Y,
 						-3.5f,
-						ShoveStaminaCost * drag * dt);
+						SwimAcceleration * drag * dt);
 			}
 			else
 			{
