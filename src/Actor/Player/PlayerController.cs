@@ -66,7 +66,8 @@ public partial class PlayerController : CharacterBody3D
             return;
         // Strands are rebuilt only when the held instance differs from the one they were built
         // for; a bow without string ends leaves the pose untouched.
-        if (!ReferenceEquals(_bowFor, _heldWeaponInstance) && !BuildBowString(_heldWeaponInstance)) return;
+        if ((!ReferenceEquals(_bowFor, _heldWeaponInstance) && !BuildBowString(_heldWeaponInstance))
+            || _bowStaticString == null) return;
         _bowStaticString.Visible = !posed;
         _bowStrandTop.Visible = posed;
         _bowStrandBottom.Visible = posed;
