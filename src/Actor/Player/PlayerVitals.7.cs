@@ -449,9 +449,9 @@ namespace Zalteno.Core.Actor.Player
             else
             {
                 float warmth = Zalteno.Core.Client.ScreenFx.ScreenFxModel.Clothed(ambientF, ClothingWarmth) - ambientF;
-                // Full fire resistance (factor 0) removes all 14 °C of volcanic heat. No
+                // Full fire resistance (factor 0) removes all of the ground heat added above. No
                 // resistance removes none of it.
-                float volcanicHeat = (1f - FireResistanceFactor) * VolcanicGroundHeatC;
+                float volcanicHeat = (1f - FireResistanceFactor) * (_forcedAmbientFeelsLike == null && !heated ? GroundHeatC : 0f);
                 float wet = 5f * WetnessFraction;
                 float neighbourFires = _fires.Warmth * 15f;
                 effective = ambientF + warmth + neighbourFires - volcanicHeat - wet;
