@@ -256,7 +256,7 @@ public partial class ThirdPersonCamera : Node3D
         // The camera is placed in _Process, so physics interpolation is turned off for it.
         PhysicsInterpolationMode = PhysicsInterpolationModeEnum.Off;
 
-        _target = TargetPath.IsEmpty ? null : GetNodeOrNull<Node3D>(TargetPath);
+        _target = TargetPath.IsEmpty ? _target : GetNodeOrNull<Node3D>(TargetPath);
         // An early look sample, ahead of the body's own processing, so movement reads this frame's aim.
         AddChild(new LookTick { Name = "LookTick", Camera = this, ProcessPriority = -100 });
         AddChild(new PlayerEars { Name = "Ears" });
