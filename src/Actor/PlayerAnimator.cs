@@ -330,11 +330,11 @@ public partial class PlayerAnimator : Node
         if (_controller.IsAttacking && _controller.AttackIndex != _lastAttackIndex)
         {
             _lastAttackIndex = _controller.AttackIndex;
-            // Combo step 2 only records the charge state and returns. No playback call is made on
-            // this frame.
+            // Combo step 2 records the charge state, starts it from the beginning and returns.
             if (_controller.AttackComboStep == 2)
             {
                 _requested = AttackChargeState;
+                _playback.Start(AttackChargeState, true);
                 return;
             }
 
