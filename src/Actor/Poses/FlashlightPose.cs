@@ -176,7 +176,7 @@ public partial class FlashlightPose : SkeletonModifier3D
             var (upperBasis, lowerBasis) = BoneMath.SolveTwoBone(skeleton, _upper, _lower, _hand, handAt,
                 Vector3.Zero, elbowBias);
 
-            // Hand basis: X along the beam, Y as close to the forearm as the beam allows.
+            // Hand basis: -X along the beam, Y as close to the forearm as the beam allows.
             Vector3 beam = (beamTarget - handAt).Normalized();
             Vector3 forearm = lowerBasis.Y.Normalized();
             Vector3 side = forearm - beam * forearm.Dot(beam);
@@ -187,7 +187,7 @@ public partial class FlashlightPose : SkeletonModifier3D
             Vector3 normal = beam.Cross(side).Normalized();
             // Crossing again makes side exactly square to the beam, so the basis is orthonormal.
             side = normal.Cross(beam).Normalized();
-            Basis aimed = new Basis(beam, side, normal);
+            Basis aimed = new Basis(-beam, side, -normal);
             Basis animated = lowerBasis * new Basis(skeleton.GetBonePoseRotation(_hand));
             Basis handBasis = new Basis(animated.GetRotationQuaternion().Slerp(aimed.GetRotationQuaternion(), weight));
 
