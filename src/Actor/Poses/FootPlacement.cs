@@ -154,7 +154,7 @@ public partial class FootPlacement : SkeletonModifier3D
             var depth = foot.Offset - Mathf.Max(0f, foot.Clearance);
             // This is relative to the pelvis because target already includes the hip drop.
             var correction = Mathf.Max(soleOffset, depth) - _pelvis;
-            var target = (ankle.Origin + drop) + worldToSkeleton.Basis * new Vector3(0f, correction, 0f);
+            var target = (ankle.Origin - shift) + worldToSkeleton.Basis * new Vector3(0f, correction, 0f);
             if (_turnWeight > 0.001f)
             {
                 var worldTarget = skeletonToWorld * target;
@@ -164,9 +164,9 @@ public partial class FootPlacement : SkeletonModifier3D
                 // height plus the step lift.
                 target = worldToSkeleton * worldTarget.Lerp(onTheSpot, settled);
             }
-            var upperPose = skeleton.GetBoneGlobalPose(foot.Upper).Origin + placed;
-            var lowerPose = skeleton.GetBoneGlobalPose(foot.Lower).Origin + placed;
-            var axis = (ankle.Origin + drop - upperPose).Normalized();
+            var upperPose = skeleton.GetBoneGlobalPose(foot.Upper).Origin;
+            var lowerPose = skeleton.GetBoneGlobalPose(foot.Lower).Origin;
+            var axis = (ankle.Origin - shift - upperPose).Normalized();
             var bent = lowerPose - upperPose;
             var across = bent - (axis * bent.Dot(axis));
             // A knee bent sideways by more than 0.05 in world units sets the bend side. A
@@ -193,7 +193,7 @@ public partial class FootPlacement : SkeletonModifier3D
             // A reset or invalid pole snaps to the new side. Otherwise it eases toward it.
             foot.Pole = foot.Pole.LengthSquared() < 0.5f || !foot.Pole.IsFinite() ? towards : foot.Pole.Slerp(towards, 1f - Mathf.Exp(-PoleEase * step)).Normalized();
             towards = foot.Pole;
-            var (_, pose) = BoneMath.SolveTwoBone(skeleton, foot.Upper, foot.Lower, foot.End, target, placed, towards);
+            var (_, pose) = BoneMath.SolveTwoBone(skeleton, foot.Upper, foot.Lower, foot.End, target, Vector3.Zero, towards);
             var rolled = (worldToSkeleton.Basis * foot.Normal).Normalized();
             var roll = BoneMath.Arc(up, rolled);
             // The tilt is scaled back to MaxTilt (0.5 rad) instead of being dropped.
