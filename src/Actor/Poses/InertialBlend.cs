@@ -164,7 +164,7 @@ public partial class InertialBlend : SkeletonModifier3D
         {
             // These must be recorded before _output is overwritten; the next switch reads them.
             _rawBefore[i] = source[i];
-            _outputBefore[i] = _output[i];
+            _outputBefore[i] = _haveOutput ? _output[i] : source[i];
             var result = _active ? (Exp(_offset[i]) * source[i]).Normalized() : source[i];
             _output[i] = result;
             // While inactive, the upstream pose is left untouched.
@@ -172,7 +172,7 @@ public partial class InertialBlend : SkeletonModifier3D
                 skeleton.SetBonePoseRotation(i, result);
         }
         _hipsRawBefore = hipsRaw;
-        _hipsOutputBefore = _hipsOutput;
+        _hipsOutputBefore = _haveOutput ? _hipsOutput : hipsRaw;
         _hipsOutput = hipsRaw;
         if (_active && _hips >= 0)
         {
