@@ -1109,7 +1109,7 @@ public sealed partial class Ragdoll : PhysicalBoneSimulator3D
         // The hit speed is capped at MaxKickSpeed before anything else uses it. A hit under 0.01
         // m/s gives no strike direction and no struck-bone impulse.
         float along = (float)Mathf.Min(_pendingHitVelocity.Length(), MaxKickSpeed);
-        Vector3 strike = along > 0.01f ? _pendingHitVelocity / along : Vector3.Zero;
+        Vector3 strike = along > 0.01f ? _pendingHitVelocity.Normalized() : Vector3.Zero;
         // Along the strike, the body keeps its own speed or 55% of the hit speed, whichever is
         // larger. The sideways part of its velocity is kept unchanged. Example: body (3,0,0) and
         // hit (0,0,10) give carried 5.5 and a kick of (3,0,5.5), plus 1.5 up.
