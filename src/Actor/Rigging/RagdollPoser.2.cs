@@ -184,7 +184,7 @@ public sealed partial class RagdollPoser : SkeletonModifier3D
                 var basis = cur.Basis.Orthonormalized()
                     .Slerp(target.Basis.Orthonormalized(), BlendWeight);
                 var origin = cur.Origin.Lerp(target.Origin, BlendWeight);
-                skeleton.SetBoneGlobalPose(boneId, new Transform3D(basis, origin));
+                skeleton.SetBoneGlobalPose(boneId, new Transform3D(basis.Scaled(Vector3.One * _scale), origin));
             }
             else
             {
