@@ -322,7 +322,7 @@ public sealed partial class RagdollPoser : SkeletonModifier3D
                 var newBasis = basePose.Basis.Orthonormalized()
                     .Slerp(expected.Basis.Orthonormalized(), BlendWeight);
                 var newOrigin = basePose.Origin.Lerp(expected.Origin, BlendWeight);
-                skeleton.SetBoneGlobalPose(child, new Transform3D(newBasis, newOrigin));
+                skeleton.SetBoneGlobalPose(child, new Transform3D(newBasis.Scaled(Vector3.One * _scale), newOrigin));
             }
             else
             {
