@@ -50,9 +50,9 @@ public static class CharacterStore
         ((List<CharacterProfile>)All).Add(profile);
         // The profile stays in the list even if Save fails, so it lasts only for this session.
         Save(profile);
-        // Create only raises the event; it does not store SelectedCharacterId, so Selected may
-        // still resolve to a different character.
-        SelectedChanged?.Invoke(profile);
+        // Create stores SelectedCharacterId and raises the event, so Selected resolves to the
+        // new character.
+        Select(profile);
         return profile;
     }
 
