@@ -35,7 +35,7 @@ public static class CharacterStore
         };
         ((List<CharacterProfile>)All).Add(profile);
         Save(profile);
-        SelectedChanged?.Invoke(profile);
+        Select(profile);
         return profile;
     }
 
