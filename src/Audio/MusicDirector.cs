@@ -173,7 +173,7 @@ public sealed partial class MusicDirector : Node
         _stemPulse = NewPlayer("StemPulse", main: false);
         _stemDrum = NewPlayer("StemDrum", main: false);
         _stemPluck = NewPlayer("StemPluck", main: false);
-        _outgoing = NewPlayer("Outgoing", main: false);
+        _outgoing = NewPlayer("Outgoing", main: true);
     }
 
     private AudioStreamPlayer NewPlayer(string name, bool main)
