@@ -179,7 +179,7 @@ public static class BotGather
 
         int bestSlot = -1;
         ItemStack? bestTool = null;
-        float bestScore = -1f;
+        float bestScore = 0f;
         float bestDamage = BaseHandDamage;
         int bestTier = 0;
 
