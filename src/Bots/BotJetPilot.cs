@@ -67,7 +67,8 @@ public sealed class BotJetPilot
         // Only a rolled-out or already parked jet is stopped here, so a slow start of a takeoff
         // roll is never cut off.
         if (wantLand && weightOnWheels && forwardSpeed < 3.5f
-            && Phase is BotJetPhase.Parked or BotJetPhase.FlareAndRollout)
+            && Phase is BotJetPhase.Parked or BotJetPhase.FlareAndRollout
+            && !(Phase == BotJetPhase.Parked && landingAirfield is { } parkedField && RunwayDistance(parkedField, pos) >= 1400f))
         {
             Phase = BotJetPhase.Parked;
             return new BotJetCommand(0f, 0f, 0f, 0f, false, true, true, false, Phase, true, 0f, (float)pos.Y);
@@ -80,7 +81,10 @@ public sealed class BotJetPilot
             // Approach is sticky once entered and is only left for the flare. A parked jet told to
             // land at a field over 1400 m away takes off first. Other phases carry on below until
             // the jet is in range.
-            if (weightOnWheels || (agl < 16f && runwayDist < 180f)) Phase = BotJetPhase.FlareAndRollout;
+            if (runwayDist >= 1400f && Phase is BotJetPhase.Parked or BotJetPhase.TakeoffRoll or BotJetPhase.Climb)
+                Phase = weightOnWheels || (Phase != BotJetPhase.Climb && agl < 22f) ? BotJetPhase.TakeoffRoll
+                    : agl < 95f ? BotJetPhase.Climb : BotJetPhase.Patrol;
+            else if (weightOnWheels || (agl < 16f && runwayDist < 180f)) Phase = BotJetPhase.FlareAndRollout;
             else if (runwayDist < 1400f || Phase == BotJetPhase.Approach) Phase = BotJetPhase.Approach;
             else if (Phase == BotJetPhase.Parked) Phase = BotJetPhase.TakeoffRoll;
 
@@ -193,6 +197,12 @@ public sealed class BotJetPilot
             aimPoint = new Vector3(targetPoint.X, Mathf.Max(groundBelowY + PatrolAltitudeAgl, (float)targetPoint.Y + PatrolAltitudeAgl), targetPoint.Z);
         }
         return FlyToPoint(pos2, (float)pos.Y, f, r, forwardSpeed, pitchRad, rollRad, aimPoint, CruiseSpeed, flaps: false, allowBoost: target > 1800f, Phase);
+    }
+
+    static float RunwayDistance(AirfieldSite field, Vector3 pos)
+    {
+        var (_, threshold, _) = BotAirPilot.PlanRunwayApproach(field, pos);
+        return (float)new Vector2(pos.X - threshold.X, pos.Z - threshold.Z).Length();
     }
 
     /// <summary>
