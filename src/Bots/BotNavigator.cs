@@ -99,7 +99,7 @@ public sealed class BotNavigator : IDisposable
             Vector2 goal = _pendingGoal;
             GpsTravelMode plannedMode = _pendingMode;
             _pending = null;
-            if (task.IsCompletedSuccessfully)
+            if (task.IsCompletedSuccessfully && task.Result is not null)
             {
                 Route = task.Result;
                 PlannedGoal = goal;
