@@ -390,11 +390,11 @@ public sealed partial class ClientApp : Node
 			{
 				OnContinue = () =>
 				{
-					// Continue starts the autostart request only with a character and a remembered
+					// Continue resumes the last played world only with a character and a remembered
 					// seed; a seed of zero counts as none.
 					if (CharacterStore.Selected != null
 						&& GameSettings.LastWorldSeed != 0)
-						StartSession(AutoStartRequest());
+						TryContinueLast();
 					else
 						ShowWorlds();
 				},
