@@ -276,7 +276,7 @@ namespace Zalteno.Core.Client.Hud
                 size.Y * 0.47f, speed > 280.0f ? Alarm : speed > 220.0f ? Warn : HoloStyle.Ink);
             Text(_label, new Vector2(size.X * 0.5f, size.Y * 0.74f), "KM/H", size.Y * 0.12f, HoloStyle.Caption);
             // Heading is 0 when the nose points along -Z, and PosMod keeps it in [0, 360).
-            float heading = Mathf.PosMod(Mathf.RadToDeg(Mathf.Atan2(-heli.GlobalBasis.Z.X, -heli.GlobalBasis.Z.Z)) + 360f, 360f);
+            float heading = Mathf.PosMod(Mathf.RadToDeg(Mathf.Atan2(-heli.GlobalBasis.Z.X, heli.GlobalBasis.Z.Z)) + 360f, 360f);
             Text(_numbers, new Vector2(size.X * 0.5f, size.Y * 0.90f), $"HDG {heading:000}°",
                 size.Y * 0.125f, HoloStyle.Cyan);
         }
