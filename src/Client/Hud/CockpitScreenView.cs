@@ -309,7 +309,7 @@ public sealed partial class CockpitScreenView : Control
         Text(_numbers!, new Vector2(size.X * 0.5f, size.Y * 0.47f), $"{knots:0}", size.Y * 0.47f, knots > 280 ? Alarm : knots > 220 ? Warn : HoloStyle.Ink);
         Text(_label!, new Vector2(size.X * 0.5f, size.Y * 0.74f), "KM/H", size.Y * 0.12f, HoloStyle.Caption);
         // Adding 360 and taking PosMod keeps the heading in [0, 360). Example: -90 becomes 270.
-        var heading = (float)Mathf.PosMod(Mathf.RadToDeg(Mathf.Atan2(-heli.GlobalBasis.Z.X, -heli.GlobalBasis.Z.Z)) + 360f, 360);
+        var heading = (float)Mathf.PosMod(Mathf.RadToDeg(Mathf.Atan2(-heli.GlobalBasis.Z.X, heli.GlobalBasis.Z.Z)) + 360f, 360);
         Text(_numbers!, new Vector2(size.X * 0.5f, size.Y * 0.90f), $"HDG {heading:000}°", size.Y * 0.125f, HoloStyle.Cyan);
     }
 
