@@ -843,7 +843,7 @@ public sealed partial class VehicleHud : Control
         }
 
         // Barra de saída do veículo
-        _leaveBar.Value = vehicle.LeaveProgress;
+        _leaveBar.Value = vehicle.LeaveProgress * 100f;
         _leaveRow.Visible = vehicle.LeaveProgress > 0f;
         _leaveCaption.Text = (vehicle is Helicopter h && h.HeightAboveGround > 3f) ||
                              (vehicle is Craft c && c.HeightAboveGround > 3f) ? "EJECTING..." : "EXITING...";
@@ -1080,7 +1080,7 @@ public sealed partial class VehicleHud : Control
         _passengerGunStatus.Visible = doorGun;
 
         // Leaving progress
-        _passengerLeaveBar.Value = vehicle.LeaveProgress;
+        _passengerLeaveBar.Value = vehicle.LeaveProgress * 100f;
         _passengerLeaveRow.Visible = vehicle.LeaveProgress > 0f;
         // Only helicopters show EJECTING here. The pilot wing also counts a Craft above 3 m as
         // ejecting.
