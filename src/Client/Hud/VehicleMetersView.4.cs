@@ -38,7 +38,7 @@ public sealed partial class VehicleMetersView : Control
         var tick = 6f * scale;
         foreach (var rungPitch in LadderRungs)
         {
-            var rungShift = -(rungPitch - pitchDeg) * degToPx;           // positive = above the lens centre
+            var rungShift = (rungPitch - pitchDeg) * degToPx;            // positive = above the lens centre
             // Rungs stop at 102 px from the centre, but their numbers stop at 92 px, so labels
             // drop out just before their rungs do.
             if (Mathf.Abs(rungShift) > 102f * scale)
