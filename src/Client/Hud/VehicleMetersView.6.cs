@@ -599,7 +599,7 @@ public sealed partial class VehicleMetersView : Control
         {
             // The rung offset is the rung angle minus the current pitch, scaled. At 5° pitch the
             // 10° rung sits 12 px above centre at scale 1. Rungs beyond 75 px are culled.
-            var y = -(rung - pitchDeg) * pitchScale;
+            var y = (rung - pitchDeg) * pitchScale;
             if (Mathf.Abs(y) > 75f * scale) continue;
             var rp = centre + up * y;
             var half = (rung > 0 ? 22f : 16f) * scale;
