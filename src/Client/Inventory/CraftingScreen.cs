@@ -179,6 +179,17 @@ public sealed partial class CraftingScreen : MenuScreen, IPadScreen
                 return;
             }
 
+            // The craft keys act on the hidden recipe grid, so the repair view passes them on; only
+            // the arrow keys and Enter act on the repair list, as the pad's do.
+            if (_viewMode == CraftingViewMode.Repair && key.Keycode != Key.Escape)
+            {
+                if (key.Keycode is Key.Up or Key.Down) _repairView.MoveSelection(key.Keycode == Key.Up ? -1 : 1);
+                else if (key.Keycode is Key.Enter or Key.KpEnter && !key.Echo) _repairView.RepairSelected();
+                else return;
+                GetViewport().SetInputAsHandled();
+                return;
+            }
+
             switch (key.Keycode)
             {
                 case Key.Left: MoveSelection(-1); break;
