@@ -81,15 +81,18 @@ public static class ItemIcons
 
     private static Color Sample(Part[] parts, Vector2 point)
     {
-        // The nearest single part owns the pixel.
+        // The silhouette is the union of the parts; where parts overlap, the later one is drawn
+        // on top.
         float best = float.MaxValue;
+        float own = float.MaxValue;
         Color colour = Colors.Transparent;
         foreach (var (distance, tint) in parts)
         {
             float d = distance(point);
-            // A strict less-than means that on a tie the earlier part in the array keeps the
-            // pixel.
-            if (d < best) { best = d; colour = tint; }
+            best = Mathf.Min(best, d);
+            // Inside, a later part covers an earlier one; outside every part, the nearest keeps
+            // the pixel for the soft edge.
+            if (d < 0f || (own >= 0f && d < own)) { own = d; colour = tint; }
         }
 
         // Shape → alpha, anti-aliased: inside fades over EdgeSoftness.
@@ -122,7 +125,7 @@ public static class ItemIcons
         var shade = fill.Darkened(0.35f);
         var highlight = fill.Lightened(0.25f);
 
-        // Parts are listed in tie-break order: on equal distance, the earlier part wins.
+        // Parts are listed in drawing order: where parts overlap, the later part is on top.
         return item.Shape switch
         {
             // An ore, chip, tool or card: a rounded tile crossed by two shaded strokes.
