@@ -59,18 +59,25 @@ public static class ItemIcons
 
     static Color Sample(Part[] parts, Vector2 point)
     {
-        // Parts merge as a union: the smallest distance wins, and on a tie the earlier part keeps
-        // its colour.
+        // Parts merge as a union: the smallest distance sets the silhouette, and a point inside
+        // several parts takes the colour of the last one listed, so later parts paint over earlier ones.
         var nearest = float.MaxValue;
         var colour = Colors.Transparent;
+        var inside = false;
         foreach (var part in parts)
         {
             var distance = part.Distance(point);
-            if (distance < nearest)
+            if (distance < 0f)
             {
-                nearest = distance;
+                inside = true;
                 colour = part.Colour;
             }
+            else if (!inside && distance < nearest)
+            {
+                colour = part.Colour;
+            }
+            if (distance < nearest)
+                nearest = distance;
         }
         // Pixels within the outline width of the edge become a dark silhouette outline;
         // the interior gets a fixed highlight lit from the upper left.
