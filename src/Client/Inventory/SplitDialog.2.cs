@@ -31,6 +31,7 @@ public sealed partial class SplitDialog : Control {
         AddChild(dim);
 
         var center = UiKit.Fill(new CenterContainer());
+        center.MouseFilter = MouseFilterEnum.Ignore;
         AddChild(center);
 
         // The inventory theme is the whole look - PanelContainer's default boxes are grey.
