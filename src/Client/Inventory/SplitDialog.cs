@@ -46,6 +46,7 @@ public sealed partial class SplitDialog : Control
         AddChild(dim);
 
         var center = new CenterContainer().Fill();
+        center.MouseFilter = MouseFilterEnum.Ignore;
         AddChild(center);
         var panel = InventoryTheme.Frame(16);
         center.AddChild(panel);
