@@ -524,7 +524,9 @@ public sealed partial class JournalScreen : MenuScreen
         }
 
         // Render detail
-        if (JournalCatalog.TryGet(_selectedNoteId, out JournalNote? entry) && entry is not null)
+        if ((JournalCatalog.TryGet(_selectedNoteId, out JournalNote? entry)
+                || (entry = allEntries.FirstOrDefault(n => string.Equals(n.Id, _selectedNoteId, StringComparison.OrdinalIgnoreCase))) is not null)
+            && entry is not null)
         {
             // An undiscovered note still reveals its location hint, so the player has a lead on
             // where to find it.
