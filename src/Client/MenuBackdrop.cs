@@ -51,7 +51,9 @@ public partial class MenuBackdrop : Control
                     compositor = worldEnv.Compositor = new Compositor();
                 }
                 _temporalEffect = new SkyTemporalEffect();
-                compositor.CompositorEffects.Add(_temporalEffect);
+                var effects = compositor.CompositorEffects;
+                effects.Add(_temporalEffect);
+                compositor.CompositorEffects = effects;
             }
         }
 
