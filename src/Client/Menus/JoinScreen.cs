@@ -534,9 +534,10 @@ public sealed partial class JoinScreen : MenuScreen
 					catch { }
 
 					lock (PingingKeys) { PingingKeys.Remove(rowKey); }
-					PingCache[rowKey] = (rtt, Time.GetTicksMsec() / 1000.0);
+					double pingedAt = Time.GetTicksMsec() / 1000.0;
 					Callable.From(() =>
 					{
+						PingCache[rowKey] = (rtt, pingedAt);
 						if (IsInsideTree()) FillTree();
 					}).CallDeferred();
 				});
