@@ -951,10 +951,12 @@ public partial class MenuTerrain : Node3D
         if (_survivorNode is null) yield break;
         Node3D characterRoot = _survivorNode;
         yield return "survivor body";
+        if (_survivorNode != characterRoot) yield break;
 
         // Look first, gear after.
         profile.Look.ApplyTo(characterRoot);
         yield return "survivor look";
+        if (_survivorNode != characterRoot) yield break;
         var worn = CharacterModel.SavedWorn(profile);
         var garmentPaths = Outfit.GarmentPaths(characterRoot, worn).ToList();
         foreach (string path in garmentPaths)
@@ -962,11 +964,12 @@ public partial class MenuTerrain : Node3D
             Outfit.WarmGarment(path);
             yield return $"survivor garment {path.GetBaseDir().GetFile()}";
         }
+        if (_survivorNode != characterRoot) yield break;
         CharacterModel.Wear(characterRoot, worn);
         yield return "survivor clothes";
         // A RefreshSurvivor during a frame-chunked build replaces _survivorNode. This older run
         // then frees the body it made and stops, so only the newest survivor joins the campsite.
-        if (_survivorNode != characterRoot) { characterRoot.QueueFree(); yield break; }
+        if (_survivorNode != characterRoot) { if (GodotObject.IsInstanceValid(characterRoot)) characterRoot.QueueFree(); yield break; }
         _survivorNode.Name = "SurvivorCharacter";
         campsite.AddChild(_survivorNode);
 
@@ -981,6 +984,7 @@ public partial class MenuTerrain : Node3D
         // straight along +X gives π/2. CampYaw is subtracted from that.
         _survivorNode.Rotation = new Vector3(0f, Mathf.Atan2(toCamera.X, toCamera.Z) - CampYaw, 0f);
         yield return "survivor model";
+        if (_survivorNode != characterRoot) yield break;
 
         foreach (string step in LoadSurvivorAnimationSteps(characterRoot)) yield return step;
         if (_survivorNode != characterRoot) yield break;
@@ -1002,9 +1006,11 @@ public partial class MenuTerrain : Node3D
         // Each clip loads in its own step so the import cost spreads across frames.
         AddRetargetedClip(library, IdleClipName, IdleClipPath, skeleton, skeletonPath, loop: true);
         yield return "survivor idle clip";
+        if (_survivorNode != characterRoot || !GodotObject.IsInstanceValid(characterRoot)) yield break;
         if (AddRetargetedClip(library, StretchClipName, StretchClipPath, skeleton, skeletonPath, loop: false))
             fidgets.Add(StretchClipName);
         yield return "survivor stretch clip";
+        if (_survivorNode != characterRoot || !GodotObject.IsInstanceValid(characterRoot)) yield break;
         if (AddRetargetedClip(library, LookClipName, LookClipPath, skeleton, skeletonPath, loop: false))
             fidgets.Add(LookClipName);
         yield return "survivor look clip";
