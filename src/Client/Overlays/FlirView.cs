@@ -104,7 +104,7 @@ public partial class FlirView : ColorRect
         // Closes when the seat leaves this helicopter, the seat loses FLIR use, the helicopter is
         // freed or the body dies, even with input disabled; the toggle closes only while live.
         if (Body?.CurrentSeat is not { } currentSeat || currentSeat.Vehicle != _heli
-            || !_heli.CanUseFlir(currentSeat) || !GodotObject.IsInstanceValid(_heli) || Body.IsDead
+            || !GodotObject.IsInstanceValid(_heli) || !_heli.CanUseFlir(currentSeat) || Body.IsDead
             || (live && Input.IsActionJustPressed(ActionToggle)))
         {
             Close();
