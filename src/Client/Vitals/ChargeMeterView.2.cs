@@ -9,7 +9,7 @@ public sealed partial class ChargeMeterView : Control
     private const float Thickness = 3f;
     private const float MessageSeconds = 1.4f;
 
-    private Actor.PlayerController _body;
+    private Actor.Player.PlayerController _body;
     private string _message = string.Empty;
     private float _messageLeft;
     private float _fade;
@@ -44,7 +44,7 @@ public sealed partial class ChargeMeterView : Control
         _wasShowing = showing;
     }
 
-    private void Watch(Actor.PlayerController body)
+    private void Watch(Actor.Player.PlayerController body)
     {
         if (ReferenceEquals(body, _body)) return;
         // The old body may already be freed; unsubscribing from an invalid instance is skipped.
