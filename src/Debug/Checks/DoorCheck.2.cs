@@ -255,7 +255,10 @@ public sealed partial class DoorCheck : Node
 				$"camera {(outside ? "OUTSIDE" : "inside")} at {flag.Snapped(Vector3.One * 0.01f)}, " +
 				$"{(wall.Collided ? $"WALL between at {wall.Position.Snapped(Vector3.One * 0.01f)}" : "clear")}");
 		string path = ProjectSettings.GlobalizePath($"user://doorcheck_yaw{degrees:000}_p{pitch:+00;-00}.png");
-		GetViewport().GetTexture().GetImage().SavePng(path);
+		if (!LaunchOptions.Headless)
+		{
+			GetViewport().GetTexture().GetImage().SavePng(path);
+		}
 		_sweep++;
 		_sweepFrames = 0;
 	}
