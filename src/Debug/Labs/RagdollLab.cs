@@ -351,11 +351,17 @@ public partial class RagdollLab : Node3D
         }
         _autoCurrent = _auto.Dequeue();
         // The rig is respawned only when the subject changes, or when none spawned. A model that
-        // fails to load leaves _rigs empty, and the following Kill on _rigs[0] then throws.
+        // fails to load leaves _rigs empty, and the blow is then counted as a failure.
         if (_index != _autoCurrent.index || _rigs.Count == 0)
         {
             _index = _autoCurrent.index;
             ShowSubjects();
+        }
+        if (_rigs.Count == 0)
+        {
+            GD.Print($"RAGDOLL-LAB {_subjects[_autoCurrent.index].Id} {_autoCurrent.blow}: FAIL — no rig");
+            _autoFailures++;
+            return;
         }
         Kill(_rigs[0], _autoCurrent.blow);
         // Settle, measure, then the next body and the next blow.
