@@ -312,8 +312,8 @@ public sealed partial class PerfProbe : Node
 			},
 			() => vp.ScreenSpaceAA = aa));
 		list.Add(("SMAA -> FXAA",
-			() => vp.ScreenSpaceAA = Viewport.ScreenSpaceAAEnum.Smaa,
-			() => vp.ScreenSpaceAA = Viewport.ScreenSpaceAAEnum.Fxaa));
+			() => vp.ScreenSpaceAA = Viewport.ScreenSpaceAAEnum.Fxaa,
+			() => vp.ScreenSpaceAA = Viewport.ScreenSpaceAAEnum.Smaa));
 		float lod = 1f;
 		list.Add(("mesh LOD threshold 3 px",
 			() =>
