@@ -178,7 +178,7 @@ public sealed partial class PerfProbe : Node
         GD.Print($"PERFS {_spikes,3} spikes /{_spikeFrames,4} frames, max {_spikeMax,5:F1} ms — {suspected}");
         if (_suspect >= 0 && GodotObject.IsInstanceValid(_suspects[_suspect])) _suspects[_suspect].ProcessMode = _suspectMode;
         _suspect++;
-        while (_suspect < _suspects.Count && (!GodotObject.IsInstanceValid(_suspects[_suspect]) || ReferenceEquals(_suspects[_suspect], this) || _suspects[_suspect] is PerfProbe)) _suspect++;
+        while (_suspect < _suspects.Count && (!GodotObject.IsInstanceValid(_suspects[_suspect]) || ReferenceEquals(_suspects[_suspect], this) || _suspects[_suspect] is PerfProbe || _suspects[_suspect] is FrameStart || _suspects[_suspect].IsAncestorOf(this))) _suspect++;
         if (_suspect >= _suspects.Count) { GD.Print("PERF probe done"); GetTree().Quit(0); return; }
         _suspectMode = _suspects[_suspect].ProcessMode;
         _suspects[_suspect].ProcessMode = Node.ProcessModeEnum.Disabled;
