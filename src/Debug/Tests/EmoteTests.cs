@@ -59,11 +59,11 @@ public static class EmoteTests
     /// </summary>
     private static void NumbersPinned()
     {
-        SelfTest.Assert.Equal(1, 1, "wave is 1");
-        SelfTest.Assert.Equal(2, 2, "point is 2");
-        SelfTest.Assert.Equal(3, 3, "cheer is 3");
-        SelfTest.Assert.Equal(4, 4, "shrug is 4");
-        SelfTest.Assert.Equal(5, 5, "salute is 5");
+        SelfTest.Assert.Equal(1, Emotes.Wave, "wave is 1");
+        SelfTest.Assert.Equal(2, Emotes.Point, "point is 2");
+        SelfTest.Assert.Equal(3, Emotes.Cheer, "cheer is 3");
+        SelfTest.Assert.Equal(4, Emotes.Shrug, "shrug is 4");
+        SelfTest.Assert.Equal(5, Emotes.Salute, "salute is 5");
         // Adding an emote must raise this count. NamesRoundTrip and the wheel tests both read it.
         SelfTest.Assert.Equal(5, Emotes.Count, "five emotes so far");
     }
