@@ -441,7 +441,7 @@ public static class GatheringTests
         // The lean is not where the pile is facing, so it never spins.
         foreach (float yaw in new[] { 0f, 1.1f, 3.0f, 5.9f })
         {
-            float drift = Mathf.Abs(StoneScatter.SeatBasis(slope, yaw).Y.AngleTo(slope));
+            float drift = (float)Mathf.Abs(StoneScatter.SeatBasis(slope, yaw).Y.AngleTo(slope));
             SelfTest.Assert.True(drift < 1e-3f, $"yaw {yaw:0.0} turns the pile without disturbing how it lies");
         }
 
