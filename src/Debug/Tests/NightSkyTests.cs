@@ -125,33 +125,36 @@ public static class NightSkyTests
         // Must not throw, even with no celestial controller.
         NightSky.Push();
 
+        Variant moonLight = default;
+        Variant stars = default;
         try
         {
-            Variant moonLight = RenderingServer.GlobalShaderParameterGet("night_moon_light");
-            // Only a numeric parameter is checked. An unset or differently typed value passes
-            // without any assertion.
-            if (moonLight.VariantType is Variant.Type.Float or Variant.Type.Int)
-                Assert.Equal(0f, (float)moonLight, "Push sets night_moon_light to 0");
-
-            Variant stars = RenderingServer.GlobalShaderParameterGet("night_stars");
-            if (stars.VariantType is Variant.Type.Float or Variant.Type.Int)
-                Assert.Equal(0f, (float)stars, "Push sets night_stars to 0");
+            moonLight = RenderingServer.GlobalShaderParameterGet("night_moon_light");
+            stars = RenderingServer.GlobalShaderParameterGet("night_stars");
         }
         catch
         {
             // Tolerate headless graphics drivers that do not expose global shader parameters.
         }
+
+        // Only a numeric parameter is checked. An unset or differently typed value passes
+        // without any assertion.
+        if (moonLight.VariantType is Variant.Type.Float or Variant.Type.Int)
+            Assert.Equal(0f, (float)moonLight, "Push sets night_moon_light to 0");
+
+        if (stars.VariantType is Variant.Type.Float or Variant.Type.Int)
+            Assert.Equal(0f, (float)stars, "Push sets night_stars to 0");
     }
 
     static void GlobalUniformsDeclared()
     {
+        var names = new HashSet<string>();
         try
         {
             Godot.Collections.Array<StringName> list = RenderingServer.GlobalShaderParameterGetList();
             // With no globals exposed, the test returns without asserting anything.
             if (list == null || list.Count == 0) return;
 
-            var names = new HashSet<string>();
             foreach (StringName entry in list)
             {
                 // Entries may arrive as dictionaries carrying a "name" key or as plain names, and
@@ -168,20 +171,21 @@ public static class NightSkyTests
                     names.Add(value.AsString());
                 }
             }
-
-            Assert.True(names.Contains("night_moon_dir"), "global uniform night_moon_dir is declared");
-            Assert.True(names.Contains("night_moon_light"), "global uniform night_moon_light is declared");
-            Assert.True(names.Contains("night_stars"), "global uniform night_stars is declared");
-            Assert.True(names.Contains("night_moon_phase"), "global uniform night_moon_phase is declared");
-            // The pole and turn globals feed sf_sky_dir in the water shader, as
-            // WaterMirrorsTheSkysStars checks.
-            Assert.True(names.Contains("night_star_pole"), "global uniform night_star_pole is declared");
-            Assert.True(names.Contains("night_star_turn"), "global uniform night_star_turn is declared");
         }
         catch
         {
             // Tolerate headless graphics drivers that do not expose this.
+            return;
         }
+
+        Assert.True(names.Contains("night_moon_dir"), "global uniform night_moon_dir is declared");
+        Assert.True(names.Contains("night_moon_light"), "global uniform night_moon_light is declared");
+        Assert.True(names.Contains("night_stars"), "global uniform night_stars is declared");
+        Assert.True(names.Contains("night_moon_phase"), "global uniform night_moon_phase is declared");
+        // The pole and turn globals feed sf_sky_dir in the water shader, as
+        // WaterMirrorsTheSkysStars checks.
+        Assert.True(names.Contains("night_star_pole"), "global uniform night_star_pole is declared");
+        Assert.True(names.Contains("night_star_turn"), "global uniform night_star_turn is declared");
     }
 
     static void WaterMirrorsTheSkysStars()
