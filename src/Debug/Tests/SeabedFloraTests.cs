@@ -306,7 +306,7 @@ public static partial class SeabedFloraTests
         {
             // A scattered walk over an 80 × 80 grid of tiles, 100 m apart.
             float x = -4000f + probe * 211 % 80 * 100;
-            float z = -4000f + probe * 37 % 80 * 100;
+            float z = -4000f + (probe * 37 + probe / 80) % 80 * 100;
             // Depth is sampled at the tile's centre, not its corner.
             float depth = -surface.Height(x + Tile / 2f, z + Tile / 2f);
             // Both bounds are exclusive: exactly 1 m or 15 m is skipped.
