@@ -242,10 +242,17 @@ public sealed class Inventory(int size, string name = "inventory")
             // ones.
             return ordering == 0 ? b.Count.CompareTo(a.Count) : ordering;
         });
-        // Merging never adds entries, so everything fits back in. It is packed to the front of the
-        // range, and the trailing slots stay empty.
-        for (int i = 0; i < merged.Count && from + i < to; i++)
-            _slots[from + i] = merged[i];
+        // Merging never adds entries, so everything fits back in. Each stack goes to the earliest free
+        // slot in the range that accepts it (or the earliest free one if none does), and the rest stay empty.
+        foreach (ItemStack stack in merged)
+        {
+            int index = from;
+            while (index < to && (_slots[index] != null || !Accepts(index, stack)))
+                index++;
+            if (index == to)
+                index = Array.FindIndex(_slots, from, to - from, slot => slot == null);
+            _slots[index] = stack;
+        }
         Changed?.Invoke();
     }
 
