@@ -2295,7 +2295,7 @@ public sealed partial class PlayerInventory : Node
         if (BuildPlans.IsBlueprint(recipe))
             return;
 
-        if (!recipe.IsCraftable(CountOf))
+        if (!recipe.IsCraftable(Main.CountOf))
         {
             Tell($"Not enough materials for {recipe.DisplayName}.");
             return;
@@ -2982,8 +2982,14 @@ public sealed partial class PlayerInventory : Node
                         ? "A roll of " + paint.Name + " is used up."
                         : "A pot of " + paint.Name + " is empty.");
                 }
-                else
+                else if (stack.TracksCondition)
                     stack.Condition = left;
+                else
+                {
+                    stack.Count -= Mathf.CeilToInt(d.Take - EmptyPot);
+                    if (stack.IsEmpty)
+                        Main[d.Slot] = null;
+                }
                 bagTouched = true;
             }
             else if (drops != null)
