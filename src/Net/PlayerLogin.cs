@@ -172,7 +172,15 @@ public static class PlayerLogin
     {
         try
         {
-            var (stored, reason, fatal) = await AuthClient.RefreshAsync(_refresh, System.Threading.CancellationToken.None);
+            var used = _refresh;
+            var (stored, reason, fatal) = await AuthClient.RefreshAsync(used, System.Threading.CancellationToken.None);
+            // A sign-out or a new login during the wait makes this answer stale, so it is dropped
+            // and the current login, if any, answers instead.
+            if (_refresh != used)
+            {
+                return SignedIn ? (_access, "") : ("", "Not signed in.");
+            }
+
             if (stored != null)
             {
                 Store(stored);
