@@ -18,9 +18,9 @@ public static class WorldCatalog
     private static readonly WorldDefinition[] Worlds =
     {
         new("archipelago", "Archipelago",
-            "res://Scenes/World/Archipelago.tscn", IsDefault: true),
+            "res://Scenes/World/Archipelago.tscn", Generated: true),
         new("sandbox", "Sandbox",
-            "res://Scenes/World/Sandbox.tscn"),
+            "res://Scenes/World/Sandbox.tscn", Generated: false),
     };
 
     public static System.Collections.Generic.IReadOnlyList<WorldDefinition> All => Worlds;
