@@ -978,7 +978,7 @@ public sealed partial class Ragdoll : PhysicalBoneSimulator3D
 			return;
 		// Hit speed is capped, and a unit shot direction is kept only for a meaningful hit.
 		float recoil = Mathf.Min(_pendingHitVelocity.Length(), MaxKickSpeed);
-		Vector3 shot = recoil > 0.01f ? _pendingHitVelocity / recoil : Vector3.Zero;
+		Vector3 shot = recoil > 0.01f ? _pendingHitVelocity.Normalized() : Vector3.Zero;
 		// Along the shot the body moves at no less than a share of the hit speed.
 		float push = Mathf.Max(_pendingVelocity.Dot(shot), recoil * 0.55f);
 		Vector3 vertical = _pendingVelocity - shot * _pendingVelocity.Dot(shot);
