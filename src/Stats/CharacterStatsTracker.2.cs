@@ -27,6 +27,8 @@ namespace Zalteno.Core.Stats
         
         private double _airTimeCurrent;
         
+        private float _stepDistanceCarry;
+        
         private double _saveTimer;
         private bool _dirty;
         private const double AutoSaveInterval = 30.0;
@@ -156,9 +158,15 @@ namespace Zalteno.Core.Stats
                     else
                     {
                         Stats.DistanceFootMeters += distMoved;
-                        // Steps assume 0.75 m per step and at least one per moving tick, e.g. 2.0
-                        // m gives 2 steps and 0.1 m gives 1.
-                        Stats.StepsCount += Math.Max(1L, (long)(distMoved / 0.75f));
+                        // Steps assume 0.75 m per step and leftover distance carries to later
+                        // ticks, e.g. 2.0 m gives 2 steps and keeps 0.5 m.
+                        _stepDistanceCarry += distMoved;
+                        long steps = (long)(_stepDistanceCarry / 0.75f);
+                        if (steps > 0)
+                        {
+                            Stats.StepsCount += steps;
+                            _stepDistanceCarry -= steps * 0.75f;
+                        }
                         
                         if (Body.IsCrouching)
                             Stats.DistanceCrouchMeters += distMoved;
