@@ -212,9 +212,9 @@ public sealed partial class CockpitScreens : Node
 				// Of the sides facing back against the view direction, the largest by area is the face.
 				foreach (var ((x, y, z), sides) in band)
 				{
-					// Keys keep the sign of the normal, so this dot product rejects any side that
-					// faces along the view direction instead of back at the pilot.
-					if (new Vector3(x, y, z).Dot(Toward) >= 0) continue;
+					// Keys keep the sign of the wound normal, which points behind the face, so this
+					// dot product rejects any side whose key does not lie along the view direction.
+					if (new Vector3(x, y, z).Dot(Toward) <= 0) continue;
 					var area = 0f;
 					// This sum is twice the true area, which is harmless because it is only
 					// compared between sides.
