@@ -79,10 +79,11 @@ public sealed partial class CraftAudio : AudioStreamPlayer3D
             return;
         }
 
-        // When power is at rest and targeted at rest, silence is pushed without running the
-        // synthesis. Snapping power to 0 keeps the next start from easing in from a tiny leftover.
+        // When power is at rest and targeted at rest and no cloak sweep is running, silence is
+        // pushed without running the synthesis. Snapping power to 0 keeps the next start from
+        // easing in from a tiny leftover.
         // The phases and wind are not touched, so sound resumes where it left off.
-        if (_targetPower < 0.005f && _power < 0.005f)
+        if (_targetPower < 0.005f && _power < 0.005f && _sweepLeft <= 0f)
         {
             _power = 0f;
             for (int i = 0; i < frames; i++)
@@ -110,6 +111,8 @@ public sealed partial class CraftAudio : AudioStreamPlayer3D
             // The deep tone the Tug itself makes: a drone that climbs
             // with power and speed.
             _humPhase += (34.0 + 14.0 * _power + 10.0 * _speed) / MixRate;
+            // Wrapped every 1000 cycles, where the 2.004× and 3.01× partials also complete whole cycles.
+            if (_humPhase >= 1000.0) _humPhase -= 1000.0;
             // The partials sit slightly off 2× and 3×, so they beat slowly against the fundamental
             // instead of locking. At power 0 and speed 0 the hum is 34 Hz; at power 1 and speed 1
             // it is 58 Hz.
@@ -119,10 +122,12 @@ public sealed partial class CraftAudio : AudioStreamPlayer3D
                       + Mathf.Sin(bow * 3.01f) * 0.10f;
 
             _tremorPhase += (4.2 + 3.0 * _speed) / MixRate;
+            _tremorPhase -= Math.Floor(_tremorPhase);
             // The tremor swings between 0.1 and 1.0, so the shimmer dips but never fully vanishes.
             float tremor = 0.55f + 0.45f * Mathf.Sin((float)(_tremorPhase * Mathf.Tau));
 
             _shimmerPhase += (610.0 + 420.0 * _speed + 260.0 * _boost) / MixRate;
+            _shimmerPhase -= Math.Floor(_shimmerPhase);
             float shimmer = Mathf.Sin((float)(_shimmerPhase * Mathf.Tau)) * tremor
                           * (0.012f + 0.03f * _speed + 0.030f * _boost);
 
@@ -142,6 +147,7 @@ public sealed partial class CraftAudio : AudioStreamPlayer3D
                 // runs from 0 to 1 across the sweep.
                 float sweepHz = _sweepOn ? Mathf.Lerp(1900f, 240f, t) : Mathf.Lerp(240f, 1900f, t);
                 _sweepPhase += sweepHz / MixRate;
+                _sweepPhase -= Math.Floor(_sweepPhase);
                 // The squared sine arch starts and ends at zero, so the sweep adds no step at
                 // either edge.
                 float arch = MathF.Sin(MathF.PI * t);
