@@ -122,10 +122,10 @@ namespace Zalteno.Core.Vehicles
                 // vsp.
                 if (vsp < 0f)
                 {
-                    // Drag scales with dt over the fall speed squared, so it is strongest just
-                    // after the apex and weakens as the fall speeds up. Example: vsp = -2, dt =
-                    // 0.016 gives cd = 0.0094.
-                    float cd = 2.35f * dt / (vsp * vsp);
+                    // Drag scales with dt over the fall speed squared (floored at 1), so it is
+                    // strongest just after the apex and weakens as the fall speeds up. Example:
+                    // vsp = -2, dt = 0.016 gives cd = 0.0094.
+                    float cd = 2.35f * dt / Mathf.Max(vsp * vsp, 1f);
                     float hs = Mathf.Sqrt(_vel.X * _vel.X + _vel.Z * _vel.Z);
                     if (hs > 0.001f)
                     {
@@ -138,7 +138,7 @@ namespace Zalteno.Core.Vehicles
                     }
 
                     // Slow descents, where cd is large, use up the lifetime faster than wall time.
-                    // A large enough cd ends the canopy on the next frame.
+                    // The floor caps cd at 2.35 * dt, so the canopy still falls after the apex.
                     _age += cd * 4.5f;
                 }
 
