@@ -156,7 +156,7 @@ public sealed class RingGun : MountedGun
     public override Node3D Pivot => PivotNode;
     static readonly FirearmSpec Manned = StationGun.Hmg with { HipSpread = 0.7f, AimSpread = 0.7f, Recoil = 0.2f };
     public override FirearmSpec Spec => Manned;
-    public override float Damage => MaxYawDegrees;
+    public override float Damage => 110f;
     public override float Knockback => 4f;
     public override string Title => "RING GUN";
     public override string Role => "RING GUNNER";
