@@ -120,14 +120,17 @@ public sealed partial class RotorAudio : AudioStreamPlayer3D
             var flutter = (blade * (_lowNoise * 1.6f + 0.6f * Mathf.Sin((float)(_bladePhase * Mathf.Tau)))) * flutterGain;
             // Transmission rumble, an octave below blade-pass.
             _rumblePhase += f0 * 0.5 / MixRate;
+            _rumblePhase -= Mathf.Floor(_rumblePhase);
             var rumble = Mathf.Sin((float)(_rumblePhase * Mathf.Tau)) * 0.22f * (_rpm * _rpm);
             // The tail rotor: far faster, far quieter.
             _tailPhase += _rpm * TailHz / MixRate;
+            _tailPhase -= Mathf.Floor(_tailPhase);
             var g = (float)(_tailPhase * Mathf.Tau);
             var tail = (Mathf.Sin(g) + 0.5f * Mathf.Sin(2 * g) + 0.25f * Mathf.Sin(3 * g)) * 0.05f * (_rpm * _rpm);
 
             // The turbine whine, rising with spool and load.
             _whinePhase += (700 + 1200 * _turbine + 200 * _load) / MixRate;
+            _whinePhase -= Mathf.Floor(_whinePhase);
             // Whine pitch spans 700 Hz with the turbine cold to 2100 Hz with turbine and load both
             // at 1.
             var whine = Mathf.Sin((float)(_whinePhase * Mathf.Tau)) * 0.035f * _turbine;
