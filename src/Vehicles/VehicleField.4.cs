@@ -48,8 +48,8 @@ public sealed partial class VehicleField : Node
 				"boat" => "hull",
 				_ => "airframe",
 			};
-			if (bag.Remove(PatchCost.ItemId, PatchCost.Count) <
-				PatchCost.Count)
+			if (bag.CountOf(PatchCost.ItemId) < PatchCost.Count
+				|| bag.Remove(PatchCost.ItemId, PatchCost.Count) < PatchCost.Count)
 			{
 				inventory.PushSync();
 				Tell(actor, $"Patching the {part} takes {PatchCost.Count} {ItemDatabase.Get(PatchCost.ItemId).DisplayName}.");
