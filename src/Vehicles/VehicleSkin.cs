@@ -40,7 +40,7 @@ public static class VehicleSkin
         return suffix switch
         {
             // Paint reads as BIG smooth plates (it is stretched across them); metal reads as rivets.
-            "Paint" or "Hull" or "Roof" or "Fender" or "Bottom" => ("Paint", 1.6f),
+            "Paint" or "Red" or "Hull" or "Roof" or "Fender" or "Bottom" => ("Paint", 1.6f),
             "Black" or "Steel" or "Metal" or "Frame" or "Dark" or "Grey" or "Engine" or "Chrome"
                 or "Radome" or "Rim" or "Exhaust" => ("Sheet", 1f),
             // Tube names a BOAT's pneumatic fender, and a forgotten ring found floating in a harbour
