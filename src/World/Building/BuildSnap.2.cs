@@ -104,7 +104,7 @@ namespace Zalteno.Core.World.Building
                 yield break;
             }
 
-            if (!IsUpright(kind)) yield break;
+            if (!IsUpright(kind) && !(kind == BuildKind.Steps && candidate == BuildKind.Steps)) yield break;
 
             // The pattern binds tighter than &&, so this reads as Steps against a Steps or Doorway
             // host.
