@@ -960,8 +960,8 @@ namespace Zalteno.Core.World.Building
 				// Foundations never go on top of a deck
 				case SocketKind.Deck:
 					// This accepts uprights too, so a deck offers them its centre socket as well
-					// as the edges.
-					return candidate != BuildKind.Foundation;
+					// as the edges. Steps are only placed at a doorway.
+					return candidate != BuildKind.Foundation && candidate != BuildKind.Steps;
 
 				case SocketKind.Beside:
 					// Steps are only placed at a doorway
