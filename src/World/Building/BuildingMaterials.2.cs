@@ -70,7 +70,7 @@ public static class BuildingMaterials
         {
             Apply(instance.Mesh, anchored);
             // A mesh that is all glass or has no glass comes back null and stays whole.
-            if (SplitGlass(instance.Mesh) is var split && split is { opaque: not null, transparent: not null })
+            if (SplitGlass(instance.Mesh) is { opaque: not null, transparent: not null } split)
             {
                 // The opaque part casts double-sided shadows, while the glass child casts none and
                 // is left out of GI.
