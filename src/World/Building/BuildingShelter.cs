@@ -202,9 +202,15 @@ public static class BuildingShelter
         for (int w = 0; w < pieces.Length; w++)
         {
             var item = pieces[w];
-            // wood_roof pieces are never marked sheltered.
+            // wood_roof pieces, and registered roof pieces and crests, are never marked sheltered.
             if (item.Piece == "wood_roof")
                 continue;
+            if (ItemDatabase.Has(item.Piece))
+            {
+                var kind = BuildKinds.Of(ItemDatabase.Get(item.Piece));
+                if (kind.IsRoof() || kind == BuildKind.RoofCrest)
+                    continue;
+            }
             for (int ci = 0; ci < covers.Count; ci++)
             {
                 var (idx, cover) = covers[ci];
