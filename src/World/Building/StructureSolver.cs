@@ -42,7 +42,7 @@ public static class StructureSolver
         }
 
         // Max-first Dijkstra. The queue is a min-heap, so priorities are negated and the strongest
-        // support is dequeued first. Once a piece is settled, no weaker path can raise it.
+        // support is dequeued first. A settled piece is reopened if a full-support holder raises it.
         while (queue.TryDequeue(out int id, out float priority))
         {
             if (settled[id]) continue;
@@ -53,13 +53,14 @@ public static class StructureSolver
             settled[id] = true;
             foreach (int next in neighbours[id])
             {
-                if (settled[next]) continue;
+                if (settled[next] && supports[next] >= 1f) continue;
                 float offered = Offer(boxes[next], boxes[id], supports[id]);
                 // Offers at or below MinSupport are dropped, which stops chains from decaying
                 // forever.
                 if (offered > supports[next] && offered > MinSupport)
                 {
                     supports[next] = offered;
+                    settled[next] = false;
                     queue.Enqueue(next, -offered);
                 }
             }
