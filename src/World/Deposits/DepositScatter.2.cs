@@ -506,6 +506,8 @@ public sealed partial class DepositScatter : global::Godot.Node3D {
         }
         global::Godot.RandomNumberGenerator rng = RngFor(cId);
         int n = PieceCount(rng);
+        // The root yaw is drawn too, as Spawn draws it before any piece.
+        _ = rng.Randf();
 
         for (int i = 0; i < n; i++) {
             // Piece 0 is the core at the root, so the n - 1 outer pieces share a full turn. With n
