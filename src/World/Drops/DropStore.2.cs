@@ -156,6 +156,7 @@ public sealed class DropStore
 			if (!double.IsNaN(record.Since)) data["since"] = record.Since;
 			if (record.Aged > 0f) data["aged"] = record.Aged;
 			if (record.Share != 1f) data["share"] = record.Share;
+			if (record.Mods is not null) data["mods"] = record.Mods;
 			entities.Add(data);
 		}
 		Godot.Collections.Dictionary save = new()
