@@ -124,10 +124,10 @@ public sealed partial class DroppedItem : RigidBody3D
         {
             // If the loaded resource is missing or does not instantiate as a Node3D, the plain
             // shape is used instead.
-            visual = ResourceLoader.Load<PackedScene>(
+            visual = (ResourceLoader.Load(
                          modelPath,
-                         cacheMode: ResourceLoader.CacheMode.Reuse)
-                         ?.Instantiate<Node3D>()
+                         cacheMode: ResourceLoader.CacheMode.Reuse) as PackedScene)
+                         ?.Instantiate() as Node3D
                      ?? FallbackMesh(item);
             visual.Name = "Model";
             if (item.Id == "axe") visual.Position = new Vector3(0f, -0.135f, 0.04f);
