@@ -84,6 +84,8 @@ public sealed partial class BushColliders : Node3D
     public override void _ExitTree()
     {
         FellField.CellsChanged -= OnCellsChanged;
+        // A pass cut short here publishes what it had, so a fresh pass follows on re-entering.
+        _dirty = true;
         // The spent source is replaced so a later pass after re-entering the tree gets a live
         // token.
         _cancellation.Cancel();
@@ -274,7 +276,7 @@ public sealed partial class BushColliders : Node3D
                 Interlocked.Exchange(ref _completed, found);
                 _running = false;
             }
-        }, token);
+        }, CancellationToken.None);
     }
 
     void Collect()
