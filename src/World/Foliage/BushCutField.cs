@@ -275,6 +275,7 @@ public sealed partial class BushCutField : Node
                     if (new Vector2(at.X - from.X, at.Z - from.Z).LengthSquared() >= reach
                         || Mathf.Abs(at.Y - from.Y) >= 1.6f) continue;
                     long id = BushCuts.IdAt(at.X, at.Z);
+                    if (BushCuts.IsCut(id)) continue;
                     _foragePool.Add((id, at, group.MeshIndex, PropMaterial.IsMushroom(group.MeshIndex)));
                     var basis = new Basis(
                         new Vector3(group.Buffer[b], group.Buffer[b + 4], group.Buffer[b + 8]),
