@@ -166,7 +166,7 @@ public static class Deadwood
             int next = (s + 1) % segments;
             // Every fifth top face shows the rot colour on a plain stump.
             var uv = mossy ? MossUv : s % 5 == 0 ? RotUv : WoodUv;
-            Tri(st, hub, tier[tiers][next], tier[tiers][s], Vector3.Up, uv);
+            Tri(st, hub, tier[tiers][s], tier[tiers][next], Vector3.Up, uv);
         }
         return st.Commit();
     }
