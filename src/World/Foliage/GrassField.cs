@@ -71,6 +71,8 @@ public sealed partial class GrassField : Node3D
     // -1 until the first tick: the hub then starts at its full size instead of
     // easing up to it.
     private float _reach = -1f;
+    // The reach last pushed to the shader; -1 until the first push.
+    private float _shaderReach = -1f;
 
     /// <summary>The tracked player; nothing updates while it is null.</summary>
     public Node3D? Target { get; set; }
@@ -157,6 +159,8 @@ public sealed partial class GrassField : Node3D
     {
         GameSettings.OnSettingsChanged -= RebuildOnQualityChange;
         FellField.CellsChanged -= OnCellsChanged;
+        // Builds cut short here hand over empty data, so their tiles are built again on upload.
+        foreach (var coord in _inFlight) _stale.Add(coord);
         // A fresh source replaces the disposed one, so builds dispatched after re-entering the
         // tree get a live token.
         _cancellation.Cancel();
@@ -200,11 +204,12 @@ public sealed partial class GrassField : Node3D
             : Mathf.MoveToward(_reach, wanted, 22f * TravelDetail.LastDt);
         // The shader is pushed only on steps above 0.25 m, or on the frame the easing lands on the
         // wanted value, so the final value always arrives.
-        if (Mathf.Abs(eased - _reach) > 0.25f
-            || (Mathf.IsEqualApprox(eased, wanted) && !Mathf.IsEqualApprox(_reach, wanted)))
+        _reach = eased;
+        if (Mathf.Abs(eased - _shaderReach) > 0.25f
+            || (Mathf.IsEqualApprox(eased, wanted) && !Mathf.IsEqualApprox(_shaderReach, wanted)))
         {
             // The shader follows the same eased reach.
-            _reach = eased;
+            _shaderReach = eased;
             GrassMaterial.SetReach(eased);
         }
 
@@ -526,7 +531,7 @@ public sealed partial class GrassField : Node3D
                     _completed.Enqueue(new Result { Coord = coord, Ring = ring, Data = data ?? Empty(), Error = error });
                     Interlocked.Decrement(ref _runningJobs);
                 }
-            }, token);
+            });
         }
     }
 
