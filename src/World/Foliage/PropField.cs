@@ -178,6 +178,8 @@ public sealed partial class PropField : Node3D
 		GameSettings.OnSettingsChanged -= RebuildOnQualityChange;
 		FellField.CellsChanged         -= OnCellsChanged;
 
+		// Builds cut short here post empty data, so their tiles are built again on upload.
+		foreach (var coord in _inFlight) _stale.Add(coord);
 		// Replaced after cancelling so the field can enter the tree again and still dispatch.
 		_cancellation.Cancel();
 		_cancellation.Dispose();
@@ -436,7 +438,7 @@ public sealed partial class PropField : Node3D
 					_completed.Enqueue(new Result { Coord = coord, Data = data ?? PropTileData.Empty, Error = error });
 					Interlocked.Decrement(ref _runningJobs);
 				}
-			}, token);
+			});
 		}
 	}
 
