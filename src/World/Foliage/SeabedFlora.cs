@@ -214,9 +214,10 @@ public static class SeabedFlora
         float warmth = WaterSystem.WarmthForTemperature(field.Sample(midX, midZ).Temperature);
         // Suitability writes nine slots, so this must hold at least KindCount floats.
         Span<float> weights = stackalloc float[KindCount];
-        // A 32-unit tile gives round(32 / 1.8) = 18 columns. The count is never less than one.
-        int columns = Math.Max(1, Mathf.RoundToInt(area.Size.X / CellSize));
-        int rows = Math.Max(1, Mathf.RoundToInt(area.Size.Y / CellSize));
+        // A 32-unit tile spans 18 or 19 world cells, depending on where it starts. The count is
+        // never less than one.
+        int columns = Math.Max(1, Mathf.FloorToInt(area.End.X / CellSize) - Mathf.FloorToInt(area.Position.X / CellSize) + 1);
+        int rows = Math.Max(1, Mathf.FloorToInt(area.End.Y / CellSize) - Mathf.FloorToInt(area.Position.Y / CellSize) + 1);
         // The grid is anchored to world cells, not to the tile, so a cell's jittered point and its
         // hashes are the same whichever tile computes them.
         int firstColumn = Mathf.FloorToInt(area.Position.X / CellSize);
