@@ -202,7 +202,7 @@ namespace Zalteno.Core.World.Foliage
             // lands on the same angle as Rim(0), so the last wedge closes against where the notch
             // begins.
             for (int i = 2; i < Wedges; i++)
-                Tri(st, centre, Rim(i + 1), Rim(i), Vector3.Up, PadUv);
+                Tri(st, centre, Rim(i), Rim(i + 1), Vector3.Up, PadUv);
             if (bloom)
                 // Two rings of single-triangle petals, each rising from near the middle to its tip.
                 for (int ring = 0; ring < 2; ring++)
@@ -220,7 +220,7 @@ namespace Zalteno.Core.World.Foliage
                         // middle at 0.012, so it never meets the pad surface.
                         var bPoint = dir * 0.02f + Vector3.Up * 0.04f;
                         var tip = dir * petalR + Vector3.Up * petalH;
-                        Tri(st, bPoint - side * 0.028f, bPoint + side * 0.028f, tip, (Vector3.Up + dir * 0.5f).Normalized(), BloomUv);
+                        Tri(st, bPoint + side * 0.028f, bPoint - side * 0.028f, tip, (Vector3.Up + dir * 0.5f).Normalized(), BloomUv);
                     }
                 }
             return st.Commit();
