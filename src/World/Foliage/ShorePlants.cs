@@ -289,7 +289,7 @@ public static class ShorePlants
 		// so the fan closes on the notch edge.
 		for (int i = 2; i < Sides; i++) // the first two slices are the cut
 		{
-			Tri(st, centre, Rim(i + 1), Rim(i), Vector3.Up, PadUv);
+			Tri(st, centre, Rim(i), Rim(i + 1), Vector3.Up, PadUv);
 		}
 
 		if (bloom)
@@ -309,7 +309,7 @@ public static class ShorePlants
 					var root = outward * 0.02f + Vector3.Up * 0.04f;
 					var tip = outward * tipRadius + Vector3.Up * tipHeight;
 					var normal = (Vector3.Up + outward * 0.5f).Normalized();
-					Tri(st, root - across * 0.028f, root + across * 0.028f, tip, normal, BloomUv);
+					Tri(st, root + across * 0.028f, root - across * 0.028f, tip, normal, BloomUv);
 				}
 			}
 		}
