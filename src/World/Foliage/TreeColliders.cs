@@ -73,7 +73,7 @@ namespace Zalteno.Core.World.Foliage {
             _dirty = true;
             if (_running || Volatile.Read(ref _completed) != null) _stale = true;
         }
-        public override void _ExitTree() { FellField.CellsChanged -= OnCellsChanged; SaplingBend.Clear(); _cancellation.Cancel(); _cancellation.Dispose(); _cancellation = new CancellationTokenSource(); }
+        public override void _ExitTree() { FellField.CellsChanged -= OnCellsChanged; SaplingBend.Clear(); if (_running) _stale = true; _cancellation.Cancel(); _cancellation.Dispose(); _cancellation = new CancellationTokenSource(); }
 
         public override void _Process(double delta) {
             // Runs before the early return so sapling bending keeps stepping even without a
@@ -133,7 +133,7 @@ namespace Zalteno.Core.World.Foliage {
                     Interlocked.Exchange(ref _failure, error.ToString());
                 }
                 finally { Interlocked.Exchange(ref _completed, into); _running = false; }
-            }, token);
+            });
         }
 
         /// <summary>Every standing tree's placement within the radius of one focus; a tree already laid out from an earlier cell or focus is skipped.</summary>
