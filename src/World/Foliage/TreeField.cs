@@ -462,12 +462,12 @@ public sealed partial class TreeField : Node3D
                     // A result is queued even on cancellation or error, with empty data in place
                     // of null. Upload needs it to clear the tile from the in-flight set, or
                     // IsSettled would never turn true.
-                    _completed.Enqueue(new Result { Coord = coord, Data = data ?? TreeTileData.Empty, Error = error });
+                    _completed.Enqueue(new Result { Coord = coord, Data = data ?? TreeTileData.Empty, Error = error, Cancelled = token.IsCancellationRequested });
                     // The count drops only after the result is queued, so Dispatch never starts
                     // more than the job limit.
                     Interlocked.Decrement(ref _runningJobs);
                 }
-            }, token);
+            });
         }
     }
 
@@ -486,7 +486,7 @@ public sealed partial class TreeField : Node3D
                 GD.PushError($"[trees] tile {result.Coord} scatter failed: {result.Error}");
             }
 
-            if (_stale.Remove(result.Coord))
+            if (_stale.Remove(result.Coord) || result.Cancelled)
             {
                 Enqueue(result.Coord, 0.0f);
             }
@@ -538,5 +538,6 @@ public sealed partial class TreeField : Node3D
         public required Vector2I Coord { get; init; }
         public required TreeTileData Data { get; init; }
         public string Error { get; init; }
+        public bool Cancelled { get; init; }
     }
 }
