@@ -121,6 +121,8 @@ namespace Zalteno.Core.World.Foliage
         {
             FellField.CellsChanged -= OnCellsChanged;
             TreeImpostorAtlas.Baked -= OnAtlasBaked;
+            // Jobs cut short here post empty results; their tiles are asked for again on upload.
+            foreach (var coord in _inFlight) _stale.Add(coord);
             // Cancelling stops jobs not yet started. A fresh source lets the node work again if it
             // re-enters the tree.
             _cancellation.Cancel();
@@ -364,8 +366,7 @@ namespace Zalteno.Core.World.Foliage
 
                         _completed.Enqueue(result);
                         Interlocked.Decrement(ref _runningJobs);
-                    },
-                    token);
+                    });
             }
         }
 
