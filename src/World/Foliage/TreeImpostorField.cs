@@ -177,6 +177,8 @@ public sealed partial class TreeImpostorField : Node3D
 		FellField.CellsChanged -= OnCellsChanged;
 		TreeMaterial.RangeChanged -= ApplyRange;
 		TreeImpostorAtlas.Baked -= OnAtlasBaked;
+		// jobs cut short here post empty results; their tiles are asked for again on upload
+		foreach (var coord in _inFlight) _stale.Add(coord);
 		_cancellation.Cancel();
 		_cancellation.Dispose();
 		// A fresh source lets a node that re-enters the tree dispatch again.
@@ -399,7 +401,7 @@ public sealed partial class TreeImpostorField : Node3D
 				}
 				_completed.Enqueue(result);
 				Interlocked.Decrement(ref _runningJobs);
-			}, token);
+			});
 		}
 	}
 
