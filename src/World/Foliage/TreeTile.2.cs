@@ -237,7 +237,8 @@ public sealed partial class TreeTile : Node3D
         Strike(bark.Multimesh, index);
 
         // the crown goes with its trunk, and the leaf batch is struck at the same index as the bark
-        RemoveCrownNear(position);
+        var (_, crownRadius) = TreeMaterial.CrownOf(meshIndex);
+        if (crownRadius > 0.0f) RemoveCrownNear(position);
 
         // The count check skips a leaf batch that is shorter than its bark batch, for example one
         // that was emptied.
