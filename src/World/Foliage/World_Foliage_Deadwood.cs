@@ -191,12 +191,12 @@ public static class Deadwood
             if (mossTop)
             {
                 // A mossy stump is green on top as well.
-                Tri(st, center, p[3][j], p[3][i], Vector3.Up, MossUv);
+                Tri(st, center, p[3][i], p[3][j], Vector3.Up, MossUv);
                 continue;
             }
             var ang0 = (float)(i / (float)seg * Mathf.Tau); var ang1 = (float)(j / (float)seg * Mathf.Tau);
-            Tri(st, center, p[3][j], p[3][i], Vector3.Up,
-                RingsAt(0, 0), RingsAt(Mathf.Cos(ang1), Mathf.Sin(ang1)), RingsAt(Mathf.Cos(ang0), Mathf.Sin(ang0)));
+            Tri(st, center, p[3][i], p[3][j], Vector3.Up,
+                RingsAt(0, 0), RingsAt(Mathf.Cos(ang0), Mathf.Sin(ang0)), RingsAt(Mathf.Cos(ang1), Mathf.Sin(ang1)));
         }
         return st.Commit();
     }
