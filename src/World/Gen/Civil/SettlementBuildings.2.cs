@@ -422,9 +422,9 @@ public static class SettlementBuildings
             // doorway in its middle row.
             if (type.Cells >= 5 && !type.Tall)
             {
-                // Partitions stand every third cell, starting at cell 4 and never at the last
-                // cell, so a 5-cell building gets one at x = -5 + 8 = 3 m from its centre.
-                for (int c = 4; c < type.Cells - 1; c += 3)
+                // Partitions stand every third cell, starting at cell 4 and never at the end
+                // wall, so a 5-cell building gets one at x = -5 + 8 = 3 m from its centre.
+                for (int c = 4; c < type.Cells; c += 3)
                 {
                     float lx = -width * 0.5f + Cell * c;
                     for (int j = 0; j < type.Rows; j++)
