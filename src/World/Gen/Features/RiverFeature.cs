@@ -59,7 +59,7 @@ namespace Zalteno.Core.World.Gen.Features
         private static float WaterlineFraction(float bedY, float waterY) =>
             // Where the cross-section stops being water, as a fraction of how high above
             // the bed the water is.
-            waterY + LipRise <= bedY ? 1f : MathF.Sqrt((waterY - bedY) / (waterY + LipRise - bedY));
+            waterY <= bedY ? 0f : MathF.Sqrt((waterY - bedY) / (waterY + LipRise - bedY));
 
         /// <summary>
         /// Bounds are built from nodes, so an empty array leaves them inverted (min at
