@@ -172,16 +172,33 @@ namespace Zalteno.Core.World.Gen.Features
             // added once, by the chunk it lies in, however many chunks carve the channel.
             int ownedFrom = slice.Length - 1, ownedTo = 0;
             bool ownedAny = false;
-            for (int i = 0; i < slice.Length; i++)
+            int runFrom = -1;
+            for (int i = 0; i <= slice.Length; i++)
             {
-                RiverNode n = slice[i];
-                // The lower edge counts as inside and the upper edge as outside, so a node lying
-                // exactly on a shared edge is owned by one cell only.
-                if (n.X < cellMinX || n.X >= cellMinX + cellSize ||
-                    n.Z < cellMinZ || n.Z >= cellMinZ + cellSize) continue;
-                ownedFrom = Math.Min(ownedFrom, i);
-                ownedTo = Math.Max(ownedTo, i);
-                ownedAny = true;
+                bool inside = false;
+                if (i < slice.Length)
+                {
+                    RiverNode n = slice[i];
+                    // The lower edge counts as inside and the upper edge as outside, so a node lying
+                    // exactly on a shared edge is owned by one cell only.
+                    inside = !(n.X < cellMinX || n.X >= cellMinX + cellSize ||
+                        n.Z < cellMinZ || n.Z >= cellMinZ + cellSize);
+                }
+                if (inside) { if (runFrom < 0) runFrom = i; continue; }
+                if (runFrom < 0) continue;
+                if (!ownedAny) { ownedFrom = runFrom; ownedTo = i - 1; ownedAny = true; }
+                else
+                {
+                    // A later stretch inside the cell, after the river has left it and come back,
+                    // is added as its own slice so the nodes outside the cell between are not owned.
+                    int subStart = start + runFrom - 1;
+                    int subEnd = Math.Min(path.Length - 1, start + i);
+                    var sub = new RiverNode[subEnd - subStart + 1];
+                    Array.Copy(path, subStart, sub, 0, sub.Length);
+                    long subRun = ((long)WorldSeed.Hash(_seed, springX, springZ) << 20) ^ (uint)subStart;
+                    into.Add(new RiverFeature(sub, 1, i - runFrom, subRun));
+                }
+                runFrom = -1;
             }
             // A slice with no node inside the cell carves but owns no water.
             if (!ownedAny) { ownedFrom = 1; ownedTo = 0; }
