@@ -165,9 +165,10 @@ public readonly record struct AirfieldSite(
     public (Vector3 pos, float yaw) JetSpot(int slot)
     {
         // Slot 0 takes the outer spot, in line with the hardstand centre. Every other slot gets
-        // the same inner spot, 52 m out and 20 m further toward +Z.
+        // an inner spot 52 m out: slot 1 is 20 m further toward +Z, and each later slot is 40 m
+        // further toward −Z than the one before.
         float lx = slot == 0 ? ApronSide * 68f : ApronSide * 52f;
-        float lz = slot == 0 ? -40f : -20f;
+        float lz = slot == 0 ? -40f : -20f - 40f * (slot - 1);
         float yaw = Yaw + (ApronSide > 0 ? MathF.PI / 2f : -MathF.PI / 2f);
         return (ToWorld(lx, lz), yaw);
     }
