@@ -87,6 +87,7 @@ public sealed partial class Animal : CharacterBody3D
         var wallHit =
             !OnStairs
             && IsOnWall()
+            && Mathf.Abs(GetWallNormal().Y) < Mathf.Cos((FloorMaxAngle + Mathf.Pi * 0.5f) * 0.5f)
             && _alignment > 0.3f; // pushing into the face, not alongside it
         // Example: WalkSpeed 2 counts as distressed below 0.5 m/s actual while wanting at least 1
         // m/s and facing the move with alignment above 0.6.
