@@ -745,9 +745,11 @@ public sealed partial class Animal : CharacterBody3D
     private void UpdateTripped(float dt)
     {
         if (_record.IsDead)
-            _hitRig?.Retire();
-        else
-            _hitRig?.FollowIfDue();
+        {
+            UpdateRagdoll();
+            return;
+        }
+        _hitRig?.FollowIfDue();
 
         if (_getUpTimer > 0.0f)
         {
