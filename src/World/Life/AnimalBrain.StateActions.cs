@@ -257,7 +257,7 @@ public static partial class AnimalBrain
         bool over = prey.Position.Y - record.Position.Y > species.JumpHeight + species.BodyHeight + 0.5f;
 
         int wall = habitat.NearestBuildPiece(record.Position, species.AttackRange + 0.4f);
-        if (wall < 0 && reachable && record.StuckDuration <= 0.5f) wall = 0;
+        if (wall < 0 || (reachable && record.StuckDuration <= 0.5f)) wall = 0;
 
         // Out of reach when sheltered behind a block, blocked and stuck for over 1 s, or high
         // above within 6 m.
