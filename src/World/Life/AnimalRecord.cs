@@ -250,7 +250,7 @@ public sealed class AnimalRecord : IPerceiver
 	/// <summary>
 	/// 32 here is the same distance as StrayDistance.
 	/// </summary>
-	public bool IsPristine => !IsDead && Health >= Species.MaxHealth
+	public bool IsPristine => !IsDead && Health >= MaxHealth
 		&& Position.DistanceSquaredTo(Home) <= 32f * 32f;
 
 	/// <summary>
