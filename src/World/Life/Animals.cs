@@ -21,7 +21,7 @@ public readonly record struct AnimalId(int Packed)
     public int CellX => Extend(Packed >> (IndexBits + CoordBits));
     public int CellZ => Extend(Packed >> IndexBits);
     public int Index => Packed & IndexMask;
-    public bool IsValid => Packed >= 0;
+    public bool IsValid => Packed != -1;
     /// Twelve bits cover the whole spread either way, so two coordinates stay
     /// distinguishable and one side of the origin isn't mistaken for the other.
     private static int Extend(int field)
