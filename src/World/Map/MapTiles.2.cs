@@ -64,6 +64,12 @@ public sealed partial class MapTiles : Node
 	/// <summary>Sets the field every tile is painted from and opens <em>its</em> cache.</summary>
 	public void Bind(TerrainField field)
 	{
+		_cancellation.Cancel();
+		_cancellation.Dispose();
+		_cancellation = new CancellationTokenSource();
+		_ready.Clear();
+		_touched.Clear();
+		_inFlight.Clear();
 		_field = field;
 		_cacheDir = OpenCache(field);
 	}
@@ -194,8 +200,8 @@ public sealed partial class MapTiles : Node
 		// Raised here on the main thread before the job starts, so the next Queue call in the same
 		// frame already sees this job against _maxJobs.
 		Interlocked.Increment(ref _running);
-		// The token is also passed to Task.Run, so a job cancelled before it starts never runs its
-		// body or its finally; _running then stays raised and _inFlight keeps the key.
+		// The token is not passed to Task.Run, so a job cancelled before it starts still runs its
+		// body, returns at the check and lowers _running in its finally.
 		Task.Run(() =>
 		{
 			// A throw here would otherwise be swallowed by Task.Run, and releasing _inFlight
@@ -225,11 +231,11 @@ public sealed partial class MapTiles : Node
 			finally
 			{
 				// Enqueued only when pixels came back; a failed or cancelled paint leaves the key
-				// in _inFlight, so Queue never retries that tile while this node lives.
-				if (pixels != null) _done.Enqueue(new Baked(key, pixels));
+				// in _inFlight, so Queue never retries that tile until the next Bind.
+				if (pixels != null) _done.Enqueue(new Baked(key, pixels, field));
 				Interlocked.Decrement(ref _running);
 			}
-		}, source);
+		});
 	}
 
 	private void Upload()
@@ -238,6 +244,7 @@ public sealed partial class MapTiles : Node
 		// a whole rank at a time.
 		for (var uploads = 0; uploads < 3 && _done.TryDequeue(out var baked); uploads++)
 		{
+			if (!ReferenceEquals(baked.Field, _field)) continue;
 			// Released only at upload, not when the paint finishes, so a tile waiting in _done
 			// can't be queued a second time.
 			_inFlight.Remove(baked.Key);
@@ -295,5 +302,5 @@ public sealed partial class MapTiles : Node
 	private readonly record struct TileKey(int Level, int X, int Z);
 
 	/// <summary>A painted tile on its way back to the main thread.</summary>
-	private sealed record Baked(TileKey Key, byte[] Pixels);
+	private sealed record Baked(TileKey Key, byte[] Pixels, TerrainField Field);
 }
