@@ -39,6 +39,8 @@ public sealed partial class MapTiles : Node
     readonly Dictionary<TileKey, ImageTexture> _ready = new();
     readonly Dictionary<TileKey, ulong> _touched = new();
     readonly Dictionary<TileKey, int> _dirty = new();
+    /// <summary>Tiles showing a repaint that has no disk copy; evicting one marks it out of date again.</summary>
+    readonly HashSet<TileKey> _unsaved = [];
     readonly HashSet<TileKey> _inFlight = [];
     readonly ConcurrentQueue<Baked> _done = new();
     readonly List<TileKey> _scratch = [];
@@ -291,7 +293,10 @@ public sealed partial class MapTiles : Node
             try
             {
                 if (token.IsCancellationRequested)
+                {
+                    _done.Enqueue(new Baked(key, null, false, 0L, null, startRev));
                     return;
+                }
 
                 if (!forcePaint
                     && ReadTileOffThread(cached) is { } bytes)
@@ -318,7 +323,7 @@ public sealed partial class MapTiles : Node
             {
                 Interlocked.Decrement(ref _running);
             }
-        }, token);
+        });
     }
 
     /// <summary>
@@ -358,11 +363,14 @@ public sealed partial class MapTiles : Node
                     if (_dirty.TryGetValue(result.Key, out var queuedAt)
                         && queuedAt <= result.Revision)
                         _dirty.Remove(result.Key);
+                    if (result.Revision > 0)
+                        _unsaved.Add(result.Key);
                     if (result.Milliseconds > 250)
                         GD.Print($"[map] tile L{result.Key.Level} ({result.Key.X}, {result.Key.Z}) "
                                + $"baked in {result.Milliseconds} ms");
                 }
-                else
+                else if (_dirty.TryGetValue(result.Key, out var markedAt)
+                         && markedAt <= result.Revision)
                     _dirty.Remove(result.Key);
 
                 using var image = Image.CreateFromData(
@@ -460,7 +468,8 @@ public sealed partial class MapTiles : Node
             var key = _scratch[i];
             _ready.Remove(key);           // dropping the last reference frees it
             _touched.Remove(key);
-            _dirty.Remove(key);
+            if (_unsaved.Remove(key))
+                _dirty.TryAdd(key, 1);
         }
     }
 
