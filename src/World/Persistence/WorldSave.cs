@@ -156,7 +156,7 @@ public static class WorldSave
 			Whole(data, "seed", seed),
 			Text(data, "preset", presetId),
 			Whole(data, "generator", 0),
-			(uint)Whole(data, "preset_fingerprint", 0),
+			data.TryGetValue("preset_fingerprint", out Variant fp) ? (uint)(long)fp.AsDouble() : 0u,
 			data.TryGetValue("time_seconds", out Variant t) ? t.AsDouble() : -1.0,
 			data.TryGetValue("saved_unix", out Variant savedUnix) ? savedUnix.AsDouble() : -1.0);
 		return true;
