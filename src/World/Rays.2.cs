@@ -80,6 +80,11 @@ public static class Rays
                 // On success the ray is cached; the next call reuses it until it is freed or
                 // leaves the tree.
                 parent.AddChild(ray);
+                if (!ray.IsInsideTree())
+                {
+                    ray.Free();
+                    return null;
+                }
                 _sharedRay = ray;
                 return _sharedRay;
             }
