@@ -265,11 +265,12 @@ public static class Rays
         // Assignment is skipped only when the same internal NoExclude /
         // OneExclude array is already set; a caller's array is always
         // reassigned, since its contents may have changed since last call.
-        if (!ReferenceEquals(exclude, _lastExclude)
-            || (!ReferenceEquals(exclude, NoExclude) && !ReferenceEquals(exclude, OneExclude)))
+        Array<Rid> exArr = exclude ?? NoExclude;
+        if (!ReferenceEquals(exArr, _lastExclude)
+            || (!ReferenceEquals(exArr, NoExclude) && !ReferenceEquals(exArr, OneExclude)))
         {
-            query.Exclude = exclude;
-            _lastExclude = exclude;
+            query.Exclude = exArr;
+            _lastExclude = exArr;
         }
         return RayHit.FromDictionary(
             space.IntersectRay(query));
@@ -352,6 +353,7 @@ public static class Rays
             }
         }
         query.Exclude = ga;
+        _lastExclude = ga;
         return RayHit.FromDictionary(space.IntersectRay(query));
     }
 
