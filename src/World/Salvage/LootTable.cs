@@ -199,8 +199,9 @@ public static class SalvageLoot
                 }
 
                 // A negative weight is stored as 0.
+                float weight = row.TryGetValue("weight", out Variant weightV) ? (float)weightV.AsDouble() : 0f;
                 Finds.Add(new SalvageFind(item,
-                    Mathf.Max(0f, (float)row["weight"].AsDouble()), min, max, kinds));
+                    Mathf.Max(0f, weight), min, max, kinds));
             }
         }
         else
