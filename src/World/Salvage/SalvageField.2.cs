@@ -27,6 +27,9 @@ public sealed partial class SalvageField : Node
     /// </summary>
     private const float RestreamDistance = 24f;
 
+    /// <summary>How much damage a pile takes before it is stripped.</summary>
+    private const float PileHealth = 24f;
+
     /// <summary>
     /// When each taken pile was taken, in in-game seconds. Absent means never.
     /// </summary>
@@ -223,7 +226,7 @@ public sealed partial class SalvageField : Node
             return false;
         }
 
-        float remaining = (_wounds.TryGetValue(id.Packed, out float had) ? had : RestreamDistance) - damage;
+        float remaining = (_wounds.TryGetValue(id.Packed, out float had) ? had : PileHealth) - damage;
         if (remaining > 0f)
         {
             _wounds[id.Packed] = remaining;
