@@ -135,10 +135,12 @@ public static class ShowroomLayout
 	{
 		var needed = 0;
 		var cursor = 0f;
+		var empty = true;
 		foreach (var width in widths) {
 			if (width > target) return false;
-			if (cursor == 0f) {
+			if (empty) {
 				cursor = width;
+				empty = false;
 			} else if (cursor + gap + width <= target) {
 				cursor += gap + width;
 			} else {
