@@ -1014,6 +1014,9 @@ public sealed partial class StoneScatter : Node3D
         var pieceCount = PieceCount(rng, tier);
         if (pieceCount <= 1) return; // A single stone has no chunks to lay out
 
+        // The yaw roll is drawn and dropped, as SpawnStone draws it before the chunks.
+        rng.Randi();
+
         var spread = tier == Tier.Large ? 1.5f : 0.8f;
 
         for (var i = 0; i < pieceCount; i++)
