@@ -167,6 +167,7 @@ public sealed partial class GroundPatches : Node3D
                 for (int i = 0; i < Side; i++)
                     heights[row * Side + i] = surface.Height((float)(centre.X + (i - Half)), z);
             }
+            token.ThrowIfCancellationRequested();
             return heights;
         }, token);
     }
