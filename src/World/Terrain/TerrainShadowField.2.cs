@@ -229,7 +229,7 @@ public sealed partial class TerrainShadowField : Node
                 });
             }
 #pragma warning disable CA1031 // a failed resample must not kill the process
-            catch (Exception exception) { Interlocked.Exchange(ref _failure, exception.ToString()); }
+            catch (Exception exception) { Interlocked.Exchange(ref _failure, exception.ToString()); Volatile.Write(ref _sampling, false); }
 #pragma warning restore CA1031
         });
     }
