@@ -247,6 +247,7 @@ public sealed partial class TerrainShadowField : Node
             catch (Exception e)
             {
                 Interlocked.Exchange(ref _failure, e.ToString());
+                Volatile.Write(ref _sampling, false);
             }
         });
     }
