@@ -104,7 +104,7 @@ public sealed partial class WaterSurfaces : Node3D
         _pendingRuns.Clear();
         _pendingVolumes.Clear();
         _retiringHolders.Clear();
-        while (_completedPlans.TryDequeue(out _)) { }
+        while (_completedPlans.TryDequeue(out _)) { _scanInFlight = false; }
     }
 
     public override void _Ready()
