@@ -71,6 +71,12 @@ public partial class TimeManager : Node
 		return Multiplayer.MultiplayerPeer == null || Multiplayer.MultiplayerPeer.GetConnectionStatus() == MultiplayerPeer.ConnectionStatus.Disconnected || Multiplayer.IsServer();
 	}
 
+	private bool IsLocalOrHostSender()
+	{
+		int sender = Multiplayer.GetRemoteSenderId();
+		return sender == 0 || sender == Multiplayer.GetUniqueId();
+	}
+
 	public override void _Process(double delta)
 	{
 		double cycleDurationSeconds = 86400.0;
@@ -109,6 +115,7 @@ public partial class TimeManager : Node
 	public void RequestSetTime(double newSecondsIntoDay)
 	{
 		if (!IsHost()) return;
+		if (!IsLocalOrHostSender()) return;
 
 		double daysElapsed = Math.Floor(TotalInGameSeconds / 86400.0);
 		TotalInGameSeconds = (daysElapsed * 86400.0) + newSecondsIntoDay;
@@ -121,8 +128,9 @@ public partial class TimeManager : Node
 	public void RequestShiftTime(double deltaSeconds)
 	{
 		if (!IsHost()) return;
+		if (!IsLocalOrHostSender() || double.IsNaN(deltaSeconds)) return;
 
-		TotalInGameSeconds = Math.Max(0.0, TotalInGameSeconds + deltaSeconds);
+		TotalInGameSeconds = Math.Clamp(TotalInGameSeconds + deltaSeconds, 0.0, int.MaxValue * 86400.0);
 		_targetServerSeconds = TotalInGameSeconds;
 		CalculateTimeComponents(TotalInGameSeconds, forceTriggerEvents: true);
 		Rpc(MethodName.SyncTimeClient, TotalInGameSeconds);
