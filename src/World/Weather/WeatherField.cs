@@ -458,7 +458,7 @@ namespace Zalteno.Core.World.Weather
             float seasonalCycle = MathF.Cos((float)(Mathf.Tau * (yearProgress - _seasonalPhase)));
             float seasonal = seasonalHalfRange * seasonalCycle;
             float dryDesert = TerrainNoise.SmoothStep(-0.7f, -0.55f, ground.Temperature) * (1f - TerrainNoise.SmoothStep(-0.25f, -0.1f, ground.Temperature));
-            float parchedGround = TerrainNoise.SmoothStep(0.6f, 0.78f, ground.Moisture);
+            float parchedGround = 1f - TerrainNoise.SmoothStep(0.6f, 0.78f, ground.Moisture);
             seasonal += 7f * dryDesert * parchedGround * Math.Max(seasonalCycle, 0f) * sunlightDamping;
 
             float seaHalfRange = (5.5f + regimeRange * Math.Abs(ground.Temperature)) * 0.45f;
