@@ -515,8 +515,7 @@ public partial class PlayerController
     /// <summary>
     /// Keep the camera point clear of the head's sphere on the forward ray.
     /// When the eye sits closer to the head centre than the clearance plus
-    /// a margin, it is pushed out along the ray, by at most a capped step
-    /// per call.
+    /// a margin, it is pushed out along the ray to that distance.
     /// </summary>
     public Vector3 KeepEyeOutOfHead(Vector3 eye, Vector3 viewForward, float aimBlend = 0f)
     {
@@ -541,8 +540,8 @@ public partial class PlayerController
             return eye;
 
         // Example at aimBlend 0 with the eye 0.10 ahead of the centre: it needs 0.17 + 0.06 =
-        // 0.23, so the push is 0.13, capped at GetUpGraceSeconds per call.
-        return eye + forward * Mathf.Min(needed - along, GetUpGraceSeconds);
+        // 0.23, so the push is 0.13.
+        return eye + forward * (needed - along);
     }
 
     /// <summary>
