@@ -678,8 +678,8 @@ public partial class PlayerVitals : Node
             // Warm air: the clothing's effect, a fire's heat, fire resistance and sweat-wet clothes.
             var warm = ScreenFxModel.Clothed(airC, ClothingWarmth);
             float garmentWorn = warm - airC;
-            // A fire resistance factor of 0.5 takes 7 C off the felt heat.
-            float resisted = (1f - FireResistanceFactor) * VolcanicGroundHeatC;
+            // A fire resistance factor of 0.5 takes half of the ground heat added above off the felt heat.
+            float resisted = (1f - FireResistanceFactor) * (_forcedAmbientFeelsLike == null && !seated ? GroundHeatC : 0f);
             float wetSweat = 5f * WetnessFraction;
             float heatFire = _fires.Warmth * 15f;
             targetFelt = airC + garmentWorn + heatFire - resisted - wetSweat;
