@@ -223,7 +223,7 @@ public partial class ThirdPersonCamera : Node3D
 		// frame's body.
 		ProcessPriority = 100;
 		PhysicsInterpolationMode = PhysicsInterpolationModeEnum.On;
-		_target = TargetPath.IsEmpty ? null : GetNodeOrNull<Node3D>(TargetPath);
+		_target = TargetPath.IsEmpty ? _target : GetNodeOrNull<Node3D>(TargetPath);
 		BuildRig();
 		_targetDistance = Mathf.Clamp(Distance, MinDistance, MaxDistance);
 		if (_arm != null)
