@@ -169,12 +169,12 @@ namespace Zalteno.Core.Actor.Poses
                 // The goal is at least the foot's animated lift above the ground, so a swinging
                 // foot is not pressed into a rise.
                 var raised = Mathf.Max(footline, clearFloor) - _pelvis;
-                var goal = end.Origin + shift
+                var goal = end.Origin
                     + modelInverse.Basis * new Vector3(0.0f, raised, 0.0f);
 
-                var upper = skeleton.GetBoneGlobalPose(foot.Upper).Origin + shift;
-                var lower = skeleton.GetBoneGlobalPose(foot.Lower).Origin + shift;
-                var natural = (end.Origin + shift - upper).Normalized();
+                var upper = skeleton.GetBoneGlobalPose(foot.Upper).Origin;
+                var lower = skeleton.GetBoneGlobalPose(foot.Lower).Origin;
+                var natural = (end.Origin - upper).Normalized();
                 var bend = lower - upper - (natural * (lower - upper).Dot(natural));
                 // A nearly straight knee has no reliable bend direction, so under 0.01 world units
                 // of bend the pole falls back to the facing direction, blending up to 0.05.
@@ -191,7 +191,7 @@ namespace Zalteno.Core.Actor.Poses
                     foot.Lower,
                     foot.End,
                     goal,
-                    shift,
+                    Vector3.Zero,
                     pole);
                 var forward = (modelInverse.Basis * foot.Normal).Normalized();
                 var twist = BoneMath.Arc(upRef, forward);
