@@ -325,7 +325,7 @@ public sealed partial class VehicleHud : Control
         }
 
         // Leave progress
-        _leaveBar.Value = vehicle.LeaveProgress;
+        _leaveBar.Value = vehicle.LeaveProgress * 100f;
         // The exit row is hidden while no leave is in progress.
         _leaveRow.Visible = vehicle.LeaveProgress > 0f;
         // && binds tighter than ||, so each type test pairs with its own height check. Any of the
