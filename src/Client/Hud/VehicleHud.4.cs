@@ -271,7 +271,7 @@ public sealed partial class VehicleHud : Control
 
         // Visibility toggles
         _passengerGunStatus.Visible = hasCrewGun;
-        _passengerLeaveBar.Value = vehicle.LeaveProgress;
+        _passengerLeaveBar.Value = vehicle.LeaveProgress * 100f;
         // The leave row is shown only while the hold is in progress.
         _passengerLeaveRow.Visible = vehicle.LeaveProgress > 0f;
 
