@@ -84,7 +84,7 @@ public sealed partial class VehicleMetersView : Control
         {
             // Each rung is offset from centre by its difference from the current pitch at 2.4 px
             // per degree. At 5° pitch, the 10° rung sits 12·scale px along the rotated up axis.
-            float yRel = -(ladderVal - pitchDeg) * pxPerDeg;
+            float yRel = (ladderVal - pitchDeg) * pxPerDeg;
             // Rungs more than 75·scale px out are skipped. Labels stop earlier, at 65 (see below),
             // so rungs near the edge draw without numbers.
             if (Mathf.Abs(yRel) > 75f * scale) continue;
