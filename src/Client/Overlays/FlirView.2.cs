@@ -127,8 +127,8 @@ public partial class FlirView : ColorRect
         Vehicle.Seat? bodySeat = Body?.CurrentSeat;
         // Closes when the player leaves the seat, switches vehicles, loses FLIR access, dies, the
         // helicopter is freed, or the toggle is pressed again.
-        if (bodySeat is null || bodySeat.Vehicle != _heli || !_heli.CanUseFlir(bodySeat)
-            || !GodotObject.IsInstanceValid(_heli) || Body!.IsDead
+        if (bodySeat is null || bodySeat.Vehicle != _heli || !GodotObject.IsInstanceValid(_heli)
+            || !_heli.CanUseFlir(bodySeat) || Body!.IsDead
             || ready && Input.IsActionJustPressed(ActionToggle))
         {
             Close();
