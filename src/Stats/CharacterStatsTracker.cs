@@ -23,6 +23,7 @@ namespace Zalteno.Core.Stats
       private bool _hasPrevPosition;
       private Vehicles.Vehicle.Seat? _prevSeat;
       private double _airTimeCurrent;
+      private float _stepDistanceCarry;
       private double _saveTimer;
       private bool _dirty;
       private const double AutoSaveInterval = 30.0;
@@ -110,9 +111,12 @@ namespace Zalteno.Core.Stats
                else
                {
                   Stats.DistanceFootMeters += moved;
-                  // Steps assume a 0.75 m stride, with at least one per moving tick. For example,
-                  // 2 m gives 2 steps and 0.1 m gives 1.
-                  Stats.StepsCount += Math.Max(1, (long)(moved / 0.75f));
+                  // Steps assume a 0.75 m stride, and leftover distance carries to later ticks.
+                  // For example, 2 m gives 2 steps and keeps 0.5 m.
+                  _stepDistanceCarry += moved;
+                  var steps = (long)(_stepDistanceCarry / 0.75f);
+                  Stats.StepsCount += steps;
+                  _stepDistanceCarry -= steps * 0.75f;
                   if (Body.IsCrouching) Stats.DistanceCrouchMeters += moved;
                   else if (Body.IsSprinting) Stats.DistanceSprintMeters += moved;
                   else if (moved / dt > Body.WalkSpeed + 0.5f) Stats.DistanceJogMeters += moved;
