@@ -445,7 +445,8 @@ public sealed partial class JournalScreen : MenuScreen
         }
 
         // Update detail pane
-        if (JournalCatalog.TryGet(_selectedNoteId, out var selectedNote))
+        if (JournalCatalog.TryGet(_selectedNoteId, out var selectedNote)
+            || (selectedNote = allNotes.FirstOrDefault(n => string.Equals(n.Id, _selectedNoteId, StringComparison.OrdinalIgnoreCase))) is not null)
         {
             var discovered = store.IsNoteDiscovered(selectedNote.Id);
             if (discovered)
