@@ -67,6 +67,8 @@ public sealed partial class BushColliders : Node3D
     public override void _ExitTree()
     {
         FellField.CellsChanged -= OnCellsChanged;
+        // A pass cut short here publishes what it had, so a fresh pass follows on re-entering.
+        _dirty = true;
         // The token is cancelled and replaced so that re-entering the tree dispatches with a live
         // token. A pass already running only stops at its next focus check.
         _cancellation.Cancel();
@@ -185,7 +187,7 @@ public sealed partial class BushColliders : Node3D
                 Interlocked.Exchange(ref _completed, cores);
                 _running = false;
             }
-        }, token);
+        }, CancellationToken.None);
     }
 
     void Collect()
