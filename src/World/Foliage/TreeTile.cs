@@ -230,7 +230,7 @@ public sealed partial class TreeTile : Node3D
         if (index < 0) return false;
 
         Strike(mesh, index);
-        RemoveCrownNear(position);
+        if (TreeMaterial.CrownOf(meshIndex).radius > 0f) RemoveCrownNear(position);
         // Bark and leaf instances share indices, so the same slot is struck in both to keep them
         // aligned.
         if (_leafGroups.TryGetValue(meshIndex, out var leaf)
