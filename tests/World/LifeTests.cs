@@ -35,4 +35,16 @@ public class LifeTests
         b.Position += pushB * 0.1f;
         Assert.True(a.Position.DistanceTo(b.Position) > 0.19f);
     }
+
+    [Fact]
+    public void AHurtBossAtHomeIsNotPutAwayAsPristine()
+    {
+        var boss = Deer(4, Vector3.Zero);
+        boss.Toughness = AnimalRecord.BossToughness;
+        boss.Health = boss.MaxHealth;
+        Assert.True(boss.IsPristine);
+        // Still above the species' own maximum, but well short of the boss's.
+        boss.Health = boss.Species.MaxHealth * 2f;
+        Assert.False(boss.IsPristine);
+    }
 }
