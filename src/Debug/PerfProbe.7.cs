@@ -443,10 +443,11 @@ public sealed partial class PerfProbe : Node
             _suspects[_suspect].ProcessMode = _suspectMode;
 
         _suspect++;
-        // Freed nodes and the probe itself are skipped; suspending the probe would stop the
-        // measurement.
+        // Freed nodes, the probe, its frame-start stamp and the probe's ancestors are skipped;
+        // suspending any of them would stop the measurement.
         while (_suspect < _suspects.Count &&
-               (!IsInstanceValid(_suspects[_suspect]) || _suspects[_suspect] == this || _suspects[_suspect] is PerfProbe))
+               (!IsInstanceValid(_suspects[_suspect]) || _suspects[_suspect] == this || _suspects[_suspect] is PerfProbe
+                || _suspects[_suspect] is FrameStart || _suspects[_suspect].IsAncestorOf(this)))
             _suspect++;
 
         if (_suspect >= _suspects.Count)
