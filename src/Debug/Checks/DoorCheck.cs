@@ -212,7 +212,7 @@ public sealed partial class DoorCheck : Node
                  (between.Collided ? $"WALL between at {between.Position.Snapped(Vector3.One * 0.01f)}" : "clear"));
         // Yaw 30 and pitch -10 give "doorcheck_yaw030_p-10". Pitch 35 gives "+35".
         var path = ProjectSettings.GlobalizePath($"user://doorcheck_yaw{yaw:000}_p{pitch:+00;-00}.png");
-        GetViewport().GetTexture().GetImage().SavePng(path);
+        if (!LaunchOptions.Headless) GetViewport().GetTexture().GetImage().SavePng(path);
         _sweep++;
         _sweepFrames = 0;
     }
