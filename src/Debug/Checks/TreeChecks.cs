@@ -257,6 +257,8 @@ public static class TreeChecks
         if (ring.TrunkCount == 0)
         {
             GD.Print("CHECK skipped the physics probes: no trees near the player (this is a meadow, not a failure — rerun somewhere with forest)");
+            failed += _chopFailures;
+            failed += Landing(Report);
             return failed;
         }
         // The null-forgiving operator relies on TrunkCount being above 0 here.
