@@ -305,12 +305,14 @@ public static class TreeChecks
         Check("the ring stands up what the index says is in range",
             Mathf.Abs(ring.TrunkCount - expected) <= 2);
 
-        // An empty ring means no tree to probe, so the physics checks are skipped, and so are the
-        // chop and landing totals added further down.
+        // An empty ring means no tree to probe, so the physics checks are skipped; a tree Fell found
+        // in the index still has its chop and landing counted.
         if (ring.TrunkCount == 0)
         {
             GD.Print("CHECK skipped the physics probes: no trees near the player "
                 + "(this is a meadow, not a failure — rerun somewhere with forest)");
+            failed += _chopFailures;
+            failed += Landing(Check);
             return failed;
         }
 
