@@ -311,10 +311,15 @@ public sealed class Inventory
             return byName != 0 ? byName : b.Count.CompareTo(a.Count);
         });
 
-        // Combining never yields more stacks than were taken out, so every stack gets a slot.
-        // Freed slots gather at the end of the range.
-        for (int i = 0; i < combined.Count && from + i < to; i++)
-            _slots[from + i] = combined[i];
+        // Combining never yields more stacks than were taken out, so every stack gets a slot: the
+        // earliest free one in the range that accepts it, or the earliest free one if none does.
+        foreach (ItemStack stack in combined)
+        {
+            int i = from;
+            while (i < to && (_slots[i] != null || !Accepts(i, stack))) i++;
+            if (i == to) i = Array.FindIndex(_slots, from, to - from, slot => slot == null);
+            _slots[i] = stack;
+        }
 
         Changed?.Invoke();
     }
