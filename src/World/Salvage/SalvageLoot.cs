@@ -152,7 +152,7 @@ public static class SalvageLoot
 
             Finds.Add(new SalvageFind(
                 id,
-                Mathf.Max(0f, (float)f["weight"].AsDouble()),
+                Mathf.Max(0f, f.TryGetValue("weight", out Variant weight) ? (float)weight.AsDouble() : 0f),
                 min,
                 max,
                 kinds));
