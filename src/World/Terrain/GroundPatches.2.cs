@@ -178,14 +178,15 @@ public sealed partial class GroundPatches : Node3D
             float[] data = new float[Side * Side];
             for (int z = 0; z < Side; z++)
             {
-                // A cancelled sampling returns a partly filled array; Land does not look at
-                // cancellation, only at success and the body still existing.
+                // A cancelled sampling throws below, so Land sees it fail and keeps the old
+                // heights.
                 if (token.IsCancellationRequested)
                     break;
                 float gz = centre.Y + (z - Half);
                 for (int x = 0; x < Side; x++)
                     data[z * Side + x] = surface.Height(centre.X + (x - Half), gz);
             }
+            token.ThrowIfCancellationRequested();
             return data;
         }, token);
     }
