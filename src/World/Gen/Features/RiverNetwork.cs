@@ -164,6 +164,10 @@ public sealed class RiverNetwork
         RiverNode[] slice = new RiverNode[to - from + 1];
         Array.Copy(path, from, slice, 0, slice.Length);
 
+        // The seed depends only on the spring, so every cell that cuts a piece of this river uses
+        // the same one.
+        long seed = (long)WorldSeed.Hash(_seed, springX, springZ) << 20;
+
         // The node range this cell draws from.
         int rangeLo = slice.Length - 1;
         int rangeHi = 0;
@@ -173,6 +177,13 @@ public sealed class RiverNetwork
             var node = slice[i];
             if (node.X < cellMinX || node.X >= cellMinX + cellSize
                 || node.Z < cellMinZ || node.Z >= cellMinZ + cellSize) continue;
+            // A river that left the cell and came back draws each stretch inside as a range of
+            // its own, leaving the nodes outside between to the cell they lie in.
+            if (any && i > rangeHi + 1)
+            {
+                into.Add(new RiverFeature(slice, rangeLo, rangeHi, seed, from));
+                rangeLo = i;
+            }
             rangeLo = Math.Min(rangeLo, i);
             rangeHi = Math.Max(rangeHi, i);
             any = true;
@@ -180,9 +191,6 @@ public sealed class RiverNetwork
         // With lo > hi the cell still adds the slice but draws no range of its own.
         if (!any) { rangeLo = 1; rangeHi = 0; }   // degenerate: an empty range
 
-        // The seed depends only on the spring, so every cell that cuts a piece of this river uses
-        // the same one.
-        long seed = (long)WorldSeed.Hash(_seed, springX, springZ) << 20;
         into.Add(new RiverFeature(slice, rangeLo, rangeHi, seed, from));
     }
 
