@@ -36,6 +36,20 @@ public class BuildingTests
     }
 
     [Fact]
+    public void AnIronPieceDequeuedLaterStillGivesAWoodPieceFullSupport()
+    {
+        var iron = new StructureBox(new Vector3(0f, 1.5f, 0.45f), 0f, new Vector3(1f, 1f, 0.6f), 0.1f, 0.3f,
+            BuildKind.Block, StructureMaterial.Iron);
+        var boxes = new List<StructureBox> { Foundation(0f), Wall(0f, 0.5f), iron };
+
+        float[] supports = StructureSolver.Solve(boxes, (_, _) => 0f);
+
+        // The wall settles at 0.9 from the foundation before the iron beside it (0.6 from the
+        // wall), yet iron holding wood passes it full support.
+        Assert.Equal(1f, supports[1]);
+    }
+
+    [Fact]
     public void AClaimRefusesAStrangerButAdmitsOwnerAndPermitted()
     {
         var claim = new ClaimRecord { OwnerId = "owner-1" };
