@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Godot;
 using Xunit;
+using Zalteno.Core.Items;
 using Zalteno.Core.World.Building;
 using Zalteno.Core.World.Claims;
 
@@ -47,6 +48,15 @@ public class BuildingTests
         // The wall settles at 0.9 from the foundation before the iron beside it (0.6 from the
         // wall), yet iron holding wood passes it full support.
         Assert.Equal(1f, supports[1]);
+    }
+
+    [Fact]
+    public void StepsFindNoSocketOnADeck()
+    {
+        var foundation = new ItemDefinition { Id = "wood_foundation", Tags = ["foundation"], WorldSize = new Vector3(3f, 0.5f, 3f) };
+        var steps = new ItemDefinition { Id = "wood_steps", Tags = ["steps"], WorldSize = new Vector3(2f, 0.5f, 1f) };
+
+        Assert.Empty(BuildSnap.Sockets(Vector3.Zero, 0f, foundation, steps, BuildKind.Steps));
     }
 
     [Fact]
