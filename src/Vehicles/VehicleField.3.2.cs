@@ -361,7 +361,8 @@ public sealed partial class VehicleField : Node
                 Tell(player, $"The {record.Spec.Name} needs nothing.");
                 return;
             }
-            if (inventory.Main.Remove(PatchCost.ItemId, PatchCost.Count) < PatchCost.Count)
+            if (inventory.Main.CountOf(PatchCost.ItemId) < PatchCost.Count
+                || inventory.Main.Remove(PatchCost.ItemId, PatchCost.Count) < PatchCost.Count)
             {
                 inventory.PushSync();
                 Tell(
