@@ -832,6 +832,8 @@ public sealed partial class DepositScatter : Node3D
         if (!_piecesOfCell.TryGetValue(id, out var pieces)) return;
         var rng = RngFor(id);
         int count = PieceCount(rng);
+        // The seat yaw is drawn too, as Spawn draws it before any piece.
+        rng.Randf();
         for (int p = 0; p < count; p++)
         {
             // Draw the same values Spawn does, in the same order.
