@@ -204,9 +204,9 @@ public sealed partial class DroppedItem : RigidBody3D
         else if (scene.Length > 0)
         {
             // A missing or unloadable scene falls back to the primitive mesh.
-            visual = ResourceLoader.Load<PackedScene>(
-                         scene, null, ResourceLoader.CacheMode.Reuse)
-                ?.Instantiate<Node3D>() ?? FallbackMesh(item);
+            visual = (ResourceLoader.Load(
+                         scene, null, ResourceLoader.CacheMode.Reuse) as PackedScene)
+                ?.Instantiate() as Node3D ?? FallbackMesh(item);
             visual.Name = "Model";
             // Apply the item's own skin before anything reads the model.
             ItemSkin.Apply(visual);
