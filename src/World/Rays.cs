@@ -95,6 +95,11 @@ public static class Rays
                 host.AddChild(ray);
                 // Cached only after AddChild succeeds, so a failed add leaves _sharedRay unchanged
                 // and a later call tries again.
+                if (!ray.IsInsideTree())
+                {
+                    ray.Free();
+                    return null;
+                }
                 _sharedRay = ray;
                 return _sharedRay;
             }
