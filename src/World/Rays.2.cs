@@ -260,6 +260,7 @@ public static class Rays
         q.HitBackFaces = false;
 
         // A caller's array is always reassigned; only the pooled sentinels are skipped when unchanged.
+        exclude ??= NoExclude;
         if (!ReferenceEquals(exclude, _lastExclude)
             || (!ReferenceEquals(exclude, NoExclude) && !ReferenceEquals(exclude, OneExclude)))
         {
