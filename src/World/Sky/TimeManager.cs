@@ -236,8 +236,9 @@ namespace Zalteno.Core.World.Sky
         {
             if (!IsHost()) return;
 
-            // Clamped at zero so a large backward shift stops at 00:00 on day 1 of year 1.
-            TotalInGameSeconds = Math.Max(0, TotalInGameSeconds + deltaSeconds);
+            // Clamped at zero so a large backward shift stops at 00:00 on day 1 of year 1, and at
+            // int.MaxValue days so a huge forward shift cannot overflow the day count.
+            TotalInGameSeconds = Math.Clamp(TotalInGameSeconds + deltaSeconds, 0.0, int.MaxValue * 86400.0);
             _targetServerSeconds = TotalInGameSeconds;
 
             CalculateTimeComponents(TotalInGameSeconds, forceTriggerEvents: true);
