@@ -540,7 +540,7 @@ public sealed partial class CraftingScreen : MenuScreen, IPadScreen
         // Integer division floors per ingredient, and the smallest result wins. Example: 7 iron at
         // 3 each and 10 wire at 2 each gives min(2, 5) = 2. Math.Max(1, …) prevents a divide by
         // zero when an ingredient count is 0.
-        return recipe.Ingredients.Min(ing => Inventory.CountOf(ing.ItemId) / Math.Max(1, ing.Count));
+        return recipe.Ingredients.Min(ing => Inventory.Main.CountOf(ing.ItemId) / Math.Max(1, ing.Count));
     }
 
     /// <summary>Open queue slots — a full queue stops new orders, but the time already placed ticks on.</summary>
@@ -569,7 +569,7 @@ public sealed partial class CraftingScreen : MenuScreen, IPadScreen
             return Blocker.Station;
         }
 
-        return !recipe.IsCraftable(Inventory.CountOf) ? Blocker.Materials : Blocker.None;
+        return !recipe.IsCraftable(Inventory.Main.CountOf) ? Blocker.Materials : Blocker.None;
     }
 
     private IEnumerable<RecipeDefinition> GetFilteredRecipes()
@@ -1000,8 +1000,8 @@ public sealed partial class CraftingScreen : MenuScreen, IPadScreen
         (string status, Color color) = blocker switch
         {
             Blocker.None => ($"Ready · {MaxQuantityIgnoringQueue(recipe)}", InventoryTheme.Good),
-            Blocker.Station when recipe.IsCraftable(Inventory.CountOf) => ("Needs " + recipe.StationName, InventoryTheme.Warn),
-            Blocker.QueueFull when recipe.IsCraftable(Inventory.CountOf) => ("Queue full", InventoryTheme.Warn),
+            Blocker.Station when recipe.IsCraftable(Inventory.Main.CountOf) => ("Needs " + recipe.StationName, InventoryTheme.Warn),
+            Blocker.QueueFull when recipe.IsCraftable(Inventory.Main.CountOf) => ("Queue full", InventoryTheme.Warn),
             _ => (MissingSummary(recipe), InventoryTheme.Faint),
         };
 
@@ -1030,7 +1030,7 @@ public sealed partial class CraftingScreen : MenuScreen, IPadScreen
     {
         // Shortfall is counted for a single craft, not for the amount currently chosen.
         var missing = recipe.Ingredients
-            .Select(ing => (ing, need: ing.Count - Inventory.CountOf(ing.ItemId)))
+            .Select(ing => (ing, need: ing.Count - Inventory.Main.CountOf(ing.ItemId)))
             .Where(m => m.need > 0)
             .ToList();
 
@@ -1228,7 +1228,7 @@ public sealed partial class CraftingScreen : MenuScreen, IPadScreen
         // Counts colour themselves from have vs. need for the chosen quantity.
         foreach (var (ingredient, count) in _ingredientRows)
         {
-            int have = Inventory.CountOf(ingredient.ItemId);
+            int have = Inventory.Main.CountOf(ingredient.ItemId);
             // The need scales with the amount. Example: 2 per craft at an amount of 3 shows "have
             // / 6".
             int need = ingredient.Count * _quantity;
