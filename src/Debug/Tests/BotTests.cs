@@ -51,15 +51,15 @@ namespace Zalteno.Core.Debug.Tests
             suite.Test("BotGather selects the highest-tier axe/pickaxe/blade or bare hands for each resource", GatherToolSelection);
             suite.Test("BotGather transfers gathered hauls to chests while keeping weapons, tools and medical gear", DropoffTransferAndEssentialGear);
             suite.Test("BotGather resolves craftable recipes, skips building blueprints, and reports missing ingredients", RecipeResolutionAndMissing);
-            suite.Test("BotGoal formats gather, dropoff and craft directives clearly", Phase4GoalDescriptions);
+            suite.Test("BotGoal formats gather, dropoff and craft directives clearly", GatherDropoffAndCraftGoalDescriptions);
             suite.Test("BotVehicleController steers left/right with VehicleInput sign, slows for turns, and brakes on arrival", VehiclePurePursuitSteering);
             suite.Test("BotVehicleController triggers reverse-out recovery when stuck against an obstacle", VehicleStuckReverseRecovery);
             suite.Test("BotVehicleController picks the nearest repaired, fuelled, helm-free car or boat matching filters", VehicleCandidateSelection);
             suite.Test("BotNavigator.LookaheadPoint projects ahead along a vehicle GPS route", NavigatorVehicleLookahead);
-            suite.Test("BotGoal formats board, drive and pickup directives across all stages", Phase5GoalDescriptions);
+            suite.Test("BotGoal formats board, drive and pickup directives across all stages", BoardDriveAndPickupGoalDescriptions);
             suite.Test("BotBuildCatalog loads all blueprints and every template passes step-by-step StructureSolver validation", BotBuildCatalogAndStructuralSolver);
             suite.Test("BotBuildCatalog calculates total material costs and rotates/ground-snaps piece transforms", BotBuildMaterialTotalsAndTransform);
-            suite.Test("BotGoal formats build progress clearly", Phase6GoalDescription);
+            suite.Test("BotGoal formats build progress clearly", BuildGoalDescription);
             suite.Test("BotCatalog loads all six personality profiles with valid weights and preferred builds", FreeWillProfilesLoad);
             suite.Test("BotFreeWill adapts to hunger, full packs, nighttime threats and wounded teammates", FreeWillContextAdaptation);
             suite.Test("BotFreeWill differentiates builder, hunter, soldier, scout and medic personalities", FreeWillPersonalities);
@@ -70,12 +70,12 @@ namespace Zalteno.Core.Debug.Tests
             suite.Test("A hurt bot with no medicine tends its wounds as its wits allow; steep ground is off limits unless dim or unhinged; a hopeless job is given up", TendWoundsAndSteepGround);
             suite.Test("A bright bot drives a long way when it is quicker, and fixes a broken car for a very long trip if the parts are at hand", RidePlanning);
             suite.Test("A bright bot works up from a workbench and forge to better picks, weapons and rounds, fetching parts from the tent first", CraftPlanning);
-            suite.Test("BotGoal formats heal support directives clearly", Phase7GoalDescriptions);
+            suite.Test("BotGoal formats heal support directives clearly", HealGoalDescriptions);
             suite.Test("BotHeliPilot transitions cleanly through spoolup, takeoff, cruise, approach, hover and touchdown", HeliAutopilotStateMachine);
             suite.Test("BotAirPilot.FindLandingZone rejects water and steep slopes to pick a flat dry pad", HeliLzFinder);
             suite.Test("BotJetPilot transitions cleanly through takeoff roll, climb, patrol, approach and landing rollout", JetAutopilotStateMachine);
             suite.Test("BotVehicleController matches helicopter, jet and air vehicle filters", AirVehicleFilterSelection);
-            suite.Test("BotGoal formats land directives clearly", Phase8GoalDescriptions);
+            suite.Test("BotGoal formats land directives clearly", LandGoalDescriptions);
             suite.Test("BotPsychTracker transitions from Composed to Shaken, FrozenShiver, and Panicked under low sanity", PsychologySanityBreakdown);
             suite.Test("BotPsychTracker trauma snap-back jolts a frozen or panicked bot onto adrenaline with cooldown", PsychologyTraumaSnapBack);
             suite.Test("BotPsychTracker reacts to freezing cold, stamina exhaustion, and high pain with pacing and aim shake", PsychologyColdStaminaPain);
@@ -632,7 +632,7 @@ namespace Zalteno.Core.Debug.Tests
             SelfTest.Assert.True(missing.Any(m => m.Item1 == "scrap_metal" && m.Item2 == 2), "Missing 2 scrap_metal");
         }
 
-        private static void Phase4GoalDescriptions()
+        private static void GatherDropoffAndCraftGoalDescriptions()
         {
             var gather = new BotGoal { Kind = BotGoalKind.Gather, GatherKind = BotResourceKind.Wood, GatherLabel = "wood", GatherTargetCount = 20, GatherCollected = 4 };
             SelfTest.Assert.Equal("gather wood (4/20)", gather.Describe(), "Gather target count description");
@@ -748,7 +748,7 @@ namespace Zalteno.Core.Debug.Tests
             SelfTest.Assert.True(ahead.X >= 24f, $"Lookahead projects past near corner to at least 16 m ahead (got {ahead})");
         }
 
-        private static void Phase5GoalDescriptions()
+        private static void BoardDriveAndPickupGoalDescriptions()
         {
             var boardId = BotGoal.MakeBoard(7, "", -1);
             SelfTest.Assert.Equal("board #7", boardId.Describe(), "Board by id description");
@@ -805,7 +805,7 @@ namespace Zalteno.Core.Debug.Tests
             SelfTest.Assert.Near(7.25f, snappedPos.Y, 0.01f, "GroundSnap piece seats onto terrainHeight(x, z)");
         }
 
-        private static void Phase6GoalDescription()
+        private static void BuildGoalDescription()
         {
             BotBuildCatalog.Reload();
             SelfTest.Assert.True(BotBuildCatalog.TryGet("hut", out BotBuildTemplate? hut), "hut template exists");
@@ -1206,7 +1206,7 @@ namespace Zalteno.Core.Debug.Tests
             SelfTest.Assert.True(BotIntelligence.CanUseFreeWill(BotCatalog.RollIntelligence(0f)), "even the slowest spawned bot has free will");
         }
 
-        private static void Phase7GoalDescriptions()
+        private static void HealGoalDescriptions()
         {
             SelfTest.Assert.Equal("heal teammate", BotGoal.MakeHeal(0, "").Describe(), "Generic heal goal description");
             SelfTest.Assert.Equal("heal Torsten", BotGoal.MakeHeal(-1, "Torsten").Describe(), "Named heal goal description");
@@ -1337,7 +1337,7 @@ namespace Zalteno.Core.Debug.Tests
             SelfTest.Assert.True(BotVehicleController.MatchesFilter("wren6", "helicopter", "air"), "'air' matches helicopters");
         }
 
-        private static void Phase8GoalDescriptions()
+        private static void LandGoalDescriptions()
         {
             SelfTest.Assert.Equal("land", BotGoal.MakeLand(null).Describe(), "Generic land goal description");
             SelfTest.Assert.Equal("land F 1", BotGoal.MakeLand(new BotWaypoint(Vector3.Zero, "F 1")).Describe(), "Named land goal description");
