@@ -137,7 +137,7 @@ public sealed class BotStore
         var arr = new Godot.Collections.Array();
         foreach (var r in _records.Values)
         {
-            appendedRecord(arr, r);
+            AppendRecord(arr, r);
         }
         var dict = new Godot.Collections.Dictionary
         {
@@ -147,7 +147,7 @@ public sealed class BotStore
         return Json.Stringify(dict, "  ");
     }
 
-    private static void appendedRecord(Godot.Collections.Array arr, BotRecord r)
+    private static void AppendRecord(Godot.Collections.Array arr, BotRecord r)
     {
         arr.Add(new Godot.Collections.Dictionary
         {

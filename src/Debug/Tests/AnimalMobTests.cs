@@ -1144,23 +1144,23 @@ public static class AnimalMobTests
         var deer = AnimalDatabase.Get("deer");
         var wolf = AnimalDatabase.Get("wolf");
 
-        var flee = CreatureVitalsView.AwarenessMark(cre(1, deer, AnimalState.Flee));
+        var flee = CreatureVitalsView.AwarenessMark(Creature(1, deer, AnimalState.Flee));
         Assert.True(flee.HasValue, "fleeing mob should show an awareness mark");
         Assert.Equal("!", flee!.Value.Item1, "fleeing mob should show !");
         // The colour is read by its green channel: orange sits between 0.45 and 0.7, and red is
         // under 0.4. Item1 is the symbol and Item2 the colour.
         Assert.True(flee!.Value.Item2.G > 0.45f && flee!.Value.Item2.G < 0.7f, "fleeing mob ! should be orange");
 
-        var alert = CreatureVitalsView.AwarenessMark(cre(2, deer, AnimalState.Alert));
+        var alert = CreatureVitalsView.AwarenessMark(Creature(2, deer, AnimalState.Alert));
         Assert.True(alert.HasValue, "alert mob should show an awareness mark");
         Assert.Equal("?", alert!.Value.Item1, "alert mob should show ?");
 
-        var stalking = CreatureVitalsView.AwarenessMark(cre(3, wolf, AnimalState.Attack));
+        var stalking = CreatureVitalsView.AwarenessMark(Creature(3, wolf, AnimalState.Attack));
         Assert.True(stalking.HasValue, "hunting predator should show an awareness mark");
         Assert.Equal("!", stalking!.Value.Item1, "hunting predator should show !");
         Assert.True(stalking!.Value.Item2.G < 0.4f, "hunting predator ! should be red");
 
-        Assert.True(!CreatureVitalsView.AwarenessMark(cre(4, deer, AnimalState.Dead)).HasValue,
+        Assert.True(!CreatureVitalsView.AwarenessMark(Creature(4, deer, AnimalState.Dead)).HasValue,
             "dead mob should not show an awareness mark");
     }
 
@@ -1184,7 +1184,7 @@ public static class AnimalMobTests
     /// <summary>
     /// Health defaults to 100 whatever the species.
     /// </summary>
-    internal static AnimalRecord cre(int id, AnimalSpecies species, AnimalState state, float health = 100f)
+    internal static AnimalRecord Creature(int id, AnimalSpecies species, AnimalState state, float health = 100f)
     {
         return new AnimalRecord { Id = new AnimalId(id), Species = species, Home = Vector3.Zero, Herd = 0, State = state, Health = health };
     }

@@ -357,7 +357,7 @@ public static class ShoreSwashTests
     {
         // A point in the surf zone of the linear test ramp; the trough is sampled further along the arc.
         var coastal = new Vector2(68f, 0f);
-        (float depth, float _, float zeroArc) = ctr(coastal);
+        (float depth, float _, float zeroArc) = RampDepth(coastal);
         // At x = 68 the ramp gives a depth of 20 − 68 × 0.25 = 3 m and a zero arc of (68 − 48) ×
         // 0.18 = 3.6. So the trough is sampled at arc 8.1.
         float surfArc = zeroArc + 4.5f;
@@ -365,11 +365,11 @@ public static class ShoreSwashTests
         Vector2 slopeShore;
         Vector2 surfForce;
         float surfCrest = ShoreSurf.EvaluateAt(coastal, depth, zeroArc, 1f, 1f,
-            ctr, 1.5f, out slopeShore, out surfForce);
+            RampDepth, 1.5f, out slopeShore, out surfForce);
         Vector2 slopeTrough;
         Vector2 troughForce;
         float surfTrough = ShoreSurf.EvaluateAt(coastal, depth, surfArc, 1f, 1f,
-            ctr, 1.5f, out slopeTrough, out troughForce);
+            RampDepth, 1.5f, out slopeTrough, out troughForce);
 
         SelfTest.Assert.True(surfCrest > 0.25f, $"a storm surf crest at 3 m depth lifts floating bodies ({surfCrest:0.00} m)");
         SelfTest.Assert.True(surfTrough < surfCrest - 0.35f, $"and the trough sits well below the crest ({surfTrough:0.00} m vs {surfCrest:0.00} m)");
@@ -383,8 +383,8 @@ public static class ShoreSwashTests
         Vector2 offshore = new(20f, 0f);
         // Offshore x = 20 is 15 m deep and reuses the coastal zero arc. Both calls must return
         // exactly zero, not just a small value.
-        SelfTest.Assert.Equal(0f, ShoreSurf.EvaluateAt(offshore, ctr(offshore).Depth, zeroArc, 1f, 1f,
-            ctr, 6f, out _, out _),
+        SelfTest.Assert.Equal(0f, ShoreSurf.EvaluateAt(offshore, RampDepth(offshore).Depth, zeroArc, 1f, 1f,
+            RampDepth, 6f, out _, out _),
             "surf is zero in deep offshore water");
 
         // Swash crosses the beach: sample it over a run of phases and keep the highest lift.
@@ -393,11 +393,11 @@ public static class ShoreSwashTests
         for(int sample = 0; sample < 64; ++sample)
         {
             float phase = sample * 0.6f;
-            peak = Mathf.Max(peak, ShoreSwash.EvaluateAt(beach, 0f, phase, 1.3f, 1f, ctr, 1.5f));
+            peak = Mathf.Max(peak, ShoreSwash.EvaluateAt(beach, 0f, phase, 1.3f, 1f, RampDepth, 1.5f));
         }
         SelfTest.Assert.True(peak > 0.2f, $"storm swash lifts floating objects at the waterline (peak {peak:0.00} m)");
 
-        SelfTest.Assert.Equal(0f, ShoreSwash.EvaluateAt(offshore, ctr(offshore).Depth, 0f, 1.3f, 1f, ctr, 6f),
+        SelfTest.Assert.Equal(0f, ShoreSwash.EvaluateAt(offshore, RampDepth(offshore).Depth, 0f, 1.3f, 1f, RampDepth, 6f),
             "swash is zero offshore");
     }
 
@@ -494,7 +494,7 @@ public static class ShoreSwashTests
     /// The ramp's still waterline is at x = 80, and the zero arc is clamped to 0 for x ≤ 48.
     /// SignedArc is always 1. This serves as the depth callback passed to both EvaluateAt methods.
     /// </summary>
-    internal static (float Depth, float SignedArc, float ZeroArc) ctr(Vector2 horizontalPosition)
+    internal static (float Depth, float SignedArc, float ZeroArc) RampDepth(Vector2 horizontalPosition)
     {
         // Depth falls by a quarter metre per metre along +X; the zero arc starts at x = 48.
         float depth = 20f - (float)horizontalPosition.X * 0.25f;

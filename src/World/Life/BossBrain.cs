@@ -154,7 +154,7 @@ public static class BossBrain
         bool clearRanged = record.SeesTarget && HasClearRangedLine(record, prey.Position, habitat);
 
         if (dist <= 4.6f && clearRanged)
-            bmp(costs, ref n, record.BossLastMove, BossAction.SmashWindup, arch == WardenArchetype.Ironclad ? 5 : 4);
+            AddMove(costs, ref n, record.BossLastMove, BossAction.SmashWindup, arch == WardenArchetype.Ironclad ? 5 : 4);
 
         float stompR = BossSpecs.StompRadiusFor(arch, tier, phase);
         // Stomp is offered only within 95% of its radius, so a target at the rim is not picked for
@@ -162,26 +162,26 @@ public static class BossBrain
         if (dist <= stompR * 0.95f && clearRanged)
         {
             int w = arch == WardenArchetype.Shatterback ? 6 : (phase >= 2 ? 4 : 3);
-            bmp(costs, ref n, record.BossLastMove, BossAction.StompWindup, w);
+            AddMove(costs, ref n, record.BossLastMove, BossAction.StompWindup, w);
         }
 
         // Charge needs both body-height lines AND a clear floor to the target.
         if (BossSpecs.UsesCharge(arch, phase) && dist >= ChargeMinRange && dist <= ChargeMaxRange && clearCharge)
         {
             int w = arch switch { WardenArchetype.Ashen => 5, WardenArchetype.Ironclad => 6, _ => 4 };
-            bmp(costs, ref n, record.BossLastMove, BossAction.ChargeWindup, w);
+            AddMove(costs, ref n, record.BossLastMove, BossAction.ChargeWindup, w);
         }
 
         // Acid needs a clear standing-height line and is not used point-blank.
         if (BossSpecs.UsesAcid(arch, phase) && dist >= 2.8f && dist <= 24f && clearRanged)
         {
             int w = arch == WardenArchetype.Bilemaw ? 6 : 4;
-            bmp(costs, ref n, record.BossLastMove, BossAction.AcidWindup, w);
+            AddMove(costs, ref n, record.BossLastMove, BossAction.AcidWindup, w);
         }
 
         if (BossSpecs.UsesLeapSmash(arch, phase) && dist >= 4.5f && dist <= 13.5f && clearRanged)
         {
-            bmp(costs, ref n, record.BossLastMove, BossAction.LeapSmash, 5);
+            AddMove(costs, ref n, record.BossLastMove, BossAction.LeapSmash, 5);
         }
 
         if (n == 0) return false;
@@ -676,7 +676,7 @@ public static class BossBrain
         record.Yaw = (float)Mathf.Wrap(record.Yaw + diff, -Math.PI, Math.PI);
     }
 
-    internal static void bmp(Span<(BossAction Action, int Weight)> list, ref int n, BossAction lastMove, BossAction action, int weight)
+    internal static void AddMove(Span<(BossAction Action, int Weight)> list, ref int n, BossAction lastMove, BossAction action, int weight)
     {
         // Weights of zero or less, and entries past the span's capacity, are silently dropped.
         if (weight <= 0 || n >= list.Length) return;
