@@ -26,7 +26,7 @@ namespace Zalteno.Core.World.Weather
 
         /// <summary>A process shader, its draw shader and the node holding them.</summary>
         [StructLayout(LayoutKind.Auto)]
-        struct bt
+        struct EmitterShaders
         {
             public Shader process;
             public Shader draw;
