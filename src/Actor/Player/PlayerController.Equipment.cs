@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using H = Zalteno.Core.Actor.Equipment.GunFx.Impact;
+using Impact = Zalteno.Core.Actor.Equipment.GunFx.Impact;
 
 namespace Zalteno.Core.Actor.Player
 {
@@ -88,18 +88,18 @@ namespace Zalteno.Core.Actor.Player
             if (_firearm?.Flare == true && (shot.To - shot.From).LengthSquared() > 0.01f)
                 Combat.FlareFx.Launch(this, shot.From, (shot.To - shot.From).Normalized() * _firearm.MuzzleVelocity,
                     _firearm.FlareBurn, _firearm.FlareColour, BulletGravity, BulletMask, GetRid());
-            if (shot.Impact != H.None) PlayImpactEffects(new ImpactRecord(shot.To, shot.Normal, shot.Impact));
+            if (shot.Impact != Impact.None) PlayImpactEffects(new ImpactRecord(shot.To, shot.Normal, shot.Impact));
         }
 
         private void PlayImpactEffects(ImpactRecord impact)
         {
-            if (impact.Impact == H.None) return;
+            if (impact.Impact == Impact.None) return;
             Actor.Equipment.GunFx.ImpactBurst(GetParent() ?? (Node)this, impact.At, impact.Normal, impact.Impact);
             var arrow = _firearm != null && _firearm.Visible && Recoverable(impact.Impact);
             Audio.Sfx.Play(arrow ? Audio.SfxCue.ArrowHit : Audio.Sfx.ImpactCue(impact.Impact), impact.At);
             // The ricochet uses GD.Randf, so peers roll on their own and may not agree. Arrow hits
             // never ricochet.
-            if (!arrow && impact.Impact is H.Stone or H.Metal && GD.Randf() < 0.35f)
+            if (!arrow && impact.Impact is Impact.Stone or Impact.Metal && GD.Randf() < 0.35f)
                 Audio.Sfx.Play(Audio.SfxCue.Ricochet, impact.At);
         }
 
@@ -236,13 +236,13 @@ namespace Zalteno.Core.Actor.Player
         }
 
         public void PlayRemoteImpact(Vector3 at, Vector3 normal, int impact) => PlayImpactEffects(new ImpactRecord(at,
-            normal, System.Enum.IsDefined(typeof(H), impact) ? (H)impact : H.None));
+            normal, System.Enum.IsDefined(typeof(Impact), impact) ? (Impact)impact : Impact.None));
 
         public void PlayRemoteShot(Vector3 from, Vector3 to, Vector3 normal, int impact)
         {
             // Impact codes outside the enum become None, so unknown values play no impact effects.
             var shot = new ShotRecord(from, to, normal,
-                System.Enum.IsDefined(typeof(H), impact) ? (H)impact : H.None);
+                System.Enum.IsDefined(typeof(Impact), impact) ? (Impact)impact : Impact.None);
             // The start point is moved to this client's own muzzle, so effects leave the model as
             // seen here and not the sender's position.
             if (MountedGun != null) shot = shot with { From = MountedGun.Muzzle.GlobalPosition };
