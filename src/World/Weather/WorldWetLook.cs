@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using Zalteno.Core.Actor.Body;
-using Body = Zalteno.Core.Actor.Body.WetLook;
 
 // Rain on the PLACE, not just the actors.
 //
@@ -24,14 +23,14 @@ public static class WorldWetLook
     /// A struct, so a change to a value read through TryGetValue must be written back into the
     /// dictionary.
     /// </summary>
-    private struct Entry { public Body.SurfaceKind Kind; public bool Suppressed; }
+    private struct Entry { public WetLook.SurfaceKind Kind; public bool Suppressed; }
 
     private static readonly Dictionary<MeshInstance3D, Entry> Meshes = new();
     /// <summary>
     /// One cached material per SurfaceKind, indexed by (int)kind, so the enum values must run from
     /// 0 without gaps.
     /// </summary>
-    private static readonly ShaderMaterial?[] Materials = new ShaderMaterial?[Enum.GetValues<Body.SurfaceKind>().Length];
+    private static readonly ShaderMaterial?[] Materials = new ShaderMaterial?[Enum.GetValues<WetLook.SurfaceKind>().Length];
 
     private static bool _wet;
     /// <summary>
@@ -85,7 +84,7 @@ public static class WorldWetLook
     /// Re-registering the same instance just updates its kind; either way the instance
     /// gets the overlay right now if it's currently wet and not suppressed.
     /// </summary>
-    public static void Register(MeshInstance3D mesh, Body.SurfaceKind kind)
+    public static void Register(MeshInstance3D mesh, WetLook.SurfaceKind kind)
     {
         if (!GodotObject.IsInstanceValid(mesh)) return;
         if (Meshes.Count >= _pruneAt)
@@ -152,14 +151,14 @@ public static class WorldWetLook
     /// Registers every opaque-unlit MeshInstance3D under `root` with `kind`, skipping
     /// meshes whose name ends in "Eyes". Returns how many meshes were registered.
     /// </summary>
-    public static int RegisterTree(Node root, Body.SurfaceKind kind, bool skipCustomShaders = true)
+    public static int RegisterTree(Node root, WetLook.SurfaceKind kind, bool skipCustomShaders = true)
     {
         if (root == null || !GodotObject.IsInstanceValid(root)) return 0;
         int added = 0;
         Walk(root, mesh =>
         {
             if (mesh.Name.ToString().EndsWith("Eyes", StringComparison.Ordinal)) return;
-            if (!Body.IsOpaqueUnlitMesh(mesh, skipCustomShaders)) return;
+            if (!WetLook.IsOpaqueUnlitMesh(mesh, skipCustomShaders)) return;
             Register(mesh, kind);
             // Counts meshes that were already registered as well.
             added++;
@@ -180,7 +179,7 @@ public static class WorldWetLook
             // Only skinned meshes are taken.
             if (mesh.Skin == null || mesh.Name.ToString().EndsWith("Eyes", StringComparison.Ordinal))
                 return;
-            Register(mesh, Body.ClassifyHumanoidMesh(mesh, body));
+            Register(mesh, WetLook.ClassifyHumanoidMesh(mesh, body));
             added++;
         });
         return added;
@@ -197,9 +196,9 @@ public static class WorldWetLook
         if (Materials[0] != null) return;
         var shader = ResourceLoader.Load<Shader>("res://Assets/Shaders/Fx/WetSheen.gdshader", null, ResourceLoader.CacheMode.Reuse);
         if (shader == null) return;
-        foreach (Body.SurfaceKind kind in Enum.GetValues<Body.SurfaceKind>())
+        foreach (WetLook.SurfaceKind kind in Enum.GetValues<WetLook.SurfaceKind>())
         {
-            Materials[(int)kind] = Body.CreateMaterial(shader, kind, true);
+            Materials[(int)kind] = WetLook.CreateMaterial(shader, kind, true);
         }
     }
 
@@ -207,7 +206,7 @@ public static class WorldWetLook
     /// Puts this class's overlay for `kind` on the mesh, unless the mesh already carries
     /// some other overlay.
     /// </summary>
-    private static void ApplyOverlay(MeshInstance3D mesh, Body.SurfaceKind kind)
+    private static void ApplyOverlay(MeshInstance3D mesh, WetLook.SurfaceKind kind)
     {
         var material = Materials[(int)kind];
         if (material == null) return;
