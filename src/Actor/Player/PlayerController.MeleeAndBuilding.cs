@@ -40,7 +40,7 @@ namespace Zalteno.Core.Actor.Player
 				CharacterStatsTracker.Current?.RecordMeleeSwing(step == 2);
 
 			// Every step but the heavy costs stamina on the press.
-			if (step != HeavySwingIndex)
+			if (step != HeavyStep)
 			{
 				if (_vitals == null)
 					_vitals = GetNodeOrNull<PlayerVitals>(Interned.Path("Vitals"));
@@ -74,7 +74,7 @@ namespace Zalteno.Core.Actor.Player
 		{
 			_attackComboStep = step;
 			_attackElapsed = 0f;
-			if (step == SHOVE_STEP)
+			if (step == ShoveStep)
 			{
 				_attackDuration = ShoveDuration;
 				_attackTimer = _attackDuration;
@@ -93,14 +93,14 @@ namespace Zalteno.Core.Actor.Player
 				_attackTimer = _attackDuration;
 				// A bare-handed heavy keeps its charge; every other bare-handed step starts
 				// uncharged.
-				if (step != HeavySwingIndex)
+				if (step != HeavyStep)
 					_charge = 0f;
 			}
 			else
 			{
 				_attackDuration = SwingDurationFor(HeldMelee, step, SlashDuration, ChopDuration);
 				_attackTimer = _attackDuration;
-				if (step == HeavySwingIndex)
+				if (step == HeavyStep)
 				{
 					// The charge is the wind-up: the strike starts from the charged pose.
 					_attackElapsed = ChargePoseTime;
@@ -123,7 +123,7 @@ namespace Zalteno.Core.Actor.Player
 			// GlobalPosition is read only inside the tree; outside it, the local position stands
 			// in.
 			var pos = (IsInsideTree() ? GlobalPosition : Position) + Vector3.Up * 1.2f;
-			Sfx.Play((step == HeavySwingIndex || (!IsBareHanded && step != SHOVE_STEP && HeldMelee.HeavySound) ? SfxCue.SwingHeavy : SfxCue.SwingLight), pos);
+			Sfx.Play((step == HeavyStep || (!IsBareHanded && step != ShoveStep && HeldMelee.HeavySound) ? SfxCue.SwingHeavy : SfxCue.SwingLight), pos);
 		}
 
 		/// <summary>Turn the model to face where the player is LOOKING, not where they are walking:
@@ -166,7 +166,7 @@ namespace Zalteno.Core.Actor.Player
 			_attackElapsed += dt;
 			_attackTimer = Mathf.Max(0f, _attackTimer - dt);
 			float hitStart, hitEnd;
-			if (_attackComboStep == SHOVE_STEP)
+			if (_attackComboStep == ShoveStep)
 			{
 				(hitStart, hitEnd) = (0.12f, 0.3f);
 			}
@@ -175,7 +175,7 @@ namespace Zalteno.Core.Actor.Player
 				hitStart = _attackComboStep == 0 ? EmbedDepth : _attackComboStep == 2 ? 0.16f : 0.14f;
 				hitEnd = _attackComboStep == 0 ? PourIntervalSec : _attackComboStep == 2 ? 0.45f : CrossbowSpanRoll;
 			}
-			else if (_attackComboStep == HeavySwingIndex)
+			else if (_attackComboStep == HeavyStep)
 			{
 				(hitStart, hitEnd) = (HeavyHitStart, HeavyHitEnd);
 			}
@@ -199,8 +199,8 @@ namespace Zalteno.Core.Actor.Player
 				_attackComboQueued = false;
 				switch (_attackComboStep)
 				{
-					case SHOVE_STEP: // shove never chains - every shove is a single, deliberate strike
-					case HeavySwingIndex: // the heavy is a single swing, not a combo step
+					case ShoveStep: // shove never chains - every shove is a single, deliberate strike
+					case HeavyStep: // the heavy is a single swing, not a combo step
 						_charge = 0f;
 						// Clearing the last step and timer makes the next press start a fresh
 						// combo.
@@ -676,7 +676,7 @@ namespace Zalteno.Core.Actor.Player
 				{
 					0 => GetUpGraceSeconds,   // jab
 					1 => 1f,    // the combo step
-					SHOVE_STEP => 1.6f,      // shove
+					ShoveStep => 1.6f,      // shove
 					_ => Mathf.Lerp(1.3f, 2.4f, _charge),   // heavy: 1.3..2.4x, by how charged
 				};
 				return strength * swing;
@@ -685,7 +685,7 @@ namespace Zalteno.Core.Actor.Player
 
 		/// <summary>The swing's own contribution to what the strike does: how charged the heavy
 		/// was; every other step counts as 1.</summary>
-		private float SwingDamageFactor() => _attackComboStep == HeavySwingIndex
+		private float SwingDamageFactor() => _attackComboStep == HeavyStep
 			? Mathf.Lerp(1.25f, 2.2f, _charge)
 			: 1f;
 
@@ -708,7 +708,7 @@ namespace Zalteno.Core.Actor.Player
 		{
 			// A shove always uses a base of 4, whatever is held. Other steps use the held item's
 			// knockback, or 2 for fists.
-			float speed = Knockback.Speed((_attackComboStep == SHOVE_STEP) ? 4f : HeldKnockback(), SwingPower, target.Species.Mass);
+			float speed = Knockback.Speed((_attackComboStep == ShoveStep) ? 4f : HeldKnockback(), SwingPower, target.Species.Mass);
 			var from = GlobalPosition;
 			return Knockback.Impulse(from, target.Position, speed, forward);
 		}

@@ -868,8 +868,6 @@ public partial class PlayerController : CharacterBody3D
 
     // ---- state the pieces share that no piece declared -----------------------
 
-    private const int HeavySwingIndex = HeavyStep;
-    private const int SHOVE_STEP = ShoveStep;
     private const float AfkSitSeconds = 60f;
     private const float EmbedDepth = 0.1f;
     private const float EmbedInterval = 0.25f;
