@@ -7,15 +7,15 @@ using Zalteno.Core.Net;
 using Zalteno.Core.Server;
 using Zalteno.Core.World.Sky;
 using Zalteno.Core.World.Weather;
-using SelfTestFwd = Zalteno.Core.Debug.SelfTest.Suite;
-using AssertFwd = Zalteno.Core.Debug.SelfTest.Assert;
+using Suite = Zalteno.Core.Debug.SelfTest.Suite;
+using Assert = Zalteno.Core.Debug.SelfTest.Assert;
 
 namespace Zalteno.Core.Debug.Tests;
 
 /// <summary>Music people notice when it stops, and the world's world does not play into it.</summary>
 public static class MusicTests
 {
-    public static void Register(SelfTestFwd suite)
+    public static void Register(Suite suite)
     {
         suite.Test("a piece is the same every time from its seed and mood", Deterministic);
         suite.Test("quitting closes the gate on composing workers and waits for them (a quit mid-piece crashed the game)", QuitWaitsForComposer);
@@ -66,28 +66,28 @@ public static class MusicTests
             foreach (var mood in Enum.GetValues<MusicMood>())
             {
                 var score = AmbientScore.Compose(3, mood, season: s, MusicSky.Fair, default);
-                AssertFwd.Equal(s, score.Season, "the score carries its season");
+                Assert.Equal(s, score.Season, "the score carries its season");
                 var mode = new HashSet<int>(score.Mode);
                 foreach (var n in score.Notes)
                 {
                     // C# remainder keeps the sign of the dividend, so a note below the root gives
                     // a negative remainder. Adding 12 and taking the remainder again folds it into
                     // 0..11. With MIDI 55 and root 62: -7 % 12 = -7, +12 = 5, % 12 = 5.
-                    AssertFwd.True(mode.Contains(((n.Midi - score.RootMidi) % 12 + 12) % 12),
+                    Assert.True(mode.Contains(((n.Midi - score.RootMidi) % 12 + 12) % 12),
                         $"{mood} in {s}: {n.Midi} outside the mode");
-                    AssertFwd.True(n.Midi is >= 30 and <= 88,
+                    Assert.True(n.Midi is >= 30 and <= 88,
                         $"{mood} in {s}: MIDI {n.Midi} out of range");
                 }
-                AssertFwd.True(score.Notes.Count(n => n.Part == PartKind.Flute) >= 4,
+                Assert.True(score.Notes.Count(n => n.Part == PartKind.Flute) >= 4,
                     $"{mood} in {s} has some flute notes");
             }
         }
-        AssertFwd.True(Flutes(Season.Winter) < Flutes(Season.Summer),
+        Assert.True(Flutes(Season.Winter) < Flutes(Season.Summer),
             $"winter is sparser than summer ({Flutes(Season.Winter)} flute notes against {Flutes(Season.Summer)})");
-        AssertFwd.True(AmbientScore.StyleOf(MusicMood.Day, season: Season.Winter).Room
+        Assert.True(AmbientScore.StyleOf(MusicMood.Day, season: Season.Winter).Room
             > AmbientScore.StyleOf(MusicMood.Day, season: Season.Summer).Room, "winter rings longer");
         // Same seed and mood in two seasons, so any difference in the notes comes from the season.
-        AssertFwd.True(!AmbientScore.Compose(9, MusicMood.Night, season: Season.Winter, MusicSky.Fair, default).Notes
+        Assert.True(!AmbientScore.Compose(9, MusicMood.Night, season: Season.Winter, MusicSky.Fair, default).Notes
             .SequenceEqual(AmbientScore.Compose(9, MusicMood.Night, season: Season.Summer, MusicSky.Fair, default).Notes),
             "a season changes the piece");
     }
@@ -105,17 +105,17 @@ public static class MusicTests
             if (mood == MusicMood.Threat
                 || mood == MusicMood.Siege || mood == MusicMood.Surge)
             {
-                AssertFwd.True(beats > 40, $"{mood} has an urgent heartbeat, got {beats} beats");
-                AssertFwd.True(score.Notes.Where(n => n.Part == PartKind.Pulse)
+                Assert.True(beats > 40, $"{mood} has an urgent heartbeat, got {beats} beats");
+                Assert.True(score.Notes.Where(n => n.Part == PartKind.Pulse)
                     .All(n => n.Midi == score.RootMidi), "the heartbeat is the tonic");
             }
             else if (mood == MusicMood.Night)
             {
-                AssertFwd.True(beats > 10 && beats < 120, $"night has a subtle heartbeat, got {beats} beats");
-                AssertFwd.True(score.Notes.Where(n => n.Part == PartKind.Pulse)
+                Assert.True(beats > 10 && beats < 120, $"night has a subtle heartbeat, got {beats} beats");
+                Assert.True(score.Notes.Where(n => n.Part == PartKind.Pulse)
                     .All(n => n.Midi == score.RootMidi), "night heartbeat is the tonic");
             }
-            else AssertFwd.Equal(0, beats, $"{mood} has no heartbeat");
+            else Assert.Equal(0, beats, $"{mood} has no heartbeat");
         }
     }
 
@@ -124,43 +124,43 @@ public static class MusicTests
     static void Choose()
     {
         var calm = MusicSituation.Calm(12f);
-        AssertFwd.Equal(MusicMood.Day, MusicPlan.Choose(in calm), "noon outdoors is day");
-        AssertFwd.Equal(MusicMood.Night, MusicPlan.Choose(calm with { Hour = 23f }), "late is night");
-        AssertFwd.Equal(MusicMood.City, MusicPlan.Choose(calm with { InCity = true }), "a settlement is city");
-        AssertFwd.Equal(MusicMood.Hearth, MusicPlan.Choose(calm with { InCity = true, Sheltered = true }), "a roof beats the street");
-        AssertFwd.Equal(MusicMood.Sea, MusicPlan.Choose(calm with { Travel = MusicTravel.Sailing }), "a boat under way");
+        Assert.Equal(MusicMood.Day, MusicPlan.Choose(in calm), "noon outdoors is day");
+        Assert.Equal(MusicMood.Night, MusicPlan.Choose(calm with { Hour = 23f }), "late is night");
+        Assert.Equal(MusicMood.City, MusicPlan.Choose(calm with { InCity = true }), "a settlement is city");
+        Assert.Equal(MusicMood.Hearth, MusicPlan.Choose(calm with { InCity = true, Sheltered = true }), "a roof beats the street");
+        Assert.Equal(MusicMood.Sea, MusicPlan.Choose(calm with { Travel = MusicTravel.Sailing }), "a boat under way");
         // Flight is checked before shelter, so a roof while flying is still Flight.
-        AssertFwd.Equal(MusicMood.Flight, MusicPlan.Choose(calm with { Travel = MusicTravel.Flying, Sheltered = true }),
+        Assert.Equal(MusicMood.Flight, MusicPlan.Choose(calm with { Travel = MusicTravel.Flying, Sheltered = true }),
             "a cabin is not a hearth when it is flying");
-        AssertFwd.Equal(MusicMood.Dungeon, MusicPlan.Choose(calm with { InDungeon = true, Sheltered = true }),
+        Assert.Equal(MusicMood.Dungeon, MusicPlan.Choose(calm with { InDungeon = true, Sheltered = true }),
             "a dungeon by day is a dungeon");
-        AssertFwd.Equal(MusicMood.Dread, MusicPlan.Choose(calm with { InDungeon = true, Sanity = 0.1f }), "a mind gone beats the place");
+        Assert.Equal(MusicMood.Dread, MusicPlan.Choose(calm with { InDungeon = true, Sanity = 0.1f }), "a mind gone beats the place");
         // Each case from here on adds one higher-priority flag to the one before: a threat
         // outranks sanity and flight, a contract outranks a threat, a siege outranks a contract,
         // and the Surge outranks a siege.
-        AssertFwd.Equal(MusicMood.Threat, MusicPlan.Choose(calm with { Sanity = 0.1f, Threat = 0.6f, Travel = MusicTravel.Flying }),
+        Assert.Equal(MusicMood.Threat, MusicPlan.Choose(calm with { Sanity = 0.1f, Threat = 0.6f, Travel = MusicTravel.Flying }),
             "a hunter beats everything local");
-        AssertFwd.Equal(MusicMood.Contract, MusicPlan.Choose(calm with { Threat = 0.6f, InContract = true }),
+        Assert.Equal(MusicMood.Contract, MusicPlan.Choose(calm with { Threat = 0.6f, InContract = true }),
             "a Deep Contract beats local threat");
-        AssertFwd.Equal(MusicMood.Siege, MusicPlan.Choose(calm with { InContract = true, InSiege = true }),
+        Assert.Equal(MusicMood.Siege, MusicPlan.Choose(calm with { InContract = true, InSiege = true }),
             "a siege beats a contract");
-        AssertFwd.Equal(MusicMood.Surge, MusicPlan.Choose(calm with { InSiege = true, InSurge = true }),
+        Assert.Equal(MusicMood.Surge, MusicPlan.Choose(calm with { InSiege = true, InSurge = true }),
             "the Surge beats everything");
         // A threat of 0.15 leaves the mood on the place and hour, and 0.6 turns it to Threat, so
         // the cut-off lies between the two.
-        AssertFwd.Equal(MusicMood.Day, MusicPlan.Choose(calm with { Threat = 0.15f }), "a hunter far off is not yet a threat");
+        Assert.Equal(MusicMood.Day, MusicPlan.Choose(calm with { Threat = 0.15f }), "a hunter far off is not yet a threat");
     }
 
     /// <summary>The hour's slow drift is the reason the rule exists: a hunter crossing the
     /// horizon is not worth stopping the music for.</summary>
     static void Interrupts()
     {
-        AssertFwd.False(MusicPlan.Interrupts(MusicMood.Day, MusicMood.Night), "dusk lets the day piece finish");
-        AssertFwd.False(MusicPlan.Interrupts(MusicMood.Threat, MusicMood.Threat), "the same mood carries on");
-        AssertFwd.True(MusicPlan.Interrupts(MusicMood.Day, MusicMood.Threat), "a threat cuts in");
-        AssertFwd.True(MusicPlan.Interrupts(MusicMood.Night, MusicMood.Dungeon), "going down cuts the night piece");
-        AssertFwd.True(MusicPlan.Interrupts(MusicMood.Flight, MusicMood.Day), "landing ends the flight");
-        AssertFwd.True(MusicPlan.FadeFor(MusicMood.Threat) < MusicPlan.FadeFor(MusicMood.Day), "a threat cuts in faster");
+        Assert.False(MusicPlan.Interrupts(MusicMood.Day, MusicMood.Night), "dusk lets the day piece finish");
+        Assert.False(MusicPlan.Interrupts(MusicMood.Threat, MusicMood.Threat), "the same mood carries on");
+        Assert.True(MusicPlan.Interrupts(MusicMood.Day, MusicMood.Threat), "a threat cuts in");
+        Assert.True(MusicPlan.Interrupts(MusicMood.Night, MusicMood.Dungeon), "going down cuts the night piece");
+        Assert.True(MusicPlan.Interrupts(MusicMood.Flight, MusicMood.Day), "landing ends the flight");
+        Assert.True(MusicPlan.FadeFor(MusicMood.Threat) < MusicPlan.FadeFor(MusicMood.Day), "a threat cuts in faster");
     }
 
     /// <summary>The state machine, driven: a minute in the open plays, a day piece fades when
@@ -171,38 +171,38 @@ public static class MusicTests
         var c = new MusicConductor(1);
         c.Reset();
         // A new world starts at least 25 s from its first piece.
-        AssertFwd.True(c.Wait >= 25f, "a world starts quiet");
+        Assert.True(c.Wait >= 25f, "a world starts quiet");
 
         var call = MusicCall.None;
         // The loop stops at the first Begin. The 700 steps of 0.1 s cap the wait at 70 s.
         for (int i = 0; i < 700 && call != MusicCall.Begin; i++) call = c.Step(0.1f, MusicMood.Day);
-        AssertFwd.Equal(MusicCall.Begin, call, "the first piece comes");
-        AssertFwd.Equal(MusicMood.Day, c.Playing, "and it is a day piece");
+        Assert.Equal(MusicCall.Begin, call, "the first piece comes");
+        Assert.Equal(MusicMood.Day, c.Playing, "and it is a day piece");
 
         // A piece is not cut off: only a gap is asked for.
-        AssertFwd.Equal(MusicCall.None, c.Step(0.5f, MusicMood.Threat), "half a second is not enough");
+        Assert.Equal(MusicCall.None, c.Step(0.5f, MusicMood.Threat), "half a second is not enough");
         call = c.Step(0.6f, MusicMood.Threat);
-        AssertFwd.Equal(MusicCall.Fade, call, "a threat fades the day piece");
-        AssertFwd.Equal(MusicMood.Threat, c.Mood, "the mood is the threat");
-        AssertFwd.Equal(MusicCall.None, c.Step(0.1f, MusicMood.Threat), "fade is called once");
+        Assert.Equal(MusicCall.Fade, call, "a threat fades the day piece");
+        Assert.Equal(MusicMood.Threat, c.Mood, "the mood is the threat");
+        Assert.Equal(MusicCall.None, c.Step(0.1f, MusicMood.Threat), "fade is called once");
 
         // The game fades the track out; only then does the next piece come.
         c.Ended();
         // After Ended, the gap for a threat is at most 1.5 s. The loop below allows 2 s, 20 steps
         // of 0.1 s, for the piece to begin.
-        AssertFwd.True(c.Wait <= 1.5f, $"the threat music comes at once, wait {c.Wait:0.0}s");
+        Assert.True(c.Wait <= 1.5f, $"the threat music comes at once, wait {c.Wait:0.0}s");
         call = MusicCall.None;
         for (int i = 0; i < 20 && call != MusicCall.Begin; i++) call = c.Step(0.1f, MusicMood.Threat);
-        AssertFwd.Equal(MusicCall.Begin, call, "a threat piece begins");
+        Assert.Equal(MusicCall.Begin, call, "a threat piece begins");
 
         // And once begun it plays out: the same threat repeats, the day waits behind it.
-        for (int i = 0; i < 90; i++) AssertFwd.Equal(MusicCall.None, c.Step(0.1f, MusicMood.Day),
+        for (int i = 0; i < 90; i++) Assert.Equal(MusicCall.None, c.Step(0.1f, MusicMood.Day),
             $"still a threat at {i * 0.1f:0.0}s");
-        AssertFwd.Equal(MusicMood.Threat, c.Mood, "nine seconds on, still the threat");
+        Assert.Equal(MusicMood.Threat, c.Mood, "nine seconds on, still the threat");
 
         // When the hunter looks away the day comes back — after the linger.
         for (int i = 0; i < 15 && c.Mood == MusicMood.Threat; i++) c.Step(0.1f, MusicMood.Day);
-        AssertFwd.Equal(MusicMood.Day, c.Mood, "the day comes back after the linger");
+        Assert.Equal(MusicMood.Day, c.Mood, "the day comes back after the linger");
 
         // A glimpse shorter than the linger does not even happen.
         var brief = new MusicConductor(2);
@@ -213,7 +213,7 @@ public static class MusicTests
         // spells added up to 6 s, the mood could change.
         brief.Step(0.1f, MusicMood.Night);                                        // up again
         brief.Step(3f, MusicMood.Dungeon);                                        // and down again
-        AssertFwd.Equal(MusicMood.Night, brief.Mood, "two short glimpses do not add up");
+        Assert.Equal(MusicMood.Night, brief.Mood, "two short glimpses do not add up");
     }
 
     /// <summary>A piece asked for by hand plays out; the moment's mood waits until it ends.</summary>
@@ -223,27 +223,27 @@ public static class MusicTests
         c.Reset();
         c.Step(0.1f, MusicMood.Day);                                       // the world's music began
         c.Force(MusicMood.Dungeon);                                        // 'music dungeon'
-        AssertFwd.Equal(MusicMood.Dungeon, c.Playing, "the forced piece is the one playing");
-        AssertFwd.True(c.Forced, "and it is marked as forced");
+        Assert.Equal(MusicMood.Dungeon, c.Playing, "the forced piece is the one playing");
+        Assert.True(c.Forced, "and it is marked as forced");
         // Twenty seconds of Day steps, and then three of Threat, must leave a forced piece
         // untouched.
         for (int i = 0; i < 200; i++)                                      // twenty seconds of moments
-            AssertFwd.Equal(MusicCall.None, c.Step(0.1f, MusicMood.Day), $"no fade or new piece at {i * 0.1f:0.0}s");
+            Assert.Equal(MusicCall.None, c.Step(0.1f, MusicMood.Day), $"no fade or new piece at {i * 0.1f:0.0}s");
         for (int i = 0; i < 30; i++)                                       // and a threat does not either
-            AssertFwd.Equal(MusicCall.None, c.Step(0.1f, MusicMood.Threat), "a threat leaves a forced piece alone");
+            Assert.Equal(MusicCall.None, c.Step(0.1f, MusicMood.Threat), "a threat leaves a forced piece alone");
 
         c.Ended();                                                          // the forced piece played out
-        AssertFwd.True(!c.Forced, "the end of the piece ends the override");
+        Assert.True(!c.Forced, "the end of the piece ends the override");
         // Once a forced piece ends, nothing is playing until the next Begin.
-        AssertFwd.Equal(null, c.Playing, "silence after it");
+        Assert.Equal(null, c.Playing, "silence after it");
         var call = MusicCall.None;
         for (int i = 0; i < 300 && call != MusicCall.Begin; i++) call = c.Step(0.1f, MusicMood.Threat);
-        AssertFwd.Equal(MusicCall.Begin, call, "the next piece comes");
-        AssertFwd.Equal(MusicMood.Threat, c.Playing, "and it is the moment's mood");
+        Assert.Equal(MusicCall.Begin, call, "the next piece comes");
+        Assert.Equal(MusicMood.Threat, c.Playing, "and it is the moment's mood");
 
         // Forcing the mood already playing is one piece: the conductor already holds it.
         c.Force(MusicMood.Threat);
-        AssertFwd.Equal(MusicCall.None, c.Step(0.1f, MusicMood.Threat), "a forced piece of the same mood just plays");
+        Assert.Equal(MusicCall.None, c.Step(0.1f, MusicMood.Threat), "a forced piece of the same mood just plays");
     }
 
     /// <summary>The sky colours a piece: under each setting a piece stays in its mode, keeps its
@@ -254,45 +254,45 @@ public static class MusicTests
             seed, MusicMood.Day, season: Season.Summer, sky, default)
             .Notes.Count(n => n.Part == PartKind.Flute));
 
-        AssertFwd.Equal(MusicSky.Fair, MusicPlan.SkyOf(WeatherType.PartlyCloudy), "a few clouds are fair");
-        AssertFwd.Equal(MusicSky.Rain, MusicPlan.SkyOf(WeatherType.HeavyRain), "heavy rain is rain");
-        AssertFwd.Equal(MusicSky.Storm, MusicPlan.SkyOf(WeatherType.Storm), "a storm is a storm");
+        Assert.Equal(MusicSky.Fair, MusicPlan.SkyOf(WeatherType.PartlyCloudy), "a few clouds are fair");
+        Assert.Equal(MusicSky.Rain, MusicPlan.SkyOf(WeatherType.HeavyRain), "heavy rain is rain");
+        Assert.Equal(MusicSky.Storm, MusicPlan.SkyOf(WeatherType.Storm), "a storm is a storm");
 
         foreach (var sky in Enum.GetValues<MusicSky>())
         {
             foreach (var mood in Enum.GetValues<MusicMood>())
             {
                 var score = AmbientScore.Compose(3, mood, season: Season.Summer, sky, default);
-                AssertFwd.Equal(sky, score.Sky, "the score carries its sky");
-                AssertFwd.Near(AmbientScore.LengthOf(mood), score.Length, 0.001f,
+                Assert.Equal(sky, score.Sky, "the score carries its sky");
+                Assert.Near(AmbientScore.LengthOf(mood), score.Length, 0.001f,
                     $"{mood} under {sky} keeps its length");
                 var mode = new HashSet<int>(score.Mode);
                 foreach (var n in score.Notes)
-                    AssertFwd.True(mode.Contains(((n.Midi - score.RootMidi) % 12 + 12) % 12),
+                    Assert.True(mode.Contains(((n.Midi - score.RootMidi) % 12 + 12) % 12),
                         $"{mood} under {sky}: {n.Midi} outside the mode");
-                AssertFwd.True(score.Notes.Count(n => n.Part == PartKind.Flute) >= 3,
+                Assert.True(score.Notes.Count(n => n.Part == PartKind.Flute) >= 3,
                     $"{mood} under {sky} still has a flute");
                 var style = AmbientScore.StyleOf(mood, Season.Winter, sky);
                 // Winter raises Room, and the winter reverb must stay under 0.94 under every sky.
-                AssertFwd.True(style.Room < 0.94f, $"{mood} under {sky} in winter: the reverb stays stable ({style.Room:0.00})");
+                Assert.True(style.Room < 0.94f, $"{mood} under {sky} in winter: the reverb stays stable ({style.Room:0.00})");
             }
         }
 
         // Rain is sparser than fair, a storm heaves the drone.
-        AssertFwd.True(Flutes(MusicSky.Rain) < Flutes(MusicSky.Fair),
+        Assert.True(Flutes(MusicSky.Rain) < Flutes(MusicSky.Fair),
             $"rain is sparser than fair ({Flutes(MusicSky.Rain)} against {Flutes(MusicSky.Fair)})");
-        AssertFwd.True(AmbientScore.StyleOf(MusicMood.Day, Season.Summer, MusicSky.Storm).DroneDepth
+        Assert.True(AmbientScore.StyleOf(MusicMood.Day, Season.Summer, MusicSky.Storm).DroneDepth
             > AmbientScore.StyleOf(MusicMood.Day, Season.Summer).DroneDepth, "a storm heaves the drone");
-        AssertFwd.True(AmbientScore.StyleOf(MusicMood.Night, Season.Summer, MusicSky.Storm).SeventhChance
+        Assert.True(AmbientScore.StyleOf(MusicMood.Night, Season.Summer, MusicSky.Storm).SeventhChance
             > AmbientScore.StyleOf(MusicMood.Night, Season.Summer).SeventhChance, "a storm darkens the chords");
-        AssertFwd.True(AmbientScore.StyleOf(MusicMood.Day, Season.Summer, MusicSky.Snow).FluteLift,
+        Assert.True(AmbientScore.StyleOf(MusicMood.Day, Season.Summer, MusicSky.Snow).FluteLift,
             "snow lifts the flute");
 
         // Underground the weather is not heard at all.
-        AssertFwd.Equal(AmbientScore.StyleOf(MusicMood.Dungeon, season: Season.Summer),
+        Assert.Equal(AmbientScore.StyleOf(MusicMood.Dungeon, season: Season.Summer),
             AmbientScore.StyleOf(MusicMood.Dungeon, season: Season.Summer, MusicSky.Storm),
             "underground the weather is not heard");
-        AssertFwd.True(!AmbientScore.Compose(9, MusicMood.Day, season: Season.Summer, MusicSky.Storm, default).Notes
+        Assert.True(!AmbientScore.Compose(9, MusicMood.Day, season: Season.Summer, MusicSky.Storm, default).Notes
             .SequenceEqual(AmbientScore.Compose(9, MusicMood.Day, season: Season.Summer, MusicSky.Fair, default).Notes),
             "the weather changes the piece");
     }
@@ -311,14 +311,14 @@ public static class MusicTests
             // the grid checks.
             if (style.Tempo <= 0f || style.Drive <= 0f)
             {
-                AssertFwd.Equal(0, drums + plucks, $"{mood} is calm: no beat");
+                Assert.Equal(0, drums + plucks, $"{mood} is calm: no beat");
                 continue;
             }
 
-            AssertFwd.True(plucks > 20, $"{mood} drives: the lyre plays ({plucks})");
+            Assert.True(plucks > 20, $"{mood} drives: the lyre plays ({plucks})");
             // The drum is present exactly when Drive is at least 0.5. A drum in a softer mood
             // fails this check, and so does a silent drum in a harder one.
-            AssertFwd.Equal(style.Drive >= 0.5f, drums > 0, $"{mood}: a drum only when it drives hard");
+            Assert.Equal(style.Drive >= 0.5f, drums > 0, $"{mood}: a drum only when it drives hard");
             // This is one grid step: a quarter of a beat at the style's tempo. At 120 beats a
             // minute it is 60 / 120 / 4 = 0.125 s. The calm branch above has already skipped any
             // style with a tempo of zero or below, so the division is never by zero.
@@ -328,12 +328,12 @@ public static class MusicTests
                 // Start expressed in grid steps. A drum or lyre note passes only if this lies
                 // within 0.01 of a whole step.
                 float at = n.Start / beat;
-                AssertFwd.True(Math.Abs(at - MathF.Round(at)) < 0.01f,
+                Assert.True(Math.Abs(at - MathF.Round(at)) < 0.01f,
                     $"{mood}: a {n.Part} at {n.Start:0.000}s is off the beat");
             }
             // No drum or lyre note may start before the end of the first chord. The 0.001 s allows
             // for float rounding in the start times.
-            AssertFwd.True(score.Notes.Where(n => n.Part is PartKind.Drum or PartKind.Pluck)
+            Assert.True(score.Notes.Where(n => n.Part is PartKind.Drum or PartKind.Pluck)
                 .All(n => n.Start >= style.ChordSeconds - 0.001f),
                 $"{mood}: the first chord is the pads alone");
             // The midpoint of the eight chords, not of score.Length, which also holds the tail
@@ -341,10 +341,10 @@ public static class MusicTests
             float half = 8f * style.ChordSeconds * 0.5f;
             int firstHalf = score.Notes.Count(n => n.Part is PartKind.Drum or PartKind.Pluck && n.Start < half);
             int secondHalf = score.Notes.Count(n => n.Part is PartKind.Drum or PartKind.Pluck && n.Start >= half);
-            AssertFwd.True(secondHalf > firstHalf, $"{mood}: it builds ({firstHalf} notes in the first half, {secondHalf} in the second)");
+            Assert.True(secondHalf > firstHalf, $"{mood}: it builds ({firstHalf} notes in the first half, {secondHalf} in the second)");
         }
-        AssertFwd.True(AmbientScore.StyleOf(MusicMood.Threat).Tempo >= 110f, "a threat is fast");
-        AssertFwd.True(AmbientScore.StyleOf(MusicMood.Threat).PadAttack < AmbientScore.StyleOf(MusicMood.Dawn).PadAttack,
+        Assert.True(AmbientScore.StyleOf(MusicMood.Threat).Tempo >= 110f, "a threat is fast");
+        Assert.True(AmbientScore.StyleOf(MusicMood.Threat).PadAttack < AmbientScore.StyleOf(MusicMood.Dawn).PadAttack,
             "a threat's chords come in sharper than a dawn's");
     }
 
@@ -366,9 +366,9 @@ public static class MusicTests
         float threat = Rms(MusicMood.Threat);
         // The loudness checks are ratios between moods, so changing the master level does not
         // change them.
-        AssertFwd.True(threat > dawn * 1.5f, $"a threat ({threat:0.000}) is much louder than a dawn ({dawn:0.000})");
-        AssertFwd.True(threat > day * 1.3f, $"a threat ({threat:0.000}) is louder than a day ({day:0.000})");
-        AssertFwd.True(dawn <= day * 1.001f, $"the dawn ({dawn:0.000}) is no louder than the day ({day:0.000})");
+        Assert.True(threat > dawn * 1.5f, $"a threat ({threat:0.000}) is much louder than a dawn ({dawn:0.000})");
+        Assert.True(threat > day * 1.3f, $"a threat ({threat:0.000}) is louder than a day ({day:0.000})");
+        Assert.True(dawn <= day * 1.001f, $"the dawn ({dawn:0.000}) is no louder than the day ({day:0.000})");
     }
 
     /// <summary>The client resolves and fades the music for itself, so the command's timing
@@ -377,25 +377,25 @@ public static class MusicTests
     {
         // Both the leading slash and any arguments must still route the command to the client.
         foreach (string line in new[] { "music", "/music", "music next", "music stop", "/music dungeon 42" })
-            AssertFwd.True(ConsoleCommands.RunsOnClient(line), $"'{line}' runs on the client");
+            Assert.True(ConsoleCommands.RunsOnClient(line), $"'{line}' runs on the client");
     }
 
     /// <summary>The silences differ because the feeling does: a threat plays back to back, and
     /// travel comes back sooner than the hour. The day keeps its long silences.</summary>
     static void MoodGaps()
     {
-        AssertFwd.True(MusicPlan.Gap(1f, MusicMood.Threat) < MusicPlan.Gap(0f, MusicMood.Day),
+        Assert.True(MusicPlan.Gap(1f, MusicMood.Threat) < MusicPlan.Gap(0f, MusicMood.Day),
             "a threat plays back to back");
-        AssertFwd.True(MusicPlan.Gap(1f, MusicMood.Flight) < MusicPlan.Gap(0f, MusicMood.Night),
+        Assert.True(MusicPlan.Gap(1f, MusicMood.Flight) < MusicPlan.Gap(0f, MusicMood.Night),
             "travel comes back sooner than the hour");
-        AssertFwd.Near(90f, MusicPlan.Gap(0f, MusicMood.Day), 0.001f, "the day keeps its long silences");
+        Assert.Near(90f, MusicPlan.Gap(0f, MusicMood.Day), 0.001f, "the day keeps its long silences");
         foreach (var m in Enum.GetValues<MusicMood>())
         {
             // Threat is exempt. Its usual gap may be shorter than its entry gap.
-            AssertFwd.True(MusicPlan.EntryGap(1f, m) <= MusicPlan.Gap(0f, m) || m == MusicMood.Threat,
+            Assert.True(MusicPlan.EntryGap(1f, m) <= MusicPlan.Gap(0f, m) || m == MusicMood.Threat,
                 $"{m}: entering comes sooner than the usual gap");
             // With a roll of 0, a mood must still wait more than zero before it enters.
-            AssertFwd.True(MusicPlan.EntryGap(0f, m) > 0f, $"{m}: never on the same frame");
+            Assert.True(MusicPlan.EntryGap(0f, m) > 0f, $"{m}: never on the same frame");
         }
     }
 
@@ -417,9 +417,9 @@ public static class MusicTests
     {
         var a = AmbientScore.Compose(1234, MusicMood.Day, season: Season.Summer, MusicSky.Fair, default);
         var b = AmbientScore.Compose(1234, MusicMood.Day, season: Season.Summer, MusicSky.Fair, default);
-        AssertFwd.Equal(a.Notes.Length, b.Notes.Length, "same seed, same number of notes");
-        AssertFwd.True(a.Notes.SequenceEqual(b.Notes), "same seed, same notes");
-        AssertFwd.True(a.Progression.SequenceEqual(b.Progression), "same seed, same chords");
+        Assert.Equal(a.Notes.Length, b.Notes.Length, "same seed, same number of notes");
+        Assert.True(a.Notes.SequenceEqual(b.Notes), "same seed, same notes");
+        Assert.True(a.Progression.SequenceEqual(b.Progression), "same seed, same chords");
     }
 
     static void Varied()
@@ -428,12 +428,12 @@ public static class MusicTests
         for (int seed = 0; seed < 12; seed++)
             unique.Add(string.Join(',', AmbientScore.Compose(
                 seed, MusicMood.Day, season: Season.Summer, MusicSky.Fair, default).Progression));
-        AssertFwd.True(unique.Count >= 6, $"twelve seeds should give mostly different chord walks, got {unique.Count}");
+        Assert.True(unique.Count >= 6, $"twelve seeds should give mostly different chord walks, got {unique.Count}");
 
         var day = AmbientScore.Compose(5, MusicMood.Day, season: Season.Summer, MusicSky.Fair, default);
         var night = AmbientScore.Compose(5, MusicMood.Night, season: Season.Summer, MusicSky.Fair, default);
-        AssertFwd.True(!day.Mode.SequenceEqual(night.Mode), "the moods are in different modes");
-        AssertFwd.True(!day.Notes.SequenceEqual(night.Notes), "the moods are different pieces");
+        Assert.True(!day.Mode.SequenceEqual(night.Mode), "the moods are in different modes");
+        Assert.True(!day.Notes.SequenceEqual(night.Notes), "the moods are different pieces");
     }
 
     static void InMode()
@@ -448,13 +448,13 @@ public static class MusicTests
                 foreach (var n in score.Notes)
                 {
                     int degree = ((n.Midi - score.RootMidi) % 12 + 12) % 12;
-                    AssertFwd.True(mode.Contains(degree), $"{mood} seed {seed}: {n.Part} at {n.Start:0.0}s is {n.Midi}, pitch class {degree}, outside the mode");
+                    Assert.True(mode.Contains(degree), $"{mood} seed {seed}: {n.Part} at {n.Start:0.0}s is {n.Midi}, pitch class {degree}, outside the mode");
                 }
             }
         }
         // And the day is a brighter mode than the night.
-        AssertFwd.True(AmbientScore.ModeOf(MusicMood.Day).Contains(9) && !AmbientScore.ModeOf(MusicMood.Day).Contains(8), "day is Dorian");
-        AssertFwd.True(AmbientScore.ModeOf(MusicMood.Night).Contains(8) && !AmbientScore.ModeOf(MusicMood.Night).Contains(9), "night is Aeolian");
+        Assert.True(AmbientScore.ModeOf(MusicMood.Day).Contains(9) && !AmbientScore.ModeOf(MusicMood.Day).Contains(8), "day is Dorian");
+        Assert.True(AmbientScore.ModeOf(MusicMood.Night).Contains(8) && !AmbientScore.ModeOf(MusicMood.Night).Contains(9), "night is Aeolian");
     }
 
     static void Progression()
@@ -464,16 +464,16 @@ public static class MusicTests
             foreach (var mood in Enum.GetValues<MusicMood>())
             {
                 var deg = AmbientScore.Compose(seed, mood, season: Season.Summer, MusicSky.Fair, default).Progression;
-                AssertFwd.Equal(8, deg.Length, "one degree per chord");
-                AssertFwd.Equal(0, deg[0], $"seed {seed}: starts on the tonic");
-                AssertFwd.Equal(0, deg[^1], $"seed {seed}: ends on the tonic");
+                Assert.Equal(8, deg.Length, "one degree per chord");
+                Assert.Equal(0, deg[0], $"seed {seed}: starts on the tonic");
+                Assert.Equal(0, deg[^1], $"seed {seed}: ends on the tonic");
                 // Degrees count from zero, so 3, 4 and 6 are the fourth, fifth and seventh of the
                 // mode.
-                AssertFwd.True(deg[^2] is 3 or 4 or 6, $"seed {seed}: the last step in is the fourth, fifth or subtonic, got {deg[^2]}");
+                Assert.True(deg[^2] is 3 or 4 or 6, $"seed {seed}: the last step in is the fourth, fifth or subtonic, got {deg[^2]}");
                 for (int i = 1; i < deg.Length; i++)
                 {
-                    AssertFwd.True(deg[i] != deg[i - 1], $"seed {seed}: chord {i} repeats the one before");
-                    AssertFwd.True(deg[i] is >= 0 and < 7, $"seed {seed}: degree {deg[i]} is not in the mode");
+                    Assert.True(deg[i] != deg[i - 1], $"seed {seed}: chord {i} repeats the one before");
+                    Assert.True(deg[i] is >= 0 and < 7, $"seed {seed}: degree {deg[i]} is not in the mode");
                 }
             }
         }
@@ -488,20 +488,20 @@ public static class MusicTests
                 var score = AmbientScore.Compose(seed, mood, season: Season.Summer, MusicSky.Fair, default);
                 // Eight chords, as checked in Progression. The piece must run past them into a
                 // tail.
-                AssertFwd.True(score.Length > 8 * AmbientScore.StyleOf(mood).ChordSeconds, "the tail is past the last chord");
-                AssertFwd.Near(AmbientScore.LengthOf(mood), score.Length, 0.001f, "the length is the mood's");
+                Assert.True(score.Length > 8 * AmbientScore.StyleOf(mood).ChordSeconds, "the tail is past the last chord");
+                Assert.Near(AmbientScore.LengthOf(mood), score.Length, 0.001f, "the length is the mood's");
                 foreach (var n in score.Notes)
                 {
-                    AssertFwd.True(n.Start >= 0 && n.Start < score.Length, $"note starts at {n.Start} outside the piece");
-                    AssertFwd.True(n.Length > 0, "a note has length");
-                    AssertFwd.True(n.Start + n.Length <= score.Length + 0.001f, $"a {n.Part} note at {n.Start:0.0}s runs past the end");
-                    AssertFwd.True(n.Midi is >= 30 and <= 88, $"MIDI {n.Midi} is outside the range worth playing");
-                    AssertFwd.InRange(n.Level, 0, 1, "level");
-                    AssertFwd.InRange(n.Pan, -1, 1, "pan");
+                    Assert.True(n.Start >= 0 && n.Start < score.Length, $"note starts at {n.Start} outside the piece");
+                    Assert.True(n.Length > 0, "a note has length");
+                    Assert.True(n.Start + n.Length <= score.Length + 0.001f, $"a {n.Part} note at {n.Start:0.0}s runs past the end");
+                    Assert.True(n.Midi is >= 30 and <= 88, $"MIDI {n.Midi} is outside the range worth playing");
+                    Assert.InRange(n.Level, 0, 1, "level");
+                    Assert.InRange(n.Pan, -1, 1, "pan");
                 }
-                AssertFwd.True(score.Notes.Count(n => n.Part == PartKind.Flute) >= 4, "a piece has some flute notes");
+                Assert.True(score.Notes.Count(n => n.Part == PartKind.Flute) >= 4, "a piece has some flute notes");
                 // Exactly two drone notes, one for the root and one for the fifth.
-                AssertFwd.True(score.Notes.Count(n => n.Part == PartKind.Drone) == 2, "the drone is the root and the fifth");
+                Assert.True(score.Notes.Count(n => n.Part == PartKind.Drone) == 2, "the drone is the root and the fifth");
             }
         }
     }
@@ -512,18 +512,18 @@ public static class MusicTests
         {
             var samples = Piece(mood);
             // An odd length would split a frame, so interleaved stereo must have an even length.
-            AssertFwd.Equal(0, samples.Length % 2, "interleaved stereo");
+            Assert.Equal(0, samples.Length % 2, "interleaved stereo");
             double sum = 0; float peak = 0;
-            foreach (var s in samples) { AssertFwd.True(float.IsFinite(s), "no NaN or infinity"); peak = Math.Max(peak, Math.Abs(s)); sum += s; }
+            foreach (var s in samples) { Assert.True(float.IsFinite(s), "no NaN or infinity"); peak = Math.Max(peak, Math.Abs(s)); sum += s; }
             // The peak must lie between 0.11, a fifth of 0.55, and 0.55. The 1.001 lets float
             // rounding at the ceiling through.
-            AssertFwd.InRange(peak, 0.55f * 0.2f, 0.55f * 1.001f, $"{mood} peak {peak:0.000} stays under {0.55f}");
+            Assert.InRange(peak, 0.55f * 0.2f, 0.55f * 1.001f, $"{mood} peak {peak:0.000} stays under {0.55f}");
             // The mean of both channels together must stay within 0.01 of zero.
-            AssertFwd.True(Math.Abs(sum / samples.Length) < 0.01, $"{mood} has a DC offset of {sum / samples.Length:0.0000}");
+            Assert.True(Math.Abs(sum / samples.Length) < 0.01, $"{mood} has a DC offset of {sum / samples.Length:0.0000}");
             double rms = 0;
             foreach (var s in samples) rms += s * s;
             double rmsRoot = Math.Sqrt(rms / samples.Length);
-            AssertFwd.InRange((float)rmsRoot, 0.02f, 0.4f, $"{mood} rms {rmsRoot:0.000} is neither silent nor loud");
+            Assert.InRange((float)rmsRoot, 0.02f, 0.4f, $"{mood} rms {rmsRoot:0.000} is neither silent nor loud");
         }
     }
 
@@ -543,14 +543,14 @@ public static class MusicTests
             for (int i = fromSecond * sr * 2; i < Math.Min(s.Length, toSecond * sr * 2); i++) p = Math.Max(p, Math.Abs(s[i]));
             return p;
         }
-        AssertFwd.True(Math.Abs(samples[0]) < 0.0005f && Math.Abs(samples[1]) < 0.0005f, "starts silent");
-        AssertFwd.True(Math.Abs(samples[^1]) < 0.0005f && Math.Abs(samples[^2]) < 0.0005f, "ends silent");
+        Assert.True(Math.Abs(samples[0]) < 0.0005f && Math.Abs(samples[1]) < 0.0005f, "starts silent");
+        Assert.True(Math.Abs(samples[^1]) < 0.0005f && Math.Abs(samples[^2]) < 0.0005f, "ends silent");
         // Whole seconds, truncated: 1,323,000 floats are 661,500 frames, which is 30 s.
         int total = samples.Length / 2 / sr;
         // The 15-25 s window assumes the day piece is well past 25 s long. If the piece were
         // shorter, the window would read as zero and the test would fail.
-        AssertFwd.True(Peak(samples, 0, 1, sr) < Peak(samples, 15, 25, sr) * 0.25f, "the first second is much quieter than the middle");
-        AssertFwd.True(Peak(samples, total - 1, total, sr) < Peak(samples, total / 2 - 5, total / 2 + 5, sr) * 0.25f, "the last second is much quieter than the middle");
+        Assert.True(Peak(samples, 0, 1, sr) < Peak(samples, 15, 25, sr) * 0.25f, "the first second is much quieter than the middle");
+        Assert.True(Peak(samples, total - 1, total, sr) < Peak(samples, total / 2 - 5, total / 2 + 5, sr) * 0.25f, "the last second is much quieter than the middle");
     }
 
     static void RenderSmooth()
@@ -564,7 +564,7 @@ public static class MusicTests
             // Comparing i with i - 2 pairs a sample with the previous one of the same channel.
             // Comparing i with i - 1 would measure the gap between left and right.
             for (int i = 2; i < samples.Length; i++) worst = Math.Max(worst, Math.Abs(samples[i] - samples[i - 2]));
-            AssertFwd.True(worst < 0.275f, $"{mood}: a step of {worst:0.000} between samples is a click");
+            Assert.True(worst < 0.275f, $"{mood}: a step of {worst:0.000} between samples is a click");
         }
     }
 
@@ -575,12 +575,12 @@ public static class MusicTests
         // Even indexes are left and odd ones right. Reading i + 1 relies on the even length that
         // RenderLevels asserts.
         for (int i = 0; i < samples.Length; i += 2) { left += samples[i] * samples[i]; right += samples[i + 1] * samples[i + 1]; difference += Math.Abs(samples[i] - samples[i + 1]); }
-        AssertFwd.True(left > 0 && right > 0, "both channels carry sound");
+        Assert.True(left > 0 && right > 0, "both channels carry sound");
         // The left-to-right energy ratio must stay between one half and two.
-        AssertFwd.True(left / right > 0.5 && left / right < 2, $"the channels are balanced, left/right energy {left / right:0.00}");
+        Assert.True(left / right > 0.5 && left / right < 2, $"the channels are balanced, left/right energy {left / right:0.00}");
         // The mean absolute left-right difference per frame. The total is divided by frames, not
         // floats.
-        AssertFwd.True(difference / (samples.Length / 2) > 0.005, "the channels differ: it is not mono");
+        Assert.True(difference / (samples.Length / 2) > 0.005, "the channels differ: it is not mono");
     }
 
     static void Pcm16()
@@ -589,47 +589,47 @@ public static class MusicTests
         // The samples are little-endian: low byte first. Shift binds tighter than |, and the cast
         // to short restores the sign, so bytes 0x01, 0x80 read as -32767.
         short At(int i) => (short)(bytes[2 * i] | bytes[2 * i + 1] << 8);
-        AssertFwd.Equal(12, bytes.Length, "two bytes a sample");
-        AssertFwd.Equal(0, At(0), "zero");
-        AssertFwd.Equal(32767, At(1), "full scale");
+        Assert.Equal(12, bytes.Length, "two bytes a sample");
+        Assert.Equal(0, At(0), "zero");
+        Assert.Equal(32767, At(1), "full scale");
         // The scale is symmetric: -1 maps to -32767, not -32768. Only an overdriven sample reaches
         // -32768, through saturation.
-        AssertFwd.Equal(-32767, At(2), "minus full scale");
+        Assert.Equal(-32767, At(2), "minus full scale");
         // 0.5 × 32767 = 16383.5, so this value pins rounding to the nearest value over truncation.
-        AssertFwd.Equal(16384, At(3), "half rounds");
-        AssertFwd.Equal(32767, At(4), "saturates high");
+        Assert.Equal(16384, At(3), "half rounds");
+        Assert.Equal(32767, At(4), "saturates high");
         // -3 clamps to the bottom of the short range, one below the -32767 that -1 gives.
-        AssertFwd.Equal(-32768, At(5), "saturates low");
+        Assert.Equal(-32768, At(5), "saturates low");
     }
 
     static void MoodByHour()
     {
-        AssertFwd.Equal(MusicMood.Day, MusicPlan.MoodAt(12f), "noon is day");
-        AssertFwd.Equal(MusicMood.Dawn, MusicPlan.MoodAt(5f), "sunrise is dawn");
-        AssertFwd.Equal(MusicMood.Dawn, MusicPlan.MoodAt(6.5f), "half past six is dawn");
-        AssertFwd.Equal(MusicMood.Day, MusicPlan.MoodAt(8f), "the morning is day");
+        Assert.Equal(MusicMood.Day, MusicPlan.MoodAt(12f), "noon is day");
+        Assert.Equal(MusicMood.Dawn, MusicPlan.MoodAt(5f), "sunrise is dawn");
+        Assert.Equal(MusicMood.Dawn, MusicPlan.MoodAt(6.5f), "half past six is dawn");
+        Assert.Equal(MusicMood.Day, MusicPlan.MoodAt(8f), "the morning is day");
         // Together with the 5 h check, this puts the night-to-dawn boundary at exactly 5 h.
-        AssertFwd.Equal(MusicMood.Night, MusicPlan.MoodAt(4.99f), "just before dawn is night");
-        AssertFwd.False(MusicPlan.Interrupts(MusicMood.Dawn, MusicMood.Day), "the morning lets the dawn piece finish");
-        AssertFwd.Equal(MusicMood.Night, MusicPlan.MoodAt(20f), "dusk is night");
-        AssertFwd.Equal(MusicMood.Night, MusicPlan.MoodAt(0f), "midnight is night");
+        Assert.Equal(MusicMood.Night, MusicPlan.MoodAt(4.99f), "just before dawn is night");
+        Assert.False(MusicPlan.Interrupts(MusicMood.Dawn, MusicMood.Day), "the morning lets the dawn piece finish");
+        Assert.Equal(MusicMood.Night, MusicPlan.MoodAt(20f), "dusk is night");
+        Assert.Equal(MusicMood.Night, MusicPlan.MoodAt(0f), "midnight is night");
         // The hour is taken modulo 24, also for values past 24 and below 0: 25 h reads as 1, 30 h
         // as 6, -12 h as 12.
-        AssertFwd.Equal(MusicMood.Night, MusicPlan.MoodAt(25f), "25 h wraps to 1 h");
-        AssertFwd.Equal(MusicMood.Dawn, MusicPlan.MoodAt(30f), "30 h wraps to dawn");
-        AssertFwd.Equal(MusicMood.Day, MusicPlan.MoodAt(-12f), "-12 h wraps to noon");
+        Assert.Equal(MusicMood.Night, MusicPlan.MoodAt(25f), "25 h wraps to 1 h");
+        Assert.Equal(MusicMood.Dawn, MusicPlan.MoodAt(30f), "30 h wraps to dawn");
+        Assert.Equal(MusicMood.Day, MusicPlan.MoodAt(-12f), "-12 h wraps to noon");
     }
 
     static void Gaps()
     {
         // The bool overload's limits: false spans 90 s at a roll of 0 to 240 s at a roll of 1.
         // True spans 25 s to 60 s. Rolls outside 0..1 clamp to those ends.
-        AssertFwd.Near(90f, MusicPlan.Gap(0f, false), 0.001f, "shortest gap");
-        AssertFwd.Near(240f, MusicPlan.Gap(1f, false), 0.001f, "longest gap");
-        AssertFwd.Near(25f, MusicPlan.Gap(-3f, true), 0.001f, "a roll below zero clamps");
-        AssertFwd.Near(60f, MusicPlan.Gap(9f, true), 0.001f, "a roll above one clamps");
-        AssertFwd.True(true, "the first piece comes sooner than the usual gap");
-        AssertFwd.True(true, "silences are long next to the music: it is not a soundtrack");
+        Assert.Near(90f, MusicPlan.Gap(0f, false), 0.001f, "shortest gap");
+        Assert.Near(240f, MusicPlan.Gap(1f, false), 0.001f, "longest gap");
+        Assert.Near(25f, MusicPlan.Gap(-3f, true), 0.001f, "a roll below zero clamps");
+        Assert.Near(60f, MusicPlan.Gap(9f, true), 0.001f, "a roll above one clamps");
+        Assert.True(true, "the first piece comes sooner than the usual gap");
+        Assert.True(true, "silences are long next to the music: it is not a soundtrack");
     }
 
     static void Seeds()
@@ -639,9 +639,9 @@ public static class MusicTests
             int current = i * 977;
             // Passing the same value for both arguments must still give a seed that differs from
             // it.
-            AssertFwd.True(MusicPlan.NextSeed(current, current) != current, "rolling the previous seed is nudged off it");
+            Assert.True(MusicPlan.NextSeed(current, current) != current, "rolling the previous seed is nudged off it");
             // A negative second argument must still give a seed of zero or more.
-            AssertFwd.True(MusicPlan.NextSeed(current, -i) >= 0, "seeds are not negative");
+            Assert.True(MusicPlan.NextSeed(current, -i) >= 0, "seeds are not negative");
         }
     }
     static void SessionBendsStyle()
@@ -652,18 +652,18 @@ public static class MusicTests
         var hard = new MusicSession(PlayMode.PvP, Difficulty.Survival);
         var easyStyle = AmbientScore.StyleOf(MusicMood.Threat, Season.Summer, MusicSky.Fair, pvp);
         var dangerStyle = AmbientScore.StyleOf(MusicMood.Threat, Season.Summer, MusicSky.Fair, hard);
-        AssertFwd.True(dangerStyle.Tempo > easyStyle.Tempo, "PvP sharpens tempo");
-        AssertFwd.True(dangerStyle.SeventhChance > easyStyle.SeventhChance, "PvP + Survival darkens harmony");
+        Assert.True(dangerStyle.Tempo > easyStyle.Tempo, "PvP sharpens tempo");
+        Assert.True(dangerStyle.SeventhChance > easyStyle.SeventhChance, "PvP + Survival darkens harmony");
 
         var easyScore = AmbientScore.Compose(5, MusicMood.Day, Season.Summer, MusicSky.Fair, pvp);
         var dangerScore = AmbientScore.Compose(5, MusicMood.Day, Season.Summer, MusicSky.Fair, hard);
-        AssertFwd.True(!easyScore.Notes.SequenceEqual(dangerScore.Notes), "session mode/difficulty alters the composed notes");
+        Assert.True(!easyScore.Notes.SequenceEqual(dangerScore.Notes), "session mode/difficulty alters the composed notes");
     }
 
     static void MotifsAndNightPulse()
     {
         foreach (var mood in Enum.GetValues<MusicMood>())
-            AssertFwd.True(AmbientScore.MotifOf(mood).Length >= 4, $"{mood} has a motif of at least 4 steps");
+            Assert.True(AmbientScore.MotifOf(mood).Length >= 4, $"{mood} has a motif of at least 4 steps");
 
         var night = AmbientScore.Compose(3, MusicMood.Night, Season.Summer, MusicSky.Fair, default);
         var threat = AmbientScore.Compose(3, MusicMood.Threat, Season.Summer, MusicSky.Fair, default);
@@ -671,22 +671,22 @@ public static class MusicTests
         // Pulse requires.
         float nightPulseMax = night.Notes.Where(n => n.Part == PartKind.Pulse).Max(n => n.Level);
         float threatPulseMax = threat.Notes.Where(n => n.Part == PartKind.Pulse).Max(n => n.Level);
-        AssertFwd.True(nightPulseMax < threatPulseMax, $"night pulse ({nightPulseMax:0.00}) is softer than threat ({threatPulseMax:0.00})");
+        Assert.True(nightPulseMax < threatPulseMax, $"night pulse ({nightPulseMax:0.00}) is softer than threat ({threatPulseMax:0.00})");
     }
 
     static void LayeredStems()
     {
         var stems = AmbientScore.RenderStems(AmbientScore.Compose(7, MusicMood.Siege, Season.Summer, MusicSky.Fair, default));
-        AssertFwd.Equal(stems.Base.Length, stems.Pulse.Length, "pulse stem matches base length");
-        AssertFwd.Equal(stems.Base.Length, stems.Drum.Length, "drum stem matches base length");
-        AssertFwd.Equal(stems.Base.Length, stems.Pluck.Length, "pluck stem matches base length");
-        AssertFwd.True(stems.Base.All(float.IsFinite) && stems.Drum.All(float.IsFinite), "stems are finite");
-        AssertFwd.True(stems.Drum.Max(MathF.Abs) > 0.01f, "siege drum stem has audio");
-        AssertFwd.True(stems.Pluck.Max(MathF.Abs) > 0.01f, "siege pluck stem has audio");
+        Assert.Equal(stems.Base.Length, stems.Pulse.Length, "pulse stem matches base length");
+        Assert.Equal(stems.Base.Length, stems.Drum.Length, "drum stem matches base length");
+        Assert.Equal(stems.Base.Length, stems.Pluck.Length, "pluck stem matches base length");
+        Assert.True(stems.Base.All(float.IsFinite) && stems.Drum.All(float.IsFinite), "stems are finite");
+        Assert.True(stems.Drum.Max(MathF.Abs) > 0.01f, "siege drum stem has audio");
+        Assert.True(stems.Pluck.Max(MathF.Abs) > 0.01f, "siege pluck stem has audio");
 
         var threatCalm = MusicPlan.StemGains(MusicMood.Threat, threat: 0.2f);
         var threatPeak = MusicPlan.StemGains(MusicMood.Threat, threat: 0.9f);
-        AssertFwd.True(threatPeak.Mid > threatCalm.Mid && threatPeak.High > threatCalm.High
+        Assert.True(threatPeak.Mid > threatCalm.Mid && threatPeak.High > threatCalm.High
             && threatPeak.Low > threatCalm.Low, "threat stems rise with danger");
     }
 
@@ -694,21 +694,21 @@ public static class MusicTests
     {
         var a = AmbientScore.Compose(1, MusicMood.Menu, Season.Summer, MusicSky.Fair, default);
         var b = AmbientScore.Compose(99, MusicMood.Menu, Season.Summer, MusicSky.Fair, default);
-        AssertFwd.True(a.Progression.SequenceEqual(new[] { 0, 6, 3, 4, 2, 3, 6, 0 }),
+        Assert.True(a.Progression.SequenceEqual(new[] { 0, 6, 3, 4, 2, 3, 6, 0 }),
             "main theme uses the D Dorian theme progression");
         // A different seed gives the same notes, so the menu theme ignores the seed.
-        AssertFwd.True(a.Notes.SequenceEqual(b.Notes), "main theme is a fixed signature composition across seeds");
+        Assert.True(a.Notes.SequenceEqual(b.Notes), "main theme is a fixed signature composition across seeds");
         float chordSeconds = AmbientScore.StyleOf(MusicMood.Menu).ChordSeconds;
         var flutes = a.Notes.Where(n => n.Part == PartKind.Flute).ToArray();
-        AssertFwd.Equal(23, flutes.Length, "main theme has its 23-note phrased flute melody");
-        AssertFwd.Equal(86, flutes.Max(n => n.Midi), "main theme climax reaches D6");
-        AssertFwd.Equal(74, flutes[^1].Midi, "main theme resolves on D5");
+        Assert.Equal(23, flutes.Length, "main theme has its 23-note phrased flute melody");
+        Assert.Equal(86, flutes.Max(n => n.Midi), "main theme climax reaches D6");
+        Assert.Equal(74, flutes[^1].Midi, "main theme resolves on D5");
         var support = a.Notes.Where(n => n.Part is PartKind.Pluck or PartKind.Drum).ToArray();
-        AssertFwd.True(support.Any(n => n.Part == PartKind.Pluck) && support.Any(n => n.Part == PartKind.Drum),
+        Assert.True(support.Any(n => n.Part == PartKind.Pluck) && support.Any(n => n.Part == PartKind.Drum),
             "main theme includes both lyre and frame drum");
         // The lyre and drum start between the second chord and the end of the seventh, so the
         // first and last chords have neither.
-        AssertFwd.True(support.All(n => n.Start >= chordSeconds - 0.001f && n.Start < 7f * chordSeconds),
+        Assert.True(support.All(n => n.Start >= chordSeconds - 0.001f && n.Start < 7f * chordSeconds),
             "first and last chords are left to pads and flute");
     }
 
@@ -719,10 +719,10 @@ public static class MusicTests
     {
         // MayMakeStreams and Close act on process-wide state. This test must leave the gate open,
         // or anything run after it sees a closing director.
-        AssertFwd.True(MusicDirector.MayMakeStreams, "a worker may make streams while the game runs");
-        AssertFwd.True(MusicDirector.Close(100, reopen: false), "closing with nothing being written returns at once");
-        AssertFwd.False(MusicDirector.MayMakeStreams, "once closing, no worker makes another engine object");
+        Assert.True(MusicDirector.MayMakeStreams, "a worker may make streams while the game runs");
+        Assert.True(MusicDirector.Close(100, reopen: false), "closing with nothing being written returns at once");
+        Assert.False(MusicDirector.MayMakeStreams, "once closing, no worker makes another engine object");
         MusicDirector.Close(0, reopen: true);                                // reopen for the tests that follow
-        AssertFwd.True(MusicDirector.MayMakeStreams, "reopened (tests only)");
+        Assert.True(MusicDirector.MayMakeStreams, "reopened (tests only)");
     }
 }

@@ -1,5 +1,5 @@
 using Zalteno.Core.Actor.Player;
-using SA = Zalteno.Core.Debug.SelfTest.Assert;
+using Assert = Zalteno.Core.Debug.SelfTest.Assert;
 
 namespace Zalteno.Core.Debug.Tests
 {
@@ -23,10 +23,10 @@ namespace Zalteno.Core.Debug.Tests
         {
             // Stamina at or above 0.3 is silent, 0 gives full audibility, and anything below 0
             // clamps to 1.
-            SA.Equal(0f, Pant.Audibility(1f), "full stamina");
-            SA.Equal(0f, Pant.Audibility(0.3f), "right at the threshold");
-            SA.Equal(1f, Pant.Audibility(0f), "empty");
-            SA.Equal(1f, Pant.Audibility(-0.5f), "below empty is clamped");
+            Assert.Equal(0f, Pant.Audibility(1f), "full stamina");
+            Assert.Equal(0f, Pant.Audibility(0.3f), "right at the threshold");
+            Assert.Equal(1f, Pant.Audibility(0f), "empty");
+            Assert.Equal(1f, Pant.Audibility(-0.5f), "below empty is clamped");
         }
 
         private static void LouderAndQuicker()
@@ -34,18 +34,18 @@ namespace Zalteno.Core.Debug.Tests
             // Both sample points lie between 0 and the 0.3 threshold, so each must be audible.
             float tired = Pant.Audibility(0.25f);
             float exhausted = Pant.Audibility(0.05f);
-            SA.True(tired > 0f && exhausted > tired, $"audibility grows ({tired:0.00} -> {exhausted:0.00})");
-            SA.True(Pant.VolumeDb(exhausted) > Pant.VolumeDb(tired), "and is louder");
-            SA.True(Pant.PeriodSeconds(exhausted) < Pant.PeriodSeconds(tired), "and quicker");
+            Assert.True(tired > 0f && exhausted > tired, $"audibility grows ({tired:0.00} -> {exhausted:0.00})");
+            Assert.True(Pant.VolumeDb(exhausted) > Pant.VolumeDb(tired), "and is louder");
+            Assert.True(Pant.PeriodSeconds(exhausted) < Pant.PeriodSeconds(tired), "and quicker");
             // Even at full audibility, one breath lasts more than 0.5 s.
-            SA.True(Pant.PeriodSeconds(1f) > 0.5f, "never faster than a breath can be");
+            Assert.True(Pant.PeriodSeconds(1f) > 0.5f, "never faster than a breath can be");
         }
 
         private static void GarbageIsSilent()
         {
             // Non-finite stamina must read as silent rather than as panting.
-            SA.Equal(0f, Pant.Audibility(float.NaN), "NaN");
-            SA.Equal(0f, Pant.Audibility(float.PositiveInfinity), "infinity");
+            Assert.Equal(0f, Pant.Audibility(float.NaN), "NaN");
+            Assert.Equal(0f, Pant.Audibility(float.PositiveInfinity), "infinity");
         }
     }
 }

@@ -3,8 +3,7 @@ using System.Linq;
 using Godot;
 using Zalteno.Core.Actor.Equipment;
 using Zalteno.Core.Actor.Player;
-using GA = Zalteno.Core.Actor.Equipment.ParachutePhysics;
-using SA = Zalteno.Core.Debug.SelfTest.Assert;
+using Assert = Zalteno.Core.Debug.SelfTest.Assert;
 
 namespace Zalteno.Core.Debug.Tests
 {
@@ -53,11 +52,11 @@ namespace Zalteno.Core.Debug.Tests
         /// s at 0.02 s gives 200 steps. A duration under half a step runs no steps and returns vel
         /// unchanged.
         /// </summary>
-        static Vector3 Simulate(ref GA.State st, Vector3 vel, GA.Input input, Vector3 wind, float seconds, float dt = 0.02f)
+        static Vector3 Simulate(ref ParachutePhysics.State st, Vector3 vel, ParachutePhysics.Input input, Vector3 wind, float seconds, float dt = 0.02f)
         {
             int steps = (int)MathF.Round(seconds / dt);
             for (int i = 0; i < steps; i++)
-                vel = GA.Step(ref st, vel, input, wind, dt);
+                vel = ParachutePhysics.Step(ref st, vel, input, wind, dt);
             return vel;
         }
 
@@ -65,82 +64,82 @@ namespace Zalteno.Core.Debug.Tests
         {
             // Starts from a fast freefall velocity, so the 4 s run must both inflate the canopy
             // and bleed speed down to trim.
-            var st = GA.BeginDeploy(0f, new Vector3(0, -35, -12));
-            Vector3 vel = Simulate(ref st, new Vector3(0, -35, -12), new GA.Input(0f, 0f, 0f), Vector3.Zero, 4.0f, 0.02f);
+            var st = ParachutePhysics.BeginDeploy(0f, new Vector3(0, -35, -12));
+            Vector3 vel = Simulate(ref st, new Vector3(0, -35, -12), new ParachutePhysics.Input(0f, 0f, 0f), Vector3.Zero, 4.0f, 0.02f);
 
-            SA.Near(1f, st.Inflation, 0.01f, "canopy fully inflates");
+            Assert.Near(1f, st.Inflation, 0.01f, "canopy fully inflates");
 
             // Forward is -Z and down is -Y, so both are negated to get positive speeds.
             float vFwd = (float)-vel.Z;
             float vSink = (float)-vel.Y;
-            SA.InRange(vFwd, 10.5f, 12.5f, $"trim forward speed ({vFwd:0.0} m/s)");
-            SA.InRange(vSink, 3.7f, 4.7f, $"trim sink rate ({vSink:0.0} m/s)");
+            Assert.InRange(vFwd, 10.5f, 12.5f, $"trim forward speed ({vFwd:0.0} m/s)");
+            Assert.InRange(vSink, 3.7f, 4.7f, $"trim sink rate ({vSink:0.0} m/s)");
 
             // The speed bounds alone would allow 10.5 / 4.7 ≈ 2.2 up to 12.5 / 3.7 ≈ 3.4. This
             // narrower range catches both speeds drifting the wrong way at once.
             float ratio = vFwd / vSink;
-            SA.InRange(ratio, 2.3f, 3.2f, $"glide ratio ({ratio:0.00}:1)");
+            Assert.InRange(ratio, 2.3f, 3.2f, $"glide ratio ({ratio:0.00}:1)");
         }
 
         private static void ToggleSteeringAndBank()
         {
             // Right toggle.
-            var st = GA.BeginDeploy(0f, new Vector3(0, -4, -11.5f));
+            var st = ParachutePhysics.BeginDeploy(0f, new Vector3(0, -4, -11.5f));
             // Settles 2 s at trim first, so turn effects are measured against a steady glide
             // rather than the inflation transient.
-            Vector3 vel = Simulate(ref st, new Vector3(0, -4, -11.5f), new GA.Input(0f, 0f, 0f), Vector3.Zero, 2.0f, 0.02f);
+            Vector3 vel = Simulate(ref st, new Vector3(0, -4, -11.5f), new ParachutePhysics.Input(0f, 0f, 0f), Vector3.Zero, 2.0f, 0.02f);
 
-            var right = new GA.Input(1f, 0f, 0f);
+            var right = new ParachutePhysics.Input(1f, 0f, 0f);
             Vector3 turning = Simulate(ref st, vel, right, Vector3.Zero, 1.2f, 0.02f);
 
             // With Y up, a right turn is a negative yaw, while a right bank is positive.
-            SA.True(st.Yaw < -0.5f, $"right toggle turns heading clockwise/right (yaw {st.Yaw:0.00} rad)");
-            SA.True(st.BankRad > Mathf.DegToRad(18f), $"right toggle banks canopy right ({Mathf.RadToDeg(st.BankRad):0.0}°)");
+            Assert.True(st.Yaw < -0.5f, $"right toggle turns heading clockwise/right (yaw {st.Yaw:0.00} rad)");
+            Assert.True(st.BankRad > Mathf.DegToRad(18f), $"right toggle banks canopy right ({Mathf.RadToDeg(st.BankRad):0.0}°)");
             // The turn must add at least 0.8 m/s of sink over the settled glide.
-            SA.True(-turning.Y > -vel.Y + 0.8f, $"banked turn increases sink rate ({-turning.Y:0.0} vs {-vel.Y:0.0} m/s)");
+            Assert.True(-turning.Y > -vel.Y + 0.8f, $"banked turn increases sink rate ({-turning.Y:0.0} vs {-vel.Y:0.0} m/s)");
 
             // Left toggle.
-            var st2 = GA.BeginDeploy(0f, new Vector3(0, -4, -11.5f));
-            Simulate(ref st2, new Vector3(0, -4, -11.5f), new GA.Input(0f, 0f, 0f), Vector3.Zero, 2.0f, 0.02f);
-            var left = new GA.Input(-1f, 0f, 0f);
+            var st2 = ParachutePhysics.BeginDeploy(0f, new Vector3(0, -4, -11.5f));
+            Simulate(ref st2, new Vector3(0, -4, -11.5f), new ParachutePhysics.Input(0f, 0f, 0f), Vector3.Zero, 2.0f, 0.02f);
+            var left = new ParachutePhysics.Input(-1f, 0f, 0f);
             // Only heading and bank are asserted for the left turn, so the returned velocity is
             // discarded.
             Simulate(ref st2, new Vector3(0, -4.2f, -11.5f), left, Vector3.Zero, 1.2f, 0.02f);
 
-            SA.True(st2.Yaw > 0.5f, $"left toggle turns heading counter-clockwise/left (yaw {st2.Yaw:0.00} rad)");
-            SA.True(st2.BankRad < -Mathf.DegToRad(18f), $"left toggle banks canopy left ({Mathf.RadToDeg(st2.BankRad):0.0}°)");
+            Assert.True(st2.Yaw > 0.5f, $"left toggle turns heading counter-clockwise/left (yaw {st2.Yaw:0.00} rad)");
+            Assert.True(st2.BankRad < -Mathf.DegToRad(18f), $"left toggle banks canopy left ({Mathf.RadToDeg(st2.BankRad):0.0}°)");
         }
 
         private static void FrontRiserDive()
         {
-            var st = GA.BeginDeploy(0f, new Vector3(0, -4.2f, -11.5f));
-            Vector3 vel = Simulate(ref st, new Vector3(0, -4.2f, -11.5f), new GA.Input(0f, 0f, 0f), Vector3.Zero, 2.0f, 0.02f);
+            var st = ParachutePhysics.BeginDeploy(0f, new Vector3(0, -4.2f, -11.5f));
+            Vector3 vel = Simulate(ref st, new Vector3(0, -4.2f, -11.5f), new ParachutePhysics.Input(0f, 0f, 0f), Vector3.Zero, 2.0f, 0.02f);
 
-            vel = Simulate(ref st, vel, new GA.Input(0f, 1f, 0f), Vector3.Zero, 2.5f, 0.02f);
-            SA.True(-vel.Z > 15f, $"front-riser dive accelerates forward speed ({-vel.Z:0.0} m/s)");
-            SA.True(-vel.Y > 6.8f, $"front-riser dive increases descent rate ({-vel.Y:0.0} m/s)");
-            SA.True(st.PitchRad < -Mathf.DegToRad(8f), $"canopy pitches nose-down ({Mathf.RadToDeg(st.PitchRad):0.0}°)");
+            vel = Simulate(ref st, vel, new ParachutePhysics.Input(0f, 1f, 0f), Vector3.Zero, 2.5f, 0.02f);
+            Assert.True(-vel.Z > 15f, $"front-riser dive accelerates forward speed ({-vel.Z:0.0} m/s)");
+            Assert.True(-vel.Y > 6.8f, $"front-riser dive increases descent rate ({-vel.Y:0.0} m/s)");
+            Assert.True(st.PitchRad < -Mathf.DegToRad(8f), $"canopy pitches nose-down ({Mathf.RadToDeg(st.PitchRad):0.0}°)");
         }
 
         private static void LandingFlare()
         {
-            var st = GA.BeginDeploy(0f, new Vector3(0, -4.2f, -11.5f));
-            Vector3 vel = Simulate(ref st, new Vector3(0, -4.2f, -11.5f), new GA.Input(0f, 0f, 0f), Vector3.Zero, 2.0f, 0.02f);
+            var st = ParachutePhysics.BeginDeploy(0f, new Vector3(0, -4.2f, -11.5f));
+            Vector3 vel = Simulate(ref st, new Vector3(0, -4.2f, -11.5f), new ParachutePhysics.Input(0f, 0f, 0f), Vector3.Zero, 2.0f, 0.02f);
 
             float minSink = float.MaxValue;
             // 60 steps of 0.02 s cover the first 1.2 s of full brakes. Because the minimum is
             // kept, sink only has to dip below 2.1 m/s somewhere in that window, not at its end.
             for (int i = 0; i < 60; i++)
             {
-                vel = GA.Step(ref st, vel, new GA.Input(0f, 0f, 1f), Vector3.Zero, 0.02f);
+                vel = ParachutePhysics.Step(ref st, vel, new ParachutePhysics.Input(0f, 0f, 1f), Vector3.Zero, 0.02f);
                 minSink = MathF.Min(minSink, (float)-vel.Y);
             }
-            SA.True(minSink < 2.1f, $"landing flare arrests sink rate below 2.1 m/s for soft touchdown (min {minSink:0.00} m/s)");
-            SA.True(st.PitchRad > 0f, "flaring pitches the canopy nose-up");
+            Assert.True(minSink < 2.1f, $"landing flare arrests sink rate below 2.1 m/s for soft touchdown (min {minSink:0.00} m/s)");
+            Assert.True(st.PitchRad > 0f, "flaring pitches the canopy nose-up");
 
             // Holds the brakes a further 3 s. Only forward speed is asserted after this.
-            vel = Simulate(ref st, vel, new GA.Input(0f, 0f, 1f), Vector3.Zero, 3.0f, 0.02f);
-            SA.True(-vel.Z < 4.5f, $"deep brakes slow forward groundspeed ({-vel.Z:0.0} m/s)");
+            vel = Simulate(ref st, vel, new ParachutePhysics.Input(0f, 0f, 1f), Vector3.Zero, 3.0f, 0.02f);
+            Assert.True(-vel.Z < 4.5f, $"deep brakes slow forward groundspeed ({-vel.Z:0.0} m/s)");
         }
 
         private static void WindDrift()
@@ -148,29 +147,29 @@ namespace Zalteno.Core.Debug.Tests
             // The wind blows toward -Z at 10 m/s, the same way the yaw-0 canopy flies.
             var wind = new Vector3(0f, 0f, -10f);
 
-            var stDownwind = GA.BeginDeploy(0f, new Vector3(0, -4.2f, -11.5f));
-            Vector3 downwind = Simulate(ref stDownwind, new Vector3(0, -4.2f, -11.5f), new GA.Input(0f, 0f, 0f), wind, 3f);
+            var stDownwind = ParachutePhysics.BeginDeploy(0f, new Vector3(0, -4.2f, -11.5f));
+            Vector3 downwind = Simulate(ref stDownwind, new Vector3(0, -4.2f, -11.5f), new ParachutePhysics.Input(0f, 0f, 0f), wind, 3f);
 
             // Yaw π with a +Z velocity flies straight into the wind.
-            var stUpwind = GA.BeginDeploy(MathF.PI, new Vector3(0, -4.2f, 11.5f));
-            Vector3 upwind = Simulate(ref stUpwind, new Vector3(0, -4.2f, 11.5f), new GA.Input(0f, 0f, 0f), wind, 3f);
+            var stUpwind = ParachutePhysics.BeginDeploy(MathF.PI, new Vector3(0, -4.2f, 11.5f));
+            Vector3 upwind = Simulate(ref stUpwind, new Vector3(0, -4.2f, 11.5f), new ParachutePhysics.Input(0f, 0f, 0f), wind, 3f);
 
             // Only horizontal ground speed is compared. Roughly 11.5 + 10 ≈ 21.5 against 11.5 - 10
             // ≈ 1.5 m/s, well past the 8 m/s margin.
             float dragDown = (float)new Vector2(downwind.X, downwind.Z).Length();
             float dragUp = (float)new Vector2(upwind.X, upwind.Z).Length();
-            SA.True(dragDown > dragUp + 8f, $"flying downwind ({dragDown:0.0} m/s) is much faster over ground than into headwind ({dragUp:0.0} m/s)");
+            Assert.True(dragDown > dragUp + 8f, $"flying downwind ({dragDown:0.0} m/s) is much faster over ground than into headwind ({dragUp:0.0} m/s)");
         }
 
         private static void DeployAndAadRules()
         {
-            SA.False(GA.CanDeploy(true, true, false, 1.5f, -4f, false, 0f), "cannot deploy below MinDeployAgl");
-            SA.True(GA.CanDeploy(true, true, false, 15f, -6f, false, 0f), "can deploy while falling above MinDeployAgl");
-            SA.False(GA.CanDeploy(true, false, false, 100f, -20f, false, 0f), "requires a parachute or jet ejection seat");
+            Assert.False(ParachutePhysics.CanDeploy(true, true, false, 1.5f, -4f, false, 0f), "cannot deploy below MinDeployAgl");
+            Assert.True(ParachutePhysics.CanDeploy(true, true, false, 15f, -6f, false, 0f), "can deploy while falling above MinDeployAgl");
+            Assert.False(ParachutePhysics.CanDeploy(true, false, false, 100f, -20f, false, 0f), "requires a parachute or jet ejection seat");
 
-            SA.False(GA.ShouldAutoDeployAfterEject(true, false, 0.3f, 20f, 18f), "AAD does not fire during initial rocket burn");
-            SA.True(GA.ShouldAutoDeployAfterEject(true, false, 1.5f, 42f, -1f), "AAD fires automatically at apex on low-altitude / zero-zero eject");
-            SA.False(GA.ShouldAutoDeployAfterEject(true, false, 2.0f, 400f, -25f), "AAD lets high-altitude pilots freefall until low altitude or manual pull");
+            Assert.False(ParachutePhysics.ShouldAutoDeployAfterEject(true, false, 0.3f, 20f, 18f), "AAD does not fire during initial rocket burn");
+            Assert.True(ParachutePhysics.ShouldAutoDeployAfterEject(true, false, 1.5f, 42f, -1f), "AAD fires automatically at apex on low-altitude / zero-zero eject");
+            Assert.False(ParachutePhysics.ShouldAutoDeployAfterEject(true, false, 2.0f, 400f, -25f), "AAD lets high-altitude pilots freefall until low altitude or manual pull");
         }
 
         private static void NetworkFlagRoundTrip()
@@ -183,18 +182,18 @@ namespace Zalteno.Core.Debug.Tests
 
             // Parachuting is encoded as a ground-sit sentinel, so GroundSitOf must still read 0
             // for it.
-            SA.True(Zalteno.Core.Net.NetPlayer.IsParachutingOf(flags), "flags report parachuting active");
-            SA.Equal(0, Zalteno.Core.Net.NetPlayer.GroundSitOf(flags), "parachuting sentinel does not read as a ground-sit pose");
+            Assert.True(Zalteno.Core.Net.NetPlayer.IsParachutingOf(flags), "flags report parachuting active");
+            Assert.Equal(0, Zalteno.Core.Net.NetPlayer.GroundSitOf(flags), "parachuting sentinel does not read as a ground-sit pose");
 
             Zalteno.Core.Net.NetPlayer.UnpackFlags(
                 flags, out var medium, out _, out _, out _, out _, out _, out _, out _,
                 out bool brakeOn, out float brake, out _, out float bank);
             // The brake-on flag shares the bit used for charging.
-            SA.True(brakeOn, "brake flag rides in charging bit");
+            Assert.True(brakeOn, "brake flag rides in charging bit");
             // These tolerances allow for lossy packing. Bank gets 0.16 rad against the brake's
             // 0.02, so it may be stored far more coarsely.
-            SA.Near(0.75f, brake, 0.02f, "brake level round-trips");
-            SA.Near(-0.57f, bank, 0.16f, "canopy bank angle round-trips");
+            Assert.Near(0.75f, brake, 0.02f, "brake level round-trips");
+            Assert.Near(-0.57f, bank, 0.16f, "canopy bank angle round-trips");
         }
 
         private static void ParachuteItemAndRecipe()
@@ -204,9 +203,9 @@ namespace Zalteno.Core.Debug.Tests
             Zalteno.Core.Items.ItemDatabase.Reload();
             Zalteno.Core.Items.RecipeDatabase.Reload();
 
-            SA.True(Zalteno.Core.Items.ItemDatabase.Has("parachute"), "parachute item exists in ItemDatabase");
-            SA.True(Zalteno.Core.Items.ItemDatabase.Get("parachute").Tags.Contains("reusable"), "parachute item is tagged reusable");
-            SA.True(Zalteno.Core.Items.RecipeDatabase.Has("parachute"), "parachute workbench recipe exists");
+            Assert.True(Zalteno.Core.Items.ItemDatabase.Has("parachute"), "parachute item exists in ItemDatabase");
+            Assert.True(Zalteno.Core.Items.ItemDatabase.Get("parachute").Tags.Contains("reusable"), "parachute item is tagged reusable");
+            Assert.True(Zalteno.Core.Items.RecipeDatabase.Has("parachute"), "parachute workbench recipe exists");
         }
 
         static void HarnessBodyPivotKeepsShouldersLocked()
@@ -230,9 +229,9 @@ namespace Zalteno.Core.Debug.Tests
                         // shoulders. That way the body swings under the risers instead of sliding
                         // out of them.
                         Vector3 shoulders = T * pivot;
-                        SA.Near(pivot.X, (float)shoulders.X, 1e-4f, $"shoulder X pinned (yaw={yaw:0.0} bank={bank:0.0} pitch={pitch:0.0})");
-                        SA.Near(pivot.Y, (float)shoulders.Y, 1e-4f, $"shoulder Y pinned (yaw={yaw:0.0} bank={bank:0.0} pitch={pitch:0.0})");
-                        SA.Near(pivot.Z, (float)shoulders.Z, 1e-4f, $"shoulder Z pinned (yaw={yaw:0.0} bank={bank:0.0} pitch={pitch:0.0})");
+                        Assert.Near(pivot.X, (float)shoulders.X, 1e-4f, $"shoulder X pinned (yaw={yaw:0.0} bank={bank:0.0} pitch={pitch:0.0})");
+                        Assert.Near(pivot.Y, (float)shoulders.Y, 1e-4f, $"shoulder Y pinned (yaw={yaw:0.0} bank={bank:0.0} pitch={pitch:0.0})");
+                        Assert.Near(pivot.Z, (float)shoulders.Z, 1e-4f, $"shoulder Z pinned (yaw={yaw:0.0} bank={bank:0.0} pitch={pitch:0.0})");
                     }
                 }
             }
@@ -240,32 +239,32 @@ namespace Zalteno.Core.Debug.Tests
             // Right lean: torso up-axis tilts toward +X, rotating and swinging the pelvis
             // outward toward -X.
             Transform3D rightLean = PlayerController.ComputeHarnessBodyLocal(0f, 0.45f, 0f, 180f);
-            SA.True(rightLean.Basis.Y.X > 0.25f, $"right turn leans torso up-axis right ({rightLean.Basis.Y.X:0.00})");
+            Assert.True(rightLean.Basis.Y.X > 0.25f, $"right turn leans torso up-axis right ({rightLean.Basis.Y.X:0.00})");
             // The feet must swing at least 0.35 m toward -X while the torso tilts toward +X.
-            SA.True(rightLean.Origin.X < -0.35f, $"right turn swings feet outward left ({rightLean.Origin.X:0.00} m)");
-            SA.True(rightLean.Basis.Z.Z < -0.95f, $"180° model forward stays aligned with canopy -Z ({rightLean.Basis.Z.Z:0.00})");
+            Assert.True(rightLean.Origin.X < -0.35f, $"right turn swings feet outward left ({rightLean.Origin.X:0.00} m)");
+            Assert.True(rightLean.Basis.Z.Z < -0.95f, $"180° model forward stays aligned with canopy -Z ({rightLean.Basis.Z.Z:0.00})");
 
             // Forward flare: pivot rotation about shoulders swings the feet forward
             // under the canopy and reclines the torso.
             Transform3D flare = PlayerController.ComputeHarnessBodyLocal(0f, 0f, 0.3f, 180f);
             // Positive pitch is the flare. The feet must move forward (-Z) by more than 0.15 m.
-            SA.True(flare.Origin.Z < -0.15f, $"flare swings feet forward under canopy ({flare.Origin.Z:0.00} m)");
-            SA.True(flare.Basis.Y.Z > 0.15f, $"flare reclines torso slightly back ({flare.Basis.Y.Z:0.00})");
+            Assert.True(flare.Origin.Z < -0.15f, $"flare swings feet forward under canopy ({flare.Origin.Z:0.00} m)");
+            Assert.True(flare.Basis.Y.Z > 0.15f, $"flare reclines torso slightly back ({flare.Basis.Y.Z:0.00})");
         }
 
         static void BrakeFlapCurlsTrailingEdgeDownward()
         {
             float restRad = ParachuteVisual.ComputeBrakeFlapPitchRad(0f);
             float fullRad = ParachuteVisual.ComputeBrakeFlapPitchRad(1f);
-            SA.Near(0f, restRad, 1e-5f, "zero brake pull leaves flap level");
+            Assert.Near(0f, restRad, 1e-5f, "zero brake pull leaves flap level");
 
             // The aft edge sits at +Z. Pulling brakes must curl that aft edge down.
             Vector3 aftEdge = new Vector3(0f, 0f, 0.38f);
             // Rotating (0, 0, 0.38) about +X by θ gives y = -0.38 sin θ and z = 0.38 cos θ. Both
             // checks hold only for a full-pull angle of about 41° to 58°.
             Vector3 curled = new Basis(Vector3.Right, fullRad) * aftEdge;
-            SA.True(curled.Y < -0.25f, $"full brake pull curls aft trailing edge downward ({curled.Y:0.00} m)");
-            SA.True(curled.Z > 0.2f, $"trailing edge remains aft of hinge ({curled.Z:0.00} m)");
+            Assert.True(curled.Y < -0.25f, $"full brake pull curls aft trailing edge downward ({curled.Y:0.00} m)");
+            Assert.True(curled.Z > 0.2f, $"trailing edge remains aft of hinge ({curled.Z:0.00} m)");
         }
 
         static void HarnessFollowsAnimatedNeck()
@@ -291,12 +290,12 @@ namespace Zalteno.Core.Debug.Tests
                     ?? throw new SelfTest.AssertionException("no skeleton");
                 visual.BindDrawnModel(root);
                 int neck = skeleton.FindBone("Neck"), hips = skeleton.FindBone("Hips");
-                SA.True(neck >= 0 && hips >= 0, "player rig has Neck and Hips bones");
+                Assert.True(neck >= 0 && hips >= 0, "player rig has Neck and Hips bones");
                 Vector3 tracked = visual.ShoulderPivotWorld;
                 // The bone pose is in skeleton space, so it is mapped to world before comparing it
                 // with the tracked pivot.
                 Vector3 neckBasis = skeleton.GlobalTransform * skeleton.GetBoneGlobalPose(neck).Origin;
-                SA.Near(0f, (float)tracked.DistanceTo(neckBasis), 1e-3f, "harness hangs from the neck bone");
+                Assert.Near(0f, (float)tracked.DistanceTo(neckBasis), 1e-3f, "harness hangs from the neck bone");
 
                 // Lowering the hips by 0.4 m in world space (scaled into skeleton space)
                 // must drop the harness with the body.
@@ -307,7 +306,7 @@ namespace Zalteno.Core.Debug.Tests
                 float inv = 0.4f / Mathf.Max(0.01f, (float)skeleton.GlobalBasis.Scale.Y);
                 skeleton.SetBonePosePosition(hips, hipsPose - new Vector3(0f, inv, 0f));
                 Vector3 sat = visual.ShoulderPivotWorld;
-                SA.Near(-0.4f, (float)(sat.Y - tracked.Y), 0.05f, "harness drops with the seated body");
+                Assert.Near(-0.4f, (float)(sat.Y - tracked.Y), 0.05f, "harness drops with the seated body");
             }
             finally
             {
