@@ -9,7 +9,6 @@ using Zalteno.Core.Debug.Checks;
 using Zalteno.Core.World.Gen.Civil;
 using Zalteno.Core.World.Foliage;
 using Node = Godot.Node;
-using VectorInt2 = Godot.Vector2I;
 
 
 namespace Zalteno.Core.Debug;
@@ -223,7 +222,7 @@ public partial class CaptureHarness : Node
                 var p = arg[14..].Split('x');
                 // Expects "WxH" with two integers; anything else leaves the size unset.
                 if (p.Length == 2 && int.TryParse(p[0], out var w) && int.TryParse(p[1], out var h))
-                    _windowSize = new VectorInt2(w, h);
+                    _windowSize = new Vector2I(w, h);
             }
             else if (arg.StartsWith("--tentstore-at=")) _tentStoreAt = arg[15..].Split(',')[0].ToFloat();
             else if (arg.StartsWith("--solar-check=")) _solarCheckAt = arg[14..].ToFloat();
