@@ -130,7 +130,7 @@ public static class BotLocomotion
             // or integrates it.
             float spread = (float)body.Velocity.Y;
             // On the floor when the body says so, or when it sits at the sampled ground height and is not rising.
-            bool onFloor = !deepWater && (body.IsOnFloor() || position.Y <= (double)(groundY + (float)0.15f) && spread <= (float)0.1f);
+            bool onFloor = !deepWater && (body.IsOnFloor() || position.Y <= (double)(groundY + 0.15f) && spread <= 0.1f);
             // An idle bot standing on the floor skips MoveAndSlide. It is only lifted back up if
             // it has sunk below the sampled ground.
             if (!steer.WantJump && steer.Pace == BotPace.Idle && wish.LengthSquared() < 0.000099999997f && onFloor)
@@ -147,7 +147,7 @@ public static class BotLocomotion
                     // Holds the bot 1.15 m below the water surface, closing the error at 4.5 m/s
                     // per metre, capped at ±3 m/s. For example, 0.4 m too low gives 1.8 m/s
                     // upward.
-                    spread = Godot.Mathf.Clamp((float)((double)waterLevel - (double)1.15f - (double)position.Y) * (float)4.5f, -3.0f, 3.0f);
+                    spread = Godot.Mathf.Clamp((float)((double)waterLevel - (double)1.15f - (double)position.Y) * 4.5f, -3.0f, 3.0f);
                     medium = PlayerController.MovementMedium.Water;
                     grounded = false;
                 }
@@ -155,7 +155,7 @@ public static class BotLocomotion
                 {
                     // A jump starts at 6.2 m/s. Otherwise a small downward speed keeps the body
                     // pressed onto the floor while it walks.
-                    spread = (steer.WantJump ? (float)6.2f : -0.5f);
+                    spread = (steer.WantJump ? 6.2f : -0.5f);
                     medium = (steer.WantJump ? PlayerController.MovementMedium.Air : PlayerController.MovementMedium.Ground);
                     grounded = !steer.WantJump;
                 }
@@ -240,15 +240,15 @@ public static class BotLocomotion
         }
         if (swimming || (pace == BotPace.Swim))
         {
-            return (float)2.4f;
+            return 2.4f;
         }
         float baseSpeed = pace switch
         {
-            BotPace.Walk => (float)1.6f,
-            BotPace.Sprint => (float)6.8f,
-            _ => (float)4.6f,
+            BotPace.Walk => 1.6f,
+            BotPace.Sprint => 6.8f,
+            _ => 4.6f,
         };
-        return (wading ? (float)(baseSpeed * 0.72f) : baseSpeed);
+        return (wading ? baseSpeed * 0.72f : baseSpeed);
     }
 
     private static float SampleGround(WorldRuntime? world, float x, float z, float fallbackY)
