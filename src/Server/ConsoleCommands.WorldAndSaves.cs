@@ -78,7 +78,7 @@ namespace Zalteno.Core.Server
 			return UpdateCommands.Where(s => s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
 		}
 
-		// --- /map (Decision 7, Issue 3: the operator lever) --------------------
+		// --- /map (the operator lever) -----------------------------------------
 		//
 		// The fog in MapFog is normally cleared casually: every settlement
 		// reveals a radius of it as you stand in it. These two commands exist
@@ -476,7 +476,7 @@ namespace Zalteno.Core.Server
 			return $"{was} -> {now} at {tree.Position.X:0.#},{tree.Position.Z:0.#}";
 		}
 
-		// --- save and backups (Issue 4) ---------------------------------------
+		// --- save and backups -------------------------------------------------
 
 		static string SaveCmd()
 		{
