@@ -42,9 +42,9 @@ public sealed partial class RootField : Node
 
 	// --- Events -------------------------------------------------------------------------------
 
-	/// <summary>Attunement became known: which landing this peer can step to. Pre-relax (F-249).</summary>
+	/// <summary>Attunement became known: which landing this peer can step to. Pre-relax.</summary>
 	public event Action<MonolithId, long, bool>? Attuned;
-	/// <summary>A published passage opened: its edge can be spent from. Pre-relax (F-249).</summary>
+	/// <summary>A published passage opened: its edge can be spent from. Pre-relax.</summary>
 	public event Action<long, long, bool>? PassageOpened;
 	/// <summary>
 	/// The walk is finished - the last Warden fell. The game's one concluding moment: the Traveller's
@@ -56,13 +56,13 @@ public sealed partial class RootField : Node
 	/// <summary>
 	/// A request was refused. The argument is the peer the refusal is OWED to. On the host this is
 	/// that peer and the view plays; on any OTHER peer a refusal is a fact about a peer that is not
-	/// here and must play nowhere (F-249).
+	/// here and must play nowhere.
 	/// </summary>
 	public event Action<RootRequest, long>? RequestRefused;
 
-	/// <summary>Killed by the tide, until the Bell is taken - then the answer comes (F-239).</summary>
+	/// <summary>Killed by the tide, until the Bell is taken - then the answer comes.</summary>
 	public event Action<SurgeState>? SurgeChanged;
-	/// <summary>The small cache at this node's Wayfarer Monolith changed state (F-240).</summary>
+	/// <summary>The small cache at this node's Wayfarer Monolith changed state.</summary>
 	public event Action? CacheChanged;
 
 	public SurgeState Surge => _surge;
@@ -84,7 +84,7 @@ public sealed partial class RootField : Node
 	public int OpenCount => _open.Count;
 
 	/// <summary>The dungeon the generator built. A child, so the page's free rebuild takes its matched
-	/// bundle with it rather than leaving a current-gen dungeon running a reverted generator (F-318).</summary>
+	/// bundle with it rather than leaving a current-gen dungeon running a reverted generator.</summary>
 	public TaprootChambers? Chambers { get; private set; }
 
 	public override void _Ready()
@@ -139,7 +139,7 @@ public sealed partial class RootField : Node
 			// generated with the same seed share a field instance and differ in landmarks - the `next`
 			// command replaces only `world.Field`, so reseed-reuses-field is a live transition. Keying
 			// this on the field alone left the new world's cuts reading the old world's graph, and a
-			// byte-identical field beside differing endpoints is the exact shape of that fault (F-282).
+			// byte-identical field beside differing endpoints is the exact shape of that fault.
 			if (!ReferenceEquals(_networkFor, world.Field))
 			{
 				// The field is copied into a local so the worker thread builds from this field
@@ -158,12 +158,12 @@ public sealed partial class RootField : Node
 	/// <summary>
 	/// Wait for the graph to be built, off the main thread. The scenes await it instead of ticking
 	/// each frame: the boards that opt into progressive attribution BEGIN from an empty result, and
-	/// only stay empty while a build is still running (F-298). The scale suite builds off a worker
+	/// only stay empty while a build is still running. The scale suite builds off a worker
 	/// for the same reason - a main-thread build stalls ~0.9s and looks like a frame-rate hang.
 	///
 	/// Reading this is what STARTS it - <see cref="Network"/> kicks the build off lazily - and that
 	/// property is timing-sensitive: swapping the world object out between awaits leaves the build
-	/// going against a world that is no longer the current one (F-317). So it is captured here, FIRST,
+	/// going against a world that is no longer the current one. So it is captured here, FIRST,
 	/// and returned. Built for a page's free rebuild, which is exactly that swap mid-flight.
 	/// </summary>
 	public Task NetworkBuild
@@ -439,7 +439,7 @@ public sealed partial class RootField : Node
 		if (IsInsideTree()) Rpc(MethodName.NodeRootedRpc, node, peer);
 		NodeRooted?.Invoke(new(node), peer, true);
 		// Rooted, the passage whose portal grew in under those feet OPENS - as soon as the node
-		// falls, not when the journey the attuned sessions might one day run completes (F-248).
+		// falls, not when the journey the attuned sessions might one day run completes.
 		var at = new MonolithId(node);
 		RootPassage cut = default;
 		// Only true once the graph is built and this node has a passage. With no graph, no passage
@@ -464,7 +464,7 @@ public sealed partial class RootField : Node
 			if (!IsAttuned(cut.Landing)) AttuneNow(cut.Landing, peer);
 			// Island Cut is narrated where it is fought: each ward falling says what fell and what
 			// it opens. The walk's arrival - everything below the Spire - is Depth's concluding
-			// chapter, not a fourth interruption (F-248).
+			// chapter, not a fourth interruption.
 			var name = ResolveContinentName(cut.ToContinent);
 			// The name, not the id.
 			Session?.SendChat("The Warden falls and the Root opens under the sea: " + name + " is open. Its landing is awake, and the Return Gate awakens.");
@@ -474,7 +474,7 @@ public sealed partial class RootField : Node
 	/// <summary>
 	/// The authored name of the Sunken continent behind a cut - the full place name, not the id's
 	/// first letter. A fourth cut must not have to be added here: the id the cut points at IS the
-	/// layout's id, so the layout has the name (F-388).
+	/// layout's id, so the layout has the name.
 	/// </summary>
 	private static string ResolveContinentName(string continentId)
 	{
@@ -487,7 +487,7 @@ public sealed partial class RootField : Node
 	}
 
 	/// <summary>
-	/// The alcove caches (F-240): stocked once for each unlocked node, on every level of its
+	/// The alcove caches: stocked once for each unlocked node, on every level of its
 	/// dungeon, wherever the drops are authoritative. The rolls are seeded by the world and the
 	/// node's slot, not by the server's RNG.
 	/// </summary>
@@ -504,7 +504,7 @@ public sealed partial class RootField : Node
 			if (slot < 0) continue;
 			var table = AlcoveLoot.Data;
 			// Every LEVEL, not only level zero. The index is level-multiplied the way the RNG keys
-			// are (F-314).
+			// are.
 			int levels = TaprootChamber.FloorCount(world.Seed, slot);
 			// Both counters are only used for the log line and the roll key, not to cap anything.
 			int alcoves = 0, spawned = 0;
@@ -552,8 +552,8 @@ public sealed partial class RootField : Node
 		if (!_unlocked.Add(node)) return;
 		Persist();
 		if (IsInsideTree()) Rpc(MethodName.UnlockedChangedRpc, node, true);
-		// The shared dungeon arrives WITH the reward - what was sealed is open now (F-237). Only
-		// the matching slot is touched; the other nodes' chambers cost nothing. ONE level (F-260):
+		// The shared dungeon arrives WITH the reward - what was sealed is open now. Only
+		// the matching slot is touched; the other nodes' chambers cost nothing. ONE level:
 		// every level did a noise's worth of work for what the next arrival replaces anyway.
 		Chambers?.EnsureFor(new MonolithId(node), 0);
 		UnlockChanged?.Invoke();
@@ -566,8 +566,8 @@ public sealed partial class RootField : Node
 		if (!IsAuthority) return false;
 		// Both conditions: every node rooted, and a Return Gate under the asker's own feet. Not just
 		// the latter. A landing, an exit cell - the savefile hands a peer a gate to stand beside, and
-		// one club near an awakened gate would then claim the house's ending without walking the dark
-		// (F-267). The request speaks of a gate the server must find ITSELF on the asker's own
+		// one club near an awakened gate would then claim the house's ending without walking the dark.
+		// The request speaks of a gate the server must find ITSELF on the asker's own
 		// floor-anchored body.
 		if (choice == default || !Enum.IsDefined(choice) || Ending != default || !IsAllRooted() || !AtAwakeNode(StandingOf(peer, from), at)) { Refuse(peer, RootRequest.Ending, at.Packed); return false; }
 		SetEnding(choice);
@@ -584,7 +584,7 @@ public sealed partial class RootField : Node
 	{
 		Ending = ending;
 		Persist();
-		// Convergence's value is the ENDING, not its demand (F-269): the walk and its consequence
+		// Convergence's value is the ENDING, not its demand: the walk and its consequence
 		// are the game's ending device, and this broadcast is how every peer learns.
 		Rpc(MethodName.EndingChangedRpc, (int)ending);
 		EndingChanged?.Invoke(ending);
@@ -606,7 +606,7 @@ public sealed partial class RootField : Node
 		if (IsAuthority) ServerDescend(new MonolithId(atPacked), from, Multiplayer.GetRemoteSenderId());
 	}
 
-	/// <summary>The unsealed result, obeyed - never trusted, because the answer is the id the server names (F-236).</summary>
+	/// <summary>The unsealed result, obeyed - never trusted, because the answer is the id the server names.</summary>
 	[Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
 	private void SubmitBossDoorCode(int slot, string code)
 	{
@@ -635,7 +635,7 @@ public sealed partial class RootField : Node
 			if (slot >= 0)
 			{
 				Chambers?.RefreshBossDoor(slot, unlocked, unlocked);
-				// Re-locking leaves no open gate to remember a gesture at (F-343) - and a memory that
+				// Re-locking leaves no open gate to remember a gesture at - and a memory that
 				// outlived the door would open the next one instantly.
 				if (!unlocked && WorldRuntime.Current is { } ownedWorld) DungeonCodeLock.ForgetClues(ownedWorld.Seed, slot);
 			}
@@ -667,7 +667,7 @@ public sealed partial class RootField : Node
 		// realised in place.
 		if (FromHost() && _unlocked.Add(node))
 		{
-			// A peer standing in this dungeon when its door opens updates in place (F-237) -
+			// A peer standing in this dungeon when its door opens updates in place -
 			// the door is gone and a room is passable, and no transition will be coming to say so.
 			if (live) Chambers?.EnsureFor(new(node), 0);
 			UnlockChanged?.Invoke();
@@ -684,10 +684,10 @@ public sealed partial class RootField : Node
 		}
 	}
 
-	/// <summary>Convergence's reconcile beat, for one (re)connecting peer (F-217).</summary>
+	/// <summary>Convergence's reconcile beat, for one (re)connecting peer.</summary>
 	private void SendConvergenceTo(long peerId)
 	{
-		// Gated on FACT before a one-peer connection costs anything (F-242): nothing is sent for a
+		// Gated on FACT before a one-peer connection costs anything: nothing is sent for a
 		// session nobody has progress against.
 		if (_rooted.Count == 0 && _unlocked.Count == 0 && _bossDoorsUnlocked.Count == 0 && Ending == default) return;
 		// The argument order must match ConvergenceReplay's parameters exactly.
@@ -704,7 +704,7 @@ public sealed partial class RootField : Node
 			// Replayed, not lived: the listeners hear it without the peer that rooted it.
 			NodeRooted?.Invoke(new(node), 0, false);
 		}
-		// Carrying an unlock that no portal then consumed (F-211). A peer whose OWN session already
+		// Carrying an unlock that no portal then consumed. A peer whose OWN session already
 		// opened the edge has nothing to consume either - and must still be able to RECORD the
 		// unlock, or its dungeon would stay sealed behind a boss door it could press all day.
 		var any = false;
