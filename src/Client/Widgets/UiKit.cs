@@ -509,7 +509,7 @@ public static class UiKit
     }
 
     /// <summary>
-    /// Frosted glass (#019): a real gaussian blur of whatever is drawn <i>behind</i> the panel — the
+    /// Frosted glass: a real gaussian blur of whatever is drawn <i>behind</i> the panel — the
     /// scenery around a menu — something a flat translucent rect can't do. A child <see cref="GlassBlur"/>
     /// (a screen-texture <c>ColorRect</c> running <c>UiBackdropBlur.gdshader</c>) is added to the panel and
     /// paints into it; the panel's own <c>panel</c> stylebox (e.g. <see cref="FrostedPanel"/>) tints over the
