@@ -50,10 +50,10 @@ public sealed partial class Boat : Vehicle
     // ------------------------------------------------------------------- impact
     // How long it has been nearly still with the engine off and no way on (K-25).
     // Only ticks while the world can leave this boat asleep - grounded boats are
-    // not driven (IDEAS.md §6.11a).
+    // not driven.
     private float _restTimer;
 
-    // One key per crash, including the side-swipe extras, the car's rule (§6.1).
+    // One key per crash, including the side-swipe extras, the car's rule.
     private ulong _lastCrashMs;
     private Vector3 _lastVelocity;
     private int _lastContacts;
@@ -68,13 +68,13 @@ public sealed partial class Boat : Vehicle
 
     /// <summary>
     /// The last fixed tick's resolved gross thrust (kgf) across all jets. Trim is
-    /// meted against this (CODE_REDESIGN N3 §5.6.2): the squat one feels in a long
+    /// meted against this: the squat one feels in a long
     /// acceleration despite the squat curve. Mirrored to the views.
     /// </summary>
     private float _thrust;
 
     // ------------------------------------------------------------------- anchor
-    // The legacy Anchor.gd logic, ported (BOAT_PLAN §8): simulation RPCs, the
+    // The legacy Anchor.gd logic, ported: simulation RPCs, the
     // authority is the simulating owner's process (RigidBody3D-body auth rule).
     // Fixed-tick state on the boat node.
     private const float AnchorMaxDepth = 25f;
@@ -99,7 +99,7 @@ public sealed partial class Boat : Vehicle
     private Vector3 _anchorAt;
 
     // ------------------------------------------------------------- visual state
-    // Owned by the view; the fixed tick never reads these (CODE_REDESIGN N5 §2.4).
+    // Owned by the view; the fixed tick never reads these.
     // _rode exists only once the anchor has been out.
     private MeshInstance3D? _rode;
     private Node3D? _wheel, _lever3D;
@@ -108,22 +108,22 @@ public sealed partial class Boat : Vehicle
     private CarAudio? _audio;
     private Vector3 _bob, _bobTilt;
     private float _depthIn;
-    private float _slamWait, _slamLast; // the slam that woke, replayed with the measured DV (N2 §4.3)
+    private float _slamWait, _slamLast; // the slam that woke, replayed with the measured DV
     // The body's last FixedUpdate xform, for the replayed-slam probe: a client never
     // advances the hull's auxiliary state, so it reconstructs the slam from the body's
-    // observed motion instead (BOAT_PLAN §16, WATER_PLAN §16).
-    private Transform3D _probeFrom;          // body xform probe state (N2 §4.3)
+    // observed motion instead.
+    private Transform3D _probeFrom;          // body xform probe state
     private bool _probeHasFrom;
     private float _probeClock;
     private Vector2 _waterlineCentre; // x,z centre of the hull at the waterline
     // ------------------------------------------------------- the wash it lays out
-    // BOATS_PLAN_4 §8 / §12: the hull at the water it lays down, rather than an
+    // The hull at the water it lays down, rather than an
     // invisible mask the wash is supposed to stand behind. The shader just stops
     // being transparent through it. There is no second measurement of where the
     // water is.
     private static Shader? _waterCapShader;
     // Unshaded and invisible, and cull_disabled on purpose: the pixel only wins the
-    // depth test, whatever winding it was laid down with (BOATS_PLAN_4 §8 / §12).
+    // depth test, whatever winding it was laid down with.
     private const string WaterCapShader =
         "shader_type spatial;\n" +
         "render_mode unshaded, cull_disabled, depth_draw_always, shadows_disabled, fog_disabled;\n" +
@@ -137,40 +137,39 @@ public sealed partial class Boat : Vehicle
     // The lever the engines are driven from. Full ahead is less than the full pull:
     // a jet's push falls off with speed, so the top of the lever would be an empty
     // first notch, and a boat that never gets more handling from the wrist than the
-    // notch below it (boats.json `fullAheadLever`, §16).
+    // notch below it (boats.json `fullAheadLever`).
     internal const float FullAheadLever = 0.95f;
 
     /// <summary>
     /// How far from centre would put the steering wheel's rim at full rudder: the
     /// rudder's deflection over the wheel's radius, on the geometry and with the
     /// per-class reduction gear (STEERING /2), nothing guessed and nothing pushed to
-    /// its stop to make the travel come out pretty (boats.json wheelTravelDegrees,
-    /// §16).
+    /// its stop to make the travel come out pretty (boats.json wheelTravelDegrees).
     /// </summary>
     public const float MaxSteeringWheelDegrees = 85f;
 
     // --------------------------------------------------------------- rolling out
     /// <summary>
-    /// The seat the gunner manned the ring gun from (GADDA_PLAN §3). One definition,
+    /// The seat the gunner manned the ring gun from. One definition,
     /// not two: the boat's own seat table and the gun's doors must find the same seat.
     /// </summary>
     public const string RingGunSeat = "Seat_RingGun";
 
     /// <summary>
-    /// The ring gun mounted on Gadda's foredeck, rolled out for this boat instance
-    /// (GADDA_PLAN §7). Null on every other class, and while the model carries no
+    /// The ring gun mounted on Gadda's foredeck, rolled out for this boat instance.
+    /// Null on every other class, and while the model carries no
     /// gun at all.
     /// </summary>
     private RingGun? _ringGun;
 
-    /// <summary>How many hanging fenders the loaded model carries (stern-line spacing, GD_TO_C5 §5.10.1).</summary>
+    /// <summary>How many hanging fenders the loaded model carries (stern-line spacing).</summary>
     internal int HangingFenderCount => _fenders.Count;
 
     /// <summary>One hanging fender's current pitch and roll response, radians.</summary>
     internal (float pitch, float roll) HangingFenderAnglesAt(int index)
         => (_fenders[index].Pitch, _fenders[index].Roll);
 
-    // ---------------------------------------------------------- the grid (§5.5)
+    // ----------------------------------------------------------------- the grid
     // A regular sample of the hull over its footprint, each cell carrying the
     // water's own height from the sampler.
     private const int GridAcross = 3, GridAlong = 8;
@@ -219,7 +218,7 @@ public sealed partial class Boat : Vehicle
 
     private void ThrowSlamSpray(in BoatHull.Load load, float dt, Vector3 velocity)
     {
-        // The crossing is a line; the spray sits at its middle (N2 §4.3).
+        // The crossing is a line; the spray sits at its middle.
         if (!HullSlam.Triggers(load.SlamSpeed, ref _slamWait, ref _slamLast, dt)) return;
         SlamsThrown++;
         // The count goes up before the headless and tree checks, so headless runs and tests still
@@ -229,9 +228,9 @@ public sealed partial class Boat : Vehicle
         WaterSplashFX.Spawn(load.SlamPoint, HullSlam.ScaleOf(grade),
             HullSlam.SprayVelocity(load.SlamSpeed, velocity), GetTree().Root);
 
-        // BOAT_PLAN §6.8: a slam is a heave upward under the hull - its chop
+        // A slam is a heave upward under the hull - its chop
         // belongs on the surface shared with the bow wave and the wash, not on the
-        // boat as a body (WATER_PLAN §16).
+        // boat as a body.
         var sampler = WaterSystem.Instance;
         if (sampler != null)
         {
@@ -243,7 +242,7 @@ public sealed partial class Boat : Vehicle
     }
 
     /// <summary>One tick behind, gated so sub-tick frames re-sample the held pose
-    /// instead of inventing motion (BOAT_PLAN §16).</summary>
+    /// instead of inventing motion.</summary>
     private void ProbeReplayedSlam(float dt)
     {
         if (_hull == null || !IsInsideTree()) return;
@@ -266,7 +265,7 @@ public sealed partial class Boat : Vehicle
         Vector3 vel = (to.Origin - from.Origin) / span;
         Vector3 spin = HullSlam.SpinBetween(from.Basis.GetRotationQuaternion(),
                                             to.Basis.GetRotationQuaternion(), span);
-        // Close-only (BOAT_PLAN §16): the replayed slam follows the camera.
+        // Close-only: the replayed slam follows the camera.
         var camera = GetViewport()?.GetCamera3D();
         // With no camera the distance reads 0, so the boat counts as close.
         float close = camera == null ? 0f : (float)camera.GlobalPosition.DistanceTo(to.Origin);
@@ -285,11 +284,11 @@ public sealed partial class Boat : Vehicle
     }
 
     /// <summary>One pose's per-vertex water depths, replaying the base sweep the
-    /// vertex-grid queries would give; dry stations read negative (BOAT_PLAN §7, §16).</summary>
+    /// vertex-grid queries would give; dry stations read negative.</summary>
     private bool SampleDepths(in Transform3D xf)
     {
         if (_hull == null) return false;
-        // Cells once, then a gather (BOAT_PLAN §7).
+        // Cells once, then a gather.
         bool any = false;
         // Each of the 24 grid cells is sampled once per pose, and each vertex then gathers from
         // its four cells. This avoids sampling the water per vertex.
@@ -317,7 +316,7 @@ public sealed partial class Boat : Vehicle
 
     /// <summary>
     /// The wire's lever channel: the lever itself when simulating, else the signed
-    /// byte mirrored in the state flags (BOAT_PLAN §16).
+    /// byte mirrored in the state flags.
     /// </summary>
     public float Lever =>
         IsSimulating ? _lever : ((StateFlags >> LeverShift) & 0xFF) switch { 0 => 0, int b => (b - 128) / 127f };
@@ -326,7 +325,7 @@ public sealed partial class Boat : Vehicle
 
     /// <summary>The wire's steer channel: the rudder's share of its travel, from
     /// the applied yaw while simulating (one smoothing, here), else the stick
-    /// share (BOAT_PLAN §16).</summary>
+    /// share.</summary>
     public float SteerFraction =>
         IsSimulating
             ? _motorYaw / Mathf.DegToRad(Profile.MaxSteerDegrees)
@@ -344,7 +343,7 @@ public sealed partial class Boat : Vehicle
     public bool Starting => (StateFlags & FlagStarting) != 0;
 
     // Simulation-owned on the host; the record's view while only mirroring,
-    // the Dust/Hud idiom (BOAT_PLAN §16).
+    // the Dust/Hud idiom.
     public bool Anchored => IsSimulating ? _anchored : Record.Anchored;
 
     /// <summary>The steering wheel node, for the views' pose tick.</summary>
@@ -354,13 +353,13 @@ public sealed partial class Boat : Vehicle
     /// The hull's immersion (m): depth of the keel below the water surface, 0
     /// above it. Ground round the boat raises it naturally - the hull catches
     /// where it meets land inside the KCC bottom frame instead of tunnelling -
-    /// no ride-height line that would cut the sea away (K-21, BOAT_PLAN §16).
+    /// no ride-height line that would cut the sea away (K-21).
     /// </summary>
     public float Immersion => _immersion;
 
     /// <summary>
-    /// Resolved gross thrust (kgf) across all jets, mirrored for the trim cue
-    /// (CODE_REDESIGN N3 §5.6.2). The cue meters squat soaped by the equilibrium
+    /// Resolved gross thrust (kgf) across all jets, mirrored for the trim cue.
+    /// The cue meters squat soaped by the equilibrium
     /// (thrust) change rate, so the squat one feels in a long acceleration is
     /// surfaced even though the squat curve forgives it.
     /// </summary>
@@ -376,7 +375,7 @@ public sealed partial class Boat : Vehicle
     // has a camera to frame it.
     public override float CameraDistance => Profile.CameraDistance;
     public override float CameraHeight => Profile.CameraHeight;
-    // Levers carry signed bytes (the gearbox idiom, BOAT_PLAN §16): the forward
+    // Levers carry signed bytes (the gearbox idiom): the forward
     // lever and reverse are opposite wrist motions, so the meters split on sign.
     public override float ThrottleMeter => Mathf.Max(Lever, 0f);
     public override float BrakeMeter => Mathf.Max(-Lever, 0f);
@@ -391,7 +390,7 @@ public sealed partial class Boat : Vehicle
     // --------------------------------------------------------------- the hull
     // A boat in the water floats because it is in the water (K-8, BoatHull): the
     // profile's ride height is gone with BoatHydro, which is what put the keel up
-    // through the surface (GD_TO_C5 §5.3).
+    // through the surface.
     protected override bool FloatsItself => true;
 
     protected override Vector3 AirIntake => Profile.AirIntake;
@@ -401,7 +400,7 @@ public sealed partial class Boat : Vehicle
 
     // A holed boat sinking in deep water lies flat and keeps going, spray and
     // smoke included (K-28); only ground close enough that the boat could be
-    // resting on it stops the dressing (BOAT_PLAN §16).
+    // resting on it stops the dressing.
     protected override bool DressesWreck
     {
         get
@@ -418,22 +417,22 @@ public sealed partial class Boat : Vehicle
     {
         // Before the body exists - the dashboard reads it the same tick the
         // piloted snapshot lands - and before DisplayServer can tell us otherwise.
-        // This was retired with GD_TO_C5 §5.3 and half of GvBoat came back with the
-        // stemmed hull (BOAT_PLAN §15).
+        // This was retired and half of GvBoat came back with the
+        // stemmed hull.
         Profile = BoatProfile.For(Record.SpecId);
 
         // God Valley's boats.json, which is what the ported parameters were retuned
         // for (RGB_TO_C5.md, Call X). The lateral areas belong to the old yaw model
         // and are overridden by the stemmed hull's measured restoring moment below.
         Mass = Profile.Mass;
-        // Driving keeps the profile's centre (boats.json, RGB_ANCHOR_PLAN §5).
+        // Driving keeps the profile's centre (boats.json).
         CenterOfMassMode = CenterOfMassModeEnum.Custom;
         CenterOfMass = Profile.CentreOfMass;
         Inertia = Profile.Inertia;
 
         LinearDampMode = DampMode.Replace;
         AngularDampMode = DampMode.Replace;
-        // Body damping, reinstated (GD_TO_C5 §5.3): 5 % per second about the
+        // Body damping, reinstated: 5 % per second about the
         // centre of mass, two orders under the Decision 13.2 ceiling, and the
         // cheap settling for coast-down and slow-motion turns.
         LinearDamp = 0;
@@ -448,7 +447,7 @@ public sealed partial class Boat : Vehicle
 
         SeatPelvisOffset = Profile.SeatPelvisOffset;
 
-        // The hull's measured water-force coefficients (BOAT_PLAN §7, §17.5) -
+        // The hull's measured water-force coefficients -
         // the Froude and slope caps live in the hull now, where they act on its
         // mid-step state
         _water = new BoatHull.Coefficients(
@@ -460,7 +459,7 @@ public sealed partial class Boat : Vehicle
         // BuildWaterCap, which BuildHydro calls, converts into this rest frame, so it must be
         // captured first.
         _modelRest = Drawn.Local;
-        // The model's own instances (GD_TO_C5 §5.10, K-13): the archive is the
+        // The model's own instances (K-13): the archive is the
         // source of truth, live scene nodes are never walked for moving parts.
         // Null where the model has no part of that name - the boat runs, and the
         // missing part stays missing.
@@ -482,7 +481,7 @@ public sealed partial class Boat : Vehicle
             else
             {
                 // A model without the node falls back to fixed stations either
-                // side of the centreline (BOAT_PLAN §4).
+                // side of the centreline.
                 m.Pivot = new Vector3(m.Name == "L" ? -0.5f : 0.5f, 0.92f, 3.86f);
             }
             if (m.Prop != null)
@@ -495,7 +494,7 @@ public sealed partial class Boat : Vehicle
             {
                 m.PropOffset = new Vector3(0, -1.02f, 0.62f); // K-21 prop station
             }
-            // The intake sits just above the hull's own keel line (BOATS_PLAN_4 §9):
+            // The intake sits just above the hull's own keel line:
             // a jet drinks at the surface, so a boat running its model's ride height
             // keeps its jet in the water whatever the hull's own measured keel reads.
             float keelY = _hull?.Keel ?? 0;
@@ -534,8 +533,8 @@ public sealed partial class Boat : Vehicle
         ApplyRecord();
     }
 
-    /// <summary>Where the model puts this part (BOATS_PLAN_4 §11): the editor's
-    /// named-node scan (GD_TO_C5 §5.10.1). Null where the model has no part of
+    /// <summary>Where the model puts this part: the editor's
+    /// named-node scan. Null where the model has no part of
     /// that name - the boat runs and the missing part stays missing, allocating nothing.</summary>
     private Node3D? Part(string name) => Model.FindChild(name, true, false) as Node3D;
 
@@ -547,7 +546,7 @@ public sealed partial class Boat : Vehicle
 
     /// <summary>
     /// Use the model's own hull geometry for collision, one convex shape per
-    /// hull (BOATS_PLAN_4 §11). Falls back to a box when neither the profile nor
+    /// hull. Falls back to a box when neither the profile nor
     /// the model has any.
     /// </summary>
     protected override void BuildShapes()
@@ -556,7 +555,7 @@ public sealed partial class Boat : Vehicle
         if (hulls != null && hulls.Length > 0)
         {
             // The model's bundled hulls vanish only after the collision
-            // shapes exist to replace them (BOAT_PLAN §16, plan §11's order).
+            // shapes exist to replace them.
             StripModelHulls(Model);
             // There is one convex shape per profile hull, named Hull0, Hull1 and so on.
             for (int i = 0; i < hulls.Length; i++)
@@ -570,7 +569,7 @@ public sealed partial class Boat : Vehicle
             return;
         }
 
-        // The bundled hulls (BOAT_PLAN §16, K-24): when the model carries its own
+        // The bundled hulls (K-24): when the model carries its own
         // Hull_*-named convex shells and the profile gave none, they ARE the
         // collision fit - one convex each.
         if (BuildHullsFromModel())
@@ -618,12 +617,12 @@ public sealed partial class Boat : Vehicle
     }
 
     /// <summary>
-    /// From the measurement to everything downstream of it (GD_TO_C5 §5.5): the
+    /// From the measurement to everything downstream of it: the
     /// draft the hull floats at, the waterline, the sample grid and the wash's cap.
     /// </summary>
     private void BuildHydro()
     {
-        // One mesh, converted from RasterVolume exactly (§5.5.2).
+        // One mesh, converted from RasterVolume exactly.
         if (Model.FindChild("Hydro_Hull", true, false) is MeshInstance3D hull && hull.Mesh != null)
         {
             _hull = BoatHull.FromMesh(hull.Mesh, RelativeTransform(hull, this));
@@ -644,7 +643,7 @@ public sealed partial class Boat : Vehicle
         _gunwale = SheerLine(_hull);
         BuildGrid();
         // The draft and the waterline are MEASURED once, on the static hull,
-        // never queried by the fixed tick (BOAT_PLAN §7).
+        // never queried by the fixed tick.
         _draft = _hull.DraftFor((float)Mass);
         MeasureWaterline();
 
@@ -659,8 +658,7 @@ public sealed partial class Boat : Vehicle
 
     /// <summary>
     /// The gunwale: the hull's sheer line, as the vertices on its open rim above
-    /// the hull's middle. Lifted from the model once, in the model's own frame
-    /// (BOAT_PLAN_4 §8 / §12).
+    /// the hull's middle. Lifted from the model once, in the model's own frame.
     /// </summary>
     private static int[] SheerLine(BoatHull hull)
     {
@@ -731,8 +729,7 @@ public sealed partial class Boat : Vehicle
     }
 
     /// <summary>Where the hull crosses the water at rest. The draft and the
-    /// waterline patch are measured once, never queried by the fixed tick
-    /// (BOAT_PLAN §7).</summary>
+    /// waterline patch are measured once, never queried by the fixed tick.</summary>
     private void MeasureWaterline()
     {
         float wl = _hull.Keel + _draft;
@@ -757,7 +754,7 @@ public sealed partial class Boat : Vehicle
     /// The wash's hull: the model's own sheer line, laid down as a mesh under the
     /// model. Its mask stops where the boat is no longer afloat - the legacy "only
     /// when pitched" rule, kept, because a sinking boat's cap would fly off with it -
-    /// and it is never visible itself (BOATS_PLAN_4 §8 / §12).
+    /// and it is never visible itself.
     ///
     /// The line is the strip the wash's cut marches along (BUG_429 B6): forward down
     /// one side, then back down the other.
@@ -818,13 +815,13 @@ public sealed partial class Boat : Vehicle
         }
 
         // The mesh is built in the model's own space and parented under the model,
-        // so it rides every pitch and heave of the hull (BOATS_PLAN_4 §8 / §12).
+        // so it rides every pitch and heave of the hull.
         var toModel = _modelRest.AffineInverse();
         var verts = new Vector3[pts.Count];
         for (int i = 0; i < pts.Count; i++)
             verts[i] = toModel * pts[i];
 
-        // The dry hull, as the water's pipeline needs it (BOATS_PLAN_4 §12): the
+        // The dry hull, as the water's pipeline needs it: the
         // model's own sheer line for the transom, the boat's own measured keel for
         // the floor - and the boat's own afloatness for "is there a hull to mask",
         // which is what the legacy cap's visibility rule asked of itself.
@@ -836,7 +833,7 @@ public sealed partial class Boat : Vehicle
         var arrays = new Godot.Collections.Array();
         arrays.Resize((int)Mesh.ArrayType.Max);
         arrays[(int)Mesh.ArrayType.Vertex] = verts;
-        // No NORMAL, no spelled-out UV/COLOR (WATER_PLAN §14): the shader draws
+        // No NORMAL, no spelled-out UV/COLOR: the shader draws
         // nothing but depth, so vertices are all it needs.
         var mesh = new ArrayMesh();
         mesh.AddSurfaceFromArrays(Mesh.PrimitiveType.Triangles, arrays);
@@ -905,8 +902,7 @@ public sealed partial class Boat : Vehicle
         _mastMaterials = OwnGlow("MastLight");
         _searchMaterials = OwnGlow("SearchLight");
 
-        // Where the model puts the search light, else a fixed station
-        // (BOATS_PLAN_4 §15).
+        // Where the model puts the search light, else a fixed station.
         Vector3 lampAt = Part("Light_Search") is Node3D anchor
             ? RelativeTransform(anchor, this).Origin
             : new Vector3(-0.32f, 2.6f, -0.5f);
