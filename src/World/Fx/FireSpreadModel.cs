@@ -229,7 +229,7 @@ public static class FireSpreadModel
         return StepFireCore(in current, in spec, in env, dt, rampUpRate: 1.35f);
     }
 
-    /// <summary>Lookup for the open-fire wave (IDEA.md §VB2). Non-flammable = <c>default</c>:
+    /// <summary>Lookup for the open-fire wave. Non-flammable = <c>default</c>:
     /// <see cref="Flammability.CanIgnite"/> false and the sentinel ignition threshold.
     /// VQ5: <paramref name="material"/> is the cell's own kind — callers stamp kinds at build.</summary>
     public static Flammability ProfileOf(MaterialKind material)
@@ -496,7 +496,7 @@ public static class FireSpreadModel
 
         var windFactor = WindHeatFactor(align, windSpeedMs);
 
-        // VQ2: cover shades the receiving cell's exposure.
+        // Cover shades the receiving cell's exposure.
         var coverTransfer = Mathf.Lerp(0.06f, 1f, Mathf.Clamp(coverFactor, 0f, 1f));
         // Softwood, full flame, calm, level ground, target 3 m away: normalized ≈ 0.505, falloff ≈
         // 0.245, heat ≈ 1.38 × 0.245 × 2.4 ≈ 0.81. Full cover (coverFactor 0) keeps 6% of it.
@@ -540,7 +540,7 @@ public static class FireSpreadModel
         // A non-igniting profile comes back with no fuel and full dampness, reported out.
         if (!spec.CanIgnite)
         {
-            // VQ2 carriers inert
+            // Carriers inert
             // Catch-all (lanterns) — no fuel to burn, nothing to burn down.
             return new StepResult
             {
@@ -620,7 +620,7 @@ public static class FireSpreadModel
         // 0.85.
         var wet = Mathf.Clamp(dampness * 0.85f + snowLoad * 1.05f, 0f, 1f);
 
-        // Wind grows / flickers the flame (IDEA.md §VB2 note 5).
+        // Wind grows / flickers the flame.
         var gust = (1f - wet) * Mathf.Clamp(wind / 10f, 0f, 1f) * 0.25f;
         // Wet of about 0.87 or more drives the target to 0. Dry and calm gives 0.88, and dry with
         // 10 m/s wind gives 0.88 + 0.25, clamped to 1.
@@ -837,7 +837,7 @@ public static class FireSpreadModel
         return (strength, wet, packed, extinguished);
     }
 
-    /// <summary>VQ2 first pass (ideas2 §9): no inherent flammability. Lamps/wicks stay inert.
+    /// <summary>No inherent flammability. Lamps/wicks stay inert.
     /// VF.6: furniture binds <see cref="FurnitureProfile"/>, not this inert profile.
     /// <c>NonFlammable</c> is the fallback <see cref="ProfileOf"/>
     /// returns for any other kind (stone, masonry, water, glass).</summary>
