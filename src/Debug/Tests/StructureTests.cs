@@ -53,10 +53,10 @@ public static class StructureTests
         suite.Test("split roof catalog has valid kinds, shapes, snaps and retires legacy wood_roof blueprint", SplitRoofCatalogShapesAndRetiredLegacyRoof);
         suite.Test("26 and 45 deg split roofs stack via snap points and transfer structural support", SplitRoofsStackAtExactPitchAndTransferSupport);
         suite.Test("split slopes, flat roofs and overhangs shelter interiors while staying snow-exposed", FlatRoofAndOverhangShelterFloorWhileStayingExposed);
-        suite.Test("Phase 4 framing, stairs, stone architecture and iron beams have valid kinds, materials and shapes", Phase4CatalogMaterialsAndShapes);
+        suite.Test("Framing, stairs, stone architecture and iron beams have valid kinds, materials and shapes", FramingCatalogMaterialsAndShapes);
         suite.Test("double gate hangs only in a gate frame, swings both leaves outward and clears passage when open", DoubleGateHangsSwingsAndClearsOpening);
         suite.Test("iron-reinforced beams and posts ground stone vaults and allow embedded framing", IronReinforcedSkeletonGroundsStoneHall);
-        suite.Test("Phase 5 build-level grid locks to storey elevation, rotated structure seams and mode step", BuildGridOverlayAlignsToLevelAndStructure);
+        suite.Test("Build-level grid locks to storey elevation, rotated structure seams and mode step", BuildGridOverlayAlignsToLevelAndStructure);
     }
 
     /// <summary>
@@ -1260,7 +1260,7 @@ public static class StructureTests
             "gable crest stays snow-exposed");
     }
 
-    static void Phase4CatalogMaterialsAndShapes()
+    static void FramingCatalogMaterialsAndShapes()
     {
         ItemDatabase.Reload();
         RecipeDatabase.Reload();
