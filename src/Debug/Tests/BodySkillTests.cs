@@ -6,10 +6,10 @@ using Zalteno.Core.Stats.Skills;
 namespace Zalteno.Core.Debug.Tests {
     /// <summary>
     /// <para>
-    /// Phase 2 of the skill system — the player's body. What it pins:
+    /// The skill system's body skills. What it pins:
     /// </para>
     /// <para>
-    /// <see cref="PhaseTwoLoads"/> — every phase 2 skill is defined, swinging
+    /// <see cref="BodySkillsLoad"/> — every body skill is defined, swinging
     /// a bare fist trains Unarmed, and an item with nothing to say about
     /// itself trains nothing.
     /// </para>
@@ -31,13 +31,13 @@ namespace Zalteno.Core.Debug.Tests {
     /// </summary>
     public static class BodySkillTests {
         public static void Register(SelfTest.Suite suite) {
-            suite.Test("Every phase 2 skill is defined and bare hands train Unarmed", PhaseTwoLoads);
+            suite.Test("Every body skill is defined and bare hands train Unarmed", BodySkillsLoad);
             suite.Test("Sneaking's stealth shrinks a crouched player's noise and silhouette, never a standing one", Stealth);
             suite.Test("Cooked food is what a campfire recipe makes to eat or drink", CookedFood);
             suite.Test("Level 100 gains: a tenth higher jump, a third less stamina for it, a quarter more from a meal", Gains);
         }
 
-        private static void PhaseTwoLoads() {
+        private static void BodySkillsLoad() {
             // Both tests that read SkillDatabase make this call before any lookup.
             SkillDatabase.UseForTests(null);
 
