@@ -54,8 +54,8 @@ public static class BotCombat
     /// <summary>Chase walk-speed multiplier from patient loiter to full committed pursuit (0.7x..1.3x).</summary>
     public static float ChaseFactor(float aggression) => 0.7f + 0.6f * Aggression.Clamp(aggression);
 
-    /// <summary>Seconds of continuous unreachability before giving up: a smart hunter is patient,
-    /// a dumb one loses interest (8 s dumb .. 22 s brilliant).</summary>
+    /// <summary>Seconds of continuous unreachability before giving up: a smart hunter cuts its losses,
+    /// a dumb one keeps at it (22 s dumb .. 8 s brilliant).</summary>
     public static float ChaseGiveUpSeconds(float intelligence)
         => 8f + 14f * (1f - BotIntelligence.Clamp(intelligence));
 
