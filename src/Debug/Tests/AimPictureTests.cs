@@ -178,7 +178,7 @@ public static class AimPictureTests
         SelfTest.Assert.True(Cases().Count >= 8, $"expected every gun and optic, measured {Cases().Count}");
         foreach (var (name, gun, seen, eye, sight) in Cases())
         {
-            // In the model's frame these checks take +Y toward the muzzle and +X as up. The 1e-3
+            // In the model's frame these checks take +Y toward the muzzle and -X as up. The 1e-3
             // slack is a millimetre, since the relief printed above is in metres.
             SelfTest.Assert.True(eye.Y < sight.Y, $"{name}: the eye must be behind the sight");
             SelfTest.Assert.True(eye.X <= sight.X + 1e-3f, $"{name}: the eye must not sit below the sight line");
