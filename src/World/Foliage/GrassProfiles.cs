@@ -20,20 +20,20 @@ namespace Zalteno.Core.World.Foliage
         private static readonly GrassProfile[] Table =
         {
             //                                           density min   max    tint                           pull
-            GrassProfile.Barren,                                           // Ocean
-            GrassProfile.Barren,                                           // Shallows
-            GrassProfile.Barren,                                           // Sand
-            GrassProfile.Barren,                                           // Scrub
-            new(10f, 0.5f, 0.85f, new(0.17f, 0.175f, 0.090f), 0.40f),      // BorealForest
-            new(22f, 0.6f, 1.05f, new(0.105f, 0.185f, 0.050f), 0.18f),     // ConiferForest
-            new(34f, 0.65f, 1.15f, new(0.090f, 0.195f, 0.040f), 0.12f),    // Meadow    — the basecoat, wins the tie
-            new(48f, 0.85f, 1.50f, new(0.070f, 0.200f, 0.035f), 0.10f),    // Fjord
-            new(58f, 0.95f, 1.75f, new(0.105f, 0.180f, 0.050f), 0.22f),    // MixedForest
-            new(82f, 0.80f, 1.30f, new(0.100f, 0.235f, 0.035f), 0.08f),    // WarmFields — deepest, greenest (pasture)
-            new(48f, 0.90f, 1.50f, new(0.155f, 0.205f, 0.065f), 0.55f),    // FoothillMeadow — between Meadow and Grassland
-            new(70f, 0.80f, 1.40f, new(0.140f, 0.205f, 0.060f), 0.42f),    // Heathland
-            new(44f, 1.10f, 1.90f, new(0.255f, 0.215f, 0.085f), 0.45f),    // Grassland — tallest and most gold, the dry sward
-            new(1.8f, 0.60f, 1.05f, new(0.230f, 0.200f, 0.100f), 0.50f),   // Marsh — level with the lowest vegetated biomes
+            GrassProfile.Barren,                                           // Beach
+            GrassProfile.Barren,                                           // Rock
+            GrassProfile.Barren,                                           // Snow
+            GrassProfile.Barren,                                           // Glacier
+            new(10f, 0.5f, 0.85f, new(0.17f, 0.175f, 0.090f), 0.40f),      // Tundra
+            new(22f, 0.6f, 1.05f, new(0.105f, 0.185f, 0.050f), 0.18f),     // Taiga
+            new(34f, 0.65f, 1.15f, new(0.090f, 0.195f, 0.040f), 0.12f),    // Forest
+            new(48f, 0.85f, 1.50f, new(0.070f, 0.200f, 0.035f), 0.10f),    // Rainforest
+            new(58f, 0.95f, 1.75f, new(0.105f, 0.180f, 0.050f), 0.22f),    // Swamp
+            new(82f, 0.80f, 1.30f, new(0.100f, 0.235f, 0.035f), 0.08f),    // Meadow — deepest, greenest (pasture)
+            new(48f, 0.90f, 1.50f, new(0.155f, 0.205f, 0.065f), 0.55f),    // Plains
+            new(70f, 0.80f, 1.40f, new(0.140f, 0.205f, 0.060f), 0.42f),    // Grassland
+            new(44f, 1.10f, 1.90f, new(0.255f, 0.215f, 0.085f), 0.45f),    // Savanna — tallest and most gold, the dry sward
+            new(1.8f, 0.60f, 1.05f, new(0.230f, 0.200f, 0.100f), 0.50f),   // Desert
             GrassProfile.Barren,
         };
 
@@ -59,20 +59,20 @@ namespace Zalteno.Core.World.Foliage
         /// <summary>Which forms a biome is made of (matching <see cref="GrassProfile.Density"/> — a biome with no foliage draws none).</summary>
         private static readonly (GrassKind Kind, float Weight)[][] Mixes =
         {
-            Array.Empty<(GrassKind, float)>(),                      // Ocean
-            Array.Empty<(GrassKind, float)>(),                      // Shallows
-            Array.Empty<(GrassKind, float)>(),                      // Sand
-            Array.Empty<(GrassKind, float)>(),                      // Scrub
-            new (GrassKind, float)[] { (GrassKind.Tussock, 0.70f), (GrassKind.Fine, 0.30f) },                                            // BorealForest
-            new (GrassKind, float)[] { (GrassKind.Fine, 0.60f), (GrassKind.Tussock, 0.25f), (GrassKind.Broad, 0.15f) },                 // ConiferForest
-            new (GrassKind, float)[] { (GrassKind.Broad, 0.50f), (GrassKind.Fine, 0.50f) },                                              // Meadow
-            new (GrassKind, float)[] { (GrassKind.Broad, 0.70f), (GrassKind.Fine, 0.30f) },                                              // Fjord
-            new (GrassKind, float)[] { (GrassKind.Reed, 0.65f), (GrassKind.Broad, 0.20f), (GrassKind.Fine, 0.15f) },                     // MixedForest — ferny edge tussocks
-            new (GrassKind, float)[] { (GrassKind.Fine, 0.75f), (GrassKind.Broad, 0.15f), (GrassKind.Wispy, 0.10f) },                    // WarmFields
-            new (GrassKind, float)[] { (GrassKind.Fine, 0.70f), (GrassKind.Wispy, 0.30f) },                                              // FoothillMeadow
-            new (GrassKind, float)[] { (GrassKind.Fine, 0.70f), (GrassKind.Wispy, 0.20f), (GrassKind.Tussock, 0.10f) },                 // Heathland
-            new (GrassKind, float)[] { (GrassKind.Wispy, 0.75f), (GrassKind.Tussock, 0.25f) },                                          // Grassland — bladework
-            new (GrassKind, float)[] { (GrassKind.Tussock, 1.00f) },                                                                     // Marsh — fan-tillered clumps
+            Array.Empty<(GrassKind, float)>(),                      // Beach
+            Array.Empty<(GrassKind, float)>(),                      // Rock
+            Array.Empty<(GrassKind, float)>(),                      // Snow
+            Array.Empty<(GrassKind, float)>(),                      // Glacier
+            new (GrassKind, float)[] { (GrassKind.Tussock, 0.70f), (GrassKind.Fine, 0.30f) },                                            // Tundra
+            new (GrassKind, float)[] { (GrassKind.Fine, 0.60f), (GrassKind.Tussock, 0.25f), (GrassKind.Broad, 0.15f) },                 // Taiga
+            new (GrassKind, float)[] { (GrassKind.Broad, 0.50f), (GrassKind.Fine, 0.50f) },                                              // Forest
+            new (GrassKind, float)[] { (GrassKind.Broad, 0.70f), (GrassKind.Fine, 0.30f) },                                              // Rainforest
+            new (GrassKind, float)[] { (GrassKind.Reed, 0.65f), (GrassKind.Broad, 0.20f), (GrassKind.Fine, 0.15f) },                     // Swamp
+            new (GrassKind, float)[] { (GrassKind.Fine, 0.75f), (GrassKind.Broad, 0.15f), (GrassKind.Wispy, 0.10f) },                    // Meadow
+            new (GrassKind, float)[] { (GrassKind.Fine, 0.70f), (GrassKind.Wispy, 0.30f) },                                              // Plains
+            new (GrassKind, float)[] { (GrassKind.Fine, 0.70f), (GrassKind.Wispy, 0.20f), (GrassKind.Tussock, 0.10f) },                 // Grassland
+            new (GrassKind, float)[] { (GrassKind.Wispy, 0.75f), (GrassKind.Tussock, 0.25f) },                                          // Savanna — bladework
+            new (GrassKind, float)[] { (GrassKind.Tussock, 1.00f) },                                                                     // Desert — fan-tillered clumps
             Array.Empty<(GrassKind, float)>(),
         };
 
