@@ -11,7 +11,7 @@ public sealed record LanServer(string Host, int Port, string Name, string Invite
     bool Maintenance = false, string ListingId = "")
 {
     /// <summary>Whether this server speaks the joining player's protocol and may be joined.</summary>
-    public bool Compatible => ProtocolVersion == 16;
+    public bool Compatible => ProtocolVersion == NetProtocol.Version;
 }
 
 /// <summary>

@@ -10,7 +10,7 @@ namespace Zalteno.Core.Net;
 public sealed record ListedServer(string Id, string Name, string InviteCode, string Country, int CurrentPlayers, int MaxPlayers, int ProtocolVersion, bool Passworded, bool Maintenance = false, string Features = "", string Address = "", bool Official = false, string Key = "")
 {
     /// <summary>True when the wire protocol matches this build.</summary>
-    public bool Compatible => ProtocolVersion == 16;
+    public bool Compatible => ProtocolVersion == NetProtocol.Version;
 }
 
 /// <summary>A server resolved from a share invite.</summary>
