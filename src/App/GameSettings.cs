@@ -70,7 +70,7 @@ public static class GameSettings
 
     public static int HostPort
     {
-        get => Get("network", "host_port", 27015).AsInt32();
+        get => Get("network", "host_port", Net.NetProtocol.DefaultPort).AsInt32();
         set => Set("network", "host_port", value);
     }
 

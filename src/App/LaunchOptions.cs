@@ -65,7 +65,7 @@ public static class LaunchOptions
     public static string Features { get; private set; } = string.Empty;
 
     /// <summary>`-port=N` (or `-host=N`): the port to serve or join on.</summary>
-    public static int Port { get; private set; } = 27015;
+    public static int Port { get; private set; } = NetProtocol.DefaultPort;
 
     /// <summary>`-maxplayers=N`.</summary>
     public static int MaxPlayers { get; private set; } = 8;
@@ -323,7 +323,7 @@ public static class LaunchOptions
         Seed = 0;
         Difficulty = Difficulty.Easy;
         Features = string.Empty;
-        Port = 27015;
+        Port = NetProtocol.DefaultPort;
         MaxPlayers = 8;
         SessionName = string.Empty;
         Public = null;

@@ -25,7 +25,7 @@ public sealed class SessionRequest
     /// members are init-only. ServerDisplay reads Port at each access, so it shows the current
     /// value.
     /// </summary>
-    public int Port { get; set; } = 27015;
+    public int Port { get; set; } = NetProtocol.DefaultPort;
     /// <summary>The world preset.</summary>
     public string PresetId { get; init; } = "archipelago";
     /// <summary>The host's name as the joiner knows it before connecting.</summary>

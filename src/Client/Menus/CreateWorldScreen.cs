@@ -132,9 +132,9 @@ public sealed partial class CreateWorldScreen : MenuScreen
         _seed = UiKit.Field("Leave blank for a random seed", string.Empty, 11);
 
         // ── Network fields ──
-        var savedPort = GameSettings.HostPort > 0 ? GameSettings.HostPort : 27015;
+        var savedPort = GameSettings.HostPort > 0 ? GameSettings.HostPort : NetProtocol.DefaultPort;
         // Five chars fit the highest port, 65535.
-        _port = UiKit.Field(27015.ToString(), savedPort.ToString(), 5);
+        _port = UiKit.Field(NetProtocol.DefaultPort.ToString(), savedPort.ToString(), 5);
         // Typing a valid port saves it at once.
         _port.TextChanged += text =>
         {
@@ -244,7 +244,7 @@ public sealed partial class CreateWorldScreen : MenuScreen
 
         // The port help card reads the port Start would use and sets it as typing a valid one does;
         // setting the field's text raises no TextChanged, so the setter saves it too.
-        column.AddChild(new PortHelpCard(() => GameSettings.HostPort > 0 ? GameSettings.HostPort : 27015,
+        column.AddChild(new PortHelpCard(() => GameSettings.HostPort > 0 ? GameSettings.HostPort : NetProtocol.DefaultPort,
             port => { GameSettings.HostPort = port; _port.Text = port.ToString(); }));
 
         // Premium Info Zone
@@ -309,7 +309,7 @@ public sealed partial class CreateWorldScreen : MenuScreen
         // written back before Save, so an unusable entry is replaced by the fallback.
         var port = int.TryParse(_port.Text.Trim(), out var parsed) && parsed is > 0 and <= 65_535
             ? parsed
-            : GameSettings.HostPort > 0 ? GameSettings.HostPort : 27015;
+            : GameSettings.HostPort > 0 ? GameSettings.HostPort : NetProtocol.DefaultPort;
         GameSettings.HostPort = port;
         GameSettings.MaxPlayers = (int)_maxPlayers.Value;
         GameSettings.Save();

@@ -1271,7 +1271,7 @@ public sealed partial class JoinScreen : MenuScreen
 		if (host.Length == 0) host = "127.0.0.1";
 		// A missing or out-of-range port falls back to 27015.
 		int port = int.TryParse(_port.Text, out var typed) && typed is > 0 and < 65536
-			? typed : 27015;
+			? typed : NetProtocol.DefaultPort;
 		if (host.Count(c => c == ':') == 1 || host.StartsWith('['))
 		{
 			if (MasterServer.TrySplitAddress(host, out string splitHost, out int splitPort))

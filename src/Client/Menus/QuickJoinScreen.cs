@@ -124,13 +124,13 @@ public sealed partial class QuickJoinScreen : MenuScreen
 
                 // A bracketed address without a port.
                 if (text.StartsWith('[') && text.EndsWith(']') && text.Length > 2)
-                    return new ParsedTarget(TargetKind.Direct, text[1..^1], 27015, string.Empty);
+                    return new ParsedTarget(TargetKind.Direct, text[1..^1], NetProtocol.DefaultPort, string.Empty);
 
                 return new ParsedTarget(TargetKind.Invalid, string.Empty, 0,
                     "Port must be a number between 1 and 65535.");
             }
 
-            return new ParsedTarget(TargetKind.Direct, text, 27015, string.Empty);
+            return new ParsedTarget(TargetKind.Direct, text, NetProtocol.DefaultPort, string.Empty);
         }
 
         // No colon or dot — an invite, unless that makes no sense either.
@@ -146,7 +146,7 @@ public sealed partial class QuickJoinScreen : MenuScreen
             return new ParsedTarget(TargetKind.Invalid, string.Empty, 0, "Address cannot contain spaces.");
 
         // A bare hostname.
-        return new ParsedTarget(TargetKind.Direct, text, 27015, string.Empty);
+        return new ParsedTarget(TargetKind.Direct, text, NetProtocol.DefaultPort, string.Empty);
     }
 
     private async void Submit()

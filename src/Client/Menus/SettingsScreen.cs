@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Zalteno.Core.App;
 using Zalteno.Core.Client.Widgets;
+using Zalteno.Core.Net;
 
 namespace Zalteno.Core.Client.Menus;
 
@@ -1403,7 +1404,7 @@ public sealed partial class SettingsScreen : MenuScreen
 
         Section(col, "HOSTING A GAME");
         // The hint text shows the default port, and at most 5 digits are accepted.
-        _hostPort = UiKit.Field(27015.ToString(), GameSettings.HostPort.ToString(), 5);
+        _hostPort = UiKit.Field(NetProtocol.DefaultPort.ToString(), GameSettings.HostPort.ToString(), 5);
         col.AddChild(UiKit.GlassRow("Default Host Port", _hostPort));
         // Whole numbers from 1 to 8.
         _maxPlayers = SliderRow(col, "Max Players Cap", 1f, 8f, 1f, GameSettings.MaxPlayers,
@@ -1446,7 +1447,7 @@ public sealed partial class SettingsScreen : MenuScreen
         _musicVol.Value = 0.75;
         _sfxVol.Value = 0.85;
         _ambientVol.Value = 0.8;
-        _hostPort.Text = 27015.ToString();
+        _hostPort.Text = NetProtocol.DefaultPort.ToString();
         _maxPlayers.Value = 8;
         _checkForUpdates.ButtonPressed = false;
         RefreshResolutionInfo();

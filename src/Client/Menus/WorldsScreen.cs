@@ -2,6 +2,7 @@ using System;
 using Godot;
 using Zalteno.Core.App;
 using Zalteno.Core.Client.Widgets;
+using Zalteno.Core.Net;
 
 namespace Zalteno.Core.Client.Menus;
 
@@ -151,8 +152,8 @@ public sealed partial class WorldsScreen : MenuScreen
         _dossierCard.AddChild(UiKit.GlassRow("Expedition Log", _selPlayed));
 
         // Listen port configuration row
-        var configuredPort = GameSettings.HostPort > 0 ? GameSettings.HostPort : 27015;
-        _port = UiKit.Field(27015.ToString(), configuredPort.ToString(), 5);
+        var configuredPort = GameSettings.HostPort > 0 ? GameSettings.HostPort : NetProtocol.DefaultPort;
+        _port = UiKit.Field(NetProtocol.DefaultPort.ToString(), configuredPort.ToString(), 5);
         _port.TextChanged += text =>
         {
             // Only ports 1 to 65535 are stored. Text such as "70000", "0" or "abc" leaves HostPort
@@ -173,7 +174,7 @@ public sealed partial class WorldsScreen : MenuScreen
 
         // The port help card reads the port the field shows and sets it as typing a valid one does;
         // setting the field's text raises no TextChanged, so the setter saves and labels it too.
-        _dossierCard.AddChild(new PortHelpCard(() => GameSettings.HostPort > 0 ? GameSettings.HostPort : 27015, port =>
+        _dossierCard.AddChild(new PortHelpCard(() => GameSettings.HostPort > 0 ? GameSettings.HostPort : NetProtocol.DefaultPort, port =>
         {
             GameSettings.HostPort = port;
             _port.Text = port.ToString();
@@ -267,7 +268,7 @@ public sealed partial class WorldsScreen : MenuScreen
 
             // A stored port of 0 or less falls back to 27015. The field is reset from settings on
             // every selection change.
-            var configuredPort = GameSettings.HostPort > 0 ? GameSettings.HostPort : 27015;
+            var configuredPort = GameSettings.HostPort > 0 ? GameSettings.HostPort : NetProtocol.DefaultPort;
             _port.Text = configuredPort.ToString();
             _selHost.Text = $"Listen Server // Port {configuredPort} // Cap {GameSettings.MaxPlayers} Survivors";
 
