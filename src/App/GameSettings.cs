@@ -78,8 +78,8 @@ public static class GameSettings
     {
         // The value is clamped on read as well as on write, so a hand-edited value outside 1–8
         // never reaches the host.
-        get => Mathf.Clamp(Get("network", "max_players", 8).AsInt32(), 1, 8);
-        set => Set("network", "max_players", Mathf.Clamp(value, 1, 8));
+        get => Mathf.Clamp(Get("network", "max_players", Net.NetProtocol.DefaultMaxPlayers).AsInt32(), 1, Net.NetProtocol.HardPlayerCap);
+        set => Set("network", "max_players", Mathf.Clamp(value, 1, Net.NetProtocol.HardPlayerCap));
     }
 
     public static bool HostPublicly

@@ -68,7 +68,7 @@ public static class LaunchOptions
     public static int Port { get; private set; } = NetProtocol.DefaultPort;
 
     /// <summary>`-maxplayers=N`.</summary>
-    public static int MaxPlayers { get; private set; } = 8;
+    public static int MaxPlayers { get; private set; } = NetProtocol.DefaultMaxPlayers;
 
     /// <summary>`-session=NAME`: the name the session is listed under; empty for the default.</summary>
     public static string SessionName { get; private set; } = string.Empty;
@@ -324,7 +324,7 @@ public static class LaunchOptions
         Difficulty = Difficulty.Easy;
         Features = string.Empty;
         Port = NetProtocol.DefaultPort;
-        MaxPlayers = 8;
+        MaxPlayers = NetProtocol.DefaultMaxPlayers;
         SessionName = string.Empty;
         Public = null;
         Silent = false;

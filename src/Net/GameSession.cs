@@ -155,7 +155,7 @@ public sealed partial class GameSession : Node
     /// <summary>The server-set rules string this session is running under - see SessionRules.</summary>
     public string Features { get; private set; } = string.Empty;
 
-    public int MaxPlayers { get; private set; } = 8;
+    public int MaxPlayers { get; private set; } = NetProtocol.DefaultMaxPlayers;
 
     public string WorldPresetId { get; private set; } = "archipelago";
 
