@@ -44,15 +44,15 @@ namespace Zalteno.Core.World.Foliage
         /// </summary>
         private static readonly GrassShape[] Shapes =
         {
-            // the reference blade, unchanged
+            // Fine — the reference blade, unchanged
             new(1.00f, 1.00f, 0.25f, 0.65f, 0.6f, 1.0f,  1.00f,  0.10f, 0f,     1f,   0.6f,  1f),
-            // Fine — short, thick, soft sward pile
+            // Broad — short, thick, soft sward pile
             new(0.72f, 1.25f, 0.50f, 0.90f, 0.45f, 0.75f, 1.55f, 0.30f, 0f,     0.8f, 1.2f,  1.2f),
-            // Broad — tall, thick, well-flexed tuft (the grassy meadow look)
+            // Wispy — tall, thick, well-flexed tuft (the grassy meadow look)
             new(1.30f, 0.90f, 0.30f, 0.70f, 0.35f, 0.65f, 0.85f, 0.10f, 0.28f, 1.5f, 1.0f,  1.4f),
             // Reed — tall and slender, only the crown bows, and only in the wind
             new(1.40f, 0.65f, 0.00f, 0.15f, 0.85f, 1.0f,  1.00f, 0.10f, 0.12f, 0.5f, 0.4f,  0.7f),
-            // Wispy — stiff straight whips that only earn it in the gusts
+            // Tussock — stiff straight whips that only earn it in the gusts
             new(0.58f, 1.50f, 0.60f, 1.00f, 0.70f, 1.0f,  0.85f, 0.15f, 0.40f, 0.4f, 0.3f,  0.8f),
         };
 
@@ -156,7 +156,7 @@ namespace Zalteno.Core.World.Foliage
                 if (w <= 0) continue;
 
                 var p = Table[i];
-                // Density sums over every biome, barren ones included. A cell half Meadow and half
+                // Density sums over every biome, barren ones included. A cell half Forest and half
                 // a zero-density biome gets 34 × 0.5 = 17.
                 density += p.Density * w;
                 // Scale, tint and pull come only from growing biomes, so a barren profile's
@@ -173,7 +173,7 @@ namespace Zalteno.Core.World.Foliage
                 }
             }
 
-            // Renormalise by the growing weight alone. With Meadow 0.25, Fjord 0.25 and the rest
+            // Renormalise by the growing weight alone. With Forest 0.25, Rainforest 0.25 and the rest
             // barren, grow = 0.5 and min = (0.65·0.25 + 0.85·0.25) / 0.5 = 0.75.
             if (grow > 1e-4f)
             {
@@ -213,7 +213,7 @@ namespace Zalteno.Core.World.Foliage
         {
             // The floor keeps near-black ground from dividing by zero.
             float luma = System.MathF.Max(Luminance(ground.R, ground.G, ground.B), 1e-3f);
-            // Scale the ground to the tint's luminance. Meadow's tint has luma ≈ 0.161, so grey
+            // Scale the ground to the tint's luminance. Forest's tint has luma ≈ 0.161, so grey
             // ground at 0.3 becomes ≈ 0.161 grey. With pull 0.12, R = 0.09 + (0.161 − 0.09)·0.12 ≈
             // 0.099, then ×1.12 ≈ 0.110.
             float isoBoost = Luminance(tint.R, tint.G, tint.B) / luma;
@@ -250,8 +250,8 @@ namespace Zalteno.Core.World.Foliage
             for (int i = 0; i < 15; i++)
             {
                 // Each share is weight × density, so denser biomes claim more blades than their
-                // weight alone. Meadow 0.5 (34) against Grassland 0.5 (44) gives 17 to 22, about
-                // 56% Grassland.
+                // weight alone. Forest 0.5 (34) against Savanna 0.5 (44) gives 17 to 22, about
+                // 56% Savanna.
                 float share = weights[i] * Table[i].Density;
                 if (share > 0f)
                 {
