@@ -113,7 +113,7 @@ namespace Zalteno.Core.Server
 					// and admin case. This sets the local fog only.
 					float radius = (World.WorldRuntime.Current?.Preset.WorldRadius ?? 20000f) + 2000f;
 					// No heightfield in hand here, so the walk is the bounding
-					// square (Issue 7.5's accepted fallback): a client with no
+					// square (the accepted fallback): a client with no
 					// authority to ask has nothing to trim the disc against.
 					int revealed = fog.RevealChunks(Vector2.Zero, radius, now);
 					return $"Revealed the whole map ({revealed} new chunks).";

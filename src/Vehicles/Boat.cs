@@ -48,7 +48,7 @@ public sealed partial class Boat : Vehicle
     private LightMode _lights = LightMode.Off;
 
     // ------------------------------------------------------------------- impact
-    // How long it has been nearly still with the engine off and no way on (K-25).
+    // How long it has been nearly still with the engine off and no way on.
     // Only ticks while the world can leave this boat asleep - grounded boats are
     // not driven.
     private float _restTimer;
@@ -353,7 +353,7 @@ public sealed partial class Boat : Vehicle
     /// The hull's immersion (m): depth of the keel below the water surface, 0
     /// above it. Ground round the boat raises it naturally - the hull catches
     /// where it meets land inside the KCC bottom frame instead of tunnelling -
-    /// no ride-height line that would cut the sea away (K-21).
+    /// no ride-height line that would cut the sea away.
     /// </summary>
     public float Immersion => _immersion;
 
@@ -399,7 +399,7 @@ public sealed partial class Boat : Vehicle
     protected override float WreckReach => 3.2f;
 
     // A holed boat sinking in deep water lies flat and keeps going, spray and
-    // smoke included (K-28); only ground close enough that the boat could be
+    // smoke included; only ground close enough that the boat could be
     // resting on it stops the dressing.
     protected override bool DressesWreck
     {
@@ -433,7 +433,7 @@ public sealed partial class Boat : Vehicle
         LinearDampMode = DampMode.Replace;
         AngularDampMode = DampMode.Replace;
         // Body damping, reinstated: 5 % per second about the
-        // centre of mass, two orders under the Decision 13.2 ceiling, and the
+        // centre of mass, two orders under the ceiling, and the
         // cheap settling for coast-down and slow-motion turns.
         LinearDamp = 0;
         // Replace mode with LinearDamp 0 means no linear damping at all. Only the 0.05 angular
@@ -459,7 +459,7 @@ public sealed partial class Boat : Vehicle
         // BuildWaterCap, which BuildHydro calls, converts into this rest frame, so it must be
         // captured first.
         _modelRest = Drawn.Local;
-        // The model's own instances (K-13): the archive is the
+        // The model's own instances: the archive is the
         // source of truth, live scene nodes are never walked for moving parts.
         // Null where the model has no part of that name - the boat runs, and the
         // missing part stays missing.
@@ -467,7 +467,7 @@ public sealed partial class Boat : Vehicle
         BuildHydro();
 
         // The model's own prop node is what gets driven, about the model's own axis
-        // (boats.json N3 fix 5.12); the prop pivot is derived from it here, the one
+        // (boats.json); the prop pivot is derived from it here, the one
         // place both are in the boat's flat _Ready frame.
         foreach (var m in _motors)
         {
@@ -492,7 +492,7 @@ public sealed partial class Boat : Vehicle
             }
             else
             {
-                m.PropOffset = new Vector3(0, -1.02f, 0.62f); // K-21 prop station
+                m.PropOffset = new Vector3(0, -1.02f, 0.62f); // prop station
             }
             // The intake sits just above the hull's own keel line:
             // a jet drinks at the surface, so a boat running its model's ride height
@@ -569,7 +569,7 @@ public sealed partial class Boat : Vehicle
             return;
         }
 
-        // The bundled hulls (K-24): when the model carries its own
+        // The bundled hulls: when the model carries its own
         // Hull_*-named convex shells and the profile gave none, they ARE the
         // collision fit - one convex each.
         if (BuildHullsFromModel())

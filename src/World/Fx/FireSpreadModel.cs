@@ -231,7 +231,7 @@ public static class FireSpreadModel
 
     /// <summary>Lookup for the open-fire wave. Non-flammable = <c>default</c>:
     /// <see cref="Flammability.CanIgnite"/> false and the sentinel ignition threshold.
-    /// VQ5: <paramref name="material"/> is the cell's own kind — callers stamp kinds at build.</summary>
+    /// <paramref name="material"/> is the cell's own kind — callers stamp kinds at build.</summary>
     public static Flammability ProfileOf(MaterialKind material)
     {
         // Any kind not listed falls back to NonFlammable.
@@ -838,7 +838,7 @@ public static class FireSpreadModel
     }
 
     /// <summary>No inherent flammability. Lamps/wicks stay inert.
-    /// VF.6: furniture binds <see cref="FurnitureProfile"/>, not this inert profile.
+    /// Furniture binds <see cref="FurnitureProfile"/>, not this inert profile.
     /// <c>NonFlammable</c> is the fallback <see cref="ProfileOf"/>
     /// returns for any other kind (stone, masonry, water, glass).</summary>
     private static readonly Flammability NonFlammable = new()
@@ -866,7 +866,7 @@ public static class FireSpreadModel
         FlameScale = 0.92f,
     };
 
-    /// <summary>VF.6: dry fabric catches between brush and softwood.</summary>
+    /// <summary>Dry fabric catches between brush and softwood.</summary>
     private static readonly Flammability FurnitureProfile = new()
     {
         CanIgnite = true,
