@@ -1448,7 +1448,7 @@ public sealed partial class SettingsScreen : MenuScreen
         _sfxVol.Value = 0.85;
         _ambientVol.Value = 0.8;
         _hostPort.Text = NetProtocol.DefaultPort.ToString();
-        _maxPlayers.Value = 8;
+        _maxPlayers.Value = NetProtocol.DefaultMaxPlayers;
         _checkForUpdates.ButtonPressed = false;
         RefreshResolutionInfo();
     }
