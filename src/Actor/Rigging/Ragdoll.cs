@@ -1076,13 +1076,13 @@ public sealed partial class Ragdoll : PhysicalBoneSimulator3D
         if (hinge)
         {
             // A conscious trip halves the upper limit (at most 65°) and keeps the lower near zero.
-            float fora = isConsciousTrip ? Mathf.Min(upper * 0.5f, 65f) : upper;
-            float lora = isConsciousTrip ? Mathf.Max(lower, -2f) : lower;
+            float upperLimit = isConsciousTrip ? Mathf.Min(upper * 0.5f, 65f) : upper;
+            float lowerLimit = isConsciousTrip ? Mathf.Max(lower, -2f) : lower;
             bone.Set("joint_constraints/angular_limit_enabled", true);
             // Negated and swapped. Example: limits -24..110 become -110..24. A conscious trip
             // makes them -55..2.
-            bone.Set("joint_constraints/angular_limit_lower", -fora);
-            bone.Set("joint_constraints/angular_limit_upper", -lora);
+            bone.Set("joint_constraints/angular_limit_lower", -upperLimit);
+            bone.Set("joint_constraints/angular_limit_upper", -lowerLimit);
             return;
         }
         float swings = isConsciousTrip ? ConeSpans(role, true).Swing : swing;
