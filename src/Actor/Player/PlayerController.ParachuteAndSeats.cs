@@ -22,16 +22,16 @@ public partial class PlayerController : CharacterBody3D
 		// lean to the visual; change them in all places together.
 		float bankMag = bankRad * 0.85f;
 		float pitchMag = pitchRad * 0.70f;
-		var sfp = new Basis(Vector3.Up, yaw)
+		var lean = new Basis(Vector3.Up, yaw)
 			* new Basis(Vector3.Forward, bankMag)
 			* new Basis(Vector3.Right, pitchMag);
-		var withModel = sfp * new Basis(Vector3.Up, Mathf.DegToRad(modelYawOffsetDeg));
+		var withModel = lean * new Basis(Vector3.Up, Mathf.DegToRad(modelYawOffsetDeg));
 		var pivot = new Vector3(0f, 1.44f, 0f);
 		// The origin offset keeps the pivot 1.44 above the feet fixed while the body leans about
-		// it. With no bank or pitch, sfp is a pure yaw, which leaves the on-axis pivot where it
+		// it. With no bank or pitch, lean is a pure yaw, which leaves the on-axis pivot where it
 		// was, so the origin is zero. The model yaw offset also turns about Up, so it cannot move
 		// the pivot and is left out here.
-		var origin = pivot - sfp * pivot;
+		var origin = pivot - lean * pivot;
 		return new Transform3D(withModel, origin);
 	}
 
