@@ -190,9 +190,9 @@ public partial class LimbClearance : SkeletonModifier3D
         // Ray runs from the body's axis at shoulder height out to the hand, so surfaces between
         // torso and hand are found.
         var wantedHand = toWorld * new Vector3(axis.X, start.Y, axis.Z);
-        var havok = Overlap(space, wantedHand, toWorld * hand.Origin, radius, SolidMask, out float handDepth, out var handNormal);
+        var handBlocked = Overlap(space, wantedHand, toWorld * hand.Origin, radius, SolidMask, out float handDepth, out var handNormal);
 
-        if (havok)
+        if (handBlocked)
         {
             // Normal is kept after contact ends, so the gradual release still moves along the last
             // surface's normal.
@@ -204,13 +204,13 @@ public partial class LimbClearance : SkeletonModifier3D
         limb.ElbowBlocked = Overlap(space, wantedHand, relaxedElbow, radius * ReleaseRate, SolidMask, out float elbowDepth, out var elbowNormal);
 
         // Hand contact takes precedence over the elbow for the push direction.
-        if (limb.ElbowBlocked && !havok)
+        if (limb.ElbowBlocked && !handBlocked)
         {
             limb.Normal = elbowNormal;
         }
 
         // Only the hand depth moves the hand. A blocked elbow only changes the bend hint.
-        limb.Depth = Settle(limb.Depth, havok ? handDepth : 0f, dt);
+        limb.Depth = Settle(limb.Depth, handBlocked ? handDepth : 0f, dt);
 
         // Pose is left as animated when there is no push and the elbow is free.
         if (limb.Depth < 1e-4f && !limb.ElbowBlocked)
