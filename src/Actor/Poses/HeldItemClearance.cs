@@ -183,19 +183,19 @@ public partial class HeldItemClearance : SkeletonModifier3D
         // A firearm turns only about a horizontal axis: against a floor or a ceiling it pitches,
         // against a wall it turns about the axis across the item and up. Anything else turns
         // straight away from the surface it ran into.
-        Vector3 windor;
+        Vector3 turnToward;
         if (player.HoldingFirearm)
         {
             var flat = new Vector3(heldDir.X, 0, heldDir.Z);
-            windor = up.Y > 0.5f ? (flat.LengthSquared() > 1e-6f ? flat.Normalized() : up)
+            turnToward = up.Y > 0.5f ? (flat.LengthSquared() > 1e-6f ? flat.Normalized() : up)
                 : up.Y < -0.5f ? Vector3.Down
                 : Vector3.Up;
         }
         else
-            windor = up;
+            turnToward = up;
         // Fallbacks for when the chosen direction is parallel to the item line, where the cross
         // product vanishes.
-        var axis = heldDir.Cross(windor);
+        var axis = heldDir.Cross(turnToward);
         if (axis.LengthSquared() < 1e-6f)
             axis = heldDir.Cross(Vector3.Up);
         if (axis.LengthSquared() < 1e-6f)
