@@ -309,8 +309,8 @@ public partial class ThirdPersonCamera : Node3D
 
         Rid rid = _target is CollisionObject3D collider ? collider.GetRid() : default;
         // Unless the caller passes a mask, layer bit 4096 is removed from the aim ray.
-        uint titaniumMask = mask ?? (CollisionMask & ~4096u);
-        RayHit hit = Rays.Cast(space, from, to, titaniumMask, rid, false);
+        uint rayMask = mask ?? (CollisionMask & ~4096u);
+        RayHit hit = Rays.Cast(space, from, to, rayMask, rid, false);
 
         if (hit.Collided)
         {
