@@ -46,8 +46,8 @@ public partial class ThirdPersonCamera : Node3D
             : Mathf.Lerp(_currentForwardOffset, targetForward, SmoothingWeight(SideOffsetLag, dt));
 
         // While aiming a firearm on foot the offsets fade out with the aim blend.
-        float mannequin = (Ride is null && _target is PlayerController { HoldingFirearm: true, HoldingBow: false }) ? _aimBlend : 0.0f;
-        float viewBlend = 1f - mannequin;
+        float aimFade = (Ride is null && _target is PlayerController { HoldingFirearm: true, HoldingBow: false }) ? _aimBlend : 0.0f;
+        float viewBlend = 1f - aimFade;
         _pitchPivot.Position = new Vector3(_currentShoulderOffset * viewBlend, 0f, -_currentForwardOffset * viewBlend);
     }
 
