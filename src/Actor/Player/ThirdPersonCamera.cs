@@ -680,11 +680,11 @@ public partial class ThirdPersonCamera : Node3D
         UpdateCrouch(dt);
 
         // On foot, turn the drawn weapon to the camera's facing.
-        if (Ride == null && _target is PlayerController athlete && _camera != null)
+        if (Ride == null && _target is PlayerController player && _camera != null)
         {
             var basis = _camera.GlobalTransform.Basis;
             // Camera basis Z points backward; its atan2 is the yaw handed to the drawn weapon.
-            athlete.FaceDrawnToView((float)Mathf.Atan2(basis.Z.X, basis.Z.Z));
+            player.FaceDrawnToView((float)Mathf.Atan2(basis.Z.X, basis.Z.Z));
         }
         FollowTarget(dt);
         ApplyZoom(dt);
