@@ -309,23 +309,23 @@ public partial class PlayerController : CharacterBody3D
                 if (animal?.Record is { IsDead: false })
                 {
                     // A hit with no shape entry counts as shape 0.
-                    int palestShape = hit.TryGetValue("shape", out var shape) ? shape.AsInt32() : 0;
-                    bool headBid = rig.ZoneOfShape(palestShape) == HitZone.Head;
+                    int shapeIndex = hit.TryGetValue("shape", out var shape) ? shape.AsInt32() : 0;
+                    bool isHead = rig.ZoneOfShape(shapeIndex) == HitZone.Head;
                     // The first hit is kept until a head shape arrives; once a head is held,
                     // nothing replaces it.
-                    if (best.Collided && (bestIsHead || !headBid))
+                    if (best.Collided && (bestIsHead || !isHead))
                     {
                         continue;
                     }
 
-                    bestIsHead = headBid;
+                    bestIsHead = isHead;
                     best = new RayHit(
                         Collided: true,
                         Position: point,
                         Normal: -dir,
                         Collider: rig,
                         Rid: hit.TryGetValue("rid", out var rid) ? rid.AsRid() : default,
-                        Shape: palestShape);
+                        Shape: shapeIndex);
                 }
             }
         }
