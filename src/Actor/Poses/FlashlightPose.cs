@@ -284,9 +284,9 @@ public partial class FlashlightPose : SkeletonModifier3D
         // A raised glance zeroes both blends, so the torch points along the hand.
         float settle = Character.GlanceRaised ? 0f : Mathf.Max(Raise, UnderPistol);
         pointing = (-across).Lerp((beamTarget - palmAt).Normalized(), settle);
-        float greet = Character.GlanceRaised ? 0f : Mathf.Max(OnLongGun, UnderPistol);
-        if (greet > 0.001f && gunAway is Vector3 away)
-            pointing = pointing.Normalized().Lerp(away, greet);
+        float alongGun = Character.GlanceRaised ? 0f : Mathf.Max(OnLongGun, UnderPistol);
+        if (alongGun > 0.001f && gunAway is Vector3 away)
+            pointing = pointing.Normalized().Lerp(away, alongGun);
 
         light.Place(skeleton, palmAt, pointing);
 
