@@ -637,7 +637,7 @@ public partial class PlayerController : CharacterBody3D
         if (world != null)
             WaterFlow += WorldEdge.Current(world.Preset, GlobalPosition);
 
-        float crown                     = IsCrouching ? SwimSprintMultiplier : HeadHeight;
+        float crown                     = IsCrouching ? 1.15f : HeadHeight;
         Vector3 head                    = GlobalPosition + Vector3.Up * crown;
         HeadDepth                       = water.DepthAt(head);
         IsSubmerged                     = HeadDepth > 0f;

@@ -443,7 +443,7 @@ public partial class PlayerController
         if (space == null) return 1f;
         var right = new Vector3(cameraBasis.X.X, 0, cameraBasis.X.Z);
         if (right.LengthSquared() < 0.0001f) return 1f;
-        Vector3 eye = GlobalPosition + Vector3.Up * (IsCrouching ? SwimSprintMultiplier : HeadHeight);
+        Vector3 eye = GlobalPosition + Vector3.Up * (IsCrouching ? 1.15f : HeadHeight);
         Vector3 reach = eye + right.Normalized() * Mathf.Sign(side) * 0.65f;
         RayHit hit = Rays.Cast(space, eye, reach, CollisionMask, GetRid());
         // The probe is 0.65 m long and the first 0.2 m is kept clear. A hit at 0.65 m allows a
