@@ -109,7 +109,7 @@ public partial class PlayerController
             var material = new StandardMaterial3D
             {
                 AlbedoColor = new Color(0.86f, 0.68f, 0.24f, 0.78f),
-                Roughness = EmbedDepth,
+                Roughness = 0.1f,
                 Metallic = 0.05f,
                 Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
                 ShadingMode = BaseMaterial3D.ShadingModeEnum.PerPixel,
