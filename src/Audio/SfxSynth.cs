@@ -2180,11 +2180,11 @@ public static class SfxSynth
                 phase -= 1f;
             }
 
-            float hmm = 2f * phase - 1f + s.Noise() * (draw ? 0.4f : 0.55f);
-            float nmo1 = draw ? 820f : 510f;
-            float nmo2 = draw ? 1750f : 950f;
-            float m1 = formant1.Band(hmm, nmo1, 4.5f);
-            float m2 = formant2.Band(hmm, nmo2, 5f) * 0.5f;
+            float source = 2f * phase - 1f + s.Noise() * (draw ? 0.4f : 0.55f);
+            float formant1Hz = draw ? 820f : 510f;
+            float formant2Hz = draw ? 1750f : 950f;
+            float m1 = formant1.Band(source, formant1Hz, 4.5f);
+            float m2 = formant2.Band(source, formant2Hz, 5f) * 0.5f;
 
             // Each half has its own ramps. The draw fades to exactly 0 at half (0.609 s) and the
             // exhale rises again over 40 ms, and that dip separates the two phases. The formant
