@@ -1952,40 +1952,40 @@ public static class SfxSynth
     {
         float seconds = 0.65f;
         float[] a = s.Buffer(seconds);
-        var gum = new Svf();
-        var atSpeed = new Svf();
-        var bypass = new Svf();
+        var formant1 = new Svf();
+        var formant2 = new Svf();
+        var rumble = new Svf();
 
-        float prescale = s.Vary(0.08f);
+        float pitch = s.Vary(0.08f);
         float phase = 0f;
-        float prodReset = 1f;
+        float cycleLevel = 1f;
 
         for (int i = 0; i < a.Length; i++)
         {
             float t = s.T(i);
             float u = t / seconds;
 
-            float rate = Lerp(90f, 135f, u) * prescale;
+            float rate = Lerp(90f, 135f, u) * pitch;
             phase += rate / SampleRate;
             if (phase >= 1f)
             {
                 phase -= 1f;
-                prodReset = 0.3f + s.Unit() * 0.8f;
+                cycleLevel = 0.3f + s.Unit() * 0.8f;
             }
 
             // A fast flutter over the carrier rather than a sustained tone.
-            float barking = 1f + 0.5f * MathF.Sin(Tau * 32f * t);
+            float flutter = 1f + 0.5f * MathF.Sin(Tau * 32f * t);
             // The flutter swings the saw's level between 0.5 and 1.5 at 32 Hz, on top of a
             // per-cycle level of 0.3-1.1.
-            float teeth = (2f * phase - 1f) * prodReset * barking + s.Noise() * 0.45f;
+            float source = (2f * phase - 1f) * cycleLevel * flutter + s.Noise() * 0.45f;
 
-            float s1 = Lerp(680f, 850f, u);
-            float s2 = 1420f;
-            float s1b = gum.Band(teeth, s1, 4.5f) + atSpeed.Band(teeth, s2, 5f) * 0.5f;
-            float lowRumble = bypass.Low(s.Noise(), 320f, 1.5f) * 0.35f;
+            float formant1Hz = Lerp(680f, 850f, u);
+            float formant2Hz = 1420f;
+            float voice = formant1.Band(source, formant1Hz, 4.5f) + formant2.Band(source, formant2Hz, 5f) * 0.5f;
+            float lowRumble = rumble.Low(s.Noise(), 320f, 1.5f) * 0.35f;
 
             float louden = MathF.Min(t / 0.05f, 1f) * MathF.Min((seconds - t) / 0.12f, 1f);
-            a[i] = MathF.Tanh((s1b + lowRumble) * 2.2f) * louden;
+            a[i] = MathF.Tanh((voice + lowRumble) * 2.2f) * louden;
         }
         return a;
     }
