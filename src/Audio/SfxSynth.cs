@@ -2263,13 +2263,13 @@ public static class SfxSynth
     {
         float seconds = 1.85f;
         float[] a = s.Buffer(seconds);
-        var hyd1 = new Svf();
-        var hyd2 = new Svf();
-        var hyd3 = new Svf();
+        var formant1 = new Svf();
+        var formant2 = new Svf();
+        var nasal = new Svf();
 
-        float squelch = s.Vary(0.06f);
+        float pitch = s.Vary(0.06f);
         float phase = 0f;
-        float bleed = s.Unit() * Tau;
+        float vibratoPhase = s.Unit() * Tau;
 
         for (int i = 0; i < a.Length; i++)
         {
@@ -2279,7 +2279,7 @@ public static class SfxSynth
             float pitchExcursion = u < 0.25f ? Lerp(120f, 780f, u / 0.25f)
                                   : u < 0.72f ? 820f
                                   : Lerp(820f, 95f, (u - 0.72f) / 0.28f);
-            float rate = pitchExcursion * squelch * (1f + 0.02f * MathF.Sin(6f * MathF.Tau * t + bleed));
+            float rate = pitchExcursion * pitch * (1f + 0.02f * MathF.Sin(6f * MathF.Tau * t + vibratoPhase));
 
             phase += rate / SampleRate;
             if (phase >= 1f)
@@ -2288,10 +2288,10 @@ public static class SfxSynth
             }
 
             float bugle = MathF.Sin(Tau * phase) + 0.25f * (2f * phase - 1f) + s.Noise() * 0.2f;
-            float b1 = hyd1.Band(bugle, Lerp(700f, 1200f, u < 0.5f ? u * 2f : (1f - u) * 2f), 5f);
-            float b2 = hyd2.Band(bugle, 2200f, 5f) * 0.4f;
+            float b1 = formant1.Band(bugle, Lerp(700f, 1200f, u < 0.5f ? u * 2f : (1f - u) * 2f), 5f);
+            float b2 = formant2.Band(bugle, 2200f, 5f) * 0.4f;
             // The nasal stress - only active across the held middle of the call.
-            float b3 = hyd3.Band(bugle, 1600f, 7f) * (u > 0.25f && u < 0.75f ? 0.5f : 0f);
+            float b3 = nasal.Band(bugle, 1600f, 7f) * (u > 0.25f && u < 0.75f ? 0.5f : 0f);
 
             float louden = MathF.Min(t / 0.12f, 1f) * MathF.Min((seconds - t) / 0.28f, 1f);
             a[i] = MathF.Tanh((b1 + b2 + b3) * 2.2f) * louden;
