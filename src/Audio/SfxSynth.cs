@@ -2084,7 +2084,7 @@ public static class SfxSynth
         float[] a = s.Buffer(seconds);
         var e1c = new Svf();
         var e2c = new Svf();
-        var jetter = new Svf();
+        var breath = new Svf();
 
         float instability = s.Vary(0.06f);
         float phase = 0f;
@@ -2114,7 +2114,7 @@ public static class SfxSynth
             float e1 = e1c.Band(neigh, Lerp(980f, 1400f, u < 0.5f ? u * 2f : (1f - u) * 2f), 5f);
             float e2 = e2c.Band(neigh, 2100f, 4.5f) * 0.4f;
             // Unvoiced air - stronger as the call falls away at the end.
-            float unvoiced = jetter.High(s.Noise(), 2800f, 1f) * (u > 0.65f ? 0.25f : 0.08f);
+            float unvoiced = breath.High(s.Noise(), 2800f, 1f) * (u > 0.65f ? 0.25f : 0.08f);
 
             float louden = MathF.Min(t / 0.08f, 1f) * MathF.Min((seconds - t) / 0.22f, 1f);
             a[i] = MathF.Tanh((e1 + e2 + unvoiced) * 2.2f) * louden;
