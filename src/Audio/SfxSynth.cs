@@ -1906,9 +1906,9 @@ public static class SfxSynth
         var formant2 = new Svf();
         var breathBand = new Svf();
 
-        float cartridge = s.Vary(0.06f);
+        float pitch = s.Vary(0.06f);
         float phase = 0f;
-        float amount = s.Unit() * Tau;
+        float vibratoPhase = s.Unit() * Tau;
 
         for (int i = 0; i < a.Length; i++)
         {
@@ -1920,7 +1920,7 @@ public static class SfxSynth
             // Hz, and both formants track the same curve.
             float pitchExcursion = u < 0.35f ? MathF.Sin(u / 0.35f * MathF.PI * 0.5f) : u < 0.7f ? 1f : MathF.Cos((u - 0.7f) / 0.3f * MathF.PI * 0.5f);
 
-            float rate = Lerp(260f, 440f, pitchExcursion) * cartridge * (1f + 0.025f * MathF.Sin(Tau * 5.2f * t + amount));
+            float rate = Lerp(260f, 440f, pitchExcursion) * pitch * (1f + 0.025f * MathF.Sin(Tau * 5.2f * t + vibratoPhase));
             phase += rate / SampleRate;
             if (phase >= 1f)
             {
@@ -2004,9 +2004,9 @@ public static class SfxSynth
         var low2 = new Svf();
         var breathBand = new Svf();
 
-        float cartridge = s.Vary(0.07f);
+        float pitch = s.Vary(0.07f);
         float phase = 0f;
-        float amount = s.Unit() * Tau;
+        float vibratoPhase = s.Unit() * Tau;
 
         for (int i = 0; i < a.Length; i++)
         {
@@ -2014,7 +2014,7 @@ public static class SfxSynth
             float u = t / seconds;
 
             float swell = MathF.Sin(MathF.PI * u);
-            float rate = (95f + 30f * swell) * cartridge * (1f + 0.02f * MathF.Sin(Tau * 4.2f * t + amount));
+            float rate = (95f + 30f * swell) * pitch * (1f + 0.02f * MathF.Sin(Tau * 4.2f * t + vibratoPhase));
             phase += rate / SampleRate;
             if (phase >= 1f)
             {
@@ -2046,7 +2046,7 @@ public static class SfxSynth
         var o2c = new Svf();
         var o3c = new Svf();
 
-        float cartridge = s.Vary(0.08f);
+        float pitch = s.Vary(0.08f);
         float phase = 0f;
 
         for (int i = 0; i < a.Length; i++)
@@ -2055,7 +2055,7 @@ public static class SfxSynth
             float u = t / seconds;
 
             // Falling rather than swelling - the push easing off as the effort drains.
-            float rate = Lerp(145f, 100f, u) * cartridge;
+            float rate = Lerp(145f, 100f, u) * pitch;
             phase += rate / SampleRate;
             if (phase >= 1f)
             {
@@ -2208,7 +2208,7 @@ public static class SfxSynth
         var o1c = new Svf();
         var o2c = new Svf();
 
-        float cartridge = s.Vary(0.08f);
+        float pitch = s.Vary(0.08f);
         float phase = 0f;
 
         for (int i = 0; i < a.Length; i++)
@@ -2216,7 +2216,7 @@ public static class SfxSynth
             float t = s.T(i);
             float u = t / seconds;
 
-            float rate = Lerp(195f, 145f, u) * cartridge;
+            float rate = Lerp(195f, 145f, u) * pitch;
             phase += rate / SampleRate;
             if (phase >= 1f)
             {
@@ -2311,7 +2311,7 @@ public static class SfxSynth
         var o2c = new Svf();
         var hiss = new Svf();
 
-        float cartridge = s.Vary(0.08f);
+        float pitch = s.Vary(0.08f);
         float phase = 0f;
 
         for (int i = 0; i < a.Length; i++)
@@ -2319,7 +2319,7 @@ public static class SfxSynth
             float t = s.T(i);
             float u = t / seconds;
 
-            float rate = Lerp(320f, 180f, u) * cartridge;
+            float rate = Lerp(320f, 180f, u) * pitch;
             phase += rate / SampleRate;
             if (phase >= 1f)
             {
