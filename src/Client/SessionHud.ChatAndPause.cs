@@ -96,9 +96,9 @@ namespace Zalteno.Core.Client
 						builder.AppendLine($"Ground: {grip.Kind}   tyre x{grip.TyreGrip:F2}   foot x{grip.FootGrip:F2}   pace x{grip.FootSpeed:F2}");
 					}
 
-					var freak = runtime.Field.Regions.KindAt(where.X, where.Z, out var kind, out var strength)
+					var region = runtime.Field.Regions.KindAt(where.X, where.Z, out var kind, out var strength)
 						            ? $"{Regions.NameOf(kind)} ({strength * 100f:0}%)" : "open sea";
-					builder.AppendLine($"Frontier: {Frontier.NameOf(Frontier.RingAt(runtime.Preset, where.X, where.Z), runtime.Preset)}   Region: {freak}");
+					builder.AppendLine($"Frontier: {Frontier.NameOf(Frontier.RingAt(runtime.Preset, where.X, where.Z), runtime.Preset)}   Region: {region}");
 				}
 
 				builder.AppendLine($"Seed: {runtime.Seed}   Preset: {runtime.Preset.Id}");
