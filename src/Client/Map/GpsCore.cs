@@ -166,19 +166,19 @@ public static class GpsPlanner {
     readonly GpsModeTuning _t;
     readonly GpsTravelMode _mode;
     readonly Vector2 _origin;
-    readonly float _c;
+    readonly float _cellSize;
     readonly Dictionary<long, Cell> _cells;
     readonly Dictionary<long, Visit> _visits;
     readonly float _roadReach;
     long _start;
 
     public Search( IGpsGround ground, GpsModeTuning t, GpsTravelMode mode,
-      Vector2 origin, float c ) {
-      (_ground, _t, _mode, _origin, _c) = (ground, t, mode, origin, c);
+      Vector2 origin, float cellSize ) {
+      (_ground, _t, _mode, _origin, _cellSize) = (ground, t, mode, origin, cellSize);
       _cells = [];
       _visits = [];
       // Example: 10 m cells reach 7.1 m, just over half the cell's diagonal.
-      _roadReach = _c * 0.71f; // road built into a cell's own reach, diagonal included
+      _roadReach = _cellSize * 0.71f; // road built into a cell's own reach, diagonal included
     }
 
     /// <summary>
@@ -189,13 +189,13 @@ public static class GpsPlanner {
     static (int i, int j) Unkey( long key ) => ((int)(key >> 32), (int)(key & 0xFFFFFFFF));
 
     public long KeyNear( Vector2 at ) {
-      var k = (at - _origin) / _c;
+      var k = (at - _origin) / _cellSize;
       return Key( Mathf.RoundToInt( k.X ), Mathf.RoundToInt( k.Y ) );
     }
 
     public Vector2 Centre( long key ) {
       var (i, j) = Unkey( key );
-      return _origin + new Vector2( i, j ) * _c;
+      return _origin + new Vector2( i, j ) * _cellSize;
     }
 
     /// <summary>
@@ -228,8 +228,8 @@ public static class GpsPlanner {
     public long? NearestPassable( Vector2 target, float reach ) {
       const int CoarseMetres = 120;
       // stride at least 1, so a short reach still steps outwards
-      int coarse = Math.Max( 1, Mathf.CeilToInt( reach / CoarseMetres / _c ) );
-      int cap = Mathf.CeilToInt( reach / ( _c * coarse ) );
+      int coarse = Math.Max( 1, Mathf.CeilToInt( reach / CoarseMetres / _cellSize ) );
+      int cap = Mathf.CeilToInt( reach / ( _cellSize * coarse ) );
       var (ci, cj) = Unkey( KeyNear( target ) );
       for ( int ring = 1; ring <= cap; ring++ ) {
         long? best = null;
@@ -323,7 +323,7 @@ public static class GpsPlanner {
           if ( di != 0 && dj != 0 && ( !Passable( Key( i + di, j ) ) || !Passable( Key( i, j + dj ) ) ) )
             continue;
           var neighbour = Sample( next );
-          float step = StepCost( in cell, in neighbour, length * _c );
+          float step = StepCost( in cell, in neighbour, length * _cellSize );
           if ( float.IsPositiveInfinity( step ) ) continue;
           float g = now.G + step;
           // seen is only meaningful when the key exists, so the ContainsKey test guards it.
