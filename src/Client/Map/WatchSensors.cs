@@ -186,12 +186,12 @@ public static class WatchSensors
                 var field = DepositField.Current;
                 if (field is not null)
                 {
-                    uint gw = field.Ledger.GoneOf(cell, BreakLedger.Now());
-                    int pi = DepositScatter.PieceCount(cell);
+                    uint gone = field.Ledger.GoneOf(cell, BreakLedger.Now());
+                    int pieces = DepositScatter.PieceCount(cell);
                     // A cell whose piece count is zero never counts as exhausted, so it keeps
                     // being sensed. Otherwise it drops out once the gone count reaches the piece
                     // count, e.g. 3 gone of 3.
-                    if (gw >= pi && pi > 0) continue;
+                    if (gone >= pieces && pieces > 0) continue;
                 }
                 results.Add(new OrePing(wp, Mathf.Sqrt(dsq), kind.Id, kind.Name, OreColour(kind.Id)));
             }
