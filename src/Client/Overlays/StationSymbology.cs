@@ -106,9 +106,9 @@ public partial class StationSymbology : Control
         Line(Compass + new Vector2(-10F, -34F), Compass + new Vector2(0F, -42F));
         Line(Compass + new Vector2(10F, -34F), Compass + new Vector2(0F, -42F));
         // The sector spans half the field of view on either side of the gun line.
-        float Half2 = View.FovDegrees * 0.5F;
-        Line(Compass, Compass + (B(Yaw - Half2) * 34F));                                       // the sector it sees at this zoom
-        Line(Compass, Compass + (B(Yaw + Half2) * 34F));
+        float HalfFov = View.FovDegrees * 0.5F;
+        Line(Compass, Compass + (B(Yaw - HalfFov) * 34F));                                     // the sector it sees at this zoom
+        Line(Compass, Compass + (B(Yaw + HalfFov) * 34F));
         // A wider shade stroke sits under the ink so the gun line stands out from the thinner
         // strokes.
         DrawLine(Compass, Compass + (B(Yaw) * 48F), Shade, 5F);
