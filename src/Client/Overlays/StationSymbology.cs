@@ -107,12 +107,12 @@ public partial class StationSymbology : Control
         Line(Compass + new Vector2(10F, -34F), Compass + new Vector2(0F, -42F));
         // The sector spans half the field of view on either side of the gun line.
         float HalfFov = View.FovDegrees * 0.5F;
-        Line(Compass, Compass + (B(Yaw - HalfFov) * 34F));                                     // the sector it sees at this zoom
-        Line(Compass, Compass + (B(Yaw + HalfFov) * 34F));
+        Line(Compass, Compass + (YawDirection(Yaw - HalfFov) * 34F));                          // the sector it sees at this zoom
+        Line(Compass, Compass + (YawDirection(Yaw + HalfFov) * 34F));
         // A wider shade stroke sits under the ink so the gun line stands out from the thinner
         // strokes.
-        DrawLine(Compass, Compass + (B(Yaw) * 48F), Shade, 5F);
-        DrawLine(Compass, Compass + (B(Yaw) * 48F), Ink, 3F);
+        DrawLine(Compass, Compass + (YawDirection(Yaw) * 48F), Shade, 5F);
+        DrawLine(Compass, Compass + (YawDirection(Yaw) * 48F), Ink, 3F);
         DrawCircle(Compass, 6F, Ink);
 
         // Elevation tape, right of centre, ticked every 10° from +60 down to -20.
@@ -217,5 +217,5 @@ public partial class StationSymbology : Control
     }
 
     // The 0°-is-north, clockwise-positive convention of the station's yaw, as a unit vector.
-    private static Vector2 B(float Deg) => new(Mathf.Sin(Mathf.DegToRad(Deg)), -Mathf.Cos(Mathf.DegToRad(Deg)));
+    private static Vector2 YawDirection(float Deg) => new(Mathf.Sin(Mathf.DegToRad(Deg)), -Mathf.Cos(Mathf.DegToRad(Deg)));
 }
