@@ -200,7 +200,7 @@ public partial class StationSymbology : Control
     }
 
     // Console font, shadowed like the strokes.
-    private void Text(Vector2 At, string Text, HorizontalAlignment Align, int FontSize = 17, Color? Colour = null)
+    private void Text(Vector2 At, string Text, HorizontalAlignment Align, int FontSize = TextSize, Color? Colour = null)
     {
         Font Mono = FontConsole;
         // DrawString gets no width here, so right and centre alignment is done by measuring the
