@@ -817,10 +817,10 @@ public sealed partial class InventoryScreen : MenuScreen, IPadScreen
         var header = new HBoxContainer();
         header.AddThemeConstantOverride("separation", 12);
         header.AddChild(InventoryTheme.Text(name, InventoryTheme.Ink, "InventoryReadout"));
-        var about_ = InventoryTheme.Text(about, InventoryTheme.Faint, "InventorySubheader");
-        about_.VerticalAlignment = VerticalAlignment.Center;
-        about_.SizeFlagsHorizontal = SizeFlags.ExpandFill;
-        header.AddChild(about_);
+        var aboutLabel = InventoryTheme.Text(about, InventoryTheme.Faint, "InventorySubheader");
+        aboutLabel.VerticalAlignment = VerticalAlignment.Center;
+        aboutLabel.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        header.AddChild(aboutLabel);
         header.AddChild(slotsRead);
         return header;
     }
