@@ -72,8 +72,7 @@ public partial class HoloBox : StyleBox
         // Optic brackets
         if (OpticBrackets)
         {
-            var col = Accent with { A = Accent.A * 0.45f };
-            var line = col;
+            var line = Accent with { A = Accent.A * 0.45f };
 
             // The cut corner gets no bracket because that corner point lies outside the chamfered
             // shape.
