@@ -192,7 +192,7 @@ public sealed partial class VehicleMetersView : Control
         }
         // Rpm is shown as a percentage, so 0.87 reads "87%".
         string lcdText = jet.Afterburner > 0.08f ? "A/B" : jet.EngineOn ? $"{jet.Rpm * 100f:0}%" : "OFF";
-        DrawTextCentered(font, new Vector2((float)colX + 4.5f * scale, colY - 10f * scale),
+        DrawTextCentered(font, new Vector2(colX + 4.5f * scale, colY - 10f * scale),
             lcdText, Mathf.RoundToInt(9.5f * scale),
             jet.Afterburner > 0.08f ? abOrange : hudGreen);
     }
