@@ -161,11 +161,11 @@ public static class ScreenFxModel
         float fireWarmth, bool holdingFire, float burn = 0.0f,
         float clothingWarmth = 0.0f, float storedFireWarmth = 0.0f) =>
         Clothed(
-            feelsLikeC - 8.0f * Mathf.Clamp(wetness, 0.0f, 1.0f),
+            feelsLikeC - WetChillC * Mathf.Clamp(wetness, 0.0f, 1.0f),
             Mathf.Max(0.0f, clothingWarmth) + Mathf.Max(0.0f, storedFireWarmth)) +
         CampfireWarmthC * Mathf.Clamp(fireWarmth, 0.0f, 1.0f) +
         (holdingFire ? TorchWarmthC : 0.0f) +
-        (burn > 0.0f ? 28.0f * Mathf.Clamp(burn, 0.0f, 1.0f) : 0.0f);
+        (burn > 0.0f ? BurnHeatBoostC * Mathf.Clamp(burn, 0.0f, 1.0f) : 0.0f);
 
     /// <summary>How dark it is, 0-1: night and weather, eased by the moon and local light.</summary>
     public static float Darkness(float sunHeight, float moonHeight, float skyDarken, float localLight)
