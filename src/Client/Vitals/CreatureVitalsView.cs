@@ -308,7 +308,7 @@ public sealed partial class CreatureVitalsView : Control
         {
             // Marks are solid up to 31.5 m and fade to nothing at 45 m. At about 38.25 m they are
             // at half strength.
-            float fade = 1f - Mathf.Clamp((distance - (AwarenessDistance - 13.5f)) / (45f - (AwarenessDistance - 13.5f)), 0f, 1f);
+            float fade = 1f - Mathf.Clamp((distance - (AwarenessDistance - 13.5f)) / (AwarenessDistance - (AwarenessDistance - 13.5f)), 0f, 1f);
             var tinted = colour;
             tinted.A = fade;
             var textWidth = font.GetStringSize(sign, HorizontalAlignment.Left, -1f, size);
