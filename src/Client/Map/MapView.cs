@@ -676,8 +676,7 @@ public abstract partial class MapView : Control
         if (log is null || log.Count == 0)
             return;
 
-        // The same 24 px slack as MarkerMargin.
-        var area = new Rect2(new(-24f, -24f), Size + Vector2.One * 24f * 2f);
+        var area = new Rect2(new(-MarkerMargin, -MarkerMargin), Size + Vector2.One * MarkerMargin * 2f);
         foreach (var monolithId in log.Sighted)
         {
             var (x, z) = monolithId.Centre;
@@ -800,7 +799,7 @@ public abstract partial class MapView : Control
         var sightings = VehicleSightings.Current;
         if (sightings is null)
             return;
-        var area = new Rect2(new Vector2(-24f, -24f), Size + Vector2.One * 24f * 2f);
+        var area = new Rect2(new Vector2(-MarkerMargin, -MarkerMargin), Size + Vector2.One * MarkerMargin * 2f);
         double now = Catchup.Now;
         foreach (var s in sightings.All)
         {
@@ -922,7 +921,7 @@ public abstract partial class MapView : Control
         bool piloting = seat?.Vehicle is { } v && VehicleSpec.Has(v.Record.SpecId)
             && VehicleSpec.Get(v.Record.SpecId).Kind is "jet" or "helicopter" or "craft";
         var fog = GetMapFog();
-        var area = new Rect2(new Vector2(-24f, -24f), Size + Vector2.One * 24f * 2f);
+        var area = new Rect2(new Vector2(-MarkerMargin, -MarkerMargin), Size + Vector2.One * MarkerMargin * 2f);
 
         for (int i = 0; i < sites.Count; i++)
         {
@@ -953,7 +952,7 @@ public abstract partial class MapView : Control
         var body = Session?.LocalClient?.Body;
         if (body is null || !body.IsInsideTree())
             return;
-        var area = new Rect2(new Vector2(-24f, -24f), Size + Vector2.One * 24f * 2f);
+        var area = new Rect2(new Vector2(-MarkerMargin, -MarkerMargin), Size + Vector2.One * MarkerMargin * 2f);
         var player = new Vector2(body.GlobalPosition.X, body.GlobalPosition.Z);
         foreach (var horde in HordeWalkers.Live)
         {
