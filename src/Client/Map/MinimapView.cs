@@ -79,8 +79,8 @@ public sealed partial class MinimapView : MapView
     /// <summary>
     /// 190 × 16 = 3040 m.
     /// </summary>
-    private const float MaxMetres = 190f * 4f * 4f;
-    private static readonly float MinMetres = 190f * FinestScale;
+    private const float MaxMetres = PanelSize * 4f * 4f;
+    private static readonly float MinMetres = PanelSize * FinestScale;
 
     /// <summary>Visible diameter on the ground (metres).</summary>
     [Export] public float ViewMetres { get; set; } = 380f;
