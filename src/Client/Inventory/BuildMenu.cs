@@ -124,7 +124,7 @@ public sealed partial class BuildMenu : MenuScreen, IPadScreen
         close.FocusMode = Control.FocusModeEnum.None;
         body.AddChild(close);
 
-        var frame = InventoryTheme.Frame(20, true);
+        var frame = InventoryTheme.Frame(FramePad, true);
         frame.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
         frame.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         frame.ClipContents = true;
@@ -193,15 +193,13 @@ public sealed partial class BuildMenu : MenuScreen, IPadScreen
     /// never fewer than one.</summary>
     void FitColumns()
     {
-        const int frame = 20;
         float width = (float)GetViewportRect().Size.X;
-        const int minimumTile = 156;
         float area = width > 0
-            ? Mathf.Max(minimumTile + frame * 2 + 28, width - RailWidth - 80) : 1100;
+            ? Mathf.Max(TileWidth + FramePad * 2 + 28, width - RailWidth - 80) : 1100;
         // Columns are the most n that satisfy n·156 + (n−1)·10 within the area less the frame and
         // 28 px of padding. For an area of 900 that is (900 − 68 + 10) / 166 = 5.07, so 5 columns.
-        int columns = (int)((Mathf.Max(minimumTile, area - frame * 2 - 28) + Gap)
-                            / (minimumTile + Gap));
+        int columns = (int)((Mathf.Max(TileWidth, area - FramePad * 2 - 28) + Gap)
+                            / (TileWidth + Gap));
         _grid.Columns = Math.Max(1, columns);
     }
 
@@ -472,7 +470,7 @@ public sealed partial class BuildMenu : MenuScreen, IPadScreen
         var tile = new PanelContainer
         {
             Name = id.Length == 0 ? "Repair" : id,
-            CustomMinimumSize = new Vector2(156, 0),
+            CustomMinimumSize = new Vector2(TileWidth, 0),
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
         var margin = new MarginContainer();
