@@ -44,16 +44,16 @@ public sealed partial class PaperDoll : Control
 
   Vector2 CentreOf(EquipSlot slot) => slot switch
   {
-    EquipSlot.Head => new(170, 42),
-    EquipSlot.Torso => new(170, 146),
-    EquipSlot.Chest => new(170, 208),
+    EquipSlot.Head => new(Cx, 42),
+    EquipSlot.Torso => new(Cx, 146),
+    EquipSlot.Chest => new(Cx, 208),
     EquipSlot.Back => new(Cx + Figure.PackX, 142),
     EquipSlot.Hands => new(Cx - Figure.HandX, Figure.HandY),
     EquipSlot.Wrist => new(Cx - Figure.HandX, Figure.HandY - 56),
     EquipSlot.OffHand => new(Cx + Figure.HandX, Figure.HandY),
-    EquipSlot.Legs => new(170, 336),
-    EquipSlot.Socks => new(170, 456),       // down on the calf, where socks actually are
-    _ => new(170, 538),                     // Feet
+    EquipSlot.Legs => new(Cx, 336),
+    EquipSlot.Socks => new(Cx, 456),       // down on the calf, where socks actually are
+    _ => new(Cx, 538),                     // Feet
   };
 
   public void Place(SlotView view, EquipSlot kind)
