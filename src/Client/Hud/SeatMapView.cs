@@ -323,7 +323,7 @@ public sealed partial class SeatMapView : Control
             DrawString(caption, new Vector2(Margin, 19f), $"{_range} · MOVE", HorizontalAlignment.Right, size.X - Margin * 2, fontCaption, HoloStyle.Caption);
         }
 
-        Vector2 origin = new(Mathf.Round((size.X - _sketchSize.X) * 0.5f), HeaderHeight + 8f);
+        Vector2 origin = new(Mathf.Round((size.X - _sketchSize.X) * 0.5f), HeaderHeight + Margin);
         DrawRect(new Rect2(origin, _sketchSize), HoloStyle.GlassDeep);
         Color fill = HoloStyle.Cyan with { A = 0.07f }, stroke = HoloStyle.Cyan with { A = 0.45f };
         // Outlines are stored in sketch coordinates, so they are drawn shifted by the sketch's
