@@ -107,7 +107,7 @@ public sealed partial class LinkTelemetry : HBoxContainer
         {
             // Without a sampled pressure, this estimates one as 1013.25 hPa minus 0.12 hPa per
             // metre of altitude. At 500 m that gives 953.25, shown as "953hPa".
-            float hpa = sample.PressureHpa > 0f ? sample.PressureHpa : 1013.25f - altitude * 0.12f;
+            float hpa = sample.PressureHpa > 0f ? sample.PressureHpa : WeatherField.StandardPressureHpa - altitude * 0.12f;
             // Any one of heavy rain, a fall of more than 3 hPa, or wind over 16 replaces the
             // pressure with the warning.
             bool storming = sample.PrecipitationMmH > 5f || sample.TendencyHpa3H < -3f || sample.Wind.Length() > 16f;
