@@ -14,12 +14,12 @@ public readonly record struct AnimalOverride(
 	Godot.Vector3 LastKnown = default,
 	float Fatigue = 0f);
 
-/// <summary>One animal's pending wake (#1165): the state it is in and where it last knew its
+/// <summary>One animal's pending wake: the state it is in and where it last knew its
 /// target. Enough to put a bear that was chasing something back how it was running.</summary>
 public readonly record struct SavedWake(AnimalState State, Godot.Vector3 LastKnown);
 
 /// <summary>
-/// A warden of the Burrow (#1046/#1165), found when the world goes away. The overrides file only
+/// A warden of the Burrow, found when the world goes away. The overrides file only
 /// ever holds a warden a JSON save had already touched; the scripted cell is where every one the
 /// player has not met yet — all of them, in the first ever burn — is actually written, out of its
 /// registry row. Everything a spawn would not redo from that row is here: where it stands, where

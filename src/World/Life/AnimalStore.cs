@@ -8,7 +8,7 @@ using Dictionary = Godot.Collections.Dictionary;
 namespace Zalteno.Core.World.Life;
 
 /// <summary>
-/// The animals of the world, kept while no animal is there (#192). Two maps, and they mean
+/// The animals of the world, kept while no animal is there. Two maps, and they mean
 /// different things.
 ///
 /// <b>dead</b> is about the world: every animal is deterministic in a cell, so without a stone an
@@ -44,7 +44,7 @@ public sealed class AnimalStore
 	private readonly Dictionary<int, AnimalOverride> _moved = new();
 
 	/// <summary>
-	/// Wardens of the Burrow, by packed id (#1046). Kept beside the grey stones and the moved
+	/// Wardens of the Burrow, by packed id. Kept beside the grey stones and the moved
 	/// animals, in the same file, so one save carries one world.
 	/// </summary>
 	private readonly Dictionary<int, ScriptedAnimal> _scripted = new();
@@ -230,8 +230,8 @@ public sealed class AnimalStore
 	/// stands on is written here whether or not the player has ever turned round to it, because a
 	/// warden walks out of its cell while the player is gone and a spawn only ever put it back
 	/// where it was first placed. A warden that is dead stops being remembered: the corpse's own
-	/// grey stone is what holds it down now, and that is what keeps #1038 a single rule rather than
-	/// one for animals and one for wardens (#1165).
+	/// grey stone is what holds it down now, and that is what keeps the stone a single rule rather than
+	/// one for animals and one for wardens.
 	/// </summary>
 	public void RecordScripted(AnimalRecord animal)
 	{
@@ -258,7 +258,7 @@ public sealed class AnimalStore
 
 	/// <summary>
 	/// Forgets a warden that no longer exists — one a different warden killed while it was out in an
-	/// unloaded cell (#1165), which would otherwise be remembered standing alive forever.
+	/// unloaded cell, which would otherwise be remembered standing alive forever.
 	/// </summary>
 	public void ForgetScripted(AnimalId id)
 	{
@@ -421,7 +421,7 @@ public sealed class AnimalStore
 	}
 
 	/// <summary>
-	/// Reads one override row back (#1165). A row for a species that is no longer registered is
+	/// Reads one override row back. A row for a species that is no longer registered is
 	/// dropped and the file rewritten without it — the same rule as a save — except that a
 	/// scripted warden's species is part of its identity, so a whole warden may go this way.
 	/// </summary>
@@ -464,7 +464,7 @@ public sealed class AnimalStore
 	}
 
 	/// <summary>
-	/// Reads the wardens back into their cells (#1046/#1165) — and a whole warden may be dropped
+	/// Reads the wardens back into their cells — and a whole warden may be dropped
 	/// for a species that is no longer registered, because its species is part of what it is, not
 	/// a substitutable condition.
 	/// </summary>
