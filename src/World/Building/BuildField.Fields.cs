@@ -56,9 +56,9 @@ public sealed partial class BuildField : Node
     private readonly List<Vector3> _scratchFoci = [];
     private double _solarIn = 5.0;               // the pocket panels' charge, re-read a few times a second
     private readonly List<int> _solarNearby = [];
-    private readonly Dictionary<int, double> _solarStamps = [];    // T15.15 — a sunlit stretch's render, paid once each
+    private readonly Dictionary<int, double> _solarStamps = [];    // a sunlit stretch's render, paid once each
     private readonly Dictionary<int, MeshInstance3D> _chargeLamps = [];  // a charging pack's own carried lamp
-    /// Live chest nodes by piece id (T16.18).
+    /// Live chest nodes by piece id.
     private readonly Dictionary<int, Chest> _chests = [];
     private double _chestCheckIn = 0.5;  // the cadence the proximity checks come round at
 
@@ -70,7 +70,7 @@ public sealed partial class BuildField : Node
         public HashSet<long> Viewers { get; } = [];
     }
 
-    // A chest's own box — one store per chest (T16.18), sorted and watched like a camp's corner.
+    // A chest's own box — one store per chest, sorted and watched like a camp's corner.
     private sealed class Chest(Inventory items, int team)
     {
         public Inventory Items { get; } = items;
