@@ -223,8 +223,8 @@ public sealed partial class BuildField : Node
         if (LaunchOptions.Headless) return;
         if (!removed && !skipSelf)
         {
-            float neo = IsPieceSheltered(changedId, changed) ? 0f : 1f;
-            SetPieceWeatherExposure(changedId, neo);
+            float exposure = IsPieceSheltered(changedId, changed) ? 0f : 1f;
+            SetPieceWeatherExposure(changedId, exposure);
         }
         // A non-cover piece cannot shelter anything, so only its own exposure was updated.
         if (!BuildingShelter.IsCoverPiece(changed.ItemId))
