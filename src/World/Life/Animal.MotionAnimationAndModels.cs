@@ -284,10 +284,10 @@ public sealed partial class Animal : CharacterBody3D
         // Also check whether sliding along a corner is about to slam into a fence the
         // same ray just let us past: walking "round" a corner onto a barrier that does not
         // block the centre/chest rays is how a creature walks into a wall.
-        var gs = GetSlideCollisionCount();
+        var slideCount = GetSlideCollisionCount();
         // Slide collisions from the last move are checked, so a hazard touched only while sliding
         // also refuses the jump.
-        for (var i = 0; i < gs; i++)
+        for (var i = 0; i < slideCount; i++)
         {
             var col = GetSlideCollision(i);
             if (col.GetCollider() is CollisionObject3D sliding
