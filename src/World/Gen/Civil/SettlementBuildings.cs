@@ -581,21 +581,21 @@ public static class SettlementBuildings
                 }
             }
             const float WallHalf = 0.15f;
-            const float PlynthH = 0.4f;
-            float plynthStretch = PlynthH;
-            float plinthTop = builder.y + PlynthH * 2f;
+            const float PlinthH = 0.4f;
+            float plinthStretch = PlinthH;
+            float plinthTop = builder.y + PlinthH * 2f;
             float slabZ = builder.depth * 0.5f - Overhang + 0.25f;
             for (int i = 0; i < type.Cells; i++)
             {
-                builder.Place("stone_wall", CellX(i, builder.width), builder.y, builder.depth * 0.5f - WallHalf, 0f, 1f, 1f, plynthStretch, 1f);
-                builder.Place("stone_wall", CellX(i, builder.width), builder.y, -(builder.depth * 0.5f) + WallHalf, 0f, -1f, 1f, plynthStretch, 1f);
+                builder.Place("stone_wall", CellX(i, builder.width), builder.y, builder.depth * 0.5f - WallHalf, 0f, 1f, 1f, plinthStretch, 1f);
+                builder.Place("stone_wall", CellX(i, builder.width), builder.y, -(builder.depth * 0.5f) + WallHalf, 0f, -1f, 1f, plinthStretch, 1f);
             }
             float slabX = builder.width * 0.5f - Overhang + 0.25f;
             for (int j = 0; j < type.Rows; j++)
             {
                 var (along, stretch) = Butted(j, builder.depth, Overhang);
-                builder.Place("stone_wall", builder.width * 0.5f - WallHalf, builder.y, along, 1f, 0f, stretch, plynthStretch, 1f);
-                builder.Place("stone_wall", -(builder.width * 0.5f) + WallHalf, builder.y, along, -1f, 0f, stretch, plynthStretch, 1f);
+                builder.Place("stone_wall", builder.width * 0.5f - WallHalf, builder.y, along, 1f, 0f, stretch, plinthStretch, 1f);
+                builder.Place("stone_wall", -(builder.width * 0.5f) + WallHalf, builder.y, along, -1f, 0f, stretch, plinthStretch, 1f);
             }
             for (int i = 0; i < type.Cells; i++)
             {
