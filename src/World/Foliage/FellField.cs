@@ -52,8 +52,8 @@ public sealed partial class FellField : Node
 
     private readonly List<FallingTree> _fallen = new();
     private readonly RandomNumberGenerator _rng = new();
-    private double _saveIn    = AutosaveStagger.First(60.0, 6); // staggered against the other autosaves
-    private double _growthIn  = 5.0;
+    private double _saveIn    = AutosaveStagger.First(AutosaveInterval, 6); // staggered against the other autosaves
+    private double _growthIn  = GrowthCheckSeconds;
     private double _sweepIn = 30.0;
     private double _groundCheckTimer;
 
