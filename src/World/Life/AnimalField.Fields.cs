@@ -103,7 +103,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
 
     private byte[] _packBuffer = Array.Empty<byte>();
 
-    private double _saveIn = AutosaveStagger.First(30d, 3);
+    private double _saveIn = AutosaveStagger.First(AutosaveInterval, 3);
 
     /// <summary>The trace of where each player has been, per player.</summary>
     public Spoor Spoor { get; } = new();
