@@ -51,7 +51,7 @@ public sealed partial class BuildField : Node
     /// The settlement doors that stand open (§16.2.13), settlement and door packed into one key —
     /// open is this set, nothing per-town; the durable state is owner-held and exports with the settlements.
     private readonly HashSet<long> _openSettlementDoors = [];
-    private double _saveIn = AutosaveStagger.First(30.0, 1);
+    private double _saveIn = AutosaveStagger.First(AutosaveInterval, 1);
     private int _nextId = 1;       // the authority mints the ids; remote peers learn them through the records
     private readonly List<Vector3> _scratchFoci = [];
     private double _solarIn = 5.0;               // the pocket panels' charge, re-read a few times a second
