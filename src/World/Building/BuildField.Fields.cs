@@ -54,13 +54,13 @@ public sealed partial class BuildField : Node
     private double _saveIn = AutosaveStagger.First(AutosaveInterval, 1);
     private int _nextId = 1;       // the authority mints the ids; remote peers learn them through the records
     private readonly List<Vector3> _scratchFoci = [];
-    private double _solarIn = 5.0;               // the pocket panels' charge, re-read a few times a second
+    private double _solarIn = SolarStepInterval;               // the pocket panels' charge, re-read a few times a second
     private readonly List<int> _solarNearby = [];
     private readonly Dictionary<int, double> _solarStamps = [];    // a sunlit stretch's render, paid once each
     private readonly Dictionary<int, MeshInstance3D> _chargeLamps = [];  // a charging pack's own carried lamp
     /// Live chest nodes by piece id.
     private readonly Dictionary<int, Chest> _chests = [];
-    private double _chestCheckIn = 0.5;  // the cadence the proximity checks come round at
+    private double _chestCheckIn = ChestCheckInterval;  // the cadence the proximity checks come round at
 
     private static readonly RandomNumberGenerator RefundRng = MakeRefundRng();
 

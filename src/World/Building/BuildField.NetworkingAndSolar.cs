@@ -434,7 +434,7 @@ public sealed partial class BuildField : Node
             return;
         // The countdown restarts only once a TimeManager exists; until then _solarIn stays at or
         // below zero and the check is retried every step.
-        _solarIn = 5;
+        _solarIn = SolarStepInterval;
         double now = time.TotalInGameSeconds;
         foreach (KeyValuePair<int, Chest> kv in _chests)
         {

@@ -390,7 +390,7 @@ public sealed partial class BuildField : Node
         {
             return;
         }
-        _chestCheckIn = 0.5;
+        _chestCheckIn = ChestCheckInterval;
         StepCampStores();
         foreach ((int pieceId, Chest chest) in _chests)
         {
