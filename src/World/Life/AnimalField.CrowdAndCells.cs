@@ -371,7 +371,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
         _sortIn -= delta;
         if (_sortIn <= 0)
         {
-            _sortIn = 0.5;
+            _sortIn = SortInterval;
             // The full ranking runs every half second. In between, interest is only resynced when
             // it has been marked dirty.
             RebuildActiveSet();
