@@ -607,7 +607,7 @@ public sealed partial class BuildField
         ulong start = Time.GetTicksUsec();
 
         // Chunk warming goes first; node-backed pieces take whatever budget is left.
-        for (int i = Mathf.Min(2, _pendingChunks.Count); i > 0; i--)
+        for (int i = Mathf.Min(MaxChunksPerFrame, _pendingChunks.Count); i > 0; i--)
         {
             Vector2I key = _pendingChunks[0];
             _pendingChunks.RemoveAt(0);
@@ -617,7 +617,7 @@ public sealed partial class BuildField
 
         // Pieces get only the time the chunks left over.
         if (Time.GetTicksUsec() - start < (ulong)budget)
-            for (int i = Mathf.Min(6, _pendingSpawns.Count); i > 0; i--)
+            for (int i = Mathf.Min(MaxSpawnsPerFrame, _pendingSpawns.Count); i > 0; i--)
             {
                 int id = _pendingSpawns[0];
                 _pendingSpawns.RemoveAt(0);
