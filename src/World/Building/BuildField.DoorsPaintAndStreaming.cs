@@ -289,7 +289,7 @@ public sealed partial class BuildField
         if (!IsAuthority || !_records.TryGetValue(pieceId, out BuildRecord r)) return;
         long sender = Multiplayer.GetRemoteSenderId();
         if (Session.Bodies.TryGetValue(sender, out Node3D body)
-            && body.GlobalPosition.DistanceSquaredTo(r.Position) > 4f * 4f) return;
+            && body.GlobalPosition.DistanceSquaredTo(r.Position) > DoorReach * DoorReach) return;
         ServerToggleDoor(pieceId, sender);
     }
 
@@ -339,7 +339,7 @@ public sealed partial class BuildField
         if (SettlementDoor.PositionOf(runtime.Field.Civil, doorId) is not { } at) return;
         long sender = Multiplayer.GetRemoteSenderId();
         if (Session.Bodies.TryGetValue(sender, out Node3D body)
-            && body.GlobalPosition.DistanceSquaredTo(at) > 4f * 4f) return;
+            && body.GlobalPosition.DistanceSquaredTo(at) > DoorReach * DoorReach) return;
         ServerToggleSettlementDoor(doorId, sender);
     }
 
