@@ -274,9 +274,9 @@ public sealed partial class BuildField : Node
                 return false;
             }
         }
-        // 16 is 4 squared, so the reach is 4 units. The still-open check uses the same figure, and
+        // The reach is ChestReach. The still-open check uses the same figure, and
         // the two must change together or a chest could close right after opening.
-        if (body.GlobalPosition.DistanceSquaredTo(piece.Position) > 16f)
+        if (body.GlobalPosition.DistanceSquaredTo(piece.Position) > ChestReach * ChestReach)
         {
             return false;
         }
@@ -345,7 +345,7 @@ public sealed partial class BuildField : Node
                 && chest.Viewers.Contains(peer)
                 && _records.TryGetValue(pieceId, out BuildRecord piece)
                 && Session.Bodies.TryGetValue(peer, out Node3D body)
-                && body.GlobalPosition.DistanceSquaredTo(piece.Position) <= 16f)
+                && body.GlobalPosition.DistanceSquaredTo(piece.Position) <= ChestReach * ChestReach)
         {
             return true;
         }
