@@ -601,7 +601,7 @@ public sealed partial class Animal : CharacterBody3D
         var next = _air switch
         {
             AirPhase.Ground
-                => rise > (_authority ? 1.5f : ClientTakeoffSpeed)
+                => rise > (_authority ? TakeoffSpeed : ClientTakeoffSpeed)
                     && (!_authority || !IsOnFloor())
                     ? AirPhase.Rising
                     : rise < DropSpeed && !(_authority && grounded)
@@ -616,7 +616,7 @@ public sealed partial class Animal : CharacterBody3D
             AirPhase.Falling
                 => grounded && _airFor > 0.05f ? AirPhase.Landing : AirPhase.Falling,
             AirPhase.Landing
-                => _airFor >= 0.4f ? AirPhase.Ground : AirPhase.Landing,
+                => _airFor >= LandHold ? AirPhase.Ground : AirPhase.Landing,
             _ => _air,
         };
 
@@ -695,12 +695,12 @@ public sealed partial class Animal : CharacterBody3D
         }
 
         _player.SpeedScale = 1f;
-        _player.Play((StringName)clip, 0.12f);
+        _player.Play((StringName)clip, AirBlend);
 
         // A jump starts 0.25 s in and a landing 0.18 s in; a clip shorter than that plays from the
         // start.
-        var start = _air == AirPhase.Rising ? 0.25f
-            : _air == AirPhase.Landing ? 0.18f
+        var start = _air == AirPhase.Rising ? TakeoffFrom
+            : _air == AirPhase.Landing ? LandFrom
             : 0f;
         if (start > 0f && start < animation.Length)
         {
@@ -875,7 +875,7 @@ public sealed partial class Animal : CharacterBody3D
         // across a single threshold every fraction of a second picked the
         // walk figure up and put it down just that often, and every flip
         // cross-faded at full blend.
-        _moving = speed > (_moving ? MoveOff : 0.35f);
+        _moving = speed > (_moving ? MoveOff : MoveOn);
 
         if (_moving)
         {
@@ -926,19 +926,19 @@ public sealed partial class Animal : CharacterBody3D
             var runPace = RunPace;
             // The playback rate follows speed over gait pace, clamped to 0.5 up to MaxRunRate:
             // pace 6 at 9 m/s plays at 1.5. A pace near zero plays at 1 instead of dividing.
-            return runPace > 0.01f ? Mathf.Clamp(speed / runPace, 0.5f, MaxRunRate) : 1f;
+            return runPace > 0.01f ? Mathf.Clamp(speed / runPace, MinGaitRate, MaxRunRate) : 1f;
         }
 
         var walkPace = WalkPace;
         // A walk is clamped tighter, between 0.5 and 1.5.
-        return walkPace > 0.01f ? Mathf.Clamp(speed / walkPace, 0.5f, 1.5f) : 1f;
+        return walkPace > 0.01f ? Mathf.Clamp(speed / walkPace, MinGaitRate, MaxWalkRate) : 1f;
     }
 
     float SmoothedRate(float target, float delta)
     {
         // Frame-rate independent easing: the rate moves about 63% toward the target in 0.1 s, and
         // about 15% per frame at 60 fps.
-        _rate = Mathf.Lerp(_rate, target, 1f - Mathf.Exp(-10f * delta));
+        _rate = Mathf.Lerp(_rate, target, 1f - Mathf.Exp(-RateResponse * delta));
         return _rate;
     }
 
