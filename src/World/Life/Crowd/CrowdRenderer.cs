@@ -227,7 +227,7 @@ public sealed partial class CrowdRenderer : Node3D
         // For example, walk 1.5 and run 5 give a boundary of (2.25 + 2.5) / 2 = 2.375. Speeds up
         // to 0.35 idle.
         float boundary = (walk * 1.5f + run * 0.5f) * 0.5f;
-        int gait = speed <= 0.35f ? 0 : speed > boundary ? 2 : 1;
+        int gait = speed <= Animal.CrowdMoveOn ? 0 : speed > boundary ? 2 : 1;
 
         // A gait changed midway through its fade does not start again from
         // nothing: the animation swings back to where the fade has got to and
@@ -260,8 +260,8 @@ public sealed partial class CrowdRenderer : Node3D
         // Playback follows the speed against the gait's own pace.
         float rate = state.Gait switch
         {
-            1 => Mathf.Clamp(speed / Mathf.Max(walk, 0.01f), 0.5f, 1.5f),
-            2 => Mathf.Clamp(speed / Mathf.Max(run, 0.01f), 0.5f, 2.4f),
+            1 => Mathf.Clamp(speed / Mathf.Max(walk, 0.01f), Animal.CrowdMinGaitRate, Animal.CrowdMaxWalkRate),
+            2 => Mathf.Clamp(speed / Mathf.Max(run, 0.01f), Animal.CrowdMinGaitRate, 2.4f),
             _ => 1,
         };
 
