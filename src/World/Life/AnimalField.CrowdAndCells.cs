@@ -70,7 +70,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
         const float byDay = 62_500f;             // 250 m, squared
         // The reach is a squared distance, compared with FlatSquared. With a divisor of 5, sends
         // 0, 5, 10 and so on reach 62,500 (250 m) and every other send reaches 2,025 (45 m).
-        float reach = _crowdSends++ % (int)Mathf.Round(5f) == 0 ? byDay : 45f * 45f;
+        float reach = _crowdSends++ % (int)Mathf.Round(5f) == 0 ? byDay : NearCrowdRange * NearCrowdRange;
         for (int i = 0; i < _playerPeers.Count && i < _players.Count; i++)
         {
             long peer = _playerPeers[i];
@@ -97,9 +97,9 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
             }
             // Split into packets of at most 60 entries. For example, 130 animals go as 60, 60 and
             // 10. ToArray copies each slice because the RPC takes a byte array.
-            for (var off = 0; off < n; off += 60)
+            for (var off = 0; off < n; off += CrowdEntriesPerPacket)
             {
-                int count = Math.Min(60, n - off);
+                int count = Math.Min(CrowdEntriesPerPacket, n - off);
                 RpcId(peer, MethodName.CrowdStates, _crowdBuffer.AsSpan(off * CrowdEntrySize, count * CrowdEntrySize).ToArray());
             }
         }
@@ -433,7 +433,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
         }
 
         // Dispatch new generation jobs: one a frame, with at most two in flight.
-        int dispatchBudget = Math.Min(1, 2 - _cellsInFlight.Count);
+        int dispatchBudget = Math.Min(1, MaxCellsInFlight - _cellsInFlight.Count);
         if (dispatchBudget > 0)
         {
             // Everything the worker needs is read here on the main thread and captured, so the
@@ -522,7 +522,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
             }
             // Generated animals within 45 m of a camp are not kept.
             if (CampSites.Covers(Session.Runtime.Field, (float)animal.Position.X, (float)animal.Position.Z,
-                45f)) continue;
+                CampBirthMargin)) continue;
             // This stamp is set when the record is registered.
             animal.TickedAtMs = Time.GetTicksMsec();
             _animals[animal.Id.Packed] = animal;
@@ -635,7 +635,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
         int living = 0, corpses = 0;
         for (int i = 0; i < _ranked.Count; i++)
         {
-            if (TakesBody(_ranked[i].Animal.IsDead, ref living, ref corpses, MaxActive, 60))
+            if (TakesBody(_ranked[i].Animal.IsDead, ref living, ref corpses, MaxActive, MaxCorpseBodies))
             {
                 var animal = _ranked[i].Animal;
                 if (animal.IsActive) _active++;
@@ -657,7 +657,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
         _nearCrowd.Clear();
         foreach (var animal in _animals.Values)
             if (!animal.IsActive && !animal.IsDead && animal.Species.CrowdLooks > 0
-                && animal.NearestPlayer <= 45f)
+                && animal.NearestPlayer <= NearCrowdRange)
                 _nearCrowd.Add(animal);
         SyncInterest();
     }
