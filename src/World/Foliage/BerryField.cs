@@ -282,7 +282,7 @@ public sealed partial class BerryField : Node
             return null;
         _scratch.Clear();
         // A 3 m search, matched by the 9 m² check below.
-        BerryBushes.Near(runtime.Field, from.X, from.Z, 3.0f, _scratch);
+        BerryBushes.Near(runtime.Field, from.X, from.Z, BerryBushes.PickReach, _scratch);
 
         BerryPlacement? best = null;
         float bestSq = float.MaxValue;
@@ -291,7 +291,7 @@ public sealed partial class BerryField : Node
             if (IsPicked(bush.Id))
                 continue;
             float d = bush.Position.DistanceSquaredTo(from);
-            if (d > 9.0f || d >= bestSq)
+            if (d > BerryBushes.PickReach * BerryBushes.PickReach || d >= bestSq)
                 continue; // > 3 m reach
             bestSq = d;
             best = bush;
