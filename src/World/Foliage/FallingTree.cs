@@ -467,7 +467,7 @@ public sealed partial class FallingTree : RigidBody3D
         }
 
         // The fall's reach along its stem plus a four-metre margin.
-        int reach = Mathf.CeilToInt(StemLength + 4f);
+        int reach = Mathf.CeilToInt(StemLength + GroundPatchMargin);
 
         // Odd width puts the centre sample on the patch origin, matching offsets −reach..+reach; a
         // HeightMapShape3D is centred on its body.
