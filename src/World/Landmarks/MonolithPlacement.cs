@@ -4,7 +4,7 @@ namespace Zalteno.Core.World.Landmarks {
     /// <summary>
     /// A monolith's stable identity. Derived from the landmark cell that bore it, so it is consistent across
     /// saves and games while every tuning constant in the world can still change: placement archives store
-    /// this, never draw order, cell size, or spawn position (GC-5). Milestone I.
+    /// this, never draw order, cell size, or spawn position.
     /// </summary>
     public readonly record struct MonolithId(long Packed) {
         public static MonolithId From(float centreX, float centreZ) {
