@@ -20,7 +20,7 @@ namespace Zalteno.Core.World.Roots;
 /// its landing, which removes the race at its root. *Attuning* is not. A landing is a landmark
 /// that needs no item, so "first attunement wins" would hand it to the loudest client - the
 /// sharpest savefile fails that test. Attuning is therefore monotonic set union: every peer's
-/// attunement counts and none erases another's. The clock still never moves.
+/// attunement counts and none erases another's. The clock still never moves.
 ///
 /// Convergence is a set union of the same shape as <c>DropField</c>'s ids and <c>IslandField</c>'s
 /// departures: additive, eventually consistent, and the server stamps the durable verdict.
