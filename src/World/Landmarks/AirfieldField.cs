@@ -172,13 +172,13 @@ namespace Zalteno.Core.World.Landmarks
 			// The flag is set before loading so missing assets aren't retried each build. Null
 			// results just skip the matching model or fall back to sphere lenses.
 			_assetsLoaded = true;
-			_hangarScene = LoadScene("res://Assets/Models/Airfield/hangar.glb");
-			_towerScene = LoadScene("res://Assets/Models/Airfield/tower.glb");
-			_fuelScene = LoadScene("res://Assets/Models/Airfield/fuel_depot.glb");
-			_windsockScene = LoadScene("res://Assets/Models/Airfield/windsock.glb");
-			_lightShader = (ResourceLoader.Exists("res://Assets/Shaders/Landmarks/RunwayLight.gdshader") ? ResourceLoader.Load<Shader>("res://Assets/Shaders/Landmarks/RunwayLight.gdshader") : null);
-			_beaconShader = (ResourceLoader.Exists("res://Assets/Shaders/Landmarks/RunwayBeacon.gdshader") ? ResourceLoader.Load<Shader>("res://Assets/Shaders/Landmarks/RunwayBeacon.gdshader") : null);
-			PackedScene? packedScene = LoadScene("res://Assets/Models/Airfield/runway_lights.glb");
+			_hangarScene = LoadScene(HangarPath);
+			_towerScene = LoadScene(TowerPath);
+			_fuelScene = LoadScene(FuelDepotPath);
+			_windsockScene = LoadScene(WindsockPath);
+			_lightShader = (ResourceLoader.Exists(LightShaderPath) ? ResourceLoader.Load<Shader>(LightShaderPath) : null);
+			_beaconShader = (ResourceLoader.Exists(BeaconShaderPath) ? ResourceLoader.Load<Shader>(BeaconShaderPath) : null);
+			PackedScene? packedScene = LoadScene(LightsPath);
 			if (packedScene != null)
 			{
 				// The light template is instantiated only to read its meshes, then freed without
@@ -471,9 +471,9 @@ namespace Zalteno.Core.World.Landmarks
 			float num5 = (num3 - halfWidth) * 0.5f;
 			return new System.ValueTuple<Vector3, Vector3>[3]
 			{
-				new System.ValueTuple<Vector3, Vector3>(new Vector3(0.0f, num, 0.0f), new Vector3(site.HalfWidth * 2f, 0.6f, site.HalfLength * 2f)),
-				new System.ValueTuple<Vector3, Vector3>(new Vector3(num2, num, -40.0f), new Vector3(54.0f, 0.6f, 76.0f)),
-				new System.ValueTuple<Vector3, Vector3>(new Vector3(num4, num, -40.0f), new Vector3(num5 * 2f, 0.6f, 18.0f))
+				new System.ValueTuple<Vector3, Vector3>(new Vector3(0.0f, num, 0.0f), new Vector3(site.HalfWidth * 2f, DeckSlabDepth, site.HalfLength * 2f)),
+				new System.ValueTuple<Vector3, Vector3>(new Vector3(num2, num, -40.0f), new Vector3(54.0f, DeckSlabDepth, 76.0f)),
+				new System.ValueTuple<Vector3, Vector3>(new Vector3(num4, num, -40.0f), new Vector3(num5 * 2f, DeckSlabDepth, 18.0f))
 			};
 		}
 		private static void AddDeckCollider(Node3D root, AirfieldSite site)
@@ -517,7 +517,7 @@ namespace Zalteno.Core.World.Landmarks
 			float num5 = 0f;
 			float hx = site.HalfWidth;
 			float hz = site.HalfLength;
-			float pavementY = 0.05f;
+			float pavementY = PavementY;
 			Color topColor = color;
 			Color skirtColor = color2;
 			// The runway skirt leaves a gap at z -49..-31 on the apron side. The apron's skirt
@@ -534,7 +534,7 @@ namespace Zalteno.Core.World.Landmarks
 			float cz = -40f;
 			float hx2 = 27f;
 			float hz2 = 38f;
-			float pavementY2 = 0.05f;
+			float pavementY2 = PavementY;
 			Color topColor2 = color;
 			Color skirtColor2 = color2;
 			System.ValueTuple<float, float>? num11 = (apronSide < 0f) ? value : null;
@@ -542,11 +542,11 @@ namespace Zalteno.Core.World.Landmarks
 			AddPavedRect(st, cx, cz, hx2, hz2, pavementY2, topColor2, skirtColor2, num11, num13);
 			float x = apronSide * ((halfWidth + num3) * 0.5f);
 			float num14 = (num3 - halfWidth) * 0.5f;
-			AddFlatQuad(surfaceTool, x, num, num14, num2, 0.05f, color);
+			AddFlatQuad(surfaceTool, x, num, num14, num2, PavementY, color);
 			// The connector gets skirts only on its ±Z edges; its ends butt against the runway and
 			// apron.
-			AddSkirt(surfaceTool, new Vector3(x - num14, 0.05000000074505806f, num - num2), new Vector3(x + num14, 0.05000000074505806f, num - num2), new Vector3(0.0f, 0.0f, -1.0f), flareA: false, flareB: false, color, color2);
-			AddSkirt(surfaceTool, new Vector3(x - num14, 0.05000000074505806f, num + num2), new Vector3(x + num14, 0.05000000074505806f, num + num2), new Vector3(0.0f, 0.0f, 1.0f), flareA: false, flareB: false, color, color2);
+			AddSkirt(surfaceTool, new Vector3(x - num14, PavementY, num - num2), new Vector3(x + num14, PavementY, num - num2), new Vector3(0.0f, 0.0f, -1.0f), flareA: false, flareB: false, color, color2);
+			AddSkirt(surfaceTool, new Vector3(x - num14, PavementY, num + num2), new Vector3(x + num14, PavementY, num + num2), new Vector3(0.0f, 0.0f, 1.0f), flareA: false, flareB: false, color, color2);
 			surfaceTool.GenerateNormals();
 			ArrayMesh arrayMesh = surfaceTool.Commit();
 			arrayMesh.SurfaceSetMaterial(0, PavementMaterial(painted: false));
@@ -566,23 +566,23 @@ namespace Zalteno.Core.World.Landmarks
 			float num3 = site.ApronSide * (halfWidth - 0.85f);
 			float num4 = 0f - (halfLength - 4f);
 			float num5 = halfLength - 4f;
-			AddFlatQuad(surfaceTool, 0f - num3, 0f, 0.28f, halfLength - 4f, 0.075f, color);
+			AddFlatQuad(surfaceTool, 0f - num3, 0f, 0.28f, halfLength - 4f, MarkingY, color);
 			// The apron-side edge line is split to leave the connector mouth (z -49..-31)
 			// unpainted.
-			AddFlatQuad(surfaceTool, num3, (num4 + num) * 0.5f, 0.28f, (num - num4) * 0.5f, 0.075f, color);
-			AddFlatQuad(surfaceTool, num3, (num2 + num5) * 0.5f, 0.28f, (num5 - num2) * 0.5f, 0.075f, color);
+			AddFlatQuad(surfaceTool, num3, (num4 + num) * 0.5f, 0.28f, (num - num4) * 0.5f, MarkingY, color);
+			AddFlatQuad(surfaceTool, num3, (num2 + num5) * 0.5f, 0.28f, (num5 - num2) * 0.5f, MarkingY, color);
 			for (int i = -1; i <= 1; i += 2)
 			{
 				float num6 = (float)i * (halfLength - 16f);
 				for (int j = 0; j < 3; j++)
 				{
 					float num7 = 2.6f + (float)j * 3.4f;
-					AddFlatQuad(surfaceTool, num7, num6, 0.85f, 11f, 0.075f, color);
-					AddFlatQuad(surfaceTool, 0f - num7, num6, 0.85f, 11f, 0.075f, color);
+					AddFlatQuad(surfaceTool, num7, num6, 0.85f, 11f, MarkingY, color);
+					AddFlatQuad(surfaceTool, 0f - num7, num6, 0.85f, 11f, MarkingY, color);
 				}
 				float z = (float)i * (halfLength - 92f);
-				AddFlatQuad(surfaceTool, 6.2f, z, 2f, 13f, 0.075f, color);
-				AddFlatQuad(surfaceTool, -6.2f, z, 2f, 13f, 0.075f, color);
+				AddFlatQuad(surfaceTool, 6.2f, z, 2f, 13f, MarkingY, color);
+				AddFlatQuad(surfaceTool, -6.2f, z, 2f, 13f, MarkingY, color);
 			}
 			site.RunwayNumbers();
 			// Headings are rounded to tens and mapped to 1..36, with 0 shown as 36. The reciprocal
@@ -596,7 +596,7 @@ namespace Zalteno.Core.World.Landmarks
 			DrawRunwayNumber(surfaceTool, val2.ToString("00"), 0f, halfLength - 42f, flipZ: true, color);
 			// Centre-line dashes are 17 m long every 30 m, stopping 62 m short of each end.
 			for (float num8 = 0f - (halfLength - 62f); num8 <= halfLength - 62f; num8 += 30f)
-				AddFlatQuad(surfaceTool, 0f, num8, 0.35f, 8.5f, 0.075f, color);
+				AddFlatQuad(surfaceTool, 0f, num8, 0.35f, 8.5f, MarkingY, color);
 			float apronSide = site.ApronSide;
 			float cx = apronSide * 58f;
 			float num9 = -40f;
@@ -631,7 +631,7 @@ namespace Zalteno.Core.World.Landmarks
 			Material material2;
 			// If either texture or the shader is missing, a vertex-colour material is used
 			// instead. White albedo lets the marking colours through unchanged.
-			if (texture2D == null || texture2D2 == null || !ResourceLoader.Exists("res://Assets/Shaders/Landmarks/Pavement.gdshader"))
+			if (texture2D == null || texture2D2 == null || !ResourceLoader.Exists(PavementShaderPath))
 			{
 				StandardMaterial3D standardMaterial3D = new StandardMaterial3D
 				{
@@ -645,7 +645,7 @@ namespace Zalteno.Core.World.Landmarks
 			{
 				ShaderMaterial shaderMaterial = new ShaderMaterial
 				{
-					Shader = ResourceLoader.Load<Shader>("res://Assets/Shaders/Landmarks/Pavement.gdshader")
+					Shader = ResourceLoader.Load<Shader>(PavementShaderPath)
 				};
 				shaderMaterial.SetShaderParameter("asphalt", texture2D);
 				shaderMaterial.SetShaderParameter("asphalt_normal", texture2D2);
@@ -726,10 +726,10 @@ namespace Zalteno.Core.World.Landmarks
 			// The bevel runs 1.2 m outward and down to -0.18. Flared ends also extend 1.2 m along
 			// the edge so neighbouring skirts meet at the corners. Unflared ends stop flush at a
 			// gap.
-			Vector3 vector2 = a + outward * 1.2f - ((!flareA) ? Vector3.Zero : (vector * 1.2f));
-			Vector3 vector3 = b + outward * 1.2f + ((!flareB) ? Vector3.Zero : (vector * 1.2f));
-			vector2.Y = -0.18f;
-			vector3.Y = -0.18f;
+			Vector3 vector2 = a + outward * SkirtBevel - ((!flareA) ? Vector3.Zero : (vector * SkirtBevel));
+			Vector3 vector3 = b + outward * SkirtBevel + ((!flareB) ? Vector3.Zero : (vector * SkirtBevel));
+			vector2.Y = SkirtY;
+			vector3.Y = SkirtY;
 			// For a +Z edge facing +X the cross product points up. Swapping the ends for the
 			// opposite case keeps the same winding on every side, so all skirts face the same way
 			// after GenerateNormals.
@@ -794,19 +794,19 @@ namespace Zalteno.Core.World.Landmarks
 				int num3 = SevenSeg[num2];
 				float num4 = cx + (((i == 0) ? (-2.7f) : 2.7f) * num);
 				if ((num3 & 1) != 0)
-					AddFlatQuad(st, num4, cz + 3.2f * num, 1.65f, 0.42f, 0.075f, color);
+					AddFlatQuad(st, num4, cz + 3.2f * num, 1.65f, 0.42f, MarkingY, color);
 				if ((num3 & 8) != 0)
-					AddFlatQuad(st, num4, cz - 3.2f * num, 1.65f, 0.42f, 0.075f, color);
+					AddFlatQuad(st, num4, cz - 3.2f * num, 1.65f, 0.42f, MarkingY, color);
 				if ((num3 & 0x40) != 0)
-					AddFlatQuad(st, num4, cz, 1.65f, 0.42f, 0.075f, color);
+					AddFlatQuad(st, num4, cz, 1.65f, 0.42f, MarkingY, color);
 				if ((num3 & 2) != 0)
-					AddFlatQuad(st, num4 + 1.65f * num, cz + 1.6f * num, 0.42f, 1.6f, 0.075f, color);
+					AddFlatQuad(st, num4 + 1.65f * num, cz + 1.6f * num, 0.42f, 1.6f, MarkingY, color);
 				if ((num3 & 4) != 0)
-					AddFlatQuad(st, num4 + 1.65f * num, cz - 1.6f * num, 0.42f, 1.6f, 0.075f, color);
+					AddFlatQuad(st, num4 + 1.65f * num, cz - 1.6f * num, 0.42f, 1.6f, MarkingY, color);
 				if ((num3 & 0x20) != 0)
-					AddFlatQuad(st, num4 - 1.65f * num, cz + 1.6f * num, 0.42f, 1.6f, 0.075f, color);
+					AddFlatQuad(st, num4 - 1.65f * num, cz + 1.6f * num, 0.42f, 1.6f, MarkingY, color);
 				if ((num3 & 0x10) != 0)
-					AddFlatQuad(st, num4 - 1.65f * num, cz - 1.6f * num, 0.42f, 1.6f, 0.075f, color);
+					AddFlatQuad(st, num4 - 1.65f * num, cz - 1.6f * num, 0.42f, 1.6f, MarkingY, color);
 			}
 		}
 		private void BuildLighting(AirfieldSite site, TerrainField field, Node3D root, BuiltAirfield built)
@@ -844,7 +844,7 @@ namespace Zalteno.Core.World.Landmarks
 				}
 			}
 			CreateFixtureBatch(root, "RunwayEdgeFixtures", _edgeFixtureMesh, list);
-			(built.EdgeLights, built.EdgeMat) = CreateLensBatch(root, "RunwayEdgeLights", _edgeLensMesh, 0.09f, list2, 1.8f, 0.06f, 10f, 0.82f, 2.75f, 0.0035f, 3.2f, 1f);
+			(built.EdgeLights, built.EdgeMat) = CreateLensBatch(root, "RunwayEdgeLights", _edgeLensMesh, 0.09f, list2, EdgeChasePeriod, EdgeChaseDuty, EdgeChaseTail, EdgeChaseIdle, EdgeChasePeak, 0.0035f, 3.2f, 1f);
 			List<Transform3D> list4 = new List<Transform3D>();
 			List<AirfieldField.LightInstance> list5 = new List<AirfieldField.LightInstance>();
 			Color color5 = new Color(0.12f, 1f, 0.36f, 1f);
@@ -1001,7 +1001,7 @@ namespace Zalteno.Core.World.Landmarks
 				}
 			}
 			CreateFixtureBatch(root, "ApproachFixtures", _approachFixtureMesh, list10);
-			(built.ApproachLights, built.ApproachMat) = CreateLensBatch(root, "ApproachLights", _approachLensMesh, 0.12f, list11, 0.65f, 0.08f, 14f, 0.14f, 7f, 0.0035f, 3.4f, 0.3f);
+			(built.ApproachLights, built.ApproachMat) = CreateLensBatch(root, "ApproachLights", _approachLensMesh, 0.12f, list11, ApproachFlashPeriod, ApproachFlashDuty, ApproachFlashTail, ApproachFlashIdle, ApproachFlashPeak, 0.0035f, 3.4f, 0.3f);
 			(built.HighAltBeacons, built.BeaconMat) = CreateBeaconBatch(root, "RunwayBeacons", beacons);
 		}
 
@@ -1023,16 +1023,16 @@ namespace Zalteno.Core.World.Landmarks
 			shaderMaterial.SetShaderParameter("angular_size", 0.0068f);
 			shaderMaterial.SetShaderParameter("weather_fog", 0f);
 			shaderMaterial.SetShaderParameter("edge_dir", 1f);
-			shaderMaterial.SetShaderParameter("edge_period", 1.8f);
-			shaderMaterial.SetShaderParameter("edge_duty", 0.06f);
-			shaderMaterial.SetShaderParameter("edge_tail", 10f);
-			shaderMaterial.SetShaderParameter("edge_idle", 0.82f);
-			shaderMaterial.SetShaderParameter("edge_peak", 2.75f);
-			shaderMaterial.SetShaderParameter("app_period", 0.65f);
-			shaderMaterial.SetShaderParameter("app_duty", 0.08f);
-			shaderMaterial.SetShaderParameter("app_tail", 14f);
-			shaderMaterial.SetShaderParameter("app_idle", 0.14f);
-			shaderMaterial.SetShaderParameter("app_peak", 7f);
+			shaderMaterial.SetShaderParameter("edge_period", EdgeChasePeriod);
+			shaderMaterial.SetShaderParameter("edge_duty", EdgeChaseDuty);
+			shaderMaterial.SetShaderParameter("edge_tail", EdgeChaseTail);
+			shaderMaterial.SetShaderParameter("edge_idle", EdgeChaseIdle);
+			shaderMaterial.SetShaderParameter("edge_peak", EdgeChasePeak);
+			shaderMaterial.SetShaderParameter("app_period", ApproachFlashPeriod);
+			shaderMaterial.SetShaderParameter("app_duty", ApproachFlashDuty);
+			shaderMaterial.SetShaderParameter("app_tail", ApproachFlashTail);
+			shaderMaterial.SetShaderParameter("app_idle", ApproachFlashIdle);
+			shaderMaterial.SetShaderParameter("app_peak", ApproachFlashPeak);
 			MultiMesh multiMesh = new MultiMesh
 			{
 				TransformFormat = MultiMesh.TransformFormatEnum.Transform3D,
