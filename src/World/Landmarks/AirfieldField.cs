@@ -512,7 +512,6 @@ namespace Zalteno.Core.World.Landmarks
 			float halfWidth = site.HalfWidth;
 			float num3 = 31f;
 			System.ValueTuple<float, float> value = new System.ValueTuple<float, float>(num - num2, num + num2);
-			SurfaceTool st = surfaceTool;
 			float num4 = 0f;
 			float num5 = 0f;
 			float hx = site.HalfWidth;
@@ -524,7 +523,7 @@ namespace Zalteno.Core.World.Landmarks
 			// leaves the same gap on its runway-facing side, so the connector joins without a lip.
 			System.ValueTuple<float, float>? num6 = (apronSide > 0f) ? value : null;
 			System.ValueTuple<float, float>? num9 = (apronSide < 0f) ? value : null;
-			AddPavedRect(st, num4, num5, hx, hz, pavementY, topColor, skirtColor, num6, num9);
+			AddPavedRect(surfaceTool, num4, num5, hx, hz, pavementY, topColor, skirtColor, num6, num9);
 			float num10 = System.MathF.Max(60f, site.HalfLength - 115f);
 			// Heights step up by layer: pavement 0.05, end patches 0.058, white paint 0.075,
 			// yellow 0.085-0.095. This keeps coplanar quads from flickering.
@@ -539,7 +538,7 @@ namespace Zalteno.Core.World.Landmarks
 			Color skirtColor2 = color2;
 			System.ValueTuple<float, float>? num11 = (apronSide < 0f) ? value : null;
 			System.ValueTuple<float, float>? num13 = (apronSide > 0f) ? value : null;
-			AddPavedRect(st, cx, cz, hx2, hz2, pavementY2, topColor2, skirtColor2, num11, num13);
+			AddPavedRect(surfaceTool, cx, cz, hx2, hz2, pavementY2, topColor2, skirtColor2, num11, num13);
 			float x = apronSide * ((halfWidth + num3) * 0.5f);
 			float num14 = (num3 - halfWidth) * 0.5f;
 			AddFlatQuad(surfaceTool, x, num, num14, num2, PavementY, color);
@@ -1211,8 +1210,7 @@ namespace Zalteno.Core.World.Landmarks
 			// Darkness is 1 once the sun term is at or below -0.08 and 0 at or above 0.27.
 			float item2 = System.Math.Clamp(1f - (num2 + 0.08f) / 0.35f, 0f, 1f);
 			float num3;
-			WeatherManager? instance2 = WeatherManager.Instance;
-			num3 = ((instance2 != null) ? System.Math.Clamp(instance2.AtPlayer.PrecipitationMmH / 6f + instance2.AtPlayer.FogDensity * 80f, 0f, 1f) : 0f);
+			num3 = ((weather != null) ? System.Math.Clamp(weather.AtPlayer.PrecipitationMmH / 6f + weather.AtPlayer.FogDensity * 80f, 0f, 1f) : 0f);
 			// Rain and fog can raise glow to at most three quarters of the night level.
 			float num4 = System.MathF.Max(item2, num3 * 0.75f);
 			// Glow ranges from 0.55 in daylight to 2.4 at night; approach lights range from 0.85
@@ -1225,8 +1223,7 @@ namespace Zalteno.Core.World.Landmarks
 			Color item3 = new Color(0.12f, 1f, 0.36f, 1f);
 			Color item4 = new Color(1f, 0.16f, 0.1f, 1f);
 			float item5;
-			WeatherManager? instance3 = WeatherManager.Instance;
-			item5 = ((instance3 != null) ? System.MathF.Max(0f, instance3.AtPlayer.FogDensity) : 0f);
+			item5 = ((weather != null) ? System.MathF.Max(0f, weather.AtPlayer.FogDensity) : 0f);
 			foreach (AirfieldField.BuiltAirfield value2 in _active.Values)
 			{
 				// The second component of ToLocal is used as the camera's along-runway coordinate,
