@@ -183,20 +183,20 @@ namespace Zalteno.Core.World.Landmarks
 			{
 				// The light template is instantiated only to read its meshes, then freed without
 				// ever entering the tree. The fields keep the mesh resources alive.
-				Node node = packedScene.Instantiate();
-				if (node != null)
+				Node template = packedScene.Instantiate();
+				if (template != null)
 				{
-					_edgeFixtureMesh = ExtractMesh(node, "EdgeFixture");
-					_edgeLensMesh = ExtractMesh(node, "EdgeLens");
-					_taxiFixtureMesh = ExtractMesh(node, "TaxiFixture");
-					_taxiLensMesh = ExtractMesh(node, "TaxiLens");
-					_thresholdFixtureMesh = ExtractMesh(node, "ThresholdFixture");
-					_thresholdLensMesh = ExtractMesh(node, "ThresholdLens");
-					_papiFixtureMesh = ExtractMesh(node, "PapiFixture");
-					_papiLensMesh = ExtractMesh(node, "PapiLens");
-					_approachFixtureMesh = ExtractMesh(node, "ApproachFixture");
-					_approachLensMesh = ExtractMesh(node, "ApproachLens");
-					node.Free();
+					_edgeFixtureMesh = ExtractMesh(template, "EdgeFixture");
+					_edgeLensMesh = ExtractMesh(template, "EdgeLens");
+					_taxiFixtureMesh = ExtractMesh(template, "TaxiFixture");
+					_taxiLensMesh = ExtractMesh(template, "TaxiLens");
+					_thresholdFixtureMesh = ExtractMesh(template, "ThresholdFixture");
+					_thresholdLensMesh = ExtractMesh(template, "ThresholdLens");
+					_papiFixtureMesh = ExtractMesh(template, "PapiFixture");
+					_papiLensMesh = ExtractMesh(template, "PapiLens");
+					_approachFixtureMesh = ExtractMesh(template, "ApproachFixture");
+					_approachLensMesh = ExtractMesh(template, "ApproachLens");
+					template.Free();
 				}
 			}
 		}
@@ -247,8 +247,8 @@ namespace Zalteno.Core.World.Landmarks
 
 		private void UpdateStreaming(TerrainField field)
 		{
-			System.Collections.Generic.IReadOnlyList<AirfieldSite> list = AirfieldSites.Of(field);
-			if (list.Count == 0)
+			System.Collections.Generic.IReadOnlyList<AirfieldSite> sites = AirfieldSites.Of(field);
+			if (sites.Count == 0)
 				return;
 			GatherFoci();
 			// Returning with no foci avoids evicting everything, since MinDistSq would report
@@ -257,13 +257,13 @@ namespace Zalteno.Core.World.Landmarks
 				return;
 			// Different in and out radii give hysteresis: a site between 2600 and 3000 m neither
 			// builds nor unloads, so it can't flicker.
-			float num = StreamInRadius * StreamInRadius;
-			float num2 = StreamOutRadius * StreamOutRadius;
+			float inRadiusSq = StreamInRadius * StreamInRadius;
+			float outRadiusSq = StreamOutRadius * StreamOutRadius;
 			_evict.Clear();
 			foreach (System.Collections.Generic.KeyValuePair<int, AirfieldField.BuiltAirfield> item in _active)
 			{
 				var (index, builtAirfield) = item;
-				if (MinDistSq(builtAirfield.Site.Centre) > num2)
+				if (MinDistSq(builtAirfield.Site.Centre) > outRadiusSq)
 					_evict.Add(index);
 			}
 			// Keys are collected first because the dictionary can't be modified while it is
@@ -274,13 +274,13 @@ namespace Zalteno.Core.World.Landmarks
 				if (_active.Remove(key, out var value) && GodotObject.IsInstanceValid(value.Root))
 					value.Root.QueueFree();
 			}
-			for (int j = 0; j < list.Count; j++)
+			for (int j = 0; j < sites.Count; j++)
 			{
-				AirfieldSite airfieldSite = list[j];
+				AirfieldSite airfieldSite = sites[j];
 				// At most one airfield is built per check, and only when the stream budget has
 				// room. The measured build time in microseconds is charged back to the shared
 				// budget.
-				if (!_active.ContainsKey(airfieldSite.Index) && !(MinDistSq(airfieldSite.Centre) > num) && StreamBudget.Allowance(1500) > 0)
+				if (!_active.ContainsKey(airfieldSite.Index) && !(MinDistSq(airfieldSite.Centre) > inRadiusSq) && StreamBudget.Allowance(1500) > 0)
 				{
 					ulong ticksUsec = Godot.Time.GetTicksUsec();
 					EnsureAssets();
@@ -296,102 +296,102 @@ namespace Zalteno.Core.World.Landmarks
 		/// </summary>
 		private float MinDistSq(Vector3 target)
 		{
-			float num = float.MaxValue;
+			float best = float.MaxValue;
 			for (int i = 0; i < _foci.Count; i++)
 			{
-				float num2 = (float)(_foci[i].X - target.X);
-				float num3 = (float)(_foci[i].Z - target.Z);
-				float num4 = num2 * num2 + num3 * num3;
-				if (num4 < num)
-					num = num4;
+				float dx = (float)(_foci[i].X - target.X);
+				float dz = (float)(_foci[i].Z - target.Z);
+				float distSq = dx * dx + dz * dz;
+				if (distSq < best)
+					best = distSq;
 			}
-			return num;
+			return best;
 		}
 
 		private BuiltAirfield BuildAirfield(AirfieldSite site, TerrainField field)
 		{
-			Node3D node3D = new Node3D
+			Node3D root = new Node3D
 			{
 				Name = "Airfield_" + site.Index,
 				Position = site.Centre,
 				Rotation = new Vector3(0.0f, site.Yaw, 0.0f)
 			};
-			AddChild(node3D);
+			AddChild(root);
 			BuiltAirfield builtAirfield = new BuiltAirfield
 			{
 				Site = site,
-				Root = node3D
+				Root = root
 			};
-			float num = site.ApronSide * 70f;
-			float num2 = -40f;
-			// Both sides use the same mirror rule, so num3 and num6 are equal and the fuel depot
-			// reuses num3.
-			float num3 = ((site.ApronSide > 0f) ? ((float)(-System.Math.PI / 2.0)) : ((float)(System.Math.PI / 2.0)));
-			float num4 = site.ApronSide * 54f;
-			float num5 = -89f;
-			float num6 = ((site.ApronSide > 0f) ? ((float)(-System.Math.PI / 2.0)) : ((float)(System.Math.PI / 2.0)));
-			float num7 = site.ApronSide * 71f;
-			float num8 = -16f;
-			float num9 = 0f - site.ApronSide * (site.HalfWidth + 11f);
-			float num10 = -40f;
+			float hangarX = site.ApronSide * 70f;
+			float hangarZ = -40f;
+			// Both sides use the same mirror rule, so hangarYaw and towerYaw are equal and the fuel
+			// depot reuses hangarYaw.
+			float hangarYaw = ((site.ApronSide > 0f) ? ((float)(-System.Math.PI / 2.0)) : ((float)(System.Math.PI / 2.0)));
+			float towerX = site.ApronSide * 54f;
+			float towerZ = -89f;
+			float towerYaw = ((site.ApronSide > 0f) ? ((float)(-System.Math.PI / 2.0)) : ((float)(System.Math.PI / 2.0)));
+			float fuelX = site.ApronSide * 71f;
+			float fuelZ = -16f;
+			float sockX = 0f - site.ApronSide * (site.HalfWidth + 11f);
+			float sockZ = -40f;
 			// Colliders get the same positions and hangar yaw as the models below, so move both
 			// together. They are built before the headless return so servers still get collision.
-			AddStructureColliders(node3D, num, num2, num3, num4, num5, num7, num8);
-			AddDeckCollider(node3D, site);
+			AddStructureColliders(root, hangarX, hangarZ, hangarYaw, towerX, towerZ, fuelX, fuelZ);
+			AddDeckCollider(root, site);
 			if (_headless)
 				return builtAirfield;
-			MeshInstance3D meshInstance3D = new MeshInstance3D
+			MeshInstance3D pavement = new MeshInstance3D
 			{
 				Name = "Pavement",
 				Mesh = BuildPavementMesh(site),
 				CastShadow = GeometryInstance3D.ShadowCastingSetting.Off
 			};
-			node3D.AddChild(meshInstance3D);
-			MeshInstance3D meshInstance3D2 = new MeshInstance3D
+			root.AddChild(pavement);
+			MeshInstance3D markings = new MeshInstance3D
 			{
 				Name = "Markings",
 				Mesh = BuildMarkingsMesh(site),
 				CastShadow = GeometryInstance3D.ShadowCastingSetting.Off
 			};
-			node3D.AddChild(meshInstance3D2);
+			root.AddChild(markings);
 			if (_hangarScene != null)
 			{
-				Node3D node3D2 = _hangarScene.Instantiate<Node3D>();
-				node3D2.Name = "Hangar";
-				node3D2.Position = new Vector3(num, 0.0f, num2);
-				node3D2.Rotation = new Vector3(0.0f, num3, 0.0f);
-				Texture(node3D2);
-				node3D.AddChild(node3D2);
+				Node3D hangar = _hangarScene.Instantiate<Node3D>();
+				hangar.Name = "Hangar";
+				hangar.Position = new Vector3(hangarX, 0.0f, hangarZ);
+				hangar.Rotation = new Vector3(0.0f, hangarYaw, 0.0f);
+				Texture(hangar);
+				root.AddChild(hangar);
 			}
 			if (_towerScene != null)
 			{
-				Node3D node3D3 = _towerScene.Instantiate<Node3D>();
-				node3D3.Name = "Tower";
-				node3D3.Position = new Vector3(num4, 0.0f, num5);
-				node3D3.Rotation = new Vector3(0.0f, num6, 0.0f);
-				Texture(node3D3);
-				node3D.AddChild(node3D3);
-				builtAirfield.RadarDish = node3D3.FindChild("RadarDish", recursive: true, owned: false) as Node3D;
+				Node3D tower = _towerScene.Instantiate<Node3D>();
+				tower.Name = "Tower";
+				tower.Position = new Vector3(towerX, 0.0f, towerZ);
+				tower.Rotation = new Vector3(0.0f, towerYaw, 0.0f);
+				Texture(tower);
+				root.AddChild(tower);
+				builtAirfield.RadarDish = tower.FindChild("RadarDish", recursive: true, owned: false) as Node3D;
 			}
 			if (_fuelScene != null)
 			{
-				Node3D node3D4 = _fuelScene.Instantiate<Node3D>();
-				node3D4.Name = "FuelDepot";
-				node3D4.Position = new Vector3(num7, 0.0f, num8);
-				node3D4.Rotation = new Vector3(0.0f, num3, 0.0f);
-				Texture(node3D4);
-				node3D.AddChild(node3D4);
+				Node3D fuelDepot = _fuelScene.Instantiate<Node3D>();
+				fuelDepot.Name = "FuelDepot";
+				fuelDepot.Position = new Vector3(fuelX, 0.0f, fuelZ);
+				fuelDepot.Rotation = new Vector3(0.0f, hangarYaw, 0.0f);
+				Texture(fuelDepot);
+				root.AddChild(fuelDepot);
 			}
 			if (_windsockScene != null)
 			{
-				Node3D node3D5 = _windsockScene.Instantiate<Node3D>();
-				node3D5.Name = "Windsock";
-				node3D5.Position = new Vector3(num9, 0.0f, num10);
-				Texture(node3D5);
-				node3D.AddChild(node3D5);
-				builtAirfield.SockPivot = node3D5.FindChild("SockPivot", recursive: true, owned: false) as Node3D;
+				Node3D windsock = _windsockScene.Instantiate<Node3D>();
+				windsock.Name = "Windsock";
+				windsock.Position = new Vector3(sockX, 0.0f, sockZ);
+				Texture(windsock);
+				root.AddChild(windsock);
+				builtAirfield.SockPivot = windsock.FindChild("SockPivot", recursive: true, owned: false) as Node3D;
 			}
-			BuildLighting(site, field, node3D, builtAirfield);
+			BuildLighting(site, field, root, builtAirfield);
 			return builtAirfield;
 		}
 
@@ -460,20 +460,20 @@ namespace Zalteno.Core.World.Landmarks
 		/// </summary>
 		internal static System.ValueTuple<Vector3, Vector3>[] DeckSlabs(AirfieldSite site)
 		{
-			float num = -0.25f;
-			float num2 = site.ApronSide * 58f;
+			float centreY = -0.25f;
+			float apronX = site.ApronSide * 58f;
 			float halfWidth = site.HalfWidth;
-			float num3 = 31f;
+			float apronInnerX = 31f;
 			// The connector spans from the runway edge to x = 31, where the apron (58 ± 27)
 			// begins. Example: HalfWidth 22.5 gives centre 26.75 and half-width 4.25. HalfWidth
 			// must stay below 31 for a positive size.
-			float num4 = site.ApronSide * ((halfWidth + num3) * 0.5f);
-			float num5 = (num3 - halfWidth) * 0.5f;
+			float connectorX = site.ApronSide * ((halfWidth + apronInnerX) * 0.5f);
+			float connectorHalfWidth = (apronInnerX - halfWidth) * 0.5f;
 			return new System.ValueTuple<Vector3, Vector3>[3]
 			{
-				new System.ValueTuple<Vector3, Vector3>(new Vector3(0.0f, num, 0.0f), new Vector3(site.HalfWidth * 2f, DeckSlabDepth, site.HalfLength * 2f)),
-				new System.ValueTuple<Vector3, Vector3>(new Vector3(num2, num, -40.0f), new Vector3(54.0f, DeckSlabDepth, 76.0f)),
-				new System.ValueTuple<Vector3, Vector3>(new Vector3(num4, num, -40.0f), new Vector3(num5 * 2f, DeckSlabDepth, 18.0f))
+				new System.ValueTuple<Vector3, Vector3>(new Vector3(0.0f, centreY, 0.0f), new Vector3(site.HalfWidth * 2f, DeckSlabDepth, site.HalfLength * 2f)),
+				new System.ValueTuple<Vector3, Vector3>(new Vector3(apronX, centreY, -40.0f), new Vector3(54.0f, DeckSlabDepth, 76.0f)),
+				new System.ValueTuple<Vector3, Vector3>(new Vector3(connectorX, centreY, -40.0f), new Vector3(connectorHalfWidth * 2f, DeckSlabDepth, 18.0f))
 			};
 		}
 		private static void AddDeckCollider(Node3D root, AirfieldSite site)
@@ -485,15 +485,15 @@ namespace Zalteno.Core.World.Landmarks
 				CollisionMask = 0u
 			};
 			root.AddChild(staticBody3D);
-			System.ValueTuple<Vector3, Vector3>[] array = DeckSlabs(site);
-			for (int i = 0; i < array.Length; i++)
+			System.ValueTuple<Vector3, Vector3>[] slabs = DeckSlabs(site);
+			for (int i = 0; i < slabs.Length; i++)
 			{
-				var (position, val) = array[i];
+				var (position, size) = slabs[i];
 				staticBody3D.AddChild(new CollisionShape3D
 				{
 					Shape = new BoxShape3D
 					{
-						Size = val
+						Size = size
 					},
 					Position = position
 				});
@@ -503,49 +503,49 @@ namespace Zalteno.Core.World.Landmarks
 		{
 			SurfaceTool surfaceTool = new SurfaceTool();
 			surfaceTool.Begin(Mesh.PrimitiveType.Triangles);
-			Color color = new Color(1f, 1f, 1f, 1f);
-			Color color2 = new Color(0.82f, 0.82f, 0.84f, 1f);
-			Color color3 = new Color(0.55f, 0.55f, 0.57f, 1f);
+			Color white = new Color(1f, 1f, 1f, 1f);
+			Color skirtGrey = new Color(0.82f, 0.82f, 0.84f, 1f);
+			Color patchGrey = new Color(0.55f, 0.55f, 0.57f, 1f);
 			float apronSide = site.ApronSide;
-			float num = -40f;
-			float num2 = 9f;
+			float connectorZ = -40f;
+			float connectorHalfZ = 9f;
 			float halfWidth = site.HalfWidth;
-			float num3 = 31f;
-			System.ValueTuple<float, float> value = new System.ValueTuple<float, float>(num - num2, num + num2);
-			float num4 = 0f;
-			float num5 = 0f;
+			float apronInnerX = 31f;
+			System.ValueTuple<float, float> connectorGap = new System.ValueTuple<float, float>(connectorZ - connectorHalfZ, connectorZ + connectorHalfZ);
+			float runwayX = 0f;
+			float runwayZ = 0f;
 			float hx = site.HalfWidth;
 			float hz = site.HalfLength;
 			float pavementY = PavementY;
-			Color topColor = color;
-			Color skirtColor = color2;
+			Color topColor = white;
+			Color skirtColor = skirtGrey;
 			// The runway skirt leaves a gap at z -49..-31 on the apron side. The apron's skirt
 			// leaves the same gap on its runway-facing side, so the connector joins without a lip.
-			System.ValueTuple<float, float>? num6 = (apronSide > 0f) ? value : null;
-			System.ValueTuple<float, float>? num9 = (apronSide < 0f) ? value : null;
-			AddPavedRect(surfaceTool, num4, num5, hx, hz, pavementY, topColor, skirtColor, num6, num9);
-			float num10 = System.MathF.Max(60f, site.HalfLength - 115f);
+			System.ValueTuple<float, float>? runwayGapPlusX = (apronSide > 0f) ? connectorGap : null;
+			System.ValueTuple<float, float>? runwayGapMinusX = (apronSide < 0f) ? connectorGap : null;
+			AddPavedRect(surfaceTool, runwayX, runwayZ, hx, hz, pavementY, topColor, skirtColor, runwayGapPlusX, runwayGapMinusX);
+			float patchZ = System.MathF.Max(60f, site.HalfLength - 115f);
 			// Heights step up by layer: pavement 0.05, end patches 0.058, white paint 0.075,
 			// yellow 0.085-0.095. This keeps coplanar quads from flickering.
-			AddFlatQuad(surfaceTool, 0f, 0f - num10, 6.5f, 44f, 0.058f, color3);
-			AddFlatQuad(surfaceTool, 0f, num10, 6.5f, 44f, 0.058f, color3);
+			AddFlatQuad(surfaceTool, 0f, 0f - patchZ, 6.5f, 44f, 0.058f, patchGrey);
+			AddFlatQuad(surfaceTool, 0f, patchZ, 6.5f, 44f, 0.058f, patchGrey);
 			float cx = apronSide * 58f;
 			float cz = -40f;
 			float hx2 = 27f;
 			float hz2 = 38f;
 			float pavementY2 = PavementY;
-			Color topColor2 = color;
-			Color skirtColor2 = color2;
-			System.ValueTuple<float, float>? num11 = (apronSide < 0f) ? value : null;
-			System.ValueTuple<float, float>? num13 = (apronSide > 0f) ? value : null;
-			AddPavedRect(surfaceTool, cx, cz, hx2, hz2, pavementY2, topColor2, skirtColor2, num11, num13);
-			float x = apronSide * ((halfWidth + num3) * 0.5f);
-			float num14 = (num3 - halfWidth) * 0.5f;
-			AddFlatQuad(surfaceTool, x, num, num14, num2, PavementY, color);
+			Color topColor2 = white;
+			Color skirtColor2 = skirtGrey;
+			System.ValueTuple<float, float>? apronGapPlusX = (apronSide < 0f) ? connectorGap : null;
+			System.ValueTuple<float, float>? apronGapMinusX = (apronSide > 0f) ? connectorGap : null;
+			AddPavedRect(surfaceTool, cx, cz, hx2, hz2, pavementY2, topColor2, skirtColor2, apronGapPlusX, apronGapMinusX);
+			float connectorX = apronSide * ((halfWidth + apronInnerX) * 0.5f);
+			float connectorHalfWidth = (apronInnerX - halfWidth) * 0.5f;
+			AddFlatQuad(surfaceTool, connectorX, connectorZ, connectorHalfWidth, connectorHalfZ, PavementY, white);
 			// The connector gets skirts only on its ±Z edges; its ends butt against the runway and
 			// apron.
-			AddSkirt(surfaceTool, new Vector3(x - num14, PavementY, num - num2), new Vector3(x + num14, PavementY, num - num2), new Vector3(0.0f, 0.0f, -1.0f), flareA: false, flareB: false, color, color2);
-			AddSkirt(surfaceTool, new Vector3(x - num14, PavementY, num + num2), new Vector3(x + num14, PavementY, num + num2), new Vector3(0.0f, 0.0f, 1.0f), flareA: false, flareB: false, color, color2);
+			AddSkirt(surfaceTool, new Vector3(connectorX - connectorHalfWidth, PavementY, connectorZ - connectorHalfZ), new Vector3(connectorX + connectorHalfWidth, PavementY, connectorZ - connectorHalfZ), new Vector3(0.0f, 0.0f, -1.0f), flareA: false, flareB: false, white, skirtGrey);
+			AddSkirt(surfaceTool, new Vector3(connectorX - connectorHalfWidth, PavementY, connectorZ + connectorHalfZ), new Vector3(connectorX + connectorHalfWidth, PavementY, connectorZ + connectorHalfZ), new Vector3(0.0f, 0.0f, 1.0f), flareA: false, flareB: false, white, skirtGrey);
 			surfaceTool.GenerateNormals();
 			ArrayMesh arrayMesh = surfaceTool.Commit();
 			arrayMesh.SurfaceSetMaterial(0, PavementMaterial(painted: false));
@@ -556,62 +556,62 @@ namespace Zalteno.Core.World.Landmarks
 		{
 			SurfaceTool surfaceTool = new SurfaceTool();
 			surfaceTool.Begin(Mesh.PrimitiveType.Triangles);
-			Color color = new Color(0.9f, 0.9f, 0.87f, 1f);
-			Color color2 = new Color(0.92f, 0.74f, 0.16f, 1f);
+			Color paint = new Color(0.9f, 0.9f, 0.87f, 1f);
+			Color yellow = new Color(0.92f, 0.74f, 0.16f, 1f);
 			float halfLength = site.HalfLength;
 			float halfWidth = site.HalfWidth;
-			float num = -49f;
-			float num2 = -31f;
-			float num3 = site.ApronSide * (halfWidth - 0.85f);
-			float num4 = 0f - (halfLength - 4f);
-			float num5 = halfLength - 4f;
-			AddFlatQuad(surfaceTool, 0f - num3, 0f, 0.28f, halfLength - 4f, MarkingY, color);
+			float mouthFromZ = -49f;
+			float mouthToZ = -31f;
+			float edgeLineX = site.ApronSide * (halfWidth - 0.85f);
+			float lineFromZ = 0f - (halfLength - 4f);
+			float lineToZ = halfLength - 4f;
+			AddFlatQuad(surfaceTool, 0f - edgeLineX, 0f, 0.28f, halfLength - 4f, MarkingY, paint);
 			// The apron-side edge line is split to leave the connector mouth (z -49..-31)
 			// unpainted.
-			AddFlatQuad(surfaceTool, num3, (num4 + num) * 0.5f, 0.28f, (num - num4) * 0.5f, MarkingY, color);
-			AddFlatQuad(surfaceTool, num3, (num2 + num5) * 0.5f, 0.28f, (num5 - num2) * 0.5f, MarkingY, color);
+			AddFlatQuad(surfaceTool, edgeLineX, (lineFromZ + mouthFromZ) * 0.5f, 0.28f, (mouthFromZ - lineFromZ) * 0.5f, MarkingY, paint);
+			AddFlatQuad(surfaceTool, edgeLineX, (mouthToZ + lineToZ) * 0.5f, 0.28f, (lineToZ - mouthToZ) * 0.5f, MarkingY, paint);
 			for (int i = -1; i <= 1; i += 2)
 			{
-				float num6 = (float)i * (halfLength - 16f);
+				float keysZ = (float)i * (halfLength - 16f);
 				for (int j = 0; j < 3; j++)
 				{
-					float num7 = 2.6f + (float)j * 3.4f;
-					AddFlatQuad(surfaceTool, num7, num6, 0.85f, 11f, MarkingY, color);
-					AddFlatQuad(surfaceTool, 0f - num7, num6, 0.85f, 11f, MarkingY, color);
+					float keyX = 2.6f + (float)j * 3.4f;
+					AddFlatQuad(surfaceTool, keyX, keysZ, 0.85f, 11f, MarkingY, paint);
+					AddFlatQuad(surfaceTool, 0f - keyX, keysZ, 0.85f, 11f, MarkingY, paint);
 				}
 				float z = (float)i * (halfLength - 92f);
-				AddFlatQuad(surfaceTool, 6.2f, z, 2f, 13f, MarkingY, color);
-				AddFlatQuad(surfaceTool, -6.2f, z, 2f, 13f, MarkingY, color);
+				AddFlatQuad(surfaceTool, 6.2f, z, 2f, 13f, MarkingY, paint);
+				AddFlatQuad(surfaceTool, -6.2f, z, 2f, 13f, MarkingY, paint);
 			}
 			site.RunwayNumbers();
 			// Headings are rounded to tens and mapped to 1..36, with 0 shown as 36. The reciprocal
 			// adds 18 within that range. Examples: 355° gives 36 then 18, and 90° gives 09 then
 			// 27.
-			int val = (int)System.MathF.Round(site.HeadingDegrees() / 10f) % 36;
-			if (val <= 0)
-				val = 36;
-			int val2 = (val + 17) % 36 + 1;
-			DrawRunwayNumber(surfaceTool, val.ToString("00"), 0f, 0f - (halfLength - 42f), flipZ: false, color);
-			DrawRunwayNumber(surfaceTool, val2.ToString("00"), 0f, halfLength - 42f, flipZ: true, color);
+			int number = (int)System.MathF.Round(site.HeadingDegrees() / 10f) % 36;
+			if (number <= 0)
+				number = 36;
+			int reciprocal = (number + 17) % 36 + 1;
+			DrawRunwayNumber(surfaceTool, number.ToString("00"), 0f, 0f - (halfLength - 42f), flipZ: false, paint);
+			DrawRunwayNumber(surfaceTool, reciprocal.ToString("00"), 0f, halfLength - 42f, flipZ: true, paint);
 			// Centre-line dashes are 17 m long every 30 m, stopping 62 m short of each end.
-			for (float num8 = 0f - (halfLength - 62f); num8 <= halfLength - 62f; num8 += 30f)
-				AddFlatQuad(surfaceTool, 0f, num8, 0.35f, 8.5f, MarkingY, color);
+			for (float dashZ = 0f - (halfLength - 62f); dashZ <= halfLength - 62f; dashZ += 30f)
+				AddFlatQuad(surfaceTool, 0f, dashZ, 0.35f, 8.5f, MarkingY, paint);
 			float apronSide = site.ApronSide;
 			float cx = apronSide * 58f;
-			float num9 = -40f;
-			float val3 = 0f;
-			float val4 = apronSide * 68f;
-			AddFlatQuad(surfaceTool, (val3 + val4) * 0.5f, num9, System.MathF.Abs(val4 - val3) * 0.5f, 0.25f, 0.085f, color2);
-			float num10 = apronSide * (halfWidth + 6.5f);
-			AddFlatQuad(surfaceTool, num10, num9, 0.25f, 7.8f, 0.095f, color2);
-			AddFlatQuad(surfaceTool, num10 + apronSide * 0.85f, num9, 0.25f, 7.8f, 0.095f, color2);
-			float num11 = apronSide * 52f;
-			float num12 = num9 + 20f;
-			AddFlatQuad(surfaceTool, num11, num9 + 10f, 0.25f, 10f, 0.085f, color2);
-			AddFlatQuad(surfaceTool, apronSide * 65f, num9, 0.35f, 3.2f, 0.095f, color2);
-			AddFlatQuad(surfaceTool, num11, num12, 3.2f, 0.35f, 0.095f, color2);
-			AddFlatQuad(surfaceTool, cx, num9 - 38f + 1.2f, 25.8f, 0.2f, 0.085f, color2);
-			AddFlatQuad(surfaceTool, cx, num9 + 38f - 1.2f, 25.8f, 0.2f, 0.085f, color2);
+			float connectorZ = -40f;
+			float centreFromX = 0f;
+			float centreToX = apronSide * 68f;
+			AddFlatQuad(surfaceTool, (centreFromX + centreToX) * 0.5f, connectorZ, System.MathF.Abs(centreToX - centreFromX) * 0.5f, 0.25f, 0.085f, yellow);
+			float holdX = apronSide * (halfWidth + 6.5f);
+			AddFlatQuad(surfaceTool, holdX, connectorZ, 0.25f, 7.8f, 0.095f, yellow);
+			AddFlatQuad(surfaceTool, holdX + apronSide * 0.85f, connectorZ, 0.25f, 7.8f, 0.095f, yellow);
+			float leadInX = apronSide * 52f;
+			float stopZ = connectorZ + 20f;
+			AddFlatQuad(surfaceTool, leadInX, connectorZ + 10f, 0.25f, 10f, 0.085f, yellow);
+			AddFlatQuad(surfaceTool, apronSide * 65f, connectorZ, 0.35f, 3.2f, 0.095f, yellow);
+			AddFlatQuad(surfaceTool, leadInX, stopZ, 3.2f, 0.35f, 0.095f, yellow);
+			AddFlatQuad(surfaceTool, cx, connectorZ - 38f + 1.2f, 25.8f, 0.2f, 0.085f, yellow);
+			AddFlatQuad(surfaceTool, cx, connectorZ + 38f - 1.2f, 25.8f, 0.2f, 0.085f, yellow);
 			surfaceTool.GenerateNormals();
 			ArrayMesh arrayMesh = surfaceTool.Commit();
 			arrayMesh.SurfaceSetMaterial(0, PavementMaterial(painted: true));
@@ -625,12 +625,12 @@ namespace Zalteno.Core.World.Landmarks
 			Material? material = ((!painted) ? _deckMaterial : _paintMaterial);
 			if (material != null)
 				return material;
-			Texture2D texture2D = SurfaceTextures.Load("Asphalt", "albedo");
-			Texture2D texture2D2 = SurfaceTextures.Load("Asphalt", "normal");
-			Material material2;
+			Texture2D albedo = SurfaceTextures.Load("Asphalt", "albedo");
+			Texture2D normal = SurfaceTextures.Load("Asphalt", "normal");
+			Material created;
 			// If either texture or the shader is missing, a vertex-colour material is used
 			// instead. White albedo lets the marking colours through unchanged.
-			if (texture2D == null || texture2D2 == null || !ResourceLoader.Exists(PavementShaderPath))
+			if (albedo == null || normal == null || !ResourceLoader.Exists(PavementShaderPath))
 			{
 				StandardMaterial3D standardMaterial3D = new StandardMaterial3D
 				{
@@ -638,7 +638,7 @@ namespace Zalteno.Core.World.Landmarks
 					AlbedoColor = (painted ? Colors.White : new Color(0.165f, 0.172f, 0.182f, 1f)),
 					Roughness = (painted ? 0.72f : 0.88f)
 				};
-				material2 = standardMaterial3D;
+				created = standardMaterial3D;
 			}
 			else
 			{
@@ -646,17 +646,17 @@ namespace Zalteno.Core.World.Landmarks
 				{
 					Shader = ResourceLoader.Load<Shader>(PavementShaderPath)
 				};
-				shaderMaterial.SetShaderParameter("asphalt", texture2D);
-				shaderMaterial.SetShaderParameter("asphalt_normal", texture2D2);
+				shaderMaterial.SetShaderParameter("asphalt", albedo);
+				shaderMaterial.SetShaderParameter("asphalt_normal", normal);
 				shaderMaterial.SetShaderParameter("tile", SurfaceTextures.Tile("Asphalt", 3f));
 				shaderMaterial.SetShaderParameter("painted", painted);
-				material2 = shaderMaterial;
+				created = shaderMaterial;
 			}
 			if (painted)
-				_paintMaterial = material2;
+				_paintMaterial = created;
 			else
-				_deckMaterial = material2;
-			return material2;
+				_deckMaterial = created;
+			return created;
 		}
 
 		/// <summary>
@@ -665,7 +665,7 @@ namespace Zalteno.Core.World.Landmarks
 		/// </summary>
 		internal static int Texture(Node root)
 		{
-			int num = 0;
+			int replaced = 0;
 			foreach (MeshInstance3D item in root.FindChildren("*", "MeshInstance3D", recursive: true, owned: false))
 			{
 				if (item.Mesh == null)
@@ -678,87 +678,87 @@ namespace Zalteno.Core.World.Landmarks
 					if (material != null)
 					{
 						item.SetSurfaceOverrideMaterial(i, material);
-						num++;
+						replaced++;
 					}
 				}
 			}
-			return num;
+			return replaced;
 		}
 
 		private static Material? TexturedFor(BaseMaterial3D source)
 		{
-			string text = source.ResourceName;
+			string name = source.ResourceName;
 			// Example: "OliveSteel.001" becomes "OliveSteel". A name starting with '.' is kept
 			// whole.
-			int num = text.IndexOf('.');
-			if (num > 0)
-				text = text.Substring(0, num);
-			if (!SurfaceOf.TryGetValue(text, out var value))
+			int dot = name.IndexOf('.');
+			if (dot > 0)
+				name = name.Substring(0, dot);
+			if (!SurfaceOf.TryGetValue(name, out var surface))
 				return null;
-			return SurfaceTextures.Triplanar(source, value.Item1, value.Item2);
+			return SurfaceTextures.Triplanar(source, surface.Item1, surface.Item2);
 		}
 
 		private static void AddPavedRect(SurfaceTool st, float cx, float cz, float hx, float hz, float y, Color topColor, Color skirtColor, System.ValueTuple<float, float>? gapPlusX = null, System.ValueTuple<float, float>? gapMinusX = null)
 		{
-			void bnd(float x, float outward, System.ValueTuple<float, float>? gap)
+			void AddSide(float x, float outward, System.ValueTuple<float, float>? gap)
 			{
-				Vector3 outward2 = new Vector3(outward, 0.0f, 0.0f);
+				Vector3 outwardDir = new Vector3(outward, 0.0f, 0.0f);
 				if (!gap.HasValue)
 				{
-					AddSkirt(st, new Vector3(x, y, cz - hz), new Vector3(x, y, cz + hz), outward2, flareA: true, flareB: true, topColor, skirtColor);
+					AddSkirt(st, new Vector3(x, y, cz - hz), new Vector3(x, y, cz + hz), outwardDir, flareA: true, flareB: true, topColor, skirtColor);
 					return;
 				}
-				var (num, num2) = gap.GetValueOrDefault();
-				AddSkirt(st, new Vector3(x, y, cz - hz), new Vector3(x, y, num), outward2, flareA: true, flareB: false, topColor, skirtColor);
-				AddSkirt(st, new Vector3(x, y, num2), new Vector3(x, y, cz + hz), outward2, flareA: false, flareB: true, topColor, skirtColor);
+				var (gapFrom, gapTo) = gap.GetValueOrDefault();
+				AddSkirt(st, new Vector3(x, y, cz - hz), new Vector3(x, y, gapFrom), outwardDir, flareA: true, flareB: false, topColor, skirtColor);
+				AddSkirt(st, new Vector3(x, y, gapTo), new Vector3(x, y, cz + hz), outwardDir, flareA: false, flareB: true, topColor, skirtColor);
 			}
 			AddFlatQuad(st, cx, cz, hx, hz, y, topColor);
 			AddSkirt(st, new Vector3(cx - hx, y, cz - hz), new Vector3(cx + hx, y, cz - hz), new Vector3(0.0f, 0.0f, -1.0f), flareA: true, flareB: true, topColor, skirtColor);
 			AddSkirt(st, new Vector3(cx - hx, y, cz + hz), new Vector3(cx + hx, y, cz + hz), new Vector3(0.0f, 0.0f, 1.0f), flareA: true, flareB: true, topColor, skirtColor);
-			bnd(cx + hx, 1f, gapPlusX);
-			bnd(cx - hx, -1f, gapMinusX);
+			AddSide(cx + hx, 1f, gapPlusX);
+			AddSide(cx - hx, -1f, gapMinusX);
 		}
 
 		private static void AddSkirt(SurfaceTool st, Vector3 a, Vector3 b, Vector3 outward, bool flareA, bool flareB, Color topColor, Color botColor)
 		{
-			Vector3 vector = (b - a).Normalized();
+			Vector3 along = (b - a).Normalized();
 			// The bevel runs 1.2 m outward and down to -0.18. Flared ends also extend 1.2 m along
 			// the edge so neighbouring skirts meet at the corners. Unflared ends stop flush at a
 			// gap.
-			Vector3 vector2 = a + outward * SkirtBevel - ((!flareA) ? Vector3.Zero : (vector * SkirtBevel));
-			Vector3 vector3 = b + outward * SkirtBevel + ((!flareB) ? Vector3.Zero : (vector * SkirtBevel));
-			vector2.Y = SkirtY;
-			vector3.Y = SkirtY;
+			Vector3 outerA = a + outward * SkirtBevel - ((!flareA) ? Vector3.Zero : (along * SkirtBevel));
+			Vector3 outerB = b + outward * SkirtBevel + ((!flareB) ? Vector3.Zero : (along * SkirtBevel));
+			outerA.Y = SkirtY;
+			outerB.Y = SkirtY;
 			// For a +Z edge facing +X the cross product points up. Swapping the ends for the
 			// opposite case keeps the same winding on every side, so all skirts face the same way
 			// after GenerateNormals.
-			if (vector.Cross(outward).Y < 0.0)
+			if (along.Cross(outward).Y < 0.0)
 			{
-				Vector3 vector4 = b;
-				Vector3 vector5 = a;
-				Vector3 vector6 = vector2;
-				vector2 = vector3;
-				vector3 = vector6;
-				b = vector5;
-				a = vector4;
+				Vector3 newA = b;
+				Vector3 newB = a;
+				Vector3 oldOuterA = outerA;
+				outerA = outerB;
+				outerB = oldOuterA;
+				b = newB;
+				a = newA;
 			}
-			AddSlopedStrip(st, a, b, vector3, vector2, topColor, botColor);
+			AddSlopedStrip(st, a, b, outerB, outerA, topColor, botColor);
 		}
 
 		private static void AddFlatQuad(SurfaceTool st, float cx, float cz, float hx, float hz, float y, Color color)
 		{
-			Vector3 vector = new Vector3(cx - hx, y, cz - hz);
-			Vector3 vector2 = new Vector3(cx + hx, y, cz - hz);
-			Vector3 vector3 = new Vector3(cx + hx, y, cz + hz);
-			Vector3 vector4 = new Vector3(cx - hx, y, cz + hz);
+			Vector3 corner0 = new Vector3(cx - hx, y, cz - hz);
+			Vector3 corner1 = new Vector3(cx + hx, y, cz - hz);
+			Vector3 corner2 = new Vector3(cx + hx, y, cz + hz);
+			Vector3 corner3 = new Vector3(cx - hx, y, cz + hz);
 			// The vertex order fixes the winding and so the face direction; keep it when editing.
 			st.SetColor(color);
-			st.AddVertex(vector);
-			st.AddVertex(vector2);
-			st.AddVertex(vector3);
-			st.AddVertex(vector);
-			st.AddVertex(vector3);
-			st.AddVertex(vector4);
+			st.AddVertex(corner0);
+			st.AddVertex(corner1);
+			st.AddVertex(corner2);
+			st.AddVertex(corner0);
+			st.AddVertex(corner2);
+			st.AddVertex(corner3);
 		}
 
 		private static void AddSlopedStrip(SurfaceTool st, Vector3 a, Vector3 b, Vector3 c, Vector3 d, Color topColor, Color botColor)
@@ -783,29 +783,29 @@ namespace Zalteno.Core.World.Landmarks
 		/// </summary>
 		private static void DrawRunwayNumber(SurfaceTool st, string digits, float cx, float cz, bool flipZ, Color color)
 		{
-			float num = (flipZ ? (-1f) : 1f);
+			float dir = (flipZ ? (-1f) : 1f);
 			for (int i = 0; i < 2 && i < digits.Length; i++)
 			{
-				int num2 = digits[i] - 48;
+				int digit = digits[i] - 48;
 				// Non-digit characters are skipped; only the first two characters are drawn.
-				if ((uint)num2 > 9u)
+				if ((uint)digit > 9u)
 					continue;
-				int num3 = SevenSeg[num2];
-				float num4 = cx + (((i == 0) ? (-2.7f) : 2.7f) * num);
-				if ((num3 & 1) != 0)
-					AddFlatQuad(st, num4, cz + 3.2f * num, 1.65f, 0.42f, MarkingY, color);
-				if ((num3 & 8) != 0)
-					AddFlatQuad(st, num4, cz - 3.2f * num, 1.65f, 0.42f, MarkingY, color);
-				if ((num3 & 0x40) != 0)
-					AddFlatQuad(st, num4, cz, 1.65f, 0.42f, MarkingY, color);
-				if ((num3 & 2) != 0)
-					AddFlatQuad(st, num4 + 1.65f * num, cz + 1.6f * num, 0.42f, 1.6f, MarkingY, color);
-				if ((num3 & 4) != 0)
-					AddFlatQuad(st, num4 + 1.65f * num, cz - 1.6f * num, 0.42f, 1.6f, MarkingY, color);
-				if ((num3 & 0x20) != 0)
-					AddFlatQuad(st, num4 - 1.65f * num, cz + 1.6f * num, 0.42f, 1.6f, MarkingY, color);
-				if ((num3 & 0x10) != 0)
-					AddFlatQuad(st, num4 - 1.65f * num, cz - 1.6f * num, 0.42f, 1.6f, MarkingY, color);
+				int mask = SevenSeg[digit];
+				float x = cx + (((i == 0) ? (-2.7f) : 2.7f) * dir);
+				if ((mask & 1) != 0)
+					AddFlatQuad(st, x, cz + 3.2f * dir, 1.65f, 0.42f, MarkingY, color);
+				if ((mask & 8) != 0)
+					AddFlatQuad(st, x, cz - 3.2f * dir, 1.65f, 0.42f, MarkingY, color);
+				if ((mask & 0x40) != 0)
+					AddFlatQuad(st, x, cz, 1.65f, 0.42f, MarkingY, color);
+				if ((mask & 2) != 0)
+					AddFlatQuad(st, x + 1.65f * dir, cz + 1.6f * dir, 0.42f, 1.6f, MarkingY, color);
+				if ((mask & 4) != 0)
+					AddFlatQuad(st, x + 1.65f * dir, cz - 1.6f * dir, 0.42f, 1.6f, MarkingY, color);
+				if ((mask & 0x20) != 0)
+					AddFlatQuad(st, x - 1.65f * dir, cz + 1.6f * dir, 0.42f, 1.6f, MarkingY, color);
+				if ((mask & 0x10) != 0)
+					AddFlatQuad(st, x - 1.65f * dir, cz - 1.6f * dir, 0.42f, 1.6f, MarkingY, color);
 			}
 		}
 		private void BuildLighting(AirfieldSite site, TerrainField field, Node3D root, BuiltAirfield built)
@@ -813,44 +813,44 @@ namespace Zalteno.Core.World.Landmarks
 			float halfLength = site.HalfLength;
 			float halfWidth = site.HalfWidth;
 			float apronSide = site.ApronSide;
-			List<Transform3D> list = new List<Transform3D>();
-			List<AirfieldField.LightInstance> list2 = new List<AirfieldField.LightInstance>();
+			List<Transform3D> edgeFixtures = new List<Transform3D>();
+			List<AirfieldField.LightInstance> edgeLenses = new List<AirfieldField.LightInstance>();
 			List<AirfieldField.LightInstance> beacons = new List<AirfieldField.LightInstance>();
-			List<float> list3 = new List<float>();
+			List<float> edgeZs = new List<float>();
 			// Edge lights sit every 40 m starting 10 m in from each end. Example: HalfLength 600
 			// gives 30 positions per side.
-			for (float num = 0f - halfLength + 10f; num <= halfLength - 10f; num += 40f)
-				list3.Add(num);
-			Color color3 = new Color(1f, 0.95f, 0.84f, 1f);
-			Color color4 = new Color(1f, 0.72f, 0.18f, 1f);
-			float num8 = halfLength - 135f;
-			int num10 = Math.Max(1, list3.Count);
-			for (int k = 0; k < list3.Count; k++)
+			for (float z = 0f - halfLength + 10f; z <= halfLength - 10f; z += 40f)
+				edgeZs.Add(z);
+			Color edgeWhite = new Color(1f, 0.95f, 0.84f, 1f);
+			Color edgeAmber = new Color(1f, 0.72f, 0.18f, 1f);
+			float amberFrom = halfLength - 135f;
+			int pairCount = Math.Max(1, edgeZs.Count);
+			for (int k = 0; k < edgeZs.Count; k++)
 			{
-				float num11 = list3[k];
+				float z = edgeZs[k];
 				// k / count gives each pair a 0..1 position along the runway for the chase.
-				float num13 = (float)k / (float)num10;
+				float chasePhase = (float)k / (float)pairCount;
 				// Lights within 135 m of either end are amber.
-				Color color = ((System.MathF.Abs(num11) >= num8) ? color4 : color3);
-				Color color2 = new Color(num13, 1f, 1f, 1f);
-				float[] array = new float[2] { -1f, 1f };
-				for (int l = 0; l < array.Length; l++)
+				Color lensColor = ((System.MathF.Abs(z) >= amberFrom) ? edgeAmber : edgeWhite);
+				Color custom = new Color(chasePhase, 1f, 1f, 1f);
+				float[] sides = new float[2] { -1f, 1f };
+				for (int l = 0; l < sides.Length; l++)
 				{
-					float num14 = array[l] * (halfWidth + 1.4f);
-					list.Add(new Transform3D(Basis.Identity, new Vector3(num14, 0.0f, num11)));
-					list2.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, new Vector3(num14, 0.435f, num11)), color, color2));
-					beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, new Vector3(num14, 0.45f, num11)), color, new Color(num13, 1f, 1.15f, 1.05f)));
+					float x = sides[l] * (halfWidth + 1.4f);
+					edgeFixtures.Add(new Transform3D(Basis.Identity, new Vector3(x, 0.0f, z)));
+					edgeLenses.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, new Vector3(x, 0.435f, z)), lensColor, custom));
+					beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, new Vector3(x, 0.45f, z)), lensColor, new Color(chasePhase, 1f, 1.15f, 1.05f)));
 				}
 			}
-			CreateFixtureBatch(root, "RunwayEdgeFixtures", _edgeFixtureMesh, list);
-			(built.EdgeLights, built.EdgeMat) = CreateLensBatch(root, "RunwayEdgeLights", _edgeLensMesh, 0.09f, list2, EdgeChasePeriod, EdgeChaseDuty, EdgeChaseTail, EdgeChaseIdle, EdgeChasePeak, 0.0035f, 3.2f, 1f);
-			List<Transform3D> list4 = new List<Transform3D>();
-			List<AirfieldField.LightInstance> list5 = new List<AirfieldField.LightInstance>();
-			Color color5 = new Color(0.12f, 1f, 0.36f, 1f);
-			Color color6 = new Color(1f, 0.16f, 0.1f, 1f);
+			CreateFixtureBatch(root, "RunwayEdgeFixtures", _edgeFixtureMesh, edgeFixtures);
+			(built.EdgeLights, built.EdgeMat) = CreateLensBatch(root, "RunwayEdgeLights", _edgeLensMesh, 0.09f, edgeLenses, EdgeChasePeriod, EdgeChaseDuty, EdgeChaseTail, EdgeChaseIdle, EdgeChasePeak, 0.0035f, 3.2f, 1f);
+			List<Transform3D> thresholdFixtures = new List<Transform3D>();
+			List<AirfieldField.LightInstance> thresholdLenses = new List<AirfieldField.LightInstance>();
+			Color green = new Color(0.12f, 1f, 0.36f, 1f);
+			Color thresholdRed = new Color(1f, 0.16f, 0.1f, 1f);
 			Color steadyCustom = new Color(0f, 0f, 1f, 1f);
-			Basis basis = Basis.Identity;
-			Basis basis2 = new Basis(Vector3.Up, System.MathF.PI);
+			Basis unturned = Basis.Identity;
+			Basis halfTurn = new Basis(Vector3.Up, System.MathF.PI);
 			// This must equal the number of lights per end in the loop below (n = -3..3, so 7).
 			// The per-frame recolour loop walks exactly this many indices from each start.
 			built.BeaconThreshPerEnd = 7;
@@ -860,123 +860,123 @@ namespace Zalteno.Core.World.Landmarks
 					built.BeaconThreshLowStart = beacons.Count;
 				else
 					built.BeaconThreshHighStart = beacons.Count;
-				float num16 = (float)m * (halfLength + 1.2f);
-				Basis basis3 = ((m > 0) ? basis : basis2);
-				Basis basis4 = ((m > 0) ? basis2 : basis);
+				float endZ = (float)m * (halfLength + 1.2f);
+				Basis greenBasis = ((m > 0) ? unturned : halfTurn);
+				Basis redBasis = ((m > 0) ? halfTurn : unturned);
 				for (int n = -3; n <= 3; n++)
 				{
-					float num17 = (float)n * 4f;
-					list4.Add(new Transform3D(Basis.Identity, new Vector3(num17, 0.0f, num16)));
+					float x = (float)n * 4f;
+					thresholdFixtures.Add(new Transform3D(Basis.Identity, new Vector3(x, 0.0f, endZ)));
 					// Each threshold fixture carries two lenses 0.088 m either side of the bar,
 					// turned half a turn apart by the bases. Green faces away from the runway and
 					// red faces along it.
-					list5.Add(new AirfieldField.LightInstance(new Transform3D(basis3, new Vector3(num17, 0.34f, num16 + (float)m * 0.088f)), color5, steadyCustom));
-					list5.Add(new AirfieldField.LightInstance(new Transform3D(basis4, new Vector3(num17, 0.34f, num16 - (float)m * 0.088f)), color6, steadyCustom));
-					beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, new Vector3(num17, 0.4f, num16)), (m < 0) ? color5 : color6, new Color(0f, 0f, 1.3f, 1.1f)));
+					thresholdLenses.Add(new AirfieldField.LightInstance(new Transform3D(greenBasis, new Vector3(x, 0.34f, endZ + (float)m * 0.088f)), green, steadyCustom));
+					thresholdLenses.Add(new AirfieldField.LightInstance(new Transform3D(redBasis, new Vector3(x, 0.34f, endZ - (float)m * 0.088f)), thresholdRed, steadyCustom));
+					beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, new Vector3(x, 0.4f, endZ)), (m < 0) ? green : thresholdRed, new Color(0f, 0f, 1.3f, 1.1f)));
 				}
 			}
-			CreateFixtureBatch(root, "ThresholdFixtures", _thresholdFixtureMesh, list4);
-			(built.ThresholdLights, built.ThresholdMat) = CreateLensBatch(root, "ThresholdLights", _thresholdLensMesh, 0.08f, list5, 0f, 0.1f, 8f, 1f, 1f, 0.003f, 3f, 0.35f);
-			List<Transform3D> list6 = new List<Transform3D>();
-			List<AirfieldField.LightInstance> list7 = new List<AirfieldField.LightInstance>();
+			CreateFixtureBatch(root, "ThresholdFixtures", _thresholdFixtureMesh, thresholdFixtures);
+			(built.ThresholdLights, built.ThresholdMat) = CreateLensBatch(root, "ThresholdLights", _thresholdLensMesh, 0.08f, thresholdLenses, 0f, 0.1f, 8f, 1f, 1f, 0.003f, 3f, 0.35f);
+			List<Transform3D> taxiFixtures = new List<Transform3D>();
+			List<AirfieldField.LightInstance> taxiLenses = new List<AirfieldField.LightInstance>();
 			Color taxiBlue = new Color(0.14f, 0.5f, 1f, 1f);
 			void AddTaxi(float x, float z)
 			{
-				list6.Add(new Transform3D(Basis.Identity, new Vector3(x, 0.0f, z)));
-				list7.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, new Vector3(x, 0.395f, z)), taxiBlue, steadyCustom));
+				taxiFixtures.Add(new Transform3D(Basis.Identity, new Vector3(x, 0.0f, z)));
+				taxiLenses.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, new Vector3(x, 0.395f, z)), taxiBlue, steadyCustom));
 				beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, new Vector3(x, 0.42f, z)), taxiBlue, new Color(0f, 0f, 0.85f, 0.78f)));
 			}
-			float num20 = halfWidth + 2.5f;
-			float num22 = 31f;
-			float num24 = -40f;
-			for (float num25 = num20; num25 <= num22; num25 += 6f)
+			float taxiFromX = halfWidth + 2.5f;
+			float taxiToX = 31f;
+			float connectorZ = -40f;
+			for (float x = taxiFromX; x <= taxiToX; x += 6f)
 			{
-				AddTaxi(apronSide * num25, num24 - 10f);
-				AddTaxi(apronSide * num25, num24 + 10f);
+				AddTaxi(apronSide * x, connectorZ - 10f);
+				AddTaxi(apronSide * x, connectorZ + 10f);
 			}
 			// This row runs along x = 30 at the apron side, from z -78 to -3 every 15 m.
-			for (float z2 = num24 - 38f; z2 <= num24 + 38f; z2 += 15f)
+			for (float z2 = connectorZ - 38f; z2 <= connectorZ + 38f; z2 += 15f)
 				AddTaxi(apronSide * 30f, z2);
-			CreateFixtureBatch(root, "TaxiwayFixtures", _taxiFixtureMesh, list6);
-			(built.TaxiLights, built.TaxiMat) = CreateLensBatch(root, "TaxiwayLights", _taxiLensMesh, 0.07f, list7, 0f, 0.1f, 8f, 1f, 1f, 0.0025f, 2.6f, 1f);
-			List<Transform3D> list8 = new List<Transform3D>(8);
-			List<AirfieldField.LightInstance> list9 = new List<AirfieldField.LightInstance>(8);
-			Color color8 = new Color(0f, 0f, 1.15f, 1f);
-			Color color9 = new Color(1f, 0.98f, 0.9f, 1f);
+			CreateFixtureBatch(root, "TaxiwayFixtures", _taxiFixtureMesh, taxiFixtures);
+			(built.TaxiLights, built.TaxiMat) = CreateLensBatch(root, "TaxiwayLights", _taxiLensMesh, 0.07f, taxiLenses, 0f, 0.1f, 8f, 1f, 1f, 0.0025f, 2.6f, 1f);
+			List<Transform3D> papiFixtures = new List<Transform3D>(8);
+			List<AirfieldField.LightInstance> papiLenses = new List<AirfieldField.LightInstance>(8);
+			Color papiCustom = new Color(0f, 0f, 1.15f, 1f);
+			Color papiWhite = new Color(1f, 0.98f, 0.9f, 1f);
 			Color red = new Color(1f, 0.14f, 0.08f, 1f);
 			// The beacon list is shared by every light group, so its order is load-bearing. The
 			// recorded start indices are how UpdateAnimations finds the threshold and PAPI beacons
 			// to recolour. Insert new beacons only after these groups or update the offsets.
 			built.BeaconPapiStart = beacons.Count;
-			for (int num26 = 0; num26 < 4; num26++)
+			for (int j = 0; j < 4; j++)
 			{
-				Vector3 vector = new Vector3(halfWidth + 6f + (float)num26 * 2.8f, 0.0f, 0f - (halfLength - 72f));
+				Vector3 unit = new Vector3(halfWidth + 6f + (float)j * 2.8f, 0.0f, 0f - (halfLength - 72f));
 				// Initial PAPI state is two red (inner, j = 0,1) and two white (outer), the
 				// on-slope picture. UpdateAnimations overwrites it every frame.
-				Color color10 = ((3 - num26 < 2) ? color9 : red);
-				list8.Add(new Transform3D(basis2, vector));
-				list9.Add(new AirfieldField.LightInstance(new Transform3D(basis2, vector + new Vector3(0.0f, 0.56f, -0.245f)), color10, color8));
-				beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, vector + new Vector3(0.0f, 0.6f, -0.25f)), color10, new Color(0f, 0f, 1.45f, 1.15f)));
+				Color lensColor = ((3 - j < 2) ? papiWhite : red);
+				papiFixtures.Add(new Transform3D(halfTurn, unit));
+				papiLenses.Add(new AirfieldField.LightInstance(new Transform3D(halfTurn, unit + new Vector3(0.0f, 0.56f, -0.245f)), lensColor, papiCustom));
+				beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, unit + new Vector3(0.0f, 0.6f, -0.25f)), lensColor, new Color(0f, 0f, 1.45f, 1.15f)));
 			}
-			for (int num27 = 0; num27 < 4; num27++)
+			for (int j = 0; j < 4; j++)
 			{
-				Vector3 vector2 = new Vector3(0f - (halfWidth + 6f + (float)num27 * 2.8f), 0.0f, halfLength - 72f);
-				Color color11 = ((3 - num27 < 2) ? color9 : red);
-				list8.Add(new Transform3D(basis, vector2));
-				list9.Add(new AirfieldField.LightInstance(new Transform3D(basis, vector2 + new Vector3(0.0f, 0.56f, 0.245f)), color11, color8));
-				beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, vector2 + new Vector3(0.0f, 0.6f, 0.25f)), color11, new Color(0f, 0f, 1.45f, 1.15f)));
+				Vector3 unit = new Vector3(0f - (halfWidth + 6f + (float)j * 2.8f), 0.0f, halfLength - 72f);
+				Color lensColor = ((3 - j < 2) ? papiWhite : red);
+				papiFixtures.Add(new Transform3D(unturned, unit));
+				papiLenses.Add(new AirfieldField.LightInstance(new Transform3D(unturned, unit + new Vector3(0.0f, 0.56f, 0.245f)), lensColor, papiCustom));
+				beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, unit + new Vector3(0.0f, 0.6f, 0.25f)), lensColor, new Color(0f, 0f, 1.45f, 1.15f)));
 			}
-			CreateFixtureBatch(root, "PapiFixtures", _papiFixtureMesh, list8);
-			(built.PapiLights, built.PapiMat) = CreateLensBatch(root, "PapiLights", _papiLensMesh, 0.12f, list9, 0f, 0.1f, 8f, 1f, 1f, 0.0025f, 2.5f, 0.2f);
-			List<Transform3D> list10 = new List<Transform3D>();
-			List<AirfieldField.LightInstance> list11 = new List<AirfieldField.LightInstance>();
-			Color color12 = new Color(0.94f, 0.97f, 1f, 1f);
+			CreateFixtureBatch(root, "PapiFixtures", _papiFixtureMesh, papiFixtures);
+			(built.PapiLights, built.PapiMat) = CreateLensBatch(root, "PapiLights", _papiLensMesh, 0.12f, papiLenses, 0f, 0.1f, 8f, 1f, 1f, 0.0025f, 2.5f, 0.2f);
+			List<Transform3D> approachFixtures = new List<Transform3D>();
+			List<AirfieldField.LightInstance> approachLenses = new List<AirfieldField.LightInstance>();
+			Color approachWhite = new Color(0.94f, 0.97f, 1f, 1f);
 			Color center = new Color(1f, 0.94f, 0.84f, 1f);
-			for (int num28 = -1; num28 <= 1; num28 += 2)
+			for (int endSign = -1; endSign <= 1; endSign += 2)
 			{
-				Basis basis3 = ((num28 > 0) ? basis : basis2);
-				for (int num29 = 0; num29 < 6; num29++)
+				Basis facing = ((endSign > 0) ? unturned : halfTurn);
+				for (int i = 0; i < 6; i++)
 				{
 					// Bars are 18 + (5 - i) * 14 m beyond the threshold, so i = 0 is farthest (88
 					// m) and i = 5 nearest (18 m). The phase i / 7 makes the flash run from the
 					// far bar toward the runway.
-					float num31 = 18f + (float)(5 - num29) * 14f;
-					float num33 = (float)num28 * (halfLength + num31);
-					Vector3 vector3 = site.ToWorld(0f, num33, 0f);
-					float num34 = field.Height((float)vector3.X, (float)vector3.Z);
+					float beyond = 18f + (float)(5 - i) * 14f;
+					float z = (float)endSign * (halfLength + beyond);
+					Vector3 mastWorld = site.ToWorld(0f, z, 0f);
+					float groundY = field.Height((float)mastWorld.X, (float)mastWorld.Z);
 					// The approach light is skipped where the terrain height is at or below 0.3.
 					// It is also skipped where the terrain is more than 14 m off the site centre
 					// height, so no mast floats or sinks. Surviving masts follow the terrain and
 					// put the lens 1.3 m above it.
-					if (!(num34 <= 0.3f))
+					if (!(groundY <= 0.3f))
 					{
-						float num35 = num34 - (float)site.Centre.Y;
-						if (!(System.MathF.Abs(num35) > 14f))
+						float rise = groundY - (float)site.Centre.Y;
+						if (!(System.MathF.Abs(rise) > 14f))
 						{
-							float num36 = (float)num29 / 7f;
-							Vector3 position = new Vector3(0.0f, num35 + 1.3f, num33 + (float)num28 * 0.13f);
-							list10.Add(new Transform3D(basis3, new Vector3(0.0f, num35, num33)));
-							list11.Add(new AirfieldField.LightInstance(new Transform3D(basis3, position), color12, new Color(num36, 1f, 1f, 1f)));
-							beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, position), color12, new Color(num36, 2f, 1.45f, 1.35f)));
+							float phase = (float)i / 7f;
+							Vector3 position = new Vector3(0.0f, rise + 1.3f, z + (float)endSign * 0.13f);
+							approachFixtures.Add(new Transform3D(facing, new Vector3(0.0f, rise, z)));
+							approachLenses.Add(new AirfieldField.LightInstance(new Transform3D(facing, position), approachWhite, new Color(phase, 1f, 1f, 1f)));
+							beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, position), approachWhite, new Color(phase, 2f, 1.45f, 1.35f)));
 							// Only the bar at 46 m (i = 3) gets side lights at ±4 m. Their custom
 							// r is 0, so they get no sequence position.
-							if (num29 == 3)
+							if (i == 3)
 							{
-								float[] array2 = new float[2] { -4f, 4f };
-								for (int num37 = 0; num37 < array2.Length; num37++)
+								float[] sideXs = new float[2] { -4f, 4f };
+								for (int k = 0; k < sideXs.Length; k++)
 								{
-									float num38 = array2[num37];
-									Vector3 vector4 = site.ToWorld(num38, num33, 0f);
-									float num39 = field.Height((float)vector4.X, (float)vector4.Z);
-									if (!(num39 <= 0.3f))
+									float sideX = sideXs[k];
+									Vector3 sideWorld = site.ToWorld(sideX, z, 0f);
+									float sideGroundY = field.Height((float)sideWorld.X, (float)sideWorld.Z);
+									if (!(sideGroundY <= 0.3f))
 									{
-										float num40 = num39 - (float)site.Centre.Y;
-										if (!(System.MathF.Abs(num40) > 14f))
+										float sideRise = sideGroundY - (float)site.Centre.Y;
+										if (!(System.MathF.Abs(sideRise) > 14f))
 										{
-											Vector3 position2 = new Vector3(num38, num40 + 1.3f, num33 + (float)num28 * 0.13f);
-											list10.Add(new Transform3D(basis3, new Vector3(num38, num40, num33)));
-											list11.Add(new AirfieldField.LightInstance(new Transform3D(basis3, position2), center, new Color(0f, 0f, 0.85f, 1f)));
-											beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, position2), center, new Color(0f, 0f, 1.05f, 0.95f)));
+											Vector3 sidePosition = new Vector3(sideX, sideRise + 1.3f, z + (float)endSign * 0.13f);
+											approachFixtures.Add(new Transform3D(facing, new Vector3(sideX, sideRise, z)));
+											approachLenses.Add(new AirfieldField.LightInstance(new Transform3D(facing, sidePosition), center, new Color(0f, 0f, 0.85f, 1f)));
+											beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, sidePosition), center, new Color(0f, 0f, 1.05f, 0.95f)));
 										}
 									}
 								}
@@ -986,21 +986,21 @@ namespace Zalteno.Core.World.Landmarks
 				}
 				// 6/7 continues the sequence after the nearest bar's 5/7, so the pair beside the
 				// threshold flashes last.
-				float num43 = 0.85714287f;
-				float num45 = (float)num28 * (halfLength + 1.6f);
-				Basis basis4 = basis3.Scaled(new Vector3(0.82f, 0.78f, 0.82f));
-				float[] array3 = new float[2] { -1f, 1f };
-				for (int num46 = 0; num46 < array3.Length; num46++)
+				float pairPhase = 0.85714287f;
+				float pairZ = (float)endSign * (halfLength + 1.6f);
+				Basis pairFixtureBasis = facing.Scaled(new Vector3(0.82f, 0.78f, 0.82f));
+				float[] sides = new float[2] { -1f, 1f };
+				for (int k = 0; k < sides.Length; k++)
 				{
-					float num47 = array3[num46] * (halfWidth + 4.8f);
-					Vector3 position3 = new Vector3(num47, 1.014f, num45 + (float)num28 * 0.11f);
-					list10.Add(new Transform3D(basis4, new Vector3(num47, 0.0f, num45)));
-					list11.Add(new AirfieldField.LightInstance(new Transform3D(basis3, position3), color12, new Color(num43, 1f, 1.15f, 1f)));
-					beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, position3), color12, new Color(num43, 2f, 1.55f, 1.4f)));
+					float x = sides[k] * (halfWidth + 4.8f);
+					Vector3 pairPosition = new Vector3(x, 1.014f, pairZ + (float)endSign * 0.11f);
+					approachFixtures.Add(new Transform3D(pairFixtureBasis, new Vector3(x, 0.0f, pairZ)));
+					approachLenses.Add(new AirfieldField.LightInstance(new Transform3D(facing, pairPosition), approachWhite, new Color(pairPhase, 1f, 1.15f, 1f)));
+					beacons.Add(new AirfieldField.LightInstance(new Transform3D(Basis.Identity, pairPosition), approachWhite, new Color(pairPhase, 2f, 1.55f, 1.4f)));
 				}
 			}
-			CreateFixtureBatch(root, "ApproachFixtures", _approachFixtureMesh, list10);
-			(built.ApproachLights, built.ApproachMat) = CreateLensBatch(root, "ApproachLights", _approachLensMesh, 0.12f, list11, ApproachFlashPeriod, ApproachFlashDuty, ApproachFlashTail, ApproachFlashIdle, ApproachFlashPeak, 0.0035f, 3.4f, 0.3f);
+			CreateFixtureBatch(root, "ApproachFixtures", _approachFixtureMesh, approachFixtures);
+			(built.ApproachLights, built.ApproachMat) = CreateLensBatch(root, "ApproachLights", _approachLensMesh, 0.12f, approachLenses, ApproachFlashPeriod, ApproachFlashDuty, ApproachFlashTail, ApproachFlashIdle, ApproachFlashPeak, 0.0035f, 3.4f, 0.3f);
 			(built.HighAltBeacons, built.BeaconMat) = CreateBeaconBatch(root, "RunwayBeacons", beacons);
 		}
 
@@ -1152,10 +1152,10 @@ namespace Zalteno.Core.World.Landmarks
 			// in the cycle, held at 1 for the duty fraction and then decaying exponentially.
 			// Example with edge-chase values: time 0.9 s, phase 0 gives fraction 0.5. Then
 			// exp(-0.44 * 10) ≈ 0.012, giving 0.82 + 1.93 * 0.012 ≈ 0.84.
-			float num = timeSeconds / period - phase;
-			float num2 = num - System.MathF.Floor(num);
-			float num3 = ((num2 < duty) ? 1f : System.MathF.Exp((0f - (num2 - duty)) * tail));
-			return idle + (peak - idle) * num3;
+			float cycle = timeSeconds / period - phase;
+			float frac = cycle - System.MathF.Floor(cycle);
+			float pulse = ((frac < duty) ? 1f : System.MathF.Exp((0f - (frac - duty)) * tail));
+			return idle + (peak - idle) * pulse;
 		}
 
 		public static int PapiWhiteCount(float glideAngleDegrees)
@@ -1181,8 +1181,8 @@ namespace Zalteno.Core.World.Landmarks
 			float t = System.Math.Clamp(speed / SockFullWind, 0f, 1f);
 			// 1.3962635 rad is 80°. Speed 0 droops fully, 7.7 or more hangs level. Example: speed
 			// 3.85 gives t = 0.5, 0.5^0.7 ≈ 0.616, droop ≈ 0.54 rad.
-			float value = SockCalmDroop * (1f - System.MathF.Pow(t, 0.7f));
-			return new System.ValueTuple<float, float>(Mathf.Wrap(angle - siteYaw, (float)(-System.Math.PI), (float)System.Math.PI), value);
+			float droop = SockCalmDroop * (1f - System.MathF.Pow(t, 0.7f));
+			return new System.ValueTuple<float, float>(Mathf.Wrap(angle - siteYaw, (float)(-System.Math.PI), (float)System.Math.PI), droop);
 		}
 
 		private static float SwingToward(float yaw, float target, float dt, float speed)
@@ -1190,9 +1190,9 @@ namespace Zalteno.Core.World.Landmarks
 			// Wrapping the difference makes the sock turn the short way across ±π. The rate 0.4 +
 			// 0.35 * speed per second is frame-rate independent. Example: speed 4 at 60 fps moves
 			// about 3% of the gap per frame.
-			float num = Mathf.Wrap(target - yaw, (float)(-System.Math.PI), (float)System.Math.PI);
-			float num2 = 0.4f + speed * 0.35f;
-			return Mathf.Wrap(yaw + num * (1f - System.MathF.Exp((0f - num2) * dt)), (float)(-System.Math.PI), (float)System.Math.PI);
+			float gap = Mathf.Wrap(target - yaw, (float)(-System.Math.PI), (float)System.Math.PI);
+			float rate = 0.4f + speed * 0.35f;
+			return Mathf.Wrap(yaw + gap * (1f - System.MathF.Exp((0f - rate) * dt)), (float)(-System.Math.PI), (float)System.Math.PI);
 		}
 
 
@@ -1202,146 +1202,146 @@ namespace Zalteno.Core.World.Landmarks
 			// Without a camera the origin stands in as the viewing position.
 			Godot.Vector3 cameraPos = ((camera3D != null && GodotObject.IsInstanceValid(camera3D)) ? camera3D.GlobalPosition : Godot.Vector3.Zero);
 			WeatherManager? weather = WeatherManager.Instance;
-			float num = 1f + (weather?.LiveGust ?? 0f) * 0.4f;
-			TimeManager? instance = TimeManager.Instance;
+			float gustScale = 1f + (weather?.LiveGust ?? 0f) * 0.4f;
+			TimeManager? timeManager = TimeManager.Instance;
 			// Hour of day mapped so 06:00 and 18:00 give 0, noon 1 and midnight -1. Without a
 			// TimeManager it behaves as noon.
-			float num2 = System.MathF.Sin((float)(((((object?)instance != null) ? (instance.TotalInGameSeconds % 86400.0 / 3600.0) : 12.0) - 6.0) / 12.0 * System.Math.PI));
+			float sunTerm = System.MathF.Sin((float)(((((object?)timeManager != null) ? (timeManager.TotalInGameSeconds % 86400.0 / 3600.0) : 12.0) - 6.0) / 12.0 * System.Math.PI));
 			// Darkness is 1 once the sun term is at or below -0.08 and 0 at or above 0.27.
-			float item2 = System.Math.Clamp(1f - (num2 + 0.08f) / 0.35f, 0f, 1f);
-			float num3;
-			num3 = ((weather != null) ? System.Math.Clamp(weather.AtPlayer.PrecipitationMmH / 6f + weather.AtPlayer.FogDensity * 80f, 0f, 1f) : 0f);
+			float darkness = System.Math.Clamp(1f - (sunTerm + 0.08f) / 0.35f, 0f, 1f);
+			float murk;
+			murk = ((weather != null) ? System.Math.Clamp(weather.AtPlayer.PrecipitationMmH / 6f + weather.AtPlayer.FogDensity * 80f, 0f, 1f) : 0f);
 			// Rain and fog can raise glow to at most three quarters of the night level.
-			float num4 = System.MathF.Max(item2, num3 * 0.75f);
+			float glowLevel = System.MathF.Max(darkness, murk * 0.75f);
 			// Glow ranges from 0.55 in daylight to 2.4 at night; approach lights range from 0.85
 			// to 2.5.
-			float num5 = 0.55f + num4 * 1.85f;
-			float num6 = 0.85f + num4 * 1.65f;
-			float num7 = AnimateRadius * AnimateRadius;
+			float glow = 0.55f + glowLevel * 1.85f;
+			float approachGlow = 0.85f + glowLevel * 1.65f;
+			float animateRadiusSq = AnimateRadius * AnimateRadius;
 			Color white = new Color(1f, 0.98f, 0.9f, 1f);
 			Color red = new Color(1f, 0.14f, 0.08f, 1f);
-			Color item3 = new Color(0.12f, 1f, 0.36f, 1f);
-			Color item4 = new Color(1f, 0.16f, 0.1f, 1f);
-			float item5;
-			item5 = ((weather != null) ? System.MathF.Max(0f, weather.AtPlayer.FogDensity) : 0f);
-			foreach (AirfieldField.BuiltAirfield value2 in _active.Values)
+			Color green = new Color(0.12f, 1f, 0.36f, 1f);
+			Color thresholdRed = new Color(1f, 0.16f, 0.1f, 1f);
+			float fog;
+			fog = ((weather != null) ? System.MathF.Max(0f, weather.AtPlayer.FogDensity) : 0f);
+			foreach (AirfieldField.BuiltAirfield built in _active.Values)
 			{
 				// The second component of ToLocal is used as the camera's along-runway coordinate,
 				// where the low end is at negative Z. Its sign flips the chase direction and
 				// decides which threshold end shows green.
-				var (_, sign) = value2.Site.ToLocal((float)cameraPos.X, (float)cameraPos.Z);
-				float item7 = ((sign <= 0f) ? 1f : (-1f));
-				if (value2.EdgeMat != null)
+				var (_, sign) = built.Site.ToLocal((float)cameraPos.X, (float)cameraPos.Z);
+				float chaseDir = ((sign <= 0f) ? 1f : (-1f));
+				if (built.EdgeMat != null)
 				{
-					value2.EdgeMat.SetShaderParameter(Interned.Name("glow_mult"), num5);
-					value2.EdgeMat.SetShaderParameter(Interned.Name("weather_fog"), item5);
-					value2.EdgeMat.SetShaderParameter(Interned.Name("flash_dir"), item7);
+					built.EdgeMat.SetShaderParameter(Interned.Name("glow_mult"), glow);
+					built.EdgeMat.SetShaderParameter(Interned.Name("weather_fog"), fog);
+					built.EdgeMat.SetShaderParameter(Interned.Name("flash_dir"), chaseDir);
 				}
-				if (value2.ThresholdMat != null)
+				if (built.ThresholdMat != null)
 				{
-					value2.ThresholdMat.SetShaderParameter(Interned.Name("glow_mult"), num5 * 1.1f);
-					value2.ThresholdMat.SetShaderParameter(Interned.Name("weather_fog"), item5);
+					built.ThresholdMat.SetShaderParameter(Interned.Name("glow_mult"), glow * 1.1f);
+					built.ThresholdMat.SetShaderParameter(Interned.Name("weather_fog"), fog);
 				}
-				if (value2.TaxiMat != null)
+				if (built.TaxiMat != null)
 				{
-					value2.TaxiMat.SetShaderParameter(Interned.Name("glow_mult"), num5 * 0.95f);
-					value2.TaxiMat.SetShaderParameter(Interned.Name("weather_fog"), item5);
+					built.TaxiMat.SetShaderParameter(Interned.Name("glow_mult"), glow * 0.95f);
+					built.TaxiMat.SetShaderParameter(Interned.Name("weather_fog"), fog);
 				}
-				if (value2.PapiMat != null)
+				if (built.PapiMat != null)
 				{
-					value2.PapiMat.SetShaderParameter(Interned.Name("glow_mult"), num5 * 1.2f);
-					value2.PapiMat.SetShaderParameter(Interned.Name("weather_fog"), item5);
+					built.PapiMat.SetShaderParameter(Interned.Name("glow_mult"), glow * 1.2f);
+					built.PapiMat.SetShaderParameter(Interned.Name("weather_fog"), fog);
 				}
-				if (value2.ApproachMat != null)
+				if (built.ApproachMat != null)
 				{
-					value2.ApproachMat.SetShaderParameter(Interned.Name("glow_mult"), num6);
-					value2.ApproachMat.SetShaderParameter(Interned.Name("weather_fog"), item5);
+					built.ApproachMat.SetShaderParameter(Interned.Name("glow_mult"), approachGlow);
+					built.ApproachMat.SetShaderParameter(Interned.Name("weather_fog"), fog);
 				}
-				if (value2.BeaconMat != null)
+				if (built.BeaconMat != null)
 				{
-					value2.BeaconMat.SetShaderParameter(Interned.Name("glow_mult"), num5 * 1.25f);
-					value2.BeaconMat.SetShaderParameter(Interned.Name("weather_fog"), item5);
-					value2.BeaconMat.SetShaderParameter(Interned.Name("edge_dir"), item7);
+					built.BeaconMat.SetShaderParameter(Interned.Name("glow_mult"), glow * 1.25f);
+					built.BeaconMat.SetShaderParameter(Interned.Name("weather_fog"), fog);
+					built.BeaconMat.SetShaderParameter(Interned.Name("edge_dir"), chaseDir);
 				}
-				MultiMesh? multimesh = value2.HighAltBeacons?.Multimesh;
-				if (multimesh != null && value2.BeaconThreshPerEnd > 0)
+				MultiMesh? beaconMesh = built.HighAltBeacons?.Multimesh;
+				if (beaconMesh != null && built.BeaconThreshPerEnd > 0)
 				{
 					// The end on the camera's side turns green and the far end red. Colours are
 					// written by index from the start offsets recorded while the beacon list was
 					// filled.
-					Color color = ((sign <= 0f) ? item3 : item4);
-					Color color2 = ((sign <= 0f) ? item4 : item3);
-					for (int i = 0; i < value2.BeaconThreshPerEnd; i++)
+					Color nearEnd = ((sign <= 0f) ? green : thresholdRed);
+					Color farEnd = ((sign <= 0f) ? thresholdRed : green);
+					for (int i = 0; i < built.BeaconThreshPerEnd; i++)
 					{
-						multimesh.SetInstanceColor(value2.BeaconThreshLowStart + i, color);
-						multimesh.SetInstanceColor(value2.BeaconThreshHighStart + i, color2);
+						beaconMesh.SetInstanceColor(built.BeaconThreshLowStart + i, nearEnd);
+						beaconMesh.SetInstanceColor(built.BeaconThreshHighStart + i, farEnd);
 					}
 				}
-				MultiMesh? multimesh2 = value2.PapiLights?.Multimesh;
+				MultiMesh? papiMesh = built.PapiLights?.Multimesh;
 				// The count check guards the fixed 0..7 indexing below. It only passes when both
 				// four-unit rows were built.
-				if (multimesh2 != null && multimesh2.InstanceCount == 8)
+				if (papiMesh != null && papiMesh.InstanceCount == 8)
 				{
-					float num8 = System.MathF.Max(0f, (float)(cameraPos.Y - value2.Site.Centre.Y));
-					float halfLength = value2.Site.HalfLength;
+					float height = System.MathF.Max(0f, (float)(cameraPos.Y - built.Site.Centre.Y));
+					float halfLength = built.Site.HalfLength;
 					float lowDistance = System.MathF.Max(20f, 0f - (sign + (halfLength - 72f)));
 					// The glide angle comes from height above the site centre over the
 					// along-runway distance to the PAPI row at ∓(HalfLength - 72). The distance is
 					// clamped to 20 m so the angle stays finite at or past the bar. Example:
 					// HalfLength 600, camera 1000 m short of the low row and 52.4 m up gives
 					// atan(52.4 / 1000) ≈ 3.0°, which shows two white.
-					int num9 = PapiWhiteCount(System.MathF.Atan2(num8, lowDistance) * 57.295776f);
+					int lowWhite = PapiWhiteCount(System.MathF.Atan2(height, lowDistance) * 57.295776f);
 					float highDistance = System.MathF.Max(20f, sign - (halfLength - 72f));
-					int num10 = PapiWhiteCount(System.MathF.Atan2(num8, highDistance) * 57.295776f);
+					int highWhite = PapiWhiteCount(System.MathF.Atan2(height, highDistance) * 57.295776f);
 					for (int j = 0; j < 4; j++)
 					{
-						int num11 = 3 - j;
+						int fromOuter = 3 - j;
 						// Units are white from the outermost inward: unit j is white when 3 - j <
 						// whiteCount. One white lights only j = 3, three white light j = 1..3.
 						// Indices 0-3 are the low-end row and 4-7 the high-end row, as
 						// BuildLighting added them.
-						Color color3 = ((3 - j < num9) ? white : red);
-						Color color4 = ((num11 < num10) ? white : red);
-						multimesh2.SetInstanceColor(j, color3);
-						multimesh2.SetInstanceColor(4 + j, color4);
-						if (multimesh != null)
+						Color lowColor = ((3 - j < lowWhite) ? white : red);
+						Color highColor = ((fromOuter < highWhite) ? white : red);
+						papiMesh.SetInstanceColor(j, lowColor);
+						papiMesh.SetInstanceColor(4 + j, highColor);
+						if (beaconMesh != null)
 						{
-							multimesh.SetInstanceColor(value2.BeaconPapiStart + j, color3);
-							multimesh.SetInstanceColor(value2.BeaconPapiStart + 4 + j, color4);
+							beaconMesh.SetInstanceColor(built.BeaconPapiStart + j, lowColor);
+							beaconMesh.SetInstanceColor(built.BeaconPapiStart + 4 + j, highColor);
 						}
 					}
 				}
-				float num12 = (float)(cameraPos.X - value2.Site.Centre.X);
-				float num13 = (float)(cameraPos.Z - value2.Site.Centre.Z);
+				float dx = (float)(cameraPos.X - built.Site.Centre.X);
+				float dz = (float)(cameraPos.Z - built.Site.Centre.Z);
 				// Only the radar and windsock are limited to AnimateRadius. Light materials and
 				// colours above are updated for every active airfield.
-				if (!(num12 * num12 + num13 * num13 > num7))
+				if (!(dx * dx + dz * dz > animateRadiusSq))
 				{
-					if (value2.RadarDish != null && GodotObject.IsInstanceValid(value2.RadarDish))
-						value2.RadarDish.RotateY(dt * 0.9f);
-					if (value2.SockPivot != null && GodotObject.IsInstanceValid(value2.SockPivot))
+					if (built.RadarDish != null && GodotObject.IsInstanceValid(built.RadarDish))
+						built.RadarDish.RotateY(dt * 0.9f);
+					if (built.SockPivot != null && GodotObject.IsInstanceValid(built.SockPivot))
 					{
 						// Wind is sampled per airfield at most every 0.5 s of running time.
 						// WindSampledAt starts at negative infinity so the first animated frame
 						// samples at once.
-						if (weather != null && _clock - value2.WindSampledAt >= WindSampleInterval)
+						if (weather != null && _clock - built.WindSampledAt >= WindSampleInterval)
 						{
-							WeatherSample weatherSample = weather.SampleAt(value2.Site.Centre);
-							value2.WindAngle = weatherSample.WindAngle;
-							value2.WindSpeed = weatherSample.WindSpeed;
-							value2.WindSampledAt = _clock;
+							WeatherSample weatherSample = weather.SampleAt(built.Site.Centre);
+							built.WindAngle = weatherSample.WindAngle;
+							built.WindSpeed = weatherSample.WindSpeed;
+							built.WindSampledAt = _clock;
 						}
-						float num14 = value2.WindSpeed * num;
-						var (angle, num15) = SockPose(value2.WindAngle, num14, value2.Site.Yaw);
+						float speed = built.WindSpeed * gustScale;
+						var (angle, droop) = SockPose(built.WindAngle, speed, built.Site.Yaw);
 						// SockYaw starts as NaN so the first pose snaps instead of swinging in
 						// from zero.
-						value2.SockYaw = float.IsNaN(value2.SockYaw) ? angle : SwingToward(value2.SockYaw, angle, dt, num14);
-						float num16 = 1f - num15 / SockCalmDroop;
+						built.SockYaw = float.IsNaN(built.SockYaw) ? angle : SwingToward(built.SockYaw, angle, dt, speed);
+						float lift = 1f - droop / SockCalmDroop;
 						// Adding the site index offsets the flutter phase so neighbouring
 						// airfields don't move in step. The amplitude grows with how far the sock
 						// is lifted and with gust.
-						float num17 = System.MathF.Sin(_clock * (3.5f + num14 * 0.6f) + (float)value2.Site.Index) * (0.02f + 0.06f * num16 * (num - 0.9f));
-						value2.SockPivot.Rotation = new Godot.Vector3((num15 + num17), (value2.SockYaw + num17 * 0.8f), 0.0f);
+						float flutter = System.MathF.Sin(_clock * (3.5f + speed * 0.6f) + (float)built.Site.Index) * (0.02f + 0.06f * lift * (gustScale - 0.9f));
+						built.SockPivot.Rotation = new Godot.Vector3((droop + flutter), (built.SockYaw + flutter * 0.8f), 0.0f);
 					}
 				}
 			}
