@@ -205,8 +205,8 @@ public readonly record struct AirfieldSite(
         // The clearway reaches 12 m either side of the centre line and runs 96 m past each end,
         // the same end zones that BarsRoad bars. The next two lines are BoxSdf written inline.
         float approach = MathF.Abs(lx) - 12f, far = MathF.Abs(lz) - (HalfLength + 96f);
-        float oo = MathF.Max(approach, 0f), roof = MathF.Max(far, 0f);
-        float clearway = MathF.Sqrt(oo * oo + roof * roof) + MathF.Min(MathF.Max(approach, far), 0f);
+        float ox = MathF.Max(approach, 0f), oz = MathF.Max(far, 0f);
+        float clearway = MathF.Sqrt(ox * ox + oz * oz) + MathF.Min(MathF.Max(approach, far), 0f);
         return MathF.Min(tarmac, clearway);
     }
 
@@ -219,11 +219,11 @@ public readonly record struct AirfieldSite(
         float d = BoxSdf(lx, lz, 0f, 0f, HalfWidth, HalfLength);                    // the runway
         float hx = ApronSide * 58f;
         float h = BoxSdf(lx, lz, hx, -40f, 27f, 38f);                               // the hardstand
-        float hbhw = HalfWidth, hbw = 31f;
+        float fromX = HalfWidth, toX = 31f;
         // The approach runs from the runway edge out to 31 m, which is exactly the hardstand's
         // inner edge (58 − 27). The extra 2 m on x makes it overlap both, so the union has no
         // seam. With HalfWidth 15 it covers 13..33 m.
-        float wx = ApronSide * ((hbhw + hbw) * 0.5f), whx = (hbw - hbhw) * 0.5f + 2f;
+        float wx = ApronSide * ((fromX + toX) * 0.5f), whx = (toX - fromX) * 0.5f + 2f;
         float w = BoxSdf(lx, lz, wx, -40f, whx, 9f);                                // the admin approach
 
         // The minimum of the three distances is the distance to their union.
