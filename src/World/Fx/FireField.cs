@@ -1318,12 +1318,12 @@ public sealed partial class FireField : Node
         _wildFuel[(centre, radius)] = fuel;
         float rSq = radius * radius;
 
-        int lo = Mathf.FloorToInt((centre.X - radius) / 2.5);
-        int fo = Mathf.FloorToInt((centre.Z - radius) / 2.5);
-        int hi = Mathf.FloorToInt((centre.X + radius) / 2.5);
-        int ho = Mathf.FloorToInt((centre.Z + radius) / 2.5);
-        var window = new Rect2(lo * 2.5f, fo * 2.5f,
-            (hi - lo + 1) * 2.5f, (ho - fo + 1) * 2.5f);
+        int loX = Mathf.FloorToInt((centre.X - radius) / 2.5);
+        int loZ = Mathf.FloorToInt((centre.Z - radius) / 2.5);
+        int hiX = Mathf.FloorToInt((centre.X + radius) / 2.5);
+        int hiZ = Mathf.FloorToInt((centre.Z + radius) / 2.5);
+        var window = new Rect2(loX * 2.5f, loZ * 2.5f,
+            (hiX - loX + 1) * 2.5f, (hiZ - loZ + 1) * 2.5f);
         foreach (PropGroup g in PropScatter.Build(
                      world.Surface,
                      window,
