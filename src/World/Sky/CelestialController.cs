@@ -1383,13 +1383,13 @@ public partial class CelestialController : Node3D
             return 0.0f;
 
         // One seeded roll per in-game day.
-        double daysForMilestone = (TimeManagerRef?.TotalInGameSeconds ?? 0.0) / 86400.0;
+        double days = (TimeManagerRef?.TotalInGameSeconds ?? 0.0) / 86400.0;
         // The roll depends only on the day count, not the world seed, and changes at each in-game
         // midnight.
-        int milestoneDay = (int)Math.Floor(daysForMilestone);
+        int day = (int)Math.Floor(days);
         const uint auroraSalt = 0x9E3779B9;
         // The constants exceed int.MaxValue, hence unchecked; the product wraps.
-        uint naturalDayHash = (uint)(milestoneDay * unchecked((int)0x9E3779B1) ^ unchecked((int)auroraSalt));
+        uint naturalDayHash = (uint)(day * unchecked((int)0x9E3779B1) ^ unchecked((int)auroraSalt));
         float nightRoll = Hash01(naturalDayHash);
 
         // Substorm pulsing: a slow wave whose phase is seeded per night.
