@@ -388,7 +388,7 @@ public sealed partial class Boat : Vehicle
     protected override (Vector3 Centre, Vector3 Size)? ImpactBox => (Profile.ImpactCentre, Profile.ImpactSize);
 
     // --------------------------------------------------------------- the hull
-    // A boat in the water floats because it is in the water (K-8, BoatHull): the
+    // A boat in the water floats because it is in the water (BoatHull): the
     // profile's ride height is gone with BoatHydro, which is what put the keel up
     // through the surface.
     protected override bool FloatsItself => true;
@@ -422,7 +422,7 @@ public sealed partial class Boat : Vehicle
         Profile = BoatProfile.For(Record.SpecId);
 
         // God Valley's boats.json, which is what the ported parameters were retuned
-        // for (RGB_TO_C5.md, Call X). The lateral areas belong to the old yaw model
+        // for. The lateral areas belong to the old yaw model
         // and are overridden by the stemmed hull's measured restoring moment below.
         Mass = Profile.Mass;
         // Driving keeps the profile's centre (boats.json).
@@ -524,7 +524,7 @@ public sealed partial class Boat : Vehicle
                 // About the engine room: amidship low, where the diesels are.
                 Position = new Vector3(0, 1.2f, Length * 0.48f),
                 RedlineRpm = Profile.MaxRpm,
-                UnitSize = Profile.AudioUnitSize, // Car plan: size matters, the car default is 10
+                UnitSize = Profile.AudioUnitSize, // size matters, the car default is 10
             };
             AddChild(_audio);
         }
@@ -701,9 +701,9 @@ public sealed partial class Boat : Vehicle
 
         // Keep only the rim above the middle, and nothing bundled hulls carry that
         // is not the rim at all: the flat front square and its raked edge, whose
-        // vertices sit on the solid wall (GvBoat.json, robustness probe 17), closed
+        // vertices sit on the solid wall (GvBoat.json), closed
         // the loop in front of the points at the beam and warped the wash in the
-        // bow picture (16_00_14 review).
+        // bow picture.
         vertices.RemoveWhere(v => hull.Vertices[v].Y < low || hull.BowSquareAt(v));
 
         int[] ring = new int[vertices.Count];
@@ -756,7 +756,7 @@ public sealed partial class Boat : Vehicle
     /// when pitched" rule, kept, because a sinking boat's cap would fly off with it -
     /// and it is never visible itself.
     ///
-    /// The line is the strip the wash's cut marches along (BUG_429 B6): forward down
+    /// The line is the strip the wash's cut marches along: forward down
     /// one side, then back down the other.
     /// </summary>
     private void BuildWaterCap()
@@ -783,8 +783,8 @@ public sealed partial class Boat : Vehicle
         starboard.Sort((a, b) => a.Z.CompareTo(b.Z));
         if (port.Count < 2 || starboard.Count < 2) return;
 
-        // ONE panel per consecutive pair along the rim, mixing both sides - BUG_429
-        // B6. A strip of quads p0,s0,s1,p1 , p1,s1,s2,p2 ... makes every INTERIOR
+        // ONE panel per consecutive pair along the rim, mixing both sides.
+        // A strip of quads p0,s0,s1,p1 , p1,s1,s2,p2 ... makes every INTERIOR
         // point the tip of two isosceles triangles (drawn across) and lets their
         // normals cancel, which is why this mesh used to come out invisible.
         var pts = new System.Collections.Generic.List<Vector3>();
