@@ -639,7 +639,7 @@ public sealed partial class Boat : Vehicle
                 // Keel height against the water surface: the first thing to look at when
                 // a hull is wrong.
                 float keelSurface = SurfaceAt(xf.Origin, out float keelSur)
-                    ? (float)keelSur - (float)xf.Origin.Y : float.NaN;
+                    ? keelSur - (float)xf.Origin.Y : float.NaN;
                 GD.Print($"[boat] pos={GlobalPosition.Snapped(Vector3.One * 0.01f)} "
                     + $"v={ForwardSpeed:0.0} m/s ({ForwardSpeed * 1.944f:0} kn) "
                     + $"side={(LinearVelocity - flow).Dot(xf.Basis.X):0.0} trim={Mathf.RadToDeg(euler.X):0.0} heel={Mathf.RadToDeg(euler.Z):0.0} "
@@ -904,7 +904,7 @@ public sealed partial class Boat : Vehicle
             float yaw = VehicleField.YawOf(GlobalBasis.GetRotationQuaternion());
             // Only the heading is kept, and trim and heel are zeroed. The keel offset puts the
             // hull's reference at draft below the calm surface.
-            Field?.RequestPark(this, new Vector3(here.X, (float)surface - draft - (float)_hull.Keel,
+            Field?.RequestPark(this, new Vector3(here.X, surface - draft - _hull.Keel,
                                                   here.Z),
                                new Basis(Vector3.Up, yaw).GetRotationQuaternion());
         }
