@@ -511,8 +511,8 @@ public sealed partial class Car : Vehicle
 			// 0 means the tyre already overlaps at its start.
 			if (fractions.Length == 2)
 			{
-				float safe = (float)fractions[0];
-				float restFraction = (float)fractions[1];
+				float safe = fractions[0];
+				float restFraction = fractions[1];
 
 				bool useful = false;
 				if (safe < 1f && safe > 0f)
