@@ -90,7 +90,7 @@ public static class BotLocomotion
         }
         // Worked example: a jog while wading gives 4.6 × 0.72 = 3.31 m/s, before the reaction and
         // gait scales are applied.
-        float speed = (float)(SpeedFor(pace, shallow, deepWater) * reaction.SpeedMultiplier * gaitScale);
+        float speed = SpeedFor(pace, shallow, deepWater) * reaction.SpeedMultiplier * gaitScale;
         Godot.Vector2 wish = steer.Direction * speed;
 
         float yaw = body.ModelYaw;
