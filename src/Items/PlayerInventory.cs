@@ -2754,8 +2754,7 @@ public sealed partial class PlayerInventory : Node
         // Only the host is listened to, and a cue number outside the enum is ignored.
         if (Multiplayer.GetRemoteSenderId() == 1 && Enum.IsDefined(typeof(SfxCue), cue))
         {
-            var c = (SfxCue)cue;
-            Sfx.PlayFlat(c);
+            Sfx.PlayFlat((SfxCue)cue);
             if (crafted)
                 Stats.CharacterStatsTracker.Current?.RecordCrafted();
         }
