@@ -821,8 +821,7 @@ public sealed partial class Jet : Vehicle
     /// </summary>
     private void ReadInput(float dt)
     {
-        var pc = Pilot;
-        bool human = pc is { } p && p == Vehicle.LocalPlayer
+        bool human = Pilot is { } p && p == Vehicle.LocalPlayer
             && p.InputEnabled && !p.IsDead;
         float maxPitch = Mathf.DegToRad(Profile.MaxPitchRateDeg);
         float maxRoll  = Mathf.DegToRad(Profile.MaxRollRateDeg);
