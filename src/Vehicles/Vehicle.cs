@@ -1395,8 +1395,7 @@ public abstract partial class Vehicle : RigidBody3D
     {
         get
         {
-            var xf = GlobalTransform;
-            var world = xf * AirIntake;
+            var world = GlobalTransform * AirIntake;
             return !SurfaceAt(world, out float surface) || surface <= world.Y;
         }
     }
