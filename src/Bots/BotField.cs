@@ -125,20 +125,20 @@ public sealed partial class BotField : Node
         TerrainField? field,
         float dt)
     {
-        Vector3 tenant = heli.GlobalPosition;
+        Vector3 position = heli.GlobalPosition;
         Basis basis = heli.GlobalBasis.Orthonormalized();
         Vector3 fwd = -basis.Z;
         Vector3 right = basis.X;
         float ground = world != null
-            ? world.Surface.Height((float)tenant.X, (float)tenant.Z)
-            : (float)tenant.Y;
+            ? world.Surface.Height((float)position.X, (float)position.Z)
+            : (float)position.Y;
         // Headless runs have only position minus terrain height to go on. Otherwise the smaller of
         // that and the helicopter's own height reading is used, so the lower estimate wins.
         float altitudeAboveGround = LaunchOptions.Headless
-            ? MathF.Max(0f, (float)tenant.Y - ground)
-            : MathF.Min(heli.HeightAboveGround, MathF.Max(0f, (float)tenant.Y - ground));
+            ? MathF.Max(0f, (float)position.Y - ground)
+            : MathF.Min(heli.HeightAboveGround, MathF.Max(0f, (float)position.Y - ground));
 
-        Vector3 altitude = rawDest;
+        Vector3 lz = rawDest;
         if (wantLand && world != null)
         {
             // The landing-zone scan is costly, so it reruns only when the destination has moved
@@ -169,15 +169,15 @@ public sealed partial class BotField : Node
                     80f);
             }
 
-            altitude = bot.CachedLzPoint ?? rawDest;
+            lz = bot.CachedLzPoint ?? rawDest;
         }
         else if (world != null)
         {
             // A non-landing target is pinned to the terrain height under the destination.
-            altitude = new Vector3(rawDest.X, world.Surface.Height((float)rawDest.X, (float)rawDest.Z), rawDest.Z);
+            lz = new Vector3(rawDest.X, world.Surface.Height((float)rawDest.X, (float)rawDest.Z), rawDest.Z);
         }
 
-        bot.ActiveGoalPoint = altitude;
+        bot.ActiveGoalPoint = lz;
 
         float pitch = MathF.Asin(Math.Clamp((float)fwd.Y, -1f, 1f));
         float roll = heli.RollAngle;
@@ -185,8 +185,8 @@ public sealed partial class BotField : Node
         // Kinematic bots have no simulated rotor spin-up, so they report full rotor speed whenever
         // fuel remains and the airframe is repaired.
         float rpm = kinematic && heli.Record.Fuel > 0f && heli.Record.IsRepaired ? 1f : heli.Rpm;
-        BotHeliCommand topVelocity = bot.HeliPilot.Step(
-            tenant,
+        BotHeliCommand command = bot.HeliPilot.Step(
+            position,
             fwd,
             right,
             heli.LinearVelocity,
@@ -196,35 +196,35 @@ public sealed partial class BotField : Node
             rpm,
             heli.HoverCollective,
             ground,
-            altitude,
+            lz,
             wantLand);
 
         heli.ControlSource = bot.VehicleControl;
-        bot.VehicleControl.Collective = topVelocity.Collective;
-        bot.VehicleControl.PitchRate = topVelocity.PitchRate;
-        bot.VehicleControl.RollRate = topVelocity.RollRate;
-        bot.VehicleControl.YawRate = topVelocity.YawRate;
-        bot.VehicleControl.Boost = topVelocity.Boost;
-        bot.VehicleControl.WantEngineOn = topVelocity.WantEngineOn;
-        bot.VehicleControl.Handbrake = topVelocity.Landed;
+        bot.VehicleControl.Collective = command.Collective;
+        bot.VehicleControl.PitchRate = command.PitchRate;
+        bot.VehicleControl.RollRate = command.RollRate;
+        bot.VehicleControl.YawRate = command.YawRate;
+        bot.VehicleControl.Boost = command.Boost;
+        bot.VehicleControl.WantEngineOn = command.WantEngineOn;
+        bot.VehicleControl.Handbrake = command.Landed;
 
         // Headless or coarse-tier bots integrate the airframe kinematically.
         if (kinematic && world != null)
         {
-            StepKinematicHelicopter(heli, topVelocity, altitude, ground, dt);
+            StepKinematicHelicopter(heli, command, lz, ground, dt);
         }
 
         if (wantLand)
         {
-            return topVelocity.Landed;
+            return command.Landed;
         }
 
         // Without a landing, arrival is judged on horizontal distance only, within 28 m. Altitude
         // is ignored.
         return
             new Vector2(
-                    (float)(tenant.X - altitude.X),
-                    (float)(tenant.Z - altitude.Z))
+                    (float)(position.X - lz.X),
+                    (float)(position.Z - lz.Z))
                 .Length() <= PeerCommandRadius;
     }
 
@@ -244,11 +244,11 @@ public sealed partial class BotField : Node
             return;
         }
 
-        Vector3 grd = heli.GlobalPosition;
+        Vector3 pos = heli.GlobalPosition;
         // Velocity moves toward the commanded velocity by at most 14 m/s per second. With dt 0.1,
         // it changes by up to 1.4 m/s.
         Vector3 velocity = heli.LinearVelocity.MoveToward(cmd.DesiredVelocity, RationShareRadius * dt);
-        Vector3 after = grd + velocity * dt;
+        Vector3 after = pos + velocity * dt;
         // The craft is held 0.12 m above ground. Downward speed is zeroed so it does not build up
         // against the floor, and a landed command stops all motion.
         if (after.Y < groundBelow + 0.12f)
@@ -267,7 +267,7 @@ public sealed partial class BotField : Node
 
         Vector3 nose = -heli.GlobalBasis.Z;
         float yaw = (float)Mathf.Atan2(-nose.X, -nose.Z);
-        Vector2 toLz = new((float)(lz.X - grd.X), (float)(lz.Z - grd.Z));
+        Vector2 toLz = new((float)(lz.X - pos.X), (float)(lz.Z - pos.Z));
         // Turning happens only when the landing zone is more than 3 m away horizontally (squared
         // 9), so the craft does not spin over the spot. Yaw rate is capped at 1.35 rad/s.
         if (!cmd.Landed && toLz.LengthSquared() > 9.0)
@@ -307,27 +307,27 @@ public sealed partial class BotField : Node
         TerrainField? field,
         float dt)
     {
-        Vector3 tenant = jet.GlobalPosition;
-        Basis apB = jet.GlobalBasis.Orthonormalized();
-        Vector3 fwd = -apB.Z;
-        Vector3 right = apB.X;
+        Vector3 position = jet.GlobalPosition;
+        Basis basis = jet.GlobalBasis.Orthonormalized();
+        Vector3 fwd = -basis.Z;
+        Vector3 right = basis.X;
         float ground = world != null
-            ? world.Surface.Height((float)tenant.X, (float)tenant.Z)
-            : (float)tenant.Y;
+            ? world.Surface.Height((float)position.X, (float)position.Z)
+            : (float)position.Y;
         float altitudeAboveGround = LaunchOptions.Headless
-            ? MathF.Max(0f, (float)tenant.Y - ground)
-            : MathF.Min(jet.HeightAboveGround, MathF.Max(0f, (float)tenant.Y - ground));
+            ? MathF.Max(0f, (float)position.Y - ground)
+            : MathF.Min(jet.HeightAboveGround, MathF.Max(0f, (float)position.Y - ground));
 
         // Landing goal resolves to the nearest airfield.
-        AirfieldSite? fallback = null;
+        AirfieldSite? airfield = null;
         if (wantLand && field != null)
         {
             // A jet landing resolves to the airfield nearest the destination. If there is no field
-            // or no airfield, the fallback stays null and the goal point is not updated here.
+            // or no airfield, the airfield stays null and the goal point is not updated here.
             if (AirfieldSites.TryNearest(field, (float)rawDest.X, (float)rawDest.Z,
                     out AirfieldSite found, out _))
             {
-                fallback = found;
+                airfield = found;
                 bot.ActiveGoalPoint = found.Centre;
             }
         }
@@ -338,18 +338,18 @@ public sealed partial class BotField : Node
 
         float pitch = MathF.Asin(Math.Clamp((float)fwd.Y, -1f, 1f));
         float roll = jet.RollAngle;
-        bool band = LaunchOptions.Headless || bot.Tier == BotSimTier.Coarse;
+        bool kinematic = LaunchOptions.Headless || bot.Tier == BotSimTier.Coarse;
         // Kinematic jets take airspeed as the forward component of velocity, never negative, and
         // count as taxiing below 1.2 m above ground.
-        float airspeed = band
+        float airspeed = kinematic
             ? (float)Math.Max(0.0, jet.LinearVelocity.Dot(fwd))
             : jet.ForwardSpeed;
-        bool taxi = band
+        bool taxi = kinematic
             ? altitudeAboveGround < 1.2f
             : jet.WeightOnWheels;
 
-        BotJetCommand top = bot.JetPilot.Step(
-            tenant,
+        BotJetCommand command = bot.JetPilot.Step(
+            position,
             fwd,
             right,
             airspeed,
@@ -360,37 +360,37 @@ public sealed partial class BotField : Node
             ground,
             rawDest,
             wantLand,
-            fallback,
+            airfield,
             dt);
 
         jet.ControlSource = bot.VehicleControl;
-        bot.VehicleControl.Throttle = top.Throttle;
-        bot.VehicleControl.PitchRate = top.PitchRate;
-        bot.VehicleControl.RollRate = top.RollRate;
-        bot.VehicleControl.YawRate = top.YawRate;
-        bot.VehicleControl.Boost = top.Boost;
-        bot.VehicleControl.FlapsDown = top.FlapsDown;
-        bot.VehicleControl.Airbrake = top.Airbrake;
-        bot.VehicleControl.Handbrake = top.Landed;
-        bot.VehicleControl.WantEngineOn = top.WantEngineOn;
+        bot.VehicleControl.Throttle = command.Throttle;
+        bot.VehicleControl.PitchRate = command.PitchRate;
+        bot.VehicleControl.RollRate = command.RollRate;
+        bot.VehicleControl.YawRate = command.YawRate;
+        bot.VehicleControl.Boost = command.Boost;
+        bot.VehicleControl.FlapsDown = command.FlapsDown;
+        bot.VehicleControl.Airbrake = command.Airbrake;
+        bot.VehicleControl.Handbrake = command.Landed;
+        bot.VehicleControl.WantEngineOn = command.WantEngineOn;
 
-        if (band && world != null)
+        if (kinematic && world != null)
         {
             // The kinematic jet steers to the airfield centre when one was found, otherwise to the
             // raw destination.
-            StepKinematicJet(jet, top, fallback?.Centre ?? rawDest, ground, dt);
+            StepKinematicJet(jet, command, airfield?.Centre ?? rawDest, ground, dt);
         }
 
         if (wantLand)
         {
-            return top.Landed;
+            return command.Landed;
         }
 
         // Jet arrival uses a 220 m horizontal radius, far wider than the helicopter's 28 m.
         return
             new Vector2(
-                    tenant.X - rawDest.X,
-                    tenant.Z - rawDest.Z)
+                    position.X - rawDest.X,
+                    position.Z - rawDest.Z)
                 .Length()
                 <= 220f;
     }
@@ -435,17 +435,17 @@ public sealed partial class BotField : Node
         // Vertical speed is 0.45 times the altitude error, clamped to -18..24 m/s. Being 20 m
         // below the target gives a 9 m/s climb. The target altitude never goes below 0.9 m above
         // ground, and landing aims exactly there.
-        float pitch = Math.Clamp(
+        float climbRate = Math.Clamp(
             ((cmd.Landed ? groundBelow + 0.9f : MathF.Max(groundBelow + 0.9f, cmd.TargetAltitude)) - (float)pos.Y) * 0.45f,
             -18f,
             24f);
         // During the takeoff roll below 66 m/s there is no climb, so the jet stays on the runway.
         if (cmd.Phase == BotJetPhase.TakeoffRoll && val < 66f)
         {
-            pitch = 0f;
+            climbRate = 0f;
         }
 
-        Vector3 velocity = heading * val + Vector3.Up * pitch;
+        Vector3 velocity = heading * val + Vector3.Up * climbRate;
         Vector3 next = pos + velocity * dt;
         if (next.Y < groundBelow + 0.9f)
         {
@@ -458,11 +458,11 @@ public sealed partial class BotField : Node
 
         // The X rotation follows the climb angle, atan2(vertical speed, speed), clamped to
         // -0.25..0.28 rad. It applies only above 20 m/s and is otherwise level.
-        float bank = val > RideStallSeconds
-            ? Math.Clamp(MathF.Atan2(pitch, val), -0.25f, 0.28f)
+        float pitch = val > RideStallSeconds
+            ? Math.Clamp(MathF.Atan2(climbRate, val), -0.25f, 0.28f)
             : 0f;
         jet.GlobalTransform = new Transform3D(
-            Basis.FromEuler(new Vector3(bank, yaw, 0f)),
+            Basis.FromEuler(new Vector3(pitch, yaw, 0f)),
             next);
         jet.LinearVelocity = velocity;
         jet.AngularVelocity = Vector3.Zero;
