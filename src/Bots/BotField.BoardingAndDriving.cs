@@ -363,7 +363,7 @@ public sealed partial class BotField : Node
         var goal = new Vector2(dest.X, dest.Z);
         bot.Navigator.UpdateRoute(field, start, goal, dt, mode);
 
-        float aheadDist = isBoat ? 18f : RationShareRadius;
+        float aheadDist = isBoat ? 18f : 14f;
         Vector2 lookahead = bot.Navigator.LookaheadPoint(start, goal, aheadDist);
 
         // Forward is -Z in Godot. Speed is signed along it and is negative when reversing.

@@ -225,7 +225,7 @@ public sealed partial class BotField : Node
             new Vector2(
                     (float)(position.X - lz.X),
                     (float)(position.Z - lz.Z))
-                .Length() <= PeerCommandRadius;
+                .Length() <= 28f;
     }
 
     private static void StepKinematicHelicopter(
@@ -247,7 +247,7 @@ public sealed partial class BotField : Node
         Vector3 pos = heli.GlobalPosition;
         // Velocity moves toward the commanded velocity by at most 14 m/s per second. With dt 0.1,
         // it changes by up to 1.4 m/s.
-        Vector3 velocity = heli.LinearVelocity.MoveToward(cmd.DesiredVelocity, RationShareRadius * dt);
+        Vector3 velocity = heli.LinearVelocity.MoveToward(cmd.DesiredVelocity, 14f * dt);
         Vector3 after = pos + velocity * dt;
         // The craft is held 0.12 m above ground. Downward speed is zeroed so it does not build up
         // against the floor, and a landed command stops all motion.
@@ -416,7 +416,7 @@ public sealed partial class BotField : Node
         // Speed rises at 22 m/s² and falls at 28 m/s².
         float val = cmd.TargetSpeed >= speed
             ? 22f
-            : PeerCommandRadius;
+            : 28f;
         val = Mathf.MoveToward(speed, cmd.TargetSpeed, val * dt);
         Vector2 toTarget = new(
             (float)(target.X - pos.X), (float)(target.Z - pos.Z));
@@ -458,7 +458,7 @@ public sealed partial class BotField : Node
 
         // The X rotation follows the climb angle, atan2(vertical speed, speed), clamped to
         // -0.25..0.28 rad. It applies only above 20 m/s and is otherwise level.
-        float pitch = val > RideStallSeconds
+        float pitch = val > 20f
             ? Math.Clamp(MathF.Atan2(climbRate, val), -0.25f, 0.28f)
             : 0f;
         jet.GlobalTransform = new Transform3D(
