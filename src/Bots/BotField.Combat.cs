@@ -99,8 +99,8 @@ public sealed partial class BotField : Node
 	{
 		long key = ChaseKey(target);
 		// Any progress restarts the give-up clock: a new target, being in reach, or closing more
-		// than StationStance past the best distance so far.
-		if (key != bot.ChaseTarget || inReach || dist < bot.ChaseClosest - StationStance)
+		// than ChaseGainMetres past the best distance so far.
+		if (key != bot.ChaseTarget || inReach || dist < bot.ChaseClosest - BotCombat.ChaseGainMetres)
 		{
 			bot.ChaseTarget = key;
 			bot.ChaseClosest = dist;
