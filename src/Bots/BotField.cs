@@ -573,7 +573,7 @@ public sealed partial class BotField : Node
 
         gun.Bore(out Vector3 muzzle, out Vector3 barrelDir);
         // The aim point sits at 0.55 of the target's height. For a 1.8 m target that is 0.99 m up.
-        Vector3 aim = target.Position + Vector3.Up * (target.Height * BuildSwingSeconds);
+        Vector3 aim = target.Position + Vector3.Up * (target.Height * 0.55f);
         Vector3 toAim = aim - muzzle;
         float range = (float)toAim.Length();
         // Targets beyond min(240 m, gun range) or closer than 1.5 m are not aimed at, but the tick
