@@ -385,9 +385,9 @@ public sealed partial class BotField : Node
             {
                 var from = vehicle.GlobalPosition + Vector3.Up * 1.15f + forward * 2.2f;
                 // The probe grows with speed: 5.5 m plus 0.45 m per m/s, with speed capped at
-                // ConvoCooldownSeconds. At 10 m/s, with that cap at 10 or more, the ray reaches 10
+                // 16 m/s. At 10 m/s the ray reaches 10
                 // m.
-                float probeLen = 5.5f + Math.Clamp(Math.Abs(speed), 0f, ConvoCooldownSeconds) * 0.45f;
+                float probeLen = 5.5f + Math.Clamp(Math.Abs(speed), 0f, 16f) * 0.45f;
                 // The vehicle's own body is excluded so the rays never hit it.
                 var blockArr = new Godot.Collections.Array<Rid> { vehicle.GetRid() };
                 var frontQuery = PhysicsRayQueryParameters3D.Create(from, from + forward * probeLen,
@@ -396,12 +396,12 @@ public sealed partial class BotField : Node
                 if (space.IntersectRay(frontQuery).Count > 0)
                 {
                     // The side probes point about 44 degrees off the nose (0.69 against 0.72) and
-                    // reach StationStance further than the front probe.
+                    // reach 1.5 m further than the front probe.
                     Vector3 left = (forward * 0.72f - right * 0.69f).Normalized();
                     Vector3 rightSide = (forward * 0.72f + right * 0.69f).Normalized();
-                    var leftQuery = PhysicsRayQueryParameters3D.Create(from, from + left * (probeLen + StationStance),
+                    var leftQuery = PhysicsRayQueryParameters3D.Create(from, from + left * (probeLen + 1.5f),
                         1051342u, blockArr);
-                    var rightQuery = PhysicsRayQueryParameters3D.Create(from, from + rightSide * (probeLen + StationStance),
+                    var rightQuery = PhysicsRayQueryParameters3D.Create(from, from + rightSide * (probeLen + 1.5f),
                         1051342u, blockArr);
                     leftQuery.CollideWithAreas = false;
                     rightQuery.CollideWithAreas = false;
