@@ -128,7 +128,7 @@ namespace Zalteno.Core.Bots
                             break;
                         case BotBubbleKind.Defense:
                             peer.Stance = BotStance.Aggressive;
-                            peer.Goal = BotGoal.MakeGuard(new BotWaypoint(speakerBody.GlobalPosition, "rally defense"), ConvoCooldownSeconds);
+                            peer.Goal = BotGoal.MakeGuard(new BotWaypoint(speakerBody.GlobalPosition, "rally defense"), 16f);
                             peer.Navigator.Clear();
                             break;
                         case BotBubbleKind.Follow:
