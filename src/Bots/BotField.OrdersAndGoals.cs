@@ -71,9 +71,9 @@ public sealed partial class BotField : Node
             return false;
         }
         // A bot that has stalled in the band, say at 2.0 m from a tree with stance 1.25 and reach
-        // 3.7, latches after StationStance worth of settle time.
+        // 3.7, latches after 1.5 s of settle time.
         bot.WorkSettle += dt;
-        if (bot.WorkSettle >= StationStance)
+        if (bot.WorkSettle >= 1.5f)
         {
             bot.WorkSpot = target;
             bot.WorkSettle = 0f;
