@@ -98,7 +98,7 @@ public sealed class BotVehicleController
         float distWorld = Math.Max(1f, goalDist - arriveRadius);
         // 10 m beyond the arrive radius gives 10 * 0.55 + 2.2 = 7.7. distWorld never drops below
         // 1, so the cap is at least 2.75.
-        float brakeCap = Math.Min(cruise, (distWorld * 0.55f) + StuckWindowSeconds);
+        float brakeCap = Math.Min(cruise, (distWorld * 0.55f) + 2.2f);
         float targetSpeed = Math.Min(cruise * cornerScale, brakeCap);
 
         float accel = 0f;
