@@ -832,8 +832,7 @@ public sealed partial class BotField : Node
 
 		ShowBubble(bot, kind, 3f);
 
-		const float earshotM = 60f;
-		const float earshot2 = earshotM * earshotM;
+		const float earshot2 = EarshotMetres * EarshotMetres;
 		Vector3 here = body.GlobalPosition;
 		foreach (BotEntry other in _bots.Values)
 		{
