@@ -32,7 +32,7 @@ public sealed partial class BotField : Node
 			if (threat.IsDead) continue;
 			if (bot.Uncatchable.Count > 0 && bot.Uncatchable.ContainsKey((long)threat.Id.Packed)) continue;
 			float distance = (float)threat.Position.DistanceSquaredTo(myPos);
-			bool refocus = threat.Id.Packed == bot.SpottedKey && now - bot.SpottedAt < 5.0;
+			bool refocus = threat.Id.Packed == bot.SpottedKey && now - bot.SpottedAt < SpotMemorySeconds;
 			// An animal beyond sight range is kept only if it is the one spotted in the last 5
 			// seconds and still within the hunt range, so a bot keeps a lock it already had.
 			if (distance > senseSq && !(refocus && distance <= rangeSq)) continue;
@@ -147,7 +147,7 @@ public sealed partial class BotField : Node
 				long key = player.PeerId ^ (1L << 62);
 				// A player perceived in the last 5 seconds skips the senses check, the same grace
 				// period animals get.
-				if (key != looker.SpottedKey || now - looker.SpottedAt >= 5.0)
+				if (key != looker.SpottedKey || now - looker.SpottedAt >= SpotMemorySeconds)
 				{
 					if (Session.Animals?.Locate(Quarry.Player(player.PeerId), out Presence presence) != true) continue;
 					if (!Perceives(looker, presence, ref humanLooks)) continue;
