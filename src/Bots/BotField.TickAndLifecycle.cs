@@ -216,7 +216,7 @@ namespace Zalteno.Core.Bots
 					bot.CoarseAccum += dt;
 					// Coarse bots bank frame time and step about four times a second. At 60 fps
 					// that is every 15 frames with roughly 0.25 s applied at once.
-					if (bot.CoarseAccum < 0.25f) continue;
+					if (bot.CoarseAccum < CoarseStepSeconds) continue;
 					float coarseDt = bot.CoarseAccum;
 					bot.CoarseAccum = 0f;
 					StepBotGoal(bot, body, runtime, field, camps, activeTeams, coarseDt);
