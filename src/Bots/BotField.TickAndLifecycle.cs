@@ -300,13 +300,13 @@ namespace Zalteno.Core.Bots
 				// Unknown item ids are skipped before Get.
 				if (!ItemDatabase.Has(record.ItemId)) continue;
 				var def = ItemDatabase.Get(record.ItemId);
-				if (def != null && def.IsStation && record.Position.DistanceSquaredTo(anchor) < 120f * 120f)
+				if (def != null && def.IsStation && record.Position.DistanceSquaredTo(anchor) < CraftStationRadius * CraftStationRadius)
 					stations.Add(def.StationId);
 			}
 			foreach (var camp in camps)
 			{
 				// Any camp the team is admitted to counts as a campfire station.
-				if (CampSites.Admits(camp.Team, team, activeTeams) && camp.Centre.DistanceSquaredTo(anchor) < 120f * 120f)
+				if (CampSites.Admits(camp.Team, team, activeTeams) && camp.Centre.DistanceSquaredTo(anchor) < CraftStationRadius * CraftStationRadius)
 					stations.Add("campfire");
 			}
 			return stations;
