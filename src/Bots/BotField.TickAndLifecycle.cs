@@ -362,7 +362,7 @@ namespace Zalteno.Core.Bots
 					// of 10 gives 12.
 					SetGather(bot, kind, resourceId, step.Item, Math.Max(step.Count, 4) + 2, false);
 					// This is set after SetGather, which builds the goal being changed.
-					bot.Goal.GatherCarryFactor = 1.7f;
+					bot.Goal.GatherCarryFactor = CraftCarryFactor;
 					break;
 				}
 				case BotCraftStepKind.Hunt:
