@@ -807,7 +807,7 @@ public sealed partial class BotField : Node
 				continue;
 			}
 
-			if (b.GlobalPosition.DistanceSquaredTo(pos) < 18f * 18f)
+			if (b.GlobalPosition.DistanceSquaredTo(pos) < ChatterMetres * ChatterMetres)
 			{
 				CallOutWork(bot, body);
 				return;
