@@ -26,7 +26,7 @@ public sealed partial class VehicleField : Node
 		if (!_bodies.TryGetValue(id, out var body)
 			|| PlayerOf(peer) is not { IsDead: false } actor
 			|| actor.GetNodeOrNull<PlayerInventory>(Interned.Path("Inventory")) is not { } inventory
-			|| actor.GlobalPosition.DistanceTo(body.GlobalPosition) > 6.5f)
+			|| actor.GlobalPosition.DistanceTo(body.GlobalPosition) > WorkReach)
 		{
 			return;
 		}
@@ -144,7 +144,7 @@ public sealed partial class VehicleField : Node
 		if (!_bodies.TryGetValue(id, out var body)
 			|| PlayerOf(peer) is not { IsDead: false } actor
 			|| actor.GetNodeOrNull<PlayerInventory>(Interned.Path("Inventory")) is not { } inventory
-			|| actor.GlobalPosition.DistanceTo(body.GlobalPosition) > 6.5f)
+			|| actor.GlobalPosition.DistanceTo(body.GlobalPosition) > WorkReach)
 		{
 			return;
 		}
@@ -640,7 +640,7 @@ public sealed partial class VehicleField : Node
 		if (!_bodies.TryGetValue(id, out var body)
 			|| PlayerOf(peer) is not { IsDead: false, IsSeated: false } actor
 			|| actor.GetNodeOrNull<PlayerInventory>(Interned.Path("Inventory")) is not { } inventory
-			|| actor.GlobalPosition.DistanceTo(body.GlobalPosition) > 6.5f)
+			|| actor.GlobalPosition.DistanceTo(body.GlobalPosition) > WorkReach)
 		{
 			return;
 		}
