@@ -207,7 +207,7 @@ public sealed partial class VehicleField : Node
 		foreach (var control in car.LiftControls)
 		{
 			if (control.Button == asked && (car.GlobalTransform * control.Position)
-					.DistanceTo(actor.GlobalPosition) <= 3.5f)
+					.DistanceTo(actor.GlobalPosition) <= LiftPressReach)
 			{
 				atTheControls = true;
 			}
