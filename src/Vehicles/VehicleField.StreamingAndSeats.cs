@@ -54,7 +54,7 @@ public sealed partial class VehicleField : Node
     /// Whether a body should be returned to its record: not in use, and farther
     /// than the stream-out radius from the nearest focus.
     /// </summary>
-    public static bool ShouldFree(bool inUse, float distanceToNearestPlayer, float streamOutRadius = 220f)
+    public static bool ShouldFree(bool inUse, float distanceToNearestPlayer, float streamOutRadius = StreamOutRadius)
         => !inUse && distanceToNearestPlayer > streamOutRadius;
 
     /// <summary>Whether a parked vehicle should be spawned live: a focus is close enough to have it on screen.</summary>
@@ -138,7 +138,7 @@ public sealed partial class VehicleField : Node
 
         // This matches the ShouldFree default. Between 180 and 220 a live body stays live and a
         // parked one stays parked, so at 200 neither changes.
-        float freeRange2 = 220f * 220f;
+        float freeRange2 = StreamOutRadius * StreamOutRadius;
 
         _scratchEvict.Clear();
         foreach (var (id, vehicle) in _bodies)
