@@ -113,10 +113,10 @@ public sealed partial class VehicleField : Node
     {
         if (days <= 0) return (fuel, health);
         // Exponential seepage: 40 L over 40 days leaves 40 * e^-1, about 14.7 L.
-        float f = fuel * (float)Math.Exp(-days / 40d);
+        float f = fuel * (float)Math.Exp(-days / FuelLifeDays);
         // The floor of 0.5 applies only to health above half, so health of 0.4 neither rusts nor
         // gets raised.
-        float d = health > 0.5f ? Mathf.Max(0.5f, health - RustPerDay * (float)days) : health;
+        float d = health > RustFloor ? Mathf.Max(RustFloor, health - RustPerDay * (float)days) : health;
         return (f, d);
     }
 
