@@ -636,15 +636,15 @@ public sealed partial class Craft : Vehicle
             if (wanted.LengthSquared() > 1f) wanted = wanted.Normalized();
             Vector3 target = _proximity.Shape(wanted * speedCap * proportion);
             bool commanding = wanted.LengthSquared() > 0.01f;
-            float a6 = commanding ? Mathf.Lerp(Accel, BoostAccel, Boost) : BrakeAccel;
-            a6 *= agility;
+            float accelLimit = commanding ? Mathf.Lerp(Accel, BoostAccel, Boost) : BrakeAccel;
+            accelLimit *= agility;
             // While proximity is engaged the horizontal limit is raised to at least 60, so an
             // avoidance turn is not held back by brake or cruise limits.
-            if (_proximity.Engaged) a6 = Mathf.Max(a6, 60f);
+            if (_proximity.Engaged) accelLimit = Mathf.Max(accelLimit, 60f);
             // The velocity error is multiplied by a gain: 2.5 while commanding and 1.8 while
-            // braking, times agility. The result is then limited to a6, so the limit sets the
+            // braking, times agility. The result is then limited to accelLimit, so the limit sets the
             // hardest push.
-            a = ((target - vH2) * ((commanding ? WakeSeconds : 1.8f) * agility)).LimitLength(a6);
+            a = ((target - vH2) * ((commanding ? WakeSeconds : 1.8f) * agility)).LimitLength(accelLimit);
             ApplyCentralForce(a * Mass);
         }
 
