@@ -644,7 +644,7 @@ public sealed partial class Craft : Vehicle
             // The velocity error is multiplied by a gain: 2.5 while commanding and 1.8 while
             // braking, times agility. The result is then limited to accelLimit, so the limit sets the
             // hardest push.
-            a = ((target - vH2) * ((commanding ? WakeSeconds : 1.8f) * agility)).LimitLength(accelLimit);
+            a = ((target - vH2) * ((commanding ? 2.5f : 1.8f) * agility)).LimitLength(accelLimit);
             ApplyCentralForce(a * Mass);
         }
 
