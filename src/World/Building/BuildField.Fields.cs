@@ -54,7 +54,7 @@ public sealed partial class BuildField : Node
     private double _saveIn = AutosaveStagger.First(AutosaveInterval, 1);
     private int _nextId = 1;       // the authority mints the ids; remote peers learn them through the records
     private readonly List<Vector3> _scratchFoci = [];
-    private double _solarIn = SolarStepInterval;               // the pocket panels' charge, re-read a few times a second
+    private double _solarIn = SolarStepInterval;               // the countdown to the next solar check
     private readonly List<int> _solarNearby = [];
     private readonly Dictionary<int, double> _solarStamps = [];    // a sunlit stretch's render, paid once each
     private readonly Dictionary<int, MeshInstance3D> _chargeLamps = [];  // a charging pack's own carried lamp

@@ -93,7 +93,7 @@ public sealed partial class BuildField : Node
     private const float SolarWallShadeReach = 12f;
     private const float SolarTreeShadeReach = 24f;
 
-    /// <summary>The assay chip's relight cadence — seconds, unscaled.</summary>
+    /// <summary>Seconds between the host's solar checks, unscaled.</summary>
     private const double SolarStepInterval = 5.0;
     private static SphereMesh _lampMesh;
     private static StandardMaterial3D _lampMaterial;
