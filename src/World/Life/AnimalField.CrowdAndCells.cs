@@ -70,7 +70,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
         const float byDay = 62_500f;             // 250 m, squared
         // The reach is a squared distance, compared with FlatSquared. With a divisor of 5, sends
         // 0, 5, 10 and so on reach 62,500 (250 m) and every other send reaches 2,025 (45 m).
-        float reach = _crowdSends++ % (int)Mathf.Round(5f) == 0 ? byDay : NearCrowdRange * NearCrowdRange;
+        float reach = _crowdSends++ % (int)Mathf.Round(CrowdSendInterval / NearCrowdSendInterval) == 0 ? byDay : NearCrowdRange * NearCrowdRange;
         for (int i = 0; i < _playerPeers.Count && i < _players.Count; i++)
         {
             long peer = _playerPeers[i];

@@ -173,7 +173,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
         var dir = knockback.LengthSquared() > 0.01f ? knockback.Normalized()
             : away.LengthSquared() > 0.01f ? away.Normalized() : Vector3.Zero;
         var speed = (float)knockback.Length();
-        if (speed < NearCrowdSendInterval && dir != Vector3.Zero) { speed = 2f; }
+        if (speed < 0.1f && dir != Vector3.Zero) { speed = 2f; }
         animal.DeathImpactVelocity = dir * speed;
         animal.DeathImpactPoint = animal.Position + Vector3.Up * animal.Species.BodyHeight * 0.6f
             - dir * animal.Species.BodyRadius;
