@@ -25,16 +25,11 @@ public partial class TorchFlame : Node3D
     private const float BaseRange = 9.5f;
     private const float FlameBuoyancyY = 0.68f;
     /// <summary>
-    /// Also used as the ember emission threshold, the wrapper sheet width and the puff frequency
-    /// input.
+    /// Also used as the wrapper sheet width and the puff frequency input.
     /// </summary>
     private const float TorchHeadDiameter = 0.08f;
     // Tall flame: strong buoyancy + wide buoyancy ceiling so plume reads a flame.
     private const float EmberBuoyancyY = 0.58f;
-    /// <summary>
-    /// EmberBuoyancyY and SmokeBuoyancyY are also reused as the dampness kick cap, a smoke gradient
-    /// offset, the smoke maximum launch speed and the smoke tint. Changing them changes those too.
-    /// </summary>
     private const float SmokeBuoyancyY = 0.42f;
     private const float BaseEmberTurbulence = 0.45f;
 
@@ -168,7 +163,7 @@ public partial class TorchFlame : Node3D
             // There is no kick until the target passes 0.25. Above that it grows linearly, so full
             // rain (target 1) gives (1 - 0.2) * 0.72 = 0.576.
             float kick = targetDamp > 0.25f
-                ? Mathf.Clamp((targetDamp - 0.2f) * 0.72f, 0f, EmberBuoyancyY)
+                ? Mathf.Clamp((targetDamp - 0.2f) * 0.72f, 0f, 0.58f)
                 : 0f;
             // Dampness rises at 0.35 per second and falls at 0.75 per second. After leaving water
             // it drops from 1 to 0.576 in about 0.57 s, and to 0 in about 1.33 s.
@@ -239,9 +234,8 @@ public partial class TorchFlame : Node3D
         }
         if (_emberParticles is not null)
         {
-            // Embers need a spark rate above 0.08, which is the torch head diameter value rather
-            // than a separate threshold.
-            _emberParticles.Emitting = sparkRate > TorchHeadDiameter;
+            // Embers need a spark rate above 0.08.
+            _emberParticles.Emitting = sparkRate > 0.08f;
             _emberParticles.AmountRatio = Mathf.Clamp(sparkRate, 0f, 1f);
         }
         if (_smokeParticles is not null)
@@ -318,9 +312,9 @@ public partial class TorchFlame : Node3D
 
             // Swirl wrappers — same sheet family as core (no straight-column cylinders).
             new FireWind.FlameSheetSpec(Vector3.Zero, Mathf.Pi / 6f, TorchHeadDiameter, 0.13f, -0.01f, SubdivideY: 4,
-                                      Seed: 0.29f, CoreBoost: 0.84f, WindBend: EmberBuoyancyY, Gain: 1.08f),
+                                      Seed: 0.29f, CoreBoost: 0.84f, WindBend: 0.58f, Gain: 1.08f),
             new FireWind.FlameSheetSpec(Vector3.Zero, 2f * Mathf.Pi / 3f, TorchHeadDiameter, 0.13f, -0.01f, SubdivideY: 4,
-                                      Seed: 0.71f, CoreBoost: 0.84f, WindBend: EmberBuoyancyY, Gain: 1.08f),
+                                      Seed: 0.71f, CoreBoost: 0.84f, WindBend: 0.58f, Gain: 1.08f),
         };
         _sharedTorchMesh = FireWind.BuildAnchoredFlameMesh(specs);
         return _sharedTorchMesh;
@@ -477,7 +471,7 @@ public partial class TorchFlame : Node3D
         var mat = FireWind.CreateFireSmokeMaterial(
             0.85f, 0.8f, 0.14f, 0.52f,
             BaseEnergy, 0.22f,
-            new Color(1f, SmokeBuoyancyY, 0.06f), SmokeBuoyancyY,
+            new Color(1f, 0.42f, 0.06f), 0.42f,
             -1, 0.88f);
 
         var procMat = new ParticleProcessMaterial
@@ -488,7 +482,7 @@ public partial class TorchFlame : Node3D
             Spread = 16,
             Gravity = wind.SmokeGravity(SmokeBuoyancyY),
             InitialVelocityMin = 0.20f,
-            InitialVelocityMax = SmokeBuoyancyY,
+            InitialVelocityMax = 0.42f,
             DampingMin = 0.35f,
             DampingMax = 0.65f,
             TurbulenceEnabled = true,
@@ -505,7 +499,7 @@ public partial class TorchFlame : Node3D
                 Width = 32,
                 Gradient = new Gradient
                 {
-                    Offsets = [0f, 0.2f, EmberBuoyancyY, 1f],
+                    Offsets = [0f, 0.2f, 0.58f, 1f],
                     Colors = [
                         new Color(0.08f, 0.08f, 0.09f, 0f),
                         new Color(0.11f, 0.11f, 0.125f, 0.1f),
