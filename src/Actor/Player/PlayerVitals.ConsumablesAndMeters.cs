@@ -550,9 +550,9 @@ public partial class PlayerVitals : Node
         IsSoaked = WetnessModel.Soaked(CurrentWetness, false);
         // Pending gradual gains are not saved, so they are dropped.
         _activeConsumables.Clear();
-        // A saved dead character comes back at MaxHealth × RunEnergyThresholdRatio.
+        // A saved dead character comes back at a tenth of MaxHealth.
         if (CurrentHealth <= 0f)
-            CurrentHealth = MaxHealth * RunEnergyThresholdRatio;
+            CurrentHealth = MaxHealth * 0.1f;
         UpdateExhaustionFlags();
         NotifyChange();
     }

@@ -27,7 +27,7 @@ public partial class PlayerVitals : Node
     private void SimulateNeeds(float dt)
     {
         var sprinting = _body?.IsSprinting ?? false;
-        var runScale = DifficultyRules.Active == Difficulty.Easy? JogRecoveryRatio: 1.0f;
+        var runScale = DifficultyRules.Active == Difficulty.Easy? 0.05f: 1.0f;
         var hungerTick = HungerDrain * (sprinting ? HungerSprintFactor : 1.0f) * runScale * dt;
         var thirstTick = ThirstDrain * (sprinting ? ThirstSprintFactor : 1.0f) * runScale * dt;
         TargetHunger = Mathf.Max(0f, TargetHunger - hungerTick);
@@ -204,14 +204,14 @@ public partial class PlayerVitals : Node
         if (_currentHunger <= 0f)
         {
             // Starvation damage runs every frame hunger sits at zero.
-            var starvingScale = DifficultyRules.Active == Difficulty.Easy? StarvingDamage * RunEnergyThresholdRatio: StarvingDamage;
+            var starvingScale = DifficultyRules.Active == Difficulty.Easy? StarvingDamage * 0.1f: StarvingDamage;
             TakeDamage(
                 starvingScale * dt,
                 cause:DeathCause.Starvation);
         }
         if (_currentThirst <= 0f)
         {
-            var parchedScale = DifficultyRules.Active == Difficulty.Easy? ParchedDamage * RunEnergyThresholdRatio: ParchedDamage;
+            var parchedScale = DifficultyRules.Active == Difficulty.Easy? ParchedDamage * 0.1f: ParchedDamage;
             TakeDamage(
                 parchedScale * dt,
                 cause:DeathCause.Dehydration);
@@ -307,7 +307,7 @@ public partial class PlayerVitals : Node
     }
     public bool HasMobsNearby { get => _hasMobsNearby; internal set => _hasMobsNearby = value; }
     public float MonolithCalm => _calm;
-    public bool IsAttuned => _calm > JogRecoveryRatio;
+    public bool IsAttuned => _calm > 0.05f;
     internal void SimulateWetness(float dt)
     {
         if (_body == null || _body.Medium == PlayerController.MovementMedium.Fly)
@@ -334,7 +334,7 @@ public partial class PlayerVitals : Node
         {
             StoredFireWarmth = 0f;
         }
-        else if (_fires.Warmth > JogRecoveryRatio)
+        else if (_fires.Warmth > 0.05f)
         {
             var target = _fires.Warmth * MaxStoredFireWarmth;
             // The two factors cancel, so stored warmth moves toward the fire-scaled target at 3
@@ -528,7 +528,7 @@ public partial class PlayerVitals : Node
             // thirst at twice the base rate.
             var heatDamage = (EffectiveTemperatureC - HeatDamageThresholdC) * HeatDamagePerDegree * FireResistanceFactor * dt;
             TakeDamage(heatDamage, cause:DeathCause.ExtremeHeat);
-            var runScale = DifficultyRules.Active == Difficulty.Easy ? JogRecoveryRatio : 1.0f;
+            var runScale = DifficultyRules.Active == Difficulty.Easy ? 0.05f : 1.0f;
             CurrentThirst = Mathf.Max(0f, CurrentThirst - ThirstDrain * 2.0f * runScale * dt);
         }
         if (EffectiveTemperatureC < FreezingDamageThresholdC && !IsInWater)
@@ -537,7 +537,7 @@ public partial class PlayerVitals : Node
             // times the base rate.
             var freezeDamage = (FreezingDamageThresholdC - EffectiveTemperatureC) * FreezingDamagePerDegree * dt;
             TakeDamage(freezeDamage, cause:DeathCause.Hypothermia);
-            var runScale = DifficultyRules.Active == Difficulty.Easy ? JogRecoveryRatio : 1.0f;
+            var runScale = DifficultyRules.Active == Difficulty.Easy ? 0.05f : 1.0f;
             var burnedCalories = HungerDrain * 1.5f * runScale * dt;
             TargetHunger = Mathf.Max(0f, TargetHunger - burnedCalories);
             _currentHunger = Mathf.Max(0f, _currentHunger - burnedCalories);

@@ -146,7 +146,7 @@ public partial class PlayerVitals : Node
     {
         get
         {
-            if (!IsWarmed || _fires.Warmth > JogRecoveryRatio || StoredFireWarmth <= 0f || ClothingWarmth >= 2f)
+            if (!IsWarmed || _fires.Warmth > 0.05f || StoredFireWarmth <= 0f || ClothingWarmth >= 2f)
                 return null;
             // Example: clothing warmth 0.5 leaves 1.5 for stored warmth to cover. With 6 stored,
             // losing 12/90 ≈ 0.133 a second, that is (6 − 1.5) / 0.133 ≈ 34 s.
