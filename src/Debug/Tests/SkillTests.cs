@@ -13,7 +13,7 @@ using Assert = Zalteno.Core.Debug.SelfTest.Assert;
 namespace Zalteno.Core.Debug.Tests
 {
     /// <summary>
-    /// Skills (plan phase 1). The level curve, awards, the death loss, the wire reads
+    /// Skills. The level curve, awards, the death loss, the wire reads
     /// and the effect lookup, which are plain functions and test anywhere. The file
     /// round-trip writes under <c>user://selftest/</c> and removes what it wrote.
     /// </summary>
@@ -25,7 +25,7 @@ namespace Zalteno.Core.Debug.Tests
         /// </summary>
         public static void Register(SelfTest.Suite suite)
         {
-            suite.Test("Skills.json loads with every phase 1 skill and maps weapons to skills", DataLoads);
+            suite.Test("Skills.json loads with every movement, gathering and weapon skill and maps weapons to skills", DataLoads);
             suite.Test("XP curve is base * (L+1)^1.5: ~71 units to level 10, ~20 250 to 100", Curve);
             suite.Test("An award carries over several levels and stops at the cap", AwardAndCap);
             suite.Test("Unknown skills, NaN and non-positive awards bank nothing", AwardRejects);
