@@ -79,8 +79,8 @@ public static class SelfTest
         // Worn gauge -> accuracy scatter + FP cost, and the passive decay that
         // walks it out of full condition with no shooting involved.
         ("wear",          Tests.WearTests.Register),
-        // Attachment slots/modules/morph/burden, + the packing hook the GUN.md
-        // 3D mesh waits on.
+        // Attachment slots/modules/morph/burden, + the packing hook the 3D gun
+        // mesh waits on.
         ("modules",       Tests.ModuleTests.Register),
         // The held-weapon pose underneath modules: the eye-sight value picture
         // that IS the sight line, and the pose-distance law that proves an
