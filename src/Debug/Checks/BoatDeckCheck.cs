@@ -193,9 +193,9 @@ public sealed partial class BoatDeckCheck : Node3D
     {
         var ps = new List<string>();
         foreach (var b in Player.GetCollisionExceptions()) ps.Add(b.Name);
-        bool pInvented = false;
-        foreach (var b in _boat.GetCollisionExceptions()) pInvented |= b == Player;
-        return $"player excepts [{string.Join(", ", ps)}], boat excepts player {pInvented}";
+        bool exceptsPlayer = false;
+        foreach (var b in _boat.GetCollisionExceptions()) exceptsPlayer |= b == Player;
+        return $"player excepts [{string.Join(", ", ps)}], boat excepts player {exceptsPlayer}";
     }
 
     /// <summary>The player's body origin in the boat's own frame.</summary>
