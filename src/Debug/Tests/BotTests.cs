@@ -1000,11 +1000,11 @@ namespace Zalteno.Core.Debug.Tests
             SelfTest.Assert.True(BotFreeWill.ScoreAll(balanced, WoundedSituation(0.9f, 0, 0.6f, bleeding: true), BotFreeWillAction.None)[BotFreeWillAction.TendWounds] > 40f,
                 "bleeding with nothing to bind it: tends it even at high health");
             // The brighter, the sooner.
-            float sharper = BotFreeWill.ScoreAll(balanced, WoundedSituation(0.30f, 0, 0.45f), BotFreeWillAction.None)[BotFreeWillAction.TendWounds];
+            float duller = BotFreeWill.ScoreAll(balanced, WoundedSituation(0.30f, 0, 0.45f), BotFreeWillAction.None)[BotFreeWillAction.TendWounds];
             // Health and medicine are the same for both. Only intelligence differs, 0.45 against
             // 0.6, and the 0.6 bot must score higher while the 0.45 one stays above 0.
-            float canty = BotFreeWill.ScoreAll(balanced, WoundedSituation(0.30f, 0, 0.6f), BotFreeWillAction.None)[BotFreeWillAction.TendWounds];
-            SelfTest.Assert.True(sharper > 0f && sharper < canty, $"the brighter, the sooner ({sharper:0.0} < {canty:0.0})");
+            float brighter = BotFreeWill.ScoreAll(balanced, WoundedSituation(0.30f, 0, 0.6f), BotFreeWillAction.None)[BotFreeWillAction.TendWounds];
+            SelfTest.Assert.True(duller > 0f && duller < brighter, $"the brighter, the sooner ({duller:0.0} < {brighter:0.0})");
             // And calling it out with the Hurt bubble, which the team might answer.
             SelfTest.Assert.Equal(BotBubbleKind.Hurt, BotFreeWill.CalloutFor(BotFreeWillAction.TendWounds), "and calls for help with the Hurt bubble");
 
