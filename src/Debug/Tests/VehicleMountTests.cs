@@ -289,7 +289,7 @@ public static class VehicleMountTests
             float aimedOff = (float)Vector3.Forward.AngleTo(target);
             float elapsed = 0f;
             float peakRate = 0f, firstRate = -1f;
-            bool swang = false;
+            bool swungPast = false;
 
             // The 0.01° stop and the 4 s cap together keep the loop finite whether or not the
             // servo settles.
@@ -308,13 +308,13 @@ public static class VehicleMountTests
                 // The target Left is (-1, 0, 0). Z rising above zero means the bore has swung past
                 // it, and X going positive means it turned the wrong way round. The 1e-3 lets it
                 // sit on the mark with rounding noise.
-                swang |= station.HeldBore.X > 0 || station.HeldBore.Z > 1e-3f;
+                swungPast |= station.HeldBore.X > 0 || station.HeldBore.Z > 1e-3f;
                 aimedOff = off;
             }
 
             Assert.True(firstRate < 0.2f, $"it gathers speed, not jumping to full ({firstRate:0.00} rad/s in the first step)");
             Assert.Near(1.6f, peakRate, 0.05f, "it slews at its top speed between");
-            Assert.False(swang, "it lands on the mark without swinging past");
+            Assert.False(swungPast, "it lands on the mark without swinging past");
             // The loop leaves either on the mark or at the 4 s cap, so this bound also catches a
             // servo that never lands. The number itself is not derived anywhere in this file.
             Assert.True(elapsed < 1.4817476896176298,
