@@ -182,11 +182,11 @@ public static class HullSlamTests
 				);
 
 				// Per-vertex depth below y = 0, positive when submerged.
-				var csw = new float[hull.Vertices.Length];
-				for (int k = 0; k < csw.Length; k++)
-					csw[k] = (float)-(interior * hull.Vertices[k]).Y;
+				var depths = new float[hull.Vertices.Length];
+				for (int k = 0; k < depths.Length; k++)
+					depths[k] = (float)-(interior * hull.Vertices[k]).Y;
 
-				SelfTest.Assert.True(csw.Any(d => d > 0f), $"{spec.Id}: keel vertices have positive depth");
+				SelfTest.Assert.True(depths.Any(d => d > 0f), $"{spec.Id}: keel vertices have positive depth");
 
 				// 6 m/s straight down is double the 3 m/s grade-1 threshold, so a correct solve
 				// clears it comfortably.
@@ -196,7 +196,7 @@ public static class HullSlamTests
 					interior.Origin,
 					dropped,
 					Vector3.Zero,
-					csw,
+					depths,
 					Vector3.Zero,
 					pose,
 					wetted,
@@ -221,7 +221,7 @@ public static class HullSlamTests
 					interior.Origin,
 					Vector3.Zero,
 					Vector3.Zero,
-					csw,
+					depths,
 					Vector3.Zero,
 					pose,
 					wetted,
@@ -239,7 +239,7 @@ public static class HullSlamTests
 					interior.Origin,
 					forward,
 					Vector3.Zero,
-					csw,
+					depths,
 					Vector3.Zero,
 					pose,
 					wetted,
@@ -366,10 +366,10 @@ public static class HullSlamTests
 
 				float[] ReferenceKeelSeverance(Transform3D at)
 				{
-					var csw = new float[hull.Vertices.Length];
-					for (int k = 0; k < csw.Length; k++)
-						csw[k] = (float)-(at * hull.Vertices[k]).Y;
-					return csw;
+					var depths = new float[hull.Vertices.Length];
+					for (int k = 0; k < depths.Length; k++)
+						depths[k] = (float)-(at * hull.Vertices[k]).Y;
+					return depths;
 				}
 
 				// truth is the solver given the real velocities, and heard must rebuild them from
