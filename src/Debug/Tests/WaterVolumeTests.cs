@@ -458,10 +458,10 @@ public static class WaterVolumeTests
                 Basis.FromEuler(new Vector3(0.0f, 0.0f, Mathf.DegToRad(45.0f)), EulerOrder.Yxz),
                 Vector3.Zero);
 
-            var yawl = frame.GlobalTransform;
+            var heeled = frame.GlobalTransform;
             // After a 45° heel about Z, x = (-0.60 - 2.60) × 0.707 ≈ -2.26 and y = (-0.60 + 2.60)
             // × 0.707 ≈ 1.41, so the point is outside the -1.06 m gunwale.
-            var offStb = yawl * new Vector3(-0.60f, 2.60f, 2.50f);
+            var offStb = heeled * new Vector3(-0.60f, 2.60f, 2.50f);
             Assert.True(
                 offStb.X < -2.0,
                 "test point sits well left of the boat in open water");
@@ -474,8 +474,8 @@ public static class WaterVolumeTests
 
             // Both points are taken in the frame's local space and heeled with it, so the sole
             // stays behind the wave point.
-            var inCockpit = yawl * new Vector3(-0.30f, 1.50f, 1.00f);
-            var stParOnSole = yawl * new Vector3(-0.30f, 0.48f, 1.00f);
+            var inCockpit = heeled * new Vector3(-0.30f, 1.50f, 1.00f);
+            var stParOnSole = heeled * new Vector3(-0.30f, 0.48f, 1.00f);
             Assert.True(
                 WaterHullMask.ShouldDiscardWater(spec, inCockpit, stParOnSole),
                 "heeled cockpit stays dry when the opaque sole lies behind the wave");
