@@ -99,8 +99,8 @@ namespace Zalteno.Core.Debug.Tests
             const double heading = 0.4, veered = heading + 0.2 / 180.0 * System.Math.PI;
             var from = new Vector2((float)System.Math.Cos(heading), (float)System.Math.Sin(heading));
             var to = new Vector2((float)System.Math.Cos(veered), (float)System.Math.Sin(veered));
-            (double dix, double diz) = FoliageWind.Rebase((0.0, 0.0), 4800.0, -3100.0, heading, veered);
-            var din = new Vector2((float)dix, (float)diz);
+            (double anchorX, double anchorZ) = FoliageWind.Rebase((0.0, 0.0), 4800.0, -3100.0, heading, veered);
+            var anchor = new Vector2((float)anchorX, (float)anchorZ);
 
             float dropped = 0f, undone = 0f;
             var n = 0;
@@ -109,7 +109,7 @@ namespace Zalteno.Core.Debug.Tests
                 // Around the camera, which is where the veer is about.
                 float x = (float)4800.0 + (i % 20) * 4f - 40f, z = (float)-3100.0 + (i / 20) * 4f - 40f;
                 float unmoved = FoliageWind.GustAt(x, z, from, Vector2.Zero, 2500f);
-                float rebased = FoliageWind.GustAt(x, z, to, din, 2500f);
+                float rebased = FoliageWind.GustAt(x, z, to, anchor, 2500f);
                 float naive = FoliageWind.GustAt(x, z, to, Vector2.Zero, 2500f);
                 dropped += MathF.Abs(rebased - unmoved);
                 undone += MathF.Abs(naive - unmoved);
