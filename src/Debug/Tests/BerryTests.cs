@@ -47,10 +47,9 @@ namespace Zalteno.Core.Debug.Tests {
         }
 
         /// <summary>
-        /// The trailing underscore is needed because the constant already uses the name Survey, and
-        /// C# forbids a method with the same name.
+        /// The berry bushes within <see cref="Survey"/> of the origin in the world of one seed.
         /// </summary>
-        private static List<BerryPlacement> Survey_(int seed) {
+        private static List<BerryPlacement> SurveyBushes(int seed) {
             var found = new List<BerryPlacement>();
             // Always a fresh list, so each call returns only this survey's bushes.
             BerryBushes.Near(FieldFor(seed), 0, 0, Survey, found);
@@ -67,7 +66,7 @@ namespace Zalteno.Core.Debug.Tests {
 
         private static void WorldsHaveBushes() {
             foreach (int seed in Seeds) {
-                SelfTest.Assert.True(Survey_(seed).Count > 0,
+                SelfTest.Assert.True(SurveyBushes(seed).Count > 0,
                     $"seed {seed} grows no berries within {Survey:0} m of the origin — the one food source nobody can find");
             }
         }
@@ -75,7 +74,7 @@ namespace Zalteno.Core.Debug.Tests {
         private static void BushesGrowWhereTheyShould() {
             foreach (int seed in Seeds) {
                 TerrainField field = FieldFor(seed);
-                foreach (BerryPlacement bush in Survey_(seed)) {
+                foreach (BerryPlacement bush in SurveyBushes(seed)) {
                     // A bush at exactly 0 m also fails, because it must sit strictly above zero.
                     SelfTest.Assert.True(bush.Position.Y > 0, $"seed {seed}: a bush at {bush.Position.Y:0.0} m is under water");
                     BiomeTable.Biome biome = field.SurfaceBiome((float)bush.Position.X, (float)bush.Position.Z);
@@ -124,7 +123,7 @@ namespace Zalteno.Core.Debug.Tests {
             // And the real thing: the id of an actual bush re-derives to that
             // bush, which is what the host's pick is checked against.
             TerrainField field = FieldFor(Seeds[0]);
-            foreach (BerryPlacement bush in Survey_(Seeds[0])) {
+            foreach (BerryPlacement bush in SurveyBushes(Seeds[0])) {
                 (int cx, int cz) = bush.Id.Cell;
                 // TryGrow gets only the cell. Whether a bush stands there must follow from the
                 // cell and field, with no stored state.
@@ -136,7 +135,7 @@ namespace Zalteno.Core.Debug.Tests {
 
         private static void YieldIsInRange() {
             // Yield comes from the id alone. Accepted range is 3 to 6 inclusive.
-            foreach (BerryPlacement bush in Survey_(Seeds[0])) {
+            foreach (BerryPlacement bush in SurveyBushes(Seeds[0])) {
                 int yield = BerryBushes.YieldOf(bush.Id);
                 SelfTest.Assert.True(yield >= 3 && yield <= 6,
                     $"{bush.Id} is worth {yield} berries, outside 3-6");
