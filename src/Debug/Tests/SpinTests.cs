@@ -36,8 +36,7 @@ public static class SpinTests
         // Shortest distance round the circle, always between 0 and half the period. For a = 0.1
         // and b = 6.18 over a full turn: 0.1 - 6.18 + 3.1416 = -2.938, wrapped to 3.345, minus
         // 3.1416 gives 0.204, not the 6.08 a plain subtraction shows.
-        var step = Mathf.Abs(Mathf.Wrap(a - b + period * 0.5f, 0f, period) - period * 0.5f);
-        return step;
+        return Mathf.Abs(Mathf.Wrap(a - b + period * 0.5f, 0f, period) - period * 0.5f);
     }
 
     static void SecondIsTheSameAtAnyRate()
