@@ -237,11 +237,11 @@ public static class CampTests
         Assert.True(moved.X > camp.Centre.X, "straight out, the way it was from the centre");
 
         // The camp's own team is left as it is.
-        Assert.False(CampSites.PushOut(field, inside, svc => CampSites.Admits(svc.Team, camp.Team, 3),
+        Assert.False(CampSites.PushOut(field, inside, site => CampSites.Admits(site.Team, camp.Team, 3),
             out _), "the camp's own team stays");
 
         // Another team is moved.
-        Assert.True(CampSites.PushOut(field, inside, svc => CampSites.Admits(svc.Team, camp.Team % 3 + 1, 3),
+        Assert.True(CampSites.PushOut(field, inside, site => CampSites.Admits(site.Team, camp.Team % 3 + 1, 3),
             out _), "another team is moved");
 
         // 19 m is already past the 16.5 m push-out distance, so nothing moves.
