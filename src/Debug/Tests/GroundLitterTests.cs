@@ -183,14 +183,14 @@ public static class GroundLitterTests
         // 1000 over Frequency gives milliseconds, then divided by the tile count.
         var stopwatch = System.Diagnostics.Stopwatch.GetTimestamp();
         for (var k = 0; k < worstTiles; k++) GroundLitter.Build(surface, Tile(k), 1f);
-        var microseconds = (System.Diagnostics.Stopwatch.GetTimestamp() - stopwatch) * 1000.0 / System.Diagnostics.Stopwatch.Frequency / worstTiles;
+        var milliseconds = (System.Diagnostics.Stopwatch.GetTimestamp() - stopwatch) * 1000.0 / System.Diagnostics.Stopwatch.Frequency / worstTiles;
         var propStopwatch = System.Diagnostics.Stopwatch.GetTimestamp();
         // Props are timed only for the printed comparison, and no limit is asserted on them.
         for (var k = 0; k < worstTiles; k++) PropScatter.Build(surface, Tile(k), 1f);
-        var propMicrosoeconds = (System.Diagnostics.Stopwatch.GetTimestamp() - propStopwatch) * 1000.0 / System.Diagnostics.Stopwatch.Frequency / worstTiles;
-        GD.Print($"[litter] {total} cones over {worstTiles} tiles, {microseconds:0.00} ms a tile on one worker (props {propMicrosoeconds:0.00} ms); most at {worstTile.Tile.GetCenter()} ({worstTile.Cones})");
+        var propMilliseconds = (System.Diagnostics.Stopwatch.GetTimestamp() - propStopwatch) * 1000.0 / System.Diagnostics.Stopwatch.Frequency / worstTiles;
+        GD.Print($"[litter] {total} cones over {worstTiles} tiles, {milliseconds:0.00} ms a tile on one worker (props {propMilliseconds:0.00} ms); most at {worstTile.Tile.GetCenter()} ({worstTile.Cones})");
         Assert.True(total > 0, "some tile of the woods has cones in it");
-        Assert.True(microseconds < 12.0, $"a tile scatters in a few milliseconds of worker time ({microseconds:0.0} ms)");
+        Assert.True(milliseconds < 12.0, $"a tile scatters in a few milliseconds of worker time ({milliseconds:0.0} ms)");
     }
 
     /// Needles carpet the ground under a fir or a pine; dead leaves the ground under a broadleaf;
