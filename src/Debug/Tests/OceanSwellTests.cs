@@ -336,16 +336,16 @@ public static class OceanSwellTests
         const int cascadeFloats = 65536 * 4;
 
         // Cascade 0 must be different
-        int differceCount = 0;
+        int differenceCount = 0;
         for (int i = 0; i < cascadeFloats; i++)
         {
             // Raw bits are compared, so any change at all in cascade 0 counts as a difference.
             if (BitConverter.SingleToInt32Bits(noSwell[i]) != BitConverter.SingleToInt32Bits(withSwell[i]))
             {
-                differceCount++;
+                differenceCount++;
             }
         }
-        Assert.True(differceCount > 0, "cascade 0 must differ when standing swell is added");
+        Assert.True(differenceCount > 0, "cascade 0 must differ when standing swell is added");
 
         // Cascades 1 and 2 must be bit-identical
         const int totalFloats = 65536 * 3 * 4;
