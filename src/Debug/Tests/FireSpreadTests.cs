@@ -306,15 +306,15 @@ public static class FireSpreadTests
         True(float.IsFinite(threshSheltered), "sheltered timber under a roof can still ignite during an outdoor storm");
 
         // Eight seconds under shelter must bring dampness from 0.75 below 0.15.
-        var dopState = new FireSpreadModel.BurnState(Fuel: 1f, Intensity: 0.75f, Dampness: 0.25f, SnowLoad: 0.1f);
+        var shelteredState = new FireSpreadModel.BurnState(Fuel: 1f, Intensity: 0.75f, Dampness: 0.25f, SnowLoad: 0.1f);
         for (int i = 0; i < 16; i++)
         {
-            dopState = FireSpreadModel.StepFire(dopState, MaterialKind.Timber, shelteredWet, 0.5f).State;
+            shelteredState = FireSpreadModel.StepFire(shelteredState, MaterialKind.Timber, shelteredWet, 0.5f).State;
         }
 
-        True(!dopState.IsExtinguished && dopState.Intensity > 0.75f,
-            $"sheltered indoor fire should dry out and stay burning (intensity={dopState.Intensity:0.00}, damp={dopState.Dampness:0.00})");
-        True(dopState.Dampness < 0.15f, "sheltered fire should evaporate initial dampness");
+        True(!shelteredState.IsExtinguished && shelteredState.Intensity > 0.75f,
+            $"sheltered indoor fire should dry out and stay burning (intensity={shelteredState.Intensity:0.00}, damp={shelteredState.Dampness:0.00})");
+        True(shelteredState.Dampness < 0.15f, "sheltered fire should evaporate initial dampness");
     }
 
     private static void WaterAndSplashQuench()
