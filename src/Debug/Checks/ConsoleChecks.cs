@@ -476,12 +476,12 @@ public static class ConsoleChecks
         Check("SessionHud command result does not log under Actions", persLog.CountOf(MessageLogView.Kind.Action) == 0);
         Check("SessionHud command result shows in play", persLog.ShowingCount >= 1);
 
-        var mogCap = new MessageLogView { CurrentFilter = MessageLogView.Filter.All };
+        var cappedLog = new MessageLogView { CurrentFilter = MessageLogView.Filter.All };
         for (int i = 0; i < 120; i++)
-            mogCap.Append(MessageLogView.Kind.Action, $"line {i}", Colors.White);
+            cappedLog.Append(MessageLogView.Kind.Action, $"line {i}", Colors.White);
         Check("MessageLog keeps the last 100 lines",
-            mogCap.Count == 100 && mogCap.TextOf(null).StartsWith("line 20"));
-        Check("MessageLog shows at most 8 lines in play", mogCap.ShowingCount == 8);
+            cappedLog.Count == 100 && cappedLog.TextOf(null).StartsWith("line 20"));
+        Check("MessageLog shows at most 8 lines in play", cappedLog.ShowingCount == 8);
 
         // Fade-out: a new line glows for 5s, notices hold until they fade out
         // by 30s, chat lines hold 10s and are gone by 20s.
@@ -493,46 +493,46 @@ public static class ConsoleChecks
 
         // Each line keeps its own deadline, so once the notices have left
         // play the later chat line carries on alone.
-        mogCap.Advance(29);
-        Check("MessageLog notices still show before 30s", mogCap.ShowingCount == 8);
-        mogCap.AppendSaid("Ada", "hello");
-        mogCap.Advance(1);
+        cappedLog.Advance(29);
+        Check("MessageLog notices still show before 30s", cappedLog.ShowingCount == 8);
+        cappedLog.AppendSaid("Ada", "hello");
+        cappedLog.Advance(1);
         Check("MessageLog notices leave play at 30s but stay in history",
-            mogCap.ShowingCount == 1 && mogCap.Count == 100);
-        mogCap.Advance(20);
-        Check("MessageLog chat line leaves play after 20s", mogCap.ShowingCount == 0);
+            cappedLog.ShowingCount == 1 && cappedLog.Count == 100);
+        cappedLog.Advance(20);
+        Check("MessageLog chat line leaves play after 20s", cappedLog.ShowingCount == 0);
 
         // Chat hidden on the Actions tab still counts as unread.
-        mogCap.CurrentFilter = MessageLogView.Filter.Actions;
-        mogCap.AppendSaid("Bo", "hi there");
+        cappedLog.CurrentFilter = MessageLogView.Filter.Actions;
+        cappedLog.AppendSaid("Bo", "hi there");
         Check("MessageLog chat hidden by the Actions tab counts as unread",
-            mogCap.UnreadOf(MessageLogView.Kind.Chat) == 1 && mogCap.ShowingCount == 0);
+            cappedLog.UnreadOf(MessageLogView.Kind.Chat) == 1 && cappedLog.ShowingCount == 0);
         // Actions is the last tab going forward, so one forward step wraps round to All.
-        mogCap.CycleFilter(false);
-        Check("MessageLog tab cycle wraps Actions to All", mogCap.CurrentFilter == MessageLogView.Filter.All);
-        Check("MessageLog showing chat again clears its unread", mogCap.UnreadOf(MessageLogView.Kind.Chat) == 0);
-        Check("MessageLog chat line shows once its tab allows it", mogCap.ShowingCount == 1);
+        cappedLog.CycleFilter(false);
+        Check("MessageLog tab cycle wraps Actions to All", cappedLog.CurrentFilter == MessageLogView.Filter.All);
+        Check("MessageLog showing chat again clears its unread", cappedLog.UnreadOf(MessageLogView.Kind.Chat) == 0);
+        Check("MessageLog chat line shows once its tab allows it", cappedLog.ShowingCount == 1);
 
         // The open window shows everything that is still held, not just play.
-        mogCap.IsOpen = true;
+        cappedLog.IsOpen = true;
         // When open, the view asks for more than 240 px of height.
-        Check("MessageLog open window hides the in-play lines", mogCap.IsOpen && mogCap.Wanted.Y > 240);
-        mogCap.Free();
+        Check("MessageLog open window hides the in-play lines", cappedLog.IsOpen && cappedLog.Wanted.Y > 240);
+        cappedLog.Free();
 
-        var mogOpen = new MessageLogView { CurrentFilter = MessageLogView.Filter.All };
-        mogOpen.Append(MessageLogView.Kind.Action, "Directives Updated: I. The Waking Breath [COMPLETE]", UiKit.Gold);
-        mogOpen.Append(MessageLogView.Kind.Action, "Received Kloc 7.", Colors.White);
-        mogOpen.AppendSaid("Server", "Anyone near the old quarry?");
-        mogOpen.IsOpen = true;
+        var openLog = new MessageLogView { CurrentFilter = MessageLogView.Filter.All };
+        openLog.Append(MessageLogView.Kind.Action, "Directives Updated: I. The Waking Breath [COMPLETE]", UiKit.Gold);
+        openLog.Append(MessageLogView.Kind.Action, "Received Kloc 7.", Colors.White);
+        openLog.AppendSaid("Server", "Anyone near the old quarry?");
+        openLog.IsOpen = true;
         Check("MessageLog open window lists every line",
-            mogOpen.HistoryText.Contains("Received Kloc 7.") && mogOpen.HistoryText.Contains("old quarry"));
-        mogOpen.AppendSaid("Ada", "on my way");
+            openLog.HistoryText.Contains("Received Kloc 7.") && openLog.HistoryText.Contains("old quarry"));
+        openLog.AppendSaid("Ada", "on my way");
         Check("MessageLog open window takes new lines as they come",
-            mogOpen.HistoryText.Contains("on my way"));
-        mogOpen.Clear();
+            openLog.HistoryText.Contains("on my way"));
+        openLog.Clear();
         Check("MessageLog is empty after Clear",
-            mogOpen.Count == 0 && mogOpen.ShowingCount == 0 && mogOpen.HistoryText.Length == 0);
-        mogOpen.Free();
+            openLog.Count == 0 && openLog.ShowingCount == 0 && openLog.HistoryText.Length == 0);
+        openLog.Free();
 
         persHud.QueueFree();
 
