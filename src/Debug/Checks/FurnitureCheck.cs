@@ -37,7 +37,7 @@ public sealed partial class FurnitureCheck : Node
 		var all    = world.Field.Civil.Buildings;
 		var origin = Player.GlobalPosition;
 		// Holds a squared distance, so no square root is needed for the comparison.
-		var fond   = float.MaxValue;
+		var bestSq = float.MaxValue;
 
 		foreach (var building in all)
 		{
@@ -48,7 +48,7 @@ public sealed partial class FurnitureCheck : Node
 			// leaves the result unchanged.
 			if (HouseType is not null && building.Type != HouseType) continue;
 
-			if (d < fond) { fond = d; _house = building; }
+			if (d < bestSq) { bestSq = d; _house = building; }
 		}
 
 		// Reached when there are no buildings, or none of the requested type.
