@@ -338,7 +338,7 @@ namespace Zalteno.Core.Debug.Checks
             }
 
             // Without the hammer in hand the request is refused, and the foundation stands.
-            var unhand = bag.Selected;
+            var heldBefore = bag.Selected;
             // Another hotbar slot. The modulo wraps slot 8 round to 0.
             bag.Selected = (hammer + 1) % 9;
             bag.RequestDismantle(piece);
@@ -383,7 +383,7 @@ namespace Zalteno.Core.Debug.Checks
             }
 
             // Restores the slot held before this check.
-            bag.Selected = unhand;
+            bag.Selected = heldBefore;
             field.ServerCollapseNow();
         }
 
