@@ -211,15 +211,15 @@ public static class ErosionTests
         }
 
         const int centre = 220;
-        float Csm(Func<float, float, float> h)
+        float RidgeAtCentre(Func<float, float, float> h)
             => ChunkMesher.Ridge(Grid(h), centre, n, 1f);
 
         // A slope down x with a wave across it: the centre sits in the hollow
         // of one shape and on the crest of the other.
-        float hollow = Csm((x, z) => -0.5f * x - 5f * MathF.Cos(2f * MathF.PI * z / 60f));
-        float spur = Csm((x, z) => -0.5f * x + 5f * MathF.Cos(2f * MathF.PI * z / 60f));
+        float hollow = RidgeAtCentre((x, z) => -0.5f * x - 5f * MathF.Cos(2f * MathF.PI * z / 60f));
+        float spur = RidgeAtCentre((x, z) => -0.5f * x + 5f * MathF.Cos(2f * MathF.PI * z / 60f));
         // A plane has no curvature, so its ridge must be zero however it tilts.
-        float plane = Csm((x, z) => -0.5f * x + 0.2f * z + 40f);
+        float plane = RidgeAtCentre((x, z) => -0.5f * x + 0.2f * z + 40f);
         Assert.True(hollow < -0.5f, $"gully bottom reads {hollow:0.00}");
         Assert.True(spur > 0.5f, $"spur crest reads {spur:0.00}");
         Assert.Near(0f, plane, 0.001f, "a steady slope is neither");
