@@ -784,7 +784,7 @@ public static class SiegeTests
             // AffineInverse undoes the box's offset, rotation and scale, so a pitched slope is
             // tested in its own frame.
             Vector3 inHull = hull.Transform.AffineInverse() * local;
-            Vector3 half = (Vector3)((BoxShape3D)hull.Shape).Size / 2f;
+            Vector3 half = ((BoxShape3D)hull.Shape).Size / 2f;
 
             // Bounds are inclusive, so a point exactly on a face counts as solid.
             if (Mathf.Abs(inHull.X) <= half.X && Mathf.Abs(inHull.Y) <= half.Y && Mathf.Abs(inHull.Z) <= half.Z)
