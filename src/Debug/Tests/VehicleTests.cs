@@ -1320,8 +1320,8 @@ public static class VehicleTests
 
 		var axe = new ItemStack("axe", 1);
 		var dropped = AutoFree(DroppedItem.Create(999, axe));
-		Assert.True(((uint)dropped.CollisionMask & (1u << 11)) != 0, "DroppedItem collides with vehicles");
-		Assert.True(((uint)dropped.CollisionMask & (1u << 6)) != 0, "DroppedItem collides with buildings");
+		Assert.True((dropped.CollisionMask & (1u << 11)) != 0, "DroppedItem collides with vehicles");
+		Assert.True((dropped.CollisionMask & (1u << 6)) != 0, "DroppedItem collides with buildings");
 
 		// 1. Verify tail height math
 		float platH = (float)lift.PlatformSize.Y;
