@@ -446,7 +446,7 @@ public static class MenuBackdropTests
 		// A flake is a crystal, not a blob: the prebaked atlas is a mipmapped 4x2 crystal sheet.
 		Precipitation.PrebakeFlakeAtlas();
 		var fallbackSnow = Precipitation.CreateSnowfall(Vector3.One, 16, out _, out var fallbackMaterial);
-		var fallbackAtlas = ((Variant)fallbackMaterial.GetShaderParameter("texture_albedo")).As<ImageTexture>()?.GetImage();
+		var fallbackAtlas = fallbackMaterial.GetShaderParameter("texture_albedo").As<ImageTexture>()?.GetImage();
 		SelfTest.Assert.True(
 			fallbackAtlas is not null && fallbackAtlas.HasMipmaps() && fallbackAtlas.GetWidth() == 2 * fallbackAtlas.GetHeight(),
 			"a prebaked flake atlas is a mipmapped 4x2 crystal sheet"
