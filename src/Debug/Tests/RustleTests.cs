@@ -551,9 +551,9 @@ public static partial class RustleTests
                 "mushrooms ignore BushBend");
             // Each berry-bush part carries its own surface material, so the leaf mound and the
             // fruit are checked separately.
-            var leafMath = berry.GetNode<MeshInstance3D>("Leaves").Mesh.SurfaceGetMaterial(0);
+            var leafMat = berry.GetNode<MeshInstance3D>("Leaves").Mesh.SurfaceGetMaterial(0);
             var fruitMat = (ShaderMaterial)berry.GetNode<MeshInstance3D>("Berry0").Mesh.SurfaceGetMaterial(0);
-            var leafShader = (ShaderMaterial)leafMath;
+            var leafShader = (ShaderMaterial)leafMat;
             SelfTest.Assert.Near(4f, (float)leafShader.GetShaderParameter("bush_bend_count"), 0.001f,
                 "berry bush leaf mound receives bend count");
             SelfTest.Assert.Near(4f, (float)fruitMat.GetShaderParameter("bush_bend_count"), 0.001f,
