@@ -530,9 +530,8 @@ public static class MusicTests
     static void RenderFades()
     {
         var samples = Piece(MusicMood.Day);
-        // Every window in this test assumes 22050 frames a second. A different render rate would
-        // move them all.
-        int sr = 22050;
+        // Every window in this test is in seconds at the render rate, 22050 frames a second.
+        int sr = AmbientScore.SampleRate;
         // Begins and ends in silence; the first second is quieter than the middle.
         static float Peak(float[] s, int fromSecond, int toSecond, int sr)
         {
