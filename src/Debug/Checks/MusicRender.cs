@@ -67,7 +67,7 @@ public static class MusicRender
         using BinaryWriter w = new(File.Create(path));
         // The header declares this rate and the PCM is written unchanged, so playback speed is
         // right only if the score was rendered at this rate.
-        const int Rate = 22050;
+        const int Rate = AmbientScore.SampleRate;
         w.Write("RIFF"u8);
         // The RIFF size counts everything after this field: "WAVE" (4) + fmt chunk (8 + 16) + data
         // header (8) = 36, plus the samples.
