@@ -390,12 +390,12 @@ public sealed partial class Sfx : Node
         {
             // A cue without a far layer always plays its near take. With a far layer, either layer
             // whose share is below 0.02 is skipped.
-            if (!far.HasValue || ShotLayers.NearShare(distance) >= 0.02f)
+            if (!far.HasValue || ShotLayers.NearShare(distance) >= ShotLayers.AudibleShare)
             {
                 sfx.PlayAt(cue, where, volumeDb + nearDb);
             }
 
-            if (far is { } farCue && farShare >= 0.02f)
+            if (far is { } farCue && farShare >= ShotLayers.AudibleShare)
             {
                 sfx.PlayAt(farCue, where, volumeDb + ShotLayers.Db(farShare));
             }
