@@ -130,7 +130,7 @@ public sealed partial class Sfx : Node
         SfxCue.SwingHeavy => new Mix(-6f, 25f, 0.06f),
         SfxCue.HitFlesh => new Mix(-3f, 35f, 0.10f),
         SfxCue.HitWood => new Mix(-2f, 60f, 0.06f),
-        SfxCue.HitDull => new Mix(-8f, DelayFreeRange, 0.06f),
+        SfxCue.HitDull => new Mix(-8f, 30f, 0.06f),
         SfxCue.TreeCreak => new Mix(-3f, 90f, 0.08f),
         SfxCue.TreeCrash => new Mix(0f, 160f, 0.10f),
 
@@ -149,10 +149,10 @@ public sealed partial class Sfx : Node
 
         SfxCue.Gunshot => new Mix(2f, 400f, 0.05f),
         SfxCue.DryFire => new Mix(-13f, 12f, 0.04f),
-        SfxCue.MagOut => new Mix(-9f, WhizShooterRange, 0.05f),
-        SfxCue.MagIn => new Mix(-7f, WhizShooterRange, 0.05f),
+        SfxCue.MagOut => new Mix(-9f, 15f, 0.05f),
+        SfxCue.MagIn => new Mix(-7f, 15f, 0.05f),
         SfxCue.SlideRack => new Mix(-2f, 18f, 0.04f),
-        SfxCue.BulletImpact => new Mix(-6.5f, 45f, ChokeSeconds),
+        SfxCue.BulletImpact => new Mix(-6.5f, 45f, 0.12f),
         SfxCue.HeartLub => new Mix(-0.5f, 1f, 0.03f),
         SfxCue.HeartDub => new Mix(-4f, 1f, 0.03f),
 
@@ -170,7 +170,7 @@ public sealed partial class Sfx : Node
         SfxCue.BulletWhiz => new Mix(1.5f, 40f, 0.10f),
         SfxCue.BrassHard => new Mix(1f, 25f, 0.10f),
 
-        SfxCue.BrassSoft => new Mix(-14f, WhizShooterRange, 0.10f),
+        SfxCue.BrassSoft => new Mix(-14f, 15f, 0.10f),
         SfxCue.BulletMetal => new Mix(-6.5f, 55f, 0.10f),
         SfxCue.BulletWood => new Mix(-3.5f, 45f, 0.10f),
         SfxCue.BulletStone => new Mix(-8f, 50f, 0.10f),
@@ -178,7 +178,7 @@ public sealed partial class Sfx : Node
         SfxCue.GunDraw => new Mix(-8.5f, 14f, 0.04f),
         SfxCue.GunHolster => new Mix(-12.5f, 14f, 0.04f),
         SfxCue.BoltLock => new Mix(-4f, 22f, 0.04f),
-        SfxCue.BulletSnow => new Mix(-17f, DelayFreeRange, 0.10f),
+        SfxCue.BulletSnow => new Mix(-17f, 30f, 0.10f),
         SfxCue.BulletWater => new Mix(3.5f, 40f, 0.10f),
         SfxCue.RoundIn => new Mix(-14f, 8f, 0.06f),
         SfxCue.ChargingHandle => new Mix(-14.5f, 18f, 0.04f),
@@ -212,7 +212,7 @@ public sealed partial class Sfx : Node
         SfxCue.BovineMoo => new Mix(-2f, 50f, 0.07f),
         SfxCue.BovineBellow => new Mix(2f, 65f, 0.06f),
         SfxCue.HorseWhinny => new Mix(2.5f, 60f, 0.07f),
-        SfxCue.HorseSnort => new Mix(-4f, DelayFreeRange, 0.06f),
+        SfxCue.HorseSnort => new Mix(-4f, 30f, 0.06f),
         SfxCue.DonkeyBray => new Mix(5f, 65f, 0.08f),
         SfxCue.DeerBleat => new Mix(-1f, 35f, 0.08f),
         SfxCue.DeerSnort => new Mix(1.5f, 45f, 0.06f),
@@ -226,8 +226,8 @@ public sealed partial class Sfx : Node
         SfxCue.BowRelease => new Mix(2.5f, 35f, 0.06f),
         SfxCue.BowNock => new Mix(-14f, 8f, 0.04f),
         SfxCue.CrossbowRelease => new Mix(6f, 50f, 0.05f),
-        SfxCue.CrossbowSpan => new Mix(-8.5f, WhizShooterRange, 0.04f),
-        SfxCue.ArrowHit => new Mix(1f, DelayFreeRange, 0.08f),
+        SfxCue.CrossbowSpan => new Mix(-8.5f, 15f, 0.04f),
+        SfxCue.ArrowHit => new Mix(1f, 30f, 0.08f),
         SfxCue.JetEject => new Mix(5.5f, 650f, 0.05f),
         SfxCue.ParachuteOpen => new Mix(3.5f, 140f, 0.06f),
         SfxCue.ParachuteClose => new Mix(-4f, 35f, 0.07f),
@@ -242,9 +242,9 @@ public sealed partial class Sfx : Node
         SfxCue.BossRoar => new Mix(6f, 95f, 0.06f),
         SfxCue.BossStomp => new Mix(6f, 90f, 0.08f),
         SfxCue.AcidSpit => new Mix(0f, 55f, 0.10f),
-        SfxCue.AcidSizzle => new Mix(4.5f, 32f, ChokeSeconds),
+        SfxCue.AcidSizzle => new Mix(4.5f, 32f, 0.12f),
 
-        _ => new Mix(-6f, DelayFreeRange, 0.05f),
+        _ => new Mix(-6f, 30f, 0.05f),
     };
 
     public override void _EnterTree()
@@ -662,7 +662,7 @@ public sealed partial class Sfx : Node
         voice.MaxDistance = mix.Reach;
         // Unit size grows with reach, so long-reach cues fall off more slowly. A reach of 400
         // gives 48; a reach of 8 gives 0.96, which is raised to the floor of 1.
-        voice.UnitSize = Mathf.Max(1f, mix.Reach * ChokeSeconds);
+        voice.UnitSize = Mathf.Max(1f, mix.Reach * 0.12f);
         voice.PitchScale = Pitch(mix);
         voice.Play();
     }
