@@ -55,7 +55,7 @@ public sealed partial class MusicDirector : Node
 
     private readonly RandomNumberGenerator _rng = new();
     private MusicConductor _conductor = new(0);
-    private MusicSituation _situation = MusicSituation.Calm(CruiseSpeed);
+    private MusicSituation _situation = MusicSituation.Calm(12f);
     private bool _loading;
 
     private Task<RenderedPiece> _rendering;
@@ -254,7 +254,7 @@ public sealed partial class MusicDirector : Node
         {
             // The menu has no game state to sense, but the session is still read so the score
             // knows the mode and difficulty.
-            _situation = MusicSituation.Calm(CruiseSpeed) with { Session = ReadSession() };
+            _situation = MusicSituation.Calm(12f) with { Session = ReadSession() };
         }
         var mood = inWorld
             ? MusicPlan.Choose(_situation)
@@ -349,7 +349,7 @@ public sealed partial class MusicDirector : Node
             var (gp, gd, gk) = MusicPlan.StemGains(_score.Mood, _situation.Threat);
             // At 60 frames per second dt is about 0.0167, so each frame closes about 4% of the
             // gap; the cap stops a long frame from overshooting.
-            float rate = Math.Min(1f, dt * SailSpeed);
+            float rate = Math.Min(1f, dt * 2.5f);
             _pulseGain = Mathf.Lerp(_pulseGain, gp, rate);
             _drumGain = Mathf.Lerp(_drumGain, gd, rate);
             _pluckGain = Mathf.Lerp(_pluckGain, gk, rate);
@@ -447,7 +447,7 @@ public sealed partial class MusicDirector : Node
     {
         var time = TimeManager.Instance;
         var weather = WeatherManager.Instance;
-        float hour = time?.GetTimeOfDayFloat() ?? CruiseSpeed;
+        float hour = time?.GetTimeOfDayFloat() ?? 12f;
         var season = time?.CurrentSeason ?? Season.Summer;
 
         var sky = weather is null ? MusicSky.Fair
@@ -498,7 +498,7 @@ public sealed partial class MusicDirector : Node
         {
             Boat boat when Mathf.Abs(boat.ForwardSpeed) > SailSpeed => MusicTravel.Sailing,
             Helicopter or Craft when player.CurrentSeat.Vehicle.EngineOn
-                && player.CurrentSeat.Vehicle.LinearVelocity.Length() > 12f => MusicTravel.Flying,
+                && player.CurrentSeat.Vehicle.LinearVelocity.Length() > CruiseSpeed => MusicTravel.Flying,
             _ => MusicTravel.OnFoot,
         };
 
