@@ -22,9 +22,7 @@ public static class AmbientScore
 	public const int RootMidi = 38;
 
 	/// <summary>
-	/// The soft clip in ApplyScale approaches this but never reaches it. It is also read as the
-	/// reverb's wet level, as the floor on the pluck gain in Drive, as a pluck length in the main
-	/// theme, and as values in the style table, so changing it changes all of those.
+	/// The soft clip in ApplyScale approaches this but never reaches it.
 	/// </summary>
 	public const float Peak = 0.55f;
 
@@ -113,7 +111,7 @@ public static class AmbientScore
 	{
 		MusicMood.Dawn => new(
 			Ionian, 18f, 4f, 9f, 0f, true, 3, 0.03f, 0.12f, 0f, 0.85f,
-			TailSeconds, TailSeconds) {
+			10f, 10f) {
 			Loudness = 0.5f, PadAttack = 6.5f,
 		},
 		MusicMood.Day => new(
@@ -122,7 +120,7 @@ public static class AmbientScore
 			Loudness = 0.6f, Tempo = 68f, Drive = 0.24f,
 		},
 		MusicMood.Night => new(
-			Aeolian, ChordSeconds, 9f, 20f, AmbientScore.Peak, false, 3, 0.037f, 0.22f,
+			Aeolian, ChordSeconds, 9f, 20f, 0.55f, false, 3, 0.037f, 0.22f,
 			2f, 0.9f, 6f, 9f) {
 			Loudness = 0.54f, Tempo = 72f, Drive = 0.32f, PadAttack = 5.5f,
 		},
@@ -143,8 +141,8 @@ public static class AmbientScore
 		},
 		MusicMood.Dungeon => new(
 			Phrygian, 20f, 12f, 22f, 0.5f, false, 2, 0.025f, 0.3f, 0f, 0.92f,
-			8f, TailSeconds) {
-			Loudness = Peak,
+			8f, 10f) {
+			Loudness = 0.55f,
 		},
 		MusicMood.Dread => new(
 			Locrian, 14f, 6f, 14f, 0.7f, false, 3, 0.06f, 0.35f, 0f, 0.91f,
@@ -162,12 +160,12 @@ public static class AmbientScore
 			Loudness = 0.64f, Tempo = 80f, Drive = 0.58f, PadAttack = 4.5f,
 		},
 		MusicMood.City => new(
-			Aeolian, 18f, 8f, 18f, AmbientScore.Peak, false, 3, 0.028f, 0.16f,
-			0f, 0.91f, 7f, TailSeconds) {
+			Aeolian, 18f, 8f, 18f, 0.55f, false, 3, 0.028f, 0.16f,
+			0f, 0.91f, 7f, 10f) {
 			Loudness = 0.52f, Tempo = 76f, Drive = 0.28f, PadAttack = 6f,
 		},
 		MusicMood.Contract => new(
-			Phrygian, TailSeconds, 3.5f, 7f, 0.5f, false, 3, 0.065f, 0.25f, 0f, 0.86f,
+			Phrygian, 10f, 3.5f, 7f, 0.5f, false, 3, 0.065f, 0.25f, 0f, 0.86f,
 			2f, 5f) {
 			Loudness = 0.8f, Tempo = 108f, Drive = 0.65f, PadAttack = 1.8f,
 		},
@@ -345,7 +343,7 @@ public static class AmbientScore
 			bool held = index % 2 == 0;
 			int pitch = Pitch(mode, root, degree);
 			float gain = (held ? 0.36f : 0.22f)
-				* (0.72f + 0.38f * overdrive) * Math.Max(style.Drive, Peak);
+				* (0.72f + 0.38f * overdrive) * Math.Max(style.Drive, 0.55f);
 			notes.Add(new(PartKind.Pluck, at, held ? 0.65f : 0.45f, pitch, Math.Min(gain, 1f), held ? -0.18f : 0.18f));
 		}
 
@@ -599,7 +597,7 @@ public static class AmbientScore
 				int melodyB = Pitch(mode, root, degree + melodyCell[(cellIndex + 1) % melodyCell.Length]);
 
 				float melodyGain = chord >= 4 ? 0.38f : 0.28f;
-				notes.Add(new(PartKind.Pluck, start, AmbientScore.Peak, melodyA, melodyGain, -0.12f));
+				notes.Add(new(PartKind.Pluck, start, 0.55f, melodyA, melodyGain, -0.12f));
 				notes.Add(new(PartKind.Pluck, start + step * 0.5f, 0.42f, melodyB, melodyGain * 0.68f, 0.12f));
 
 				// Fillers join from the fourth chord, and a second one from the sixth.
@@ -886,10 +884,10 @@ public static class AmbientScore
 		(float lowerLeft, float lowerRight) = Gains(note.Pan - 0.35f);
 		(float upperLeft, float upperRight) = Gains(note.Pan + 0.35f);
 
-		// Drones take TailSeconds as their attack. Capping attack and release at a third of the
+		// Drones take 10 s as their attack. Capping attack and release at a third of the
 		// note each keeps the two ramps from overlapping.
 		float attack = Math.Min(
-			drone ? AmbientScore.TailSeconds : style.PadAttack, note.Length / 3f);
+			drone ? 10f : style.PadAttack, note.Length / 3f);
 		float release = Math.Min(drone ? 12f : 6f, note.Length / 3f);
 
 		// Start phases differ per pitch, so the voices do not sit phase-aligned.
@@ -1188,9 +1186,9 @@ public static class AmbientScore
 		float[] wetRight = AmbientScore.Tail(right, 23, room);
 		for (int index = 0; index < left.Length; index++)
 		{
-			// Peak serves here as the wet level: 0.75 dry plus 0.55 wet.
-			left[index] = left[index] * 0.75f + wetLeft[index] * AmbientScore.Peak;
-			right[index] = right[index] * 0.75f + wetRight[index] * AmbientScore.Peak;
+			// The wet level: 0.75 dry plus 0.55 wet.
+			left[index] = left[index] * 0.75f + wetLeft[index] * 0.55f;
+			right[index] = right[index] * 0.75f + wetRight[index] * 0.55f;
 		}
 	}
 
