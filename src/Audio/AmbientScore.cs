@@ -323,7 +323,7 @@ public static class AmbientScore
 		int[] cell = AmbientScore.Figures[rng.Next(AmbientScore.Figures.Length)];
 		float spacing = backbeat ? step * 0.5f : step * 0.5f;
 		float first = backbeat ? MathF.Ceiling((2 * chordSeconds - 0.001f) / step) * step : downbeat;
-		const int root = 38;
+		const int root = AmbientScore.RootMidi;
 
 		// Without the backbeat, the first half keeps only every other note.
 		int index = 0;
