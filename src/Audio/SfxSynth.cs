@@ -22,7 +22,7 @@ public static class SfxSynth
     public const int SampleRate = 32000;
     /// <summary>
     /// This is the final absolute peak of every non-silent clip, leaving 10% headroom below full
-    /// scale. Several cues also use it as an ordinary layer gain.
+    /// scale.
     /// </summary>
     public const float Peak = 0.9f;
 
@@ -91,7 +91,7 @@ public static class SfxSynth
             SfxCue.SwingLight => Swing(s, 0.22f, 450f, 1500f, 2.6f),
             SfxCue.SwingHeavy => Swing(s, 0.38f, 260f, 1050f, 2.0f),
             SfxCue.HitFlesh => HitFlesh(s),
-            SfxCue.HitWood => Wood(s, 520f, 0.300f, Peak, 1.00f),
+            SfxCue.HitWood => Wood(s, 520f, 0.300f, 0.9f, 1.00f),
             SfxCue.HitDull => Wood(s, 300f, 0.220f, 0.15f, 0.55f),
             SfxCue.TreeCreak => TreeCreak(s),
             SfxCue.TreeCrash => TreeCrash(s),
@@ -459,7 +459,7 @@ public static class SfxSynth
             float drop = 45f + (fleshTone - 45f) * MathF.Exp(-t / 0.040f);
             // drop starts at fleshTone and falls toward 45 Hz with a 40 ms time constant. With 115
             // Hz it is about 71 Hz at 40 ms.
-            float center = MathF.Sin(Tau * drop * t) * Env(t, 0.001f, 0.05f) * Peak;
+            float center = MathF.Sin(Tau * drop * t) * Env(t, 0.001f, 0.05f) * 0.9f;
 
             // The thing giving way under it.
             float skin = s.Noise();
@@ -535,7 +535,7 @@ public static class SfxSynth
             float source = 2f * phase - 1f + s.Noise() * 0.35f;
             float voice = (mouth.Band(source, 650f, 5f) +
                            formant.Band(source, 1100f, 6f) * 0.7f) *
-                          Env(t, 0.030f, 0.100f) * Peak;
+                          Env(t, 0.030f, 0.100f) * 0.9f;
 
             a[i] = reflex + voice;
         }
@@ -653,7 +653,7 @@ public static class SfxSynth
             // of 0.22 s puts the click at 77 ms.
             if (secondAt > 0f && t >= secondAt * seconds)
             {
-                impulse += Env(t - secondAt * seconds, 0.0003f, 0.004f) * Peak;   // the part seating
+                impulse += Env(t - secondAt * seconds, 0.0003f, 0.004f) * 0.9f;   // the part seating
             }
 
             float crisp = contact.High(n, 3000f, 0.7f) * impulse;
@@ -751,7 +751,7 @@ public static class SfxSynth
             float t = s.T(i);
             float n = s.Noise();
             float crack = snap.High(n, 2200f, 0.7f) * Env(t, 0.0003f, 0.004f);
-            float scatter = debris.High(n, 4200f, 0.7f) * Env(t, 0.004f, 0.05f) * s.Grain(i, 40, Peak) * 0.35f;
+            float scatter = debris.High(n, 4200f, 0.7f) * Env(t, 0.004f, 0.05f) * s.Grain(i, 40, 0.9f) * 0.35f;
             float body = thud.Low(n, 400f, 0.8f) * Env(t, 0.001f, 0.02f) * 0.6f;
             a[i] = crack + scatter + body;
         }
@@ -849,7 +849,7 @@ public static class SfxSynth
 
             // The body of the report, slower and deeper to match a long air path.
             float boom = body.Low(n, crossover * 1.8f, 0.6f) * Env(t, 0.06f, seconds * 0.30f)
-                         * s.Grain(i, 90, 0.5f) * Peak;
+                         * s.Grain(i, 90, 0.5f) * 0.9f;
 
             // A thump that just keeps coming over the horizon for a moment.
             float roll = chest.Band(n, 800f, 0.5f) * Env(t, 0.02f, 0.18f) * 0.18f;
@@ -897,10 +897,10 @@ public static class SfxSynth
             float n = s.Noise();
 
             float report = crack.High(n, snap * shape, 0.7f) * Env(t, 0.0002f, 0.004f);
-            float impact = thud.Low(n, body, 0.8f) * Env(t, 0.0008f, 0.025f) * Peak;
+            float impact = thud.Low(n, body, 0.8f) * Env(t, 0.0008f, 0.025f) * 0.9f;
 
             // Skittering afterwards - fragments, dirt, little chips.
-            float scatter = debris.High(n, 3800f, 0.7f) * Env(t, 0.004f, 0.06f) * s.Grain(i, 40, Peak) * grit;
+            float scatter = debris.High(n, 3800f, 0.7f) * Env(t, 0.004f, 0.06f) * s.Grain(i, 40, 0.9f) * grit;
 
             // Metal keeps talking after it's hit, at its own pitch, and dies inside half a second.
             float song = 0f;
@@ -1211,7 +1211,7 @@ public static class SfxSynth
             {
                 float snap = lockSnap.High(n, 3400f * s.Vary(0.05f), 0.7f) * Env(dl, 0.0002f, 0.006f) * 1.5f;
                 float clack = lockClack.Band(n, 1850f * s.Vary(0.06f), 3.5f) * Env(dl, 0.0004f, 0.022f) * 1.6f;
-                float thud = lockThud.Low(n, 520f, 0.8f) * Env(dl, 0.0006f, 0.035f) * Peak;
+                float thud = lockThud.Low(n, 520f, 0.8f) * Env(dl, 0.0006f, 0.035f) * 0.9f;
                 float ring = MathF.Sin(Tau * 2200f * dl) * MathF.Exp(-dl / 0.025f) * 0.4f;
                 lockSound = snap + clack + thud + ring;
             }
@@ -1373,7 +1373,7 @@ public static class SfxSynth
 
             float thud = weight.Low(n, 180f, 0.8f) * Env(t, 0.005f, 0.5f) * 1.4f;
             float drop = 30f + 18f * MathF.Exp(-t / 0.15f);
-            float boom = MathF.Sin(Tau * drop * t) * Env(t, 0.002f, 0.25f) * Peak;
+            float boom = MathF.Sin(Tau * drop * t) * Env(t, 0.002f, 0.25f) * 0.9f;
             float mid = body.Band(n, 700f, 1f) * Env(t, 0.005f, 0.22f) * 0.5f;
 
             float crack = s.Unit() < Env(t, 0.01f, 0.3f) * 0.03f ? s.Noise() * 3f : 0f;
@@ -1396,7 +1396,7 @@ public static class SfxSynth
         {
             float t = s.T(i);
             float drop = 70f + 25f * MathF.Exp(-t / 0.05f);
-            float thump = MathF.Sin(Tau * drop * t) * Env(t, 0.001f, 0.08f) * Peak;
+            float thump = MathF.Sin(Tau * drop * t) * Env(t, 0.001f, 0.08f) * 0.9f;
             float puff = dust.Low(s.Noise(), 1500f, 0.7f) * Env(t, 0.001f, 0.03f) * 0.3f;
             a[i] += thump + puff;
         }
@@ -1452,7 +1452,7 @@ public static class SfxSynth
             // The body: a dull low tone bending down, with a grinding band riding brighter than it.
             float drop = 35f + 40f * MathF.Exp(-t / 0.12f);
             float tone = MathF.Sin(Tau * drop * t) * Env(t, 0.003f, 0.28f) * 1.1f;
-            float rumble = body.Low(n, 160f * mass, 0.9f) * Env(t, 0.005f, 0.45f) * Peak;
+            float rumble = body.Low(n, 160f * mass, 0.9f) * Env(t, 0.005f, 0.45f) * 0.9f;
             float crown = jaw.Band(n, 750f * mass, 2.5f) * Env(t, 0.01f, 0.22f) * s.Grain(i, 45, 0.7f) * 0.7f;
             float brightLand = grit.High(n, 2200f * mass, 1.2f) * Env(t, 0.008f, 0.18f) * s.Grain(i, 80, 0.8f) * 0.45f;
             a[i] = tone + rumble + crown + brightLand;
@@ -1499,7 +1499,7 @@ public static class SfxSynth
             float n = s.Noise();
 
             // First bite: a click, a grainy tear and a low chew, all starting at 0.
-            float snap = click.Band(n, 2400f * bite, 2f) * Env(t, 0.002f, 0.035f) * Peak + tear.Band(n, 950f * bite, 3f) * Env(t, 0.008f, 0.09f) * s.Grain(i, 60, 0.75f) * 0.8f + chew.Low(n, 380f, 1.2f) * Env(t, 0.005f, 0.08f) * 0.5f;
+            float snap = click.Band(n, 2400f * bite, 2f) * Env(t, 0.002f, 0.035f) * 0.9f + tear.Band(n, 950f * bite, 3f) * Env(t, 0.008f, 0.09f) * s.Grain(i, 60, 0.75f) * 0.8f + chew.Low(n, 380f, 1.2f) * Env(t, 0.005f, 0.08f) * 0.5f;
             float localT = t - 0.2f;
             // The second bite starts at 0.2 s and reuses the tear and chew filters, so from then
             // on each is stepped twice per sample.
@@ -1794,7 +1794,7 @@ public static class SfxSynth
             float n = s.Noise();
             float burst = whoosh.Band(n, 1600f * s.Vary(0.10f), 1.5f) * Env(t, 0.030f, 0.45f) * 0.55f;
             float flame = crackle.High(n, 3400f, 1.8f) * Env(t, 0.020f, 0.38f) * s.Grain(i, 40, 0.7f) * 0.45f;
-            float spit = spitBand.Band(n, 2400f, 4f) * s.Grain(i, 90, Peak) * Env(t, 0.010f, 0.40f) * 0.35f;
+            float spit = spitBand.Band(n, 2400f, 4f) * s.Grain(i, 90, 0.9f) * Env(t, 0.010f, 0.40f) * 0.35f;
             a[i] = burst + flame + spit;
         }
         return a;
@@ -1875,9 +1875,9 @@ public static class SfxSynth
             if (phase >= 1f)
             {
                 phase -= 1f;
-                // Redrawn only on a wrap, so once per cycle, in [0.35, 1.25) because Peak is 0.9.
+                // Redrawn only on a wrap, so once per cycle, in [0.35, 1.25).
                 // The number of draws this loop takes therefore depends on the pitch.
-                rasp = 0.35f + s.Unit() * Peak;
+                rasp = 0.35f + s.Unit() * 0.9f;
             }
             float n = (2f * previous - 1f) * rasp + s.Noise() * breath;
 
@@ -2538,7 +2538,7 @@ public static class SfxSynth
             float n = s.Noise();
 
             float blastEnv = Env(t, 0.002f, 0.045f);
-            float blast = charge.Band(n, 1650f * shape, 1.1f) * Peak
+            float blast = charge.Band(n, 1650f * shape, 1.1f) * 0.9f
                           + MathF.Sin(Tau * 72f * t * (1f - 0.3f * MathF.Min(t * 5f, 1f))) * blastEnv * 0.85f;
 
             float burn = MathF.Max(0f, t - 0.025f);
@@ -2587,7 +2587,7 @@ public static class SfxSynth
             float whooshEnv = wt <= 0f ? 0f : MathF.Min(1f, wt / 0.08f) * MathF.Exp(-wt / 0.26f);
             // The whoosh falls from 1450 to 380 Hz over 0.65 s.
             float whooshHz = Lerp(1450f, 380f, Math.Clamp(wt / 0.65f, 0f, 1f)) * shape;
-            float whoosh = airBand.Band(n, whooshHz, 0.85f) * Peak;
+            float whoosh = airBand.Band(n, whooshHz, 0.85f) * 0.9f;
 
             a[i] = MathF.Tanh((rustle + snap * snapEnv * 1.25f + whoosh * whooshEnv) * 1.3f);
         }
@@ -2860,7 +2860,7 @@ public static class SfxSynth
         {
             float t = s.T(i);
             float n = s.Noise();
-            float strike = scrape.Band(n, tone, 1.8f) * Env(t, 0.004f, 0.055f) * s.Grain(i, 42, 0.65f) * Peak;
+            float strike = scrape.Band(n, tone, 1.8f) * Env(t, 0.004f, 0.055f) * s.Grain(i, 42, 0.65f) * 0.9f;
             // The flare starts at 45 ms, and its filter is only stepped from then on.
             float ft = MathF.Max(0f, t - 0.045f);
             float flame = t >= 0.045f ? flare.High(n, 2400f, 0.9f) * Env(ft, 0.012f, 0.19f) * 0.75f : 0f;
