@@ -691,7 +691,7 @@ public sealed partial class Sfx : Node
         var targetEar = where - along * 0.4f;
 
         int walls = 0;
-        while (walls < 2)
+        while (walls < Acoustics.MostWalls)
         {
             var cross = Core.World.Rays.Cast(null, from, targetEar, OcclusionMask);
             if (!cross.Collided)
