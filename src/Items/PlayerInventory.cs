@@ -226,7 +226,7 @@ public sealed partial class PlayerInventory : Node
         // store, the bag past the hotbar is tried first, then the whole bag.
         if (from.Area.IsStore() && Container(from.Area).Size > 0)
             return Deposit(source, from.Index, stack, Main,
-                       Columns, Main.Size) || Deposit(
+                       HotbarSlots, Main.Size) || Deposit(
                        source, from.Index, stack, Main, 0, Main.Size);
 
         Inventory? chest = OpenChest;
@@ -1635,9 +1635,8 @@ public sealed partial class PlayerInventory : Node
     /// </summary>
     private bool SortStorage()
     {
-        // The sort starts at Columns, which equals the hotbar width, so the hotbar keeps its
-        // order.
-        Main.Sort(Columns, Main.Size);
+        // The sort starts at HotbarSlots, so the hotbar keeps its order.
+        Main.Sort(HotbarSlots, Main.Size);
         return true;
     }
 
