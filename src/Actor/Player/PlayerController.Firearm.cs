@@ -670,7 +670,7 @@ public partial class PlayerController
         {
             // Releasing under 15% draw drops the shot. Otherwise _loosedAt carries the draw
             // fraction through TryFire, then goes back to 1.
-            if (DrawShare >= 0.15f)
+            if (DrawShare >= FirearmSpec.MinDraw)
             {
                 _loosedAt = DrawShare;
                 TryFire();
