@@ -75,7 +75,7 @@ public partial class PlayerController : CharacterBody3D
         Vector3 velocity = Velocity;
         // Coyote time: for 0.12 s after leaving a floor the body still counts as grounded, unless
         // it is rising faster than 0.1 m/s, as after a jump.
-        _groundGrace = IsOnFloor() ? 0.12f : Mathf.Max(0f, _groundGrace - (float)delta);
+        _groundGrace = IsOnFloor() ? GroundGrace : Mathf.Max(0f, _groundGrace - (float)delta);
         bool grounded = IsOnFloor() || (_groundGrace > 0f && velocity.Y <= 0.1f);
 
         // Work out where we are in the world before acting on it — submerged, wading, or on land.
@@ -250,7 +250,7 @@ public partial class PlayerController : CharacterBody3D
         Vector3 up = Vector3.Up * (rise + 0.01f);
         // TestMove returns true on a collision. The lift is abandoned if the head is blocked, or
         // if 0.12 m forward at the raised height is blocked.
-        if (TestMove(from, up) || TestMove(from.Translated(up), ahead * 0.12f)) return;
+        if (TestMove(from, up) || TestMove(from.Translated(up), ahead * StepProbe)) return;
 
         GlobalPosition += up;
         Velocity = new Vector3(Velocity.X, 0, Velocity.Z);
@@ -326,10 +326,10 @@ public partial class PlayerController : CharacterBody3D
         _stepOffsetPrev = _stepOffset;
         // Exponential decay with a 0.06 s time constant. At 60 Hz each tick keeps about 76% of the
         // offset, and after 0.06 s about 37% remains.
-        _stepOffset *= Mathf.Exp(-dt / 0.06f);
+        _stepOffset *= Mathf.Exp(-dt / StepSmoothTime);
         _sinceStep += dt;
         _stairTimer = Mathf.Max(0f, _stairTimer - dt);
-        _stairBlend = Mathf.MoveToward(_stairBlend, OnStairs ? 1f : 0f, dt / 0.3f);
+        _stairBlend = Mathf.MoveToward(_stairBlend, OnStairs ? 1f : 0f, dt / StairEase);
     }
 
     /// <summary>Hands a riser's rise to the visual, and flags the start of a flight when steps come close together.</summary>
@@ -338,11 +338,11 @@ public partial class PlayerController : CharacterBody3D
         // The sign is flipped so the drawn body stays at its old height and eases onto the new
         // one. A 0.2 m step up sets the offset to -0.2, which then decays to zero. The offset is
         // clamped to ±MaxStepUp so quick successive steps cannot pile up.
-        if (Mathf.Abs(rise) < 0.05f) return;
+        if (Mathf.Abs(rise) < MinStep) return;
         _stepOffset = Mathf.Clamp(_stepOffset - rise, -MaxStepUp, MaxStepUp);
         // Two risers less than 0.7 s apart count as a flight of stairs. Each one after that keeps
         // OnStairs true for another 0.45 s.
-        if (_sinceStep < 0.7f) _stairTimer = 0.45f;
+        if (_sinceStep < StairStepGap) _stairTimer = StairHold;
         _sinceStep = 0f;
     }
 

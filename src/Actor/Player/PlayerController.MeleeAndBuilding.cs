@@ -168,7 +168,7 @@ namespace Zalteno.Core.Actor.Player
 			float hitStart, hitEnd;
 			if (_attackComboStep == ShoveStep)
 			{
-				(hitStart, hitEnd) = (0.12f, 0.3f);
+				(hitStart, hitEnd) = (ShoveHitStart, ShoveHitEnd);
 			}
 			else if (IsBareHanded)
 			{
@@ -209,7 +209,7 @@ namespace Zalteno.Core.Actor.Player
 						break;
 					default:    // a light step: the next light step may chain within half a second
 						_lastAttackComboStep = _attackComboStep;
-						_comboTimer = 0.5f;
+						_comboTimer = ComboResetWindow;
 						break;
 				}
 			}
@@ -603,7 +603,7 @@ namespace Zalteno.Core.Actor.Player
 			{
 				// 0.3 is FULL_SUPPORT_NEAR − PARTIAL_SUPPORT_LIMIT. Example: support 0.5 gives u =
 				// 0.5, halfway from orange to yellow.
-				float u = (support - 0.35f) / 0.3f;
+				float u = (support - PARTIAL_SUPPORT_LIMIT) / 0.3f;
 				return new Color(1f, 0.48f, 0.14f, 0.4f).Lerp(new Color(0.95f, 0.88f, 0.24f, CrossbowSpanRoll), u);
 			}
 			return new Color(1f, CrossbowSpanRoll, 0.12f, MaxStepUp);
@@ -697,7 +697,7 @@ namespace Zalteno.Core.Actor.Player
 		/// impact point on the animal is classified instead.</summary>
 		private static (HitZone Zone, Vector3 Point) AimedZone(HitRig rig, AnimalRecord record, Vector3 origin, Vector3 direction)
 		{
-			if (rig is not null && rig.Aim(origin, direction, 8f, out var zone, out var point))
+			if (rig is not null && rig.Aim(origin, direction, MeleeAimReach, out var zone, out var point))
 				return (zone, point);
 			var fallback = HitZones.ImpactPoint(record, origin, direction);
 			return (HitZones.Classify(record, fallback), fallback);
@@ -708,7 +708,7 @@ namespace Zalteno.Core.Actor.Player
 		{
 			// A shove always uses a base of 4, whatever is held. Other steps use the held item's
 			// knockback, or 2 for fists.
-			float speed = Knockback.Speed((_attackComboStep == ShoveStep) ? 4f : HeldKnockback(), SwingPower, target.Species.Mass);
+			float speed = Knockback.Speed((_attackComboStep == ShoveStep) ? ShoveKnockback : HeldKnockback(), SwingPower, target.Species.Mass);
 			var from = GlobalPosition;
 			return Knockback.Impulse(from, target.Position, speed, forward);
 		}

@@ -392,7 +392,7 @@ public partial class PlayerController : CharacterBody3D
 			var impact = chest;
 			// Within 8 m the aim ray refines the zone and point; otherwise the hit defaults to the
 			// body zone at chest height (1.3).
-			if (box.Aim(aimOrigin, aimDirection, 8f, out var refined, out var refinedPoint))
+			if (box.Aim(aimOrigin, aimDirection, MeleeAimReach, out var refined, out var refinedPoint))
 			{
 				zone = refined;
 				impact = refinedPoint;
@@ -404,9 +404,9 @@ public partial class PlayerController : CharacterBody3D
 				continue;
 			}
 			// Combo step 3 always uses a knockback of 4, whatever is held.
-			float blow = _attackComboStep == 3 ? 4f : HeldKnockback();
+			float blow = _attackComboStep == ShoveStep ? ShoveKnockback : HeldKnockback();
 			var knocked = Knockback.Impulse(GlobalPosition, victim.GlobalPosition,
-				Knockback.Speed(blow, SwingPower, 75f), forward);
+				Knockback.Speed(blow, SwingPower, BodyMass), forward);
 			// Unscaled damage goes to the request; feedback and stats only follow an accepted
 			// request.
 			if (field.Request(victim, damage, zone, knocked, PlayerHitKind.Melee))
@@ -437,7 +437,7 @@ public partial class PlayerController : CharacterBody3D
 		float damage = bullet.Damage * Falloff(gun, distance);
 		var zone = rig.ZoneOfShape(hit.Shape);
 		var knocked = Knockback.Impulse(GlobalPosition, victim.GlobalPosition,
-			Knockback.Speed(bullet.Knockback, Strength, 75f), bullet.Velocity.Normalized());
+			Knockback.Speed(bullet.Knockback, Strength, BodyMass), bullet.Velocity.Normalized());
 		if (!field.Request(victim, damage, zone, knocked, PlayerHitKind.Round))
 		{
 			return impact;
@@ -568,7 +568,7 @@ public partial class PlayerController : CharacterBody3D
 		float target = BenchGunDrawn && GunRaised
 			? Mathf.Clamp(BenchLook(pose.Basis), -BenchSwivel, BenchSwivel) : 0f;
 		// The body turns toward the target at 6 rad/s of physics time.
-		_benchTurn = Mathf.MoveToward(_benchTurn, target, 6f * (float)GetPhysicsProcessDeltaTime());
+		_benchTurn = Mathf.MoveToward(_benchTurn, target, BenchSwivelRate * (float)GetPhysicsProcessDeltaTime());
 		// The seat yaw comes from the seat's Z axis, with the bench turn added on top.
 		_modelYaw = (float)Mathf.Atan2(pose.Basis.Z.X, pose.Basis.Z.Z) + _benchTurn;
 		if (_model is not null)

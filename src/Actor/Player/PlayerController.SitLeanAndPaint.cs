@@ -430,7 +430,7 @@ public partial class PlayerController
         }
         // At dt / 0.2 a full lean, or a return to upright, takes 0.2 s. A lean cut short by a wall
         // eases down to its new limit at the same rate.
-        Lean = Mathf.MoveToward(Lean, target, dt / 0.2f);
+        Lean = Mathf.MoveToward(Lean, target, dt / LeanTime);
     }
 
     private bool CanLean() =>

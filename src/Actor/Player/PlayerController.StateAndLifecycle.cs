@@ -530,7 +530,7 @@ public partial class PlayerController : CharacterBody3D
         // The layer is saved before being cleared so StandUp can restore it exactly.
         _aliveCollisionLayer = CollisionLayer;
         CollisionLayer = 0u;
-        _ragdoll = Ragdoll.Spawn(_skeleton, 75f, Velocity,
+        _ragdoll = Ragdoll.Spawn(_skeleton, BodyMass, Velocity,
             vitals?.LastHitPoint ?? GlobalPosition,
             vitals?.LastHitVelocity ?? Vector3.Zero,
             false);

@@ -57,7 +57,7 @@ public partial class PlayerController : CharacterBody3D
 		_aliveCollisionLayer = CollisionLayer;
 		CollisionLayer = 0;
 
-		_ragdoll = Ragdoll.Spawn(_skeleton, totalMass: 75f, Velocity, contactPoint, tumbleVelocity);
+		_ragdoll = Ragdoll.Spawn(_skeleton, totalMass: BodyMass, Velocity, contactPoint, tumbleVelocity);
 		// Spawn failed, so undo the layer, animation and view changes and fall back to a stumble.
 		// Fumble's gates still apply. The cancelled attack and aim are not restored.
 		if (_ragdoll == null)
@@ -162,7 +162,7 @@ public partial class PlayerController : CharacterBody3D
 			_getUpTimer -= dt;
 
 			// Blend the ragdoll back into the animation over the last part of get-up.
-			float blendTarget = Mathf.Clamp(_getUpTimer / 0.45f, 0.0f, 1.0f);
+			float blendTarget = Mathf.Clamp(_getUpTimer / GetUpDuration, 0.0f, 1.0f);
 			// The 0.45 matches the get-up length set in BeginStandUp. With 0.225 s left the weight
 			// is 0.5.
 			_ragdoll?.SetBlendWeight(blendTarget);
@@ -268,7 +268,7 @@ public partial class PlayerController : CharacterBody3D
 		animator?.PlayGetUp();
 
 		// Must match the divisor in UpdateTripped so the blend runs fully from 1 to 0.
-		_getUpTimer = 0.45f;
+		_getUpTimer = GetUpDuration;
 		_tripTimer = 0;
 		Sfx.Play(Sfx.Footstep(SurfaceUnderfoot()), GlobalPosition, volumeDb: 1.5f);
 	}

@@ -113,7 +113,7 @@ public partial class PlayerController : CharacterBody3D
 			}
 			else
 			{
-				_jumpDoubleTapTimer = 0.3f;
+				_jumpDoubleTapTimer = DoubleTapThreshold;
 				_jumpBufferTimer = JumpBufferTime;
 			}
 		}

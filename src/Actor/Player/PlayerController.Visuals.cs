@@ -530,12 +530,12 @@ public partial class PlayerController
         var forward = viewForward.Normalized();
         // Blend the clearance by aimBlend: widen it as the player fades
         // into the aim so the camera pulls back from the head.
-        var clearance = Mathf.Lerp(0.17f, HeadClearanceAimed, Mathf.Clamp(aimBlend, 0f, 1f));
+        var clearance = Mathf.Lerp(HeadClearance, HeadClearanceAimed, Mathf.Clamp(aimBlend, 0f, 1f));
 
         // Signed distance of the eye ahead of the head centre on the view ray. The eye is only
         // ever pushed forward along that ray.
         float along = (float)(eye - centre).Dot(forward);
-        var needed = clearance + 0.06f;
+        var needed = clearance + HeadClearanceMargin;
         if (along >= needed)
             return eye;
 
@@ -556,12 +556,12 @@ public partial class PlayerController
 
         var centre = GetHeadSphereCentre();
         var forward = viewForward.Normalized();
-        var clearance = Mathf.Lerp(0.17f, HeadClearanceAimed, Mathf.Clamp(aimBlend, 0f, 1f));
+        var clearance = Mathf.Lerp(HeadClearance, HeadClearanceAimed, Mathf.Clamp(aimBlend, 0f, 1f));
         var along = (eye - centre).Dot(forward);
 
         // Reports inside only once the eye is TriggerTravel deeper than the point where the push
         // starts.
-        return along < clearance + 0.06f - TriggerTravel;
+        return along < clearance + HeadClearanceMargin - TriggerTravel;
     }
 
     private Vector3 GetHeadSphereCentre()
