@@ -198,7 +198,7 @@ namespace Zalteno.Core.Actor.Player
             var hold = Hold;
             var magOut = HoldingCrossbow ? 0.12f : hold.MagOut;
             var magIn = HoldingCrossbow ? 0.76f : hold.MagIn;
-            var rack = HoldingCrossbow ? HipReadySeconds : hold.Rack;
+            var rack = HoldingCrossbow ? 0.9f : hold.Rack;
             // These are else-ifs, so the cue stage advances at most one step per frame. If one
             // long frame crosses several thresholds, the sounds play over the following frames.
             if (_reloadCue == 0 && p >= magOut)

@@ -135,15 +135,15 @@ public partial class PlayerController
         var at = from;
         for (int i = 0; i < 8; i++)
         {
-            if (Overlap(at, out var push) < TriggerTravel) return at;
+            if (Overlap(at, out var push) < 0.006f) return at;
             // Steps past the reported penetration by one centimetre so the next probe doesn't sit
             // exactly on the contact. It gives up after eight pushes.
             at += push + push.Normalized() * 0.01f;
         }
-        for (float rise = StepGrace; rise <= 3f; rise += StepGrace)
+        for (float rise = 0.25f; rise <= 3f; rise += 0.25f)
         {
             Vector3 up = from + Vector3.Up * rise;
-            if (Overlap(up, out _) < TriggerTravel) return up;
+            if (Overlap(up, out _) < 0.006f) return up;
         }
         for (float ring = 0.5f; ring <= 3f; ring += 0.5f)
         {
@@ -156,7 +156,7 @@ public partial class PlayerController
                 // tested sunk in the floor. With rings 0.5 m apart out to 3 m and eight headings
                 // 45 degrees apart, that is at most 48 probes.
                 around.Y = StandingHeight(around) + 0.02f;
-                if (Overlap(around, out _) < TriggerTravel) return around;
+                if (Overlap(around, out _) < 0.006f) return around;
             }
         }
         return null;
@@ -595,7 +595,7 @@ public partial class PlayerController
     internal static float FocusStep(float focus, float dt, float focusTime, bool concentrating) =>
         concentrating
             ? focusTime > 0f ? Mathf.Min(1f, focus + dt / focusTime) : 1f
-            : Mathf.Max(0f, focus - dt * GlideReach);
+            : Mathf.Max(0f, focus - dt * 4f);
 
     void StepAimConcentration(FirearmSpec gun, bool able, float healthFraction, float dt)
     {

@@ -270,7 +270,7 @@ public partial class PlayerController
         float max = Mathf.DegToRad(SwimMaxTilt);
         // The pitch is clamped to the maximum tilt either way. It is then weighted by horizontal
         // speed, so slow or mostly vertical strokes tilt less.
-        return Mathf.Clamp(pitch, -max, max) * Mathf.SmoothStep(SlopeMinNormalY, 0.6f, flat);
+        return Mathf.Clamp(pitch, -max, max) * Mathf.SmoothStep(0.3f, 0.6f, flat);
     }
 
     internal void UpdateSwimTilt(float dt)

@@ -361,11 +361,11 @@ public partial class PlayerController : CharacterBody3D
         if (LandedThisFrame)
         {
             // A short landing is the boot — only a real fall gets the whoomf, and that one tramples the surface.
-            if (fallSpeed > GlideReach)
+            if (fallSpeed > 4f)
             {
-                // Scales over 6 m/s past GlideReach. At 3 m/s past it, heaviness is 0.5, so the
+                // Scales over 6 m/s past 4 m/s. At 3 m/s past it, heaviness is 0.5, so the
                 // landing plays at -2 dB and the footstep at 2.5 dB.
-                float heaviness = Mathf.Clamp((fallSpeed - GlideReach) / 6f, 0f, 1f);
+                float heaviness = Mathf.Clamp((fallSpeed - 4f) / 6f, 0f, 1f);
                 Sfx.Play(SfxCue.Land, GlobalPosition, Mathf.Lerp(-8f, 4f, heaviness));
                 Sfx.Play(Sfx.Footstep(SurfaceUnderfoot()), GlobalPosition, Mathf.Lerp(0f, 5f, heaviness));
                 _strideDistance = 0;
@@ -571,7 +571,7 @@ public partial class PlayerController : CharacterBody3D
             {
                 if (ws.RegisterWakeWithCooldown(surfacePoint, horizVel, 0.8f, 0.85f, ref _swimWakeCooldown, 0.2f, -1f))
                 {
-                    WaterSplashFX.SpawnSwimStroke(surfacePoint + horizVel.Normalized() * 0.4f, HipReadySeconds, GetTree().Root);
+                    WaterSplashFX.SpawnSwimStroke(surfacePoint + horizVel.Normalized() * 0.4f, 0.9f, GetTree().Root);
                     Sfx.Play(SfxCue.SwimStroke, surfacePoint, 0f);
                 }
                 ws.RegisterRippleWithCooldown(surfacePoint, 0.35f, ref _swimRippleCooldown, 0.35f);

@@ -84,7 +84,7 @@ namespace Zalteno.Core.Actor.Player
 			{
 				_attackDuration =
 					  step == 0
-					  ? CrossbowSpanRoll
+					  ? 0.38f
 					  : step == 1
 					  ? 0.48f
 					  : step == 2
@@ -172,8 +172,8 @@ namespace Zalteno.Core.Actor.Player
 			}
 			else if (IsBareHanded)
 			{
-				hitStart = _attackComboStep == 0 ? EmbedDepth : _attackComboStep == 2 ? 0.16f : 0.14f;
-				hitEnd = _attackComboStep == 0 ? PourIntervalSec : _attackComboStep == 2 ? 0.45f : CrossbowSpanRoll;
+				hitStart = _attackComboStep == 0 ? 0.1f : _attackComboStep == 2 ? 0.16f : 0.14f;
+				hitEnd = _attackComboStep == 0 ? 0.3f : _attackComboStep == 2 ? 0.45f : 0.38f;
 			}
 			else if (_attackComboStep == HeavyStep)
 			{
@@ -420,9 +420,9 @@ namespace Zalteno.Core.Actor.Player
 					RenderPriority = 2,   // drawn after the terrain and props
 					Grow = true,
 					GrowAmount = 0.004f,  // fixed world width
-					AlbedoColor = new Color(0.35f, 0.72f, 1f, CrossbowSpanRoll),
+					AlbedoColor = new Color(0.35f, 0.72f, 1f, 0.38f),
 					EmissionEnabled = true,
-					Emission = new Color(0.35f, 0.72f, 1f, CrossbowSpanRoll) * 0.4f,
+					Emission = new Color(0.35f, 0.72f, 1f, 0.38f) * 0.4f,
 					ShadingMode = BaseMaterial3D.ShadingModeEnum.PerPixel,
 					DiffuseMode = BaseMaterial3D.DiffuseModeEnum.Toon,
 					Roughness = 0.5f,
@@ -440,7 +440,7 @@ namespace Zalteno.Core.Actor.Player
 				_snapAnchorDot.MaterialOverride = new StandardMaterial3D
 				{
 					ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
-					AlbedoColor = new Color(ShoveDuration, 0.95f, 1f, HipReadySeconds),
+					AlbedoColor = new Color(0.55f, 0.95f, 1f, 0.9f),
 					Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
 					NoDepthTest = true,
 				};
@@ -542,7 +542,7 @@ namespace Zalteno.Core.Actor.Player
 						if (ClaimField.Current is { } itsClaims
 							&& !itsClaims.CanLocalPlace(point, plan.Id, out string claimWarning))
 						{
-							mat.AlbedoColor = new Color(1f, 0.18f, 0.14f, MaxStepUp);   // red: forbidden
+							mat.AlbedoColor = new Color(1f, 0.18f, 0.14f, 0.42f);   // red: forbidden
 							BuildGhostWarning = claimWarning;
 						}
 						else
@@ -552,7 +552,7 @@ namespace Zalteno.Core.Actor.Player
 					}
 					else
 					{
-						mat.AlbedoColor = new Color(1f, 0.18f, 0.14f, MaxStepUp);       // red: will not place here
+						mat.AlbedoColor = new Color(1f, 0.18f, 0.14f, 0.42f);       // red: will not place here
 						BuildGhostWarning = BuildField.PlacementReason(check, plan);
 					}
 					// The emission follows the tint, and the grid wire takes the same colour.
@@ -590,23 +590,23 @@ namespace Zalteno.Core.Actor.Player
 			const float FULL_SUPPORT_NEAR = 0.65f;
 			const float FULL_SUPPORT_LIMIT = 0.99f;
 			if (support >= FULL_SUPPORT_LIMIT)
-				return new Color(0.32f, 0.72f, 1f, CrossbowSpanRoll);
+				return new Color(0.32f, 0.72f, 1f, 0.38f);
 			if (support >= FULL_SUPPORT_NEAR)
 			{
 				// 0.34 is FULL_SUPPORT_LIMIT − FULL_SUPPORT_NEAR, and the two must change
 				// together. Example: support 0.82 gives near = 0.17 / 0.34 = 0.5, halfway from
 				// yellow to green.
 				float near = (support - FULL_SUPPORT_NEAR) / 0.34f;      // 0.65..0.99: yellow to green
-				return new Color(0.95f, 0.88f, 0.24f, CrossbowSpanRoll).Lerp(new Color(0.32f, 0.92f, 0.45f, CrossbowSpanRoll), near);
+				return new Color(0.95f, 0.88f, 0.24f, 0.38f).Lerp(new Color(0.32f, 0.92f, 0.45f, 0.38f), near);
 			}
 			if (support >= PARTIAL_SUPPORT_LIMIT)
 			{
 				// 0.3 is FULL_SUPPORT_NEAR − PARTIAL_SUPPORT_LIMIT. Example: support 0.5 gives u =
 				// 0.5, halfway from orange to yellow.
 				float u = (support - PARTIAL_SUPPORT_LIMIT) / 0.3f;
-				return new Color(1f, 0.48f, 0.14f, 0.4f).Lerp(new Color(0.95f, 0.88f, 0.24f, CrossbowSpanRoll), u);
+				return new Color(1f, 0.48f, 0.14f, 0.4f).Lerp(new Color(0.95f, 0.88f, 0.24f, 0.38f), u);
 			}
-			return new Color(1f, CrossbowSpanRoll, 0.12f, MaxStepUp);
+			return new Color(1f, 0.38f, 0.12f, 0.42f);
 		}
 
 		private static void ApplyGhostVisuals(Node root, Material material)
@@ -674,7 +674,7 @@ namespace Zalteno.Core.Actor.Player
 				var strength = Strength;
 				float swing = _attackComboStep switch
 				{
-					0 => GetUpGraceSeconds,   // jab
+					0 => 0.8f,   // jab
 					1 => 1f,    // the combo step
 					ShoveStep => 1.6f,      // shove
 					_ => Mathf.Lerp(1.3f, 2.4f, _charge),   // heavy: 1.3..2.4x, by how charged

@@ -156,7 +156,7 @@ public partial class PlayerController : CharacterBody3D
 		{
 			// A cutaway keeps _hasEjectChute and starts the redeploy cooldown; a normal close
 			// gives the chute up.
-			_chuteRedeployCooldown = HipReadySeconds;
+			_chuteRedeployCooldown = ParachutePhysics.RedeployCooldown;
 		}
 		else
 		{
@@ -218,7 +218,7 @@ public partial class PlayerController : CharacterBody3D
 			var space = GetWorld3D()?.DirectSpaceState;
 			if (space is not null)
 			{
-				float maxRay = Mathf.Min(600f, Mathf.Max(terrainAgl + 2f, AfkSitSeconds));
+				float maxRay = Mathf.Min(600f, Mathf.Max(terrainAgl + 2f, 60f));
 				// The ray starts 0.2 above the origin and skips this body's own RID.
 				var hit = Rays.Cast(
 					space,
@@ -366,7 +366,7 @@ public partial class PlayerController : CharacterBody3D
 			return;
 		}
 		// Colliders near the swing are refreshed before the query so they match current poses.
-		HitRig.FreshenAround(shapeXform.Origin, GlideReach);
+		HitRig.FreshenAround(shapeXform.Origin, 4f);
 		var query = new PhysicsShapeQueryParameters3D
 		{
 			Shape = shape,

@@ -660,7 +660,7 @@ public partial class PlayerController
         // Arm the ejection chute.
         _hasEjectChute = true;
         _sinceEject = 0f;
-        _chuteRedeployCooldown = StepGrace;
+        _chuteRedeployCooldown = 0.25f;
         _chuteJumpHeldLast = true;       // a jump still held from the seat must not open the chute
         // The jump from seat to launch point is a teleport, so the render does not interpolate
         // across it.
@@ -670,7 +670,7 @@ public partial class PlayerController
 
         if (Simulated)
         {
-            Zalteno.Core.World.Fx.ImpactFX.Shake(launchPos, ShoveDuration, 32f);
+            Zalteno.Core.World.Fx.ImpactFX.Shake(launchPos, 0.55f, 32f);
             Bag?.SendNotice("EJECTED! Press [SPACE] to deploy parachute (AAD armed).");
         }
     }

@@ -215,7 +215,7 @@ public partial class PlayerController : CharacterBody3D
 			if (origin.DistanceSquaredTo(hips) > 20.0 * 20.0) continue;
 			if (!v.Encloses(hips)) continue;
 			// The first nearby vehicle that encloses the hips decides the result.
-			bool planted = Overlap(standPos, out _) < TriggerTravel;
+			bool planted = Overlap(standPos, out _) < 0.006f;
 
 			if (standPos.Y - hips.Y > 0.6f || !planted)
 			{
@@ -281,7 +281,7 @@ public partial class PlayerController : CharacterBody3D
 		_tripCooldown = 3.0f;
 		_slopeTripCooldown = 0.2f;
 
-		_staggerTimer = StepGrace;
+		_staggerTimer = 0.25f;
 		// The pelvis velocity saved in BeginStandUp is applied only once get-up ends.
 		Velocity = _standUpCarryVelocity;
 		_standUpCarryVelocity = Vector3.Zero;
@@ -357,9 +357,9 @@ public partial class PlayerController : CharacterBody3D
 			return;
 		}
 
-		// Normals at or above this count as walkable, and TriggerTravel leaves a margin below the
+		// Normals at or above this count as walkable, and 0.006 leaves a margin below the
 		// floor limit.
-		float terrainWallThreshold = Mathf.Cos(FloorMaxAngle) - TriggerTravel;
+		float terrainWallThreshold = Mathf.Cos(FloorMaxAngle) - 0.006f;
 		bool steepContact = false;
 		float bestSlope = 0f;
 		Vector3 bestNormal = Vector3.Up;
@@ -471,7 +471,7 @@ public partial class PlayerController : CharacterBody3D
 
 	private void CheckLandingForTrip(float fallSpeed)
 	{
-		if (!Simulated || IsDead || IsTripped || _tripCooldown > 0f || Medium == MovementMedium.Water || SubmersionDepth >= StepGrace )
+		if (!Simulated || IsDead || IsTripped || _tripCooldown > 0f || Medium == MovementMedium.Water || SubmersionDepth >= 0.25f )
 			return;
 
 		// Falls slower than this can neither trip nor fumble.

@@ -602,7 +602,7 @@ private void ApplyHorizontal(ref Vector3 velocity, Vector3 wish, float targetSpe
 		float lead = TurnLead(_lookViewRate, gap, LookChaseLead);
 		float effectiveTarget = camYaw + lead;
 		float remainingNow = (float)Mathf.Abs(Mathf.Wrap(effectiveTarget - _modelYaw, -Mathf.Pi, Mathf.Pi));
-		if (remainingNow < Mathf.DegToRad(StepGrace) && Mathf.Abs(_lookViewRate) < Mathf.DegToRad(10f))
+		if (remainingNow < Mathf.DegToRad(0.25f) && Mathf.Abs(_lookViewRate) < Mathf.DegToRad(10f))
 		{
 			_modelYaw = camYaw; // landed; nothing to turn, and a rest leads nothing
 			_lookTurnActive = false;

@@ -546,7 +546,7 @@ public partial class PlayerController
 
     /// <summary>
     /// Whether the camera point has crossed the plane where the clamp in
-    /// <see cref="KeepEyeOutOfHead"/> starts pulling, less the trigger travel.
+    /// <see cref="KeepEyeOutOfHead"/> starts pulling, less 0.006.
     /// The same test as the push, asked without pushing.
     /// </summary>
     public bool IsEyeInsideHead(Vector3 eye, Vector3 viewForward, float aimBlend = 0f)
@@ -559,9 +559,9 @@ public partial class PlayerController
         var clearance = Mathf.Lerp(HeadClearance, HeadClearanceAimed, Mathf.Clamp(aimBlend, 0f, 1f));
         var along = (eye - centre).Dot(forward);
 
-        // Reports inside only once the eye is TriggerTravel deeper than the point where the push
+        // Reports inside only once the eye is 0.006 deeper than the point where the push
         // starts.
-        return along < clearance + HeadClearanceMargin - TriggerTravel;
+        return along < clearance + HeadClearanceMargin - 0.006f;
     }
 
     private Vector3 GetHeadSphereCentre()
@@ -795,7 +795,7 @@ public partial class PlayerController
     {
         var bag = GetNodeOrNull<PlayerInventory>(Interned.Path("Inventory"));
         var stack = bag?.SelectedStack;
-        return stack == null || stack.IsEmpty ? GetUpGraceSeconds : stack.Definition.ChargeTime;
+        return stack == null || stack.IsEmpty ? 0.8f : stack.Definition.ChargeTime;
     }
 
     /// <summary>

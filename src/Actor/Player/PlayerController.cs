@@ -358,7 +358,7 @@ public partial class PlayerController : CharacterBody3D
         float seat = Mathf.SmoothStep(0.70f, 0.86f, p0);
         float strain = Mathf.SmoothStep(0f, 0.12f, p0) * (1f - Mathf.SmoothStep(0.88f, 1f, p0));
         float tilt = p0 > 0.12f && p0 < 0.56f ? (float)Mathf.Sin(Mathf.InverseLerp(0.12f, 0.56f, p0) * Mathf.Pi) : 0f;
-        bool boltVisible = p0 >= EmbedDepth && p0 <= 0.58f;
+        bool boltVisible = p0 >= 0.1f && p0 <= 0.58f;
         bool reachingForBolt = p0 >= 0.68f && p0 <= 0.88f;
         return new CrossbowReloadFrame(span, sawReleased, seat, strain, tilt, boltVisible, reachingForBolt);
     }
