@@ -122,7 +122,7 @@ public static class ParachutePhysics
         {
             Yaw = initialYaw,
             Inflation = 0.05f,
-            Airspeed = Mathf.Clamp(v0, MinDeployAgl, DiveForwardSpeed),
+            Airspeed = Mathf.Clamp(v0, 4.0f, DiveForwardSpeed),
             BankRad = 0f,
             PitchRad = 0f,
             LeftToggle = 0f,
@@ -247,7 +247,7 @@ public static class ParachutePhysics
         // Slip sink grows with the square of bank. Half bank adds 0.5 m/s and full bank adds 2.
         float slipSink = absBank * absBank * BankSinkBonus;
         // Net sink = diveSinkMix + slip - flare-lift (flare fights sink).
-        float netSink = System.MathF.Max(WindDriftScale, diveSinkMix + slipSink - st.FlareEnergy * (diveSinkMix - 0.75f));
+        float netSink = System.MathF.Max(0.65f, diveSinkMix + slipSink - st.FlareEnergy * (diveSinkMix - 0.75f));
 
         // 9) Wind — chute picks up a fraction of world wind direction.
         // Scaled by inflation so a mid-inflation chute is partially wind-blown.
