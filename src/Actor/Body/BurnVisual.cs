@@ -21,10 +21,10 @@ public sealed partial class BurnVisual : Node3D, FireWarmth.ISource
     public float LiveWarmthScale => _wasBurning ? 0.85f : 0f;
     public float WarmthReach => 3.2f * _bodyScale;
     /// <summary>
-    /// The lower bound is the value of SmokeBuoyancyY (0.55). For example, scale 0.35 gives 0.315,
+    /// The lower bound is 0.55. For example, scale 0.35 gives 0.315,
     /// clamped to 0.55. Scale 2.2 gives 1.98, clamped to 1.95.
     /// </summary>
-    public float ContactRadius => Mathf.Clamp(0.9f * _bodyScale, SmokeBuoyancyY, 1.95f);
+    public float ContactRadius => Mathf.Clamp(0.9f * _bodyScale, 0.55f, 1.95f);
 
     private float _bodyScale = 1f;
 
@@ -69,7 +69,7 @@ public sealed partial class BurnVisual : Node3D, FireWarmth.ISource
             // Height is measured against 1.65 and radius against 0.32. The larger ratio wins. For
             // example, height 3.3 and radius 0.32 give max(2, 1) = 2, times Size, then clamped to
             // 0.35–2.2.
-            float byHeight = rec.Species.BodyHeight / AttachedFlameBuoyancyY;
+            float byHeight = rec.Species.BodyHeight / 1.65f;
             float byRadius = rec.Species.BodyRadius / 0.32f;
             _bodyScale = Mathf.Clamp(Mathf.Max(byHeight, byRadius) * rec.Size, 0.35f, 2.2f);
             // Child nodes inherit this scale. Warmth reach, contact radius, puff rate and light
@@ -177,7 +177,7 @@ public sealed partial class BurnVisual : Node3D, FireWarmth.ISource
 
     private void SetupTrailFlames()
     {
-        var trailMat = FireWind.CreateFlameMaterial(0.44f, 3.20f, 1.24f, 1.00f, SmokeBuoyancyY, 0.16f, 0.08f,
+        var trailMat = FireWind.CreateFlameMaterial(0.44f, 3.20f, 1.24f, 1.00f, 0.55f, 0.16f, 0.08f,
             fireDiameter: BodyFireDiameter);
         _attachedMaterials.Add(trailMat);
         _trailFlames = new CpuParticles3D
@@ -294,7 +294,7 @@ public sealed partial class BurnVisual : Node3D, FireWarmth.ISource
 
     private void SetupSteam()
     {
-        var steamMat = FireWind.CreateFireSmokeMaterial(0.92f, 0.8f, 0.35f, 0.68f, SteamBuoyancyY + 2.1f, 0f, default, 0.4f,
+        var steamMat = FireWind.CreateFireSmokeMaterial(0.92f, 0.8f, 0.35f, 0.68f, 2.6f, 0f, default, 0.4f,
             2, 0.82f);
         _steam = new CpuParticles3D
         {
@@ -432,9 +432,9 @@ public sealed partial class BurnVisual : Node3D, FireWarmth.ISource
 
         float diam = BodyFireDiameter * _bodyScale;
         // The envelope target is 1 while burning and 0 otherwise. The last argument is 0.4 when
-        // igniting and BodyFireDiameter (0.45) when fading, so the two directions are stepped
+        // igniting and 0.45 when fading, so the two directions are stepped
         // differently.
-        float amount = FireWind.StepEnvelope(ref _envelopeProgress, burning ? 1f : 0f, dt, burning ? 0.4f : BodyFireDiameter);
+        float amount = FireWind.StepEnvelope(ref _envelopeProgress, burning ? 1f : 0f, dt, burning ? 0.4f : 0.45f);
         _idle = false;
 
         // This branch keeps running after burning stops, until the envelope falls to 0.005 or
@@ -481,11 +481,11 @@ public sealed partial class BurnVisual : Node3D, FireWarmth.ISource
             float time = Time.GetTicksMsec() * 0.001f + _flickerOffset;
             // Horizontal speed only. For example, 5 units per second gives 0.4, and the cap is
             // 0.55.
-            float speed = Mathf.Clamp((float)new Vector2(_smoothedVel.X, _smoothedVel.Z).Length() * 0.08f, 0f, SmokeBuoyancyY);
-            float intensity = 1f + (wind.FlickerBoost + speed) * SmokeBuoyancyY;
+            float speed = Mathf.Clamp((float)new Vector2(_smoothedVel.X, _smoothedVel.Z).Length() * 0.08f, 0f, 0.55f);
+            float intensity = 1f + (wind.FlickerBoost + speed) * 0.55f;
             // The base is 0.84 with up to ±0.23 × intensity, clamped to 0.55–1.28. At intensity 1
             // it swings between about 0.61 and 1.07.
-            float flicker = Mathf.Clamp(0.84f + (Mathf.Sin(time * 14f) * 0.14f + Mathf.Sin(time * 26f) * 0.09f) * intensity, SmokeBuoyancyY, 1.28f);
+            float flicker = Mathf.Clamp(0.84f + (Mathf.Sin(time * 14f) * 0.14f + Mathf.Sin(time * 26f) * 0.09f) * intensity, 0.55f, 1.28f);
             _attachedRoot.Visible = true;
             if (_light is not null)
             {
