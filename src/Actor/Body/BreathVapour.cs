@@ -42,7 +42,7 @@ public sealed partial class BreathVapour : Node3D
 
     /// <summary>Ramps up as the air cools from 7 C to -10 C, scaled by humidity.</summary>
     public static float Amount(float airC, float humidity) =>
-        ScreenFxModel.Ramp(7, -10, airC) * (PuffUntil + .45f * Mathf.Clamp(humidity, 0f, 1f));
+        ScreenFxModel.Ramp(7, -10, airC) * (.55f + .45f * Mathf.Clamp(humidity, 0f, 1f));
 
     /// <summary>Wind thins the puff, down to a fifth of its opacity in a strong wind.</summary>
     public static float WindDispersal(float windSpeed) => Mathf.Lerp(1f, .2f, Mathf.SmoothStep(3, 16, windSpeed));
