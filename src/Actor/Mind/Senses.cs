@@ -76,10 +76,10 @@ public static class Senses
         // Scale is relative to a 0.4 m body radius and clamped: radius 0.2 gives 0.5, and 1.2
         // gives 2.
         float scale = Mathf.Clamp(species.BodyRadius / 0.4f, 0.5f, 2f);
-        // A speed above WalkSpeed * FeelDistance (1.8 times walking) counts as the loud case.
+        // A speed above 1.8 times walking counts as the loud case.
         float noise =
             speed < 0.3f ? 0f
-          : speed > animal.WalkSpeed * FeelDistance ? 20f * scale
+          : speed > animal.WalkSpeed * 1.8f ? 20f * scale
           : 5f * scale;
 
         return new Presence(
