@@ -30,7 +30,7 @@ public partial class ThirdPersonCamera : Node3D
 
         // The shoulder offset shrinks with a short arm. A 1.25 m arm gives 1.25 / 2.5 = 0.5, so
         // half the offset, and the scale never exceeds 1.
-        float armScale = Mathf.Clamp((Ride is null ? Mathf.Min(_unaimedLength, _wallCeiling) : ArmReach) / 2.5f, SeaClearance, 1f);
+        float armScale = Mathf.Clamp((Ride is null ? Mathf.Min(_unaimedLength, _wallCeiling) : ArmReach) / 2.5f, 0.35f, 1f);
 
         float targetShoulder = ShoulderOffset * aim * armScale;
         float targetForward = ForwardOffset * aim;

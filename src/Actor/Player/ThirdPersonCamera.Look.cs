@@ -67,7 +67,7 @@ public partial class ThirdPersonCamera : Node3D
         // The weight 1 - exp(-dt * rate) settles at the same pace however a second is split into
         // frames.
         LookVelocity = LookVelocity.Lerp(new Vector2(lookYawRate, lookPitchRate),
-            1.0f - Mathf.Exp(-dt * RideFrameLiftMax));
+            1.0f - Mathf.Exp(-dt * 16f));
 
         if (_target is PlayerController movingPlayer)
         {
@@ -76,7 +76,7 @@ public partial class ThirdPersonCamera : Node3D
             var localVelocity = toLocal * movingPlayer.Velocity;
             MovementInertia = MovementInertia.Lerp(
                 new Vector2(localVelocity.X, localVelocity.Z),
-                1.0f - Mathf.Exp(-dt * SpeedFovDegrees));
+                1.0f - Mathf.Exp(-dt * 12f));
         }
         else
         {
@@ -382,14 +382,14 @@ public partial class ThirdPersonCamera : Node3D
     {
         float health = Mathf.Clamp(healthFraction, 0f, 1f);
         float pain = Mathf.Clamp(painFraction, 0f, 1f);
-        float injury = Mathf.Clamp((BodyClearance - health) / 0.45f, 0f, 1f);
-        float action = Mathf.Clamp((ActionSteadyOut - health) / ActionSteadyOut, 0f, 1f);
+        float injury = Mathf.Clamp((0.7f - health) / 0.45f, 0f, 1f);
+        float action = Mathf.Clamp((0.25f - health) / 0.25f, 0f, 1f);
         // Squaring makes exertion grow faster as health nears zero.
         float exertion = action * action;
         float sway = 1f + injury * 0.9f + action * 1.05f + exertion * 0.65f + pain * 0.8f;
-        float tempo = 1f + injury * SeaClearance + action * 0.75f + pain * SeaClearance;
+        float tempo = 1f + injury * 0.35f + action * 0.75f + pain * 0.35f;
         // The floor of 0.15 keeps steadying doing something even at the worst health and pain.
-        float returnSpeed = Mathf.Clamp(1f - injury * ReturnDelay - action * 0.45f - pain * ActionSteadyOut, 0.15f, 1f);
+        float returnSpeed = Mathf.Clamp(1f - injury * 0.3f - action * 0.45f - pain * 0.25f, 0.15f, 1f);
         return (sway, tempo, returnSpeed);
     }
 
@@ -437,13 +437,13 @@ public partial class ThirdPersonCamera : Node3D
         float targetYaw = Mathf.Sin(phase) * yawAmp;
         float targetPitch = Mathf.Sin(phase * 2f) * pitchAmp;
         float action = Mathf.Max(
-            Mathf.Clamp((ActionSteadyOut - healthFraction) / ActionSteadyOut, 0f, 1f),
-            pain * BodyClearance);
+            Mathf.Clamp((0.25f - healthFraction) / 0.25f, 0f, 1f),
+            pain * 0.7f);
         if (action > 0.001f)
         {
             // The 4.7 and 5.9 multiples do not line up with the base sway, so the tremor does not
             // repeat in step with it.
-            targetYaw += Mathf.Sin(phase * 4.7f + ActionEyeBaselineLag) * yawAmp * 0.28f * action;
+            targetYaw += Mathf.Sin(phase * 4.7f + 0.6f) * yawAmp * 0.28f * action;
             targetPitch += Mathf.Cos(phase * 5.9f) * pitchAmp * 0.32f * action;
         }
 
@@ -457,8 +457,8 @@ public partial class ThirdPersonCamera : Node3D
         targetYaw *= _aimBlend;
         targetPitch *= _aimBlend;
 
-        _swayYaw = Mathf.Lerp(_swayYaw, targetYaw, 1f - Mathf.Exp(-dt * SpeedFovDegrees));
-        _swayPitch = Mathf.Lerp(_swayPitch, targetPitch, 1f - Mathf.Exp(-dt * SpeedFovDegrees));
+        _swayYaw = Mathf.Lerp(_swayYaw, targetYaw, 1f - Mathf.Exp(-dt * 12f));
+        _swayPitch = Mathf.Lerp(_swayPitch, targetPitch, 1f - Mathf.Exp(-dt * 12f));
     }
 
     private void UpdateRotation(float dt)
@@ -468,13 +468,13 @@ public partial class ThirdPersonCamera : Node3D
         const float recoverRate = 8.0f;
         if (_recoilRecoverablePitch > 0.0001f)
         {
-            float recoveryRate = _aimBlend > ActionSteadyOut ? recoverRate * 1.75f : recoverRate;
+            float recoveryRate = _aimBlend > 0.25f ? recoverRate * 1.75f : recoverRate;
             // Proportional recovery plus a 0.04 rad/s floor finishes the tail in finite time, and
             // Min stops it overshooting. Example: 0.1 rad left, rate 8, dt 0.016 gives (0.8 +
             // 0.04) * 0.016 ≈ 0.0134 rad this frame.
             float dp = Mathf.Min(_recoilRecoverablePitch, (_recoilRecoverablePitch * recoveryRate + 0.04f) * dt);
             _targetPitch = Mathf.Clamp(_targetPitch - dp, Mathf.DegToRad(MinPitchDegrees), Mathf.DegToRad(MaxPitchDegrees));
-            _pitch = Mathf.Clamp(_pitch - dp * BodyClearance, Mathf.DegToRad(MinPitchDegrees), Mathf.DegToRad(MaxPitchDegrees));
+            _pitch = Mathf.Clamp(_pitch - dp * 0.7f, Mathf.DegToRad(MinPitchDegrees), Mathf.DegToRad(MaxPitchDegrees));
             _recoilRecoverablePitch -= dp;
         }
         if (Mathf.Abs(_recoilRecoverableYaw) > 0.0001f)
@@ -482,10 +482,10 @@ public partial class ThirdPersonCamera : Node3D
             // The sign is kept and the step capped at what is left, so yaw recovery never crosses
             // zero.
             float sgn = Mathf.Sign(_recoilRecoverableYaw);
-            float dy = (Mathf.Abs(_recoilRecoverableYaw) * SpeedFovDegrees + 0.02f) * dt;
+            float dy = (Mathf.Abs(_recoilRecoverableYaw) * 12f + 0.02f) * dt;
             dy = Mathf.Min(Mathf.Abs(_recoilRecoverableYaw), dy) * sgn;
             _targetYaw = (float)Mathf.Wrap(_targetYaw - dy, -Mathf.Pi, Mathf.Pi);
-            _yaw = (float)Mathf.Wrap(_yaw - dy * BodyClearance, -Mathf.Pi, Mathf.Pi);
+            _yaw = (float)Mathf.Wrap(_yaw - dy * 0.7f, -Mathf.Pi, Mathf.Pi);
             _recoilRecoverableYaw -= dy;
         }
         float lag = RotationLag;

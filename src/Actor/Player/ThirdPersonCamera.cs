@@ -240,10 +240,10 @@ public partial class ThirdPersonCamera : Node3D
         {
             // On foot: back out to at least the minimum zoom and restore the arm's reach.
             SetZoom(Mathf.Max(_targetDistance, MinDistance));
-            // BenchShoulderHeight doubles as the shortest arm length restored on foot.
-            _unaimedLength = Mathf.Max(_unaimedLength, BenchShoulderHeight);
+            // The shortest arm length restored on foot is 0.95.
+            _unaimedLength = Mathf.Max(_unaimedLength, 0.95f);
             _wallCeiling = Mathf.Max(_wallCeiling, _targetDistance);
-            ArmReach = Mathf.Max(ArmReach, BenchShoulderHeight);
+            ArmReach = Mathf.Max(ArmReach, 0.95f);
         }
     }
 
@@ -338,9 +338,9 @@ public partial class ThirdPersonCamera : Node3D
         _targetYaw = (float)Mathf.Wrap(_targetYaw + y, -Mathf.Pi, Mathf.Pi);
 
         // Aimed shots defer more of the kick to the recovery.
-        float defer = _aimBlend > ActionSteadyOut ? 0.65f : 0.35f;
+        float defer = _aimBlend > 0.25f ? 0.65f : 0.35f;
         _recoilRecoverablePitch += p * defer;
-        _recoilRecoverableYaw += y * (defer * ActionEyeBaselineLag);
+        _recoilRecoverableYaw += y * (defer * 0.6f);
     }
 
     // ----- Per-frame -----
