@@ -430,7 +430,7 @@ public partial class ThirdPersonCamera : Node3D
         // lengths untouched.
         if (Ride is not null)
         {
-            RideDistance = Mathf.Clamp(distance, 5.0f, RideMaxDistance);
+            RideDistance = Mathf.Clamp(distance, RideMinDistance, RideMaxDistance);
             return;
         }
         else

@@ -226,9 +226,9 @@ public partial class ThirdPersonCamera : Node3D
         // Leaving first person in a vehicle: pull the ride distance back out and face the seat's forward.
         if (Ride is { } vehicle)
         {
-            // The 5 m floor is the same as RideMinDistance, so leaving first person never lands
+            // The floor is RideMinDistance, so leaving first person never lands
             // closer than the nearest ride zoom.
-            RideDistance = Mathf.Max(RideDistance, 5f);
+            RideDistance = Mathf.Max(RideDistance, RideMinDistance);
             var seatFrame = RideTransform(vehicle);
             var fwd = -seatFrame.Basis.Z;
             // Yaw 0 faces −Z. A seat facing −X gives atan2(1, 0) = +90°, matching Godot's rotation
