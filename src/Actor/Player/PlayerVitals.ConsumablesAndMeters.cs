@@ -57,12 +57,12 @@ public partial class PlayerVitals : Node
                     break;
                 case VitalStat.Bleeding:
                     // Without the bleeding model, a bleeding reduction becomes healing of −amount
-                    // × SendInterval. Without the pain model, a pain reduction gives half its size
+                    // × 0.25. Without the pain model, a pain reduction gives half its size
                     // as sanity, so pain −10 gives sanity +5.
                     if (BleedingAndPainModelled)
                         CurrentBleeding = Mathf.Clamp(CurrentBleeding + amount, 0f, 100f);
-                    else if (overTime) TargetHealth = Mathf.Min(MaxHealth, Mathf.Max(_currentHealth, TargetHealth) + -amount * SendInterval);
-                    else Heal(-amount * SendInterval);
+                    else if (overTime) TargetHealth = Mathf.Min(MaxHealth, Mathf.Max(_currentHealth, TargetHealth) + -amount * 0.25f);
+                    else Heal(-amount * 0.25f);
                     break;
                 case VitalStat.Pain:
                     if (BleedingAndPainModelled)
@@ -196,7 +196,7 @@ public partial class PlayerVitals : Node
             // With modelling on, positive bleeding or pain adds nothing to any target here.
             case VitalStat.Bleeding:
                 if (!BleedingAndPainModelled)
-                    TargetHealth = Mathf.Min(MaxHealth, Mathf.Max(_currentHealth, TargetHealth) + -amount * SendInterval);
+                    TargetHealth = Mathf.Min(MaxHealth, Mathf.Max(_currentHealth, TargetHealth) + -amount * 0.25f);
                 break;
             case VitalStat.Pain:
                 if (!BleedingAndPainModelled)
@@ -224,7 +224,7 @@ public partial class PlayerVitals : Node
             case VitalStat.Thirst: CurrentThirst = Mathf.Clamp(CurrentThirst + amount, 0f, MaxThirst); break;
             case VitalStat.Bleeding:
                 if (BleedingAndPainModelled) CurrentBleeding = Mathf.Clamp(CurrentBleeding + amount, 0f, 100f);
-                else Heal(-amount * SendInterval);
+                else Heal(-amount * 0.25f);
                 break;
             case VitalStat.Pain:
                 if (BleedingAndPainModelled) CurrentPain = Mathf.Clamp(CurrentPain + amount, 0f, 100f);
@@ -396,7 +396,7 @@ public partial class PlayerVitals : Node
             switch (effect.Stat)
             {
                 case VitalStat.Bleeding:
-                    deltas.Add(("Health", -amount * SendInterval));
+                    deltas.Add(("Health", -amount * 0.25f));
                     break;
                 case VitalStat.Pain:
                     deltas.Add(("Sanity", -amount * 0.5f));

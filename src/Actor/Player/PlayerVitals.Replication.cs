@@ -293,11 +293,11 @@ public partial class PlayerVitals : Node
             CurrentComfort = Mathf.Clamp(comfort, 0f, MaxComfort);
         NotifyChange();
         // This plays only for drops of more than 0.5. The third argument is centred on a 10-point
-        // drop: losing exactly 10 gives 0, whatever SendInterval is. The result is limited to ±4.
+        // drop: losing exactly 10 gives 0. The result is limited to ±4.
         if (CurrentHealth < oldHealth - 0.5f && _body != null)
             Sfx.Play(Sfx.Voiced(SfxCue.Hurt, _body.Body),
                 _body.GlobalPosition + Vector3.Up * 1.5f,
-                Mathf.Clamp((oldHealth - CurrentHealth - 10f) * SendInterval, -4f, 4f));
+                Mathf.Clamp((oldHealth - CurrentHealth - 10f) * 0.25f, -4f, 4f));
         // This fires only on the alive-to-dead transition, so repeated zero-health packets never
         // emit HealthDepleted twice.
         if (oldHealth > 0 && CurrentHealth <= 0)

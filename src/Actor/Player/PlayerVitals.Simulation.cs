@@ -347,7 +347,7 @@ public partial class PlayerVitals : Node
             StoredFireWarmth = Mathf.MoveToward(StoredFireWarmth, 0f, MaxStoredFireWarmth / 90f * dt);
         }
         var heldFireWarmth = _fires.HoldingFire ? 0.18f : 0f;
-        var cabinHolding = CabinWarmth * SendInterval;
+        var cabinHolding = CabinWarmth * 0.25f;
         var burningWarmth = IsBurning ? 1f : 0f;
         // The strongest heat source wins, clamped to 0..1; being on fire always gives full drying
         // heat.
@@ -692,8 +692,8 @@ public partial class PlayerVitals : Node
             _body ??= GetParent() as PlayerController;
             _bag ??= _body?.GetNodeOrNull<PlayerInventory>(Interned.Path("Inventory"));
             var protection = _bag?.FireResistanceTotal ?? 0f;
-            // Same shape as armour, with ComfortLowC as the half-protection point.
-            return protection <= 0.0f ? 1.0f : ComfortLowC / (ComfortLowC + protection);
+            // Same shape as armour, with 20 as the half-protection point.
+            return protection <= 0.0f ? 1.0f : 20f / (20f + protection);
         }
     }
     public float ClothingWarmth

@@ -708,10 +708,10 @@ public partial class PlayerVitals : Node
         // The Monolith's calm pulls comfort back toward full.
         TargetComfort = Mathf.Lerp(TargetComfort, 100f, _calm);
         CurrentComfort = Mathf.MoveToward(CurrentComfort, TargetComfort, 20f * dt);
-        if (CurrentComfort < ComfortLowC)
+        if (CurrentComfort < 20f)
         {
             // Discomfort wears on sanity, harder the further comfort falls.
-            float severity = (ComfortLowC - CurrentComfort) / ComfortLowC;
+            float severity = (20f - CurrentComfort) / 20f;
             AdjustSanity(-severity * 0.15f * dt);
         }
         else if (CurrentComfort >= 90f && IsWarmed)
