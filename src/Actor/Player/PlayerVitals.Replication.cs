@@ -38,7 +38,7 @@ public partial class PlayerVitals : Node
         // no change, nothing goes out until 2 seconds have passed, and then a heartbeat is sent
         // anyway.
         if (!crisis && !((mood || slow) && _sinceSent >= SendInterval))
-            if (_sinceSent < 2f) return;
+            if (_sinceSent < HeartbeatSeconds) return;
         // Every baseline is refreshed together, so the next deltas are measured from the values in
         // this packet.
         _sentHealth = CurrentHealth; _sentStamina = CurrentStamina;

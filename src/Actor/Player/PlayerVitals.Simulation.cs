@@ -397,11 +397,11 @@ public partial class PlayerVitals : Node
     internal static bool BankFireWear(ref float banked, float dt)
     {
         banked += Mathf.Max(0f, dt);
-        if (banked < 1f)
+        if (banked < FireWearInterval)
         {
             return false;
         }
-        banked = Mathf.Min(banked - 1f, 1f);
+        banked = Mathf.Min(banked - FireWearInterval, 1f);
         return true;
     }
     internal void SimulateElements(float dt)
