@@ -354,7 +354,7 @@ public partial class ControlHandsPose : SkeletonModifier3D
             // its turn.
             if (heldPalm.LengthSquared() > 1e-6f && wantedPalm.LengthSquared() > 1e-6f)
             {
-                float twist = ((float)heldPalm.Normalized().SignedAngleTo(wantedPalm.Normalized(), bone)) * ReferenceArm;
+                float twist = ((float)heldPalm.Normalized().SignedAngleTo(wantedPalm.Normalized(), bone)) * 0.55f;
                 float limit = Mathf.DegToRad(65f);
                 // Forearm roll never exceeds 65 degrees either way, whatever the grip asks for.
                 twist = Mathf.Clamp(twist, -limit, limit);
