@@ -15,8 +15,7 @@ public partial class LimbClearance : SkeletonModifier3D
     public const int CrowdBudget = 24;
 
     /// <summary>
-    /// Depth released per second in Settle, and also the radius factor of the elbow probe in
-    /// ClearArm, so changing it affects both.
+    /// Depth released per second in Settle.
     /// </summary>
     public const float ReleaseRate = 1.2f;
 
@@ -200,8 +199,8 @@ public partial class LimbClearance : SkeletonModifier3D
         }
 
         var relaxedElbow = toWorld * elbow;
-        // With ReleaseRate 1.2 the elbow ball is 20% larger than the hand ball.
-        limb.ElbowBlocked = Overlap(space, wantedHand, relaxedElbow, radius * ReleaseRate, SolidMask, out float elbowDepth, out var elbowNormal);
+        // The elbow ball is 20% larger than the hand ball.
+        limb.ElbowBlocked = Overlap(space, wantedHand, relaxedElbow, radius * 1.2f, SolidMask, out float elbowDepth, out var elbowNormal);
 
         // Hand contact takes precedence over the elbow for the push direction.
         if (limb.ElbowBlocked && !handBlocked)
