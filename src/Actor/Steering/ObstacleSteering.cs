@@ -124,7 +124,7 @@ public static class ObstacleSteering
 
         // A low lip: blocked at the shin, clear at the head, and the path ends close ahead.
         if (canHop && ahead <= dryAhead && dryAhead < 1.4f
-            && Clearance(space, Shin, feet + Vector3.Up * 0.35f, wanted, SideHoldSeconds, mask, self) < 1.1f
+            && Clearance(space, Shin, feet + Vector3.Up * 0.35f, wanted, 1.2f, mask, self) < 1.1f
             && Clearance(space, Head, feet + Vector3.Up * Math.Max(1f, body.Height - 0.3f), wanted, 1.6f, mask, self) >= 1.6f)
         {
             return new AvoidResult(wanted, true);
@@ -142,12 +142,12 @@ public static class ObstacleSteering
         {
             float radians = Mathf.DegToRad(angle);
             // 22° gives 1.11, 90° gives 0, 120° gives -0.6, so small turns win ties.
-            float deflection = Mathf.Cos(radians) * SideHoldSeconds;
+            float deflection = Mathf.Cos(radians) * 1.2f;
             for (int option = 0; option < 2; option++)
             {
                 int s = option == 0 ? side : -side;
                 // A bonus of 0.6 for staying on the side already held.
-                float stickiness = state.Side == s ? WaterStep : 0f;
+                float stickiness = state.Side == s ? 0.6f : 0f;
                 // Skip options that cannot beat the best even when fully open.
                 if (2.5f + deflection + stickiness <= bestScore)
                 {
