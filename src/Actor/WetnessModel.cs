@@ -35,10 +35,10 @@ public static class WetnessModel
         // half the dry-air rate.
         float warmth = 1.3f - 0.8f * Mathf.Clamp(e.Humidity, 0f, 1f);
         // Negative wind counts as calm; a wind of 12 doubles the rate.
-        float wind = 1f + Mathf.Max(e.WindSpeed, 0f) / WadeRate;
+        float wind = 1f + Mathf.Max(e.WindSpeed, 0f) / 12f;
         // Example: at 25 °C this is 0.35 + 30/30 = 1.35. The clamp keeps cold from stopping drying
         // and heat from going past double.
-        float temperature = Mathf.Clamp(DryRate + (e.TemperatureC + 5f) / SoakedOff, 0.25f, 2f);
+        float temperature = Mathf.Clamp(0.35f + (e.TemperatureC + 5f) / 30f, 0.25f, 2f);
         // Full fire warmth multiplies drying by six.
         float fire = 1f + 5f * Mathf.Clamp(e.FireWarmth, 0f, 1f);
         // Example: dry air, calm, 25 °C and no fire give 0.35 × 1.35 × 1.3 ≈ 0.61 % per second.
