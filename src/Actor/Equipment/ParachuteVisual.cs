@@ -608,12 +608,11 @@ public sealed partial class ParachuteVisual : Node3D
         _canopyNode.AddChild(_sliderNode);
 
         // Risers: left/right pairs fanning from the pilot's shoulder straps up to the line attach points.
-        var leftRiserTop = new Vector3(-0.2604f, 0.6200000047683716f, 0f);
-        var rightRiserTop = new Vector3(0.2604f, 0.6200000047683716f, 0f);
-        // Bottom x equals RiserHalfWidth and top y equals RiserLength; the top flares out to
-        // 0.2604.
-        var leftRiserBot = new Vector3(-0.21f, 0.03f, 0f);
-        var rightRiserBot = new Vector3(0.21f, 0.03f, 0f);
+        var leftRiserTop = new Vector3(-0.2604f, RiserLength, 0f);
+        var rightRiserTop = new Vector3(0.2604f, RiserLength, 0f);
+        // The top flares out to 0.2604.
+        var leftRiserBot = new Vector3(-RiserHalfWidth, 0.03f, 0f);
+        var rightRiserBot = new Vector3(RiserHalfWidth, 0.03f, 0f);
         var riserST = new SurfaceTool();
         riserST.Begin(Mesh.PrimitiveType.Triangles);
         AddCord(riserST, leftRiserBot + new Vector3(0, 0, -0.04f), leftRiserTop + new Vector3(0, 0, -0.05f), 0.019f);
