@@ -41,7 +41,7 @@ public sealed partial class VehicleMetersView : Control
         DrawTextCentered(bigNum, bigPos, $"{speed:0}",
             Mathf.RoundToInt(30f * scale), ghostCyan);
 
-        DrawTextCentered(font, at + new Vector2(0, HoverHeight * scale), $"KM/H  ·  {gearTxt}",
+        DrawTextCentered(font, at + new Vector2(0, 20f * scale), $"KM/H  ·  {gearTxt}",
             Mathf.RoundToInt(10f * scale), caption);
 
         // Max with 1 keeps a zero or negative redline from dividing by zero. With a 7000 redline
@@ -303,7 +303,7 @@ public sealed partial class VehicleMetersView : Control
                 // Alpha pulses between 0.4 and 1.0 of hot.A.
                 float pulse = 0.7f + 0.3f * Mathf.Sin(_pulse * 6f);
                 Color pc = new Color(hot.R, hot.G, hot.B, hot.A * pulse);
-                DrawTextCentered(font, new Vector2(x + barW * 0.5f, y - HoverHeight * scale), "BOOST", smSz, pc);
+                DrawTextCentered(font, new Vector2(x + barW * 0.5f, y - 20f * scale), "BOOST", smSz, pc);
             }
         }
     }
@@ -357,7 +357,7 @@ public sealed partial class VehicleMetersView : Control
                 // Alpha swings fully between 0 and 1, and faster than the boost pulse.
                 float pulse = 0.5f + 0.5f * Mathf.Sin(_pulse * 8f);
                 Color vc = new Color(brakeRed.R, brakeRed.G, brakeRed.B, pulse * alpha);
-                DrawTextCentered(font, new Vector2(x + barW * 0.5f, y - HoverHeight * scale), "! VRS SINK !", smSz, vc);
+                DrawTextCentered(font, new Vector2(x + barW * 0.5f, y - 20f * scale), "! VRS SINK !", smSz, vc);
             }
         }
     }

@@ -267,7 +267,7 @@ public sealed partial class VehicleMetersView : Control
         }
 
         var tag = new Rect2(centre.X - 26f * scale, reelY - 25f * scale,
-            52f * scale, HoverHeight * scale);
+            52f * scale, 20f * scale);
         DrawRect(tag, new Color(glass.R, glass.G, glass.B, 0.55f * alpha), true);
         DrawRect(tag, hudGreen, false, 1.3f * scale);
         DrawTextCentered(numbers, new Vector2(centre.X, reelY - 15f * scale),
@@ -300,7 +300,7 @@ public sealed partial class VehicleMetersView : Control
             ? $"{guidance.DistanceM / 1000f:0.0} KM"
             : $"{guidance.DistanceM:0} M";
         var ilsLabel = $"{site.Code} · RWY {guidance.ActiveRunway} · {rangeLabel}";
-        DrawTextCentered(font, new Vector2(centre.X, reelY + HoverHeight * scale),
+        DrawTextCentered(font, new Vector2(centre.X, reelY + 20f * scale),
             ilsLabel, Mathf.RoundToInt(10f * scale), cyan);
 
         // Needles are hidden on the ground and inside 140 m.
@@ -375,7 +375,7 @@ public sealed partial class VehicleMetersView : Control
         if (!isFirstPerson)
         {
             var viewport = GetViewportRect().Size;
-            var barY = AboveBottomStack((float)viewport.Y, HoverHeight * scale);
+            var barY = AboveBottomStack((float)viewport.Y, 20f * scale);
             DrawVehicleStatus(new Vector2(viewport.X * 0.5f, barY), scale, jet,
                 cyan, ink, caption, amber, hot, glassDeep, font, numbers);
         }
