@@ -122,7 +122,7 @@ public sealed partial class PingBeacon : Node3D
             FontSize = 36,
             OutlineSize = 12,
             Modulate = Colour.Lerp(Colors.White, 0.45f),
-            OutlineModulate = new Color(0, 0, 0, RingAt),
+            OutlineModulate = new Color(0, 0, 0, 0.85f),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Bottom,
 
@@ -195,7 +195,7 @@ public sealed partial class PingBeacon : Node3D
         }
         _plate.Modulate = _plate.Modulate with { A = fade };
         // At full fade this restores the outline alpha set in _Ready.
-        _plate.OutlineModulate = _plate.OutlineModulate with { A = RingAt * fade };
+        _plate.OutlineModulate = _plate.OutlineModulate with { A = 0.85f * fade };
     }
 
     Decal Splat(string name, (ImageTexture Albedo, ImageTexture Emission) texture, float across)
