@@ -320,7 +320,7 @@ public sealed partial class CraftingScreen : MenuScreen, IPadScreen
         rail.AddChild(UiKit.Gap(18));
         BuildQueue(rail);
 
-        rail.AddChild(UiKit.Gap(ListRightMargin));
+        rail.AddChild(UiKit.Gap(10));
         _craftTagline = UiKit.Tagline(InputDevices.UsingPad
             ? $"↑↓  select   ·   {P(JoyButton.A)}  craft   ·   ←→  amount\n{P(JoyButton.X)}  category   ·   {P(JoyButton.LeftShoulder)} / {P(JoyButton.RightShoulder)}  pages   ·   {P(JoyButton.B)}  close"
             : "↑↓←→  select   ·   ENTER  craft   ·   −/+  amount\n/  search   ·   DOUBLE-CLICK  craft one");
@@ -330,7 +330,7 @@ public sealed partial class CraftingScreen : MenuScreen, IPadScreen
             : "SELECT  damaged item   ·   Mend gear\nRequires placed workbench nearby");
         rail.AddChild(_repairTagline);
 
-        rail.AddChild(UiKit.Gap(ListRightMargin));
+        rail.AddChild(UiKit.Gap(10));
         var close = UiKit.Action("Close  ·  Esc", OnClose);
         // Focus is turned off here and on the tiles so that keys always reach _Input rather than a
         // focused button.
@@ -361,7 +361,7 @@ public sealed partial class CraftingScreen : MenuScreen, IPadScreen
     private void BuildLeftColumn(HBoxContainer parent)
     {
         var column = new VBoxContainer { CustomMinimumSize = new Vector2(360, 0), SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsStretchRatio = 1.25f };
-        column.AddThemeConstantOverride("separation", ListRightMargin);
+        column.AddThemeConstantOverride("separation", 10);
         parent.AddChild(column);
 
         _search = new LineEdit
@@ -473,7 +473,7 @@ public sealed partial class CraftingScreen : MenuScreen, IPadScreen
     private void BuildRightColumn(HBoxContainer parent)
     {
         _detailsContainer = new VBoxContainer { CustomMinimumSize = new Vector2(340, 0), SizeFlagsHorizontal = SizeFlags.ExpandFill, SizeFlagsVertical = SizeFlags.ExpandFill, SizeFlagsStretchRatio = 1f };
-        _detailsContainer.AddThemeConstantOverride("separation", ListRightMargin);
+        _detailsContainer.AddThemeConstantOverride("separation", 10);
         parent.AddChild(_detailsContainer);
     }
 
