@@ -639,7 +639,7 @@ public sealed partial class WorldMapScreen : MapView, IPadRaw
         DrawLegendIconRow(font, notePx, ix, ly + 0, rowH, slot, MapIcons.ForSettlement(SettlementKind.Capital), TownInk, 16, "Capital", "· major town");
         DrawLegendIconRow(font, notePx, ix, ly + 20, rowH, slot, MapIcons.ForSettlement(SettlementKind.City), TownInk, 15, "City", "· large town");
         DrawLegendIconRow(font, notePx, ix, ly + 40, rowH, slot, MapIcons.ForSettlement(SettlementKind.Village), TownInk, 14, "Village", "· small town");
-        DrawLegendIconRow(font, notePx, ix, ly + 60, rowH, slot, MapIcons.ForSettlement(SettlementKind.Homestead), TownInk, MarkerSize, "Homestead", "· farmstead");
+        DrawLegendIconRow(font, notePx, ix, ly + 60, rowH, slot, MapIcons.ForSettlement(SettlementKind.Homestead), TownInk, 13f, "Homestead", "· farmstead");
         DrawLegendIconRow(font, notePx, ix, ly + 80, rowH, slot, MapIcons.Get("airfield"), AirfieldInk, 15, "Airfield", "· jet runway");
         DrawLegendIconRow(font, notePx, ix, ly + 100, rowH, slot, MapIcons.Get("camp"), CampInk, 15, "Camp", "· team base");
         DrawLegendIconRow(font, notePx, ix, ly + 120, rowH, slot, MapIcons.Get("monolith"), MonolithFill, 15, "Monolith", "· ancient spire");
