@@ -175,9 +175,9 @@ public static class ScreenFxModel
         // Weather adds at most 0.3, and only by day: the (1-sunDark) term drops it to nought at
         // full night.
         float weatherDark = Ramp(0.3f, 0.62f, skyDarken) * 0.3f * (1.0f - sunDark);
-        // The moon weighs in at OverdressShare, so it lifts at most a quarter of the night's
+        // The moon weighs in at 0.25, so it lifts at most a quarter of the night's
         // darkness.
-        float moonBright = Ramp(-0.05f, 0.35f, moonHeight) * OverdressShare;
+        float moonBright = Ramp(-0.05f, 0.35f, moonHeight) * 0.25f;
         // Capped at 0.9, and full local light removes 85% of what remains. Example: night with a
         // high moon gives (1-0.25)*0.9=0.675.
         return Mathf.Clamp(sunDark - moonBright * sunDark + weatherDark, 0.0f, 1.0f) * 0.9f
@@ -198,7 +198,7 @@ public static class ScreenFxModel
         // Sanity pressure and pursuit combine as 1-(1-p)(1-q), so either one alone can reach 1.
         // Darkness then adds up to a quarter more. Example: p=0.5, q=0.5 gives 0.75, and 0.9375 in
         // full dark.
-        return Mathf.Clamp((1.0f - (1.0f - pressure) * (1.0f - pursuit)) * (1.0f + OverdressShare * darkness), 0.0f, 1.0f);
+        return Mathf.Clamp((1.0f - (1.0f - pressure) * (1.0f - pursuit)) * (1.0f + 0.25f * darkness), 0.0f, 1.0f);
     }
 
     /// <summary>How exhausted the body is, 0-1, as stamina runs out.</summary>
@@ -294,7 +294,7 @@ public static class ScreenFxModel
         // taken off before projecting.
         float catchSpeed = (float)(new Vector3(airWorld.X, -RainFallSpeed, airWorld.Z) - cameraVelocity).Dot(cameraBack);
         // Never below 0.6, even with no catch, and the clamp bounds the result to 0.6-1.6.
-        return 0.6f + InhaleShare * Mathf.Clamp(catchSpeed / RainFallSpeed, 0.0f, 2.5f);
+        return 0.6f + 0.4f * Mathf.Clamp(catchSpeed / RainFallSpeed, 0.0f, 2.5f);
     }
 
     /// <summary>
