@@ -269,7 +269,7 @@ public sealed partial class ScreenEffects : CanvasLayer
         // Smoothing uses a 0.5 s time constant, independent of frame rate: after 0.5 s the value
         // is about 63% of the way there. While submerged this is not updated, so it resumes from
         // its old value.
-        _travelSpeed = Mathf.Lerp(_travelSpeed, speed, 1f - Mathf.Exp(-dt / 0.5f));
+        _travelSpeed = Mathf.Lerp(_travelSpeed, speed, 1f - Mathf.Exp(-dt / ScreenFxModel.SpeedLag));
 
         return new Targets(
             ScreenFxModel.Cold(temperature),
@@ -464,7 +464,7 @@ public sealed partial class ScreenEffects : CanvasLayer
             // The lub at the top of the beat, the dub 0.17 of a beat after it.
             if (Crossed(heartBefore, _heartPhase, 0f))
                 Sfx.PlayFlat(SfxCue.HeartLub, db);
-            else if (Crossed(heartBefore, _heartPhase, 0.17f))
+            else if (Crossed(heartBefore, _heartPhase, ScreenFxModel.DubPhase))
                 Sfx.PlayFlat(SfxCue.HeartDub, db);
         }
 
