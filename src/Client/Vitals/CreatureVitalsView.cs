@@ -221,7 +221,7 @@ public sealed partial class CreatureVitalsView : Control
             // Fade out over the last stretch before MaxDistance.
             float distance = (float)cameraPos.DistanceTo(head);
             // At 30 m the bar is at full strength, at 35 m it is at half, and at 40 m it is gone.
-            float distanceFade = 1f - Mathf.Clamp((distance - FadeStartDistance) / BarLift, 0f, 1f);
+            float distanceFade = 1f - Mathf.Clamp((distance - FadeStartDistance) / 10f, 0f, 1f);
             float fade = opacity * distanceFade;
             if (fade <= 0.01f)
             {
