@@ -312,7 +312,7 @@ public sealed partial class VitalsCompactView : PanelContainer
         {
             // At 7 radians per second, one throb lasts about 0.9 s. The colour changes every
             // frame, so while any need is critical the canvas redraws every frame.
-            float urgency = 0.6f + WarnBelow * Mathf.Sin(_pulse * 7f); // throbs between 0.2 and 1.0
+            float urgency = 0.6f + 0.4f * Mathf.Sin(_pulse * 7f); // throbs between 0.2 and 1.0
             return new Color(0.95f, 0.30f, 0.28f, urgency);
         }
 
