@@ -106,9 +106,9 @@ namespace Zalteno.Core.Client
                 ? 0f
                 : Mathf.Clamp(1f - sinceShot / ShotKickMsec, 0f, 1f);
 
-            // The clamp applies before the kick is added, so the gap can exceed NearbyDeathRadius
+            // The clamp applies before the kick is added, so the gap can exceed 60 px
             // by up to 7 px right after a shot.
-            target = Mathf.Clamp(target, 3f, NearbyDeathRadius) + 7f * kick;
+            target = Mathf.Clamp(target, 3f, 60f) + ShotKickPx * kick;
             // Exponential smoothing keeps the easing independent of frame rate. At 60 fps, delta
             // is about 0.0167, so each frame closes 1 − e^−0.3 ≈ 26% of the remaining distance.
             _crosshairGap = Mathf.Lerp(_crosshairGap, target, 1f - Mathf.Exp(-delta * 18f));
