@@ -104,7 +104,7 @@ namespace Zalteno.Core.Client
 			var localBody = Session?.LocalClient?.Body;
 			// Other kills are logged only within 60 units of the local body, the same radius as
 			// OnAnyPlayerDied.
-			if (localBody is null || localBody.GlobalPosition.DistanceTo(at) > 60d)
+			if (localBody is null || localBody.GlobalPosition.DistanceTo(at) > NearbyDeathRadius)
 				return;
 
 			var teal = new Color("#8fb3a0");
@@ -146,7 +146,7 @@ namespace Zalteno.Core.Client
 			if (localBody is null || victim == localBody)
 				return;
 
-			if (localBody.GlobalPosition.DistanceTo(victim.GlobalPosition) > 60d)
+			if (localBody.GlobalPosition.DistanceTo(victim.GlobalPosition) > NearbyDeathRadius)
 				return;
 
 			// Stays 0 when the victim's body is not in Session.Bodies. The duplicate check below
