@@ -530,7 +530,7 @@ public sealed partial class SessionHud : Control
             {
                 var origin = camera.GlobalPosition;
                 // 200 units along −Z, which is the camera's forward direction.
-                var to = origin + -camera.GlobalTransform.Basis.Z * 200;
+                var to = origin + -camera.GlobalTransform.Basis.Z * CrosshairTargetRange;
                 // The local body is excluded so the ray does not stop on it. With no body the
                 // default Rid excludes nothing.
                 var rid = Session?.LocalClient?.Body?.GetRid() ?? default;
