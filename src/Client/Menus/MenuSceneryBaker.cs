@@ -105,7 +105,7 @@ public static class MenuSceneryBaker
         // Flattening has to happen before any mesh or scatter is built, so that the terrain,
         // trees, grass and props all sample the terraced surface. The returned height becomes the
         // camp's Y.
-        campPos.Y = FlattenCampsite(surface, campPos, 7.5f, 7.5f);
+        campPos.Y = FlattenCampsite(surface, campPos, MenuTerrain.DefaultCampFlatRadius, MenuTerrain.DefaultCampFlatFeather);
 
         // toMono keeps its vertical component. right is horizontal and points to the camp's right
         // when facing the monolith.
@@ -130,7 +130,7 @@ public static class MenuSceneryBaker
 
         // This builds 64-unit chunks at resolution 32, on a 13 × 15 chunk grid centred ahead of
         // the camp.
-        var terrainMesh = BuildUnifiedTerrainMesh(surface, campPos, monolithPos, 64.0f, 32);
+        var terrainMesh = BuildUnifiedTerrainMesh(surface, campPos, monolithPos, MenuTerrain.DefaultChunkSize, MenuTerrain.DefaultChunkResolution);
         EnsureParentDir(meshPath);
         var err = ResourceSaver.Save(terrainMesh, meshPath, ResourceSaver.SaverFlags.Compress);
         if (err != Error.Ok)
