@@ -444,7 +444,7 @@ public sealed partial class InventoryScreen : MenuScreen, IPadScreen
     }
 
     /// <summary>A slot view, wired to the screen's click, pad and hover handlers.</summary>
-    private SlotView MakeSlot(SlotRef slot, string caption = "", string key = "", int side = 58)
+    private SlotView MakeSlot(SlotRef slot, string caption = "", string key = "", int side = InventoryTheme.SlotSize)
     {
         var view = new SlotView { Slot = slot, Caption = caption, Key = key, Side = side, PadFocusable = true };
         view.Clicked += OnSlotClicked;
@@ -856,7 +856,7 @@ public sealed partial class InventoryScreen : MenuScreen, IPadScreen
         // one gap to the width and dividing by 62 counts whole slots. For example, 400 px gives
         // (400 − 14 + 4) / 62 = 6.3, which is 6 columns (6 × 58 + 5 × 4 + 14 = 382 ≤ 400). A zero
         // width gives −0.16, which floors to −1 and clamps up to 3.
-        var columns = Mathf.Clamp(Mathf.FloorToInt((scroll.Size.X - ChestScrollBar + ChestGap) / (58 + ChestGap)), ChestMinColumns, ChestMaxColumns);
+        var columns = Mathf.Clamp(Mathf.FloorToInt((scroll.Size.X - ChestScrollBar + ChestGap) / (InventoryTheme.SlotSize + ChestGap)), ChestMinColumns, ChestMaxColumns);
         if (grid.Columns != columns) grid.Columns = columns;
     }
 

@@ -37,7 +37,7 @@ public sealed partial class SlotView : Control, IPadFocusDrop
     public string Key { get; init; } = string.Empty;
 
     /// <summary>Slot side in pixels.</summary>
-    public int Side { get; init; } = 58;
+    public int Side { get; init; } = InventoryTheme.SlotSize;
 
     /// <summary>Draw the slot as a holo plate instead of a parchment box.</summary>
     public bool Holo { get; init; }
@@ -82,7 +82,7 @@ public sealed partial class SlotView : Control, IPadFocusDrop
         _caption.HorizontalAlignment = HorizontalAlignment.Center;
         _caption.VerticalAlignment = VerticalAlignment.Center;
         _caption.MouseFilter = MouseFilterEnum.Ignore; // Presses belong to the slot, not the label.
-        _caption.AddThemeFontSizeOverride("font_size", UiKit.Px(Side < 58 ? 12 : 14));
+        _caption.AddThemeFontSizeOverride("font_size", UiKit.Px(Side < InventoryTheme.SlotSize ? 12 : 14));
         _caption.ClipText = true;
         UiKit.Fill(_caption);
         AddChild(_caption);
