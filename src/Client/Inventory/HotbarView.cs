@@ -39,7 +39,7 @@ public sealed partial class HotbarView : Control
 
         for (int i = 0; i < 9; i++)
         {
-            var view = new SlotView { Slot = SlotRef.Main(i), Key = (i + 1).ToString(), Side = 50, Holo = true };
+            var view = new SlotView { Slot = SlotRef.Main(i), Key = (i + 1).ToString(), Side = InventoryTheme.HotbarSlotSize, Holo = true };
             view.Clicked += (slot, _) =>
             {
                 // The lock is checked at click time, so locking the hotbar later needs no rebuild.
