@@ -338,7 +338,7 @@ public sealed partial class InventoryScreen : MenuScreen, IPadScreen
         var paperDoll = new PaperDoll { Body = Body, SizeFlagsHorizontal = SizeFlags.ShrinkCenter };
         column.AddChild(paperDoll);
         foreach (var slot in EquipmentLayout.DisplayOrder)
-            paperDoll.Place(MakeSlot(SlotRef.Equipment(EquipmentLayout.IndexOf(slot)), EquipmentLayout.Caption(slot), side: 50), slot);
+            paperDoll.Place(MakeSlot(SlotRef.Equipment(EquipmentLayout.IndexOf(slot)), EquipmentLayout.Caption(slot), side: PaperDoll.SlotSide), slot);
 
         column.AddChild(new Control { SizeFlagsVertical = SizeFlags.ExpandFill });
         column.AddChild(new HSeparator());
