@@ -720,7 +720,7 @@ public sealed partial class JoinScreen : MenuScreen
 	{
 		if (mouseButtonIndex != (long)MouseButton.Left) return;
 		// The star column does not sort.
-		if (column == 0) return;
+		if (column == StarColumn) return;
 
 		int col = (int)column;
 		if (_sortColumn == col) _sortAscending = !_sortAscending;
