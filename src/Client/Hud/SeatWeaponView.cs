@@ -161,10 +161,9 @@ public sealed partial class SeatWeaponView : Control
         {
             string arc = full ? "360°" : $"ARC {gun.ArcHalfDegrees * 2f:0}°";
             string label = gun.AtLimit ? $"{gun.Title} · ARC LIMIT" : $"{gun.Title} · {arc}";
-            // The box starts 80 left of centre and is 160 wide, so the text is centred only while
-            // BandHalfSpan stays 160.
+            // The box starts 80 left of centre and is 160 wide, so the text is centred.
             DrawString(caption, new Vector2(centre.X - 80f, centre.Y + 20f), label,
-                       HorizontalAlignment.Center, BandHalfSpan, UiKit.Px(10),
+                       HorizontalAlignment.Center, 160f, UiKit.Px(10),
                        gun.AtLimit ? HoloStyle.Amber : HoloStyle.Caption);
         }
     }
