@@ -68,7 +68,7 @@ public sealed partial class Animal : CharacterBody3D
         }
 
         var wantSpeed = (float)_record.Desired.Length();
-        if (wantSpeed < TurnBlend)
+        if (wantSpeed < 0.2f)
         {
             // Mind says the creature isn't trying to move any more: just wind the stuck
             // clock back (the jump may already have been issued this frame).
@@ -194,8 +194,8 @@ public sealed partial class Animal : CharacterBody3D
         if (_record.StuckDuration > 0.25f && CanClearObstacleWithJump(heading, out var clearanceHeight))
         {
             // Needs 0.25 s of being stuck and a passing clearance check before it fires.
-            ExecuteJump(clearanceHeight, heading * Mathf.Max(_record.WalkSpeed * BrakeFactor, 2.6f));
-            _record.JumpCooldown = Mathf.Max(2.5f, _record.Species.JumpCooldownTime * AnimalTripMaxDuration);
+            ExecuteJump(clearanceHeight, heading * Mathf.Max(_record.WalkSpeed * 1.6f, 2.6f));
+            _record.JumpCooldown = Mathf.Max(2.5f, _record.Species.JumpCooldownTime * 1.8f);
         }
         else if (_record.StuckDuration > 0.95f && !IsTouchingTripHazard())
         {
@@ -806,7 +806,7 @@ public sealed partial class Animal : CharacterBody3D
     /// playback rate, and kept between 1.8 and 3.
     /// </summary>
     float MaxRunRate =>
-        Mathf.Clamp(2f / Mathf.Sqrt(Mathf.Max(_record.Species.BodyHeight, 0.1f)), AnimalTripMaxDuration, 3f);
+        Mathf.Clamp(2f / Mathf.Sqrt(Mathf.Max(_record.Species.BodyHeight, 0.1f)), 1.8f, 3f);
 
     bool WantsRun(float speed)
     {
@@ -816,7 +816,7 @@ public sealed partial class Animal : CharacterBody3D
         var steps = WalkPace * 1.5f;
         var stops = RunPace * 0.5f;
         var join = (steps + stops) * 0.5f;
-        return _running ? speed > join * AnimalTripMinDuration : speed > join * 1.1f;
+        return _running ? speed > join * 0.9f : speed > join * 1.1f;
     }
 
     string ClipFor(AnimalState state, float speed)

@@ -609,7 +609,7 @@ public sealed partial class Animal : CharacterBody3D
         StageEnd(Stage.HitRig);
     }
 
-    private bool InWater => _isSwimming || _submersionDepth > TurnBlend;
+    private bool InWater => _isSwimming || _submersionDepth > 0.2f;
 
     private bool IsLaidToRest()
     {
@@ -718,8 +718,8 @@ public sealed partial class Animal : CharacterBody3D
     {
         if (_record.IsDead || _tripped || !force && _tripCooldown > 0.0f)
             return false;
-        // A fumble staggers for at least StairHold (0.45 s) and blocks another for 0.75 s.
-        _record.StaggerTimer = Mathf.Max(_record.StaggerTimer, StairHold);
+        // A fumble staggers for at least 0.45 s and blocks another for 0.75 s.
+        _record.StaggerTimer = Mathf.Max(_record.StaggerTimer, 0.45f);
         _tripCooldown = 0.75f;
         if (obstacleNormal.HasValue && obstacleNormal.Value.LengthSquared() > 0.01f)
         {
@@ -824,7 +824,7 @@ public sealed partial class Animal : CharacterBody3D
         _ragdoll?.Dismiss();
         _ragdoll = null;
         // After standing up, the animal staggers briefly and can't trip again for 3.5 s.
-        _record.StaggerTimer = StairHold;
+        _record.StaggerTimer = 0.45f;
         _tripCooldown = 3.5f;
         GD.Print($"[animal] {Name} ({_record.Species?.Name ?? "Animal"}) stood up naturally from trip.");
     }
