@@ -1004,7 +1004,7 @@ public sealed partial class Animal : CharacterBody3D
         // got, capped at the clip length.
         _rate = rising ? 1f : RateFor(_record.State, speed);
         _player.SpeedScale = _rate;
-        _player.Play((StringName)clip, rising ? 0f : 0.18f);
+        _player.Play((StringName)clip, rising ? 0f : ClipBlend);
 
         // A rise picks up from how far the body has already got.
         if (rising)

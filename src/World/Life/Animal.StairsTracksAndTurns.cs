@@ -192,7 +192,7 @@ public sealed partial class Animal : CharacterBody3D
         Transform3D from = GlobalTransform;
         Vector3 ahead = vel.Normalized();
         // The probe reaches at least 5 cm ahead, so a slow body still touches the riser.
-        Vector3 motion = ahead * Mathf.Max(vel.Length() * delta, 0.05f);
+        Vector3 motion = ahead * Mathf.Max(vel.Length() * delta, StepTouch);
 
         // The foot of the step, if there is a riser ahead at all.
         Vector3? riser = RiserAhead(from, motion, ahead) ?? AnkleRiser(ahead, stepHeight);
@@ -200,7 +200,7 @@ public sealed partial class Animal : CharacterBody3D
         float floorY = (float)from.Origin.Y;
         // The point is taken 6 cm past the foot of the riser, so the ray lands on the tread rather
         // than the face.
-        Vector3 upper = foot + ahead * 0.06f;
+        Vector3 upper = foot + ahead * StepReach;
         // A way over the lip: walkable ground just past the riser, within a step's height.
         RayHit overRay = Rays.Cast(GetWorld3D()?.DirectSpaceState, new Vector3(upper.X, floorY + stepHeight + 0.02f, upper.Z), new Vector3(upper.X, floorY + 0.01f, upper.Z), CollisionMask, GetRid());
         // A landing only counts if it is walkable ground, tilted no more than about 45°.
@@ -211,7 +211,7 @@ public sealed partial class Animal : CharacterBody3D
         Vector3 lift = Vector3.Up * (rise + 0.01f);
         // Both the lift and a 12 cm move forward at the raised height must be free. Otherwise the
         // body stays where it is.
-        if (TestMove(from, lift, null, 0.001f, false, 1) || TestMove(from.Translated(lift), ahead * 0.12f, null, 0.001f, false, 1))
+        if (TestMove(from, lift, null, 0.001f, false, 1) || TestMove(from.Translated(lift), ahead * StepProbe, null, 0.001f, false, 1))
             return;
 
         GlobalPosition = from.Origin + lift;
@@ -308,7 +308,7 @@ public sealed partial class Animal : CharacterBody3D
         {
             // At a 60 Hz tick the offset keeps exp(-0.0167/0.06) ≈ 0.76 of itself, so 0.3 m
             // becomes about 0.23 m. Below 1 mm it snaps to zero.
-            _stepVisualOffset *= Mathf.Exp(-delta / 0.06f);
+            _stepVisualOffset *= Mathf.Exp(-delta / StepSmoothTime);
             if (Mathf.Abs(_stepVisualOffset) < 0.001f) _stepVisualOffset = 0;
         }
         // Drawn while there is an offset, and once more after it reaches zero to put the model back.
@@ -329,7 +329,7 @@ public sealed partial class Animal : CharacterBody3D
         if (_sinceStep < StairStepGap) _stairTimer = StairHold;
         _sinceStep = 0;
         // Only a climb holds off further probes, for 0.25 s.
-        if (rise > 0) _stepGrace = 0.25f;
+        if (rise > 0) _stepGrace = StepGrace;
         // a step is progress, not being stuck
         if (_record is not null) _record.StuckDuration = 0;
     }
