@@ -459,8 +459,8 @@ public static partial class AnimalBrain
                     return;
                 }
 
-                // InvestigateThreshold, 0.3, serves here as the seconds stuck before a detour.
-                if (TryUnwedgeOrPickDetour(record, habitat, record.LastKnown, InvestigateThreshold)) return;
+                // After 0.3 s stuck it takes a detour.
+                if (TryUnwedgeOrPickDetour(record, habitat, record.LastKnown, 0.3f)) return;
 
                 // A quarter of the way from walk to run. A walk of 2 and a run of 6 give 3.
                 float pace = Mathf.Lerp(record.WalkSpeed, record.RunSpeed, 0.25f);
