@@ -382,9 +382,8 @@ public static class BossBrain
                     record.BossMove = BossAction.Charging;
                     record.BossActionTimer = MaxChargeSeconds;
                     record.BossHitWall = false;
-                    // Seeding the burst timer with the grace value makes the first Bilemaw acid
-                    // pool drop 0.25 s into the charge.
-                    record.BossBurstTimer = ChargeLosAbortGrace;
+                    // The first Bilemaw acid pool drops 0.25 s into the charge.
+                    record.BossBurstTimer = 0.25f;
                     habitat.BossFx(record, BossFxKind.ChargeLaunch, record.Position, record.BossChargeDir, 2.5f);
                 }
                 break;
