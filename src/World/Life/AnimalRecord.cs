@@ -247,11 +247,8 @@ public sealed class AnimalRecord : IPerceiver
 	public bool IsActive => Body is not null && GodotObject.IsInstanceValid(Body) && Body.IsInsideTree();
 	public bool IsDead => State == AnimalState.Dead;
 
-	/// <summary>
-	/// 32 here is the same distance as StrayDistance.
-	/// </summary>
 	public bool IsPristine => !IsDead && Health >= MaxHealth
-		&& Position.DistanceSquaredTo(Home) <= 32f * 32f;
+		&& Position.DistanceSquaredTo(Home) <= StrayDistance * StrayDistance;
 
 	/// <summary>
 	/// Returns true only for the blow that kills. Hits on a dead animal return false, so death
