@@ -288,7 +288,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
         ulong began = Time.GetTicksUsec();
         // The time is checked before each step, so at least one step runs each frame, and one slow
         // step can go past 3 ms.
-        while (_warm.Count > 0 && (Time.GetTicksUsec() - began) / 1000.0 < 3.0)
+        while (_warm.Count > 0 && (Time.GetTicksUsec() - began) / 1000.0 < WarmBudgetMs)
         {
             // A failing step is logged and dropped, and the rest of the queue still runs.
             try { _warm.Dequeue()(); }
@@ -420,7 +420,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
         int drained = 0;
         // At most one finished cell is committed per frame. Discarded results don't count against
         // that.
-        while (drained < 1 && _realisedCells.TryDequeue(out var realised))
+        while (drained < CellsPerFrame && _realisedCells.TryDequeue(out var realised))
         {
             _cellsInFlight.Remove(realised.Key);
             var (cellX, cellZ) = UnpackCell(realised.Key);
@@ -639,7 +639,7 @@ public sealed partial class AnimalField : Node, IAnimalHabitat, ISightWorld
             {
                 var animal = _ranked[i].Animal;
                 if (animal.IsActive) _active++;
-                else if (newlyActivated < 1) { Activate(animal); newlyActivated++; _active++; }
+                else if (newlyActivated < MaxActivationsPerTick) { Activate(animal); newlyActivated++; _active++; }
                 else more = true;  // over the frame budget: stays a record this pass
             }
             else Deactivate(_ranked[i].Animal);
