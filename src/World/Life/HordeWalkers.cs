@@ -141,7 +141,7 @@ public sealed partial class HordeWalkers : Node
         var now = Catchup.Now;
         // Twenty real seconds in game seconds: with a 1200-second day, 86400 × 20 / 1200 = 1440
         // game seconds ahead.
-        var ahead = now + 86_400.0 * 20.0 / time.RealSecondsPerInGameDay;
+        var ahead = now + 86_400.0 * LookAheadSeconds / time.RealSecondsPerInGameDay;
         foreach (var horde in pressure.Hordes)
         {
             var at = RoamingHordes.PositionOf(horde, roads, now);
