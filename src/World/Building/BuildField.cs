@@ -799,7 +799,7 @@ public sealed partial class BuildField : Node
         // Every peer hears about every build and derives its own geometry
         // from it.
         Rpc(MethodName.SpawnPiece, id, itemId, position, yaw, item.Durability, true, false);
-        PressureField.Disturb(position, 0.015f);
+        PressureField.Disturb(position, PressureField.PerBuildPiece);
         Place(id, record, true);
         PieceSpawned?.Invoke(itemId, position);
         // Skill and stats go only to remote builders. Host placements with peer 0 earn nothing.
