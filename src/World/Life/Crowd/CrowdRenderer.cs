@@ -327,7 +327,7 @@ public sealed partial class CrowdRenderer : Node3D
 
             float sunk = Mathf.Clamp((state.DeadFor - FallSeconds - LieSeconds) / SinkSeconds, 0, 1);
             // At most it sinks 0.6 units below where it lay.
-            translate += Vector3.Down * (FallSeconds * sunk);
+            translate += Vector3.Down * (0.6f * sunk);
         }
 
         // A fade packs the clip it leaves and the one it heads for together.
