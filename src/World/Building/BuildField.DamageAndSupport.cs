@@ -90,7 +90,7 @@ public sealed partial class BuildField : Node
     for (var s = 0; s < salvage.Count; s++)
     {
       var angle = s * 2.39996f;                      // golden angle: no two pile on one spot
-      var velocity = new Vector3(Mathf.Cos(angle) * BreakRefund, 1.2f, Mathf.Sin(angle) * BreakRefund);
+      var velocity = new Vector3(Mathf.Cos(angle) * 0.8f, 1.2f, Mathf.Sin(angle) * 0.8f);
       // Only stacks that ServerSpawn actually created are counted; a null result is skipped.
       if (drops.ServerSpawn(salvage[s], dropPoint, velocity, Vector3.Zero) is not null) placed++;
     }
@@ -703,9 +703,9 @@ public sealed partial class BuildField : Node
           if (p.Piece is "stove" or "stovepipe" or "chimney_shaft") continue;
           if (!ItemDatabase.Has(p.Piece)) continue;
           // Settlement pieces with a non-unit scale are left out of snapping.
-          if (Mathf.Abs(p.ScaleX - 1f) > HangTolerance
-              || Mathf.Abs(p.ScaleY - 1f) > HangTolerance
-              || Mathf.Abs(p.ScaleZ - 1f) > HangTolerance)
+          if (Mathf.Abs(p.ScaleX - 1f) > 0.05f
+              || Mathf.Abs(p.ScaleY - 1f) > 0.05f
+              || Mathf.Abs(p.ScaleZ - 1f) > 0.05f)
             continue;
           var at = new Vector3(p.X, p.Y, p.Z);
           if (at.DistanceSquaredTo(center) > r2) continue;

@@ -250,7 +250,7 @@ public sealed partial class BuildField
         {
             if (!_records.TryGetValue(id, out BuildRecord record)
                 || BuildingShelter.CoverOf(record) is not { } cover) continue;
-            if (BuildingShelter.Covers(cover, x, eyeY, z, HangTolerance)) return true;
+            if (BuildingShelter.Covers(cover, x, eyeY, z, 0.05f)) return true;
         }
         return false;
     }

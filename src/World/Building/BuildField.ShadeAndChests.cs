@@ -90,9 +90,9 @@ public sealed partial class BuildField : Node
         float rx = (float)dir.X * c - (float)dir.Z * s, ry = (float)dir.Y, rz = (float)dir.X * s + (float)dir.Z * c;
 
         // The Y slab runs from 0 to the full height, so a piece's position is its base, not its
-        // middle. The half-depth never drops below RoofedSkyLight, so even the thinnest piece
+        // middle. The half-depth never drops below 0.1, so even the thinnest piece
         // keeps some thickness to hit.
-        float hw = (float)size.X * 0.5f, midY = (float)size.Y, side = Mathf.Max((float)size.Z * 0.5f, RoofedSkyLight);
+        float hw = (float)size.X * 0.5f, midY = (float)size.Y, side = Mathf.Max((float)size.Z * 0.5f, 0.1f);
 
         // Each axis narrows [t0, t1]. The ray is inside the box only while all three slabs
         // overlap, which means t1 >= t0 at the end.
