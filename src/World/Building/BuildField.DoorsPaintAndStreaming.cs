@@ -490,7 +490,7 @@ public sealed partial class BuildField
     {
         if (foci.Count != _streamedFoci.Count) return true;
         for (int i = 0; i < foci.Count; i++)
-            if (foci[i].DistanceSquaredTo(_streamedFoci[i]) >= 256f) return true;
+            if (foci[i].DistanceSquaredTo(_streamedFoci[i]) >= RestreamDistance * RestreamDistance) return true;
         return false;
     }
 
@@ -522,8 +522,8 @@ public sealed partial class BuildField
         // Keep ranges sit 40 units beyond the ranges that bring things back: dynamic pieces spawn
         // within 240 and static pieces stay to 280; chunks queue within 263 and stay to 303. A
         // focus moving near the edge therefore does not make content flicker in and out.
-        const float StaticPieceKeepRangeSq = 280f * 280f;
-        const float DynamicPieceKeepRangeSq = 240f * 240f;
+        const float StaticPieceKeepRangeSq = StreamOutRadius * StreamOutRadius;
+        const float DynamicPieceKeepRangeSq = StreamInRadius * StreamInRadius;
         const float ChunkKeepRangeSq = 303f * 303f;
         const float ChunkQueueRangeSq = 263f * 263f;
 
