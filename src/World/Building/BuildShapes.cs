@@ -371,7 +371,7 @@ public static class BuildShapes
         float jamb = Mathf.Min(0.32f, width * 0.22f);
         // The lintel is 0.12 of the height, capped at 0.15. For width 2 and height 2.5: jamb 0.32,
         // lintel 0.15, inner width 1.36, and each cap 0.22.
-        float lintel = Mathf.Min(0.15f, height * RoofSkin);
+        float lintel = Mathf.Min(0.15f, height * 0.12f);
 
         body.Box(new Vector3(jamb, height, depth),
             new Vector3(-(width - jamb) * 0.5f, height * 0.5f, 0.0f));
@@ -380,7 +380,7 @@ public static class BuildShapes
         body.Box(new Vector3(width - 2.0f * jamb, lintel, depth),
             new Vector3(0.0f, height - lintel * 0.5f, 0.0f));
 
-        float cap = Mathf.Min(0.22f, (width - 2.0f * jamb) * HouseRise);
+        float cap = Mathf.Min(0.22f, (width - 2.0f * jamb) * 0.18f);
 
         foreach (float side in new[] { -1.0f, 1.0f })
         {
