@@ -13,11 +13,6 @@ public partial class CampfireFire : Node3D
 {
     private const float FlameBuoyancyY = 0.58f;
     private const float SparkBuoyancyY = 0.6f;
-    /// <summary>
-    /// SparkBuoyancyY and BaseFlameTurbulence are also reused as plain numbers in the shared plume
-    /// sheets and the main flame's minimum scale. Changing them changes those shapes too, not just
-    /// buoyancy and turbulence.
-    /// </summary>
     private const float SmokeBuoyancyY = 0.36f;
     private const float BaseFlameTurbulence = 0.3f;
     private const float BaseSparkTurbulence = 0.58f;
@@ -324,13 +319,13 @@ public partial class CampfireFire : Node3D
             new(new Vector3(0f, 0.01f, 0f), MathF.PI / 2f, 0.54f, 0.78f, BaseY: -0.05f, SubdivideY: 8, Seed: 0.63f, CoreBoost: 0.2f, WindBend: 1f, Gain: 0.96f),
             new(new Vector3(0f, 0.01f, 0f), MathF.PI * 0.75f, 0.54f, 0.78f, BaseY: -0.05f, SubdivideY: 8, Seed: 0.89f, CoreBoost: 0.2f, WindBend: 1f, Gain: 0.96f),
             // A second, shorter and offset layer gives the halo and mid plume more depth/structure without adding nodes.
-            new(new Vector3(0f, 0.01f, 0f), MathF.PI / 6f, 0.32f, 0.46f, BaseY: -0.03f, SubdivideY: 6, Seed: 0.23f, CoreBoost: 0.86f, WindBend: SparkBuoyancyY, Gain: 1.12f),
-            new(new Vector3(0f, 0.01f, 0f), MathF.PI / 2f, 0.32f, 0.46f, BaseY: -0.03f, SubdivideY: 6, Seed: 0.57f, CoreBoost: 0.86f, WindBend: SparkBuoyancyY, Gain: 1.12f),
-            new(new Vector3(0f, 0.01f, 0f), MathF.PI * 5f / 6f, 0.32f, 0.46f, BaseY: -0.03f, SubdivideY: 6, Seed: 0.83f, CoreBoost: 0.86f, WindBend: SparkBuoyancyY, Gain: 1.12f),
+            new(new Vector3(0f, 0.01f, 0f), MathF.PI / 6f, 0.32f, 0.46f, BaseY: -0.03f, SubdivideY: 6, Seed: 0.23f, CoreBoost: 0.86f, WindBend: 0.6f, Gain: 1.12f),
+            new(new Vector3(0f, 0.01f, 0f), MathF.PI / 2f, 0.32f, 0.46f, BaseY: -0.03f, SubdivideY: 6, Seed: 0.57f, CoreBoost: 0.86f, WindBend: 0.6f, Gain: 1.12f),
+            new(new Vector3(0f, 0.01f, 0f), MathF.PI * 5f / 6f, 0.32f, 0.46f, BaseY: -0.03f, SubdivideY: 6, Seed: 0.83f, CoreBoost: 0.86f, WindBend: 0.6f, Gain: 1.12f),
             // Three diagonal crown panels, offset off the cardinals, add volume.
-            new(new Vector3(MathF.Cos(0.42f) * 0.095f, 0.01f, MathF.Sin(0.42f) * 0.095f), 0.42f + 0.7f, BaseFlameTurbulence, 0.50f, BaseY: -0.03f, SubdivideY: 5, Seed: 0.19f, CoreBoost: 0.26f, WindBend: 0.92f, Gain: 0.92f),
-            new(new Vector3(MathF.Cos(0.42f + MathF.PI * 2f / 3f) * 0.095f, 0.01f, MathF.Sin(0.42f + MathF.PI * 2f / 3f) * 0.095f), 0.42f + 0.7f + MathF.PI * 2f / 3f, BaseFlameTurbulence, 0.50f, BaseY: -0.03f, SubdivideY: 5, Seed: 0.50f, CoreBoost: 0.26f, WindBend: 0.92f, Gain: 0.92f),
-            new(new Vector3(MathF.Cos(0.42f + MathF.PI * 4f / 3f) * 0.095f, 0.01f, MathF.Sin(0.42f + MathF.PI * 4f / 3f) * 0.095f), 0.42f + 0.7f + MathF.PI * 4f / 3f, BaseFlameTurbulence, 0.50f, BaseY: -0.03f, SubdivideY: 5, Seed: 0.81f, CoreBoost: 0.26f, WindBend: 0.92f, Gain: 0.92f)
+            new(new Vector3(MathF.Cos(0.42f) * 0.095f, 0.01f, MathF.Sin(0.42f) * 0.095f), 0.42f + 0.7f, 0.3f, 0.50f, BaseY: -0.03f, SubdivideY: 5, Seed: 0.19f, CoreBoost: 0.26f, WindBend: 0.92f, Gain: 0.92f),
+            new(new Vector3(MathF.Cos(0.42f + MathF.PI * 2f / 3f) * 0.095f, 0.01f, MathF.Sin(0.42f + MathF.PI * 2f / 3f) * 0.095f), 0.42f + 0.7f + MathF.PI * 2f / 3f, 0.3f, 0.50f, BaseY: -0.03f, SubdivideY: 5, Seed: 0.50f, CoreBoost: 0.26f, WindBend: 0.92f, Gain: 0.92f),
+            new(new Vector3(MathF.Cos(0.42f + MathF.PI * 4f / 3f) * 0.095f, 0.01f, MathF.Sin(0.42f + MathF.PI * 4f / 3f) * 0.095f), 0.42f + 0.7f + MathF.PI * 4f / 3f, 0.3f, 0.50f, BaseY: -0.03f, SubdivideY: 5, Seed: 0.81f, CoreBoost: 0.26f, WindBend: 0.92f, Gain: 0.92f)
         ];
         _sharedPlumeMesh = FireWind.BuildAnchoredFlameMesh(sheetSpecs);
         return _sharedPlumeMesh;
@@ -373,7 +368,7 @@ public partial class CampfireFire : Node3D
             AngleMin = -45f, AngleMax = 45f,
             AngularVelocityMin = -65f, AngularVelocityMax = 65f,
             AnimOffsetMin = 0f, AnimOffsetMax = 1f,
-            ScaleMin = SparkBuoyancyY, ScaleMax = 1.12f,
+            ScaleMin = 0.6f, ScaleMax = 1.12f,
             ScaleCurve = FireWind.SharedScaleCurve(0.5f, 1.05f, 0.24f)
         };
         // BurnStrength is read only at setup. Later suppression changes do not reach this material
