@@ -431,7 +431,7 @@ public partial class CampfireFire : Node3D
             DampingMin = 0.35f,
             DampingMax = 0.85f,
             TurbulenceEnabled = true,
-            TurbulenceNoiseStrength = 0.58f * wind.SparkTurbulence,
+            TurbulenceNoiseStrength = BaseSparkTurbulence * wind.SparkTurbulence,
             TurbulenceNoiseScale = 2.2f,
             AnimOffsetMin = 0f, AnimOffsetMax = 1f,
             ScaleMin = 0.4f, ScaleMax = 1.15f,
