@@ -342,7 +342,7 @@ public sealed partial class WindowLights : Node3D
 			float covered = Mathf.Lerp(1f, 0.1f, celestial.LiveEclipseFactor);
 			if (celestial.SunActive)
 			{
-				directional = celestial.SunEnergy * Interval * sunFade * covered;
+				directional = celestial.SunEnergy * 0.25f * sunFade * covered;
 				colour = colour.Lerp(celestial.SunColor, 0.25f);
 			}
 		}
