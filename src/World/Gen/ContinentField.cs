@@ -31,8 +31,7 @@ public sealed class ContinentField
     private const float ClimateReach = 1.6f;
     private const float LatitudeSpread = 0.18f;
     /// <summary>
-    /// This is used both as the blended climate weight at which strength reaches 1 and as the
-    /// continentalness where relief starts to fade in.
+    /// This is the blended climate weight at which strength reaches 1.
     /// </summary>
     private const float FullStrengthWeight = 0.06f;
     /// <summary>
@@ -525,9 +524,9 @@ public sealed class ContinentField
 
     private float ApplySignatureRelief(Part part, float x, float z, float c, float height)
     {
-        // The weight ramps from 0 at continentalness FullStrengthWeight (0.06) to full at 0.22, so
+        // The weight ramps from 0 at continentalness 0.06 to full at 0.22, so
         // features fade out towards the coast.
-        var weight = TerrainNoise.SmoothStep(FullStrengthWeight, 0.22f, c);
+        var weight = TerrainNoise.SmoothStep(0.06f, 0.22f, c);
         // Below the ramp every feature fades to nothing, so the sea-side faces stay
         // connected to the below-water floor rather than standing on invented relief land.
         if (weight <= 0f) return height;
