@@ -131,7 +131,7 @@ public sealed class ClimateField
         // equator to unbroken forest. The belt is a smooth dip that starts past the equator
         // towards the positive pole, so the equatorial band can still be wet.
         float latitude = z / _preset.WorldRadius;
-        float desertBelt = TerrainNoise.SmoothStep(LocalMoisture, 0.85f, latitude) * 0.45f;
+        float desertBelt = TerrainNoise.SmoothStep(0.30f, 0.85f, latitude) * 0.45f;
         return moisture - desertBelt;
     }
 }
