@@ -620,7 +620,7 @@ public static class SettlementBuildings
             return;
         }
         // Example: depth 6, pitch 1 gives a rise of 3.3.
-        float rise = (builder.depth + TimberFootingMax) / 2f;
+        float rise = (builder.depth + 0.6f) / 2f;
         for (int i = 0; i < type.Cells; i++)
         {
             // End cells are widened by Overhang outward, and the shift keeps their inner edge in
@@ -641,7 +641,7 @@ public static class SettlementBuildings
             const float BlockHigh = 0.4f;
             const float BlockExtent = Overhang;
             // Example: depth 6, pitch 1 gives a column of 3 + 0.6 = 3.6 above the wall top.
-            float rise2 = builder.depth * 0.5f * pitch + TimberFootingMax;
+            float rise2 = builder.depth * 0.5f * pitch + 0.6f;
             builder.Place("stone_foundation", chimneyX, builder.y, chimneyZ, 0f, 1f, BlockExtent, rise2 / BlockHigh, BlockExtent);
             builder.Place("stone_foundation", chimneyX, builder.y + rise2, chimneyZ, 0f, 1f, BlockHigh, 0.25f, BlockHigh);
         }
