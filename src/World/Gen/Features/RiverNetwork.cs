@@ -88,7 +88,7 @@ public sealed class RiverNetwork
     {
         // Margin added to the cell on each side, so nodes just outside it still join the slice
         // that this cell cuts from.
-        float m = 21f;
+        float m = RiverFeature.MaxReach;
         float minX = cellMinX - m;
         float minZ = cellMinZ - m;
         float maxX = cellMinX + cellSize + m;
