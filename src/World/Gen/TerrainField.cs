@@ -363,7 +363,7 @@ public sealed class TerrainField
                     case ContinentLayout.SignatureKind.Mire:
                         // The mire's pool: a shallow pond under the basin.
                         into.Add(new Features.PondFeature(
-                            site.X, site.Z, SignatureSites.MirePoolRadius(site), 2.4f,
+                            site.X, site.Z, SignatureSites.MirePoolRadius(site), SignatureSites.MirePoolDepth,
                             site.RimHeight, SignatureSites.ShapeFor(_featureSeed, site)));
                         break;
                     case ContinentLayout.SignatureKind.Cirque:
