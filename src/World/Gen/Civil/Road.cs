@@ -62,7 +62,7 @@ public sealed class Road
 	public static float ShoulderOf(RoadClass kind) => kind == RoadClass.Tarmac ? 1f : 0.6f;
 
 	/// <summary>The embankment for a height difference: clamp(|dy| * 2 + min, min, max).</summary>
-	public static float EmbankmentFor(float heightDifference) => Math.Clamp(MathF.Abs(heightDifference) * 2 + MinEmbankment, MinEmbankment, MaxEmbankment);
+	public static float EmbankmentFor(float heightDifference) => Math.Clamp(MathF.Abs(heightDifference) * EmbankmentRun + MinEmbankment, MinEmbankment, MaxEmbankment);
 
 	/// <summary>The road's designed surface height at the world position - the closest segment's own
 	/// projection, interpolated along it. An empty road answers 0, never NaN.</summary>
