@@ -52,7 +52,7 @@ public static class BerrySeason
         => float.IsNaN(position) ? -1
             : Stage(position, BilberryRipens) - EarliestLag
                 | (Stage(position, BilberryRipens + BilberryLasts) - EarliestLag) << 5
-                | (Stage(position, LingonberryRipens) - EarliestLag) << LatestLag
+                | (Stage(position, LingonberryRipens) - EarliestLag) << 10
                 | (Stage(position, LingonberryRipens + LingonberryLasts) - EarliestLag) << 15;
 
     /// <summary>
