@@ -74,7 +74,7 @@ public static class BushCuts
 
 	/// <summary>Health from size alone: a small berry bush folds at a touch, a tall one takes several
 	/// good blows.</summary>
-	public static float HealthOf(float scale) => RegrowDays + 22f * scale;
+	public static float HealthOf(float scale) => 14f + 22f * scale;
 
 	// ---- cutting tools ----
 	// A tool's contact tags say what it can do. Tags stack on one blade, so a tool that can do two
@@ -101,7 +101,7 @@ public static class BushCuts
 	/// <summary>The taller the stood tree, the tougher the stump it leaves.</summary>
 	public static float StumpHealthOf(float scale) => 40 + 36 * scale;
 	/// <summary>A log already left by a fall.</summary>
-	public static float RottenLogHealthOf(float scale) => 24 + RegrowDays * scale;
+	public static float RottenLogHealthOf(float scale) => 24 + 14f * scale;
 	public const int RottenLogYield = 1;
 	/// <summary>How many logs a felled tree leaves — one, or two for a tall one.</summary>
 	public static int LogsOf(float scale) => scale >= 1.25f ? 2 : 1;
