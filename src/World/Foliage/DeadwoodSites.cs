@@ -46,12 +46,12 @@ public static class DeadwoodSites
         if (WorldSeed.ToUnit(WorldSeed.Hash(seed, cx, cz, 29)) > occupancy) return false;
         // For age 0.5 and moisture 0.4 the stump chance is 0.08 + 0.175 + 0.12 = 0.375, always
         // kept between 0.05 and 0.8.
-        var stump = WorldSeed.ToUnit(WorldSeed.Hash(seed, cx, cz, 30)) < Mathf.Clamp(0.08f + 0.35f * whole.Age + Margin * moisture, 0.05f, 0.8f);
+        var stump = WorldSeed.ToUnit(WorldSeed.Hash(seed, cx, cz, 30)) < Mathf.Clamp(0.08f + 0.35f * whole.Age + 0.3f * moisture, 0.05f, 0.8f);
         var fallen = WorldSeed.ToUnit(WorldSeed.Hash(seed, cx, cz, 31)) < 0.45f;
         // Only fallen wood is limited by slope; upright pieces stay on any slope.
         if (fallen && slope > 24f) return false;
         meshIndex = fallen ? (stump ? 24 : 23) : (stump ? 22 : 21);
-        scale = Mathf.Lerp(0.85f, fallen ? 1.6f : Reach, size);
+        scale = Mathf.Lerp(0.85f, fallen ? 1.6f : 1.7f, size);
         return true;
     }
 
