@@ -219,7 +219,7 @@ public static class Deadwood
             // This is a rotation by -90° about Z with determinant +1, so the winding and normal
             // lengths survive and the index buffer is copied as is. The -1.5 goes with the stem
             // length of 3: a stem spanning Y 0 to 3 lands on X -1.5 to 1.5.
-            layedV[i] = new Vector3(vertices[i].Y - 1.5f, lift - vertices[i].X, vertices[i].Z);
+            layedV[i] = new Vector3(vertices[i].Y - LogHalfLength, lift - vertices[i].X, vertices[i].Z);
             layedN[i] = LayDir(normals[i]);
         }
         var arr = new Godot.Collections.Array();
@@ -251,12 +251,12 @@ public static class Deadwood
     /// its length (scaled with halfLength) and 24 steps around, its spread across the top varying
     /// with a few sine lobes and tapering at both ends. With stemSpace the sheet is turned upright
     /// for a standing trunk.</summary>
-    private static void AddMoss(ArrayMesh mesh, float baseRadius, float topRadius, float lift, float halfLength = 1.5f, bool stemSpace = false)
+    private static void AddMoss(ArrayMesh mesh, float baseRadius, float topRadius, float lift, float halfLength = LogHalfLength, bool stemSpace = false)
     {
         var st = new SurfaceTool();
         st.Begin(Mesh.PrimitiveType.Triangles);
         var rng = new Rng(131);
-        var stretch = halfLength / 1.5f; // the lobe shape stretches, not repeats
+        var stretch = halfLength / LogHalfLength; // the lobe shape stretches, not repeats
         // halfLength 1.5 gives 32 sections, 3 gives 64, and 4.5 or more is capped at 96. Anything
         // at or under 1.5 stays at 32.
         var sections = Mathf.Clamp(Mathf.RoundToInt(32f * stretch), 32, 96);

@@ -231,7 +231,7 @@ public static class DeadwoodSites
                     var acrosswise = (sin * ex) + (cos * ez);
                     // At scale 1.2 a log covers 1.95 to each side of its centre along its length
                     // and 0.686 across it.
-                    if (MathF.Abs(lengthwise) <= (1.5f * site.Scale) + 0.15f && MathF.Abs(acrosswise) <= (0.322f * site.Scale) + Margin) return true;
+                    if (MathF.Abs(lengthwise) <= (Deadwood.LogHalfLength * site.Scale) + 0.15f && MathF.Abs(acrosswise) <= (0.322f * site.Scale) + Margin) return true;
                 }
                 else if (PropMaterial.IsMossPatch(site.Mesh))
                 {
