@@ -733,7 +733,7 @@ public sealed partial class FallingTree : RigidBody3D
         // upright is true once the stem leans at least 60° from vertical; only a trunk mostly down
         // can count as still.
         bool upright = lean >= 60f;
-        bool still = upright && (Sleeping || (LinearVelocity.Length() <= 0.25f && AngularVelocity.Length() <= 0.25f));
+        bool still = upright && (Sleeping || (LinearVelocity.Length() <= RestSpeed && AngularVelocity.Length() <= RestSpeed));
         _stillFor = still ? _stillFor + (float)delta : 0f;
 
         // Settles after RestSeconds of stillness, or at HardStopSeconds however it is moving.
