@@ -139,7 +139,7 @@ public static class GroundCover
         float edge = 4f * wood * bare;
         // The value is 0 at moisture 0.6 and below and 1 at 0.85 and above. Midway, at 0.725, it
         // is 0.5.
-        float wet = GroundCover.Smooth(MinQuality, 0.85f, moisture);
+        float wet = GroundCover.Smooth(0.6f, 0.85f, moisture);
         // shaded is 1 up to 18° and 0 from 32°.
         float shaded = 1f - GroundCover.Smooth(18f, 32f, slope);
 
@@ -157,7 +157,7 @@ public static class GroundCover
         into[1] = mergeable * (0.25f + 0.75f * wood)
                   * (moor + grass * 0.55f + heath * 0.2f);
         // Lingonberry likes the forest's edge, where wood and open ground meet.
-        into[2] = mergeable * (1f - 0.5f * wet) * (0.3f + 0.4f * wood + GroundCover.MinQuality * edge)
+        into[2] = mergeable * (1f - 0.5f * wet) * (0.3f + 0.4f * wood + 0.6f * edge)
                   * (moor * 0.85f + heath * 0.5f + grass * 0.25f + peat * 0.15f);
 
         // Sorrel wants the canopy's shade; clover the open ground between.
@@ -170,8 +170,8 @@ public static class GroundCover
                   * (forest * 1f + heath * 0.45f + pine * 0.35f * wet + spruce * 0.2f * wet
                      + moor * 0.2f * wet);
         into[6] = mergeable * (0.1f + 0.9f * wood)
-                  * (0.4f + GroundCover.MinQuality * GroundCover.Smooth(0.45f, 0.8f, moisture))
-                  * (valley * 1f + grass * GroundCover.MinQuality + forest * 0.45f + moor * 0.35f);
+                  * (0.4f + 0.6f * GroundCover.Smooth(0.45f, 0.8f, moisture))
+                  * (valley * 1f + grass * 0.6f + forest * 0.45f + moor * 0.35f);
         // Ivy runs along the forest's edge on damp ground.
         into[7] = mergeable * shaded * (0.25f + 0.75f * edge) * (0.35f + 0.65f * GroundCover.Smooth(0.4f, 0.75f, moisture))
                   * (grass * 0.8f + pine * 0.45f + birch * 0.3f + spruce * 0.25f + valley * 0.2f + forest * 0.15f);
@@ -810,9 +810,8 @@ public static class GroundCover
         Vector3 br = from + (across * baseWidth * 0.5f);
         Vector3 tl = to + (across * tipWidth * 0.5f);
         Vector3 tr = to - (across * tipWidth * 0.5f);
-        // Blades bias their normals by MinQuality. Changing that density threshold also changes
-        // how every blade lights.
-        GroundCover.Quad(st, bl, br, tl, tr, uv, MinQuality);
+        // Blades bias their normals by 0.6.
+        GroundCover.Quad(st, bl, br, tl, tr, uv, 0.6f);
     }
 
     /// <summary>One leaf: a tilted triangle pair from the root out to the tip.</summary>
