@@ -73,7 +73,7 @@ public static class GrassBlade
                 LeanZ: MathF.Sin(leanAngle),
                 HeightScale: Mathf.Lerp(TallestBlade, 0.62f, i / (float)(BladesPerInstance - 1))
                     * Mathf.Lerp(0.92f, 1f, (float)rng.NextDouble()),
-                WidthScale: Mathf.Lerp(0.85f, TallestBlade, (float)rng.NextDouble()),
+                WidthScale: Mathf.Lerp(0.85f, 1.15f, (float)rng.NextDouble()),
                 Shade: (float)rng.NextDouble());
         }
         return layout;
