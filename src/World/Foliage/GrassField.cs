@@ -303,7 +303,7 @@ public sealed partial class GrassField : Node3D
             // Coarsening must clear a threshold by one metre. Example: at LOD 0 and 15.5 m, held
             // is 14.5, so the tile stays at 0; only at 16 m does it drop to 1. Moving to a finer
             // LOD is immediate, and the floor wins over both.
-            var held = distance - 1f;
+            var held = distance - LodHysteresis;
             desired = Math.Max(floor, Math.Max(current,
                 held >= 32f ? 2
                     : held >= 15f ? 1
