@@ -80,14 +80,14 @@ public static class TreeMaterial
         ? ResourceLoader.Load<Texture2D>(EndGrainPath)
         : null;
 
-    public static float FadeEnd { get; private set; } = 150.0f;
+    public static float FadeEnd { get; private set; } = DefaultFadeEnd;
 
     /// <summary>The world's current stream/cull range for trees.</summary>
-    public static float StreamRange { get; private set; } = 150.0f;
+    public static float StreamRange { get; private set; } = DefaultFadeEnd;
 
     /// <summary>The operator's own range — what SetRange sets. Travel-driven
     /// retraction works down from this and back up to it.</summary>
-    public static float BaseFadeEnd { get; private set; } = 150.0f;
+    public static float BaseFadeEnd { get; private set; } = DefaultFadeEnd;
 
     /// <summary>When false, <see cref="FollowTravel(float)"/> holds the range at
     /// <see cref="BaseFadeEnd"/>.</summary>
