@@ -145,7 +145,7 @@ public static class SeabedFlora
         float cold = 1f - Smooth(0.35f, 0.8f, warmth);
         // Ramps from 0 at depth 0.6 (MinDepth) to 1 at depth 1, so shallow-edge flora fades in.
         // Kelp and sea fans skip it because their own depth ramps start deeper.
-        float submerged = Smooth(0.6f, 1f, depth);
+        float submerged = Smooth(MinDepth, 1f, depth);
         into[(int)Kind.Eelgrass] = submerged * soft * soft * Smooth(0.6f, 1.6f, depth) * (1f - Smooth(5f, 9f, depth))
             * (0.75f + 0.25f * Smooth(0f, 0.4f, warmth));
         // Example for depth 3, rock 0.8, warmth 0.2: cold is 1, wrack is 0.8 × 0.896 ≈ 0.72, and
