@@ -241,8 +241,8 @@ public sealed partial class DepositScatter : Node3D
 
         // Jitters the deposit to between 0.15 and 0.85 of the cell, 3.6 m to 20.4 m into a 24 m
         // cell. ScanGrid repeats this formula and the two must stay identical.
-        float jx = cx + SinkDepth + 0.7f * WorldSeed.ToUnit(WorldSeed.Hash(seed, cx, cz, 121));
-        float jz = cz + SinkDepth + 0.7f * WorldSeed.ToUnit(WorldSeed.Hash(seed, cx, cz, 122));
+        float jx = cx + 0.15f + 0.7f * WorldSeed.ToUnit(WorldSeed.Hash(seed, cx, cz, 121));
+        float jz = cz + 0.15f + 0.7f * WorldSeed.ToUnit(WorldSeed.Hash(seed, cx, cz, 122));
         x = jx * CellSize;
         z = jz * CellSize;
         float height = surface.Height(x, z);
@@ -395,8 +395,8 @@ public sealed partial class DepositScatter : Node3D
                 if (WorldSeed.ToUnit(WorldSeed.Hash(seed, cx, cz, 120)) > DensityByRing[(int)ring] * MaxBiomeDensity) continue;
 
                 // Tests the jittered point, not the cell centre, against the radius.
-                float x = (cx + SinkDepth + 0.7f * WorldSeed.ToUnit(WorldSeed.Hash(seed, cx, cz, 121))) * CellSize;
-                float z = (cz + SinkDepth + 0.7f * WorldSeed.ToUnit(WorldSeed.Hash(seed, cx, cz, 122))) * CellSize;
+                float x = (cx + 0.15f + 0.7f * WorldSeed.ToUnit(WorldSeed.Hash(seed, cx, cz, 121))) * CellSize;
+                float z = (cz + 0.15f + 0.7f * WorldSeed.ToUnit(WorldSeed.Hash(seed, cx, cz, 122))) * CellSize;
                 float dx = (float)(x - focus.X), dz = (float)(z - focus.Y);
                 if (dx * dx + dz * dz > radiusSq) continue;
                 if (!TryPlace(surface, cx, cz, out Vector3 at, out DepositKind? kind, out _)) continue;
@@ -589,8 +589,8 @@ public sealed partial class DepositScatter : Node3D
             float spread = (float)(rng.RandfRange(0.75f, 1.25f) * kind.Size);
             // The nucleus is 1.15 × Size, and each outer lump 0.45–0.7 of that.
             float size = (float)(p == 0
-                ? 1.15f * kind.Size
-                : 1.15f * kind.Size * rng.RandfRange(0.45f, 0.7f));
+                ? CoreRadius * kind.Size
+                : CoreRadius * kind.Size * rng.RandfRange(0.45f, 0.7f));
             // So one stack is not one shape repeated.
             var spin = new Vector3(
                 (float)rng.RandfRange(0, Mathf.Tau),
@@ -779,7 +779,7 @@ public sealed partial class DepositScatter : Node3D
                 float velNorm = (float)t.Velocity.Dot(groundNormal);
                 // Removes the inward normal velocity and 15 % more, so a landing leaves a slight
                 // rebound. Example: -2 m/s into the ground becomes +0.3 m/s out of it.
-                if (velNorm < 0) t.Velocity -= groundNormal * velNorm * CoreRadius;
+                if (velNorm < 0) t.Velocity -= groundNormal * velNorm * 1.15f;
                 t.Velocity.X *= Mathf.Exp(-4.5f * dt);
                 t.Velocity.Z *= Mathf.Exp(-4.5f * dt);
 
@@ -840,8 +840,8 @@ public sealed partial class DepositScatter : Node3D
             float orbit = (float)((p * Mathf.Tau / Mathf.Max(1, count - 1)) + rng.RandfRange(-0.4f, 0.4f));
             float spread = (float)(rng.RandfRange(0.75f, 1.25f) * kind.Size);
             float size = (float)(p == 0
-                ? 1.15f * kind.Size
-                : 1.15f * kind.Size * rng.RandfRange(0.45f, 0.7f));
+                ? CoreRadius * kind.Size
+                : CoreRadius * kind.Size * rng.RandfRange(0.45f, 0.7f));
             // Consumes the three spin draws and the squash draw without using them, so the next
             // piece's orbit, spread and size are read at the same point of each piece's draw
             // pattern.
