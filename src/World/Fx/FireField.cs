@@ -211,7 +211,7 @@ public sealed partial class FireField : Node
         if (!TryConsumeFuelCanPour(inv, out _)) return false;
         // A can poured on open water does nothing: the ignition path refuses to light a pool there.
         Environment e = SampleEnvironment(GetSpace(), pos, out _);
-        if (e.WaterDepthM > 0.04f)
+        if (e.WaterDepthM > FireSpreadModel.SubmergeDepthM)
         {
             inv.Notify("The fuel washes away on open water.");
             return false;
@@ -343,10 +343,10 @@ public sealed partial class FireField : Node
         if (InCampWard(spill.Position)) return false;
         // Same open-water / rain gate as grass and prop ignition.
         Environment env = SampleEnvironment(GetSpace(), spill.Position, out bool shelteredSpill);
-        if (env.WaterDepthM > 0.04f) return false;
+        if (env.WaterDepthM > FireSpreadModel.SubmergeDepthM) return false;
         if ((shelteredSpill ? 0f : env.RainIntensity) >= 0.95f) return false;
         // Fuel mass sets the flame size.
-        float scale = Mathf.Clamp(0.88f + spill.Litres * 0.18f, 0.9f, MinFireSpacing);
+        float scale = Mathf.Clamp(0.88f + spill.Litres * 0.18f, 0.9f, 1.65f);
         spill.Burning = true;
         // Ignited mass; a refuel may grow it.
         spill.BurnCapacityLitres = MathF.Max(spill.Litres, 0.25f);
@@ -387,7 +387,7 @@ public sealed partial class FireField : Node
         ServerTryIgniteNear(spill.Position, heat: 2.6f, radius: spill.Radius + 1.85f,
             allowGroundPatch: false, maxIgnitions: 2);
         // Players and animals standing in the pool catch fire.
-        ServerIgniteLivingNear(spill.Position, spill.Radius + MinFuelFireSpacing, 6f);
+        ServerIgniteLivingNear(spill.Position, spill.Radius + 0.85f, 6f);
         return true;
     }
 
@@ -565,7 +565,7 @@ public sealed partial class FireField : Node
             if (!float.IsPositiveInfinity(threshold) && heat >= threshold)
             {
                 long id = BushCuts.IdAt((float)ground.X, (float)ground.Z);
-                if (ServerIgniteSpot(ground, MaterialKind.Brush, FireTargetKind.GroundBrush, id, MinFuelFireSpacing, 0.45f))
+                if (ServerIgniteSpot(ground, MaterialKind.Brush, FireTargetKind.GroundBrush, id, 0.85f, 0.45f))
                     lit++;
             }
         }
@@ -580,7 +580,7 @@ public sealed partial class FireField : Node
         if (HasNearbyFire(position, MinFireSpacing)) return false;
         if (InCampWard(position)) return false;
         Environment env = SampleEnvironment(GetSpace(), position, out bool sheltered);
-        if (env.WaterDepthM > 0.04f) return false;
+        if (env.WaterDepthM > FireSpreadModel.SubmergeDepthM) return false;
         float intensity = Mathf.Clamp(initialIntensity, 0.15f, 1f);
         float d = sheltered ? 0f : Mathf.Clamp(env.SurfaceWetness * 0.25f, 0f, 0.4f);
         float s = sheltered ? 0f : Mathf.Clamp(env.SnowCover * 0.3f, 0f, 0.45f);
@@ -1062,7 +1062,7 @@ public sealed partial class FireField : Node
     {
         // Clearings, monoliths, camps and airstrips carry no grass fuel.
         if (Zalteno.Core.World.Foliage.FoliageClearings.Covers(x, z)
-            || Zalteno.Core.World.Landmarks.MonolithSites.Covers(surface.Field, x, z, OnGroundReach)
+            || Zalteno.Core.World.Landmarks.MonolithSites.Covers(surface.Field, x, z, 0.4f)
             || Zalteno.Core.World.Landmarks.CampSites.CoversCampFootprint(surface.Field, x, z)
             || Zalteno.Core.World.Landmarks.AirfieldSites.OnTarmac(surface.Field, x, z))
             return (0f, 0f);
@@ -1223,7 +1223,7 @@ public sealed partial class FireField : Node
                 Vector3 at = rec.Position + Vector3.Up * MathF.Min((float)def.WorldSize.Y * 0.35f, 0.9f);
                 if (at.DistanceSquaredTo(centre) > rSq) continue;
                 float scale = Mathf.Clamp((float)Mathf.Max(def.WorldSize.X, def.WorldSize.Y) * 0.45f,
-                    0.75f, MinFireSpacing);
+                    0.75f, 1.65f);
                 into.Add((new TargetKey(FireTargetKind.BuildPiece, id), at, mat, scale));
             }
         }
@@ -1239,7 +1239,7 @@ public sealed partial class FireField : Node
                 MaterialKind mat = TreeProfiles.MaterialOf(p.MeshIndex, p.Stage);
                 if (!FireSpreadModel.IsFlammable(mat)) continue;
                 Vector3 at = p.Position + Vector3.Up * MathF.Min(p.Height * 0.16f, 1.4f);
-                float scale = Mathf.Clamp(p.Height * 0.11f, MinFuelFireSpacing, 1.95f);
+                float scale = Mathf.Clamp(p.Height * 0.11f, 0.85f, 1.95f);
                 into.Add((new TargetKey(FireTargetKind.Tree, (long)p.Id.Packed), at, mat, scale));
             }
             IReadOnlyList<FallingTree> trunks = fell.Fallen;
@@ -1265,7 +1265,7 @@ public sealed partial class FireField : Node
                 if (!TownDamageField.TryPiece(key, out SettlementBuilding _, out PiecePlacement _, out ItemDefinition def)) continue;
                 MaterialKind mat = Breakage.OfPiece(def);
                 if (!FireSpreadModel.IsFlammable(mat)) continue;
-                float scale = Mathf.Clamp(a * MinFuelFireSpacing, 0.8f, 1.5f);
+                float scale = Mathf.Clamp(a * 0.85f, 0.8f, 1.5f);
                 into.Add((new TargetKey(FireTargetKind.TownPiece, key), at, mat, scale));
             }
         }
@@ -1344,7 +1344,7 @@ public sealed partial class FireField : Node
                 long id = BushCuts.IdAt((float)at.X, (float)at.Z);
                 float scale = PropMaterial.IsFern(g.MeshIndex)
                     ? Mathf.Clamp(g.Buffer[o + 16] * 0.5f, 0.65f, 1.05f)
-                    : Mathf.Clamp(g.Buffer[o + 16] * 0.65f, 0.7f, CampfireHazardReach);
+                    : Mathf.Clamp(g.Buffer[o + 16] * 0.65f, 0.7f, 1.35f);
                 fuel.Items.Add((new TargetKey(FireTargetKind.GroundBrush, id), at, brush, scale, true));
             }
         }
