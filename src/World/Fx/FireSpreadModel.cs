@@ -120,7 +120,7 @@ public static class FireSpreadModel
         Mathf.Clamp(
             0.58f + MathF.Sqrt(MathF.Max(litres, 0.1f)) * 0.42f,
             0.55f,
-            CalmWindMs
+            1.5f
         );
 
     /// <summary>
@@ -158,7 +158,7 @@ public static class FireSpreadModel
         // Calm and dry loses 1/210 L per second. The wind factor caps at 1.975 from 15 m/s up, and
         // full rain multiplies the rate by 5.5.
         var evapRate = litresPerSecond *
-            (1f + Mathf.Clamp(wind / 10f, 0f, CalmWindMs) * 0.65f) *
+            (1f + Mathf.Clamp(wind / 10f, 0f, 1.5f) * 0.65f) *
             (1f + rain * 4.5f + snow * 2.2f);
 
         var next = litres - evapRate * dt;
@@ -279,7 +279,7 @@ public static class FireSpreadModel
         // Refused classes: fine fuel (DM.2) won't catch in moderate rain,
         // snowfall, snow cover or on a soaked surface.
         if (material == MaterialKind.Brush &&
-            (rain >= 0.35f || snow >= FineFuelSnowLimit ||
+            (rain >= FineFuelRainLimit || snow >= FineFuelSnowLimit ||
              cover >= FineFuelSnowCoverLimit || wet >= FineFuelWetLimit))
         {
             return float.PositiveInfinity;
@@ -377,7 +377,7 @@ public static class FireSpreadModel
         for (var step = 1; step <= 2; step++)
         {
             var reach = ShoreReach * step * 0.5f;
-            var wet = 1f - (step - 1) * FineFuelSnowLimit;
+            var wet = 1f - (step - 1) * 0.45f;
             for (var k = 0; k < 6; k++)
             {
                 var angle = k * MathF.Tau / 6f;
@@ -446,7 +446,7 @@ public static class FireSpreadModel
             1f
         );
         // A source smothered down to 0.08 or less passes no heat at all.
-        if (effectiveIntensity <= UpwindFloor)
+        if (effectiveIntensity <= 0.08f)
         {
             return 0f;
         }
@@ -595,15 +595,15 @@ public static class FireSpreadModel
             wetness * 0.025f * (1f - rainResist);
         // Drying runs only while rain is below 0.04. Dry, calm, full flame: 0.04 + 0.11 = 0.15
         // dampness shed per second.
-        var dampOut = rain < SubmergeDepthM
-            ? SubmergeDepthM + flameVent + Mathf.Clamp(wind / 14f, 0f, 1f) * ExtinguishIntensity
+        var dampOut = rain < 0.04f
+            ? 0.04f + flameVent + Mathf.Clamp(wind / 14f, 0f, 1f) * 0.03f
             : 0f;
         dampness = Mathf.Clamp(dampness + (dampIn - dampOut) * dt, 0f, 1f);
 
         // Snow load tracking + wetness handoff.
         var snowGain = snow * (0.3f - rainResist * 0.12f) +
             snowCover * 0.055f * (1f - flame * 0.55f);
-        var snowMelt = snow < SubmergeDepthM
+        var snowMelt = snow < 0.04f
             ? 0.025f + flame * 0.1f
             : 0f;
         // Melt is bounded by the load held before this step's gain, so snowLoad never goes
@@ -611,7 +611,7 @@ public static class FireSpreadModel
         var meltTransfer = Mathf.Min(snowLoad, snowMelt * dt);
         snowLoad = Mathf.Clamp(snowLoad + snowGain * dt - meltTransfer, 0f, 1f);
         dampness = Mathf.Clamp(
-            dampness + meltTransfer * FineFuelSnowLimit,
+            dampness + meltTransfer * 0.45f,
             0f,
             1f
         );
@@ -664,7 +664,7 @@ public static class FireSpreadModel
         var extinguished = nextState.IsExtinguished;
         // Only a cell that goes out with fuel left (over 0.04) while wet is over 0.45 counts as
         // quenched. A cell that simply burns through its fuel gives no steam.
-        var quenchedByWater = extinguished && fuel > SubmergeDepthM && wet > FineFuelSnowLimit;
+        var quenchedByWater = extinguished && fuel > 0.04f && wet > 0.45f;
         var steam = quenchedByWater ? Mathf.Clamp(wet * 0.75f, 0.2f, 0.85f) : 0f;
 
         return new StepResult
@@ -689,8 +689,8 @@ public static class FireSpreadModel
     {
         // Each amount is capped at 1.5 per hit. Water 1 lowers intensity by 0.75 and raises
         // dampness by 0.85.
-        var water = Mathf.Clamp(waterAmount, 0f, CalmWindMs);
-        var snow = Mathf.Clamp(snowAmount, 0f, CalmWindMs);
+        var water = Mathf.Clamp(waterAmount, 0f, 1.5f);
+        var snow = Mathf.Clamp(snowAmount, 0f, 1.5f);
         if (water <= 0.0001f && snow <= 0.0001f)
         {
             return (current, 0f, false);
@@ -709,8 +709,8 @@ public static class FireSpreadModel
         }
 
         // Only a flame above 0.08 before the hit gives steam.
-        var steam = current.Intensity > UpwindFloor
-            ? Mathf.Clamp((water + snow * 0.8f) * (FineFuelSnowLimit + current.Intensity * 0.75f), 0f, 1f)
+        var steam = current.Intensity > 0.08f
+            ? Mathf.Clamp((water + snow * 0.8f) * (0.45f + current.Intensity * 0.75f), 0f, 1f)
             : 0f;
 
         var nextState = new BurnState
@@ -818,15 +818,15 @@ public static class FireSpreadModel
             // about 10 s. Below 0.04 it snaps to 0.
             var drown = (wetTotal - 0.55f) * 0.22f;
             strength = Mathf.Max(0f, strength - drown * dt);
-            if (strength < SubmergeDepthM)
+            if (strength < 0.04f)
             {
                 strength = 0f;
             }
         }
-        else if (strength > UpwindFloor && wetTotal < FineFuelSnowLimit)
+        else if (strength > 0.08f && wetTotal < 0.45f)
         {
             // Dry tender coaxes the sticks back to life.
-            var relight = (FineFuelSnowLimit - wetTotal) * 0.16f;
+            var relight = (0.45f - wetTotal) * 0.16f;
             // Relighting needs wetTotal below 0.45 and strength above 0.08, and bone-dry gains
             // 0.072 per second. Between 0.45 and 0.62 strength holds.
             strength = Mathf.Min(1f, strength + relight * dt);
