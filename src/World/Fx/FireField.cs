@@ -247,9 +247,9 @@ public sealed partial class FireField : Node
             nearestSq = dsq;
             nearest = sp;
         }
-        if (nearest is not null && nearest.Litres < 4f)
+        if (nearest is not null && nearest.Litres < FireSpreadModel.MaxSpillLitres)
         {
-            nearest.Litres = Mathf.Min(4f, nearest.Litres + litres);
+            nearest.Litres = Mathf.Min(FireSpreadModel.MaxSpillLitres, nearest.Litres + litres);
             nearest.Radius = FireSpreadModel.FuelSpillRadius(nearest.Litres);
             if (nearest.Burning)
             {
