@@ -141,7 +141,7 @@ public sealed partial class FireSpotVisual : Node3D, FireWarmth.ISource
             _light = new OmniLight3D
             {
                 Name = "FireLight",
-                Position = new Vector3(0f, SparkBuoyancyY * VisualScale, 0f),
+                Position = new Vector3(0f, 0.85f * VisualScale, 0f),
                 LightColor = new Color(1.0f, 0.50f, 0.16f),
                 LightEnergy = 0f,
                 OmniRange = Mathf.Clamp(11f * VisualScale, 8f, 18f),
@@ -407,7 +407,7 @@ public sealed partial class FireSpotVisual : Node3D, FireWarmth.ISource
             Spread = 24f,
             Gravity = wind.FlameGravity(FlameBuoyancyY),
             InitialVelocityMin = 0.35f,
-            InitialVelocityMax = SparkBuoyancyY,
+            InitialVelocityMax = 0.85f,
             DampingMin = 0.9f,
             DampingMax = 1.65f,
             TurbulenceEnabled = true,
@@ -453,15 +453,15 @@ public sealed partial class FireSpotVisual : Node3D, FireWarmth.ISource
             InitialVelocityMin = 0.9f,
             InitialVelocityMax = 2.6f,
             DampingMin = 0.35f,
-            DampingMax = SparkBuoyancyY,
+            DampingMax = 0.85f,
             TurbulenceEnabled = true,
-            TurbulenceNoiseStrength = SmokeBuoyancyY * wind.SparkTurbulence,
+            TurbulenceNoiseStrength = 0.62f * wind.SparkTurbulence,
             TurbulenceNoiseScale = 2.1f,
             AnimOffsetMin = 0f,
             AnimOffsetMax = 1f,
             ScaleMin = 0.5f,
             ScaleMax = 1.15f,
-            ScaleCurve = ScaleCurve(FlameBuoyancyY, 1f, 0.12f),
+            ScaleCurve = ScaleCurve(0.95f, 1f, 0.12f),
         };
 
         _sparkParticles = new GpuParticles3D
@@ -518,9 +518,9 @@ public sealed partial class FireSpotVisual : Node3D, FireWarmth.ISource
             AngularVelocityMax = 22f,
             AnimOffsetMin = 0f,
             AnimOffsetMax = 1f,
-            ScaleMin = SparkBuoyancyY * VisualScale,
+            ScaleMin = 0.85f * VisualScale,
             ScaleMax = 1.55f * VisualScale,
-            ScaleCurve = ScaleCurve(0.26f, FlameBuoyancyY, 2.35f),
+            ScaleCurve = ScaleCurve(0.26f, 0.95f, 2.35f),
             ColorRamp = new GradientTexture1D { Gradient = _smokeGradient, Width = 32 },
         };
 
@@ -621,7 +621,7 @@ public sealed partial class FireSpotVisual : Node3D, FireWarmth.ISource
                 new Color(0.86f, 0.90f, 0.94f, 0f),
                 new Color(0.82f, 0.86f, 0.90f, 0.42f * Mathf.Min(s, 1f)),
                 new Color(0.78f, 0.82f, 0.86f, 0.20f * Mathf.Min(s, 1f)),
-                new Color(0.75f, 0.80f, SparkBuoyancyY, 0f),
+                new Color(0.75f, 0.80f, 0.85f, 0f),
             ],
         };
 
@@ -634,7 +634,7 @@ public sealed partial class FireSpotVisual : Node3D, FireWarmth.ISource
         var plume = new CpuParticles3D
         {
             Name = "SteamPlume",
-            Mesh = new QuadMesh { Size = new Vector2(SparkBuoyancyY * s, SparkBuoyancyY * s) },
+            Mesh = new QuadMesh { Size = new Vector2(0.85f * s, 0.85f * s) },
             MaterialOverride = puffMat,
             CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
             LocalCoords = false,
