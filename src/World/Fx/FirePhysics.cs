@@ -444,7 +444,7 @@ public static class FirePhysics
         float heightAboveWater,
         float strength = 1f)
     {
-        float size = Mathf.Clamp(blastSize, 0.25f, BlastWaveShellWidth);
+        float size = Mathf.Clamp(blastSize, 0.25f, 4.5f);
         float s = Mathf.Max(strength, 0f);
         // For size 1 the band reaches 4.2 m above or below the surface.
         float bandRadius = 4.2f * size;
