@@ -972,7 +972,7 @@ public static partial class ImpactFX
             }
         }
 
-        HotCore(at, WreckFlameBuoyancyY * size, 0.22f);
+        HotCore(at, 2.4f * size, 0.22f);
         Flash(
             at + Vector3.Up * 0.5f,
             new Color(1f, 0.88f, 0.66f, 1f),
@@ -2130,7 +2130,7 @@ public static partial class ImpactFX
                 _ => new Color(0.45f, 0.4f, 0.33f),
             };
             if (Kind != DebrisFX.Material.Glass)
-                Dust(p, Vector3.Up, dust, BurnStrength + speed * 0.05f, 3, 1f, 1.2f, 0.1f, 0.4f);
+                Dust(p, Vector3.Up, dust, 0.7f + speed * 0.05f, 3, 1f, 1.2f, 0.1f, 0.4f);
             if (Kind == DebrisFX.Material.Glass)
                 Sparks(p, Vector3.Up, 3, 2f, 80f, 0.2f);
             // Only hard materials landing faster than 6 make a hit sound.
