@@ -74,7 +74,7 @@ public sealed partial class SnowTracks : Node3D
 
 	/// <summary>What is left of a print, 1 just stamped, 0 gone — whatever clock aged it.</summary>
 	public static float Remaining(float age, float hold) =>
-		1f - Mathf.SmoothStep(DecalLength, 1f, age / Mathf.Max(hold, 1f));
+		1f - Mathf.SmoothStep(0.4f, 1f, age / Mathf.Max(hold, 1f));
 
 	/// <summary>The multiple of real time the snow clock runs at under this snowfall.</summary>
 	public static float ClockRate(float snowfall) => 1f + FallSpeedup * Mathf.Clamp(snowfall, 0f, 1f);
@@ -319,7 +319,7 @@ public sealed partial class SnowTracks : Node3D
 		density = Mathf.Clamp(density, 0f, 1f);
 		// Size is clamped to 0.1..2. At p = 1 and density 1, scale = 1.3 × 1.1 = 1.43.
 		var scale = Mathf.Lerp(0.9f, 1.3f, p) * Mathf.Lerp(0.8f, 1.1f, density)
-			* Mathf.Clamp(size, GroundDepth, 2.0f);
+			* Mathf.Clamp(size, 0.1f, 2.0f);
 
 		var slot = _next;
 		// When the ring wraps, the slot is taken over whether its print has faded or not, so at
