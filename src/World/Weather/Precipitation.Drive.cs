@@ -140,7 +140,7 @@ public sealed partial class Precipitation : Node3D {
         // full and look sets the rest.
         _rain.AmountRatio = Mathf.Clamp(0.12f * stillDrizzle + look * 0.88f, 0.0f, 1.0f);
         float size = WeatherSample.RainLook(intensity * 0.6f);
-        _rainProcess.ScaleMin = Mathf.Lerp(0.55f, DriftSlabThicknessValue, size);
+        _rainProcess.ScaleMin = Mathf.Lerp(0.55f, 0.85f, size);
         _rainProcess.ScaleMax = Mathf.Lerp(0.95f, 1.35f, size);
 
         // Light rain is fainter; the flash lifts the alpha so lightning lights the rain.
@@ -168,10 +168,10 @@ public sealed partial class Precipitation : Node3D {
 
         _snow.GlobalPosition = viewPoint + Anchor(flakeDrift, cloudLifetime, SnowFallSpeed);
 
-        float mix = Mathf.SmoothStep(SnowColumn, 26.0f, weather.WindSpeed);
+        float mix = Mathf.SmoothStep(12.0f, 26.0f, weather.WindSpeed);
         float founding = Mathf.Clamp(intensity / 1.2f, 0.0f, 1.0f);
         float nativeSnow = Mathf.SmoothStep(0.02f, 0.12f, intensity);
-        _snow.AmountRatio = Mathf.Clamp(0.12f * nativeSnow + founding * SlowestFlake + mix * 0.3f * nativeSnow, 0.0f, 1.0f);
+        _snow.AmountRatio = Mathf.Clamp(0.12f * nativeSnow + founding * 0.72f + mix * 0.3f * nativeSnow, 0.0f, 1.0f);
         _snowProcess.SetShaderParameter(SnowWind, flakeDrift);
         // Sway, eddy and spin reach their maxima at 22 m/s.
         float f = Mathf.Clamp(weather.WindSpeed / 22.0f, 0.0f, 1.0f);
@@ -239,7 +239,7 @@ public sealed partial class Precipitation : Node3D {
         // Snow albedo, darker for greyer or wetter snow.
         Color tint = wind.Tint;
         float wetness = 1.0f - tint.V;
-        float alpha = Mathf.Clamp(0.26f + grounded * 0.45f + wetness * 0.1f + flash * 0.2f, 0.0f, SlowestFlake);
+        float alpha = Mathf.Clamp(0.26f + grounded * 0.45f + wetness * 0.1f + flash * 0.2f, 0.0f, 0.72f);
 
         _driftSurface.SetShaderParameter(PrecipAlbedo,
             new Color(tint.R, tint.G, tint.B, alpha));
@@ -259,7 +259,7 @@ public sealed partial class Precipitation : Node3D {
         }
 
         EnsureTerrainHeightmap(groundPoint);
-        Vector3 driftVector = wind.LimitLength(18.0f) * (DriftSlabThicknessValue + gust * 0.3f);
+        Vector3 driftVector = wind.LimitLength(18.0f) * (0.85f + gust * 0.3f);
         // Even a light breeze keeps the lines moving at 3 m/s.
         if (driftVector.LengthSquared() < 9.0) {
             driftVector = driftVector.Normalized() * 3.0f;
@@ -273,7 +273,7 @@ public sealed partial class Precipitation : Node3D {
         _windLines.GlobalPosition = viewPoint
             + new Vector3(0.0f, 1.4f, 0.0f)
             - streak;
-        _windLines.AmountRatio = Mathf.Clamp(0.15f * Mathf.SmoothStep(0.02f, 0.2f, load) + load * DriftSlabThicknessValue, 0.0f, 1.0f);
+        _windLines.AmountRatio = Mathf.Clamp(0.15f * Mathf.SmoothStep(0.02f, 0.2f, load) + load * 0.85f, 0.0f, 1.0f);
 
         // Wave strength tracks the wind.
         float waveStrength = Mathf.Lerp(0.28f, 0.58f, Mathf.Clamp(load + gust * 0.4f, 0.0f, 1.0f));
@@ -316,7 +316,7 @@ public sealed partial class Precipitation : Node3D {
         EnsureTerrainHeightmap(groundPoint);
 
         float gust = wm?.LiveGust ?? 0.0f;
-        Vector3 velocity = wind.LimitLength(14.0f) * (0.62f + gust * GooseSeasonThreshold);
+        Vector3 velocity = wind.LimitLength(14.0f) * (0.62f + gust * 0.25f);
         float lifetime = (float)_debris.Lifetime;
         Vector3 reach = (velocity * lifetime * 0.4f).LimitLength(16.0f);
 
@@ -335,10 +335,10 @@ public sealed partial class Precipitation : Node3D {
             new Vector3(profile.ColorB.R, profile.ColorB.G, profile.ColorB.B));
         _debrisProcess.SetShaderParameter(DebrisColorC,
             new Vector3(profile.ColorC.R, profile.ColorC.G, profile.ColorC.B));
-        float calmness = Mathf.Clamp(windEffective / RainColumn, 0.0f, 1.0f);
+        float calmness = Mathf.Clamp(windEffective / 18.0f, 0.0f, 1.0f);
         _debrisProcess.SetShaderParameter(DebrisFlutterSpeed,
             Mathf.Lerp(1.0f, 1.9f, calmness));
-        _debrisProcess.SetShaderParameter(DebrisEddySpeed, Mathf.Lerp(SnowFallSpeed, 2.6f,
+        _debrisProcess.SetShaderParameter(DebrisEddySpeed, Mathf.Lerp(1.1f, 2.6f,
             Mathf.Clamp(calmness + gust * 0.35f, 0.0f, 1.0f)));
         _debrisProcess.SetShaderParameter(DebrisTumbleRate, Mathf.Lerp(3.2f, 6.8f, calmness));
 
@@ -620,7 +620,7 @@ public sealed partial class Precipitation : Node3D {
     public static GpuParticles3D CreateSnowfall(Vector3 extents, int amount,
             out ShaderMaterial process, out ShaderMaterial surface) {
         // 4 x 2 flake atlas frames.
-        surface = Surface(PrecipShaderPath, BuildFlakeAtlas(), new Color(1.0f, 1.0f, 1.0f, DriftBoxLift),
+        surface = Surface(PrecipShaderPath, BuildFlakeAtlas(), new Color(1.0f, 1.0f, 1.0f, 0.75f),
             Facing.Particle, 0.45f, 1.8f, 4, 2);
 
         process = new ShaderMaterial {

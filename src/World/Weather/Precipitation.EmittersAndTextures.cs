@@ -71,7 +71,7 @@ public sealed partial class Precipitation
 			Spread = 26f,
 			Gravity = new Vector3(0, -9.8f, 0),
 			InitialVelocityMin = 0.5f,
-			InitialVelocityMax = SnowFallSpeed,
+			InitialVelocityMax = 1.1f,
 			ScaleMin = 0.15f,
 			ScaleMax = 0.45f,
 		};
@@ -137,7 +137,7 @@ public sealed partial class Precipitation
 				Shape = RibbonTrailMesh.ShapeEnum.Cross,
 				Size = 0.065f,
 				Sections = 12,
-				SectionLength = GooseSeasonThreshold,
+				SectionLength = 0.25f,
 				SectionSegments = 2,
 				Curve = windLinesTaper,
 				Material = _windLinesSurface,
@@ -190,7 +190,7 @@ public sealed partial class Precipitation
 		{
 			// Alpha ramps in over the first six rows: row 0 is 0 and row 6 onward is 1.
 			float along = Mathf.Clamp(row / 6f, 0f, 1f);
-			float tip = Mathf.Clamp((H - 1 - row) / WaterProbeDown, 0f, 1f);
+			float tip = Mathf.Clamp((H - 1 - row) / 10f, 0f, 1f);
 			float vis = along * tip;
 			for (int col = 0; col < W; col++)
 			{
@@ -353,7 +353,7 @@ public sealed partial class Precipitation
 			// |hex - R| - width is a band of that width around a hexagon of radius R.
 			d = MathF.Min(d, MathF.Abs(hex - shape.RingRadius) - shape.ArmWidth);
 			// A second, fainter band between core and ring so the structure reads.
-			d = MathF.Min(d, MathF.Abs(hex - shape.RingRadius * 0.58f) - shape.ArmWidth * DriftBoxLift);
+			d = MathF.Min(d, MathF.Abs(hex - shape.RingRadius * 0.58f) - shape.ArmWidth * 0.75f);
 		}
 
 		// Zero or negative arm length returns the core alone. This also keeps the division by
@@ -434,8 +434,8 @@ public sealed partial class Precipitation
 		{
 			for (int x = 0; x < W; x++)
 			{
-				float nx = (x + 0.5f) / Radius * 2f - 1f;
-				float ny = (y + 0.5f) / Radius * 2f - 1f;
+				float nx = (x + 0.5f) / W * 2f - 1f;
+				float ny = (y + 0.5f) / H * 2f - 1f;
 				float dist = MathF.Sqrt(nx * nx + ny * ny);
 				float fall = Mathf.Clamp(1f - dist * dist, 0f, 1f);
 				float alpha = fall * fall;
@@ -464,13 +464,13 @@ public sealed partial class Precipitation
 				// The weights sum to 1.0, so bump stays in 0..1.
 				float bump = 0.50f * PuffNoise(u * 3f, v * 3f)
 						   + 0.26f * PuffNoise(u * 6f, v * 6f)
-						   + 0.15f * PuffNoise(u * SnowColumn, v * SnowColumn)
+						   + 0.15f * PuffNoise(u * 12.0f, v * 12.0f)
 						   + 0.09f * PuffNoise(u * 24f, v * 24f);
 				float mound = 1f - Mathf.SmoothStep(0.15f, 1f, r);
 				// The mound term removes noise toward the edge, and the 0.18 offset cuts low bumps
 				// to nothing.
 				float high = Mathf.Clamp(bump * 1.25f - (1f - mound) - 0.18f, 0f, 1f);
-				float layered = Mathf.SmoothStep(0f, DriftBoxLift, high) * mound * DriftSlabThicknessValue;
+				float layered = Mathf.SmoothStep(0f, 0.75f, high) * mound * 0.85f;
 				image.SetPixel(px, py, new Color(1f, 1f, 1f, layered));
 			}
 		}
@@ -497,9 +497,9 @@ public sealed partial class Precipitation
 				// fractional offsets shift the pattern without breaking the wrap. Weights sum to
 				// 1.0 here and in the high band.
 				float low = 0.55f * TileNoise(x * 2f, y * 8f, 2, 8)
-						  + 0.30f * TileNoise(x * 4f + 0.23f, y * Radius + 0.41f, 4, 16)
+						  + 0.30f * TileNoise(x * 4f + 0.23f, y * 16.0f + 0.41f, 4, 16)
 						  + 0.15f * TileNoise(x * 8f + 0.61f, y * 32f + 0.17f, 8, HabitatRes);
-				float high = 0.60f * TileNoise(x * Radius + 0.37f, y * Radius + 0.71f, 16, 16)
+				float high = 0.60f * TileNoise(x * 16.0f + 0.37f, y * 16.0f + 0.71f, 16, 16)
 						   + 0.40f * TileNoise(x * 32f + 0.13f, y * 32f + 0.59f, HabitatRes, HabitatRes);
 				image.SetPixel(px, py, new Color(low, high, 0f, 1f));
 			}

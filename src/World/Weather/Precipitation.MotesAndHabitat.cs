@@ -102,7 +102,7 @@ public sealed partial class Precipitation : Node3D
     /// </summary>
     public static Vector3 MoteShare(Vector4 seasons, float sunAltitudeDeg, float temperatureC, float windSpeed, float rainMmH, float fogDensity)
     {
-        float sunUp = Mathf.SmoothStep(-2f, SnowColumn, sunAltitudeDeg); // buds and pollen want daylight
+        float sunUp = Mathf.SmoothStep(-2f, 12.0f, sunAltitudeDeg); // buds and pollen want daylight
         float dark = 1f - Mathf.SmoothStep(-9f, -1f, sunAltitudeDeg); // the drift wants the night
 
         // The first season weight counts fully and the second at 0.45.
@@ -115,15 +115,15 @@ public sealed partial class Precipitation : Node3D
         // Fog density of 0.125 or more keeps buds and pollen out of the air; the drift ignores
         // fog.
         float aloft = falling * (1.0f - Mathf.Clamp(fogDensity * 8f, 0f, 1f));
-        float budding = willows * sunUp * Mathf.SmoothStep(7f, Radius, temperatureC) * canopyWind * aloft;
+        float budding = willows * sunUp * Mathf.SmoothStep(7f, 16.0f, temperatureC) * canopyWind * aloft;
 
         float drift = (seasons.Y + 0.12f * seasons.X + 0.1f * seasons.Z) * dark
-            * Mathf.SmoothStep(DriftFadeInner, RainColumn, temperatureC) * canopyWind * falling;
+            * Mathf.SmoothStep(11f, 18.0f, temperatureC) * canopyWind * falling;
 
         // Pollen needs a breeze but thins out in a gale.
         float pollen = (seasons.X * 0.75f + seasons.Y * 0.35f)
-            * sunUp * Mathf.SmoothStep(7f, Radius, temperatureC)
-            * Mathf.SmoothStep(0.5f, 2.5f, windSpeed) * (1f - 0.7f * Mathf.SmoothStep(7f, RainColumn, windSpeed))
+            * sunUp * Mathf.SmoothStep(7f, 16.0f, temperatureC)
+            * Mathf.SmoothStep(0.5f, 2.5f, windSpeed) * (1f - 0.7f * Mathf.SmoothStep(7f, 18.0f, windSpeed))
             * aloft * 0.05f;
 
         return new Vector3(

@@ -108,7 +108,7 @@ public sealed partial class Precipitation : Node3D
 		}
 		var trees = Core.World.WorldRuntime.Current?.Trunks;
 		// The starting best of 6400 m² means only trees within 80 m qualify.
-		TreeTrunk best = null; float bd = 80f * 80f;
+		TreeTrunk best = null; float bd = SpawnLiftRange * SpawnLiftRange;
 		if (trees != null) foreach (var t in trees.Standing)
 		{
 			if (!GodotObject.IsInstanceValid(t) || t.Placement.Height < 5) continue;
@@ -222,7 +222,7 @@ public sealed partial class Precipitation : Node3D
 		double now = Time.GetTicksMsec() / 1000.0;
 		// A gale widens the startle distance to 30 m. The close-approach test below stays at 8.5
 		// m.
-		float startleDist = weather.WindSpeed > GaleWindThreshold ? 30f : 8.5f;
+		float startleDist = weather.WindSpeed > GaleWindThreshold ? 30f : StartleRange;
 
 		// settle first: walk resting birds back into trees whose birds have
 		// spent enough time away, so the canopy fills up again.
@@ -373,7 +373,7 @@ public sealed partial class Precipitation : Node3D
 		{
 			// The first call comes 0.25 to 0.85 s after launch, and each later call 0.9 to 2.0 s
 			// after the one before. The sound is placed where the flock will be at that moment.
-			float at = GooseSeasonThreshold + GD.Randf() * 0.6f;
+			float at = 0.25f + GD.Randf() * 0.6f;
 			for (int i = 0; i < callCount; i++)
 			{
 				// Copy the current start time into a per-iteration local. The lambda captures the
@@ -504,7 +504,7 @@ public sealed partial class Precipitation : Node3D
 			snowSlide > 0.01f ? snowSlide / fall : 0f));
 		_canopyProcess.SetShaderParameter(DriftWind, shedWind);
 		// Wind over 18: at 9 m/s gel is 0.5, giving a flutter speed of 1.4.
-		float gel = Mathf.Clamp(windSpeed / RainColumn, 0, 1);
+		float gel = Mathf.Clamp(windSpeed / 18.0f, 0, 1);
 		_canopyProcess.SetShaderParameter(DebrisFlutterSpeed, Mathf.Lerp(0.9f, 1.9f, gel));
 		_canopyProcess.SetShaderParameter(DebrisEddySpeed, Mathf.Lerp(0.9f, 2.6f,
 			Mathf.Clamp(gel + gust * 0.35f, 0, 1)));
