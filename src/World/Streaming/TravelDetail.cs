@@ -183,10 +183,9 @@ public static class TravelDetail
 	private static float _clutterCalm = ClutterCalmSeconds;
 	private static float ClutterFactor(float speed, float aloft)
 	{
-		// TeleportMetres is reused here as a speed of 50 m/s. Example: at 35 m/s on the ground the
-		// factor is 0.725, and at 75 m/s or more it is 0.
-		float slow = Mathf.Lerp(1f, .45f, Mathf.SmoothStep(ClutterCalmSpeed, TeleportMetres, speed));
-		float fast = Mathf.Lerp(1f, 0f, Mathf.SmoothStep(TeleportMetres, 75f, speed));
+		// At 35 m/s on the ground the factor is 0.725, and at 75 m/s or more it is 0.
+		float slow = Mathf.Lerp(1f, .45f, Mathf.SmoothStep(ClutterCalmSpeed, 50f, speed));
+		float fast = Mathf.Lerp(1f, 0f, Mathf.SmoothStep(50f, 75f, speed));
 		float height = Mathf.Lerp(1f, Mathf.Lerp(1f, 0f, Mathf.SmoothStep(38f, 58f, speed)), aloft);
 		return slow * fast * height;
 	}
