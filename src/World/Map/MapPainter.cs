@@ -277,7 +277,7 @@ public static partial class MapPainter
         SettlementNetwork civil = field.Civil;
         float right = originX + size;
         float far = originZ + size;
-        (float Red, float Green, float Blue) gravelRoad = (0.74f, 0.63f, ShadeDepth);
+        (float Red, float Green, float Blue) gravelRoad = (0.74f, 0.63f, 0.45f);
         (float Red, float Green, float Blue) asphalt = (0.16f, 0.16f, 0.17f);
 
         // Floors first, in the network's own order.
@@ -434,7 +434,7 @@ public static partial class MapPainter
                     if (tarmacDistance > 0f)
                     {
                         // Outside the pavement the apron fades to nothing six metres out.
-                        Blend(pixels, offset, tarmac, (1f - tarmacDistance / 6f) * ShadeDepth);
+                        Blend(pixels, offset, tarmac, (1f - tarmacDistance / 6f) * 0.45f);
                         continue;
                     }
 
