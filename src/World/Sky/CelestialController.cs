@@ -1148,11 +1148,11 @@ public partial class CelestialController : Node3D
         float duskMultiplier = currentValleyMist * twilight * 0.28f;
         float fogSun = Mathf.Max(Grade.FogSun, 0f) * Mathf.SmoothStep(-0.05f, 0.05f, elevation);
         // Sun scatter fades during an eclipse.
-        env.FogSunScatter = Mathf.Max((twilight * IndoorVolumetricShare + fogSun) * (1.0f - _liveEclipseFactor) + duskMultiplier, 0.0f);
+        env.FogSunScatter = Mathf.Max((twilight * 0.12f + fogSun) * (1.0f - _liveEclipseFactor) + duskMultiplier, 0.0f);
         // Aerial perspective thickens under a darkened sky.
         env.FogAerialPerspective = Mathf.Lerp(0.6f, 1.0f, currentSkyDarken);
         // How much the sky joins the fog.
-        float coverage = Mathf.Clamp(Mathf.Max(haze, currentSkyDarken * 0.45f), IndoorVolumetricShare, 1.0f);
+        float coverage = Mathf.Clamp(Mathf.Max(haze, currentSkyDarken * 0.45f), 0.12f, 1.0f);
         env.FogSkyAffect = coverage * Mathf.Lerp(1.0f, 0.15f, _liveEclipseFactor);
 
         // Glow rises at twilight and drops during an eclipse.
