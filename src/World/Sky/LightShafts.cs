@@ -41,9 +41,9 @@ public static class LightShafts
 		float open = 1f - 0.7f * Mathf.SmoothStep(22f, 55f, sunAltitudeDeg);
 		// Full cloud leaves 0.1 of the shafts. Rain of 0.4 or more removes them entirely.
 		float clear = Mathf.Clamp(1f - cloudCover * 0.9f, 0f, 1f)
-			* (1f - Mathf.SmoothStep(0f, OpenHazeStrength, rain));
+			* (1f - Mathf.SmoothStep(0f, 0.4f, rain));
 		// Foreground tree cover removes the shafts.
-		float cover = Mathf.SmoothStep(MinimumStrength, 0.3f, forestCover);
+		float cover = Mathf.SmoothStep(0.03f, 0.3f, forestCover);
 		// Indoors at 1 zeroes the result whatever the sky does.
 		return Mathf.Clamp(sunUp * open * clear
 			* cover * (1 - indoors),
