@@ -350,19 +350,19 @@ public sealed partial class MineField : Node
         switch (mode)
         {
         case MiningMode.Raise:
-            ImpactFX.Chunks(material, bitePoint, size, Vector3.Up, count: 5, speed: DigRange);
-            DebrisFX.Spawn(material, bitePoint, Vector3.Up, 1.6f, 1f, size, FlattenSpeed);
-            ImpactFX.Dust(bitePoint + Vector3.Up * 0.3f, Vector3.Up, dust, radius * FlattenWidening, count: 6, speed: 2f);
+            ImpactFX.Chunks(material, bitePoint, size, Vector3.Up, count: 5, speed: 4.5f);
+            DebrisFX.Spawn(material, bitePoint, Vector3.Up, 1.6f, 1f, size, 1.5f);
+            ImpactFX.Dust(bitePoint + Vector3.Up * 0.3f, Vector3.Up, dust, radius * 1.4f, count: 6, speed: 2f);
             return;
         case MiningMode.Flatten:
         case MiningMode.Restore: // chunks settle from above, dust spreads wide
             ImpactFX.Chunks(material, bitePoint + Vector3.Up * 0.8f, size, Vector3.Down, count: 3,
-                speed: FlattenSpeed);
+                speed: 1.5f);
             ImpactFX.Dust(bitePoint + Vector3.Up * -0.2f, Vector3.Up, dust, radius * 1.6f, count: 8, speed: 2.6f);
             return;
         default: // MiningMode.Dig
             ImpactFX.Chunks(material, bitePoint, size, Vector3.Up, count: 6, speed: 5.5f);
-            DebrisFX.Spawn(material, bitePoint, Vector3.Up, 2f, 1f, size, FlattenSpeed);
+            DebrisFX.Spawn(material, bitePoint, Vector3.Up, 2f, 1f, size, 1.5f);
             ImpactFX.Dust(bitePoint + Vector3.Up * -0.3f, Vector3.Up, dust, radius * 1.3f, count: 7, speed: 2.2f);
             ImpactFX.Dust(bitePoint + Vector3.Up * -0.5f, Vector3.Up, dust, radius * 0.9f, count: 4, speed: 1.6f);
             return;
