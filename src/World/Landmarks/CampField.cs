@@ -186,11 +186,11 @@ public sealed partial class CampField : Node3D
             camp_collider.AddChild(new CollisionShape3D { Name = "CampfireCollision", Shape = new BoxShape3D { Size = CampfireCollisionSize }, Position = new Vector3(1.60f, CampfireCollisionSize.Y * 0.5f, 0.85f) });
 
             // The two walls of the boundary, each on its own collision layer.
-            BuildWall(root, camp, groundY, heightAt, "VehicleWard", 1u << 20, VehicleWallHeight, cap: true);
+            BuildWall(root, camp, groundY, heightAt, "VehicleWard", CampSites.WardVehicleLayer, VehicleWallHeight, cap: true);
             // Only the player wall is kept, because its layer is switched every physics tick and
-            // the vehicle wall's never changes. The 1u << 21 here must match the value restored in
+            // the vehicle wall's never changes. Its layer is CampSites.WardPlayerLayer here and as restored in
             // _PhysicsProcess.
-            StaticBody3D playerWall = BuildWall(root, camp, groundY, heightAt, "PlayerWard", 1u << 21, PlayerWallHeight, cap: false);
+            StaticBody3D playerWall = BuildWall(root, camp, groundY, heightAt, "PlayerWard", CampSites.WardPlayerLayer, PlayerWallHeight, cap: false);
 
             var ward = new Ward { Site = camp, PlayerWall = playerWall };
 
@@ -352,7 +352,7 @@ public sealed partial class CampField : Node3D
         foreach (Ward ward in _wards)
         {
             // A player the camp admits walks through its wall; anyone else is held by it.
-            uint wallLayer = CampSites.Admits(ward.Site.Team, localTeam, teamCount) ? 0u : 1u << 21;
+            uint wallLayer = CampSites.Admits(ward.Site.Team, localTeam, teamCount) ? 0u : CampSites.WardPlayerLayer;
             // Layer 0 puts the wall on no layer, so the local player passes. This runs every tick
             // whether or not a camera is near, and writes only when the layer changes.
             if (ward.PlayerWall.CollisionLayer != wallLayer) ward.PlayerWall.CollisionLayer = wallLayer;
