@@ -98,7 +98,7 @@ public static class MonolithSites
         float load = 0;
         // When attunement is checked, the search must reach CalmRadius times AttunedReach, or
         // attuned sites beyond CalmRadius are never seen.
-        foreach (var f in field.Features.Enumerate(at.X, at.Z, isAttuned is null ? CalmRadius : CalmRadius * 1.5f))
+        foreach (var f in field.Features.Enumerate(at.X, at.Z, isAttuned is null ? CalmRadius : CalmRadius * AttunedReach))
         {
             if (f is not LandmarkFeature landmark) continue;
             if (!TryPlace(landmark, heightAt, out var placement)) continue;
