@@ -408,7 +408,7 @@ public static class AirfieldSites
                 }
 
                 float y0 = field.BaseHeight(cx, cz);
-                if (y0 < GrassBareMargin)
+                if (y0 < 2.5f)
                     continue;
                 // The 4 m tolerance matches the cheap ring in EvaluateCandidate. The probes then
                 // apply maxHeight strictly.
@@ -511,9 +511,9 @@ public static class AirfieldSites
         spread = high - low;
         if (spread > maxSpread)
             return false;
-        // Floors the site height at GrassBareMargin (2.5 m). This height is what Flatten holds
+        // Floors the site height at 2.5 m. This height is what Flatten holds
         // near the tarmac.
-        avgHeight = MathF.Max(sum / samples, GrassBareMargin);
+        avgHeight = MathF.Max(sum / samples, 2.5f);
         return true;
     }
 
