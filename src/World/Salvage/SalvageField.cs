@@ -344,8 +344,7 @@ public sealed partial class SalvageField : Node {
         // Accumulate what the charge cost onto the site's standing wounds, and
         // let nothing open until they pass what a pile can take — one charge or
         // several strikes, the same way.
-        const float rankNormal = 24f;
-        float wonds = _wounds.TryGetValue(id.Packed, out float standing) ? standing : rankNormal;
+        float wonds = _wounds.TryGetValue(id.Packed, out float standing) ? standing : SalvageSites.PileHealth;
         float wounds = wonds - damage;
         if (wounds > 0f) {
             _wounds[id.Packed] = wounds;
@@ -383,7 +382,7 @@ public sealed partial class SalvageField : Node {
             }
             float dx = (float)(e.Position.X - from.X);
             float dz = (float)(e.Position.Z - from.Z);
-            if (dx * dx + dz * dz > 4.5f * 4.5f) {
+            if (dx * dx + dz * dz > SalvageSites.StrikeRange * SalvageSites.StrikeRange) {
                 continue;
             }
             found = e;
