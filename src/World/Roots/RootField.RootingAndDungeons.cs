@@ -187,10 +187,10 @@ public sealed partial class RootField : Node
                                 // never be that spitter.
                                 var isSpitter = i == places.Length - 1 && !isLead
                                     && (archetype is WardenArchetype.Bilemaw or WardenArchetype.Ashen || roomTier >= 1);
-                                // The lead's toughness gets HeldFactorBefore added on top, but it
+                                // The lead's toughness gets 0.35 added on top, but it
                                 // never goes past 2.9.
                                 var tough = isLead
-                                    ? MathF.Min(2.9f, TaprootChamber.GuardToughness(depth, roomTier, true) + HeldFactorBefore)
+                                    ? MathF.Min(2.9f, TaprootChamber.GuardToughness(depth, roomTier, true) + 0.35f)
                                     : TaprootChamber.GuardToughness(depth, roomTier, false);
                                 var kind = isLead ? WardenArchetype.Ironclad
                                     : isSpitter ? WardenArchetype.Bilemaw
