@@ -846,7 +846,7 @@ public sealed partial class StoneScatter : Node3D
             && GD.Load<PackedScene>("res://Assets/Items/stone/stone.glb")?.Instantiate() is Node3D stone)
         {
             stone.Name = "Model";
-            var size = radius * StoneScatter.CellSize;
+            var size = radius * 10f;
             stone.Scale = new Vector3(size, size * 0.85f, size);
             body.AddChild(stone);
         }
