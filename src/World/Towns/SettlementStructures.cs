@@ -688,7 +688,7 @@ public sealed partial class SettlementStructures : Node3D
             CastShadow = pane ? GeometryInstance3D.ShadowCastingSetting.Off : GeometryInstance3D.ShadowCastingSetting.DoubleSided,
             GIMode = pane ? GeometryInstance3D.GIModeEnum.Disabled : GeometryInstance3D.GIModeEnum.Static,
             VisibilityRangeEnd = StreamIn,
-            VisibilityRangeEndMargin = RestreamDistance,
+            VisibilityRangeEndMargin = 60f,
             VisibilityRangeFadeMode = GeometryInstance3D.VisibilityRangeFadeModeEnum.Self,
             PhysicsInterpolationMode = Node.PhysicsInterpolationModeEnum.Off,
         };
