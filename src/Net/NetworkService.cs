@@ -107,7 +107,7 @@ public sealed partial class NetworkService : Node
 
 		// The timeout restarts on each dial, so a host that never answers fails after about 4 × 10
 		// s plus 3 × 2 s of waits, 46 s in all.
-		if (_connectTimer >= 10f)
+		if (_connectTimer >= NetProtocol.ConnectTimeout)
 		{
 			AttemptFailed($"No reply from {RemoteLabel} after 10 s.");
 		}
@@ -234,7 +234,7 @@ public sealed partial class NetworkService : Node
 	{
 		// The counter holds failed attempts so far, so the fourth failure (first dial plus three
 		// retries) gives up.
-		if (_connectRetry >= 3)
+		if (_connectRetry >= NetProtocol.ConnectRetries)
 		{
 			// Stop runs before the event, so handlers see Offline and can start a new join.
 			Stop();
@@ -254,10 +254,10 @@ public sealed partial class NetworkService : Node
 		Multiplayer.MultiplayerPeer = null;
 
 		_connectRetry++;
-		_retryWait = 2f;
+		_retryWait = NetProtocol.ConnectRetryDelay;
 
 		GD.Print($"[net] join attempt failed ({reason}); retry {_connectRetry}/3");
-		ConnectRetrying?.Invoke(_connectRetry, 3, reason);
+		ConnectRetrying?.Invoke(_connectRetry, NetProtocol.ConnectRetries, reason);
 	}
 
 	public void Stop()
