@@ -471,7 +471,7 @@ public sealed partial class GameSession : Node
 
     public void SendChat(string text)
     {
-        var message = Sanitise(text, 240);
+        var message = Sanitise(text, NetProtocol.MaxChatLength);
         if (message.Length == 0)
         {
             return;
@@ -489,7 +489,7 @@ public sealed partial class GameSession : Node
 
     public void SendCommand(string line)
     {
-        var command = Sanitise(line, 240);
+        var command = Sanitise(line, NetProtocol.MaxCommandLength);
         if (command.Length > 0 && !IsAuthority)
         {
             RpcId(1, MethodName.SubmitCommand, command);
@@ -694,7 +694,7 @@ public sealed partial class GameSession : Node
 
     public void SendTeamChat(string text)
     {
-        var message = Sanitise(text, 240);
+        var message = Sanitise(text, NetProtocol.MaxChatLength);
         if (message.Length == 0)
         {
             return;
@@ -1303,7 +1303,7 @@ public sealed partial class GameSession : Node
             if (player.TrySpendChat())
             {
                 // The host sanitises again, because a peer's own sanitising is not seen here.
-                BroadcastChat(player.DisplayName, Sanitise(text, 240));
+                BroadcastChat(player.DisplayName, Sanitise(text, NetProtocol.MaxChatLength));
             }
         }
         else
@@ -1323,7 +1323,7 @@ public sealed partial class GameSession : Node
         int sender = Multiplayer.GetRemoteSenderId();
         if (Host.TryGetPlayer(sender, out var player) && player.TrySpendChat())
         {
-            BroadcastTeamChat(sender, player.DisplayName, Sanitise(text, 240));
+            BroadcastTeamChat(sender, player.DisplayName, Sanitise(text, NetProtocol.MaxChatLength));
         }
     }
 
@@ -1365,7 +1365,7 @@ public sealed partial class GameSession : Node
         {
             return;
         }
-        line = Sanitise(line, 240);
+        line = Sanitise(line, NetProtocol.MaxCommandLength);
         if (!Host.IsOperator(player))
         {
             GD.Print($"[ops] refused {player.DisplayName} (not an operator): {line}");
