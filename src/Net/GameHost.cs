@@ -291,9 +291,9 @@ public sealed partial class GameHost : Node
 		if (!_pending.Remove(peerId, out var pending))
 			return; // asked for nothing this host issued
 
-		if (protocolVersion != 16)
+		if (protocolVersion != NetProtocol.Version)
 		{
-			Reject(peerId, $"Version mismatch: the server speaks protocol {16}, you speak {protocolVersion}.");
+			Reject(peerId, $"Version mismatch: the server speaks protocol {NetProtocol.Version}, you speak {protocolVersion}.");
 			return;
 		}
 		if (Session.InMaintenance)

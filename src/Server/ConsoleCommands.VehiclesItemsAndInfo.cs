@@ -437,7 +437,7 @@ public sealed partial class ConsoleCommands
         var Message = string.Join(' ', args).Trim();
         if (Message.Length == 0) return "Usage: say <message>";
 
-        Session.BroadcastChat("Server", GameSession.Sanitise(Message, 240));
+        Session.BroadcastChat("Server", GameSession.Sanitise(Message, NetProtocol.MaxChatLength));
         return string.Empty;
     }
 
@@ -473,7 +473,7 @@ public sealed partial class ConsoleCommands
     }
 
     private static string VersionInfo() =>
-        $"Zalteno {AppVersion.Version} — network protocol 16, "
+        $"Zalteno {AppVersion.Version} — network protocol {NetProtocol.Version}, "
         + $"Godot {Engine.GetVersionInfo()["string"]}";
 
     private static string UpdateCmd(string[] args)
