@@ -1197,12 +1197,12 @@ public sealed partial class GameSession : Node
         // An official server admits the account's own character as it last saved it there, so no local bag is
         // sent to it.
         var bag = PlaysOfficially ? new Godot.Collections.Dictionary() : InventoryFile.Load(playerId, character.Id) ?? new Godot.Collections.Dictionary();
-        GD.Print($"[net] Submitting join request: protocol {16}, "
+        GD.Print($"[net] Submitting join request: protocol {NetProtocol.Version}, "
                  + $"player {character.Name} ({playerId}), character {character.Id}"
                  + (ticket.Length > 0 ? ", with a join ticket" : string.Empty));
         // The argument order must match the parameters of SubmitJoinRequest on the host.
         RpcId(1, MethodName.SubmitJoinRequest,
-            16,
+            NetProtocol.Version,
             character.Name,
             (int)character.Body,
             playerId,

@@ -31,7 +31,7 @@ public static class LanBeacon
         int kind = maintenance ? 2 : passworded ? 1 : 0;
         string identity = Clean(listingId);
         return Encoding.UTF8.GetBytes(
-            $"{Magic}|{16}|{port}|{currentPlayers}|{maxPlayers}|{kind}|{inviteCode}|{identity}|{name}");
+            $"{Magic}|{NetProtocol.Version}|{port}|{currentPlayers}|{maxPlayers}|{kind}|{inviteCode}|{identity}|{name}");
     }
 
     /// <summary>
