@@ -429,7 +429,7 @@ namespace Zalteno.Core.Server
                 // The local host is never added to the list.
                 if (found.IsLocalHost) return $"{found.DisplayName} is hosting, and is always an operator.";
                 // A connected player whose id is shorter than 16 characters is refused.
-                if (found.PlayerId.Length < 16)
+                if (found.PlayerId.Length < OperatorList.MinIdLength)
                     return $"{found.DisplayName} joined with an id too short to trust ('{found.PlayerId}').";
                 // Add returns false when the id is already listed, and then nobody is told
                 // anything.
@@ -446,9 +446,9 @@ namespace Zalteno.Core.Server
             string asId = GameHost.CleanId(who);
             // The text must already be in the form CleanId leaves unchanged, with at least 16
             // characters. Anything else is taken as the name of a player who is not connected.
-            if (asId != who || asId.Length < 16)
+            if (asId != who || asId.Length < OperatorList.MinIdLength)
                 return $"No connected player called '{who}', and it is not a player id " +
-                       $"(at least {16} letters and digits).";
+                       $"(at least {OperatorList.MinIdLength} letters and digits).";
             // The display name is left empty, since a player who is not connected has none known
             // here.
             if (!host.Operators.Add(asId, string.Empty))
