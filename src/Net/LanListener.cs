@@ -17,17 +17,17 @@ public sealed class LanListener : System.IDisposable
 
     public LanListener()
     {
-        for (int candidate = 0; candidate < 8; candidate++)
+        for (int candidate = 0; candidate < NetProtocol.LanBeaconPortCount; candidate++)
         {
-            if (_udp.Bind(27110 + candidate) == Error.Ok)
+            if (_udp.Bind(NetProtocol.LanBeaconPortStart + candidate) == Error.Ok)
             {
-                Port = 27110 + candidate;
+                Port = NetProtocol.LanBeaconPortStart + candidate;
                 return;
             }
         }
         // Every port is taken (a pile of servers on one PC): LAN discovery stays off rather than
         // fighting a stranger over a slot.
-        GD.PrintErr($"[lan] every beacon port from {27110} is taken; LAN hosts will not be listed");
+        GD.PrintErr($"[lan] every beacon port from {NetProtocol.LanBeaconPortStart} is taken; LAN hosts will not be listed");
     }
 
     /// <summary>The port our beacons arrive on, or 0 when every candidate was taken.</summary>

@@ -201,10 +201,10 @@ public sealed partial class ServerListing : Node
             Session.PasswordRequired, InviteCode, Session.SessionName, Session.InMaintenance,
             _listingId);
         // One datagram to each of the eight discovery ports.
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < NetProtocol.LanBeaconPortCount; i++)
         {
             // Ports 27110 through 27117.
-            _udp.SetDestAddress("255.255.255.255", 27110 + i);
+            _udp.SetDestAddress("255.255.255.255", NetProtocol.LanBeaconPortStart + i);
             _udp.PutPacket(datagram);
         }
     }
