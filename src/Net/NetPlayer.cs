@@ -843,7 +843,7 @@ public sealed partial class NetPlayer : Node
 
         // Playback runs 0.12 s behind arrival, more than two send intervals, so a later snapshot
         // is usually there to interpolate toward.
-        double renderTime = Now() - 0.12f;
+        double renderTime = Now() - NetProtocol.InterpolationDelay;
         Snapshot newest = _buffer[^1];
         // Past the newest stamp, or with a single snapshot, the newest state is held; nothing is
         // extrapolated.
