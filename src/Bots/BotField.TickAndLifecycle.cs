@@ -483,7 +483,7 @@ namespace Zalteno.Core.Bots
 
 		/// <summary>
 		/// Synthetic peer ids for bots. Negative so they can never collide with a real
-		/// ENet peer (always >= 1), and distinct from <c>GameSession.ServerPeerId = 0</c>.
+		/// ENet peer (always >= 1, the server being <c>NetProtocol.ServerPeerId</c>), and distinct from 0.
 		/// </summary>
 		public static long NextBotPeerId(ref long cursor)
 		{
