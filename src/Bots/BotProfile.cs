@@ -70,7 +70,7 @@ public static class BotCatalog
     };
 
     private static bool _loaded;
-    private static int _maxBots = 8;
+    private static int _maxBots = Net.NetProtocol.DefaultMaxBots;
     private static double _respawnSeconds = 5d;
     private static string _defaultKit = "starter";
     private static string _defaultProfile = "balanced";
@@ -250,7 +250,7 @@ public static class BotCatalog
     {
         // Every field is reset first, so Reload never keeps values from a previous file that the
         // new one omits.
-        _maxBots = 8;
+        _maxBots = Net.NetProtocol.DefaultMaxBots;
         _respawnSeconds = 5.0;
         _defaultKit = "starter";
         _defaultProfile = "balanced";
@@ -274,7 +274,7 @@ public static class BotCatalog
         {
             // Out-of-range counts are clamped rather than rejected: 0 becomes 1 and 100 becomes
             // 32.
-            _maxBots = Math.Clamp(max.AsInt32(), 1, 32);
+            _maxBots = Math.Clamp(max.AsInt32(), 1, Net.NetProtocol.HardBotCap);
         }
         if (dict.TryGetValue("respawn_seconds", out var respawn))
         {
