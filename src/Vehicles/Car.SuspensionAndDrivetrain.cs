@@ -193,7 +193,7 @@ public sealed partial class Car : Vehicle
 		_payloadIn -= dt;
 		if (_payloadIn <= 0f)
 		{
-			_payloadIn = ClimbMinHubClearance;
+			_payloadIn = 0.25f;
 			UpdatePayload();
 			// UpdatePayload may move the centre of mass, and the forces below are applied about
 			// it.
@@ -838,7 +838,7 @@ public sealed partial class Car : Vehicle
 				_lowRange = false;
 				_lowRangeOutTimer = 5f;
 				_shiftTimer = 0.35f;
-				_holdGearTimer = LowRangeSpeed;
+				_holdGearTimer = 1.5f;
 			}
 			else if (!_lowRange && upshiftLands && _throttle > 0.05f && ForwardSpeed > 2f
 				&& (rawRpm >= UpshiftRpm(_throttle) || (ForwardSpeed >= MaxForwardSpeed * 0.97f
