@@ -715,7 +715,7 @@ public sealed partial class Car : Vehicle
 	{
 		// Disconnects below 7 and reconnects only at 8 or more, so speed hovering at one threshold
 		// does not toggle the bars.
-		_swayBarOff = _lowRange && Mathf.Abs(ForwardSpeed) < (_swayBarOff ? 8f : 7f);
+		_swayBarOff = _lowRange && Mathf.Abs(ForwardSpeed) < (_swayBarOff ? SwayBarOnSpeed : 7f);
 
 		for (int axle = 0; axle < AxleCount; axle++)
 		{
@@ -766,7 +766,7 @@ public sealed partial class Car : Vehicle
 
 		_lowRangeOutTimer = Mathf.Max(_lowRangeOutTimer - dt, 0f);
 
-		if (!_lowRange && !_twoWheel && (reversing || _gear == 1) && DrivePedal > 0.2f && climb >= 8f
+		if (!_lowRange && !_twoWheel && (reversing || _gear == 1) && DrivePedal > 0.2f && climb >= LowRangeGrade
 			&& Mathf.Abs(ForwardSpeed) < LowRangeSpeed && _shiftTimer <= 0f && _holdGearTimer <= 0f)
 		{
 			// Back in soon after leaving it, low range stays latched.
@@ -836,7 +836,7 @@ public sealed partial class Car : Vehicle
 				&& GripToSpare(aspect) && !_lowRangeLatched)
 			{
 				_lowRange = false;
-				_lowRangeOutTimer = 5f;
+				_lowRangeOutTimer = LowRangeRelatch;
 				_shiftTimer = 0.35f;
 				_holdGearTimer = 1.5f;
 			}
@@ -895,8 +895,8 @@ public sealed partial class Car : Vehicle
 			}
 			// With the fronts at 20% of static load, torque halves; the floor is a quarter.
 			float load = staticLoad > 0f ? frontLoad / staticLoad : 1f;
-			if (load < 0.4f)
-				torque *= Mathf.Clamp(load / 0.4f, 0.25f, 1f);
+			if (load < TipBackLoad)
+				torque *= Mathf.Clamp(load / TipBackLoad, 0.25f, 1f);
 		}
 
 		float tyreForce = torque * ratio * FinalDrive * Efficiency;
