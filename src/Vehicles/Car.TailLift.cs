@@ -52,7 +52,7 @@ public sealed partial class Car : Vehicle
     public float LiftPosition => _liftAt;
 
     /// <summary>The position asked for: the record's lift stage, clamped into 0..2.</summary>
-    public int LiftTarget => Mathf.Clamp(Record.Lift, 0, 2);
+    public int LiftTarget => Mathf.Clamp(Record.Lift, LiftFolded, LiftGround);
 
     /// <summary>The concrete function of one lift switch in its current state, for an honest prompt.</summary>
     public string LiftLabel(LiftButton button)
@@ -60,19 +60,19 @@ public sealed partial class Car : Vehicle
         // The tilt switch folds the lift up from both 1 and 2, so from 2 it asks for 0 and passes
         // through level.
         if (button == LiftButton.Tilt)
-            return LiftTarget == 0 ? "Tilt lift down" : "Fold lift up";
+            return LiftTarget == LiftFolded ? "Tilt lift down" : "Fold lift up";
 
         // The lower switch lowers from both 0 and 1, so from 0 it asks for 2.
-        return LiftTarget == 2 ? "Raise lift" : "Lower lift";
+        return LiftTarget == LiftGround ? "Raise lift" : "Lower lift";
     }
 
     /// <summary>The position one switch asks for: the other end of its stage.</summary>
     public int LiftAfter(LiftButton button)
     {
         if (button == LiftButton.Tilt)
-            return LiftTarget == 0 ? 1 : 0;
+            return LiftTarget == LiftFolded ? LiftLevel : LiftFolded;
 
-        return LiftTarget == 2 ? 1 : 2;
+        return LiftTarget == LiftGround ? LiftLevel : LiftGround;
     }
 
     private void BuildTailLift()

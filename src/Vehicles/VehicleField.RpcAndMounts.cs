@@ -182,8 +182,8 @@ public sealed partial class VehicleField : Node
 		BroadcastRecord(car.Record);
 		return car.Record.Lift switch
 		{
-			0 => "folding",
-			1 => "going level",
+			Car.LiftFolded => "folding",
+			Car.LiftLevel => "going level",
 			_ => "lowering",
 		};
 	}
