@@ -26,8 +26,7 @@ namespace Zalteno.Core.Vehicles
 		public const int FlagDaylight = 1 << 6;
 
 		/// <summary>
-		/// Also used as the 128 offset that centres the steer byte stored from bit SteerShift.
-		/// FlagLockers sits above that byte.
+		/// FlagLockers sits above the steer byte stored from bit SteerShift.
 		/// </summary>
 		public const int FlagTwoWheel = 1 << 7;
 		const int SteerShift = 8;
@@ -288,9 +287,9 @@ namespace Zalteno.Core.Vehicles
 						-1f, 1f);
 				}
 				int raw = (StateFlags >> SteerShift) & 0xFF;
-				// Steer byte in bits 8..15, offset by 128 (the value of FlagTwoWheel). Raw 255
+				// Steer byte in bits 8..15, offset by 128. Raw 255
 				// maps to 1, raw 1 maps to -1, and both 0 and 128 mean centred.
-				return raw == 0 ? 0f : (raw - FlagTwoWheel) / 127f;
+				return raw == 0 ? 0f : (raw - 128) / 127f;
 			}
 		}
 
