@@ -261,14 +261,14 @@ public sealed partial class Car : Vehicle
 
 		// The steering byte takes bits 8 to 15, 1 to 255 with 128 straight ahead; a rack at half
 		// lock gives 64 + 128 = 192. No flag may use those bits.
-		StateFlags = (_engineOn ? 0x1 : 0)
-			| (_lights == LightMode.Headlights ? 0x2 : 0)
+		StateFlags = (_engineOn ? FlagEngineOn : 0)
+			| (_lights == LightMode.Headlights ? FlagLights : 0)
 			| (_lights == LightMode.Daylight ? FlagDaylight : 0)
-			| (braking ? 0x4 : 0)
+			| (braking ? FlagBraking : 0)
 			| (_handbrake ? FlagHandbrake : 0)
 			// Nobody aboard counts as parked.
 			| ((_parkingBrake || Pilot == null) ? FlagParked : 0)
-			| (steerKey << 8)
+			| (steerKey << SteerShift)
 			| (_twoWheel ? FlagTwoWheel : 0)
 			| (_lockers ? FlagLockers : 0);
 	}
