@@ -674,7 +674,7 @@ public sealed partial class Car : Vehicle
 		bool piloted = Pilot is not null;
 		var lights = piloted ? Lights : LightMode.Off;
 		bool beam = lights == LightMode.Headlights;
-		bool brakeLit = piloted && (StateFlags & 4) != 0;
+		bool brakeLit = piloted && (StateFlags & FlagBraking) != 0;
 
 		if (_lampLeft is not null && _lampRight is not null)
 		{
