@@ -164,10 +164,9 @@ public sealed partial class Craft : Vehicle
     public override bool EngineOn => Power != PowerState.Off;
     public override float ThrottleMeter => Throttle;
     /// <summary>
-    /// AdvancedLeanSeconds, 0.05, serves as the boost threshold here, so a barely started boost
-    /// does not count.
+    /// A barely started boost, 0.05 or less, does not count.
     /// </summary>
-    public override bool BoostActive => Boost > AdvancedLeanSeconds;
+    public override bool BoostActive => Boost > 0.05f;
 
     // Layout is constant per type (seats are named Seat_Pilot/Seat_PassengerL/R/Commander).
     // Parsed from the model's node names, the pilot seat pinned first.
@@ -388,7 +387,7 @@ public sealed partial class Craft : Vehicle
         float vert = at_controls
             ? (Input.IsActionPressed(Interned.Name("jump"), false) ? 1f : 0f) - (Input.IsActionPressed(Interned.Name("crouch"), false) ? 1f : 0f)
             : 0f;
-        float ease = AdvancedFlight ? ClimbRate : 8f;
+        float ease = AdvancedFlight ? 16f : 8f;
         _fwdIn = Mathf.MoveToward(_fwdIn, fwd, ease * dt);
         _strafeIn = Mathf.MoveToward(_strafeIn, side, ease * dt);
         _vertIn = vert;
