@@ -692,7 +692,7 @@ public sealed partial class Craft : Vehicle
             // degrees on a near-vertical move at low speed.
             float tangent = Mathf.Atan2(climbRate, Mathf.Max(speed, 6f));
 
-            pitchWanted = Mathf.Lerp(Mathf.Clamp(climbRate / ClimbRate, -1f, 1f) * Mathf.DegToRad(7f),
+            pitchWanted = Mathf.Lerp(Mathf.Clamp(climbRate / ClimbRate, -1f, 1f) * Mathf.DegToRad(VerticalNodDeg),
                                      tangent, Mathf.SmoothStep(3f, ClimbRate, speed));
             if (AdvancedFlight && _aimLive)
                 pitchWanted = _aimPitch;
@@ -847,7 +847,7 @@ public sealed partial class Craft : Vehicle
                 Rpm = Mathf.MoveToward(Rpm, 1f, dt / WakeSeconds);
                 break;
             default:
-                Rpm = Mathf.MoveToward(Rpm, 0f, dt / 1.6f);
+                Rpm = Mathf.MoveToward(Rpm, 0f, dt / SleepSeconds);
                 // Below 0.02 RPM the craft is treated as landed and its hold is cleared, so the
                 // next wake starts clean.
                 if (Rpm < 0.02f) { _airborne = false; _holdY = null; }
@@ -1034,7 +1034,7 @@ public sealed partial class Craft : Vehicle
             Transform3D pose = IsPhysicsInterpolatedAndEnabled() ? GetGlobalTransformInterpolated() : GlobalTransform;
             // The reach grows with speed times dt, so a fast hull's eye is not lost for a frame to
             // interpolation lag.
-            float reach = 3.5f + LinearVelocity.Length() * 2f * dt;
+            float reach = CabinReach + LinearVelocity.Length() * 2f * dt;
             bool riding = Vehicle.LocalPlayer is { } focus && focus.CurrentSeat is { } seat
                 && seat.Vehicle == this && eye != null
                 && eye.GlobalPosition.DistanceTo(pose * (seat.Local.Origin + new Vector3(0, 0.6f, 0))) < reach;
