@@ -1193,7 +1193,7 @@ public abstract partial class Vehicle : RigidBody3D
     {
         if (_buffer.Count == 0) return;
         // Render 100 ms behind the sender's clock, as measured by the smoothed offset.
-        double at = PhysicsClock - _clockOffset - 0.1;
+        double at = PhysicsClock - _clockOffset - VehicleField.InterpolationDelay;
 
         // Find the pair of samples bracketing the render time; default to the whole buffer.
         var from = _buffer[0];
@@ -1253,7 +1253,7 @@ public abstract partial class Vehicle : RigidBody3D
             {
                 // Sends are spaced at 1/30 s regardless of the physics tick rate. SnapshotDue may
                 // still skip a slot.
-                _sendTimer = 1f / 30f;
+                _sendTimer = 1f / VehicleField.SnapshotRate;
                 if (SnapshotDue()) Field?.SendSnapshot(this);
             }
         }
