@@ -29,8 +29,8 @@ public sealed partial class VehicleField : Node
 
     public enum VehicleDamageOutcome { Damaged, Wrecked, Destroyed }
 
-    private double _saveIn = 30.0;
-    private double _streamIn = 0.5;
+    private double _saveIn = AutosaveInterval;
+    private double _streamIn = StreamInterval;
     private long _nextPlaced = 1;
 
     private readonly HashSet<long> _blasting = new();
