@@ -222,7 +222,7 @@ public sealed partial class VehicleField : Node
         Vector3 from = record.Position;
         (Vector3 rest, Quaternion rot) = RestingPose(record.Spec, from, YawOf(record.Rotation), record.IsRepaired);
         // Only a gap of 2 m or more is corrected; smaller offsets keep their saved height.
-        if (from.Y - rest.Y < 2f) return;
+        if (from.Y - rest.Y < AirborneOnLoad) return;
         record.Position = rest;
         record.Rotation = rot;
         GD.Print($"[vehicles] {record.Id} was saved {from.Y - rest.Y:0} m up; set down on the ground/floor");
@@ -384,7 +384,7 @@ public sealed partial class VehicleField : Node
 
         // Only crafts are lifted, and along their own up axis, so a tilted craft is lifted at the
         // same tilt.
-        if (repaired && spec.Kind == "craft") rest += new Basis(rotation).Y * 0.5f;
+        if (repaired && spec.Kind == "craft") rest += new Basis(rotation).Y * Craft.ParkHeight;
         return (rest, rotation);
     }
 
@@ -496,7 +496,7 @@ public sealed partial class VehicleField : Node
         foreach (Vehicle body in _bodies.Values)
         {
             // Wrecked here means not repaired and moving slower than 2 m/s.
-            bool wrecked = !body.Record.IsRepaired && body.Motion.Length() < 2.0;
+            bool wrecked = !body.Record.IsRepaired && body.Motion.Length() < WreckExitSpeed;
             foreach (Vehicle.Seat seat in body.Seats)
             {
                 if (seat.IsFree) continue;
