@@ -92,7 +92,7 @@ public sealed partial class VehicleField : Node
 
     /// <summary>A destroyed wreck site may come back once two days have passed since it was destroyed.</summary>
     public static bool ShouldRespawnWreck(double destroyedAt, double now)
-        => Catchup.Elapsed(destroyedAt, now) >= 2 * 86400d;
+        => Catchup.Elapsed(destroyedAt, now) >= WreckRespawnDays * 86400d;
 
     /// <summary>An unseeded, unanchored wreck at stage 0 decays five days after it was wrecked.</summary>
     public static bool ShouldDecayWrecked(bool seeded, int stage, bool anchored, double wreckedSince, double now)
@@ -102,8 +102,7 @@ public sealed partial class VehicleField : Node
         if (anchored) return false;
         // NaN means the wreck clock is not running, so there is nothing to decay.
         if (double.IsNaN(wreckedSince)) return false;
-        // 120 * 3600 s is 432000 s, or five days.
-        return Catchup.Elapsed(wreckedSince, now) >= 120 * 3600d;
+        return Catchup.Elapsed(wreckedSince, now) >= WreckedDecayDays * 86400d;
     }
 
     /// <summary>Weathering over the given number of days: the fuel seeps away with a 40-day time
