@@ -136,7 +136,7 @@ public abstract partial class Vehicle : RigidBody3D
     public virtual float ExitReach(Seat seat) => 1.7f;
 
     /// <summary>How far away a player can board from.</summary>
-    public virtual float BoardReach => 3.2f;
+    public virtual float BoardReach => VehicleField.BoardReach;
 
     public required VehicleRecord Record { get; init; }
 
