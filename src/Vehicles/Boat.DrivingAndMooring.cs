@@ -670,14 +670,14 @@ public sealed partial class Boat : Vehicle
         // Bits 0 to 4 are fixed flags, and the steer and lever bytes sit in bits 8 to 15 and 16 to
         // 23, so FlagVentilating and FlagAnchored must stay below bit 8. Each byte is offset by
         // 128: a value of -1 packs as 1, 0 as 128 and 1 as 255.
-        StateFlags = (_engineOn ? 1 : 0)
-                   | ((_lights != LightMode.Off) ? 2 : 0)
-                   | ((_lights == LightMode.Search) ? 4 : 0)
-                   | (_engineOn && _lever >= FullAheadLever ? 8 : 0)
-                   | (_startTimer > 0f ? 16 : 0)
+        StateFlags = (_engineOn ? FlagEngineOn : 0)
+                   | ((_lights != LightMode.Off) ? FlagRunningLights : 0)
+                   | ((_lights == LightMode.Search) ? FlagSearchLight : 0)
+                   | (_engineOn && _lever >= FullAheadLever ? FlagBoost : 0)
+                   | (_startTimer > 0f ? FlagStarting : 0)
                    | (ventilating ? FlagVentilating : 0)
                    | (_anchored ? FlagAnchored : 0)
-                   | (steerByte << 8) | (leverByte << 16);
+                   | (steerByte << SteerShift) | (leverByte << LeverShift);
     }
 
     /// <summary>
