@@ -255,7 +255,7 @@ public sealed partial class Boat : Vehicle
             return;
         }
         // The same limit applies to bot pilots, who ask only under 1.5 m/s.
-        if (Mathf.Abs(ForwardSpeed) > 2f)
+        if (Mathf.Abs(ForwardSpeed) > AnchorDropSpeed)
         {
             Field?.Tell(Pilot, "Too fast to let the anchor go.");
             return;
