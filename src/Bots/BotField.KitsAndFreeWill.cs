@@ -745,7 +745,7 @@ public sealed partial class BotField : Node
 		}
 
 		bot.GaveUpOn = task;
-		bot.GaveUpUntilMs = Time.GetTicksMsec() + CraftRepeatWindowMs;
+		bot.GaveUpUntilMs = Time.GetTicksMsec() + 90_000UL;
 		bot.ProgressAnchor = here;
 		bot.NoProgressFor = 0f;
 
