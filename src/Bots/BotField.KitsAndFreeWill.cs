@@ -461,7 +461,7 @@ public sealed partial class BotField : Node
 			return;
 		}
 
-		bot.FreeWillThinkTimer = 8f;
+		bot.FreeWillThinkTimer = FreeWillReevalSeconds;
 		BotProfile profile = BotCatalog.GetProfileOrDefault(bot.ProfileId);
 		BotFreeWillContext context = SenseFreeWillContext(bot, body, world, field, camps, activeTeams, out PlayerSession? woundedAlly, out int enemyTeamHint);
 		BotFreeWillAction current = bot.Goal.Kind == BotGoalKind.Idle ? BotFreeWillAction.None : bot.FreeWillAction;
@@ -721,7 +721,7 @@ public sealed partial class BotField : Node
 		// change of more than 0.05, counts as progress, so gathering in place is not mistaken for
 		// being stuck.
 		if (working || bot.ProgressAnchor is not { } anchor
-			|| anchor.DistanceSquaredTo(here) > 5f * 5f || Math.Abs(load - bot.ProgressLoad) > 0.05f)
+			|| anchor.DistanceSquaredTo(here) > StuckRadius * StuckRadius || Math.Abs(load - bot.ProgressLoad) > 0.05f)
 		{
 			bot.ProgressAnchor = here;
 			bot.ProgressLoad = load;
