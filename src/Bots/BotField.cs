@@ -578,7 +578,7 @@ public sealed partial class BotField : Node
         float range = (float)toAim.Length();
         // Targets beyond min(240 m, gun range) or closer than 1.5 m are not aimed at, but the tick
         // still counts as handled.
-        if (range > MathF.Min(240f, gun.Spec.Range) || range < StationStance)
+        if (range > MathF.Min(240f, gun.Spec.Range) || range < 1.5f)
         {
             return true;
         }
