@@ -55,8 +55,7 @@ public sealed partial class BotField : Node
 		_spotted.Sort((a, b) => a.Distance2.CompareTo(b.Distance2));
 		bot.Eyes.Follow(body);
 		// At most 4 sight checks per call. Hearing does not use up this budget.
-		const int maxLooks = 4;
-		int looks = maxLooks;
+		int looks = SpotRays;
 		foreach ((float distance, AnimalRecord threat) in _spotted)
 		{
 			CombatTarget target = ToAnimalTarget(threat);
