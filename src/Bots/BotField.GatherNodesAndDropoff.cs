@@ -460,7 +460,7 @@ public sealed partial class BotField : Node
 		{
 			Vector3 tent = CampSites.Tent(camp);
 			bot.ActiveGoalPoint = tent;
-			if (!CloseEnoughToWork(bot, pos, tent, 2f, 3.4f, dt))
+			if (!CloseEnoughToWork(bot, pos, tent, TentStance, 3.4f, dt))
 			{
 				SteerBotToward(bot, body, tent, 1.6f, world, field, camps, activeTeams, dt);
 				return;
