@@ -31,9 +31,6 @@ public static class BotCombat
     /// <summary>Horizontal radius within which a bot searches for its target (last known position).</summary>
     public const float TrackSearchRadius = 30f;
 
-    /// <summary>
-    /// Also the damage multiplier reached at full weapon range in EvaluateShot.
-    /// </summary>
     public const float PredatorAggression = 0.45f;
 
     public const float ChaseGainMetres = 1.5f;
@@ -173,7 +170,7 @@ public static class BotCombat
             // distance 75 gives 0.725x.
             var falloff = trueDistance <= falloffStart
                 ? 1f
-                : Mathf.Lerp(1f, PredatorAggression, Mathf.Clamp((trueDistance - falloffStart) / Math.Max(1f, weaponRange - falloffStart), 0f, 1f));
+                : Mathf.Lerp(1f, 0.45f, Mathf.Clamp((trueDistance - falloffStart) / Math.Max(1f, weaponRange - falloffStart), 0f, 1f));
             var impact = muzzle + aimDir * trueDistance;
             return new BotShotOutcome(true, zone, baseDamage * falloff, aimDir, impact);
         }
