@@ -110,7 +110,7 @@ public sealed partial class BotField : Node
 		// progress.
 		if (now - bot.ChaseGainedAt < BotCombat.ChaseGiveUpSeconds(bot.Intelligence) * BotCombat.ChaseFactor(bot.Temper.Level)) return false;
 		// The value stored is the time until which the target is ignored: 120 seconds from now.
-		bot.Uncatchable[key] = now + 120.0;
+		bot.Uncatchable[key] = now + BotCombat.UncatchableSeconds;
 		// Zero forces the next chase to start its own clock.
 		bot.ChaseTarget = 0L;
 		GD.Print($"[bots] {bot.Session.DisplayName} gave up chasing {target.Label}: it is not getting any closer");
@@ -395,7 +395,7 @@ public sealed partial class BotField : Node
 		bool zombies = bot.Goal.HuntKind == BotHuntKind.Zombies;
 		string? filter = bot.Goal.HuntSpecies;
 		// Only tracks of wanted, living, not-uncatchable animals are followed.
-		switch (bot.Trail.Advance(herd.Spoor, pos, radius: 30f, now: AnimalField.SpoorClock, skill: bot.Wits.TrackSkill, wanted: p => Wanted(p.Species, zombies, filter) && !bot.Uncatchable.ContainsKey((long)p.Animal) && herd.IsAlive(p.Animal), out SpoorPoint taken))
+		switch (bot.Trail.Advance(herd.Spoor, pos, radius: BotCombat.TrackSearchRadius, now: AnimalField.SpoorClock, skill: bot.Wits.TrackSkill, wanted: p => Wanted(p.Species, zombies, filter) && !bot.Uncatchable.ContainsKey((long)p.Animal) && herd.IsAlive(p.Animal), out SpoorPoint taken))
 		{
 		case TrailStep.PickedUp:
 			GD.Print($"[bots] {bot.Session.DisplayName} picked up the tracks of a {taken.Species.DisplayName.ToLowerInvariant()}");

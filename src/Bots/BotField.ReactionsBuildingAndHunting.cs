@@ -773,7 +773,7 @@ namespace Zalteno.Core.Bots
 
             // Peaceful animals become targets at a temper of 0.45 or above, or always when
             // aggressive.
-            bool targetPeaceful = bot.Temper.Level >= 0.45f || bot.Stance == BotStance.Aggressive;
+            bool targetPeaceful = bot.Temper.Level >= BotCombat.PredatorAggression || bot.Stance == BotStance.Aggressive;
             return FindSpottedAnimal(bot, body, range, false, string.Empty, true, targetPeaceful, now);
         }
 
