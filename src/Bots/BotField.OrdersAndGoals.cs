@@ -289,7 +289,7 @@ public sealed partial class BotField : Node
             if (inv != null && bot.ReflexCooldown <= 0f
                 && BotReflexes.TrySurvive(v, inv.Main) is not null)
             {
-                bot.ReflexCooldown = 4f; // don't re-fire the same potion every second
+                bot.ReflexCooldown = BotReflexes.UseCooldownSeconds; // don't re-fire the same potion every second
             }
             ShowBubble(bot, v.CurrentBleeding > 0.5f ? BotBubbleKind.Bleeding : BotBubbleKind.Danger, 3.5f);
             Vector3 safe = ChooseSafetyPoint(bot, pos, null, world, camps, botTeam);

@@ -622,7 +622,7 @@ namespace Zalteno.Core.Bots
                 {
                     // After a successful fix, reflexes wait 4 s. When nothing was needed, they
                     // check again after 0.6 s.
-                    bot.ReflexCooldown = 4f;
+                    bot.ReflexCooldown = BotReflexes.UseCooldownSeconds;
                     GD.Print($"[bots] {bot.Session.DisplayName} used {fix} (HP {reflexVitals.CurrentHealth:0}/{reflexVitals.MaxHealth:0}, bleed {reflexVitals.CurrentBleeding:0})");
                 }
                 else
