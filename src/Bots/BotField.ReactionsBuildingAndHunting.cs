@@ -636,7 +636,7 @@ namespace Zalteno.Core.Bots
             if (bot.CombatScanTimer > 0f)
                 bot.CombatScanTimer = System.Math.Max(0f, bot.CombatScanTimer - dt);
             // A LastHurtAt of 0 means the bot has never been hurt. Hits count as recent for 12 s.
-            bool wasHurtRecently = bot.LastHurtAt > 0.0 && (now - bot.LastHurtAt) <= 12.0;
+            bool wasHurtRecently = bot.LastHurtAt > 0.0 && (now - bot.LastHurtAt) <= BotCombat.RetaliateMemorySeconds;
             CombatTarget? target = null;
             // A bot that had a target, or was recently hurt, re-sweeps every tick. Otherwise it
             // only sweeps when the scan timer runs out.
@@ -691,7 +691,7 @@ namespace Zalteno.Core.Bots
         {
             var botPos = body.GlobalPosition;
             bool recentlyHurt = bot.LastHurtAt > 0.0
-                && (now - bot.LastHurtAt) <= 12.0;
+                && (now - bot.LastHurtAt) <= BotCombat.RetaliateMemorySeconds;
 
             // Forget chases that were given up on once their time has passed.
             if (bot.Uncatchable.Count > 0)
