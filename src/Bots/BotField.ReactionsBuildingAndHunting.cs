@@ -715,10 +715,10 @@ namespace Zalteno.Core.Bots
             {
                 var hunted = bot.Goal.HuntKind switch
                 {
-                    BotHuntKind.Animals => FindSpottedAnimal(bot, body, 240f, false, bot.Goal.HuntSpecies, false, false, now),
-                    BotHuntKind.Zombies => FindSpottedAnimal(bot, body, 240f, true, string.Empty, false, false, now),
-                    BotHuntKind.Team => FindNearestEnemyPlayer(bot.PeerId, botPos, field, bot.Goal.HuntTeam, 0L, 240f, null, 0.0),
-                    BotHuntKind.Player => FindNearestEnemyPlayer(bot.PeerId, botPos, field, 0, bot.Goal.HuntPeerId, 240f, null, 0.0),
+                    BotHuntKind.Animals => FindSpottedAnimal(bot, body, BotCombat.HuntSearchRadius, false, bot.Goal.HuntSpecies, false, false, now),
+                    BotHuntKind.Zombies => FindSpottedAnimal(bot, body, BotCombat.HuntSearchRadius, true, string.Empty, false, false, now),
+                    BotHuntKind.Team => FindNearestEnemyPlayer(bot.PeerId, botPos, field, bot.Goal.HuntTeam, 0L, BotCombat.HuntSearchRadius, null, 0.0),
+                    BotHuntKind.Player => FindNearestEnemyPlayer(bot.PeerId, botPos, field, 0, bot.Goal.HuntPeerId, BotCombat.HuntSearchRadius, null, 0.0),
                     _ => (CombatTarget?)null
                 };
                 // Quarry marked as uncatchable is ignored until its entry expires.
