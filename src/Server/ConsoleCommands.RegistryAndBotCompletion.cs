@@ -497,13 +497,13 @@ public sealed partial class ConsoleCommands
 
     private static IEnumerable<string> CompleteCraftRecipe(string prefix)
     {
-        // Blueprint recipes are left out. Ids are sorted and capped at HelpUsageMax.
+        // Blueprint recipes are left out. Ids are sorted and capped at 24.
         return RecipeDatabase.All
             .Where(r => !BuildPlans.IsBlueprint(r))
             .Select(r => r.Id)
             .Where(id => id.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             .OrderBy(id => id)
-            .Take(HelpUsageMax);
+            .Take(24);
     }
 
     private static IEnumerable<string> CompleteHuntArg(string[] rest, int restIndex, string prefix)
@@ -569,6 +569,6 @@ public sealed partial class ConsoleCommands
         return places.Concat(GetPlayerCandidates(prefix))
             .Where(s => s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             .Distinct()
-            .Take(HelpUsageMax);
+            .Take(24);
     }
 }
