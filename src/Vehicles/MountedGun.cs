@@ -141,10 +141,9 @@ public sealed class RingGun : MountedGun
 {
     public const float MaxYawDegrees = 110f;
     /// <summary>
-    /// About 1.92 rad. It must match MaxYawDegrees, which is written separately. Pitch runs from
-    /// 12° below to 55° above the rest pose.
+    /// About 1.92 rad. Pitch runs from 12° below to 55° above the rest pose.
     /// </summary>
-    static readonly float MaxYaw = Mathf.DegToRad(110f);
+    static readonly float MaxYaw = Mathf.DegToRad(MaxYawDegrees);
     static readonly float MinPitch = Mathf.DegToRad(-12f);
     static readonly float MaxPitch = Mathf.DegToRad(55f);
     /// <summary>
