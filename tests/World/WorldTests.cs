@@ -5,6 +5,7 @@ using Godot;
 using Xunit;
 using Zalteno.Core.World.Gen;
 using Zalteno.Core.World.Gen.Civil;
+using Zalteno.Core.World.Gen.Features;
 using Zalteno.Core.World.Landmarks;
 
 namespace Zalteno.Tests;
@@ -130,6 +131,19 @@ public class WorldTests
             Assert.Contains(roads[access.JoinsRoad].Nodes, n => new Vector2(n.X - end.X, n.Z - end.Z).Length() < 1f);
             Assert.True(land.Connected(gate.X, gate.Z, end.X, end.Z), "on the airfield's own land");
         }
+    }
+
+    [Fact]
+    public void EachLengthOfARiverIsWaterOnce()
+    {
+        // On seed 6 a river leaves the feature cell at (700, 515) and comes back into it: both
+        // cells cut that stretch, yet each length must be drawn by one of them only.
+        var field = new TerrainField(new WorldSeed(6), Preset(6000f), civil: false);
+        var patches = new List<WaterPatch>();
+        field.Features.CollectWaterNear(700f, 515f, 0f, patches);
+        var lengths = patches.Where(p => !p.IsRound).Select(p => (p.Run, p.Index)).ToList();
+        Assert.NotEmpty(lengths);
+        Assert.Equal(lengths.Count, lengths.Distinct().Count());
     }
 
     [Fact]
