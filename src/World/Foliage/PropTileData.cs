@@ -4,20 +4,19 @@ using System.Collections.Generic;
 namespace Zalteno.Core.World.Foliage;
 
 /// <summary>
-/// One mesh's instances within a tile, as a flat stride-16 transform buffer.
+/// One mesh's instances within a tile, as a flat stride-20 buffer (transform, color, custom data).
 /// </summary>
 public sealed class PropGroup
 {
     /// <summary>Index into the prop catalog's mesh list.</summary>
     public required int MeshIndex { get; init; }
 
-    /// <summary>Stride-16 transforms, contiguous from index 0; only the first <see cref="Count"/> rows are
-    /// meaningful.</summary>
+    /// <summary>Stride-20 rows (12 transform, 4 color, 4 custom floats), contiguous from index 0.</summary>
     public required float[] Buffer { get; init; }
 
     /// <summary>
-    /// Number of instance rows in use. Buffer must hold at least Count × 16 floats, and rows past
-    /// Count are ignored.
+    /// Number of instance rows. Buffer must hold exactly Count × 20 floats, as the MultiMesh takes it
+    /// whole.
     /// </summary>
     public required int Count { get; init; }
 
