@@ -84,7 +84,7 @@ public static class BotAirPilot
 
     /// <summary>Glide-slope landing geometry: picks the runway end nearer the aircraft and returns the
     /// final approach point, that threshold and the approach direction.</summary>
-    public static (Vector3 previousWaypoint, Vector3 threshold, Vector3 landWaypoint)
+    public static (Vector3 previousWaypoint, Vector3 threshold, Vector3 approachDirection)
         PlanRunwayApproach(AirfieldSite site, Vector3 aircraftPos)
     {
         var a = site.Threshold(false);
