@@ -375,7 +375,9 @@ public sealed partial class MineField : Node
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitDig(Vector3 point, Vector3 from, float charge, int mode)
     {
-        if (IsAuthority) ServerDig(point, from, charge, (MiningMode)mode, Multiplayer.GetRemoteSenderId());
+        long peer = Multiplayer.GetRemoteSenderId();
+        if (IsAuthority && Session.Bodies.TryGetValue(peer, out Node3D body) && IsInstanceValid(body))
+            ServerDig(point, body.GlobalPosition, charge, (MiningMode)mode, peer); // reach from the body, not the claim
     }
 
     /// <summary>Every peer (and the host) replays one accepted swing.</summary>
