@@ -120,7 +120,9 @@ public sealed partial class MineField : Node
         TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitDig(Vector3 point, Vector3 from)
     {
-        if (IsAuthority) ServerDig(point, from);
+        long peer = Multiplayer.GetRemoteSenderId();
+        if (IsAuthority && Session.Bodies.TryGetValue(peer, out Node3D body) && IsInstanceValid(body))
+            ServerDig(point, body.GlobalPosition); // reach from the body, not the claim
     }
 
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, CallLocal = false,
