@@ -820,9 +820,9 @@ public sealed partial class VehicleField : Node
     )]
     private void SubmitDamageFromAttack(long id, float damage)
     {
-        if (IsAuthority)
+        if (IsAuthority && float.IsFinite(damage) && PlayerOf(Multiplayer.GetRemoteSenderId()) is { IsDead: false })
         {
-            ServerDamage(id, damage);
+            ServerDamage(id, Mathf.Clamp(damage, 0f, MaxDamagePerRequest));
         }
     }
 

@@ -78,6 +78,9 @@ public sealed partial class VehicleField : Godot.Node
     /// <summary>Cap on the damage of a single vehicle strike.</summary>
     private const float MaxStrikeDamage = 400f;
 
+    /// <summary>Cap on the damage of a single attack a client reports on a vehicle.</summary>
+    private const float MaxDamagePerRequest = 2000f;
+
     public static VehicleField? Current { get; private set; }
 
     /// <summary>Blast radius per unit of charge size.</summary>

@@ -415,9 +415,9 @@ public sealed partial class VehicleField : Node
 	[Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
 	private void SubmitDamageFromAttack(long id, float damage)
 	{
-		if (IsAuthority)
+		if (IsAuthority && float.IsFinite(damage) && PlayerOf(Multiplayer.GetRemoteSenderId()) is { IsDead: false })
 		{
-			ServerDamage(id, damage);
+			ServerDamage(id, Mathf.Clamp(damage, 0f, MaxDamagePerRequest));
 		}
 	}
 

@@ -48,6 +48,7 @@ public sealed partial class VehicleField : Node
     private const float BlastShelterFloor = 0.2f;
     private const uint BlastCoverMask = 10945u;
     private const float MaxStrikeDamage = 400f;
+    private const float MaxDamagePerRequest = 2000f;
 
     public const string NodeName = "Vehicles";
     public const float SnapshotRate = 30f;
