@@ -312,7 +312,7 @@ public sealed partial class FireField : Node
         return true;
     }
 
-    /// <summary>Bullet impact: only touches existing fuel pools (host-validated hit).</summary>
+    /// <summary>Bullet impact: only touches existing fuel pools (a client's impact must lie within a round's reach of its body).</summary>
     public int ServerBulletIgnite(Vector3 impactPos)
     {
         if (!IsAuthority || !impactPos.IsFinite() || _spills.Count == 0) return 0;
@@ -1687,6 +1687,7 @@ public sealed partial class FireField : Node
         long peer = Multiplayer.GetRemoteSenderId();
         ulong now = Time.GetTicksMsec();
         if (_peerShotMs.TryGetValue(peer, out ulong last) && now - last < 80UL) return;
+        if (!PeerWithinRange(peer, at, Zalteno.Core.Combat.PlayerHitField.RoundReach)) return;
         _peerShotMs[peer] = now;
         ServerBulletIgnite(at);
     }
