@@ -529,10 +529,10 @@ public sealed partial class FireField : Node
     {
         if (!IsAuthority || !at.IsFinite() || heat <= 0.05f || radius <= 0.1f || _spots.Count >= MaxFires) return 0;
         PhysicsDirectSpaceState3D space = GetSpace();
-        _scratchCandidates.Clear();
-        GatherFlammableCandidates(at, radius, _scratchCandidates);
         int lit = 0;
         lit += ServerIgniteSpillsNear(at, radius);
+        _scratchCandidates.Clear();
+        GatherFlammableCandidates(at, radius, _scratchCandidates);
         for (int i = 0; i < _scratchCandidates.Count && lit < maxIgnitions && _spots.Count < MaxFires; i++)
         {
             (TargetKey key, Vector3 pos, MaterialKind material, float scale) = _scratchCandidates[i];
