@@ -91,13 +91,16 @@ public sealed partial class InventorySaver : Node
         Godot.Collections.Array worn = _bag.Equipment.ToArray();
         // The cursor stack too, so an item picked up but not yet placed is saved.
         Godot.Collections.Array held = _bag.Cursor.ToArray();
+        // The crafting grid and hotbar slot too, so a save does not reset them to empty and 0.
+        Godot.Collections.Array crafting = _bag.SaveCrafting();
+        int selected = _bag.Selected;
 
         // Compared as text, so reorganising without changing anything writes nothing.
-        string text = Json.Stringify(new Godot.Collections.Array { main, worn, held });
+        string text = Json.Stringify(new Godot.Collections.Array { main, worn, held, crafting, selected });
         if (text == _lastText)
             return;
         // A failed save leaves the last text alone, so the next flush tries again.
-        if (InventoryFile.Save(Path, main, worn, held) == null)
+        if (InventoryFile.Save(Path, main, worn, held, selected, crafting) == null)
             return;
         _lastText = text;
     }
