@@ -147,6 +147,13 @@ public class WorldTests
     }
 
     [Fact]
+    public void PeaksAboveTheAlpineBandAreRockAndTheSnowLineBelowIsSnow()
+    {
+        Assert.Equal(BiomeTable.Biome.Rock, BiomeTable.Classify(320f, 0f, 0.5f, 0f, BiomeTable.Jitter.None));
+        Assert.Equal(BiomeTable.Biome.Snow, BiomeTable.Classify(210f, 0f, 0.5f, 0f, BiomeTable.Jitter.None));
+    }
+
+    [Fact]
     public void RoadCacheGivesBackWhatItSaved()
     {
         string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "roadcache-" + Guid.NewGuid().ToString("N"));
