@@ -238,8 +238,8 @@ public sealed partial class ChunkStreamer : Node3D
             {
                 var key = new ChunkKey(new(cx + x, cz + z), lod);
                 // Keys already desired are built through CreateMissing. Bootstrap chunks are not
-                // desired, so RefreshVisibility keeps one only while it is ready and overlaps a
-                // pending desired chunk, and frees it otherwise.
+                // desired, so RefreshVisibility keeps one only while it is building or ready and
+                // overlaps a pending desired chunk, and frees it otherwise.
                 if (_desired.Contains(key)) continue;
                 _bootstrap.Add(key);
                 EnsureChunk(key);
@@ -425,7 +425,8 @@ public sealed partial class ChunkStreamer : Node3D
     /// <summary>
     /// Shows ready desired chunks. Retired chunks stay visible while they are
     /// ready and cover a desired chunk that is still pending, so the terrain
-    /// never shows holes; all other retired chunks are freed.
+    /// never shows holes; bootstrap chunks still building over one stay hidden;
+    /// all other retired chunks are freed.
     /// </summary>
     private void RefreshVisibility()
     {
@@ -451,7 +452,9 @@ public sealed partial class ChunkStreamer : Node3D
                 chunk.Visible = true;
                 _staleRects.Add(chunk.Bounds);
             }
-            else
+            // A bootstrap chunk still building is kept, hidden, while it overlaps a pending
+            // chunk, so its build is not dropped before it can stand in.
+            else if (chunk.IsReady || !_bootstrap.Contains(key) || !OverlapsAny(chunk.Bounds, _pendingRects))
             {
                 _scratch.Add(key);
             }
