@@ -312,14 +312,15 @@ public partial class FlirView : ColorRect
                 }
                 Collect(vehicle, exhaust, keep, true);
             }
+        // Runs before the new overlays go on, and before stopped engines leave _exhausts so IsHeat
+        // still knows their material. Renderers that were heated last bake but are missing from
+        // keep get their saved overlay back, and they leave _heated.
+        RestoreHeat(keep);
         // Iterates over a copy of the keys because entries are removed from _exhausts inside the
         // loop.
         foreach (Vehicle gone in new List<Vehicle>(_exhausts.Keys))
             if (!running.Contains(gone))
                 _exhausts.Remove(gone);
-        // Runs before the new overlays go on. Renderers that were heated last bake but are missing
-        // from keep get their saved overlay back, and they leave _heated.
-        RestoreHeat(keep);
         foreach (KeyValuePair<GeometryInstance3D, Material?> mesh in keep)
         {
             (GeometryInstance3D instance, Material? material) = mesh;
