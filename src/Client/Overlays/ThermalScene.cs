@@ -124,14 +124,15 @@ public sealed class ThermalScene(Node Host)
             Collect(Car, Exhaust, Wanted);
         }
 
+        // Meshes that are no longer wanted are handed back before the new overlays go on, and
+        // before stopped engines lose their copy, so IsHeat still knows it as ours.
+        Restore(Wanted);
+
         // Engines that stopped or left range lose their copy; a later start gets a fresh one.
         foreach (Vehicle Car in new List<Vehicle>(_exhausts.Keys))
         {
             if (!Running.Contains(Car)) _exhausts.Remove(Car);
         }
-
-        // Meshes that are no longer wanted are handed back before the new overlays go on.
-        Restore(Wanted);
         foreach ((GeometryInstance3D Mesh, Material? Heat) in Wanted)
         {
             // A mesh already wearing this heat needs nothing. TryAdd keeps the first recorded
