@@ -25,6 +25,8 @@ public sealed partial class SettingsScreen : MenuScreen
     // -- Video Tab Nodes --
     private OptionButton _windowMode = null!;
     private OptionButton _resolution = null!;
+    // Set once a size is picked on the list. Until then Apply leaves the window size alone.
+    private bool _resolutionTouched;
     private CheckBox _vsync = null!;
     private OptionButton _uiScale = null!;
     private HSlider _fov = null!;
@@ -199,8 +201,11 @@ public sealed partial class SettingsScreen : MenuScreen
         col.AddChild(UiKit.GlassRow("Window Mode", _windowMode, rowWidth));
 
         string[] resolutions = ["3840 x 2160 (4K)", "2560 x 1440 (2K)", "1920 x 1080 (FHD)", "1600 x 900", "1280 x 720 (HD)"];
-        int idx = 2;
+        // The list opens on the stored window size when it is one of the items, else on 1920 x 1080.
+        int idx = Array.FindIndex(resolutions, r => r.Split(" (")[0] == $"{GameSettings.WindowLayout.Width} x {GameSettings.WindowLayout.Height}");
+        if (idx < 0) idx = 2;
         _resolution = UiKit.Options(resolutions, idx);
+        _resolution.ItemSelected += _ => _resolutionTouched = true;
         col.AddChild(UiKit.GlassRow("Resolution", _resolution, rowWidth));
 
         _vsync = UiKit.Check("Enable V-Sync (smooth pacing, avoids tearing)", GameSettings.Vsync);
@@ -576,6 +581,14 @@ public sealed partial class SettingsScreen : MenuScreen
         // The current window state is captured before the new display flags are written.
         GameSettings.SaveWindow(GetWindow());
         GameSettings.Fullscreen = _windowMode.Selected == 0;
+        // A size picked on the list is stored as the window layout, which GameSettings.Apply puts
+        // on the window; full screen keeps the desktop's own. Items read "width x height", with
+        // an optional tag after them.
+        if (!GameSettings.Fullscreen && _resolutionTouched)
+        {
+            string[] size = _resolution.GetItemText(_resolution.Selected).Split(' ');
+            GameSettings.SetWindowSize(GetWindow(), int.Parse(size[0]), int.Parse(size[2]));
+        }
         GameSettings.Vsync = _vsync.ButtonPressed;
         // Stored as the lowercase item text, for example "Large" becomes "large", which is the
         // form the UI Scale switch reads back.
