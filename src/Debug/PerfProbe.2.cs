@@ -221,8 +221,19 @@ public sealed partial class PerfProbe : Node
 			var flowers   = new List<GeometryInstance3D>();
 			list.Add((
 				"shadows: flowers cast none",
-				() => { foreach (var f in flowers) f.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off; },
-				() => { foreach (var f in flowers) f.CastShadow = GeometryInstance3D.ShadowCastingSetting.On; }));
+				() =>
+				{
+					// Clearing first means restore touches only the flower meshes switched off in
+					// this run.
+					flowers.Clear();
+					foreach (Node node in props.FindChildren("*", "MultiMeshInstance3D", true, false))
+						if (node is MultiMeshInstance3D mm && mm.MaterialOverride == PropMaterial.FlowerMaterial
+							&& mm.CastShadow != GeometryInstance3D.ShadowCastingSetting.Off)
+							flowers.Add(mm);
+					foreach (var f in flowers) f.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
+				},
+				// Meshes freed since the phase began are skipped.
+				() => { foreach (var f in flowers) if (GodotObject.IsInstanceValid(f)) f.CastShadow = GeometryInstance3D.ShadowCastingSetting.On; }));
 		}
 
 		var skyRes = env?.Sky;
