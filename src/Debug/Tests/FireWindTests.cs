@@ -420,16 +420,16 @@ public static class FireWindTests
             && (ImpactFX.DrawShrapnel(ImpactFX.ShrapnelSeed(4243L, wreckBlast: false), 9, 14f, true)[0] != first[0]),
             "another vehicle, or the wreck's last blast, throws other pieces");
 
-        // The heat is a fire's, so it lights a dry-timber cabin and not a soaked one.
+        // The heat is a fire's, so it lights dry brush and not soaked brush.
         float burn = ImpactFX.ShrapnelLandingHeat;
-        float cabin = FireSpreadModel.EffectiveIgnitionThreshold(MaterialKind.Timber,
+        float dry = FireSpreadModel.EffectiveIgnitionThreshold(MaterialKind.Brush,
             new FireSpreadModel.Environment());
-        float soaked = FireSpreadModel.EffectiveIgnitionThreshold(MaterialKind.Timber,
+        float soaked = FireSpreadModel.EffectiveIgnitionThreshold(MaterialKind.Brush,
             new FireSpreadModel.Environment(RainIntensity: 0f, SnowIntensity: 0f, SnowCover: 0f,
                 SurfaceWetness: 1f, WindSpeedMs: 0f));
         // ShrapnelLandingHeat must lie between the two thresholds: at or above the default
         // environment's and below the second's.
-        Assert.True(burn >= cabin, $"a landed burning piece ({burn:F2}) lights dry brush ({cabin:F2})");
+        Assert.True(burn >= dry, $"a landed burning piece ({burn:F2}) lights dry brush ({dry:F2})");
         Assert.True(burn < soaked, $"it does not light soaked ground ({soaked:F2})");
     }
 
