@@ -60,19 +60,19 @@ public static class VehicleSkillTests
 
     private static void HelmDistance()
     {
-        const float vehicleTopSpeed = 25f;
+        const float vehicleTopSpeed = SkillField.MaxVehicleSpeed, step = 0.25f;
 
         // Covering the ground pays the driver's own verb, whatever the dynamics say.
         var driving = SkillField.HelmXp("driving", 5f, 0.25f);
         Assert.True(driving.HasValue && driving!.Value.Event == "driveMeter", "a car at 20 m/s pays Driving distance");
         Assert.Near(5f, driving.Value.Times, 1e-4f, "the whole 5 m");
 
-        // Past a vehicle's own top speed is a fall: it pays top speed and no more.
-        var falling = SkillField.HelmXp("piloting", vehicleTopSpeed * 1.5f, 0.25f);
-        Assert.Near(vehicleTopSpeed, falling.Value.Times, 1e-4f, "past top speed pays top speed");
+        // Past a vehicle's own top speed is a fall: it pays top speed over the step and no more.
+        var falling = SkillField.HelmXp("piloting", vehicleTopSpeed * step * 1.5f, step);
+        Assert.Near(vehicleTopSpeed * step, falling.Value.Times, 1e-4f, "past top speed pays top speed over the step");
         Assert.Equal("flyMeter", falling.Value.Event, "flying pays flyMeter");
 
-        Assert.True(SkillField.HelmXp("seamanship", vehicleTopSpeed * 2.5f, 0.25f) == null,
+        Assert.True(SkillField.HelmXp("seamanship", vehicleTopSpeed * step * 2.5f, step) == null,
             "a jump far past any vehicle (a respawn) pays nothing");
         Assert.True(SkillField.HelmXp("seamanship", 0.05f, 0.25f) == null, "sitting still pays nothing");
         Assert.True(SkillField.HelmXp("run", 5f, 0.25f) == null, "a skill no helm trains pays nothing");
