@@ -41,6 +41,9 @@ public sealed partial class DepositField : Node
 	/// <summary>Lumps this instance has seen broken (`ApplyBreak`).</summary>
 	public int BreakCount { get; private set; }
 
+	/// <summary>The largest blow one client strike may carry; a real swing or round is far below it.</summary>
+	private const float MaxDamagePerRequest = 2000f;
+
 	private readonly Dictionary<(long Cell, int Piece), float> _damage = [];
 	private readonly RandomNumberGenerator _rng = new();
 
@@ -170,7 +173,21 @@ public sealed partial class DepositField : Node
 	[Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
 	private void SubmitStrike(long cell, int piece, float damage, Vector3 from)
 	{
-		if (IsAuthority) ServerStrike(cell, piece, damage, from);
+		// Reach is measured from where the host sees the sender's body, not from the claimed `from`.
+		if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at))
+			ServerStrike(cell, piece, Mathf.Min(damage, MaxDamagePerRequest), at);
+	}
+
+	/// <summary>Where the host sees this peer's body stand.</summary>
+	private bool TryBodyPosition(long peer, out Vector3 position)
+	{
+		if (Session.Bodies.TryGetValue(peer, out Node3D? body) && IsInstanceValid(body))
+		{
+			position = body.GlobalPosition;
+			return true;
+		}
+		position = default;
+		return false;
 	}
 
 	/// <summary>Host → all: a lump was knocked out, and when.</summary>

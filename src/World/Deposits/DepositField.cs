@@ -26,6 +26,9 @@ public sealed partial class DepositField : Node
     public BreakLedger Ledger { get; } = new("deposits.json", RegrowDays * 86400);
     public const double RegrowDays = 3.0;
 
+    /// <summary>The largest blow one client strike may carry; a real swing or round is far below it.</summary>
+    const float MaxDamagePerRequest = 2000f;
+
     readonly Dictionary<(long cell, int piece), float> _damage = [];
     readonly RandomNumberGenerator _rng = new();
 
@@ -140,7 +143,21 @@ public sealed partial class DepositField : Node
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     void SubmitStrike(long cell, int piece, float damage, Vector3 from)
     {
-        if (IsAuthority) ServerStrike(cell, piece, damage, from);
+        // Reach is measured from where the host sees the sender's body, not from the claimed from.
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out var at))
+            ServerStrike(cell, piece, Mathf.Min(damage, MaxDamagePerRequest), at);
+    }
+
+    /// <summary>Where the peer's body stands on the authority.</summary>
+    bool TryBodyPosition(long peer, out Vector3 position)
+    {
+        if (Session.Bodies.TryGetValue(peer, out var body) && IsInstanceValid(body))
+        {
+            position = body.GlobalPosition;
+            return true;
+        }
+        position = default;
+        return false;
     }
 
     /// <summary>Clients: a piece the host broke.</summary>
