@@ -30,6 +30,9 @@ public sealed partial class SalvageField : Node
     /// <summary>How much damage a pile takes before it is stripped.</summary>
     private const float PileHealth = 24f;
 
+    /// <summary>The largest blow one client strike may carry; a real swing or round is far below it.</summary>
+    private const float MaxDamagePerRequest = 2000f;
+
     /// <summary>
     /// When each taken pile was taken, in in-game seconds. Absent means never.
     /// </summary>
@@ -337,10 +340,23 @@ public sealed partial class SalvageField : Node
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, CallLocal = false, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitStrike(long packed, float damage, Vector3 from)
     {
-        if (IsAuthority)
+        // Reach is measured from where the host sees the sender's body, not from the claimed from.
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at))
         {
-            ServerStrike(new SalvageId(packed), damage, from);
+            ServerStrike(new SalvageId(packed), Mathf.Min(damage, MaxDamagePerRequest), at);
         }
+    }
+
+    /// <summary>Where the host sees this peer's body stand.</summary>
+    private bool TryBodyPosition(long peer, out Vector3 position)
+    {
+        if (Session.Bodies.TryGetValue(peer, out Node3D? body) && IsInstanceValid(body))
+        {
+            position = body.GlobalPosition;
+            return true;
+        }
+        position = default;
+        return false;
     }
 
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, CallLocal = false, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]

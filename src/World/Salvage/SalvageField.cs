@@ -56,6 +56,11 @@ public sealed partial class SalvageField : Node {
     /// </summary>
     private const long SpawnBudgetUsec = 1000L;
 
+    /// <summary>
+    /// The largest blow one client strike may carry; a real swing or round is far below it.
+    /// </summary>
+    private const float MaxDamagePerRequest = 2000f;
+
     private SalvageStore _store;
 
     public required GameSession Session { get; init; }
@@ -442,9 +447,20 @@ public sealed partial class SalvageField : Node {
     /// <summary>A client's strike, asking the host whether it counted — and what it cost.</summary>
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, CallLocal = false, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitStrike(long packed, float damage, Vector3 from) {
-        if (IsAuthority) {
-            ServerStrike(new SalvageId(packed), damage, from);
+        // Reach is measured from where the host sees the sender's body, not from the claimed from.
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at)) {
+            ServerStrike(new SalvageId(packed), Mathf.Min(damage, MaxDamagePerRequest), at);
         }
+    }
+
+    /// <summary>Where the host sees this peer's body stand.</summary>
+    private bool TryBodyPosition(long peer, out Vector3 position) {
+        if (Session.Bodies.TryGetValue(peer, out Node3D body) && IsInstanceValid(body)) {
+            position = body.GlobalPosition;
+            return true;
+        }
+        position = default;
+        return false;
     }
 
     /// <summary>
