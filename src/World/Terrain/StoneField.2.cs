@@ -24,6 +24,9 @@ public sealed partial class StoneField : Node
     /// <summary>Boulders shattered so far.</summary>
     public int BreakCount { get; private set; }
 
+    /// <summary>The largest blow one client strike may carry; a real swing is far below it.</summary>
+    private const float MaxDamagePerRequest = 2000f;
+
     private readonly Dictionary<long, float> _damage = [];
     private readonly Dictionary<long, ulong> _brokenAt = [];
     private readonly RandomNumberGenerator _rng = new();
@@ -57,7 +60,21 @@ public sealed partial class StoneField : Node
         TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitStrike(long cell, float damage, Vector3 from)
     {
-        if (IsAuthority) ServerStrike(cell, damage, from);
+        // Reach is measured from where the host sees the sender's body, not from the claimed from.
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out var at))
+            ServerStrike(cell, Mathf.Min(damage, MaxDamagePerRequest), at);
+    }
+
+    /// <summary>Where the host sees this peer's body stand.</summary>
+    private bool TryBodyPosition(long peer, out Vector3 position)
+    {
+        if (Session.Bodies.TryGetValue(peer, out var body) && IsInstanceValid(body))
+        {
+            position = body.GlobalPosition;
+            return true;
+        }
+        position = default;
+        return false;
     }
 
     /// <summary>Resolves a swing on the server. Returns <c>true</c> when the

@@ -63,6 +63,10 @@ public sealed partial class StoneField : Node
     /// pair — two pieces of one boulder are two entries here.</summary>
     private readonly Dictionary<(long Cell, int Piece), float> _damage = new();
 
+    /// <summary>The largest blow one client strike may carry; a real swing, round or ram is
+    /// far below it.</summary>
+    private const float MaxDamagePerRequest = 2000f;
+
     private readonly RandomNumberGenerator _rng = new();
 
     public override void _Ready()
@@ -214,7 +218,21 @@ public sealed partial class StoneField : Node
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitStrike(long cell, int piece, float damage, Vector3 from)
     {
-        if (IsAuthority) ServerStrike(cell, piece, damage, from);
+        // Reach is measured from where the host sees the sender's body, not from the claimed from.
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out var at))
+            ServerStrike(cell, piece, Mathf.Min(damage, MaxDamagePerRequest), at);
+    }
+
+    /// <summary>Where the host sees this peer's body stand.</summary>
+    private bool TryBodyPosition(long peer, out Vector3 position)
+    {
+        if (Session.Bodies.TryGetValue(peer, out var body) && IsInstanceValid(body))
+        {
+            position = body.GlobalPosition;
+            return true;
+        }
+        position = default;
+        return false;
     }
 
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
