@@ -43,6 +43,8 @@ public sealed partial class FellField : Node
 {
     public const string NodeName = "Felling";
     public const float ChopRange = 4.5f;
+    /// <summary>The largest blow one client chop or cut may carry; a real swing or round is far below it.</summary>
+    private const float MaxDamagePerRequest = 2000f;
     private const double WoundForgetSeconds = 180d;
     public const int MaxFallenTrunks = 48;
     private const double GrowthCheckSeconds = 5d;
@@ -425,8 +427,21 @@ public sealed partial class FellField : Node
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitChop(long packed, float damage, Vector3 from)
     {
-        if (IsAuthority)
-            ServerChop(TreeId.FromPacked(packed), damage, from);
+        // Reach and the fall are measured from where the host sees the sender's body, not from the claimed from.
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at))
+            ServerChop(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), at);
+    }
+
+    /// <summary>Where the host sees this peer's body stand.</summary>
+    private bool TryBodyPosition(long peer, out Vector3 position)
+    {
+        if (Session.Bodies.TryGetValue(peer, out Node3D body) && GodotObject.IsInstanceValid(body))
+        {
+            position = body.GlobalPosition;
+            return true;
+        }
+        position = default;
+        return false;
     }
 
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]

@@ -29,6 +29,9 @@ public sealed partial class FellField : Node
     public const float ChopRange = 4.5f;
     public const int MaxFallenTrunks = 48;
 
+    /// The largest blow one client chop or cut may carry; a real swing or round is far below it.
+    private const float MaxDamagePerRequest = 2000f;
+
     /// Cells whose felled state changed, raised at the end of `Republish` after the new ledger
     /// has been published.
     public static event System.Action<IReadOnlyList<TreeId>>? CellsChanged;
@@ -588,7 +591,22 @@ public sealed partial class FellField : Node
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitChop(long packed, float damage, Vector3 from)
     {
-        if (IsAuthority) ServerChop(TreeId.FromPacked(packed), damage, from, Multiplayer.GetRemoteSenderId());
+        long peer = Multiplayer.GetRemoteSenderId();
+        // Reach and the fall are measured from where the host sees the sender's body, not from the claimed from.
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(peer, out Vector3 at))
+            ServerChop(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), at, peer);
+    }
+
+    /// Where the host sees this peer's body stand.
+    private bool TryBodyPosition(long peer, out Vector3 position)
+    {
+        if (Session.Bodies.TryGetValue(peer, out Node3D? body) && GodotObject.IsInstanceValid(body))
+        {
+            position = body.GlobalPosition;
+            return true;
+        }
+        position = default;
+        return false;
     }
 
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
