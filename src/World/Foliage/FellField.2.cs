@@ -463,8 +463,8 @@ public sealed partial class FellField : Node
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitCutTrunk(long packed, float damage, Vector3 from)
     {
-        if (IsAuthority)
-            ServerCutTrunk(TreeId.FromPacked(packed), damage, from);
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at))
+            ServerCutTrunk(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), at);
     }
 
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]

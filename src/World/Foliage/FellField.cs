@@ -626,7 +626,9 @@ public sealed partial class FellField : Node
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitCutTrunk(long packed, float damage, Vector3 from)
     {
-        if (IsAuthority) ServerCutTrunk(TreeId.FromPacked(packed), damage, from, Multiplayer.GetRemoteSenderId());
+        long peer = Multiplayer.GetRemoteSenderId();
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(peer, out Vector3 at))
+            ServerCutTrunk(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), at, peer);
     }
 
     public bool ServerShoveTrunk(TreeId id, Vector3 hitPoint, Vector3 impulse)
