@@ -143,9 +143,9 @@ public sealed partial class DepositField : Node
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     void SubmitStrike(long cell, int piece, float damage, Vector3 from)
     {
-        // Reach is measured from where the host sees the sender's body, not from the claimed from.
-        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out var at))
-            ServerStrike(cell, piece, Mathf.Min(damage, MaxDamagePerRequest), at);
+        // A claimed from farther than a round's reach from where the host sees the sender's body is refused.
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out var at) && at.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
+            ServerStrike(cell, piece, Mathf.Min(damage, MaxDamagePerRequest), from);
     }
 
     /// <summary>Where the peer's body stands on the authority.</summary>

@@ -427,9 +427,9 @@ public sealed partial class FellField : Node
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitChop(long packed, float damage, Vector3 from)
     {
-        // Reach and the fall are measured from where the host sees the sender's body, not from the claimed from.
-        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at))
-            ServerChop(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), at);
+        // A claimed from farther than a round's reach from where the host sees the sender's body is refused.
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at) && at.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
+            ServerChop(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), from);
     }
 
     /// <summary>Where the host sees this peer's body stand.</summary>
@@ -463,8 +463,8 @@ public sealed partial class FellField : Node
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitCutTrunk(long packed, float damage, Vector3 from)
     {
-        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at))
-            ServerCutTrunk(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), at);
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at) && at.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
+            ServerCutTrunk(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), from);
     }
 
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]

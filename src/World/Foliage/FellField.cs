@@ -592,9 +592,9 @@ public sealed partial class FellField : Node
     private void SubmitChop(long packed, float damage, Vector3 from)
     {
         long peer = Multiplayer.GetRemoteSenderId();
-        // Reach and the fall are measured from where the host sees the sender's body, not from the claimed from.
-        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(peer, out Vector3 at))
-            ServerChop(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), at, peer);
+        // A claimed from farther than a round's reach from where the host sees the sender's body is refused.
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(peer, out Vector3 at) && at.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
+            ServerChop(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), from, peer);
     }
 
     /// Where the host sees this peer's body stand.
@@ -627,8 +627,8 @@ public sealed partial class FellField : Node
     private void SubmitCutTrunk(long packed, float damage, Vector3 from)
     {
         long peer = Multiplayer.GetRemoteSenderId();
-        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(peer, out Vector3 at))
-            ServerCutTrunk(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), at, peer);
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(peer, out Vector3 at) && at.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
+            ServerCutTrunk(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), from, peer);
     }
 
     public bool ServerShoveTrunk(TreeId id, Vector3 hitPoint, Vector3 impulse)

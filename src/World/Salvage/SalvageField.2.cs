@@ -340,10 +340,10 @@ public sealed partial class SalvageField : Node
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, CallLocal = false, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitStrike(long packed, float damage, Vector3 from)
     {
-        // Reach is measured from where the host sees the sender's body, not from the claimed from.
-        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at))
+        // A claimed from farther than a round's reach from where the host sees the sender's body is refused.
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at) && at.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
         {
-            ServerStrike(new SalvageId(packed), Mathf.Min(damage, MaxDamagePerRequest), at);
+            ServerStrike(new SalvageId(packed), Mathf.Min(damage, MaxDamagePerRequest), from);
         }
     }
 

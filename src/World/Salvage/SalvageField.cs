@@ -447,9 +447,9 @@ public sealed partial class SalvageField : Node {
     /// <summary>A client's strike, asking the host whether it counted — and what it cost.</summary>
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, CallLocal = false, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitStrike(long packed, float damage, Vector3 from) {
-        // Reach is measured from where the host sees the sender's body, not from the claimed from.
-        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at)) {
-            ServerStrike(new SalvageId(packed), Mathf.Min(damage, MaxDamagePerRequest), at);
+        // A claimed from farther than a round's reach from where the host sees the sender's body is refused.
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at) && at.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach) {
+            ServerStrike(new SalvageId(packed), Mathf.Min(damage, MaxDamagePerRequest), from);
         }
     }
 

@@ -60,9 +60,9 @@ public sealed partial class StoneField : Node
         TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitStrike(long cell, float damage, Vector3 from)
     {
-        // Reach is measured from where the host sees the sender's body, not from the claimed from.
-        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out var at))
-            ServerStrike(cell, Mathf.Min(damage, MaxDamagePerRequest), at);
+        // A claimed from farther than a round's reach from where the host sees the sender's body is refused.
+        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out var at) && at.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
+            ServerStrike(cell, Mathf.Min(damage, MaxDamagePerRequest), from);
     }
 
     /// <summary>Where the host sees this peer's body stand.</summary>
