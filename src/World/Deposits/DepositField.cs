@@ -144,20 +144,10 @@ public sealed partial class DepositField : Node
     void SubmitStrike(long cell, int piece, float damage, Vector3 from)
     {
         // A claimed from farther than a round's reach from where the host sees the sender's body is refused.
-        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out var at) && at.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
+        if (IsAuthority && float.IsFinite(damage)
+            && Session.Bodies.TryGetValue(Multiplayer.GetRemoteSenderId(), out var body) && IsInstanceValid(body)
+            && body.GlobalPosition.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
             ServerStrike(cell, piece, Mathf.Min(damage, MaxDamagePerRequest), from);
-    }
-
-    /// <summary>Where the peer's body stands on the authority.</summary>
-    bool TryBodyPosition(long peer, out Vector3 position)
-    {
-        if (Session.Bodies.TryGetValue(peer, out var body) && IsInstanceValid(body))
-        {
-            position = body.GlobalPosition;
-            return true;
-        }
-        position = default;
-        return false;
     }
 
     /// <summary>Clients: a piece the host broke.</summary>

@@ -428,20 +428,10 @@ public sealed partial class FellField : Node
     private void SubmitChop(long packed, float damage, Vector3 from)
     {
         // A claimed from farther than a round's reach from where the host sees the sender's body is refused.
-        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at) && at.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
+        if (IsAuthority && float.IsFinite(damage)
+            && Session.Bodies.TryGetValue(Multiplayer.GetRemoteSenderId(), out var body) && IsInstanceValid(body)
+            && body.GlobalPosition.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
             ServerChop(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), from);
-    }
-
-    /// <summary>Where the host sees this peer's body stand.</summary>
-    private bool TryBodyPosition(long peer, out Vector3 position)
-    {
-        if (Session.Bodies.TryGetValue(peer, out Node3D body) && GodotObject.IsInstanceValid(body))
-        {
-            position = body.GlobalPosition;
-            return true;
-        }
-        position = default;
-        return false;
     }
 
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
@@ -463,7 +453,9 @@ public sealed partial class FellField : Node
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void SubmitCutTrunk(long packed, float damage, Vector3 from)
     {
-        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at) && at.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
+        if (IsAuthority && float.IsFinite(damage)
+            && Session.Bodies.TryGetValue(Multiplayer.GetRemoteSenderId(), out var body) && IsInstanceValid(body)
+            && body.GlobalPosition.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
             ServerCutTrunk(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), from);
     }
 

@@ -593,20 +593,10 @@ public sealed partial class FellField : Node
     {
         long peer = Multiplayer.GetRemoteSenderId();
         // A claimed from farther than a round's reach from where the host sees the sender's body is refused.
-        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(peer, out Vector3 at) && at.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
+        if (IsAuthority && float.IsFinite(damage)
+            && Session.Bodies.TryGetValue(peer, out var body) && IsInstanceValid(body)
+            && body.GlobalPosition.DistanceTo(from) <= PlayerHitField.RoundReach)
             ServerChop(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), from, peer);
-    }
-
-    /// Where the host sees this peer's body stand.
-    private bool TryBodyPosition(long peer, out Vector3 position)
-    {
-        if (Session.Bodies.TryGetValue(peer, out Node3D? body) && GodotObject.IsInstanceValid(body))
-        {
-            position = body.GlobalPosition;
-            return true;
-        }
-        position = default;
-        return false;
     }
 
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
@@ -627,7 +617,9 @@ public sealed partial class FellField : Node
     private void SubmitCutTrunk(long packed, float damage, Vector3 from)
     {
         long peer = Multiplayer.GetRemoteSenderId();
-        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(peer, out Vector3 at) && at.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
+        if (IsAuthority && float.IsFinite(damage)
+            && Session.Bodies.TryGetValue(peer, out var body) && IsInstanceValid(body)
+            && body.GlobalPosition.DistanceTo(from) <= PlayerHitField.RoundReach)
             ServerCutTrunk(TreeId.FromPacked(packed), Mathf.Min(damage, MaxDamagePerRequest), from, peer);
     }
 

@@ -341,22 +341,12 @@ public sealed partial class SalvageField : Node
     private void SubmitStrike(long packed, float damage, Vector3 from)
     {
         // A claimed from farther than a round's reach from where the host sees the sender's body is refused.
-        if (IsAuthority && float.IsFinite(damage) && TryBodyPosition(Multiplayer.GetRemoteSenderId(), out Vector3 at) && at.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
+        if (IsAuthority && float.IsFinite(damage)
+            && Session.Bodies.TryGetValue(Multiplayer.GetRemoteSenderId(), out var body) && IsInstanceValid(body)
+            && body.GlobalPosition.DistanceTo(from) <= Zalteno.Core.Combat.PlayerHitField.RoundReach)
         {
             ServerStrike(new SalvageId(packed), Mathf.Min(damage, MaxDamagePerRequest), from);
         }
-    }
-
-    /// <summary>Where the host sees this peer's body stand.</summary>
-    private bool TryBodyPosition(long peer, out Vector3 position)
-    {
-        if (Session.Bodies.TryGetValue(peer, out Node3D? body) && IsInstanceValid(body))
-        {
-            position = body.GlobalPosition;
-            return true;
-        }
-        position = default;
-        return false;
     }
 
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, CallLocal = false, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
