@@ -69,6 +69,7 @@ public sealed partial class ChunkStreamer : Node3D
     private readonly HashSet<ChunkKey> _bootstrap = new();
     private readonly HashSet<ChunkKey> _inFlight = new();
     private readonly HashSet<ChunkKey> _queued = new();
+    private readonly HashSet<ChunkKey> _rebuild = new();
     private readonly List<BuildRequest> _queue = new();
     private readonly ConcurrentQueue<BuildResult> _completed = new();
     private readonly List<Rect2> _pendingRects = new();
@@ -324,9 +325,9 @@ public sealed partial class ChunkStreamer : Node3D
 
     private void Enqueue(ChunkKey key, bool restitch)
     {
-        // A key being built is not queued again. Upload compares the neighbours it was built with
-        // against the current ones and requeues it if they differ.
-        lock (_inFlight) if (_inFlight.Contains(key)) return;
+        // A key being built is not queued again. A restitch asked for meanwhile is noted, and
+        // Upload queues it once the running build has landed.
+        lock (_inFlight) if (_inFlight.Contains(key)) { if (restitch) _rebuild.Add(key); return; }
         if (!_queued.Add(key)) return;
         _queue.Add(new(key, restitch, Distance: 0));
     }
@@ -406,6 +407,8 @@ public sealed partial class ChunkStreamer : Node3D
         while (_completed.TryDequeue(out var result))
         {
             lock (_inFlight) _inFlight.Remove(result.Key);
+            // That build may have read the ground from before the invalidation, so it runs again.
+            if (_rebuild.Remove(result.Key)) Enqueue(result.Key, restitch: true);
             if (result.Data is not null && _chunks.TryGetValue(result.Key, out var chunk))
             {
                 chunk.Apply(result.Data, _material);
