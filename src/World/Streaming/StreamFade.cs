@@ -86,7 +86,14 @@ public sealed partial class StreamFade : Node
 
 	public override void _Ready() => SetProcess(false);
 
-	public static void In(Node3D node) => Start(node, fadingOut: false);
+	public static void In(Node3D node)
+	{
+		// When no fade can start, one still running on the node is undone, so a fade-out does not
+		// free a node meant to stay.
+		if (!Start(node, fadingOut: false) && GodotObject.IsInstanceValid(_instance) &&
+			_instance._fades.FindIndex(f => f.Root == node) is var existing and >= 0)
+		{ Restore(_instance._fades[existing]); _instance._fades.RemoveAt(existing); }
+	}
 
 	public static void OutAndFree(Node3D node)
 	{
@@ -99,8 +106,8 @@ public sealed partial class StreamFade : Node
 	{
 		if (LaunchOptions.Headless || !GodotObject.IsInstanceValid(node) ||
 			!node.IsInsideTree() || node.GetViewport()?.GetCamera3D() is not { } camera) return false;
-		// Fast or high viewers get no fade. In leaves the node as it is, and OutAndFree frees it
-		// at once.
+		// Fast or high viewers get no fade. In leaves the node as it is, once any fade on it is
+		// undone, and OutAndFree frees it at once.
 		if (TravelDetail.Speed > 35f || TravelDetail.Aloft > 0.75f) return false;
 		if (_instance == null || !GodotObject.IsInstanceValid(_instance))
 		{
