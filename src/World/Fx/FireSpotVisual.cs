@@ -197,7 +197,8 @@ public sealed partial class FireSpotVisual : Node3D, FireWarmth.ISource
             VisualScale = Mathf.Lerp(VisualScale, 0f, fadeK);
             Dampness = Mathf.Lerp(Dampness, _targetDampness, 1f - Mathf.Exp(-14f * dt));
             SnowLoad = Mathf.Lerp(SnowLoad, _targetSnowLoad, 1f - Mathf.Exp(-14f * dt));
-            Scale = new Vector3(VisualScale, VisualScale, VisualScale);
+            // The children are built at VisualScale, so the node shrinks from 1 in step with it.
+            Scale *= 1f - fadeK;
             if (_light != null)
             {
                 _light.LightEnergy = Mathf.Lerp(_light.LightEnergy, 0f, 1f - Mathf.Exp(-8f * dt));
@@ -225,7 +226,6 @@ public sealed partial class FireSpotVisual : Node3D, FireWarmth.ISource
         // Flicker depth scales from 0.516 at the wettest medium up to the full amount when medium
         // is 1.
         _flicker = FireSpotVisualMath.IntensityFlicker((float)Time.GetTicksMsec() * 0.001f, _timeOffset) * (0.45f + 0.55f * medium);
-        Scale = new Vector3(VisualScale, VisualScale, VisualScale);
 
         // Visible falloff outside the warm disc — snow thermal pools read as faint grass melt rings.
         // Drive once per spot; per-tile writes in BakedSnow multiplied GPU-hostile repeat clears.
