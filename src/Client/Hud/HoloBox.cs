@@ -64,7 +64,7 @@ public partial class HoloBox : StyleBox
                 var trimL = CutCorner == Chamfer.TopLeft && i < CutSize ? CutSize - i : 0f;
 
                 RenderingServer.CanvasItemAddRect(toCanvasItem,
-                    new Rect2(rect.Position.X + trimL, rect.Position.Y + i, (float)rect.Size.X - trim, 1),
+                    new Rect2(rect.Position.X + trimL, rect.Position.Y + i, (float)rect.Size.X - trim - trimL, 1),
                     Accent with { A = Accent.A * t * 0.6f });
             }
         }
