@@ -170,10 +170,10 @@ public sealed partial class EnvHorizonBar : PanelContainer
         public override void _Draw()
         {
             Vector2 center = Size * 0.5f;
-            // Compass convention: 0°=North, 90°=East; plus Vector2.Up = North = -Y
+            // The wind angle runs from +X toward +Z, and screen Y grows downward (south).
             float rad = Mathf.DegToRad(AngleDegrees);
-            // Sin/-Cos maps 0° to (0,-1), which is up on screen, and 90° to (1,0), which is right.
-            var dir = new Vector2(Mathf.Sin(rad), -Mathf.Cos(rad));
+            // Cos/Sin maps 0° to (1,0), which is right (east), and 90° to (0,1), which is down (south).
+            var dir = new Vector2(Mathf.Cos(rad), Mathf.Sin(rad));
 
             Vector2 back = center - dir * 5.0f;
             Vector2 tip = center + dir * 5.0f;
