@@ -41,6 +41,41 @@ public sealed partial class EnvHorizonBar : PanelContainer
 	/// </summary>
 	private float _lastWindAngle = -1.0f;
 
+	public EnvHorizonBar()
+	{
+		MouseFilter = MouseFilterEnum.Ignore;
+		CustomMinimumSize = new Vector2(BarWidth, BarHeight);
+		AddThemeStyleboxOverride("panel", HoloStyle.Panel());
+
+		var box = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+		box.AddThemeConstantOverride("separation", 2);
+		AddChild(box);
+
+		// Link lamp, clock, place and wind on top; altitude, temperature, humidity and coordinates
+		// below; the directive last.
+		var top = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+		top.AddThemeConstantOverride("separation", 8);
+		box.AddChild(top);
+		top.AddChild(new LinkLamp { CustomMinimumSize = new Vector2(8f, 8f), SizeFlagsVertical = SizeFlags.ShrinkCenter, MouseFilter = MouseFilterEnum.Ignore });
+		top.AddChild(_clock = HoloStyle.ValueLabel("--:--", 15));
+		top.AddChild(_place = HoloStyle.CaptionLabel("", 12));
+		_place.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		_place.ClipText = true;
+		top.AddChild(_windIcon = new WindVectorIcon { CustomMinimumSize = new Vector2(14f, 14f), SizeFlagsVertical = SizeFlags.ShrinkCenter, MouseFilter = MouseFilterEnum.Ignore });
+		top.AddChild(_windText = HoloStyle.ValueLabel("-- m/s", 12));
+
+		var readouts = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+		readouts.AddThemeConstantOverride("separation", 10);
+		box.AddChild(readouts);
+		readouts.AddChild(_altText = HoloStyle.ValueLabel("▲ --m", 12));
+		readouts.AddChild(_tempText = HoloStyle.ValueLabel("--°", 12));
+		readouts.AddChild(_humText = HoloStyle.ValueLabel("--%", 12));
+		readouts.AddChild(_coordsText = HoloStyle.ValueLabel("[ -- , -- ]", 12));
+
+		box.AddChild(_directiveText = HoloStyle.CaptionLabel("", 11));
+		_directiveText.ClipText = true;
+	}
+
 	public override void _Process(double delta)
 	{
 		UpdateClock();
