@@ -113,6 +113,19 @@ public sealed partial class VitalBar : Control
         _targetValue = clampedCurrent;
     }
 
+    public override void _Process(double delta)
+    {
+        float dt = (float)delta;
+        _timeElapsed += delta;
+        // The fill eases toward the target at 14x the gap, and the ghost trails it after the hold.
+        _currentValue = Mathf.MoveToward(_currentValue, _targetValue, Mathf.Max(0.5f, Mathf.Abs(_currentValue - _targetValue) * 14f) * dt);
+        if (_ghostHoldTimer > 0f) _ghostHoldTimer -= dt;
+        else _ghostValue = Mathf.MoveToward(_ghostValue, _currentValue, Mathf.Max(0.2f, Mathf.Abs(_ghostValue - _currentValue) * 4.5f) * dt);
+        _pulseAmount = (Mathf.Sin((float)_timeElapsed * 7f) + 1f) * 0.5f;
+        _valueLabel.Text = ValueText ?? $"{Mathf.RoundToInt(_targetValue)}";
+        _track.QueueRedraw();
+    }
+
     private sealed partial class TrackControl : Control
     {
         private readonly VitalBar _parent;
