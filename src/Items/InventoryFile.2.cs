@@ -37,6 +37,7 @@ public static class InventoryFile
         if (data.TryGetValue("format", out Variant format) && (int)format.AsDouble() > Format)
         {
             GD.PrintErr($"InventoryFile: {path} is from a newer build; ignoring it.");
+            SafeFile.SetAside(path, nameof(InventoryFile));
             return null;
         }
 
