@@ -105,26 +105,37 @@ namespace Zalteno.Core.Debug.Tests
 
 		private static void ConsoleCommandWorks()
 		{
-			// "update enable" and "update disable" change the global setting. This test leaves it
-			// disabled and does not restore it.
-			var c = new ConsoleCommands(() => { });
+			// "update enable" and "update disable" change the global setting and save it, so the
+			// caller's values are written back and saved again, even if an assert throws.
+			bool originalConsent = GameSettings.CheckForUpdates;
+			bool originalAsked = GameSettings.UpdateConsentAsked;
+			try
+			{
+				var c = new ConsoleCommands(() => { });
 
-			// Execute status
-			string statusOutput = c.Execute("update status");
-			Assert.True(statusOutput.Contains("Current version:"), "update status output should include current version");
+				// Execute status
+				string statusOutput = c.Execute("update status");
+				Assert.True(statusOutput.Contains("Current version:"), "update status output should include current version");
 
-			// Execute enable / disable
-			string enableOutput = c.Execute("update enable");
-			Assert.True(enableOutput.Contains("enabled", StringComparison.OrdinalIgnoreCase), "update enable should confirm enabling");
-			Assert.True(GameSettings.CheckForUpdates, "update enable should set CheckForUpdates");
+				// Execute enable / disable
+				string enableOutput = c.Execute("update enable");
+				Assert.True(enableOutput.Contains("enabled", StringComparison.OrdinalIgnoreCase), "update enable should confirm enabling");
+				Assert.True(GameSettings.CheckForUpdates, "update enable should set CheckForUpdates");
 
-			string disableOutput = c.Execute("update disable");
-			Assert.True(disableOutput.Contains("disabled", StringComparison.OrdinalIgnoreCase), "update disable should confirm disabling");
-			Assert.False(GameSettings.CheckForUpdates, "update disable should clear CheckForUpdates");
+				string disableOutput = c.Execute("update disable");
+				Assert.True(disableOutput.Contains("disabled", StringComparison.OrdinalIgnoreCase), "update disable should confirm disabling");
+				Assert.False(GameSettings.CheckForUpdates, "update disable should clear CheckForUpdates");
 
-			// Execute check (will start asynchronously)
-			string checkOutput = c.Execute("update check");
-			Assert.True(checkOutput.Contains("Checking", StringComparison.OrdinalIgnoreCase), "update check should indicate checking is underway");
+				// Execute check (will start asynchronously)
+				string checkOutput = c.Execute("update check");
+				Assert.True(checkOutput.Contains("Checking", StringComparison.OrdinalIgnoreCase), "update check should indicate checking is underway");
+			}
+			finally
+			{
+				GameSettings.CheckForUpdates = originalConsent;
+				GameSettings.UpdateConsentAsked = originalAsked;
+				GameSettings.Save();
+			}
 		}
 
 		private static void LiveCheckSucceeds()

@@ -132,29 +132,42 @@ public static class UpdateTests
 
     private static void ConsoleCommandWorks()
     {
-        ConsoleCommands commands = new ConsoleCommands(() => { }, null);
+        // "update enable" and "update disable" save the consent choice, so the caller's saved values
+        // are put back and saved again whatever the outcome.
+        bool originalConsent = GameSettings.CheckForUpdates;
+        bool originalAsked = GameSettings.UpdateConsentAsked;
+        try
+        {
+            ConsoleCommands commands = new ConsoleCommands(() => { }, null);
 
-        // /update status
-        string status = commands.Execute("update status");
-        // Execute returns its output as text, and only a fragment of it is checked, so wording
-        // changes elsewhere in the message are allowed.
-        Assert.True(status.Contains("Current version:"), "update status output should include current version");
+            // /update status
+            string status = commands.Execute("update status");
+            // Execute returns its output as text, and only a fragment of it is checked, so wording
+            // changes elsewhere in the message are allowed.
+            Assert.True(status.Contains("Current version:"), "update status output should include current version");
 
-        // /update enable
-        string enable = commands.Execute("update enable");
-        Assert.True(enable.Contains("enabled", StringComparison.OrdinalIgnoreCase), "update enable should confirm enabling");
-        // Both the confirmation and the setting are checked, since either could change without the
-        // other.
-        Assert.True(GameSettings.CheckForUpdates, "update enable should set CheckForUpdates");
+            // /update enable
+            string enable = commands.Execute("update enable");
+            Assert.True(enable.Contains("enabled", StringComparison.OrdinalIgnoreCase), "update enable should confirm enabling");
+            // Both the confirmation and the setting are checked, since either could change without the
+            // other.
+            Assert.True(GameSettings.CheckForUpdates, "update enable should set CheckForUpdates");
 
-        // /update disable
-        string disable = commands.Execute("update disable");
-        Assert.True(disable.Contains("disabled", StringComparison.OrdinalIgnoreCase), "update disable should confirm disabling");
-        Assert.False(GameSettings.CheckForUpdates, "update disable should clear CheckForUpdates");
+            // /update disable
+            string disable = commands.Execute("update disable");
+            Assert.True(disable.Contains("disabled", StringComparison.OrdinalIgnoreCase), "update disable should confirm disabling");
+            Assert.False(GameSettings.CheckForUpdates, "update disable should clear CheckForUpdates");
 
-        // /update check
-        string check = commands.Execute("update check");
-        Assert.True(check.Contains("Checking", StringComparison.OrdinalIgnoreCase), "update check should indicate checking is underway");
+            // /update check
+            string check = commands.Execute("update check");
+            Assert.True(check.Contains("Checking", StringComparison.OrdinalIgnoreCase), "update check should indicate checking is underway");
+        }
+        finally
+        {
+            GameSettings.CheckForUpdates = originalConsent;
+            GameSettings.UpdateConsentAsked = originalAsked;
+            GameSettings.Save();
+        }
     }
 
     private static void LiveCheckSucceeds()
