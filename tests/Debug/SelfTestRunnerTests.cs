@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 using Zalteno.Core.Debug;
 
@@ -20,5 +21,14 @@ public class SelfTestRunnerTests
         Assert.Throws<SelfTest.AssertionException>(() => SelfTest.Assert.Near(1f, float.NaN, 10f, "nan"));
         Assert.Throws<SelfTest.AssertionException>(() => SelfTest.Assert.InRange(float.NaN, 0f, 1f, "nan"));
         Assert.Throws<SelfTest.AssertionException>(() => SelfTest.Assert.Finite(float.PositiveInfinity, "inf"));
+    }
+
+    [Fact]
+    public void HudIconTemperatureCaseSaturatesDeepColdToTheColdInk()
+    {
+        var suite = new SelfTest.Suite("hudicons");
+        Zalteno.Core.Debug.Tests.HudIconTests.Register(suite);
+        var temperature = suite.Cases.Single(c => c.Name == "the Link reads cold, mild and hot air apart");
+        temperature.Body();
     }
 }

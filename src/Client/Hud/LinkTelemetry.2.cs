@@ -116,7 +116,7 @@ public sealed partial class LinkTelemetry : HBoxContainer
 	/// </summary>
 	static Color TemperatureInk(float celsius)
 	{
-		if (celsius < 4f) return HoloStyle.Cyan;  // light blue: cold
+		if (celsius < 4f) return HoloStyle.Cold;  // light blue: cold
 		if (celsius > 30f) return HoloStyle.Red;  // red: hot
 		return HoloStyle.Ink;                     // ambient
 	}

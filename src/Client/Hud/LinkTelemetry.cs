@@ -118,7 +118,7 @@ public sealed partial class LinkTelemetry : HBoxContainer
 
     internal static Color TemperatureInk(float celsius)
     {
-        if (celsius <= 1f) return HoloStyle.Cyan;
+        if (celsius <= 1f) return HoloStyle.Cold;
         if (celsius >= 32f) return HoloStyle.Amber;
         return HoloStyle.Ink;
     }
